@@ -1,0 +1,32 @@
+using System;
+using System.Net.NetworkInformation;
+using System.IO.Ports;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Mitania;
+
+/// <summary>
+/// One abstraction over serial, TCP and WebSocket links, so callers read and write the same way
+/// whatever the transport.
+/// </summary>
+internal interface IGrblConnection : IDisposable
+{
+    bool IsOpen { get; }
+    bool IsNetwork { get; }
+    int BytesToRead { get; }
+    string DisplayName { get; }
+
+    Task OpenAsync(CancellationToken cancellationToken);
+    void Write(string text);
+    /// <summary>
+    /// Realtime commands are single bytes, written apart from line-based text.
+    /// </summary>
+    void WriteRealtime(byte command);
+    string ReadExisting();
+    void DiscardInBuffer();
+    void DiscardOutBuffer();
+    void Abort();
+}

@@ -1,0 +1,20 @@
+using System.Text.Json;
+
+namespace Mitania.MachineSettings;
+
+internal enum GrblParameterEditorKind
+{
+    Numeric,
+    Toggle,
+    BitMask
+}
+
+/// <summary>
+/// Levels rise from Normal through Caution to Critical.
+/// </summary>
+internal enum GrblParameterRisk
+{
+    Normal,
+    Caution,
+    Critical
+}

@@ -1,0 +1,568 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
+using Mitania.Localization;
+
+namespace Mitania
+{
+    public partial class MainWindow
+    {
+        private sealed partial class adr
+        {
+            /// <summary>
+            /// Index 0 is Left and index 2 is Right. Any other index, including no selection, gives
+            /// Center.
+            /// </summary>
+            internal TagTextAlignment kub()
+            {
+                return textAlignmentCombo.SelectedIndex switch
+                {
+                    0 => TagTextAlignment.Left,
+                    2 => TagTextAlignment.Right,
+                    _ => TagTextAlignment.Center,
+                };
+            }
+
+            internal bool kuc(out TagGeneratorSettings settings, out string validationError)
+            {
+                // When the font combo has no string item selected, "Segoe UI" is used.
+                return TryReadTagGeneratorSettings(widthBox.Text, heightBox.Text, radiusBox.Text, textBox.Text, secondaryTextBox.Text, fontSizeBox.Text, secondaryFontSizeBox.Text, lineGapBox.Text, textMarginBox.Text, textOffsetBox.Text, fontCombo.SelectedItem as string ?? "Segoe UI", boldCheck.IsChecked == true, holeDiameterBox.Text, holeSlotLengthBox.Text, holeOffsetBox.Text, columnsBox.Text, rowsBox.Text, gapXBox.Text, gapYBox.Text, shapeCombo.SelectedIndex, holeSideCombo.SelectedIndex, ktz(), kua(), kub(), innerFrameCheck.IsChecked == true, innerFrameInsetBox.Text, out settings, out validationError);
+            }
+
+            internal void kud()
+            {
+                bool flag = shapeCombo.SelectedIndex == 4;
+                bool flag2 = shapeCombo.SelectedIndex == 1;
+                // The second-line font and gap rows appear only when there is second-line text and
+                // the shape is not index 4.
+                bool flag3 = !string.IsNullOrWhiteSpace(secondaryTextBox.Text) && !flag;
+                bool flag4 = ktz() != TagHoleLayout.None;
+                bool flag5 = ktz() == TagHoleLayout.Single;
+                bool flag6 = kua() != TagHoleKind.Round;
+                radiusRow.Visibility = (flag2 ? Visibility.Visible : Visibility.Collapsed);
+                textOffsetRow.Visibility = (flag ? Visibility.Visible : Visibility.Collapsed);
+                secondaryTextRow.Visibility = (flag ? Visibility.Collapsed : Visibility.Visible);
+                secondaryFontRow.Visibility = (flag3 ? Visibility.Visible : Visibility.Collapsed);
+                lineGapRow.Visibility = (flag3 ? Visibility.Visible : Visibility.Collapsed);
+                innerFrameCheck.IsEnabled = !flag;
+                // The inset row is shown only when the frame is checked and the shape is not index
+                // 4. This is needed because the checkbox keeps its checked state while disabled.
+                innerFrameInsetRow.Visibility = ((innerFrameCheck.IsChecked == true && !flag) ? Visibility.Visible : Visibility.Collapsed);
+                // Shape index 4 allows only hole layouts up to index 1 and only hole kind index 0.
+                // Any other selection is forced back before the hole rows are laid out.
+                if (flag)
+                {
+                    if (holeLayoutCombo.SelectedIndex > 1)
+                    {
+                        holeLayoutCombo.SelectedIndex = 1;
+                    }
+                    if (holeKindCombo.SelectedIndex != 0)
+                    {
+                        holeKindCombo.SelectedIndex = 0;
+                    }
+                }
+                // These are read again because the block above may have reset the hole combos for
+                // shape 4. The values taken at the top of the method would then be out of date.
+                flag4 = ktz() != TagHoleLayout.None;
+                flag5 = ktz() == TagHoleLayout.Single;
+                flag6 = kua() != TagHoleKind.Round;
+                holeKindRow.Visibility = (flag4 ? Visibility.Visible : Visibility.Collapsed);
+                holeDiameterRow.Visibility = (flag4 ? Visibility.Visible : Visibility.Collapsed);
+                holeSlotLengthRow.Visibility = ((flag4 && flag6) ? Visibility.Visible : Visibility.Collapsed);
+                holeOffsetRow.Visibility = (flag4 ? Visibility.Visible : Visibility.Collapsed);
+                holeSideRow.Visibility = ((flag4 && flag5) ? Visibility.Visible : Visibility.Collapsed);
+                holeLayoutCombo.IsEnabled = (!flag || holeLayoutCombo.SelectedIndex <= 1);
+                holeKindCombo.IsEnabled = !flag;
+            }
+
+            internal void kue()
+            {
+                // kud runs first so any forced hole selections for shape 4 are in place before the
+                // settings are read.
+                kud();
+                if (!kuc(out var settings, out var validationError))
+                {
+                    validationText.Text = validationError ?? string.Empty;
+                    previewInfo.Text = Loc.T("Correggi i parametri per aggiornare l'anteprima.");
+                    DrawTagGeneratorPreviewError(previewCanvas, validationError ?? "Parametri non validi");
+                    return;
+                }
+                validationText.Text = string.Empty;
+                ktw.DrawTagGeneratorPreview(previewCanvas, settings);
+                // Footprint is the sum of the pieces plus a gap only between neighbours. For
+                // example, 3 columns of 50 mm with 5 mm gaps give 150 + 10 = 160 mm. Max(0, …)
+                // stops zero columns from subtracting a gap.
+                double num = (double)settings.Columns * settings.Width + (double)Math.Max(0, settings.Columns - 1) * settings.GapX;
+                double num2 = (double)settings.Rows * settings.Height + (double)Math.Max(0, settings.Rows - 1) * settings.GapY;
+                int num3 = GetTagHoleCount(settings.HoleLayout);
+                int num4 = ((!string.IsNullOrWhiteSpace(settings.Text)) ? 1 : 0);
+                // The second text line never counts on shape 4, matching kud, which hides that row
+                // for this shape.
+                if (!string.IsNullOrWhiteSpace(settings.SecondaryText) && settings.ShapeIndex != 4)
+                {
+                    num4++;
+                }
+                // Each piece counts as one outline, plus its holes, plus one object per non-blank
+                // text line.
+                int num5 = 1 + num3 + num4;
+                int num6 = ((settings.InnerFrameEnabled && settings.ShapeIndex != 4) ? 1 : 0);
+                // The inner frame adds one object per piece, except on shape 4. For example, 2
+                // holes, 2 text lines and a frame give 6 per piece, so a 4 × 5 grid gives 120
+                // objects.
+                int num7 = (num5 + num6) * settings.Columns * settings.Rows;
+                (double Item1, double Item2) configuredMachineArea = ktw.GetConfiguredMachineArea();
+                double item = configuredMachineArea.Item1;
+                double item2 = configuredMachineArea.Item2;
+                // The layout must fit inside the machine area minus 10 mm on each axis. On a 300 ×
+                // 200 mm area that means at most 290 × 190 mm. The same margin is used in kuu, so
+                // the preview warning matches the hard refusal there.
+                string text = ((num <= item - 10.0 && num2 <= item2 - 10.0) ? Loc.F("Direct.035", FormattableStringFactory.Create("Area macchina: OK ({0} × {1} mm)", Fmt(item), Fmt(item2))) : Loc.F("Direct.036", FormattableStringFactory.Create("Attenzione: disposizione {0} × {1} mm, area macchina {2} × {3} mm", Fmt(num), Fmt(num2), Fmt(item), Fmt(item2))));
+                string text2 = ((settings.HoleLayout != TagHoleLayout.None) ? Loc.F("Dynamic.062", FormattableStringFactory.Create("{0} {1} mm per pezzo", num3, (settings.HoleKind == TagHoleKind.Round) ? string.Concat("fori Ø ", Fmt(settings.HoleDiameter)) : string.Concat("asole ", Fmt(settings.HoleWidth), " × ", Fmt(settings.HoleHeight)))) : Loc.K("Direct.037"));
+                previewInfo.Text = Loc.F("Direct.038", FormattableStringFactory.Create("{0} × {1} · {2} {3} × {4} mm · {5} · {6} oggetti. {7}.", settings.Columns, settings.Rows, settings.ShapeLabel.ToLowerInvariant(), Fmt(settings.Width), Fmt(settings.Height), text2, num7, text));
+            }
+
+            internal void kuf()
+            {
+                // ActualWidth is 0 before the first layout pass, so the requested Width is used
+                // until then.
+                double num = ((dialog.ActualWidth > 0.0) ? dialog.ActualWidth : dialog.Width);
+                // Below 820 the controls stack above the preview. At 820 or wider they sit in a
+                // side column.
+                if (num < 820.0)
+                {
+                    body.ColumnDefinitions[0].Width = new GridLength(1.0, GridUnitType.Star);
+                    body.ColumnDefinitions[1].Width = new GridLength(0.0);
+                    body.RowDefinitions[0].Height = GridLength.Auto;
+                    body.RowDefinitions[1].Height = new GridLength(1.0, GridUnitType.Star);
+                    Grid.SetColumn(controlsScroll, 0);
+                    Grid.SetColumnSpan(controlsScroll, 2);
+                    Grid.SetRow(controlsScroll, 0);
+                    ((FrameworkElement)controlsScroll).Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
+                    ((FrameworkElement)controlsScroll).MaxHeight = Math.Max(220.0, Math.Min(330.0, dialog.ActualHeight * 0.45));
+                    Grid.SetColumn(previewBorder, 0);
+                    Grid.SetColumnSpan(previewBorder, 2);
+                    Grid.SetRow(previewBorder, 1);
+                }
+                else
+                {
+                    body.ColumnDefinitions[0].Width = new GridLength(StandardRightSidebarWidth);
+                    body.ColumnDefinitions[1].Width = new GridLength(1.0, GridUnitType.Star);
+                    body.RowDefinitions[0].Height = new GridLength(1.0, GridUnitType.Star);
+                    body.RowDefinitions[1].Height = new GridLength(0.0);
+                    Grid.SetColumn(controlsScroll, 0);
+                    Grid.SetColumnSpan(controlsScroll, 1);
+                    Grid.SetRow(controlsScroll, 0);
+                    ((FrameworkElement)controlsScroll).Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
+                    ((FrameworkElement)controlsScroll).MaxHeight = double.PositiveInfinity;
+                    Grid.SetColumn(previewBorder, 1);
+                    Grid.SetColumnSpan(previewBorder, 1);
+                    Grid.SetRow(previewBorder, 0);
+                }
+            }
+
+            internal void kug(object a, TextChangedEventArgs b)
+            {
+                kue();
+            }
+
+            internal void kuh(object a, SelectionChangedEventArgs b)
+            {
+                kue();
+            }
+
+            internal void kui(object a, SelectionChangedEventArgs b)
+            {
+                kue();
+            }
+
+            internal void kuj(object a, RoutedEventArgs b)
+            {
+                kue();
+            }
+
+            internal void kuk(object a, RoutedEventArgs b)
+            {
+                kue();
+            }
+
+            internal void kul(object a, SelectionChangedEventArgs b)
+            {
+                kue();
+            }
+
+            internal void kum(object a, SelectionChangedEventArgs b)
+            {
+                kue();
+            }
+
+            internal void kun(object a, SelectionChangedEventArgs b)
+            {
+                kue();
+            }
+
+            internal void kuo(object a, SelectionChangedEventArgs b)
+            {
+                kue();
+            }
+
+            internal void kup(object a, RoutedEventArgs b)
+            {
+                kue();
+            }
+
+            internal void kuq(object a, RoutedEventArgs b)
+            {
+                kue();
+            }
+
+            /// <summary>
+            /// Only the preview is redrawn here; the grid layout is left as it is.
+            /// </summary>
+            internal void kur(object a, SizeChangedEventArgs b)
+            {
+                kue();
+            }
+
+            /// <summary>
+            /// A resize of the dialog may cross the 820 breakpoint, so the layout is rebuilt before
+            /// the preview is redrawn.
+            /// </summary>
+            internal void kus(object a, SizeChangedEventArgs b)
+            {
+                kuf();
+                kue();
+            }
+
+            internal void kut(object a, RoutedEventArgs b)
+            {
+                dialog.DialogResult = false;
+            }
+
+            internal void kuu(object a, RoutedEventArgs b)
+            {
+                // Settings are read again on confirm instead of reusing the preview's result, so
+                // the items are built from the current field text.
+                if (!kuc(out var settings, out var validationError))
+                {
+                    Mitania.Localization.LocalizedMessageBox.Show(validationError ?? "Controlla i parametri della targhetta.", "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    return;
+                }
+                List<WorkspaceItem> list = ktw.CreateTagGeneratorItems(settings);
+                if (list.Count == 0)
+                {
+                    Mitania.Localization.LocalizedMessageBox.Show("Il generatore non ha prodotto elementi validi.", "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    return;
+                }
+                Rect generatedItemsBounds = ktw.GetGeneratedItemsBounds(list);
+                (double Item1, double Item2) configuredMachineArea = ktw.GetConfiguredMachineArea();
+                double item = configuredMachineArea.Item1;
+                double item2 = configuredMachineArea.Item2;
+                // This check uses the bounds of the items actually generated, not the estimate
+                // from kue. The 10 mm margin is the same one the preview uses.
+                if (generatedItemsBounds.Width > item - 10.0 || generatedItemsBounds.Height > item2 - 10.0)
+                {
+                    Mitania.Localization.LocalizedMessageBox.Show(Loc.F("Dynamic.063", FormattableStringFactory.Create("Le targhette non entrano nell'area macchina configurata.\n\nIngombro generato: {0} × {1} mm\nArea macchina: {2} × {3} mm\n\nRiduci misure, copie o distanze.", Fmt(generatedItemsBounds.Width), Fmt(generatedItemsBounds.Height), Fmt(item), Fmt(item2))), "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    return;
+                }
+                // Centring keeps at least 5 mm from the origin. With 300 mm of area and 200 mm of
+                // bounds the offset is 50 mm. The fit check above already guarantees the offset is
+                // at least 5 mm.
+                if (centerCheck.IsChecked == true)
+                {
+                    double num = Math.Max(5.0, (item - generatedItemsBounds.Width) / 2.0);
+                    double num2 = Math.Max(5.0, (item2 - generatedItemsBounds.Height) / 2.0);
+                    ShiftGeneratedItems(list, num - generatedItemsBounds.Left, num2 - generatedItemsBounds.Top);
+                }
+                else
+                {
+                    // Without centring, the batch is moved so its top-left corner sits 5 mm from
+                    // the origin on both axes.
+                    ShiftGeneratedItems(list, 5.0 - generatedItemsBounds.Left, 5.0 - generatedItemsBounds.Top);
+                }
+                // The undo state is saved before any item is added, so the undo point holds the
+                // workspace without the generated batch.
+                ktw.SaveStateForUndo("TagGenerator_Click");
+                foreach (WorkspaceItem item3 in list)
+                {
+                    ktw.AddWorkspaceItem(item3, true, true);
+                }
+                // list is never empty here, because the empty case returned earlier.
+                ktw.SelectItem(list[0]);
+                // Setting DialogResult closes the dialog. The status line is updated after that.
+                dialog.DialogResult = true;
+                ktw.UpdateStatus(Loc.F("FinalDynamic.066", FormattableStringFactory.Create("Targhette / portachiavi generati: {0} × {1}, formato {2} × {3} mm.", settings.Columns, settings.Rows, Fmt(settings.Width), Fmt(settings.Height))));
+            }
+
+            internal void kuv(object a, RoutedEventArgs b)
+            {
+                kuf();
+                kue();
+            }
+        }
+
+        private sealed partial class adv
+        {
+            public ComboBox elementKindCombo;
+
+            public ComboBox borderCombo;
+
+            public ComboBox centerMarksCombo;
+
+            public ComboBox rulerCornerCombo;
+
+            public ComboBox rulerOrientationCombo;
+
+            public ComboBox rulerUnitCombo;
+
+            public ComboBox rulerMarkModeCombo;
+
+            public TextBox widthBox;
+
+            public TextBox heightBox;
+
+            public TextBox cornerRadiusBox;
+
+            public TextBox elementSizeBox;
+
+            public TextBox slotLengthBox;
+
+            public TextBox columnsBox;
+
+            public TextBox rowsBox;
+
+            public TextBox marginXBox;
+
+            public TextBox marginYBox;
+
+            public TextBox pitchXBox;
+
+            public TextBox pitchYBox;
+
+            public ComboBox spacingCombo;
+
+            public CheckBox rulerEnabledCheck;
+
+            public TextBox rulerOffsetBox;
+
+            public TextBox rulerFontSizeBox;
+
+            public CheckBox rulerMinorTicksCheck;
+
+            public CheckBox rulerNumbersCheck;
+
+            public Grid slotLengthRow;
+
+            public StackPanel rulerOptionsPanel;
+
+            public Grid rulerFontSizeRow;
+
+            public Grid elementSizeRow;
+
+            public Grid pitchXRow;
+
+            public Grid pitchYRow;
+
+            public TextBlock validationText;
+
+            public TextBlock previewInfo;
+
+            public Canvas previewCanvas;
+
+            public CheckBox centerAxesCheck;
+
+            public MainWindow kvb;
+
+            public Window dialog;
+
+            public Grid body;
+
+            public ScrollViewer controlsScroll;
+
+            public Border previewBorder;
+
+            public CheckBox centerCheck;
+
+            public TextChangedEventHandler kvc;
+
+            internal TemplateElementKind kvd()
+            {
+                // An unknown or missing selection falls back to Circle.
+                return elementKindCombo.SelectedIndex switch
+                {
+                    1 => TemplateElementKind.Square,
+                    2 => TemplateElementKind.HorizontalSlot,
+                    3 => TemplateElementKind.VerticalSlot,
+                    _ => TemplateElementKind.Circle,
+                };
+            }
+
+            internal TemplateBorderMode kve()
+            {
+                // An unknown or missing selection falls back to Cut.
+                return borderCombo.SelectedIndex switch
+                {
+                    1 => TemplateBorderMode.Guide,
+                    2 => TemplateBorderMode.None,
+                    _ => TemplateBorderMode.Cut,
+                };
+            }
+
+            internal TemplateCenterMarkMode kvf()
+            {
+                // An unknown or missing selection falls back to None, so no centre marks are
+                // added.
+                return centerMarksCombo.SelectedIndex switch
+                {
+                    1 => TemplateCenterMarkMode.Guide,
+                    2 => TemplateCenterMarkMode.Engrave,
+                    _ => TemplateCenterMarkMode.None,
+                };
+            }
+
+            internal TemplateRulerCorner kvg()
+            {
+                return rulerCornerCombo.SelectedIndex switch
+                {
+                    1 => TemplateRulerCorner.TopRight,
+                    2 => TemplateRulerCorner.BottomLeft,
+                    3 => TemplateRulerCorner.BottomRight,
+                    _ => TemplateRulerCorner.TopLeft,
+                };
+            }
+
+            internal TemplateRulerOrientation kvh()
+            {
+                return rulerOrientationCombo.SelectedIndex switch
+                {
+                    1 => TemplateRulerOrientation.Vertical,
+                    2 => TemplateRulerOrientation.Both,
+                    _ => TemplateRulerOrientation.Horizontal,
+                };
+            }
+
+            internal TemplateRulerUnit kvi()
+            {
+                return rulerUnitCombo.SelectedIndex switch
+                {
+                    1 => TemplateRulerUnit.Centimeters,
+                    2 => TemplateRulerUnit.Inches,
+                    _ => TemplateRulerUnit.Millimeters,
+                };
+            }
+
+            internal TemplateRulerMarkMode kvj()
+            {
+                // Only index 1 selects Guide. Every other index, including no selection, gives
+                // Engrave.
+                if (rulerMarkModeCombo.SelectedIndex != 1)
+                {
+                    return TemplateRulerMarkMode.Engrave;
+                }
+                return TemplateRulerMarkMode.Guide;
+            }
+
+            internal bool kvk(out TemplateGeneratorSettings settings, out string validationError)
+            {
+                return TryReadTemplateGeneratorSettings(widthBox.Text, heightBox.Text, cornerRadiusBox.Text, elementSizeBox.Text, slotLengthBox.Text, columnsBox.Text, rowsBox.Text, marginXBox.Text, marginYBox.Text, pitchXBox.Text, pitchYBox.Text, spacingCombo.SelectedIndex == 1, kvd(), out settings, out validationError);
+            }
+
+            internal bool kvl(TemplateGeneratorSettings templateSettings, out TemplateRulerSettings rulerSettings, out string validationError)
+            {
+                return TryReadTemplateRulerSettings(rulerEnabledCheck.IsChecked == true, rulerOffsetBox.Text, rulerFontSizeBox.Text, rulerMinorTicksCheck.IsChecked == true, rulerNumbersCheck.IsChecked == true, kvg(), kvh(), kvi(), kvj(), templateSettings, out rulerSettings, out validationError);
+            }
+
+            internal void kvm()
+            {
+                TemplateElementKind templateElementKind = kvd();
+                bool flag = templateElementKind == TemplateElementKind.HorizontalSlot || templateElementKind == TemplateElementKind.VerticalSlot;
+                slotLengthRow.Visibility = (flag ? Visibility.Visible : Visibility.Collapsed);
+                rulerOptionsPanel.Visibility = ((rulerEnabledCheck.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed);
+                rulerFontSizeRow.Visibility = ((rulerNumbersCheck.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed);
+                // The caption is the first TextBlock in the row. It is renamed to match what the
+                // size field means for the chosen element kind. If there is no TextBlock, the
+                // caption is skipped.
+                if (elementSizeRow.Children.OfType<TextBlock>().FirstOrDefault() is TextBlock textBlock)
+                {
+                    textBlock.Text = templateElementKind switch
+                    {
+                        TemplateElementKind.HorizontalSlot or TemplateElementKind.VerticalSlot => "Larghezza asola",
+                        TemplateElementKind.Square => "Lato foro",
+                        _ => "Diametro foro",
+                    };
+                }
+                // The pitch fields apply only when spacing index 1 is selected, which is also the
+                // value passed to TryReadTemplateGeneratorSettings as the manual-pitch flag.
+                bool flag2 = spacingCombo.SelectedIndex == 1;
+                pitchXRow.Visibility = (flag2 ? Visibility.Visible : Visibility.Collapsed);
+                pitchYRow.Visibility = (flag2 ? Visibility.Visible : Visibility.Collapsed);
+            }
+
+            internal void kvn()
+            {
+                kvm();
+                if (!kvk(out var settings, out var validationError))
+                {
+                    validationText.Text = validationError ?? string.Empty;
+                    previewInfo.Text = Loc.T("Correggi i parametri per aggiornare l'anteprima.");
+                    DrawTemplatePreviewError(previewCanvas, validationError ?? "Parametri non validi");
+                    return;
+                }
+                // Ruler settings are validated against the template settings, so they are only
+                // checked once those are valid.
+                if (!kvl(settings, out var rulerSettings, out var validationError2))
+                {
+                    validationText.Text = validationError2 ?? string.Empty;
+                    previewInfo.Text = Loc.T("Correggi i parametri del righello per aggiornare l'anteprima.");
+                    DrawTemplatePreviewError(previewCanvas, validationError2 ?? "Parametri righello non validi");
+                    return;
+                }
+                validationText.Text = string.Empty;
+                TemplateBorderMode borderMode = kve();
+                TemplateCenterMarkMode centerMarksMode = kvf();
+                DrawTemplateGeneratorPreview(previewCanvas, settings, borderMode, centerMarksMode, centerAxesCheck.IsChecked == true, rulerSettings);
+                double num = ResolveTemplatePitch(settings.Width, settings.MarginX, settings.Columns, settings.PitchX, settings.UseManualPitch);
+                double num2 = ResolveTemplatePitch(settings.Height, settings.MarginY, settings.Rows, settings.PitchY, settings.UseManualPitch);
+                int num3 = settings.Columns * settings.Rows;
+                // One border object is counted unless the mode is None, plus one object per
+                // element.
+                int num4 = ((borderMode != TemplateBorderMode.None) ? 1 : 0) + num3;
+                if (centerMarksMode != TemplateCenterMarkMode.None)
+                {
+                    // Centre marks add two objects to every element.
+                    num4 += num3 * 2;
+                }
+                if (centerAxesCheck.IsChecked == true)
+                {
+                    // Centre axes add two objects for the whole template. For example, a 4 × 3
+                    // grid with a border, centre marks and axes gives 1 + 12 + 24 + 2 = 39 objects
+                    // before ruler items.
+                    num4 += 2;
+                }
+                GetTemplateRulerItemCounts(settings, rulerSettings, out var majorCount, out var labelCount, out var minorCount);
+                num4 += majorCount + labelCount + minorCount;
+                // A pitch exists only between elements, so a single column or row shows "-".
+                string text = ((settings.Columns > 1) ? Fmt(num) : "-");
+                string text2 = ((settings.Rows > 1) ? Fmt(num2) : "-");
+                string item = settings.ElementKind switch
+                {
+                    TemplateElementKind.Square => "quadrati " + Fmt(settings.ElementSize) + " mm",
+                    TemplateElementKind.HorizontalSlot => $"asole H {Fmt(settings.SlotLength)} × {Fmt(settings.ElementSize)} mm",
+                    TemplateElementKind.VerticalSlot => $"asole V {Fmt(settings.ElementSize)} × {Fmt(settings.SlotLength)} mm",
+                    _ => "fori Ø " + Fmt(settings.ElementSize) + " mm",
+                };
+                (double Item1, double Item2) configuredMachineArea = kvb.GetConfiguredMachineArea();
+                double item2 = configuredMachineArea.Item1;
+                double item3 = configuredMachineArea.Item2;
+                // Here the template's own width and height are checked against the machine area,
+                // with the same 10 mm margin as the tag dialog.
+                string text3 = ((settings.Width <= item2 - 10.0 && settings.Height <= item3 - 10.0) ? Loc.F("Direct.035", FormattableStringFactory.Create("Area macchina: OK ({0} × {1} mm)", Fmt(item2), Fmt(item3))) : Loc.F("Direct.039", FormattableStringFactory.Create("Attenzione: supera l'area utile della macchina ({0} × {1} mm)", Fmt(item2), Fmt(item3))));
+                string text4 = (rulerSettings.Enabled ? Loc.F("Direct.040", FormattableStringFactory.Create(" · righello {0} ({1} tacche{2})", GetTemplateRulerUnitShortLabel(rulerSettings.Unit), majorCount, rulerSettings.ShowNumbers ? Loc.F("Direct.041", FormattableStringFactory.Create(", {0} numeri", labelCount)) : string.Empty)) : string.Empty);
+                previewInfo.Text = Loc.F("Direct.042", FormattableStringFactory.Create("{0} × {1} {2} · passo {3} × {4} mm · dima {5} × {6} mm · {7} oggetti{8}. {9}.", settings.Columns, settings.Rows, item, text, text2, Fmt(settings.Width), Fmt(settings.Height), num4, text4, text3));
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Net.WebSockets;
+using System.Windows;
+using System.Windows.Controls;
+using Mitania.Localization;
+
+namespace Mitania
+{
+    public partial class MainWindow
+    {
+    }
+}

@@ -1,0 +1,3302 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using Mitania.Licensing;
+using Mitania.Localization;
+
+namespace Mitania;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// Builds the settings dialog in code and shows it modally. Controls are filled from
+    /// _uiPreferences and _appConfig. Apply writes them back and Cancel closes without writing,
+    /// while a few buttons act immediately.
+    /// </summary>
+    private void OpenSettings_Click(object sender, RoutedEventArgs e)
+    {
+        // The slider fills the star-sized column, and the value text sits in the auto-sized column
+        // on the right.
+        static Grid MakeHandleDistanceGrid(Slider slider, TextBlock valueText)
+        {
+            var grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            grid.Children.Add(slider);
+            Grid.SetColumn(valueText, 1);
+            grid.Children.Add(valueText);
+            return grid;
+        }
+
+        // Same layout as MakeHandleDistanceGrid, used for the workspace sliders.
+        static Grid MakeWorkspaceSliderGrid(Slider slider, TextBlock valueText)
+        {
+            var grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            grid.Children.Add(slider);
+            Grid.SetColumn(valueText, 1);
+            grid.Children.Add(valueText);
+            return grid;
+        }
+
+        // The palette is chosen once, from the theme in force at open. Changing the theme combo
+        // does not repaint this dialog.
+        var isSettingsLight = _uiPreferences.Theme == ThemeMode.Light;
+        var dialogBackground = isSettingsLight ? Brush(239, 242, 247) : Brush(22, 26, 30);
+        var panelBackground = isSettingsLight ? Brush(248, 250, 253) : Brush(29, 34, 40);
+        var panelBorder = isSettingsLight ? Brush(202, 211, 222) : Brush(50, 57, 68);
+        var primaryForeground = isSettingsLight ? Brush(27, 34, 44) : Brush(232, 237, 244);
+        var subtleForeground = isSettingsLight ? Brush(78, 90, 106) : Brush(196, 205, 216);
+        var inputBackground = isSettingsLight ? Brushes.White : Brush(19, 23, 26);
+        var inputForeground = isSettingsLight ? Brush(25, 31, 39) : Brushes.White;
+        var inputBorder = isSettingsLight ? Brush(176, 188, 203) : Brush(57, 66, 77);
+        var buttonBackground = isSettingsLight ? Brush(230, 235, 242) : Brush(34, 39, 46);
+        var buttonForeground = isSettingsLight ? Brush(30, 37, 48) : Brushes.White;
+        var disabledInputBackground = isSettingsLight ? Brush(225, 231, 238) : Brush(31, 37, 43);
+        var disabledInputForeground = isSettingsLight ? Brush(88, 101, 118) : Brush(218, 224, 232);
+        var accentBackground = isSettingsLight ? Brush(0, 120, 212) : Brush(15, 74, 132);
+        var accentBorder = isSettingsLight ? Brush(0, 99, 177) : Brush(31, 112, 185);
+        Brush chromeBorderBrush = isSettingsLight ? Brush(232, 237, 244) : Brush(18, 22, 27);
+        Brush dialogRootBackgroundBrush = isSettingsLight ? Brush(232, 237, 244) : Brush(18, 22, 27);
+
+        var dialog = new Window
+        {
+            Title = Loc.T("Impostazioni"),
+            Owner = this,
+            Width = 860,
+            Height = 700,
+            MinWidth = 780,
+            MinHeight = 620,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            ResizeMode = ResizeMode.CanResize,
+            Background = dialogBackground,
+            Foreground = primaryForeground
+        };
+
+        themeCombo = big();
+        themeCombo.Items.Add(interfaceLanguageItem("Scuro", "dark"));
+        themeCombo.Items.Add(interfaceLanguageItem("Chiaro", "light"));
+        themeCombo.SelectedIndex = _uiPreferences.Theme == ThemeMode.Light ? 1 : 0;
+        // Taken at open, before any selection in this dialog can change.
+        languageAtDialogOpen = LocalizationService.CurrentLanguageCode;
+
+        languageCombo = big();
+        foreach (var language in LocalizationService.AvailableLanguages)
+        {
+            var item = interfaceLanguageItem(language.DisplayName, language.Code);
+            // Overwrites the content set by interfaceLanguageItem, so language names appear
+            // exactly as the list gives them.
+            item.Content = language.DisplayName;
+            languageCombo.Items.Add(item);
+        }
+
+        // Finds the current language's position in AvailableLanguages, ignoring case. The combo
+        // was filled from the same sequence in the same order, so the index carries over. An
+        // unknown code selects the first language.
+        languageCombo.SelectedIndex = Math.Max(
+            0,
+            LocalizationService.AvailableLanguages
+                .Select((language, index) => new { language.Code, Index = index })
+                .FirstOrDefault(item => string.Equals(
+                    item.Code,
+                    LocalizationService.CurrentLanguageCode,
+                    StringComparison.OrdinalIgnoreCase))?.Index ?? 0);
+
+        showMachineSidebarCheck = checkInterface(
+            "Mostra pannello macchina nella barra sinistra",
+            _uiPreferences.ShowMachinePanelInSidebar);
+        snapEnabledCheck = checkInterface(
+            "Snap CAD attivo",
+            _uiPreferences.SnapCadEnabled);
+        snapByDefaultCheck = checkInterface(
+            "Snap alla griglia",
+            _uiPreferences.SnapToGridByDefault);
+        snapNodesCheck = checkInterface(
+            "Snap ai nodi",
+            _uiPreferences.SnapToNodes);
+        snapEndpointsCheck = checkInterface(
+            "Snap agli endpoint",
+            _uiPreferences.SnapToEndpoints);
+        snapCentersCheck = checkInterface(
+            "Snap al centro oggetto",
+            _uiPreferences.SnapToCenters);
+        snapCenterAnchorCheck = checkInterface(
+            "Snap punto centrale selezione",
+            _uiPreferences.SnapCenterAnchor);
+        snapMidpointsCheck = checkInterface(
+            "Snap ai midpoint",
+            _uiPreferences.SnapToMidpoints);
+        snapEdgesCheck = checkInterface(
+            "Snap ai bordi",
+            _uiPreferences.SnapToEdges);
+        snapIntersectionsCheck = checkInterface(
+            "Snap alle intersezioni",
+            _uiPreferences.SnapToIntersections);
+
+        handleSizeCombo = big();
+        handleSizeCombo.Items.Add(interfaceLanguageItem("Piccole", "compact"));
+        handleSizeCombo.Items.Add(interfaceLanguageItem("Normali", "normal"));
+        handleSizeCombo.Items.Add(interfaceLanguageItem("Grandi", "large"));
+        // Any mode other than Compact or Large shows as the middle item. The indexes must match
+        // the order of the three items above.
+        handleSizeCombo.SelectedIndex = _uiPreferences.SelectionHandleSize switch
+        {
+            SelectionHandleSizeMode.Compact => 0,
+            SelectionHandleSizeMode.Large => 2,
+            _ => 1
+        };
+
+        rotationHandleDistanceValueText = new TextBlock
+        {
+            Text = $"{Math.Round(_uiPreferences.RotationHandleDistancePixels)} px",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 58.0d,
+            TextAlignment = TextAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        // Stored values outside 8..200 are clamped. Dragging snaps to ticks counted from Minimum
+        // in steps of 2: 8, 10, 12 and so on.
+        rotationHandleDistanceSlider = new Slider
+        {
+            Minimum = 8.0,
+            Maximum = 200.0,
+            Value = Math.Clamp(_uiPreferences.RotationHandleDistancePixels, 8.0, 200.0),
+            TickFrequency = 2.0,
+            IsSnapToTickEnabled = true,
+            SmallChange = 2.0,
+            LargeChange = 10.0,
+            Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        // Every slider in this dialog gets its ValueChanged handler only after Value has been set
+        // in the initializer. So building the dialog does not run any of these handlers.
+        rotationHandleDistanceSlider.ValueChanged += RotationHandleDistanceSlider_ValueChanged;
+
+        cornerRadiusHandleDistanceValueText = new TextBlock
+        {
+            Text = $"{Math.Round(_uiPreferences.RectangleCornerRadiusHandleDistancePixels)} px",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 58.0d,
+            TextAlignment = TextAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        // Runs from 2 up to MaximumRectangleCornerRadiusHandleDistancePixels in 1 px steps.
+        cornerRadiusHandleDistanceSlider = new Slider
+        {
+            Minimum = 2.0,
+            Maximum = MaximumRectangleCornerRadiusHandleDistancePixels,
+            Value = Math.Clamp(
+                _uiPreferences.RectangleCornerRadiusHandleDistancePixels,
+                2.0,
+                MaximumRectangleCornerRadiusHandleDistancePixels),
+            TickFrequency = 1.0,
+            IsSnapToTickEnabled = true,
+            SmallChange = 1.0,
+            LargeChange = 5.0,
+            Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        cornerRadiusHandleDistanceSlider.ValueChanged += CornerRadiusHandleDistanceSlider_ValueChanged;
+
+        curveHandleDistanceValueText = new TextBlock
+        {
+            Text = $"{Math.Round(_uiPreferences.CurveHandleDistancePixels)} px",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 58.0d,
+            TextAlignment = TextAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        curveHandleDistanceSlider = new Slider
+        {
+            Minimum = 8.0,
+            Maximum = 200.0,
+            Value = Math.Clamp(_uiPreferences.CurveHandleDistancePixels, 8.0, 200.0),
+            TickFrequency = 2.0,
+            IsSnapToTickEnabled = true,
+            SmallChange = 2.0,
+            LargeChange = 10.0,
+            Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        curveHandleDistanceSlider.ValueChanged += CurveHandleDistanceSlider_ValueChanged;
+
+        uiFontScaleValueText = new TextBlock
+        {
+            Text = $"{Math.Round(GetUiFontScale() * 100.0d)}%",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 52.0d,
+            TextAlignment = TextAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        // The scale is shown as a percentage, so 1.1 becomes 110. The slider itself holds values
+        // to 100..120.
+        uiFontScaleSlider = new Slider
+        {
+            Minimum = 100.0d,
+            Maximum = 120.0d,
+            Value = Math.Round(GetUiFontScale() * 100.0d),
+            TickFrequency = 5.0d,
+            IsSnapToTickEnabled = true,
+            SmallChange = 5.0d,
+            LargeChange = 10.0d,
+            Margin = new Thickness(0.0d, 8.0d, 0.0d, 0.0d),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        // This is read before ValueChanged is attached below. It therefore holds the scale in
+        // force when the dialog opened, never a value produced by moving the slider.
+        originalDialogFontScale = GetUiFontScale();
+
+        uiFontScaleSlider.ValueChanged += UiFontScaleSlider_ValueChanged;
+
+        lineThicknessValueText = new TextBlock
+        {
+            Text = $"{Math.Round(GetWorkspaceLineThicknessScale() * 100.0d)}%",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 52.0d,
+            TextAlignment = TextAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        // 50..250 percent in steps of 10; a factor of 1.5 shows as 150.
+        lineThicknessSlider = new Slider
+        {
+            Minimum = 50.0d,
+            Maximum = 250.0d,
+            Value = Math.Round(GetWorkspaceLineThicknessScale() * 100.0d),
+            TickFrequency = 10.0d,
+            IsSnapToTickEnabled = true,
+            SmallChange = 10.0d,
+            LargeChange = 25.0d,
+            Margin = new Thickness(0.0d, 8.0d, 0.0d, 0.0d),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        lineThicknessSlider.ValueChanged += LineThicknessSlider_ValueChanged;
+
+        snapStepCombo = big();
+        foreach (var step in new double[] { 20.0, 10.0, 5.0, 2.0, 1.0, 0.5, 0.1 })
+        {
+            snapStepCombo.Items.Add(interfaceLanguageItem(FormatSnapStep(step), step));
+        }
+
+        // This must list the same values, in the same order, as the loop above, because the index
+        // found here is used on the combo's items. 0.10 and 0.1 are the same double. A stored step
+        // with no match selects index 1, which is 10 mm.
+        var snapStepIndex = new[] { 20.0, 10.0, 5.0, 2.0, 1.0, 0.5, 0.10 }
+            .ToList()
+            .FindIndex(value => Math.Abs(value - _uiPreferences.SnapStepMm) < 0.001);
+        snapStepCombo.SelectedIndex = snapStepIndex < 0 ? 1 : snapStepIndex;
+
+        snapToleranceCombo = big();
+        foreach (var pixels in new double[] { 4.0, 8.0, 12.0, 16.0, 24.0 })
+        {
+            snapToleranceCombo.Items.Add(interfaceLanguageItem(FormatSnapPixels(pixels), pixels));
+        }
+
+        // SnapCadToleranceMm is stored in millimetres, but the presets are screen pixels, so the
+        // stored value is converted using the zoom in effect right now. Example: 2 mm with
+        // WorkspaceScale times ViewportScale of 4 gives 8 px, which selects the second preset. If
+        // the product lands more than 0.001 px from every preset, the selection falls back to
+        // index 2, which is 12 px.
+        var snapTolerancePixels = _uiPreferences.SnapCadToleranceMm * WorkspaceScale * ViewportScale;
+        var snapToleranceIndex = new[] { 4.0, 8.0, 12.0, 16.0, 24.0 }
+            .ToList()
+            .FindIndex(value => Math.Abs(value - snapTolerancePixels) < 0.001);
+        snapToleranceCombo.SelectedIndex = snapToleranceIndex < 0 ? 2 : snapToleranceIndex;
+
+        zoomInSpeedValueText = new TextBlock
+        {
+            Text = $"{Math.Round(Math.Clamp(_uiPreferences.ZoomInStepPercent, 5.0d, 100.0d))}%",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 52.0d,
+            TextAlignment = TextAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        zoomInSpeedSlider = new Slider
+        {
+            Minimum = 5.0d,
+            Maximum = 100.0d,
+            Value = Math.Clamp(_uiPreferences.ZoomInStepPercent, 5.0d, 100.0d),
+            TickFrequency = 5.0d,
+            IsSnapToTickEnabled = true,
+            SmallChange = 5.0d,
+            LargeChange = 10.0d,
+            Margin = new Thickness(0.0d, 8.0d, 0.0d, 0.0d),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        zoomInSpeedSlider.ValueChanged += ZoomInSpeedSlider_ValueChanged;
+
+        zoomOutSpeedValueText = new TextBlock
+        {
+            Text = $"{Math.Round(Math.Clamp(_uiPreferences.ZoomOutStepPercent, 5.0d, 100.0d))}%",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 52.0d,
+            TextAlignment = TextAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        zoomOutSpeedSlider = new Slider
+        {
+            Minimum = 5.0d,
+            Maximum = 100.0d,
+            Value = Math.Clamp(_uiPreferences.ZoomOutStepPercent, 5.0d, 100.0d),
+            TickFrequency = 5.0d,
+            IsSnapToTickEnabled = true,
+            SmallChange = 5.0d,
+            LargeChange = 10.0d,
+            Margin = new Thickness(0.0d, 8.0d, 0.0d, 0.0d),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        zoomOutSpeedSlider.ValueChanged += ZoomOutSpeedSlider_ValueChanged;
+
+        outsideAreaPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightOutsideMachineAreaMode);
+        openCutPathsPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightOpenCutPathsMode);
+        tinySegmentsPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightTinySegmentsMode);
+        duplicatePointsPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightDuplicatePointsMode);
+        redundantPointsPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightRemovedRedundantPointsMode);
+        unsupportedItemsPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightUnsupportedItemsMode);
+        invalidLayerParametersPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightInvalidLayerParametersMode);
+        rotaryActivePreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightRotaryActiveMode);
+        showSafetyChecklistCheck = checkInterface(
+            "Mostra checklist di sicurezza nella finestra Avvia lavoro",
+            _uiPreferences.ShowSafetyChecklistInStartJobWindow);
+        projectRecoveryEnabledCheck = checkInterface(
+            "Autosalvataggio e recupero sessione attivi",
+            _uiPreferences.ProjectRecoveryEnabled);
+        projectRecoveryIdleBox = boxInterface(_uiPreferences.ProjectRecoveryIdleSeconds.ToString(CultureInfo.InvariantCulture));
+        projectRecoveryMaximumIntervalBox = boxInterface(
+            _uiPreferences.ProjectRecoveryMaximumIntervalSeconds.ToString(
+                CultureInfo.InvariantCulture));
+        projectRecoveryCopiesBox = boxInterface(
+            _uiPreferences.ProjectRecoveryCopiesToKeep.ToString(
+                CultureInfo.InvariantCulture));
+        confirmUnsavedChangesCheck = checkInterface(
+            "Chiedi se salvare le modifiche prima di chiudere",
+            _uiPreferences.ConfirmUnsavedChangesOnClose);
+
+        maximumRecentProjectsCombo = big();
+        maximumRecentImportedFilesCombo = big();
+        // Both combos get the same six counts in the same order. Reset selects index 1, which is
+        // 10.
+        foreach (var count in new[] { 5, 10, 15, 20, 30, 50 })
+        {
+            maximumRecentProjectsCombo.Items.Add(interfaceLanguageItem(
+                count.ToString(CultureInfo.InvariantCulture), count));
+            maximumRecentImportedFilesCombo.Items.Add(interfaceLanguageItem(
+                count.ToString(CultureInfo.InvariantCulture), count));
+        }
+
+        SelectRecentItemLimit(maximumRecentProjectsCombo, _uiPreferences.MaximumRecentProjects, 10);
+        SelectRecentItemLimit(maximumRecentImportedFilesCombo, _uiPreferences.MaximumRecentImportedFiles, 10);
+        rememberRecentImportedFilesCheck = checkInterface(
+            "Ricorda i file importati recenti",
+            _uiPreferences.RememberRecentImportedFiles);
+        rememberLastFileDialogFoldersCheck = checkInterface(
+            "Ricorda l'ultima cartella usata per progetti, import e G-code",
+            _uiPreferences.RememberLastFileDialogFolders);
+        // Working copy, written to _appConfig only on Apply. Blank entries are dropped, names that
+        // differ only in case count as one, and at most MaximumFavoriteFolders are kept. Apply
+        // runs the same filter.
+        favoriteFoldersEditor = _appConfig.FavoriteFolders
+            .Where(folder => !string.IsNullOrWhiteSpace(folder))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Take(MaximumFavoriteFolders)
+            .ToList();
+        // Reset on every open, so a clear requested in a dialog that was then cancelled does not
+        // carry over.
+        clearRecentProjectsRequested = false;
+        clearRecentImportedFilesRequested = false;
+        overlayLabelScaleValueText = new TextBlock
+        {
+            Text = $"{Math.Round(GetWorkspaceOverlayLabelScale() * 100.0d)}%",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 52.0d,
+            TextAlignment = TextAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        overlayLabelScaleSlider = new Slider
+        {
+            Minimum = 75.0d,
+            Maximum = 175.0d,
+            Value = Math.Round(GetWorkspaceOverlayLabelScale() * 100.0d),
+            TickFrequency = 5.0d,
+            IsSnapToTickEnabled = true,
+            SmallChange = 5.0d,
+            LargeChange = 10.0d,
+            Margin = new Thickness(0.0d, 8.0d, 0.0d, 0.0d),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        overlayLabelScaleSlider.ValueChanged += OverlayLabelScaleSlider_ValueChanged;
+
+        showWorkspaceLabelsCheck = checkInterface(
+            "Mostra etichette operative sul canvas",
+            _uiPreferences.ShowWorkspaceLabels);
+        showCreationLabelsCheck = checkInterface(
+            "Creazione forme · larghezza, altezza, lunghezza e angolo",
+            _uiPreferences.ShowCreationLabels);
+        showResizeLabelsCheck = checkInterface(
+            "Ridimensionamento · misure W/H e proporzioni",
+            _uiPreferences.ShowResizeLabels);
+        showRotationAndRadiusLabelsCheck = checkInterface(
+            "Rotazione e raggi · angolo e raggio degli spigoli",
+            _uiPreferences.ShowRotationAndRadiusLabels);
+        showSnapAndCoordinateLabelsCheck = checkInterface(
+            "Snap e coordinate · tipo di aggancio e posizione X/Y",
+            _uiPreferences.ShowSnapAndCoordinateLabels);
+        showCadMeasurementLabelsCheck = checkInterface(
+            "Misurazioni e quote CAD",
+            _uiPreferences.ShowCadMeasurementLabels);
+        showConstructionConstraintLabelsCheck = checkInterface(
+            "Costruzioni e vincoli CAD",
+            _uiPreferences.ShowConstructionConstraintLabels);
+        showLaserPreviewLabelsCheck = checkInterface(
+            "Anteprima laser · ordine e sigle INT / EXT / OPEN",
+            _uiPreferences.ShowLaserPreviewLabels);
+        showPinnedMeasurementsCheck = checkInterface(
+            "Quote fissate sempre visibili",
+            _uiPreferences.ShowPinnedMeasurementLabels);
+        showWorkspaceGridCheck = checkInterface("Mostra griglia", _uiPreferences.ShowWorkspaceGrid);
+        showWorkspaceMinorGridCheck = checkInterface("Griglia secondaria", _uiPreferences.ShowWorkspaceMinorGrid);
+        showWorkspaceMajorGridCheck = checkInterface("Griglia principale", _uiPreferences.ShowWorkspaceMajorGrid);
+        adaptiveWorkspaceGridCheck = checkInterface(
+            "Densità adattiva allo zoom",
+            _uiPreferences.WorkspaceAdaptiveGridDensity);
+        linkGridSnapCheck = checkInterface(
+            "Collega il passo dello snap alla griglia visiva",
+            _uiPreferences.LinkGridSnapToVisualGrid);
+        // Loads the stored distance before the text block and slider below read the field.
+        EnsureWorkspaceContextMenuPointerDistanceLoaded();
+        workspaceContextMenuDistanceValueText = new TextBlock
+        {
+            Text = FormatWorkspaceContextMenuPointerDistance(_workspaceContextMenuPointerDistancePixels),
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 58.0d,
+            TextAlignment = TextAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        // No clamp here; the slider holds the value to 0..200. Apply clamps again and writes the
+        // result back to the slider.
+        workspaceContextMenuDistanceSlider = new Slider
+        {
+            Minimum = 0.0,
+            Maximum = 200.0,
+            Value = _workspaceContextMenuPointerDistancePixels,
+            TickFrequency = 5.0,
+            IsSnapToTickEnabled = true,
+            SmallChange = 5.0,
+            LargeChange = 20.0,
+            Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        workspaceContextMenuDistanceSlider.ValueChanged += WorkspaceContextMenuDistanceSlider_ValueChanged;
+        workspaceGridStepCombo = big();
+        foreach (var step in new double[] { 1.0, 2.0, 5.0, 10.0, 20.0 })
+        {
+            workspaceGridStepCombo.Items.Add(interfaceLanguageItem(FormatSnapStep(step), step));
+        }
+        SelectWorkspaceGridStep(_uiPreferences.WorkspaceGridStepMm);
+        workspaceMajorGridEveryCombo = big();
+        foreach (var divisions in new[] { 5, 10 })
+        {
+            workspaceMajorGridEveryCombo.Items.Add(interfaceLanguageItem($"Ogni {divisions} divisioni", divisions));
+        }
+        // Only 10 maps to the second item; any other stored count shows 5.
+        workspaceMajorGridEveryCombo.SelectedIndex = _uiPreferences.WorkspaceMajorGridEvery == 10 ? 1 : 0;
+        workspaceGridStyleCombo = big();
+        workspaceGridStyleCombo.Items.Add(interfaceLanguageItem("Linee", WorkspaceGridVisualStyle.Lines));
+        workspaceGridStyleCombo.Items.Add(interfaceLanguageItem("Punti", WorkspaceGridVisualStyle.Dots));
+        workspaceGridStyleCombo.Items.Add(interfaceLanguageItem("Crocini", WorkspaceGridVisualStyle.Crosses));
+        workspaceGridStyleCombo.SelectedIndex = _uiPreferences.WorkspaceGridStyle switch
+        {
+            WorkspaceGridVisualStyle.Dots => 1,
+            WorkspaceGridVisualStyle.Crosses => 2,
+            _ => 0
+        };
+        // Opacity is stored as 0..1 and shown as a percentage, so 0.35 shows as 35%. Apply divides
+        // by 100.
+        minorGridOpacityValueText = new TextBlock
+        {
+            Text = $"{Math.Round(Math.Clamp(_uiPreferences.WorkspaceMinorGridOpacity, 0.0, 1.0) * 100.0)}%",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 48.0d,
+            TextAlignment = TextAlignment.Center
+        };
+        minorGridOpacitySlider = new Slider
+        {
+            Minimum = 0.0,
+            Maximum = 100.0,
+            Value = Math.Round(Math.Clamp(_uiPreferences.WorkspaceMinorGridOpacity, 0.0, 1.0) * 100.0),
+            TickFrequency = 5.0,
+            IsSnapToTickEnabled = true,
+            Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d)
+        };
+        minorGridOpacitySlider.ValueChanged += MinorGridOpacitySlider_ValueChanged;
+        majorGridOpacityValueText = new TextBlock
+        {
+            Text = $"{Math.Round(Math.Clamp(_uiPreferences.WorkspaceMajorGridOpacity, 0.0, 1.0) * 100.0)}%",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 48.0d,
+            TextAlignment = TextAlignment.Center
+        };
+        majorGridOpacitySlider = new Slider
+        {
+            Minimum = 0.0,
+            Maximum = 100.0,
+            Value = Math.Round(Math.Clamp(_uiPreferences.WorkspaceMajorGridOpacity, 0.0, 1.0) * 100.0),
+            TickFrequency = 5.0,
+            IsSnapToTickEnabled = true,
+            Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d)
+        };
+        majorGridOpacitySlider.ValueChanged += MajorGridOpacitySlider_ValueChanged;
+        showWorkspaceMachineBorderCheck = checkInterface(
+            "Mostra bordo area macchina",
+            _uiPreferences.ShowWorkspaceMachineBorder);
+        // The thickness factor 0.5..4.0 is shown as 50..400%, so 1.5 shows as 150%.
+        workspaceBorderThicknessValueText = new TextBlock
+        {
+            Text = $"{Math.Round(Math.Clamp(_uiPreferences.WorkspaceMachineBorderThickness, 0.5, 4.0) * 100.0)}%",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 48.0d,
+            TextAlignment = TextAlignment.Center
+        };
+        workspaceBorderThicknessSlider = new Slider
+        {
+            Minimum = 50.0,
+            Maximum = 400.0,
+            Value = Math.Round(Math.Clamp(_uiPreferences.WorkspaceMachineBorderThickness, 0.5, 4.0) * 100.0),
+            TickFrequency = 10.0,
+            IsSnapToTickEnabled = true,
+            Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d)
+        };
+        workspaceBorderThicknessSlider.ValueChanged += WorkspaceBorderThicknessSlider_ValueChanged;
+        shadeWorkspaceOutsideAreaCheck = checkInterface(
+            "Oscura area esterna al tavolo",
+            _uiPreferences.ShadeWorkspaceOutsideArea);
+        outsideAreaShadeValueText = new TextBlock
+        {
+            Text = $"{Math.Round(Math.Clamp(_uiPreferences.WorkspaceOutsideAreaShadeIntensity, 0.0, 1.0) * 100.0)}%",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 48.0d,
+            TextAlignment = TextAlignment.Center
+        };
+        outsideAreaShadeSlider = new Slider
+        {
+            Minimum = 0.0,
+            Maximum = 100.0,
+            Value = Math.Round(Math.Clamp(_uiPreferences.WorkspaceOutsideAreaShadeIntensity, 0.0, 1.0) * 100.0),
+            TickFrequency = 5.0,
+            IsSnapToTickEnabled = true,
+            Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d)
+        };
+        outsideAreaShadeSlider.ValueChanged += OutsideAreaShadeSlider_ValueChanged;
+        workspaceColorEditors = new Dictionary<TextBox, (Border Swatch, Brush DefaultBrush)>();
+        workspaceMachineAreaColorBox = boxInterface(_uiPreferences.WorkspaceMachineAreaColorHex);
+        workspaceOutsideAreaColorBox = boxInterface(_uiPreferences.WorkspaceOutsideAreaColorHex);
+        workspaceMinorGridColorBox = boxInterface(_uiPreferences.WorkspaceMinorGridColorHex);
+        workspaceMajorGridColorBox = boxInterface(_uiPreferences.WorkspaceMajorGridColorHex);
+        workspaceBorderColorBox = boxInterface(_uiPreferences.WorkspaceBorderColorHex);
+        var workspaceColorDefaultBackground = isSettingsLight
+            ? Brush(244, 247, 250)
+            : Brush(31, 37, 44);
+        var workspaceColorDefaultBorder = isSettingsLight ? Brush(226, 231, 237) : Brush(13, 17, 22);
+        var workspaceColorDefaultForeground = isSettingsLight ? Brush(118, 131, 148) : Brush(151, 165, 184);
+        var workspaceColorDefaultForegroundLight = isSettingsLight ? Brush(91, 106, 125) : Brush(173, 187, 206);
+        var workspaceColorDefaultForegroundDark = isSettingsLight ? Brush(78, 94, 113) : Brush(190, 207, 232);
+        var machineAreaColorEditor = createWorkspaceColorEditor(
+            workspaceMachineAreaColorBox,
+            workspaceColorDefaultBackground);
+        var outsideAreaColorEditor = createWorkspaceColorEditor(
+            workspaceOutsideAreaColorBox,
+            workspaceColorDefaultBorder);
+        var minorGridColorEditor = createWorkspaceColorEditor(
+            workspaceMinorGridColorBox,
+            workspaceColorDefaultForeground);
+        var majorGridColorEditor = createWorkspaceColorEditor(
+            workspaceMajorGridColorBox,
+            workspaceColorDefaultForegroundLight);
+        var borderColorEditor = createWorkspaceColorEditor(
+            workspaceBorderColorBox,
+            workspaceColorDefaultForegroundDark);
+        showWorkspaceRulerNumbersCheck = checkInterface(
+            "Mostra numeri dei righelli",
+            _uiPreferences.ShowWorkspaceRulerNumbers);
+        showWorkspaceRulerTicksCheck = checkInterface(
+            "Mostra tacche dei righelli",
+            _uiPreferences.ShowWorkspaceRulerTicks);
+        workspaceRulerSidesCombo = big();
+        workspaceRulerSidesCombo.Items.Add(interfaceLanguageItem("Tutti e quattro i bordi", WorkspaceRulerSides.All));
+        workspaceRulerSidesCombo.Items.Add(interfaceLanguageItem("Alto e sinistra", WorkspaceRulerSides.TopAndLeft));
+        workspaceRulerSidesCombo.Items.Add(interfaceLanguageItem("Basso e destra", WorkspaceRulerSides.BottomAndRight));
+        workspaceRulerSidesCombo.SelectedIndex = _uiPreferences.WorkspaceRulerSides switch
+        {
+            WorkspaceRulerSides.TopAndLeft => 1,
+            WorkspaceRulerSides.BottomAndRight => 2,
+            _ => 0
+        };
+        // The text scale 0.7..1.8 is shown as 70..180%.
+        workspaceRulerTextScaleValueText = new TextBlock
+        {
+            Text = $"{Math.Round(Math.Clamp(_uiPreferences.WorkspaceRulerTextScale, 0.7, 1.8) * 100.0)}%",
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            MinWidth = 48.0d,
+            TextAlignment = TextAlignment.Center
+        };
+        workspaceRulerTextScaleSlider = new Slider
+        {
+            Minimum = 70.0,
+            Maximum = 180.0,
+            Value = Math.Round(Math.Clamp(_uiPreferences.WorkspaceRulerTextScale, 0.7, 1.8) * 100.0),
+            TickFrequency = 5.0,
+            IsSnapToTickEnabled = true,
+            Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d)
+        };
+        workspaceRulerTextScaleSlider.ValueChanged += WorkspaceRulerTextScaleSlider_ValueChanged;
+        showWorkspaceMachineOriginCheck = checkInterface(
+            "Mostra origine macchina",
+            _uiPreferences.ShowWorkspaceMachineOrigin);
+        showWorkspaceMachineAxesCheck = checkInterface(
+            "Mostra assi X/Y",
+            _uiPreferences.ShowWorkspaceMachineAxes);
+        showMachinePositionOnWorkspaceCheck = checkInterface(
+            "Mostra posizione testa laser sulla griglia",
+            _uiPreferences.ShowMachinePositionOnWorkspace);
+        showWorkspaceSafetyMarginCheck = checkInterface(
+            "Mostra margine di sicurezza",
+            _uiPreferences.ShowWorkspaceSafetyMargin);
+        // Clamped to 0..1000 mm and written with up to three decimals: 7.25 gives "7.25" and 7
+        // gives "7".
+        workspaceSafetyMarginBox = boxInterface(
+            Math.Clamp(_uiPreferences.WorkspaceSafetyMarginMm, 0.0d, 1000.0d)
+                .ToString("0.###", CultureInfo.InvariantCulture));
+        // Tag 0 means unlimited. Items 1 to 5 are the presets in ascending order. The reset switch
+        // selects them by fixed index, so this order must not change.
+        maximumUndoStatesCombo = big();
+        maximumUndoStatesCombo.Items.Add(interfaceLanguageItem("Illimitata - comportamento attuale", 0));
+        foreach (var states in new[] { 50, 100, 200, 500, 1000 })
+        {
+            maximumUndoStatesCombo.Items.Add(interfaceLanguageItem($"Ultime {states} modifiche", states));
+        }
+
+        // Stored values are first clamped to 0..2000. A value of 0 counts as already found, so no
+        // custom item is added for it.
+        var maximumUndoStates = Math.Clamp(_uiPreferences.MaximumUndoStates, 0, 2000);
+        maximumUndoStatesCombo.SelectedIndex = 0;
+        var foundMaximumUndoState = maximumUndoStates == 0;
+        for (var index = 0; index < maximumUndoStatesCombo.Items.Count; index++)
+        {
+            if (maximumUndoStatesCombo.Items[index] is not ComboBoxItem item || item.Tag is not int value)
+            {
+                continue;
+            }
+
+            if (value == maximumUndoStates)
+            {
+                maximumUndoStatesCombo.SelectedIndex = index;
+                foundMaximumUndoState = true;
+                break;
+            }
+        }
+
+        // A stored limit that is not a preset, for example 300, gets its own item appended and
+        // selected. An Apply without changes then writes 300 back instead of snapping to a preset.
+        // Apply still clamps it to MaximumUndoHistoryStates.
+        if (!foundMaximumUndoState)
+        {
+            maximumUndoStatesCombo.Items.Add(interfaceLanguageItem(
+                $"Ultime {maximumUndoStates} modifiche - personalizzato",
+                maximumUndoStates));
+            maximumUndoStatesCombo.SelectedIndex = maximumUndoStatesCombo.Items.Count - 1;
+        }
+
+        workspaceFrameRateCombo = big();
+        workspaceFrameRateCombo.Items.Add(interfaceLanguageItem("Illimitato - comportamento attuale", 0));
+        workspaceFrameRateCombo.Items.Add(interfaceLanguageItem("60 FPS", 60));
+        workspaceFrameRateCombo.Items.Add(interfaceLanguageItem("30 FPS", 30));
+        workspaceFrameRateCombo.Items.Add(interfaceLanguageItem("20 FPS", 20));
+        workspaceFrameRateCombo.SelectedIndex = 0;
+        // If the stored limit matches no item, for example 45, index 0 stays selected. Apply would
+        // then store 0, which means unlimited.
+        for (var index = 0; index < workspaceFrameRateCombo.Items.Count; index++)
+        {
+            if (workspaceFrameRateCombo.Items[index] is ComboBoxItem item
+                && item.Tag is int value
+                && value == GetWorkspaceFrameRateLimit())
+            {
+                workspaceFrameRateCombo.SelectedIndex = index;
+                break;
+            }
+        }
+
+        rasterPreviewQualityCombo = big();
+        rasterPreviewQualityCombo.Items.Add(interfaceLanguageItem("Bilanciata - comportamento attuale", WorkspaceRasterPreviewQuality.Balanced));
+        rasterPreviewQualityCombo.Items.Add(interfaceLanguageItem("Alta", WorkspaceRasterPreviewQuality.High));
+        rasterPreviewQualityCombo.Items.Add(interfaceLanguageItem("Rapida", WorkspaceRasterPreviewQuality.Fast));
+        rasterPreviewQualityCombo.SelectedIndex = _uiPreferences.RasterPreviewQuality switch
+        {
+            WorkspaceRasterPreviewQuality.High => 1,
+            WorkspaceRasterPreviewQuality.Fast => 2,
+            _ => 0
+        };
+        simplifyCanvasDuringInteractionCheck = checkInterface(
+            "Semplifica il canvas durante spostamento, rotazione e ridimensionamento",
+            _uiPreferences.SimplifyCanvasDuringInteraction);
+        graphicsCompatibilityModeCheck = checkInterface(
+            "Modalità compatibilità grafica (rendering software)",
+            _uiPreferences.GraphicsCompatibilityMode);
+        compactInterfaceModeCheck = checkInterface(
+            "Modalità schermo piccolo",
+            _uiPreferences.CompactInterfaceMode);
+        interfaceResolutionProfileCombo = big();
+        interfaceResolutionProfileCombo.Items.Add(interfaceLanguageItem(
+            "Auto - rileva risoluzione Windows",
+            InterfaceResolutionProfileAuto));
+        interfaceResolutionProfileCombo.Items.Add(interfaceLanguageItem(
+            "Manuale - usa solo la spunta sotto",
+            InterfaceResolutionProfileManual));
+        foreach (var preset in InterfaceResolutionPresets)
+        {
+            interfaceResolutionProfileCombo.Items.Add(interfaceLanguageItem(
+                preset.Label,
+                preset.Id));
+        }
+
+        // The stored profile is normalized before the ordinal comparison; if nothing matches, Auto
+        // stays selected.
+        var selectedInterfaceResolutionProfile = NormalizeInterfaceResolutionProfile(
+            _uiPreferences.InterfaceResolutionProfile);
+        interfaceResolutionProfileCombo.SelectedIndex = 0;
+        for (var index = 0; index < interfaceResolutionProfileCombo.Items.Count; index++)
+        {
+            if (interfaceResolutionProfileCombo.Items[index] is ComboBoxItem item
+                && item.Tag is string profile
+                && string.Equals(
+                    profile,
+                    selectedInterfaceResolutionProfile,
+                    StringComparison.Ordinal))
+            {
+                interfaceResolutionProfileCombo.SelectedIndex = index;
+                break;
+            }
+        }
+
+        currentWindowsResolutionText = new TextBlock
+        {
+            Text = BuildCurrentWindowsResolutionText(),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0.0d, 8.0d, 0.0d, 0.0d),
+            TextWrapping = TextWrapping.Wrap
+        };
+
+        interfaceResolutionResultText = new TextBlock
+        {
+            Foreground = subtleForeground,
+            Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d),
+            TextWrapping = TextWrapping.Wrap
+        };
+
+        // Changing the profile refreshes the compact mode controls.
+        interfaceResolutionProfileCombo.SelectionChanged += (_, _) => UpdateCompactInterfaceUiFromPreferences();
+        // updatingCompactInterfaceFromWindows is raised while code sets this check from detection;
+        // the handler then does nothing. A user toggle while the saved profile is not Auto
+        // switches the profile combo to Manual and stops there. The combo's own SelectionChanged
+        // then does the refresh, if its selection actually moved. The test reads the saved profile
+        // in _uiPreferences, not the combo's current selection.
+        compactInterfaceModeCheck.Checked += (_, _) =>
+        {
+            if (updatingCompactInterfaceFromWindows)
+            {
+                return;
+            }
+
+            if (!string.Equals(
+                NormalizeInterfaceResolutionProfile(_uiPreferences.InterfaceResolutionProfile),
+                InterfaceResolutionProfileAuto,
+                StringComparison.Ordinal)
+                && !updatingInterfaceResolutionControls)
+            {
+                SelectInterfaceResolutionProfile(InterfaceResolutionProfileManual);
+                return;
+            }
+
+            UpdateCompactInterfaceUiFromPreferences();
+        };
+        // Mirror of the Checked handler above; any change there must be made here too.
+        compactInterfaceModeCheck.Unchecked += (_, _) =>
+        {
+            if (updatingCompactInterfaceFromWindows)
+            {
+                return;
+            }
+
+            if (!string.Equals(
+                NormalizeInterfaceResolutionProfile(_uiPreferences.InterfaceResolutionProfile),
+                InterfaceResolutionProfileAuto,
+                StringComparison.Ordinal)
+                && !updatingInterfaceResolutionControls)
+            {
+                SelectInterfaceResolutionProfile(InterfaceResolutionProfileManual);
+                return;
+            }
+
+            UpdateCompactInterfaceUiFromPreferences();
+        };
+
+        // Unlike most controls here, this button acts through ApplyInterfaceResolutionProfileNow
+        // directly, not through the Apply handler.
+        var applyWindowsResolutionButton = btn("Rileva Windows", false);
+        applyWindowsResolutionButton.Click += (_, _) =>
+        {
+            SelectInterfaceResolutionProfile(InterfaceResolutionProfileAuto);
+            ApplyInterfaceResolutionProfileNow();
+            RefreshInterfaceResolutionSettingsEditor();
+        };
+
+        RefreshInterfaceResolutionSettingsEditor();
+        automaticLogCleanupCheck = checkInterface(
+            "Pulisci automaticamente i log vecchi",
+            _uiPreferences.AutomaticDiagnosticLogCleanup);
+        diagnosticLogRetentionDaysBox = boxInterface(_uiPreferences.DiagnosticLogRetentionDays.ToString(CultureInfo.InvariantCulture));
+        diagnosticLogMaximumFolderMbBox = boxInterface(_uiPreferences.DiagnosticLogMaximumFolderMb.ToString(CultureInfo.InvariantCulture));
+        // Taken from the main window's size boxes, with "400" when a box is null. Apply writes
+        // back to those same boxes.
+        machineWidthBox = boxInterface(MachineWidthTextBox?.Text ?? "400");
+        machineHeightBox = boxInterface(MachineHeightTextBox?.Text ?? "400");
+        machineOriginBox = big();
+        machineOriginBox.Items.Add("Basso sinistra");
+        machineOriginBox.Items.Add("Alto sinistra");
+        machineOriginBox.Items.Add("Basso destra");
+        machineOriginBox.Items.Add("Alto destra");
+        // If the main window combo is null, the lifted comparison is false and index 0 is used.
+        // The four items must keep the main window combo's order, because the index is copied in
+        // both directions.
+        machineOriginBox.SelectedIndex = MachineOriginComboBox?.SelectedIndex >= 0 ? MachineOriginComboBox.SelectedIndex : 0;
+        settingsLaserTypeBox = big();
+        settingsLaserTypeBox.Items.Add("Diodo");
+        settingsLaserTypeBox.Items.Add("CO2");
+        SelectLaserTypeComboBox(settingsLaserTypeBox, _appConfig.Machine.LaserType);
+        settingsSpeedUnitBox = big();
+        settingsSpeedUnitBox.Items.Add("mm/min");
+        settingsSpeedUnitBox.Items.Add("mm/s");
+        SelectSpeedUnitComboBox(settingsSpeedUnitBox, _appConfig.Machine.SpeedUnitMode);
+        // Tag holds the unit the speed text boxes are currently written in. The SelectionChanged
+        // handler below and Apply both read it as the unit to convert from.
+        settingsSpeedUnitBox.Tag = LaserSpeedUnits.NormalizeSpeedUnitMode(_appConfig.Machine.SpeedUnitMode);
+        jobBaudBox = big();
+        foreach (var baud in new[] { 115200, 230400, 57600, 38400, 9600 })
+        {
+            jobBaudBox.Items.Add(baud.ToString(CultureInfo.InvariantCulture));
+        }
+
+        // If the configured rate is not in the list, SelectedIndex is -1, and the first item,
+        // 115200, is taken instead.
+        jobBaudBox.SelectedItem = _appConfig.Machine.DefaultBaudRate.ToString(CultureInfo.InvariantCulture);
+        if (jobBaudBox.SelectedIndex < 0)
+        {
+            jobBaudBox.SelectedIndex = 0;
+        }
+
+        preferredPortBox = big();
+        PopulatePreferredPortComboBox(preferredPortBox, _appConfig.Machine.PreferredPortName);
+        preferredPortBox.ToolTip = Loc.T("Automatico usa la macchina solo se Vectorforge rileva una sola porta COM. Con più dispositivi scegli la porta del laser.");
+        autoConnectMachineCheck = checkInterface(
+            "Connetti automaticamente la macchina all'avvio",
+            _appConfig.Machine.AutoConnectOnStartup);
+        maintainMachineConnectionCheck = checkInterface(
+            "Mantieni e ripristina automaticamente la connessione quando la macchina è ferma",
+            _appConfig.Machine.MaintainAndReconnectWhenIdle);
+        rememberLastPortCheck = checkInterface(
+            "Ricorda la porta COM scelta nel pannello lavoro",
+            _appConfig.Machine.RememberLastSelectedPort);
+        // The timeout is stored in milliseconds and shown in seconds with one decimal. 12000 ms
+        // shows "12" and 2500 ms shows "2.5". 1250 ms gives 1.25, which Math.Round rounds to even,
+        // so it shows "1.2".
+        grblResponseTimeoutSecondsBox = boxInterface(Math.Round(_appConfig.Machine.GrblResponseTimeoutMs / 1000.0d, 1)
+            .ToString("0.#", CultureInfo.InvariantCulture));
+        grblHandshakeTimeoutSecondsBox = boxInterface(Math.Round(_appConfig.Machine.GrblHandshakeTimeoutMs / 1000.0d, 1)
+            .ToString("0.#", CultureInfo.InvariantCulture));
+        mirrorFullGCodeStreamCheck = checkInterface(
+            "Mostra tutte le righe G-code nella console tecnica (può rallentare lavori grandi)",
+            _uiPreferences.MirrorFullGCodeStreamToUi);
+        maxSBox = boxInterface(_appConfig.Machine.MaxSValue.ToString(CultureInfo.InvariantCulture));
+        // Speeds are stored in mm/min and shown in the machine's display unit; in mm/s, 3000
+        // mm/min shows as 50.
+        travelSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
+            _appConfig.Machine.DefaultTravelSpeedMmMin,
+            _appConfig.Machine.SpeedUnitMode)));
+        frameSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
+            _appConfig.Machine.DefaultFrameSpeedMmMin,
+            _appConfig.Machine.SpeedUnitMode)));
+        framePowerBox = boxInterface(Fmt(_appConfig.Machine.DefaultFramePowerPercent));
+        co2RasterOverscanBox = boxInterface(Fmt(_appConfig.Machine.Co2RasterOverscanMm));
+        co2FirmwareValidationCheck = checkInterface(
+            "Verifica $30 e $32 prima di attivare il tubo CO2",
+            _appConfig.Machine.RequireCo2FirmwareValidation);
+        co2LowPowerFrameCheck = checkInterface("", false);
+        co2LowPowerFrameCheck.Visibility = Visibility.Collapsed;
+        co2LowPowerFrameCheck.IsEnabled = false;
+        laserTestPreferencesEditor = GetLaserTestPreferences().Clone();
+        var testDefaults = laserTestPreferencesEditor.Defaults;
+        laserTestDefaultModeCombo = big();
+        laserTestDefaultModeCombo.Items.Add(interfaceLanguageItem("Test taglio (linee)", "cut"));
+        laserTestDefaultModeCombo.Items.Add(interfaceLanguageItem("Test incisione (riempimento)", "fill"));
+        laserTestDefaultModeCombo.SelectedIndex = string.Equals(testDefaults.Mode, "fill", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+        laserTestDefaultSizingCombo = big();
+        laserTestDefaultSizingCombo.Items.Add(interfaceLanguageItem("Dimensione totale test", "overall"));
+        laserTestDefaultSizingCombo.Items.Add(interfaceLanguageItem("Dimensione singola casella", "cell"));
+        laserTestDefaultSizingCombo.SelectedIndex = string.Equals(testDefaults.SizingMode, "cell", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+        laserTestMinSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
+            testDefaults.MinSpeed,
+            _appConfig.Machine.SpeedUnitMode)));
+        laserTestMaxSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
+            testDefaults.MaxSpeed,
+            _appConfig.Machine.SpeedUnitMode)));
+        laserTestMinPowerBox = boxInterface(Fmt(testDefaults.MinPower));
+        laserTestMaxPowerBox = boxInterface(Fmt(testDefaults.MaxPower));
+        laserTestColumnsBox = boxInterface(testDefaults.Columns.ToString(CultureInfo.InvariantCulture));
+        laserTestRowsBox = boxInterface(testDefaults.Rows.ToString(CultureInfo.InvariantCulture));
+        laserTestWidthBox = boxInterface(Fmt(testDefaults.WidthMm));
+        laserTestHeightBox = boxInterface(Fmt(testDefaults.HeightMm));
+        laserTestCellSizeBox = boxInterface(Fmt(testDefaults.CellSizeMm));
+        laserTestCustomGapCheck = checkInterface(
+            "Usa una distanza fissa tra le caselle",
+            testDefaults.UseCustomCellGap);
+        laserTestCellGapBox = boxInterface(Fmt(testDefaults.CellGapMm));
+        laserTestSamplePassesBox = boxInterface(testDefaults.SamplePasses.ToString(CultureInfo.InvariantCulture));
+        laserTestSampleAirAssistCheck = checkInterface(
+            "Air Assist sui campioni di taglio",
+            testDefaults.SampleAirAssist);
+        laserTestFillSpacingBox = boxInterface(Fmt(testDefaults.FillSpacingMm));
+        laserTestLabelSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
+            testDefaults.LabelSpeed,
+            _appConfig.Machine.SpeedUnitMode)));
+        laserTestLabelPowerBox = boxInterface(Fmt(testDefaults.LabelPower));
+        laserTestOuterCutCheck = checkInterface(
+            "Crea il contorno esterno",
+            testDefaults.IncludeOuterCut);
+        laserTestOuterCutSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
+            testDefaults.OuterCutSpeed,
+            _appConfig.Machine.SpeedUnitMode)));
+        laserTestOuterCutPowerBox = boxInterface(Fmt(testDefaults.OuterCutPower));
+        laserTestOuterCutPassesBox = boxInterface(testDefaults.OuterCutPasses.ToString(CultureInfo.InvariantCulture));
+        laserTestOuterCutAirAssistCheck = checkInterface(
+            "Air Assist sul contorno esterno",
+            testDefaults.OuterCutAirAssist);
+        laserTestInformationDefaultCheck = checkInterface(
+            "Aggiungi dati identificativi per default",
+            testDefaults.IncludeTestInformation);
+        laserTestIncludeMachineCheck = checkInterface(
+            "Includi il nome macchina",
+            testDefaults.IncludeMachineName);
+        laserTestIncludeDateCheck = checkInterface(
+            "Includi la data",
+            testDefaults.IncludeDate);
+        laserTestIncludeAirAssistCheck = checkInterface(
+            "Includi lo stato Air Assist",
+            testDefaults.IncludeAirAssistState);
+        laserTestRememberLastValuesCheck = checkInterface(
+            "Ricorda gli ultimi valori usati",
+            laserTestPreferencesEditor.RememberLastPowerSpeedValues);
+        laserTestCustomGapCheck.Checked += (_, _) => UpdateLaserTestSettingsEnabledState();
+        laserTestCustomGapCheck.Unchecked += (_, _) => UpdateLaserTestSettingsEnabledState();
+        laserTestOuterCutCheck.Checked += (_, _) => UpdateLaserTestSettingsEnabledState();
+        laserTestOuterCutCheck.Unchecked += (_, _) => UpdateLaserTestSettingsEnabledState();
+        laserTestInformationDefaultCheck.Checked += (_, _) => UpdateLaserTestSettingsEnabledState();
+        laserTestInformationDefaultCheck.Unchecked += (_, _) => UpdateLaserTestSettingsEnabledState();
+        UpdateLaserTestSettingsEnabledState();
+        settingsSpeedUnitHint = new TextBlock
+        {
+            Text = BuildSpeedUnitExplanation(),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        };
+
+        updatingSettingsSpeedUnit = false;
+        // Yes converts the speed fields from the unit in Tag to the new one. No leaves the numbers
+        // as typed, so they are then read in the new unit: 3000 entered as mm/min becomes 3000
+        // mm/s. The updatingSettingsSpeedUnit flag lets reset change the unit without this prompt.
+        settingsSpeedUnitBox.SelectionChanged += (_, _) =>
+        {
+            if (updatingSettingsSpeedUnit)
+            {
+                return;
+            }
+
+            var newMode = LaserSpeedUnits.NormalizeSpeedUnitMode((settingsSpeedUnitBox.SelectedItem as string) ?? "mm/min");
+            var oldMode = LaserSpeedUnits.NormalizeSpeedUnitMode(settingsSpeedUnitBox.Tag as string);
+            var confirm = MessageBox.Show(
+                $"Convertire i campi velocita da {oldMode} a {newMode}?\n\nIl programma non usa percentuali salvate per le velocita: converte i valori inseriti mantenendo la stessa velocita reale.\n\nClicca Si per convertire i campi. Clicca No per cambiare soltanto l'etichetta.",
+                "Converti unità velocità?",
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Question);
+            if (confirm == MessageBoxResult.Yes)
+            {
+                ConvertSettingsSpeedFields(oldMode, newMode);
+            }
+
+            settingsSpeedUnitHint.Text = BuildSpeedUnitExplanation();
+        };
+        settingsLaserTypeBox.SelectionChanged += (_, _) =>
+        {
+            if (updatingSettingsSpeedUnit)
+            {
+                return;
+            }
+
+            var laserType = LaserTypeProfiles.Normalize((settingsLaserTypeBox.SelectedItem as string) ?? LaserTypeProfiles.Diode);
+            if (string.Equals(laserType, LaserTypeProfiles.Co2, StringComparison.OrdinalIgnoreCase))
+            {
+                MessageBox.Show(
+                    "Profilo CO2 selezionato.\n\nL'avvio forza M4/dynamic PWM e comandi aria separati. Alla connessione Vectorforge verifica $30 e $32 prima di abilitare il tubo laser: il valore fisso ($30/S{N}) deve coincidere con Max S, mentre $32 deve risultare 1. Usa sempre la cornice con bassa potenza e l'Allineamento laser prima del raster CO2.",
+                    "Profilo CO2",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+            }
+        };
+        // This runs after the handler above is attached. It passes the same unit as the earlier
+        // call, so the selection does not move. WPF raises SelectionChanged only when the
+        // selection actually changes, so no conversion prompt appears while the dialog opens.
+        SelectSpeedUnitComboBox(settingsSpeedUnitBox, _appConfig.Machine.SpeedUnitMode);
+        settingsSpeedUnitBox.Tag = LaserSpeedUnits.NormalizeSpeedUnitMode(_appConfig.Machine.SpeedUnitMode);
+        UpdateSpeedInputLimitFromMachineMode(_appConfig.Machine.SpeedUnitMode);
+
+        laserModeBox = big();
+        laserModeBox.Items.Add("M4 dinamico");
+        laserModeBox.Items.Add("M3 costante");
+        // Index 1 is used only for M3; any other stored mode shows M4. Apply finds M3 by searching
+        // the item text, so these labels must keep "M3" and "M4".
+        laserModeBox.SelectedIndex = string.Equals(_appConfig.Machine.DefaultLaserMode, LayerLaserModeM3, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+        requireFrameBeforeStartCheck = checkInterface(
+            "Richiedi test cornice prima dell'avvio",
+            _appConfig.Machine.RequireFrameBeforeStart);
+        homeOnConnectCheck = checkInterface(
+            "Esegui homing automaticamente quando la macchina è disponibile",
+            _appConfig.Machine.HomeOnConnect);
+        homeOnConnectCheck.ToolTip = Loc.T("All'avvio Vectorforge attende la porta del laser, verifica $22 e invia $H senza richiedere la console.");
+
+        airAssistCheck = checkInterface(
+            "Aria assistita disponibile",
+            _appConfig.Machine.HasAirAssist);
+        airAssistCommandBox = big();
+        airAssistCommandBox.Items.Add("M8 - Air assist / Flood");
+        airAssistCommandBox.Items.Add("M7 - Air assist / Mist");
+        // Apply maps index 1 back to M7 and anything else to M8.
+        airAssistCommandBox.SelectedIndex = string.Equals(_appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+        airAssistCommandBox.IsEnabled = airAssistCheck.IsChecked == true;
+        airAssistCheck.Checked += (_, _) => airAssistCommandBox.IsEnabled = true;
+        airAssistCheck.Unchecked += (_, _) => airAssistCommandBox.IsEnabled = false;
+        returnHomeAtEndCheck = checkInterface(
+            "Torna a X0 Y0 a fine lavoro",
+            _appConfig.Machine.ReturnHomeAtEnd);
+        // This overrides the stored ReturnHomeAtEnd: the box is always checked and disabled, and
+        // Apply always writes true.
+        returnHomeAtEndCheck.IsChecked = true;
+        returnHomeAtEndCheck.IsEnabled = false;
+        returnHomeAtEndCheck.ToolTip = Loc.T("A fine lavorazione Vectorforge torna sempre all'origine lavoro.");
+
+        svgDpiModeBox = big();
+        svgDpiModeBox.Items.Add(interfaceLanguageItem("96 DPI - Inkscape / SVG moderno", SvgDefaultPixelsPerInch));
+        svgDpiModeBox.Items.Add(interfaceLanguageItem("72 DPI - Adobe Illustrator / legacy", 72.0d));
+        svgDpiModeBox.Items.Add(interfaceLanguageItem("Personalizzato", 0.0d));
+        // A stored DPI of zero or less means the default. The value is clamped to 10..1200 and
+        // rounded for the text. A stored 300 gives "300" and selects the custom item; a stored 0
+        // gives the default and selects the first item.
+        var svgCustomDpi = Math.Round(Math.Clamp(_uiPreferences.SvgImportDpi <= 0
+            ? SvgDefaultPixelsPerInch
+            : _uiPreferences.SvgImportDpi, 10.0d, 1200.0d));
+        svgCustomDpiBox = boxInterface(svgCustomDpi.ToString(CultureInfo.InvariantCulture));
+        svgCustomDpiBox.MinWidth = 130;
+        // Same value as above but without rounding. It is compared against the two presets within
+        // 0.001.
+        var savedSvgDpi = Math.Clamp(_uiPreferences.SvgImportDpi <= 0
+            ? SvgDefaultPixelsPerInch
+            : _uiPreferences.SvgImportDpi, 10.0d, 1200.0d);
+        if (Math.Abs(savedSvgDpi - SvgDefaultPixelsPerInch) < 0.001)
+        {
+            svgDpiModeBox.SelectedIndex = 0;
+        }
+        else if (Math.Abs(savedSvgDpi - 72.0d) < 0.001)
+        {
+            svgDpiModeBox.SelectedIndex = 1;
+        }
+        else
+        {
+            svgDpiModeBox.SelectedIndex = 2;
+        }
+
+        svgDpiModeBox.SelectionChanged += (_, _) => UpdateSvgDpiControlState();
+        UpdateSvgDpiControlState();
+        importPlacementCombo = big();
+        importPlacementCombo.Items.Add(interfaceLanguageItem("Comportamento attuale", ImportPlacementMode.CurrentBehavior));
+        importPlacementCombo.Items.Add(interfaceLanguageItem("Centro area macchina", ImportPlacementMode.MachineCenter));
+        importPlacementCombo.Items.Add(interfaceLanguageItem("Centro della vista", ImportPlacementMode.ViewportCenter));
+        importPlacementCombo.Items.Add(interfaceLanguageItem("Origine X0 Y0", ImportPlacementMode.WorkspaceOrigin));
+        importPlacementCombo.SelectedIndex = _uiPreferences.ImportPlacement switch
+        {
+            ImportPlacementMode.MachineCenter => 1,
+            ImportPlacementMode.ViewportCenter => 2,
+            ImportPlacementMode.WorkspaceOrigin => 3,
+            _ => 0
+        };
+        dxfUnitlessModeCombo = big();
+        dxfUnitlessModeCombo.Items.Add(interfaceLanguageItem("Automatico - assume millimetri", DxfUnitlessMode.AutomaticMillimeters));
+        dxfUnitlessModeCombo.Items.Add(interfaceLanguageItem("Millimetri", DxfUnitlessMode.Millimeters));
+        dxfUnitlessModeCombo.Items.Add(interfaceLanguageItem("Centimetri", DxfUnitlessMode.Centimeters));
+        dxfUnitlessModeCombo.Items.Add(interfaceLanguageItem("Pollici", DxfUnitlessMode.Inches));
+        dxfUnitlessModeCombo.SelectedIndex = _uiPreferences.DxfUnitlessHandling switch
+        {
+            DxfUnitlessMode.Millimeters => 1,
+            DxfUnitlessMode.Centimeters => 2,
+            DxfUnitlessMode.Inches => 3,
+            _ => 0
+        };
+        askForDxfUnitlessCheck = checkInterface(
+            "Chiedi conferma quando il DXF non dichiara le unità",
+            _uiPreferences.AskForDxfUnitlessUnits);
+        groupImportedVectorsCheck = checkInterface(
+            "Mantieni SVG e DXF come disegni raggruppati",
+            _uiPreferences.GroupImportedVectorFiles);
+        simplifyImportedPathsCheck = checkInterface(
+            "Semplifica automaticamente i percorsi importati",
+            _uiPreferences.SimplifyImportedPaths);
+        importSimplificationToleranceBox = boxInterface(_uiPreferences.ImportSimplificationToleranceMm.ToString(
+            "0.###",
+            CultureInfo.InvariantCulture));
+        importSimplificationToleranceBox.MinWidth = 130;
+        simplifyImportedPathsCheck.Checked += (_, _) => updateImportSimplificationToleranceControl();
+        simplifyImportedPathsCheck.Unchecked += (_, _) => updateImportSimplificationToleranceControl();
+        updateImportSimplificationToleranceControl();
+        defaultExportFolderBox = boxInterface(_uiPreferences.DefaultExportFolder ?? "");
+        defaultExportFolderBox.MinWidth = 280;
+        var browseExportFolderButton = btn("Sfoglia...", false);
+        // An empty box starts the picker in Documents. An empty answer, such as after cancelling
+        // the picker, leaves the box unchanged.
+        browseExportFolderButton.Click += (_, _) =>
+        {
+            var initialFolder = string.IsNullOrWhiteSpace(defaultExportFolderBox.Text)
+                ? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
+                : defaultExportFolderBox.Text;
+            var selectedFolder = ChooseFolderWithNativeDialog(initialFolder);
+            if (!string.IsNullOrWhiteSpace(selectedFolder))
+            {
+                defaultExportFolderBox.Text = selectedFolder;
+            }
+        };
+
+        rememberLastExportFormatCheck = checkInterface(
+            "Ricorda l'ultimo formato usato (SVG o PNG)",
+            _uiPreferences.RememberLastExportFormat);
+        exportOnlySelectionCheck = checkInterface(
+            "Esporta soltanto la selezione",
+            _uiPreferences.ExportOnlySelection);
+        exportIncludeHiddenCheck = checkInterface(
+            "Includi oggetti e layer nascosti",
+            _uiPreferences.ExportIncludeHiddenItems);
+        exportIncludeConstructionCheck = checkInterface(
+            "Includi geometrie di costruzione",
+            _uiPreferences.ExportIncludeConstructionGeometry);
+        openExportFolderCheck = checkInterface(
+            "Apri la cartella al termine",
+            _uiPreferences.OpenExportFolderWhenDone);
+        exportCoordinateDecimalsCombo = big();
+        // Each item's index equals its number of decimals, so the clamped preference can be used
+        // directly as the index. Reset picks index 3, and Apply falls back to 3.
+        for (int decimals = 0; decimals <= 6; decimals++)
+        {
+            exportCoordinateDecimalsCombo.Items.Add(interfaceLanguageItem(
+                decimals == 1 ? "1 decimale" : $"{decimals} decimali",
+                decimals));
+        }
+        exportCoordinateDecimalsCombo.SelectedIndex = Math.Clamp(_uiPreferences.ExportCoordinateDecimals, 0, 6);
+
+        var languageBlock = new StackPanel();
+        languageBlock.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Lingua dell'interfaccia"),
+            Foreground = subtleForeground
+        });
+        languageBlock.Children.Add(languageCombo);
+        languageBlock.Children.Add(new TextBlock
+        {
+            Text = Loc.T("La nuova lingua viene applicata completamente al prossimo avvio di Vectorforge."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 6, 0, 8),
+            TextWrapping = TextWrapping.Wrap
+        });
+        languageBlock.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Tema"),
+            Foreground = subtleForeground
+        });
+        languageBlock.Children.Add(themeCombo);
+        languageBlock.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Dimensione maniglie di selezione"),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 12, 0, 0)
+        });
+        languageBlock.Children.Add(handleSizeCombo);
+        languageBlock.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Distanza maniglia rotazione"),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0)
+        });
+        languageBlock.Children.Add(MakeHandleDistanceGrid(
+            rotationHandleDistanceSlider,
+            rotationHandleDistanceValueText));
+        languageBlock.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Distanza maniglia angoli arrotondati"),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0)
+        });
+        languageBlock.Children.Add(MakeHandleDistanceGrid(
+            cornerRadiusHandleDistanceSlider,
+            cornerRadiusHandleDistanceValueText));
+        languageBlock.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Distanza maniglia curvatura"),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0)
+        });
+        languageBlock.Children.Add(MakeHandleDistanceGrid(
+            curveHandleDistanceSlider,
+            curveHandleDistanceValueText));
+        languageBlock.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Le distanze sono visive in pixel e vengono compensate durante lo zoom."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 6, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        languageBlock.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Grandezza scritte interfaccia"),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0)
+        });
+        var uiFontScaleGrid = new Grid();
+        uiFontScaleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        uiFontScaleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        uiFontScaleGrid.Children.Add(uiFontScaleSlider);
+        Grid.SetColumn(uiFontScaleValueText, 1);
+        uiFontScaleGrid.Children.Add(uiFontScaleValueText);
+        languageBlock.Children.Add(uiFontScaleGrid);
+        languageBlock.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Spessore linee delle forme"),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0)
+        });
+        var lineThicknessGrid = new Grid();
+        lineThicknessGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        lineThicknessGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        lineThicknessGrid.Children.Add(lineThicknessSlider);
+        Grid.SetColumn(lineThicknessValueText, 1);
+        lineThicknessGrid.Children.Add(lineThicknessValueText);
+        languageBlock.Children.Add(lineThicknessGrid);
+
+        var navStack = new StackPanel();
+        showBottomZoomBarCheck = checkInterface(
+            "Mostra barra Zoom nella toolbar inferiore",
+            _uiPreferences.ShowBottomZoomBar);
+        navStack.Children.Add(showBottomZoomBarCheck);
+        navStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Disattivata di default: lo zoom con rotella e i comandi dedicati continuano a funzionare normalmente."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 6, 0, 8),
+            TextWrapping = TextWrapping.Wrap
+        });
+        navStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Velocità Zoom In"),
+            Foreground = subtleForeground
+        });
+        var zoomInSpeedGrid = new Grid();
+        zoomInSpeedGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        zoomInSpeedGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        zoomInSpeedGrid.Children.Add(zoomInSpeedSlider);
+        Grid.SetColumn(zoomInSpeedValueText, 1);
+        zoomInSpeedGrid.Children.Add(zoomInSpeedValueText);
+        navStack.Children.Add(zoomInSpeedGrid);
+        navStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Velocità Zoom Out"),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0)
+        });
+        var zoomOutSpeedGrid = new Grid();
+        zoomOutSpeedGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        zoomOutSpeedGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        zoomOutSpeedGrid.Children.Add(zoomOutSpeedSlider);
+        Grid.SetColumn(zoomOutSpeedValueText, 1);
+        zoomOutSpeedGrid.Children.Add(zoomOutSpeedValueText);
+        navStack.Children.Add(zoomOutSpeedGrid);
+        navStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("I valori indicano la variazione percentuale applicata a ogni scatto della rotella o pressione dei pulsanti Zoom. Lo zoom resta centrato sul puntatore del mouse."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+
+        var drawStack = new StackPanel();
+        drawStack.Children.Add(showMachineSidebarCheck);
+        drawStack.Children.Add(snapEnabledCheck);
+        drawStack.Children.Add(snapByDefaultCheck);
+        drawStack.Children.Add(snapNodesCheck);
+        drawStack.Children.Add(snapEndpointsCheck);
+        drawStack.Children.Add(snapCentersCheck);
+        drawStack.Children.Add(snapCenterAnchorCheck);
+        drawStack.Children.Add(snapMidpointsCheck);
+        drawStack.Children.Add(snapEdgesCheck);
+        drawStack.Children.Add(snapIntersectionsCheck);
+        drawStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Passo snap griglia"),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 12, 0, 0)
+        });
+        drawStack.Children.Add(snapStepCombo);
+        drawStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Distanza aggancio oggetti (pixel)"),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0)
+        });
+        drawStack.Children.Add(snapToleranceCombo);
+        drawStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("La distanza oggetti è misurata in pixel dello schermo e resta quindi costante a ogni livello di zoom. Ctrl inverte temporaneamente lo stato dello snap durante il trascinamento; Alt rende l'aggancio più sensibile e mostra le guide di allineamento."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        var safetyGrid = new Grid
+        {
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        safetyGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
+        safetyGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(safetyGrid, 0, "Job fuori area macchina", outsideAreaPreflightCombo);
+        addGridPanelRow(safetyGrid, 1, "Percorsi di taglio aperti", openCutPathsPreflightCombo);
+        addGridPanelRow(safetyGrid, 2, "Micro-segmenti", tinySegmentsPreflightCombo);
+        addGridPanelRow(safetyGrid, 3, "Punti quasi duplicati", duplicatePointsPreflightCombo);
+        addGridPanelRow(safetyGrid, 4, "Punti rimossi dalla pulizia", redundantPointsPreflightCombo);
+        addGridPanelRow(safetyGrid, 5, "Oggetti non convertibili ignorati", unsupportedItemsPreflightCombo);
+        addGridPanelRow(safetyGrid, 6, "Parametri layer non validi", invalidLayerParametersPreflightCombo);
+        addGridPanelRow(safetyGrid, 7, "Rotary attivo (controllo aggiuntivo)", rotaryActivePreflightCombo);
+        var resetFinalCheckSettingsButton = btn("Ripristina comportamento originale", false);
+        resetFinalCheckSettingsButton.Margin = new Thickness(0, 12, 0, 0);
+        // This writes _uiPreferences and calls SaveUiPreferences immediately, so Cancel does not
+        // undo it. The modes set here must stay equal to the preflight values in the main reset
+        // handler further down.
+        resetFinalCheckSettingsButton.Click += (_, _) =>
+        {
+            _uiPreferences.PreflightOutsideMachineAreaMode = PreflightCheckMode.Block;
+            _uiPreferences.PreflightOpenCutPathsMode = PreflightCheckMode.Warn;
+            _uiPreferences.PreflightTinySegmentsMode = PreflightCheckMode.Warn;
+            _uiPreferences.PreflightDuplicatePointsMode = PreflightCheckMode.Warn;
+            _uiPreferences.PreflightRemovedRedundantPointsMode = PreflightCheckMode.Disabled;
+            _uiPreferences.PreflightUnsupportedItemsMode = PreflightCheckMode.Warn;
+            _uiPreferences.PreflightInvalidLayerParametersMode = PreflightCheckMode.Block;
+            _uiPreferences.PreflightRotaryActiveMode = PreflightCheckMode.Disabled;
+            _uiPreferences.RequireFrameBeforeStart = false;
+            _uiPreferences.ShowSafetyChecklistInStartJobWindow = true;
+            _uiPreferences.ConfirmUnsavedChangesOnClose = true;
+            _uiPreferences.MirrorFullGCodeStreamToUi = false;
+            SaveUiPreferences();
+            SyncPreflightCheckComboBox(outsideAreaPreflightCombo, _uiPreferences.PreflightOutsideMachineAreaMode);
+            SyncPreflightCheckComboBox(openCutPathsPreflightCombo, _uiPreferences.PreflightOpenCutPathsMode);
+            SyncPreflightCheckComboBox(tinySegmentsPreflightCombo, _uiPreferences.PreflightTinySegmentsMode);
+            SyncPreflightCheckComboBox(duplicatePointsPreflightCombo, _uiPreferences.PreflightDuplicatePointsMode);
+            SyncPreflightCheckComboBox(redundantPointsPreflightCombo, _uiPreferences.PreflightRemovedRedundantPointsMode);
+            SyncPreflightCheckComboBox(unsupportedItemsPreflightCombo, _uiPreferences.PreflightUnsupportedItemsMode);
+            SyncPreflightCheckComboBox(invalidLayerParametersPreflightCombo, _uiPreferences.PreflightInvalidLayerParametersMode);
+            SyncPreflightCheckComboBox(rotaryActivePreflightCombo, _uiPreferences.PreflightRotaryActiveMode);
+            requireFrameBeforeStartCheck.IsChecked = _uiPreferences.RequireFrameBeforeStart;
+            showSafetyChecklistCheck.IsChecked = true;
+            confirmUnsavedChangesCheck.IsChecked = true;
+            mirrorFullGCodeStreamCheck.IsChecked = false;
+        };
+        var startJobStack = new StackPanel();
+        startJobStack.Children.Add(requireFrameBeforeStartCheck);
+        startJobStack.Children.Add(showSafetyChecklistCheck);
+        startJobStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Controlli pre-lavoro"),
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, 16, 0, 2)
+        });
+        startJobStack.Children.Add(safetyGrid);
+        startJobStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Disattivato ignora il controllo, Avvisa consente l'avvio mostrando il problema, Blocca avvio impedisce l'invio. Errori strutturali del G-code, origine non valida e assenza totale di percorsi restano sempre bloccanti."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        startJobStack.Children.Add(resetFinalCheckSettingsButton);
+        // Twelve auto-height rows for the machine fields at rows 0..11; adding a field needs
+        // another RowDefinition.
+        machineGrid = new Grid
+        {
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        machineGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
+        machineGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        addMachineGridRow(0, "Larghezza area", machineWidthBox);
+        addMachineGridRow(1, "Altezza area", machineHeightBox);
+        addMachineGridRow(2, "Origine", machineOriginBox);
+        addMachineGridRow(3, "Tipo laser", settingsLaserTypeBox);
+        addMachineGridRow(4, "Unità velocità", settingsSpeedUnitBox);
+        addMachineGridRow(5, "Baud default", jobBaudBox);
+        addMachineGridRow(6, "Porta COM laser", preferredPortBox);
+        addMachineGridRow(7, "Max S", maxSBox);
+        addMachineGridRow(8, "Modalità laser", laserModeBox);
+        addMachineGridRow(9, "Spostamenti rapidi", travelSpeedBox);
+        addMachineGridRow(10, "Velocità cornice", frameSpeedBox);
+        addMachineGridRow(11, "Potenza cornice %", framePowerBox);
+        var airAssistGrid = new Grid
+        {
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        airAssistGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
+        airAssistGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        airAssistGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var airCommandLabel = new TextBlock
+        {
+            Text = Loc.T("Comando aria"),
+            Foreground = subtleForeground,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(0, 8, 10, 0)
+        };
+        Grid.SetRow(airCommandLabel, 0);
+        airAssistGrid.Children.Add(airCommandLabel);
+        Grid.SetRow(airAssistCommandBox, 0);
+        Grid.SetColumn(airAssistCommandBox, 1);
+        airAssistGrid.Children.Add(airAssistCommandBox);
+        var generalMachinePanel = new StackPanel();
+        generalMachinePanel.Children.Add(machineGrid);
+        generalMachinePanel.Children.Add(settingsSpeedUnitHint);
+        var co2RasterExtrasGrid = new Grid
+        {
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        co2RasterExtrasGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
+        co2RasterExtrasGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var co2OverscanLabel = new TextBlock
+        {
+            Text = Loc.T("Overscan raster CO2"),
+            Foreground = subtleForeground,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(0, 8, 10, 0)
+        };
+        co2RasterExtrasGrid.Children.Add(co2OverscanLabel);
+        Grid.SetColumn(co2RasterOverscanBox, 1);
+        co2RasterExtrasGrid.Children.Add(co2RasterOverscanBox);
+        generalMachinePanel.Children.Add(co2RasterExtrasGrid);
+        generalMachinePanel.Children.Add(co2FirmwareValidationCheck);
+        generalMachinePanel.Children.Add(new TextBlock
+        {
+            Text = Loc.T("CO2: il controllo blocca l'uscita laser se $30 non coincide con Max S o se $32 non è 1. Il test cornice usa sempre M5: il tubo resta spento e viene usato l'eventuale puntatore rosso esterno. L'overscan raster accelera e frena a S0 fuori dall'immagine."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(22, 0, 0, 6),
+            TextWrapping = TextWrapping.Wrap
+        });
+        generalMachinePanel.Children.Add(airAssistCheck);
+        generalMachinePanel.Children.Add(airAssistGrid);
+        generalMachinePanel.Children.Add(homeOnConnectCheck);
+        generalMachinePanel.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Homing automatico: richiede finecorsa e $22=1. Vectorforge rileva la macchina anche senza aprire la console, esegue il ciclo e poi libera la porta COM. Con più porte scegli quella del laser."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(22, 0, 0, 4),
+            TextWrapping = TextWrapping.Wrap
+        });
+        generalMachinePanel.Children.Add(returnHomeAtEndCheck);
+        generalMachinePanel.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Parametri generali della macchina e della generazione G-code: area di lavoro, origine, baud, potenza massima, modalità laser, velocità degli spostamenti rapidi, velocità cornice e potenza bassa del raggio cornice."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 12, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        var connectionGrid = new Grid
+        {
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        connectionGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
+        connectionGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(
+            connectionGrid,
+            0,
+            "Timeout risposta GRBL (sec)",
+            grblResponseTimeoutSecondsBox);
+        addGridPanelRow(
+            connectionGrid,
+            1,
+            "Timeout riconoscimento (sec)",
+            grblHandshakeTimeoutSecondsBox);
+
+        machineConnectionSettingsStatusText = new TextBlock
+        {
+            Text = BuildMachineConnectionSettingsStatusText(),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 12, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        };
+
+        machineConnectionDiagnosticResultText = new TextBlock
+        {
+            Text = Loc.T("Il test usa soltanto $I e ?. Non muove la macchina e non attiva il laser."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        };
+
+        testMachineConnectionButton = btn("Test diagnostico connessione", false);
+        testMachineConnectionButton.Click += async (_, _) => await RunMachineConnectionDiagnosticAsync();
+
+        var connectionSettingsStack = new StackPanel();
+        connectionSettingsStack.Children.Add(autoConnectMachineCheck);
+        connectionSettingsStack.Children.Add(maintainMachineConnectionCheck);
+        connectionSettingsStack.Children.Add(rememberLastPortCheck);
+        connectionSettingsStack.Children.Add(connectionGrid);
+        connectionSettingsStack.Children.Add(mirrorFullGCodeStreamCheck);
+        connectionSettingsStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("I valori predefiniti mantengono il comportamento attuale: nessuna connessione automatica, nessuna riconnessione e timeout da 12 secondi. La riconnessione opera solo quando non è in corso un lavoro, un jog, l'homing o il Laser frame."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        connectionSettingsStack.Children.Add(machineConnectionSettingsStatusText);
+        var diagnosticButtonPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Margin = new Thickness(0, 12, 0, 0)
+        };
+        diagnosticButtonPanel.Children.Add(testMachineConnectionButton);
+        connectionSettingsStack.Children.Add(diagnosticButtonPanel);
+        connectionSettingsStack.Children.Add(machineConnectionDiagnosticResultText);
+        usbSerialDriverStatusText = new TextBlock
+        {
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        };
+        var refreshUsbDriverStatusButton = btn("Aggiorna porte COM", false);
+        refreshUsbDriverStatusButton.Click += (_, _) =>
+        {
+            refreshMachinePortOptions();
+            updateUsbSerialDriverStatus();
+        };
+        var downloadUsbDriverButton = btn("Scarica driver CH340/CH341", false);
+        downloadUsbDriverButton.Click += (_, _) => OpenCh340Ch341DriverDownload();
+        var openDeviceManagerButton = btn("Apri Gestione dispositivi", false);
+        openDeviceManagerButton.Click += (_, _) => OpenWindowsDeviceManager();
+        updateUsbSerialDriverStatus();
+        connectionSettingsStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Driver USB seriale (CH340/CH341)"),
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, 20, 0, 0)
+        });
+        connectionSettingsStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Molti controller GRBL usano i chip USB-seriale CH340 o CH341. Se Windows non crea una porta COM quando colleghi il laser, il driver potrebbe mancare. Vectorforge non installa driver automaticamente: il pulsante apre esclusivamente la pagina ufficiale WCH."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 6, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        connectionSettingsStack.Children.Add(usbSerialDriverStatusText);
+        var usbDriverButtonPanel = new WrapPanel
+        {
+            Margin = new Thickness(0, 12, 0, 0)
+        };
+        usbDriverButtonPanel.Children.Add(refreshUsbDriverStatusButton);
+        usbDriverButtonPanel.Children.Add(downloadUsbDriverButton);
+        usbDriverButtonPanel.Children.Add(openDeviceManagerButton);
+        connectionSettingsStack.Children.Add(usbDriverButtonPanel);
+        connectionSettingsStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("In Gestione dispositivi, una voce come USB-SERIAL CH340 (COMx) indica che il driver è attivo. Un dispositivo USB seriale con triangolo giallo può invece richiedere il driver. Non tutte le macchine usano CH340/CH341."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+
+        importGrid = new Grid
+        {
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        importGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
+        importGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addImportGridRow(0, "Risoluzione SVG", svgDpiModeBox);
+        addImportGridRow(1, "DPI personalizzato", svgCustomDpiBox);
+        addImportGridRow(2, "Posizione importazione", importPlacementCombo);
+        addImportGridRow(3, "DXF senza unità", dxfUnitlessModeCombo);
+        addImportGridRow(4, "Tolleranza semplificazione (mm)", importSimplificationToleranceBox);
+        var importBehaviorPanel = new StackPanel();
+        importBehaviorPanel.Children.Add(importGrid);
+        importBehaviorPanel.Children.Add(askForDxfUnitlessCheck);
+        importBehaviorPanel.Children.Add(groupImportedVectorsCheck);
+        importBehaviorPanel.Children.Add(simplifyImportedPathsCheck);
+        importBehaviorPanel.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Il comportamento iniziale resta quello già usato da Vectorforge: gli import da menu vengono centrati nel piano, il drag & drop usa il punto di rilascio, i DXF senza unità sono considerati millimetri e SVG/DXF rimangono raggruppati. La semplificazione è disattivata per non toccare la geometria senza consenso."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 12, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+
+        var exportGrid = new Grid
+        {
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        exportGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
+        exportGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        var exportFolderRow = new StackPanel { Orientation = Orientation.Horizontal };
+        exportFolderRow.Children.Add(defaultExportFolderBox);
+        exportFolderRow.Children.Add(browseExportFolderButton);
+        addGridPanelRow(exportGrid, 0, "Cartella predefinita", exportFolderRow);
+        addGridPanelRow(exportGrid, 1, "Precisione coordinate SVG", exportCoordinateDecimalsCombo);
+        var exportOptionsPanel = new StackPanel();
+        exportOptionsPanel.Children.Add(exportGrid);
+        exportOptionsPanel.Children.Add(rememberLastExportFormatCheck);
+        exportOptionsPanel.Children.Add(exportOnlySelectionCheck);
+        exportOptionsPanel.Children.Add(exportIncludeHiddenCheck);
+        // Hidden without ConstructionCad, but the box still exists with its loaded value, and
+        // Apply writes that value back.
+        if (IsProFeatureAvailable(ProductFeature.ConstructionCad))
+        { exportOptionsPanel.Children.Add(exportIncludeConstructionCheck); }
+        exportOptionsPanel.Children.Add(openExportFolderCheck);
+        exportOptionsPanel.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Con i valori iniziali l'esportazione resta identica a prima: SVG come formato iniziale, tutti gli oggetti visibili non di costruzione, tre decimali e nessuna apertura automatica della cartella."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 12, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+
+        var laserTestGrid = new Grid
+        {
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        laserTestGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        laserTestGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(laserTestGrid, 0, "Modalità campioni", laserTestDefaultModeCombo);
+        addGridPanelRow(laserTestGrid, 1, "Dimensionamento", laserTestDefaultSizingCombo);
+        addGridPanelRow(laserTestGrid, 2, "Velocità minima", laserTestMinSpeedBox);
+        addGridPanelRow(laserTestGrid, 3, "Velocità massima", laserTestMaxSpeedBox);
+        addGridPanelRow(laserTestGrid, 4, "Potenza minima %", laserTestMinPowerBox);
+        addGridPanelRow(laserTestGrid, 5, "Potenza massima %", laserTestMaxPowerBox);
+        addGridPanelRow(laserTestGrid, 6, "Colonne", laserTestColumnsBox);
+        addGridPanelRow(laserTestGrid, 7, "Righe", laserTestRowsBox);
+        addGridPanelRow(laserTestGrid, 8, "Larghezza totale mm", laserTestWidthBox);
+        addGridPanelRow(laserTestGrid, 9, "Altezza totale mm", laserTestHeightBox);
+        addGridPanelRow(laserTestGrid, 10, "Lato casella mm", laserTestCellSizeBox);
+        addGridPanelRow(laserTestGrid, 11, "Distanza caselle mm", laserTestCellGapBox);
+        addGridPanelRow(laserTestGrid, 12, "Passaggi campioni", laserTestSamplePassesBox);
+        addGridPanelRow(laserTestGrid, 13, "Distanza riempimento mm", laserTestFillSpacingBox);
+        addGridPanelRow(laserTestGrid, 14, "Velocità etichette", laserTestLabelSpeedBox);
+        addGridPanelRow(laserTestGrid, 15, "Potenza etichette %", laserTestLabelPowerBox);
+        addGridPanelRow(laserTestGrid, 16, "Velocità contorno", laserTestOuterCutSpeedBox);
+        addGridPanelRow(laserTestGrid, 17, "Potenza contorno %", laserTestOuterCutPowerBox);
+        addGridPanelRow(laserTestGrid, 18, "Passaggi contorno", laserTestOuterCutPassesBox);
+        var laserTestPresetCountText = new TextBlock
+        {
+            Text = Loc.F("RuntimeUI.006", $"Preset salvati: {laserTestPreferencesEditor.PowerSpeedPresets.Count}"),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 12, 0, 0)
+        };
+        clearRememberedLaserTestButton = btn("Dimentica ultimi valori", false);
+        // Enabled only when remembered values exist.
+        clearRememberedLaserTestButton.IsEnabled = laserTestPreferencesEditor.LastPowerSpeedValues != null;
+        clearRememberedLaserTestButton.Click += (_, _) => ResetLaserTestRememberedSource(
+            caption: "Valori test laser",
+            message: "Vuoi ripristinare le impostazioni di fabbrica del feature\n«Valori test laser»?",
+            reloadDialogs: false,
+            interactive: false);
+        var laserTestOptionsPanel = new StackPanel();
+        laserTestOptionsPanel.Children.Add(laserTestGrid);
+        laserTestOptionsPanel.Children.Add(laserTestCustomGapCheck);
+        laserTestOptionsPanel.Children.Add(laserTestSampleAirAssistCheck);
+        laserTestOptionsPanel.Children.Add(laserTestOuterCutCheck);
+        laserTestOptionsPanel.Children.Add(laserTestOuterCutAirAssistCheck);
+        laserTestOptionsPanel.Children.Add(laserTestInformationDefaultCheck);
+        laserTestOptionsPanel.Children.Add(laserTestIncludeMachineCheck);
+        laserTestOptionsPanel.Children.Add(laserTestIncludeDateCheck);
+        laserTestOptionsPanel.Children.Add(laserTestIncludeAirAssistCheck);
+        laserTestOptionsPanel.Children.Add(laserTestRememberLastValuesCheck);
+        laserTestOptionsPanel.Children.Add(laserTestPresetCountText);
+        var laserTestResetButtonPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Margin = new Thickness(0, 10, 0, 0)
+        };
+        laserTestResetButtonPanel.Children.Add(clearRememberedLaserTestButton);
+        laserTestOptionsPanel.Children.Add(laserTestResetButtonPanel);
+        laserTestOptionsPanel.Children.Add(new TextBlock
+        {
+            Text = Loc.T("I valori iniziali riproducono esattamente il Test laser V2 attuale. I preset si salvano, aggiornano, rinominano ed eliminano direttamente nella finestra Test laser. Il nome macchina non viene memorizzato nei preset e continua a essere letto dal profilo attivo."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 12, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+
+        var recoveryGrid = new Grid
+        {
+            Margin = new Thickness(0, 4, 0, 0)
+        };
+        recoveryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
+        recoveryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(recoveryGrid, 0, "Salva dopo inattività (sec)", projectRecoveryIdleBox);
+        addGridPanelRow(recoveryGrid, 1, "Intervallo massimo (sec)", projectRecoveryMaximumIntervalBox);
+        addGridPanelRow(recoveryGrid, 2, "Copie automatiche", projectRecoveryCopiesBox);
+        var openRecoveryFolderButton = btn("Apri cartella copie", false);
+        openRecoveryFolderButton.Click += (_, _) => OpenRecoveryFolder();
+        // The dependent controls follow this box; updateRecoveryControlState below sets their
+        // initial state.
+        projectRecoveryEnabledCheck.Checked += (_, _) =>
+        {
+            projectRecoveryIdleBox.IsEnabled = true;
+            projectRecoveryMaximumIntervalBox.IsEnabled = true;
+            projectRecoveryCopiesBox.IsEnabled = true;
+            openRecoveryFolderButton.IsEnabled = true;
+        };
+        projectRecoveryEnabledCheck.Unchecked += (_, _) =>
+        {
+            projectRecoveryIdleBox.IsEnabled = false;
+            projectRecoveryMaximumIntervalBox.IsEnabled = false;
+            projectRecoveryCopiesBox.IsEnabled = false;
+            openRecoveryFolderButton.IsEnabled = false;
+        };
+        updateRecoveryControlState();
+        var filesStack = new StackPanel();
+        filesStack.Children.Add(projectRecoveryEnabledCheck);
+        filesStack.Children.Add(recoveryGrid);
+        filesStack.Children.Add(confirmUnsavedChangesCheck);
+        filesStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("I valori predefiniti sono quelli già usati da Vectorforge: copia dopo 3 secondi di inattività, massimo ogni 30 secondi e 3 copie rotanti."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        var recoveryButtonPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Margin = new Thickness(0, 12, 0, 0)
+        };
+        recoveryButtonPanel.Children.Add(openRecoveryFolderButton);
+        filesStack.Children.Add(recoveryButtonPanel);
+
+        var canvasLabelCategoriesGrid = new Grid();
+        canvasLabelCategoriesGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        canvasLabelCategoriesGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        canvasLabelCategoriesGrid.Children.Add(overlayLabelScaleSlider);
+        Grid.SetColumn(overlayLabelScaleValueText, 1);
+        canvasLabelCategoriesGrid.Children.Add(overlayLabelScaleValueText);
+
+        var canvasLabelsStack = new StackPanel();
+        canvasLabelsStack.Children.Add(showWorkspaceLabelsCheck);
+        canvasLabelsStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Spegne tutti i cartellini facoltativi senza modificare le scelte qui sotto."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 2, 0, 10),
+            TextWrapping = TextWrapping.Wrap
+        });
+        labelCategoriesPanel = new StackPanel { Margin = new Thickness(12, 0, 0, 12) };
+        labelCategoriesPanel.Children.Add(showCreationLabelsCheck);
+        labelCategoriesPanel.Children.Add(showResizeLabelsCheck);
+        labelCategoriesPanel.Children.Add(showRotationAndRadiusLabelsCheck);
+        labelCategoriesPanel.Children.Add(showSnapAndCoordinateLabelsCheck);
+        labelCategoriesPanel.Children.Add(showCadMeasurementLabelsCheck);
+        // Indented one step further than its siblings, so it sits under the CAD measurements box.
+        showPinnedMeasurementsCheck.Margin = new Thickness(12, 0, 0, 6);
+        labelCategoriesPanel.Children.Add(showPinnedMeasurementsCheck);
+        if (IsProFeatureAvailable(ProductFeature.ConstructionCad))
+        { labelCategoriesPanel.Children.Add(showConstructionConstraintLabelsCheck); }
+        labelCategoriesPanel.Children.Add(showLaserPreviewLabelsCheck);
+        canvasLabelsStack.Children.Add(labelCategoriesPanel);
+        showWorkspaceLabelsCheck.Checked += (_, _) => updateCanvasLabelControls();
+        showWorkspaceLabelsCheck.Unchecked += (_, _) => updateCanvasLabelControls();
+        showCadMeasurementLabelsCheck.Checked += (_, _) => updateCanvasLabelControls();
+        showCadMeasurementLabelsCheck.Unchecked += (_, _) => updateCanvasLabelControls();
+        updateCanvasLabelControls();
+        canvasLabelsStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Dimensione etichette operative"),
+            Foreground = subtleForeground
+        });
+        canvasLabelsStack.Children.Add(canvasLabelCategoriesGrid);
+        canvasLabelsStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Il valore 100% e tutte le categorie attive mantengono esattamente l'aspetto attuale. Gli input numerici espliciti e gli avvisi di sicurezza dell'anteprima laser restano visibili."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        var workspaceAppearanceStack = new StackPanel();
+        workspaceAppearanceStack.Children.Add(makeInterfaceLabel("Griglia"));
+        workspaceAppearanceStack.Children.Add(showWorkspaceGridCheck);
+        workspaceGridOptionsPanel = new StackPanel { Margin = new Thickness(12, 0, 0, 10) };
+        workspaceGridOptionsPanel.Children.Add(showWorkspaceMinorGridCheck);
+        workspaceGridOptionsPanel.Children.Add(showWorkspaceMajorGridCheck);
+        workspaceGridOptionsPanel.Children.Add(adaptiveWorkspaceGridCheck);
+        var workspaceGridAppearanceGrid = new Grid { Margin = new Thickness(0, 6, 0, 0) };
+        workspaceGridAppearanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        workspaceGridAppearanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(workspaceGridAppearanceGrid, 0, "Passo griglia secondaria", workspaceGridStepCombo);
+        addGridPanelRow(workspaceGridAppearanceGrid, 1, "Linea principale", workspaceMajorGridEveryCombo);
+        addGridPanelRow(workspaceGridAppearanceGrid, 2, "Stile", workspaceGridStyleCombo);
+        addGridPanelRow(workspaceGridAppearanceGrid, 3, "Opacità secondaria", MakeWorkspaceSliderGrid(minorGridOpacitySlider, minorGridOpacityValueText));
+        addGridPanelRow(workspaceGridAppearanceGrid, 4, "Opacità principale", MakeWorkspaceSliderGrid(majorGridOpacitySlider, majorGridOpacityValueText));
+        workspaceGridOptionsPanel.Children.Add(workspaceGridAppearanceGrid);
+        workspaceAppearanceStack.Children.Add(workspaceGridOptionsPanel);
+        workspaceAppearanceStack.Children.Add(linkGridSnapCheck);
+        workspaceAppearanceStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Se il collegamento è disattivato, cambiare la griglia visiva non modifica lo snap."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(12, 0, 0, 8),
+            TextWrapping = TextWrapping.Wrap
+        });
+        workspaceAppearanceStack.Children.Add(makeInterfaceLabel("Menu contestuale della griglia"));
+        var workspaceContextMenuDistanceGrid = new Grid { Margin = new Thickness(12, 0, 0, 8) };
+        workspaceContextMenuDistanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        workspaceContextMenuDistanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(
+            workspaceContextMenuDistanceGrid,
+            0,
+            "Distanza dal puntatore",
+            MakeWorkspaceSliderGrid(workspaceContextMenuDistanceSlider, workspaceContextMenuDistanceValueText));
+        workspaceAppearanceStack.Children.Add(workspaceContextMenuDistanceGrid);
+        workspaceAppearanceStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Sposta il menu aperto con il tasto destro lontano dal punto di precisione. 0 px mantiene il comportamento attuale; vicino ai bordi il menu cambia lato automaticamente."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(12, 0, 0, 8),
+            TextWrapping = TextWrapping.Wrap
+        });
+        workspaceAppearanceStack.Children.Add(makeInterfaceLabel("Tavolo di lavoro"));
+        workspaceAppearanceStack.Children.Add(showWorkspaceMachineBorderCheck);
+        var workspaceBorderGrid = new Grid { Margin = new Thickness(12, 4, 0, 10) };
+        workspaceBorderGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        workspaceBorderGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(workspaceBorderGrid, 0, "Spessore bordo", MakeWorkspaceSliderGrid(workspaceBorderThicknessSlider, workspaceBorderThicknessValueText));
+        addGridPanelRow(workspaceBorderGrid, 1, "Colore tavolo", machineAreaColorEditor);
+        addGridPanelRow(workspaceBorderGrid, 2, "Colore area esterna", outsideAreaColorEditor);
+        addGridPanelRow(workspaceBorderGrid, 3, "Colore griglia secondaria", minorGridColorEditor);
+        addGridPanelRow(workspaceBorderGrid, 4, "Colore griglia principale", majorGridColorEditor);
+        addGridPanelRow(workspaceBorderGrid, 5, "Colore bordo", borderColorEditor);
+        workspaceAppearanceStack.Children.Add(workspaceBorderGrid);
+        workspaceAppearanceStack.Children.Add(shadeWorkspaceOutsideAreaCheck);
+        var outsideAreaShadeGrid = new Grid { Margin = new Thickness(12, 0, 0, 12) };
+        outsideAreaShadeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        outsideAreaShadeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(outsideAreaShadeGrid, 0, "Intensità area esterna",
+            MakeWorkspaceSliderGrid(outsideAreaShadeSlider, outsideAreaShadeValueText));
+        workspaceAppearanceStack.Children.Add(outsideAreaShadeGrid);
+        workspaceAppearanceStack.Children.Add(makeInterfaceLabel("Righelli, origine e sicurezza"));
+        workspaceAppearanceStack.Children.Add(showWorkspaceRulerNumbersCheck);
+        workspaceAppearanceStack.Children.Add(showWorkspaceRulerTicksCheck);
+        var workspaceRulerAppearanceGrid = new Grid { Margin = new Thickness(12, 4, 0, 10) };
+        workspaceRulerAppearanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        workspaceRulerAppearanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(workspaceRulerAppearanceGrid, 0, "Bordi dei righelli", workspaceRulerSidesCombo);
+        addGridPanelRow(workspaceRulerAppearanceGrid, 1, "Dimensione numeri", MakeWorkspaceSliderGrid(workspaceRulerTextScaleSlider, workspaceRulerTextScaleValueText));
+        workspaceAppearanceStack.Children.Add(workspaceRulerAppearanceGrid);
+        workspaceAppearanceStack.Children.Add(showWorkspaceMachineOriginCheck);
+        workspaceAppearanceStack.Children.Add(showWorkspaceMachineAxesCheck);
+        workspaceAppearanceStack.Children.Add(showMachinePositionOnWorkspaceCheck);
+        workspaceAppearanceStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Mostra un mirino nella posizione X/Y realmente riportata dal controller GRBL. Il mirino compare solo con un controller verificato e non apre connessioni da solo."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(12, 0, 0, 8),
+            TextWrapping = TextWrapping.Wrap
+        });
+        workspaceAppearanceStack.Children.Add(showWorkspaceSafetyMarginCheck);
+        var safetyMarginGrid = new Grid { Margin = new Thickness(12, 0, 0, 0) };
+        safetyMarginGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        safetyMarginGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(safetyMarginGrid, 0, "Margine di sicurezza (mm)", workspaceSafetyMarginBox);
+        workspaceAppearanceStack.Children.Add(safetyMarginGrid);
+        workspaceAppearanceStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Scegli un colore con il selettore oppure premi Automatico per seguire nuovamente il tema dell'interfaccia."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        // Each of these boxes changes which dependent controls are enabled.
+        foreach (var toggle in new CheckBox[] { showWorkspaceGridCheck, showWorkspaceMinorGridCheck, showWorkspaceMajorGridCheck, linkGridSnapCheck,
+            showWorkspaceMachineBorderCheck, shadeWorkspaceOutsideAreaCheck, showWorkspaceRulerNumbersCheck, showWorkspaceRulerTicksCheck, showWorkspaceSafetyMarginCheck })
+        {
+            toggle.Checked += (_, _) => UpdateWorkspaceAppearanceControlState();
+            toggle.Unchecked += (_, _) => UpdateWorkspaceAppearanceControlState();
+        }
+        workspaceGridStepCombo.SelectionChanged += (_, _) =>
+        {
+            UpdateWorkspaceAppearanceControlState();
+            RefreshWorkspacePreview();
+        };
+        UpdateWorkspaceAppearanceControlState();
+        var userDataManagementGrid = new Grid { Margin = new Thickness(0, 4, 0, 0) };
+        userDataManagementGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
+        userDataManagementGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(userDataManagementGrid, 0, "Progetti recenti mostrati", maximumRecentProjectsCombo);
+        if (IsProFeatureAvailable(ProductFeature.ProjectImport))
+        {
+            addGridPanelRow(userDataManagementGrid, 1, "File importati recenti mostrati", maximumRecentImportedFilesCombo);
+        }
+        favoriteFoldersList = new ListBox
+        {
+            Background = inputBackground,
+            Foreground = inputForeground,
+            BorderBrush = inputBorder,
+            BorderThickness = new Thickness(1),
+            MinHeight = 105,
+            MaxHeight = 180,
+            Margin = new Thickness(0, 8, 0, 0)
+        };
+        var addFavoriteFolderButton = btn("Aggiungi...", false);
+        var removeFavoriteFolderButton = btn("Rimuovi", false);
+        var openFavoriteFolderButton = btn("Apri cartella", false);
+        var clearRecentProjectsButton = btn("Svuota progetti recenti", false);
+        var clearRecentImportedFilesButton = btn("Svuota file importati recenti", false);
+        recentFilesActionText = new TextBlock
+        {
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        };
+        addFavoriteFolderButton.Click += (_, _) => AddFavoriteFolderInteractive();
+        removeFavoriteFolderButton.Click += (_, _) => RemoveSelectedFavoriteFolderInteractive();
+        openFavoriteFolderButton.Click += (_, _) => OpenSelectedFavoriteFolderInteractive();
+        // This only records the request; the list is cleared in Apply, so Cancel discards it.
+        clearRecentProjectsButton.Click += (_, _) =>
+        {
+            var result = MessageBox.Show(
+                Loc.T("Vuoi svuotare la lista dei progetti recenti?"),
+                Loc.T("Conferma"),
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Question);
+            if (result == MessageBoxResult.Yes)
+            {
+                clearRecentProjectsRequested = true;
+                UpdateRecentFileManagementControls();
+            }
+        };
+        clearRecentImportedFilesButton.Click += (_, _) =>
+        {
+            var files = LoadRecentFiles();
+            var imports = LoadRecentImportedFiles();
+            var count = files.Count + imports.Count;
+            var result = MessageBox.Show(
+                LF("Vuoi svuotare la cronologia di {0} file recenti?", count),
+                Loc.T("Conferma"),
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Question);
+            if (result == MessageBoxResult.Yes)
+            {
+                clearRecentImportedFilesRequested = true;
+                UpdateRecentFileManagementControls();
+            }
+        };
+        rememberRecentImportedFilesCheck.Checked += (_, _) => UpdateRecentFileManagementControls();
+        rememberRecentImportedFilesCheck.Unchecked += (_, _) => UpdateRecentFileManagementControls();
+        UpdateRecentFileManagementControls();
+        RefreshFavoriteFoldersList();
+        var recentFilesStack = new StackPanel();
+        recentFilesStack.Children.Add(userDataManagementGrid);
+        if (IsProFeatureAvailable(ProductFeature.ProjectImport))
+        {
+            recentFilesStack.Children.Add(rememberRecentImportedFilesCheck);
+        }
+        recentFilesStack.Children.Add(rememberLastFileDialogFoldersCheck);
+        recentFilesStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Cartelle preferite"),
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, 8, 0, 0)
+        });
+        recentFilesStack.Children.Add(favoriteFoldersList);
+        var favoriteFolderButtons = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+        favoriteFolderButtons.Children.Add(addFavoriteFolderButton);
+        favoriteFolderButtons.Children.Add(removeFavoriteFolderButton);
+        favoriteFolderButtons.Children.Add(openFavoriteFolderButton);
+        recentFilesStack.Children.Add(favoriteFolderButtons);
+        var recentFileActionButtons = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
+        recentFileActionButtons.Children.Add(clearRecentProjectsButton);
+        if (IsProFeatureAvailable(ProductFeature.ProjectImport))
+        {
+            recentFileActionButtons.Children.Add(clearRecentImportedFilesButton);
+        }
+        recentFilesStack.Children.Add(recentFileActionButtons);
+        recentFilesStack.Children.Add(recentFilesActionText);
+        if (IsProFeatureAvailable(ProductFeature.ProjectImport))
+        {
+            recentFilesStack.Children.Add(new TextBlock
+            {
+                Text = Loc.T("Per default restano 10 progetti recenti, la cronologia dei file importati è disattivata e i dialoghi continuano a usare il comportamento di Windows. Le cartelle preferite vengono aggiunte solo manualmente."),
+                Foreground = subtleForeground,
+                Margin = new Thickness(0, 10, 0, 0),
+                TextWrapping = TextWrapping.Wrap
+            });
+        }
+
+        var historyAndPerformanceGrid = new Grid { Margin = new Thickness(0, 4, 0, 0) };
+        historyAndPerformanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
+        historyAndPerformanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(historyAndPerformanceGrid, 0, "Cronologia Annulla/Ripristina", maximumUndoStatesCombo);
+        addGridPanelRow(historyAndPerformanceGrid, 1, "Aggiornamento canvas", workspaceFrameRateCombo);
+        addGridPanelRow(historyAndPerformanceGrid, 2, "Anteprima immagini", rasterPreviewQualityCombo);
+        performanceDiagnosticsText = new TextBlock
+        {
+            Text = BuildPerformanceDiagnosticsText(),
+            Foreground = primaryForeground,
+            FontFamily = new FontFamily("Consolas"),
+            FontSize = 12,
+            Margin = new Thickness(0, 8, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        };
+        var refreshPerformanceDiagnosticsButton = btn("Aggiorna dati", false);
+        refreshPerformanceDiagnosticsButton.Click += (_, _) => RefreshPerformanceDiagnosticsText();
+        var copyPerformanceDiagnosticsButton = btn("Copia dati", false);
+        copyPerformanceDiagnosticsButton.Click += (_, _) => CopyPerformanceDiagnosticsToClipboard();
+        var resetInterfaceLayoutButton = btn("Ripristina layout UI", false);
+        resetInterfaceLayoutButton.Click += (_, _) => ResetInterfaceLayout();
+        var compactDisplayAndLayoutPanel = new StackPanel();
+        var compactDisplayGrid = new Grid { Margin = new Thickness(0, 4, 0, 0) };
+        compactDisplayGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
+        compactDisplayGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(compactDisplayGrid, 0, "Risoluzione interfaccia", interfaceResolutionProfileCombo);
+        compactDisplayAndLayoutPanel.Children.Add(compactDisplayGrid);
+        applyWindowsResolutionButton.Margin = new Thickness(0, 10, 8, 0);
+        var compactDisplayButtonPanel = new WrapPanel { Margin = new Thickness(0, 0, 0, 0) };
+        compactDisplayButtonPanel.Children.Add(applyWindowsResolutionButton);
+        compactDisplayAndLayoutPanel.Children.Add(compactDisplayButtonPanel);
+        compactDisplayAndLayoutPanel.Children.Add(currentWindowsResolutionText);
+        compactDisplayAndLayoutPanel.Children.Add(interfaceResolutionResultText);
+        compactDisplayAndLayoutPanel.Children.Add(compactInterfaceModeCheck);
+        compactDisplayAndLayoutPanel.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Auto usa l'area utile rilevata da Windows. I preset simulano lo spazio disponibile delle risoluzioni più comuni, dai portatili piccoli ai monitor grandi. In Manuale puoi forzare la spunta schermo piccolo."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        compactDisplayAndLayoutPanel.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Disposizione pannelli"),
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, RotationHandleOffset, 0, 0)
+        });
+        resetInterfaceLayoutButton.Margin = new Thickness(0, 8, 8, 0);
+        compactDisplayAndLayoutPanel.Children.Add(resetInterfaceLayoutButton);
+        compactDisplayAndLayoutPanel.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Ripristina le barre mobili e il pannello destro senza modificare progetto, macchina o parametri laser."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 8, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+
+        var performanceStack = new StackPanel();
+        performanceStack.Children.Add(historyAndPerformanceGrid);
+        performanceStack.Children.Add(simplifyCanvasDuringInteractionCheck);
+        performanceStack.Children.Add(graphicsCompatibilityModeCheck);
+        performanceStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("I valori iniziali mantengono il rendering attuale: canvas illimitato, anteprima bilanciata, nessuna semplificazione e accelerazione grafica automatica. La modalità compatibilità può aiutare con driver video problematici, ma usa più CPU."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        performanceStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Dati prestazioni"),
+            Foreground = primaryForeground,
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, RotationHandleOffset, 0, 0)
+        });
+        performanceStack.Children.Add(performanceDiagnosticsText);
+        var performanceButtonsPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Margin = new Thickness(0, 12, 0, 0)
+        };
+        performanceButtonsPanel.Children.Add(refreshPerformanceDiagnosticsButton);
+        performanceButtonsPanel.Children.Add(copyPerformanceDiagnosticsButton);
+        performanceStack.Children.Add(performanceButtonsPanel);
+
+        var diagnosticsGrid = new Grid { Margin = new Thickness(0, 4, 0, 0) };
+        diagnosticsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
+        diagnosticsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        addGridPanelRow(diagnosticsGrid, 0, "Conservazione log (giorni)", diagnosticLogRetentionDaysBox);
+        addGridPanelRow(diagnosticsGrid, 1, "Dimensione massima cartella (MB)", diagnosticLogMaximumFolderMbBox);
+        automaticLogCleanupCheck.Checked += (_, _) => UpdateLogCleanupControls();
+        automaticLogCleanupCheck.Unchecked += (_, _) => UpdateLogCleanupControls();
+        UpdateLogCleanupControls();
+        var openLogFolderButton = btn("Apri cartella log", false);
+        openLogFolderButton.Click += (_, _) => OpenLogFolder();
+        var cleanupNowButton = btn("Pulisci ora", false);
+        cleanupNowButton.Click += async (_, _) => await CleanupAutomaticLogsFromSettingsAsync();
+        var diagnosticsButtons = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Margin = new Thickness(0, 12, 0, 0)
+        };
+        diagnosticsButtons.Children.Add(openLogFolderButton);
+        diagnosticsButtons.Children.Add(cleanupNowButton);
+        var diagnosticsStack = new StackPanel();
+        diagnosticsStack.Children.Add(automaticLogCleanupCheck);
+        diagnosticsStack.Children.Add(diagnosticsGrid);
+        diagnosticsStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("La pulizia automatica è disattivata per default, quindi l'aggiornamento non elimina alcun log esistente. Se attivata, conserva prima i file recenti e poi rispetta il limite di spazio."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        diagnosticsStack.Children.Add(diagnosticsButtons);
+
+        var advancedStack = new StackPanel();
+        advancedStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Questa sezione modifica davvero il CAM e il G-code generato. I valori iniziali riproducono il comportamento attuale; cambiali soltanto sapendo cosa comportano."),
+            Foreground = subtleForeground,
+            TextWrapping = TextWrapping.Wrap
+        });
+        if (IsProFeatureAvailable(ProductFeature.AdvancedCam))
+        {
+            var advancedCamButton = btn("Generazione G-code avanzata", false);
+            advancedCamButton.Margin = new Thickness(0, 8, 8, 0);
+            advancedCamButton.Click += (_, _) => OpenAdvancedCamSettings();
+            advancedStack.Children.Add(advancedCamButton);
+            advancedStack.Children.Add(new TextBlock
+            {
+                Text = Loc.T("Precisione coordinate, semplificazione, ordine spostamenti, interni/esterni, gestione M5/S0, strategia multipass, pausa iniziale e commenti. Il G-code personalizzato resta disponibile nello stesso pannello."),
+                Foreground = subtleForeground,
+                Margin = new Thickness(0, 10, 0, 0),
+                TextWrapping = TextWrapping.Wrap
+            });
+        }
+
+        openControllerSettingsButton = btn("Parametri controller laser", false);
+        openControllerSettingsButton.Margin = new Thickness(0, 12, 8, 0);
+        openControllerSettingsButton.Click += (_, _) => ShowControllerSettingsDialog();
+        advancedStack.Children.Add(openControllerSettingsButton);
+        advancedStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Lettura reale dei parametri GRBL, regolazione visuale precisa di velocità, accelerazioni, passi/mm, homing, finecorsa, PWM e segnali. Include backup automatico, protezione dei valori delicati e verifica finale direttamente sulla macchina."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        // Runs on every open, so the config is normalized and the manifest source resolved even if
+        // the dialog is then cancelled.
+        _appConfig.Normalize();
+        _appConfig.Update.ManifestSource = GetEffectiveUpdateManifestSource(_appConfig.Update.ManifestSource);
+        checkUpdatesOnStartupCheck = checkInterface(
+            "Aggiornamento automatico all'avvio",
+            _appConfig.Update.CheckForUpdatesOnStartup);
+        updateModeText = new TextBlock
+        {
+            Foreground = subtleForeground,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 8, 0, 0)
+        };
+        updateStatusText = new TextBlock
+        {
+            Text = BuildUpdateSettingsSummary(),
+            Foreground = subtleForeground,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 10, 0, 0)
+        };
+        updateNowButton = btn("Aggiorna manualmente", false);
+        var openUpdateFolderButton = btn("Apri cartella update", false);
+        openUpdateFolderButton.IsEnabled = true;
+        checkUpdatesOnStartupCheck.Checked += (_, _) => UpdateUpdateControlStates();
+        checkUpdatesOnStartupCheck.Unchecked += (_, _) => UpdateUpdateControlStates();
+        UpdateUpdateControlStates();
+        updateNowButton.Click += ManualUpdateButton_Click;
+        openUpdateFolderButton.Click += (_, _) => OpenUpdateFolder();
+        var updateButtonsPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Margin = new Thickness(0, 12, 0, 0)
+        };
+        updateButtonsPanel.Children.Add(updateNowButton);
+        updateButtonsPanel.Children.Add(openUpdateFolderButton);
+
+        var updateStack = new StackPanel();
+        updateStack.Children.Add(checkUpdatesOnStartupCheck);
+        updateStack.Children.Add(updateModeText);
+        updateStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Il controllo automatico usa lo stesso sistema del pulsante manuale: cerca il manifest, mostra il popup solo se esiste una versione nuova e lascia il programma in pace se è già aggiornato."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        updateStack.Children.Add(updateButtonsPanel);
+        updateStack.Children.Add(updateStatusText);
+        // The set lists hidden ids, compared ignoring case; a box is checked when its id is
+        // absent. Only items for which IsTopToolbarItemAvailable is true get a box.
+        hiddenTopToolbarItemsEditor = NormalizeHiddenTopToolbarItemIds(_uiPreferences.HiddenTopToolbarItems)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        topToolbarVisibilityChecks = new Dictionary<string, CheckBox>(StringComparer.OrdinalIgnoreCase);
+        var topToolbarColumns = 2;
+        var topToolbarChecksPanel = new UniformGrid
+        {
+            Columns = topToolbarColumns,
+            Margin = new Thickness(0, 6, 0, 0)
+        };
+        foreach (var definition in TopToolbarPreferenceDefinitions.Where(IsTopToolbarItemAvailable))
+        {
+            var check = checkInterface(
+                definition.Label,
+                !hiddenTopToolbarItemsEditor.Contains(definition.Id));
+            check.ToolTip = definition.Description;
+            check.Margin = new Thickness(0, 4, 12, 4);
+            topToolbarVisibilityChecks[definition.Id] = check;
+            topToolbarChecksPanel.Children.Add(check);
+        }
+
+        var topToolbarShowAllButton = btn("Mostra tutti", false);
+        topToolbarShowAllButton.Click += (_, _) => SetTopToolbarPresentation(false);
+        var topToolbarCompactButton = btn("Vista essenziale", false);
+        topToolbarCompactButton.Click += (_, _) => SetTopToolbarPresentation(true);
+
+        var toolbarStack = new StackPanel();
+        toolbarStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Scegli quali comandi mostrare nella barra superiore. Annulla e Ripristina restano sempre visibili; nascondere un pulsante non disattiva la relativa funzione."),
+            Foreground = subtleForeground,
+            TextWrapping = TextWrapping.Wrap
+        });
+        toolbarStack.Children.Add(topToolbarChecksPanel);
+        var toolbarPresetButtons = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+        toolbarPresetButtons.Children.Add(topToolbarShowAllButton);
+        toolbarPresetButtons.Children.Add(topToolbarCompactButton);
+        toolbarStack.Children.Add(toolbarPresetButtons);
+        toolbarStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Per default tutti i comandi restano visibili e la barra mantiene altezza e ordine attuali. I separatori vengono ripuliti automaticamente quando nascondi degli strumenti."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 10, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+
+        shortcutSettingsEditor = new ShortcutSettingsEditor(
+            dialog,
+            panelBackground,
+            panelBorder,
+            primaryForeground,
+            subtleForeground,
+            inputBackground,
+            inputForeground,
+            accentBackground,
+            buttonBackground,
+            _appConfig.Preferences.KeyboardShortcuts,
+            IsShortcutCommandAvailableForCurrentEdition);
+
+        navPanel = new StackPanel { Margin = new Thickness(16) };
+        navPanel.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Categorie"),
+            Foreground = primaryForeground,
+            FontSize = 16,
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, 0, 0, 10)
+        });
+
+        var scroll = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+        };
+
+        contentStack = new StackPanel { Margin = new Thickness(12) };
+        var headerBorder = new Border
+        {
+            Background = chromeBorderBrush,
+            BorderBrush = panelBorder,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(16),
+            Margin = new Thickness(0, 0, 0, 16)
+        };
+
+        var headerStack = new StackPanel();
+        headerStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Impostazioni"),
+            FontSize = 22,
+            FontWeight = FontWeights.Bold,
+            Foreground = primaryForeground
+        });
+        headerStack.Children.Add(new TextBlock
+        {
+            Text = Loc.T("Configura aspetto, canvas, barre strumenti, scorciatoie, salvataggio, importazione, esportazione, sicurezza, macchina, prestazioni, diagnostica e aggiornamenti del programma."),
+            Foreground = subtleForeground,
+            Margin = new Thickness(0, 6, 0, 0),
+            TextWrapping = TextWrapping.Wrap
+        });
+        headerBorder.Child = headerStack;
+        contentStack.Children.Add(headerBorder);
+
+        // Section keys are compared ignoring case. "advanced" is not in this set, even though it
+        // is registered below.
+        resettableSettingsSections = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "appearance", "interface", "canvaslabels", "workspaceappearance", "navigation",
+            "drawing", "shortcuts", "toolbar", "files", "recentfiles", "import", "export", "lasertests", "startjob",
+            "machine", "connection", "performance", "diagnostics", "updates"
+        };
+        sectionMap = new Dictionary<string, Border>();
+        idb("appearance", "Aspetto", "Tema e leggibilità generale del programma.", languageBlock, true);
+        idb("interface", "Interfaccia", "Modalità schermo piccolo e disposizione dei pannelli.", compactDisplayAndLayoutPanel, true);
+        idb("canvaslabels", "Canvas ed etichette", "Visibilità per categoria e dimensione dei cartellini operativi.", canvasLabelsStack, true);
+        idb("workspaceappearance", "Griglia e tavolo di lavoro", "Griglia, colori, bordo macchina, righelli, origine e margine di sicurezza.", workspaceAppearanceStack, true);
+        idb("navigation", "Navigazione e zoom", "Velocità di avvicinamento e allontanamento del piano.", navStack, true);
+        idb("drawing", "Disegno", "Comportamento del canvas e strumenti di modifica.", drawStack, true);
+        idb("shortcuts", "Scorciatoie", "Combinazioni personalizzabili, ricerca, conflitti e comandi macchina protetti.", shortcutSettingsEditor.Root, true);
+        idb("toolbar", "Barra strumenti", "Comandi visibili nella barra superiore, senza alterarne altezza o ordine.", toolbarStack, true);
+        idb("files", "File e autosalvataggio", "Recupero sessione, copie automatiche e conferma di chiusura.", filesStack, true);
+        idb("recentfiles", "File recenti e cartelle", "Cronologie facoltative, ultime cartelle e percorsi preferiti.", recentFilesStack, true);
+        idb("import", "Importazione", "Unità, posizione, raggruppamento e semplificazione dei file importati.", importBehaviorPanel, IsProFeatureAvailable(ProductFeature.ProjectImport));
+        idb("export", "Esportazione", "Cartella, contenuti e precisione degli SVG/PNG esportati.", exportOptionsPanel, IsProFeatureAvailable(ProductFeature.ExportProject));
+        idb("lasertests", "Test materiali", "Valori predefiniti, informazioni opzionali e preset del test potenza/velocità.", laserTestOptionsPanel, IsProFeatureAvailable(ProductFeature.LaserTests));
+        idb("startjob", "Avvio lavoro", "Sicurezze e regole generali di invio al laser.", startJobStack, IsProFeatureAvailable(ProductFeature.LaserOutput));
+        idb("machine", "Macchina e G-code", "Parametri stabili che non serve tenere nel pannello principale.", generalMachinePanel, true);
+        idb("connection", "Connessione macchina", "Connessione automatica, timeout e test diagnostico senza movimenti.", connectionSettingsStack, true);
+        idb("performance", "Prestazioni", "Rendering, memoria e compatibilità per progetti pesanti.", performanceStack, true);
+        idb("diagnostics", "Diagnostica", "Gestione dei log tecnici senza cancellazioni automatiche indesiderate.", diagnosticsStack, true);
+        idb("updates", "Aggiornamento", "Controllo versione e download pacchetti release.", updateStack, true);
+        idb("advanced", "Avanzate", "Opzioni future e funzioni da maneggiare con cautela.", advancedStack, true);
+
+        scroll.Content = contentStack;
+
+        resetButton = btn("Ripristina default", false);
+        cancelButton = btn("Annulla", false);
+        applyButton = btn("Applica", true);
+        applyButton.Margin = new Thickness(0, 0, 0, 0);
+
+        // Reset only sets controls; nothing is stored until Apply, so Cancel after reset keeps the
+        // old settings. Machine area and origin are not reset to fixed values; they take the main
+        // window's current ones.
+        resetButton.Click += (_, _) =>
+        {
+            var resetThemeMode = ThemeMode.Dark;
+            var resetSelectionHandleSize = SelectionHandleSizeMode.Normal;
+            var resetRotationDistance = DefaultRotationHandleOffsetPixels;
+            var resetCornerDistance = DefaultRectangleCornerRadiusHandleOffsetPixels;
+            var resetCurveDistance = DefaultCurveHandleOffsetPixels;
+            var resetUiFontScale = DefaultUiFontScale;
+            var resetWorkspaceLineThicknessScale = DefaultWorkspaceLineThicknessScale;
+            var resetShowMachineSidebar = false;
+            var resetSnapStep = 1.0;
+            var resetSnapTolerancePixels = 8.0;
+            var resetSnapEnabled = false;
+            var resetSnapByDefault = false;
+            var resetSnapNodes = true;
+            var resetSnapEndpoints = true;
+            var resetSnapCenters = true;
+            var resetSnapCenterAnchor = true;
+            var resetSnapMidpoints = true;
+            var resetSnapEdges = true;
+            var resetSnapIntersections = true;
+            var resetShowBottomZoomBar = DefaultShowBottomZoomBar;
+            var resetZoomInSpeedPercent = DefaultZoomInSpeedPercent;
+            var resetZoomOutSpeedPercent = DefaultZoomOutSpeedPercent;
+            var resetOutsideAreaPreflightMode = PreflightCheckMode.Block;
+            var resetOpenCutPathsPreflightMode = PreflightCheckMode.Warn;
+            var resetTinySegmentsPreflightMode = PreflightCheckMode.Warn;
+            var resetDuplicatePointsPreflightMode = PreflightCheckMode.Warn;
+            var resetRemovedRedundantPointsPreflightMode = PreflightCheckMode.Disabled;
+            var resetUnsupportedItemsPreflightMode = PreflightCheckMode.Warn;
+            var resetInvalidLayerParametersPreflightMode = PreflightCheckMode.Block;
+            var resetRotaryActivePreflightMode = PreflightCheckMode.Disabled;
+            var resetRequireFrameBeforeStart = false;
+            var resetProjectRecoveryEnabled = true;
+            var resetProjectRecoveryIdleSeconds = 3;
+            var resetProjectRecoveryMaximumIntervalSeconds = 30;
+            var resetProjectRecoveryCopiesToKeep = 3;
+            var resetShowSafetyChecklist = true;
+            var resetConfirmUnsavedChangesOnClose = true;
+            var resetMaximumRecentProjects = 10;
+            var resetMaximumRecentImportedFiles = 10;
+            var resetRememberRecentImportedFiles = false;
+            var resetRememberLastFileDialogFolders = true;
+            var resetFavoriteFolders = new List<string>();
+            var resetShowCreationLabels = true;
+            var resetShowResizeLabels = true;
+            var resetShowRotationAndRadiusLabels = true;
+            var resetShowSnapAndCoordinateLabels = true;
+            var resetShowCadMeasurementLabels = true;
+            var resetShowConstructionConstraintLabels = true;
+            var resetShowLaserPreviewLabels = true;
+            var resetShowPinnedMeasurementLabels = true;
+            var resetShowWorkspaceGrid = true;
+            var resetWorkspaceGridStepMm = 10.0d;
+            var resetWorkspaceGridStyle = WorkspaceGridVisualStyle.Lines;
+            var resetWorkspaceMajorGridEvery = 5;
+            var resetShowWorkspaceMinorGrid = true;
+            var resetShowWorkspaceMajorGrid = true;
+            var resetWorkspaceAdaptiveGridDensity = true;
+            var resetLinkGridSnapToVisualGrid = true;
+            var resetWorkspaceContextMenuPointerDistancePixels = WorkspaceContextMenuPointerDistanceDefaultPixels;
+            var resetWorkspaceMinorGridOpacity = WorkspaceMinorGridDefaultOpacity;
+            var resetWorkspaceMajorGridOpacity = WorkspaceMajorGridDefaultOpacity;
+            var resetShowWorkspaceMachineBorder = true;
+            var resetWorkspaceMachineBorderThickness = WorkspaceMachineBorderDefaultThickness;
+            var resetShadeWorkspaceOutsideArea = true;
+            var resetWorkspaceOutsideAreaShadeIntensity = WorkspaceOutsideAreaShadeDefaultIntensity;
+            var resetWorkspaceMachineAreaColorHex = string.Empty;
+            var resetWorkspaceOutsideAreaColorHex = string.Empty;
+            var resetWorkspaceMinorGridColorHex = string.Empty;
+            var resetWorkspaceMajorGridColorHex = string.Empty;
+            var resetWorkspaceBorderColorHex = string.Empty;
+            var resetShowWorkspaceRulerNumbers = true;
+            var resetShowWorkspaceRulerTicks = true;
+            var resetWorkspaceRulerSides = WorkspaceRulerSides.All;
+            var resetWorkspaceRulerTextScale = 1.0;
+            var resetShowWorkspaceMachineOrigin = true;
+            var resetShowWorkspaceMachineAxes = true;
+            var resetShowMachinePositionOnWorkspace = false;
+            var resetShowWorkspaceSafetyMargin = true;
+            var resetWorkspaceSafetyMarginMm = 7.0d;
+            var resetMaximumUndoStates = 0;
+            var resetWorkspaceFrameRateLimit = 0;
+            var resetRasterPreviewQuality = WorkspaceRasterPreviewQuality.Balanced;
+            var resetSimplifyCanvasDuringInteraction = false;
+            var resetGraphicsCompatibilityMode = false;
+            var resetCompactInterfaceMode = false;
+            var resetInterfaceResolutionProfile = InterfaceResolutionProfileAuto;
+            var resetAutomaticLogCleanup = false;
+            var resetDiagnosticLogRetentionDays = 60;
+            var resetDiagnosticLogMaximumFolderMb = 100;
+            // These reread the main window's boxes, with the same "400" and index 0 fallbacks used
+            // when the dialog opens.
+            var resetMachineWidth = MachineWidthTextBox?.Text ?? "400";
+            var resetMachineHeight = MachineHeightTextBox?.Text ?? "400";
+            var resetMachineOriginIndex = MachineOriginComboBox?.SelectedIndex >= 0 ? MachineOriginComboBox.SelectedIndex : 0;
+            var resetSettingsLaserTypeIndex = 0;
+            var resetSettingsSpeedUnit = LaserSpeedUnits.MillimetersPerMinuteLabel;
+            // With the unit reset to mm/min, these are 2500 and 500 mm/min.
+            var resetTravelSpeed = LaserSpeedUnits.ToMillimetersPerMinute(2500, resetSettingsSpeedUnit);
+            var resetFrameSpeed = LaserSpeedUnits.ToMillimetersPerMinute(500, resetSettingsSpeedUnit);
+            var resetRequireCo2FirmwareValidation = true;
+
+            // Index 0 is the dark theme.
+            themeCombo.SelectedIndex = 0;
+            // Index 0 is the first available language, not necessarily the one in use.
+            languageCombo.SelectedIndex = 0;
+            showMachineSidebarCheck.IsChecked = resetShowMachineSidebar;
+            snapEnabledCheck.IsChecked = resetSnapEnabled;
+            snapByDefaultCheck.IsChecked = resetSnapByDefault;
+            snapNodesCheck.IsChecked = resetSnapNodes;
+            snapEndpointsCheck.IsChecked = resetSnapEndpoints;
+            snapCentersCheck.IsChecked = resetSnapCenters;
+            snapCenterAnchorCheck.IsChecked = resetSnapCenterAnchor;
+            snapMidpointsCheck.IsChecked = resetSnapMidpoints;
+            snapEdgesCheck.IsChecked = resetSnapEdges;
+            snapIntersectionsCheck.IsChecked = resetSnapIntersections;
+            confirmUnsavedChangesCheck.IsChecked = resetConfirmUnsavedChangesOnClose;
+            // Index 1 is 10 in both count lists.
+            maximumRecentProjectsCombo.SelectedIndex = 1;
+            maximumRecentImportedFilesCombo.SelectedIndex = 1;
+            rememberRecentImportedFilesCheck.IsChecked = resetRememberRecentImportedFiles;
+            rememberLastFileDialogFoldersCheck.IsChecked = resetRememberLastFileDialogFolders;
+            favoriteFoldersEditor = [];
+            clearRecentProjectsRequested = false;
+            clearRecentImportedFilesRequested = false;
+            showCreationLabelsCheck.IsChecked = resetShowCreationLabels;
+            showResizeLabelsCheck.IsChecked = resetShowResizeLabels;
+            showRotationAndRadiusLabelsCheck.IsChecked = resetShowRotationAndRadiusLabels;
+            showSnapAndCoordinateLabelsCheck.IsChecked = resetShowSnapAndCoordinateLabels;
+            showCadMeasurementLabelsCheck.IsChecked = resetShowCadMeasurementLabels;
+            showConstructionConstraintLabelsCheck.IsChecked = resetShowConstructionConstraintLabels;
+            showLaserPreviewLabelsCheck.IsChecked = resetShowLaserPreviewLabels;
+            showPinnedMeasurementsCheck.IsChecked = resetShowPinnedMeasurementLabels;
+            showWorkspaceGridCheck.IsChecked = resetShowWorkspaceGrid;
+            showWorkspaceMinorGridCheck.IsChecked = resetShowWorkspaceMinorGrid;
+            showWorkspaceMajorGridCheck.IsChecked = resetShowWorkspaceMajorGrid;
+            adaptiveWorkspaceGridCheck.IsChecked = resetWorkspaceAdaptiveGridDensity;
+            linkGridSnapCheck.IsChecked = resetLinkGridSnapToVisualGrid;
+            workspaceContextMenuDistanceSlider.Value = resetWorkspaceContextMenuPointerDistancePixels;
+            SelectWorkspaceGridStep(resetWorkspaceGridStepMm);
+            workspaceMajorGridEveryCombo.SelectedIndex = resetWorkspaceMajorGridEvery == 10 ? 1 : 0;
+            workspaceGridStyleCombo.SelectedIndex = resetWorkspaceGridStyle switch
+            {
+                WorkspaceGridVisualStyle.Dots => 1,
+                WorkspaceGridVisualStyle.Crosses => 2,
+                _ => 0
+            };
+            minorGridOpacitySlider.Value = resetWorkspaceMinorGridOpacity * 100.0;
+            majorGridOpacitySlider.Value = resetWorkspaceMajorGridOpacity * 100.0;
+            showWorkspaceMachineBorderCheck.IsChecked = resetShowWorkspaceMachineBorder;
+            workspaceBorderThicknessSlider.Value = resetWorkspaceMachineBorderThickness * 100.0;
+            shadeWorkspaceOutsideAreaCheck.IsChecked = resetShadeWorkspaceOutsideArea;
+            outsideAreaShadeSlider.Value = resetWorkspaceOutsideAreaShadeIntensity * 100.0;
+            workspaceMachineAreaColorBox.Text = resetWorkspaceMachineAreaColorHex;
+            workspaceOutsideAreaColorBox.Text = resetWorkspaceOutsideAreaColorHex;
+            workspaceMinorGridColorBox.Text = resetWorkspaceMinorGridColorHex;
+            workspaceMajorGridColorBox.Text = resetWorkspaceMajorGridColorHex;
+            workspaceBorderColorBox.Text = resetWorkspaceBorderColorHex;
+            showWorkspaceRulerNumbersCheck.IsChecked = resetShowWorkspaceRulerNumbers;
+            showWorkspaceRulerTicksCheck.IsChecked = resetShowWorkspaceRulerTicks;
+            workspaceRulerSidesCombo.SelectedIndex = resetWorkspaceRulerSides switch
+            {
+                WorkspaceRulerSides.TopAndLeft => 1,
+                WorkspaceRulerSides.BottomAndRight => 2,
+                _ => 0
+            };
+            workspaceRulerTextScaleSlider.Value = resetWorkspaceRulerTextScale * 100.0;
+            showWorkspaceMachineOriginCheck.IsChecked = resetShowWorkspaceMachineOrigin;
+            showWorkspaceMachineAxesCheck.IsChecked = resetShowWorkspaceMachineAxes;
+            showMachinePositionOnWorkspaceCheck.IsChecked = resetShowMachinePositionOnWorkspace;
+            showWorkspaceSafetyMarginCheck.IsChecked = resetShowWorkspaceSafetyMargin;
+            workspaceSafetyMarginBox.Text = resetWorkspaceSafetyMarginMm
+                .ToString("0.###", CultureInfo.InvariantCulture);
+            // These are the fixed indexes of the six preset items. A custom item, when present,
+            // sits after them and is never chosen here.
+            maximumUndoStatesCombo.SelectedIndex = resetMaximumUndoStates switch
+            {
+                0 => 0,
+                50 => 1,
+                100 => 2,
+                200 => 3,
+                500 => 4,
+                1000 => 5,
+                _ => 0
+            };
+            workspaceFrameRateCombo.SelectedIndex = resetWorkspaceFrameRateLimit switch
+            {
+                0 => 0,
+                60 => 1,
+                30 => 2,
+                20 => 3,
+                _ => 0
+            };
+            rasterPreviewQualityCombo.SelectedIndex = resetRasterPreviewQuality switch
+            {
+                WorkspaceRasterPreviewQuality.High => 1,
+                WorkspaceRasterPreviewQuality.Fast => 2,
+                _ => 0
+            };
+            simplifyCanvasDuringInteractionCheck.IsChecked = resetSimplifyCanvasDuringInteraction;
+            graphicsCompatibilityModeCheck.IsChecked = resetGraphicsCompatibilityMode;
+            compactInterfaceModeCheck.IsChecked = resetCompactInterfaceMode;
+            SelectInterfaceResolutionProfile(resetInterfaceResolutionProfile);
+            automaticLogCleanupCheck.IsChecked = resetAutomaticLogCleanup;
+            diagnosticLogRetentionDaysBox.Text = resetDiagnosticLogRetentionDays
+                .ToString(CultureInfo.InvariantCulture);
+            diagnosticLogMaximumFolderMbBox.Text = resetDiagnosticLogMaximumFolderMb
+                .ToString(CultureInfo.InvariantCulture);
+            machineWidthBox.Text = resetMachineWidth;
+            machineHeightBox.Text = resetMachineHeight;
+            machineOriginBox.SelectedIndex = resetMachineOriginIndex;
+            settingsLaserTypeBox.SelectedIndex = resetSettingsLaserTypeIndex;
+            RestoreLaserTestSettingsToFactoryDefaults();
+            travelSpeedBox.Text = Fmt(resetTravelSpeed);
+            frameSpeedBox.Text = Fmt(resetFrameSpeed);
+            framePowerBox.Text = "10";
+            co2FirmwareValidationCheck.IsChecked = resetRequireCo2FirmwareValidation;
+            co2LowPowerFrameCheck.IsChecked = false;
+            // A new LaserPowerSpeedPresetConfiguration supplies the factory values for the fields
+            // below and becomes the editor's defaults.
+            testDefaults = new LaserPowerSpeedPresetConfiguration();
+            laserTestPreferencesEditor.Defaults = testDefaults;
+            laserTestDefaultModeCombo.SelectedIndex = string.Equals(testDefaults.Mode, "fill", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            laserTestDefaultSizingCombo.SelectedIndex = string.Equals(testDefaults.SizingMode, "cell", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            laserTestMinSpeedBox.Text = Fmt(LaserSpeedUnits.ToDisplayUnit(testDefaults.MinSpeed, resetSettingsSpeedUnit));
+            laserTestMaxSpeedBox.Text = Fmt(LaserSpeedUnits.ToDisplayUnit(testDefaults.MaxSpeed, resetSettingsSpeedUnit));
+            laserTestMinPowerBox.Text = Fmt(testDefaults.MinPower);
+            laserTestMaxPowerBox.Text = Fmt(testDefaults.MaxPower);
+            laserTestColumnsBox.Text = testDefaults.Columns.ToString(CultureInfo.InvariantCulture);
+            laserTestRowsBox.Text = testDefaults.Rows.ToString(CultureInfo.InvariantCulture);
+            laserTestWidthBox.Text = Fmt(testDefaults.WidthMm);
+            laserTestHeightBox.Text = Fmt(testDefaults.HeightMm);
+            laserTestCellSizeBox.Text = Fmt(testDefaults.CellSizeMm);
+            laserTestCustomGapCheck.IsChecked = testDefaults.UseCustomCellGap;
+            laserTestCellGapBox.Text = Fmt(testDefaults.CellGapMm);
+            laserTestSamplePassesBox.Text = testDefaults.SamplePasses.ToString(CultureInfo.InvariantCulture);
+            laserTestSampleAirAssistCheck.IsChecked = testDefaults.SampleAirAssist;
+            laserTestFillSpacingBox.Text = Fmt(testDefaults.FillSpacingMm);
+            laserTestLabelSpeedBox.Text = Fmt(LaserSpeedUnits.ToDisplayUnit(testDefaults.LabelSpeed, resetSettingsSpeedUnit));
+            laserTestLabelPowerBox.Text = Fmt(testDefaults.LabelPower);
+            laserTestOuterCutCheck.IsChecked = testDefaults.IncludeOuterCut;
+            laserTestOuterCutSpeedBox.Text = Fmt(LaserSpeedUnits.ToDisplayUnit(testDefaults.OuterCutSpeed, resetSettingsSpeedUnit));
+            laserTestOuterCutPowerBox.Text = Fmt(testDefaults.OuterCutPower);
+            laserTestOuterCutPassesBox.Text = testDefaults.OuterCutPasses.ToString(CultureInfo.InvariantCulture);
+            laserTestOuterCutAirAssistCheck.IsChecked = testDefaults.OuterCutAirAssist;
+            laserTestInformationDefaultCheck.IsChecked = testDefaults.IncludeTestInformation;
+            laserTestIncludeMachineCheck.IsChecked = testDefaults.IncludeMachineName;
+            laserTestIncludeDateCheck.IsChecked = testDefaults.IncludeDate;
+            laserTestIncludeAirAssistCheck.IsChecked = testDefaults.IncludeAirAssistState;
+            laserTestRememberLastValuesCheck.IsChecked = false;
+            clearRememberedLaserTestButton.IsEnabled = false;
+            UpdateLaserTestSettingsEnabledState();
+            // The flag is raised only around the unit change. This stops the prompt from firing,
+            // so the reset speeds, already written as mm/min values, are not converted. The flag
+            // also silences the laser type handler, but the laser type was reset earlier while the
+            // flag was down. Index 0 is Diode, which shows no message.
+            updatingSettingsSpeedUnit = true;
+            settingsSpeedUnitBox.SelectedItem = resetSettingsSpeedUnit;
+            updatingSettingsSpeedUnit = false;
+            settingsSpeedUnitHint.Text = BuildSpeedUnitExplanation();
+            requireFrameBeforeStartCheck.IsChecked = resetRequireFrameBeforeStart;
+            showSafetyChecklistCheck.IsChecked = resetShowSafetyChecklist;
+            projectRecoveryEnabledCheck.IsChecked = resetProjectRecoveryEnabled;
+            projectRecoveryIdleBox.Text = resetProjectRecoveryIdleSeconds
+                .ToString(CultureInfo.InvariantCulture);
+            projectRecoveryMaximumIntervalBox.Text = resetProjectRecoveryMaximumIntervalSeconds
+                .ToString(CultureInfo.InvariantCulture);
+            projectRecoveryCopiesBox.Text = resetProjectRecoveryCopiesToKeep
+                .ToString(CultureInfo.InvariantCulture);
+            updateRecoveryControlState();
+            updateCanvasLabelControls();
+            UpdateWorkspaceAppearanceControlState();
+            SyncReturnHomeControl();
+            handleSizeCombo.SelectedIndex = GetSelectionHandleSizeIndex(resetSelectionHandleSize);
+            uiFontScaleSlider.Value = resetUiFontScale * 100.0;
+            lineThicknessSlider.Value = resetWorkspaceLineThicknessScale * 100.0;
+            rotationHandleDistanceSlider.Value = Math.Clamp(resetRotationDistance, 8.0, 200.0);
+            cornerRadiusHandleDistanceSlider.Value = Math.Clamp(
+                resetCornerDistance,
+                2.0,
+                MaximumRectangleCornerRadiusHandleDistancePixels);
+            curveHandleDistanceSlider.Value = Math.Clamp(resetCurveDistance, 8.0, 200.0);
+            zoomInSpeedSlider.Value = resetZoomInSpeedPercent;
+            zoomOutSpeedSlider.Value = resetZoomOutSpeedPercent;
+            showBottomZoomBarCheck.IsChecked = resetShowBottomZoomBar;
+            // Same list again. Here a step with no match selects index 4, which is 1 mm and also
+            // the reset value.
+            var resetSnapStepIndex = new[] { 20.0, 10.0, 5.0, 2.0, 1.0, 0.5, 0.10 }
+                .ToList()
+                .FindIndex(value => Math.Abs(value - resetSnapStep) < 0.001);
+            snapStepCombo.SelectedIndex = resetSnapStepIndex < 0 ? 4 : resetSnapStepIndex;
+            outsideAreaPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetOutsideAreaPreflightMode);
+            openCutPathsPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetOpenCutPathsPreflightMode);
+            tinySegmentsPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetTinySegmentsPreflightMode);
+            duplicatePointsPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetDuplicatePointsPreflightMode);
+            redundantPointsPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetRemovedRedundantPointsPreflightMode);
+            unsupportedItemsPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetUnsupportedItemsPreflightMode);
+            invalidLayerParametersPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetInvalidLayerParametersPreflightMode);
+            rotaryActivePreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetRotaryActivePreflightMode);
+            var resetSnapTolerancePixelsResolved = new[] { 4.0, 8.0, 12.0, 16.0, 24.0 }
+                .ToList()
+                .FindIndex(value => Math.Abs(value - resetSnapTolerancePixels) < 0.001);
+            snapToleranceCombo.SelectedIndex = resetSnapTolerancePixelsResolved < 0 ? 2 : resetSnapTolerancePixelsResolved;
+            SelectLaserModeComboBox(laserModeBox, "M4");
+            requireFrameBeforeStartCheck.IsChecked = resetRequireFrameBeforeStart;
+            homeOnConnectCheck.IsChecked = false;
+            airAssistCheck.IsChecked = false;
+            airAssistCommandBox.SelectedIndex = 0;
+            airAssistCommandBox.IsEnabled = false;
+            returnHomeAtEndCheck.IsChecked = true;
+            svgDpiModeBox.SelectedIndex = 0;
+            svgCustomDpiBox.Text = "96";
+            importPlacementCombo.SelectedIndex = 0;
+            dxfUnitlessModeCombo.SelectedIndex = 0;
+            askForDxfUnitlessCheck.IsChecked = true;
+            groupImportedVectorsCheck.IsChecked = true;
+            simplifyImportedPathsCheck.IsChecked = false;
+            importSimplificationToleranceBox.Text = "0.5";
+            defaultExportFolderBox.Text = "";
+            rememberLastExportFormatCheck.IsChecked = false;
+            exportOnlySelectionCheck.IsChecked = false;
+            exportIncludeHiddenCheck.IsChecked = false;
+            exportIncludeConstructionCheck.IsChecked = false;
+            openExportFolderCheck.IsChecked = false;
+            exportCoordinateDecimalsCombo.SelectedIndex = 3;
+
+            AddChatMessage("Sistema", Loc.T("Impostazioni ripristinate."), false);
+        };
+
+        cancelButton.Click += (_, _) =>
+        {
+            // Setting DialogResult closes the dialog. Cancel itself stores nothing; the Closed
+            // handler still restores the workspace color preview.
+            dialog.DialogResult = false;
+        };
+
+        // Apply does not store everything at once or nothing at all. The interface preferences are
+        // written and saved by SaveUiPreferences further down, before any machine field is
+        // checked. So if a travel speed, Max S or area size is rejected, the dialog stays open but
+        // those preferences are already saved.
+        applyButton.Click += (_, _) =>
+        {
+            var selectedTheme = (themeCombo.SelectedItem is ComboBoxItem themeItem
+                && themeItem.Tag is string themeTag
+                && string.Equals(themeTag, "light", StringComparison.OrdinalIgnoreCase))
+                    ? ThemeMode.Light
+                    : ThemeMode.Dark;
+
+            _uiPreferences.Theme = selectedTheme;
+            _uiPreferences.ShowMachinePanelInSidebar = showMachineSidebarCheck.IsChecked == true;
+            _uiPreferences.SnapCadEnabled = snapEnabledCheck.IsChecked == true;
+            // When CanUseProFeature denies AdvancedSnap, snap is turned off, its box is cleared
+            // and the feature prompt is shown. Apply then continues with the rest.
+            if (_uiPreferences.SnapCadEnabled && !CanUseProFeature(ProductFeature.AdvancedSnap))
+            {
+                _uiPreferences.SnapCadEnabled = false;
+                snapEnabledCheck.IsChecked = false;
+                ShowProFeatureRequired(ProductFeature.AdvancedSnap, dialog);
+            }
+            _uiPreferences.SnapToGridByDefault = snapByDefaultCheck.IsChecked == true;
+            _uiPreferences.SnapToNodes = snapNodesCheck.IsChecked == true;
+            _uiPreferences.SnapToEndpoints = snapEndpointsCheck.IsChecked == true;
+            _uiPreferences.SnapToCenters = snapCentersCheck.IsChecked == true;
+            _uiPreferences.SnapCenterAnchor = snapCenterAnchorCheck.IsChecked == true;
+            _uiPreferences.SnapToMidpoints = snapMidpointsCheck.IsChecked == true;
+            _uiPreferences.SnapToEdges = snapEdgesCheck.IsChecked == true;
+            _uiPreferences.SnapToIntersections = snapIntersectionsCheck.IsChecked == true;
+            _uiPreferences.SelectionHandleSize = GetSelectionHandleSizeFromIndex(handleSizeCombo.SelectedIndex);
+            // Converts the percent back to a factor, then clamps again to
+            // MinimumUiFontScale..MaximumUiFontScale.
+            _uiPreferences.UiFontScale = Math.Clamp(uiFontScaleSlider.Value / 100.0, MinimumUiFontScale, MaximumUiFontScale);
+            // The clamped value is written back to the slider, so the control and the stored scale
+            // agree.
+            var workspaceLineThicknessPercent = Math.Clamp(lineThicknessSlider.Value, 50.0, 250.0);
+            lineThicknessSlider.Value = workspaceLineThicknessPercent;
+            _uiPreferences.WorkspaceLineThicknessScale = workspaceLineThicknessPercent / 100.0;
+            _uiPreferences.RotationHandleDistancePixels = Math.Clamp(rotationHandleDistanceSlider.Value, 8.0, 200.0);
+            var rectangleCornerRadiusHandleDistance = Math.Clamp(
+                cornerRadiusHandleDistanceSlider.Value,
+                2.0,
+                MaximumRectangleCornerRadiusHandleDistancePixels);
+            cornerRadiusHandleDistanceSlider.Value = rectangleCornerRadiusHandleDistance;
+            _uiPreferences.RectangleCornerRadiusHandleDistancePixels = rectangleCornerRadiusHandleDistance;
+            _uiPreferences.CurveHandleDistancePixels = Math.Clamp(curveHandleDistanceSlider.Value, 8.0, 200.0);
+            _uiPreferences.ShowBottomZoomBar = showBottomZoomBarCheck.IsChecked == true;
+            _uiPreferences.ZoomInStepPercent = Math.Clamp(zoomInSpeedSlider.Value, 5.0, 100.0);
+            _uiPreferences.ZoomOutStepPercent = Math.Clamp(zoomOutSpeedSlider.Value, 5.0, 100.0);
+            _uiPreferences.PreflightOutsideMachineAreaMode = GetPreflightModeFromComboBox(outsideAreaPreflightCombo);
+            _uiPreferences.PreflightOpenCutPathsMode = GetPreflightModeFromComboBox(openCutPathsPreflightCombo);
+            _uiPreferences.PreflightTinySegmentsMode = GetPreflightModeFromComboBox(tinySegmentsPreflightCombo);
+            _uiPreferences.PreflightDuplicatePointsMode = GetPreflightModeFromComboBox(duplicatePointsPreflightCombo);
+            _uiPreferences.PreflightRemovedRedundantPointsMode = GetPreflightModeFromComboBox(redundantPointsPreflightCombo);
+            _uiPreferences.PreflightUnsupportedItemsMode = GetPreflightModeFromComboBox(unsupportedItemsPreflightCombo);
+            _uiPreferences.PreflightInvalidLayerParametersMode = GetPreflightModeFromComboBox(invalidLayerParametersPreflightCombo);
+            _uiPreferences.PreflightRotaryActiveMode = GetPreflightModeFromComboBox(rotaryActivePreflightCombo);
+            _uiPreferences.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
+            _uiPreferences.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
+            _uiPreferences.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
+            _uiPreferences.ProjectRecoveryIdleSeconds =
+                ReadInterval(
+                    projectRecoveryIdleBox,
+                    3,
+                    ProjectRecoveryMinimumIdleSeconds,
+                    ProjectRecoveryMaximumIdleSeconds);
+            _uiPreferences.ProjectRecoveryMaximumIntervalSeconds =
+                ReadInterval(
+                    projectRecoveryMaximumIntervalBox,
+                    30,
+                    ProjectRecoveryMinimumMaximumIntervalSeconds,
+                    ProjectRecoveryMaximumMaximumIntervalSeconds);
+            _uiPreferences.ProjectRecoveryCopiesToKeep =
+                ReadInterval(
+                    projectRecoveryCopiesBox,
+                    3,
+                    ProjectRecoveryMinimumCopies,
+                    ProjectRecoveryMaximumCopies);
+            _uiPreferences.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
+            _uiPreferences.ShowCreationLabels = showCreationLabelsCheck.IsChecked == true;
+            _uiPreferences.ShowResizeLabels = showResizeLabelsCheck.IsChecked == true;
+            _uiPreferences.ShowRotationAndRadiusLabels = showRotationAndRadiusLabelsCheck.IsChecked == true;
+            _uiPreferences.ShowSnapAndCoordinateLabels = showSnapAndCoordinateLabelsCheck.IsChecked == true;
+            _uiPreferences.ShowCadMeasurementLabels = showCadMeasurementLabelsCheck.IsChecked == true;
+            _uiPreferences.ShowConstructionConstraintLabels = showConstructionConstraintLabelsCheck.IsChecked == true;
+            _uiPreferences.ShowLaserPreviewLabels = showLaserPreviewLabelsCheck.IsChecked == true;
+            _uiPreferences.ShowPinnedMeasurementLabels = showPinnedMeasurementsCheck.IsChecked == true;
+            _uiPreferences.ShowWorkspaceGrid = showWorkspaceGridCheck.IsChecked == true;
+            // Falls back to 10 mm when nothing is selected; a selected step is held to 1..100.
+            _uiPreferences.WorkspaceGridStepMm = workspaceGridStepCombo.SelectedItem is ComboBoxItem { Tag: double gridStep }
+                ? Math.Clamp(gridStep, 1.0, 100.0)
+                : 10.0;
+            _uiPreferences.WorkspaceGridStyle = workspaceGridStyleCombo.SelectedItem is ComboBoxItem { Tag: WorkspaceGridVisualStyle gridStyleChoice }
+                ? gridStyleChoice
+                : WorkspaceGridVisualStyle.Lines;
+            // Only 5 or 10 are offered; a missing selection falls back to 5.
+            _uiPreferences.WorkspaceMajorGridEvery = workspaceMajorGridEveryCombo.SelectedItem is ComboBoxItem { Tag: int majorDivisionsChoice }
+                ? Math.Clamp(majorDivisionsChoice, 5, 10)
+                : 5;
+            _uiPreferences.ShowWorkspaceMinorGrid = showWorkspaceMinorGridCheck.IsChecked == true;
+            _uiPreferences.ShowWorkspaceMajorGrid = showWorkspaceMajorGridCheck.IsChecked == true;
+            _uiPreferences.WorkspaceAdaptiveGridDensity = adaptiveWorkspaceGridCheck.IsChecked == true;
+            _uiPreferences.LinkGridSnapToVisualGrid = linkGridSnapCheck.IsChecked == true;
+            _workspaceContextMenuPointerDistancePixels = Math.Clamp(
+                workspaceContextMenuDistanceSlider.Value,
+                0.0,
+                200.0);
+            workspaceContextMenuDistanceSlider.Value = _workspaceContextMenuPointerDistancePixels;
+            _uiPreferences.WorkspaceContextMenuPointerDistancePixels = _workspaceContextMenuPointerDistancePixels;
+            _uiPreferences.WorkspaceMinorGridOpacity = Math.Clamp(minorGridOpacitySlider.Value / 100.0, 0.0, 1.0);
+            _uiPreferences.WorkspaceMajorGridOpacity = Math.Clamp(majorGridOpacitySlider.Value / 100.0, 0.0, 1.0);
+            _uiPreferences.ShowWorkspaceMachineBorder = showWorkspaceMachineBorderCheck.IsChecked == true;
+            _uiPreferences.WorkspaceMachineBorderThickness = Math.Clamp(workspaceBorderThicknessSlider.Value / 100.0, 0.5, 4.0);
+            _uiPreferences.ShadeWorkspaceOutsideArea = shadeWorkspaceOutsideAreaCheck.IsChecked == true;
+            _uiPreferences.WorkspaceOutsideAreaShadeIntensity = Math.Clamp(
+                outsideAreaShadeSlider.Value / 100.0,
+                0.0,
+                1.0);
+            // If NormalizeWorkspaceColorHex returns the "AUTO" fallback for the text, an empty
+            // string is stored, the same value reset writes. Otherwise the normalized hex is
+            // stored.
+            static string EmptyWhenAutomatic(string hex)
+                => NormalizeWorkspaceColorHex(hex, fallback: "AUTO") == "AUTO" ? string.Empty : NormalizeWorkspaceColorHex(hex);
+            _uiPreferences.WorkspaceMachineAreaColorHex =
+                EmptyWhenAutomatic(workspaceMachineAreaColorBox.Text);
+            _uiPreferences.WorkspaceOutsideAreaColorHex =
+                EmptyWhenAutomatic(workspaceOutsideAreaColorBox.Text);
+            _uiPreferences.WorkspaceMinorGridColorHex =
+                EmptyWhenAutomatic(workspaceMinorGridColorBox.Text);
+            _uiPreferences.WorkspaceMajorGridColorHex =
+                EmptyWhenAutomatic(workspaceMajorGridColorBox.Text);
+            _uiPreferences.WorkspaceBorderColorHex =
+                EmptyWhenAutomatic(workspaceBorderColorBox.Text);
+            _uiPreferences.ShowWorkspaceRulerNumbers = showWorkspaceRulerNumbersCheck.IsChecked == true;
+            _uiPreferences.ShowWorkspaceRulerTicks = showWorkspaceRulerTicksCheck.IsChecked == true;
+            _uiPreferences.WorkspaceRulerSides = workspaceRulerSidesCombo.SelectedItem is ComboBoxItem { Tag: WorkspaceRulerSides rulerSides }
+                ? rulerSides
+                : WorkspaceRulerSides.All;
+            _uiPreferences.WorkspaceRulerTextScale = Math.Clamp(
+                workspaceRulerTextScaleSlider.Value / 100.0,
+                0.7,
+                1.8);
+            _uiPreferences.ShowWorkspaceMachineOrigin = showWorkspaceMachineOriginCheck.IsChecked == true;
+            _uiPreferences.ShowWorkspaceMachineAxes = showWorkspaceMachineAxesCheck.IsChecked == true;
+            _uiPreferences.ShowMachinePositionOnWorkspace = showMachinePositionOnWorkspaceCheck.IsChecked == true;
+            _uiPreferences.ShowWorkspaceSafetyMargin = showWorkspaceSafetyMarginCheck.IsChecked == true;
+            _uiPreferences.WorkspaceSafetyMarginMm = Math.Clamp(
+                ReadInterval(workspaceSafetyMarginBox, 7, 0, 1000),
+                0,
+                1000);
+            // A missing selection stores 0, which means unlimited.
+            _uiPreferences.MaximumUndoStates = maximumUndoStatesCombo.SelectedItem is ComboBoxItem { Tag: int undoLimit }
+                ? Math.Clamp(undoLimit, 0, MaximumUndoHistoryStates)
+                : 0;
+            // Clamped to 0..120; 0 means unlimited.
+            _uiPreferences.WorkspaceFrameRateLimit = workspaceFrameRateCombo.SelectedItem is ComboBoxItem { Tag: int frameLimit }
+                ? Math.Clamp(frameLimit, 0, 120)
+                : 0;
+            _uiPreferences.RasterPreviewQuality = rasterPreviewQualityCombo.SelectedItem is ComboBoxItem { Tag: WorkspaceRasterPreviewQuality quality }
+                ? quality
+                : WorkspaceRasterPreviewQuality.Balanced;
+            _uiPreferences.SimplifyCanvasDuringInteraction = simplifyCanvasDuringInteractionCheck.IsChecked == true;
+            _uiPreferences.GraphicsCompatibilityMode = graphicsCompatibilityModeCheck.IsChecked == true;
+            _uiPreferences.CompactInterfaceMode = compactInterfaceModeCheck.IsChecked == true;
+            ApplyInterfaceResolutionFromSettings();
+            _uiPreferences.AutomaticDiagnosticLogCleanup = automaticLogCleanupCheck.IsChecked == true;
+            _uiPreferences.DiagnosticLogRetentionDays =
+                ReadInterval(
+                    diagnosticLogRetentionDaysBox,
+                    60,
+                    DiagnosticLogMinimumRetentionDays,
+                    DiagnosticLogMaximumRetentionDays);
+            _uiPreferences.DiagnosticLogMaximumFolderMb =
+                ReadInterval(
+                    diagnosticLogMaximumFolderMbBox,
+                    100,
+                    DiagnosticLogMinimumFolderMb,
+                    DiagnosticLogMaximumFolderMb);
+            _uiPreferences.RememberRecentImportedFiles = rememberRecentImportedFilesCheck.IsChecked == true;
+            _uiPreferences.RememberLastFileDialogFolders = rememberLastFileDialogFoldersCheck.IsChecked == true;
+            // With nothing selected, the limit falls back to RecentItemsMinimumLimit, not to 10.
+            _uiPreferences.MaximumRecentProjects = maximumRecentProjectsCombo.SelectedItem is ComboBoxItem { Tag: int recentProjectLimit }
+                ? recentProjectLimit
+                : RecentItemsMinimumLimit;
+            _uiPreferences.MaximumRecentImportedFiles = maximumRecentImportedFilesCombo.SelectedItem is ComboBoxItem { Tag: int recentImportLimit }
+                ? recentImportLimit
+                : RecentItemsMinimumLimit;
+            _appConfig.FavoriteFolders = favoriteFoldersEditor
+                .Where(folder => !string.IsNullOrWhiteSpace(folder))
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .Take(MaximumFavoriteFolders)
+                .ToList();
+            // The imported history is emptied when remembering is off or a clear was requested;
+            // otherwise it is normalized in place.
+            if (!_uiPreferences.RememberRecentImportedFiles || clearRecentImportedFilesRequested)
+            {
+                _appConfig.RecentImportedFiles.Clear();
+            }
+            else
+            {
+                MainWindow.NormalizeEditableStringList(_appConfig.RecentImportedFiles);
+            }
+            if (clearRecentProjectsRequested)
+            {
+                clearRecentProjects();
+            }
+            if (clearRecentImportedFilesRequested)
+            {
+                _appConfig.RecentImportedFiles.Clear();
+            }
+
+            // This save runs before the machine field checks below. A return after this point
+            // leaves these saved values in place.
+            SaveUiPreferences();
+            SaveSessionRecoverySettings();
+            UpdateRecentProjectsMenuItem();
+
+            TryApplyMachineConnectionSettingsFromSettings();
+
+            // From here on, each failed check returns without closing the dialog. The focused
+            // field can be corrected and Apply pressed again. Machine values assigned before a
+            // failing check stay set on _appConfig.Machine in memory. SaveMachineSettings runs
+            // only after every check has passed.
+            if (airAssistCheck.IsChecked == true && airAssistCommandBox.SelectedItem == null)
+            {
+                MessageBox.Show(
+                    Loc.T("Aria assistita disponibile è attivo, ma non hai scelto il comando aria M8 o M7."),
+                    Loc.T("Comando aria non configurato"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+                airAssistCommandBox.IsEnabled = true;
+                airAssistCommandBox.Focus();
+                return;
+            }
+            // Parsed as an invariant integer with no group separators, so "2500.5", "2,500" and
+            // "0" are all rejected.
+            if (!int.TryParse(travelSpeedBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var travelSpeed) || travelSpeed <= 0)
+            {
+                MessageBox.Show(
+                    Loc.T("Velocità spostamenti rapidi deve essere un numero intero maggiore di zero."),
+                    Loc.T("Dati non validi"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+                travelSpeedBox.Focus();
+                travelSpeedBox.SelectAll();
+                return;
+            }
+
+            if (!int.TryParse(frameSpeedBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var frameSpeed) || frameSpeed <= 0)
+            {
+                MessageBox.Show(
+                    Loc.T("Velocità cornice deve essere un numero intero maggiore di zero."),
+                    Loc.T("Dati non validi"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+                frameSpeedBox.Focus();
+                frameSpeedBox.SelectAll();
+                return;
+            }
+
+            // Apply takes the DPI from this text box whatever the mode combo shows. ReadInterval
+            // falls back to 96, and the result is held to 10..1200.
+            var svgPixelsPerInch = Math.Clamp(ReadInterval(svgCustomDpiBox, 96, 10, 1200), 10, 1200);
+
+            int co2RasterOverscanResult = 0;
+            // Accepts 0..100 inclusive, so the clamp where the value is stored changes nothing.
+            if (!int.TryParse(co2RasterOverscanBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out co2RasterOverscanResult) || co2RasterOverscanResult < 0 || co2RasterOverscanResult > 100)
+            {
+                MessageBox.Show(
+                    Loc.T("L'overscan CO2 deve essere un intero da 0 a 100 mm."),
+                    Loc.T("Dati non validi"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+                co2RasterOverscanBox.Focus();
+                co2RasterOverscanBox.SelectAll();
+                return;
+            }
+
+            _appConfig.Machine.HasAirAssist = airAssistCheck.IsChecked == true;
+            _appConfig.Machine.AirAssistOnCommand = airAssistCommandBox.SelectedIndex == 1 ? "M7" : "M8";
+            _appConfig.Machine.ReturnHomeAtEnd = true;
+            _appConfig.Preferences.SvgImportDpi = svgPixelsPerInch;
+            _uiPreferences.SvgImportDpi = svgPixelsPerInch;
+            // This compares the raw item text, so the item label must stay exactly "CO2". Every
+            // other selection stores "Diode".
+            _appConfig.Machine.LaserType = (settingsLaserTypeBox.SelectedItem as string) == "CO2"
+                ? "CO2"
+                : "Diode";
+            _appConfig.Machine.DefaultTravelSpeedMmMin = travelSpeed;
+            _appConfig.Machine.DefaultFrameSpeedMmMin = frameSpeed;
+            _appConfig.Machine.DefaultFramePowerPercent = Math.Clamp(ReadInterval(framePowerBox, 10, 0, 100), 0, 100);
+            _appConfig.Machine.Co2RasterOverscanMm = Math.Clamp(co2RasterOverscanResult, 0, 100);
+            _appConfig.Machine.RequireCo2FirmwareValidation = co2FirmwareValidationCheck.IsChecked == true;
+            // Matches the "M3" inside "M3 costante"; any other item text stores M4.
+            _appConfig.Machine.DefaultLaserMode = ((laserModeBox.SelectedItem as string)?.Contains("M3", StringComparison.OrdinalIgnoreCase) == true) ? "M3" : "M4";
+            _appConfig.Machine.ConstantLaserModeEnabled = string.Equals(_appConfig.Machine.DefaultLaserMode, LayerLaserModeM3, StringComparison.OrdinalIgnoreCase);
+            _appConfig.Machine.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
+            _appConfig.Machine.HomeOnConnect = homeOnConnectCheck.IsChecked == true;
+            _appConfig.Machine.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
+            _appConfig.Machine.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
+            _appConfig.Machine.ProjectRecoveryIdleSeconds = _uiPreferences.ProjectRecoveryIdleSeconds;
+            _appConfig.Machine.ProjectRecoveryMaximumIntervalSeconds = _uiPreferences.ProjectRecoveryMaximumIntervalSeconds;
+            _appConfig.Machine.ProjectRecoveryCopiesToKeep = _uiPreferences.ProjectRecoveryCopiesToKeep;
+            _appConfig.Machine.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
+            applyOriginFromSettings();
+            _appConfig.Machine.SpeedUnitMode = LaserSpeedUnits.NormalizeSpeedUnitMode((settingsSpeedUnitBox.SelectedItem as string) ?? "mm/min");
+            // The same 115200 fallback applies when no item is selected or the text does not
+            // parse.
+            _appConfig.Machine.DefaultBaudRate = jobBaudBox.SelectedItem is string baudText && int.TryParse(baudText, out var savedBaud)
+                ? savedBaud
+                : 115200;
+            GetSelectedPreferredPortFromComboBox();
+            _appConfig.Machine.ImportPlacement = importPlacementCombo.SelectedItem is ComboBoxItem { Tag: ImportPlacementMode importPlacement }
+                ? importPlacement
+                : ImportPlacementMode.CurrentBehavior;
+            _appConfig.Machine.GroupImportedVectorFiles = groupImportedVectorsCheck.IsChecked == true;
+            _uiPreferences.DxfUnitlessHandling = dxfUnitlessModeCombo.SelectedItem is ComboBoxItem { Tag: DxfUnitlessMode dxfUnitlessMode }
+                ? dxfUnitlessMode
+                : DxfUnitlessMode.AutomaticMillimeters;
+            _uiPreferences.AskForDxfUnitlessUnits = askForDxfUnitlessCheck.IsChecked == true;
+            _appConfig.Machine.AutoConnectOnStartup = autoConnectMachineCheck.IsChecked == true;
+            _appConfig.Machine.MaintainAndReconnectWhenIdle = maintainMachineConnectionCheck.IsChecked == true;
+            _appConfig.Machine.RememberLastSelectedPort = rememberLastPortCheck.IsChecked == true;
+            _uiPreferences.MirrorFullGCodeStreamToUi = mirrorFullGCodeStreamCheck.IsChecked == true;
+            _appConfig.ExportDefaultFolder = (defaultExportFolderBox.Text ?? "").Trim();
+            _appConfig.RememberLastExportFormat = rememberLastExportFormatCheck.IsChecked == true;
+            _uiPreferences.RememberLastExportFormat = _appConfig.RememberLastExportFormat;
+            _appConfig.ExportOnlySelection = exportOnlySelectionCheck.IsChecked == true;
+            _appConfig.ExportIncludeHiddenItems = exportIncludeHiddenCheck.IsChecked == true;
+            _appConfig.ExportIncludeConstructionGeometry = exportIncludeConstructionCheck.IsChecked == true;
+            _appConfig.OpenExportFolderWhenDone = openExportFolderCheck.IsChecked == true;
+            _appConfig.ExportCoordinateDecimals = exportCoordinateDecimalsCombo.SelectedItem is ComboBoxItem { Tag: int exportDecimals }
+                ? exportDecimals
+                : 3;
+            _appConfig.Update.CheckForUpdatesOnStartup = checkUpdatesOnStartupCheck.IsChecked == true;
+            _appConfig.Update.ManifestSource = GetEffectiveUpdateManifestSource(_appConfig.Update.ManifestSource);
+
+            int maxSResult;
+            if (!int.TryParse(maxSBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out maxSResult) || maxSResult <= 0)
+            {
+                MessageBox.Show(
+                    Loc.T("Max S deve essere un numero intero maggiore di zero."),
+                    Loc.T("Dati non validi"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+                maxSBox.Focus();
+                maxSBox.SelectAll();
+                return;
+            }
+
+            // Width and height are checked together. Focus goes to the width box even when only
+            // the height is wrong.
+            if (!int.TryParse(machineWidthBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var workspaceWidthResult)
+                || !int.TryParse(machineHeightBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var workspaceHeightResult)
+                || workspaceWidthResult <= 0
+                || workspaceHeightResult <= 0)
+            {
+                MessageBox.Show(
+                    Loc.T("Larghezza e altezza devono essere numeri interi maggiori di zero."),
+                    Loc.T("Dati non validi"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+                machineWidthBox.Focus();
+                machineWidthBox.SelectAll();
+                return;
+            }
+
+            _appConfig.Machine.WorkspaceWidthMm = workspaceWidthResult;
+            _appConfig.Machine.WorkspaceHeightMm = workspaceHeightResult;
+            _appConfig.Machine.MaxSValue = maxSResult;
+            // A manual frame taller than the new area is shrunk to fit: area height 300 with a 400
+            // frame gives 300. Only the height is capped.
+            if (_appConfig.Machine.ManualFrameHeightMm > workspaceHeightResult)
+            {
+                _appConfig.Machine.ManualFrameHeightMm = workspaceHeightResult;
+            }
+
+            // Copies the accepted values into the main window's controls, which the size and
+            // origin boxes read on the next open.
+            if (MachineWidthTextBox != null) MachineWidthTextBox.Text = machineWidthBox.Text;
+            if (MachineHeightTextBox != null) MachineHeightTextBox.Text = machineHeightBox.Text;
+            if (MachineOriginComboBox != null) MachineOriginComboBox.SelectedIndex = machineOriginBox.SelectedIndex;
+
+            // The unit in the combo is compared with Tag. When they differ, the fields are
+            // converted first, so the test speeds parsed below are in settingsSpeedUnit before
+            // ToMillimetersPerMinute turns them into stored mm/min. Tag is then set to the applied
+            // unit.
+            var settingsSpeedUnit = LaserSpeedUnits.NormalizeSpeedUnitMode((settingsSpeedUnitBox.SelectedItem as string) ?? LaserSpeedUnits.MillimetersPerMinuteLabel);
+            var previousSpeedUnit = LaserSpeedUnits.NormalizeSpeedUnitMode(settingsSpeedUnitBox.Tag as string);
+            if (!string.Equals(settingsSpeedUnit, previousSpeedUnit, StringComparison.OrdinalIgnoreCase))
+            {
+                ConvertSettingsSpeedFields(previousSpeedUnit, settingsSpeedUnit);
+            }
+
+            UpdateSpeedInputLimitFromMachineMode(settingsSpeedUnit);
+            settingsSpeedUnitBox.Tag = settingsSpeedUnit;
+
+            var testModeIsFill = laserTestDefaultModeCombo.SelectedIndex == 1;
+            var testSizingIsCell = laserTestDefaultSizingCombo.SelectedIndex == 1;
+            // This warning appears only when all of these hold:
+            if (laserTestIncludeAirAssistCheck.IsChecked == true
+                && _appConfig.Machine.HasAirAssist
+                && (!testModeIsFill || laserTestSampleAirAssistCheck.IsChecked == true)
+                && (!laserTestOuterCutCheck.IsChecked.GetValueOrDefault()
+                    || laserTestOuterCutAirAssistCheck.IsChecked == true))
+            {
+                // A null command reads as M8, the same default used when the command box is
+                // stored.
+                var commandLabel = (_appConfig.Machine.AirAssistOnCommand ?? "M8").Trim().ToUpperInvariant();
+                MessageBox.Show(
+                    $"Il test includerà «Uso aria assistita» nei dati identificativi e lo stato dell'Air Assist nei campioni/contorni che attivano «Usa il comando aria assistita {commandLabel}». Verifica che l'aria e l'aspirazione siano gestite secondo le regole della macchina prima dell'avvio.",
+                    "Verifica aria assistita del test laser",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+            }
+            // Speeds typed in the display unit are converted back to mm/min using the unit applied
+            // just above. Counts are clamped:
+            laserTestPreferencesEditor.Defaults = new LaserPowerSpeedPresetConfiguration
+            {
+                Mode = testModeIsFill ? "fill" : "cut",
+                SizingMode = testSizingIsCell ? "cell" : "overall",
+                MinSpeed = LaserSpeedUnits.ToMillimetersPerMinute(
+                    ParseDecimal(laserTestMinSpeedBox.Text),
+                    settingsSpeedUnit),
+                MaxSpeed = LaserSpeedUnits.ToMillimetersPerMinute(
+                    ParseDecimal(laserTestMaxSpeedBox.Text),
+                    settingsSpeedUnit),
+                MinPower = ParseDecimal(laserTestMinPowerBox.Text),
+                MaxPower = ParseDecimal(laserTestMaxPowerBox.Text),
+                Columns = Math.Clamp(ReadInterval(laserTestColumnsBox, 6, 1, 20), 1, 20),
+                Rows = Math.Clamp(ReadInterval(laserTestRowsBox, 4, 1, 20), 1, 20),
+                WidthMm = ReadNonNegativeDouble(laserTestWidthBox, 170.0),
+                HeightMm = ReadNonNegativeDouble(laserTestHeightBox, 90.0),
+                CellSizeMm = ReadNonNegativeDouble(laserTestCellSizeBox, 8.0),
+                UseCustomCellGap = laserTestCustomGapCheck.IsChecked == true,
+                CellGapMm = ReadNonNegativeDouble(laserTestCellGapBox, 2.5),
+                SamplePasses = Math.Clamp(ReadInterval(laserTestSamplePassesBox, 3, 1, 50), 1, 50),
+                SampleAirAssist = laserTestSampleAirAssistCheck.IsChecked == true,
+                FillSpacingMm = ReadNonNegativeDouble(laserTestFillSpacingBox, 0.35),
+                LabelSpeed = LaserSpeedUnits.ToMillimetersPerMinute(
+                    ParseDecimal(laserTestLabelSpeedBox.Text),
+                    settingsSpeedUnit),
+                LabelPower = ParseDecimal(laserTestLabelPowerBox.Text),
+                IncludeOuterCut = laserTestOuterCutCheck.IsChecked == true,
+                OuterCutSpeed = LaserSpeedUnits.ToMillimetersPerMinute(
+                    ParseDecimal(laserTestOuterCutSpeedBox.Text),
+                    settingsSpeedUnit),
+                OuterCutPower = ParseDecimal(laserTestOuterCutPowerBox.Text),
+                OuterCutPasses = Math.Clamp(ReadInterval(laserTestOuterCutPassesBox, 1, 1, 50), 1, 50),
+                OuterCutAirAssist = laserTestOuterCutAirAssistCheck.IsChecked == true,
+                IncludeTestInformation = laserTestInformationDefaultCheck.IsChecked == true,
+                IncludeMachineName = laserTestIncludeMachineCheck.IsChecked == true,
+                IncludeDate = laserTestIncludeDateCheck.IsChecked == true,
+                IncludeAirAssistState = laserTestIncludeAirAssistCheck.IsChecked == true
+            };
+            SaveLaserTestPreferences(laserTestPreferencesEditor, rememberCleared: false);
+
+            SaveMachineSettings();
+            machineSettingsChangedByControllerHook = false;
+            ApplyMachineSettingsForCurrentNewFeatures(forceEnforcement: true);
+
+            SelectPreferredMachineOption();
+            SelectPreferredPortOption();
+            RefreshMachineSetupView();
+            // Setting DialogResult closes the modal dialog. It is true only when the applied theme
+            // differs from the one the dialog opened with. Opening dark and applying light gives
+            // true; applying dark again gives false.
+            dialog.DialogResult = isSettingsLight != (selectedTheme == ThemeMode.Light);
+            return;
+        };
+
+        var mainGrid = new Grid();
+        mainGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
+        mainGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+        var navBorder = new Border
+        {
+            Background = chromeBorderBrush,
+            BorderBrush = panelBorder,
+            BorderThickness = new Thickness(0, 0, 1, 0)
+        };
+        var navScroll = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Content = navPanel
+        };
+        navBorder.Child = navScroll;
+
+        mainGrid.Children.Add(navBorder);
+        Grid.SetColumn(scroll, 1);
+        mainGrid.Children.Add(scroll);
+
+        var root = new DockPanel();
+        var footer = new Border
+        {
+            Background = dialogRootBackgroundBrush,
+            BorderBrush = panelBorder,
+            BorderThickness = new Thickness(1, 1, 1, 0),
+            Padding = new Thickness(12, 8, 12, 8)
+        };
+        DockPanel.SetDock(footer, Dock.Bottom);
+
+        var buttonPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        buttonPanel.Children.Add(resetButton);
+        buttonPanel.Children.Add(cancelButton);
+        buttonPanel.Children.Add(applyButton);
+        footer.Child = buttonPanel;
+
+        root.Children.Add(footer);
+        root.Children.Add(mainGrid);
+
+        dialog.Content = root;
+        // Runs on every close: Apply, Cancel or the window's close box.
+        dialog.Closed += (_, _) => RestoreWorkspaceColorPreview();
+        dialog.ShowDialog();
+    }
+}
