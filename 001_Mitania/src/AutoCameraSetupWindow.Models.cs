@@ -1,4 +1,3 @@
-using Vectorforge.Models;
 
 namespace Mitania;
 

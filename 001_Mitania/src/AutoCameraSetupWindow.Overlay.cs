@@ -9,7 +9,6 @@ using OpenCvSharp;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 
-using Vectorforge.Models;
 
 namespace Mitania;
 

@@ -15,7 +15,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Xml.Linq;
 using Microsoft.Win32;
-using Vectorforge.Services;
 
 namespace Mitania;
 

@@ -16,7 +16,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using ClipperLib;
 using netDxf;
 using netDxf.Header;
 using netDxf.Tables;
@@ -25,10 +24,7 @@ using netDxf.Collections;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using OpenCvSharp;
-using Vectorforge.Interop;
 using Mitania.Localization;
-using Vectorforge.Nesting;
-using Vectorforge.Services;
 
 
 #nullable enable

@@ -38,7 +38,6 @@ using netDxf.Header;
 using netDxf.Tables;
 using Mitania.Licensing;
 using System.Windows.Threading;
-using Mitania.Resources;
 
 namespace Mitania
 {

@@ -41,7 +41,6 @@ using Setter = System.Windows.Setter;
 using SystemColors = System.Windows.SystemColors;
 using System.Windows.Threading;
 using System.Windows.Media.Effects;
-using Vectorforge.Render;
 
 namespace Mitania;
 

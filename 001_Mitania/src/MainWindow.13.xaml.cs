@@ -55,7 +55,6 @@ using DrawingColorConverter = System.Drawing.ColorConverter;
 using DrawingColor = System.Drawing.Color;
 using DrawingRectangleF = System.Drawing.RectangleF;
 using EasingMode = System.Windows.Media.Animation.EasingMode;
-using MotionExampleItemEventArgs = Vectorforge.MainWindow.MotionExampleActionEventArgs;
 
 namespace Mitania;
 

@@ -15,7 +15,6 @@ using System.Windows.Media.Effects;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using SkiaSharp.Views.WPF;
-using Vectorforge.Controls;
 using Mitania.Localization;
 
 namespace Mitania;

@@ -55,7 +55,6 @@ using DColor = System.Drawing.Color;
 using DRectangle = System.Drawing.Rectangle;
 using DImage = System.Drawing.Image;
 using Mitania.Localization;
-using CncDragDrop.ViewModels;
 using Application = System.Windows.Application;
 using Binding = System.Windows.Data.Binding;
 using CheckBox = System.Windows.Controls.CheckBox;
@@ -80,10 +79,6 @@ using SKPathOp = SkiaSharp.SKPathOp;
 using SKRect = SkiaSharp.SKRect;
 using SKSamplingOptions = SkiaSharp.SKSamplingOptions;
 using SKTextAlign = SkiaSharp.SKTextAlign;
-using Vectorforge.Camera;
-using VfCamSettings = Vectorforge.Camera.CamAppSettings;
-using VfCamSelectedWindow = Vectorforge.Camera.CamSelectedWindowInfo;
-using VfCamSurfaceCamera = Vectorforge.Camera.CamSurfaceCameraSelection;
 namespace Mitania
 {
     public partial class MainWindow : Window

@@ -19,7 +19,6 @@ using Microsoft.Win32;
 using netDxf;
 using netDxf.Entities;
 using netDxf.Tables;
-using Mitania.Gallery;
 using Mitania.Localization;
 
 namespace Mitania;

@@ -6,19 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Point = System.Windows.Point;
-using Vectorforge.Images;
-using Vectorforge.VideoTracimage;
-using Vectorforge.Workspace;
-using Vectorforge.Export;
-using Vectorforge.Machines;
-using Vectorforge.Materials;
-using Vectorforge.Scanner;
-using Vectorforge.Shapes;
-using Vectorforge.Transforms;
-using Vectorforge.Motion;
-using Vectorforge.Nesting;
-using Vectorforge.Text;
-using Vectorforge.Projects;
 using Mitania.Localization;
 
 

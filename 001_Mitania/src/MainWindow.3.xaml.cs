@@ -41,7 +41,6 @@ using System.Windows.Forms;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using SkiaSharp.Views.Desktop;
-using Clipper2Lib;
 using OpenCvSharp;
 using netDxf;
 using netDxf.Blocks;

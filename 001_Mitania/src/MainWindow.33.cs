@@ -18,25 +18,9 @@ using netDxf.Entities;
 using netDxf.Tables;
 using OpenCvSharp;
 using SkiaSharp;
-using Mitania.Commands;
-using Mitania.Create;
-using Mitania.CameraVision;
-using Mitania.Features;
-using Mitania.Grbl;
-using Mitania.Planning;
-using Mitania.Gcode;
-using Mitania.Home;
-using Mitania.Imaging;
 using Mitania.LiveCanvas;
 using Mitania.Licensing;
-using Mitania.Machines;
-using Mitania.Models;
-using Mitania.Settings;
-using Mitania.Views;
-using Mitania.Raster;
-using Mitania.Project;
 using Mitania.Localization;
-using Mitania.Text;
 
 namespace Mitania;
 

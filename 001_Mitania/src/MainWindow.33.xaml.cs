@@ -18,18 +18,9 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using SkiaSharp;
-using Vectorforge.Cli;
-using Vectorforge.Cam;
-using Vectorforge.Models;
-using Vectorforge.Services;
-using Vectorforge.Vcarve;
-using Vectorforge.Vcarve.Fonts;
 using Mitania.Localization;
 using Path = System.IO.Path;
 using Application = System.Windows.Application;
-using ClipperLib;
-using Clipper2Lib;
-using Vectorforge.Vw;
 using SkiaSharp.Views.WPF;
 
 namespace Mitania;

@@ -23,8 +23,6 @@ using System.Windows.Ink;
 using System.Windows.Media;
 using Mitania.Licensing;
 using Mitania.Localization;
-using Mitania.Models;
-using Mitania.Views;
 
 namespace Mitania;
 

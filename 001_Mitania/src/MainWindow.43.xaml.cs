@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Mitania.Licensing;
-using QuariNo.Cam.Backend;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -20,7 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using System.Windows.Resources;
 using System.Windows.Threading;
-using Mitania.Classes;
 using DxfColor = netDxf.AciColor;
 using Image = System.Windows.Controls.Image;
 using Point = System.Windows.Point;

@@ -26,7 +26,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Path = System.IO.Path;
-using Clipper2Lib;
 using SWF = System.Windows.Forms;
 using SWM = System.Windows.Media;
 using DrawingPoint = System.Drawing.Point;
@@ -40,12 +39,7 @@ using System.Windows.Threading;
 
 using DxfColor = netDxf.AciColor;
 using DxfPoint2 = netDxf.Vector2;
-using Vectorforge.Reader;
-using Vectorforge.AI;
-using Vectorforge.Helpers;
 using Mitania.Licensing;
-using Vectorforge.Remote;
-using Vectorforge.Services;
 
 namespace Mitania;
 

@@ -38,7 +38,6 @@ using WsWebSocketMessageType = System.Net.WebSockets.WebSocketMessageType;
 using WsWebSocketState = System.Net.WebSockets.WebSocketState;
 using CvPoint2f = OpenCvSharp.Point2f;
 using CvPoint2d = OpenCvSharp.Point2d;
-using CvPoint2i = OpenCvSharp.Point2i;
 using CvRangeF = OpenCvSharp.Rangef;
 using CvRect2i = OpenCvSharp.Rect;
 using CvSize2i = OpenCvSharp.Size;

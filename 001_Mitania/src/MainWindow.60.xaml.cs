@@ -23,7 +23,6 @@ using netDxf.Tables;
 using Mitania.Licensing;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
-using Vectorforge.Machines;
 using Shapes = System.Windows.Shapes;
 using WpfPoint = System.Windows.Point;
 

@@ -16,9 +16,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using VectorForgeLaser.sorgenti;
 using Mitania.LiveCanvas;
-using Vectorforge.MobileSync;
 using WpfApplication = System.Windows.Application;
 
 namespace Mitania

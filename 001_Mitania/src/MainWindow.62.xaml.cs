@@ -26,8 +26,6 @@ using netDxf.Blocks;
 using netDxf.Entities;
 using netDxf.Header;
 using netDxf.Tables;
-using Vectorforge.Connections;
-using Vectorforge.Camera;
 using Mitania.Licensing;
 using OpenCvSharp;
 

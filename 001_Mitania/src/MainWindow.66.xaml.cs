@@ -43,22 +43,7 @@ using WpfRect = System.Windows.Rect;
 using WpfSize = System.Windows.Size;
 using WpfVector = System.Windows.Vector;
 using IOPath = System.IO.Path;
-using Vectorforge.Catalog;
-using Vectorforge.Geometry;
-using Vectorforge.Home;
 using Mitania.Localization;
-using Vectorforge.Imports.Inkscape;
-using Vectorforge.Layers;
-using Vectorforge.Lightburn;
-using Vectorforge.Model;
-using Vectorforge.Spacing;
-using Vectorforge.Typography;
-using Vectorforge.Controls;
-using Vectorforge.History;
-using Vectorforge.UI;
-using Vectorforge.Integrations;
-using Vectorforge.Services;
-using Vectorforge.Exports;
 
 namespace Mitania
 {

@@ -4,13 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using AutomaticTracingTools.Logic;
-using AutomaticTracingTools.Centerline;
-using AutomaticTracingTools.TopologyCleanup;
-using AutomaticTracingTools.Prospect3D;
-using AutomaticTracingTools.Export;
-using AutomaticTracingTools.Logging;
-using Mitania.UI.SkiaRasterPreview;
 using Mitania.Licensing;
 using MediaBrushes = System.Windows.Media.Brushes;
 

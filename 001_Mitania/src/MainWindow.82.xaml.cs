@@ -2,7 +2,6 @@
 
 using System.Buffers;
 using System.Globalization;
-using Mitania.Ops;
 using System.IO;
 using System.IO.Compression;
 using System.IO.Ports;

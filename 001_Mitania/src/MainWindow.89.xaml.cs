@@ -43,7 +43,6 @@ using OpenCvSharp;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using SkiaSharp.Views.WPF;
-using Vectorforge.Tooling;
 using Size = System.Windows.Size;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Shapes.Rectangle;

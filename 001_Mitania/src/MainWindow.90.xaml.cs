@@ -44,7 +44,6 @@ using SkiaStrokeJoin = SkiaSharp.SKStrokeJoin;
 using SkiaRect = SkiaSharp.SKRect;
 using SkiaRoundStrokeCap = SkiaSharp.SKStrokeCap;
 using SkiaRoundStrokeJoin = SkiaSharp.SKStrokeJoin;
-using SkiaAntialiasMode = SkiaSharp.SKAntialiasMode;
 using SkiaMaskFilter = SkiaSharp.SKMaskFilter;
 using SkiaPathFillType = SkiaSharp.SKPathFillType;
 using SkiaPathOp = SkiaSharp.SKPathOp;

@@ -23,7 +23,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using Vectorforge.Diagnostics;
 using Mitania.Localization;
 using WF = System.Windows.Forms;
 

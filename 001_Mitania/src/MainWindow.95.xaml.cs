@@ -34,7 +34,6 @@ using netDxf;
 using netDxf.Entities;
 using netDxf.Objects;
 using SkiaSharp;
-using VB6DragDropDemo;
 using Mitania.LiveCanvas;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using UserControl = System.Windows.Controls.UserControl;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using SkiaSharp;
-using Vectorforge.App.Localization;
 using DxfMath = netDxf.MathHelper;
 
 namespace Mitania;

@@ -39,7 +39,6 @@ using Size = System.Windows.Size;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Image = System.Windows.Controls.Image;
 using LeafMask = Mitania.VegetableLeafMaskEngine.LeafMask;
-using JetBrainsAnnotations = JetBrains.Annotations;
 using Keyboard = System.Windows.Input.Keyboard;
 using Drawing = System.Drawing;
 using PixelFormat = System.Windows.Media.PixelFormat;

@@ -16,7 +16,6 @@ using System.Windows.Threading;
 using Mitania.Localization;
 using Microsoft.Win32;
 using SkiaSharp;
-using Vectorforge.Controls;
 using WinFormsApplication = System.Windows.Forms.Application;
 using WinFormsOpenFileDialog = System.Windows.Forms.OpenFileDialog;
 using WinFormsFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;

@@ -6,9 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using SexyWayPlugin;
 using Mitania;
-using VectorForge.Fonts;
 
 namespace Mitania
 {

@@ -30,7 +30,6 @@ using netDxf.Entities;
 using netDxf.Tables;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
-using Vectorforge.App.Models;
 using Mitania.Localization;
 
 namespace Mitania;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Mitania.Localization;
-using Vectorforge.Models;
 using WinForms = System.Windows.Forms;
 
 namespace Mitania;

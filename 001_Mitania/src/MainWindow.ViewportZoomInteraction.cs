@@ -28,7 +28,6 @@ using WindowsDragDrop = System.Windows.DragDrop;
 using WindowsIDataObject = System.Windows.IDataObject;
 using WindowsClipboard = System.Windows.Clipboard;
 using WindowsKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using SetCursor = Vectorforge.VectorforgeSetCursorShim;
 using DrawingPoint = System.Drawing.Point;
 using DrawingSize = System.Drawing.Size;
 using DrawingRectangle = System.Drawing.Rectangle;

@@ -21,7 +21,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Windows.Media.Imaging;
-using Mitania.Configuration;
 using Microsoft.Win32.SafeHandles;
 using Point = System.Windows.Point;
 using WpfClipboard = System.Windows.Clipboard;

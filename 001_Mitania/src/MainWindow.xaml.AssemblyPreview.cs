@@ -10,7 +10,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using Microsoft.Win32;
-using Vectorforge.Rendering;
 using SkBlendMode = SkiaSharp.SKBlendMode;
 using SkPath = SkiaSharp.SKPath;
 

@@ -20,8 +20,6 @@ using netDxf;
 using netDxf.Entities;
 using netDxf.Tables;
 using Mitania.Licensing;
-using Mitania.Pent;
-using Mitania.TchopTchop;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using Microsoft.Win32;
