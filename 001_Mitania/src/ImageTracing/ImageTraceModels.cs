@@ -5,7 +5,8 @@ public enum ImageTraceMode
     Silhouette,
     SilhouetteWithDetails,
     LineArt,
-    TechnicalCenterline
+    TechnicalCenterline,
+    Auto
 }
 
 public enum PathSemantic
@@ -14,5 +15,6 @@ public enum PathSemantic
     Detail,
     Centerline,
     Hole,
-    FilledRegion
+    FilledRegion,
+    InnerDetail
 }

@@ -390,7 +390,7 @@ internal static class ImageTracePreprocess
         // signal. The outer weight of -0.99 rather than -1 leaves a small share of the base
         // brightness in the result. The outer sigma is always 1.6 times the inner one; at strength
         // 50 the inner sigma is 1.0 and the outer is 1.6.
-        Cv2.AddWeighted(inner, 1.0, outer, -0.99, 0.0, rawDetail, MatType.CV_32FC1);
+        Cv2.AddWeighted(inner, 1.0, outer, -0.99, 0.0, rawDetail, (int)MatType.CV_32FC1);
 
         using var gradientX = new Mat();
         using var gradientY = new Mat();
