@@ -2510,7 +2510,7 @@ public sealed class WorkspaceGridCanvas : SKElement
     {
         return RasterPreviewQuality switch
         {
-            WorkspaceRasterPreviewQuality.Optimized => SKFilterQuality.Low,
+            WorkspaceRasterPreviewQuality.Fast => SKFilterQuality.Low,
             WorkspaceRasterPreviewQuality.High => SKFilterQuality.High,
             _ => SKFilterQuality.Medium
         };
@@ -2518,9 +2518,9 @@ public sealed class WorkspaceGridCanvas : SKElement
 
     private SKFilterQuality GetCameraPreviewFilterQuality()
     {
-        // Camera frames use High filtering unless Optimized quality is chosen, one level above the
+        // Camera frames use High filtering unless Fast quality is chosen, one level above the
         // Medium that Balanced uses for project images.
-        return RasterPreviewQuality == WorkspaceRasterPreviewQuality.Optimized
+        return RasterPreviewQuality == WorkspaceRasterPreviewQuality.Fast
             ? SKFilterQuality.Low
             : SKFilterQuality.High;
     }
@@ -3079,6 +3079,71 @@ public sealed class WorkspaceGridCanvas : SKElement
             x,
             y + textSize * 0.36f,
             _laserPreviewOrderTextPaint);
+    }
+
+    /// <summary>
+    /// Names the cut's role the way the diagnostics panel counts it: EXT for the primary outer
+    /// contour, INT for a closed inner cut, APERTO for an open one. The tag sits on the centre of
+    /// the path's bounds, framed in the path colour, with a size of about 8 screen px.
+    /// </summary>
+    private void DrawLaserPreviewCutRoleLabel(
+        SKCanvas canvas,
+        WorkspaceLaserPreviewPath previewPath,
+        SKColor color,
+        double scale)
+    {
+        var label = previewPath.IsPrimaryOuter ? "EXT" : previewPath.IsClosed ? "INT" : "APERTO";
+        var center = GetPathCenter(previewPath.Points);
+        var textSize = (float)Math.Clamp(8.0 / Math.Max(0.001, scale), 2.2, 5.4);
+        _laserPreviewRoleLabelTextPaint.TextSize = textSize;
+        var halfWidth = _laserPreviewRoleLabelTextPaint.MeasureText(label) * 0.5f + textSize * 0.4f;
+        var halfHeight = textSize * 0.7f;
+        var rect = new SKRect(
+            (float)center.X - halfWidth,
+            (float)center.Y - halfHeight,
+            (float)center.X + halfWidth,
+            (float)center.Y + halfHeight);
+        var frame = textSize * 0.12f;
+        var radius = textSize * 0.3f;
+
+        _laserPreviewOrderFillPaint.Color = color;
+        canvas.DrawRoundRect(new SKRect(rect.Left - frame, rect.Top - frame, rect.Right + frame, rect.Bottom + frame), radius, radius, _laserPreviewOrderFillPaint);
+        canvas.DrawRoundRect(rect, radius, radius, _laserPreviewRoleLabelFillPaint);
+        canvas.DrawText(label, rect.MidX, rect.MidY + textSize * 0.36f, _laserPreviewRoleLabelTextPaint);
+    }
+
+    /// <summary>
+    /// Marks a warning path (see IsLaserPreviewWarningPath) with a red triangle and "!" standing
+    /// above its first point, clear of the order badge there. Other paths get no marker.
+    /// </summary>
+    private void DrawLaserPreviewWarningMarker(
+        SKCanvas canvas,
+        WorkspaceLaserPreviewPath previewPath,
+        double scale)
+    {
+        if (!IsLaserPreviewWarningPath(previewPath))
+        {
+            return;
+        }
+
+        var anchor = previewPath.Points[0];
+        var badgeRadius = (float)Math.Clamp(8.0 / Math.Max(0.001, scale), 2.4, 6.2);
+        var size = (float)Math.Clamp(10.0 / Math.Max(0.001, scale), 2.8, 7.0);
+        var x = (float)anchor.X;
+        var bottom = (float)anchor.Y - badgeRadius;
+        var top = bottom - size;
+
+        using var triangle = new SKPath();
+        triangle.MoveTo(x, top);
+        triangle.LineTo(x + size * 0.58f, bottom);
+        triangle.LineTo(x - size * 0.58f, bottom);
+        triangle.Close();
+        _laserPreviewArrowPaint.Color = PreviewWarningColor;
+        _laserPreviewOrderStrokePaint.StrokeWidth = Math.Max(0.3f, size * 0.08f);
+        canvas.DrawPath(triangle, _laserPreviewArrowPaint);
+        canvas.DrawPath(triangle, _laserPreviewOrderStrokePaint);
+        _laserPreviewOrderTextPaint.TextSize = size * 0.62f;
+        canvas.DrawText("!", x, bottom - size * 0.14f, _laserPreviewOrderTextPaint);
     }
 
     /// <summary>
