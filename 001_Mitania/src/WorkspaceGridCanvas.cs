@@ -3092,7 +3092,7 @@ public sealed class WorkspaceGridCanvas : SKElement
         SKColor color,
         double scale)
     {
-        var label = previewPath.IsPrimaryOuter ? "EXT" : previewPath.IsClosed ? "INT" : "APERTO";
+        var label = previewPath.IsPrimaryOuter ? "EXT" : previewPath.IsClosed ? "INT" : Loc.T("APERTO");
         var center = GetPathCenter(previewPath.Points);
         var textSize = (float)Math.Clamp(8.0 / Math.Max(0.001, scale), 2.2, 5.4);
         _laserPreviewRoleLabelTextPaint.TextSize = textSize;

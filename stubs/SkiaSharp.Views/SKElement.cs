@@ -23,7 +23,7 @@ public class SKElement : FrameworkElement
         var dpi = VisualTreeHelper.GetDpi(this);
         var width = (int)Math.Round(ActualWidth * dpi.DpiScaleX);
         var height = (int)Math.Round(ActualHeight * dpi.DpiScaleY);
-        if (Visibility != Visibility.Visible || width <= 0 || height <= 0)
+        if (width <= 0 || height <= 0)
         {
             return;
         }
