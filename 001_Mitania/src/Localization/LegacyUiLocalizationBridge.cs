@@ -401,6 +401,9 @@ internal static class LegacyUiLocalizationBridge
         return template;
     }
 
+    internal static string Localize(string text) =>
+        LocalizationService.TranslateRuntimeText(text);
+
     internal static void ApplyLocalizedItemTemplate(ItemsControl control)
     {
         System.ArgumentNullException.ThrowIfNull(control);
