@@ -50,6 +50,7 @@ public class LocalizationTests : IDisposable
         Assert.Equal("Cerchio", Loc.T("Cerchio"));
         Assert.Equal("5 giorni rimasti", Loc.F("License.DaysRemaining", $"{5} giorni rimasti"));
         Assert.Equal("Inserisci una larghezza ponticello valida tra 0,1 e 50 mm.", Loc.K("CAM.Tabs.InvalidWidth"));
+        Assert.Equal("Modello generato: {0} × {1} elementi su {2} × {3} mm.", Loc.T("Dynamic.139", "Template generated: {0} × {1} elements over {2} × {3} mm."));
     }
 
     [Theory]
@@ -73,6 +74,7 @@ public class LocalizationTests : IDisposable
 
         Assert.Equal("Nonexistent.Key", Loc.K("Nonexistent.Key"));
         Assert.Equal("Testo senza chiave", Loc.T("Testo senza chiave"));
+        Assert.Equal("Shown instead", Loc.T("Nonexistent.Key", "Shown instead"));
     }
 
     [Fact]
