@@ -474,7 +474,7 @@ internal static class Program
 
         try
         {
-            using var key = Registry.CurrentUser.OpenSubKey(@"Software\Vectorforge", false);
+            using var key = Registry.CurrentUser.OpenSubKey(@"Software\Mitania", false);
             languageCode = (key?.GetValue("LanguageCode") as string ?? "it").Trim().ToLowerInvariant();
         }
         catch

@@ -10,7 +10,7 @@ namespace Mitania.Localization;
 /// </summary>
 internal static class LanguagePreferenceStore
 {
-    private const string RegistryPath = @"Software\Vectorforge";
+    private const string RegistryPath = @"Software\Mitania";
     private const string RegistryValueName = "LanguageCode";
 
     private static string FallbackFilePath =>
