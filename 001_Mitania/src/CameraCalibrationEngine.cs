@@ -114,7 +114,8 @@ internal static class CameraCalibrationEngine
             CornerRefinementMaxIterations = 50,
             CornerRefinementMinAccuracy = .01,
         };
-        CvAruco.DetectMarkers(orientedFrame, dictionary, out Point2f[][] markerCorners, out int[] detectedIds, parameters, out _);
+        using var detector = new ArucoDetector(dictionary, parameters, new RefineParameters());
+        detector.DetectMarkers(orientedFrame, out Point2f[][] markerCorners, out int[] detectedIds, out _);
         if (detectedIds.Length == 0 || markerCorners.Length != detectedIds.Length) return false;
 
         var points = new List<(int Id, Point2f Center)>();
@@ -317,7 +318,8 @@ internal static class CameraCalibrationEngine
             CornerRefinementMaxIterations = 50,
             CornerRefinementMinAccuracy = .01,
         };
-        CvAruco.DetectMarkers(composite, dictionary, out Point2f[][] corners, out int[] ids, parameters, out _);
+        using var detector = new ArucoDetector(dictionary, parameters, new RefineParameters());
+        detector.DetectMarkers(composite, out Point2f[][] corners, out int[] ids, out _);
         var targets = BuildGuidedArucoTargets(workspaceWidthMm, workspaceHeightMm);
         var expectedTargets = targets.ToDictionary(target => target.Id, target => target.Target);
         var detected = new Dictionary<int, Point2d>();

@@ -46,7 +46,135 @@ public partial class CameraSetupWindow : Window
         "basso destra"
     };
 
-    private sealed partial record ResolutionChoice(int Width, int Height);
+    // Controls that InitializeComponent creates in code.
+    private TextBlock HeaderProfileText = null!;
+    private Button Step1Indicator = null!;
+    private Button Step2Indicator = null!;
+    private Button Step3Indicator = null!;
+    private Button Step4Indicator = null!;
+    private Button Step5Indicator = null!;
+    private Border ProcedureSidebar = null!;
+    private RadioButton CalibrationAutomaticGridRadio = null!;
+    private RadioButton CalibrationClassicCharucoRadio = null!;
+    private RadioButton CalibrationGuidedSheetRadio = null!;
+    private TextBlock CalibrationModeDescriptionText = null!;
+    private RadioButton UsbCameraRadio = null!;
+    private RadioButton PhoneCameraRadio = null!;
+    private RadioButton NetworkCameraRadio = null!;
+    private TextBlock SourceGuidanceText = null!;
+    private Button OpenMobileSettingsButton = null!;
+    private ComboBox CameraComboBox = null!;
+    private Button RefreshCamerasButton = null!;
+    private TextBlock NetworkUrlLabel = null!;
+    private TextBox NetworkUrlTextBox = null!;
+    private ComboBox ResolutionComboBox = null!;
+    private ComboBox FpsComboBox = null!;
+    private ComboBox RotationComboBox = null!;
+    private CheckBox FlipHorizontalCheckBox = null!;
+    private CheckBox FlipVerticalCheckBox = null!;
+    private CheckBox LockControlsCheckBox = null!;
+    private CheckBox AutoBrightnessCheckBox = null!;
+    private Button TestCameraButton = null!;
+    private TextBlock ConnectionStatusText = null!;
+    private Button AnalyzeImageButton = null!;
+    private TextBlock ImageQualityText = null!;
+    private Slider OverlayOpacitySlider = null!;
+    private TextBlock OverlayOpacityText = null!;
+    private CheckBox LiveOverlayCheckBox = null!;
+    private ScrollViewer SourcePage = null!;
+    private CheckBox MountConfirmedCheckBox = null!;
+    private ScrollViewer MountPage = null!;
+    private ComboBox ChessboardSizePresetComboBox = null!;
+    private TextBox ChessboardAreaWidthTextBox = null!;
+    private TextBox ChessboardAreaHeightTextBox = null!;
+    private TextBlock ChessboardLayoutText = null!;
+    private Button PrintChessboardButton = null!;
+    private Button SaveChessboardButton = null!;
+    private Border ClassicCharucoPreparePanel = null!;
+    private ProgressBar LensSampleProgressBar = null!;
+    private TextBlock LensSampleText = null!;
+    private Button CaptureLensSampleButton = null!;
+    private Button ResetLensSamplesButton = null!;
+    private Border ClassicCharucoCapturePanel = null!;
+    private TextBlock LensResultText = null!;
+    private CheckBox AllowLensFallbackCheckBox = null!;
+    private Border AutomaticLensInfoPanel = null!;
+    private ScrollViewer LensPage = null!;
+    private TextBox AlignmentPowerTextBox = null!;
+    private TextBlock AlignmentSpeedLabelText = null!;
+    private TextBox AlignmentSpeedTextBox = null!;
+    private CheckBox ReuseAutomaticAlignmentTargetsCheckBox = null!;
+    private Button RunAutomaticAlignmentButton = null!;
+    private TextBlock AutomaticAlignmentStatusText = null!;
+    private Border AutomaticGridPanel = null!;
+    private TextBox GuidedAlignmentPowerTextBox = null!;
+    private TextBlock GuidedAlignmentSpeedLabelText = null!;
+    private TextBox GuidedAlignmentSpeedTextBox = null!;
+    private Button RunGuidedSheetCalibrationButton = null!;
+    private TextBlock GuidedSheetStatusText = null!;
+    private Border GuidedSheetPanel = null!;
+    private TextBlock ClassicAlignmentHeader = null!;
+    private TextBox ClassicAlignmentPowerTextBox = null!;
+    private TextBlock ClassicAlignmentSpeedLabelText = null!;
+    private TextBox ClassicAlignmentSpeedTextBox = null!;
+    private ComboBox AlignmentLaserPortComboBox = null!;
+    private ComboBox AlignmentLaserBaudComboBox = null!;
+    private Button RefreshAlignmentLaserPortsButton = null!;
+    private Button RunAlignmentLaserButton = null!;
+    private Button StopAlignmentLaserButton = null!;
+    private Button SaveAlignmentGCodeButton = null!;
+    private ProgressBar AlignmentLaserProgressBar = null!;
+    private TextBlock AlignmentLaserStatusText = null!;
+    private Border ClassicManualTargetsPanel = null!;
+    private Button MoveAlignmentBridgeBottomButton = null!;
+    private Button MoveAlignmentBridgeTopButton = null!;
+    private Button CaptureAlignmentTopViewButton = null!;
+    private Button CaptureAlignmentBottomViewButton = null!;
+    private Button ResetAlignmentViewsButton = null!;
+    private TextBlock AlignmentCaptureStatusText = null!;
+    private Border ClassicManualCapturePanel = null!;
+    private TextBlock AlignmentPointText = null!;
+    private ProgressBar AlignmentPointProgressBar = null!;
+    private Button ShowAlignmentTopViewButton = null!;
+    private Button ShowAlignmentBottomViewButton = null!;
+    private Button FreezeAlignmentButton = null!;
+    private Button ResetAlignmentPointsButton = null!;
+    private Button CalculateAlignmentButton = null!;
+    private TextBlock AlignmentResultText = null!;
+    private Border ClassicManualPointsPanel = null!;
+    private TextBox WorkspaceOffsetXTextBox = null!;
+    private TextBox WorkspaceOffsetYTextBox = null!;
+    private Button ResetWorkspaceOffsetButton = null!;
+    private TextBlock WorkspaceOffsetStatusText = null!;
+    private Border WorkspaceFineOffsetPanel = null!;
+    private ScrollViewer AlignmentPage = null!;
+    private TextBlock FinishSummaryText = null!;
+    private ScrollViewer FinishPage = null!;
+    private Border ControlsHostBorder = null!;
+    private TextBlock PreviewResolutionText = null!;
+    private ScaleTransform PreviewScaleTransform = null!;
+    private TranslateTransform PreviewTranslateTransform = null!;
+    private Image PreviewImage = null!;
+    private Canvas PreviewMarkerCanvas = null!;
+    private Grid PreviewTransformRoot = null!;
+    private Grid PreviewViewport = null!;
+    private TextBlock PreviewStatusText = null!;
+    private StackPanel PreviewPlaceholder = null!;
+    private Button PreviewZoomOutButton = null!;
+    private TextBlock PreviewZoomText = null!;
+    private Button PreviewZoomInButton = null!;
+    private Button PreviewZoomResetButton = null!;
+    private Grid PreviewZoomPanel = null!;
+    private Border PreviewHostBorder = null!;
+    private ColumnDefinition SidebarColumn = null!;
+    private ColumnDefinition ControlsColumn = null!;
+    private ColumnDefinition PreviewColumn = null!;
+    private Grid MainContentGrid = null!;
+    private TextBlock StepCounterText = null!;
+    private Button BackButton = null!;
+    private Button CancelButton = null!;
+    private Button NextButton = null!;
+    private DockPanel Content = null!;
 
     private void UpdateWorkspaceOffsetControls(bool rewriteTextBoxes = true)
     {
@@ -127,10 +255,10 @@ public partial class CameraSetupWindow : Window
             : FindBrush("Good", Color.FromRgb(67, 209, 123));
     }
 
-    private void SetAlignmentMessage(string message, bool warning)
+    private void SetAlignmentMessage(string message, bool success)
     {
         AlignmentResultText.Text = Loc.T(message);
-        AlignmentResultText.Foreground = warning
+        AlignmentResultText.Foreground = success
             ? FindBrush("Warning", Color.FromRgb(255, 198, 92))
             : FindBrush("Good", Color.FromRgb(67, 209, 123));
     }
@@ -158,7 +286,7 @@ public partial class CameraSetupWindow : Window
         return value.ToString("0.###", CultureInfo.InvariantCulture);
     }
 
-    private void SetBrushResource(string key, byte r, byte g, byte b)
+    private void SetBrush(string key, byte r, byte g, byte b)
     {
         Resources[key] = new SolidColorBrush(Color.FromRgb(r, g, b));
     }
@@ -310,7 +438,7 @@ public partial class CameraSetupWindow : Window
         AlignmentSpeedLabelText = CreateLayoutText();
         AlignmentSpeedTextBox = CreateLayoutTextBox();
         ReuseAutomaticAlignmentTargetsCheckBox = new CheckBox { Content = "Riusa i bersagli già incisi" };
-        RunAutomaticAlignmentButton = CreateLayoutButton("Avvia allineamento automatico", RunAutomaticAlignmentButton_Click);
+        RunAutomaticAlignmentButton = CreateLayoutButton("Avvia allineamento automatico", DetectAutomaticAlignmentButton_Click);
         AutomaticAlignmentStatusText = CreateLayoutText();
         AutomaticGridPanel = CreateLayoutSection(
             CreateLayoutRow(CreateLayoutText("Potenza"), AlignmentPowerTextBox),
@@ -510,6 +638,11 @@ public partial class CameraSetupWindow : Window
         {
             Children = { HeaderProfileText, footer, MainContentGrid }
         };
+    }
+
+    // The tree is built in code: there are no XAML connection ids to hook up.
+    void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
+    {
     }
 
     private static TextBlock CreateLayoutText(string text = "")

@@ -201,13 +201,13 @@ namespace Mitania
             // tab that is currently in use.
             TextBox powerTextBox = _calibrationWorkflowMode switch
             {
-                CalibrationWorkflowMode.ClassicGrid => ClassicAlignmentPowerTextBox,
+                CalibrationWorkflowMode.ClassicCharuco => ClassicAlignmentPowerTextBox,
                 CalibrationWorkflowMode.GuidedSheet => GuidedAlignmentPowerTextBox,
                 _ => AlignmentPowerTextBox
             };
             TextBox speedTextBox = _calibrationWorkflowMode switch
             {
-                CalibrationWorkflowMode.ClassicGrid => ClassicAlignmentSpeedTextBox,
+                CalibrationWorkflowMode.ClassicCharuco => ClassicAlignmentSpeedTextBox,
                 CalibrationWorkflowMode.GuidedSheet => GuidedAlignmentSpeedTextBox,
                 _ => AlignmentSpeedTextBox
             };
@@ -308,7 +308,7 @@ namespace Mitania
             _guidedWorkflowBusy = true;
             _guidedSheetSelectionActive = false;
             _guidedSheetSelectionDragging = false;
-            _guidedSheetImageRect = Rect.Empty;
+            _guidedSheetImageRect = System.Windows.Rect.Empty;
             _alignmentLaserStopRequested = false;
             // Old alignment capture state is reset before the bed is rescanned, so earlier points
             // do not mix with the new workspace image.
@@ -410,7 +410,7 @@ namespace Mitania
 
             try
             {
-                DrawGuidedSheetOverlay(drawSelectedArea: true);
+                DrawGuidedSheetOverlay(showMarkerPositions: true);
                 GuidedSheetStatusText.Text = Loc.T("2/4 · Area acquisita. Incido i marker ArUco nelle posizioni calcolate...");
                 await Task.Delay(350);
 
@@ -513,7 +513,7 @@ namespace Mitania
                 // Normalize runs after every field has been written.
                 _workingConfiguration.Normalize();
                 SetWorkspaceOffsetTextBoxes();
-                UpdateWorkspaceOffsetControls(forceSummaryRefresh: true);
+                UpdateWorkspaceOffsetControls(rewriteTextBoxes: true);
 
                 _alignmentFrame?.Dispose();
                 _alignmentFrame = precisionComposite.Clone();

@@ -16,7 +16,7 @@ public partial class CameraSetupWindow : System.Windows.Window
         if (_alignmentLaserRunning || _context.LaserExecution.ExecuteJobAsync is null)
             return;
         if (!TryReadAlignmentLaserParameters(out double powerPercent, out double feedRateMmMin,
-            out string portName, out int baudRate, requireConnection: true))
+            out string portName, out int baudRate, requirePort: true))
             return;
 
         // A network connection is taken from the initial configuration and cloned, so the request
@@ -555,7 +555,7 @@ public partial class CameraSetupWindow : System.Windows.Window
             return;
         }
         if (!TryReadAlignmentLaserParameters(out double powerPercent, out double feedRateMmMin,
-            out _, out _, requireConnection: false))
+            out _, out _, requirePort: false))
             return;
 
         var dialog = new Microsoft.Win32.SaveFileDialog

@@ -196,7 +196,7 @@ public partial class CameraSetupWindow : Window
             return;
         }
 
-        foreach (var target in CameraCalibrationEngine.BuildGuidedArucoTargets(
+        foreach ((int MarkerId, Point2d Point, double SizeMm) target in CameraCalibrationEngine.BuildGuidedArucoTargets(
             _context.WorkAreaWidthMm,
             _context.WorkAreaHeightMm))
         {
@@ -702,7 +702,7 @@ public partial class CameraSetupWindow : Window
         // The laser is switched off before the first travel move.
         sb.AppendLine("M5");
 
-        foreach (var target in CameraCalibrationEngine.BuildGuidedArucoTargets(
+        foreach ((int MarkerId, Point2d Point, double SizeMm) target in CameraCalibrationEngine.BuildGuidedArucoTargets(
             _context.WorkAreaWidthMm,
             _context.WorkAreaHeightMm))
         {

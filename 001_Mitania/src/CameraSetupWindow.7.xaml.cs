@@ -101,7 +101,7 @@ public partial class CameraSetupWindow : System.Windows.Window
 
         // Clears any earlier manual capture session and its image points so they cannot mix with
         // the automatic detection.
-        ResetAlignmentCaptureSession(failActiveSession: false);
+        ResetAlignmentCaptureSession(clearPoints: false);
         _alignmentImagePoints.Clear();
         _alignmentLaserStopRequested = false;
         SetAlignmentLaserRunningState(true);
@@ -173,10 +173,10 @@ public partial class CameraSetupWindow : System.Windows.Window
                 AutomaticAlignmentStatusText.Text = Loc.T("4/5 · Riconoscimento automatico dei riferimenti...");
                 // Detection runs on a worker thread so the window stays responsive. It needs both
                 // halves to cover all the targets.
-                var detection = await Task.Run(() => CameraCalibrationEngine.DetectAutomaticGridMarkers(
+                var detection = await Task.Run(() => CameraCalibrationEngine.DetectAutomaticAlignmentTargets(
                     topView,
                     bottomView,
-                    _automaticAlignmentWorkspacePoints.Count));
+                    _context.WorkAreaWidthMm, _context.WorkAreaHeightMm));
 
                 // A partial result is accepted only if its coverage is judged sufficient.
                 // Otherwise the detector's diagnostic message becomes the error.
@@ -190,7 +190,7 @@ public partial class CameraSetupWindow : System.Windows.Window
                     : _automaticAlignmentWorkspacePoints;
 
                 // 5) Costruisce la trasformazione e mantiene una correzione 3 × 3.
-                var result = await Task.Run(() => CameraCalibrationEngine.CalculateAlignment(
+                var result = await Task.Run(() => CameraCalibrationEngine.CalibrateAlignment(
                     detection.ImagePoints,
                     measuredWorkspacePoints));
 

@@ -253,7 +253,7 @@ public partial class CameraSetupWindow : System.Windows.Window
         {
             UpdateAlignmentCaptureControls();
             UpdateAlignmentProgress();
-            UpdateWorkspaceOffsetControls(captureFrozenImage: true);
+            UpdateWorkspaceOffsetControls(rewriteTextBoxes: true);
             RedrawPreviewMarkers();
         }
         else
@@ -578,7 +578,7 @@ public partial class CameraSetupWindow : System.Windows.Window
         // While typing, an invalid offset is rejected silently. The previous value stays until the
         // text is valid.
         TryCommitWorkspaceOffsetFromControls(showMessage: false);
-        UpdateWorkspaceOffsetControls(captureFrozenImage: false);
+        UpdateWorkspaceOffsetControls(rewriteTextBoxes: false);
         UpdateNavigationState();
     }
 
@@ -586,7 +586,7 @@ public partial class CameraSetupWindow : System.Windows.Window
     {
         _workingConfiguration.ClearWorkspaceFineOffset();
         SetWorkspaceOffsetTextBoxes();
-        UpdateWorkspaceOffsetControls(captureFrozenImage: true);
+        UpdateWorkspaceOffsetControls(rewriteTextBoxes: true);
         UpdateNavigationState();
     }
 
