@@ -109,3 +109,25 @@ public sealed class LicenseInfo
         };
     }
 }
+
+public static class LicenseSecurityPolicy
+{
+    /// <summary>
+    /// Days a licence that needs the server stays usable after its last successful online check;
+    /// the same default as SignedLicensePayload.OfflineGraceDays.
+    /// </summary>
+    private const int OfflineGraceDays = 30;
+
+    /// <summary>
+    /// Counts from the last online check, or from the activation when there was none yet. A check
+    /// that lies more than 10 minutes in the future means the clock was set back, and is refused.
+    /// </summary>
+    public static bool IsInsideOfflineGrace(LicenseInfo license, DateTimeOffset now)
+    {
+        var lastCheck = license.LastValidatedAt ?? license.ActivatedAt;
+        if (lastCheck is null || lastCheck.Value > now.AddMinutes(10))
+            return false;
+
+        return now - lastCheck.Value <= TimeSpan.FromDays(OfflineGraceDays);
+    }
+}

@@ -96,7 +96,11 @@ public enum LicenseStatus
     Revoked = 6,
     Invalid = 7,
     OfflineValid = 8,
-    DevBeta = 9
+    DevBeta = 9,
+    Disabled = 10,
+    DeviceLimitReached = 11,
+    TrialFirstRun = 12,
+    NotConfigured = 13
 }
 
 /// <summary>
