@@ -65,7 +65,7 @@ public sealed class LaserJobRequest
         GrblConnectionConfiguration connection = Connection?.Clone() ?? GrblConnectionConfiguration.CreateSerial(PortName, BaudRate);
         switch (connection.Kind)
         {
-            case GrblConnectionKind.SerialPort:
+            case GrblConnectionKind.Serial:
                 // Only serial connections fall back to the request's port and baud; other kinds
                 // keep their own settings.
                 if (string.IsNullOrWhiteSpace(connection.SerialPortName))

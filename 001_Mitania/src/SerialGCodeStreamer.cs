@@ -119,7 +119,7 @@ public sealed class SerialGCodeStreamer
                 await StabilizeControllerAfterProbeAsync(port, writer, request, probeRawText, cancellationToken).ConfigureAwait(false);
 
                 if (request.StreamingMode == GrblStreamingMode.Buffered
-                    && request.RxBufferSizeMode == GrblRxBufferSizeMode.Auto
+                    && request.RxBufferSizeMode == GrblRxBufferSizeMode.Automatic
                     && !TryParseGrblRxBufferBytes(controllerInformationText, out _))
                 {
                     // $I è un comando informativo GRBL/grblHAL.
@@ -1253,7 +1253,7 @@ public sealed class SerialGCodeStreamer
 
                 switch (response.Kind)
                 {
-                    case GrblBufferedResponseKind.Ok:
+                    case GrblBufferedResponseKind.Acknowledgement:
                     {
                         // An ok with no pending line is tolerated without counting, so an
                         // unmatched ok cannot push the confirmed count past the sent count.

@@ -1,0 +1,16 @@
+using System;
+using System.IO;
+
+namespace Mitania;
+
+/// <summary>
+/// The link to the controller failed while reading, writing or opening; the streamer treats it as
+/// a connection fault, never as a controller reply.
+/// </summary>
+public sealed class GrblConnectionIOException : IOException
+{
+    public GrblConnectionIOException(string operation, string connectionDisplayName, Exception innerException)
+        : base(Loc.F("Errore di collegamento durante {0} su {1}: {2}", operation, connectionDisplayName, innerException.Message), innerException)
+    {
+    }
+}
