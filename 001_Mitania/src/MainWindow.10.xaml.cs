@@ -20,10 +20,6 @@ namespace Mitania;
 
 public partial class MainWindow : Window
 {
-    private const double AdvancedLineMinimumSegmentMm = 0.25;
-    private const double AdvancedLineHandleMinimumMm = 0.35;
-    private const double TinySelectionScale = 0.4;
-
     private bool BoxGenerator2HasItemsOutsideMachineGrid(IReadOnlyList<WorkspaceItem> items)
     {
         var (machineWidth, machineHeight) = GetConfiguredMachineArea();

@@ -12,7 +12,7 @@ namespace Mitania;
 
 public partial class MainWindow : Window
 {
-    private sealed class PersistedUiPreferences
+    private sealed partial class PersistedUiPreferences
     {
         /// <summary>
         /// Initializers are the values a new instance starts with. Any property not assigned
@@ -478,31 +478,6 @@ public partial class MainWindow : Window
         /// </summary>
         public List<WorkspaceItem> CreatedItems { get; } = [];
         public int WarningCount { get; set; }
-    }
-
-    private sealed class OwnedLightThemePalette
-    {
-        /// <summary>
-        /// The defaults are the shared frozen WPF brushes. Assign a different brush to change a
-        /// color; modifying these ones throws.
-        /// </summary>
-        public Brush WindowBackground { get; set; } = Brushes.White;
-        public Brush PrimaryText { get; set; } = Brushes.Black;
-        public Brush SecondaryText { get; set; } = Brushes.DimGray;
-        public Brush InputBackground { get; set; } = Brushes.White;
-        public Brush InputForeground { get; set; } = Brushes.Black;
-        public Brush InputBorder { get; set; } = Brushes.Gray;
-        public Brush SelectedBackground { get; set; } = Brushes.LightGray;
-        public Brush PanelBackground { get; set; } = Brushes.White;
-        public Brush SoftPanelBackground { get; set; } = Brushes.WhiteSmoke;
-        public Brush AppBorder { get; set; } = Brushes.LightGray;
-        public Brush ButtonBackground { get; set; } = Brushes.Gainsboro;
-        public Brush ButtonBorder { get; set; } = Brushes.Gray;
-        public Brush MenuBackground { get; set; } = Brushes.Gainsboro;
-        public Brush MenuForeground { get; set; } = Brushes.Black;
-        public Brush MenuPopupBackground { get; set; } = Brushes.White;
-        public Brush MenuHoverBackground { get; set; } = Brushes.LightGray;
-        public Brush SelectedToolBackground { get; set; } = Brushes.LightBlue;
     }
 
     private sealed class PhotoEngravingTestSettings

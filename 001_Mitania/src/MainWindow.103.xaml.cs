@@ -32,7 +32,7 @@ namespace Mitania;
 
 public partial class MainWindow : Window
 {
-    private readonly partial struct SelectionQuad : IEquatable<SelectionQuad>
+    private readonly partial record struct SelectionQuad : IEquatable<SelectionQuad>
     {
         public WpfRect Bounds
         {
@@ -47,83 +47,6 @@ public partial class MainWindow : Window
                 var maxY = Math.Max(Math.Max(TopLeft.Y, TopRight.Y), Math.Max(BottomRight.Y, BottomLeft.Y));
                 return new WpfRect(new WpfPoint(minX, minY), new WpfPoint(maxX, maxY));
             }
-        }
-
-        public override string ToString()
-        {
-            var builder = new StringBuilder();
-            builder.Append("SelectionQuad { ");
-            // PrintMembers always returns true, so the space before the closing brace is always
-            // written.
-            if (PrintMembers(builder))
-            {
-                builder.Append(' ');
-            }
-
-            builder.Append('}');
-            return builder.ToString();
-        }
-
-        /// <summary>
-        /// Lists each named point and then Bounds. This is for display only; the fields used for
-        /// equality are dvm, dvn, dvo and dvp.
-        /// </summary>
-        private bool PrintMembers(StringBuilder builder)
-        {
-            builder.Append("TopLeft = ").Append(TopLeft.ToString());
-            builder.Append(", TopRight = ").Append(TopRight.ToString());
-            builder.Append(", BottomRight = ").Append(BottomRight.ToString());
-            builder.Append(", BottomLeft = ").Append(BottomLeft.ToString());
-            builder.Append(", Center = ").Append(Center.ToString());
-            builder.Append(", TopCenter = ").Append(TopCenter.ToString());
-            builder.Append(", RightCenter = ").Append(RightCenter.ToString());
-            builder.Append(", BottomCenter = ").Append(BottomCenter.ToString());
-            builder.Append(", LeftCenter = ").Append(LeftCenter.ToString());
-            builder.Append(", Bounds = ").Append(Bounds.ToString());
-            return true;
-        }
-
-        public static bool operator ==(SelectionQuad left, SelectionQuad right) => left.Equals(right);
-
-        public static bool operator !=(SelectionQuad left, SelectionQuad right) => !(left == right);
-
-        /// <summary>
-        /// Only dvm, dvn, dvo and dvp feed the hash. This must stay the same set that Equals
-        /// compares, so that equal quads hash alike.
-        /// </summary>
-        public override int GetHashCode()
-        {
-            var comparer = EqualityComparer<WpfPoint>.Default;
-            var hash = comparer.GetHashCode(dvm);
-            hash = hash * -1521134295 + comparer.GetHashCode(dvn);
-            hash = hash * -1521134295 + comparer.GetHashCode(dvo);
-            return hash * -1521134295 + comparer.GetHashCode(dvp);
-        }
-
-        public override bool Equals(object? obj) => obj is SelectionQuad other && Equals(other);
-
-        /// <summary>
-        /// Compares only the four stored fields. Members that ToString prints but that are not
-        /// among them take no part in equality.
-        /// </summary>
-        public bool Equals(SelectionQuad other)
-        {
-            var comparer = EqualityComparer<WpfPoint>.Default;
-            return comparer.Equals(dvm, other.dvm)
-                && comparer.Equals(dvn, other.dvn)
-                && comparer.Equals(dvo, other.dvo)
-                && comparer.Equals(dvp, other.dvp);
-        }
-
-        /// <summary>
-        /// Yields only the four corners. The centre points and Bounds are not deconstructed.
-        /// </summary>
-        public void Deconstruct(out WpfPoint TopLeft, out WpfPoint TopRight, out WpfPoint BottomRight, out WpfPoint BottomLeft)
-        {
-            TopLeft = this.TopLeft;
-            TopRight = this.TopRight;
-            BottomRight = this.BottomRight;
-            BottomLeft = this.BottomLeft;
         }
     }
 
@@ -368,50 +291,6 @@ public partial class MainWindow : Window
     {
         public double Start { get; init; }
         public double Length { get; init; }
-    }
-
-    private readonly struct PuzzleGeneratorSettings
-    {
-        public PuzzleGeneratorSettings(double width, double height, int columns, int rows, double tabRatio, double curveStrength, bool organic, int seed, bool includeOuterBorder, PuzzleOuterShape outerShape, double cornerRadius, bool includeBacking, bool includeFrame, double frameWidth, double frameClearance, double componentGap, bool centerInMachine, double originOffset)
-        {
-            Width = width;
-            Height = height;
-            Columns = columns;
-            Rows = rows;
-            TabRatio = tabRatio;
-            CurveStrength = curveStrength;
-            Organic = organic;
-            Seed = seed;
-            IncludeOuterBorder = includeOuterBorder;
-            OuterShape = outerShape;
-            CornerRadius = cornerRadius;
-            IncludeBacking = includeBacking;
-            IncludeFrame = includeFrame;
-            FrameWidth = frameWidth;
-            FrameClearance = frameClearance;
-            ComponentGap = componentGap;
-            CenterInMachine = centerInMachine;
-            OriginOffset = originOffset;
-        }
-
-        public double Width { get; }
-        public double Height { get; }
-        public int Columns { get; }
-        public int Rows { get; }
-        public double TabRatio { get; }
-        public double CurveStrength { get; }
-        public bool Organic { get; }
-        public int Seed { get; }
-        public bool IncludeOuterBorder { get; }
-        public PuzzleOuterShape OuterShape { get; }
-        public double CornerRadius { get; }
-        public bool IncludeBacking { get; }
-        public bool IncludeFrame { get; }
-        public double FrameWidth { get; }
-        public double FrameClearance { get; }
-        public double ComponentGap { get; }
-        public bool CenterInMachine { get; }
-        public double OriginOffset { get; }
     }
 
     private readonly struct PuzzleLineInterval

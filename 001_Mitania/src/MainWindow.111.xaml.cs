@@ -281,7 +281,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class LayerFillScanContext
+    private sealed partial class LayerFillScanContext
     {
         public Dictionary<long, List<ValueTuple<double, double>>> claimedIntervalsByRow;
 

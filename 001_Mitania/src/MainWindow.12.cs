@@ -26,22 +26,6 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
-        private const double WorkspaceZoomMaxScale = 100000.0;
-        private const double SvgDefaultPixelsPerInch = 96.0;
-        private const int TextGeometryCacheCapacity = 32;
-
-        private LaserJobStartMode _laserJobStartMode;
-        private LaserJobStartAnchor _laserJobStartAnchor;
-        private const int AbsoluteMaximumRecentEntries = 50;
-        private const int ShapeCornerMaximumPointCount = 256;
-        private const double NodeDragExternalSnapDistance = 2.5;
-        private const double MaximumRectangleCornerRadiusHandleDistancePixels = 80.0;
-        private bool _persistedConfigurationApplied;
-        private NumericTransformAnchor _numericTransformAnchor;
-
-        private readonly UiPreferences _uiPreferences;
-        private VectorforgeAppConfig _appConfig;
-
         /// <summary>
         /// Copies the saved configuration into the live UI preferences and working fields once per
         /// window. The flag is set only at the very end, so an exception part way through leaves it

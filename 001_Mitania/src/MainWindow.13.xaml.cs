@@ -60,14 +60,6 @@ namespace Mitania;
 
 public partial class MainWindow
 {
-    private bool _closeConfirmationGranted;
-    private bool _projectHasUnsavedChanges;
-
-    private const int MaxTextWaveNodeCount = 12;
-    private const double RotationHandleOffset = 18;
-    private const double DefaultWorkspaceStrokeThickness = 0.6;
-    private VectorforgeAppConfig _appConfig = new();
-
     private static void AddClockRing(List<WorkspaceItem> items, ClockGeneratorSettings settings, double x, double y, double inset, string name)
     {
         // The ring is inset on every side, so both sides shrink by twice the inset. For example,

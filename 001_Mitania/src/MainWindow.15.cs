@@ -61,12 +61,6 @@ namespace Mitania
 {
     public partial class MainWindow : System.Windows.Window
     {
-        private const double CompactMainWindowMinimumHeight = 600.0;
-        private const int ShapeCornerMaximumPointCount = 256;
-        private const int MaxTextWaveNodeCount = 12;
-        private const double RotationHandleOffset = 18.0;
-        private const double DefaultWorkspaceStrokeThickness = 0.6;
-
         private static List<WorkspaceItem> CreateExternalEllipseItems(XElement shape, Matrix transform)
         {
             double? rx = ReadExternalDoubleAttribute(shape, "Rx", "RX", "RadiusX", "R");

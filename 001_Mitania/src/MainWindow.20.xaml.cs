@@ -226,7 +226,7 @@ namespace Mitania
 
         private readonly List<PendingClosedContourBridge> _pendingClosedContourBridges = new();
         private readonly UiPreferences _uiPreferences = new();
-        private MitaniaAppConfig _appConfig = MitaniaAppConfig.CreateDefault();
+        private VectorforgeAppConfig _appConfig = VectorforgeAppConfig.CreateDefault();
 
         internal MainWindow(LicenseManager licenseManager)
         {

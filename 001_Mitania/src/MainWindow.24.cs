@@ -47,46 +47,6 @@ public partial class MainWindow
         SetMainFrameGuideLaserToggleUi(false);
     }
 
-    /// <summary>
-    /// Returns true when no guide is active or its shutdown is confirmed. False means the frame
-    /// must not run.
-    /// </summary>
-    private async System.Threading.Tasks.Task<bool> SuspendMainFrameGuideLaserForFrameAsync(LaserJobOptions options)
-    {
-        if (!_mainFrameGuideLaserActive)
-            return true;
-
-        // The low-power beam is a guide: disable it before every frame. If the
-        // shutdown cannot be confirmed, do not execute the outline above the
-        // material; close the serial session as a last known-safe fallback.
-        AppendMainLaserLog(Loc.F("Log.Frame.GuideLaserSuspending", LaserOutputCommandBuilder.ResolveShutdownCommand(_appConfig.Machine)));
-        // The positional flags are: do not preserve laser state, no progress UI, home on connect
-        // as configured, allow a single retry.
-        bool stopped = await SendManualLaserCommandAsync(
-            options,
-            LaserOutputCommandBuilder.ResolveShutdownCommand(_appConfig.Machine),
-            Loc.T("Log.Frame.GuideLaserSuspendingLabel"),
-            false,
-            false,
-            true,
-            true);
-
-        // Suppression is released whatever the outcome, before a possible CloseCurrent, so the
-        // session is never left pinned open.
-        GrblConnectionSessionManager.SetSerialIdleCloseSuppressed(false);
-        if (!stopped)
-        {
-            GrblConnectionSessionManager.CloseCurrent();
-            ResetMainFrameGuideLaserState();
-            UpdateStatus(Loc.T("Status.Frame.SafetySkippedCloseSession"));
-            return false;
-        }
-
-        ResetMainFrameGuideLaserState();
-        AppendMainLaserLog(Loc.T("Log.Frame.GuideLaserSuspended"));
-        return true;
-    }
-
     private async System.Threading.Tasks.Task<bool> EnsureMainFrameGuideLaserOffBeforeOperationAsync(string operationLabel)
     {
         if (!_mainFrameGuideLaserActive)

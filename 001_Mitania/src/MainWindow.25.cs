@@ -31,21 +31,7 @@ namespace Mitania;
 
 public partial class MainWindow : Window
 {
-    private const string ScanDirectionBidirectional = "bidirectional";
-    private const string ScanDirectionUnidirectional = "unidirectional";
-    /// <summary>
-    /// The same 28 px value also sets the minimum height of the inputs in this panel.
-    /// </summary>
-    private const double CollapsedRightSidebarWidth = 28.0;  // collapsed sidebar width;
     #region Layers UI
-
-    /// <summary>
-    /// The unit text box is read each time this is used, so fields built after a unit change get
-    /// the new label. Panels already built keep their old label. If the text box does not exist
-    /// yet, null is passed to the normalizer.
-    /// </summary>
-    private string CurrentSpeedUnitMode => LaserSpeedUnits.NormalizeSpeedUnitMode(speedUnitModeTextBox?.Text);
-    private string CurrentSpeedUnitLabel => LaserSpeedUnits.GetDisplayLabel(CurrentSpeedUnitMode);
 
     private FrameworkElement CreateLayerParameterEditor(WorkspaceLayer layer)
     {

@@ -33,12 +33,6 @@ namespace Mitania;
 
 public partial class MainWindow
 {
-    private const double SvgMillimetresPerInch = 25.4;
-    private const double AdvancedLineHandleMinimumMm = 0.35;
-    private const int RasterEngraveInternalPathLimit = 100000;
-    private const int ShapeCornerMaximumPointCount = 256;
-    private const double DefaultWorkspaceStrokeThickness = 0.6;
-
     private static void InferExternalGenericLineOperationsFromGeometry(ExternalImportContext context)
     {
         List<ExternalCutSetting> genericSettings = context.CutSettings.Values

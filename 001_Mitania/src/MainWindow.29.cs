@@ -13,10 +13,6 @@ using System.Windows.Shapes;
 namespace Mitania;
 public partial class MainWindow
 {
-    private const string NumericExpressionHelpText = "Puoi scrivere numeri o formule: 100/2, 30+5, (80-2)/2, W*120%, W+10, H/2, CX, CY, MW, MH.";
-    private const string NumericExpressionInvalidText = "Formula non valida. Esempi: 100/2, W+10, H*2, (MW-W)/2, 120%.";
-    private const double NodePickupHitDistance = 2.25; // tolleranza operativa sopra al raggio della maniglia, richiesta per il pickup nodi.
-
     // Overlay di selezione multi-nodo: linea tratteggiata fra i nodi selezionati e marker
     // (cerchio o quadrato) per evidenziare i nodi.
     private void AddAdvancedNodeOverlayLine(Point from, Point to, Brush stroke, double strokeThickness)

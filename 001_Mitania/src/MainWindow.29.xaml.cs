@@ -29,9 +29,6 @@ namespace Mitania;
 
 public partial class MainWindow : System.Windows.Window
 {
-    private const double ScissorTrimAutoJoinToleranceMm = 0.08;
-
-    private const int ArrayOperationSoftCreatedItemLimit = 300;
     /// <summary>
     /// Checks the raw form inputs in a fixed order and stops at the first problem, returning its
     /// Italian message. Text and hole values keep neutral defaults when their feature is off.

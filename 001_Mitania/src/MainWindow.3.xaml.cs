@@ -64,12 +64,6 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
-        private const double AdvancedLineMinimumSegmentMm = 0.25;
-        private AssemblyGuideState _assemblyGuideState = new();
-
-        private readonly List<WorkspaceItem> _workspaceItems = new();
-        private readonly HashSet<WorkspaceItem> _selectedItems = new();
-
         private List<AssemblyCheckRow> BuildAssemblyCheckReportRows(
             double expectedThickness,
             double detectionTolerance,

@@ -22,7 +22,6 @@ public partial class MainWindow : Window
     /// tracing.
     /// </summary>
     private const double NodeDragExternalSnapDistance = 2.5;
-    private const double DefaultWorkspaceStrokeThickness = 0.6;
 
         private static bool[] RemoveSmallComponents(bool[] mask, int width, int height, int minPixels)
     {

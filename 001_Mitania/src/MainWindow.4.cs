@@ -55,9 +55,6 @@ namespace Mitania;
 
 public partial class MainWindow : System.Windows.Window
 {
-    private const double ScissorTrimHitViewportPixels = 14.0;
-    private const double CollapsedRightSidebarWidth = 28.0;
-
     /// <summary>
     /// Builds a numbered badge for one joint pair, facing the camera. The corners are computed
     /// after applying transform, so they are already in view space. The badge faces the camera as

@@ -9,26 +9,6 @@ namespace Mitania
     public partial class MainWindow
     {
         /// <summary>
-        /// Chooses whether samples are filled squares on an engrave layer or square outlines on a
-        /// cut layer.
-        /// </summary>
-        public enum PowerSpeedTestMode
-        {
-            EngraveFill,
-            Cut
-        }
-
-        /// <summary>
-        /// MatrixSize treats Width and Height as the overall target, grown when content needs it.
-        /// SingleCell fixes the cell and derives the overall size from it.
-        /// </summary>
-        public enum PowerSpeedSizingMode
-        {
-            MatrixSize,
-            SingleCell
-        }
-
-        /// <summary>
         /// GridX and GridY are offsets from the test origin. TitleY, InfoY and PowerLabelY are the
         /// tops of those rows. LabelLeft and LabelTop are the space kept for the speed and power
         /// labels.

@@ -39,17 +39,6 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
-        private const double ImageMaskFlattenToleranceMm = 0.06;
-        private const double AdvancedLineMinimumSegmentMm = 0.25;
-        private const double AdvancedLineHandleMinimumMm = 0.35;
-        private const int MultiLaserMaximumWorkspaces = 10;
-        private const double ScissorTrimHitViewportPixels = 14;
-        private const double ScissorTrimAutoJoinToleranceMm = 0.08;
-        private const double ShapeAwareNestingAngularStepDegrees = 15.0;
-        private const double NodeDragExternalSnapDistance = 2.5;
-        private const double RotationHandleOffset = 18.0;
-        private const double WorkspaceViewPadding = 24.0;
-
         private List<WorkspaceItem> BuildKerfLaserTestItems(LaserTestSettings settings)
         {
             List<WorkspaceItem> engraveItems = new();

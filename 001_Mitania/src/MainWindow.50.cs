@@ -191,42 +191,6 @@ namespace Mitania
         }
 
         /// <summary>
-        /// All values are init-only, so a layout is fixed once built and can be shared while
-        /// drawing without being changed.
-        /// </summary>
-        private sealed class PowerSpeedTestLayout
-        {
-            public double TotalWidth { get; init; }
-            public double TotalHeight { get; init; }
-            public double CellSize { get; init; }
-            public double Gap { get; init; }
-            public double Margin { get; init; }
-            public double LabelLeft { get; init; }
-            public double LabelTop { get; init; }
-            public double OuterInset { get; init; }
-            public double GridX { get; init; }
-            public double GridY { get; init; }
-            public double TitleY { get; init; }
-            public double PowerLabelY { get; init; }
-            public double TitleHeight { get; init; }
-            public double AxisLabelHeight { get; init; }
-            public double InfoY { get; init; }
-            public double InfoLineHeight { get; init; }
-            public double InfoLineGap { get; init; }
-        }
-
-        /// <summary>
-        /// Unlike the other two ids, OuterCutLayerId has no default and stays null unless the
-        /// initializer sets it.
-        /// </summary>
-        private sealed class LaserPowerSpeedLayerSet
-        {
-            public string OuterCutLayerId { get; init; }
-            public string SampleLayerId { get; init; } = string.Empty;
-            public string LabelLayerId { get; init; } = string.Empty;
-        }
-
-        /// <summary>
         /// Mutable settings with working defaults, so a freshly created instance can be used
         /// without filling every field.
         /// </summary>
@@ -699,12 +663,6 @@ namespace Mitania
                     BorderThickness = new Thickness(1)
                 };
             }
-        }
-
-        private sealed partial class UpdateProgressWindow : Window
-        {
-            private readonly ProgressBar _progressBar;
-            private readonly TextBlock _statusText;
         }
     }
 }

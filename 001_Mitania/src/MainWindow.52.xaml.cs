@@ -26,7 +26,7 @@ using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace Mitania
 {
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
         private void OpenAssistedCutSettings_Click(object sender, RoutedEventArgs e)
         {

@@ -11,17 +11,6 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
-        private const double CompactMainWindowMinimumHeight = 600.0;
-        private Border? _christmasHouseAccessoryDockModule;
-        private const int TextGeometryCacheCapacity = 32;
-        private const double ScissorTrimHitViewportPixels = 14.0;
-        private const int ShapeAwareNestingRepairMaxItemsPerPass = 28;
-        private const int ShapeAwareNestingHoleFillMaxItemsPerPass = 36;
-
-        private const double StandardRightSidebarWidth = 390.0;
-        private const double UiDockMaxHorizontalFreeOffset = 620.0;
-        private const double UiDockMaxVerticalFreeOffset = 260.0;
-
         private void ChristmasHouseGenerator_Click(object sender, RoutedEventArgs e)
         {
             if (!EnsureFeatureAvailable(ProductFeature.GeneratorChristmasHouse, "Casetta natalizia"))

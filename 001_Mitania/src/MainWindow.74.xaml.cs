@@ -51,8 +51,6 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
-        private const double AdvancedLineMinimumSegmentMm = 0.25;
-
         private static bool TrySlideNestingMove(
             PlannedSelectionMove move,
             IReadOnlyList<PlannedSelectionMove> allMoves,

@@ -22,8 +22,6 @@ namespace Mitania;
 
 public partial class MainWindow
 {
-    private const double AdvancedLineHandleMinimumMm = 0.35;
-
     /// <summary>
     /// This lazily yields one pose per constraint, desired normal and tangent sign. No candidate is
     /// scored here.

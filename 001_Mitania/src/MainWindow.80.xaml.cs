@@ -24,10 +24,6 @@ namespace Mitania;
 
 public partial class MainWindow : Window
 {
-    private const double ScissorTrimAutoJoinToleranceMm = 0.08;
-    private const int ArrayOperationSoftCreatedItemLimit = 300;
-    private const double NodeDragExternalSnapDistance = 2.5;
-
     private static ControlTemplate BuildButtonTemplate()
     {
         System.Windows.Data.Binding TemplatedParentBinding(DependencyProperty property) => new()

@@ -434,29 +434,6 @@ public partial class MainWindow
         }
     }
 
-    private sealed class ConstructionAttachmentCandidate
-    {
-        public WorkspaceItem Target { get; init; }
-        public Point Point { get; init; }
-        public double Distance { get; init; }
-        public int Priority { get; init; }
-        public ConstructionLineAttachment Attachment { get; init; }
-    }
-
-    private readonly struct ConstructionTargetSegment
-    {
-        public ConstructionTargetSegment(Point a, Point b, int index)
-        {
-            A = a;
-            B = b;
-            Index = index;
-        }
-
-        public Point A { get; }
-        public Point B { get; }
-        public int Index { get; }
-    }
-
     private sealed class ConstructionReferenceSegmentCandidate
     {
         public WorkspaceItem Item { get; init; }
@@ -515,20 +492,6 @@ public partial class MainWindow
         /// </summary>
         public override string ToString() => DisplayText;
     }
-
-    private sealed class ContextualHelpArticle
-    {
-        public int Level { get; init; }
-        public string Title { get; init; } = string.Empty;
-        public string ParentTitle { get; init; } = string.Empty;
-        public string Body { get; init; } = string.Empty;
-        public string SearchText { get; init; } = string.Empty;
-    }
-
-    /// <summary>
-    /// LineIndex and Level locate a heading, with its Title, inside the help text.
-    /// </summary>
-    private readonly record struct ContextualHelpHeading(int LineIndex, int Level, string Title);
 
     private sealed class ContextualHelpHighlightAdorner : Adorner
     {

@@ -52,7 +52,6 @@ namespace Mitania;
 
 public partial class MainWindow : Window
 {
-    private readonly partial record struct GroupDimensionLockState(bool WidthLocked, bool HeightLocked, bool AspectRatioLocked);
     private readonly record struct MaskBoundaryEdge(WinPoint A, WinPoint B, Rect Bounds);
     /// <summary>
     /// Defaults give a preset named "Base" in "Jarvis" mode at 318 DPI with threshold 150 and full

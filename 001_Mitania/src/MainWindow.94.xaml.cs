@@ -239,7 +239,7 @@ public partial class MainWindow : Window
         public int Depth { get; set; }
     }
 
-    private sealed class LayerFillScanContext
+    private sealed partial class LayerFillScanContext
     {
         public IReadOnlyList<LayerFillPolygon> Polygons { get; init; } = Array.Empty<LayerFillPolygon>();
         public IReadOnlyList<int> RootIndices { get; init; } = Array.Empty<int>();

@@ -54,65 +54,6 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
-        private readonly partial struct MazeRun : IEquatable<MazeRun>
-        {
-            /// <summary>
-            /// Defined through == so both operators always agree with Equals(MazeRun).
-            /// </summary>
-            public static bool operator !=(MazeRun left, MazeRun right)
-            {
-                return !(left == right);
-            }
-
-            public static bool operator ==(MazeRun left, MazeRun right)
-            {
-                return left.Equals(right);
-            }
-
-            /// <summary>
-            /// Each step multiplies the running hash before adding the next field, so the same
-            /// values in different fields hash differently. It reads the same four fields as
-            /// Equals, which keeps equal runs on equal hashes.
-            /// </summary>
-            public override int GetHashCode()
-            {
-                int hash = EqualityComparer<bool>.Default.GetHashCode(dsy);
-                hash = hash * -1521134295 + EqualityComparer<double>.Default.GetHashCode(dsz);
-                hash = hash * -1521134295 + EqualityComparer<double>.Default.GetHashCode(dta);
-                hash = hash * -1521134295 + EqualityComparer<double>.Default.GetHashCode(dtb);
-                return hash;
-            }
-
-            public override bool Equals(object? obj)
-            {
-                return obj is MazeRun other && Equals(other);
-            }
-
-            /// <summary>
-            /// EqualityComparer&lt;double&gt;.Default uses double.Equals, so two NaN values count
-            /// as equal here, unlike the == operator on doubles.
-            /// </summary>
-            public bool Equals(MazeRun other)
-            {
-                return EqualityComparer<bool>.Default.Equals(dsy, other.dsy)
-                    && EqualityComparer<double>.Default.Equals(dsz, other.dsz)
-                    && EqualityComparer<double>.Default.Equals(dta, other.dta)
-                    && EqualityComparer<double>.Default.Equals(dtb, other.dtb);
-            }
-
-            /// <summary>
-            /// The out order (IsVertical, Fixed, Start, End) is what positional deconstruction
-            /// binds to, so reordering parameters silently swaps values at every call site.
-            /// </summary>
-            public void Deconstruct(out bool IsVertical, out double Fixed, out double Start, out double End)
-            {
-                IsVertical = this.IsVertical;
-                Fixed = this.Fixed;
-                Start = this.Start;
-                End = this.End;
-            }
-        }
-
         private readonly record struct MazeCellStep(
             int Row,
             int Column,
@@ -316,7 +257,7 @@ namespace Mitania
             public List<SketchPoint> Points { get; }
         }
 
-        private sealed class ImageTraceOptions
+        private sealed partial class ImageTraceOptions
         {
             public ImageTraceMode Mode { get; set; } = ImageTraceMode.Precise;
 

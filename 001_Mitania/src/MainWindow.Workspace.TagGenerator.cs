@@ -11,10 +11,6 @@ namespace Mitania;
 
 public partial class MainWindow
 {
-    private const double AdvancedLineMinimumSegmentMm = 0.25;
-    private const double AdvancedLineHandleMinimumMm = 0.35;
-    private const double ScissorTrimAutoJoinToleranceMm = 0.08;
-
     private static void AddTagPreviewHole(
         Canvas canvas,
         TagGeneratorSettings settings,

@@ -10,8 +10,6 @@ namespace Mitania;
 
 public partial class MainWindow
 {
-    private const double StandardMainWindowMinimumHeight = 760.0;
-
     private void OpenGeneratorsHub_Click(object sender, RoutedEventArgs e)
     {
         // Without at least one licensed generator the hub would open empty, so only a status
