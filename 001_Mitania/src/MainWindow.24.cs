@@ -57,7 +57,7 @@ public partial class MainWindow
         bool stopped = await SendManualLaserCommandAsync(
             GatherMainLaserJobOptions(),
             LaserOutputCommandBuilder.ResolveShutdownCommand(_appConfig.Machine),
-            Loc.F("Log.Frame.GuideLaserOwnerLabel", operationLabel),
+            Mitania.Localization.LocalizationService.Format("Log.Frame.GuideLaserOwnerLabel", operationLabel),
             false,
             false,
             false,

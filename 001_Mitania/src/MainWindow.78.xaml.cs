@@ -642,7 +642,7 @@ namespace Mitania
             {
                 Items = renderItems,
                 Selection = liveObjectTransform ? WorkspaceSelectionAdornerSnapshot.Empty : BuildWorkspaceSelectionAdornerSnapshot(),
-                LaserPreview = liveObjectTransform ? WorkspaceLaserPreviewSnapshot.Empty : BuildWorkspaceLaserPreviewSnapshot(forceVisible: false)
+                LaserPreview = liveObjectTransform ? WorkspaceLaserPreviewSnapshot.Empty : BuildWorkspaceLaserPreviewSnapshot(includeDeferredRasterPaths: false)
             };
             if (liveObjectTransform)
             {

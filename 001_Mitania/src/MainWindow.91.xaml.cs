@@ -21,7 +21,6 @@ using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Media;
 using SkiaSharp;
-using SkiaSharp.Views.Desktop.Common;
 using SkiaSharp.Views.Desktop;
 using WpfImage = System.Windows.Controls.Image;
 using WpfPoint = System.Windows.Point;

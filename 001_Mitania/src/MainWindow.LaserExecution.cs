@@ -19,7 +19,6 @@ using System.Windows.Controls.Primitives;
 using SkiaSharp;
 using Forms = System.Windows.Forms;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 
 namespace Mitania;
 

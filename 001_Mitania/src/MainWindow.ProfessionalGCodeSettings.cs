@@ -23,7 +23,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using Path = System.IO.Path;
 using netDxf;
 using netDxf.Entities;
