@@ -38,6 +38,14 @@ public class LicensingTests : IDisposable
 
     private LicenseManager NewManager() => new(_licenseStore, _trialStore, null, null);
 
+    private Task SaveFullLicenceAsync(string key, int daysSinceLastCheck) => _licenseStore.SaveAsync(new LicenseInfo
+    {
+        LicenseKey = key,
+        Type = LicenseType.Full,
+        Status = LicenseStatus.Active,
+        LastValidatedAt = DateTimeOffset.UtcNow.AddDays(-daysSinceLastCheck)
+    });
+
     private static async Task<T> WithApiUrlAsync<T>(string url, Func<Task<T>> action)
     {
         var previous = Environment.GetEnvironmentVariable(ApiUrlVariable);
@@ -149,13 +157,7 @@ public class LicensingTests : IDisposable
     [Fact]
     public async Task StoredLicenceIsRefusedWhenTheServerRefusesItsValidation()
     {
-        await _licenseStore.SaveAsync(new LicenseInfo
-        {
-            LicenseKey = "FULL-0001",
-            Type = LicenseType.Full,
-            Status = LicenseStatus.Active,
-            LastValidatedAt = DateTimeOffset.UtcNow.AddDays(-1)
-        });
+        await SaveFullLicenceAsync("FULL-0001", 1);
         using var server = LicenseServerStub.Start();
 
         var license = await WithApiUrlAsync(server.BaseUrl, () => NewManager().LoadLocalLicenseAsync());
@@ -171,13 +173,7 @@ public class LicensingTests : IDisposable
     [InlineData(40, false)]
     public async Task UnreachableServerLeavesTheLicenceToTheOfflineGrace(int daysSinceLastCheck, bool usable)
     {
-        await _licenseStore.SaveAsync(new LicenseInfo
-        {
-            LicenseKey = "FULL-0002",
-            Type = LicenseType.Full,
-            Status = LicenseStatus.Active,
-            LastValidatedAt = DateTimeOffset.UtcNow.AddDays(-daysSinceLastCheck)
-        });
+        await SaveFullLicenceAsync("FULL-0002", daysSinceLastCheck);
         string closedUrl;
         using (var server = LicenseServerStub.Start())
         {
