@@ -136,6 +136,25 @@ public class LicensingTests : IDisposable
     }
 
     [Fact]
+    public async Task RefusedBugReportKeepsTheServerReasonAndTheListCallsThrow()
+    {
+        var manager = NewManager();
+        await manager.LoadLocalLicenseAsync();
+        using var server = LicenseServerStub.Start();
+
+        var (sent, error) = await WithApiUrlAsync(server.BaseUrl, async () =>
+        {
+            var ok = await manager.ReportBugAsync(new BugReportPayload { Title = "Crash all'avvio", IncludeTechnicalData = true });
+            await Assert.ThrowsAsync<InvalidOperationException>(() => manager.GetMyBugReportsAsync());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => manager.CountFixedBugReportsAsync());
+            return (ok, manager.LastBugReportError);
+        });
+
+        Assert.False(sent);
+        Assert.Equal("Endpoint sconosciuto.", error);
+    }
+
+    [Fact]
     public async Task FeatureGateRefusesAFeatureTheEditionLacks()
     {
         await _licenseStore.SaveAsync(new LicenseInfo
