@@ -144,7 +144,7 @@ internal static class GoogleFontsCatalogService
         };
     }
 
-    private static IReadOnlyList<GoogleFontCatalogItem> ParseCatalog(string rawJson)
+    internal static IReadOnlyList<GoogleFontCatalogItem> ParseCatalog(string rawJson)
     {
         if (string.IsNullOrWhiteSpace(rawJson))
         {
