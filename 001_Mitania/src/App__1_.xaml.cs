@@ -10,7 +10,7 @@ namespace Mitania;
 public partial class App : Application
 {
     /// <summary>
-    /// The start: the language (asked on the first start), the crash handlers, the splash while
+    /// The start: the crash handlers, the language (asked on the first start), the splash while
     /// the licence loads, the licence gate when the licence does not allow use (refused, the
     /// application closes), crash reports left by an earlier run sent in the background, then the
     /// main window.
@@ -20,10 +20,10 @@ public partial class App : Application
         base.OnStartup(e);
         // Until the main window is up, closing a dialog must not end the application.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
-        LocalizationService.Initialize(e.Args);
         CrashReportService.Install(this);
         try
         {
+            LocalizationService.Initialize(e.Args);
             if (!LocalizationService.HasExplicitLanguageSelection)
                 new LanguageSelectionWindow().ShowDialog();
 
