@@ -1,5 +1,3 @@
-using netDxf;
-using netDxf.Entities;
 using System.Collections.Generic;
 using System.Windows;
 
