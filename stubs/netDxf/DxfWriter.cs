@@ -18,7 +18,9 @@ internal sealed class DxfWriter
     {
         var layers = new Dictionary<string, Layer>(StringComparer.OrdinalIgnoreCase) { ["0"] = new Layer("0") };
         var blocks = new Dictionary<string, Block>(StringComparer.OrdinalIgnoreCase);
-        Collect(document.Entities, layers, blocks);
+        var styles = new Dictionary<string, TextStyle>(StringComparer.OrdinalIgnoreCase);
+        Collect(document.Entities, layers, blocks, styles);
+        styles.TryAdd("Standard", new TextStyle("Standard"));
 
         Section("HEADER");
         Pair(9, "$ACADVER");
@@ -50,6 +52,50 @@ internal sealed class DxfWriter
             }
 
             Pair(6, "CONTINUOUS");
+        }
+
+        Pair(0, "ENDTAB");
+
+        // The ACAD application is registered for the font family that STYLE records carry in extended data.
+        Pair(0, "TABLE");
+        Pair(2, "APPID");
+        Handle();
+        Pair(100, "AcDbSymbolTable");
+        Pair(70, "1");
+        Pair(0, "APPID");
+        Handle();
+        Pair(100, "AcDbSymbolTableRecord");
+        Pair(100, "AcDbRegAppTableRecord");
+        Pair(2, "ACAD");
+        Pair(70, "0");
+        Pair(0, "ENDTAB");
+
+        Pair(0, "TABLE");
+        Pair(2, "STYLE");
+        Handle();
+        Pair(100, "AcDbSymbolTable");
+        Pair(70, styles.Count.ToString(CultureInfo.InvariantCulture));
+        foreach (TextStyle style in styles.Values)
+        {
+            Pair(0, "STYLE");
+            Handle();
+            Pair(100, "AcDbSymbolTableRecord");
+            Pair(100, "AcDbTextStyleTableRecord");
+            Pair(2, style.Name);
+            Pair(70, "0");
+            Number(40, 0.0);
+            Number(41, 1.0);
+            Number(50, 0.0);
+            Pair(71, "0");
+            Number(42, 2.5);
+            Pair(3, style.FontFamilyName == null ? "txt" : string.Empty);
+            Pair(4, string.Empty);
+            if (style.FontFamilyName != null)
+            {
+                Pair(1001, "ACAD");
+                Pair(1000, style.FontFamilyName);
+                Pair(1071, "0");
+            }
         }
 
         Pair(0, "ENDTAB");
@@ -93,21 +139,33 @@ internal sealed class DxfWriter
         return output.ToString();
     }
 
-    private static void Collect(IEnumerable<EntityObject> entities, Dictionary<string, Layer> layers, Dictionary<string, Block> blocks)
+    private static void Collect(
+        IEnumerable<EntityObject> entities,
+        Dictionary<string, Layer> layers,
+        Dictionary<string, Block> blocks,
+        Dictionary<string, TextStyle> styles)
     {
         foreach (EntityObject entity in entities)
         {
             layers.TryAdd(entity.Layer.Name, entity.Layer);
+            TextStyle? style = entity switch
+            {
+                Text text => text.Style,
+                MText mText => mText.Style,
+                Entities.Attribute attribute => attribute.Style,
+                _ => null
+            };
+            if (style != null)
+            {
+                styles.TryAdd(style.Name, style);
+            }
+
             if (entity is Insert insert)
             {
-                foreach (Entities.Attribute attribute in insert.Attributes)
-                {
-                    layers.TryAdd(attribute.Layer.Name, attribute.Layer);
-                }
-
+                Collect(insert.Attributes, layers, blocks, styles);
                 if (blocks.TryAdd(insert.Block.Name, insert.Block))
                 {
-                    Collect(insert.Block.Entities, layers, blocks);
+                    Collect(insert.Block.Entities, layers, blocks, styles);
                 }
             }
         }
@@ -256,6 +314,7 @@ internal sealed class DxfWriter
                         Number(40, attribute.Height);
                         Pair(1, EncodeText(attribute.Value));
                         Number(50, attribute.Rotation);
+                        Pair(7, attribute.Style.Name);
                         Pair(100, "AcDbAttribute");
                         Pair(2, attribute.Tag);
                         Pair(70, "0");
@@ -271,6 +330,7 @@ internal sealed class DxfWriter
                 Number(40, text.Height);
                 Pair(1, EncodeText(text.Value));
                 Number(50, text.Rotation);
+                Pair(7, text.Style.Name);
                 Pair(100, "AcDbText");
                 break;
             case MText mText:
@@ -285,6 +345,7 @@ internal sealed class DxfWriter
                 }
 
                 Pair(1, value);
+                Pair(7, mText.Style.Name);
                 double radians = mText.Rotation * Math.PI / 180.0;
                 Point(11, new Vector3(Math.Cos(radians), Math.Sin(radians), 0.0));
                 break;

@@ -59,6 +59,16 @@ public class DxfTests : IDisposable
         62 30
         420 16744448
         0 ENDTAB
+        0 TABLE
+        2 STYLE
+        70 1
+        0 STYLE
+        2 Titoli
+        70 0
+        3 arial.ttf
+        1001 ACAD
+        1000 Arial
+        0 ENDTAB
         0 ENDSEC
         0 SECTION
         2 BLOCKS
@@ -183,6 +193,7 @@ public class DxfTests : IDisposable
         0 SEQEND
         0 TEXT
         8 0
+        7 Titoli
         10 1
         20 2
         40 3.5
@@ -195,7 +206,7 @@ public class DxfTests : IDisposable
         40 2.5
         3 Prima parte\P
         1 \U+00D8 fine
-        50 1.5707963267948966
+        50 90
         0 POINT
         8 Frozen
         10 7
@@ -251,7 +262,7 @@ public class DxfTests : IDisposable
         Assert.Equal(("ID", "B1", "Cut"), (insert.Attributes[0].Tag, insert.Attributes[0].Value, insert.Attributes[0].Layer.Name));
 
         var text = (Text)document.Entities[8];
-        Assert.Equal(("Ciao", 3.5, 30.0), (text.Value, text.Height, text.Rotation));
+        Assert.Equal(("Ciao", 3.5, 30.0, "Arial"), (text.Value, text.Height, text.Rotation, text.Style.FontFamilyName));
         var mText = (MText)document.Entities[9];
         Assert.Equal((@"Prima parte\PØ fine", 90.0), (mText.Value, Math.Round(mText.Rotation, 9)));
         var point = (netDxf.Entities.Point)document.Entities[10];
@@ -333,8 +344,8 @@ public class DxfTests : IDisposable
             Ellipse ellipse => $"{P(ellipse.Center)} {F(ellipse.MajorAxis)} {F(ellipse.MinorAxis)} {F(ellipse.Rotation)} {F(ellipse.StartAngle)} {F(ellipse.EndAngle)}",
             Insert insert => $"{insert.Block.Name} {P(insert.Block.Origin)} {insert.Block.Entities.Count} {P(insert.Position)} {P(insert.Scale)} {F(insert.Rotation)} "
                              + string.Join(";", insert.Attributes.Select(a => $"{a.Tag}={a.Value}@{P(a.Position)}/{a.Layer.Name}")),
-            Text text => $"{text.Value} {P(text.Position)} {F(text.Height)} {F(text.Rotation)}",
-            MText mText => $"{mText.Value} {P(mText.Position)} {F(mText.Height)} {F(mText.Rotation)}",
+            Text text => $"{text.Value} {P(text.Position)} {F(text.Height)} {F(text.Rotation)} {text.Style.FontFamilyName}",
+            MText mText => $"{mText.Value} {P(mText.Position)} {F(mText.Height)} {F(mText.Rotation)} {mText.Style.FontFamilyName}",
             netDxf.Entities.Point point => P(point.Position),
             _ => "?"
         };

@@ -1,4 +1,6 @@
 // Stands in for netDxf: the TEXT and MTEXT entities and the ATTRIB values of an INSERT.
+using netDxf.Tables;
+
 namespace netDxf.Entities;
 
 public sealed class Text : EntityObject
@@ -12,6 +14,8 @@ public sealed class Text : EntityObject
 
     /// <summary>Degrees.</summary>
     public double Rotation { get; set; }
+
+    public TextStyle Style { get; set; } = new("Standard");
 }
 
 public sealed class MText : EntityObject
@@ -25,6 +29,8 @@ public sealed class MText : EntityObject
 
     /// <summary>Degrees.</summary>
     public double Rotation { get; set; }
+
+    public TextStyle Style { get; set; } = new("Standard");
 }
 
 public sealed class Attribute : EntityObject
@@ -39,4 +45,6 @@ public sealed class Attribute : EntityObject
 
     /// <summary>Degrees.</summary>
     public double Rotation { get; set; }
+
+    public TextStyle Style { get; set; } = new("Standard");
 }
