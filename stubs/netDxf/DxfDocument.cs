@@ -18,5 +18,5 @@ public sealed class DxfDocument
     public static DxfDocument Load(string file) => new DxfReader(File.ReadAllBytes(file)).Read();
 
     /// <summary>Writes the drawing as an AutoCAD 2000 (AC1015) ASCII DXF.</summary>
-    public void Save(string file) => File.WriteAllText(file, DxfWriter.Write(this), System.Text.Encoding.ASCII);
+    public void Save(string file) => File.WriteAllText(file, DxfWriter.Write(this), System.Text.Encoding.Latin1);
 }

@@ -25,6 +25,8 @@ internal sealed class DxfWriter
         Section("HEADER");
         Pair(9, "$ACADVER");
         Pair(1, "AC1015");
+        Pair(9, "$DWGCODEPAGE");
+        Pair(3, "ANSI_1252");
         Pair(9, "$INSUNITS");
         Pair(70, ((int)document.DrawingVariables.InsUnits).ToString(CultureInfo.InvariantCulture));
         Pair(0, "ENDSEC");
@@ -403,7 +405,8 @@ internal sealed class DxfWriter
         output.Append(value).Append("\r\n");
     }
 
-    // An AC1015 file is in an ANSI code page; characters outside ASCII are written as \U+XXXX.
+    // An AC1015 file is in an ANSI code page (names are written in Latin-1); text characters
+    // outside ASCII are written as \U+XXXX.
     private static string EncodeText(string value)
     {
         var builder = new StringBuilder(value.Length);
