@@ -270,6 +270,41 @@ public class DxfTests : IDisposable
     }
 
     [Fact]
+    public void RationalSplineWithWeightsIsSampledOnItsCircle()
+    {
+        // A quarter of the unit circle as a rational quadratic: the middle weight is cos(45°).
+        var path = WriteDxf("arc-spline.dxf", """
+            0 SECTION
+            2 ENTITIES
+            0 SPLINE
+            8 0
+            70 12
+            71 2
+            40 0
+            40 0
+            40 0
+            40 1
+            40 1
+            40 1
+            10 1
+            20 0
+            41 1
+            10 1
+            20 1
+            41 0.7071067811865476
+            10 0
+            20 1
+            41 1
+            0 ENDSEC
+            0 EOF
+            """);
+
+        var spline = (Spline)Assert.Single(DxfDocument.Load(path).Entities);
+
+        Assert.All(spline.PolygonalVertexes(9), point => Assert.Equal(1.0, Math.Sqrt(point.X * point.X + point.Y * point.Y), 9));
+    }
+
+    [Fact]
     public void LoadRejectsAFileThatIsNotDxf()
     {
         var path = Path.Combine(_root, "note.dxf");
