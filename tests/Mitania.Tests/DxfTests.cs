@@ -6,8 +6,9 @@ using netDxf.Units;
 namespace Mitania.Tests;
 
 // DxfImportService walks the DxfDocument that netDxf loads, by entity type name and property name.
-// The service itself cannot run here: its DxfImportResult holds System.Windows.Point (WindowsBase),
-// which does not load without the Windows desktop runtime. These tests cover the document it walks.
+// Its TryImport (and LegacyDxfSplineFallback.TryImport) cannot run here: DxfImportResult holds
+// System.Windows.Point (WindowsBase), which does not load without the Windows desktop runtime.
+// These tests cover the document it walks and the choice of the legacy spline parser.
 public class DxfTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("mitania-dxf-test-").FullName;
@@ -344,6 +345,22 @@ public class DxfTests : IDisposable
 
         var copy = WriteDxf("r14-as-2000.dxf", r14.Replace("AC1014", "AC1015"));
         Assert.IsType<Line>(Assert.Single(DxfDocument.Load(copy).Entities));
+    }
+
+    [Fact]
+    public void OnlyR13AndR14SplineOnlyDrawingsGoWhollyToTheLegacySplineParser()
+    {
+        string Drawing(string version, params string[] entities) => WriteDxf(version + string.Concat(entities) + ".dxf",
+            $"0 SECTION\n2 HEADER\n9 $ACADVER\n1 {version}\n0 ENDSEC\n0 SECTION\n2 ENTITIES\n"
+            + string.Concat(entities.Select(entity => $"0 {entity}\n8 0\n"))
+            + "0 ENDSEC\n0 EOF\n");
+
+        Assert.True(LegacyDxfSplineFallback.ShouldHandleEntireDocument(Drawing("AC1014", "SPLINE", "SPLINE")));
+        Assert.True(LegacyDxfSplineFallback.ShouldHandleEntireDocument(Drawing("AC1012", "SPLINE")));
+        // Any other entity, a newer version or no spline at all leaves the drawing to the main import.
+        Assert.False(LegacyDxfSplineFallback.ShouldHandleEntireDocument(Drawing("AC1014", "SPLINE", "LINE")));
+        Assert.False(LegacyDxfSplineFallback.ShouldHandleEntireDocument(Drawing("AC1015", "SPLINE")));
+        Assert.False(LegacyDxfSplineFallback.ShouldHandleEntireDocument(Drawing("AC1014")));
     }
 
     [Fact]
