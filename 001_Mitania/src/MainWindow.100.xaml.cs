@@ -1,8 +1,4 @@
 using Microsoft.Win32;
-using netDxf;
-using netDxf.Entities;
-using netDxf.Header;
-using netDxf.Tables;
 using OpenCvSharp;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;

@@ -1,8 +1,5 @@
 using Microsoft.Win32;
 using System;
-using netDxf;
-using netDxf.Entities;
-using netDxf.Tables;
 using System.Data;  // necessario per DataTable del costruttore fori e tagli guida
 using System.Net.Http;
 using System.Net.Sockets;

@@ -12,8 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using netDxf;
-using netDxf.Entities;
 using MColor = System.Windows.Media.Color;
 using Point = System.Windows.Point;
 using WColors = System.Windows.Media.Colors;

@@ -32,10 +32,6 @@ using WpfComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using WpfUserControl = System.Windows.Controls.UserControl;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
-using netDxf;
-using netDxf.Entities;
-using netDxf.Header;
-using netDxf.Tables;
 using Mitania.Licensing;
 using System.Windows.Threading;
 

@@ -18,7 +18,6 @@ using System.Windows.Shapes;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using System.Linq;
-using DxfDimension = netDxf.Entities.Dimension;
 using Microsoft.Win32;
 using OpenCvSharp;
 using SkiaSharp;

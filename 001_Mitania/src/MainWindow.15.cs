@@ -1,10 +1,4 @@
 using Microsoft.Win32;
-using netDxf;
-using netDxf.Header;
-using netDxf.Blocks;
-using netDxf.Collections;
-using netDxf.Entities;
-using netDxf.Tables;
 using OpenCvSharp;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;

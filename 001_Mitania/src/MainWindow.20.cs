@@ -16,8 +16,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Shell;
 using System.Windows.Threading;
-using netDxf;
-using NetDxfLayer = netDxf.Tables.Layer;
 
 namespace Mitania
 {

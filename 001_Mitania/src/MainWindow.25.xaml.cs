@@ -16,8 +16,6 @@ using System.Text.RegularExpressions;
 using System.Linq;
 using System.Xml.Linq;
 using Microsoft.Win32;
-using netDxf;
-using netDxf.Entities;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;

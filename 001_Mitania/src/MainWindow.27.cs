@@ -16,9 +16,6 @@ using System.Windows.Media.Effects;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using Microsoft.Win32;
-using netDxf;
-using netDxf.Entities;
-using netDxf.Tables;
 using Mitania.Localization;
 
 namespace Mitania;

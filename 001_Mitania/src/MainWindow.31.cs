@@ -22,8 +22,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
-using netDxf;
-using netDxf.Entities;
 using System.Text.Encodings.Web;
 using OpenCvSharp;
 using SkiaSharp;

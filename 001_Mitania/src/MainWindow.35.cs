@@ -20,10 +20,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using netDxf;
-using netDxf.Header;
-using netDxf.Tables;
-using netDxf.Entities;
 using OpenCvSharp;
 using Mitania.Localization;
 using Mitania.Licensing;
@@ -41,7 +37,6 @@ using Point = System.Windows.Point;
 using TextBox = System.Windows.Controls.TextBox;
 using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 using UserControl = System.Windows.Controls.UserControl;
-using View = netDxf.Tables.View;
 
 namespace Mitania
 {

@@ -24,9 +24,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 
-using netDxf;
-using netDxf.Header;
-using netDxf.Tables;
 using OpenCvSharp.ML;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 
-using netDxf;
 using OpenCvSharp;
 using SkiaSharp;
 using System;

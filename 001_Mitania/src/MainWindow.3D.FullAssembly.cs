@@ -1,6 +1,3 @@
-using netDxf;
-using netDxf.Entities;
-using netDxf.Tables;
 using OpenCvSharp;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;

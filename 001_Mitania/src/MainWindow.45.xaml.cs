@@ -1,9 +1,4 @@
 using Microsoft.Win32;
-using netDxf;
-using netDxf.Entities;
-using netDxf.Header;
-using netDxf.Objects;
-using netDxf.Tables;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,7 +1,4 @@
 using Microsoft.Win32;
-using netDxf;
-using netDxf.Entities;
-using netDxf.Tables;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 using System.Collections.Concurrent;
@@ -20,7 +17,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using System.Windows.Resources;
 using System.Windows.Threading;
-using DxfColor = netDxf.AciColor;
 using Image = System.Windows.Controls.Image;
 using Point = System.Windows.Point;
 

@@ -6,10 +6,6 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using netDxf;
-using netDxf.Entities;
-using netDxf.Header;
-using netDxf.Tables;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
@@ -37,8 +33,6 @@ using DrawingBitmap = System.Drawing.Bitmap;
 using OpenCvSharp;
 using System.Windows.Threading;
 
-using DxfColor = netDxf.AciColor;
-using DxfPoint2 = netDxf.Vector2;
 using Mitania.Licensing;
 
 namespace Mitania;

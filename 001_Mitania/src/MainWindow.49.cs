@@ -12,8 +12,6 @@ using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using SkiaSharp.Views.Desktop;
 using OpenCvSharp;
-using netDxf;
-using netDxf.Entities;
 using Bitmap = System.Drawing.Bitmap;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using Size = System.Windows.Size;

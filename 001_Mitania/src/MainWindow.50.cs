@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using netDxf;
-using netDxf.Header;
 using System.IO.Ports;
 using System.IO;
 using System.Linq;

@@ -1,8 +1,6 @@
 using Microsoft.Win32;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
-using netDxf;
-using netDxf.Tables;
 using Mitania.Licensing;
 using Mitania.Localization;
 using System;

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using netDxf.Entities;
 using OpenCvSharp;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;

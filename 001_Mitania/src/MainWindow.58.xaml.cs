@@ -33,7 +33,6 @@ using SkiaSharp.Views.Desktop;
 using SkiaTextBlockPlacement = Mitania.SkiaTextOverlayController.SkiaTextBlockPlacement;
 using SkiaPathPlacement = Mitania.SkiaShapeOverlayController.SkiaPathPlacement;
 using CameraTextPanelMetrics = Mitania.CameraPhotoEditingController.CameraTextPanelMetrics;
-using netDxf;
 using Mitania.Localization;
 
 namespace Mitania

@@ -21,11 +21,6 @@ using System.Windows.Interop;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
-using netDxf;
-using netDxf.Blocks;
-using netDxf.Entities;
-using netDxf.Header;
-using netDxf.Tables;
 using Mitania.Licensing;
 using OpenCvSharp;
 

@@ -20,7 +20,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using netDxf;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 

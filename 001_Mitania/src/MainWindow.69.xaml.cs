@@ -16,8 +16,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using netDxf;
-using netDxf.Header;
 using WinFormsPoint = System.Drawing.Point;
 
 using Rectangle      = System.Windows.Shapes.Rectangle;
@@ -27,7 +25,6 @@ using PointF         = System.Windows.Point;
 using PointCollection = System.Windows.Media.PointCollection;
 using Path           = System.Windows.Shapes.Path;
 using Point          = System.Windows.Point;
-using Point3d        = netDxf.Vector3;
 
 namespace Mitania
 {

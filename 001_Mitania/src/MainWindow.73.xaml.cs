@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using netDxf;
-using netDxf.Entities;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -14,8 +14,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using DxfDocument = netDxf.DxfDocument;
-using DxfVector2 = netDxf.Vector2;
 using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace Mitania;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using SkiaSharp;
-using DxfMath = netDxf.MathHelper;
 
 namespace Mitania;
 

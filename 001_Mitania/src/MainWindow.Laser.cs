@@ -23,7 +23,6 @@ using WpfBrush = System.Windows.Media.Brush;
 using WpfColor = System.Windows.Media.Color;
 using WpfCanvas = System.Windows.Controls.Canvas;
 using WpfPath = System.Windows.Shapes.Path;
-using netDxf;
 using Forms = System.Windows.Forms;
 using CvSize = OpenCvSharp.Size;
 using CvPoint = OpenCvSharp.Point;

@@ -1,7 +1,3 @@
-using netDxf;
-using netDxf.Collections;
-using netDxf.Entities;
-using netDxf.Tables;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;

@@ -10,7 +10,6 @@ using System.Net.WebSockets;
 using System.Net.Http;
 using System.Text.Json;
 using Microsoft.Win32;
-using netDxf;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using System.IO.Ports;

@@ -19,11 +19,6 @@ using OpenCvSharp;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using System.Text.Json.Nodes;
-using netDxf;
-using netDxf.Entities;
-using netDxf.Header;
-using netDxf.Tables;
-using netDxf.Objects;
 using Point = System.Windows.Point;
 
 namespace Mitania

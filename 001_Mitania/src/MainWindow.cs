@@ -12,20 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using OpenCvSharp;
-using NetDxfDocument = netDxf.DxfDocument;
-using NetDxfEntityObject = netDxf.Entities.EntityObject;
-using NetDxfLine = netDxf.Entities.Line;
-using NetDxfText = netDxf.Entities.Text;
-using NetDxfMText = netDxf.Entities.MText;
-using NetDxfLwPolyline = netDxf.Entities.LwPolyline;
-using NetDxfLwPolylineVertex = netDxf.Entities.LwPolylineVertex;
-using NetDxfCircle = netDxf.Entities.Circle;
-using NetDxfArc = netDxf.Entities.Arc;
-using NetDxfInsert = netDxf.Entities.Insert;
-using NetDxfEllipse = netDxf.Entities.Ellipse;
-using NetDxfPolyline = netDxf.Entities.Polyline;
-using NetDxfHatch = netDxf.Entities.Hatch;
-using NetDxfEntityType = netDxf.Entities.EntityType;
 
 namespace Mitania;
 

@@ -24,7 +24,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using netDxf;
 using System.Windows.Resources;
 using PaperSize = System.Drawing.Printing.PaperSize;
 using Point = System.Windows.Point;
@@ -33,7 +32,6 @@ using Size = System.Windows.Size;
 using SkEffects = SkiaSharp.SKImageFilter;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
-using DxfPoint = netDxf.Vector2;
 using WpfClipboard = System.Windows.Clipboard;
 
 namespace Mitania;
