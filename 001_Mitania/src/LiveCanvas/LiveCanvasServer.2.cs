@@ -43,6 +43,12 @@ internal sealed class LiveCanvasServer : IAsyncDisposable
     /// </summary>
     public bool IsRunning => _httpListener != null && _cts is { IsCancellationRequested: false };
 
+    /// <summary>
+    /// Address the listener binds: every interface, so phones on the LAN reach it. Tests set
+    /// loopback.
+    /// </summary>
+    internal IPAddress ListenAddress { get; init; } = IPAddress.Any;
+
     public async Task StartAsync(int preferredPort = 48736)
     {
         if (IsRunning)
@@ -66,7 +72,7 @@ internal sealed class LiveCanvasServer : IAsyncDisposable
         {
             // One listener serves both HTTP and HTTPS on a single port. Each connection is told
             // apart by its first byte, so the HTTPS port, when set, always equals the HTTP port.
-            var startedHttps = StartListener(preferredPort, Array.Empty<int>());
+            var startedHttps = StartListener(ListenAddress, preferredPort, Array.Empty<int>());
             httpListener = startedHttps.Listener;
             var https = startedHttps.Port;
             _httpListener = httpListener;
@@ -251,7 +257,7 @@ internal sealed class LiveCanvasServer : IAsyncDisposable
         _lastTlsServerError = GetExceptionSummary(error);
     }
 
-    private static (TcpListener Listener, int Port) StartListener(int preferredPort, IEnumerable<int> excludedPorts)
+    private static (TcpListener Listener, int Port) StartListener(IPAddress address, int preferredPort, IEnumerable<int> excludedPorts)
     {
         var excluded = new HashSet<int>(excludedPorts ?? Array.Empty<int>());
         Exception? lastError = null;
@@ -269,7 +275,7 @@ internal sealed class LiveCanvasServer : IAsyncDisposable
             TcpListener? listener = null;
             try
             {
-                listener = new TcpListener(IPAddress.Any, port);
+                listener = new TcpListener(address, port);
                 // A backlog of 48 pending connections lets several phone requests, such as state
                 // polling, voice and camera, arrive together.
                 listener.Start(48);

@@ -772,7 +772,7 @@ internal sealed class LiveCanvasSession : IDisposable
         return new LiveCanvasScene
         {
             Revision = source.Revision,
-            Elements = source.Elements.Select(element => new LiveCanvasElement
+            Elements = source.Elements.Select(element => new LiveCanvasProjectElement
             {
                 Id = element.Id,
                 Type = element.Type,

@@ -101,11 +101,11 @@ internal sealed partial class LiveCanvasVoiceCommandService
         // fields unchanged.
         var arguments = JsonSerializer.Serialize(new
         {
-            LayerId = layer.Id,
+            Id = layer.Id,
             Spacing = spacing,
             Angle = angle,
-            EnableCrossHatch = crossHatch,
-            EnableSmartFill = smartFill
+            CrossHatch = crossHatch,
+            SmartTraversal = smartFill
         });
 
         return Execute(original, normalized,

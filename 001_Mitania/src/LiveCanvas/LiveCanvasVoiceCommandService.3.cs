@@ -564,7 +564,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
         }
 
         var ranked = commands
-            .Select(command => new { Command = command, Score = ScoreCommand(normalized, command) })
+            .Select(command => new { Command = command, Score = ScoreAdvancedCatalogCommand(CanonicalizeUniversalCommand(normalized), command) })
             .Where(candidate => candidate.Score > 0)
             .OrderByDescending(candidate => candidate.Score)
             .ThenBy(candidate => candidate.Command.Label, StringComparer.CurrentCultureIgnoreCase)
@@ -621,7 +621,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             return null;
         }
 
-        var descriptor = shape.Value.Descriptor;
+        var descriptor = shape.Value.Shape;
         var hasCount = TryReadCreationCount(normalized, shape.Value.Index, out var parsedCount);
         var count = hasCount ? parsedCount : 1;
         // Limits one command to at most 50 shapes.
@@ -684,7 +684,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             resolvedWidth = bareMeasure;
             resolvedHeight = bareMeasure;
         }
-        else if (TryReadBareShapeDimension(normalized, shape.Value.Index + shape.Value.Matched.Length, out var bareCount))
+        else if (TryReadBareShapeDimension(normalized, shape.Value.Index + shape.Value.MatchedAlias.Length, out var bareCount))
         {
             resolvedWidth = bareCount;
             resolvedHeight = bareCount;

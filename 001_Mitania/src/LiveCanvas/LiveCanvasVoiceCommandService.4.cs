@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Mitania.LiveCanvas
@@ -542,6 +543,65 @@ namespace Mitania.LiveCanvas
             string paddedPhrase = " " + phrase + " ";
             int index = paddedValue.IndexOf(paddedPhrase, StringComparison.Ordinal);
             return index >= 0 ? index : -1;
+        }
+
+        /// <summary>
+        /// Plain substring test, in the given order: a phrase matches inside longer words too, so
+        /// "blocca" matches "sblocca" and callers test the longer form first.
+        /// </summary>
+        private static bool ContainsAny(string value, params string[] phrases)
+        {
+            return phrases.Any(phrase => phrase.Length > 0 && value.Contains(phrase, StringComparison.Ordinal));
+        }
+
+        /// <summary>
+        /// Whole-word test: the phrase must stand between spaces or the ends of the value.
+        /// </summary>
+        private static bool ContainsPhrase(string value, string phrase)
+        {
+            return phrase.Length > 0 && FindPhraseIndex(value, phrase) >= 0;
+        }
+
+        /// <summary>
+        /// Lower case without accents; every character that is not a letter or a digit becomes a
+        /// space and spaces collapse. For example "Velocità 12,5 mm/s" gives "velocita 12 5 mm s".
+        /// </summary>
+        private static string Normalize(string? value)
+        {
+            string decomposed = (value ?? string.Empty).ToLowerInvariant().Normalize(NormalizationForm.FormD);
+            var builder = new StringBuilder(decomposed.Length);
+            foreach (char character in decomposed)
+            {
+                if (CharUnicodeInfo.GetUnicodeCategory(character) == UnicodeCategory.NonSpacingMark)
+                {
+                    continue;
+                }
+
+                builder.Append(char.IsLetterOrDigit(character) ? character : ' ');
+            }
+
+            return string.Join(' ', builder.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        /// <summary>
+        /// Drops a leading wake phrase such as "ok mitania" or "ehi mitania" from normalized text.
+        /// </summary>
+        private static string RemoveWakeWords(string normalized)
+        {
+            return Regex.Replace(normalized, @"^(?:(?:ok|okay|ehi|hey)\s+)?mitania(?:\s+|$)", string.Empty, RegexOptions.CultureInvariant).Trim();
+        }
+
+        /// <summary>
+        /// Drops articles and articulated prepositions from normalized text, so "avvia il taglio
+        /// normale" and "avvia taglio normale" compare equal.
+        /// </summary>
+        private static string RemoveAliasFillers(string normalized)
+        {
+            return string.Join(' ', normalized
+                .Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                .Where(token => token is not ("il" or "lo" or "la" or "i" or "gli" or "le" or "l" or "un" or "uno" or "una"
+                    or "di" or "del" or "dello" or "della" or "dei" or "degli" or "delle"
+                    or "al" or "allo" or "alla" or "ai" or "agli" or "alle")));
         }
 
         private static string PluralizeShapeLabel(string label)

@@ -8,6 +8,28 @@ namespace Mitania.LiveCanvas
     internal sealed partial class LiveCanvasVoiceCommandService
     {
         /// <summary>
+        /// Text and node edits find their own target; the other shape edits need a target read
+        /// from the phrase or the current selection, and are tried in a fixed order.
+        /// </summary>
+        private static LiveCanvasVoiceInterpretation? TryInterpretShapeWorkflowRequest(string original, string normalized, LiveCanvasWorkspaceControlState workspace)
+        {
+            var result = TryInterpretVoiceShapeTextEditRequest(original, normalized, workspace)
+                ?? TryInterpretVoiceNodeWorkflowRequest(original, normalized, workspace);
+            if (result is not null)
+                return result;
+
+            var target = ReadVoiceShapeTarget(normalized, workspace);
+            if (target is null)
+                return null;
+
+            return TryInterpretVoiceShapeAppearanceRequest(original, normalized, target)
+                ?? TryInterpretVoiceShapeLockRequest(original, normalized, target)
+                ?? TryInterpretVoiceShapeLaserOverrideRequest(original, normalized, target)
+                ?? TryInterpretVoiceShapeCutPatternRequest(original, normalized, target)
+                ?? TryInterpretVoiceShapeArrangeRequest(original, normalized, target);
+        }
+
+        /// <summary>
         /// Keyword checks run on the normalized text, but each value regex runs on the original
         /// text. This keeps the decimal separator (both "." and "," are accepted) and any accented
         /// letters the user spoke.

@@ -668,13 +668,13 @@ internal sealed partial class LiveCanvasVoiceCommandService
 
         string payload = JsonSerializer.Serialize(new
         {
-            layerId = target.Id,
+            id = target.Id,
             name = target.Name,
             operation,
-            power,
-            speed,
+            powerPercent = power,
+            workSpeed = speed,
             passes,
-            kerf,
+            kerfOffset = kerf,
             airAssist
         });
         return Execute(original, normalized, "remote.layer.update", payload, "Aggiorna parametri layer " + target.Name);
@@ -1200,7 +1200,17 @@ internal sealed partial class LiveCanvasVoiceCommandService
     };
 
     private const double DefaultVoiceShapeSizeMm = 10.0;
-    private sealed record VoiceShapeDescriptor(string Type, string Label, bool HasFillOverride, bool HasKerfOverride);
+    private sealed record VoiceShapeDescriptor(string Key, string Label, bool HasFillOverride, bool HasKerfOverride)
+    {
+        public bool ForceSquare => Key is "square" or "circle";
+        public bool IsLine => Key == "line";
+        /// <summary>
+        /// The label, its plural and the object-type aliases of the key. Text is left to the
+        /// create-text interpreter, so "testo" alone never creates a shape.
+        /// </summary>
+        public IEnumerable<string> Aliases => new[] { Label, PluralizeShapeLabel(Label) }
+            .Concat(Key == "vector-text" ? Array.Empty<string>() : ObjectTypeAliases.GetValueOrDefault(Key, Array.Empty<string>()));
+    }
 
     /// <summary>
     /// Shape types with their Italian labels and whether fill or kerf overrides apply. Vector text
