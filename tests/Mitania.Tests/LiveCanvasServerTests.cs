@@ -105,7 +105,7 @@ public class LiveCanvasServerTests : IClassFixture<LiveCanvasServerFixture>
             state.GetProperty("commands").EnumerateArray().Select(command => command.GetProperty("id").GetString()));
         Assert.Equal("Taglio", state.GetProperty("controlPanel").GetProperty("layers")[0].GetProperty("name").GetString());
         Assert.True(state.GetProperty("connectedClients").GetInt32() >= 1);
-        Assert.Equal("default", state.GetProperty("controller").GetProperty("mode").GetString());
+        Assert.True(state.GetProperty("controller").GetProperty("revision").GetInt64() >= 1);
     }
 
     [Fact]

@@ -546,12 +546,12 @@ namespace Mitania.LiveCanvas
         }
 
         /// <summary>
-        /// Plain substring test, in the given order: a phrase matches inside longer words too, so
-        /// "blocca" matches "sblocca" and callers test the longer form first.
+        /// True when any of the phrases stands in the value as whole words (see ContainsPhrase);
+        /// spaces around a phrase are ignored.
         /// </summary>
         private static bool ContainsAny(string value, params string[] phrases)
         {
-            return phrases.Any(phrase => phrase.Length > 0 && value.Contains(phrase, StringComparison.Ordinal));
+            return phrases.Any(phrase => ContainsPhrase(value, phrase.Trim()));
         }
 
         /// <summary>
