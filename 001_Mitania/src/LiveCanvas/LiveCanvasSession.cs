@@ -522,13 +522,13 @@ internal sealed class LiveCanvasSession : IDisposable
         };
     }
 
-    public void NotifyLaserStartOutcome(bool started, string message)
+    public void NotifyLaserStartOutcome(bool success, string message)
     {
         lock (_sync)
         {
-            // started=true keeps the pending flag set while the job runs, and false releases it.
+            // success=true keeps the pending flag set while the job runs, and false releases it.
             // Either way arming was already consumed by the confirm.
-            _startPending = started;
+            _startPending = success;
             _statusMessage = Loc.T(message);
         }
         RaiseChanged();
