@@ -198,6 +198,28 @@ public class LiveCanvasServerTests : IClassFixture<LiveCanvasServerFixture>
     }
 
     [Fact]
+    public async Task PushToTalkFromThePcReachesThePhoneOnce()
+    {
+        async Task<JsonElement> PollAsync(long since)
+            => JsonDocument.Parse(await _remote.Client.GetStringAsync(_remote.Url("/api/voice/control") + $"&client=telefono-voce&since={since}")).RootElement;
+
+        // A stale revision answers at once and makes this phone the voice client.
+        var first = await PollAsync(long.MaxValue);
+        var revision = first.GetProperty("revision").GetInt64();
+        Assert.False(first.GetProperty("pressed").GetBoolean());
+
+        Assert.True(_remote.Session.SetVoicePushToTalk(true, out _));
+        var pressed = await PollAsync(revision);
+        Assert.True(pressed.GetProperty("targeted").GetBoolean());
+        Assert.True(pressed.GetProperty("pressed").GetBoolean());
+
+        var again = await PollAsync(revision);
+        Assert.True(again.GetProperty("targeted").GetBoolean());
+        Assert.False(again.GetProperty("pressed").GetBoolean());
+        _remote.Session.SetVoicePushToTalk(false, out _);
+    }
+
+    [Fact]
     public async Task SceneUploadsAreRetiredAndLeaveTheStateUnchanged()
     {
         var before = JsonDocument.Parse(await _remote.Client.GetStringAsync(_remote.Url("/api/state"))).RootElement;
