@@ -88,7 +88,7 @@ public partial class MainWindow
         {
             // The stop is fire-and-forget: the rest of the method runs before the session has
             // finished stopping, and exceptions from the returned task are not observed here.
-            _ = StopLiveCanvasSessionAsync(showDemoPreviewWhenStopped: true);
+            _ = StopLiveCanvasSessionAsync(closeWindow: true);
         }
 
         if (!canCameraOverlay && _cameraOverlayShown)

@@ -226,7 +226,7 @@ namespace Mitania
         {
             // Queued without waiting. The returned task is discarded, so its outcome is not seen
             // by this caller.
-            Dispatcher.BeginInvoke(() => _ = RunLiveCanvasLaserStartAsync(expectedFingerprint), System.Windows.Threading.DispatcherPriority.Normal);
+            Dispatcher.BeginInvoke(() => _ = StartLiveCanvasRemoteLaserJobAsync(expectedFingerprint), System.Windows.Threading.DispatcherPriority.Normal);
         }
 
         private void QueueLiveCanvasLaserStop()

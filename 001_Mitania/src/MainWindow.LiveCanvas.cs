@@ -82,7 +82,7 @@ public partial class MainWindow
 
             server = new LiveCanvasServer(session);
             // A fixed port. If binding fails, the catch shows the firewall hint.
-            await server.StartAsync(port: 48736);
+            await server.StartAsync(preferredPort: 48736);
 
             // Fields are assigned only after the server starts. A failed start leaves no
             // half-built session, and the catch disposes the local instances.
