@@ -12,10 +12,6 @@ using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using netDxf;
-using netDxf.Blocks;
-using netDxf.Entities;
-using netDxf.Tables;
 using OpenCvSharp;
 using SkiaSharp;
 using Mitania.LiveCanvas;
@@ -92,7 +88,7 @@ public partial class MainWindow
         {
             // The stop is fire-and-forget: the rest of the method runs before the session has
             // finished stopping, and exceptions from the returned task are not observed here.
-            _ = StopLiveCanvasSessionAsync(showDemoPreviewWhenStopped: true);
+            _ = StopLiveCanvasSessionAsync(closeWindow: true);
         }
 
         if (!canCameraOverlay && _cameraOverlayShown)
