@@ -10,7 +10,7 @@ namespace Mitania;
 public sealed class GrblConnectionIOException : IOException
 {
     public GrblConnectionIOException(string operation, string connectionDisplayName, Exception innerException)
-        : base(Loc.F("Errore di collegamento durante {0} su {1}: {2}", operation, connectionDisplayName, innerException.Message), innerException)
+        : base($"Errore di collegamento durante {operation} su {connectionDisplayName}: {innerException.Message}", innerException)
     {
     }
 }

@@ -1,0 +1,35 @@
+// Stand-in for a GRBL controller on the network: runs the simulated board on a loopback TCP port until Ctrl+C.
+using System.Globalization;
+using System.Net;
+using GrblSimulator;
+
+var port = 2323;
+var settings = new Dictionary<int, double>();
+for (var i = 0; i < args.Length; i++)
+{
+    switch (args[i])
+    {
+        case "--port" when i + 1 < args.Length:
+            port = int.Parse(args[++i], CultureInfo.InvariantCulture);
+            break;
+        case "--homing":
+            // $22=1: the board powers up locked until $H or $X, as a real one with limit switches.
+            settings[22] = 1;
+            break;
+        default:
+            Console.Error.WriteLine("usage: GrblSimulator [--port N] [--homing]");
+            return 2;
+    }
+}
+
+using var device = new GrblDevice(settings);
+using var server = new GrblTcpServer(device, IPAddress.Loopback, port);
+Console.WriteLine($"GRBL 1.1h simulator listening on 127.0.0.1:{server.Port} (Ctrl+C to stop)");
+var stopped = new ManualResetEventSlim();
+Console.CancelKeyPress += (_, e) =>
+{
+    e.Cancel = true;
+    stopped.Set();
+};
+stopped.Wait();
+return 0;
