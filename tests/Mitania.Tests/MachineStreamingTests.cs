@@ -1,0 +1,105 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+
+namespace Mitania.Tests;
+
+// G-code jobs sent through LaserJobRunner, the session manager and SerialGCodeStreamer to the
+// simulated board, as the program sends them.
+public class MachineStreamingTests
+{
+    private static readonly string[] Job =
+        ["G21", "G90", "M3 S300", "G0 X5 Y5", "G1 X20 Y5 F1200", "G1 X20 Y15", "G1 X5 Y15", "G1 X12 Y8", "M5"];
+
+    private static LaserJobRequest Request(SimulatedGrbl grbl, IEnumerable<string> lines, ConcurrentQueue<string> log) => new()
+    {
+        Connection = grbl.Connection,
+        GCode = string.Join("\n", lines),
+        MachineProfile = "Profilo prova",
+        ResponseTimeoutMs = 5000,
+        HandshakeTimeoutMs = 5000,
+        WaitForMachineIdleBeforeSuccess = true,
+        UserLog = log.Enqueue
+    };
+
+    /// <summary>
+    /// The job's lines in the order the board took them, without the probe and status traffic.
+    /// </summary>
+    private static List<string> JobLinesReceived(SimulatedGrbl grbl, IEnumerable<string> job) =>
+        grbl.Device.ReceivedLines.Where(job.Contains).ToList();
+
+    [Theory]
+    [InlineData(GrblStreamingMode.Compatible)]
+    [InlineData(GrblStreamingMode.Buffered)]
+    public async Task JobIsAcknowledgedLineByLineAndEndsWhereTheMachineStands(GrblStreamingMode mode)
+    {
+        using var grbl = new SimulatedGrbl();
+        var log = new ConcurrentQueue<string>();
+        var progress = new ConcurrentQueue<LaserJobProgressInfo>();
+        var request = Request(grbl, Job, log);
+        request.StreamingMode = mode;
+        request.ProgressChanged = progress.Enqueue;
+
+        var result = await new LaserJobRunner().RunAsync(request);
+        File.Delete(result.LogFilePath);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(Job.Length, result.SentLines);
+        Assert.Equal(Job.Length, result.TotalLines);
+        Assert.Equal(Job, JobLinesReceived(grbl, Job));
+        Assert.Equal(mode == GrblStreamingMode.Buffered, log.Any(line => line.StartsWith("Streaming buffer GRBL attivo: RX 128 byte")));
+        var last = progress.Last();
+        Assert.Equal(Job.Length, last.ConfirmedLines);
+        Assert.Equal(new[] { last.CurrentX, last.CurrentY, 0 }, grbl.Device.MachinePosition);
+        Assert.Equal(new[] { 12.0, 8.0, 0 }, grbl.Device.MachinePosition);
+        Assert.Equal("Idle", grbl.Device.State);
+    }
+
+    [Fact]
+    public async Task ControllerErrorStopsTheJobAndLeavesRecoveryDataAndAReport()
+    {
+        // The third motion has no feed rate yet: GRBL refuses it with error:22.
+        string[] job = ["G21", "G90", "M3 S300", "G0 X5 Y5", "G1 X20 Y5", "G1 X20 Y15 F900", "M5"];
+        using var grbl = new SimulatedGrbl();
+        var log = new ConcurrentQueue<string>();
+        var request = Request(grbl, job, log);
+        using var recovery = LaserJobRecoverySession.Start(
+            new LaserJobRecoveryContext { JobName = "Prova errore", InterruptedRecoveryEnabled = true, ConnectionDisplayName = grbl.Connection.DisplayName },
+            request.GCode)!;
+        request.JobId = recovery.JobId;
+        request.ProgressChanged = recovery.UpdateProgress;
+        request.SafeCheckpoints = recovery.Checkpoints;
+        request.SafeCheckpointReached = recovery.MarkSafeCheckpoint;
+
+        var failure = await Assert.ThrowsAsync<IOException>(() => new LaserJobRunner().RunAsync(request));
+        recovery.MarkFailed(failure.Message);
+
+        Assert.Contains("alla riga 5: error:22", failure.Message);
+        // Nothing after the refused line is sent but the safety M5 (again when the link closes).
+        var received = JobLinesReceived(grbl, job);
+        Assert.Equal(job.Take(5), received.Take(5));
+        Assert.NotEmpty(received.Skip(5));
+        Assert.All(received.Skip(5), line => Assert.Equal("M5", line));
+
+        var candidate = LaserJobRecoveryService.TryLoadCandidate(recovery.DirectoryPath);
+        Assert.NotNull(candidate);
+        Assert.Equal("Interrotto", candidate.Journal.LastStatus);
+        Assert.Equal(failure.Message, candidate.Journal.LastMessage);
+        Assert.Equal(5, candidate.Journal.SentLines);
+        Assert.Equal(4, candidate.Journal.ConfirmedLines);
+        Assert.Equal(string.Join("\n", job), candidate.GCode);
+
+        string savedLine = Assert.Single(log, line => line.StartsWith("Report errore lavorazione salvato in locale: "));
+        string reportPath = savedLine.Substring("Report errore lavorazione salvato in locale: ".Length);
+        using (var report = JsonDocument.Parse(File.ReadAllText(reportPath)))
+        {
+            var context = report.RootElement.GetProperty("Payload").GetProperty("Context");
+            Assert.Equal(recovery.JobId, context.GetProperty("LaserJobId").GetString());
+            Assert.Equal("Errore/allarme GRBL", context.GetProperty("LaserFailureCategory").GetString());
+            Assert.Equal("G1 X20 Y5", context.GetProperty("LaserCurrentLine").GetString());
+            Assert.Contains("error:22", context.GetProperty("LaserMachineResponse").GetString());
+        }
+
+        File.Delete(reportPath);
+        LaserJobRecoveryService.DeleteCandidate(candidate);
+    }
+}
