@@ -58,14 +58,23 @@ public sealed class GrblConnectionConfiguration
 
     /// <summary>
     /// One physical link, one key: a serial port whatever its baud rate, a host and port for TCP,
-    /// the full address for a WebSocket.
+    /// the full address for a WebSocket. The key is taken from the normalized settings, so a
+    /// configuration gives the same key before and after Normalize.
     /// </summary>
-    public string SessionKey => Kind switch
+    public string SessionKey
     {
-        GrblConnectionKind.Tcp => "tcp:" + NetworkHost.ToLowerInvariant() + ":" + NetworkPort.ToString(CultureInfo.InvariantCulture),
-        GrblConnectionKind.WebSocket => "ws:" + WebSocketUri.ToLowerInvariant(),
-        _ => "serial:" + SerialPortName.ToUpperInvariant()
-    };
+        get
+        {
+            var normalized = Clone();
+            normalized.Normalize();
+            return normalized.Kind switch
+            {
+                GrblConnectionKind.Tcp => "tcp:" + normalized.NetworkHost.ToLowerInvariant() + ":" + normalized.NetworkPort.ToString(CultureInfo.InvariantCulture),
+                GrblConnectionKind.WebSocket => "ws:" + normalized.WebSocketUri.ToLowerInvariant(),
+                _ => "serial:" + normalized.SerialPortName.ToUpperInvariant()
+            };
+        }
+    }
 
     public static GrblConnectionConfiguration CreateSerial(string portName, int baudRate)
     {

@@ -383,7 +383,7 @@ namespace Mitania
             }
         }
 
-        private static string ComputeSha256(string? value)
+        internal static string ComputeSha256(string? value)
         {
             var normalized = (value ?? string.Empty).Replace("\r\n", "\n").Replace('\r', '\n');
             return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(normalized))).ToLowerInvariant();

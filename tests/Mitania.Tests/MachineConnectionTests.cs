@@ -54,13 +54,41 @@ public class MachineConnectionTests
         Assert.True(GrblConnectionSessionManager.IsControllerVerifiedForSession(grbl.Connection.SessionKey));
     }
 
-    [Fact]
-    public async Task DiagnosticReportsARefusedPortAsUnreachable()
+    private static int FreeLoopbackPort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task DiagnosticReachesTheControllerOverWebSocket()
+    {
+        using var grbl = new SimulatedGrbl();
+        using var webSocket = new GrblWebSocketServer(grbl.Device, FreeLoopbackPort());
+        var connection = new GrblConnectionConfiguration { Kind = GrblConnectionKind.WebSocket, NetworkHost = "127.0.0.1", NetworkPort = webSocket.Port, WebSocketPath = "" };
+
+        try
+        {
+            var result = await MachineConnectionDiagnosticService.RunAsync(connection, 3000, 2000, 2, CancellationToken.None);
+
+            Assert.True(result.Success, result.Message);
+            Assert.Equal("WebSocket ws://127.0.0.1:" + webSocket.Port + "/", result.ConnectionDisplayName);
+            Assert.Equal(2, result.SuccessfulStatusSamples);
+            Assert.Contains("$I", grbl.Device.ReceivedLines);
+        }
+        finally
+        {
+            GrblConnectionSessionManager.CloseIfMatches(connection.SessionKey);
+        }
+    }
+
+    [Fact]
+    public async Task DiagnosticReportsARefusedPortAsUnreachable()
+    {
+        int port = FreeLoopbackPort();
         var connection = new GrblConnectionConfiguration { Kind = GrblConnectionKind.Tcp, NetworkHost = "127.0.0.1", NetworkPort = port };
 
         var result = await MachineConnectionDiagnosticService.RunAsync(connection, 3000, 2000, 3, CancellationToken.None);
