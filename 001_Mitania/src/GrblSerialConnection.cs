@@ -19,8 +19,6 @@ internal sealed class GrblSerialConnection : IGrblConnection
         _port = new SerialPort(configuration.SerialPortName, configuration.BaudRate, Parity.None, 8, StopBits.One)
         {
             NewLine = "\n",
-            DtrEnable = true,
-            RtsEnable = true,
             ReadTimeout = 5000,
             WriteTimeout = 5000
         };

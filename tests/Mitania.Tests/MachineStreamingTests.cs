@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
+using GrblSimulator;
 
 namespace Mitania.Tests;
 
@@ -52,6 +53,27 @@ public class MachineStreamingTests
         Assert.Equal(new[] { last.CurrentX, last.CurrentY, 0 }, grbl.Device.MachinePosition);
         Assert.Equal(new[] { 12.0, 8.0, 0 }, grbl.Device.MachinePosition);
         Assert.Equal("Idle", grbl.Device.State);
+    }
+
+    [Fact]
+    public async Task JobStreamsOverTheSerialPort()
+    {
+        using var grbl = new SimulatedGrbl();
+        using var pty = new GrblPtyPort(grbl.Device);
+        var log = new ConcurrentQueue<string>();
+        var request = Request(grbl, Job, log);
+        request.Connection = null;
+        request.PortName = pty.PortName;
+        request.BaudRate = 115200;
+
+        var result = await new LaserJobRunner().RunAsync(request);
+        File.Delete(result.LogFilePath);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Contains("Collegamento aperto: " + pty.PortName + " @ 115200.", log);
+        Assert.Equal(Job, JobLinesReceived(grbl, Job));
+        Assert.Equal(new[] { 12.0, 8.0, 0 }, grbl.Device.MachinePosition);
+        Assert.False(GrblConnectionSessionManager.IsConnectionOpenForSession(GrblConnectionConfiguration.CreateSerial(pty.PortName, 115200).SessionKey));
     }
 
     [Fact]
