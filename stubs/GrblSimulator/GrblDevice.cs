@@ -176,6 +176,9 @@ public sealed class GrblDevice : IDisposable
                         Monitor.PulseAll(_sync);
                     }
                     continue;
+                case < 0x20:
+                    // Other control characters are thrown away by the line reader.
+                    continue;
                 default:
                     lock (_sync)
                         _lineBuffer.Append((char)value);

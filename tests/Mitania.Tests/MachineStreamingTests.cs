@@ -56,6 +56,30 @@ public class MachineStreamingTests
     }
 
     [Fact]
+    public async Task StopRequestHoldsTheMachineMidMoveAndSendsNothingMore()
+    {
+        string[] job = ["G21", "G90", "M3 S300", "G1 X100 F500", "G1 X100 Y100", "G1 X0 Y100", "G1 X0 Y0", "M5"];
+        using var grbl = new SimulatedGrbl();
+        var request = Request(grbl, job, new ConcurrentQueue<string>());
+        int confirmed = 0;
+        request.ProgressChanged = progress => Volatile.Write(ref confirmed, progress.ConfirmedLines);
+        request.ShouldStop = () => Volatile.Read(ref confirmed) >= 5;
+
+        var result = await new LaserJobRunner().RunAsync(request);
+        File.Delete(result.LogFilePath);
+
+        Assert.False(result.Success);
+        Assert.True(result.StoppedByUser);
+        Assert.Equal(5, result.SentLines);
+        Assert.Equal(job.Take(5).Append("M5"), JobLinesReceived(grbl, job));
+        var held = grbl.Device.MachinePosition;
+        await Task.Delay(200);
+        Assert.Equal("Hold:0", grbl.Device.State);
+        Assert.Equal(held, grbl.Device.MachinePosition);
+        Assert.InRange(held[0], 0.1, 99.9);
+    }
+
+    [Fact]
     public async Task JobStreamsOverTheSerialPort()
     {
         using var grbl = new SimulatedGrbl();
