@@ -80,6 +80,25 @@ public class MachineStreamingTests
     }
 
     [Fact]
+    public async Task Co2JobIsRefusedBeforeFiringWhenTheControllerIsNotInLaserMode()
+    {
+        using var grbl = new SimulatedGrbl();
+        var request = Request(grbl, Job, new ConcurrentQueue<string>());
+        request.LaserType = "CO2";
+        request.RequireFirmwareSettingsValidation = true;
+
+        var result = await new LaserJobRunner().RunAsync(request);
+        File.Delete(result.LogFilePath);
+
+        Assert.False(result.Success);
+        Assert.Equal(0, result.SentLines);
+        Assert.StartsWith("Preflight CO2 bloccato: GRBL Laser Mode deve essere attivo ($32=1), mentre il controller dichiara $32=0", result.Message);
+        // The tube was held off and the settings read; no line of the job went out.
+        Assert.Contains("$$", grbl.Device.ReceivedLines);
+        Assert.Equal(["M5"], JobLinesReceived(grbl, Job));
+    }
+
+    [Fact]
     public async Task JobStreamsOverTheSerialPort()
     {
         using var grbl = new SimulatedGrbl();
