@@ -16,8 +16,7 @@ public sealed class GrblDevice : IDisposable
     private const int PlannerBlocks = 15;
     private const string UnlockMessage = "[MSG:'$H'|'$X' to unlock]\r\n";
 
-    private static readonly HashSet<string> IntegerSettings =
-        ["0", "1", "2", "3", "4", "5", "6", "10", "13", "20", "21", "22", "23", "26", "30", "31", "32"];
+    private static readonly HashSet<int> IntegerSettings = [0, 1, 2, 3, 4, 5, 6, 10, 13, 20, 21, 22, 23, 26, 30, 31, 32];
 
     private static readonly HashSet<string> SupportedGCodes =
     [
@@ -441,16 +440,35 @@ public sealed class GrblDevice : IDisposable
             return "error:4\r\n";
         if (!_settings.ContainsKey(id))
             return "error:3\r\n";
-        _settings[id] = IntegerSettings.Contains(id.ToString(CultureInfo.InvariantCulture)) ? Math.Truncate(value) : value;
+        _settings[id] = IntegerSettings.Contains(id) ? Math.Truncate(value) : value;
         return "ok\r\n";
     }
 
     private static string FormatSetting(int id, double value) =>
-        IntegerSettings.Contains(id.ToString(CultureInfo.InvariantCulture))
+        IntegerSettings.Contains(id)
             ? ((long)value).ToString(CultureInfo.InvariantCulture)
             : Format(value);
 
+    /// <summary>
+    /// A refused block leaves the modal state as it was, as GRBL checks a whole block before it
+    /// changes anything.
+    /// </summary>
     private string? ExecuteGCode(string line, int generation)
+    {
+        (int, bool, bool, double, double, string, string) modal;
+        lock (_sync)
+            modal = (_motionMode, _inches, _incremental, _feed, _spindleSpeed, _spindle, _coolant);
+        var reply = ExecuteBlock(line, generation);
+        if (reply is not null && reply.StartsWith("error:", StringComparison.Ordinal))
+        {
+            lock (_sync)
+                (_motionMode, _inches, _incremental, _feed, _spindleSpeed, _spindle, _coolant) = modal;
+        }
+
+        return reply;
+    }
+
+    private string? ExecuteBlock(string line, int generation)
     {
         // Split the block into words: one letter and one number each.
         var words = new List<(char Letter, string Text, double Value)>();
