@@ -146,7 +146,7 @@ public partial class CameraSetupWindow : System.Windows.Window
             AutomaticAlignmentStatusText.Text = Loc.T("2/5 · Ponte in basso. Attendo che la camera si stabilizzi...");
             // With the bridge low, the camera sees the upper half of the bed, so this frame
             // becomes the top view.
-            await ExecuteAutomaticAlignmentBridgeMoveAsync(laserConnection, moveToTopHalf: false);
+            await ExecuteAutomaticAlignmentBridgeMoveAsync(laserConnection, moveToTop: false);
             ThrowIfAutomaticAlignmentStopped("Spostamento ponte arrestato dall'utente.");
             // `using` disposes this frame when the try block ends. The field keeps its own clone.
             using var topView = await CaptureFreshAlignmentFrameAsync(4, 6500);
@@ -158,7 +158,7 @@ public partial class CameraSetupWindow : System.Windows.Window
 
             // 3) Seconda vista: il ponte va in alto e viene acquisita la parte bassa.
             AutomaticAlignmentStatusText.Text = Loc.T("3/5 · Ponte in alto. Acquisisco la parte bassa...");
-            await ExecuteAutomaticAlignmentBridgeMoveAsync(laserConnection, moveToTopHalf: true);
+            await ExecuteAutomaticAlignmentBridgeMoveAsync(laserConnection, moveToTop: true);
             ThrowIfAutomaticAlignmentStopped("Spostamento ponte arrestato dall'utente.");
             // Not declared with `using`. The inner finally disposes it once detection and saving
             // are done.
