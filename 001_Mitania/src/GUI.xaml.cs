@@ -364,7 +364,7 @@ namespace Mitania
 
         private void MainJobPortComboBox_RememberSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (!_appConfig.Machine.RememberLastSelectedPort || _appConfig.Machine.ConnectionKind != MachineConnectionKind.Serial)
+            if (!_appConfig.Machine.RememberLastSelectedPort || _appConfig.Machine.ConnectionKind != GrblConnectionKind.Serial)
                 return;
             // Only changes the user makes through keyboard focus or the open drop-down are
             // remembered. Code that refills or reselects the list must not overwrite the stored
@@ -473,7 +473,7 @@ namespace Mitania
         {
             _appConfig.Machine.Normalize();
 
-            if (_appConfig.Machine.ConnectionKind != MachineConnectionKind.Serial)
+            if (_appConfig.Machine.ConnectionKind != GrblConnectionKind.Serial)
             {
                 GrblConnectionConfiguration configuration = _appConfig.Machine.BuildConnectionConfiguration();
                 return configuration.IsConfigured ? configuration : null;
@@ -504,7 +504,7 @@ namespace Mitania
         {
             _appConfig.Machine.Normalize();
 
-            if (_appConfig.Machine.ConnectionKind != MachineConnectionKind.Serial)
+            if (_appConfig.Machine.ConnectionKind != GrblConnectionKind.Serial)
                 return _appConfig.Machine.BuildConnectionConfiguration();
 
             // Unlike the background lookup, an explicit port is used even if it is not present

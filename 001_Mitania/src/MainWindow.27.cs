@@ -116,7 +116,7 @@ public partial class MainWindow
         var machine = state.Machine.Clone();
         // Serial machines use the port chosen in this workspace; other kinds use the profile's
         // preferred port.
-        var portName = machine.ConnectionKind == MachineConnectionKind.SerialUsb
+        var portName = machine.ConnectionKind == GrblConnectionKind.Serial
             ? state.SelectedPortName
             : machine.PreferredPortName;
         var connection = machine.BuildConnectionConfiguration(portName);
