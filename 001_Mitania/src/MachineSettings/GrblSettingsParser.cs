@@ -98,7 +98,7 @@ internal static class GrblSettingsParser
         // Catalog decimals win; unknown ids fall back to 0 for whole numbers and 3 otherwise.
         var decimals = definition?.Decimals ?? InferDecimals(value);
         if (definition?.EditorKind is GrblParameterEditorKind.Integer
-            or GrblParameterEditorKind.Bitmask)
+            or GrblParameterEditorKind.BitMask)
         {
             decimals = 0;
         }

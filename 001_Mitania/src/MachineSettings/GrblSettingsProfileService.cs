@@ -6,7 +6,9 @@ internal enum GrblParameterEditorKind
 {
     Numeric,
     Toggle,
-    BitMask
+    BitMask,
+    Integer,
+    Continuous
 }
 
 /// <summary>
