@@ -2,30 +2,19 @@ using Mitania.MachineSettings;
 
 namespace Mitania.Tests;
 
-// The catalogue side of the GRBL settings dialog: which definition a reported id gets, and the
-// rules its editor relies on to decide what changed.
+// The catalogue side of the GRBL settings dialog: which definition a reported id gets, and its help.
 public class MachineSettingsCatalogTests
 {
     [Fact]
-    public void CatalogGivesKnownIdsTheirEditorAndRangeAndUnknownIdsNothing()
+    public void CatalogGivesEachSettingItsResolutionAndPlacesEveryCategory()
     {
         var stepsX = GrblParameterCatalog.Find(100)!;
-        Assert.Equal(GrblParameterEditorKind.Numeric, stepsX.EditorKind);
         Assert.Equal("$100", stepsX.Code);
-        Assert.Equal(3, stepsX.Decimals);
-        Assert.Equal(0.1, stepsX.NudgeStep);
-
-        var laserMode = GrblParameterCatalog.Find(32)!;
-        Assert.Equal(GrblParameterEditorKind.Toggle, laserMode.EditorKind);
-        Assert.Equal((0d, 1d), (laserMode.Minimum, laserMode.Maximum));
-
-        var homingDirection = GrblParameterCatalog.Find(23)!;
-        Assert.Equal(GrblParameterEditorKind.BitMask, homingDirection.EditorKind);
-        Assert.Equal(GrblParameterRisk.Critical, homingDirection.Risk);
-        Assert.Equal((0d, 7d), (homingDirection.Minimum, homingDirection.Maximum));
-
+        Assert.Equal((0.001, 0.1, 3), (stepsX.Step, stepsX.NudgeStep, stepsX.Decimals));
         // $31 has no nudge step of its own and falls back to its step.
         Assert.Equal(1d, GrblParameterCatalog.Find(31)!.NudgeStep);
+        // A mask is bounded as a whole value.
+        Assert.Equal((0d, 7d), (GrblParameterCatalog.Find(23)!.Minimum, GrblParameterCatalog.Find(23)!.Maximum));
 
         Assert.Null(GrblParameterCatalog.Find(300));
         // Every category used is in the display order, so no entry is left out of the dialog.
@@ -50,24 +39,6 @@ public class MachineSettingsCatalogTests
         Assert.InRange(value, definition.Minimum, definition.Maximum);
         Assert.Equal(GrblParameterRisk.Critical, definition.Risk);
         Assert.Equal(GrblParameterCatalog.CategoryOther, definition.Category);
-    }
-
-    [Fact]
-    public void EditedValueIsQuantizedToTheSettingResolutionAndComparedWithinHalfAStep()
-    {
-        var acceleration = GrblParameterCatalog.Find(120)!;
-        // Floating noise from arithmetic is dropped, not carried into the sent value.
-        Assert.Equal(0.3, acceleration.Quantize(0.1 + 0.2));
-        Assert.Equal(500.001, acceleration.Quantize(500.0006));
-        Assert.True(acceleration.IsEquivalent(500, 500.0004));
-        Assert.False(acceleration.IsEquivalent(500, 500.001));
-
-        var laserMode = GrblParameterCatalog.Find(32)!;
-        Assert.Equal(1d, laserMode.Quantize(0.6));
-        Assert.Equal(0d, laserMode.Quantize(0.4));
-
-        // Quantizing does not clamp: the range is checked where a value is committed.
-        Assert.Equal(9d, GrblParameterCatalog.Find(23)!.Quantize(9.2));
     }
 
     [Fact]

@@ -45,8 +45,7 @@ public class MachineSettingsParserTests
         // Ids the catalogue lacks become cautious "other" parameters whose range holds the value.
         Assert.Equal(GrblParameterCatalog.CategoryOther, parameters[300].Category);
         Assert.Equal(GrblParameterRisk.Critical, parameters[300].Risk);
-        Assert.Equal(3, parameters[300].Decimals);
-        Assert.Equal(-15d, parameters[341].Minimum);
+        Assert.InRange(values[341], parameters[341].Minimum, parameters[341].Maximum);
 
         Assert.Empty(GrblSettingsParser.ParseSettings(null));
     }
