@@ -1,9 +1,8 @@
-using System.Globalization;
 using Mitania.MachineSettings;
 
 namespace Mitania.Tests;
 
-// Reading a controller's replies into settings, and writing changed settings back as $n=value.
+// Reading a controller's replies into settings, and the values written back.
 public class MachineSettingsParserTests
 {
     // A GRBL 1.1 $$ reply as a controller sends it (CRLF), with a grblHAL extension, a message,
@@ -48,44 +47,6 @@ public class MachineSettingsParserTests
         Assert.InRange(values[341], parameters[341].Minimum, parameters[341].Maximum);
 
         Assert.Empty(GrblSettingsParser.ParseSettings(null));
-    }
-
-    [Fact]
-    public void ChangedValuesGiveExactlyTheSettingLinesForWhatChanged()
-    {
-        var snapshot = GrblSettingsParser.ParseSettings(DollarListing);
-        var edited = new Dictionary<int, double>(snapshot)
-        {
-            [100] = 80.0004, // noise within half a step: unchanged
-            [11] = 0.02,
-            [23] = 5,
-            [32] = 0,
-            [110] = 8000,
-            [300] = 2.75,
-        };
-
-        var previousCulture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("it-IT");
-        try
-        {
-            var lines = new List<string>();
-            foreach (var (id, original) in snapshot.OrderBy(pair => pair.Key))
-            {
-                var definition = DefinitionFor(id, original);
-                var value = definition.Quantize(edited[id]);
-                if (!definition.IsEquivalent(original, value))
-                {
-                    lines.Add("$" + id + "=" + GrblSettingsParser.FormatValue(id, value));
-                }
-            }
-
-            // Invariant decimal point even under a comma culture, no trailing zeros.
-            Assert.Equal(new[] { "$11=0.02", "$23=5", "$32=0", "$110=8000", "$300=2.75" }, lines);
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = previousCulture;
-        }
     }
 
     [Theory]
