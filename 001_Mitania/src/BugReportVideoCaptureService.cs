@@ -19,7 +19,7 @@ internal sealed record BugReportVideoRecording(string FilePath, TimeSpan Duratio
 
 /// <summary>
 /// Screen videos for bug reports. The report window steps aside (minimised); F7 starts recording
-/// the active Vectorforge window, F7 again stops, F9 cancels. A recording stops by itself after
+/// the active program window, F7 again stops, F9 cancels. A recording stops by itself after
 /// 60 seconds. Frames are taken 5 times a second and scaled to at most 1280 pixels wide.
 /// </summary>
 internal static class BugReportVideoCaptureService

@@ -8,7 +8,7 @@ namespace Mitania;
 
 /// <summary>
 /// Screenshots for bug reports. The report window steps aside (minimised) so the user can open
-/// what to show; F8 then captures the region of the Vectorforge window that is active, Escape
+/// what to show; F8 then captures the region of the program window that is active, Escape
 /// cancels. The capture is a PNG in the temporary folder, which the caller deletes.
 /// </summary>
 internal static class ScreenshotRegionCaptureService
