@@ -372,7 +372,7 @@ namespace Mitania
                 .Select(GetDisplayFontFamilyName)
                 .Where(name => !string.IsNullOrWhiteSpace(name));
 
-            var officialFonts = MitaniaDownloadedFontStore.GetFamilyNames();
+            var officialFonts = VectorforgeDownloadedFontStore.GetFamilyNames();
 
             // Distinct keeps the first occurrence, and system fonts come first in the sequence. So
             // when a downloaded family has the same name, the system spelling is listed and the

@@ -151,7 +151,7 @@ public partial class MainWindow
         // idle flag. History and licence below still use idle.
         Add("Assistenza", "help.context", "Aiuto contestuale", "?", () => ToggleHelpMode(), "Attiva la modalità di aiuto contestuale.", CanShowHelpMenu);
         Add("Assistenza", "help.guide", "Guida completa", "▤", ShowHelpWindow, "Apre la guida completa di Vectorforge.", CanShowHelpMenu);
-        Add("Assistenza", "help.bug-report", "Segnala un problema", "!", ShowBugReportDialog, "Apre la finestra per inviare una segnalazione con allegati.", CanShowHelpMenu, feature: ProductFeature.BugReporting);
+        Add("Assistenza", "help.bug-report", "Segnala un problema", "!", () => OpenBugReportWindow_Click(this, new RoutedEventArgs()), "Apre la finestra per inviare una segnalazione con allegati.", CanShowHelpMenu, feature: ProductFeature.BugReporting);
         Add("Assistenza", "help.history", "Lista modifiche", "↶", () => ShowUndoModificationListDialog(), "Apre la cronologia Undo/Redo del progetto.", () => idle);
         Add("Assistenza", "help.license", "Licenza e account", "◆", () => ShowLicenseAccountDialog(), "Apre gestione licenza e account.", () => idle);
         Add("Assistenza", "help.donate", "Donazioni", "♥", OpenDonateLink, "Apre il collegamento per sostenere Vectorforge.", CanShowHelpMenu);
