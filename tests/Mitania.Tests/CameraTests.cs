@@ -136,9 +136,15 @@ public class CameraTests
                 Assert.Equal(240, latest.Height);
             }
 
-            Assert.True(source.IsRunning);
-            source.Stop();
+            // At the end of the file the capture loop gives up and says so. Stop comes after the
+            // loop has ended: releasing a capture while its loop is still reading it is not safe.
+            while (source.IsRunning && DateTime.UtcNow < deadline.AddSeconds(10))
+            {
+                await Task.Delay(50);
+            }
+
             Assert.False(source.IsRunning);
+            Assert.NotEmpty(source.LastError);
         }
         finally
         {
