@@ -91,7 +91,7 @@ public class LiveCanvasServerTests : IClassFixture<LiveCanvasServerFixture>
     public async Task StateIsRefusedWithoutTheTokenAndAnswersTheSessionWithIt()
     {
         using var missing = await _remote.Client.GetAsync($"http://127.0.0.1:{_remote.Session.HttpPort}/api/state");
-        using var wrong = await _remote.Client.GetAsync(_remote.Url("/api/state", token: "x" + _remote.Session.Token[1..]));
+        using var wrong = await _remote.Client.GetAsync(_remote.Url("/api/state", token: (_remote.Session.Token[0] == 'x' ? "y" : "x") + _remote.Session.Token[1..]));
         Assert.Equal(HttpStatusCode.Unauthorized, missing.StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
         Assert.False(JsonDocument.Parse(await wrong.Content.ReadAsStringAsync()).RootElement.GetProperty("ok").GetBoolean());
