@@ -161,7 +161,7 @@ public partial class MainWindow : Window
 
         // The scan direction choice exists only for Score and EngraveFill layers. Other operations
         // get no combo box.
-        if (layer.Operation == OperationKind.Score ||
+        if (layer.Operation == OperationKind.Engrave ||
             layer.Operation == OperationKind.EngraveFill)
         {
             var directionPanel = new StackPanel

@@ -377,7 +377,7 @@ public partial class MainWindow
                     layer.IsOutputEnabled = outputEnabled;
                 }
 
-                AssignItemToImportedLayer(item, layer, nestUnderImport: true);
+                AssignItemToImportedLayer(item, layer, true);
                 EnsureRasterImageReadyForOutput(item, layer);
                 assigned.Add(layer.Id);
             }
@@ -404,7 +404,7 @@ public partial class MainWindow
                     setting?.PowerPercent,
                     setting?.Passes,
                     setting?.IsOutputEnabled);
-                AssignItemToImportedLayer(item, layer, nestUnderImport: true);
+                AssignItemToImportedLayer(item, layer, true);
                 assigned.Add(layer.Id);
             }
         }

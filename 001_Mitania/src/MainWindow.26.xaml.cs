@@ -46,6 +46,7 @@ using KeyboardNavigation = System.Windows.Input.KeyboardNavigation;
 using MessageBox = System.Windows.MessageBox;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Point = System.Windows.Point;
+using Window = System.Windows.Window;
 using Matrix = System.Windows.Media.Matrix;
 using DFont = System.Drawing.Font;
 using DFontFamily = System.Drawing.FontFamily;
@@ -779,7 +780,7 @@ namespace Mitania
         {
             var layer = CreateDefaultLayer(operation is OperationKind.Engrave or OperationKind.EngraveFill ? OperationKind.Engrave : operation, order);
             layer.Id = Guid.NewGuid().ToString("N");
-            layer.Name = "Esterno - " + GetLayerOperationDisplayName(operation);
+            layer.Name = "Esterno - " + GetOperationLabel(operation);
             layer.Operation = operation;
             layer.Order = order;
             if (operation == OperationKind.EngraveFill)

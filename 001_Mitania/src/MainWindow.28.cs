@@ -380,8 +380,8 @@ public partial class MainWindow : Window
             AddAdvancedNodeOverlayLine(start, control1, handleLineBrush, strokeThickness);
             AddAdvancedNodeOverlayLine(end, control2, handleLineBrush, strokeThickness);
 
-            AddAdvancedNodeOverlayMarker(control1, handleSize, handleBrush, handleFillBrush, strokeThickness, isHandle: true);
-            AddAdvancedNodeOverlayMarker(control2, handleSize, handleBrush, handleFillBrush, strokeThickness, isHandle: true);
+            AddAdvancedNodeOverlayMarker(control1, handleSize, handleBrush, handleFillBrush, strokeThickness, true);
+            AddAdvancedNodeOverlayMarker(control2, handleSize, handleBrush, handleFillBrush, strokeThickness, true);
         }
 
         foreach (var anchor in displayAnchors)
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
             double thickness = anchor.Index == _activeNodeIndex || _selectedNodeIndices.Contains(anchor.Index)
                 ? strokeThickness * 1.55
                 : strokeThickness;
-            AddAdvancedNodeOverlayMarker(anchor.Point, anchorSize, brush, centerDotBrush, thickness, isHandle: false);
+            AddAdvancedNodeOverlayMarker(anchor.Point, anchorSize, brush, centerDotBrush, thickness, false);
         }
     }
 
@@ -424,7 +424,7 @@ public partial class MainWindow : Window
             double thickness = anchor.Index == _activeNodeIndex || _selectedNodeIndices.Contains(anchor.Index)
                 ? strokeThickness * 1.55
                 : strokeThickness;
-            AddAdvancedNodeOverlayMarker(anchor.Point, anchorSize, brush, centerDotBrush, thickness, isHandle: false);
+            AddAdvancedNodeOverlayMarker(anchor.Point, anchorSize, brush, centerDotBrush, thickness, false);
         }
     }
 

@@ -171,7 +171,7 @@ public partial class MainWindow : System.Windows.Window
                 return false;
             }
 
-            if (holeKind != FrameHoleKind.Round)
+            if (holeKind != FrameHoleKind.Circle)
             {
                 if (!TryParsePositive(holeSlotLengthText, out holeSlotLength) || holeSlotLength < holeDiameter)
                 {
@@ -879,7 +879,7 @@ public partial class MainWindow : System.Windows.Window
         WorkspaceItem item;
         if (shapeIndex == 3)
         {
-            item = WorkspaceItem.CreateEllipse(x, y, width, height);
+            item = WorkspaceItem.CreateEllipse(x, y, width, height, false);
         }
         else if (shapeIndex == 2)
         {
@@ -1062,7 +1062,7 @@ public partial class MainWindow : System.Windows.Window
             centerY - radius,
             radius * 2,
             radius * 2,
-            isCircle: true);
+            true);
         hole.Operation = OperationKind.Cut;
         hole.Name = "Foro angolare cornice";
         items.Add(hole);

@@ -99,7 +99,7 @@ public partial class MainWindow
             // The union's closed figures include the outer rings and any inner rings that survive.
             // Figures too small or too flat are dropped by IsValidOffsetPolygon.
             return ExtractClosedFigurePoints(flattened)
-                .Select(points => NormalizePathPoints(points, closeLoop: true))
+                .Select(points => NormalizePathPoints(points, true))
                 .Where(IsValidOffsetPolygon)
                 .ToList();
         }
@@ -115,7 +115,7 @@ public partial class MainWindow
     /// </summary>
     private static bool IsValidOffsetPolygon(IReadOnlyList<Point> points)
     {
-        List<Point> normalized = NormalizePathPoints(points, closeLoop: true);
+        List<Point> normalized = NormalizePathPoints(points, true);
         if (normalized.Count < 3)
             return false;
         if (Math.Abs(GetSignedPolygonArea(normalized)) < 0.001)
@@ -130,7 +130,7 @@ public partial class MainWindow
     private static bool TryCreateOffsetWorkspaceItem(IReadOnlyList<Point> absolutePoints, out WorkspaceItem item)
     {
         item = null;
-        List<Point> normalized = NormalizePathPoints(absolutePoints, closeLoop: true);
+        List<Point> normalized = NormalizePathPoints(absolutePoints, true);
         // A last point that repeats the first is dropped, so the ring passed on has no repeated
         // closing vertex.
         if (normalized.Count > 2 && ArePointsNear(normalized[0], normalized[normalized.Count - 1], 0.01))
@@ -188,7 +188,7 @@ public partial class MainWindow
                 // position before rotation, so the rotation acts on absolute points.
                 return ExtractClosedFigurePoints(textGeometry.GetFlattenedPathGeometry(0.02, ToleranceType.Absolute))
                     .Select(points => ApplyItemRotation(points.Select(point => new Point(item.X + point.X, item.Y + point.Y)).ToList(), item))
-                    .Select(points => NormalizePathPoints(points, closeLoop: true))
+                    .Select(points => NormalizePathPoints(points, true))
                     .Where(points => points.Count >= 3)
                     .ToList();
             }
@@ -197,7 +197,7 @@ public partial class MainWindow
             if (geometry is null || geometry.IsEmpty())
                 return new List<List<Point>>();
             return ExtractClosedFigurePoints(geometry.GetFlattenedPathGeometry(0.02, ToleranceType.Absolute))
-                .Select(points => NormalizePathPoints(points, closeLoop: true))
+                .Select(points => NormalizePathPoints(points, true))
                 .Where(points => points.Count >= 3)
                 .ToList();
         }
@@ -209,7 +209,7 @@ public partial class MainWindow
 
     private static List<Point> OffsetClosedPolygon(IReadOnlyList<Point> sourcePoints, double signedDistanceMm, OffsetJoinMode joinMode)
     {
-        List<Point> source = NormalizePathPoints(sourcePoints, closeLoop: true);
+        List<Point> source = NormalizePathPoints(sourcePoints, true);
         // This returns null, not an empty list, for too few points, a distance under 0.001 mm or a
         // near-zero area. Callers must check for null.
         if (source.Count < 3 || Math.Abs(signedDistanceMm) < 0.001)
@@ -295,7 +295,7 @@ public partial class MainWindow
             }
         }
 
-        result = NormalizePathPoints(result, closeLoop: true);
+        result = NormalizePathPoints(result, true);
         // Joins can fold a small shape onto itself, so the finished ring is checked again for
         // vertex count and area.
         if (result.Count < 3 || Math.Abs(GetSignedPolygonArea(result)) < 0.001)

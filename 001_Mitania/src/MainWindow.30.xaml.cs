@@ -24,7 +24,7 @@ public partial class MainWindow
 {
     private static void AddFrameMountingElement(List<WorkspaceItem> items, FrameGeneratorSettings settings, Point center)
     {
-        if (settings.HoleKind == FrameHoleKind.Round)
+        if (settings.HoleKind == FrameHoleKind.Circle)
         {
             AddFrameHole(items, center.X, center.Y, settings.HoleDiameter / 2.0);
             return;
@@ -391,7 +391,7 @@ public partial class MainWindow
         var rectangleRadius = Math.Min(width, height) / 2.0;
 
         // A round or square element is sampled as an ellipse at 24 points, 15° apart.
-        if (settings.HoleKind == FrameHoleKind.Round || Math.Abs(width - height) < 0.001)
+        if (settings.HoleKind == FrameHoleKind.Circle || Math.Abs(width - height) < 0.001)
         {
             for (var i = 0; i < 24; i++)
             {

@@ -711,5 +711,7 @@ namespace Mitania
                 cursor += layout.SectionGap * scale;
             }
         }
+
+        private sealed record PhotoTestSectionDefinition(string Title, List<PhotoTestSampleDefinition> Samples);
     }
 }

@@ -93,7 +93,7 @@ public partial class MainWindow
 
         if (!canCameraOverlay && _cameraOverlayShown)
         {
-            StopCameraOverlay(restoreView: true);
+            StopCameraOverlay(true);
         }
 
         if (!canConstructionCad && _constructionModeEnabled)
@@ -542,7 +542,7 @@ public partial class MainWindow
         var machineArea = GetConfiguredMachineArea();
         // The dialog gets the parts' bounds and the configured machine size as defaults. A null
         // result means the user cancelled.
-        var request = ShowProductionFillDialog(bounds, machineArea.width, machineArea.height, selectedArea, compactNesting);
+        var request = ShowProductionFillDialog(bounds, machineArea.Width, machineArea.Height, selectedArea, compactNesting);
         if (request is null)
         {
             UpdateStatus("Produzione in serie annullata.");

@@ -115,7 +115,7 @@ public partial class MainWindow
         Rect localCropRect;
         try
         {
-            BitmapSource source = LoadImportBitmapSource(visibleSourcePath);
+            BitmapSource source = LoadImportBitmapSource(visibleSourcePath, 0);
             if (!TryRenderBakedImageMaskBitmap(image, source, maskGeometry, out baked, out localCropRect))
             {
                 LocalizedMessageBox.Show(
@@ -134,7 +134,7 @@ public partial class MainWindow
                 File.Exists(editableSourcePath) &&
                 !string.Equals(editableSourcePath, visibleSourcePath, StringComparison.OrdinalIgnoreCase))
             {
-                BitmapSource originalSource = LoadImportBitmapSource(editableSourcePath);
+                BitmapSource originalSource = LoadImportBitmapSource(editableSourcePath, 0);
                 if (!TryRenderBakedImageMaskBitmapToCrop(image, originalSource, maskGeometry, localCropRect, out originalBaked))
                 {
                     originalBaked = baked;
@@ -225,13 +225,13 @@ public partial class MainWindow
                     candidate.ImageMaskItemIds.Any(id => maskIds.Contains(id) && string.Equals(id, mask.Id, StringComparison.Ordinal)));
                 if (!stillReferenced && _workspaceItems.Contains(mask))
                 {
-                    RemoveWorkspaceItem(mask, saveUndoState: false);
+                    RemoveWorkspaceItem(mask, false);
                 }
             }
         }
 
         InvalidateDeferredRasterCamCache(image.Id);
-        ApplyItemToVisual(image, updateGeometry: false);
+        ApplyItemToVisual(image, rebuildGeometry: false);
         SetSelection(new[] { image }, image);
         UpdateOperationPanelUI();
         QueueSkiaWorkspaceRenderRefresh();

@@ -480,7 +480,7 @@ namespace Mitania
 
                 foreach (var item in created)
                 {
-                    AddWorkspaceItem(item, captureUndo: true, selectAdded: true);
+                    AddWorkspaceItem(item);
                 }
 
                 // The last traced path is the one left selected.
@@ -542,7 +542,7 @@ namespace Mitania
             imageItem.IsSvgPlaceholder = false;
             // The image file changed, so cached raster CAM data for this item must be rebuilt.
             InvalidateDeferredRasterCamCache(imageItem.Id);
-            ApplyItemToVisual(imageItem, updateFallbackImage: true, preserveCurrentVisual: true);
+            ApplyItemToVisual(imageItem);
             RefreshSelectionVisuals();
             UpdateOperationPanelUI();
             QueueSkiaWorkspaceRenderRefresh();

@@ -37,6 +37,7 @@ using Point = System.Windows.Point;
 using TextBox = System.Windows.Controls.TextBox;
 using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 using UserControl = System.Windows.Controls.UserControl;
+using Window = System.Windows.Window;
 
 namespace Mitania
 {
@@ -470,7 +471,7 @@ namespace Mitania
         /// </summary>
         private bool IsProjectInteractionActiveForRecovery()
         {
-            return _interactionMode != InteractionMode.None ||
+            return _interactionMode != WorkspaceInteractionMode.None ||
                    _creationItem != null ||
                    _activeLinePathItem != null ||
                    _draggedPinnedMeasurement != null ||
@@ -509,7 +510,7 @@ namespace Mitania
 
                 // The version is read before capture, so edits made during capture or writing
                 // leave the counter different afterwards and keep the write pending.
-                int changeVersionAtSave = Volatile.Read(ref _recoveryChangeVersion);
+                long changeVersionAtSave = Volatile.Read(ref _recoveryChangeVersion);
 
                 long captureStartedTicks = Stopwatch.GetTimestamp();
                 var onCanvas = new List<WorkspaceItemData>();
@@ -571,6 +572,62 @@ namespace Mitania
             {
                 _recoveryWriteGate.Release();
             }
+        }
+
+        /// <summary>
+        /// Takes the item data on the UI thread; the project around it is built afterwards.
+        /// </summary>
+        private void CaptureRecoverySnapshotData(out List<WorkspaceItemData> onCanvas, out List<WorkspaceItemData> floating)
+        {
+            onCanvas = _workspaceItems.Select(WorkspaceItemData.FromWorkspaceItem).ToList();
+            floating = CreateSerializableVirtualWorkspaceFloatingItemData();
+        }
+
+        private WorkspaceProjectData CaptureRecoveryProjectData(List<WorkspaceItemData> onCanvas, List<WorkspaceItemData> floating)
+        {
+            WorkspaceProjectData project = CreateWorkspaceProjectData();
+            project.Items = onCanvas;
+            project.VirtualSheetFloatingItems = floating;
+            return project;
+        }
+
+        /// <summary>
+        /// A slow capture stretches the maximum interval, so capturing takes at most about 5 % of
+        /// the time. The result stays within the 600 s cap of the preference.
+        /// </summary>
+        private TimeSpan GetRecoveryMaximumIntervalForCaptureDuration(TimeSpan captureElapsed)
+        {
+            return TimeSpan.FromSeconds(Math.Min(600, Math.Max(GetRecoveryMaximumInterval().TotalSeconds, captureElapsed.TotalSeconds * 20)));
+        }
+
+        /// <summary>
+        /// The maximum timer runs from the first change of a pending batch, so once it has stopped
+        /// its interval has passed. Without the timer, a last change older than the interval is due.
+        /// </summary>
+        private bool IsRecoveryMaximumDue(TimeSpan maximumInterval)
+        {
+            if (_recoveryMaximumTimer != null)
+            {
+                return !_recoveryMaximumTimer.IsEnabled;
+            }
+
+            return _recoveryLastChangeUtc != DateTime.MinValue && DateTime.UtcNow - _recoveryLastChangeUtc >= maximumInterval;
+        }
+
+        /// <summary>
+        /// Writes the envelope on the thread pool. Session directory and epoch are taken now, so a
+        /// session reset during the write discards the file and gives null.
+        /// </summary>
+        private Task<string> WriteRecoverySnapshotAsync(RecoveryEnvelope envelope)
+        {
+            RecoverySnapshotWriter writer = new()
+            {
+                owner = this,
+                sessionDirectory = _currentRecoverySessionDirectory,
+                envelope = envelope,
+                capturedEpoch = Volatile.Read(ref _recoveryEpoch)
+            };
+            return Task.Run(writer.Write);
         }
 
         private string WriteRecoverySnapshotCore(
@@ -1189,6 +1246,65 @@ namespace Mitania
             RefreshSelectionVisuals();
         }
 
+        private static double ClampWorkspaceZoomScale(double scale)
+        {
+            return Math.Clamp(scale, WorkspaceZoomMinScale, WorkspaceZoomMaxScale);
+        }
+
+        /// <summary>
+        /// Moves the zoom slider to a scale set in code without running its handler, which would
+        /// apply the zoom a second time.
+        /// </summary>
+        private void SetZoomSliderValueSilently(double scale)
+        {
+            if (ZoomSlider == null)
+            {
+                return;
+            }
+
+            ZoomSlider.ValueChanged -= ZoomSlider_ValueChanged;
+            try
+            {
+                ZoomSlider.Value = ZoomSliderValueFromScale(scale);
+            }
+            finally
+            {
+                ZoomSlider.ValueChanged += ZoomSlider_ValueChanged;
+            }
+        }
+
+        /// <summary>
+        /// The canvas point under the viewport centre keeps its place while the slider changes the
+        /// scale.
+        /// </summary>
+        private void ZoomSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if (WorkspaceScaleTransform == null || WorkspaceTranslateTransform == null)
+            {
+                return;
+            }
+
+            Point center = GetWorkspaceViewportCenter();
+            Point canvasCenter = ScreenToCanvas(center);
+            double scale = ClampWorkspaceZoomScale(ZoomScaleFromSliderValue(e.NewValue));
+            WorkspaceScaleTransform.ScaleX = scale;
+            WorkspaceScaleTransform.ScaleY = scale;
+            WorkspaceTranslateTransform.X = center.X - canvasCenter.X * scale;
+            WorkspaceTranslateTransform.Y = center.Y - canvasCenter.Y * scale;
+            UpdateWorkspaceGridVisualScale();
+            ClampWorkspacePan();
+        }
+
+        /// <summary>
+        /// Centre of the visible workspace area, in the coordinates of the workspace host.
+        /// </summary>
+        private Point GetWorkspaceViewportCenter()
+        {
+            return WorkspaceHostBorder == null
+                ? new Point(0, 0)
+                : new Point(WorkspaceHostBorder.ActualWidth / 2, WorkspaceHostBorder.ActualHeight / 2);
+        }
+
         private void UpdateWindowTitle()
         {
             string projectName;
@@ -1213,6 +1329,26 @@ namespace Mitania
             }
 
             Title = "Mitania - " + projectName;
+        }
+
+        /// <summary>
+        /// One recovery snapshot file: the project and what is needed to offer and order it.
+        /// </summary>
+        private sealed class RecoveryEnvelope
+        {
+            public int FormatVersion { get; set; }
+            public DateTime SavedAtUtc { get; set; }
+            public long ChangeVersion { get; set; }
+            public string? ApplicationVersion { get; set; }
+            public string? OriginalProjectPath { get; set; }
+            public WorkspaceProjectData? Project { get; set; }
+        }
+
+        private sealed class RecoveryCandidate
+        {
+            public string SnapshotPath { get; init; } = string.Empty;
+            public string SessionDirectory { get; init; } = string.Empty;
+            public RecoveryEnvelope Envelope { get; init; } = new();
         }
     }
 }

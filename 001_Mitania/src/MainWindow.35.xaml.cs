@@ -105,7 +105,7 @@ namespace Mitania
 
         private static WorkspaceItem CreateOpenPolylineFromAbsolutePoints(IReadOnlyList<Point> absolutePoints)
         {
-            var points = NormalizePathPoints(absolutePoints, requireClosed: false);
+            var points = NormalizePathPoints(absolutePoints, false);
             if (points.Count < 2)
             {
                 throw new InvalidOperationException("La polilinea aperta richiede almeno due punti.");

@@ -259,7 +259,7 @@ namespace Mitania
 
             // With a user origin and a non-empty drawing, Y is measured from the top of the bounds
             // so the design starts at zero rotation. Otherwise machine Y zero is used.
-            double yZeroReference = options.StartMode == LaserStartMode.UserOrigin && !summary.Bounds.IsEmpty
+            double yZeroReference = options.StartMode == LaserJobStartMode.UserOrigin && !summary.Bounds.IsEmpty
                 ? summary.Bounds.Top
                 : 0.0;
 

@@ -155,10 +155,10 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 
         // The row numbers passed here must match the row definitions above, or the fields will
         // overlap.
-        TextBox copiesBox = AddArrayDialogNumericRow(root, 1, "Copie totali", "8");
-        TextBox radiusBox = AddArrayDialogNumericRow(root, 2, "Raggio mm", Fmt(defaultRadius));
-        TextBox startAngleBox = AddArrayDialogNumericRow(root, 3, "Angolo iniziale", Fmt(defaultStartAngle));
-        TextBox spanAngleBox = AddArrayDialogNumericRow(root, 4, "Angolo totale", "360");
+        TextBox copiesBox = AddProductionFillNumericRow(root, 1, "Copie totali", "8");
+        TextBox radiusBox = AddProductionFillNumericRow(root, 2, "Raggio mm", Fmt(defaultRadius));
+        TextBox startAngleBox = AddProductionFillNumericRow(root, 3, "Angolo iniziale", Fmt(defaultStartAngle));
+        TextBox spanAngleBox = AddProductionFillNumericRow(root, 4, "Angolo totale", "360");
 
         // The pivot box is checked and enabled only when a guide context exists. Without one it
         // stays unchecked and disabled, so the request always gets false for the pivot flag.
@@ -271,8 +271,8 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         Grid.SetColumnSpan(helpText, 2);
         root.Children.Add(helpText);
 
-        TextBox offsetXBox = AddArrayDialogNumericRow(root, 1, "Offset X mm", "10");
-        TextBox offsetYBox = AddArrayDialogNumericRow(root, 2, "Offset Y mm", "0");
+        TextBox offsetXBox = AddProductionFillNumericRow(root, 1, "Offset X mm", "10");
+        TextBox offsetYBox = AddProductionFillNumericRow(root, 2, "Offset Y mm", "0");
 
         StackPanel buttonsPanel = new StackPanel
         {
@@ -349,9 +349,9 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         Grid.SetColumnSpan(helpText, 2);
         root.Children.Add(helpText);
 
-        TextBox copiesBox = AddArrayDialogNumericRow(root, 1, "Copie totali", "3");
-        TextBox gapXBox = AddArrayDialogNumericRow(root, 2, "Distanza X mm", "4");
-        TextBox gapYBox = AddArrayDialogNumericRow(root, 3, "Distanza Y mm", "0");
+        TextBox copiesBox = AddProductionFillNumericRow(root, 1, "Copie totali", "3");
+        TextBox gapXBox = AddProductionFillNumericRow(root, 2, "Distanza X mm", "4");
+        TextBox gapYBox = AddProductionFillNumericRow(root, 3, "Distanza Y mm", "0");
 
         StackPanel buttonsPanel = new StackPanel
         {
@@ -383,5 +383,171 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         dialog.Content = root;
         bool? dialogResult = dialog.ShowDialog();
         return dialogResult == true ? result : null;
+    }
+
+    /// <summary>
+    /// Modal dialog for the gaps of an area fill. The optional help text explains the guided
+    /// variant. Null means the dialog was cancelled.
+    /// </summary>
+    private ArrayFillAreaRequest? ShowArrayFillAreaDialog(string title, string? helpText)
+    {
+        Window dialog = new Window
+        {
+            Title = Loc.T(title),
+            Owner = this,
+            Width = StandardRightSidebarWidth,
+            MinWidth = CompactRightSidebarWidth,
+            SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            ResizeMode = ResizeMode.NoResize,
+            Background = TryFindResource("PanelBackgroundBrush") as Brush ?? new SolidColorBrush(Color.FromRgb(32, 34, 38)),
+            Foreground = TryFindResource("PrimaryTextBrush") as Brush ?? Brushes.White
+        };
+
+        Grid root = new Grid { Margin = new Thickness(ScissorTrimHitViewportPixels) };
+        // Rows: 0 help, 1–2 gaps, 3 spacer, 4 buttons.
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(10.0) });
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.0, GridUnitType.Star) });
+        root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(118.0) });
+
+        TextBlock help = new TextBlock
+        {
+            Text = Loc.T(helpText ?? "Riempie l'area della selezione con copie, alla distanza indicata tra una copia e l'altra."),
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0.0, 0.0, 0.0, 12.0),
+            Opacity = 0.88
+        };
+        Grid.SetRow(help, 0);
+        Grid.SetColumnSpan(help, 2);
+        root.Children.Add(help);
+
+        TextBox gapXBox = AddProductionFillNumericRow(root, 1, "Distanza X mm", "4");
+        TextBox gapYBox = AddProductionFillNumericRow(root, 2, "Distanza Y mm", "4");
+
+        StackPanel buttonsPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0.0, ScissorTrimHitViewportPixels, 0.0, 0.0)
+        };
+        Button cancelButton = new Button { Content = Loc.T("Annulla"), MinWidth = 82.0, Margin = new Thickness(0.0, 0.0, 8.0, 0.0), Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsCancel = true };
+        Button createButton = new Button { Content = Loc.T("Riempi"), MinWidth = SvgDefaultPixelsPerInch, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
+        buttonsPanel.Children.Add(cancelButton);
+        buttonsPanel.Children.Add(createButton);
+        Grid.SetRow(buttonsPanel, 4);
+        Grid.SetColumnSpan(buttonsPanel, 2);
+        root.Children.Add(buttonsPanel);
+
+        ArrayFillAreaRequest? result = null;
+        createButton.Click += delegate
+        {
+            if (!TryEvaluateNumericInput(gapXBox.Text, out double gapX) || gapX < 0 || gapX > 1000 ||
+                !TryEvaluateNumericInput(gapYBox.Text, out double gapY) || gapY < 0 || gapY > 1000)
+            {
+                MessageBox.Show(dialog, "Inserisci distanze valide da 0 a 1000 mm.", title, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                return;
+            }
+
+            result = new ArrayFillAreaRequest { GapX = gapX, GapY = gapY };
+            dialog.DialogResult = true;
+        };
+
+        dialog.Content = root;
+        return dialog.ShowDialog() == true ? result : null;
+    }
+
+    /// <summary>
+    /// Copies count the original, so at least 2 are needed for one new copy.
+    /// </summary>
+    private static bool TryParseArrayLinearValues(string copiesText, string gapXText, string gapYText, out ArrayLinearRequest? request, out string validationMessage)
+    {
+        request = null;
+        validationMessage = string.Empty;
+        if (!TryEvaluateNumericInput(copiesText, out double copies) || copies < 2 || copies > 1000 || Math.Abs(copies - Math.Round(copies)) > 0.000001)
+        {
+            validationMessage = "Inserisci un numero intero di copie totali da 2 a 1000.";
+            return false;
+        }
+
+        if (!TryEvaluateNumericInput(gapXText, out double gapX) || !TryEvaluateNumericInput(gapYText, out double gapY) ||
+            Math.Abs(gapX) > 10000 || Math.Abs(gapY) > 10000)
+        {
+            validationMessage = "Inserisci distanze X e Y valide da -10000 a 10000 mm.";
+            return false;
+        }
+
+        if (Math.Abs(gapX) < 0.000001 && Math.Abs(gapY) < 0.000001)
+        {
+            validationMessage = "Almeno una distanza deve essere diversa da zero, altrimenti le copie si sovrappongono.";
+            return false;
+        }
+
+        request = new ArrayLinearRequest { Copies = (int)Math.Round(copies), GapX = gapX, GapY = gapY };
+        return true;
+    }
+
+    private static bool TryParseArrayCircularValues(string copiesText, string radiusText, string startAngleText, string spanAngleText, bool rotateCopies, bool useGuidePivot, out ArrayCircularRequest? request, out string validationMessage)
+    {
+        request = null;
+        validationMessage = string.Empty;
+        if (!TryEvaluateNumericInput(copiesText, out double copies) || copies < 2 || copies > 1000 || Math.Abs(copies - Math.Round(copies)) > 0.000001)
+        {
+            validationMessage = "Inserisci un numero intero di copie totali da 2 a 1000.";
+            return false;
+        }
+
+        if (!TryEvaluateNumericInput(radiusText, out double radius) || radius <= 0 || radius > 10000)
+        {
+            validationMessage = "Inserisci un raggio valido maggiore di 0 e fino a 10000 mm.";
+            return false;
+        }
+
+        if (!TryEvaluateNumericInput(startAngleText, out double startAngle) || Math.Abs(startAngle) > 3600)
+        {
+            validationMessage = "Inserisci un angolo iniziale valido.";
+            return false;
+        }
+
+        if (!TryEvaluateNumericInput(spanAngleText, out double spanAngle) || spanAngle == 0 || Math.Abs(spanAngle) > 360)
+        {
+            validationMessage = "Inserisci un angolo totale diverso da 0 e compreso tra -360 e 360 gradi.";
+            return false;
+        }
+
+        request = new ArrayCircularRequest
+        {
+            Copies = (int)Math.Round(copies),
+            Radius = radius,
+            StartAngleDegrees = startAngle,
+            SpanAngleDegrees = spanAngle,
+            RotateCopies = rotateCopies,
+            UseGuidePivot = useGuidePivot
+        };
+        return true;
+    }
+
+    private static bool TryParseDuplicateOffsetValues(string offsetXText, string offsetYText, out DuplicateOffsetRequest? request, out string validationMessage)
+    {
+        request = null;
+        validationMessage = string.Empty;
+        if (!TryEvaluateNumericInput(offsetXText, out double offsetX) || !TryEvaluateNumericInput(offsetYText, out double offsetY) ||
+            Math.Abs(offsetX) > 10000 || Math.Abs(offsetY) > 10000)
+        {
+            validationMessage = "Inserisci offset X e Y validi da -10000 a 10000 mm.";
+            return false;
+        }
+
+        if (Math.Abs(offsetX) < 0.000001 && Math.Abs(offsetY) < 0.000001)
+        {
+            validationMessage = "Almeno un offset deve essere diverso da zero, altrimenti la copia si sovrappone all'originale.";
+            return false;
+        }
+
+        request = new DuplicateOffsetRequest { OffsetX = offsetX, OffsetY = offsetY };
+        return true;
     }
 }

@@ -415,7 +415,7 @@ public partial class MainWindow
         Rect measurementBounds = _rotationStartSelectionSnapshots.Count > 1
             ? GetSelectionBounds()
             : GetItemBounds(_selectedItem);
-        ShowRotationCadMeasurementGuide(measurementBounds, _rotationCenterCanvasPoint, _rotationCurrentAngleDegrees, shiftDown: false);
+        ShowRotationCadMeasurementGuide(measurementBounds, _rotationCenterCanvasPoint, _rotationCurrentAngleDegrees, false);
     }
 
     /// <summary>
@@ -760,8 +760,8 @@ public partial class MainWindow
         closedPolyline.RotationDegrees = original.RotationDegrees;
 
         // No undo is recorded, because BeginResize already saved one before calling this.
-        RemoveWorkspaceItem(original, restoreSelection: false);
-        AddWorkspaceItem(closedPolyline, removeExistingJoinId: false, recordUndo: false);
+        RemoveWorkspaceItem(original, false);
+        AddWorkspaceItem(closedPolyline);
         SelectItem(closedPolyline);
         _selectedItem = closedPolyline;
 
@@ -798,7 +798,7 @@ public partial class MainWindow
         Point bottomLeft = new Point(_resizeStartBounds.Left, _resizeStartBounds.Bottom);
         // The pointer snaps while ignoring reference lines, and the warped item itself is passed
         // in.
-        Point pointerPoint = SnapToCadPoint(canvasPoint, _selectedItem, ignoreReferenceLines: true);
+        Point pointerPoint = SnapToCadPoint(canvasPoint, _selectedItem);
 
         switch (_activeResizeHandle)
         {
@@ -824,7 +824,7 @@ public partial class MainWindow
         SetPolylineFromAbsolutePoints(_selectedItem, NormalizePathPoints(warped, _selectedItem.IsClosedPolyline), _selectedItem.IsClosedPolyline);
         ApplyItemToVisual(_selectedItem, true, true);
         RefreshSelectionVisuals();
-        ShowResizeCadMeasurementGuide(GetItemBounds(_selectedItem), shiftDown: false, cadSnapKind: CadSnapKind.None);
+        ShowResizeCadMeasurementGuide(GetItemBounds(_selectedItem), false, CadSnapKind.None);
         UpdateInspector();
         return true;
     }

@@ -404,7 +404,7 @@ public partial class MainWindow : Window
         {
             // Per-item layer rebuilds and notifications are suppressed here. The UI is refreshed
             // once below, either through the layer UI or the panel and render refresh.
-            AddWorkspaceItemsBatch(pendingItems, rebuildLayerUi: false, notify: false);
+            AddWorkspaceItemsBatch(pendingItems, false, false);
         }
 
         if (importedCount > 0)
@@ -447,7 +447,7 @@ public partial class MainWindow : Window
 
     private WorkspaceItem CreateDxfPreviewItem(string filePath, double x, double y)
     {
-        var item = WorkspaceItem.CreateImage(x, y, 180, 120, filePath, isVectorGray: true);
+        var item = WorkspaceItem.CreateImage(x, y, 180, 120, filePath, true);
         return item;
     }
 
@@ -544,12 +544,12 @@ public partial class MainWindow : Window
         var layerName = NormalizeImportedLayerText(sourceLayerName, "Layer 0");
         var layer = EnsureImportedWorkspaceLayer(
             importedLayerIds,
-            sourceKey: "DXF",
+            "DXF",
             layerName,
             layerName,
-            layerColor: sourceLayerColor,
-            fallbackOperation: OperationKind.Cut);
-        AssignItemToImportedLayer(item, layer, isDetached: false);
+            sourceLayerColor,
+            OperationKind.Cut);
+        AssignItemToImportedLayer(item, layer, false);
         assignedLayerIds.Add(layer.Id);
     }
 
@@ -617,8 +617,8 @@ public partial class MainWindow : Window
         {
             // The item is resized to its natural width before the outline geometry is built, so
             // the curves match the rendered text.
-            ResizeTextItemToNaturalWidthForCurrentHeight(textItem, pushUndo: false);
-            var geometry = BuildTextGeometry(textItem, 0, vectorSafeOutline: true);
+            ResizeTextItemToNaturalWidthForCurrentHeight(textItem);
+            var geometry = BuildTextGeometry(textItem, 0, true);
             if (geometry == null || geometry == Geometry.Empty || geometry.Bounds.IsEmpty)
             {
                 return new List<WorkspaceItem> { textItem };
@@ -635,8 +635,8 @@ public partial class MainWindow : Window
                         ? localPoint
                         : RotatePoint(localPoint, GetItemRotationCenter(textItem), textItem.RotationDegrees);
                 },
-                closeOpenFigures: true,
-                minimumSegmentLength: 0.015);
+                forceClosed: true,
+                fallbackToleranceMm: 0.015);
             if (figures.Count == 0)
             {
                 return new List<WorkspaceItem> { textItem };

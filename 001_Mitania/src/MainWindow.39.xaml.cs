@@ -456,7 +456,7 @@ public partial class MainWindow : System.Windows.Window
             {
                 sourcePath = bitmapPath;
                 GetRasterImageImportSizeMm(pixelWidth, pixelHeight, sourceDpiX, sourceDpiY, out widthMm, out heightMm);
-                var imageItem = WorkspaceItem.CreateImage(x, y, widthMm, heightMm, sourcePath, preserveRelativePath: false);
+                var imageItem = WorkspaceItem.CreateImage(x, y, widthMm, heightMm, sourcePath, false);
                 imageItem.OriginalImagePath = filePath;
                 AssignDefaultImageLayerToRasterItem(imageItem);
                 return imageItem;
@@ -481,7 +481,7 @@ public partial class MainWindow : System.Windows.Window
         // The default 47.625 × 31.75 mm is kept only when both the copy and the metadata read
         // fail. OriginalImagePath is always the user's file, even when the item shows a cached
         // copy.
-        var fallbackItem = WorkspaceItem.CreateImage(x, y, widthMm, heightMm, sourcePath, preserveRelativePath: false);
+        var fallbackItem = WorkspaceItem.CreateImage(x, y, widthMm, heightMm, sourcePath, false);
         fallbackItem.OriginalImagePath = filePath;
         AssignDefaultImageLayerToRasterItem(fallbackItem);
         return fallbackItem;
@@ -518,7 +518,7 @@ public partial class MainWindow : System.Windows.Window
               || mode.Equals("Dithering", StringComparison.OrdinalIgnoreCase)
                 ? WorkspaceImageAdjustmentMode.FloydSteinberg
                 : mode.Contains("Jarvis", StringComparison.OrdinalIgnoreCase)
-                    ? WorkspaceImageAdjustmentMode.JarvisJudiceNinke
+                    ? WorkspaceImageAdjustmentMode.Jarvis
                     : mode.Contains("Stucki", StringComparison.OrdinalIgnoreCase)
                         ? WorkspaceImageAdjustmentMode.Stucki
                         : mode.Contains("Atkinson", StringComparison.OrdinalIgnoreCase)
@@ -534,8 +534,8 @@ public partial class MainWindow : System.Windows.Window
                                     : mode.Contains("soglia", StringComparison.OrdinalIgnoreCase)
                                         ? WorkspaceImageAdjustmentMode.Threshold
                                         : mode.Contains("grigi", StringComparison.OrdinalIgnoreCase) || mode.Contains("variabile", StringComparison.OrdinalIgnoreCase)
-                                            ? WorkspaceImageAdjustmentMode.GrayscaleVariablePower
-                                            : WorkspaceImageAdjustmentMode.JarvisJudiceNinke;
+                                            ? WorkspaceImageAdjustmentMode.Grayscale
+                                            : WorkspaceImageAdjustmentMode.Jarvis;
 
         var grayscaleGamma = Math.Clamp(imageItem.RasterGamma <= 0 ? 1d : imageItem.RasterGamma, 0.05, 5d);
         // Settings saved before version 2 stored the inverse gamma. For example, a stored 2.0 is
@@ -774,7 +774,7 @@ public partial class MainWindow : System.Windows.Window
                 }
             }
 
-            if (settings.Mode == WorkspaceImageAdjustmentMode.GrayscaleVariablePower)
+            if (settings.Mode == WorkspaceImageAdjustmentMode.Grayscale)
             {
                 for (var y = 0; y < height; y++)
                 {

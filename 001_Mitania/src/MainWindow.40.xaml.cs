@@ -26,7 +26,7 @@ namespace Mitania
                 // Chiudi/conferma il testo PRIMA di processare il nuovo click.
                 // Così il primo click successivo sull'area di lavoro rimane il nuovo
                 // click utile e non viene speso soltanto per chiudere la textbox.
-                FinishInlineTextEditing(commit: true, selectAfterFinish: true);
+                FinishInlineTextEditing(commit: true, returnToSelectTool: true);
             }
 
             // While a rotation angle is being typed, a click only refreshes the guide and does not

@@ -66,7 +66,7 @@ namespace Mitania
             // cap height.
             TextHeightSizingMode selectedMode = TextHeightModeComboBox.SelectedIndex == 1
                 ? TextHeightSizingMode.FontMetrics
-                : TextHeightSizingMode.CapHeight;
+                : TextHeightSizingMode.ExactMillimeters;
 
             _defaultTextHeightMode = selectedMode;
 
@@ -617,7 +617,7 @@ namespace Mitania
 
             // Live preview: applica all'istante lo smoothing Bezier con la percentuale impostata.
             ApplyBezierSmoothingToImageTraceItem(_selectedItem, percentauto);
-            ApplyItemToVisual(_selectedItem, addHistory: true, syncPropertiesEditor: true);
+            ApplyItemToVisual(_selectedItem);
             RefreshSelectionVisuals();
         }
 

@@ -667,8 +667,8 @@ namespace Mitania
                     originY + (layout?.TitleY ?? 1.6d),
                     title, titleHeight,
                     OperationKind.Engrave,
-                    ownerName: "Titolo test laser",
-                    fillLayerId: labelLayerId);
+                    null, null, namePrefix: "Titolo test laser",
+                    layerId: labelLayerId);
                 // This is built again from the same settings the layout used. That keeps the
                 // number of lines equal to the block height the layout reserved above the power
                 // labels.
@@ -685,8 +685,8 @@ namespace Mitania
                         informationLines[lineIndex],
                         infoHeight,
                         OperationKind.Engrave,
-                        ownerName: "Dati test laser",
-                        fillLayerId: labelLayerId);
+                        null, null, namePrefix: "Dati test laser",
+                        layerId: labelLayerId);
                 }
             }
 
@@ -707,8 +707,8 @@ namespace Mitania
                         originY + (layout?.PowerLabelY ?? margin + 5.8d),
                         label, labelHeight,
                         OperationKind.Engrave,
-                        ownerName: "Etichetta potenza",
-                        fillLayerId: labelLayerId);
+                        null, null, namePrefix: "Etichetta potenza",
+                        layerId: labelLayerId);
                 }
                 else
                     result.Add(CreateLaserTestText(gridX + column * (cellWidth + gap), originY + margin + 6.2, cellWidth, 5, label, 4.6, OperationKind.Engrave, powerOverride: power));
@@ -735,8 +735,8 @@ namespace Mitania
                         result, labelX, labelY,
                         label, labelHeight,
                         OperationKind.Engrave,
-                        ownerName: "Etichetta velocità",
-                        fillLayerId: labelLayerId);
+                        null, null, namePrefix: "Etichetta velocità",
+                        layerId: labelLayerId);
                 }
                 else
                     result.Add(CreateLaserTestText(originX + margin, gridY + row * (cellHeight + gap) + cellHeight * 0.3, leftMargin - 3, 5, label, 4.3, OperationKind.Engrave, speedOverride: speed));

@@ -79,9 +79,9 @@ public partial class MainWindow : System.Windows.Window
         else
         {
             // Typing always resizes with autoGrowShape true. Style toggles use false.
-            ResizeTextItemAfterTypographyChange(_selectedItem, autoGrowShape: true);
+            ResizeTextItemAfterTypographyChange(_selectedItem);
         }
-        ApplyItemToVisual(_selectedItem, forceRefresh: true, updateStatus: true);
+        ApplyItemToVisual(_selectedItem);
         RefreshSelectionVisuals();
         UpdateTextNaturalDimensionFields(_selectedItem);
     }
@@ -116,7 +116,7 @@ public partial class MainWindow : System.Windows.Window
         // A count of zero or less falls back to the default count. The count is set again on
         // disable as well as enable.
         SetTextWaveNodeCount(_selectedItem, _selectedItem.TextWaveNodeCount <= 0 ? _defaultTextWaveNodeCount : _selectedItem.TextWaveNodeCount);
-        ApplyItemToVisual(_selectedItem, forceRefresh: true, updateStatus: true);
+        ApplyItemToVisual(_selectedItem);
         RefreshSelectionVisuals();
         UpdateInspector();
         UpdateStatus(enabled
@@ -160,7 +160,7 @@ public partial class MainWindow : System.Windows.Window
 
         SaveStateForUndo();
         SetTextWaveNodeCount(_selectedItem, nodeCount);
-        ApplyItemToVisual(_selectedItem, forceRefresh: true, updateStatus: true);
+        ApplyItemToVisual(_selectedItem);
         RefreshSelectionVisuals();
         UpdateInspector();
         UpdateStatus(Loc.F("Status.012", $"Onda testo: {nodeCount} nodi di controllo."));
@@ -220,8 +220,8 @@ public partial class MainWindow : System.Windows.Window
         _selectedItem.IsFontItalic = _defaultTextItalic;
         _selectedItem.IsTextUppercase = _defaultTextUppercase;
         // Style changes resize without growing the shape, unlike typing.
-        ResizeTextItemAfterTypographyChange(_selectedItem, autoGrowShape: false);
-        ApplyItemToVisual(_selectedItem, forceRefresh: true, updateStatus: true);
+        ResizeTextItemAfterTypographyChange(_selectedItem);
+        ApplyItemToVisual(_selectedItem);
         RefreshSelectionVisuals();
         UpdateInspector();
     }
@@ -250,7 +250,7 @@ public partial class MainWindow : System.Windows.Window
         item.IsTextWaveEnabled = _defaultTextWaveEnabled;
         SetTextWaveNodeCount(item, _defaultTextWaveNodeCount);
         // The resize runs last so it sees every typography value set above.
-        ResizeTextItemAfterTypographyChange(item, autoGrowShape: false);
+        ResizeTextItemAfterTypographyChange(item);
     }
 
     private static bool IsTextInputTarget(IInputElement? element)
@@ -453,7 +453,7 @@ public partial class MainWindow : System.Windows.Window
                tool == WorkspaceTool.Ellipse ||
                tool == WorkspaceTool.Text ||
                tool == WorkspaceTool.Line ||
-               tool == WorkspaceTool.Pen;
+               tool == WorkspaceTool.RegularPolygon;
     }
 
     private bool CanUseTemporarySelectShortcut()
@@ -640,11 +640,11 @@ public partial class MainWindow : System.Windows.Window
         {
             if (_activeLinePathNodes.Count >= 2)
             {
-                FinishAdvancedLinePath(saveUndo: false, commit: false);
+                FinishAdvancedLinePath(false, false);
             }
             else
             {
-                CancelAdvancedLinePath(showStatus: true);
+                CancelAdvancedLinePath(true);
             }
         }
         // These creation states are exclusive, and only the first match is canceled.

@@ -186,7 +186,7 @@ namespace Mitania
                     cutY + (shapeSize - femaleCircleOuter) / 2.0,
                     femaleCircleOuter,
                     femaleCircleOuter,
-                    isHole: true);
+                    true);
                 femaleCircleHole.Name = "Foro femmina cerchio " + label;
                 femaleCircleHole.Operation = OperationKind.Cut;
                 femaleCircleHole.WorkSpeedOverride = speed;
@@ -198,7 +198,7 @@ namespace Mitania
                     cutY + (shapeSize - circleSize) / 2.0,
                     circleSize,
                     circleSize,
-                    isHole: true);
+                    true);
                 maleCircle.Name = "Maschio cerchio " + label;
                 maleCircle.Operation = OperationKind.Cut;
                 maleCircle.WorkSpeedOverride = speed;
@@ -437,8 +437,8 @@ namespace Mitania
             string text,
             double fontSize,
             OperationKind operation,
-            double? speedOverride,
-            double? powerOverride)
+            double? speedOverride = null,
+            double? powerOverride = null)
         {
             WorkspaceItem item = WorkspaceItem.CreateText(x, y, text);
             item.Name = text;

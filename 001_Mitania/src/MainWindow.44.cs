@@ -400,8 +400,7 @@ namespace Mitania
             System.Windows.Point snappedTargetPoint = SnapToExistingNode(
                 canvasPoint,
                 _selectedItem,
-                NodeDragExternalSnapDistance,
-                excludeActiveNode: false);
+                NodeDragExternalSnapDistance);
             // One delta, from the active node's press position to the snapped pointer, is added to
             // each selected node's own start position. The group keeps its shape, and every move
             // is recomputed from the press rather than from the previous move.
@@ -479,8 +478,7 @@ namespace Mitania
             Point snappedTargetPoint = SnapToExistingNode(
                 canvasPoint,
                 _selectedItem,
-                NodeDragExternalSnapDistance,
-                excludeActiveNode: false);
+                NodeDragExternalSnapDistance);
             Vector delta = snappedTargetPoint - activeStartPoint;
 
             foreach (int nodeIndex in _selectedNodeIndices.OrderBy(index => index))

@@ -320,7 +320,7 @@ namespace Mitania
             // An in-progress line path is cancelled with its preview removed. Otherwise only its
             // numeric input is reset.
             if (_activeLinePathItem != null)
-                CancelAdvancedLinePath(keepPreviewVisual: false);
+                CancelAdvancedLinePath(removeStartedItem: true);
             else
                 ResetAdvancedLineNumericInputState();
 
@@ -342,7 +342,7 @@ namespace Mitania
             RemoveInlineTextEditorOverlayForWorkspaceRestore();
             ResetTransientWorkspaceInteractionForHistoryRestore();
             ClearCamPreviewOverlay();
-            ClearManualPerforationDraft(notify: false);
+            ClearManualPerforationDraft(false);
 
             foreach (FrameworkElement handle in _selectionHandles)
                 WorkspaceCanvas.Children.Remove(handle);
@@ -393,11 +393,11 @@ namespace Mitania
             RefreshLayerRowsPanel();
             // Constraints are applied without refreshing the UI each time; measurements and panels
             // are redrawn once at the end.
-            ApplyAllPermanentDistanceConstraints(refreshUi: false);
-            ApplyAllPermanentConstructionLineAttachments(refreshUi: false);
-            ApplyAllPermanentConstructionGeometricConstraints(refreshUi: false);
-            ApplyAllPermanentConstructionParametricConstraints(refreshUi: false);
-            ApplyAllPermanentConstructionPoints(refreshUi: false);
+            ApplyAllPermanentDistanceConstraints(queueVisualRefresh: false);
+            ApplyAllPermanentConstructionLineAttachments(queueVisualRefresh: false);
+            ApplyAllPermanentConstructionGeometricConstraints(queueVisualRefresh: false);
+            ApplyAllPermanentConstructionParametricConstraints(queueVisualRefresh: false);
+            ApplyAllPermanentConstructionPoints(queueVisualRefresh: false);
             RedrawPinnedMeasurements();
             UpdateQuotePropertiesPanel();
             QueueHistoryCamPreviewRefresh();

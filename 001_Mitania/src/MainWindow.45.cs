@@ -421,15 +421,15 @@ namespace Mitania
                     }
 
                     var clone = sourceItem.Clone();
-                    AddWorkspaceItem(clone, undoable: false, selectNewItem: false);
+                    AddWorkspaceItem(clone);
                 }
 
                 NormalizeLayersAndItemReferences();
-                ApplyAllPermanentDistanceConstraints(showStatus: false);
-                ApplyAllPermanentConstructionLineAttachments(showStatus: false);
-                ApplyAllPermanentConstructionGeometricConstraints(showStatus: false);
-                ApplyAllPermanentConstructionParametricConstraints(showStatus: false);
-                ApplyAllPermanentConstructionPoints(showStatus: false);
+                ApplyAllPermanentDistanceConstraints(false);
+                ApplyAllPermanentConstructionLineAttachments(false);
+                ApplyAllPermanentConstructionGeometricConstraints(false);
+                ApplyAllPermanentConstructionParametricConstraints(false);
+                ApplyAllPermanentConstructionPoints(false);
                 RedrawPinnedMeasurements();
                 UpdateOperationPanelUI();
                 QueueSkiaWorkspaceRenderRefresh();

@@ -19,6 +19,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
+using Path = System.Windows.Shapes.Path;
 using SkiaSharp;
 using SkiaSharp.Views.Desktop;
 
@@ -74,6 +75,16 @@ namespace Mitania
         {
             // Detached items are never locked by their layer or by construction locking.
             return !item.IsLayerDetached && (GetEffectiveLayerForItem(item).IsLocked || IsConstructionGeometryLocked(item));
+        }
+
+        private bool IsConstructionGeometryVisible(WorkspaceItem item)
+        {
+            return !item.IsConstructionGeometry || _constructionGeometryVisible;
+        }
+
+        private bool IsConstructionGeometryLocked(WorkspaceItem item)
+        {
+            return item.IsConstructionGeometry && _constructionGeometryLocked;
         }
 
         /// <summary>
@@ -568,7 +579,7 @@ namespace Mitania
             // match the font shape.
             if (rebuildGeometry && ShouldPreserveTextFontShape(item))
             {
-                ResizeTextItemToNaturalWidthForCurrentHeight(item, recordUndo: false);
+                ResizeTextItemToNaturalWidthForCurrentHeight(item);
             }
 
             // Items shown by Skia's interactive preview skip all WPF sizing and placement here;
@@ -689,7 +700,7 @@ namespace Mitania
                 ApplyConstructionParametricConstraintsForChangedItem(item);
                 ApplyConstructionPointsForChangedItem(item);
             }
-            RefreshImagesUsingMaskItem(item, queueRender: false);
+            RefreshImagesUsingMaskItem(item, queueSkiaRefresh: false);
             if (ShouldRenderWithSkiaInteractivePreview(item))
             {
                 QueueSkiaWorkspaceInteractivePreviewRefresh();

@@ -85,7 +85,7 @@ namespace Mitania
         private void CreatePinnedAngleFromPreviousLinearMeasurement(PinnedMeasurementAnnotation measurement)
         {
             var first = _pinnedMeasurements
-                .Where(m => m.Kind == PinnedMeasurementKind.Distance && !ReferenceEquals(m, measurement) && m.Index < measurement.Index)
+                .Where(m => m.Kind == PinnedMeasurementKind.Linear && !ReferenceEquals(m, measurement) && m.Index < measurement.Index)
                 .OrderByDescending(m => m.Index)
                 .FirstOrDefault();
 
@@ -93,7 +93,7 @@ namespace Mitania
             // other Distance dimension, which may have been created after this one.
             if (first is null)
                 first = _pinnedMeasurements
-                    .Where(m => m.Kind == PinnedMeasurementKind.Distance && !ReferenceEquals(m, measurement))
+                    .Where(m => m.Kind == PinnedMeasurementKind.Linear && !ReferenceEquals(m, measurement))
                     .OrderByDescending(m => m.Index)
                     .FirstOrDefault();
 
@@ -224,7 +224,7 @@ namespace Mitania
         private ContextMenu CreatePinnedMeasurementContextMenu(PinnedMeasurementAnnotation measurement)
         {
             MenuItem? createAngleMenuItem = null;
-            if (measurement.Kind == PinnedMeasurementKind.Distance)
+            if (measurement.Kind == PinnedMeasurementKind.Linear)
             {
                 createAngleMenuItem = new MenuItem { Header = Loc.T("Crea quota angolare con quota precedente") };
                 createAngleMenuItem.Click += (_, _) => CreatePinnedAngleFromPreviousLinearMeasurement(measurement);
@@ -711,7 +711,7 @@ namespace Mitania
         {
             var (colorHex, strokeScale, showArrowheads, presetName) = GetSelectedQuoteStylePreset();
             // With no dimensions, only the defaults for new dimensions are changed.
-            ApplyQuoteStyleToAllAndDefault(colorHex, strokeScale, showArrowheads, applyToExisting: _pinnedMeasurements.Count > 0);
+            ApplyQuoteStyleToAllAndDefault(colorHex, strokeScale, showArrowheads, pushUndo: _pinnedMeasurements.Count > 0);
             UpdateQuotePropertiesPanel();
             UpdateStatus(Loc.F("Status.075", $"Quote CAD: preset '{presetName}' applicato a tutte le quote e impostato come default nuove."));
         }
@@ -720,7 +720,7 @@ namespace Mitania
         {
             // The reset values match the panel fallbacks: default yellow, thickness 1, arrowheads
             // on.
-            ApplyQuoteStyleToAllAndDefault("#FFFFD668", 1.0, true, applyToExisting: _pinnedMeasurements.Count > 0);
+            ApplyQuoteStyleToAllAndDefault("#FFFFD668", 1.0, true, pushUndo: _pinnedMeasurements.Count > 0);
             UpdateQuotePropertiesPanel();
             UpdateStatus("Quote CAD: stile globale ripristinato a giallo tecnico, spessore 1, frecce attive.");
         }

@@ -847,9 +847,9 @@ public partial class MainWindow
             ]);
         }
 
-        // Ellipse and rhombus nodes are the four side midpoints of the bounds, starting at the top
-        // and going clockwise.
-        if (item.Kind is WorkspaceItemKind.Ellipse or WorkspaceItemKind.Rhombus)
+        // Ellipse nodes are the four side midpoints of the bounds, starting at the top and going
+        // clockwise.
+        if (item.Kind is WorkspaceItemKind.Ellipse)
         {
             var center = GetRectCenter(bounds);
             return TransformSnapPointsForItem(item,

@@ -123,13 +123,13 @@ var closed = currentPoints.Count > 2 && ArePointsNear(currentPoints[0], currentP
 currentPoints = NormalizePathPoints(currentPoints, closed);
 if (!hasMerged && !closed)
 {
-var normalizedStart = SnapToExistingNode(currentPoints[0], exclude: lineItem, preferredNodeThresholdPx: null, ignoreShapeEdges: true);
-var normalizedEnd = SnapToExistingNode(currentPoints[^1], exclude: lineItem, preferredNodeThresholdPx: null, ignoreShapeEdges: true);
+var normalizedStart = SnapToExistingNode(currentPoints[0], lineItem, null);
+var normalizedEnd = SnapToExistingNode(currentPoints[^1], lineItem, null);
 lineItem.X = normalizedStart.X;
 lineItem.Y = normalizedStart.Y;
 lineItem.Width = normalizedEnd.X - normalizedStart.X;
 lineItem.Height = normalizedEnd.Y - normalizedStart.Y;
-ApplyItemToVisual(lineItem, forceSvgRecache: true, refreshSelection: true);
+ApplyItemToVisual(lineItem);
 return;
 }
 if (lineItem.Visual is not null) WorkspaceCanvas.Children.Remove(lineItem.Visual);
@@ -141,7 +141,7 @@ Name = $"Forma {_workspaceItems.Count + 1}",
 StrokeThickness = Math.Max(0.5, lineItem.StrokeThickness)
 };
 SetPolylineFromAbsolutePoints(polylineItem, currentPoints, closed);
-AddWorkspaceItem(polylineItem, select: true, recordHistory: true);
+AddWorkspaceItem(polylineItem);
 SelectItem(polylineItem);
 }
 
@@ -462,6 +462,38 @@ catch
 {
 return new SolidColorBrush(fallback);
 }
+}
+
+/// <summary>
+/// The element coordinates are in the SVG's user units, so the viewBox extent is the size; without
+/// a usable viewBox the width and height attributes are used.
+/// </summary>
+private static (double Width, double Height) ReadSvgSize(string filePath)
+{
+var root = XDocument.Load(filePath).Root;
+var viewBox = root?.Attribute("viewBox")?.Value.Split(new[] { ' ', ',', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+if (viewBox is { Length: 4 } &&
+double.TryParse(viewBox[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var viewWidth) &&
+double.TryParse(viewBox[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var viewHeight) &&
+viewWidth > 0 && viewHeight > 0)
+return (viewWidth, viewHeight);
+
+return (ParseSvgLength(root?.Attribute("width")?.Value, 0), ParseSvgLength(root?.Attribute("height")?.Value, 0));
+}
+
+/// <summary>
+/// Reads the leading number of an SVG length. A unit suffix ("px", "mm", "%") is dropped, and a
+/// missing or unparseable value gives the fallback.
+/// </summary>
+private static double ParseSvgLength(string? value, double fallback)
+{
+if (string.IsNullOrWhiteSpace(value))
+return fallback;
+
+var match = System.Text.RegularExpressions.Regex.Match(value.Trim(), @"^[+-]?(\d+\.?\d*|\.\d+)([eE][+-]?\d+)?");
+return match.Success && double.TryParse(match.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed)
+? parsed
+: fallback;
 }
 
 private static PointCollection ParseSvgPoints(string? value)

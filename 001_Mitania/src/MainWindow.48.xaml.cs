@@ -30,6 +30,7 @@ using DrawingRectangle = System.Drawing.Rectangle;
 using DrawingColor = System.Drawing.Color;
 using DrawingImage = System.Drawing.Image;
 using DrawingBitmap = System.Drawing.Bitmap;
+using Window = System.Windows.Window;
 using OpenCvSharp;
 using System.Windows.Threading;
 

@@ -86,7 +86,7 @@ namespace Mitania
                     double x = drawnX + cadX * scale;
                     double y = drawnY + cadY * scale;
 
-                    if (settings.ElementKind == TemplateElementKind.Hole)
+                    if (settings.ElementKind == TemplateElementKind.Circle)
                     {
                         // A 2 px floor keeps tiny elements visible.
                         double size = Math.Max(2, settings.ElementSize * scale);
