@@ -506,4 +506,68 @@ public partial class MainWindow : WpfWindow
 
     private bool ShouldEvaluateOutsideMachineArea() =>
         GetOutsideMachineAreaPreflightMode() != LaserPreflightRuleMode.Off;
+
+    /// <summary>
+    /// Photo Studio preparation of a raster image. Every value starts neutral, so a default
+    /// instance leaves the image unchanged; the mixes are percentages of the Rec. 709 weights and
+    /// the levels run 0..255. Stored as JSON on the image item.
+    /// </summary>
+    private sealed class PhotoStudioSettings
+    {
+        public bool Enabled { get; set; }
+        public string ProfileName { get; set; } = "Neutro";
+        public double RedMix { get; set; } = 100;
+        public double GreenMix { get; set; } = 100;
+        public double BlueMix { get; set; } = 100;
+        public double ExposureStops { get; set; }
+        public double BrightnessPercent { get; set; }
+        public double ContrastPercent { get; set; }
+        public bool AutoLevels { get; set; }
+        public double InputBlack { get; set; }
+        public double InputWhite { get; set; } = 255;
+        public double OutputBlack { get; set; }
+        public double OutputWhite { get; set; } = 255;
+        public double MidtoneGamma { get; set; } = 1;
+        public double MidtoneLift { get; set; }
+        public double Shadows { get; set; }
+        public double Highlights { get; set; }
+        public double FilmContrast { get; set; }
+        public double ToneMapMidpoint { get; set; } = 50;
+        public double ToneMapStrength { get; set; }
+        public double HighlightProtection { get; set; }
+        public double WhiteProtection { get; set; }
+        public double Denoise { get; set; }
+        public double AutoRefineStrength { get; set; }
+        public double AutoRefineClipLimit { get; set; } = 2;
+        public double AutoRefineTiles { get; set; } = 8;
+        public double LocalContrast { get; set; }
+        public double LocalContrastRadius { get; set; } = 12;
+        public double Clarity { get; set; }
+        public double ClarityRadius { get; set; } = 3;
+        public double SharpenAmount { get; set; }
+        public double SharpenRadius { get; set; } = 1;
+        public double SharpenThreshold { get; set; }
+
+        public static PhotoStudioSettings CreateDefault() => new();
+
+        public PhotoStudioSettings Clone() => (PhotoStudioSettings)MemberwiseClone();
+    }
+
+    /// <summary>
+    /// The controls of the analysis card that UpdatePhotoStudioAnalysisUi fills in.
+    /// </summary>
+    private sealed class PhotoStudioAnalysisUi
+    {
+        public WpfTextBlock Score { get; set; } = new();
+        public WpfTextBlock Summary { get; set; } = new();
+        public WpfTextBlock SourceMetrics { get; set; } = new();
+        public WpfTextBlock PreparedMetrics { get; set; } = new();
+        public WpfTextBlock RasterMetrics { get; set; } = new();
+        public WpfCanvas Histogram { get; set; } = new();
+        public WpfStackPanel Messages { get; set; } = new();
+        public Button AutoPrepareButton { get; set; } = new();
+        public Button OneToOneButton { get; set; } = new();
+    }
+
+    private sealed record PhotoStudioAnalysisMessage(PhotoStudioAnalysisSeverity Severity, string Title, string Text);
 }

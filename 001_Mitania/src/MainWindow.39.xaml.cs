@@ -394,6 +394,164 @@ public partial class MainWindow : System.Windows.Window
         };
     }
 
+    /// <summary>
+    /// Bitmaps derived from imported images (previews, baked masks, processed copies) are kept in
+    /// local application data, beside the program's other generated files.
+    /// </summary>
+    private static string GetWorkspaceBitmapCacheDirectory()
+    {
+        return IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Vectorforge", "WorkspaceBitmaps");
+    }
+
+    /// <summary>
+    /// Writes the bitmap as PNG into the cache and returns its path. The name carries the source
+    /// name, the purpose and a new GUID, so every save is a separate file.
+    /// </summary>
+    private static string SaveWorkspaceImageBitmap(string sourcePath, BitmapSource bitmap, string purpose)
+    {
+        var dir = GetWorkspaceBitmapCacheDirectory();
+        Directory.CreateDirectory(dir);
+        var fileName = $"{SanitizeFileName(IOPath.GetFileNameWithoutExtension(sourcePath))}_{purpose}_{Guid.NewGuid():N}.png";
+        var path = IOPath.Combine(dir, fileName);
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        using (var stream = File.Create(path))
+        {
+            encoder.Save(stream);
+        }
+
+        return path;
+    }
+
+    private static byte ClampToByte(double value) => (byte)Math.Clamp(Math.Round(value), 0, 255);
+
+    /// <summary>
+    /// Brightness, contrast around mid-gray, gamma and negative, in that order, as the raster
+    /// engrave tone does. The result is a luminance in 0..255.
+    /// </summary>
+    private static double ApplyWorkspaceImageToneAdjustments(double luminance, WorkspaceImageAdjustmentSettings settings)
+    {
+        var value = Math.Clamp((luminance + settings.Brightness) / 255.0, 0.0, 1.0);
+        value = Math.Clamp((value - 0.5) * settings.Contrast + 0.5, 0.0, 1.0);
+        value = Math.Clamp(Math.Pow(value, Math.Max(0.05, settings.Gamma)), 0.0, 1.0);
+        if (settings.Negative)
+        {
+            value = 1.0 - value;
+        }
+
+        return value * 255.0;
+    }
+
+    /// <summary>
+    /// Pushes each pixel away from the mean of its square neighbourhood, like the raster engrave
+    /// enhancement: radius 0..20 px, amount 0..5. Transparent pixels are left as they are when
+    /// transparency is preserved.
+    /// </summary>
+    private static void ApplyWorkspaceImageEnhancement(double[] values, byte[] alpha, int width, int height, double enhanceRadius, double enhanceAmount, bool preserveTransparency, CancellationToken cancellationToken)
+    {
+        var radius = Math.Clamp((int)Math.Round(enhanceRadius), 0, 20);
+        var amount = Math.Clamp(enhanceAmount, 0.0, 5.0);
+        if (radius <= 0 || amount <= 0.0001 || width <= 0 || height <= 0)
+        {
+            return;
+        }
+
+        // The integral table has one extra zero row and column, so each box sum takes four lookups.
+        var integral = new double[(width + 1) * (height + 1)];
+        for (var y = 0; y < height; y++)
+        {
+            double rowSum = 0;
+            for (var x = 0; x < width; x++)
+            {
+                rowSum += values[y * width + x];
+                integral[(y + 1) * (width + 1) + x + 1] = integral[y * (width + 1) + x + 1] + rowSum;
+            }
+        }
+
+        var result = new double[width * height];
+        for (var y = 0; y < height; y++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var minY = Math.Max(0, y - radius);
+            var maxY = Math.Min(height - 1, y + radius);
+            for (var x = 0; x < width; x++)
+            {
+                var index = y * width + x;
+                if (preserveTransparency && alpha[index] < 8)
+                {
+                    result[index] = values[index];
+                    continue;
+                }
+
+                var minX = Math.Max(0, x - radius);
+                var maxX = Math.Min(width - 1, x + radius);
+                var sum = integral[(maxY + 1) * (width + 1) + maxX + 1] - integral[minY * (width + 1) + maxX + 1]
+                    - integral[(maxY + 1) * (width + 1) + minX] + integral[minY * (width + 1) + minX];
+                var localAverage = sum / Math.Max(1, (maxX - minX + 1) * (maxY - minY + 1));
+                result[index] = Math.Clamp(values[index] + (values[index] - localAverage) * amount, 0.0, 255.0);
+            }
+        }
+
+        Array.Copy(result, values, result.Length);
+    }
+
+    /// <summary>
+    /// A dark mask cell becomes a black pixel and a light one white. With preserved transparency,
+    /// transparent pixels stay white and keep their alpha; otherwise every pixel is opaque.
+    /// </summary>
+    private static void WriteWorkspaceBinaryMaskToOutput(bool[,] mask, byte[] alpha, int width, int height, bool preserveTransparency, byte[] outputPixels, int stride, CancellationToken cancellationToken)
+    {
+        for (var y = 0; y < height; y++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            for (var x = 0; x < width; x++)
+            {
+                var offset = y * stride + x * 4;
+                var a = preserveTransparency ? alpha[y * width + x] : (byte)255;
+                var gray = a < 8 && preserveTransparency ? (byte)255 : mask[x, y] ? (byte)0 : (byte)255;
+                outputPixels[offset] = gray;
+                outputPixels[offset + 1] = gray;
+                outputPixels[offset + 2] = gray;
+                outputPixels[offset + 3] = a;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Error diffusion with the raster engrave kernels (Floyd–Steinberg, Jarvis, Stucki,
+    /// Atkinson); a mode without a kernel gets a plain threshold. Pixels at or below the
+    /// threshold become black, and the difference is spread to the unvisited neighbours.
+    /// Transparent pixels take no part when transparency is preserved.
+    /// </summary>
+    private static void ApplyWorkspaceImageErrorDiffusion(double[] values, byte[] alpha, int width, int height, WorkspaceImageAdjustmentMode mode, int threshold, bool preserveTransparency, byte[] outputPixels, int stride, CancellationToken cancellationToken)
+    {
+        TryGetRasterDitherKernel(mode.ToString(), out var kernel, out var denominator);
+        var mask = new bool[width, height];
+        for (var y = 0; y < height; y++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            for (var x = 0; x < width; x++)
+            {
+                var index = y * width + x;
+                if (preserveTransparency && alpha[index] < 8)
+                {
+                    continue;
+                }
+
+                var oldValue = values[index];
+                var newValue = oldValue <= threshold ? 0.0 : 255.0;
+                mask[x, y] = newValue <= 0;
+                var error = oldValue - newValue;
+                foreach (var tap in kernel)
+                {
+                    AddDitherError(values, width, height, x + tap.Dx, y + tap.Dy, error * tap.Weight / denominator);
+                }
+            }
+        }
+
+        WriteWorkspaceBinaryMaskToOutput(mask, alpha, width, height, preserveTransparency, outputPixels, stride, cancellationToken);
+    }
+
     private static BitmapSource LoadImportBitmapSource(string sourcePath, int maxDimension)
     {
         // OnLoad decodes the whole image at creation, so the file is not read again after this

@@ -446,6 +446,27 @@ public partial class MainWindow : System.Windows.Window
         }
     }
 
+    /// <summary>
+    /// The grid snap step in mm, never below the 0.1 mm the settings offer as the finest step.
+    /// </summary>
+    private double GetGridSnapStep() => Math.Max(0.1, _uiPreferences.GridSnapStep);
+
+    /// <summary>
+    /// Ends a pending joint side pick: the pick flag and item are cleared and its hint and side
+    /// highlight are hidden.
+    /// </summary>
+    private void ClearJointSidePickState()
+    {
+        _jointSidePickPending = false;
+        _jointSidePickItem = null;
+        HideJointSidePickHint();
+        HideJointSideHighlight();
+    }
+
+    private static string FormatSnapStep(double step) => Fmt(step) + " mm";
+
+    private static string FormatSnapPixels(double pixels) => Fmt(pixels) + " px";
+
     private static bool IsDrawingTool(WorkspaceTool tool)
     {
         return tool == WorkspaceTool.Rectangle ||
