@@ -165,6 +165,18 @@ public partial class MainWindow : Window
         RefreshMultiLaserCenterLiveUi();
     }
 
+    private Button CreateMultiLaserChromeButton(string content, string toolTip, double width)
+    {
+        return new Button
+        {
+            Content = content,
+            ToolTip = toolTip,
+            Width = width,
+            Padding = new Thickness(8, 3, 8, 3),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+    }
+
     private Border BuildMultiLaserCenterCard(MultiLaserWorkspaceState workspace)
     {
         var grid = new Grid { Margin = new Thickness(10, 8, 10, 8) };

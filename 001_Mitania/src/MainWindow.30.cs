@@ -207,6 +207,59 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// The item's outline in canvas coordinates, with position and rotation applied, for boolean
+    /// operations and offsets. Rectangle geometry starts at the joint margins, so it is moved
+    /// back by them. Lines and images enclose no area and give an empty geometry.
+    /// </summary>
+    private Geometry BuildBooleanGeometry(WorkspaceItem item)
+    {
+        Geometry local;
+        double originX = item.X;
+        double originY = item.Y;
+        switch (item.Kind)
+        {
+            case WorkspaceItemKind.Rectangle:
+                var margins = GetJointVisualMargins(item);
+                local = BuildRectangleGeometry(item);
+                originX -= margins.Left;
+                originY -= margins.Top;
+                break;
+            case WorkspaceItemKind.Ellipse:
+            case WorkspaceItemKind.Circle:
+                local = new EllipseGeometry(new Rect(0, 0, item.Width, item.Height));
+                break;
+            case WorkspaceItemKind.Polyline:
+                local = BuildPolylineGeometry(item);
+                break;
+            case WorkspaceItemKind.Text:
+                local = BuildTextGeometry(item, 0.0, true);
+                break;
+            default:
+                return Geometry.Empty;
+        }
+
+        if (local.IsEmpty())
+        {
+            return Geometry.Empty;
+        }
+
+        var transform = new TransformGroup();
+        transform.Children.Add(new TranslateTransform(originX, originY));
+        if (Math.Abs(item.RotationDegrees) > 0.01)
+        {
+            Point center = GetItemRotationCenter(item);
+            transform.Children.Add(new RotateTransform(item.RotationDegrees, center.X, center.Y));
+        }
+
+        var placed = new PathGeometry();
+        placed.AddGeometry(local);
+        placed.Transform = transform;
+        return placed;
+    }
+
+    private Geometry BuildBooleanTextGeometry(WorkspaceItem textItem) => BuildBooleanGeometry(textItem);
+
     private static List<Point> OffsetClosedPolygon(IReadOnlyList<Point> sourcePoints, double signedDistanceMm, OffsetJoinMode joinMode)
     {
         List<Point> source = NormalizePathPoints(sourcePoints, true);

@@ -131,5 +131,23 @@ namespace Mitania
             Canvas.SetTop(label, Math.Max(2, drawnY - label.DesiredSize.Height - 5));
             canvas.Children.Add(label);
         }
+
+        /// <summary>
+        /// Automatic spacing splits the span inside the margins into equal cells, one element
+        /// centred in each; a manual pitch is used as entered.
+        /// </summary>
+        private static double ResolveTemplatePitch(double size, double margin, int count, double manualPitch, bool useManualPitch)
+        {
+            return useManualPitch ? manualPitch : Math.Max(0, size - 2 * margin) / Math.Max(1, count);
+        }
+
+        /// <summary>
+        /// With automatic spacing the first centre sits half a cell inside the margin, so a single
+        /// element lands in the middle; with a manual pitch it sits on the margin.
+        /// </summary>
+        private static double ResolveTemplateFirstCenter(double size, double margin, int count, bool useManualPitch)
+        {
+            return useManualPitch ? margin : margin + ResolveTemplatePitch(size, margin, count, 0, false) / 2;
+        }
     }
 }
