@@ -84,6 +84,28 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// Takes the CAM preview overlay off the workspace: the tracked elements and anything else
+        /// tagged as part of it.
+        /// </summary>
+        private void ClearCamPreviewOverlay()
+        {
+            if (WorkspaceCanvas != null)
+            {
+                foreach (FrameworkElement element in _camPreviewOverlayElements)
+                {
+                    WorkspaceCanvas.Children.Remove(element);
+                }
+
+                foreach (FrameworkElement tagged in WorkspaceCanvas.Children.OfType<FrameworkElement>().Where(element => Equals(element.Tag, CamPreviewOverlayTag)).ToList())
+                {
+                    WorkspaceCanvas.Children.Remove(tagged);
+                }
+            }
+
+            _camPreviewOverlayElements.Clear();
+        }
+
         private static List<ExternalVertex> ReadCompactExternalVertices(string? compact)
         {
             var vertices = new List<ExternalVertex>();

@@ -165,6 +165,19 @@ public partial class MainWindow : Window
         RefreshMultiLaserCenterLiveUi();
     }
 
+    /// <summary>
+    /// Size factor of the selection handles from the preference: small 0.75, normal 1, large 1.35.
+    /// </summary>
+    private double GetSelectionHandlePreferenceScale()
+    {
+        return _uiPreferences.SelectionHandleSize switch
+        {
+            SelectionHandleSizeMode.Compact => 0.75,
+            SelectionHandleSizeMode.Large => 1.35,
+            _ => 1.0
+        };
+    }
+
     private Button CreateMultiLaserChromeButton(string content, string toolTip, double width)
     {
         return new Button

@@ -1246,6 +1246,28 @@ namespace Mitania
             RefreshSelectionVisuals();
         }
 
+        /// <summary>
+        /// Re-applies the length and angle constraints of every item that carries one, as after a
+        /// load or a restore; the visuals are refreshed only when asked.
+        /// </summary>
+        private void ApplyAllPermanentConstructionParametricConstraints(bool queueVisualRefresh)
+        {
+            foreach (WorkspaceItem item in _workspaceItems.ToList())
+            {
+                if (item.ConstructionGeometricConstraints.Any(constraint => IsConstructionParametricConstraintKind(constraint.Kind)))
+                {
+                    ApplyConstructionParametricConstraintsForChangedItem(item);
+                }
+            }
+
+            UpdateConstructionGeometryUi();
+            if (queueVisualRefresh)
+            {
+                RefreshSelectionVisuals();
+                QueueSkiaWorkspaceRenderRefresh();
+            }
+        }
+
         private static double ClampWorkspaceZoomScale(double scale)
         {
             return Math.Clamp(scale, WorkspaceZoomMinScale, WorkspaceZoomMaxScale);

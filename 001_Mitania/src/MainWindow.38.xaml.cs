@@ -445,6 +445,33 @@ public partial class MainWindow : Window
         };
     }
 
+    /// <summary>
+    /// The SVG file as a single image item drawn from the file. The document size is read in user
+    /// units at 96 per inch; a file without a usable size gets 100 × 100 mm.
+    /// </summary>
+    private WorkspaceItem CreateSvgPlaceholderItem(string filePath, double x, double y)
+    {
+        double width = 100;
+        double height = 100;
+        try
+        {
+            var size = ReadSvgSize(filePath);
+            if (size.Width > 0 && size.Height > 0)
+            {
+                width = size.Width * SvgMillimetresPerInch / SvgDefaultPixelsPerInch;
+                height = size.Height * SvgMillimetresPerInch / SvgDefaultPixelsPerInch;
+            }
+        }
+        catch (Exception)
+        {
+            // An unreadable document keeps the default size; the item still shows the file.
+        }
+
+        var item = WorkspaceItem.CreateImage(x, y, width, height, filePath, true);
+        item.Name = Path.GetFileNameWithoutExtension(filePath);
+        return item;
+    }
+
     private WorkspaceItem CreateDxfPreviewItem(string filePath, double x, double y)
     {
         var item = WorkspaceItem.CreateImage(x, y, 180, 120, filePath, true);
