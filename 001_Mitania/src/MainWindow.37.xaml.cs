@@ -629,7 +629,7 @@ namespace Mitania
             }
 
             // Raster output and BitmapOutline are handled only by the in-process tracer.
-            bool externalModeSupported = options.RasterOutputMode == TraceRasterOutputMode.None &&
+            bool externalModeSupported = options.RasterOutputMode == ImageTraceRasterOutputMode.None &&
                                          options.Mode != ImageTraceMode.BitmapOutline;
             if (!externalModeSupported)
             {

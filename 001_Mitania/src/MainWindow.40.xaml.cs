@@ -611,6 +611,80 @@ namespace Mitania
         /// Keeps the translation within a range where the content, plus padding, stays reachable in
         /// the viewport.
         /// </summary>
+        /// <summary>
+        /// Modal joint editor for one side of a rectangle: mode, tooth size, depth, offsets and fit
+        /// compensation, loaded from the joint already on that side. Closing it in any way ends the
+        /// side pick.
+        /// </summary>
+        private void OpenJointManagerDialog(WorkspaceItem item, RectangleSide side)
+        {
+            var dialog = new Window
+            {
+                Title = Loc.T("Gestore Giunti"),
+                Owner = this,
+                Width = 380,
+                SizeToContent = SizeToContent.Height,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                ResizeMode = ResizeMode.NoResize,
+                Background = TryFindResource("PanelBackgroundBrush") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.Black,
+                Foreground = TryFindResource("PrimaryTextBrush") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.White
+            };
+
+            var root = new System.Windows.Controls.Grid { Margin = new Thickness(16) };
+            root.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            root.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(140) });
+            // Rows: 0 info, 1 mode, 2–6 numeric fields, 7 buttons.
+            for (int row = 0; row < 8; row++)
+            {
+                root.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
+            }
+
+            var state = new JointManagerDialogState
+            {
+                owner = this,
+                dialog = dialog,
+                targetItem = item,
+                side = side,
+                infoText = new System.Windows.Controls.TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12), Opacity = 0.88 },
+                modeCombo = new System.Windows.Controls.ComboBox { Margin = new Thickness(0, 0, 0, 8), ItemsSource = Enum.GetValues<JointMode>() }
+            };
+            System.Windows.Controls.Grid.SetColumnSpan(state.infoText, 2);
+            root.Children.Add(state.infoText);
+
+            var modeLabel = new System.Windows.Controls.TextBlock { Text = Loc.T("Tipo giunto"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 8) };
+            System.Windows.Controls.Grid.SetRow(modeLabel, 1);
+            root.Children.Add(modeLabel);
+            System.Windows.Controls.Grid.SetRow(state.modeCombo, 1);
+            System.Windows.Controls.Grid.SetColumn(state.modeCombo, 1);
+            root.Children.Add(state.modeCombo);
+
+            state.toothBox = AddProductionFillNumericRow(root, 2, "Dente mm", string.Empty);
+            state.depthBox = AddProductionFillNumericRow(root, 3, "Profondità mm", string.Empty);
+            state.offsetBox = AddProductionFillNumericRow(root, 4, "Offset iniziale mm", string.Empty);
+            state.offsetEndBox = AddProductionFillNumericRow(root, 5, "Offset finale mm", string.Empty);
+            state.fitBox = AddProductionFillNumericRow(root, 6, "Comp. fit mm", string.Empty);
+
+            var removeButton = new System.Windows.Controls.Button { Content = Loc.T("Rimuovi"), MinWidth = 82, Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 0, 8, 0), IsEnabled = item.GetJoint(side) != null };
+            var cancelButton = new System.Windows.Controls.Button { Content = Loc.T("Annulla"), MinWidth = 82, Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 0, 8, 0), IsCancel = true };
+            var applyButton = new System.Windows.Controls.Button { Content = Loc.T("Applica"), MinWidth = 82, Padding = new Thickness(8, 4, 8, 4), IsDefault = true };
+            var buttons = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
+            buttons.Children.Add(removeButton);
+            buttons.Children.Add(cancelButton);
+            buttons.Children.Add(applyButton);
+            System.Windows.Controls.Grid.SetRow(buttons, 7);
+            System.Windows.Controls.Grid.SetColumnSpan(buttons, 2);
+            root.Children.Add(buttons);
+
+            removeButton.Click += state.OnRemove;
+            cancelButton.Click += state.OnCancel;
+            applyButton.Click += state.OnApply;
+            dialog.Closed += state.OnDialogClosed;
+
+            state.LoadJoint();
+            dialog.Content = root;
+            dialog.ShowDialog();
+        }
+
         private void ClampWorkspacePan()
         {
             // Before load, the host sizes are not yet valid.
