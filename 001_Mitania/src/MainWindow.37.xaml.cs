@@ -495,6 +495,11 @@ namespace Mitania
             return resampled;
         }
 
+        private static List<Point> SimplifyPolylineByTolerance(List<Point> points, bool closed, double tolerance)
+        {
+            return closed ? SimplifyClosedPolyline(points, tolerance) : SimplifyOpenPolyline(points, tolerance);
+        }
+
         private static List<Point> SimplifyOpenPolyline(List<Point> points, double tolerance)
         {
             if (points.Count <= 2 || tolerance <= 0.0)
