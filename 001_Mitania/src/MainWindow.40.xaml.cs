@@ -685,6 +685,31 @@ namespace Mitania
             dialog.ShowDialog();
         }
 
+        /// <summary>
+        /// A scissor click trims the path under the pointer; the status line tells what was done or
+        /// why nothing was.
+        /// </summary>
+        private void HandleScissorMouseDownFromCurrentEvent(MouseButtonEventArgs e)
+        {
+            var viewportPoint = GetViewportPoint(e);
+            var canvasPoint = ScreenToCanvas(viewportPoint);
+            TryApplyTrimScissorAtCanvasPoint(canvasPoint, viewportPoint, out string message);
+            UpdateStatus(message);
+            e.Handled = true;
+        }
+
+        /// <summary>
+        /// Adds the shape being drawn as the live creation item. The undo snapshot is taken by the
+        /// caller before this, mouse moves resize the item and the release keeps or discards it.
+        /// </summary>
+        private void BeginLiveCreationItem(WorkspaceItem item)
+        {
+            _creationItem = item;
+            AddWorkspaceItem(item, updateOperationPanel: false);
+            _interactionMode = WorkspaceInteractionMode.Create;
+            WorkspaceCanvas.CaptureMouse();
+        }
+
         private void ClampWorkspacePan()
         {
             // Before load, the host sizes are not yet valid.
