@@ -282,6 +282,38 @@ public partial class MainWindow : Window
         SnapOptionsPopup.IsOpen = !SnapOptionsPopup.IsOpen;
     }
 
+    /// <summary>
+    /// Arrow keys move the unlocked selection: 1 mm, 10 mm with Shift, 0.1 mm with Ctrl and
+    /// 0.01 mm with Ctrl+Shift. Without such a selection the key is left to other handlers.
+    /// </summary>
+    private bool TryHandleObjectNudgeKey(KeyEventArgs e)
+    {
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        if (key is not (Key.Left or Key.Right or Key.Up or Key.Down))
+        {
+            return false;
+        }
+
+        var selected = GetSelectedItems().Where(item => !IsItemLocked(item)).ToList();
+        if (selected.Count == 0)
+        {
+            return false;
+        }
+
+        double step = Keyboard.Modifiers switch
+        {
+            ModifierKeys.Shift => KeyboardNudgeLargeMillimeters,
+            ModifierKeys.Control => KeyboardNudgeFineMillimeters,
+            ModifierKeys.Control | ModifierKeys.Shift => KeyboardNudgeUltraFineMillimeters,
+            _ => KeyboardNudgeStandardMillimeters
+        };
+        double deltaX = key == Key.Left ? -step : key == Key.Right ? step : 0;
+        double deltaY = key == Key.Up ? -step : key == Key.Down ? step : 0;
+        NudgeSelectedObjectsFromKeyboard(selected, deltaX, deltaY);
+        e.Handled = true;
+        return true;
+    }
+
     private void UpdateStatus(string text)
     {
         StatusTextBlock.Text = Loc.T(text);
