@@ -80,6 +80,21 @@ namespace Mitania
             ResultOperation = OperationKind.Engrave,
             RasterOutputMode = ImageTraceRasterOutputMode.None
         };
+        /// <summary>
+        /// Traced paths go on the layer of their operation, created when missing, so a trace never
+        /// points at a layer that does not exist. Detached items keep no layer.
+        /// </summary>
+        private void PrepareImageTraceOutputLayers(IReadOnlyList<WorkspaceItem> items)
+        {
+            foreach (WorkspaceItem item in items)
+            {
+                if (!item.IsLayerDetached && (string.IsNullOrWhiteSpace(item.LayerId) || GetLayerById(item.LayerId) == null))
+                {
+                    item.LayerId = EnsureWorkspaceLayerForOperation(item.Operation).Id;
+                }
+            }
+        }
+
         private static TextBlock CreateTraceStudioSectionTitle(string text) => new()
         {
             Text = Loc.T(text),
