@@ -314,6 +314,104 @@ public partial class MainWindow : Window
         return true;
     }
 
+    /// <summary>
+    /// A plain letter that begins a registered CAD alias, such as L for LINE or C for CIRCLE.
+    /// </summary>
+    private bool IsImmediateWorkspaceShortcutKey(Key key)
+    {
+        return key >= Key.A && key <= Key.Z &&
+               _cadCommandRegistry.Keys.Any(alias => alias.StartsWith(key.ToString(), StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// Starts the CAD command buffer with the shortcut letter, so typing on completes the alias.
+    /// The flag lets the next workspace click clear the seed instead of being spent on it.
+    /// </summary>
+    private void SeedCadCommandAliasFromImmediateShortcut(Key key)
+    {
+        _cadCommandBuffer = key.ToString();
+        _cadCommandBufferSeededByShortcut = true;
+        RefreshCadDynamicInputOverlay();
+    }
+
+    /// <summary>
+    /// Escape first cancels a typed CAD command or a pending move/copy point command; only when
+    /// neither is active does it fall through to the return to selection.
+    /// </summary>
+    private bool TryHandleCadModeEscape(KeyEventArgs e)
+    {
+        if (string.IsNullOrWhiteSpace(_cadCommandBuffer) && _cadPointCommand == CadPointCommandKind.None)
+        {
+            return false;
+        }
+
+        ClearCadCommandBuffer();
+        _cadPointCommand = CadPointCommandKind.None;
+        _cadPointCommandStage = 0;
+        _cadPointCommandItems = Array.Empty<WorkspaceItem>();
+        HideCadDynamicInputOverlay();
+        UpdateStatus("Comando CAD annullato.");
+        e.Handled = true;
+        return true;
+    }
+
+    /// <summary>
+    /// While a CAD command is typed, Backspace corrects it and Enter or Space runs the registered
+    /// alias, as the dynamic input hint says. Anything else, and every key with Ctrl or Alt, is
+    /// left to the other handlers.
+    /// </summary>
+    private bool TryHandleCadModeKeyDown(KeyEventArgs e, Key key, ModifierKeys modifiers)
+    {
+        if (string.IsNullOrEmpty(_cadCommandBuffer) || (modifiers & (ModifierKeys.Control | ModifierKeys.Alt)) != 0)
+        {
+            return false;
+        }
+
+        if (key == Key.Back)
+        {
+            _cadCommandBuffer = _cadCommandBuffer[..^1];
+            if (_cadCommandBuffer.Length == 0)
+            {
+                ClearCadCommandBuffer();
+            }
+
+            RefreshCadDynamicInputOverlay();
+            e.Handled = true;
+            return true;
+        }
+
+        if (key is Key.Enter or Key.Space)
+        {
+            string alias = _cadCommandBuffer.Trim();
+            ClearCadCommandBuffer();
+            RefreshCadDynamicInputOverlay();
+            if (_cadCommandRegistry.TryGetValue(alias, out CadCommandRegistration? registration))
+            {
+                registration.Execute();
+            }
+            else
+            {
+                UpdateStatus(Loc.F("Comando CAD sconosciuto: {0}", alias));
+            }
+
+            e.Handled = true;
+            return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// While a CAD command is being typed, letters and digits are left unhandled so they reach the
+    /// text input that extends the command instead of the configured shortcuts.
+    /// </summary>
+    private bool ShouldRouteCadTextInput(KeyEventArgs e, Key key, ModifierKeys modifiers)
+    {
+        return !string.IsNullOrEmpty(_cadCommandBuffer) &&
+               (modifiers & (ModifierKeys.Control | ModifierKeys.Alt)) == 0 &&
+               ((key >= Key.A && key <= Key.Z) || (key >= Key.D0 && key <= Key.D9) || (key >= Key.NumPad0 && key <= Key.NumPad9));
+    }
+
     private void UpdateStatus(string text)
     {
         StatusTextBlock.Text = Loc.T(text);
