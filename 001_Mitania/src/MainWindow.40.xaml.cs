@@ -710,6 +710,56 @@ namespace Mitania
             WorkspaceCanvas.CaptureMouse();
         }
 
+        /// <summary>
+        /// A MOVE or COPY command takes two clicks: the base point, then the destination. The items
+        /// captured when the command started are moved, or copied, by the difference, in one undo
+        /// step.
+        /// </summary>
+        private bool TryHandleCadPointCommandMouseDown(Point canvasPoint, Point viewportPoint)
+        {
+            if (_cadPointCommand == CadPointCommandKind.None)
+            {
+                return false;
+            }
+
+            Point snapped = SnapToCadPoint(canvasPoint);
+            if (_cadPointCommandStage == 0)
+            {
+                _cadPointCommandBasePoint = snapped;
+                _cadPointCommandStage = 1;
+                RefreshCadDynamicInputOverlay();
+                UpdateStatus("Punto base preso: clicca il punto di destinazione.");
+                return true;
+            }
+
+            Vector delta = snapped - _cadPointCommandBasePoint;
+            bool copy = _cadPointCommand == CadPointCommandKind.Copy;
+            SaveStateForUndo();
+            var targets = copy ? _cadPointCommandItems.Select(item => item.Clone()).ToList() : _cadPointCommandItems.ToList();
+            foreach (WorkspaceItem item in targets)
+            {
+                item.X += delta.X;
+                item.Y += delta.Y;
+                if (!copy)
+                {
+                    ApplyItemToVisual(item);
+                }
+            }
+
+            if (copy)
+            {
+                AddWorkspaceItemsBatch(targets);
+            }
+
+            _cadPointCommand = CadPointCommandKind.None;
+            _cadPointCommandStage = 0;
+            _cadPointCommandItems = Array.Empty<WorkspaceItem>();
+            HideCadDynamicInputOverlay();
+            SetSelection(targets);
+            UpdateStatus(copy ? Loc.F("Copiati {0} oggetti.", targets.Count) : Loc.F("Spostati {0} oggetti.", targets.Count));
+            return true;
+        }
+
         private void ClampWorkspacePan()
         {
             // Before load, the host sizes are not yet valid.
