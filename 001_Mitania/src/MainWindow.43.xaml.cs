@@ -335,6 +335,16 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// While a shape or line is being created with numeric entry, its own handlers get the key
+    /// first, so digits, Tab and Enter are not taken as a CAD command.
+    /// </summary>
+    private bool TryHandleNativeCreationNumericInputBeforeCad(KeyEventArgs e)
+    {
+        return IsNativeCreationNumericInputActive() &&
+               (TryHandleRectangleNumericCreationKey(e) || TryHandleShapeNumericCreationKey(e) || TryHandleAdvancedLineNumericKey(e));
+    }
+
+    /// <summary>
     /// Escape first cancels a typed CAD command or a pending move/copy point command; only when
     /// neither is active does it fall through to the return to selection.
     /// </summary>
