@@ -46,6 +46,7 @@ using KeyboardNavigation = System.Windows.Input.KeyboardNavigation;
 using MessageBox = System.Windows.MessageBox;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Point = System.Windows.Point;
+using Window = System.Windows.Window;
 using Matrix = System.Windows.Media.Matrix;
 using DFont = System.Drawing.Font;
 using DFontFamily = System.Drawing.FontFamily;
@@ -83,6 +84,28 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// Takes the CAM preview overlay off the workspace: the tracked elements and anything else
+        /// tagged as part of it.
+        /// </summary>
+        private void ClearCamPreviewOverlay()
+        {
+            if (WorkspaceCanvas != null)
+            {
+                foreach (FrameworkElement element in _camPreviewOverlayElements)
+                {
+                    WorkspaceCanvas.Children.Remove(element);
+                }
+
+                foreach (FrameworkElement tagged in WorkspaceCanvas.Children.OfType<FrameworkElement>().Where(element => Equals(element.Tag, CamPreviewOverlayTag)).ToList())
+                {
+                    WorkspaceCanvas.Children.Remove(tagged);
+                }
+            }
+
+            _camPreviewOverlayElements.Clear();
+        }
+
         private static List<ExternalVertex> ReadCompactExternalVertices(string? compact)
         {
             var vertices = new List<ExternalVertex>();
@@ -779,7 +802,7 @@ namespace Mitania
         {
             var layer = CreateDefaultLayer(operation is OperationKind.Engrave or OperationKind.EngraveFill ? OperationKind.Engrave : operation, order);
             layer.Id = Guid.NewGuid().ToString("N");
-            layer.Name = "Esterno - " + GetLayerOperationDisplayName(operation);
+            layer.Name = "Esterno - " + GetOperationLabel(operation);
             layer.Operation = operation;
             layer.Order = order;
             if (operation == OperationKind.EngraveFill)

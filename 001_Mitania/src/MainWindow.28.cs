@@ -165,6 +165,31 @@ public partial class MainWindow : Window
         RefreshMultiLaserCenterLiveUi();
     }
 
+    /// <summary>
+    /// Size factor of the selection handles from the preference: small 0.75, normal 1, large 1.35.
+    /// </summary>
+    private double GetSelectionHandlePreferenceScale()
+    {
+        return _uiPreferences.SelectionHandleSize switch
+        {
+            SelectionHandleSizeMode.Compact => 0.75,
+            SelectionHandleSizeMode.Large => 1.35,
+            _ => 1.0
+        };
+    }
+
+    private Button CreateMultiLaserChromeButton(string content, string toolTip, double width)
+    {
+        return new Button
+        {
+            Content = content,
+            ToolTip = toolTip,
+            Width = width,
+            Padding = new Thickness(8, 3, 8, 3),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+    }
+
     private Border BuildMultiLaserCenterCard(MultiLaserWorkspaceState workspace)
     {
         var grid = new Grid { Margin = new Thickness(10, 8, 10, 8) };
@@ -380,8 +405,8 @@ public partial class MainWindow : Window
             AddAdvancedNodeOverlayLine(start, control1, handleLineBrush, strokeThickness);
             AddAdvancedNodeOverlayLine(end, control2, handleLineBrush, strokeThickness);
 
-            AddAdvancedNodeOverlayMarker(control1, handleSize, handleBrush, handleFillBrush, strokeThickness, isHandle: true);
-            AddAdvancedNodeOverlayMarker(control2, handleSize, handleBrush, handleFillBrush, strokeThickness, isHandle: true);
+            AddAdvancedNodeOverlayMarker(control1, handleSize, handleBrush, handleFillBrush, strokeThickness, true);
+            AddAdvancedNodeOverlayMarker(control2, handleSize, handleBrush, handleFillBrush, strokeThickness, true);
         }
 
         foreach (var anchor in displayAnchors)
@@ -395,7 +420,7 @@ public partial class MainWindow : Window
             double thickness = anchor.Index == _activeNodeIndex || _selectedNodeIndices.Contains(anchor.Index)
                 ? strokeThickness * 1.55
                 : strokeThickness;
-            AddAdvancedNodeOverlayMarker(anchor.Point, anchorSize, brush, centerDotBrush, thickness, isHandle: false);
+            AddAdvancedNodeOverlayMarker(anchor.Point, anchorSize, brush, centerDotBrush, thickness, false);
         }
     }
 
@@ -424,7 +449,7 @@ public partial class MainWindow : Window
             double thickness = anchor.Index == _activeNodeIndex || _selectedNodeIndices.Contains(anchor.Index)
                 ? strokeThickness * 1.55
                 : strokeThickness;
-            AddAdvancedNodeOverlayMarker(anchor.Point, anchorSize, brush, centerDotBrush, thickness, isHandle: false);
+            AddAdvancedNodeOverlayMarker(anchor.Point, anchorSize, brush, centerDotBrush, thickness, false);
         }
     }
 

@@ -80,6 +80,21 @@ namespace Mitania
             ResultOperation = OperationKind.Engrave,
             RasterOutputMode = ImageTraceRasterOutputMode.None
         };
+        /// <summary>
+        /// Traced paths go on the layer of their operation, created when missing, so a trace never
+        /// points at a layer that does not exist. Detached items keep no layer.
+        /// </summary>
+        private void PrepareImageTraceOutputLayers(IReadOnlyList<WorkspaceItem> items)
+        {
+            foreach (WorkspaceItem item in items)
+            {
+                if (!item.IsLayerDetached && (string.IsNullOrWhiteSpace(item.LayerId) || GetLayerById(item.LayerId) == null))
+                {
+                    item.LayerId = EnsureWorkspaceLayerForOperation(item.Operation).Id;
+                }
+            }
+        }
+
         private static TextBlock CreateTraceStudioSectionTitle(string text) => new()
         {
             Text = Loc.T(text),
@@ -480,7 +495,7 @@ namespace Mitania
 
                 foreach (var item in created)
                 {
-                    AddWorkspaceItem(item, captureUndo: true, selectAdded: true);
+                    AddWorkspaceItem(item);
                 }
 
                 // The last traced path is the one left selected.
@@ -542,7 +557,7 @@ namespace Mitania
             imageItem.IsSvgPlaceholder = false;
             // The image file changed, so cached raster CAM data for this item must be rebuilt.
             InvalidateDeferredRasterCamCache(imageItem.Id);
-            ApplyItemToVisual(imageItem, updateFallbackImage: true, preserveCurrentVisual: true);
+            ApplyItemToVisual(imageItem);
             RefreshSelectionVisuals();
             UpdateOperationPanelUI();
             QueueSkiaWorkspaceRenderRefresh();

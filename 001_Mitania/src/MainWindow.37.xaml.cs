@@ -495,6 +495,11 @@ namespace Mitania
             return resampled;
         }
 
+        private static List<Point> SimplifyPolylineByTolerance(List<Point> points, bool closed, double tolerance)
+        {
+            return closed ? SimplifyClosedPolyline(points, tolerance) : SimplifyOpenPolyline(points, tolerance);
+        }
+
         private static List<Point> SimplifyOpenPolyline(List<Point> points, double tolerance)
         {
             if (points.Count <= 2 || tolerance <= 0.0)
@@ -629,7 +634,7 @@ namespace Mitania
             }
 
             // Raster output and BitmapOutline are handled only by the in-process tracer.
-            bool externalModeSupported = options.RasterOutputMode == TraceRasterOutputMode.None &&
+            bool externalModeSupported = options.RasterOutputMode == ImageTraceRasterOutputMode.None &&
                                          options.Mode != ImageTraceMode.BitmapOutline;
             if (!externalModeSupported)
             {

@@ -404,7 +404,7 @@ public partial class MainWindow : Window
         {
             // Per-item layer rebuilds and notifications are suppressed here. The UI is refreshed
             // once below, either through the layer UI or the panel and render refresh.
-            AddWorkspaceItemsBatch(pendingItems, rebuildLayerUi: false, notify: false);
+            AddWorkspaceItemsBatch(pendingItems, false, false);
         }
 
         if (importedCount > 0)
@@ -445,9 +445,36 @@ public partial class MainWindow : Window
         };
     }
 
+    /// <summary>
+    /// The SVG file as a single image item drawn from the file. The document size is read in user
+    /// units at 96 per inch; a file without a usable size gets 100 × 100 mm.
+    /// </summary>
+    private WorkspaceItem CreateSvgPlaceholderItem(string filePath, double x, double y)
+    {
+        double width = 100;
+        double height = 100;
+        try
+        {
+            var size = ReadSvgSize(filePath);
+            if (size.Width > 0 && size.Height > 0)
+            {
+                width = size.Width * SvgMillimetresPerInch / SvgDefaultPixelsPerInch;
+                height = size.Height * SvgMillimetresPerInch / SvgDefaultPixelsPerInch;
+            }
+        }
+        catch (Exception)
+        {
+            // An unreadable document keeps the default size; the item still shows the file.
+        }
+
+        var item = WorkspaceItem.CreateImage(x, y, width, height, filePath, true);
+        item.Name = Path.GetFileNameWithoutExtension(filePath);
+        return item;
+    }
+
     private WorkspaceItem CreateDxfPreviewItem(string filePath, double x, double y)
     {
-        var item = WorkspaceItem.CreateImage(x, y, 180, 120, filePath, isVectorGray: true);
+        var item = WorkspaceItem.CreateImage(x, y, 180, 120, filePath, true);
         return item;
     }
 
@@ -544,12 +571,12 @@ public partial class MainWindow : Window
         var layerName = NormalizeImportedLayerText(sourceLayerName, "Layer 0");
         var layer = EnsureImportedWorkspaceLayer(
             importedLayerIds,
-            sourceKey: "DXF",
+            "DXF",
             layerName,
             layerName,
-            layerColor: sourceLayerColor,
-            fallbackOperation: OperationKind.Cut);
-        AssignItemToImportedLayer(item, layer, isDetached: false);
+            sourceLayerColor,
+            OperationKind.Cut);
+        AssignItemToImportedLayer(item, layer, false);
         assignedLayerIds.Add(layer.Id);
     }
 
@@ -617,8 +644,8 @@ public partial class MainWindow : Window
         {
             // The item is resized to its natural width before the outline geometry is built, so
             // the curves match the rendered text.
-            ResizeTextItemToNaturalWidthForCurrentHeight(textItem, pushUndo: false);
-            var geometry = BuildTextGeometry(textItem, 0, vectorSafeOutline: true);
+            ResizeTextItemToNaturalWidthForCurrentHeight(textItem);
+            var geometry = BuildTextGeometry(textItem, 0, true);
             if (geometry == null || geometry == Geometry.Empty || geometry.Bounds.IsEmpty)
             {
                 return new List<WorkspaceItem> { textItem };
@@ -635,8 +662,8 @@ public partial class MainWindow : Window
                         ? localPoint
                         : RotatePoint(localPoint, GetItemRotationCenter(textItem), textItem.RotationDegrees);
                 },
-                closeOpenFigures: true,
-                minimumSegmentLength: 0.015);
+                forceClosed: true,
+                fallbackToleranceMm: 0.015);
             if (figures.Count == 0)
             {
                 return new List<WorkspaceItem> { textItem };

@@ -26,7 +26,7 @@ namespace Mitania
                 // Chiudi/conferma il testo PRIMA di processare il nuovo click.
                 // Così il primo click successivo sull'area di lavoro rimane il nuovo
                 // click utile e non viene speso soltanto per chiudere la textbox.
-                FinishInlineTextEditing(commit: true, selectAfterFinish: true);
+                FinishInlineTextEditing(commit: true, returnToSelectTool: true);
             }
 
             // While a rotation angle is being typed, a click only refreshes the guide and does not
@@ -611,6 +611,155 @@ namespace Mitania
         /// Keeps the translation within a range where the content, plus padding, stays reachable in
         /// the viewport.
         /// </summary>
+        /// <summary>
+        /// Modal joint editor for one side of a rectangle: mode, tooth size, depth, offsets and fit
+        /// compensation, loaded from the joint already on that side. Closing it in any way ends the
+        /// side pick.
+        /// </summary>
+        private void OpenJointManagerDialog(WorkspaceItem item, RectangleSide side)
+        {
+            var dialog = new Window
+            {
+                Title = Loc.T("Gestore Giunti"),
+                Owner = this,
+                Width = 380,
+                SizeToContent = SizeToContent.Height,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                ResizeMode = ResizeMode.NoResize,
+                Background = TryFindResource("PanelBackgroundBrush") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.Black,
+                Foreground = TryFindResource("PrimaryTextBrush") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.White
+            };
+
+            var root = new System.Windows.Controls.Grid { Margin = new Thickness(16) };
+            root.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            root.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(140) });
+            // Rows: 0 info, 1 mode, 2–6 numeric fields, 7 buttons.
+            for (int row = 0; row < 8; row++)
+            {
+                root.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
+            }
+
+            var state = new JointManagerDialogState
+            {
+                owner = this,
+                dialog = dialog,
+                targetItem = item,
+                side = side,
+                infoText = new System.Windows.Controls.TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12), Opacity = 0.88 },
+                modeCombo = new System.Windows.Controls.ComboBox { Margin = new Thickness(0, 0, 0, 8), ItemsSource = Enum.GetValues<JointMode>() }
+            };
+            System.Windows.Controls.Grid.SetColumnSpan(state.infoText, 2);
+            root.Children.Add(state.infoText);
+
+            var modeLabel = new System.Windows.Controls.TextBlock { Text = Loc.T("Tipo giunto"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 8) };
+            System.Windows.Controls.Grid.SetRow(modeLabel, 1);
+            root.Children.Add(modeLabel);
+            System.Windows.Controls.Grid.SetRow(state.modeCombo, 1);
+            System.Windows.Controls.Grid.SetColumn(state.modeCombo, 1);
+            root.Children.Add(state.modeCombo);
+
+            state.toothBox = AddProductionFillNumericRow(root, 2, "Dente mm", string.Empty);
+            state.depthBox = AddProductionFillNumericRow(root, 3, "Profondità mm", string.Empty);
+            state.offsetBox = AddProductionFillNumericRow(root, 4, "Offset iniziale mm", string.Empty);
+            state.offsetEndBox = AddProductionFillNumericRow(root, 5, "Offset finale mm", string.Empty);
+            state.fitBox = AddProductionFillNumericRow(root, 6, "Comp. fit mm", string.Empty);
+
+            var removeButton = new System.Windows.Controls.Button { Content = Loc.T("Rimuovi"), MinWidth = 82, Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 0, 8, 0), IsEnabled = item.GetJoint(side) != null };
+            var cancelButton = new System.Windows.Controls.Button { Content = Loc.T("Annulla"), MinWidth = 82, Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 0, 8, 0), IsCancel = true };
+            var applyButton = new System.Windows.Controls.Button { Content = Loc.T("Applica"), MinWidth = 82, Padding = new Thickness(8, 4, 8, 4), IsDefault = true };
+            var buttons = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
+            buttons.Children.Add(removeButton);
+            buttons.Children.Add(cancelButton);
+            buttons.Children.Add(applyButton);
+            System.Windows.Controls.Grid.SetRow(buttons, 7);
+            System.Windows.Controls.Grid.SetColumnSpan(buttons, 2);
+            root.Children.Add(buttons);
+
+            removeButton.Click += state.OnRemove;
+            cancelButton.Click += state.OnCancel;
+            applyButton.Click += state.OnApply;
+            dialog.Closed += state.OnDialogClosed;
+
+            state.LoadJoint();
+            dialog.Content = root;
+            dialog.ShowDialog();
+        }
+
+        /// <summary>
+        /// A scissor click trims the path under the pointer; the status line tells what was done or
+        /// why nothing was.
+        /// </summary>
+        private void HandleScissorMouseDownFromCurrentEvent(MouseButtonEventArgs e)
+        {
+            var viewportPoint = GetViewportPoint(e);
+            var canvasPoint = ScreenToCanvas(viewportPoint);
+            TryApplyTrimScissorAtCanvasPoint(canvasPoint, viewportPoint, out string message);
+            UpdateStatus(message);
+            e.Handled = true;
+        }
+
+        /// <summary>
+        /// Adds the shape being drawn as the live creation item. The undo snapshot is taken by the
+        /// caller before this, mouse moves resize the item and the release keeps or discards it.
+        /// </summary>
+        private void BeginLiveCreationItem(WorkspaceItem item)
+        {
+            _creationItem = item;
+            AddWorkspaceItem(item, updateOperationPanel: false);
+            _interactionMode = WorkspaceInteractionMode.Create;
+            WorkspaceCanvas.CaptureMouse();
+        }
+
+        /// <summary>
+        /// A MOVE or COPY command takes two clicks: the base point, then the destination. The items
+        /// captured when the command started are moved, or copied, by the difference, in one undo
+        /// step.
+        /// </summary>
+        private bool TryHandleCadPointCommandMouseDown(Point canvasPoint, Point viewportPoint)
+        {
+            if (_cadPointCommand == CadPointCommandKind.None)
+            {
+                return false;
+            }
+
+            Point snapped = SnapToCadPoint(canvasPoint);
+            if (_cadPointCommandStage == 0)
+            {
+                _cadPointCommandBasePoint = snapped;
+                _cadPointCommandStage = 1;
+                RefreshCadDynamicInputOverlay();
+                UpdateStatus("Punto base preso: clicca il punto di destinazione.");
+                return true;
+            }
+
+            Vector delta = snapped - _cadPointCommandBasePoint;
+            bool copy = _cadPointCommand == CadPointCommandKind.Copy;
+            SaveStateForUndo();
+            var targets = copy ? _cadPointCommandItems.Select(item => item.Clone()).ToList() : _cadPointCommandItems.ToList();
+            foreach (WorkspaceItem item in targets)
+            {
+                item.X += delta.X;
+                item.Y += delta.Y;
+                if (!copy)
+                {
+                    ApplyItemToVisual(item);
+                }
+            }
+
+            if (copy)
+            {
+                AddWorkspaceItemsBatch(targets);
+            }
+
+            _cadPointCommand = CadPointCommandKind.None;
+            _cadPointCommandStage = 0;
+            _cadPointCommandItems = Array.Empty<WorkspaceItem>();
+            HideCadDynamicInputOverlay();
+            SetSelection(targets);
+            UpdateStatus(copy ? Loc.F("Copiati {0} oggetti.", targets.Count) : Loc.F("Spostati {0} oggetti.", targets.Count));
+            return true;
+        }
+
         private void ClampWorkspacePan()
         {
             // Before load, the host sizes are not yet valid.
