@@ -63,7 +63,7 @@ namespace Mitania
     /// </summary>
     public partial class MainWindow : Window
     {
-        private sealed partial class ke
+        private sealed partial class SettingsDialogState
         {
             internal void OpenFavoriteFolder_Click(object sender, System.Windows.RoutedEventArgs e)
             {
@@ -131,11 +131,11 @@ namespace Mitania
             }
             internal void RefreshPerformanceDiagnostics_Click(object sender, System.Windows.RoutedEventArgs e)
             {
-                performanceDiagnosticsText.Text = hyv.BuildPerformanceDiagnosticsText();
+                performanceDiagnosticsText.Text = owner.BuildPerformanceDiagnosticsText();
             }
             internal void CopyPerformanceDiagnostics_Click(object sender, System.Windows.RoutedEventArgs e)
             {
-                hyv.CopyPerformanceDiagnosticsToClipboard(dialog, performanceDiagnosticsText.Text);
+                owner.CopyPerformanceDiagnosticsToClipboard(dialog, performanceDiagnosticsText.Text);
             }
             internal void ResetUiLayout_Click(object sender, System.Windows.RoutedEventArgs e)
             {
@@ -145,10 +145,10 @@ namespace Mitania
                 {
                     return;
                 }
-                hyv.ResetUiLayoutFromSettings();
+                owner.ResetUiLayoutFromSettings();
                 // The diagnostics text is rebuilt after the reset so it reflects the restored
                 // layout rather than the previous one.
-                performanceDiagnosticsText.Text = hyv.BuildPerformanceDiagnosticsText();
+                performanceDiagnosticsText.Text = owner.BuildPerformanceDiagnosticsText();
             }
             internal void UpdateLogCleanupState()
             {
@@ -168,15 +168,15 @@ namespace Mitania
             }
             internal void OpenDiagnosticLogsFolder_Click(object sender, System.Windows.RoutedEventArgs e)
             {
-                hyv.OpenDiagnosticLogsSettingsFolder(dialog);
+                owner.OpenDiagnosticLogsSettingsFolder(dialog);
             }
             internal void CleanupDiagnosticLogs_Click(object sender, System.Windows.RoutedEventArgs e)
             {
-                hyv.CleanupDiagnosticLogsNow(dialog);
+                owner.CleanupDiagnosticLogsNow(dialog);
             }
             internal void OpenAdvancedGCodeSettings_Click(object sender, System.Windows.RoutedEventArgs e)
             {
-                hyv.OpenAdvancedGCodeSettingsDialog(dialog);
+                owner.OpenAdvancedGCodeSettingsDialog(dialog);
             }
             /// <summary>
             /// An async void handler has no caller to pass errors to, so every failure must be
@@ -187,7 +187,7 @@ namespace Mitania
             {
                 try
                 {
-                    await hyv.CheckForUpdatesAsync(manual: true);
+                    await owner.CheckForUpdatesAsync(manual: true);
                     // The texts are rebuilt after the check so the summary shows the latest
                     // result.
                     RefreshUpdateTexts();
@@ -211,7 +211,7 @@ namespace Mitania
             internal void RefreshUpdateTexts()
             {
                 updateModeText.Text = BuildUpdateModeText();
-                updateStatusText.Text = hyv.BuildUpdateSettingsSummary();
+                updateStatusText.Text = owner.BuildUpdateSettingsSummary();
             }
             internal void CheckUpdatesOnStartup_Checked(object sender, System.Windows.RoutedEventArgs e)
             {
@@ -230,7 +230,7 @@ namespace Mitania
             {
                 try
                 {
-                    await hyv.DownloadLatestInstallerAsync();
+                    await owner.DownloadLatestInstallerAsync();
                 }
                 catch (Exception ex)
                 {
@@ -242,7 +242,7 @@ namespace Mitania
             {
                 try
                 {
-                    string directory = hyv.GetUpdatePackageDirectory();
+                    string directory = owner.GetUpdatePackageDirectory();
                     // The folder is created first so the shell always has a real directory to
                     // open. CreateDirectory does nothing if the folder already exists.
                     Directory.CreateDirectory(directory);
@@ -261,7 +261,7 @@ namespace Mitania
             internal bool IsToolbarItemAvailable(TopToolbarPreferenceDefinition definition)
             {
                 // Availability is decided only by the definition's Id.
-                return hyv.IsTopToolbarItemAvailableForCurrentEdition(definition.Id);
+                return owner.IsTopToolbarItemAvailableForCurrentEdition(definition.Id);
             }
             internal void ShowAllToolbarItems_Click(object sender, System.Windows.RoutedEventArgs e)
             {
@@ -325,7 +325,7 @@ namespace Mitania
                         showWorkspaceGridCheck.IsChecked = true;
                         showWorkspaceMinorGridCheck.IsChecked = true;
                         showWorkspaceMajorGridCheck.IsChecked = true;
-                        hzt(10d);
+                        SelectWorkspaceGridStep(10d);
                         workspaceMajorGridEveryCombo.SelectedIndex = 0;
                         workspaceGridStyleCombo.SelectedIndex = 0;
                         adaptiveWorkspaceGridCheck.IsChecked = false;
@@ -398,9 +398,9 @@ namespace Mitania
                         break;
 
                     case "recentfiles":
-                        hzq(maximumRecentProjectsCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
+                        SelectRecentEntriesCount(maximumRecentProjectsCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
                         rememberRecentImportedFilesCheck.IsChecked = false;
-                        hzq(maximumRecentImportedFilesCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
+                        SelectRecentEntriesCount(maximumRecentImportedFilesCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
                         rememberLastFileDialogFoldersCheck.IsChecked = false;
                         // Clearing both flags cancels any clear that was requested earlier in this
                         // session. Favorite folders are not touched by this reset.
@@ -533,7 +533,7 @@ namespace Mitania
                         simplifyCanvasDuringInteractionCheck.IsChecked = false;
                         graphicsCompatibilityModeCheck.IsChecked = false;
                         // The diagnostics text is rebuilt so it matches the reset values.
-                        performanceDiagnosticsText.Text = hyv.BuildPerformanceDiagnosticsText();
+                        performanceDiagnosticsText.Text = owner.BuildPerformanceDiagnosticsText();
                         break;
 
                     case "diagnostics":
@@ -561,15 +561,15 @@ namespace Mitania
             /// </summary>
             internal void AddSection(string key, string title, string subtitle, System.Windows.UIElement content, bool isAvailable = true)
             {
-                ki sectionEntry = new ki();
-                sectionEntry.idl = this;
+                SettingsSectionEntry sectionEntry = new SettingsSectionEntry();
+                sectionEntry.scope = this;
                 sectionEntry.key = key;
                 if (!isAvailable)
                 {
                     return;
                 }
 
-                sectionEntry.section = hze(title, subtitle, content);
+                sectionEntry.section = CreateSection(title, subtitle, content);
                 // A repeated key replaces the existing map entry with the new section.
                 sectionMap[sectionEntry.key] = sectionEntry.section;
                 contentStack.Children.Add(sectionEntry.section);
@@ -578,9 +578,9 @@ namespace Mitania
                 // content.
                 if (resettableSettingsSections.Contains(sectionEntry.key) && (sectionEntry.section.Child as StackPanel) is StackPanel settingsPanel)
                 {
-                    kj resetEntry = new kj();
-                    resetEntry.idn = sectionEntry;
-                    Button resetButton = hzd("Ripristina questa sezione", false);
+                    SettingsSectionReset resetEntry = new SettingsSectionReset();
+                    resetEntry.entry = sectionEntry;
+                    Button resetButton = CreateButton("Ripristina questa sezione", false);
                     resetButton.Margin = new System.Windows.Thickness(0, 16, 8, 0);
                     resetEntry.sectionResetStatus = new TextBlock
                     {
@@ -591,19 +591,19 @@ namespace Mitania
                     };
                     // The handler is bound to this section's own entry object, so each reset
                     // button carries its section entry and its own status text.
-                    resetButton.Click += new RoutedEventHandler(resetEntry.ido);
+                    resetButton.Click += new RoutedEventHandler(resetEntry.ResetSectionClicked);
                     settingsPanel.Children.Add(new WrapPanel
                     {
                         Children = { resetButton, resetEntry.sectionResetStatus }
                     });
                 }
 
-                Button navButton = hzd(title, false);
+                Button navButton = CreateButton(title, false);
                 navButton.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
                 navButton.Margin = new System.Windows.Thickness(0, 0, 0, 8);
                 // The navigation handler is bound to the section entry, so each button targets the
                 // section it was created with. Buttons appear in the order the sections are added.
-                navButton.Click += new RoutedEventHandler(sectionEntry.idm);
+                navButton.Click += new RoutedEventHandler(sectionEntry.JumpToSectionClicked);
                 navPanel.Children.Add(navButton);
             }
         }

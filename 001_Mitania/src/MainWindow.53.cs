@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -21,6 +22,18 @@ public partial class MainWindow
 {
     private sealed partial class ImageAdjustmentDialogState
     {
+        public MainWindow owner;
+        public Window dialog;
+        public WorkspaceItem imageItem;
+        public string sourcePath;
+        public ComboBox presetCombo;
+        public List<ImagePanelPreset> userPresets;
+        public ComboBox directionCombo;
+        public CheckBox invertDisplayCheckBox;
+        public double currentLayerPowerPercent;
+        public DispatcherTimer previewTimer;
+        public CancellationTokenSource previewCancellation;
+
         internal void DeletePresetButton_Click(object sender, RoutedEventArgs e)
         {
             string name = presetCombo.SelectedItem?.ToString() ?? string.Empty;

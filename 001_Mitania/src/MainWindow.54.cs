@@ -20,7 +20,7 @@ namespace Mitania
 {
 	public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 	{
-		private sealed partial class ImageTraceStudioSession
+		private sealed partial class ImageTraceDialogState
 		{
 			internal ImageTraceOptions BuildOptionsFromUi()
 			{
@@ -204,7 +204,7 @@ namespace Mitania
 					previewCts?.Cancel();
 					ui.GenerateButton.IsEnabled = true;
 					ui.PreviewStatus.Text = Loc.T("Aggiornamento anteprima in tempo reale...");
-					isi();
+					ApplyModeDefaults();
 					// The timer is only started, never restarted. Later changes within the
 					// interval do not push the refresh back.
 					if (!previewTimer.IsEnabled)
@@ -267,7 +267,7 @@ namespace Mitania
 				finally
 				{
 					suppressRefresh = false;
-					isi();
+					ApplyModeDefaults();
 					QueuePreviewRefresh();
 				}
 			}
@@ -395,7 +395,7 @@ namespace Mitania
 				ui.MinFeatureSlider.Value = 65.0;
 				ui.SmoothnessSlider.Value = 32.0;
 				suppressRefresh = false;
-				isi();
+				ApplyModeDefaults();
 				QueuePreviewRefresh();
 			}
 		}

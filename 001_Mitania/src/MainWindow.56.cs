@@ -17,6 +17,56 @@ namespace Mitania
 
         private sealed partial class xx
         {
+            public MainWindow kdd;
+            public BoxGenerator2State state;
+            public Window dialog;
+            public Canvas previewCanvas;
+            public Canvas patternPreviewCanvas;
+            public Slider zoomSlider;
+            public Slider patternCellSlider;
+            public Slider patternWallSlider;
+            public Slider patternFrameSlider;
+            public TextBox patternCellBox;
+            public TextBox patternWallBox;
+            public TextBox patternFrameBox;
+            public List<Button> patternButtons;
+            public bool synchronizingPatternControls;
+            public bool synchronizingPreviewZoom;
+            public bool rotatingAssemblyPreview;
+            public System.Windows.Point lastAssemblyPointer;
+            public string draggingDividerAxis;
+            public int draggingDividerIndex = -1;
+
+            /// <summary>
+            /// Redraws the box preview in its current mode, without reading the controls again.
+            /// </summary>
+            internal void kdo()
+            {
+                DrawBox2Preview(previewCanvas, state);
+            }
+
+            /// <summary>
+            /// Moves the zoom slider to the state's zoom (in percent). The flag keeps the slider's
+            /// own handler from writing the value back.
+            /// </summary>
+            internal void kdl()
+            {
+                synchronizingPreviewZoom = true;
+                zoomSlider.Value = state.PreviewZoom * 100.0;
+                synchronizingPreviewZoom = false;
+            }
+
+            /// <summary>
+            /// Reads the controls into the state without messages, then redraws the preview and the
+            /// pattern sample.
+            /// </summary>
+            internal void kdq()
+            {
+                kdm(false);
+                kdo();
+                DrawBox2PatternSample(patternPreviewCanvas, state);
+            }
+
             /// <summary>
             /// Only TextBox and ComboBox are hooked. Other control types never trigger a refresh
             /// through this method.

@@ -53,6 +53,10 @@ namespace Mitania
             bool nodeTool = _currentTool == WorkspaceTool.Nodes && hasSingleSelection;
             int selectedNodeCount = _selectedNodeIndices.Count;
             var commands = new List<MobileRemoteCommandDefinition>();
+            var remote = new xl { jls = this, commands = commands, idle = idle, machineIdle = machineIdle, hasSelection = hasSelection, hasTwoSelections = hasTwoSelections, hasSingleSelection = hasSingleSelection, nodeTool = nodeTool, selectedNodeCount = selectedNodeCount };
+            // destructive marks the command as dangerous; confirm asks the phone to hold it.
+            void Add(string category, string id, string label, string icon, Action execute, string description, Func<bool> enabled, Func<bool> active, bool destructive = false, bool confirm = false, ProductFeature? feature = null) =>
+                remote.jlt(category, id, label, icon, execute, description, enabled, active, destructive, confirm, feature);
 
             // In the tool entries, the first check compares against the current tool and the
             // second decides availability. Most tools are always available, whatever the machine
