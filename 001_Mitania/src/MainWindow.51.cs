@@ -61,7 +61,7 @@ namespace Mitania
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
         private sealed partial class SettingsDialogState
         {

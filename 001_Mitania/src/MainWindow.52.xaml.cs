@@ -14,6 +14,12 @@ using SkiaSharp.Views.Desktop;
 using SkiaSharp.Views.WPF;
 using System.Windows.Threading;
 using Mitania.Licensing;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using Point = System.Windows.Point;
+using Rect = System.Windows.Rect;
+using Window = System.Windows.Window;
 using Canvas = System.Windows.Controls.Canvas;
 using IOPath = System.IO.Path;
 using MediaBrushes = System.Windows.Media.Brushes;
@@ -62,6 +68,7 @@ namespace Mitania
                 ResizeMode = ResizeMode.NoResize,
                 Background = dialogBg
             };
+            var cut = new AssistedCutDialogState { owner = this, dialog = dialog };
 
             var root = new StackPanel { Margin = new Thickness(16) };
             var title = new TextBlock
@@ -106,8 +113,8 @@ namespace Mitania
 
             // The switch handlers are attached only after the initial IsChecked values are set, so
             // building the dialog does not fire them. Visibility is then synced explicitly.
-            updatingCutPatternSwitches = false;
-            tabsSwitch = new CheckBox
+            cut.updatingCutPatternSwitches = false;
+            cut.tabsSwitch = new CheckBox
             {
                 Content = Loc.T("Ponticelli sul contorno della selezione"),
                 Foreground = primaryText,
@@ -115,24 +122,24 @@ namespace Mitania
                 IsChecked = !allSelectedIntricatePerforation
             };
 
-            perforationSwitch = new CheckBox
+            cut.perforationSwitch = new CheckBox
             {
                 Content = Loc.T("Taglio tratteggiato / perforazione sulla selezione"),
                 Foreground = primaryText,
                 IsChecked = allSelectedIntricatePerforation
             };
 
-            modeStack.Children.Add(tabsSwitch);
-            modeStack.Children.Add(perforationSwitch);
+            modeStack.Children.Add(cut.tabsSwitch);
+            modeStack.Children.Add(cut.perforationSwitch);
             modeBorder.Child = modeStack;
 
-            form = new Grid { Margin = new Thickness(0, 0, 0, 12) };
-            form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(120) });
-            // Four rows, matching the AddFormRow indices 0..3.
+            cut.form = new Grid { Margin = new Thickness(0, 0, 0, 12) };
+            cut.form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            cut.form.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(120) });
+            // Four rows, matching the cut.AddFormRow indices 0..3.
             for (int i = 0; i < 4; i++)
             {
-                form.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                cut.form.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             }
 
             // Fields are prefilled from the first selected item that has a pattern, otherwise from
@@ -145,7 +152,7 @@ namespace Mitania
             double currentPerfCut = first != null && ItemUsesPerforation(first) ? first.CutPatternPerforationCutMm : _perforationRuntimeCutMm;
             double currentPerfGap = first != null && ItemUsesPerforation(first) ? first.CutPatternPerforationGapMm : _perforationRuntimeGapMm;
 
-            tabWidthLabel = new TextBlock
+            cut.tabWidthLabel = new TextBlock
             {
                 Text = Loc.T("Larghezza ponticello (mm)"),
                 Foreground = secondaryText,
@@ -153,14 +160,14 @@ namespace Mitania
                 Margin = new Thickness(0, 0, 8, 8)
             };
 
-            tabWidthBox = new TextBox
+            cut.tabWidthBox = new TextBox
             {
                 Text = Fmt(currentTabWidth),
                 Margin = new Thickness(0, 0, 0, 8),
                 MinWidth = 100
             };
 
-            tabCountLabel = new TextBlock
+            cut.tabCountLabel = new TextBlock
             {
                 Text = Loc.T("Numero ponticelli"),
                 Foreground = secondaryText,
@@ -168,14 +175,14 @@ namespace Mitania
                 Margin = new Thickness(0, 0, 8, 12)
             };
 
-            tabCountBox = new TextBox
+            cut.tabCountBox = new TextBox
             {
                 Text = currentTabCount.ToString(CultureInfo.InvariantCulture),
                 Margin = new Thickness(0, 0, 0, 12),
                 MinWidth = 100
             };
 
-            perfCutLabel = new TextBlock
+            cut.perfCutLabel = new TextBlock
             {
                 Text = Loc.T("Tratto tagliato (mm)"),
                 Foreground = secondaryText,
@@ -183,27 +190,27 @@ namespace Mitania
                 Margin = new Thickness(0, 0, 8, 8)
             };
 
-            perfCutBox = new TextBox
+            cut.perfCutBox = new TextBox
             {
                 Text = Fmt(currentPerfCut),
                 Margin = new Thickness(0, 0, 0, 8),
                 MinWidth = 100
             };
 
-            perfGapLabel = new TextBlock
+            cut.perfGapLabel = new TextBlock
             {
                 Text = Loc.T("Spazio non tagliato (mm)"),
                 Foreground = secondaryText,
                 VerticalAlignment = VerticalAlignment.Center
             };
 
-            perfGapBox = new TextBox
+            cut.perfGapBox = new TextBox
             {
                 Text = Fmt(currentPerfGap),
                 MinWidth = 100
             };
 
-            foreach (var tb in new[] { tabWidthBox, tabCountBox, perfCutBox, perfGapBox })
+            foreach (var tb in new[] { cut.tabWidthBox, cut.tabCountBox, cut.perfCutBox, cut.perfGapBox })
             {
                 if (inputStyle != null)
                 {
@@ -217,10 +224,10 @@ namespace Mitania
                 }
             }
 
-            AddFormRow(tabWidthLabel, tabWidthBox, 0);
-            AddFormRow(tabCountLabel, tabCountBox, 1);
-            AddFormRow(perfCutLabel, perfCutBox, 2);
-            AddFormRow(perfGapLabel, perfGapBox, 3);
+            cut.AddFormRow(cut.tabWidthLabel, cut.tabWidthBox, 0);
+            cut.AddFormRow(cut.tabCountLabel, cut.tabCountBox, 1);
+            cut.AddFormRow(cut.perfCutLabel, cut.perfCutBox, 2);
+            cut.AddFormRow(cut.perfGapLabel, cut.perfGapBox, 3);
 
             var buttons = new StackPanel
             {
@@ -229,26 +236,26 @@ namespace Mitania
             };
 
             var cancelButton = new Button { Content = Loc.T("Annulla"), Width = 92, Margin = new Thickness(0, 0, 8, 0) };
-            applyButton = new Button { Content = Loc.T("Applica alla selezione"), Width = 170 };
+            cut.applyButton = new Button { Content = Loc.T("Applica alla selezione"), Width = 170 };
 
             if (buttonStyle != null)
             {
                 cancelButton.Style = buttonStyle;
-                applyButton.Style = buttonStyle;
+                cut.applyButton.Style = buttonStyle;
             }
 
-            tabsSwitch.Checked += TabsSwitch_Checked;
-            perforationSwitch.Checked += PerforationSwitch_Checked;
-            tabsSwitch.Unchecked += TabsSwitch_Unchecked;
-            perforationSwitch.Unchecked += PerforationSwitch_Unchecked;
-            UpdateCutPatternModeVisibility();
-            UpdatePatternModeStateText();
+            cut.tabsSwitch.Checked += cut.TabsSwitch_Checked;
+            cut.perforationSwitch.Checked += cut.PerforationSwitch_Checked;
+            cut.tabsSwitch.Unchecked += cut.TabsSwitch_Unchecked;
+            cut.perforationSwitch.Unchecked += cut.PerforationSwitch_Unchecked;
+            cut.UpdatePatternVisibility();
+            cut.UpdateApplyButtonText();
 
             cancelButton.Click += (_, _) => dialog.Close();
-            applyButton.Click += (_, _) =>
+            cut.applyButton.Click += (_, _) =>
             {
                 // At least one mode must be enabled to apply anything.
-                if ((tabsSwitch.IsChecked != true) && (perforationSwitch.IsChecked != true))
+                if ((cut.tabsSwitch.IsChecked != true) && (cut.perforationSwitch.IsChecked != true))
                 {
                     UpdateStatus(Loc.K("Status.039"));
                     AppendToOutputDebug(Loc.K("Status.040"));
@@ -257,17 +264,17 @@ namespace Mitania
 
                 // Only the fields of enabled modes are checked. A comma decimal separator is
                 // accepted by turning it into a point. The tab count must be a plain integer.
-                if (perforationSwitch.IsChecked == true &&
-                    (!double.TryParse(perfCutBox.Text.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double perfCut) ||
-                     !double.TryParse(perfGapBox.Text.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double perfGap)))
+                if (cut.perforationSwitch.IsChecked == true &&
+                    (!double.TryParse(cut.perfCutBox.Text.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double perfCut) ||
+                     !double.TryParse(cut.perfGapBox.Text.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double perfGap)))
                 {
                     UpdateStatus(Loc.K("Status.041"));
                     return;
                 }
 
-                if (tabsSwitch.IsChecked == true &&
-                    (!double.TryParse(tabWidthBox.Text.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double tabWidth) ||
-                     !int.TryParse(tabCountBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int tabCount)))
+                if (cut.tabsSwitch.IsChecked == true &&
+                    (!double.TryParse(cut.tabWidthBox.Text.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double tabWidth) ||
+                     !int.TryParse(cut.tabCountBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int tabCount)))
                 {
                     UpdateStatus(Loc.K("Status.041"));
                     return;
@@ -277,23 +284,23 @@ namespace Mitania
                 // stray guide lines.
                 ClearManualPerforationDraft(removeDraftItems: true);
                 _pendingManualPerforationLine = false;
-                ApplyCutPatternToSelection();
+                cut.ApplyToSelection();
                 // Setting DialogResult closes the modal dialog.
                 dialog.DialogResult = true;
             };
 
-            tabWidthBox.KeyDown += CutPatternInput_KeyDown;
-            tabCountBox.KeyDown += CutPatternInput_KeyDown;
-            perfCutBox.KeyDown += CutPatternInput_KeyDown;
-            perfGapBox.KeyDown += CutPatternInput_KeyDown;
+            cut.tabWidthBox.KeyDown += cut.Dialog_KeyDown;
+            cut.tabCountBox.KeyDown += cut.Dialog_KeyDown;
+            cut.perfCutBox.KeyDown += cut.Dialog_KeyDown;
+            cut.perfGapBox.KeyDown += cut.Dialog_KeyDown;
 
             buttons.Children.Add(cancelButton);
-            buttons.Children.Add(applyButton);
+            buttons.Children.Add(cut.applyButton);
 
             root.Children.Add(title);
             root.Children.Add(help);
             root.Children.Add(modeBorder);
-            root.Children.Add(form);
+            root.Children.Add(cut.form);
             root.Children.Add(buttons);
             dialog.Content = root;
             dialog.ShowDialog();
@@ -320,7 +327,7 @@ namespace Mitania
             }
 
             // Outside manual perforation, the normal node snapping with grid fallback is used.
-            return SnapToExistingNode(canvasPoint, null, allowGridFallback: true);
+            return SnapToExistingNode(canvasPoint, null, snapToGridFallback: true);
         }
 
         private void HandlePendingManualPerforationSegment(WorkspaceItem lineItem)
@@ -399,7 +406,7 @@ namespace Mitania
         {
             // If normalization leaves fewer than two points, there is no line to cut, so the draft
             // is discarded.
-            var path = NormalizePathPoints(_manualPerforationDraftPoints, closeLoop: false);
+            var path = NormalizePathPoints(_manualPerforationDraftPoints, isClosed: false);
             if (path.Count < 2)
             {
                 ClearManualPerforationDraft(removeDraftItems: true);
@@ -430,7 +437,7 @@ namespace Mitania
             };
 
             ApplySelectedLayerToNewItem(item);
-            SetPolylineFromAbsolutePoints(item, path, closeLoop: false);
+            SetPolylineFromAbsolutePoints(item, path, isClosed: false);
             AddWorkspaceItem(item, raiseLayers: true, registerHistory: true);
             SelectItem(item);
 

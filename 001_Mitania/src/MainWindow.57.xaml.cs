@@ -37,7 +37,7 @@ using WpfVector = System.Windows.Vector;
 using Mitania.Localization;
 namespace Mitania
 {
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
         private void LayerLaserModeCheckBox_Changed(object sender, RoutedEventArgs e)
         {

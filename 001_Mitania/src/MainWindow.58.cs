@@ -13,10 +13,82 @@ namespace Mitania
     {
         private sealed partial class adr
         {
+            public ComboBox textAlignmentCombo;
+            public TextBox widthBox;
+            public TextBox heightBox;
+            public TextBox radiusBox;
+            public TextBox textBox;
+            public TextBox secondaryTextBox;
+            public TextBox fontSizeBox;
+            public TextBox secondaryFontSizeBox;
+            public TextBox lineGapBox;
+            public TextBox textMarginBox;
+            public TextBox textOffsetBox;
+            public ComboBox fontCombo;
+            public CheckBox boldCheck;
+            public TextBox holeDiameterBox;
+            public TextBox holeSlotLengthBox;
+            public TextBox holeOffsetBox;
+            public TextBox columnsBox;
+            public TextBox rowsBox;
+            public TextBox gapXBox;
+            public TextBox gapYBox;
+            public ComboBox shapeCombo;
+            public ComboBox holeSideCombo;
+            public CheckBox innerFrameCheck;
+            public TextBox innerFrameInsetBox;
+            public Grid radiusRow;
+            public Grid textOffsetRow;
+            public Grid secondaryTextRow;
+            public Grid secondaryFontRow;
+            public Grid lineGapRow;
+            public Grid innerFrameInsetRow;
+            public ComboBox holeLayoutCombo;
+            public ComboBox holeKindCombo;
+            public Grid holeKindRow;
+            public Grid holeDiameterRow;
+            public Grid holeSlotLengthRow;
+            public Grid holeOffsetRow;
+            public Grid holeSideRow;
+            public TextBlock validationText;
+            public TextBlock previewInfo;
+            public Canvas previewCanvas;
+            public MainWindow ktw;
+            public Window dialog;
+            public Grid body;
+            public ScrollViewer controlsScroll;
+            public Border previewBorder;
+            public CheckBox centerCheck;
+
             /// <summary>
             /// Index 0 is Left and index 2 is Right. Any other index, including no selection, gives
             /// Center.
             /// </summary>
+            /// <summary>
+            /// Index 0 and any unexpected index give None.
+            /// </summary>
+            internal TagHoleLayout ktz()
+            {
+                return holeLayoutCombo.SelectedIndex switch
+                {
+                    1 => TagHoleLayout.Single,
+                    2 => TagHoleLayout.TwoHorizontal,
+                    3 => TagHoleLayout.TwoVertical,
+                    4 => TagHoleLayout.FourCorners,
+                    _ => TagHoleLayout.None,
+                };
+            }
+
+            internal TagHoleKind kua()
+            {
+                return holeKindCombo.SelectedIndex switch
+                {
+                    1 => TagHoleKind.HorizontalSlot,
+                    2 => TagHoleKind.VerticalSlot,
+                    _ => TagHoleKind.Circle,
+                };
+            }
+
             internal TagTextAlignment kub()
             {
                 return textAlignmentCombo.SelectedIndex switch
@@ -42,7 +114,7 @@ namespace Mitania
                 bool flag3 = !string.IsNullOrWhiteSpace(secondaryTextBox.Text) && !flag;
                 bool flag4 = ktz() != TagHoleLayout.None;
                 bool flag5 = ktz() == TagHoleLayout.Single;
-                bool flag6 = kua() != TagHoleKind.Round;
+                bool flag6 = kua() != TagHoleKind.Circle;
                 radiusRow.Visibility = (flag2 ? Visibility.Visible : Visibility.Collapsed);
                 textOffsetRow.Visibility = (flag ? Visibility.Visible : Visibility.Collapsed);
                 secondaryTextRow.Visibility = (flag ? Visibility.Collapsed : Visibility.Visible);
@@ -69,7 +141,7 @@ namespace Mitania
                 // shape 4. The values taken at the top of the method would then be out of date.
                 flag4 = ktz() != TagHoleLayout.None;
                 flag5 = ktz() == TagHoleLayout.Single;
-                flag6 = kua() != TagHoleKind.Round;
+                flag6 = kua() != TagHoleKind.Circle;
                 holeKindRow.Visibility = (flag4 ? Visibility.Visible : Visibility.Collapsed);
                 holeDiameterRow.Visibility = (flag4 ? Visibility.Visible : Visibility.Collapsed);
                 holeSlotLengthRow.Visibility = ((flag4 && flag6) ? Visibility.Visible : Visibility.Collapsed);
@@ -121,7 +193,7 @@ namespace Mitania
                 // 200 mm area that means at most 290 × 190 mm. The same margin is used in kuu, so
                 // the preview warning matches the hard refusal there.
                 string text = ((num <= item - 10.0 && num2 <= item2 - 10.0) ? Loc.F("Direct.035", FormattableStringFactory.Create("Area macchina: OK ({0} × {1} mm)", Fmt(item), Fmt(item2))) : Loc.F("Direct.036", FormattableStringFactory.Create("Attenzione: disposizione {0} × {1} mm, area macchina {2} × {3} mm", Fmt(num), Fmt(num2), Fmt(item), Fmt(item2))));
-                string text2 = ((settings.HoleLayout != TagHoleLayout.None) ? Loc.F("Dynamic.062", FormattableStringFactory.Create("{0} {1} mm per pezzo", num3, (settings.HoleKind == TagHoleKind.Round) ? string.Concat("fori Ø ", Fmt(settings.HoleDiameter)) : string.Concat("asole ", Fmt(settings.HoleWidth), " × ", Fmt(settings.HoleHeight)))) : Loc.K("Direct.037"));
+                string text2 = ((settings.HoleLayout != TagHoleLayout.None) ? Loc.F("Dynamic.062", FormattableStringFactory.Create("{0} {1} mm per pezzo", num3, (settings.HoleKind == TagHoleKind.Circle) ? string.Concat("fori Ø ", Fmt(settings.HoleDiameter)) : string.Concat("asole ", Fmt(settings.HoleWidth), " × ", Fmt(settings.HoleHeight)))) : Loc.K("Direct.037"));
                 previewInfo.Text = Loc.F("Direct.038", FormattableStringFactory.Create("{0} × {1} · {2} {3} × {4} mm · {5} · {6} oggetti. {7}.", settings.Columns, settings.Rows, settings.ShapeLabel.ToLowerInvariant(), Fmt(settings.Width), Fmt(settings.Height), text2, num7, text));
             }
 

@@ -34,6 +34,7 @@ using SkiaTextBlockPlacement = Mitania.SkiaTextOverlayController.SkiaTextBlockPl
 using SkiaPathPlacement = Mitania.SkiaShapeOverlayController.SkiaPathPlacement;
 using CameraTextPanelMetrics = Mitania.CameraPhotoEditingController.CameraTextPanelMetrics;
 using Mitania.Localization;
+using Point = System.Windows.Point;
 
 namespace Mitania
 {

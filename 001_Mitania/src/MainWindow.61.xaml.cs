@@ -22,7 +22,7 @@ using WpfApplication = System.Windows.Application;
 namespace Mitania
 {
     // Main WPF window that coordinates machine setup, layers, editing, and laser job execution.
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
         /// <summary>
         /// Only acts when raised by a MainWindow. Other senders are ignored.
@@ -650,7 +650,7 @@ namespace Mitania
                 item.LayerId = replacement.Id;
                 item.IsLayerDetached = false;
                 item.Operation = replacement.Operation;
-                ApplyItemToVisual(item, refreshSkiaRender: true, markProjectChanged: true);
+                ApplyItemToVisual(item, queueSkiaRefresh: true, markProjectChanged: true);
             }
 
             _workspaceLayers.Remove(layer);

@@ -714,7 +714,7 @@ namespace Mitania
                     if (Environment.TickCount64 >= deadlineTick)
                         break;
 
-                    changed |= TrySlideNestingMove(move, moves, workspaceBounds, spacing, moveUp: true);
+                    changed |= TrySlideNestingMove(move, moves, workspaceBounds, spacing, towardTop: true);
                 }
 
                 // The left slide works the same way, sorted left to right.
@@ -723,7 +723,7 @@ namespace Mitania
                     if (Environment.TickCount64 >= deadlineTick)
                         break;
 
-                    changed |= TrySlideNestingMove(move, moves, workspaceBounds, spacing, moveUp: false);
+                    changed |= TrySlideNestingMove(move, moves, workspaceBounds, spacing, towardTop: false);
                 }
 
                 if (!changed)

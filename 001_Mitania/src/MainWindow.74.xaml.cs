@@ -42,10 +42,11 @@ using OpenCvSharp;
 using SkiaSharp;
 using DrawingColor = System.Drawing.Color;
 using SystemPoint = System.Windows.Point;
+using Rect = System.Windows.Rect;
 
 namespace Mitania
 {
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
         private static bool TrySlideNestingMove(
             PlannedSelectionMove move,

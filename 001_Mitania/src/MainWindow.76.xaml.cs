@@ -318,7 +318,7 @@ namespace Mitania
                 return ApplyGroupDimensionLocksToInteractiveTargetBounds(
                     centeredBounds,
                     aspectLock,
-                    centerMode: true);
+                    centerLocked: true);
             }
 
             var oppositeAnchoredBounds = Rect.Empty;
@@ -442,7 +442,7 @@ namespace Mitania
             return ApplyGroupDimensionLocksToInteractiveTargetBounds(
                 targetBounds,
                 aspectLock,
-                centerMode: false);
+                centerLocked: false);
         }
 
         /// <summary>

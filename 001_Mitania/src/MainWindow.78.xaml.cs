@@ -83,7 +83,7 @@ namespace Mitania
             {
                 // saveUndo is false here and in AddWorkspaceItem below, so the whole weld stays a
                 // single undo step.
-                RemoveWorkspaceItem(source, saveUndo: false);
+                RemoveWorkspaceItem(source, pushUndo: false);
             }
 
             for (int i = 0; i < normalizedParts.Count; i++)
@@ -290,7 +290,7 @@ namespace Mitania
         private static void AddClosedWeldPolyline(List<WorkspaceItem> result, IReadOnlyList<Point> absolutePoints, WorkspaceItem source)
         {
             // A closed path needs at least 3 points left after normalization.
-            List<Point> points = NormalizePathPoints(absolutePoints, closed: true);
+            List<Point> points = NormalizePathPoints(absolutePoints, isClosed: true);
             if (points.Count < 3)
             {
                 return;
@@ -303,7 +303,7 @@ namespace Mitania
 
         private static void AddOpenWeldPolyline(List<WorkspaceItem> result, IReadOnlyList<Point> absolutePoints, WorkspaceItem source)
         {
-            List<Point> points = NormalizePathPoints(absolutePoints, closed: false);
+            List<Point> points = NormalizePathPoints(absolutePoints, isClosed: false);
             // An open path is dropped if it has fewer than 2 points or if its ends lie within 0.01
             // of each other. For example, a line from (5,5) to (5.005,5) yields nothing.
             if (points.Count < 2 || (points[0] - points[points.Count - 1]).Length < 0.01)

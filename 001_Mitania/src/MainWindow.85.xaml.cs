@@ -548,5 +548,94 @@ namespace Mitania
             if (entry.seen.Add(key))
                 entry.candidates.Add(new System.Windows.Point(x, y));
         }
+        /// <summary>
+        /// Same filter as bqe, for the contact candidates gathered around placed shapes.
+        /// </summary>
+        private static void AddNestingCandidate(double x, double y, ref NestingCandidateSearchContext context)
+        {
+            if (context.candidates.Count >= 520 || x < context.workspaceBounds.Left - 0.0001 || y < context.workspaceBounds.Top - 0.0001 || x + context.layoutBounds.Width > context.workspaceBounds.Right + 0.0001 || y + context.layoutBounds.Height > context.workspaceBounds.Bottom + 0.0001)
+                return;
+            var key = ((long)Math.Round(x * 100.0), (long)Math.Round(y * 100.0));
+            if (context.seen.Add(key))
+                context.candidates.Add(new System.Windows.Point(x, y));
+        }
+
+        // State shared by the helpers above with the methods that call them.
+        private struct CompactAssemblyDimensionRefreshCacheEntry
+        {
+            public HashSet<WorkspaceItem> panelItems;
+            public Dictionary<WorkspaceItem, WorkspaceItem> featureOwnerMap;
+        }
+
+        private struct AssemblyPreviewView160HolePointContext
+        {
+            public IReadOnlyList<System.Windows.Point> hole;
+        }
+
+        private struct AssemblyPreviewView160TileFlagsContext
+        {
+            public double min;
+            public double max;
+            public List<double> values;
+        }
+
+        private struct CompactLineSnapCacheEntry
+        {
+            public System.Windows.Point canvasPoint;
+            public double snapDistance;
+            public double bestDistance;
+            public System.Windows.Point bestPoint;
+            public CadSnapKind bestKind;
+            public HashSet<WorkspaceItem> ignoredSet;
+        }
+
+        private struct AdvancedCopyVisualWarpEntry
+        {
+            public System.Windows.Rect bounds;
+            public double curveAmountMm;
+            public double curveCenterOffsetMm;
+            public double referenceHeight;
+            public double warpToleranceMm;
+        }
+
+        private struct AdvancedCopyVisualWarpState
+        {
+            public List<System.Windows.Point> warpedPoints;
+        }
+
+        private struct LaserJobSimulationAdvancedBuildContext
+        {
+            public LaserJobOptions options;
+            public List<LaserJobSimulationSegment> segments;
+            public System.Windows.Point currentMachinePosition;
+            public int globalPassNumber;
+        }
+
+        private struct RectangleSafeArcPlacementEntry
+        {
+            public List<System.Windows.Point> candidates;
+            public HashSet<(long, long)> seen;
+            public System.Windows.Rect workspaceBounds;
+            public System.Windows.Rect layoutBounds;
+        }
+
+        private struct NestingFrontierRepairContext
+        {
+            public List<System.Windows.Point> candidates;
+            public HashSet<(long, long)> seen;
+            public System.Windows.Rect workspaceBounds;
+            public System.Windows.Rect layoutBounds;
+        }
+
+        private struct NestingCandidateSearchContext
+        {
+            public List<System.Windows.Point> candidates;
+            public HashSet<(long, long)> seen;
+            public System.Windows.Rect workspaceBounds;
+            public System.Windows.Rect layoutBounds;
+            public List<NestingPlacedShape> placedShapes;
+            public PlannedSelectionMove move;
+            public double spacing;
+        }
     }
 }
