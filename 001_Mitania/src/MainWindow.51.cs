@@ -304,7 +304,7 @@ namespace Mitania
 
                     case "interface":
                         interfaceResolutionProfileCombo.SelectedIndex = 0;
-                        iab();
+                        RefreshInterfaceResolutionEditorState();
                         break;
 
                     case "canvaslabels":
@@ -318,7 +318,7 @@ namespace Mitania
                         showConstructionConstraintLabelsCheck.IsChecked = true;
                         showLaserPreviewLabelsCheck.IsChecked = true;
                         showPinnedMeasurementsCheck.IsChecked = false;
-                        ibn();
+                        UpdateWorkspaceLabelCategoryState();
                         break;
 
                     case "workspaceappearance":
@@ -336,11 +336,11 @@ namespace Mitania
                         workspaceBorderThicknessSlider.Value = 100;
                         shadeWorkspaceOutsideAreaCheck.IsChecked = true;
                         outsideAreaShadeSlider.Value = 100;
-                        hzy(workspaceMachineAreaColorBox, string.Empty);
-                        hzy(workspaceOutsideAreaColorBox, string.Empty);
-                        hzy(workspaceMinorGridColorBox, string.Empty);
-                        hzy(workspaceMajorGridColorBox, string.Empty);
-                        hzy(workspaceBorderColorBox, string.Empty);
+                        SetEditorColor(workspaceMachineAreaColorBox, string.Empty);
+                        SetEditorColor(workspaceOutsideAreaColorBox, string.Empty);
+                        SetEditorColor(workspaceMinorGridColorBox, string.Empty);
+                        SetEditorColor(workspaceMajorGridColorBox, string.Empty);
+                        SetEditorColor(workspaceBorderColorBox, string.Empty);
                         showWorkspaceRulerNumbersCheck.IsChecked = true;
                         showWorkspaceRulerTicksCheck.IsChecked = true;
                         workspaceRulerSidesCombo.SelectedIndex = 0;
@@ -351,7 +351,7 @@ namespace Mitania
                         showWorkspaceSafetyMarginCheck.IsChecked = false;
                         workspaceSafetyMarginBox.Text = Loc.T("5");
                         workspaceContextMenuDistanceSlider.Value = 0;
-                        ibu();
+                        UpdateWorkspaceGridEditorState();
                         break;
 
                     case "navigation":
@@ -394,7 +394,7 @@ namespace Mitania
                         projectRecoveryMaximumIntervalBox.Text = Loc.T("30");
                         projectRecoveryCopiesBox.Text = Loc.T("3");
                         confirmUnsavedChangesCheck.IsChecked = true;
-                        ibk();
+                        UpdateProjectRecoveryEditorState();
                         break;
 
                     case "recentfiles":
@@ -421,8 +421,8 @@ namespace Mitania
                         groupImportedVectorsCheck.IsChecked = true;
                         simplifyImportedPathsCheck.IsChecked = false;
                         importSimplificationToleranceBox.Text = Loc.T("0.1");
-                        iat();
-                        iav();
+                        UpdateSvgCustomDpiEditorState();
+                        UpdateImportSimplificationEditorState();
                         break;
 
                     case "export":
@@ -473,7 +473,7 @@ namespace Mitania
                         // clear.
                         laserTestPreferencesEditor.LastPowerSpeedValues = null;
                         clearRememberedLaserTestButton.IsEnabled = false;
-                        iag();
+                        UpdateLaserTestSideControlState();
                         break;
 
                     case "startjob":
@@ -494,7 +494,7 @@ namespace Mitania
                         machineHeightBox.Text = Loc.T("400");
                         machineOriginBox.SelectedIndex = 0;
                         SelectLaserTypeComboBox(settingsLaserTypeBox, "Diodo");
-                        ian("mm/min", false);
+                        ApplyPreferredSpeedUnitForEditor("mm/min", false);
                         // The selection is set by value, so it only takes effect if the list holds
                         // an item equal to the string "115200".
                         jobBaudBox.SelectedItem = "115200";
@@ -514,7 +514,7 @@ namespace Mitania
                         airAssistCommandBox.IsEnabled = false;
                         homeOnConnectCheck.IsChecked = false;
                         returnHomeAtEndCheck.IsChecked = true;
-                        iaq();
+                        RefreshCo2PreferencesEditorState();
                         break;
 
                     case "connection":

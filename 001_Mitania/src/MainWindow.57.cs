@@ -42,6 +42,24 @@ public partial class MainWindow : Window
     /// </summary>
     private sealed partial class Box2AssemblyProjection
     {
+        public double boxWidth;
+        public double boxDepth;
+        public double boxHeight;
+        public double cosYaw;
+        public double sinYaw;
+        public double cosPitch;
+        public double sinPitch;
+        public double offsetX;
+        public double scale;
+        public double offsetY;
+        public BoxGenerator2State state;
+        public int remainingPatternItems;
+        public int perFacePatternBudget;
+        public List<Box2AssemblyRenderLayer> layers;
+        public Brush edge;
+        public double horizontalOffset;
+        public double bottomOffset;
+
         /// <summary>
         /// Rotates a box-space point into view space: yaw about the vertical Z axis first, then
         /// pitch about the rotated X axis. With center set, the box centre is moved to the origin
@@ -619,6 +637,17 @@ public partial class MainWindow : Window
             owner.SetSelection(createdItems, createdItems.LastOrDefault());
             dialog.DialogResult = true;
             owner.UpdateStatus(Loc.F("Dynamic.196", $"Create {segments.Count} asole libere dal lato {SideLabel(side)} con spessore {Fmt(slotThickness)} mm."));
+        }
+    }
+
+    /// <summary>
+    /// Removes every slot item of the group. The caller takes the undo snapshot first.
+    /// </summary>
+    private void RemoveSlotGroup(string slotGroupId)
+    {
+        foreach (WorkspaceItem item in _workspaceItems.Where(x => x.IsSlotItem && x.SlotGroupId == slotGroupId).ToList())
+        {
+            RemoveWorkspaceItem(item, false);
         }
     }
 

@@ -300,12 +300,12 @@ namespace Mitania
                 var statusParts = new List<string>();
                 // The {1} argument supplies the singular or plural ending for the count of
                 // originals.
-                statusParts.Add(Loc2.Format(Loc.T("Anteprima offset: {0} original{1}, {2} offset."), originalFigureCount, originalFigureCount == 1 ? Loc.T("e") : Loc.T("i"), offsetPolygons.Count));
+                statusParts.Add(Loc.F("Anteprima offset: {0} original{1}, {2} offset.", originalFigureCount, originalFigureCount == 1 ? Loc.T("e") : Loc.T("i"), offsetPolygons.Count));
                 // Failed figures take precedence. The "no valid contour" note appears only when
                 // nothing failed and the selection produced no source figures.
                 if (failedFigureCount > 0)
                 {
-                    statusParts.Add(Loc2.Format(Loc.T("{0} non generati nell'anteprima"), failedFigureCount));
+                    statusParts.Add(Loc.F("{0} non generati nell'anteprima", failedFigureCount));
                 }
                 else if (sourceFigureCount == 0)
                 {
@@ -529,6 +529,14 @@ namespace Mitania
             }
 
             return offsetPolygons;
+        }
+
+        /// <summary>
+        /// Maps a figure point into the preview, leaving the 14-unit margin on the left and top.
+        /// </summary>
+        private static WpfPoint ToPreviewPoint(WpfPoint point, double minX, double minY, double scale)
+        {
+            return new WpfPoint(14 + (point.X - minX) * scale, 14 + (point.Y - minY) * scale);
         }
 
         /// <summary>

@@ -568,15 +568,12 @@ public partial class MainWindow : Window
     private bool IsWorkspaceInteractionEligibleForSimplifiedRendering()
     {
         return _interactionMode is
-            WorkspaceInteractionMode.CreatingLine or
-            WorkspaceInteractionMode.CreatingRectangle or
-            WorkspaceInteractionMode.CreatingDimensionLine or
-            WorkspaceInteractionMode.DraggingNode or
-            WorkspaceInteractionMode.DraggingLine or
-            WorkspaceInteractionMode.DraggingRectangleCorner or
-            WorkspaceInteractionMode.DraggingRectangleBody or
-            WorkspaceInteractionMode.RubberBandSelecting or
-            WorkspaceInteractionMode.PanningCanvas;
+            WorkspaceInteractionMode.Create or
+            WorkspaceInteractionMode.NodeDrag or
+            WorkspaceInteractionMode.Drag or
+            WorkspaceInteractionMode.Resize or
+            WorkspaceInteractionMode.SelectionBox or
+            WorkspaceInteractionMode.Pan;
     }
 
     private void UpdateWorkspaceInteractionPerformanceMode()

@@ -255,6 +255,8 @@ public partial class MainWindow : Window
         return new PhotoTestTargetPaths(tonePath, detailPath);
     }
 
+    private sealed record PhotoTestTargetPaths(string TonePath, string DetailPath);
+
     private static void SavePhotoTestTarget(string path, int width, int height, Func<int, int, byte[]> pixelFactory)
     {
         // Buffer length must be width*height*4, with a stride of width*4 for Bgra32.

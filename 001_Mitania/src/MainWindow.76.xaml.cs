@@ -329,7 +329,7 @@ namespace Mitania
             var hasOppositeAnchoredBounds =
                 aspectLock
                 && IsCornerResizeHandle(_activeResizeHandle)
-                && _activeResizeAnchorMode == ResizeAnchorMode.Standard
+                && _activeResizeAnchorMode == ResizeAnchorMode.OppositeHandle
                 && TryBuildOppositeAnchoredAspectResizeBounds(
                     _resizeStartBounds,
                     effectiveCanvasPoint,
@@ -743,8 +743,6 @@ namespace Mitania
         {
             return _selectedItem != null
                    && _selectedItem.Kind is WorkspaceItemKind.Polyline
-                       or WorkspaceItemKind.Slot
-                       or WorkspaceItemKind.Corner3Point
                        or WorkspaceItemKind.Rectangle
                        or WorkspaceItemKind.Ellipse
                    && GetSelectedItems().Count == 1;

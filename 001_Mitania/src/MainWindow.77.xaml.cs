@@ -417,7 +417,7 @@ public partial class MainWindow : System.Windows.Window
         CadSnapKind snapKind)
     {
         if (_selectedItem == null
-            || (_selectedItem.Kind != WorkspaceItemKind.Text && _selectedItem.Kind != WorkspaceItemKind.AsciiArt)
+            || (_selectedItem.Kind != WorkspaceItemKind.Text)
             || (Math.Abs(_selectedItem.TextCurveAmount) <= 0.001
                 && !HasVisibleTextWave(_selectedItem))
             || _orientedResizeStartSnapshot == null
@@ -439,7 +439,7 @@ public partial class MainWindow : System.Windows.Window
         // snapshot gives max(0.1, 0.2) = 0.2.
         var uniformProjectedAspect = aspectLock
                                    && centerLocked
-                                   && _activeResizeAnchorMode == ResizeAnchorMode.OppositeAnchored
+                                   && _activeResizeAnchorMode == ResizeAnchorMode.OppositeHandle
                                    && TryBuildOppositeAnchoredAspectResizeBounds(
                                        startBounds,
                                        effectiveCanvasPoint,

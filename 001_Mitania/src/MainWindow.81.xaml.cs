@@ -26,9 +26,9 @@ namespace Mitania
             {
                 var sheetItem = WorkspaceItem.CreateRectangle(0, 0, settings.Width, settings.Height);
                 sheetItem.RectangleCornerRadius = settings.CornerRadius;
-                sheetItem.Name = borderMode == TemplateBorderMode.CutBorder ? "Dima bordo taglio" : "Dima bordo guida";
-                sheetItem.Operation = borderMode == TemplateBorderMode.CutBorder ? OperationKind.Cut : OperationKind.Guide;
-                sheetItem.StrokeThickness = borderMode == TemplateBorderMode.CutBorder ? 0.45 : AdvancedLineHandleMinimumMm;
+                sheetItem.Name = borderMode == TemplateBorderMode.Cut ? "Dima bordo taglio" : "Dima bordo guida";
+                sheetItem.Operation = borderMode == TemplateBorderMode.Cut ? OperationKind.Cut : OperationKind.Guide;
+                sheetItem.StrokeThickness = borderMode == TemplateBorderMode.Cut ? 0.45 : AdvancedLineHandleMinimumMm;
                 items.Add(sheetItem);
             }
 
@@ -104,7 +104,7 @@ namespace Mitania
 
         private static WorkspaceItem CreateTemplateElement(TemplateGeneratorSettings settings, double centerX, double centerY)
         {
-            if (settings.ElementKind == TemplateElementKind.RoundHole)
+            if (settings.ElementKind == TemplateElementKind.Circle)
             {
                 // The ellipse is placed by its bounding box, so it is shifted by the radius to
                 // centre it.

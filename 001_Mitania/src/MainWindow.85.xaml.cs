@@ -16,7 +16,7 @@ namespace Mitania
         /// The local end points are offset by the handle's X/Y only; no rotation is applied. Edges
         /// not longer than AdvancedLineMinimumSegmentMm are skipped.
         /// </summary>
-        private void bgn(string itemId, bool enabled, System.Windows.Point localStart, System.Windows.Point localEnd, ref AssemblyCheckState state)
+        private void bgn(string itemId, bool enabled, System.Windows.Point localStart, System.Windows.Point localEnd, ref AssemblyGuideManualEdgeContext state)
         {
             if (enabled == false || string.IsNullOrWhiteSpace(itemId) || state.itemById.TryGetValue(itemId, out var handle) == false)
                 return;
@@ -248,7 +248,7 @@ namespace Mitania
         }
         private void bnb(LaserPlannedPath plannedPath, int passNumber, ref LaserJobSimulationAdvancedBuildContext context)
         {
-            var baseWorkSpeed = plannedPath.Operation == OperationKind.EngraveFill || plannedPath.Operation == OperationKind.Engrave || plannedPath.Operation == OperationKind.EngraveImage ? context.options.EngraveWorkSpeed : context.options.WorkSpeed;
+            var baseWorkSpeed = plannedPath.Operation == OperationKind.EngraveFill || plannedPath.Operation == OperationKind.Engrave ? context.options.EngraveWorkSpeed : context.options.WorkSpeed;
             // The floor of 1 keeps the length/speed division finite when an override or option is
             // zero.
             var effectiveSpeed = Math.Max(1.0, plannedPath.WorkSpeedOverride ?? baseWorkSpeed);
@@ -561,6 +561,14 @@ namespace Mitania
         }
 
         // State shared by the helpers above with the methods that call them.
+        private struct AssemblyGuideManualEdgeContext
+        {
+            public Dictionary<string, WorkspaceItem> itemById;
+            public double expectedThickness;
+            public HashSet<string> existingKeys;
+            public List<AssemblyCheckEdgeSequence> sequences;
+        }
+
         private struct CompactAssemblyDimensionRefreshCacheEntry
         {
             public HashSet<WorkspaceItem> panelItems;

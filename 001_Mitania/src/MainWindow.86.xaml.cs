@@ -198,6 +198,12 @@ public partial class MainWindow : Window
             parents.parent[rightRoot] = leftRoot;
     }
 
+    // Parent links of the union-find used by the two helpers above.
+    private struct AssemblyCheckDisjointSet
+    {
+        public Dictionary<string, string> parent;
+    }
+
     private readonly record struct InterfaceResolutionPreset(
         string Id, string Label, double Width, double Height);
     private sealed record AssemblyCheckFeature(

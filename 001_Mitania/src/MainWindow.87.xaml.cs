@@ -9,6 +9,15 @@ namespace Mitania
     {
         private sealed partial record AssemblyPreviewPairLabel3D
         {
+            private readonly WorkspaceItem dov = Item;
+            private readonly System.Windows.Point dow = Position;
+            private readonly System.Windows.Point dox = Start;
+            private readonly System.Windows.Point doy = End;
+            private readonly AssemblyCheckFeatureKind doz = Kind;
+            private readonly AssemblyCheckFeatureGender dpa = Gender;
+            private readonly int dpb = PairNumber;
+            private readonly bool dpc = IsSecondSide;
+
             /// <summary>
             /// Each property is backed by a private field that is set only through its init
             /// accessor, so a label cannot change after it is created.
