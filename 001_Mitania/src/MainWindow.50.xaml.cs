@@ -67,7 +67,7 @@ private static List<string> BuildProfessionalGCodeHeader(
         && Math.Abs(options.DuplicatePointToleranceMm - 0.005) <= 0.0000001
         && options.OptimizeTravelOrder
         && options.CutInternalsFirst
-        && options.LaserTravelStrategy == GCodeLaserTravelStrategy.MinimizeTravel
+        && options.LaserTravelStrategy == GCodeLaserTravelStrategy.Automatic
         && options.MultiPassStrategy == GCodeMultiPassStrategy.CompleteObjectPasses
         && options.ArcFitMode == GCodeArcFitMode.Off;
     if (usesStandardCutSettings)
@@ -230,6 +230,14 @@ private string BuildLaserGCode(LaserJobOptions options, LaserJobSummary summary)
             int gCodeCoordinateDecimals = Math.Clamp(options.CoordinateDecimals, 2, 5);
             double gCodeCoordinateHalfStep = 0.5 * Math.Pow(10.0, -gCodeCoordinateDecimals);
             string gCodeCoordinateFormat = "0." + new string('#', gCodeCoordinateDecimals);
+            var writer = new GCodeWriterContext
+            {
+                owner = this, options = options, summary = summary, lines = lines,
+                laserIsOn = laserIsOn, airAssistIsOn = airAssistIsOn, activeLaserModeCommand = activeLaserModeCommand,
+                pendingCo2LaserModeCommand = pendingCo2LaserModeCommand, activeLaserPowerValue = activeLaserPowerValue ?? 0,
+                activeFeedRate = activeFeedRate, activeInlinePowerValue = activeInlinePowerValue, currentPosition = currentPosition,
+                gCodeCoordinateDecimals = gCodeCoordinateDecimals, gCodeCoordinateHalfStep = gCodeCoordinateHalfStep, gCodeCoordinateFormat = gCodeCoordinateFormat
+            };
             // The laser is switched off before the custom start block and any motion.
             lines.Add("M5");
 
@@ -237,37 +245,17 @@ private string BuildLaserGCode(LaserJobOptions options, LaserJobSummary summary)
             // open, these never get tabs, but global perforation can still apply.
             List<LaserPlannedPath> plannedPaths = summary.PlannedPaths.Count > 0
                 ? summary.PlannedPaths
-                : summary.Paths.Select((path, index) => new LaserPlannedPath
-                {
-                    OrderIndex = index,
-                    CycleIndex = 0,
-                    CycleStage = "Disegno",
-                    Operation = OperationKind.Cut,
-                    OperationShortLabel = "D",
-                    OperationLabel = "Disegno",
-                    SourceItem = new ItemGeometry { IsClosed = false, LayerIndex = 0, Points = path.ToList(), Mirrored = false },
-                    LayerIndex = 0,
-                    LayerName = "Disegno",
-                    ActiveShapeIndex = 1,
-                    TotalShapes = 1,
-                    EngravePasses = 1,
-                    LineIntervalMm = options.LineIntervalMm,
-                    HalftoneEnabled = false,
-                    IsClosed = false,
-                    MachinePath = path.ToList(),
-                    PreserveOrder = true,
-                    CanOptimizeEntryDirection = false
-                }).ToList();
+                : summary.Paths.Select((path, index) => writer.CreateLegacyPlannedPath(path.ToList(), index)).ToList();
 
             // The start block runs after units, plane and distance mode are set and before air
             // assist is switched on.
-            AppendCustomGCodeBlock("inizio job", options.CustomStartGCode);
-            ApplyAirAssistMode();
+            writer.EmitCustomGCode("inizio job", options.CustomStartGCode);
+            writer.SetAirAssist(options.EnableAirAssist);
 
             // Safety order: guide marks and engraving are fully completed first.
             // Vector cuts are emitted last.
-            EmitLaserObjectsAsMultipass(plannedPaths.Where(path => path.Operation == OperationKind.Guide).ToList(), "Segno / guida", 1);
-            EmitLaserObjectsAsMultipass(plannedPaths.Where(path => IsEngraveLikeOperation(path.Operation)).ToList(), "Incisione", options.EngravePasses);
+            writer.RunGroupedPasses(plannedPaths.Where(path => path.Operation == OperationKind.Guide).ToList(), "Segno / guida", 1);
+            writer.RunGroupedPasses(plannedPaths.Where(path => IsEngraveLikeOperation(path.Operation)).ToList(), "Incisione", options.EngravePasses);
 
             var cutComponents = BuildCutExecutionComponents(plannedPaths);
             // Layer-pass mode flattens all components, so every component's internals are cut
@@ -279,13 +267,13 @@ private string BuildLaserGCode(LaserJobOptions options, LaserJobSummary summary)
                 var outerPaths = cutComponents.SelectMany(component => component.Where(path => path.IsPrimaryOuter)).ToList();
                 if (options.CutInternalsFirst)
                 {
-                    EmitLaserObjectsAsMultipass(cutPaths, "Interni di tutti i componenti", options.Passes);
-                    EmitLaserObjectsAsMultipass(outerPaths, "Contorni esterni di tutti i componenti", options.Passes);
+                    writer.RunGroupedPasses(cutPaths, "Interni di tutti i componenti", options.Passes);
+                    writer.RunGroupedPasses(outerPaths, "Contorni esterni di tutti i componenti", options.Passes);
                 }
                 else
                 {
-                    EmitLaserObjectsAsMultipass(outerPaths, "Contorni esterni di tutti i componenti", options.Passes);
-                    EmitLaserObjectsAsMultipass(cutPaths, "Interni di tutti i componenti", options.Passes);
+                    writer.RunGroupedPasses(outerPaths, "Contorni esterni di tutti i componenti", options.Passes);
+                    writer.RunGroupedPasses(cutPaths, "Interni di tutti i componenti", options.Passes);
                 }
             }
             else
@@ -297,21 +285,21 @@ private string BuildLaserGCode(LaserJobOptions options, LaserJobSummary summary)
                     var outerPaths = component.Where(path => path.IsPrimaryOuter).ToList();
                     if (options.CutInternalsFirst)
                     {
-                        EmitLaserObjectsAsMultipass(cutPaths, "Interni componente " + componentNumber.ToString(CultureInfo.InvariantCulture), options.Passes);
-                        EmitLaserObjectsAsMultipass(outerPaths, "Esterno componente " + componentNumber.ToString(CultureInfo.InvariantCulture), options.Passes);
+                        writer.RunGroupedPasses(cutPaths, "Interni componente " + componentNumber.ToString(CultureInfo.InvariantCulture), options.Passes);
+                        writer.RunGroupedPasses(outerPaths, "Esterno componente " + componentNumber.ToString(CultureInfo.InvariantCulture), options.Passes);
                     }
                     else
                     {
-                        EmitLaserObjectsAsMultipass(outerPaths, "Esterno componente " + componentNumber.ToString(CultureInfo.InvariantCulture), options.Passes);
-                        EmitLaserObjectsAsMultipass(cutPaths, "Interni componente " + componentNumber.ToString(CultureInfo.InvariantCulture), options.Passes);
+                        writer.RunGroupedPasses(outerPaths, "Esterno componente " + componentNumber.ToString(CultureInfo.InvariantCulture), options.Passes);
+                        writer.RunGroupedPasses(cutPaths, "Interni componente " + componentNumber.ToString(CultureInfo.InvariantCulture), options.Passes);
                     }
                     componentNumber++;
                 }
             }
 
             // The laser and air assist are switched off before any return travel is emitted.
-            EnsureLaserOff();
-            SetAirAssist(false);
+            writer.TurnLaserOff();
+            writer.SetAirAssist(false);
             if (options.ReturnHomeAtEnd)
             {
                 lines.Add("M5");
@@ -322,7 +310,7 @@ private string BuildLaserGCode(LaserJobOptions options, LaserJobSummary summary)
                 {
                     lines.Add("; return to the head position used as job origin");
                     lines.Add("G91");
-                    lines.Add($"G0 X{FormatSignedGCodeDistance(-currentPosition.X)} Y{FormatSignedGCodeDistance(-currentPosition.Y)} F{Fmt(options.TravelSpeed)}");
+                    lines.Add($"G0 X{writer.FormatCoordinate(-writer.currentPosition.X)} Y{writer.FormatCoordinate(-writer.currentPosition.Y)} F{Fmt(options.TravelSpeed)}");
                     lines.Add("G90");
                     lines.Add("G54");
                 }
@@ -335,18 +323,18 @@ private string BuildLaserGCode(LaserJobOptions options, LaserJobSummary summary)
                     lines.Add("G54");
                 }
                 // Keeps the tracked position consistent with the head after the return move.
-                currentPosition = new Point(0, 0);
+                writer.currentPosition = new Point(0, 0);
             }
             // Restores absolute mode and G54 before the custom end block, so it starts from a
             // known state. The block itself may change modes, which lines 297–299 reset before M2.
             lines.Add("G90");
             lines.Add("G54");
-            AppendCustomGCodeBlock("fine job", options.CustomEndGCode);
+            writer.EmitCustomGCode("fine job", options.CustomEndGCode);
             lines.Add("G17 G21 G40 G94");
             lines.Add("G90");
             lines.Add("G54");
             lines.Add("M2");
-            var outputLines = NormalizeGeneratedGCodeLines(lines);
+            IEnumerable<string> outputLines = NormalizeGeneratedGCodeLines(lines);
             // Only whole lines starting with ';' are dropped; text after code on the same line is
             // kept. Stripping happens after normalization so generated comment lines are caught
             // too.

@@ -16,11 +16,11 @@ namespace Mitania
                 return LaserJobTimeEstimate.Empty;
 
             var estimate = new LaserJobTimeEstimate();
-            var currentPosition = new Point(0, 0);
+            var accumulator = new ug { jex = this, options = options, summary = summary, estimate = estimate, currentPosition = new Point(0, 0) };
 
-            AccumulateLaserPathsEstimate(
+            accumulator.EmitLayerPasses(
                 summary.PlannedPaths.Where(path => IsEngraveLikeOperation(path.Operation)).ToList(),
-                options.EngravePasses, options, estimate, ref currentPosition);
+                options.EngravePasses);
 
             List<List<LaserPlannedPath>> cutComponents = BuildCutExecutionComponents(summary.PlannedPaths);
             if (options.MultiPassStrategy == GCodeMultiPassStrategy.CompleteLayerPass)
@@ -29,13 +29,13 @@ namespace Mitania
                 var outerPaths = cutComponents.SelectMany(component => component.Where(path => path.IsPrimaryOuter)).ToList();
                 if (options.CutInternalsFirst)
                 {
-                    AccumulateLaserPathsEstimate(internalPaths, options.Passes, options, estimate, ref currentPosition);
-                    AccumulateLaserPathsEstimate(outerPaths, options.Passes, options, estimate, ref currentPosition);
+                    accumulator.EmitLayerPasses(internalPaths, options.Passes);
+                    accumulator.EmitLayerPasses(outerPaths, options.Passes);
                 }
                 else
                 {
-                    AccumulateLaserPathsEstimate(outerPaths, options.Passes, options, estimate, ref currentPosition);
-                    AccumulateLaserPathsEstimate(internalPaths, options.Passes, options, estimate, ref currentPosition);
+                    accumulator.EmitLayerPasses(outerPaths, options.Passes);
+                    accumulator.EmitLayerPasses(internalPaths, options.Passes);
                 }
             }
             else
@@ -46,20 +46,20 @@ namespace Mitania
                     var outerPaths = component.Where(path => path.IsPrimaryOuter).ToList();
                     if (options.CutInternalsFirst)
                     {
-                        AccumulateLaserPathsEstimate(internalPaths, options.Passes, options, estimate, ref currentPosition);
-                        AccumulateLaserPathsEstimate(outerPaths, options.Passes, options, estimate, ref currentPosition);
+                        accumulator.EmitLayerPasses(internalPaths, options.Passes);
+                        accumulator.EmitLayerPasses(outerPaths, options.Passes);
                     }
                     else
                     {
-                        AccumulateLaserPathsEstimate(outerPaths, options.Passes, options, estimate, ref currentPosition);
-                        AccumulateLaserPathsEstimate(internalPaths, options.Passes, options, estimate, ref currentPosition);
+                        accumulator.EmitLayerPasses(outerPaths, options.Passes);
+                        accumulator.EmitLayerPasses(internalPaths, options.Passes);
                     }
                 }
             }
 
             if (options.ReturnHomeAtEnd && options.TravelSpeed > 0)
             {
-                double homeDistance = (new Point(0, 0) - currentPosition).Length;
+                double homeDistance = (new Point(0, 0) - accumulator.currentPosition).Length;
                 if (homeDistance > 0.001)
                 {
                     estimate.TravelDistanceMm += homeDistance;
