@@ -272,13 +272,14 @@ public partial class MainWindow : Window
     private string BuildUniqueMaterialName(string baseName, string? currentMaterialId = null)
     {
         string normalized = string.IsNullOrWhiteSpace(baseName) ? "Materiale" : baseName.Trim();
-        if (!MaterialNameExists(normalized, currentMaterialId)) return normalized;
+        var validator = new MaterialNameValidator { owner = this, currentMaterialId = currentMaterialId };
+        if (validator.IsNameAvailable(normalized)) return normalized;
         // Suffixes run from 2 to 999: if "Acrilico" is taken, the next name is "Acrilico 2". After
         // that, a 32-digit GUID suffix is used.
         for (int i = 2; i < 1000; i++)
         {
             string candidate = $"{normalized} {i}";
-            if (!MaterialNameExists(candidate, currentMaterialId)) return candidate;
+            if (validator.IsNameAvailable(candidate)) return candidate;
         }
         return $"{normalized} {Guid.NewGuid():N}";
     }
