@@ -172,7 +172,7 @@ public partial class MainWindow
         builder.AppendLine();
 
         builder.AppendLine("PREFLIGHT");
-        builder.AppendLine(FormatLaserPreflightReport(preflight, includeSuccessMessages: true));
+        builder.AppendLine(FormatLaserPreflightReport(preflight, true));
         builder.AppendLine();
 
         builder.AppendLine("CONFRONTO JOB / ANTEPRIMA / G-CODE");
@@ -265,7 +265,7 @@ public partial class MainWindow
         var options = GatherMainLaserJobOptions();
         var gcode = BuildLaserGCode(options, summary);
         var preflight = BuildMainLaserSafetyPreflightReport(summary, options, gcode);
-        AppendMainLaserLog(FormatLaserPreflightReport(preflight, includeSuccessMessages: true));
+        AppendMainLaserLog(FormatLaserPreflightReport(preflight, true));
         var comparison = BuildGeneratedGCodeComparisonReport(summary, options, gcode);
         AppendMainLaserLog(FormatGeneratedGCodeComparisonReport(comparison, includeDetails: true));
 
@@ -299,7 +299,7 @@ public partial class MainWindow
         // after the user confirms.
         if (preflight.HasErrors)
         {
-            var message = FormatLaserPreflightReport(preflight, includeSuccessMessages: true);
+            var message = FormatLaserPreflightReport(preflight, true);
             if (!PreflightHasOnlyExportAllowedErrors(preflight))
             {
                 LocalizedMessageBox.Show(
@@ -437,7 +437,7 @@ public partial class MainWindow
         var baseEstimate = EstimateMainLaserDurationDetailed(options, summary);
         var estimateProfile = BuildMainLaserRuntimeEstimateProfile(options, gcode, baseEstimate);
         var preflight = BuildMainLaserSafetyPreflightReport(summary, options, gcode);
-        AppendMainLaserLog(FormatLaserPreflightReport(preflight, includeSuccessMessages: true));
+        AppendMainLaserLog(FormatLaserPreflightReport(preflight, true));
         var comparison = BuildGeneratedGCodeComparisonReport(summary, options, gcode);
         AppendMainLaserLog(FormatGeneratedGCodeComparisonReport(comparison, includeDetails: true));
 

@@ -39,9 +39,9 @@ namespace Mitania
                 // The stored point advances on every move, so each delta is relative to the
                 // previous event and not to the press.
                 lastMouse = position;
-                iea();
-                ies();
-                idz();
+                RecenterModel();
+                UpdateRotationGizmoToolTip();
+                RefreshPairLabels();
             }
 
             internal void OnViewportMouseWheel(object? sender, MouseWheelEventArgs args)
@@ -53,7 +53,7 @@ namespace Mitania
                 // The look direction is the negated position, so the camera keeps aiming at the
                 // origin.
                 camera.LookDirection = new Vector3D(-camera.Position.X, -camera.Position.Y, -camera.Position.Z);
-                idz();
+                RefreshPairLabels();
             }
 
             internal void OnResetViewClick(object? sender, RoutedEventArgs? e)
@@ -64,13 +64,13 @@ namespace Mitania
                 viewPan.OffsetX = 0.0;
                 viewPan.OffsetY = 0.0;
                 viewPan.OffsetZ = 0.0;
-                iea();
+                RecenterModel();
                 // The camera sits below and above the model in proportion to size. Its look
                 // direction is the exact negation, so it aims at the origin.
                 camera.Position = new Point3D(0.0, (0.0 - size) * 1.55, size * 1.05);
                 camera.LookDirection = new Vector3D(0.0, size * 1.55, (0.0 - size) * 1.05);
-                ies();
-                idz();
+                UpdateRotationGizmoToolTip();
+                RefreshPairLabels();
             }
 
             internal void OnCloseClick(object? sender, RoutedEventArgs? e)

@@ -438,7 +438,7 @@ namespace Mitania
 
             ApplySelectedLayerToNewItem(item);
             SetPolylineFromAbsolutePoints(item, path, isClosed: false);
-            AddWorkspaceItem(item, raiseLayers: true, registerHistory: true);
+            AddWorkspaceItem(item, true, true);
             SelectItem(item);
 
             // The draft items were already removed above, so only the draft state is reset here.

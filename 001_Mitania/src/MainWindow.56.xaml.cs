@@ -262,7 +262,7 @@ public partial class MainWindow
 
         _selectedLayerId = layer.Id;
         // An operation change reorders items, while a colour change (reorder false) does not.
-        ApplyLayerOperationToItems(layer, reorder: true);
+        ApplyLayerOperationToItems(layer, true);
         UpdateOperationPanelUI();
         QueueSkiaWorkspaceRenderRefresh();
     }

@@ -175,6 +175,79 @@ namespace Mitania
                 MoveLayer(layerId, 1);
         }
 
+        private void LayerSelectTabButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is FrameworkElement element && element.Tag is string layerId)
+                SelectWorkspaceLayer(layerId);
+        }
+
+        private void LayerColorButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is System.Windows.Controls.Button button && button.Tag is string layerId && GetLayerById(layerId) is WorkspaceLayer layer)
+                OpenLayerColorPalette(button, layer);
+        }
+
+        private void LayerSoloButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is FrameworkElement element && element.Tag is string layerId)
+                ShowOnlyWorkspaceLayer(layerId);
+        }
+
+        private void AssignSelectionToLayerButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is FrameworkElement element && element.Tag is string layerId)
+                AssignSelectedItemsToLayer(layerId);
+        }
+
+        /// <summary>
+        /// Every layer becomes visible, the construction layer included, in one undo step.
+        /// </summary>
+        private void ShowAllWorkspaceLayers()
+        {
+            SaveStateForUndo("ShowAllWorkspaceLayers");
+            foreach (WorkspaceLayer layer in _workspaceLayers)
+                layer.IsVisible = true;
+            _constructionGeometryVisible = true;
+            UpdateOperationPanelUI();
+            QueueSkiaWorkspaceRenderRefresh();
+        }
+
+        /// <summary>
+        /// Small square button of the layer rows, in the same size and spacing as the row's toggles.
+        /// </summary>
+        private System.Windows.Controls.Button CreateLayerSmallButton(string glyph, string tooltip)
+        {
+            return new System.Windows.Controls.Button
+            {
+                Content = glyph,
+                Width = 24,
+                Height = 24,
+                Margin = new Thickness(4, 0, 0, 0),
+                Padding = new Thickness(0),
+                VerticalAlignment = VerticalAlignment.Center,
+                Style = (Style)FindResource("FlatActionButtonStyle"),
+                ToolTip = Loc.T(tooltip)
+            };
+        }
+
+        /// <summary>
+        /// Swatch button filled with the layer colour; a colour that cannot be read shows the
+        /// operation colour.
+        /// </summary>
+        private System.Windows.Controls.Button CreateLayerColorButton(WorkspaceLayer layer)
+        {
+            return new System.Windows.Controls.Button
+            {
+                Width = 18,
+                Height = 18,
+                Padding = new Thickness(0),
+                VerticalAlignment = VerticalAlignment.Center,
+                Background = BrushFromHex(layer.Color, GetOperationColor(layer.Operation)),
+                BorderBrush = (System.Windows.Media.Brush)FindResource("InputBorderBrush"),
+                BorderThickness = new Thickness(1)
+            };
+        }
+
         /// <summary>
         /// direction -1 moves the layer toward lower Order, +1 toward higher.
         /// </summary>
@@ -573,7 +646,7 @@ namespace Mitania
                 // The numeric state is cleared before the path is finished, so finishing never
                 // runs with numeric input still active.
                 ResetAdvancedLineNumericInputState();
-                FinishAdvancedLinePath(false, performUndoSave: true);
+                FinishAdvancedLinePath(false, true);
                 e.Handled = true;
                 return true;
             }

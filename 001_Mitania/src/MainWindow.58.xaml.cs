@@ -263,7 +263,7 @@ private void FinishAdvancedLineSmoothDrag()
 
             _activeLinePathItem = item;
             // The item is selected only after its start attachment draft is set below.
-            AddWorkspaceItem(item, registerUndo: false, select: false);
+            AddWorkspaceItem(item, false, false);
 
             // Only construction geometry keeps a start attachment.
             _constructionLineStartAttachmentDraft = item.IsConstructionGeometry ? startAttachmentCandidate : null;

@@ -380,7 +380,7 @@ namespace Mitania
                             return MobileRemoteFailure("Nessun oggetto selezionato sul progetto.");
                         }
 
-                        AssignSelectionToLayer(request.Value);
+                        AssignSelectedItemsToLayer(request.Value);
                         return MobileRemoteSuccess("Selezione assegnata al layer.");
 
                     case "remote.layer.items":
@@ -498,7 +498,7 @@ namespace Mitania
             {
                 // Items are re-applied only when the operation changed. Power or speed edits leave
                 // item visuals alone.
-                ApplyLayerOperationToItems(layer, updateSkiaRender: true);
+                ApplyLayerOperationToItems(layer, true);
             }
 
             UpdateOperationPanelUI();
@@ -650,7 +650,7 @@ namespace Mitania
                 item.LayerId = replacement.Id;
                 item.IsLayerDetached = false;
                 item.Operation = replacement.Operation;
-                ApplyItemToVisual(item, queueSkiaRefresh: true, markProjectChanged: true);
+                ApplyItemToVisual(item, true, true);
             }
 
             _workspaceLayers.Remove(layer);

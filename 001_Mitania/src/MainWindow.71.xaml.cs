@@ -250,7 +250,7 @@ namespace Mitania
             // preserveCurrentWorkspace keeps the existing items and adds the import around the
             // current import centre.
             Point currentCenter = GetImportCenterCanvasPoint();
-            ImportFilesIntoWorkspace(new[] { path }, currentCenter, preserveCurrentWorkspace: true);
+            ImportFilesIntoWorkspace(new[] { path }, currentCenter, true);
         }
 
         private void FavoriteFoldersMenuItem_SubmenuOpened(object sender, RoutedEventArgs e)
@@ -536,7 +536,7 @@ namespace Mitania
             try
             {
                 Point currentCenter = GetImportCenterCanvasPoint();
-                ImportFilesIntoWorkspace(dialog.FileNames, currentCenter, preserveCurrentWorkspace: true);
+                ImportFilesIntoWorkspace(dialog.FileNames, currentCenter, true);
             }
             catch (Exception ex)
             {

@@ -754,7 +754,7 @@ namespace Mitania
             hoverDistance = 0;
             message = "Forbici: nessun vettore valido sotto il puntatore.";
 
-            WorkspaceItem? directItem = GetItemAtViewportPoint(viewportPoint, preferSelected: false);
+            WorkspaceItem? directItem = GetItemAtViewportPoint(viewportPoint, false);
             List<WorkspaceItem> candidates = new List<WorkspaceItem>();
             if (directItem != null)
             {

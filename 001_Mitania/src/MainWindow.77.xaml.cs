@@ -571,7 +571,7 @@ public partial class MainWindow : System.Windows.Window
         }
         // Applied first so GetItemBounds reflects the rendered curved size, which can differ from
         // Width/Height.
-        ApplyItemToVisual(_selectedItem, updateTextFont: false, resetResolutionShadow: true);
+        ApplyItemToVisual(_selectedItem, false, true);
 
         var resultBounds = GetItemBounds(_selectedItem);
         // With empty bounds the item stays at the snapshot position, and the resize still counts
@@ -628,7 +628,7 @@ public partial class MainWindow : System.Windows.Window
         var centerOffset = keepPoint - resultCenter;
         _selectedItem.X += centerOffset.X;
         _selectedItem.Y += centerOffset.Y;
-        ApplyItemToVisual(_selectedItem, updateTextFont: false, resetResolutionShadow: false);
+        ApplyItemToVisual(_selectedItem, false, false);
         ShowResizeCadMeasurementGuide(GetItemBounds(_selectedItem), aspectLock, snapKind);
         return true;
     }

@@ -107,7 +107,7 @@ namespace Mitania
                 // A single part is named "Forma composta". With 3 parts, they are numbered "Forma
                 // composta 1" to "Forma composta 3".
                 part.Name = normalizedParts.Count == 1 ? "Forma composta" : $"Forma composta {i + 1}";
-                AddWorkspaceItem(part, saveUndo: false, updateStatus: false);
+                AddWorkspaceItem(part, false, false);
             }
 
             // The new parts become the selection, with the first as the primary item.
@@ -174,7 +174,7 @@ namespace Mitania
                 {
                     target.Name = target.IsClosedPolyline ? "Forma separata" : "Linea separata";
                 }
-                ApplyItemToVisual(target, keepAttachedToOriginalState: false, refreshPreserveView: true);
+                ApplyItemToVisual(target, false, true);
             }
 
             SetSelection(targets, targets[0]);

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
         canvas.Children.Clear();
         if (items.Count == 0)
         {
-            DrawPuzzleGeneratorPreviewError(canvas, "Nessun percorso da mostrare.");
+            DrawTagGeneratorPreviewError(canvas, "Nessun percorso da mostrare.");
             return;
         }
 
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
 
         if (paths.Count == 0)
         {
-            DrawPuzzleGeneratorPreviewError(canvas, "La geometria del puzzle non è disponibile.");
+            DrawTagGeneratorPreviewError(canvas, "La geometria del puzzle non è disponibile.");
             return;
         }
 

@@ -283,7 +283,7 @@ public partial class MainWindow : System.Windows.Window
             HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center,
             VerticalContentAlignment = System.Windows.VerticalAlignment.Center
         };
-        ApplyMitaniaReadableButtonStyle(button, background, System.Windows.Media.Brushes.White, border, hoverBackground, pressedBackground, disabledBackground, disabledText);
+        ApplyVectorforgeReadableButtonStyle(button, background, System.Windows.Media.Brushes.White, border, hoverBackground, pressedBackground, disabledBackground, disabledText);
         return button;
     }
 

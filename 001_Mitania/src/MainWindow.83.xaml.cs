@@ -186,7 +186,7 @@ public partial class MainWindow : Window
         var sourcePointsAfter = sourcePointsBefore.ToList();
         sourcePointsAfter[_activeNodeIndex] = targetPoint;
         SetPolylineFromAbsolutePoints(_selectedItem, NormalizePathPoints(sourcePointsAfter, true), true);
-        ApplyItemToVisual(_selectedItem, rebuildGeometry: true, preserveSelection: true);
+        ApplyItemToVisual(_selectedItem, true, true);
 
         var (itemAId, itemBId) = NormalizeBridgePairIds(_selectedItem, editableTarget);
         // A repeat snap onto a point already recorded for this pair, within 0.5, changes nothing
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
             // The first bridge point is added as a node on the target too. The later weld then
             // finds it on both contours.
             EnsureClosedContourNodeAtPoint(editableTarget, targetPoint);
-            ApplyItemToVisual(editableTarget, rebuildGeometry: true, preserveSelection: true);
+            ApplyItemToVisual(editableTarget, true, true);
             _pendingClosedContourBridges.Add(new PendingClosedContourBridge
             {
                 ItemAId = itemAId,
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
         if (TryBuildClosedBridgeMergedPath(firstItem, secondItem, pendingPair.SharedPoint, targetPoint, out var mergedPoints))
         {
             SetPolylineFromAbsolutePoints(firstItem, mergedPoints, true);
-            ApplyItemToVisual(firstItem, rebuildGeometry: true, preserveSelection: true);
+            ApplyItemToVisual(firstItem, true, true);
             RemoveWorkspaceItem(secondItem, pushUndo: false);
             _pendingClosedContourBridges.RemoveAll(x => x.ItemAId == itemAId && x.ItemBId == itemBId);
             SelectItem(firstItem);
@@ -239,7 +239,7 @@ public partial class MainWindow : Window
         // On rejection, only the dragged node is restored. The pending bridge and the node added
         // to the target both stay.
         SetPolylineFromAbsolutePoints(_selectedItem, sourcePointsBefore, true);
-        ApplyItemToVisual(_selectedItem, rebuildGeometry: true, preserveSelection: true);
+        ApplyItemToVisual(_selectedItem, true, true);
         RefreshSelectionVisuals();
         UpdateInspector();
         UpdateStatus("Ponte annullato: la fusione avrebbe deformato troppo il contorno. Prova con due punti più distanti e sul bordo esterno della lettera.");
@@ -251,12 +251,12 @@ public partial class MainWindow : Window
         if (IsInlineTextEditingActive)
         {
             // Inline text is committed first so the edit is not lost when the tool changes.
-            FinishInlineTextEditing(commit: true, selectAfter: false);
+            FinishInlineTextEditing(true, false);
         }
 
         if (IsConstructionReferenceToolActive())
         {
-            CancelConstructionReferenceTool(showStatus: false, showMessage: false);
+            CancelConstructionReferenceTool(false, false);
         }
 
         if (tool != WorkspaceTool.Rectangle && IsPendingRectangleDimensionCreation())
@@ -414,7 +414,7 @@ public partial class MainWindow : Window
         }
 
         SetPolylineFromAbsolutePoints(item, NormalizePathPoints(absolutePoints, isClosed), isClosed);
-        ApplyItemToVisual(item, rebuildGeometry: true, preserveSelection: true);
+        ApplyItemToVisual(item, true, true);
         SelectItem(item);
 
         var normalizedPoints = GetAbsolutePolylinePoints(item);
@@ -676,7 +676,7 @@ public partial class MainWindow : Window
 
         SaveStateForUndo();
         SetPolylineFromAbsolutePoints(item, NormalizePathPoints(first, false), false);
-        ApplyItemToVisual(item, rebuildGeometry: true, preserveSelection: true);
+        ApplyItemToVisual(item, true, true);
 
         // The clone gets a fresh id and no visual of its own. Otherwise it would share the
         // original's identity and visual.
@@ -685,7 +685,7 @@ public partial class MainWindow : Window
         secondItem.Name = string.IsNullOrWhiteSpace(item.Name) ? "Percorso spezzato" : $"{item.Name} parte 2";
         secondItem.Visual = null;
         SetPolylineFromAbsolutePoints(secondItem, NormalizePathPoints(second, false), false);
-        AddWorkspaceItem(secondItem, recordUndo: false, selectAfter: false);
+        AddWorkspaceItem(secondItem, false, false);
 
         SelectItem(secondItem);
         _selectedNodeIndices.Clear();
@@ -748,7 +748,7 @@ public partial class MainWindow : Window
         }
 
         SetPolylineFromAbsolutePoints(source, NormalizePathPoints(joined, false), false);
-        ApplyItemToVisual(source, rebuildGeometry: true, preserveSelection: true);
+        ApplyItemToVisual(source, true, true);
         RemoveWorkspaceItem(target, pushUndo: false);
         SelectItem(source);
 

@@ -278,7 +278,7 @@ namespace Mitania
             {
                 state.Zone = UiDockZone.Floating;
                 state.FreeOffset = 0d;
-                MoveUiDockElementToZone(module, UiDockZone.Floating, preserveGeometry: false);
+                MoveUiDockElementToZone(module, UiDockZone.Floating, false);
                 ApplyUiDockVisualMode(id, module, contentPanel, UiDockZone.Floating);
                 // Both layouts are updated so ActualWidth and ActualHeight are current. The
                 // position is clamped with those sizes, and the fallback anchor uses them.
@@ -324,7 +324,7 @@ namespace Mitania
 
             // The element must be in its new host before RefreshUiDockOrders, because that sorts
             // host children by Order.
-            MoveUiDockElementToZone(module, zone, preserveGeometry: false);
+            MoveUiDockElementToZone(module, zone, false);
             ApplyUiDockVisualMode(id, module, contentPanel, zone);
             RefreshUiDockOrders();
             UpdateUiDockHostSizes();
