@@ -359,7 +359,7 @@ namespace Mitania
                 }
                 // The connection check runs only for integrated text. Otherwise the text counts as
                 // connected and the message is cleared.
-                bool connected = !settings.IntegrateTextOffset || owner.IsIntegratedFrameTextConnected(settings);
+                bool connected = !settings.IntegrateTextOffset || owner.IsIntegratedFrameTextConnected(settings, 0, 0);
                 // When connected, the text is empty, so only the orange warning colour is ever
                 // seen here.
                 validationText.Foreground = (connected ? new SolidColorBrush(Color.FromRgb(byte.MaxValue, 155, 155)) : new SolidColorBrush(Color.FromRgb(byte.MaxValue, 194, 102)));
@@ -693,7 +693,7 @@ namespace Mitania
                     LocalizedMessageBox.Show(error ?? "Controlla i parametri della cornice.", "Generatore cornici e decorazioni", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
-                if (settings.IntegrateTextOffset && !owner.IsIntegratedFrameTextConnected(settings))
+                if (settings.IntegrateTextOffset && !owner.IsIntegratedFrameTextConnected(settings, 0, 0))
                 {
                     LocalizedMessageBox.Show("L'offset della scritta non è collegato alla cornice. Trascina il testo nell'anteprima finché la sagoma offset tocca il bordo della cornice.", "Generatore cornici e decorazioni", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
