@@ -113,7 +113,7 @@ public partial class MainWindow
         builder.AppendLine($"- Area macchina: {Fmt(options.MachineWidth)} x {Fmt(options.MachineHeight)} mm");
         builder.AppendLine($"- Collegamento macchina: {GetLaserConnectionDisplayName(options)}");
         // Baud rate applies only to serial connections.
-        if (options.Connection.Kind == MainWindow.LaserConnectionKind.Serial)
+        if (options.Connection.Kind == GrblConnectionKind.Serial)
         {
             builder.AppendLine($"- Baudrate: {options.Connection.BaudRate}");
         }

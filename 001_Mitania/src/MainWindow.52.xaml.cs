@@ -258,7 +258,7 @@ namespace Mitania
                 if ((cut.tabsSwitch.IsChecked != true) && (cut.perforationSwitch.IsChecked != true))
                 {
                     UpdateStatus(Loc.K("Status.039"));
-                    AppendToOutputDebug(Loc.K("Status.040"));
+                    AppendMainLaserLog(Loc.K("Status.040"));
                     return;
                 }
 

@@ -313,7 +313,7 @@ namespace Mitania
             estimate.StopStartSeconds = laserSwitchCount * 0.015;
             estimate.MotionOverheadSeconds = Math.Min(8, nonMotionLineCount * 0.0015);
 
-            double baudRate = options.Connection.Kind == LaserConnectionKind.Serial
+            double baudRate = options.Connection.Kind == GrblConnectionKind.Serial
                 ? Math.Max(9600, (double)(options.Connection.BaudRate > 0 ? options.Connection.BaudRate : options.BaudRate))
                 : 0;
             double serialSeconds = baudRate > 0 ? transmittedCharacters * 10.0 / baudRate : 0;

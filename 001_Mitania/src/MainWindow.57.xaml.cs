@@ -543,6 +543,24 @@ namespace Mitania
                     break;
             }
         }
+        /// <summary>
+        /// Adds the typed character to the active field (0 length, 1 angle) and recomputes its lock
+        /// the same way Backspace does.
+        /// </summary>
+        private void AppendAdvancedLineNumericCharacter(char character)
+        {
+            if (_advancedLineNumericActiveField == 0)
+            {
+                _advancedLineLengthInput += character;
+                _advancedLineLengthLocked = TryParsePositiveShapeValue(_advancedLineLengthInput, out _);
+            }
+            else
+            {
+                _advancedLineAngleInput += character;
+                _advancedLineAngleLocked = TryParseShapeAngle(_advancedLineAngleInput, out _);
+            }
+        }
+
         private bool IsAdvancedLineNumericContext()
         {
             // Numeric entry needs a started line path, since its last node is the anchor. Manual

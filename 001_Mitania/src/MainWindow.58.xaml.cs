@@ -30,9 +30,6 @@ using D2D = System.Drawing;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using SkiaSharp.Views.Desktop;
-using SkiaTextBlockPlacement = Mitania.SkiaTextOverlayController.SkiaTextBlockPlacement;
-using SkiaPathPlacement = Mitania.SkiaShapeOverlayController.SkiaPathPlacement;
-using CameraTextPanelMetrics = Mitania.CameraPhotoEditingController.CameraTextPanelMetrics;
 using Mitania.Localization;
 using Point = System.Windows.Point;
 

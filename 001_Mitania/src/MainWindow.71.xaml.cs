@@ -758,6 +758,24 @@ namespace Mitania
             return true;
         }
 
+        /// <summary>
+        /// Adds the typed character to the active field (0 width, 1 height) and recomputes its lock
+        /// the same way Backspace does.
+        /// </summary>
+        private void AppendRectangleNumericCharacter(char character)
+        {
+            if (_rectangleNumericActiveField == 0)
+            {
+                _rectangleWidthInput += character;
+                _rectangleWidthLocked = TryParseRectangleDimension(_rectangleWidthInput, out _);
+            }
+            else
+            {
+                _rectangleHeightInput += character;
+                _rectangleHeightLocked = TryParseRectangleDimension(_rectangleHeightInput, out _);
+            }
+        }
+
         private void ActivateRectangleNumericInput()
         {
             // Only the first key resets the fields. Later keys must not wipe what has been typed.
