@@ -235,6 +235,30 @@ namespace Mitania
                 ChildrenByParent = children
             };
         }
+        /// <summary>
+        /// Rotates every polygon about the pivot. Area and nesting do not change under rotation, so
+        /// they are carried over; the bounds are measured again from the rotated points.
+        /// </summary>
+        private static List<LayerFillPolygon> RotateLayerFillTopology(IReadOnlyList<LayerFillPolygon> topology, Point pivot, double angleDegrees)
+        {
+            var rotated = new List<LayerFillPolygon>(topology.Count);
+            foreach (LayerFillPolygon polygon in topology)
+            {
+                List<Point> points = polygon.Points.Select(point => RotatePointAround(point, pivot, angleDegrees)).ToList();
+                rotated.Add(new LayerFillPolygon
+                {
+                    Points = points,
+                    Bounds = GetPointsBounds(points),
+                    AbsoluteArea = polygon.AbsoluteArea,
+                    ParentIndex = polygon.ParentIndex,
+                    RootIndex = polygon.RootIndex,
+                    Depth = polygon.Depth
+                });
+            }
+
+            return rotated;
+        }
+
 
         private static LayerFillScanGridLayout? BuildLayerFillScanGridLayout(
             IReadOnlyList<LayerFillPolygon> topology,

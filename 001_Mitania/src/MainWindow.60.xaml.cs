@@ -696,5 +696,16 @@ namespace Mitania
             // instance constructor would add another copy for each window created.
             EventManager.RegisterClassHandler(typeof(MainWindow), FrameworkElement.LoadedEvent, new RoutedEventHandler(MainWindow_MobileRemoteLoaded));
         }
+
+        /// <summary>
+        /// A named PhotoStudio preset of the built-in list: the hint is shown under the profile
+        /// picker, and the settings are copied when the profile is chosen.
+        /// </summary>
+        private sealed class PhotoStudioProfile
+        {
+            public string Name { get; init; } = string.Empty;
+            public string Hint { get; init; } = string.Empty;
+            public PhotoStudioSettings Settings { get; init; } = new();
+        }
     }
 }

@@ -93,6 +93,15 @@ namespace Mitania
             return MobileRemoteSuccess($"Movimento {parts[0]} di {distance:0.###} mm richiesto.");
         }
 
+        /// <summary>
+        /// Locked construction geometry cannot be picked, the same as it is dropped from the
+        /// selection when the construction layer is locked. Other items always can.
+        /// </summary>
+        private bool IsConstructionGeometryHitTestEnabled(WorkspaceItem item)
+        {
+            return !item.IsConstructionGeometry || !_constructionGeometryLocked;
+        }
+
         private LiveCanvasApiResult SelectWorkspaceItemsByVoiceType(string type)
         {
             Func<WorkspaceItem, bool> predicate = BuildVoiceTypePredicate(type);
