@@ -35,6 +35,27 @@ namespace Mitania
             }
         }
 
+        /// <summary>
+        /// Adds a copy of the selected layer's settings under a new id and selects it. The copy
+        /// shares the source's order, and the name breaks the tie, so it lands right after the
+        /// source. Items stay on the source layer.
+        /// </summary>
+        private void DuplicateSelectedWorkspaceLayer()
+        {
+            WorkspaceLayer? source = GetSelectedWorkspaceLayer();
+            if (source == null)
+                return;
+
+            SaveStateForUndo("DuplicateSelectedWorkspaceLayer");
+            WorkspaceLayer copy = source.Clone();
+            copy.Id = Guid.NewGuid().ToString("N");
+            copy.Name = source.Name + " copia";
+            _workspaceLayers.Add(copy);
+            NormalizeLayerOrders();
+            _selectedLayerId = copy.Id;
+            UpdateOperationPanelUI();
+        }
+
         private IReadOnlyList<LiveCanvasRemoteCommandState> GetMobileRemoteCommandsThreadSafe()
         {
             // Remote calls arrive off the UI thread. This re-enters itself on the dispatcher and

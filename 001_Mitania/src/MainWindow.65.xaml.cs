@@ -13,6 +13,22 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// Moves every item by the same offset, so the group keeps its layout, and redraws it. The
+        /// caller takes the undo snapshot.
+        /// </summary>
+        private void NudgeSelectedObjectsFromKeyboard(IReadOnlyList<WorkspaceItem> items, double deltaX, double deltaY)
+        {
+            foreach (WorkspaceItem item in items)
+            {
+                item.X += deltaX;
+                item.Y += deltaY;
+                ApplyItemToVisual(item);
+            }
+
+            RefreshSelectionVisuals();
+        }
+
         private LiveCanvasApiResult PositionVoiceSelection(string value)
         {
             var selectedItems = GetSelectedItems();
