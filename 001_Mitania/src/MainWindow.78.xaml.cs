@@ -236,7 +236,7 @@ namespace Mitania
                 {
                     Point rotationCenter = GetItemRotationCenter(item);
                     List<BezierPathSegment> bezierSegments = GetAbsoluteBezierSegments(item)
-                        .Select(segment => RotatePoint(segment, rotationCenter, item.RotationDegrees))
+                        .Select(new ItemRotation { item = item, rotationCenter = rotationCenter }.RotateSegment)
                         .ToList();
                     WorkspaceItem bezierItem = CreateWorkspaceItemFromCurveFigure(new CurvePathFigureData
                     {
