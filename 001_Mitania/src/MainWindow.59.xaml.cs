@@ -188,9 +188,9 @@ public partial class MainWindow : Window
         if (MaterialThicknessTextBox is not null) MaterialThicknessTextBox.Text = Fmt(material.ThicknessMm);
         if (MaterialKerfTextBox is not null) MaterialKerfTextBox.Text = Fmt(material.KerfMm);
 
-        // Scan and Engrave both fill the engrave fields. Every other operation fills the cut
+        // Fill and Engrave both fill the engrave fields. Every other operation fills the cut
         // fields.
-        if (operation == OperationKind.Scan || operation == OperationKind.Engrave)
+        if (operation == OperationKind.EngraveFill || operation == OperationKind.Engrave)
         {
             if (MainJobEngravePowerTextBox is not null) MainJobEngravePowerTextBox.Text = Fmt(preset.PowerPercent);
             if (MainJobEngraveSpeedTextBox is not null) MainJobEngraveSpeedTextBox.Text = FmtSpeedForCurrentUnit(preset.WorkSpeed);
