@@ -61,9 +61,9 @@ namespace Mitania
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
-        private sealed partial class ke
+        private sealed partial class SettingsDialogState
         {
             internal void OpenFavoriteFolder_Click(object sender, System.Windows.RoutedEventArgs e)
             {
@@ -131,11 +131,11 @@ namespace Mitania
             }
             internal void RefreshPerformanceDiagnostics_Click(object sender, System.Windows.RoutedEventArgs e)
             {
-                performanceDiagnosticsText.Text = hyv.BuildPerformanceDiagnosticsText();
+                performanceDiagnosticsText.Text = owner.BuildPerformanceDiagnosticsText();
             }
             internal void CopyPerformanceDiagnostics_Click(object sender, System.Windows.RoutedEventArgs e)
             {
-                hyv.CopyPerformanceDiagnosticsToClipboard(dialog, performanceDiagnosticsText.Text);
+                owner.CopyPerformanceDiagnosticsToClipboard(dialog, performanceDiagnosticsText.Text);
             }
             internal void ResetUiLayout_Click(object sender, System.Windows.RoutedEventArgs e)
             {
@@ -145,10 +145,10 @@ namespace Mitania
                 {
                     return;
                 }
-                hyv.ResetUiLayoutFromSettings();
+                owner.ResetUiLayoutFromSettings();
                 // The diagnostics text is rebuilt after the reset so it reflects the restored
                 // layout rather than the previous one.
-                performanceDiagnosticsText.Text = hyv.BuildPerformanceDiagnosticsText();
+                performanceDiagnosticsText.Text = owner.BuildPerformanceDiagnosticsText();
             }
             internal void UpdateLogCleanupState()
             {
@@ -168,15 +168,15 @@ namespace Mitania
             }
             internal void OpenDiagnosticLogsFolder_Click(object sender, System.Windows.RoutedEventArgs e)
             {
-                hyv.OpenDiagnosticLogsSettingsFolder(dialog);
+                owner.OpenDiagnosticLogsSettingsFolder(dialog);
             }
             internal void CleanupDiagnosticLogs_Click(object sender, System.Windows.RoutedEventArgs e)
             {
-                hyv.CleanupDiagnosticLogsNow(dialog);
+                owner.CleanupDiagnosticLogsNow(dialog);
             }
             internal void OpenAdvancedGCodeSettings_Click(object sender, System.Windows.RoutedEventArgs e)
             {
-                hyv.OpenAdvancedGCodeSettingsDialog(dialog);
+                owner.OpenAdvancedGCodeSettingsDialog(dialog);
             }
             /// <summary>
             /// An async void handler has no caller to pass errors to, so every failure must be
@@ -187,7 +187,7 @@ namespace Mitania
             {
                 try
                 {
-                    await hyv.CheckForUpdatesAsync(manual: true);
+                    await owner.CheckForUpdatesAsync(manual: true);
                     // The texts are rebuilt after the check so the summary shows the latest
                     // result.
                     RefreshUpdateTexts();
@@ -211,7 +211,7 @@ namespace Mitania
             internal void RefreshUpdateTexts()
             {
                 updateModeText.Text = BuildUpdateModeText();
-                updateStatusText.Text = hyv.BuildUpdateSettingsSummary();
+                updateStatusText.Text = owner.BuildUpdateSettingsSummary();
             }
             internal void CheckUpdatesOnStartup_Checked(object sender, System.Windows.RoutedEventArgs e)
             {
@@ -230,7 +230,7 @@ namespace Mitania
             {
                 try
                 {
-                    await hyv.DownloadLatestInstallerAsync();
+                    await owner.DownloadLatestInstallerAsync();
                 }
                 catch (Exception ex)
                 {
@@ -242,7 +242,7 @@ namespace Mitania
             {
                 try
                 {
-                    string directory = hyv.GetUpdatePackageDirectory();
+                    string directory = owner.GetUpdatePackageDirectory();
                     // The folder is created first so the shell always has a real directory to
                     // open. CreateDirectory does nothing if the folder already exists.
                     Directory.CreateDirectory(directory);
@@ -261,7 +261,7 @@ namespace Mitania
             internal bool IsToolbarItemAvailable(TopToolbarPreferenceDefinition definition)
             {
                 // Availability is decided only by the definition's Id.
-                return hyv.IsTopToolbarItemAvailableForCurrentEdition(definition.Id);
+                return owner.IsTopToolbarItemAvailableForCurrentEdition(definition.Id);
             }
             internal void ShowAllToolbarItems_Click(object sender, System.Windows.RoutedEventArgs e)
             {
@@ -304,7 +304,7 @@ namespace Mitania
 
                     case "interface":
                         interfaceResolutionProfileCombo.SelectedIndex = 0;
-                        iab();
+                        RefreshInterfaceResolutionEditorState();
                         break;
 
                     case "canvaslabels":
@@ -318,14 +318,14 @@ namespace Mitania
                         showConstructionConstraintLabelsCheck.IsChecked = true;
                         showLaserPreviewLabelsCheck.IsChecked = true;
                         showPinnedMeasurementsCheck.IsChecked = false;
-                        ibn();
+                        UpdateWorkspaceLabelCategoryState();
                         break;
 
                     case "workspaceappearance":
                         showWorkspaceGridCheck.IsChecked = true;
                         showWorkspaceMinorGridCheck.IsChecked = true;
                         showWorkspaceMajorGridCheck.IsChecked = true;
-                        hzt(10d);
+                        SelectWorkspaceGridStep(10d);
                         workspaceMajorGridEveryCombo.SelectedIndex = 0;
                         workspaceGridStyleCombo.SelectedIndex = 0;
                         adaptiveWorkspaceGridCheck.IsChecked = false;
@@ -336,11 +336,11 @@ namespace Mitania
                         workspaceBorderThicknessSlider.Value = 100;
                         shadeWorkspaceOutsideAreaCheck.IsChecked = true;
                         outsideAreaShadeSlider.Value = 100;
-                        hzy(workspaceMachineAreaColorBox, string.Empty);
-                        hzy(workspaceOutsideAreaColorBox, string.Empty);
-                        hzy(workspaceMinorGridColorBox, string.Empty);
-                        hzy(workspaceMajorGridColorBox, string.Empty);
-                        hzy(workspaceBorderColorBox, string.Empty);
+                        SetEditorColor(workspaceMachineAreaColorBox, string.Empty);
+                        SetEditorColor(workspaceOutsideAreaColorBox, string.Empty);
+                        SetEditorColor(workspaceMinorGridColorBox, string.Empty);
+                        SetEditorColor(workspaceMajorGridColorBox, string.Empty);
+                        SetEditorColor(workspaceBorderColorBox, string.Empty);
                         showWorkspaceRulerNumbersCheck.IsChecked = true;
                         showWorkspaceRulerTicksCheck.IsChecked = true;
                         workspaceRulerSidesCombo.SelectedIndex = 0;
@@ -351,7 +351,7 @@ namespace Mitania
                         showWorkspaceSafetyMarginCheck.IsChecked = false;
                         workspaceSafetyMarginBox.Text = Loc.T("5");
                         workspaceContextMenuDistanceSlider.Value = 0;
-                        ibu();
+                        UpdateWorkspaceGridEditorState();
                         break;
 
                     case "navigation":
@@ -394,13 +394,13 @@ namespace Mitania
                         projectRecoveryMaximumIntervalBox.Text = Loc.T("30");
                         projectRecoveryCopiesBox.Text = Loc.T("3");
                         confirmUnsavedChangesCheck.IsChecked = true;
-                        ibk();
+                        UpdateProjectRecoveryEditorState();
                         break;
 
                     case "recentfiles":
-                        hzq(maximumRecentProjectsCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
+                        SelectRecentEntriesCount(maximumRecentProjectsCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
                         rememberRecentImportedFilesCheck.IsChecked = false;
-                        hzq(maximumRecentImportedFilesCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
+                        SelectRecentEntriesCount(maximumRecentImportedFilesCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
                         rememberLastFileDialogFoldersCheck.IsChecked = false;
                         // Clearing both flags cancels any clear that was requested earlier in this
                         // session. Favorite folders are not touched by this reset.
@@ -421,8 +421,8 @@ namespace Mitania
                         groupImportedVectorsCheck.IsChecked = true;
                         simplifyImportedPathsCheck.IsChecked = false;
                         importSimplificationToleranceBox.Text = Loc.T("0.1");
-                        iat();
-                        iav();
+                        UpdateSvgCustomDpiEditorState();
+                        UpdateImportSimplificationEditorState();
                         break;
 
                     case "export":
@@ -473,7 +473,7 @@ namespace Mitania
                         // clear.
                         laserTestPreferencesEditor.LastPowerSpeedValues = null;
                         clearRememberedLaserTestButton.IsEnabled = false;
-                        iag();
+                        UpdateLaserTestSideControlState();
                         break;
 
                     case "startjob":
@@ -494,7 +494,7 @@ namespace Mitania
                         machineHeightBox.Text = Loc.T("400");
                         machineOriginBox.SelectedIndex = 0;
                         SelectLaserTypeComboBox(settingsLaserTypeBox, "Diodo");
-                        ian("mm/min", false);
+                        ApplyPreferredSpeedUnitForEditor("mm/min", false);
                         // The selection is set by value, so it only takes effect if the list holds
                         // an item equal to the string "115200".
                         jobBaudBox.SelectedItem = "115200";
@@ -514,7 +514,7 @@ namespace Mitania
                         airAssistCommandBox.IsEnabled = false;
                         homeOnConnectCheck.IsChecked = false;
                         returnHomeAtEndCheck.IsChecked = true;
-                        iaq();
+                        RefreshCo2PreferencesEditorState();
                         break;
 
                     case "connection":
@@ -533,7 +533,7 @@ namespace Mitania
                         simplifyCanvasDuringInteractionCheck.IsChecked = false;
                         graphicsCompatibilityModeCheck.IsChecked = false;
                         // The diagnostics text is rebuilt so it matches the reset values.
-                        performanceDiagnosticsText.Text = hyv.BuildPerformanceDiagnosticsText();
+                        performanceDiagnosticsText.Text = owner.BuildPerformanceDiagnosticsText();
                         break;
 
                     case "diagnostics":
@@ -561,15 +561,15 @@ namespace Mitania
             /// </summary>
             internal void AddSection(string key, string title, string subtitle, System.Windows.UIElement content, bool isAvailable = true)
             {
-                ki sectionEntry = new ki();
-                sectionEntry.idl = this;
+                SettingsSectionEntry sectionEntry = new SettingsSectionEntry();
+                sectionEntry.scope = this;
                 sectionEntry.key = key;
                 if (!isAvailable)
                 {
                     return;
                 }
 
-                sectionEntry.section = hze(title, subtitle, content);
+                sectionEntry.section = CreateSection(title, subtitle, content);
                 // A repeated key replaces the existing map entry with the new section.
                 sectionMap[sectionEntry.key] = sectionEntry.section;
                 contentStack.Children.Add(sectionEntry.section);
@@ -578,9 +578,9 @@ namespace Mitania
                 // content.
                 if (resettableSettingsSections.Contains(sectionEntry.key) && (sectionEntry.section.Child as StackPanel) is StackPanel settingsPanel)
                 {
-                    kj resetEntry = new kj();
-                    resetEntry.idn = sectionEntry;
-                    Button resetButton = hzd("Ripristina questa sezione", false);
+                    SettingsSectionReset resetEntry = new SettingsSectionReset();
+                    resetEntry.entry = sectionEntry;
+                    Button resetButton = CreateButton("Ripristina questa sezione", false);
                     resetButton.Margin = new System.Windows.Thickness(0, 16, 8, 0);
                     resetEntry.sectionResetStatus = new TextBlock
                     {
@@ -591,19 +591,19 @@ namespace Mitania
                     };
                     // The handler is bound to this section's own entry object, so each reset
                     // button carries its section entry and its own status text.
-                    resetButton.Click += new RoutedEventHandler(resetEntry.ido);
+                    resetButton.Click += new RoutedEventHandler(resetEntry.ResetSectionClicked);
                     settingsPanel.Children.Add(new WrapPanel
                     {
                         Children = { resetButton, resetEntry.sectionResetStatus }
                     });
                 }
 
-                Button navButton = hzd(title, false);
+                Button navButton = CreateButton(title, false);
                 navButton.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
                 navButton.Margin = new System.Windows.Thickness(0, 0, 0, 8);
                 // The navigation handler is bound to the section entry, so each button targets the
                 // section it was created with. Buttons appear in the order the sections are added.
-                navButton.Click += new RoutedEventHandler(sectionEntry.idm);
+                navButton.Click += new RoutedEventHandler(sectionEntry.JumpToSectionClicked);
                 navPanel.Children.Add(navButton);
             }
         }

@@ -39,9 +39,9 @@ namespace Mitania
                 // The stored point advances on every move, so each delta is relative to the
                 // previous event and not to the press.
                 lastMouse = position;
-                iea();
-                ies();
-                idz();
+                RecenterModel();
+                UpdateRotationGizmoToolTip();
+                RefreshPairLabels();
             }
 
             internal void OnViewportMouseWheel(object? sender, MouseWheelEventArgs args)
@@ -53,7 +53,7 @@ namespace Mitania
                 // The look direction is the negated position, so the camera keeps aiming at the
                 // origin.
                 camera.LookDirection = new Vector3D(-camera.Position.X, -camera.Position.Y, -camera.Position.Z);
-                idz();
+                RefreshPairLabels();
             }
 
             internal void OnResetViewClick(object? sender, RoutedEventArgs? e)
@@ -64,13 +64,13 @@ namespace Mitania
                 viewPan.OffsetX = 0.0;
                 viewPan.OffsetY = 0.0;
                 viewPan.OffsetZ = 0.0;
-                iea();
+                RecenterModel();
                 // The camera sits below and above the model in proportion to size. Its look
                 // direction is the exact negation, so it aims at the origin.
                 camera.Position = new Point3D(0.0, (0.0 - size) * 1.55, size * 1.05);
                 camera.LookDirection = new Vector3D(0.0, size * 1.55, (0.0 - size) * 1.05);
-                ies();
-                idz();
+                UpdateRotationGizmoToolTip();
+                RefreshPairLabels();
             }
 
             internal void OnCloseClick(object? sender, RoutedEventArgs? e)
@@ -359,7 +359,7 @@ namespace Mitania
                 }
                 // The connection check runs only for integrated text. Otherwise the text counts as
                 // connected and the message is cleared.
-                bool connected = !settings.IntegrateTextOffset || owner.IsIntegratedFrameTextConnected(settings);
+                bool connected = !settings.IntegrateTextOffset || owner.IsIntegratedFrameTextConnected(settings, 0, 0);
                 // When connected, the text is empty, so only the orange warning colour is ever
                 // seen here.
                 validationText.Foreground = (connected ? new SolidColorBrush(Color.FromRgb(byte.MaxValue, 155, 155)) : new SolidColorBrush(Color.FromRgb(byte.MaxValue, 194, 102)));
@@ -693,7 +693,7 @@ namespace Mitania
                     LocalizedMessageBox.Show(error ?? "Controlla i parametri della cornice.", "Generatore cornici e decorazioni", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
-                if (settings.IntegrateTextOffset && !owner.IsIntegratedFrameTextConnected(settings))
+                if (settings.IntegrateTextOffset && !owner.IsIntegratedFrameTextConnected(settings, 0, 0))
                 {
                     LocalizedMessageBox.Show("L'offset della scritta non è collegato alla cornice. Trascina il testo nell'anteprima finché la sagoma offset tocca il bordo della cornice.", "Generatore cornici e decorazioni", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;

@@ -37,7 +37,7 @@ using WpfVector = System.Windows.Vector;
 using Mitania.Localization;
 namespace Mitania
 {
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
         private void LayerLaserModeCheckBox_Changed(object sender, RoutedEventArgs e)
         {
@@ -173,6 +173,79 @@ namespace Mitania
         {
             if (sender is FrameworkElement element && element.Tag is string layerId)
                 MoveLayer(layerId, 1);
+        }
+
+        private void LayerSelectTabButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is FrameworkElement element && element.Tag is string layerId)
+                SelectWorkspaceLayer(layerId);
+        }
+
+        private void LayerColorButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is System.Windows.Controls.Button button && button.Tag is string layerId && GetLayerById(layerId) is WorkspaceLayer layer)
+                OpenLayerColorPalette(button, layer);
+        }
+
+        private void LayerSoloButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is FrameworkElement element && element.Tag is string layerId)
+                ShowOnlyWorkspaceLayer(layerId);
+        }
+
+        private void AssignSelectionToLayerButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is FrameworkElement element && element.Tag is string layerId)
+                AssignSelectedItemsToLayer(layerId);
+        }
+
+        /// <summary>
+        /// Every layer becomes visible, the construction layer included, in one undo step.
+        /// </summary>
+        private void ShowAllWorkspaceLayers()
+        {
+            SaveStateForUndo("ShowAllWorkspaceLayers");
+            foreach (WorkspaceLayer layer in _workspaceLayers)
+                layer.IsVisible = true;
+            _constructionGeometryVisible = true;
+            UpdateOperationPanelUI();
+            QueueSkiaWorkspaceRenderRefresh();
+        }
+
+        /// <summary>
+        /// Small square button of the layer rows, in the same size and spacing as the row's toggles.
+        /// </summary>
+        private System.Windows.Controls.Button CreateLayerSmallButton(string glyph, string tooltip)
+        {
+            return new System.Windows.Controls.Button
+            {
+                Content = glyph,
+                Width = 24,
+                Height = 24,
+                Margin = new Thickness(4, 0, 0, 0),
+                Padding = new Thickness(0),
+                VerticalAlignment = VerticalAlignment.Center,
+                Style = (Style)FindResource("FlatActionButtonStyle"),
+                ToolTip = Loc.T(tooltip)
+            };
+        }
+
+        /// <summary>
+        /// Swatch button filled with the layer colour; a colour that cannot be read shows the
+        /// operation colour.
+        /// </summary>
+        private System.Windows.Controls.Button CreateLayerColorButton(WorkspaceLayer layer)
+        {
+            return new System.Windows.Controls.Button
+            {
+                Width = 18,
+                Height = 18,
+                Padding = new Thickness(0),
+                VerticalAlignment = VerticalAlignment.Center,
+                Background = BrushFromHex(layer.Color, GetOperationColor(layer.Operation)),
+                BorderBrush = (System.Windows.Media.Brush)FindResource("InputBorderBrush"),
+                BorderThickness = new Thickness(1)
+            };
         }
 
         /// <summary>
@@ -470,6 +543,24 @@ namespace Mitania
                     break;
             }
         }
+        /// <summary>
+        /// Adds the typed character to the active field (0 length, 1 angle) and recomputes its lock
+        /// the same way Backspace does.
+        /// </summary>
+        private void AppendAdvancedLineNumericCharacter(char character)
+        {
+            if (_advancedLineNumericActiveField == 0)
+            {
+                _advancedLineLengthInput += character;
+                _advancedLineLengthLocked = TryParsePositiveShapeValue(_advancedLineLengthInput, out _);
+            }
+            else
+            {
+                _advancedLineAngleInput += character;
+                _advancedLineAngleLocked = TryParseShapeAngle(_advancedLineAngleInput, out _);
+            }
+        }
+
         private bool IsAdvancedLineNumericContext()
         {
             // Numeric entry needs a started line path, since its last node is the anchor. Manual
@@ -573,7 +664,7 @@ namespace Mitania
                 // The numeric state is cleared before the path is finished, so finishing never
                 // runs with numeric input still active.
                 ResetAdvancedLineNumericInputState();
-                FinishAdvancedLinePath(false, performUndoSave: true);
+                FinishAdvancedLinePath(false, true);
                 e.Handled = true;
                 return true;
             }

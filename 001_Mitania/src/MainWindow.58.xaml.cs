@@ -30,10 +30,8 @@ using D2D = System.Drawing;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using SkiaSharp.Views.Desktop;
-using SkiaTextBlockPlacement = Mitania.SkiaTextOverlayController.SkiaTextBlockPlacement;
-using SkiaPathPlacement = Mitania.SkiaShapeOverlayController.SkiaPathPlacement;
-using CameraTextPanelMetrics = Mitania.CameraPhotoEditingController.CameraTextPanelMetrics;
 using Mitania.Localization;
+using Point = System.Windows.Point;
 
 namespace Mitania
 {
@@ -262,7 +260,7 @@ private void FinishAdvancedLineSmoothDrag()
 
             _activeLinePathItem = item;
             // The item is selected only after its start attachment draft is set below.
-            AddWorkspaceItem(item, registerUndo: false, select: false);
+            AddWorkspaceItem(item, false, false);
 
             // Only construction geometry keeps a start attachment.
             _constructionLineStartAttachmentDraft = item.IsConstructionGeometry ? startAttachmentCandidate : null;

@@ -22,7 +22,7 @@ using WpfApplication = System.Windows.Application;
 namespace Mitania
 {
     // Main WPF window that coordinates machine setup, layers, editing, and laser job execution.
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
         /// <summary>
         /// Only acts when raised by a MainWindow. Other senders are ignored.
@@ -33,6 +33,27 @@ namespace Mitania
             {
                 window.InitializeLiveCanvasIntegration();
             }
+        }
+
+        /// <summary>
+        /// Adds a copy of the selected layer's settings under a new id and selects it. The copy
+        /// shares the source's order, and the name breaks the tie, so it lands right after the
+        /// source. Items stay on the source layer.
+        /// </summary>
+        private void DuplicateSelectedWorkspaceLayer()
+        {
+            WorkspaceLayer? source = GetSelectedWorkspaceLayer();
+            if (source == null)
+                return;
+
+            SaveStateForUndo("DuplicateSelectedWorkspaceLayer");
+            WorkspaceLayer copy = source.Clone();
+            copy.Id = Guid.NewGuid().ToString("N");
+            copy.Name = source.Name + " copia";
+            _workspaceLayers.Add(copy);
+            NormalizeLayerOrders();
+            _selectedLayerId = copy.Id;
+            UpdateOperationPanelUI();
         }
 
         private IReadOnlyList<LiveCanvasRemoteCommandState> GetMobileRemoteCommandsThreadSafe()
@@ -380,7 +401,7 @@ namespace Mitania
                             return MobileRemoteFailure("Nessun oggetto selezionato sul progetto.");
                         }
 
-                        AssignSelectionToLayer(request.Value);
+                        AssignSelectedItemsToLayer(request.Value);
                         return MobileRemoteSuccess("Selezione assegnata al layer.");
 
                     case "remote.layer.items":
@@ -498,7 +519,7 @@ namespace Mitania
             {
                 // Items are re-applied only when the operation changed. Power or speed edits leave
                 // item visuals alone.
-                ApplyLayerOperationToItems(layer, updateSkiaRender: true);
+                ApplyLayerOperationToItems(layer, true);
             }
 
             UpdateOperationPanelUI();
@@ -650,7 +671,7 @@ namespace Mitania
                 item.LayerId = replacement.Id;
                 item.IsLayerDetached = false;
                 item.Operation = replacement.Operation;
-                ApplyItemToVisual(item, refreshSkiaRender: true, markProjectChanged: true);
+                ApplyItemToVisual(item, true, true);
             }
 
             _workspaceLayers.Remove(layer);

@@ -250,7 +250,7 @@ namespace Mitania
             // preserveCurrentWorkspace keeps the existing items and adds the import around the
             // current import centre.
             Point currentCenter = GetImportCenterCanvasPoint();
-            ImportFilesIntoWorkspace(new[] { path }, currentCenter, preserveCurrentWorkspace: true);
+            ImportFilesIntoWorkspace(new[] { path }, currentCenter, true);
         }
 
         private void FavoriteFoldersMenuItem_SubmenuOpened(object sender, RoutedEventArgs e)
@@ -536,7 +536,7 @@ namespace Mitania
             try
             {
                 Point currentCenter = GetImportCenterCanvasPoint();
-                ImportFilesIntoWorkspace(dialog.FileNames, currentCenter, preserveCurrentWorkspace: true);
+                ImportFilesIntoWorkspace(dialog.FileNames, currentCenter, true);
             }
             catch (Exception ex)
             {
@@ -756,6 +756,24 @@ namespace Mitania
             UpdateRectangleNumericPreview();
             e.Handled = true;
             return true;
+        }
+
+        /// <summary>
+        /// Adds the typed character to the active field (0 width, 1 height) and recomputes its lock
+        /// the same way Backspace does.
+        /// </summary>
+        private void AppendRectangleNumericCharacter(char character)
+        {
+            if (_rectangleNumericActiveField == 0)
+            {
+                _rectangleWidthInput += character;
+                _rectangleWidthLocked = TryParseRectangleDimension(_rectangleWidthInput, out _);
+            }
+            else
+            {
+                _rectangleHeightInput += character;
+                _rectangleHeightLocked = TryParseRectangleDimension(_rectangleHeightInput, out _);
+            }
         }
 
         private void ActivateRectangleNumericInput()

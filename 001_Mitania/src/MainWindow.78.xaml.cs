@@ -83,7 +83,7 @@ namespace Mitania
             {
                 // saveUndo is false here and in AddWorkspaceItem below, so the whole weld stays a
                 // single undo step.
-                RemoveWorkspaceItem(source, saveUndo: false);
+                RemoveWorkspaceItem(source, pushUndo: false);
             }
 
             for (int i = 0; i < normalizedParts.Count; i++)
@@ -107,7 +107,7 @@ namespace Mitania
                 // A single part is named "Forma composta". With 3 parts, they are numbered "Forma
                 // composta 1" to "Forma composta 3".
                 part.Name = normalizedParts.Count == 1 ? "Forma composta" : $"Forma composta {i + 1}";
-                AddWorkspaceItem(part, saveUndo: false, updateStatus: false);
+                AddWorkspaceItem(part, false, false);
             }
 
             // The new parts become the selection, with the first as the primary item.
@@ -174,7 +174,7 @@ namespace Mitania
                 {
                     target.Name = target.IsClosedPolyline ? "Forma separata" : "Linea separata";
                 }
-                ApplyItemToVisual(target, keepAttachedToOriginalState: false, refreshPreserveView: true);
+                ApplyItemToVisual(target, false, true);
             }
 
             SetSelection(targets, targets[0]);
@@ -236,7 +236,7 @@ namespace Mitania
                 {
                     Point rotationCenter = GetItemRotationCenter(item);
                     List<BezierPathSegment> bezierSegments = GetAbsoluteBezierSegments(item)
-                        .Select(segment => RotatePoint(segment, rotationCenter, item.RotationDegrees))
+                        .Select(new ItemRotation { item = item, rotationCenter = rotationCenter }.RotateSegment)
                         .ToList();
                     WorkspaceItem bezierItem = CreateWorkspaceItemFromCurveFigure(new CurvePathFigureData
                     {
@@ -290,7 +290,7 @@ namespace Mitania
         private static void AddClosedWeldPolyline(List<WorkspaceItem> result, IReadOnlyList<Point> absolutePoints, WorkspaceItem source)
         {
             // A closed path needs at least 3 points left after normalization.
-            List<Point> points = NormalizePathPoints(absolutePoints, closed: true);
+            List<Point> points = NormalizePathPoints(absolutePoints, isClosed: true);
             if (points.Count < 3)
             {
                 return;
@@ -303,7 +303,7 @@ namespace Mitania
 
         private static void AddOpenWeldPolyline(List<WorkspaceItem> result, IReadOnlyList<Point> absolutePoints, WorkspaceItem source)
         {
-            List<Point> points = NormalizePathPoints(absolutePoints, closed: false);
+            List<Point> points = NormalizePathPoints(absolutePoints, isClosed: false);
             // An open path is dropped if it has fewer than 2 points or if its ends lie within 0.01
             // of each other. For example, a line from (5,5) to (5.005,5) yields nothing.
             if (points.Count < 2 || (points[0] - points[points.Count - 1]).Length < 0.01)
