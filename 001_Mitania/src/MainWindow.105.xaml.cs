@@ -26,7 +26,7 @@ namespace Mitania
         /// helpers. The Create* helpers read the brush fields when they are called, so changing a
         /// brush afterwards does not restyle controls already built.
         /// </summary>
-        private sealed class SettingsDialogState
+        private sealed partial class SettingsDialogState
         {
             public Brush inputBackground;
 
@@ -114,7 +114,7 @@ namespace Mitania
 
             public Slider outsideAreaShadeSlider;
 
-            public Dictionary<TextBox, ValueTuple<Border, Brush>> workspaceColorEditors;
+            public Dictionary<TextBox, (Border Preview, Brush AutomaticBrush)> workspaceColorEditors;
 
             public TextBlock workspaceRulerTextScaleValueText;
 
@@ -492,6 +492,8 @@ namespace Mitania
             {
             }
 
+            private static SolidColorBrush CreateBrush(byte r, byte g, byte b) => new(Color.FromRgb(r, g, b));
+
             /// <summary>
             /// Builds a text box in the input palette. The text is used as given and is not passed
             /// through Loc.T, unlike the labels of the other factories.
@@ -633,7 +635,7 @@ namespace Mitania
             /// Codes are compared ordinally and without regard to case, so "it" and "IT" match. A
             /// null code matches only when languageAtDialogOpen is also null.
             /// </summary>
-            internal bool IsLanguageAtDialogOpen(LanguageEntry<string, int> item)
+            internal bool IsLanguageAtDialogOpen((string Code, string DisplayName) item)
             {
                 return string.Equals(item.Code, languageAtDialogOpen, StringComparison.OrdinalIgnoreCase);
             }

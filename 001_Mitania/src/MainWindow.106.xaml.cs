@@ -25,13 +25,12 @@ using WpfBrush = System.Windows.Media.Brush;
 using WpfColor = System.Windows.Media.Color;
 using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
 using WpfVerticalAlignment = System.Windows.VerticalAlignment;
-using ThemeImageService = Mitania.Localization.ThemeImageService;
-using ImageThemeKind = Mitania.Localization.ImageThemeKind;
-using ImageAspectMode = Mitania.Localization.ImageAspectMode;
 
 namespace Mitania
 {
     public partial class MainWindow : Window
+    {
+    private sealed partial class SettingsDialogState
     {
         /// <summary>
         /// Tag stores the canonical value and Text is only for display. An empty Tag means the
@@ -79,6 +78,35 @@ namespace Mitania
                 visual.Preview.ToolTip = Loc.T("Anteprima del colore automatico del tema.");
             }
         }
+        // The picker starts from the box's canonical colour, or from the fallback when it is automatic.
+        private static WpfColor GetSelectedColorTarget(TextBox colorBox, WpfColor fallback)
+        {
+            try
+            {
+                return colorBox.Tag is string hex && !string.IsNullOrWhiteSpace(hex)
+                    ? (WpfColor)System.Windows.Media.ColorConverter.ConvertFromString(hex)!
+                    : fallback;
+            }
+            catch (FormatException)
+            {
+                return fallback;
+            }
+        }
+
+        // Returns the opaque colour chosen in the system colour dialog, or null when it is cancelled.
+        private static WpfColor? PickColor(WpfColor initial)
+        {
+            using var colorDialog = new System.Windows.Forms.ColorDialog
+            {
+                AllowFullOpen = true,
+                FullOpen = true,
+                SolidColorOnly = true,
+                Color = System.Drawing.Color.FromArgb(initial.R, initial.G, initial.B)
+            };
+            if (colorDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                return null;
+            return WpfColor.FromRgb(colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B);
+        }
         private Grid CreateColorEditor(TextBox colorBox, WpfBrush automaticBrush)
         {
             // The box is read-only, so its value changes only through the Scegli and Auto buttons.
@@ -97,12 +125,12 @@ namespace Mitania
                 BorderThickness = new Thickness(1),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center
             };
-            Button openButton = Button("Scegli", false);
+            Button openButton = CreateButton("Scegli", false);
             openButton.Height = 32;
             openButton.MinWidth = 62;
             openButton.Margin = new Thickness(0, 0, 6, 0);
             openButton.Padding = new Thickness(8, 0, 8, 0);
-            Button resetButton = Button("Auto", false);
+            Button resetButton = CreateButton("Auto", false);
             resetButton.Height = 32;
             resetButton.MinWidth = 50;
             resetButton.Margin = new Thickness(0);
@@ -166,7 +194,7 @@ namespace Mitania
             // mode.
             if (!manual)
                 compactInterfaceModeCheck.IsChecked =
-                    ShouldUseCompactInterfaceForResolutionProfile(profile);
+                    owner.ShouldUseCompactInterfaceForResolutionProfile(profile);
             interfaceResolutionResultText.Text = compactInterfaceModeCheck.IsChecked == true
                 ? "Risultato: modalità compatta attiva."
                 : "Risultato: modalità normale attiva.";
@@ -185,7 +213,7 @@ namespace Mitania
         }
         private void RefreshCurrentWindowsResolutionButton_Click(object sender, RoutedEventArgs e)
         {
-            currentWindowsResolutionText.Text = BuildCurrentWindowsResolutionText();
+            currentWindowsResolutionText.Text = owner.BuildCurrentWindowsResolutionText();
             // If index 0 is already selected, setting it raises no SelectionChanged. The explicit
             // refresh below is therefore still needed.
             interfaceResolutionProfileCombo.SelectedIndex = 0;
@@ -423,7 +451,7 @@ namespace Mitania
                 int httpServiceClosures = 0;
                 // Preferences are committed and HTTP service sessions closed on the UI thread. The
                 // count of closed sessions is kept for the status message.
-                await Dispatcher.InvokeAsync(() =>
+                await owner.Dispatcher.InvokeAsync(() =>
                 {
                     CommitMachineConnectionPreferencesToUi();
                     httpServiceClosures = CloseLaserServiceSessions();
@@ -460,7 +488,7 @@ namespace Mitania
                     }
                 }
 
-                await Dispatcher.InvokeAsync(() =>
+                await owner.Dispatcher.InvokeAsync(() =>
                 {
                     if (savedPortRequested)
                     {
@@ -470,19 +498,19 @@ namespace Mitania
                     UpdateConnectionButton();
                     CheckSerialPortBeforeWorkingWithMachine(workingOffline);
                     AppendImportReport("CHIUSURA", $"Forza chiusura sessioni seriali. Wasbusy={wasBusy}");
-                    UpdateStatus($"Tutte le sessioni seriali sono state forzatamente chiuse. {httpServiceClosures} servizi GRBL mirino trovati e chiusi. La porta {savedPort} è pronta.");
+                    owner.UpdateStatus($"Tutte le sessioni seriali sono state forzatamente chiuse. {httpServiceClosures} servizi GRBL mirino trovati e chiusi. La porta {savedPort} è pronta.");
                 });
             }
             catch (Exception ex)
             {
-                await Dispatcher.InvokeAsync(RestoreFromStartup);
+                await owner.Dispatcher.InvokeAsync(RestoreFromStartup);
                 ShowException(ex);
             }
             finally
             {
                 // Restores the label captured before the run, whether it succeeded or failed.
                 SetKillSerialSessionsButtonState(false, oldLabel);
-                await Dispatcher.InvokeAsync(RestoreFromStartup);
+                await owner.Dispatcher.InvokeAsync(RestoreFromStartup);
             }
         }
         private void UpdateUsbSerialDriverStatus()
@@ -581,7 +609,7 @@ namespace Mitania
             // nothing remains to clear.
             laserTestPreferencesEditor.LastPowerSpeedValues = null;
             clearRememberedLaserTestButton.IsEnabled = false;
-            UpdateStatus("Ultimi valori del test eliminati dalle preferenze in modifica.");
+            owner.UpdateStatus("Ultimi valori del test eliminati dalle preferenze in modifica.");
         }
         private void AddProjectRecoveryRow(Grid grid, int row, string label, UIElement editor)
         {
@@ -602,7 +630,7 @@ namespace Mitania
         }
         private void OpenRecoveryFolder_Click(object sender, RoutedEventArgs e)
         {
-            OpenProjectRecoverySettingsFolder(this);
+            owner.OpenProjectRecoverySettingsFolder(owner);
         }
         private void UpdateProjectRecoveryEditorState()
         {
@@ -753,5 +781,6 @@ namespace Mitania
             PopulateFavoriteFoldersEditor();
             recentFilesActionText.Text = Loc.T("La cartella verrà rimossa premendo Applica.");
         }
+    }
     }
 }

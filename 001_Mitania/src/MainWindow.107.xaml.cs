@@ -19,6 +19,7 @@ using Microsoft.Win32;
 using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using OpenCvSharp;
+using Window = System.Windows.Window;
 using Mitania.Localization;
 
 
@@ -27,6 +28,8 @@ using Mitania.Localization;
 namespace Mitania
 {
     public partial class MainWindow : Window
+    {
+    private sealed partial class SettingsDialogState
     {
         #region Impostazioni
 
@@ -61,7 +64,7 @@ namespace Mitania
                 return;
             }
 
-            if (!TryApplyMachineSettings(machineWidthBox.Text, machineHeightBox.Text, machineOriginBox.SelectedIndex, out string machineMessage))
+            if (!owner.TryApplyMachineSettings(machineWidthBox.Text, machineHeightBox.Text, machineOriginBox.SelectedIndex, out string machineMessage))
             {
                 LocalizedMessageBox.Show(dialog, machineMessage, "Impostazioni", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -277,159 +280,159 @@ namespace Mitania
                 ? previewQuality
                 : WorkspaceRasterPreviewQuality.Balanced;
 
-            _uiPreferences.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
-            _uiPreferences.PreflightOutsideMachineAreaMode = ReadLaserPreflightRuleMode(outsideAreaPreflightCombo, LaserPreflightRuleMode.Block);
-            _uiPreferences.PreflightOpenCutPathsMode = ReadLaserPreflightRuleMode(openCutPathsPreflightCombo, LaserPreflightRuleMode.Warning);
-            _uiPreferences.PreflightTinySegmentsMode = ReadLaserPreflightRuleMode(tinySegmentsPreflightCombo, LaserPreflightRuleMode.Warning);
-            _uiPreferences.PreflightDuplicatePointsMode = ReadLaserPreflightRuleMode(duplicatePointsPreflightCombo, LaserPreflightRuleMode.Warning);
-            _uiPreferences.PreflightRemovedRedundantPointsMode = ReadLaserPreflightRuleMode(redundantPointsPreflightCombo, LaserPreflightRuleMode.Warning);
-            _uiPreferences.PreflightUnsupportedItemsMode = ReadLaserPreflightRuleMode(unsupportedItemsPreflightCombo, LaserPreflightRuleMode.Off);
-            _uiPreferences.PreflightInvalidLayerParametersMode = ReadLaserPreflightRuleMode(invalidLayerParametersPreflightCombo, LaserPreflightRuleMode.Off);
-            _uiPreferences.PreflightRotaryActiveMode = ReadLaserPreflightRuleMode(rotaryActivePreflightCombo, LaserPreflightRuleMode.Off);
+            owner._uiPreferences.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
+            owner._uiPreferences.PreflightOutsideMachineAreaMode = ReadLaserPreflightRuleMode(outsideAreaPreflightCombo, LaserPreflightRuleMode.Block);
+            owner._uiPreferences.PreflightOpenCutPathsMode = ReadLaserPreflightRuleMode(openCutPathsPreflightCombo, LaserPreflightRuleMode.Warning);
+            owner._uiPreferences.PreflightTinySegmentsMode = ReadLaserPreflightRuleMode(tinySegmentsPreflightCombo, LaserPreflightRuleMode.Warning);
+            owner._uiPreferences.PreflightDuplicatePointsMode = ReadLaserPreflightRuleMode(duplicatePointsPreflightCombo, LaserPreflightRuleMode.Warning);
+            owner._uiPreferences.PreflightRemovedRedundantPointsMode = ReadLaserPreflightRuleMode(redundantPointsPreflightCombo, LaserPreflightRuleMode.Warning);
+            owner._uiPreferences.PreflightUnsupportedItemsMode = ReadLaserPreflightRuleMode(unsupportedItemsPreflightCombo, LaserPreflightRuleMode.Off);
+            owner._uiPreferences.PreflightInvalidLayerParametersMode = ReadLaserPreflightRuleMode(invalidLayerParametersPreflightCombo, LaserPreflightRuleMode.Off);
+            owner._uiPreferences.PreflightRotaryActiveMode = ReadLaserPreflightRuleMode(rotaryActivePreflightCombo, LaserPreflightRuleMode.Off);
             // Derived from the outside-area mode assigned above, so the two settings cannot
             // disagree. It must stay after that assignment.
-            _uiPreferences.BlockStartJobIfOutsideMachineArea = _uiPreferences.PreflightOutsideMachineAreaMode == LaserPreflightRuleMode.Block;
-            _uiPreferences.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
-            _uiPreferences.ProjectRecoveryIdleSeconds = recoveryIdleSeconds;
-            _uiPreferences.ProjectRecoveryMaximumIntervalSeconds = recoveryMaximumSeconds;
-            _uiPreferences.ProjectRecoveryCopiesToKeep = recoveryCopies;
-            _uiPreferences.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
+            owner._uiPreferences.BlockStartJobIfOutsideMachineArea = owner._uiPreferences.PreflightOutsideMachineAreaMode == LaserPreflightRuleMode.Block;
+            owner._uiPreferences.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
+            owner._uiPreferences.ProjectRecoveryIdleSeconds = recoveryIdleSeconds;
+            owner._uiPreferences.ProjectRecoveryMaximumIntervalSeconds = recoveryMaximumSeconds;
+            owner._uiPreferences.ProjectRecoveryCopiesToKeep = recoveryCopies;
+            owner._uiPreferences.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
             // Sliders hold percentages, for example 120 becomes 1.2. Values outside 0.75 to 1.75
             // are pulled back to the nearest bound.
-            _uiPreferences.WorkspaceOverlayLabelScale = Math.Clamp(overlayLabelScaleSlider.Value / 100.0, 0.75, 1.75);
-            _uiPreferences.ShowWorkspaceLabels = showWorkspaceLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowCreationLabels = showCreationLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowResizeLabels = showResizeLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowRotationAndRadiusLabels = showRotationAndRadiusLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowSnapAndCoordinateLabels = showSnapAndCoordinateLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowCadMeasurementLabels = showCadMeasurementLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowConstructionConstraintLabels = showConstructionConstraintLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowLaserPreviewLabels = showLaserPreviewLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowPinnedMeasurementLabels = showPinnedMeasurementsCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceGrid = showWorkspaceGridCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceMinorGrid = showWorkspaceMinorGridCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceMajorGrid = showWorkspaceMajorGridCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceOverlayLabelScale = Math.Clamp(overlayLabelScaleSlider.Value / 100.0, 0.75, 1.75);
+            owner._uiPreferences.ShowWorkspaceLabels = showWorkspaceLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowCreationLabels = showCreationLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowResizeLabels = showResizeLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowRotationAndRadiusLabels = showRotationAndRadiusLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowSnapAndCoordinateLabels = showSnapAndCoordinateLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowCadMeasurementLabels = showCadMeasurementLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowConstructionConstraintLabels = showConstructionConstraintLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowLaserPreviewLabels = showLaserPreviewLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowPinnedMeasurementLabels = showPinnedMeasurementsCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceGrid = showWorkspaceGridCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceMinorGrid = showWorkspaceMinorGridCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceMajorGrid = showWorkspaceMajorGridCheck.IsChecked == true;
             // A missing selection falls back to 10 mm. The clamp keeps the step between 0.1 and
             // 1000 mm.
-            _uiPreferences.WorkspaceGridStepMm = Math.Clamp((workspaceGridStepCombo.SelectedItem as ComboBoxItem)?.Tag is double workspaceGridStep ? workspaceGridStep : 10.0, 0.1, 1000.0);
+            owner._uiPreferences.WorkspaceGridStepMm = Math.Clamp((workspaceGridStepCombo.SelectedItem as ComboBoxItem)?.Tag is double workspaceGridStep ? workspaceGridStep : 10.0, 0.1, 1000.0);
             // A missing selection falls back to every fifth line, clamped to 2 to 100.
-            _uiPreferences.WorkspaceMajorGridEvery = Math.Clamp((workspaceMajorGridEveryCombo.SelectedItem as ComboBoxItem)?.Tag is int workspaceMajorGridEvery ? workspaceMajorGridEvery : 5, 2, 100);
-            _uiPreferences.WorkspaceGridStyle = (workspaceGridStyleCombo.SelectedItem as ComboBoxItem)?.Tag is WorkspaceGridVisualStyle workspaceGridStyle
+            owner._uiPreferences.WorkspaceMajorGridEvery = Math.Clamp((workspaceMajorGridEveryCombo.SelectedItem as ComboBoxItem)?.Tag is int workspaceMajorGridEvery ? workspaceMajorGridEvery : 5, 2, 100);
+            owner._uiPreferences.WorkspaceGridStyle = (workspaceGridStyleCombo.SelectedItem as ComboBoxItem)?.Tag is WorkspaceGridVisualStyle workspaceGridStyle
                 ? workspaceGridStyle
-                : WorkspaceGridVisualStyle.Continuous;
-            _uiPreferences.WorkspaceAdaptiveGridDensity = adaptiveWorkspaceGridCheck.IsChecked == true;
-            _uiPreferences.WorkspaceMinorGridOpacity = Math.Clamp(minorGridOpacitySlider.Value / 100.0, 0, 1);
-            _uiPreferences.WorkspaceMajorGridOpacity = Math.Clamp(majorGridOpacitySlider.Value / 100.0, 0, 1);
-            _uiPreferences.LinkGridSnapToVisualGrid = linkGridSnapCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceMachineBorder = showWorkspaceMachineBorderCheck.IsChecked == true;
-            _uiPreferences.WorkspaceMachineBorderThickness = Math.Clamp(workspaceBorderThicknessSlider.Value / 100.0, 0.5, 4.0);
-            _uiPreferences.ShadeWorkspaceOutsideArea = shadeWorkspaceOutsideAreaCheck.IsChecked == true;
-            _uiPreferences.WorkspaceOutsideAreaShadeIntensity = Math.Clamp(outsideAreaShadeSlider.Value / 100.0, 0, 1);
-            _uiPreferences.WorkspaceMachineAreaColorHex = workspaceMachineAreaColor;
-            _uiPreferences.WorkspaceOutsideAreaColorHex = workspaceOutsideAreaColor;
-            _uiPreferences.WorkspaceMinorGridColorHex = workspaceMinorGridColor;
-            _uiPreferences.WorkspaceMajorGridColorHex = workspaceMajorGridColor;
-            _uiPreferences.WorkspaceBorderColorHex = workspaceBorderColor;
-            _uiPreferences.ShowWorkspaceRulerNumbers = showWorkspaceRulerNumbersCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceRulerTicks = showWorkspaceRulerTicksCheck.IsChecked == true;
-            _uiPreferences.WorkspaceRulerSides = (workspaceRulerSidesCombo.SelectedItem as ComboBoxItem)?.Tag is WorkspaceRulerSides workspaceRulerSides
+                : WorkspaceGridVisualStyle.Lines;
+            owner._uiPreferences.WorkspaceAdaptiveGridDensity = adaptiveWorkspaceGridCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceMinorGridOpacity = Math.Clamp(minorGridOpacitySlider.Value / 100.0, 0, 1);
+            owner._uiPreferences.WorkspaceMajorGridOpacity = Math.Clamp(majorGridOpacitySlider.Value / 100.0, 0, 1);
+            owner._uiPreferences.LinkGridSnapToVisualGrid = linkGridSnapCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceMachineBorder = showWorkspaceMachineBorderCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceMachineBorderThickness = Math.Clamp(workspaceBorderThicknessSlider.Value / 100.0, 0.5, 4.0);
+            owner._uiPreferences.ShadeWorkspaceOutsideArea = shadeWorkspaceOutsideAreaCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceOutsideAreaShadeIntensity = Math.Clamp(outsideAreaShadeSlider.Value / 100.0, 0, 1);
+            owner._uiPreferences.WorkspaceMachineAreaColorHex = workspaceMachineAreaColor;
+            owner._uiPreferences.WorkspaceOutsideAreaColorHex = workspaceOutsideAreaColor;
+            owner._uiPreferences.WorkspaceMinorGridColorHex = workspaceMinorGridColor;
+            owner._uiPreferences.WorkspaceMajorGridColorHex = workspaceMajorGridColor;
+            owner._uiPreferences.WorkspaceBorderColorHex = workspaceBorderColor;
+            owner._uiPreferences.ShowWorkspaceRulerNumbers = showWorkspaceRulerNumbersCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceRulerTicks = showWorkspaceRulerTicksCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceRulerSides = (workspaceRulerSidesCombo.SelectedItem as ComboBoxItem)?.Tag is WorkspaceRulerSides workspaceRulerSides
                 ? workspaceRulerSides
-                : WorkspaceRulerSides.BottomAndLeft;
-            _uiPreferences.WorkspaceRulerTextScale = Math.Clamp(workspaceRulerTextScaleSlider.Value / 100.0, 0.7, 1.8);
-            _uiPreferences.ShowWorkspaceMachineOrigin = showWorkspaceMachineOriginCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceMachineAxes = showWorkspaceMachineAxesCheck.IsChecked == true;
-            _uiPreferences.ShowMachinePositionOnWorkspace = showMachinePositionOnWorkspaceCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceSafetyMargin = showWorkspaceSafetyMarginCheck.IsChecked == true;
-            _uiPreferences.WorkspaceSafetyMarginMm = Math.Clamp(workspaceSafetyMargin, 0, 1000);
-            _uiPreferences.MaximumUndoStates = Math.Clamp(undoStateLimit, 0, 2000);
+                : WorkspaceRulerSides.All;
+            owner._uiPreferences.WorkspaceRulerTextScale = Math.Clamp(workspaceRulerTextScaleSlider.Value / 100.0, 0.7, 1.8);
+            owner._uiPreferences.ShowWorkspaceMachineOrigin = showWorkspaceMachineOriginCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceMachineAxes = showWorkspaceMachineAxesCheck.IsChecked == true;
+            owner._uiPreferences.ShowMachinePositionOnWorkspace = showMachinePositionOnWorkspaceCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceSafetyMargin = showWorkspaceSafetyMarginCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceSafetyMarginMm = Math.Clamp(workspaceSafetyMargin, 0, 1000);
+            owner._uiPreferences.MaximumUndoStates = Math.Clamp(undoStateLimit, 0, 2000);
             // Only 20, 30 and 60 are kept. Any other value, including the fallback from a missing
             // selection, is stored as 0.
-            _uiPreferences.WorkspaceFrameRateLimit = frameRateLimit is 20 or 30 or 60 ? frameRateLimit : 0;
-            _uiPreferences.RasterPreviewQuality = rasterPreviewQuality;
-            _uiPreferences.SimplifyCanvasDuringInteraction = simplifyCanvasDuringInteractionCheck.IsChecked == true;
-            _uiPreferences.GraphicsCompatibilityMode = graphicsCompatibilityModeCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceFrameRateLimit = frameRateLimit is 20 or 30 or 60 ? frameRateLimit : 0;
+            owner._uiPreferences.RasterPreviewQuality = rasterPreviewQuality;
+            owner._uiPreferences.SimplifyCanvasDuringInteraction = simplifyCanvasDuringInteractionCheck.IsChecked == true;
+            owner._uiPreferences.GraphicsCompatibilityMode = graphicsCompatibilityModeCheck.IsChecked == true;
             string selectedInterfaceResolutionProfile = NormalizeInterfaceResolutionProfile(
                 (interfaceResolutionProfileCombo.SelectedItem as ComboBoxItem)?.Tag as string);
-            _uiPreferences.InterfaceResolutionProfile = selectedInterfaceResolutionProfile;
+            owner._uiPreferences.InterfaceResolutionProfile = selectedInterfaceResolutionProfile;
             // The compact checkbox is honoured only for the manual profile. Every other profile
             // decides compact mode by itself.
-            _uiPreferences.CompactInterfaceMode = string.Equals(
+            owner._uiPreferences.CompactInterfaceMode = string.Equals(
                 selectedInterfaceResolutionProfile,
                 InterfaceResolutionProfileManual,
                 StringComparison.Ordinal)
                 ? compactInterfaceModeCheck.IsChecked == true
-                : ShouldUseCompactInterfaceForResolutionProfile(selectedInterfaceResolutionProfile);
-            _uiPreferences.AutomaticDiagnosticLogCleanup = automaticLogCleanupCheck.IsChecked == true;
-            _uiPreferences.DiagnosticLogRetentionDays = diagnosticLogRetentionDays;
-            _uiPreferences.DiagnosticLogMaximumFolderMb = diagnosticLogMaximumFolderMb;
-            _uiPreferences.MirrorFullGCodeStreamToUi = mirrorFullGCodeStreamCheck.IsChecked == true;
+                : owner.ShouldUseCompactInterfaceForResolutionProfile(selectedInterfaceResolutionProfile);
+            owner._uiPreferences.AutomaticDiagnosticLogCleanup = automaticLogCleanupCheck.IsChecked == true;
+            owner._uiPreferences.DiagnosticLogRetentionDays = diagnosticLogRetentionDays;
+            owner._uiPreferences.DiagnosticLogMaximumFolderMb = diagnosticLogMaximumFolderMb;
+            owner._uiPreferences.MirrorFullGCodeStreamToUi = mirrorFullGCodeStreamCheck.IsChecked == true;
             // Must follow the assignments of LinkGridSnapToVisualGrid and WorkspaceGridStepMm.
             // When linked, the snap step copies the already clamped grid step and the snap combo
             // is ignored.
-            _uiPreferences.GridSnapStep = _uiPreferences.LinkGridSnapToVisualGrid
-                ? _uiPreferences.WorkspaceGridStepMm
+            owner._uiPreferences.GridSnapStep = owner._uiPreferences.LinkGridSnapToVisualGrid
+                ? owner._uiPreferences.WorkspaceGridStepMm
                 : (snapStepCombo.SelectedItem as ComboBoxItem)?.Tag is double snapStep ? snapStep : 10;
-            _uiPreferences.SnapToleranceMm = (snapToleranceCombo.SelectedItem as ComboBoxItem)?.Tag is double snapTolerance ? snapTolerance : 12;
-            _uiPreferences.ZoomInStepPercent = Math.Clamp(
+            owner._uiPreferences.SnapToleranceMm = (snapToleranceCombo.SelectedItem as ComboBoxItem)?.Tag is double snapTolerance ? snapTolerance : 12;
+            owner._uiPreferences.ZoomInStepPercent = Math.Clamp(
                 zoomInSpeedSlider.Value,
                 5,
                 100);
-            _uiPreferences.ZoomOutStepPercent = Math.Clamp(
+            owner._uiPreferences.ZoomOutStepPercent = Math.Clamp(
                 zoomOutSpeedSlider.Value,
                 5,
                 100);
-            _uiPreferences.ShowBottomZoomBar = showBottomZoomBarCheck.IsChecked == true;
-            _uiPreferences.WorkspaceLineThicknessScale = Math.Clamp(
+            owner._uiPreferences.ShowBottomZoomBar = showBottomZoomBarCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceLineThicknessScale = Math.Clamp(
                 lineThicknessSlider.Value / 100.0,
                 0.5,
                 NodeDragExternalSnapDistance);
             // The binding cache is invalidated right after the new shortcuts are assigned, so
             // lookups do not use the previous bindings.
-            _appConfig.Preferences.KeyboardShortcuts = keyboardShortcuts;
-            InvalidateShortcutBindingCache();
+            owner._appConfig.Preferences.KeyboardShortcuts = keyboardShortcuts;
+            owner.InvalidateShortcutBindingCache();
             // Toolbar items that have a visibility checkbox are taken from the checkboxes. Other
             // identifiers from the editor list are kept as they were. For example, editor
             // {"A","B"} with a checkbox for "B" that is checked gives ["A"].
             HashSet<string> shortcutManagedTopToolbarItems = topToolbarVisibilityChecks.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
-            _uiPreferences.HiddenTopToolbarItems = hiddenTopToolbarItemsEditor
+            owner._uiPreferences.HiddenTopToolbarItems = hiddenTopToolbarItemsEditor
                 .Where(identifier => !shortcutManagedTopToolbarItems.Contains(identifier))
                 .Concat(topToolbarVisibilityChecks.Where(pair => pair.Value.IsChecked != true).Select(pair => pair.Key))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
-            _appConfig.Machine.LaserType = ReadLaserTypeComboBox(settingsLaserTypeBox);
-            _appConfig.Machine.SpeedUnitMode = selectedSpeedUnit;
-            _appConfig.Machine.DefaultBaudRate = defaultBaudRate;
-            _appConfig.Machine.PreferredPortName = ReadPreferredPortName(preferredPortBox);
-            _appConfig.Machine.AutoConnectOnStartup = autoConnectMachineCheck.IsChecked == true;
-            _appConfig.Machine.MaintainAndReconnectWhenIdle = maintainMachineConnectionCheck.IsChecked == true;
-            _appConfig.Machine.RememberLastSelectedPort = rememberLastPortCheck.IsChecked == true;
+            owner._appConfig.Machine.LaserType = ReadLaserTypeComboBox(settingsLaserTypeBox);
+            owner._appConfig.Machine.SpeedUnitMode = selectedSpeedUnit;
+            owner._appConfig.Machine.DefaultBaudRate = defaultBaudRate;
+            owner._appConfig.Machine.PreferredPortName = ReadPreferredPortName(preferredPortBox);
+            owner._appConfig.Machine.AutoConnectOnStartup = autoConnectMachineCheck.IsChecked == true;
+            owner._appConfig.Machine.MaintainAndReconnectWhenIdle = maintainMachineConnectionCheck.IsChecked == true;
+            owner._appConfig.Machine.RememberLastSelectedPort = rememberLastPortCheck.IsChecked == true;
             // Seconds become whole milliseconds, for example 2.5 gives 2500. The checked range of
             // 2 to 120 seconds maps to 2000 to 120000, well within int.
-            _appConfig.Machine.GrblResponseTimeoutMs = (int)Math.Round(grblResponseTimeoutSeconds * 1000);
-            _appConfig.Machine.GrblHandshakeTimeoutMs = (int)Math.Round(grblHandshakeTimeoutSeconds * 1000);
-            _appConfig.Machine.MaxSValue = settingMaxS;
+            owner._appConfig.Machine.GrblResponseTimeoutMs = (int)Math.Round(grblResponseTimeoutSeconds * 1000);
+            owner._appConfig.Machine.GrblHandshakeTimeoutMs = (int)Math.Round(grblHandshakeTimeoutSeconds * 1000);
+            owner._appConfig.Machine.MaxSValue = settingMaxS;
             // Read before DefaultLaserMode is overwritten, so the synchronisation below gets both
             // the old and the new mode.
-            string previousDefaultLaserMode = NormalizeLayerLaserMode(_appConfig.Machine.DefaultLaserMode);
+            string previousDefaultLaserMode = NormalizeLayerLaserMode(owner._appConfig.Machine.DefaultLaserMode);
             // Only index 1 selects M3. Any other index, including -1 for no selection, gives M4.
-            _appConfig.Machine.DefaultLaserMode = laserModeBox.SelectedIndex == 1 ? LayerLaserModeM3 : LayerLaserModeM4;
-            SynchronizeDefaultWorkspaceLayersWithMachineLaserMode(
+            owner._appConfig.Machine.DefaultLaserMode = laserModeBox.SelectedIndex == 1 ? LayerLaserModeM3 : LayerLaserModeM4;
+            owner.SynchronizeDefaultWorkspaceLayersWithMachineLaserMode(
                 previousDefaultLaserMode,
-                _appConfig.Machine.DefaultLaserMode);
-            _appConfig.Machine.DefaultTravelSpeedMmMin = travel;
-            _appConfig.Machine.DefaultFrameSpeedMmMin = frame;
-            _appConfig.Machine.DefaultFramePowerPercent = framePower;
-            _appConfig.Machine.Co2RasterOverscanMm = co2RasterOverscan;
-            _appConfig.Machine.RequireCo2FirmwareValidation = co2FirmwareValidationCheck.IsChecked == true;
+                owner._appConfig.Machine.DefaultLaserMode);
+            owner._appConfig.Machine.DefaultTravelSpeedMmMin = travel;
+            owner._appConfig.Machine.DefaultFrameSpeedMmMin = frame;
+            owner._appConfig.Machine.DefaultFramePowerPercent = framePower;
+            owner._appConfig.Machine.Co2RasterOverscanMm = co2RasterOverscan;
+            owner._appConfig.Machine.RequireCo2FirmwareValidation = co2FirmwareValidationCheck.IsChecked == true;
             // Always false here; no dialog control affects it.
-            _appConfig.Machine.AllowCo2LowPowerFrame = false;
-            _appConfig.Machine.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
-            _appConfig.Machine.HasAirAssist = airAssistCheck.IsChecked == true;
+            owner._appConfig.Machine.AllowCo2LowPowerFrame = false;
+            owner._appConfig.Machine.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
+            owner._appConfig.Machine.HasAirAssist = airAssistCheck.IsChecked == true;
             // Index 1 selects M7. Any other index, including no selection, gives M8.
-            _appConfig.Machine.AirAssistOnCommand = airAssistCommandBox.SelectedIndex == 1 ? "M7" : "M8";
-            _appConfig.Machine.HomeOnConnect = homeOnConnectCheck.IsChecked == true;
+            owner._appConfig.Machine.AirAssistOnCommand = airAssistCommandBox.SelectedIndex == 1 ? "M7" : "M8";
+            owner._appConfig.Machine.HomeOnConnect = homeOnConnectCheck.IsChecked == true;
             // Always true here, regardless of any control in the dialog.
-            _appConfig.Machine.ReturnHomeAtEnd = true;
+            owner._appConfig.Machine.ReturnHomeAtEnd = true;
 
             string selectedLanguage = LocalizationService.NormalizeLanguageCode(
                 (languageCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString());
@@ -439,87 +442,87 @@ namespace Mitania
                 selectedLanguage,
                 languageAtDialogOpen,
                 StringComparison.OrdinalIgnoreCase);
-            _uiPreferences.Theme = ParseThemeSelection(themeCombo.SelectedItem);
-            _uiPreferences.ShowMachinePanelInSidebar = showMachineSidebarCheck.IsChecked == true;
-            _uiPreferences.SnapCadEnabled = snapEnabledCheck.IsChecked == true;
-            _uiPreferences.SnapToGridByDefault = snapByDefaultCheck.IsChecked == true;
-            _uiPreferences.SnapToNodes = snapNodesCheck.IsChecked == true;
-            _uiPreferences.SnapToEndpoints = snapEndpointsCheck.IsChecked == true;
-            _uiPreferences.SnapToCenters = snapCentersCheck.IsChecked == true;
-            _uiPreferences.SnapCenterAnchor = snapCenterAnchorCheck.IsChecked == true;
-            _uiPreferences.SnapToMidpoints = snapMidpointsCheck.IsChecked == true;
-            _uiPreferences.SnapToEdges = snapEdgesCheck.IsChecked == true;
-            _uiPreferences.SnapToIntersections = snapIntersectionsCheck.IsChecked == true;
-            _uiPreferences.SelectionHandleSize = ParseHandleSizeSelection(handleSizeCombo.SelectedItem);
-            _uiPreferences.RotationHandleDistancePixels = Math.Clamp(rotationHandleDistanceSlider.Value, 8, 200);
-            _uiPreferences.RectangleCornerRadiusHandleDistancePixels = Math.Clamp(cornerRadiusHandleDistanceSlider.Value, 2, MaximumRectangleCornerRadiusHandleDistancePixels);
-            _uiPreferences.CurveHandleDistancePixels = Math.Clamp(curveHandleDistanceSlider.Value, 8, 200);
+            owner._uiPreferences.Theme = ParseThemeSelection(themeCombo.SelectedItem);
+            owner._uiPreferences.ShowMachinePanelInSidebar = showMachineSidebarCheck.IsChecked == true;
+            owner._uiPreferences.SnapCadEnabled = snapEnabledCheck.IsChecked == true;
+            owner._uiPreferences.SnapToGridByDefault = snapByDefaultCheck.IsChecked == true;
+            owner._uiPreferences.SnapToNodes = snapNodesCheck.IsChecked == true;
+            owner._uiPreferences.SnapToEndpoints = snapEndpointsCheck.IsChecked == true;
+            owner._uiPreferences.SnapToCenters = snapCentersCheck.IsChecked == true;
+            owner._uiPreferences.SnapCenterAnchor = snapCenterAnchorCheck.IsChecked == true;
+            owner._uiPreferences.SnapToMidpoints = snapMidpointsCheck.IsChecked == true;
+            owner._uiPreferences.SnapToEdges = snapEdgesCheck.IsChecked == true;
+            owner._uiPreferences.SnapToIntersections = snapIntersectionsCheck.IsChecked == true;
+            owner._uiPreferences.SelectionHandleSize = ParseHandleSizeSelection(handleSizeCombo.SelectedItem);
+            owner._uiPreferences.RotationHandleDistancePixels = Math.Clamp(rotationHandleDistanceSlider.Value, 8, 200);
+            owner._uiPreferences.RectangleCornerRadiusHandleDistancePixels = Math.Clamp(cornerRadiusHandleDistanceSlider.Value, 2, MaximumRectangleCornerRadiusHandleDistancePixels);
+            owner._uiPreferences.CurveHandleDistancePixels = Math.Clamp(curveHandleDistanceSlider.Value, 8, 200);
             // A slider value of 110 gives 1.1. Anything outside 1.0 to 1.2 is pulled to the
             // nearest bound.
-            _uiPreferences.UiFontScale = Math.Clamp(
+            owner._uiPreferences.UiFontScale = Math.Clamp(
                 uiFontScaleSlider.Value / 100.0,
                 1.0,
                 1.2);
-            _uiPreferences.SvgImportDpi = Math.Clamp(
+            owner._uiPreferences.SvgImportDpi = Math.Clamp(
                 importSvgDpi,
                 10,
                 1200);
-            _uiPreferences.ImportPlacement = (importPlacementCombo.SelectedItem as ComboBoxItem)?.Tag is ImportPlacementMode importPlacement
+            owner._uiPreferences.ImportPlacement = (importPlacementCombo.SelectedItem as ComboBoxItem)?.Tag is ImportPlacementMode importPlacement
                 ? importPlacement
-                : ImportPlacementMode.OriginAtMachineZero;
-            _uiPreferences.DxfUnitlessHandling = (dxfUnitlessModeCombo.SelectedItem as ComboBoxItem)?.Tag is DxfUnitlessMode dxfUnitlessMode
+                : ImportPlacementMode.WorkspaceOrigin;
+            owner._uiPreferences.DxfUnitlessHandling = (dxfUnitlessModeCombo.SelectedItem as ComboBoxItem)?.Tag is DxfUnitlessMode dxfUnitlessMode
                 ? dxfUnitlessMode
                 : DxfUnitlessMode.Millimeters;
-            _uiPreferences.AskForDxfUnitlessUnits = askForDxfUnitlessCheck.IsChecked == true;
-            _uiPreferences.GroupImportedVectorFiles = groupImportedVectorsCheck.IsChecked == true;
-            _uiPreferences.SimplifyImportedPaths = simplifyImportedPathsCheck.IsChecked == true;
-            _uiPreferences.ImportSimplificationToleranceMm = Math.Clamp(importTolerance, 0.001, 5);
-            _uiPreferences.DefaultExportFolder = exportFolder;
-            _uiPreferences.RememberLastExportFormat = rememberLastExportFormatCheck.IsChecked == true;
-            _uiPreferences.ExportOnlySelection = exportOnlySelectionCheck.IsChecked == true;
-            _uiPreferences.ExportIncludeHiddenItems = exportIncludeHiddenCheck.IsChecked == true;
-            _uiPreferences.ExportIncludeConstructionGeometry = exportIncludeConstructionCheck.IsChecked == true;
+            owner._uiPreferences.AskForDxfUnitlessUnits = askForDxfUnitlessCheck.IsChecked == true;
+            owner._uiPreferences.GroupImportedVectorFiles = groupImportedVectorsCheck.IsChecked == true;
+            owner._uiPreferences.SimplifyImportedPaths = simplifyImportedPathsCheck.IsChecked == true;
+            owner._uiPreferences.ImportSimplificationToleranceMm = Math.Clamp(importTolerance, 0.001, 5);
+            owner._uiPreferences.DefaultExportFolder = exportFolder;
+            owner._uiPreferences.RememberLastExportFormat = rememberLastExportFormatCheck.IsChecked == true;
+            owner._uiPreferences.ExportOnlySelection = exportOnlySelectionCheck.IsChecked == true;
+            owner._uiPreferences.ExportIncludeHiddenItems = exportIncludeHiddenCheck.IsChecked == true;
+            owner._uiPreferences.ExportIncludeConstructionGeometry = exportIncludeConstructionCheck.IsChecked == true;
             // A missing selection gives 3 decimals. Any tag is limited to 0 to 6.
-            _uiPreferences.ExportCoordinateDecimals = Math.Clamp(
+            owner._uiPreferences.ExportCoordinateDecimals = Math.Clamp(
                 (exportCoordinateDecimalsCombo.SelectedItem as ComboBoxItem)?.Tag is int exportCoordinateDecimals
                     ? exportCoordinateDecimals
                     : 3,
                 0, 6);
-            _uiPreferences.OpenExportFolderWhenDone = openExportFolderCheck.IsChecked == true;
+            owner._uiPreferences.OpenExportFolderWhenDone = openExportFolderCheck.IsChecked == true;
             // A missing selection gives 10 without clamping. A selected value is limited to 1
             // through AbsoluteMaximumRecentEntries.
-            _uiPreferences.MaximumRecentProjects = (maximumRecentProjectsCombo.SelectedItem as ComboBoxItem)?.Tag is int maximumRecentProjects
+            owner._uiPreferences.MaximumRecentProjects = (maximumRecentProjectsCombo.SelectedItem as ComboBoxItem)?.Tag is int maximumRecentProjects
                 ? Math.Clamp(maximumRecentProjects, 1, AbsoluteMaximumRecentEntries)
                 : 10;
-            _uiPreferences.RememberRecentImportedFiles = rememberRecentImportedFilesCheck.IsChecked == true;
-            _uiPreferences.MaximumRecentImportedFiles = (maximumRecentImportedFilesCombo.SelectedItem as ComboBoxItem)?.Tag is int maximumRecentImportedFiles
+            owner._uiPreferences.RememberRecentImportedFiles = rememberRecentImportedFilesCheck.IsChecked == true;
+            owner._uiPreferences.MaximumRecentImportedFiles = (maximumRecentImportedFilesCombo.SelectedItem as ComboBoxItem)?.Tag is int maximumRecentImportedFiles
                 ? Math.Clamp(maximumRecentImportedFiles, 1, AbsoluteMaximumRecentEntries)
                 : 10;
-            _uiPreferences.RememberLastFileDialogFolders = rememberLastFileDialogFoldersCheck.IsChecked == true;
+            owner._uiPreferences.RememberLastFileDialogFolders = rememberLastFileDialogFoldersCheck.IsChecked == true;
             // Blank entries are dropped and case-insensitive duplicates merged. At most
             // MaximumFavoriteFolders entries are kept, in their original order.
-            _appConfig.FavoriteFolders = favoriteFoldersEditor
+            owner._appConfig.FavoriteFolders = favoriteFoldersEditor
                 .Where(folder => !string.IsNullOrWhiteSpace(folder))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Take(MaximumFavoriteFolders)
                 .ToList();
             if (clearRecentProjectsRequested)
             {
-                _appConfig.RecentProjects.Clear();
+                owner._appConfig.RecentProjects.Clear();
             }
 
             // Turning off the remember option also empties the stored list, not just future
             // additions.
             if (clearRecentImportedFilesRequested ||
-                !_uiPreferences.RememberRecentImportedFiles)
+                !owner._uiPreferences.RememberRecentImportedFiles)
             {
-                _appConfig.RecentImportedFiles.Clear();
+                owner._appConfig.RecentImportedFiles.Clear();
             }
 
             // Trimming follows the clears above. It keeps the first entries up to the chosen
             // maximum, for example the first 10 of 15.
-            _appConfig.RecentProjects = _appConfig.RecentProjects.Take(_uiPreferences.MaximumRecentProjects).ToList();
-            _appConfig.RecentImportedFiles = _appConfig.RecentImportedFiles.Take(_uiPreferences.MaximumRecentImportedFiles).ToList();
+            owner._appConfig.RecentProjects = owner._appConfig.RecentProjects.Take(owner._uiPreferences.MaximumRecentProjects).ToList();
+            owner._appConfig.RecentImportedFiles = owner._appConfig.RecentImportedFiles.Take(owner._uiPreferences.MaximumRecentImportedFiles).ToList();
             LaserPowerSpeedPresetConfiguration savedLaserTestDefaults = laserTestPreferencesEditor.Defaults;
             savedLaserTestDefaults.Mode = (laserTestDefaultModeCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "cut";
             savedLaserTestDefaults.SizingMode = (laserTestDefaultSizingCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "overall";
@@ -555,7 +558,7 @@ namespace Mitania
             // Normalize and Clone run only after every default field above is set, so the stored
             // preferences include those values.
             laserTestPreferencesEditor.Normalize();
-            _uiPreferences.LaserTests = laserTestPreferencesEditor.Clone();
+            owner._uiPreferences.LaserTests = laserTestPreferencesEditor.Clone();
 
             // Reset, cancel and apply stay disabled while the settings are applied. The await
             // below yields to the dispatcher, and a second click could otherwise start this
@@ -567,41 +570,41 @@ namespace Mitania
 
             try
             {
-                progressDialog = CreateSettingsApplyProgressDialog(dialog);
+                progressDialog = owner.CreateSettingsApplyProgressDialog(dialog);
                 progressDialog.Show();
                 // Awaiting an empty callback at Render priority lets the dispatcher draw the
                 // progress window. Without it the window stays blank, because all the work that
                 // follows runs on the UI thread without yielding.
-                await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
+                await owner.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
 
-                _appConfig.Update.CheckForUpdatesOnStartup = checkUpdatesOnStartupCheck.IsChecked == true;
-                _appConfig.Update.ManifestSource = GetEffectiveUpdateManifestSource(_appConfig.Update.ManifestSource);
-                _appConfig.Update.Normalize();
-                ApplyUiPreferencesToScene();
-                ApplyMainSpeedDefaultsForCurrentUnit();
-                UpdateOperationPanelUI();
-                RefreshMaterialLibraryPanel();
+                owner._appConfig.Update.CheckForUpdatesOnStartup = checkUpdatesOnStartupCheck.IsChecked == true;
+                owner._appConfig.Update.ManifestSource = GetEffectiveUpdateManifestSource(owner._appConfig.Update.ManifestSource);
+                owner._appConfig.Update.Normalize();
+                owner.ApplyUiPreferencesToScene();
+                owner.ApplyMainSpeedDefaultsForCurrentUnit();
+                owner.UpdateOperationPanelUI();
+                owner.RefreshMaterialLibraryPanel();
                 LanguagePreferenceStore.Save(selectedLanguage);
-                _appConfig.Preferences.LanguageCode = selectedLanguage;
-                CaptureCurrentConfigurationIntoAppConfig();
+                owner._appConfig.Preferences.LanguageCode = selectedLanguage;
+                owner.CaptureCurrentConfigurationIntoAppConfig();
 
                 // Assigned again after CaptureCurrentConfigurationIntoAppConfig, so the
                 // configuration written to disk carries the selected language whatever the capture
                 // stored.
-                _appConfig.Preferences.LanguageCode = selectedLanguage;
-                EnsureActiveMachineProfileStored();
+                owner._appConfig.Preferences.LanguageCode = selectedLanguage;
+                owner.EnsureActiveMachineProfileStored();
                 // The timestamp is set just before the write, so the file records the time of this
                 // save.
-                _appConfig.LastUpdatedUtc = DateTime.UtcNow;
-                SaveAppConfigurationToDisk();
-                _workspaceContextMenuPointerDistancePixels = NormalizeWorkspaceContextMenuPointerDistance(workspaceContextMenuDistanceSlider.Value);
-                SaveWorkspaceContextMenuPointerDistance();
-                ApplyExtendedRuntimePreferences();
-                ApplyMachineConnectionRuntimePreferences();
-                AutomaticHomingConfigurationChanged();
-                ApplyConfiguredMainFrameGuideLaserPowerToUi();
-                RefreshMainLaserJobPanel();
-                UpdateStatus(Loc.T("Impostazioni aggiornate."));
+                owner._appConfig.LastUpdatedUtc = DateTime.UtcNow;
+                owner.SaveAppConfigurationToDisk();
+                owner._workspaceContextMenuPointerDistancePixels = NormalizeWorkspaceContextMenuPointerDistance(workspaceContextMenuDistanceSlider.Value);
+                owner.SaveWorkspaceContextMenuPointerDistance();
+                owner.ApplyExtendedRuntimePreferences();
+                owner.ApplyMachineConnectionRuntimePreferences();
+                owner.AutomaticHomingConfigurationChanged();
+                owner.ApplyConfiguredMainFrameGuideLaserPowerToUi();
+                owner.RefreshMainLaserJobPanel();
+                owner.UpdateStatus(Loc.T("Impostazioni aggiornate."));
                 // Setting DialogResult closes a window opened with ShowDialog. The language notice
                 // below is therefore owned by this window rather than the dialog.
                 dialog.DialogResult = true;
@@ -609,7 +612,7 @@ namespace Mitania
                 if (languageChanged)
                 {
                     LocalizedMessageBox.Show(
-                        this,
+                        owner,
                         Loc.T("La lingua verrà applicata completamente al prossimo avvio di Vectorforge."),
                         Loc.T("Lingua dell'interfaccia"),
                         MessageBoxButton.OK,
@@ -625,6 +628,23 @@ namespace Mitania
             }
         }
 
+        // The colour editors keep the canonical value in Tag; Text is only for display.
+        private static string ReadWorkspaceColorText(TextBox colorBox) => colorBox.Tag as string ?? colorBox.Text;
+
+        private static double ParseInvariantDoubleOrDefault(string? text, double fallback) =>
+            double.TryParse(text?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : fallback;
+
+        private static ThemeMode ParseThemeSelection(object? selectedItem) =>
+            selectedItem is ComboBoxItem { Tag: string tag } && string.Equals(tag, "light", StringComparison.OrdinalIgnoreCase) ? ThemeMode.Light : ThemeMode.Dark;
+
+        private static SelectionHandleSizeMode ParseHandleSizeSelection(object? selectedItem) => (selectedItem as ComboBoxItem)?.Tag as string switch
+        {
+            "compact" => SelectionHandleSizeMode.Compact,
+            "large" => SelectionHandleSizeMode.Large,
+            _ => SelectionHandleSizeMode.Normal
+        };
+
         #endregion
+    }
     }
 }
