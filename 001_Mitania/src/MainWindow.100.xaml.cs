@@ -36,7 +36,7 @@ using WpfCursors = System.Windows.Input.Cursors;
 namespace Mitania;
 
 /// <summary>Main laser-cutting workspace window.</summary>
-public partial class MainWindow : Window, IComponentConnector, IStyleConnector {
+public partial class MainWindow : System.Windows.Window, IComponentConnector, IStyleConnector {
     /// <summary>Persisted user-interface and job preferences.</summary>
     private sealed partial class PersistedUiPreferences {
         /// <summary>Normalizes configuration values before validation or use.</summary>

@@ -25,8 +25,6 @@ using WpfMouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
 using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using SkiaSharp;
 using Media = System.Windows.Media;
-using Mitania.App.Controls;
-using Mitania.App.Services;
 
 namespace Mitania;
 

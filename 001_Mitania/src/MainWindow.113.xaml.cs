@@ -71,7 +71,7 @@ public partial class MainWindow
         // all-fill groups. ContinuousS0 always chooses it.
         var useContinuousRasterTravel =
             options.LaserTravelStrategy == GCodeLaserTravelStrategy.ContinuousS0 ||
-            (options.LaserTravelStrategy == GCodeLaserTravelStrategy.Auto &&
+            (options.LaserTravelStrategy == GCodeLaserTravelStrategy.Automatic &&
              (groupPassCount > 1 || allowRasterOverscanReversal || allFillPaths));
         var useFullLaserRasterTravelBurn =
             options.LaserTravelStrategy != GCodeLaserTravelStrategy.FullLaserOff;

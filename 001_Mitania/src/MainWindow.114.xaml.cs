@@ -654,9 +654,9 @@ public partial class MainWindow
 		internal void AccumulatePath(LaserPlannedPath plannedPath, bool includeStopStartOverhead = true, bool includeDwell = true)
 		{
 			OperationKind operation = plannedPath.Operation;
-			// This is arithmetic on the enum: values from 1 up to one past CutFillPasses use the
+			// This is arithmetic on the enum: values from 1 up to one past Engrave use the
 			// engrave speed, while 0 and anything higher use WorkSpeed.
-			bool useEngraveSpeed = operation > 0 && operation - 1 <= OperationKind.CutFillPasses;
+			bool useEngraveSpeed = operation > 0 && operation - 1 <= OperationKind.Engrave;
 			double defaultSpeed = (useEngraveSpeed ? options.EngraveWorkSpeed : options.WorkSpeed);
 			// A per-path speed override takes precedence over the operation's default.
 			double workSpeed = plannedPath.WorkSpeedOverride ?? defaultSpeed;
@@ -745,7 +745,7 @@ public partial class MainWindow
 			bool allSmartFill = paths.All((LaserPlannedPath path) => path.Operation == OperationKind.EngraveFill && path.UseSmartFillTraversal);
 			// Travel counts as continuous under ContinuousS0, or under Auto when there is more
 			// than one pass or every path is a smart-fill engrave.
-			bool continuousTravel = options.LaserTravelStrategy == GCodeLaserTravelStrategy.ContinuousS0 || (options.LaserTravelStrategy == GCodeLaserTravelStrategy.Auto && (passes > 1 || allSmartFill));
+			bool continuousTravel = options.LaserTravelStrategy == GCodeLaserTravelStrategy.ContinuousS0 || (options.LaserTravelStrategy == GCodeLaserTravelStrategy.Automatic && (passes > 1 || allSmartFill));
 			// Overhead is skipped only if travel is continuous, the strategy is not FullLaserOff,
 			// no custom layer start or end block is set, and every path passes jfa.
 			bool skipRepeatedOverhead = options.LaserTravelStrategy != GCodeLaserTravelStrategy.FullLaserOff && continuousTravel && !HasCustomGCodeBlock(options.CustomLayerStartGCode) && !HasCustomGCodeBlock(options.CustomLayerEndGCode) && paths.All(jfa);

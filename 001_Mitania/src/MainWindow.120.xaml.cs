@@ -110,7 +110,7 @@ namespace Mitania
 
             try
             {
-                BeginMainLaserRun(TimeSpan.FromSeconds(8), "Test cornice in corso", showManualControlPanel: false);
+                BeginMainLaserRun(TimeSpan.FromSeconds(8), "Test cornice in corso");
                 string frameGCode = BuildFrameGCode(options, jobSummary.Bounds);
                 AppendMainLaserLog(IsCo2Laser(options)
                     ? $"> Cornice CO2 su {GetLaserConnectionDisplayName(options)} - tubo spento M5, puntatore rosso esterno"
@@ -509,7 +509,7 @@ namespace Mitania
                 }
                 // Forced refresh because the dialog may have used or changed the machine
                 // connection.
-                RefreshMachineConnectionIndicator(forceRefresh: true);
+                RefreshMachineConnectionIndicator(force: true);
             }
         }
     }

@@ -326,7 +326,7 @@ namespace Mitania
             LaserStreamRuntimeContext runtimeContext)
         {
             // Manual moves and job streaming are licensed as separate features.
-            if (!await EnsureFeatureAvailableAsync(fastManualCommand ? ProductFeature.ManualMachineMovement : ProductFeature.LaserExecution, fastManualCommand ? "Movimento macchina" : "Invio al laser"))
+            if (!await EnsureFeatureAvailableAsync(fastManualCommand ? ProductFeature.MachineMovement : ProductFeature.LaserOutput, fastManualCommand ? "Movimento macchina" : "Invio al laser"))
             {
                 throw new InvalidOperationException("Funzione non disponibile con la licenza corrente.");
             }

@@ -59,6 +59,11 @@ public partial class MainWindow
         public List<Point> Points { get; init; } = new();
         public Rect EllipseBounds { get; init; }
 
+        // Round holes are laid out as the square that bounds them.
+        public static Box2PatternPrimitive FromRect(Rect bounds) => new() { Kind = Box2PatternPrimitiveKind.Ellipse, EllipseBounds = bounds };
+
+        public static Box2PatternPrimitive FromPolygon(List<Point> points) => new() { Kind = Box2PatternPrimitiveKind.Polygon, Points = points };
+
         public Rect Bounds
         {
             get

@@ -39,7 +39,6 @@ using WpfFontFamily = System.Windows.Media.FontFamily;
 using WpfGeometry = System.Windows.Media.Geometry;
 using WpfPen = System.Windows.Media.Pen;
 using WpfCanvas = System.Windows.Controls.Canvas;
-using CadDoubleLinePreset = Vectorforge.CadDoubleLinePreset;
 using WpfMatrix = System.Windows.Media.Matrix;
 
 using System.IO.Ports;

@@ -254,9 +254,9 @@ namespace Mitania
 
         private sealed partial class ImageTraceOptions
         {
-            public ImageTraceMode Mode { get; set; } = ImageTraceMode.Precise;
+            public ImageTraceMode Mode { get; set; } = ImageTraceMode.Contour;
 
-            public ImageThresholdMode ThresholdMode { get; set; } = ImageThresholdMode.Automatic;
+            public ImageThresholdMode ThresholdMode { get; set; } = ImageThresholdMode.AutoOtsu;
 
             public double Brightness { get; set; }
 

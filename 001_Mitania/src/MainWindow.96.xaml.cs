@@ -515,7 +515,7 @@ public partial class MainWindow : System.Windows.Window
                     : Math.Clamp(PowerPercent, 0.0, 100.0),
                 WorkSpeed = WorkSpeed > 0
                     ? WorkSpeed
-                    : operation is OperationKind.Fill or OperationKind.Engrave ? 900 : 6000,
+                    : operation is OperationKind.EngraveFill or OperationKind.Engrave ? 900 : 6000,
                 Passes = Math.Max(1, Passes),
                 EnableAirAssist = EnableAirAssist,
                 LaserMode = NormalizeLayerLaserMode(LaserMode),

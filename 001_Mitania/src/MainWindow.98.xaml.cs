@@ -483,7 +483,7 @@ partial class MainWindow {
 
         public static WorkspaceItem CreateClosedPolylineFromAbsolutePoints(IReadOnlyList<WinPoint> absolutePoints)
         {
-            var points = NormalizePathPoints(absolutePoints, requireClosed: true);
+            var points = NormalizePathPoints(absolutePoints, isClosed: true);
             // Fewer than three points cannot enclose an area, so the operation fails instead of
             // producing a degenerate shape.
             if (points.Count < 3)

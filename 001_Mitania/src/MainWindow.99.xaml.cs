@@ -417,7 +417,7 @@ namespace Mitania
                 // Always forced to false, whatever was stored.
                 AllowCo2LowPowerFrame = false;
                 Co2RasterOverscanMm = double.IsFinite(Co2RasterOverscanMm) ? Math.Clamp(Co2RasterOverscanMm, 0, 50) : 3.0;
-                DefaultScanDirectionMode = NormalizeScanDirectionMode(DefaultScanDirectionMode, allowLayerInheritance: false);
+                DefaultScanDirectionMode = NormalizeScanDirectionMode(DefaultScanDirectionMode, allowProfile: false);
                 // Runs whenever the version is anything other than 1, including null, 0 or a
                 // higher number, and then stamps 1. Normalize runs on every load and on every
                 // BuildConnectionConfiguration call, so this stamp is what stops the offsets from
@@ -516,7 +516,7 @@ namespace Mitania
                     AllowCo2LowPowerFrame = AllowCo2LowPowerFrame,
                     Co2RasterOverscanMm = Co2RasterOverscanMm,
                     ScanningOffsetEnabled = ScanningOffsetEnabled,
-                    DefaultScanDirectionMode = NormalizeScanDirectionMode(DefaultScanDirectionMode, allowLayerInheritance: false),
+                    DefaultScanDirectionMode = NormalizeScanDirectionMode(DefaultScanDirectionMode, allowProfile: false),
                     ScanningOffsetCalibrationPoints = NormalizeScanningOffsetCalibrationPoints(ScanningOffsetCalibrationPoints),
                     ScanningOffsetConventionVersion = ScanningOffsetConventionVersion,
                     RotaryEnabled = RotaryEnabled,

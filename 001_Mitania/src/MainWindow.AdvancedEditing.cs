@@ -131,7 +131,7 @@ public partial class MainWindow
             var clones = CloneSelectedItemsWithOffset(selected, offset);
             foreach (var clone in clones)
             {
-                AddWorkspaceItem(clone, addToUndo: false, selectAfterCreate: false);
+                AddWorkspaceItem(clone);
             }
             createdItems.AddRange(clones);
         }
@@ -268,7 +268,7 @@ public partial class MainWindow
                 var clones = CloneSelectedItemsWithOffset(sourceItems, offset);
                 foreach (var clone in clones)
                 {
-                    AddWorkspaceItem(clone, addToUndo: false, selectAfterCreate: false);
+                    AddWorkspaceItem(clone);
                 }
                 createdItems.AddRange(clones);
             }
@@ -278,7 +278,7 @@ public partial class MainWindow
         // the same undo snapshot, so one undo restores them.
         foreach (var sourceItem in sourceItems.ToList())
         {
-            RemoveWorkspaceItem(sourceItem, recordUndo: false);
+            RemoveWorkspaceItem(sourceItem, false);
         }
 
         SetSelection(createdItems.Count > 0 ? createdItems : sourceItems, createdItems.LastOrDefault() ?? guideItem);
@@ -379,7 +379,7 @@ public partial class MainWindow
                 var clones = CloneSelectedItemsWithOffset(selected, offset);
                 foreach (var clone in clones)
                 {
-                    AddWorkspaceItem(clone, addToUndo: false, selectAfterCreate: false);
+                    AddWorkspaceItem(clone);
                 }
                 createdItems.AddRange(clones);
             }
@@ -423,7 +423,7 @@ public partial class MainWindow
                 var clones = CloneSelectedItemsWithOffset(selected, offset);
                 foreach (var clone in clones)
                 {
-                    AddWorkspaceItem(clone, addToUndo: false, selectAfterCreate: false);
+                    AddWorkspaceItem(clone);
                 }
                 createdItems.AddRange(clones);
             }

@@ -143,7 +143,7 @@ public partial class MainWindow
 
     private FrameworkElement? CreateAssemblyCheckFeatureHighlight(AssemblyCheckFeature feature, Brush brush, double strokeThickness)
     {
-        if (feature.Kind == AssemblyCheckFeatureKind.Region)
+        if (feature.Kind == AssemblyCheckFeatureKind.Slot)
         {
             // A polyline with points uses the bounds of its absolute points. Every other item uses
             // its stored X, Y, Width and Height.
@@ -172,7 +172,7 @@ public partial class MainWindow
             return rectangle;
         }
 
-        // Every non-Region kind is drawn as a dashed segment from Start to End.
+        // Every joint is drawn as a dashed segment from Start to End.
         var line = new System.Windows.Shapes.Line
         {
             X1 = feature.Start.X,

@@ -48,7 +48,7 @@ namespace Mitania
             _mainLaserFrameExecuted = false;
             _automaticHomingLastNotice = string.Empty;
             _automaticHomingNextAttemptUtc = DateTime.MinValue;
-            RefreshMainLaserPorts(updateSelection: false);
+            RefreshMainLaserPorts(writeLog: false);
             if (_automaticHomingMonitorReady)
                 ObserveAutomaticHomingPorts(GetSortedSerialPortNames());
         }
@@ -211,9 +211,10 @@ namespace Mitania
                     port,
                     connection,
                     _appConfig.Machine.ProfileName,
+                    true,
                     log: message => Dispatcher.BeginInvoke(new Action(() =>
                         AppendMainLaserLog(message))),
-                    cancellation: cancellation);
+                    cancellationToken: cancellation);
 
                 if (result.Success)
                 {

@@ -49,7 +49,7 @@ public partial class MainWindow
             item.IsMirroredHorizontal = false;
             item.IsMirroredVertical = false;
             ApplyBezierSegmentsToPolylineItem(item, transformedSegments, item.IsClosedPolyline, 16);
-            ApplyItemToVisual(item, applySize: true, applyTransform: true);
+            ApplyItemToVisual(item);
             return item;
         }
 
@@ -62,7 +62,7 @@ public partial class MainWindow
         item.IsMirroredVertical = false;
         item.FourWaySymmetryEnabled = false;
         SetPolylineFromAbsolutePoints(item, NormalizePathPoints(transformedPoints, item.IsClosedPolyline), item.IsClosedPolyline);
-        ApplyItemToVisual(item, applySize: true, applyTransform: true);
+        ApplyItemToVisual(item);
         return item;
     }
 
@@ -370,7 +370,7 @@ public partial class MainWindow
             canvasPoint);
 
         ApplyBezierSegmentsToPolylineItem(_selectedItem, absoluteSegments, _selectedItem.IsClosedPolyline, 16);
-        ApplyItemToVisual(_selectedItem, applySize: true, applyTransform: true);
+        ApplyItemToVisual(_selectedItem);
         RefreshSelectionVisuals();
         QueueSkiaWorkspaceRenderRefresh();
         UpdateInspector();

@@ -287,6 +287,24 @@ namespace Mitania
             };
         }
 
+        // A shape is kept only whole: inside the area and clear of every excluded rectangle.
+        private static bool TryClipBox2PatternRectToFreeSegments(Rect rect, Rect area, IReadOnlyList<Rect>? exclusions, out Rect clippedRect)
+        {
+            clippedRect = rect;
+            return area.Contains(rect) && (exclusions == null || !exclusions.Any(exclusion => exclusion.IntersectsWith(rect)));
+        }
+
+        private static bool TryClipBox2PatternPolygonToFreeSegments(List<Point> points, Rect area, IReadOnlyList<Rect>? exclusions, out List<Point> clippedPoints)
+        {
+            clippedPoints = points;
+            if (points.Count < 3)
+                return false;
+            var bounds = new Rect(points[0], points[0]);
+            foreach (var point in points)
+                bounds.Union(point);
+            return TryClipBox2PatternRectToFreeSegments(bounds, area, exclusions, out _);
+        }
+
         private static List<Box2PatternPrimitive> BuildBox2PatternPrimitives(Rect area, Box2PatternKind kind, double cellSize, double wallThickness, double kerf, int maxItems, IReadOnlyList<Rect>? exclusions = null)
         {
             var result = new List<Box2PatternPrimitive>();
