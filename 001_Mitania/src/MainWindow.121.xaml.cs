@@ -104,7 +104,7 @@ namespace Mitania
                     var envelope = new RecoveryEnvelope
                     {
                         FormatVersion = 1,
-                        VectorforgeVersion = GetCurrentProductVersion(),
+                        ApplicationVersion = GetCurrentProductVersion(),
                         SavedAtUtc = DateTime.UtcNow,
                         OriginalProjectPath = _currentProjectFilePath ?? _recoveredOriginalProjectPath,
                         ChangeVersion = snapshotChangeVersion,
@@ -113,7 +113,7 @@ namespace Mitania
                     // The file is written on the thread pool. A null path or a changed epoch means
                     // the result belongs to no current session, so none of the state below is
                     // touched.
-                    string writtenPath = await Task.Run(() => WriteRecoverySnapshotFile(sessionDirectory, envelope));
+                    string writtenPath = await Task.Run(() => WriteRecoverySnapshotCore(sessionDirectory, envelope, capturedEpoch));
                     if (writtenPath == null || capturedEpoch != Volatile.Read(ref _recoveryEpoch))
                     {
                         return;
@@ -347,6 +347,7 @@ namespace Mitania
             // Configured streaming also forces AbortAfterPerformedHoming on. Other calls use
             // stop-and-wait with an automatic RX buffer size.
             bool updateConfirmedProgressInUi = useConfiguredStreaming;
+            var streamCallbacks = new MainLaserStreamCallbacks { owner = this, recoverySession = recoverySession, runtimeContext = runtimeContext, updateConfirmedProgressInUi = updateConfirmedProgressInUi, mirrorFullStreamToUi = mirrorFullStreamToUi, gcodeLog = gcodeLog };
             var request = new LaserJobRequest
             {
                 Connection = connection,
@@ -377,13 +378,13 @@ namespace Mitania
                 RxBufferSafetyMarginBytes = Math.Clamp(_uiPreferences.GCodeRxSafetyMarginBytes, 0, ShapeCornerMaximumPointCount),
                 MaximumInFlightLines = Math.Clamp(_uiPreferences.GCodeMaximumInFlightLines, 1, ShapeCornerMaximumPointCount),
                 DetailedBufferLog = (useConfiguredStreaming && _uiPreferences.GCodeDetailedBufferLog),
-                ShouldPause = (runtimeContext?.ShouldPause ?? (enablePause ? new Func<bool>(() => IsMainLaserPauseRequested()) : null)),
-                PauseStateChanged = (runtimeContext?.PauseStateChanged ?? (enablePause ? new Action<bool, string>((paused, message) => OnMainLaserPauseStateChanged(paused, message)) : null)),
-                ProgressChanged = ((recoverySession != null || updateConfirmedProgressInUi || runtimeContext?.ProgressChanged != null) ? new Action<LaserJobProgressInfo>(progress => OnLaserStreamProgressChanged(progress, recoverySession, runtimeContext, updateConfirmedProgressInUi)) : null),
-                SafeCheckpointReached = ((recoverySession == null) ? null : new Action<LaserJobSafeCheckpointInfo, int>((checkpoint, confirmedLine) => OnLaserStreamSafeCheckpointReached(recoverySession, checkpoint, confirmedLine))),
+                ShouldPause = (runtimeContext?.ShouldPause ?? (enablePause ? new Func<bool>(() => streamCallbacks.IsPauseRequested()) : null)),
+                PauseStateChanged = (runtimeContext?.PauseStateChanged ?? (enablePause ? new Action<bool, string>((paused, message) => streamCallbacks.OnPauseStateChanged(paused, message)) : null)),
+                ProgressChanged = ((recoverySession != null || updateConfirmedProgressInUi || runtimeContext?.ProgressChanged != null) ? new Action<LaserJobProgressInfo>(progress => streamCallbacks.OnProgress(progress)) : null),
+                SafeCheckpointReached = ((recoverySession == null) ? null : new Action<LaserJobSafeCheckpointInfo, int>((checkpoint, confirmedLine) => streamCallbacks.OnSafeCheckpoint(checkpoint, confirmedLine))),
                 SafeCheckpoints = (recoverySession?.Checkpoints ?? Array.Empty<LaserJobSafeCheckpointInfo>()),
                 WaitForMachineIdleBeforeSuccess = (waitForPhysicalCompletion || recoverySession?.RequiresPhysicalCompletionWait == true),
-                TechnicalLog = new Action<string>(line => OnLaserStreamTechnicalLog(line, gcodeLog, mirrorFullStreamToUi))
+                TechnicalLog = new Action<string>(line => streamCallbacks.OnLogMessage(line))
             };
             // ConfigureAwait(false) means the rest of this method, including the log callback, may
             // run off the UI thread.

@@ -212,10 +212,10 @@ public partial class MainWindow : Window
             // Bright and edge ratios below use the adjusted gray, so they change with the tone
             // settings.
             double transparentRatio = ComputeTransparentPixelRatio(raster.Bgra);
-            double saturation = ComputeAverageSaturation(raster.Bgra);
+            double saturation = ComputeAverageSaturation(raster.Bgra, raster.Width, raster.Height);
             double brightRatio = ComputeBrightPixelRatio(working);
-            double edgeRatio = ComputeEdgePixelRatio(working, raster.Width, raster.Height);
-            int colorBuckets = ComputeColorBucketCount(raster.Bgra);
+            double edgeRatio = ComputeEdgeDensity(working, raster.Width, raster.Height);
+            int colorBuckets = EstimateQuantizedColorCount(raster.Bgra, raster.Width, raster.Height);
 
             return new TracePreprocessResult
             {
@@ -235,6 +235,10 @@ public partial class MainWindow : Window
                 ColorBucketCount = colorBuckets
             };
         }
+
+        // Share of near-white grey pixels (235 and above) after the tone settings.
+        private static double ComputeBrightPixelRatio(byte[] gray) =>
+            (double)gray.Count(v => v >= 235) / Math.Max(1, gray.Length);
     }
     /// <summary>
     /// Import converts to bitmap and removes the background unless turned off. The threshold starts

@@ -645,4 +645,20 @@ public partial class MainWindow
         RemapClonedImageMaskReferences(selected, clones);
         return clones;
     }
+
+    /// <summary>
+    /// New items beyond the hard limits are refused; beyond the soft limit the user confirms.
+    /// </summary>
+    private bool ConfirmArrayCreationBudget(string title, string operationLabel, int selectedCount, long copySlots)
+    {
+        long created = Math.Max(0L, selectedCount) * copySlots;
+        if (created > ArrayOperationHardCreatedItemLimit || _workspaceItems.Count + created > ArrayOperationHardWorkspaceItemLimit)
+        {
+            LocalizedMessageBox.Show(this, Loc.F("Il {0} creerebbe {1} oggetti: il limite è {2} per operazione e {3} nell'area di lavoro.", operationLabel, created, ArrayOperationHardCreatedItemLimit, ArrayOperationHardWorkspaceItemLimit), Loc.T(title), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+
+        return created <= ArrayOperationSoftCreatedItemLimit
+            || LocalizedMessageBox.Show(this, Loc.F("Il {0} creerà {1} oggetti. Continuare?", operationLabel, created), Loc.T(title), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+    }
 }

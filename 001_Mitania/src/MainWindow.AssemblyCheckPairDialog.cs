@@ -11,6 +11,12 @@ namespace Mitania;
 
 public partial class MainWindow
 {
+    // Either decimal separator is accepted; empty or unreadable text gives the fallback.
+    private double ParseAssemblyCheckTextBoxOrDefault(TextBox box, double fallback) =>
+        double.TryParse(box.Text?.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value) && double.IsFinite(value)
+            ? value
+            : fallback;
+
     private sealed partial class AssemblyCheckDialogState
     {
         /// <summary>

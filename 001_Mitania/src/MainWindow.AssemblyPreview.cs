@@ -12,6 +12,12 @@ namespace Mitania
         /// grid of cells. Only cells that lie inside the outline and stay clear of every hole are
         /// kept. Holes without at least 3 distinct points after cleaning are ignored.
         /// </summary>
+        private static bool AssemblyPreviewSimplePolygonContains(Point point, IReadOnlyList<Point> polygon) =>
+            IsPointInsidePreviewPolygon(point, polygon) && !IsPointNearPreviewPolygonEdge(point, polygon, 0.0001);
+
+        private static bool AssemblyPreviewSimplePolygonContainsWithBoundary(Point point, IReadOnlyList<Point> polygon) =>
+            IsPointInsidePreviewPolygon(point, polygon) || IsPointNearPreviewPolygonEdge(point, polygon, 0.0001);
+
         private static void AddAssemblyPreviewPanelFacesWithHoles(MeshGeometry3D mesh, IReadOnlyList<Point> outer, IReadOnlyList<IReadOnlyList<Point>> holes, Point origin, double zFront, double zBack)
         {
             var cleanOuter = CleanPreviewOutline(outer);
