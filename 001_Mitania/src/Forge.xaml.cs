@@ -151,6 +151,27 @@ public partial class MainWindow
         }
     }
 
+    // The mode flags follow the construction layer as stored in the project.
+    private void SynchronizeConstructionStateFromLayer()
+    {
+        var layer = GetLayerById(ConstructionLayerId);
+        if (layer is null) return;
+        _constructionGeometryVisible = layer.IsVisible;
+        _constructionGeometryLocked = layer.IsLocked;
+    }
+
+    // The preferred layer, else the remembered one, else the cut layer: the first that exists and
+    // is not a construction layer.
+    private string ResolveConstructionReturnLayerId(string? preferredLayerId = null)
+    {
+        foreach (var candidate in new[] { preferredLayerId, _constructionPreviousLayerId })
+        {
+            if (!string.IsNullOrWhiteSpace(candidate) && !IsConstructionWorkspaceLayer(candidate) && GetLayerById(candidate) is not null)
+                return candidate;
+        }
+        return DefaultCutLayerId;
+    }
+
     private void AddMissingDefaultLayer(OperationKind operation, int order)
     {
         string id = GetDefaultLayerIdForOperation(operation);

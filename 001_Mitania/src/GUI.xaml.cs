@@ -91,6 +91,11 @@ namespace Mitania
             }
         }
 
+        private static string GetLocalProjectShareReceivedFolder() => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "Vectorforge",
+            "ProgettiRicevuti");
+
         private void OpenLocalProjectShareReceivedFolder()
         {
             try
@@ -738,6 +743,30 @@ namespace Mitania
 
             WpfPoint canvasPoint = MachinePointToCanvasPoint(workPosition);
             WorkspaceGridOverlay?.SetMachinePositionOverlay(canvasPoint, workPosition, machineState);
+        }
+
+        private void ClearMachinePositionOverlay(bool clearSessionCache)
+        {
+            WorkspaceGridOverlay?.ClearMachinePositionOverlay();
+            if (!clearSessionCache)
+                return;
+
+            _lastKnownMachinePositionSessionKey = string.Empty;
+            _lastKnownMachineWco = null;
+        }
+
+        // "10.000,5.000,0.000" gives (10, 5); the Z value, if any, is ignored.
+        private static bool TryParseGrblCoordinatePair(string value, out WpfPoint point)
+        {
+            point = default;
+            string[] parts = value.Split(',');
+            if (parts.Length < 2
+                || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double x)
+                || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double y))
+                return false;
+
+            point = new WpfPoint(x, y);
+            return true;
         }
 
         /// <summary>

@@ -42,6 +42,7 @@ public partial class MainWindow : Window
 {
     private readonly partial struct PyramidGeneratorSettings
     {
+        public double BaseSide { get; }
         public double PyramidHeight { get; }
         public double TopSide { get; }
         public double Thickness { get; }

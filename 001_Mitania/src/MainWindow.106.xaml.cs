@@ -37,7 +37,7 @@ namespace Mitania
         /// theme's automatic colour. Any value that fails normalization or parsing falls back to
         /// automatic.
         /// </summary>
-        private void SetEditorColor(TextBox colorBox, string? requestedValue)
+        internal void SetEditorColor(TextBox colorBox, string? requestedValue)
         {
             if (!workspaceColorEditors.TryGetValue(colorBox, out var visual)) return;
 

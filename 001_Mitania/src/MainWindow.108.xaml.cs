@@ -53,7 +53,7 @@ namespace Mitania
 {
     public partial class MainWindow : System.Windows.Window
     {
-        private sealed partial class ke
+        private sealed partial class SettingsDialogState
         {
             /// <summary>
             /// As an async void handler, any exception from the awaited call is raised on the UI
@@ -82,11 +82,11 @@ namespace Mitania
                 // rate.
                 int baud = int.TryParse(jobBaudBox.SelectedItem?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedBaud)
                     ? parsedBaud
-                    : hyv._appConfig.Machine.DefaultBaudRate;
-                GrblConnectionConfiguration config = hyv.BuildMachineDiagnosticConnection(ReadPreferredPortName(preferredPortBox), baud);
+                    : owner._appConfig.Machine.DefaultBaudRate;
+                GrblConnectionConfiguration config = owner.BuildMachineDiagnosticConnection(ReadPreferredPortName(preferredPortBox), baud);
                 // Seconds are converted to whole milliseconds. For example, 2.5 s becomes 2500 and
                 // 3.0004 s becomes 3000.
-                await hyv.RunMachineConnectionDiagnosticFromSettingsAsync(
+                await owner.RunMachineConnectionDiagnosticFromSettingsAsync(
                     dialog,
                     testMachineConnectionButton,
                     machineConnectionDiagnosticResultText,
@@ -94,12 +94,12 @@ namespace Mitania
                     (int)Math.Round(handshakeSeconds * 1000d),
                     (int)Math.Round(responseSeconds * 1000d));
                 // The status line is rebuilt only after the diagnostic has finished.
-                machineConnectionSettingsStatusText.Text = hyv.BuildMachineConnectionSettingsStatusText();
+                machineConnectionSettingsStatusText.Text = owner.BuildMachineConnectionSettingsStatusText();
             }
 
             internal async void OpenControllerSettingsClicked(object sender, RoutedEventArgs e)
             {
-                await hyv.OpenGrblMachineSettingsDialogAsync(dialog, openControllerSettingsButton);
+                await owner.OpenGrblMachineSettingsDialogAsync(dialog, openControllerSettingsButton);
             }
         }
 
@@ -107,7 +107,7 @@ namespace Mitania
         {
             public TextBox colorBox;
             public Brush automaticBrush;
-            public ke scope;
+            public SettingsDialogState scope;
 
             internal void PickColorClicked(object sender, RoutedEventArgs e)
             {
@@ -149,14 +149,14 @@ namespace Mitania
                     var chosen = colorDialog.Color;
                     // The result is always opaque uppercase #RRGGBB. For example, R = 255, G =
                     // 128, B = 0 gives "#FF8000".
-                    scope.hzy(colorBox, $"#{chosen.R:X2}{chosen.G:X2}{chosen.B:X2}");
+                    scope.SetEditorColor(colorBox, $"#{chosen.R:X2}{chosen.G:X2}{chosen.B:X2}");
                 }
             }
 
             internal void ClearColorClicked(object sender, RoutedEventArgs e)
             {
                 // An empty field makes the next pick seed from the automatic brush.
-                scope.hzy(colorBox, string.Empty);
+                scope.SetEditorColor(colorBox, string.Empty);
             }
         }
 
@@ -164,7 +164,7 @@ namespace Mitania
         {
             public string key;
             public Border section;
-            public ke scope;
+            public SettingsDialogState scope;
 
             internal void JumpToSectionClicked(object sender, RoutedEventArgs e)
             {

@@ -36,6 +36,7 @@ public partial class MainWindow
         double yaw = state.PreviewYawDegrees * Math.PI / 180;
         double pitch = state.PreviewPitchDegrees * Math.PI / 180;
         double cosYaw = Math.Cos(yaw), sinYaw = Math.Sin(yaw), cosPitch = Math.Cos(pitch), sinPitch = Math.Sin(pitch);
+        var projection = new Box2AssemblyProjection { boxWidth = boxWidth, boxDepth = boxDepth, boxHeight = boxHeight, cosYaw = cosYaw, sinYaw = sinYaw, cosPitch = cosPitch, sinPitch = sinPitch, state = state };
 
         var projected = new List<(double x, double y)>();
         foreach (var x in new[] { 0, boxWidth })
@@ -43,10 +44,10 @@ public partial class MainWindow
                 foreach (var z in new[] { 0, boxHeight })
                 {
                     // Projects all eight box corners to find the 2D extent used to fit the view.
-                    var point = ProjectBox2Preview(x, y, z, true);
+                    var point = projection.RotateToView(x, y, z, true);
                     // Projected z is negated because screen y grows downward while box height
                     // grows upward.
-                    projected.Add((point.x, -point.z));
+                    projected.Add((point.X, -point.Z));
                 }
 
         double minX = projected.Min(point => point.x), maxX = projected.Max(point => point.x);
@@ -67,6 +68,9 @@ public partial class MainWindow
         // corner to the margin.
         double offsetX = (width - drawnWidth) / 2 - minX * scale;
         double offsetY = (height - drawnHeight) / 2 - minY * scale + 4;
+        projection.scale = scale;
+        projection.offsetX = offsetX;
+        projection.offsetY = offsetY;
 
         var edge = new SolidColorBrush(Color.FromRgb(121, 193, 242));
         var innerEdge = new SolidColorBrush(Color.FromRgb(139, 218, 255));
@@ -97,16 +101,22 @@ public partial class MainWindow
         var interiorWidth = Math.Max(1, boxWidth - (state.UseFingerJoints ? state.Thickness * 2 : 0));
         var interiorDepth = Math.Max(1, boxDepth - (state.UseFingerJoints ? state.Thickness * 2 : 0));
         var horizontalOffset = state.UseFingerJoints ? state.Thickness : 0;
+        projection.edge = edge;
+        projection.layers = layers;
+        projection.remainingPatternItems = remainingPatternItems;
+        projection.perFacePatternBudget = perFacePatternBudget;
+        projection.horizontalOffset = horizontalOffset;
+        projection.bottomOffset = bottomOffset;
 
         // Bottom and top panels use the full outer width and depth for patterns, unlike the side
         // walls.
-        AddBox2AssemblyFace(new (double, double, double)[] { (0, 0, 0), (boxWidth, 0, 0), (boxWidth, boxDepth, 0), (0, boxDepth, 0) }, 0, 0, -1, true, state.PatternEnabled && state.PatternBottom, boxWidth, boxDepth, point => (point.X, point.Y, 0));
-        AddBox2AssemblyFace(new (double, double, double)[] { (0, boxDepth, 0), (boxWidth, boxDepth, 0), (boxWidth, boxDepth, boxHeight), (0, boxDepth, boxHeight) }, 0, 1, 0, false, state.PatternEnabled && state.PatternFrontBack, interiorWidth, interiorHeight, MapBox2BackFaceSample);
-        AddBox2AssemblyFace(new (double, double, double)[] { (0, 0, 0), (0, boxDepth, 0), (0, boxDepth, boxHeight), (0, 0, boxHeight) }, -1, 0, 0, false, state.PatternEnabled && state.PatternLeftRight, interiorDepth, interiorHeight, MapBox2LeftFaceSample);
-        AddBox2AssemblyFace(new (double, double, double)[] { (0, 0, 0), (boxWidth, 0, 0), (boxWidth, 0, boxHeight), (0, 0, boxHeight) }, 0, -1, 0, false, state.PatternEnabled && state.PatternFrontBack, interiorWidth, interiorHeight, MapBox2FrontFaceSample);
-        AddBox2AssemblyFace(new (double, double, double)[] { (boxWidth, 0, 0), (boxWidth, boxDepth, 0), (boxWidth, boxDepth, boxHeight), (boxWidth, 0, boxHeight) }, 1, 0, 0, false, state.PatternEnabled && state.PatternLeftRight, interiorDepth, interiorHeight, MapBox2RightFaceSample);
+        projection.AddFace(new (double, double, double)[] { (0, 0, 0), (boxWidth, 0, 0), (boxWidth, boxDepth, 0), (0, boxDepth, 0) }, 0, 0, -1, true, state.PatternEnabled && state.PatternBottom, boxWidth, boxDepth, point => (point.X, point.Y, 0));
+        projection.AddFace(new (double, double, double)[] { (0, boxDepth, 0), (boxWidth, boxDepth, 0), (boxWidth, boxDepth, boxHeight), (0, boxDepth, boxHeight) }, 0, 1, 0, false, state.PatternEnabled && state.PatternFrontBack, interiorWidth, interiorHeight, projection.MapBackFacePoint);
+        projection.AddFace(new (double, double, double)[] { (0, 0, 0), (0, boxDepth, 0), (0, boxDepth, boxHeight), (0, 0, boxHeight) }, -1, 0, 0, false, state.PatternEnabled && state.PatternLeftRight, interiorDepth, interiorHeight, projection.MapLeftFacePoint);
+        projection.AddFace(new (double, double, double)[] { (0, 0, 0), (boxWidth, 0, 0), (boxWidth, 0, boxHeight), (0, 0, boxHeight) }, 0, -1, 0, false, state.PatternEnabled && state.PatternFrontBack, interiorWidth, interiorHeight, projection.MapFrontFacePoint);
+        projection.AddFace(new (double, double, double)[] { (boxWidth, 0, 0), (boxWidth, boxDepth, 0), (boxWidth, boxDepth, boxHeight), (boxWidth, 0, boxHeight) }, 1, 0, 0, false, state.PatternEnabled && state.PatternLeftRight, interiorDepth, interiorHeight, projection.MapRightFacePoint);
         if (!state.OpenTop)
-            AddBox2AssemblyFace(new (double, double, double)[] { (0, 0, boxHeight), (boxWidth, 0, boxHeight), (boxWidth, boxDepth, boxHeight), (0, boxDepth, boxHeight) }, 0, 0, 1, true, state.PatternEnabled && state.PatternTop, boxWidth, boxDepth, point => (point.X, point.Y, boxHeight));
+            projection.AddFace(new (double, double, double)[] { (0, 0, boxHeight), (boxWidth, 0, boxHeight), (boxWidth, boxDepth, boxHeight), (0, boxDepth, boxHeight) }, 0, 0, 1, true, state.PatternEnabled && state.PatternTop, boxWidth, boxDepth, point => (point.X, point.Y, boxHeight));
 
         // Dividers always sit inside a wall thickness of at least 0.1, whether or not finger
         // joints are on.
@@ -131,7 +141,7 @@ public partial class MainWindow
                     continue;
                 double startY = thickness + interiorDepth2 * xSegmentBoundaries[segmentIndex];
                 double endY = thickness + interiorDepth2 * xSegmentBoundaries[segmentIndex + 1];
-                AddBox2AssemblyFace(new[] { (worldX, startY, dividerBottom), (worldX, endY, dividerBottom), (worldX, endY, dividerTop), (worldX, startY, dividerTop) }, 1, 0, 0, false, false, 0, 0, null, isDivider: true, dividerOuterFill: xDividerSegmentOuterFill, dividerSectionStroke: innerEdge, dividerStrokeOpacity: .90);
+                projection.AddFace(new[] { (worldX, startY, dividerBottom), (worldX, endY, dividerBottom), (worldX, endY, dividerTop), (worldX, startY, dividerTop) }, 1, 0, 0, false, false, 0, 0, null, isDivider: true, customFill: xDividerSegmentOuterFill, customStroke: innerEdge, customStrokeThickness: .90);
             }
         }
         var ySegmentBoundaries = GetBox2SegmentBoundaries(state, "Y");
@@ -144,12 +154,12 @@ public partial class MainWindow
                     continue;
                 double startX = thickness + interiorWidth2 * ySegmentBoundaries[segmentIndex];
                 double endX = thickness + interiorWidth2 * ySegmentBoundaries[segmentIndex + 1];
-                AddBox2AssemblyFace(new[] { (startX, worldY, dividerBottom), (endX, worldY, dividerBottom), (endX, worldY, dividerTop), (startX, worldY, dividerTop) }, 0, 1, 0, false, false, 0, 0, null, isDivider: true, dividerOuterFill: yDividerSegmentOuterFill, dividerSectionStroke: innerEdge, dividerStrokeOpacity: .90);
+                projection.AddFace(new[] { (startX, worldY, dividerBottom), (endX, worldY, dividerBottom), (endX, worldY, dividerTop), (startX, worldY, dividerTop) }, 0, 1, 0, false, false, 0, 0, null, isDivider: true, customFill: yDividerSegmentOuterFill, customStroke: innerEdge, customStrokeThickness: .90);
             }
         }
 
         // Drop shadow of the floor outline, shifted 8 px right and 12 px down.
-        var dims = new[] { ProjectBox2PreviewPoint(0, 0, 0), ProjectBox2PreviewPoint(boxWidth, 0, 0), ProjectBox2PreviewPoint(boxWidth, boxDepth, 0), ProjectBox2PreviewPoint(0, boxDepth, 0) }
+        var dims = new[] { projection.Project(0, 0, 0), projection.Project(boxWidth, 0, 0), projection.Project(boxWidth, boxDepth, 0), projection.Project(0, boxDepth, 0) }
             .Select(p => new Point(p.X + 8, p.Y + 12)).ToList();
         // Added before any face so every face paints over it.
         canvas.Children.Add(new Polygon { Points = new PointCollection(dims), Fill = new SolidColorBrush(Color.FromArgb(62, 0, 0, 0)), IsHitTestVisible = false });
