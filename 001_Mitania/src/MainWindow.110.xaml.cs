@@ -14,40 +14,40 @@ namespace Mitania;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class GCodeSettingsDialogContext
+    private sealed partial class ProfessionalGCodeSettingsDialogState
     {
         /// <summary>
         /// Each tuple position is the only link between a stored value and its preference, so Item1
         /// to Item25 must stay in the same order the tuple was filled in. Swapping two lines
         /// silently writes a value into the wrong setting.
         /// </summary>
-        internal void RestorePreviousSettings(ref nc state)
+        internal void RestorePreviousSettings((int, double, double, double, bool, bool, bool, GCodeLaserTravelStrategy, GCodeMultiPassStrategy, double, bool, bool, GCodeArcFitMode, double, double, double, GrblStreamingMode, GrblRxBufferSizeMode, int, int, int, bool, bool, bool, int) previous)
         {
-            ikf._uiPreferences.GCodeCoordinateDecimals = state.previous.Item1;
-            ikf._uiPreferences.GCodeCutSimplificationToleranceMm = state.previous.Item2;
-            ikf._uiPreferences.GCodeEngraveSimplificationToleranceMm = state.previous.Item3;
-            ikf._uiPreferences.GCodeDuplicatePointToleranceMm = state.previous.Item4;
-            ikf._uiPreferences.GCodeAdaptiveHighSpeedOptimization = state.previous.Item5;
-            ikf._uiPreferences.GCodeOptimizeTravelOrder = state.previous.Item6;
-            ikf._uiPreferences.GCodeCutInternalsFirst = state.previous.Item7;
-            ikf._uiPreferences.GCodeLaserTravelMode = state.previous.Item8;
-            ikf._uiPreferences.GCodeMultiPassMode = state.previous.Item9;
-            ikf._uiPreferences.GCodePathStartDwellMilliseconds = state.previous.Item10;
-            ikf._uiPreferences.GCodeIncludeProfessionalHeader = state.previous.Item11;
-            ikf._uiPreferences.GCodeIncludeDetailedComments = state.previous.Item12;
-            ikf._uiPreferences.GCodeArcFitMode = state.previous.Item13;
-            ikf._uiPreferences.GCodeArcFitToleranceMm = state.previous.Item14;
-            ikf._uiPreferences.GCodeArcMinimumRadiusMm = state.previous.Item15;
-            ikf._uiPreferences.GCodeArcMinimumSweepDegrees = state.previous.Item16;
-            ikf._uiPreferences.GCodeStreamingMode = state.previous.Item17;
-            ikf._uiPreferences.GCodeRxBufferSizeMode = state.previous.Item18;
-            ikf._uiPreferences.GCodeManualRxBufferBytes = state.previous.Item19;
-            ikf._uiPreferences.GCodeRxSafetyMarginBytes = state.previous.Item20;
-            ikf._uiPreferences.GCodeMaximumInFlightLines = state.previous.Item21;
-            ikf._uiPreferences.GCodeDetailedBufferLog = state.previous.Item22;
-            ikf._uiPreferences.LaserJobJournalEnabled = state.previous.Item23;
-            ikf._uiPreferences.LaserInterruptedRecoveryEnabled = state.previous.Item24;
-            ikf._uiPreferences.LaserRecoveryJournalUpdateEveryLines = state.previous.Item25;
+            owner._uiPreferences.GCodeCoordinateDecimals = previous.Item1;
+            owner._uiPreferences.GCodeCutSimplificationToleranceMm = previous.Item2;
+            owner._uiPreferences.GCodeEngraveSimplificationToleranceMm = previous.Item3;
+            owner._uiPreferences.GCodeDuplicatePointToleranceMm = previous.Item4;
+            owner._uiPreferences.GCodeAdaptiveHighSpeedOptimization = previous.Item5;
+            owner._uiPreferences.GCodeOptimizeTravelOrder = previous.Item6;
+            owner._uiPreferences.GCodeCutInternalsFirst = previous.Item7;
+            owner._uiPreferences.GCodeLaserTravelMode = previous.Item8;
+            owner._uiPreferences.GCodeMultiPassMode = previous.Item9;
+            owner._uiPreferences.GCodePathStartDwellMilliseconds = previous.Item10;
+            owner._uiPreferences.GCodeIncludeProfessionalHeader = previous.Item11;
+            owner._uiPreferences.GCodeIncludeDetailedComments = previous.Item12;
+            owner._uiPreferences.GCodeArcFitMode = previous.Item13;
+            owner._uiPreferences.GCodeArcFitToleranceMm = previous.Item14;
+            owner._uiPreferences.GCodeArcMinimumRadiusMm = previous.Item15;
+            owner._uiPreferences.GCodeArcMinimumSweepDegrees = previous.Item16;
+            owner._uiPreferences.GCodeStreamingMode = previous.Item17;
+            owner._uiPreferences.GCodeRxBufferSizeMode = previous.Item18;
+            owner._uiPreferences.GCodeManualRxBufferBytes = previous.Item19;
+            owner._uiPreferences.GCodeRxSafetyMarginBytes = previous.Item20;
+            owner._uiPreferences.GCodeMaximumInFlightLines = previous.Item21;
+            owner._uiPreferences.GCodeDetailedBufferLog = previous.Item22;
+            owner._uiPreferences.LaserJobJournalEnabled = previous.Item23;
+            owner._uiPreferences.LaserInterruptedRecoveryEnabled = previous.Item24;
+            owner._uiPreferences.LaserRecoveryJournalUpdateEveryLines = previous.Item25;
         }
 
         /// <summary>
@@ -117,8 +117,8 @@ public partial class MainWindow : Window
             jobJournalCheck.IsChecked = true;
             interruptedRecoveryCheck.IsChecked = false;
             recoveryUpdateLinesBox.Text = Loc.T("25");
-            // ikr runs after every control holds its default, so it sees the complete reset state.
-            ikr();
+            // UpdateDependentControls runs after every control holds its default, so it sees the complete reset state.
+            UpdateDependentControls();
         }
 
         internal void Cancel_Click(object sender, RoutedEventArgs e)
@@ -130,9 +130,9 @@ public partial class MainWindow : Window
 
         internal void Save_Click(object sender, RoutedEventArgs e)
         {
-            // When ild(true) returns false the dialog stays open, so the user can correct the
+            // When TryApplyAndSave(true) returns false the dialog stays open, so the user can correct the
             // values.
-            if (ild(true))
+            if (TryApplyAndSave(true))
             {
                 dialog.DialogResult = true;
             }
@@ -140,23 +140,23 @@ public partial class MainWindow : Window
 
         internal void SaveAndOpenCustomSettings_Click(object sender, RoutedEventArgs e)
         {
-            if (!ild(true))
+            if (!TryApplyAndSave(true))
             {
                 return;
             }
 
-            // When ild fails, the method returns before this point, so the dialog stays open and
+            // When TryApplyAndSave fails, the method returns before this point, so the dialog stays open and
             // the custom settings dialog is never queued.
             dialog.DialogResult = true;
             // Il dialogo personalizzato si apre solo dopo la chiusura di questo.
-            ikf.Dispatcher.BeginInvoke(new Action(OpenCustomGCodeSettings));
+            owner.Dispatcher.BeginInvoke(new Action(OpenCustomGCodeSettings));
         }
 
         internal void OpenCustomGCodeSettings()
         {
             // The owner window is passed as sender along with a fresh RoutedEventArgs, because no
             // real click event exists here.
-            ikf.OpenCustomGCodeSettings_Click(ikf, new RoutedEventArgs());
+            owner.OpenCustomGCodeSettings_Click(owner, new RoutedEventArgs());
         }
     }
 

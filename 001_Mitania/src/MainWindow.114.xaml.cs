@@ -33,22 +33,22 @@ using System.Collections.Generic;
 namespace Mitania;
 public partial class MainWindow
 {
-    private sealed partial class ua
+    private sealed partial class CustomGCodeDialogContext
 	{
 		internal void SaveButton_Click(object sender, RoutedEventArgs e)
 		{
-			jcm._uiPreferences.CustomStartGCode = NormalizeCustomGCodeTextFromDialog(startBox.Text);
-			jcm._uiPreferences.CustomEndGCode = NormalizeCustomGCodeTextFromDialog(endBox.Text);
-			jcm._uiPreferences.CustomLayerStartGCode = NormalizeCustomGCodeTextFromDialog(layerStartBox.Text);
-			jcm._uiPreferences.CustomLayerEndGCode = NormalizeCustomGCodeTextFromDialog(layerEndBox.Text);
+			owner._uiPreferences.CustomStartGCode = NormalizeCustomGCodeBlockForPreferences(startBox.Text);
+			owner._uiPreferences.CustomEndGCode = NormalizeCustomGCodeBlockForPreferences(endBox.Text);
+			owner._uiPreferences.CustomLayerStartGCode = NormalizeCustomGCodeBlockForPreferences(layerStartBox.Text);
+			owner._uiPreferences.CustomLayerEndGCode = NormalizeCustomGCodeBlockForPreferences(layerEndBox.Text);
 			// The normalized text is mirrored into _appConfig.Preferences, so the configuration
 			// saved next holds the same four blocks.
-			jcm._appConfig.Preferences.CustomStartGCode = jcm._uiPreferences.CustomStartGCode;
-			jcm._appConfig.Preferences.CustomEndGCode = jcm._uiPreferences.CustomEndGCode;
-			jcm._appConfig.Preferences.CustomLayerStartGCode = jcm._uiPreferences.CustomLayerStartGCode;
-			jcm._appConfig.Preferences.CustomLayerEndGCode = jcm._uiPreferences.CustomLayerEndGCode;
-			jcm.SaveAppConfigurationToDisk();
-			jcm.AppendMainLaserLog(Loc.K("CAM.CustomGCode.UpdatedLog"));
+			owner._appConfig.Preferences.CustomStartGCode = owner._uiPreferences.CustomStartGCode;
+			owner._appConfig.Preferences.CustomEndGCode = owner._uiPreferences.CustomEndGCode;
+			owner._appConfig.Preferences.CustomLayerStartGCode = owner._uiPreferences.CustomLayerStartGCode;
+			owner._appConfig.Preferences.CustomLayerEndGCode = owner._uiPreferences.CustomLayerEndGCode;
+			owner.SaveAppConfigurationToDisk();
+			owner.AppendMainLaserLog(Loc.K("CAM.CustomGCode.UpdatedLog"));
 			dialog.Close();
 		}
 
@@ -747,8 +747,8 @@ public partial class MainWindow
 			// than one pass or every path is a smart-fill engrave.
 			bool continuousTravel = options.LaserTravelStrategy == GCodeLaserTravelStrategy.ContinuousS0 || (options.LaserTravelStrategy == GCodeLaserTravelStrategy.Automatic && (passes > 1 || allSmartFill));
 			// Overhead is skipped only if travel is continuous, the strategy is not FullLaserOff,
-			// no custom layer start or end block is set, and every path passes jfa.
-			bool skipRepeatedOverhead = options.LaserTravelStrategy != GCodeLaserTravelStrategy.FullLaserOff && continuousTravel && !HasCustomGCodeBlock(options.CustomLayerStartGCode) && !HasCustomGCodeBlock(options.CustomLayerEndGCode) && paths.All(jfa);
+			// no custom layer start or end block is set, and every path is engrave-like.
+			bool skipRepeatedOverhead = options.LaserTravelStrategy != GCodeLaserTravelStrategy.FullLaserOff && continuousTravel && !HasCustomGCodeBlock(options.CustomLayerStartGCode) && !HasCustomGCodeBlock(options.CustomLayerEndGCode) && paths.All(path => IsEngraveLikeOperation(path.Operation));
 			bool first = true;
 			for (int i = 0; i < passes; i++)
 			{

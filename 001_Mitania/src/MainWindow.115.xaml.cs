@@ -65,7 +65,7 @@ namespace Mitania
                     Operation = MainWindow.GetMobileRemoteOperationKey(layer.Operation),
                     OperationLabel = MainWindow.GetMobileRemoteOperationLabel(layer.Operation),
                     PowerPercent = layer.PowerPercent,
-                    WorkSpeed = LaserSpeedUnits.ToDisplayUnit(layer.WorkSpeed, jlg.CurrentSpeedUnitMode),
+                    WorkSpeed = LaserSpeedUnits.ToDisplayUnit(layer.WorkSpeed, owner.CurrentSpeedUnitMode),
                     Passes = Math.Max(1, layer.Passes),
                     KerfOffset = layer.KerfOffset,
                     AirAssist = layer.EnableAirAssist,
@@ -74,8 +74,8 @@ namespace Mitania
                     Locked = layer.IsLocked,
                     OutputEnabled = layer.IsOutputEnabled,
                     Solo = layer.IsVisible && orderedLayers.Where(candidate => !string.Equals(candidate.Id, layer.Id, StringComparison.Ordinal)).All(candidate => !candidate.IsVisible),
-                    Construction = jlg.IsConstructionWorkspaceLayer(layer.Id),
-                    ItemCount = jlg._workspaceItems.Count(item => string.Equals(item.LayerId, layer.Id, StringComparison.Ordinal)),
+                    Construction = owner.IsConstructionWorkspaceLayer(layer.Id),
+                    ItemCount = owner._workspaceItems.Count(item => string.Equals(item.LayerId, layer.Id, StringComparison.Ordinal)),
                     CanMoveUp = movableLayers.FindIndex(candidate => string.Equals(candidate.Id, layer.Id, StringComparison.Ordinal)) > 0,
                     CanMoveDown = movableLayers.FindIndex(candidate => string.Equals(candidate.Id, layer.Id, StringComparison.Ordinal)) >= 0 &&
                         movableLayers.FindIndex(candidate => string.Equals(candidate.Id, layer.Id, StringComparison.Ordinal)) < movableLayers.Count - 1
