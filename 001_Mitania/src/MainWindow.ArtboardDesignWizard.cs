@@ -1197,6 +1197,49 @@ namespace Mitania
             stack.Children.Add(editor);
             return stack;
         }
+        private static SolidColorBrush CreateBrushFromHex(string hex) => new((Color)ColorConverter.ConvertFromString(hex));
+
+        private static TextBlock CreateWizardReadableText(string text, double fontSize, Brush foreground, FontWeight fontWeight, Thickness? margin = null, bool wrap = true)
+        {
+            return new TextBlock
+            {
+                Text = text,
+                FontSize = fontSize,
+                Foreground = foreground,
+                FontWeight = fontWeight,
+                Margin = margin ?? new Thickness(0, 0, 0, 4),
+                TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap
+            };
+        }
+
+        /// <summary>
+        /// The fields share one row in equal columns, with a gap between them.
+        /// </summary>
+        private static Grid CreateResponsiveFieldGrid(params UIElement[] fields)
+        {
+            var grid = new Grid();
+            for (int index = 0; index < fields.Length; index++)
+            {
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                if (fields[index] is FrameworkElement element && index < fields.Length - 1)
+                    element.Margin = new Thickness(element.Margin.Left, element.Margin.Top, element.Margin.Right + 12, element.Margin.Bottom);
+                Grid.SetColumn(fields[index], index);
+                grid.Children.Add(fields[index]);
+            }
+            return grid;
+        }
+
+        // The unit sits to the right of the box, inside the same field.
+        private StackPanel CreateWizardFieldWithInlineUnit(string label, TextBox box, string unit)
+        {
+            var row = new DockPanel();
+            var unitText = new TextBlock { Text = unit, Foreground = CreateBrushFromHex("#64748B"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
+            DockPanel.SetDock(unitText, Dock.Right);
+            row.Children.Add(unitText);
+            row.Children.Add(box);
+            return CreateWizardField(label, row);
+        }
+
         private CheckBox CreateWizardCheckBox(string content, bool isChecked)
         {
             return new CheckBox
