@@ -42,6 +42,44 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// Label and editor pairs side by side, each pair in its own column with the label above.
+        /// Children keep the argument order, so a single pair has the label at 0 and the editor at 1.
+        /// </summary>
+        private static Grid CreateDialogFieldRow(params object[] labelsAndEditors)
+        {
+            var grid = new Grid { Margin = new Thickness(0, 0, 0, 8) };
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            for (int index = 0; index + 1 < labelsAndEditors.Length; index += 2)
+            {
+                int column = index / 2;
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                var label = new TextBlock { Text = (string)labelsAndEditors[index], Margin = new Thickness(0, 0, 8, 4) };
+                var editor = (FrameworkElement)labelsAndEditors[index + 1];
+                editor.Margin = new Thickness(0, 0, 8, 0);
+                Grid.SetColumn(label, column);
+                Grid.SetColumn(editor, column);
+                Grid.SetRow(editor, 1);
+                grid.Children.Add(label);
+                grid.Children.Add(editor);
+            }
+            return grid;
+        }
+
+        private ComboBox CreateDialogComboBox(IEnumerable<string> items, int selectedIndex = 0)
+        {
+            var combo = new ComboBox { Height = 30, Margin = new Thickness(0, 0, 0, 8), Style = TryFindResource("InputComboBox") as Style };
+            foreach (string item in items)
+                combo.Items.Add(item);
+            combo.SelectedIndex = Math.Clamp(selectedIndex, -1, combo.Items.Count - 1);
+            return combo;
+        }
+
+        // Accepts the same expressions as the other numeric inputs; the result must lie in [min, max].
+        private static bool TryEvaluateDouble(string? text, out double value, double min, double max) =>
+            TryEvaluateNumericInput(text, out value) && double.IsFinite(value) && value >= min && value <= max;
+
         private void BoxGenerator_Click(object sender, RoutedEventArgs e)
         {
             Window dialog = new Window
@@ -64,7 +102,7 @@ namespace Mitania
 
             System.Windows.Controls.TextBlock title = new System.Windows.Controls.TextBlock
             {
-                Text = FormattableString.Invariant($"{Loc.T("GENERATORE SCATOLA")} V{AppVersion.DisplayVersion}"),
+                Text = FormattableString.Invariant($"{Loc.T("GENERATORE SCATOLA")} V{GetCurrentProductVersion()}"),
                 FontSize = 22,
                 FontWeight = FontWeights.Bold,
                 Foreground = new SolidColorBrush(ColorFromHex("#f37021")),
@@ -509,7 +547,7 @@ namespace Mitania
         {
             // The UI language is applied before any Loc.T call below, so every label in this
             // dialog is built in the current language.
-            ApplyUiLanguage(ResolveUiLanguage(Properties.Settings.Default.UiLanguage));
+            LocalizationService.ApplyCulture(LanguagePreferenceStore.TryLoad());
 
             Window dialog = new()
             {
