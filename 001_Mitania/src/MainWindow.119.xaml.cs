@@ -12,7 +12,27 @@ namespace Mitania;
 
 public partial class MainWindow
 {
-    private sealed partial class agn
+    // "HH:MM" on the 24-hour clock, for example "10:08".
+    private static bool TryParseClockPreviewTime(string text, out int hour, out int minute)
+    {
+        hour = 0;
+        minute = 0;
+        string[] parts = (text ?? string.Empty).Trim().Split(':');
+        return parts.Length == 2
+            && int.TryParse(parts[0], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out hour) && hour is >= 0 and <= 23
+            && int.TryParse(parts[1], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out minute) && minute is >= 0 and <= 59;
+    }
+
+    private static string ClockShapeLabel(ClockFaceShape shape) => shape switch
+    {
+        ClockFaceShape.Square => Loc.T("Quadrato"),
+        ClockFaceShape.RoundedSquare => Loc.T("Quadrato arrotondato"),
+        ClockFaceShape.Hexagon => Loc.T("Esagono"),
+        ClockFaceShape.Oval => Loc.T("Ovale"),
+        _ => Loc.T("Cerchio")
+    };
+
+    private sealed partial class ClockGeneratorDialogState
     {
             internal bool TryReadSettings(out ClockGeneratorSettings settings,out string error){settings=default;error=null;
                                                                                        if(!TryParsePositive(widthBox.Text,out var width)){error="La dimensione principale deve essere maggiore di zero.";return false;}
@@ -23,20 +43,20 @@ public partial class MainWindow
                         var inputShape=(ClockFaceShape)Math.Clamp(shapeCombo.SelectedIndex,0,4);var height=width;if(inputShape is ClockFaceShape.Oval or ClockFaceShape.Square or ClockFaceShape.RoundedSquare or ClockFaceShape.Hexagon){if(!TryParsePositive(heightBox.Text,out height)){error="L'altezza deve essere maggiore di zero.";return false;}if(inputShape is ClockFaceShape.Square or ClockFaceShape.RoundedSquare or ClockFaceShape.Hexagon)height=width;}
                         // The corner radius is capped at half the shorter side. For example, 100 ×
                         // 60 with 45 entered gives 30.
-                        var outerRadiusInput=0d;if(inputShape==ClockFaceShape.RoundedSquare){if(!TryParseNonNegativeClock(radiusBox.Text,out outerRadiusInput)){error="Il raggio degli angoli non è valido.";return false;}outerRadiusInput=Math.Min(outerRadiusInput,Math.Min(width,height)/2d);}
+                        var outerRadiusInput=0d;if(inputShape==ClockFaceShape.RoundedSquare){if(!TryParseNonNegative(radiusBox.Text,out outerRadiusInput)){error="Il raggio degli angoli non è valido.";return false;}outerRadiusInput=Math.Min(outerRadiusInput,Math.Min(width,height)/2d);}
                         // The hole must stay below the shorter side times TinySelectionScale.
                         if(!TryParsePositive(centerHoleBox.Text,out var centerHole)||centerHole>=Math.Min(width,height)*TinySelectionScale){error="Il foro centrale non è valido o è troppo grande.";return false;}
                         if(!TryParsePositive(markerInsetBox.Text,out var markerInset)||markerInset>=Math.Min(width,height)/2d){error="La distanza dei riferimenti dal bordo è troppo grande.";return false;}
                         if(!TryParsePositive(hourLengthBox.Text,out var hourLength)||!TryParsePositive(minuteLengthBox.Text,out var minuteLength)){error="Le lunghezze delle tacche devono essere positive.";return false;}
                         if(!TryParsePositive(markerThicknessBox.Text,out var markerThickness)){error="Lo spessore dei riferimenti deve essere positivo.";return false;}
                         if(!TryParsePositive(numberHeightBox.Text,out var numberHeight)){error="L'altezza dei numeri deve essere positiva.";return false;}
-                        if(!TryParseNonNegativeClock(outerRingInsetBox.Text,out var outerInset)||!TryParseNonNegativeClock(innerRingInsetBox.Text,out var innerInset)){error="Gli offset degli anelli non sono validi.";return false;}
+                        if(!TryParseNonNegative(outerRingInsetBox.Text,out var outerInset)||!TryParseNonNegative(innerRingInsetBox.Text,out var innerInset)){error="Gli offset degli anelli non sono validi.";return false;}
                         if(!TryParsePositive(centerRingDiameterBox.Text,out var centerRingDiameter)){error="Il diametro dell'anello centrale deve essere positivo.";return false;}
                         if(!TryParsePositive(hangerDiameterBox.Text,out var hangerDiameter)||!TryParsePositive(hangerInsetBox.Text,out var hangerInset)){error="I parametri del foro di fissaggio non sono validi.";return false;}
                         if(!TryParsePositive(mechanismWidthBox.Text,out var mechanismWidth)||!TryParsePositive(mechanismHeightBox.Text,out var mechanismHeight)){error="Le dimensioni del meccanismo devono essere positive.";return false;}
                         if(!TryParsePositive(labelHeightBox.Text,out var labelHeight)){error="L'altezza dei testi personalizzati deve essere positiva.";return false;}
-                        if(!TryParsePositiveInt(columnsBox.Text,out var columns)||!TryParsePositiveInt(rowsBox.Text,out var rows)){error="Righe e colonne devono essere numeri interi positivi.";return false;}
-                        if(!TryParseNonNegativeClock(gapXBox.Text,out var gapX)||!TryParseNonNegativeClock(gapYBox.Text,out var gapY)){error="Le distanze tra copie non possono essere negative.";return false;}
+                        if(!TryEvaluateIntegerInput(columnsBox.Text,out var columns,1)||!TryEvaluateIntegerInput(rowsBox.Text,out var rows,1)){error="Righe e colonne devono essere numeri interi positivi.";return false;}
+                        if(!TryParseNonNegative(gapXBox.Text,out var gapX)||!TryParseNonNegative(gapYBox.Text,out var gapY)){error="Le distanze tra copie non possono essere negative.";return false;}
                         if(!TryParseClockPreviewTime(previewTimeBox.Text,out var previewHour,out var previewMinute)){error="L'ora anteprima deve essere nel formato HH:MM.";return false;}
                         // Ticks must end more than 2 mm outside the centre hole's edge. For
                         // example, a 200 mm dial with a 10 mm hole gives a limit of 100 − 5 − 2 =
@@ -64,7 +84,7 @@ public partial class MainWindow
                         // columns of 150 mm with a 10 mm gap give 3·150 + 2·10 = 470 mm. The part
                         // fits only with 10 mm to spare, which is the same margin OnGenerate
                         // applies to the real bounds.
-                        validationText.Text=string.Empty;generateButton.IsEnabled=true;lhq.DrawClockGeneratorPreview(previewCanvas,settings);var totalWidth=settings.Columns*settings.Width+Math.Max(0,settings.Columns-1)*settings.GapX;var totalHeight=settings.Rows*settings.Height+Math.Max(0,settings.Rows-1)*settings.GapY;var(machineWidth,machineHeight)=lhq.GetConfiguredMachineArea();var fits=totalWidth<=machineWidth-10d&&totalHeight<=machineHeight-10d;previewInfo.Text=Loc.F("Dynamic.145",$"{settings.Columns} × {settings.Rows} · {ClockShapeLabel(settings.Shape)} {Fmt(settings.Width)} × {Fmt(settings.Height)} mm · foro asse {Fmt(settings.CenterHoleDiameter)} mm · area macchina: {(fits?"OK":"NON ENTRA")} ({Fmt(machineWidth)} × {Fmt(machineHeight)} mm).");
+                        validationText.Text=string.Empty;generateButton.IsEnabled=true;owner.DrawClockGeneratorPreview(previewCanvas,settings);var totalWidth=settings.Columns*settings.Width+Math.Max(0,settings.Columns-1)*settings.GapX;var totalHeight=settings.Rows*settings.Height+Math.Max(0,settings.Rows-1)*settings.GapY;var(machineWidth,machineHeight)=owner.GetConfiguredMachineArea();var fits=totalWidth<=machineWidth-10d&&totalHeight<=machineHeight-10d;previewInfo.Text=Loc.F("Dynamic.145",$"{settings.Columns} × {settings.Rows} · {ClockShapeLabel(settings.Shape)} {Fmt(settings.Width)} × {Fmt(settings.Height)} mm · foro asse {Fmt(settings.CenterHoleDiameter)} mm · area macchina: {(fits?"OK":"NON ENTRA")} ({Fmt(machineWidth)} × {Fmt(machineHeight)} mm).");
 }
             /// <summary>
             /// ActualWidth is 0 before the first layout pass, so the requested Width decides. Below
@@ -91,10 +111,10 @@ public partial class MainWindow
                                                                                                     // Settings are read again here rather than relying
                                                                                                     // on the button's enabled state.
                                                                                                     if(!TryReadSettings(out var settings,out var error)){LocalizedMessageBox.Show(error??"Controlla i parametri dell'orologio.","Generatore di orologi",MessageBoxButton.OK,MessageBoxImage.Warning);return;}
-                    var items=lhq.CreateClockGeneratorItems(settings);if(items.Count==0){LocalizedMessageBox.Show("Il generatore non ha prodotto elementi validi.","Generatore di orologi",MessageBoxButton.OK,MessageBoxImage.Warning);return;}
+                    var items=owner.CreateClockGeneratorItems(settings);if(items.Count==0){LocalizedMessageBox.Show("Il generatore non ha prodotto elementi validi.","Generatore di orologi",MessageBoxButton.OK,MessageBoxImage.Warning);return;}
                     // Actual generated bounds are checked with the same 10 mm margin as the
                     // preview estimate.
-                    var bounds=lhq.GetGeneratedItemsBounds(items);var(machineWidth,machineHeight)=lhq.GetConfiguredMachineArea();if(bounds.Width>machineWidth-10d||bounds.Height>machineHeight-10d){LocalizedMessageBox.Show(Loc.F("Dynamic.146",$"L'orologio non entra nell'area macchina configurata.\n\nIngombro: {Fmt(bounds.Width)} × {Fmt(bounds.Height)} mm\nArea macchina: {Fmt(machineWidth)} × {Fmt(machineHeight)} mm"),"Generatore di orologi",MessageBoxButton.OK,MessageBoxImage.Warning);return;}
+                    var bounds=owner.GetGeneratedItemsBounds(items);var(machineWidth,machineHeight)=owner.GetConfiguredMachineArea();if(bounds.Width>machineWidth-10d||bounds.Height>machineHeight-10d){LocalizedMessageBox.Show(Loc.F("Dynamic.146",$"L'orologio non entra nell'area macchina configurata.\n\nIngombro: {Fmt(bounds.Width)} × {Fmt(bounds.Height)} mm\nArea macchina: {Fmt(machineWidth)} × {Fmt(machineHeight)} mm"),"Generatore di orologi",MessageBoxButton.OK,MessageBoxImage.Warning);return;}
                     // Items are moved so their bounds start at the target corner, never closer
                     // than 5 mm to the origin. On a 600 mm wide area, bounds 470 mm wide centre at
                     // x = 65.
@@ -102,7 +122,7 @@ public partial class MainWindow
                     // One undo snapshot is taken before all items are added, so a single undo
                     // removes the whole batch. Items are never empty at this point, so items[0]
                     // exists.
-                    lhq.SaveStateForUndo("ClockGenerator_Click");foreach(var item in items)lhq.AddWorkspaceItem(item,true,true);lhq.SelectItem(items[0]);dialog.DialogResult=true;lhq.UpdateStatus(Loc.F("FinalDynamic.086",$"Orologio generato: {ClockShapeLabel(settings.Shape)} {Fmt(settings.Width)} × {Fmt(settings.Height)} mm."));}
+                    owner.SaveStateForUndo("ClockGenerator_Click");foreach(var item in items)owner.AddWorkspaceItem(item,true,true);owner.SelectItem(items[0]);dialog.DialogResult=true;owner.UpdateStatus(Loc.F("FinalDynamic.086",$"Orologio generato: {ClockShapeLabel(settings.Shape)} {Fmt(settings.Width)} × {Fmt(settings.Height)} mm."));}
             internal void OnLoaded(object sender,RoutedEventArgs e) {
                 ApplyResponsiveLayout();RefreshPreview();
             }
