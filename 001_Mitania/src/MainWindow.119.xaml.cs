@@ -23,6 +23,91 @@ public partial class MainWindow
             && int.TryParse(parts[1], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out minute) && minute is >= 0 and <= 59;
     }
 
+    /// <summary>
+    /// One clock per grid cell, with the same parts the preview draws: the outline and holes are
+    /// cut, rings and dial are engraved, the mechanism outline is a guide.
+    /// </summary>
+    private List<WorkspaceItem> CreateClockGeneratorItems(ClockGeneratorSettings settings)
+    {
+        var items = new List<WorkspaceItem>();
+        for (int row = 0; row < settings.Rows; row++)
+        {
+            for (int col = 0; col < settings.Columns; col++)
+            {
+                double x = col * (settings.Width + settings.GapX);
+                double y = row * (settings.Height + settings.GapY);
+                double centerX = x + settings.Width / 2;
+                double centerY = y + settings.Height / 2;
+                string suffix = settings.Columns * settings.Rows > 1 ? $" {row * settings.Columns + col + 1}" : string.Empty;
+
+                AddClockRing(items, settings, x, y, 0, Loc.T("Orologio - contorno") + suffix);
+                items[^1].Operation = OperationKind.Cut;
+                items[^1].StrokeThickness = 1;
+                AddClockCircle(items, centerX, centerY, settings.CenterHoleDiameter, OperationKind.Cut, Loc.T("Orologio - foro centrale") + suffix);
+                if (settings.HangerHole)
+                    AddClockCircle(items, centerX, y + settings.HangerInset, settings.HangerHoleDiameter, OperationKind.Cut, Loc.T("Orologio - foro di fissaggio") + suffix);
+                if (settings.OuterRing)
+                    AddClockRing(items, settings, x, y, settings.OuterRingInset, Loc.T("Orologio - anello esterno") + suffix);
+                if (settings.InnerRing)
+                    AddClockRing(items, settings, x, y, settings.InnerRingInset, Loc.T("Orologio - anello interno") + suffix);
+                if (settings.CenterRing && settings.CenterRingDiameter > settings.CenterHoleDiameter)
+                    AddClockCircle(items, centerX, centerY, settings.CenterRingDiameter, OperationKind.Engrave, Loc.T("Orologio - anello centrale") + suffix);
+                if (settings.MechanismGuide)
+                {
+                    var mechanism = WorkspaceItem.CreateRectangle(centerX - settings.MechanismWidth / 2, centerY - settings.MechanismHeight / 2, settings.MechanismWidth, settings.MechanismHeight);
+                    mechanism.Name = Loc.T("Orologio - ingombro meccanismo") + suffix;
+                    mechanism.Operation = OperationKind.Guide;
+                    items.Add(mechanism);
+                }
+
+                AddClockDialItems(items, settings, x, y, suffix);
+                AddClockCustomText(items, settings, x, y, suffix);
+            }
+        }
+        return items;
+    }
+
+    private static void AddClockCircle(List<WorkspaceItem> items, double centerX, double centerY, double diameter, OperationKind operation, string name)
+    {
+        var circle = WorkspaceItem.CreateEllipse(centerX - diameter / 2, centerY - diameter / 2, diameter, diameter, true);
+        circle.Name = name;
+        circle.Operation = operation;
+        items.Add(circle);
+    }
+
+    /// <summary>
+    /// Lists the construction constraints with their state; each button acts on the selected entry.
+    /// </summary>
+    private void ShowConstructionConstraintManager()
+    {
+        var context = new ConstraintManagerContext { owner = this, list = new System.Windows.Controls.ListBox { MinHeight = 260 }, summary = new TextBlock { Margin = new Thickness(0, 8, 0, 8), TextWrapping = TextWrapping.Wrap } };
+        context.window = new Window { Title = Loc.T("Gestione vincoli"), Owner = this, Width = 560, Height = 480, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var buttons = new WrapPanel();
+        void AddButton(string text, RoutedEventHandler handler)
+        {
+            var button = new Button { Content = Loc.T(text), Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(10, 4, 10, 4) };
+            button.Click += handler;
+            buttons.Children.Add(button);
+        }
+
+        AddButton("Seleziona", context.OnSelectEntry);
+        AddButton("Attiva / disattiva", context.OnToggleEntry);
+        AddButton("Rimuovi", context.OnRemoveEntry);
+        AddButton("Disattiva i vincoli in conflitto", context.OnDisableBroken);
+        AddButton("Aggiorna", context.OnRefresh);
+        AddButton("Chiudi", context.OnClose);
+        var root = new DockPanel { Margin = new Thickness(12) };
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        DockPanel.SetDock(context.summary, Dock.Top);
+        root.Children.Add(buttons);
+        root.Children.Add(context.summary);
+        root.Children.Add(context.list);
+        context.window.Content = root;
+        context.list.MouseDoubleClick += (_, e) => context.OnSelectEntry(context.list, e);
+        context.Refresh();
+        context.window.ShowDialog();
+    }
+
     private static string ClockShapeLabel(ClockFaceShape shape) => shape switch
     {
         ClockFaceShape.Square => Loc.T("Quadrato"),
