@@ -647,9 +647,9 @@ public partial class MainWindow : Window
         internal LaserPathSettings ResolvePathSettings(LaserPlannedPath plannedPath)
         {
             OperationKind operation = plannedPath.Operation;
-            // Etch, Etch2 and Cross take the engraving globals. Every other operation takes the
-            // cutting globals.
-            bool usesEngravingSettings = operation is OperationKind.Etch or OperationKind.Etch2 or OperationKind.Cross;
+            // Engrave, EngraveFill and Guide take the engraving globals. Every other operation takes
+            // the cutting globals.
+            bool usesEngravingSettings = operation is OperationKind.Engrave or OperationKind.EngraveFill or OperationKind.Guide;
 
             double globalPowerPercent = usesEngravingSettings ? options.EngravePowerPercent : options.PowerPercent;
             double globalWorkSpeed = usesEngravingSettings ? options.EngraveWorkSpeed : options.WorkSpeed;

@@ -9,22 +9,22 @@ namespace Mitania
 {
     public partial class MainWindow
     {
-        private sealed partial class ss
+        private sealed partial class GCodeWriterContext
         {
             internal void EmitPathWithCutTabs(IReadOnlyList<Point> machinePath, LaserPathSettings settings, int tabCount, double tabWidthMm)
             {
                 List<CutTabInterval> tabs = BuildCutTabIntervals(machinePath, tabCount, tabWidthMm);
                 if (tabs.Count == 0)
                 {
-                    izs(settings);
+                    TurnLaserOn(settings);
                     for (int index = 1; index < machinePath.Count; index++)
                     {
-                        izy(machinePath[index], settings.WorkSpeed);
+                        MoveLinear(machinePath[index], settings.WorkSpeed);
                     }
                     return;
                 }
 
-                izs(settings);
+                TurnLaserOn(settings);
                 double travelled = 0d;
                 for (int index = 1; index < machinePath.Count; index++)
                 {
@@ -73,13 +73,13 @@ namespace Mitania
                         Point target = InterpolateOnSegment(start, end, (rangeEnd - segmentStart) / length);
                         if (tabs.Any(tab => mid >= tab.Start && mid <= tab.End))
                         {
-                            izp();
+                            TurnLaserOff();
                         }
                         else
                         {
-                            izs(settings);
+                            TurnLaserOn(settings);
                         }
-                        izy(target, settings.WorkSpeed);
+                        MoveLinear(target, settings.WorkSpeed);
                     }
 
                     // Distance is carried across vertices, so tab intervals are positions along
@@ -121,13 +121,13 @@ namespace Mitania
                         Point target = InterpolateOnSegment(start, end, (offset + step) / length);
                         if (cutting)
                         {
-                            izs(settings);
+                            TurnLaserOn(settings);
                         }
                         else
                         {
-                            izp();
+                            TurnLaserOff();
                         }
-                        izy(target, settings.WorkSpeed);
+                        MoveLinear(target, settings.WorkSpeed);
                         offset += step;
                     }
 
@@ -149,11 +149,11 @@ namespace Mitania
                 // The mode command comparison ignores case.
                 if (laserIsOn && !string.Equals(activeLaserModeCommand, modeCommand, StringComparison.OrdinalIgnoreCase))
                 {
-                    izp();
+                    TurnLaserOff();
                 }
                 if (!laserIsOn)
                 {
-                    izt(fallbackSettings);
+                    ArmLaserAtZeroPower(fallbackSettings);
                 }
 
                 double powerCap = Math.Clamp(fallbackSettings.PowerPercent, 0d, 100d);
@@ -171,7 +171,7 @@ namespace Mitania
                     // can make the exit side shorter.
                     double overscanLength = (machinePath[0] - overscanEntry.Value).Length;
                     lines.Add("; Raster overscan: " + Fmt(overscanLength) + " mm per lato, accelerazione e frenata a S0");
-                    izz(machinePath[0], fallbackSettings.WorkSpeed, 0);
+                    MoveLinearWithPower(machinePath[0], fallbackSettings.WorkSpeed, 0);
                 }
 
                 for (int index = 1; index < machinePath.Count && index <= segmentCount; index++)
@@ -184,33 +184,33 @@ namespace Mitania
                     // For example, MaxSValue 1000 and 30% give 300. The result always stays within
                     // 0..MaxSValue.
                     int powerValue = Math.Clamp((int)Math.Round(options.MaxSValue * (effectivePercent / 100d)), 0, options.MaxSValue);
-                    izz(machinePath[index], fallbackSettings.WorkSpeed, powerValue);
+                    MoveLinearWithPower(machinePath[index], fallbackSettings.WorkSpeed, powerValue);
                 }
 
                 // EmitPlannedPath sets entry and exit together, so an exit here always comes with
                 // the entry move above.
                 if (overscanExit.HasValue)
                 {
-                    izz(overscanExit.Value, fallbackSettings.WorkSpeed, 0);
+                    MoveLinearWithPower(overscanExit.Value, fallbackSettings.WorkSpeed, 0);
                 }
             }
 
             internal void EmitPlannedPath(LaserPlannedPath plannedPath, bool keepLaserOnAtEnd = false, bool skipTravelWhenAlreadyAtStart = false, bool applyDwell = true)
             {
-                LaserPathSettings settings = izw(plannedPath);
+                LaserPathSettings settings = ResolvePathSettings(plannedPath);
                 // A null per-path override falls back to the job option.
                 bool useAirAssist = plannedPath.EnableAirAssistOverride ?? options.EnableAirAssist;
-                if (izk._appConfig.Machine.HasAirAssist)
+                if (owner._appConfig.Machine.HasAirAssist)
                 {
                     // Only "M7", ignoring case, is kept as written. Any other configured command
                     // is reported as M8.
-                    string airCommand = string.Equals(izk._appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase) ? "M7" : "M8";
+                    string airCommand = string.Equals(owner._appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase) ? "M7" : "M8";
                     lines.Add("; Air assist percorso: " + (useAirAssist ? airCommand : "OFF"));
                 }
-                izu(useAirAssist);
+                SetAirAssist(useAirAssist);
 
                 double tolerance = GetGCodeSimplificationToleranceForPath(options, plannedPath, settings.WorkSpeed);
-                List<Point> rawPath = izk.ConvertCanvasPathToJobMachinePath(plannedPath.CanvasPath, options, summary.Bounds);
+                List<Point> rawPath = owner.ConvertCanvasPathToJobMachinePath(plannedPath.CanvasPath, options, summary.Bounds);
                 // A scanline is recognised only when there is exactly one power override per raw
                 // segment. An empty override list also matches a path of zero or one points; such
                 // paths return at the Count check below.
@@ -229,7 +229,7 @@ namespace Mitania
                 // ToList gives a separate list, so the planned path's own overrides are not handed
                 // on.
                 List<double> powerOverrides = isScanline ? plannedPath.SegmentPowerPercentOverrides.ToList() : new List<double>();
-                AppliedScanningOffset scanningOffset = izk.PrepareScanningPathForEmission(plannedPath, options, settings.WorkSpeed, path, powerOverrides, isScanline);
+                AppliedScanningOffset scanningOffset = owner.PrepareScanningPathForEmission(plannedPath, options, settings.WorkSpeed, path, powerOverrides, isScanline);
                 Point pathStart = path[0];
                 Point travelTarget = pathStart;
                 Point? overscanEntry = null;
@@ -271,7 +271,7 @@ namespace Mitania
                 // mm of the current position.
                 if (!skipTravelWhenAlreadyAtStart || !alreadyAtStart)
                 {
-                    izx(travelTarget, options.TravelSpeed);
+                    MoveRapid(travelTarget, options.TravelSpeed);
                 }
                 if (applyDwell && options.DwellMilliseconds > 0d)
                 {
@@ -291,8 +291,8 @@ namespace Mitania
                 if (isScanline)
                 {
                     EmitRasterScanline(plannedPath, path, powerOverrides, settings, overscanEntry, overscanExit);
-                    // Scanlines always end with izp() and ignore keepLaserOnAtEnd.
-                    izp();
+                    // Scanlines always end with TurnLaserOff() and ignore keepLaserOnAtEnd.
+                    TurnLaserOff();
                     return;
                 }
 
@@ -337,20 +337,20 @@ namespace Mitania
                             lines.Add("; G-code Optimizer V2: " + mergedCount.ToString(CultureInfo.InvariantCulture) + " punti collineari uniti");
                         }
                     }
-                    izs(settings);
-                    jab(path, plannedPath, settings.WorkSpeed, null);
+                    TurnLaserOn(settings);
+                    EmitPath(path, plannedPath, settings.WorkSpeed, null);
                 }
 
                 if (!keepLaserOnAtEnd)
                 {
-                    izp();
+                    TurnLaserOff();
                 }
             }
 
             internal bool TryEmitOptimizedFillGroup(IReadOnlyList<LaserPlannedPath> paths, string phaseLabel, int passCount, bool keepLaserModeAcrossPasses = false)
             {
-                var fillGroup = new sv();
-                fillGroup.jap = this;
+                var fillGroup = new ScanningRasterPassState();
+                fillGroup.owner = this;
                 fillGroup.paths = paths;
                 if (fillGroup.paths.Count == 0)
                 {
@@ -361,9 +361,9 @@ namespace Mitania
                 for (int index = 0; index < fillGroup.paths.Count; index++)
                 {
                     LaserPlannedPath path = fillGroup.paths[index];
-                    LaserPathSettings settings = izw(path);
+                    LaserPathSettings settings = ResolvePathSettings(path);
                     List<Point> machinePath = SimplifyMachinePath(
-                        izk.ConvertCanvasPathToJobMachinePath(path.CanvasPath, options, summary.Bounds),
+                        owner.ConvertCanvasPathToJobMachinePath(path.CanvasPath, options, summary.Bounds),
                         GetGCodeSimplificationToleranceForPath(options, path, settings.WorkSpeed),
                         options.DuplicatePointToleranceMm,
                         path.Operation == OperationKind.EngraveFill);
@@ -409,7 +409,7 @@ namespace Mitania
 
                 fillGroup.modeCommand = segments[0].Settings.LaserModeCommand;
                 fillGroup.pathUsesAirAssist = fillGroup.paths[0].EnableAirAssistOverride ?? options.EnableAirAssist;
-                if (segments.Any(fillGroup.jar) || fillGroup.paths.Any(fillGroup.jas))
+                if (segments.Any(fillGroup.HasDifferentModeCommand) || fillGroup.paths.Any(fillGroup.HasDifferentAirAssist))
                 {
                     return false;
                 }
@@ -455,12 +455,12 @@ namespace Mitania
                     .OrderBy(group => group.FirstIndex)
                     .ToList();
 
-                if (izk._appConfig.Machine.HasAirAssist)
+                if (owner._appConfig.Machine.HasAirAssist)
                 {
-                    string airCommand = string.Equals(izk._appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase) ? "M7" : "M8";
+                    string airCommand = string.Equals(owner._appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase) ? "M7" : "M8";
                     lines.Add("; Air assist gruppo incisione: " + (fillGroup.pathUsesAirAssist ? airCommand : "OFF"));
                 }
-                izu(fillGroup.pathUsesAirAssist);
+                SetAirAssist(fillGroup.pathUsesAirAssist);
 
                 // A passCount of zero or less still gives one pass.
                 int totalPasses = Math.Max(1, passCount);
@@ -480,7 +480,7 @@ namespace Mitania
                         double angleDegrees = angleGroup.Angle * 180d / Math.PI;
                         double maxOverscan = rows
                             .SelectMany(row => row.Item2)
-                            .Select(fillGroup.jau)
+                            .Select(fillGroup.ResolveSegmentFillOverscanMm)
                             .DefaultIfEmpty(0d)
                             .Max();
                         lines.Add($"; Fill scan: {rows.Count.ToString(CultureInfo.InvariantCulture)} righe a {Fmt(angleDegrees)}°");
@@ -505,16 +505,16 @@ namespace Mitania
                             Vector scanDirection = reversed ? new Vector(-axis.X, -axis.Y) : axis;
                             // The overscan taken from the first segment of the row is used at both
                             // ends.
-                            double overscan = fillGroup.jat(firstSegment.Settings.WorkSpeed, firstSegment.SourceIndex);
+                            double overscan = fillGroup.ResolveFillOverscanMm(firstSegment.Settings.WorkSpeed, firstSegment.SourceIndex);
                             Point leadIn = ClampToMachineBounds(rowStart - scanDirection * overscan);
                             Point leadOut = ClampToMachineBounds(rowEnd + scanDirection * overscan);
 
                             // Only the first row of a pass writes the mode command and sets the
-                            // laser state fields directly. Later rows reach their lead-in with izz
+                            // laser state fields directly. Later rows reach their lead-in with MoveLinearWithPower
                             // at power value 0.
                             if (!laserModeStarted)
                             {
-                                izx(leadIn, options.TravelSpeed);
+                                MoveRapid(leadIn, options.TravelSpeed);
                                 if (IsCo2Laser(options))
                                 {
                                     // For CO2 lasers the mode command is kept pending rather than
@@ -532,13 +532,13 @@ namespace Mitania
                             }
                             else
                             {
-                                izz(leadIn, options.TravelSpeed, 0);
+                                MoveLinearWithPower(leadIn, options.TravelSpeed, 0);
                             }
 
                             // The extra move is skipped when the overscan is zero or clamped away.
                             if (!ArePointsNear(leadIn, rowStart, 0.001))
                             {
-                                izz(rowStart, firstSegment.Settings.WorkSpeed, 0);
+                                MoveLinearWithPower(rowStart, firstSegment.Settings.WorkSpeed, 0);
                             }
 
                             foreach (MachineEngraveProjectedSegment rowSegment in ordered)
@@ -548,29 +548,29 @@ namespace Mitania
                                 Point segmentEnd = reversed ? rowSegment.LowPoint : rowSegment.HighPoint;
                                 // Each segment start is reached at power value 0, so gaps between
                                 // segments in the same row are crossed at zero power.
-                                izz(segmentStart, segmentSettings.WorkSpeed, 0);
-                                izz(segmentEnd, segmentSettings.WorkSpeed, segmentSettings.PowerValue);
+                                MoveLinearWithPower(segmentStart, segmentSettings.WorkSpeed, 0);
+                                MoveLinearWithPower(segmentEnd, segmentSettings.WorkSpeed, segmentSettings.PowerValue);
                             }
 
                             if (!ArePointsNear(rowEnd, leadOut, 0.001))
                             {
-                                izz(leadOut, lastSegment.Settings.WorkSpeed, 0);
+                                MoveLinearWithPower(leadOut, lastSegment.Settings.WorkSpeed, 0);
                             }
                         }
                     }
 
-                    // Without keepLaserModeAcrossPasses, every pass ends with izp() and the next
-                    // pass starts again with izx to its first lead-in.
+                    // Without keepLaserModeAcrossPasses, every pass ends with TurnLaserOff() and the next
+                    // pass starts again with MoveRapid to its first lead-in.
                     if (!keepLaserModeAcrossPasses)
                     {
-                        izp();
+                        TurnLaserOff();
                         laserModeStarted = false;
                     }
                 }
 
                 if (keepLaserModeAcrossPasses)
                 {
-                    izp();
+                    TurnLaserOff();
                 }
                 return true;
             }

@@ -6,6 +6,12 @@ namespace Mitania;
 
 public partial class MainWindow
 {
+    // Overscan is a share of the speed in mm/s: 2.5 % at 6000 mm/min (100 mm/s) gives 2.5 mm.
+    private static double CalculateLayerFillOverscanMm(double workSpeed, double overscanPercent) =>
+        Math.Max(0, workSpeed) / 60.0 * Math.Clamp(overscanPercent, 0, 50) / 100.0;
+
+    private sealed partial class GCodeWriterContext
+    {
     private void RunGroupedPasses(IReadOnlyList<LaserPlannedPath> paths, string phaseLabel, int defaultPassCount)
     {
         // Paths with a blank LayerId all share one group. Groups keep the order in which each
@@ -63,7 +69,7 @@ public partial class MainWindow
         {
             // The fast routes switch air assist on for the whole group, so it is switched off once
             // the group ends.
-            EmitAirAssistOff();
+            SetAirAssist(false);
             return;
         }
 
@@ -80,34 +86,34 @@ public partial class MainWindow
         // FullLaserOff strategy excludes them.
         if (!hasCustomLayerGCode && useFullLaserRasterTravelBurn && useContinuousRasterTravel && TryEmitContinuousRasterPassGroup(paths, phaseLabel, groupPassCount))
         {
-            EmitAirAssistOff();
+            SetAirAssist(false);
             return;
         }
 
         for (var pass = 0; pass < groupPassCount; pass++)
         {
             lines.Add($"; Layer {phaseLabel} pass {pass + 1} of {groupPassCount}");
-            EmitCustomLayerGCode("inizio layer", options.CustomLayerStartGCode);
+            EmitCustomGCode("inizio layer", options.CustomLayerStartGCode);
             // Air assist is reset at the start and end of every pass, around the custom layer
             // blocks.
-            EmitAirAssistOff();
+            SetAirAssist(false);
 
             if (options.LaserTravelStrategy != GCodeLaserTravelStrategy.FullLaserOff &&
                 canEmitScanningRaster &&
-                TryEmitScanningRasterPass(paths, $"{phaseLabel} pass {pass + 1}", 1, false))
+                TryEmitOptimizedFillGroup(paths, $"{phaseLabel} pass {pass + 1}", 1, false))
             {
-                EmitCustomLayerGCode("fine layer", options.CustomLayerEndGCode);
-                EmitAirAssistOff();
+                EmitCustomGCode("fine layer", options.CustomLayerEndGCode);
+                SetAirAssist(false);
                 continue;
             }
 
             foreach (var path in paths)
             {
-                EmitLaserDirectPath(path, includeStationaryBridges: false, suppressPathMode: false, applyTimingOffsets: true);
+                EmitPlannedPath(path, keepLaserOnAtEnd: false, skipTravelWhenAlreadyAtStart: false, applyDwell: true);
             }
 
-            EmitCustomLayerGCode("fine layer", options.CustomLayerEndGCode);
-            EmitAirAssistOff();
+            EmitCustomGCode("fine layer", options.CustomLayerEndGCode);
+            SetAirAssist(false);
         }
     }
 
@@ -124,7 +130,7 @@ public partial class MainWindow
         var prepared = new List<(LaserPlannedPath Path, List<Point> Points, List<double> Overrides, LaserPathSettings Settings, AppliedScanningOffset Offset)>();
         foreach (var path in paths)
         {
-            var workPath = ConvertCanvasPathToJobMachinePath(path.CanvasPath, options, summary.Bounds);
+            var workPath = owner.ConvertCanvasPathToJobMachinePath(path.CanvasPath, options, summary.Bounds);
             // One power override per segment. A machine path of 5 points needs exactly 4
             // overrides. The check is repeated here because the converted path may not keep the
             // canvas point count.
@@ -142,10 +148,10 @@ public partial class MainWindow
                 return false;
             }
 
-            var settings = GetEffectiveSettingsForPath(path);
+            var settings = ResolvePathSettings(path);
             // Works on a copy, so the path's own override list is left as it is.
             var overrides = path.SegmentPowerPercentOverrides.ToList();
-            var offset = PrepareScanningPathForEmission(path, options, settings.WorkSpeed, workPath, overrides, applyOffset: true);
+            var offset = owner.PrepareScanningPathForEmission(path, options, settings.WorkSpeed, workPath, overrides, isVariablePowerRasterLine: true);
             prepared.Add((path, workPath, overrides, settings, offset));
         }
 
@@ -166,15 +172,15 @@ public partial class MainWindow
             return false;
         }
 
-        if (_appConfig.Machine.HasAirAssist)
+        if (owner._appConfig.Machine.HasAirAssist)
         {
             // Any configured on command other than M7 is reported as M8.
-            var on = string.Equals(_appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase)
+            var on = string.Equals(owner._appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase)
                 ? "M7"
                 : "M8";
             lines.Add($"; Air assist raster continuo: {(pathUsesAirAssist ? on : "OFF")}");
         }
-        EmitLaserAirAssist(pathUsesAirAssist);
+        SetAirAssist(pathUsesAirAssist);
 
         var groupPassCount = Math.Max(1, passCount);
         for (var pass = 0; pass < groupPassCount; pass++)
@@ -233,13 +239,13 @@ public partial class MainWindow
 
                 if (!started)
                 {
-                    EmitRapidUnlessPositionMatches(normalTravelStart, options.TravelSpeed);
+                    MoveRapid(normalTravelStart, options.TravelSpeed);
                     if (options.DwellMilliseconds > 0)
                     {
                         lines.Add($"G4 P{Fmt(options.DwellMilliseconds / 1000.0)}");
                     }
 
-                    EmitMachineOnMode(settings);
+                    ArmLaserAtZeroPower(settings);
                     started = true;
                 }
                 else
@@ -249,7 +255,7 @@ public partial class MainWindow
                     var segmentTravelSpeed = (normalTravelStart - currentPosition).Length > 2.0
                         ? options.TravelSpeed
                         : settings.WorkSpeed;
-                    EmitLinear(normalTravelStart, segmentTravelSpeed, 0);
+                    MoveLinearWithPower(normalTravelStart, segmentTravelSpeed, 0);
                 }
 
                 if (!offset.IsZero)
@@ -257,12 +263,12 @@ public partial class MainWindow
                     lines.Add($"; Compensazione scansione raster: spostamento linee {Fmt(offset.LineShiftMm)} mm, scostamento iniziale {Fmt(offset.InitialOffsetMm)} mm");
                 }
 
-                EmitOptimizedRasterSourcePath(path, workPath, overrides, settings, overscanStart, overscanEnd);
+                EmitRasterScanline(path, workPath, overrides, settings, overscanStart, overscanEnd);
             }
 
             // Unlike the continuous group, this route turns the machine off after every pass.
             // started is reset per pass, so each pass begins with a new rapid, dwell and laser-on.
-            EmitMachineOff();
+            TurnLaserOff();
         }
 
         return true;
@@ -281,7 +287,7 @@ public partial class MainWindow
         var prepared = new List<(LaserPlannedPath Path, List<Point> Points, LaserPathSettings Settings, AppliedScanningOffset Offset)>();
         foreach (var path in paths)
         {
-            var workPath = ConvertCanvasPathToJobMachinePath(path.CanvasPath, options, summary.Bounds);
+            var workPath = owner.ConvertCanvasPathToJobMachinePath(path.CanvasPath, options, summary.Bounds);
             // A path whose override count equals its segment count belongs to the optimized raster
             // route, so the whole group falls back. This includes a single-point path with no
             // overrides (0 == 0).
@@ -290,19 +296,19 @@ public partial class MainWindow
                 return false;
             }
 
-            var settings = GetEffectiveSettingsForPath(path);
+            var settings = ResolvePathSettings(path);
             var simplifiedPath = SimplifyMachinePath(
                 workPath,
                 GetGCodeSimplificationToleranceForPath(options, path, settings.WorkSpeed),
                 options.DuplicatePointToleranceMm,
-                preserveCollinearPoints: path.Operation == OperationKind.EngraveFill);
+                preserveTwoPointPath: path.Operation == OperationKind.EngraveFill);
             // A path that simplifies below two points is skipped, not rejected.
             if (simplifiedPath.Count < 2)
             {
                 continue;
             }
 
-            var offset = PrepareScanningPathForEmission(path, options, settings.WorkSpeed, simplifiedPath, null, applyOffset: false);
+            var offset = owner.PrepareScanningPathForEmission(path, options, settings.WorkSpeed, simplifiedPath, null, isVariablePowerRasterLine: false);
             // Perforation or cut tabs make the whole group fall back.
             if (ShouldUsePerforationMode(options, path, simplifiedPath) ||
                 ShouldUseCutTabs(options, path, simplifiedPath))
@@ -327,14 +333,14 @@ public partial class MainWindow
             return false;
         }
 
-        if (_appConfig.Machine.HasAirAssist)
+        if (owner._appConfig.Machine.HasAirAssist)
         {
-            var on = string.Equals(_appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase)
+            var on = string.Equals(owner._appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase)
                 ? "M7"
                 : "M8";
             lines.Add($"; Air assist gruppo continuo: {(pathUsesAirAssist ? on : "OFF")}");
         }
-        EmitLaserAirAssist(pathUsesAirAssist);
+        SetAirAssist(pathUsesAirAssist);
 
         var groupPassCount = Math.Max(1, passCount);
         // started and the laser-on sequence sit outside the pass loop. All passes run with the
@@ -392,7 +398,7 @@ public partial class MainWindow
 
                 if (!started)
                 {
-                    EmitRapidUnlessPositionMatches(pathStart, options.TravelSpeed);
+                    MoveRapid(pathStart, options.TravelSpeed);
                     if (options.DwellMilliseconds > 0)
                     {
                         lines.Add($"G4 P{Fmt(options.DwellMilliseconds / 1000.0)}");
@@ -412,17 +418,17 @@ public partial class MainWindow
                     laserIsOn = true;
                     activeLaserModeCommand = modeCommand;
                     activeLaserPowerValue = 0;
-                    EmitLaserPower(false);
+                    ResetModalState(false);
                     started = true;
                 }
                 else
                 {
-                    EmitLinear(pathStart, options.TravelSpeed, 0);
+                    MoveLinearWithPower(pathStart, options.TravelSpeed, 0);
                 }
 
                 if (!ArePointsNear(pathStart, pathEnd, 0.001))
                 {
-                    EmitLinear(pathEnd, settings.WorkSpeed, 0);
+                    MoveLinearWithPower(pathEnd, settings.WorkSpeed, 0);
                 }
 
                 if (path.SourceItem.HasManualStartPoint && path.IsClosed)
@@ -436,19 +442,20 @@ public partial class MainWindow
                     lines.Add($"; Compensazione scansione applicata: spostamento linee {Fmt(offset.LineShiftMm)} mm, scostamento iniziale {Fmt(offset.InitialOffsetMm)} mm");
                 }
 
-                EmitPointPath(workPath, path, settings.WorkSpeed, new int?(settings.PowerValue));
+                EmitPath(workPath, path, settings.WorkSpeed, new int?(settings.PowerValue));
 
                 // Run-out at power 0 to the overscan end, skipped when the path already ends
                 // there.
                 if (overscanEnd.HasValue && !ArePointsNear(workPath[^1], overscanEnd.Value, 0.001))
                 {
-                    EmitLinear(overscanEnd.Value, settings.WorkSpeed, 0);
+                    MoveLinearWithPower(overscanEnd.Value, settings.WorkSpeed, 0);
                 }
             }
         }
 
-        EmitMachineOff();
+        TurnLaserOff();
         return true;
+    }
     }
 
     /// <summary>
@@ -461,7 +468,7 @@ public partial class MainWindow
         public bool pathUsesAirAssist;
         public bool allFillSegments;
         public IReadOnlyList<LaserPlannedPath> paths;
-        public MainWindow owner;
+        public GCodeWriterContext owner;
 
         internal bool HasDifferentModeCommand(MachineEngraveSegment segment)
         {

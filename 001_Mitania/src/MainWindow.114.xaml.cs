@@ -654,9 +654,9 @@ public partial class MainWindow
 		internal void AccumulatePath(LaserPlannedPath plannedPath, bool includeStopStartOverhead = true, bool includeDwell = true)
 		{
 			OperationKind operation = plannedPath.Operation;
-			// This is arithmetic on the enum: values from 1 up to one past Engrave use the
+			// This is arithmetic on the enum: values from 1 up to one past EngraveFill use the
 			// engrave speed, while 0 and anything higher use WorkSpeed.
-			bool useEngraveSpeed = operation > 0 && operation - 1 <= OperationKind.Engrave;
+			bool useEngraveSpeed = operation > 0 && operation - 1 <= OperationKind.EngraveFill;
 			double defaultSpeed = (useEngraveSpeed ? options.EngraveWorkSpeed : options.WorkSpeed);
 			// A per-path speed override takes precedence over the operation's default.
 			double workSpeed = plannedPath.WorkSpeedOverride ?? defaultSpeed;
