@@ -343,6 +343,46 @@ private void ShowPhotoStudio()
     void Box_Changed(object sender, RoutedEventArgs e) => ScheduleImmediatePreview();
     void Radio_Changed(object sender, RoutedEventArgs e) => ScheduleImmediatePreview();
     void RawRadio_Changed(object sender, RoutedEventArgs e) => ScheduleImmediatePreview();
+    // A labelled slider: Item1 is the caption row with the live value, Item2 the slider itself.
+    (Grid, Slider) Slider(string label, double value, double minimum, double maximum, double step, string format, string suffix)
+    {
+        var slider = new Slider { Minimum = minimum, Maximum = maximum, SmallChange = step, LargeChange = step * 10, TickFrequency = step, IsSnapToTickEnabled = true, Value = Math.Clamp(value, minimum, maximum) };
+        var caption = new Grid { Margin = new Thickness(0, 6, 0, 0) };
+        caption.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        caption.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var valueText = new TextBlock { FontWeight = FontWeights.SemiBold };
+        Grid.SetColumn(valueText, 1);
+        caption.Children.Add(new TextBlock { Text = label });
+        caption.Children.Add(valueText);
+        var display = new SliderValueDisplay { display = valueText, slider = slider, format = format, suffix = suffix };
+        display.UpdateDisplay();
+        slider.ValueChanged += display.Slider_ValueChanged;
+        slider.ValueChanged += Slider_ValueChanged;
+        return (caption, slider);
+    }
+    void PlaceControl(Grid grid, UIElement caption, UIElement control, int row)
+    {
+        var cell = new StackPanel();
+        cell.Children.Add(caption);
+        cell.Children.Add(control);
+        Grid.SetRow(cell, row);
+        grid.Children.Add(cell);
+    }
+    CheckBox Check(string text, bool isChecked) => new CheckBox { Content = text, IsChecked = isChecked, Margin = new Thickness(0, 4, 0, 4) };
+    void PlaceCheck(Grid grid, CheckBox check, int row)
+    {
+        Grid.SetRow(check, row);
+        grid.Children.Add(check);
+    }
+    Button Button(string text, bool primary, double minWidth = 110) => new Button
+    {
+        Content = text,
+        MinWidth = minWidth,
+        Height = 34,
+        Margin = new Thickness(0, 0, 8, 0),
+        FontWeight = primary ? FontWeights.SemiBold : FontWeights.Normal,
+        Style = (Style)FindResource("ModernButton")
+    };
     // Replaces the whole recipe with one derived from the last analysis. Without an analysis it
     // does nothing.
     async void AutoPrepare_Click(object sender, RoutedEventArgs e)
