@@ -230,6 +230,14 @@ namespace Mitania
         /// affects the start of the first line and the end of the last, so indentation on later
         /// lines survives. Example: "G21  \r\n\r\n  M3\n" becomes "G21", a newline, then "  M3".
         /// </summary>
+        // The stored preferences object itself, created when missing and kept normalized.
+        private LaserTestPreferencesConfiguration GetLaserTestPreferences()
+        {
+            _uiPreferences.LaserTests ??= new LaserTestPreferencesConfiguration();
+            _uiPreferences.LaserTests.Normalize();
+            return _uiPreferences.LaserTests;
+        }
+
         private static string NormalizeCustomGCodeBlockForPreferences(string value)
         {
             if (string.IsNullOrWhiteSpace(value))

@@ -14,6 +14,10 @@ namespace Mitania
 {
     public partial class MainWindow
     {
+        // True only when the wizard closed with its settings saved.
+        private bool ShowFirstRunWizard(bool firstRunMode) =>
+            TryShowArtboardDesignWizard(firstRunMode, startupGateOnly: false, out bool wizardCompleted) && wizardCompleted;
+
         /// <summary>
         /// Runs the three-page setup dialog modally. It returns true only when the dialog closes
         /// with DialogResult true. wizardCompleted reports whether the settings were saved. If the
