@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Shapes;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -160,6 +162,104 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Fits the generated outlines into the canvas at one scale: polylines through their absolute
+    /// points, every other shape as its box or ellipse. Engraved items are blue, the rest red.
+    /// </summary>
+    private static void DrawGeneratorItemsPreview(Canvas canvas, IReadOnlyList<WorkspaceItem> items, string emptyMessage)
+    {
+        var shapes = new List<(WorkspaceItem Item, List<Point>? Points, Rect Bounds)>();
+        foreach (var item in items)
+        {
+            if (item.Kind == WorkspaceItemKind.Polyline)
+            {
+                var points = GetAbsolutePolylinePoints(item);
+                if (points.Count >= 2)
+                    shapes.Add((item, points, GetBoundsFromPoints(points)));
+            }
+            else if (item.Width > 0 && item.Height > 0)
+            {
+                shapes.Add((item, null, new Rect(item.X, item.Y, item.Width, item.Height)));
+            }
+        }
+
+        if (shapes.Count == 0)
+        {
+            DrawFrameGeneratorPreviewError(canvas, emptyMessage);
+            return;
+        }
+
+        canvas.Children.Clear();
+        var all = shapes[0].Bounds;
+        foreach (var shape in shapes)
+            all.Union(shape.Bounds);
+        double canvasWidth = canvas.ActualWidth > 20 ? canvas.ActualWidth : 440;
+        double canvasHeight = canvas.ActualHeight > 20 ? canvas.ActualHeight : 320;
+        const double margin = 20;
+        double scale = Math.Max(0.01, Math.Min((canvasWidth - margin * 2) / Math.Max(1, all.Width), (canvasHeight - margin * 2) / Math.Max(1, all.Height)));
+        double originX = (canvasWidth - all.Width * scale) / 2 - all.X * scale;
+        double originY = (canvasHeight - all.Height * scale) / 2 - all.Y * scale;
+        var cut = new SolidColorBrush(Color.FromRgb(255, 86, 92));
+        var engrave = new SolidColorBrush(Color.FromRgb(112, 196, 255));
+        foreach (var (item, points, bounds) in shapes)
+        {
+            Brush stroke = item.Operation == OperationKind.Cut ? cut : engrave;
+            Shape visual;
+            if (points != null)
+            {
+                visual = new Polyline { Points = new PointCollection(points.Select(point => new Point(originX + point.X * scale, originY + point.Y * scale))) };
+                if (item.IsClosedPolyline)
+                    ((Polyline)visual).Points.Add(((Polyline)visual).Points[0]);
+            }
+            else
+            {
+                visual = item.Kind is WorkspaceItemKind.Ellipse or WorkspaceItemKind.Circle
+                    ? new Ellipse { Width = bounds.Width * scale, Height = bounds.Height * scale }
+                    : new Rectangle { Width = bounds.Width * scale, Height = bounds.Height * scale };
+                Canvas.SetLeft(visual, originX + bounds.X * scale);
+                Canvas.SetTop(visual, originY + bounds.Y * scale);
+            }
+
+            visual.Stroke = stroke;
+            visual.StrokeThickness = 1;
+            visual.IsHitTestVisible = false;
+            canvas.Children.Add(visual);
+        }
+    }
+
+    /// <summary>
+    /// Reads the gear dialog fields. Holes are checked only when enabled: the bore must stay inside
+    /// the root circle and the bolt holes between the bore and the root circle.
+    /// </summary>
+    private static bool TryReadGearGeneratorSettings(
+        string teethText, string outerDiameterText, string rootDiameterText, string tipWidthText,
+        string boreDiameterText, string boltCountText, string boltCircleText, string boltHoleText,
+        string columnsText, string rowsText, string gapXText, string gapYText,
+        bool hasBore, bool hasBoltHoles, out GearGeneratorSettings settings, out string error)
+    {
+        settings = default;
+        error = null;
+        double boreDiameter = 0, boltCircle = 0, boltHole = 0;
+        int boltCount = 0;
+        if (!TryEvaluateIntegerInput(teethText, out int teeth, 6, 300)) error = Loc.T("Numero denti valido: 6-300.");
+        else if (!TryEvaluateNumericInput(outerDiameterText, out double outerDiameter) || outerDiameter < 5 || outerDiameter > 2000) error = Loc.T("Diametro esterno valido: 5-2000 mm.");
+        else if (!TryEvaluateNumericInput(rootDiameterText, out double rootDiameter) || rootDiameter <= 0 || rootDiameter >= outerDiameter) error = Loc.T("Il diametro di fondo deve essere positivo e minore del diametro esterno.");
+        else if (!TryEvaluateNumericInput(tipWidthText, out double tipPercent) || tipPercent < 5 || tipPercent > 95) error = Loc.T("Larghezza punta valida: 5-95%.");
+        else if (hasBore && (!TryEvaluateNumericInput(boreDiameterText, out boreDiameter) || boreDiameter <= 0 || boreDiameter >= rootDiameter)) error = Loc.T("Il foro centrale deve essere positivo e minore del diametro di fondo.");
+        else if (hasBoltHoles && (!TryEvaluateIntegerInput(boltCountText, out boltCount, 1, 64)
+                 || !TryEvaluateNumericInput(boltCircleText, out boltCircle) || !TryEvaluateNumericInput(boltHoleText, out boltHole)
+                 || boltHole <= 0 || boltCircle - boltHole <= (hasBore ? boreDiameter : 0) || boltCircle + boltHole >= rootDiameter)) error = Loc.T("I fori di fissaggio devono stare tra il foro centrale e il diametro di fondo.");
+        else if (!TryEvaluateIntegerInput(columnsText, out int columns, 1, 100) || !TryEvaluateIntegerInput(rowsText, out int rows, 1, 100)) error = Loc.T("Righe e colonne valide: 1-100.");
+        else if (!TryEvaluateNumericInput(gapXText, out double gapX) || !TryEvaluateNumericInput(gapYText, out double gapY) || gapX < 0 || gapY < 0) error = Loc.T("Le distanze tra copie non possono essere negative.");
+        else
+        {
+            settings = new GearGeneratorSettings(teeth, outerDiameter, rootDiameter, tipPercent, hasBore, boreDiameter, hasBoltHoles, boltCount, boltCircle, boltHole, columns, rows, gapX, gapY);
+            return true;
+        }
+
+        return false;
+    }
+
     private sealed class GearGeneratorDialogContext
     {
         public CheckBox boreCheck;
@@ -219,7 +319,7 @@ public partial class MainWindow : Window
                 hasPreviewSettings = false;
                 // The fallback message is used when the reader fails without giving its own error.
                 previewText.Text = error ?? Loc.K("Validation.InvalidValues");
-                DrawGeneratorPreviewMessage(previewCanvas, previewText.Text);
+                DrawFrameGeneratorPreviewError(previewCanvas, previewText.Text);
                 return;
             }
 
@@ -373,7 +473,7 @@ public partial class MainWindow : Window
             {
                 hasPreviewSettings = false;
                 previewText.Text = error ?? Loc.K("Validation.InvalidValues");
-                DrawGeneratorPreviewMessage(previewCanvas, previewText.Text);
+                DrawFrameGeneratorPreviewError(previewCanvas, previewText.Text);
                 return;
             }
 

@@ -17,6 +17,11 @@ namespace Mitania;
 
 public partial class MainWindow : Window
 {
+private const double MillimetersPerInch = 25.4;
+
+// The photo preparation recipe in force; the dialog edits a clone and stores it on OK.
+private PhotoStudioSettings photoStudioSettings = PhotoStudioSettings.CreateDefault();
+
 /// <summary>
 /// Opens the modal photo preparation dialog. All edits go to a clone, so Cancel leaves
 /// photoStudioSettings untouched. Only OK stores the settings and commits a prepared raster for the
@@ -74,7 +79,7 @@ private void ShowPhotoStudio()
     ComboBox profileCombo = new ComboBox { Width = 320, Height = 34, Style = (Style)FindResource("InputComboBox"), VerticalContentAlignment = System.Windows.VerticalAlignment.Center, FontSize = 15, Margin = new Thickness(0, 0, 12, 0) };
     foreach (PhotoStudioProfile profile in BuiltInPhotoStudioProfiles)
     {
-        ComboBoxItem item = new ComboBoxItem { Content = Localize(profile.Name), Tag = profile.Name, FontSize = 15 };
+        ComboBoxItem item = new ComboBoxItem { Content = LegacyUiLocalizationBridge.Localize(profile.Name), Tag = profile.Name, FontSize = 15 };
         profileCombo.Items.Add(item);
     }
 
