@@ -22,6 +22,36 @@ private const double MillimetersPerInch = 25.4;
 // The photo preparation recipe in force; the dialog edits a clone and stores it on OK.
 private PhotoStudioSettings photoStudioSettings = PhotoStudioSettings.CreateDefault();
 
+// Dialogs built in code take the main window's background and font.
+private void StyleDialogWindow(Window dialog)
+{
+    dialog.Background = TryFindResource("WindowBackgroundBrush") as Brush ?? dialog.Background;
+    dialog.FontFamily = FontFamily;
+    dialog.ShowInTaskbar = false;
+}
+
+// The resource text for the key wins; the Italian text is the fallback.
+private static void RegisterLocalizedUi(TextBlock element, string text, string key) => element.Text = Loc.T(key, text);
+
+// Translates the string texts, contents and tooltips of an element and its logical children.
+private static void LocalizeVisualTree(DependencyObject root)
+{
+    switch (root)
+    {
+        case TextBlock { Text: { Length: > 0 } text } block:
+            block.Text = LegacyUiLocalizationBridge.Localize(text);
+            break;
+        case ContentControl { Content: string content } control:
+            control.Content = LegacyUiLocalizationBridge.Localize(content);
+            break;
+    }
+
+    if (root is FrameworkElement { ToolTip: string toolTip } element)
+        element.ToolTip = LegacyUiLocalizationBridge.Localize(toolTip);
+    foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
+        LocalizeVisualTree(child);
+}
+
 /// <summary>
 /// Opens the modal photo preparation dialog. All edits go to a clone, so Cancel leaves
 /// photoStudioSettings untouched. Only OK stores the settings and commits a prepared raster for the
