@@ -11,8 +11,12 @@ namespace Mitania;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class SimulationPlaybackContext
+    private sealed partial class LaserSimulationState
     {
+        // The moving stroke shows travel only while rapids are displayed; other segments only with the laser on.
+        internal bool ShouldDrawSegment(MainWindow.LaserJobSimulationSegment segment) =>
+            segment.IsTravel ? showRapidCheck.IsChecked == true : segment.IsLaserOn;
+
         internal void UpdateActivePath(MainWindow.LaserJobSimulationSegment segment, Point end)
         {
             // Segments that are not drawn hide the moving stroke, not leave the previous one
@@ -23,9 +27,9 @@ public partial class MainWindow : Window
                 return;
             }
 
-            Pen pen = CreateSegmentPen(segment);
-            activeLineGeometry.StartPoint = ToCanvasPoint(segment.Start);
-            activeLineGeometry.EndPoint = ToCanvasPoint(end);
+            Pen pen = GetSegmentPen(segment);
+            activeLineGeometry.StartPoint = ToCanvas(segment.Start);
+            activeLineGeometry.EndPoint = ToCanvas(end);
             activePath.Stroke = pen.Brush;
             activePath.StrokeThickness = pen.Thickness;
             // Raster strokes get flat caps and mitre joins, so neighbouring scan strokes butt
@@ -39,7 +43,7 @@ public partial class MainWindow : Window
 
         internal void UpdatePlaybackInterval()
         {
-            double playbackSpeed = GetPlaybackSpeed();
+            double playbackSpeed = GetSpeedMultiplier();
             double intervalMs;
             // Higher speeds tick less often to cut redraw work. Simulated time still follows
             // measured elapsed time, so the interval does not change the speed. Speeds above
@@ -95,10 +99,10 @@ public partial class MainWindow : Window
             frameClock.Reset();
             uiRefreshClock.Restart();
             pathRefreshClock.Restart();
-            ClearCompletedPaths();
+            DrawBackground();
             // segments must hold at least one entry, both here and where the end position is
             // shown.
-            UpdateLaserMarker(segments[0].Start);
+            MoveHead(segments[0].Start);
             progress.Value = 0d;
             stateText.Text = Loc.T("Pronto");
             timeText.Text = Loc.T("Tempo simulato: 00:00:00");
@@ -124,7 +128,7 @@ public partial class MainWindow : Window
                     break;
                 }
 
-                completedPathChanged |= AppendCompletedSegment(completedSegment);
+                completedPathChanged |= AddCompletedSegment(completedSegment);
                 currentSegmentStartSeconds += completedDuration;
                 segmentIndex++;
                 processedSegments++;
@@ -147,7 +151,7 @@ public partial class MainWindow : Window
             {
                 // Completed paths are redrawn at most every 55 ms, or 100 ms at high speed. A
                 // forced refresh ignores the limit.
-                double pathRefreshIntervalMs = GetPlaybackSpeed() >= FourWayNodeLooseMatchTolerance ? 100d : 55d;
+                double pathRefreshIntervalMs = GetSpeedMultiplier() >= FourWayNodeLooseMatchTolerance ? 100d : 55d;
                 if (forceUiRefresh || pathRefreshClock.Elapsed.TotalMilliseconds >= pathRefreshIntervalMs)
                 {
                     completedPathLayer.Refresh();
@@ -161,7 +165,7 @@ public partial class MainWindow : Window
                 completedPathLayer.Refresh();
                 simulatedSeconds = totalSegmentSeconds;
                 targetSimulatedSeconds = totalSegmentSeconds;
-                UpdateLaserMarker(segments[segments.Count - 1].End);
+                MoveHead(segments[segments.Count - 1].End);
                 progress.Value = 100d;
                 stateText.Text = Loc.T("Completato");
                 timeText.Text = Loc.F("Dynamic.191", $"Tempo simulato: {MainWindow.FormatMainLaserTime(TimeSpan.FromSeconds(totalSegmentSeconds))}");
@@ -178,7 +182,7 @@ public partial class MainWindow : Window
                 segment.Start.X + (segment.End.X - segment.Start.X) * fraction,
                 segment.Start.Y + (segment.End.Y - segment.Start.Y) * fraction);
             UpdateActivePath(segment, position);
-            UpdateLaserMarker(position);
+            MoveHead(position);
 
             // Progress and the text labels update at most every 80 ms unless forced.
             if (forceUiRefresh || uiRefreshClock.ElapsedMilliseconds >= 80L)
@@ -209,13 +213,13 @@ public partial class MainWindow : Window
             // speed 8, a 200 ms gap advances 0.6 simulated seconds, not 1.6.
             elapsedSeconds = Math.Min(elapsedSeconds, .075);
             // The target stops at the total, so the completion branch is reached exactly.
-            targetSimulatedSeconds = Math.Min(totalSegmentSeconds, targetSimulatedSeconds + elapsedSeconds * GetPlaybackSpeed());
+            targetSimulatedSeconds = Math.Min(totalSegmentSeconds, targetSimulatedSeconds + elapsedSeconds * GetSpeedMultiplier());
             AdvanceSimulation(false);
         }
 
         internal void OnSpeedChanged(object? sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            speedLabel.Text = Loc.T("Velocità simulazione: x") + GetPlaybackSpeed().ToString("0.##", CultureInfo.InvariantCulture);
+            speedLabel.Text = Loc.T("Velocità simulazione: x") + GetSpeedMultiplier().ToString("0.##", CultureInfo.InvariantCulture);
             UpdatePlaybackInterval();
         }
 
