@@ -47,8 +47,8 @@ public partial class MainWindow
         var fill = new SolidColorBrush(SysColor.FromRgb(92, 69, 65));
         var stroke = new SolidColorBrush(SysColor.FromRgb(238, 170, 146));
 
-        void DrawFace((double X, double Y, double Z)[] face) =>
-            DrawChristmasHousePreviewFace(canvas, projection, face, fill, stroke);
+        var painter = new ChristmasHousePreviewFacePainter { canvas = canvas, projection = projection, fill = fill, stroke = stroke };
+        void DrawFace((double X, double Y, double Z)[] face) => painter.DrawFace(face);
 
         // Faces are drawn front, right, then top.
         DrawFace(new (double X, double Y, double Z)[] { (left, front, bottom), (right, front, bottom), (right, front, top), (left, front, top) });
@@ -407,6 +407,25 @@ public partial class MainWindow
         // which gives a non-mutual mate.
         var mutual = maleDirection * femaleDirection < 0;
         return BuildMatedFemaleJointSegments(maleSegments, maleLength, femaleLength, mutual, fitCompensation);
+    }
+
+    /// <summary>
+    /// The slots sit where the teeth of the male edge land: centred on the female edge, and read
+    /// from the far end when the two edges run in opposite directions. The fit compensation is
+    /// applied when the edge is drawn, so the slots keep the teeth's nominal size here.
+    /// </summary>
+    private static List<JointSegmentData> BuildMatedFemaleJointSegments(IReadOnlyList<JointSegmentData> maleSegments, double maleLength, double femaleLength, bool mutual, double fitCompensation)
+    {
+        double offset = (femaleLength - maleLength) * 0.5;
+        return maleSegments
+            .Select(tooth => new JointSegmentData
+            {
+                Start = offset + (mutual ? maleLength - tooth.Start - tooth.Length : tooth.Start),
+                Length = tooth.Length
+            })
+            .Where(slot => slot.Start + slot.Length > 0 && slot.Start < femaleLength)
+            .OrderBy(slot => slot.Start)
+            .ToList();
     }
 
     private static void AppendChristmasHouseEdge(List<SysPoint> points, SysPoint start, SysPoint end, Vector outwardNormal, ChristmasHouseEdge? edge)
