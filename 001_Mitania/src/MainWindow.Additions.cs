@@ -56,6 +56,44 @@ public partial class MainWindow
         DrawFace(new (double X, double Y, double Z)[] { (left, front, top), (right, front, top), (right, back, top), (left, back, top) });
     }
 
+    // Front and rear walls span the house width, the side walls its inner depth.
+    private static double GetChristmasHouseAccessoryFaceWidth(string face, ChristmasHouseSettings settings) =>
+        face is "Lato sinistro" or "Lato destro" ? settings.Depth : settings.Width;
+
+    /// <summary>
+    /// Top-left corner of the wall area of the panel that carries the face, in the sheet layout of
+    /// the generator: the gables have their roof triangle above the wall, and the side walls start
+    /// one thickness in, past the front panel they overlap.
+    /// </summary>
+    private static SysPoint GetChristmasHouseAccessoryPanelWallOrigin(string face, ChristmasHouseSettings settings)
+    {
+        double roofPanelWidth = settings.Depth + settings.Thickness * 2;
+        double mainWidth = settings.Depth + Math.Max(settings.Thickness * 1.8, 5) * 2;
+        double wallsY = mainWidth + settings.Gap + settings.RoofHeight;
+        double frontX = roofPanelWidth + settings.Gap;
+        double rightX = frontX + settings.Width + settings.Gap;
+        return face switch
+        {
+            "Retro" => new SysPoint(rightX + roofPanelWidth + settings.Gap, wallsY),
+            "Lato sinistro" => new SysPoint(settings.Thickness, wallsY),
+            "Lato destro" => new SysPoint(rightX + settings.Thickness, wallsY),
+            _ => new SysPoint(frontX, wallsY)
+        };
+    }
+
+    // The element is shrunk to its face if needed and then kept whole inside it.
+    private static void ClampChristmasHouseAccessory(ChristmasHouseAccessoryPlacement accessory, ChristmasHouseSettings settings)
+    {
+        double faceWidth = Math.Max(1, GetChristmasHouseAccessoryFaceWidth(accessory.Face, settings));
+        double wallHeight = Math.Max(1, settings.WallHeight);
+        accessory.Width = Math.Clamp(accessory.Width, 0.1, faceWidth);
+        accessory.Height = Math.Clamp(accessory.Height, 0.1, wallHeight);
+        double halfX = accessory.Width * 0.5 / faceWidth;
+        double halfY = accessory.Height * 0.5 / wallHeight;
+        accessory.CenterX = Math.Clamp(accessory.CenterX, halfX, 1 - halfX);
+        accessory.CenterY = Math.Clamp(accessory.CenterY, halfY, 1 - halfY);
+    }
+
     private static WorkspaceItem? FindChristmasHouseAccessoryPanel(IReadOnlyList<WorkspaceItem> items, string face)
     {
         // Exact ordinal names of the generated panels; any other face label falls back to the
