@@ -76,6 +76,24 @@ namespace Mitania
             return combo;
         }
 
+        // The installed families by display name, sorted, as plain strings.
+        private ComboBox CreateSystemFontComboBox()
+        {
+            var combo = CreateDialogComboBox(Array.Empty<string>());
+            foreach (string name in Fonts.SystemFontFamilies.Select(GetDisplayFontFamilyName).Where(name => !string.IsNullOrWhiteSpace(name)).Distinct(StringComparer.CurrentCultureIgnoreCase).OrderBy(name => name, StringComparer.CurrentCultureIgnoreCase))
+                combo.Items.Add(name);
+            return combo;
+        }
+
+        // The first candidate the combo lists, else its first entry, else the first candidate.
+        private static string PickSystemFontFamilyName(ComboBox fontCombo, params string[] candidates)
+        {
+            var names = fontCombo.Items.OfType<string>().ToList();
+            return candidates.Select(candidate => names.FirstOrDefault(name => string.Equals(name, candidate, StringComparison.CurrentCultureIgnoreCase))).FirstOrDefault(name => name != null)
+                ?? names.FirstOrDefault()
+                ?? candidates[0];
+        }
+
         // Accepts the same expressions as the other numeric inputs; the result must lie in [min, max].
         private static bool TryEvaluateDouble(string? text, out double value, double min, double max) =>
             TryEvaluateNumericInput(text, out value) && double.IsFinite(value) && value >= min && value <= max;
