@@ -368,7 +368,7 @@ namespace Mitania
                     return;
                 }
 
-                List<WorkspaceItem> generatedItems = CreateBoxGeneratorV2Items(
+                List<WorkspaceItem> generatedItems = CreateBoxGenerator2BaseItems(
                     renderWidth,
                     renderDepth,
                     renderHeight,
