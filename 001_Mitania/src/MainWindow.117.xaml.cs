@@ -561,6 +561,69 @@ namespace Mitania
             }
         }
 
+        /// <summary>
+        /// The puzzle, then the frame (an outer and an inner outline around the puzzle with the
+        /// clearance) and the backing base, placed left to right with the component gap and moved
+        /// to a new row when the next part would pass the available width.
+        /// </summary>
+        private static List<WorkspaceItem> BuildPuzzleGeneratorItems(PuzzleGeneratorSettings settings, double availableWidth)
+        {
+            var items = BuildPuzzleWorkspaceItems(0, 0, settings.Width, settings.Height, settings.Columns, settings.Rows, settings.TabAmplitudeRatio, settings.Curviness, settings.Organic, settings.IncludeOuterBorder, settings.OuterShape, settings.OuterCornerRadius, settings.Seed);
+            double frameInset = settings.FrameClearance + settings.FrameWidth;
+            double cursorX = settings.Width + settings.ComponentGap;
+            double cursorY = 0;
+            double rowHeight = settings.Height;
+
+            void AddOutline(string name, double x, double y, double width, double height, double cornerRadius)
+            {
+                List<Point> points = settings.OuterShape switch
+                {
+                    PuzzleOuterShape.RoundedRectangle => BuildRoundedPuzzleOuterBorder(x, y, width, height, cornerRadius),
+                    PuzzleOuterShape.Heart => BuildHeartPuzzleOuterBorder(x, y, width, height),
+                    _ => new List<Point> { new(x, y), new(x + width, y), new(x + width, y + height), new(x, y + height), new(x, y) }
+                };
+                var outline = CreateOpenOrClosedPolylineFromAbsolutePoints(points, closed: true);
+                outline.Name = name;
+                outline.Operation = OperationKind.Cut;
+                items.Add(outline);
+            }
+
+            (double X, double Y) Place(double width, double height)
+            {
+                if (cursorX > 0 && cursorX + width > availableWidth)
+                {
+                    cursorX = 0;
+                    cursorY += rowHeight + settings.ComponentGap;
+                    rowHeight = 0;
+                }
+
+                var origin = (cursorX, cursorY);
+                cursorX += width + settings.ComponentGap;
+                rowHeight = Math.Max(rowHeight, height);
+                return origin;
+            }
+
+            double outerWidth = settings.Width + frameInset * 2;
+            double outerHeight = settings.Height + frameInset * 2;
+            if (settings.IncludeFrame)
+            {
+                var (x, y) = Place(outerWidth, outerHeight);
+                AddOutline("Puzzle - cornice esterna", x, y, outerWidth, outerHeight, settings.OuterCornerRadius + frameInset);
+                AddOutline("Puzzle - cornice interna", x + settings.FrameWidth, y + settings.FrameWidth, settings.Width + settings.FrameClearance * 2, settings.Height + settings.FrameClearance * 2, settings.OuterCornerRadius + settings.FrameClearance);
+            }
+
+            if (settings.IncludeBacking)
+            {
+                // The base carries the frame too when there is one, so it takes the frame's size.
+                double baseWidth = settings.IncludeFrame ? outerWidth : settings.Width;
+                double baseHeight = settings.IncludeFrame ? outerHeight : settings.Height;
+                var (x, y) = Place(baseWidth, baseHeight);
+                AddOutline("Puzzle - base posteriore", x, y, baseWidth, baseHeight, settings.OuterCornerRadius + (settings.IncludeFrame ? frameInset : 0));
+            }
+
+            return items;
+        }
+
         private void PuzzleGenerator_Click(object sender, RoutedEventArgs e)
         {
             // The UI language is applied before any Loc.T call below, so every label in this
