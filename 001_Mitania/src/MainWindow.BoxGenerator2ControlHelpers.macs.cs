@@ -243,6 +243,14 @@ namespace Mitania
             };
         }
 
+        // The combo may use the row's width minus the label column, never less than its minimum.
+        private static void AdjustBox2ComboRowWidth(Grid row, Control editor)
+        {
+            if (row.ActualWidth <= 0)
+                return;
+            editor.MaxWidth = Math.Max(editor.MinWidth, row.ActualWidth - row.ColumnDefinitions[0].ActualWidth);
+        }
+
         private static Grid Box2Row(string label, Control editor)
         {
             var row = new Grid
