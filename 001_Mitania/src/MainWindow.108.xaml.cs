@@ -179,7 +179,7 @@ namespace Mitania
 
             internal void ResetSectionClicked(object sender, RoutedEventArgs e)
             {
-                entry.scope.ida(entry.key);
+                entry.scope.ResetSection(entry.key);
                 // The message tells the user that the defaults take effect once Apply is pressed.
                 sectionResetStatus.Text = Loc.T("Valori predefiniti pronti. Premi Applica per salvarli.");
             }
