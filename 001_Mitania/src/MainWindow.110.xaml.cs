@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Shapes;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -14,40 +16,40 @@ namespace Mitania;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class GCodeSettingsDialogContext
+    private sealed partial class ProfessionalGCodeSettingsDialogState
     {
         /// <summary>
         /// Each tuple position is the only link between a stored value and its preference, so Item1
         /// to Item25 must stay in the same order the tuple was filled in. Swapping two lines
         /// silently writes a value into the wrong setting.
         /// </summary>
-        internal void RestorePreviousSettings(ref nc state)
+        internal void RestorePreviousSettings((int, double, double, double, bool, bool, bool, GCodeLaserTravelStrategy, GCodeMultiPassStrategy, double, bool, bool, GCodeArcFitMode, double, double, double, GrblStreamingMode, GrblRxBufferSizeMode, int, int, int, bool, bool, bool, int) previous)
         {
-            ikf._uiPreferences.GCodeCoordinateDecimals = state.previous.Item1;
-            ikf._uiPreferences.GCodeCutSimplificationToleranceMm = state.previous.Item2;
-            ikf._uiPreferences.GCodeEngraveSimplificationToleranceMm = state.previous.Item3;
-            ikf._uiPreferences.GCodeDuplicatePointToleranceMm = state.previous.Item4;
-            ikf._uiPreferences.GCodeAdaptiveHighSpeedOptimization = state.previous.Item5;
-            ikf._uiPreferences.GCodeOptimizeTravelOrder = state.previous.Item6;
-            ikf._uiPreferences.GCodeCutInternalsFirst = state.previous.Item7;
-            ikf._uiPreferences.GCodeLaserTravelMode = state.previous.Item8;
-            ikf._uiPreferences.GCodeMultiPassMode = state.previous.Item9;
-            ikf._uiPreferences.GCodePathStartDwellMilliseconds = state.previous.Item10;
-            ikf._uiPreferences.GCodeIncludeProfessionalHeader = state.previous.Item11;
-            ikf._uiPreferences.GCodeIncludeDetailedComments = state.previous.Item12;
-            ikf._uiPreferences.GCodeArcFitMode = state.previous.Item13;
-            ikf._uiPreferences.GCodeArcFitToleranceMm = state.previous.Item14;
-            ikf._uiPreferences.GCodeArcMinimumRadiusMm = state.previous.Item15;
-            ikf._uiPreferences.GCodeArcMinimumSweepDegrees = state.previous.Item16;
-            ikf._uiPreferences.GCodeStreamingMode = state.previous.Item17;
-            ikf._uiPreferences.GCodeRxBufferSizeMode = state.previous.Item18;
-            ikf._uiPreferences.GCodeManualRxBufferBytes = state.previous.Item19;
-            ikf._uiPreferences.GCodeRxSafetyMarginBytes = state.previous.Item20;
-            ikf._uiPreferences.GCodeMaximumInFlightLines = state.previous.Item21;
-            ikf._uiPreferences.GCodeDetailedBufferLog = state.previous.Item22;
-            ikf._uiPreferences.LaserJobJournalEnabled = state.previous.Item23;
-            ikf._uiPreferences.LaserInterruptedRecoveryEnabled = state.previous.Item24;
-            ikf._uiPreferences.LaserRecoveryJournalUpdateEveryLines = state.previous.Item25;
+            owner._uiPreferences.GCodeCoordinateDecimals = previous.Item1;
+            owner._uiPreferences.GCodeCutSimplificationToleranceMm = previous.Item2;
+            owner._uiPreferences.GCodeEngraveSimplificationToleranceMm = previous.Item3;
+            owner._uiPreferences.GCodeDuplicatePointToleranceMm = previous.Item4;
+            owner._uiPreferences.GCodeAdaptiveHighSpeedOptimization = previous.Item5;
+            owner._uiPreferences.GCodeOptimizeTravelOrder = previous.Item6;
+            owner._uiPreferences.GCodeCutInternalsFirst = previous.Item7;
+            owner._uiPreferences.GCodeLaserTravelMode = previous.Item8;
+            owner._uiPreferences.GCodeMultiPassMode = previous.Item9;
+            owner._uiPreferences.GCodePathStartDwellMilliseconds = previous.Item10;
+            owner._uiPreferences.GCodeIncludeProfessionalHeader = previous.Item11;
+            owner._uiPreferences.GCodeIncludeDetailedComments = previous.Item12;
+            owner._uiPreferences.GCodeArcFitMode = previous.Item13;
+            owner._uiPreferences.GCodeArcFitToleranceMm = previous.Item14;
+            owner._uiPreferences.GCodeArcMinimumRadiusMm = previous.Item15;
+            owner._uiPreferences.GCodeArcMinimumSweepDegrees = previous.Item16;
+            owner._uiPreferences.GCodeStreamingMode = previous.Item17;
+            owner._uiPreferences.GCodeRxBufferSizeMode = previous.Item18;
+            owner._uiPreferences.GCodeManualRxBufferBytes = previous.Item19;
+            owner._uiPreferences.GCodeRxSafetyMarginBytes = previous.Item20;
+            owner._uiPreferences.GCodeMaximumInFlightLines = previous.Item21;
+            owner._uiPreferences.GCodeDetailedBufferLog = previous.Item22;
+            owner._uiPreferences.LaserJobJournalEnabled = previous.Item23;
+            owner._uiPreferences.LaserInterruptedRecoveryEnabled = previous.Item24;
+            owner._uiPreferences.LaserRecoveryJournalUpdateEveryLines = previous.Item25;
         }
 
         /// <summary>
@@ -117,8 +119,8 @@ public partial class MainWindow : Window
             jobJournalCheck.IsChecked = true;
             interruptedRecoveryCheck.IsChecked = false;
             recoveryUpdateLinesBox.Text = Loc.T("25");
-            // ikr runs after every control holds its default, so it sees the complete reset state.
-            ikr();
+            // UpdateDependentControls runs after every control holds its default, so it sees the complete reset state.
+            UpdateDependentControls();
         }
 
         internal void Cancel_Click(object sender, RoutedEventArgs e)
@@ -130,9 +132,9 @@ public partial class MainWindow : Window
 
         internal void Save_Click(object sender, RoutedEventArgs e)
         {
-            // When ild(true) returns false the dialog stays open, so the user can correct the
+            // When TryApplyAndSave(true) returns false the dialog stays open, so the user can correct the
             // values.
-            if (ild(true))
+            if (TryApplyAndSave(true))
             {
                 dialog.DialogResult = true;
             }
@@ -140,24 +142,122 @@ public partial class MainWindow : Window
 
         internal void SaveAndOpenCustomSettings_Click(object sender, RoutedEventArgs e)
         {
-            if (!ild(true))
+            if (!TryApplyAndSave(true))
             {
                 return;
             }
 
-            // When ild fails, the method returns before this point, so the dialog stays open and
+            // When TryApplyAndSave fails, the method returns before this point, so the dialog stays open and
             // the custom settings dialog is never queued.
             dialog.DialogResult = true;
             // Il dialogo personalizzato si apre solo dopo la chiusura di questo.
-            ikf.Dispatcher.BeginInvoke(new Action(OpenCustomGCodeSettings));
+            owner.Dispatcher.BeginInvoke(new Action(OpenCustomGCodeSettings));
         }
 
         internal void OpenCustomGCodeSettings()
         {
             // The owner window is passed as sender along with a fresh RoutedEventArgs, because no
             // real click event exists here.
-            ikf.OpenCustomGCodeSettings_Click(ikf, new RoutedEventArgs());
+            owner.OpenCustomGCodeSettings_Click(owner, new RoutedEventArgs());
         }
+    }
+
+    /// <summary>
+    /// Fits the generated outlines into the canvas at one scale: polylines through their absolute
+    /// points, every other shape as its box or ellipse. Engraved items are blue, the rest red.
+    /// </summary>
+    private static void DrawGeneratorItemsPreview(Canvas canvas, IReadOnlyList<WorkspaceItem> items, string emptyMessage)
+    {
+        var shapes = new List<(WorkspaceItem Item, List<Point>? Points, Rect Bounds)>();
+        foreach (var item in items)
+        {
+            if (item.Kind == WorkspaceItemKind.Polyline)
+            {
+                var points = GetAbsolutePolylinePoints(item);
+                if (points.Count >= 2)
+                    shapes.Add((item, points, GetBoundsFromPoints(points)));
+            }
+            else if (item.Width > 0 && item.Height > 0)
+            {
+                shapes.Add((item, null, new Rect(item.X, item.Y, item.Width, item.Height)));
+            }
+        }
+
+        if (shapes.Count == 0)
+        {
+            DrawFrameGeneratorPreviewError(canvas, emptyMessage);
+            return;
+        }
+
+        canvas.Children.Clear();
+        var all = shapes[0].Bounds;
+        foreach (var shape in shapes)
+            all.Union(shape.Bounds);
+        double canvasWidth = canvas.ActualWidth > 20 ? canvas.ActualWidth : 440;
+        double canvasHeight = canvas.ActualHeight > 20 ? canvas.ActualHeight : 320;
+        const double margin = 20;
+        double scale = Math.Max(0.01, Math.Min((canvasWidth - margin * 2) / Math.Max(1, all.Width), (canvasHeight - margin * 2) / Math.Max(1, all.Height)));
+        double originX = (canvasWidth - all.Width * scale) / 2 - all.X * scale;
+        double originY = (canvasHeight - all.Height * scale) / 2 - all.Y * scale;
+        var cut = new SolidColorBrush(Color.FromRgb(255, 86, 92));
+        var engrave = new SolidColorBrush(Color.FromRgb(112, 196, 255));
+        foreach (var (item, points, bounds) in shapes)
+        {
+            Brush stroke = item.Operation == OperationKind.Cut ? cut : engrave;
+            Shape visual;
+            if (points != null)
+            {
+                visual = new Polyline { Points = new PointCollection(points.Select(point => new Point(originX + point.X * scale, originY + point.Y * scale))) };
+                if (item.IsClosedPolyline)
+                    ((Polyline)visual).Points.Add(((Polyline)visual).Points[0]);
+            }
+            else
+            {
+                visual = item.Kind is WorkspaceItemKind.Ellipse or WorkspaceItemKind.Circle
+                    ? new Ellipse { Width = bounds.Width * scale, Height = bounds.Height * scale }
+                    : new Rectangle { Width = bounds.Width * scale, Height = bounds.Height * scale };
+                Canvas.SetLeft(visual, originX + bounds.X * scale);
+                Canvas.SetTop(visual, originY + bounds.Y * scale);
+            }
+
+            visual.Stroke = stroke;
+            visual.StrokeThickness = 1;
+            visual.IsHitTestVisible = false;
+            canvas.Children.Add(visual);
+        }
+    }
+
+    /// <summary>
+    /// Reads the gear dialog fields. Holes are checked only when enabled: the bore must stay inside
+    /// the root circle and the bolt holes between the bore and the root circle.
+    /// </summary>
+    private static bool TryReadGearGeneratorSettings(
+        string teethText, string outerDiameterText, string rootDiameterText, string tipWidthText,
+        string boreDiameterText, string boltCountText, string boltCircleText, string boltHoleText,
+        string columnsText, string rowsText, string gapXText, string gapYText,
+        bool hasBore, bool hasBoltHoles, out GearGeneratorSettings settings, out string error)
+    {
+        settings = default;
+        error = null;
+        double boreDiameter = 0, boltCircle = 0, boltHole = 0;
+        int boltCount = 0;
+        if (!TryEvaluateIntegerInput(teethText, out int teeth, 6, 300)) error = Loc.T("Numero denti valido: 6-300.");
+        else if (!TryEvaluateNumericInput(outerDiameterText, out double outerDiameter) || outerDiameter < 5 || outerDiameter > 2000) error = Loc.T("Diametro esterno valido: 5-2000 mm.");
+        else if (!TryEvaluateNumericInput(rootDiameterText, out double rootDiameter) || rootDiameter <= 0 || rootDiameter >= outerDiameter) error = Loc.T("Il diametro di fondo deve essere positivo e minore del diametro esterno.");
+        else if (!TryEvaluateNumericInput(tipWidthText, out double tipPercent) || tipPercent < 5 || tipPercent > 95) error = Loc.T("Larghezza punta valida: 5-95%.");
+        else if (hasBore && (!TryEvaluateNumericInput(boreDiameterText, out boreDiameter) || boreDiameter <= 0 || boreDiameter >= rootDiameter)) error = Loc.T("Il foro centrale deve essere positivo e minore del diametro di fondo.");
+        else if (hasBoltHoles && (!TryEvaluateIntegerInput(boltCountText, out boltCount, 1, 64)
+                 || !TryEvaluateNumericInput(boltCircleText, out boltCircle) || !TryEvaluateNumericInput(boltHoleText, out boltHole)
+                 || boltHole <= 0 || boltCircle - boltHole <= (hasBore ? boreDiameter : 0) || boltCircle + boltHole >= rootDiameter)) error = Loc.T("I fori di fissaggio devono stare tra il foro centrale e il diametro di fondo.");
+        else if (!TryEvaluateIntegerInput(columnsText, out int columns, 1, 100) || !TryEvaluateIntegerInput(rowsText, out int rows, 1, 100)) error = Loc.T("Righe e colonne valide: 1-100.");
+        else if (!TryEvaluateNumericInput(gapXText, out double gapX) || !TryEvaluateNumericInput(gapYText, out double gapY) || gapX < 0 || gapY < 0) error = Loc.T("Le distanze tra copie non possono essere negative.");
+        else
+        {
+            settings = new GearGeneratorSettings(teeth, outerDiameter, rootDiameter, tipPercent, hasBore, boreDiameter, hasBoltHoles, boltCount, boltCircle, boltHole, columns, rows, gapX, gapY);
+            return true;
+        }
+
+        return false;
     }
 
     private sealed class GearGeneratorDialogContext
@@ -219,7 +319,7 @@ public partial class MainWindow : Window
                 hasPreviewSettings = false;
                 // The fallback message is used when the reader fails without giving its own error.
                 previewText.Text = error ?? Loc.K("Validation.InvalidValues");
-                DrawGeneratorPreviewMessage(previewCanvas, previewText.Text);
+                DrawFrameGeneratorPreviewError(previewCanvas, previewText.Text);
                 return;
             }
 
@@ -373,7 +473,7 @@ public partial class MainWindow : Window
             {
                 hasPreviewSettings = false;
                 previewText.Text = error ?? Loc.K("Validation.InvalidValues");
-                DrawGeneratorPreviewMessage(previewCanvas, previewText.Text);
+                DrawFrameGeneratorPreviewError(previewCanvas, previewText.Text);
                 return;
             }
 

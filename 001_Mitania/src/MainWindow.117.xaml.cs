@@ -42,6 +42,62 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// Label and editor pairs side by side, each pair in its own column with the label above.
+        /// Children keep the argument order, so a single pair has the label at 0 and the editor at 1.
+        /// </summary>
+        private static Grid CreateDialogFieldRow(params object[] labelsAndEditors)
+        {
+            var grid = new Grid { Margin = new Thickness(0, 0, 0, 8) };
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            for (int index = 0; index + 1 < labelsAndEditors.Length; index += 2)
+            {
+                int column = index / 2;
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                var label = new TextBlock { Text = (string)labelsAndEditors[index], Margin = new Thickness(0, 0, 8, 4) };
+                var editor = (FrameworkElement)labelsAndEditors[index + 1];
+                editor.Margin = new Thickness(0, 0, 8, 0);
+                Grid.SetColumn(label, column);
+                Grid.SetColumn(editor, column);
+                Grid.SetRow(editor, 1);
+                grid.Children.Add(label);
+                grid.Children.Add(editor);
+            }
+            return grid;
+        }
+
+        private ComboBox CreateDialogComboBox(IEnumerable<string> items, int selectedIndex = 0)
+        {
+            var combo = new ComboBox { Height = 30, Margin = new Thickness(0, 0, 0, 8), Style = TryFindResource("InputComboBox") as Style };
+            foreach (string item in items)
+                combo.Items.Add(item);
+            combo.SelectedIndex = Math.Clamp(selectedIndex, -1, combo.Items.Count - 1);
+            return combo;
+        }
+
+        // The installed families by display name, sorted, as plain strings.
+        private ComboBox CreateSystemFontComboBox()
+        {
+            var combo = CreateDialogComboBox(Array.Empty<string>());
+            foreach (string name in Fonts.SystemFontFamilies.Select(GetDisplayFontFamilyName).Where(name => !string.IsNullOrWhiteSpace(name)).Distinct(StringComparer.CurrentCultureIgnoreCase).OrderBy(name => name, StringComparer.CurrentCultureIgnoreCase))
+                combo.Items.Add(name);
+            return combo;
+        }
+
+        // The first candidate the combo lists, else its first entry, else the first candidate.
+        private static string PickSystemFontFamilyName(ComboBox fontCombo, params string[] candidates)
+        {
+            var names = fontCombo.Items.OfType<string>().ToList();
+            return candidates.Select(candidate => names.FirstOrDefault(name => string.Equals(name, candidate, StringComparison.CurrentCultureIgnoreCase))).FirstOrDefault(name => name != null)
+                ?? names.FirstOrDefault()
+                ?? candidates[0];
+        }
+
+        // Accepts the same expressions as the other numeric inputs; the result must lie in [min, max].
+        private static bool TryEvaluateDouble(string? text, out double value, double min, double max) =>
+            TryEvaluateNumericInput(text, out value) && double.IsFinite(value) && value >= min && value <= max;
+
         private void BoxGenerator_Click(object sender, RoutedEventArgs e)
         {
             Window dialog = new Window
@@ -64,7 +120,7 @@ namespace Mitania
 
             System.Windows.Controls.TextBlock title = new System.Windows.Controls.TextBlock
             {
-                Text = FormattableString.Invariant($"{Loc.T("GENERATORE SCATOLA")} V{AppVersion.DisplayVersion}"),
+                Text = FormattableString.Invariant($"{Loc.T("GENERATORE SCATOLA")} V{GetCurrentProductVersion()}"),
                 FontSize = 22,
                 FontWeight = FontWeights.Bold,
                 Foreground = new SolidColorBrush(ColorFromHex("#f37021")),
@@ -312,7 +368,7 @@ namespace Mitania
                     return;
                 }
 
-                List<WorkspaceItem> generatedItems = CreateBoxGeneratorV2Items(
+                List<WorkspaceItem> generatedItems = CreateBoxGenerator2BaseItems(
                     renderWidth,
                     renderDepth,
                     renderHeight,
@@ -505,11 +561,74 @@ namespace Mitania
             }
         }
 
+        /// <summary>
+        /// The puzzle, then the frame (an outer and an inner outline around the puzzle with the
+        /// clearance) and the backing base, placed left to right with the component gap and moved
+        /// to a new row when the next part would pass the available width.
+        /// </summary>
+        private static List<WorkspaceItem> BuildPuzzleGeneratorItems(PuzzleGeneratorSettings settings, double availableWidth)
+        {
+            var items = BuildPuzzleWorkspaceItems(0, 0, settings.Width, settings.Height, settings.Columns, settings.Rows, settings.TabAmplitudeRatio, settings.Curviness, settings.Organic, settings.IncludeOuterBorder, settings.OuterShape, settings.OuterCornerRadius, settings.Seed);
+            double frameInset = settings.FrameClearance + settings.FrameWidth;
+            double cursorX = settings.Width + settings.ComponentGap;
+            double cursorY = 0;
+            double rowHeight = settings.Height;
+
+            void AddOutline(string name, double x, double y, double width, double height, double cornerRadius)
+            {
+                List<Point> points = settings.OuterShape switch
+                {
+                    PuzzleOuterShape.RoundedRectangle => BuildRoundedPuzzleOuterBorder(x, y, width, height, cornerRadius),
+                    PuzzleOuterShape.Heart => BuildHeartPuzzleOuterBorder(x, y, width, height),
+                    _ => new List<Point> { new(x, y), new(x + width, y), new(x + width, y + height), new(x, y + height), new(x, y) }
+                };
+                var outline = CreateOpenOrClosedPolylineFromAbsolutePoints(points, closed: true);
+                outline.Name = name;
+                outline.Operation = OperationKind.Cut;
+                items.Add(outline);
+            }
+
+            (double X, double Y) Place(double width, double height)
+            {
+                if (cursorX > 0 && cursorX + width > availableWidth)
+                {
+                    cursorX = 0;
+                    cursorY += rowHeight + settings.ComponentGap;
+                    rowHeight = 0;
+                }
+
+                var origin = (cursorX, cursorY);
+                cursorX += width + settings.ComponentGap;
+                rowHeight = Math.Max(rowHeight, height);
+                return origin;
+            }
+
+            double outerWidth = settings.Width + frameInset * 2;
+            double outerHeight = settings.Height + frameInset * 2;
+            if (settings.IncludeFrame)
+            {
+                var (x, y) = Place(outerWidth, outerHeight);
+                AddOutline("Puzzle - cornice esterna", x, y, outerWidth, outerHeight, settings.OuterCornerRadius + frameInset);
+                AddOutline("Puzzle - cornice interna", x + settings.FrameWidth, y + settings.FrameWidth, settings.Width + settings.FrameClearance * 2, settings.Height + settings.FrameClearance * 2, settings.OuterCornerRadius + settings.FrameClearance);
+            }
+
+            if (settings.IncludeBacking)
+            {
+                // The base carries the frame too when there is one, so it takes the frame's size.
+                double baseWidth = settings.IncludeFrame ? outerWidth : settings.Width;
+                double baseHeight = settings.IncludeFrame ? outerHeight : settings.Height;
+                var (x, y) = Place(baseWidth, baseHeight);
+                AddOutline("Puzzle - base posteriore", x, y, baseWidth, baseHeight, settings.OuterCornerRadius + (settings.IncludeFrame ? frameInset : 0));
+            }
+
+            return items;
+        }
+
         private void PuzzleGenerator_Click(object sender, RoutedEventArgs e)
         {
             // The UI language is applied before any Loc.T call below, so every label in this
             // dialog is built in the current language.
-            ApplyUiLanguage(ResolveUiLanguage(Properties.Settings.Default.UiLanguage));
+            LocalizationService.ApplyCulture(LanguagePreferenceStore.TryLoad());
 
             Window dialog = new()
             {

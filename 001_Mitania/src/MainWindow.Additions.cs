@@ -47,13 +47,51 @@ public partial class MainWindow
         var fill = new SolidColorBrush(SysColor.FromRgb(92, 69, 65));
         var stroke = new SolidColorBrush(SysColor.FromRgb(238, 170, 146));
 
-        void DrawFace((double X, double Y, double Z)[] face) =>
-            DrawChristmasHousePreviewFace(canvas, projection, face, fill, stroke);
+        var painter = new ChristmasHousePreviewFacePainter { canvas = canvas, projection = projection, fill = fill, stroke = stroke };
+        void DrawFace((double X, double Y, double Z)[] face) => painter.DrawFace(face);
 
         // Faces are drawn front, right, then top.
         DrawFace(new (double X, double Y, double Z)[] { (left, front, bottom), (right, front, bottom), (right, front, top), (left, front, top) });
         DrawFace(new (double X, double Y, double Z)[] { (right, front, bottom), (right, back, bottom), (right, back, top), (right, front, top) });
         DrawFace(new (double X, double Y, double Z)[] { (left, front, top), (right, front, top), (right, back, top), (left, back, top) });
+    }
+
+    // Front and rear walls span the house width, the side walls its inner depth.
+    private static double GetChristmasHouseAccessoryFaceWidth(string face, ChristmasHouseSettings settings) =>
+        face is "Lato sinistro" or "Lato destro" ? settings.Depth : settings.Width;
+
+    /// <summary>
+    /// Top-left corner of the wall area of the panel that carries the face, in the sheet layout of
+    /// the generator: the gables have their roof triangle above the wall, and the side walls start
+    /// one thickness in, past the front panel they overlap.
+    /// </summary>
+    private static SysPoint GetChristmasHouseAccessoryPanelWallOrigin(string face, ChristmasHouseSettings settings)
+    {
+        double roofPanelWidth = settings.Depth + settings.Thickness * 2;
+        double mainWidth = settings.Depth + Math.Max(settings.Thickness * 1.8, 5) * 2;
+        double wallsY = mainWidth + settings.Gap + settings.RoofHeight;
+        double frontX = roofPanelWidth + settings.Gap;
+        double rightX = frontX + settings.Width + settings.Gap;
+        return face switch
+        {
+            "Retro" => new SysPoint(rightX + roofPanelWidth + settings.Gap, wallsY),
+            "Lato sinistro" => new SysPoint(settings.Thickness, wallsY),
+            "Lato destro" => new SysPoint(rightX + settings.Thickness, wallsY),
+            _ => new SysPoint(frontX, wallsY)
+        };
+    }
+
+    // The element is shrunk to its face if needed and then kept whole inside it.
+    private static void ClampChristmasHouseAccessory(ChristmasHouseAccessoryPlacement accessory, ChristmasHouseSettings settings)
+    {
+        double faceWidth = Math.Max(1, GetChristmasHouseAccessoryFaceWidth(accessory.Face, settings));
+        double wallHeight = Math.Max(1, settings.WallHeight);
+        accessory.Width = Math.Clamp(accessory.Width, 0.1, faceWidth);
+        accessory.Height = Math.Clamp(accessory.Height, 0.1, wallHeight);
+        double halfX = accessory.Width * 0.5 / faceWidth;
+        double halfY = accessory.Height * 0.5 / wallHeight;
+        accessory.CenterX = Math.Clamp(accessory.CenterX, halfX, 1 - halfX);
+        accessory.CenterY = Math.Clamp(accessory.CenterY, halfY, 1 - halfY);
     }
 
     private static WorkspaceItem? FindChristmasHouseAccessoryPanel(IReadOnlyList<WorkspaceItem> items, string face)
@@ -407,6 +445,25 @@ public partial class MainWindow
         // which gives a non-mutual mate.
         var mutual = maleDirection * femaleDirection < 0;
         return BuildMatedFemaleJointSegments(maleSegments, maleLength, femaleLength, mutual, fitCompensation);
+    }
+
+    /// <summary>
+    /// The slots sit where the teeth of the male edge land: centred on the female edge, and read
+    /// from the far end when the two edges run in opposite directions. The fit compensation is
+    /// applied when the edge is drawn, so the slots keep the teeth's nominal size here.
+    /// </summary>
+    private static List<JointSegmentData> BuildMatedFemaleJointSegments(IReadOnlyList<JointSegmentData> maleSegments, double maleLength, double femaleLength, bool mutual, double fitCompensation)
+    {
+        double offset = (femaleLength - maleLength) * 0.5;
+        return maleSegments
+            .Select(tooth => new JointSegmentData
+            {
+                Start = offset + (mutual ? maleLength - tooth.Start - tooth.Length : tooth.Start),
+                Length = tooth.Length
+            })
+            .Where(slot => slot.Start + slot.Length > 0 && slot.Start < femaleLength)
+            .OrderBy(slot => slot.Start)
+            .ToList();
     }
 
     private static void AppendChristmasHouseEdge(List<SysPoint> points, SysPoint start, SysPoint end, Vector outwardNormal, ChristmasHouseEdge? edge)

@@ -131,7 +131,7 @@ public partial class MainWindow
             var clones = CloneSelectedItemsWithOffset(selected, offset);
             foreach (var clone in clones)
             {
-                AddWorkspaceItem(clone, addToUndo: false, selectAfterCreate: false);
+                AddWorkspaceItem(clone);
             }
             createdItems.AddRange(clones);
         }
@@ -268,7 +268,7 @@ public partial class MainWindow
                 var clones = CloneSelectedItemsWithOffset(sourceItems, offset);
                 foreach (var clone in clones)
                 {
-                    AddWorkspaceItem(clone, addToUndo: false, selectAfterCreate: false);
+                    AddWorkspaceItem(clone);
                 }
                 createdItems.AddRange(clones);
             }
@@ -278,7 +278,7 @@ public partial class MainWindow
         // the same undo snapshot, so one undo restores them.
         foreach (var sourceItem in sourceItems.ToList())
         {
-            RemoveWorkspaceItem(sourceItem, recordUndo: false);
+            RemoveWorkspaceItem(sourceItem, false);
         }
 
         SetSelection(createdItems.Count > 0 ? createdItems : sourceItems, createdItems.LastOrDefault() ?? guideItem);
@@ -379,7 +379,7 @@ public partial class MainWindow
                 var clones = CloneSelectedItemsWithOffset(selected, offset);
                 foreach (var clone in clones)
                 {
-                    AddWorkspaceItem(clone, addToUndo: false, selectAfterCreate: false);
+                    AddWorkspaceItem(clone);
                 }
                 createdItems.AddRange(clones);
             }
@@ -423,7 +423,7 @@ public partial class MainWindow
                 var clones = CloneSelectedItemsWithOffset(selected, offset);
                 foreach (var clone in clones)
                 {
-                    AddWorkspaceItem(clone, addToUndo: false, selectAfterCreate: false);
+                    AddWorkspaceItem(clone);
                 }
                 createdItems.AddRange(clones);
             }
@@ -644,5 +644,21 @@ public partial class MainWindow
 
         RemapClonedImageMaskReferences(selected, clones);
         return clones;
+    }
+
+    /// <summary>
+    /// New items beyond the hard limits are refused; beyond the soft limit the user confirms.
+    /// </summary>
+    private bool ConfirmArrayCreationBudget(string title, string operationLabel, int selectedCount, long copySlots)
+    {
+        long created = Math.Max(0L, selectedCount) * copySlots;
+        if (created > ArrayOperationHardCreatedItemLimit || _workspaceItems.Count + created > ArrayOperationHardWorkspaceItemLimit)
+        {
+            LocalizedMessageBox.Show(this, Loc.F("Il {0} creerebbe {1} oggetti: il limite è {2} per operazione e {3} nell'area di lavoro.", operationLabel, created, ArrayOperationHardCreatedItemLimit, ArrayOperationHardWorkspaceItemLimit), Loc.T(title), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+
+        return created <= ArrayOperationSoftCreatedItemLimit
+            || LocalizedMessageBox.Show(this, Loc.F("Il {0} creerà {1} oggetti. Continuare?", operationLabel, created), Loc.T(title), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
     }
 }
