@@ -198,7 +198,7 @@ public partial class MainWindow
         _cameraIntegrationInitialized = true;
         InitializeCameraVisionIntegration();
         // The initialization flag ensures this handler is attached only once.
-        Closed += (_, _) => StopCameraOverlay(restoreToolbarState: true);
+        Closed += (_, _) => StopCameraOverlay(hideImage: true);
     }
 
     private async void OpenCameraSetup_Click(object sender, RoutedEventArgs e)
@@ -210,7 +210,7 @@ public partial class MainWindow
 
         // The running overlay is stopped before the dialog opens. It is restarted at the end only
         // when a result is saved.
-        StopCameraOverlay(restoreToolbarState: true);
+        StopCameraOverlay(hideImage: true);
         _appConfig.Normalize();
         (double workAreaWidthMm, double workAreaHeightMm) = GetConfiguredMachineArea();
 
@@ -270,7 +270,7 @@ public partial class MainWindow
     {
         if (_cameraOverlayShown)
         {
-            StopCameraOverlay(restoreToolbarState: true);
+            StopCameraOverlay(hideImage: true);
             UpdateStatus("Overlay fotocamera nascosto.");
             return;
         }
@@ -285,7 +285,7 @@ public partial class MainWindow
 
     private void HideCameraOverlay_Click(object sender, RoutedEventArgs e)
     {
-        StopCameraOverlay(restoreToolbarState: true);
+        StopCameraOverlay(hideImage: true);
         UpdateStatus("Overlay fotocamera nascosto.");
     }
 
@@ -397,7 +397,7 @@ public partial class MainWindow
         {
             // Any existing source and timer are released before a new source opens. The toolbar
             // state is restored once in the finally block.
-            StopCameraOverlay(restoreToolbarState: false);
+            StopCameraOverlay(hideImage: false);
             WorkspaceGridOverlay.SetCameraOverlayOpacity(configuration.OverlayOpacity);
 
             _cameraOverlayFrameSource = new CameraFrameSource();
@@ -427,7 +427,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            StopCameraOverlay(restoreToolbarState: true);
+            StopCameraOverlay(hideImage: true);
             LocalizedMessageBox.Show(this, ex.Message, "Fotocamera laser", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
@@ -547,7 +547,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                StopCameraOverlay(restoreToolbarState: true);
+                StopCameraOverlay(hideImage: true);
                 UpdateStatus("Overlay fotocamera interrotto: " + ex.Message);
             }
         }

@@ -198,7 +198,7 @@ public partial class MainWindow
                 {
                     // Undo is skipped here because the snapshot taken before the loop already
                     // covers these additions.
-                    AddWorkspaceItem(item, saveUndoState: false, refreshSelection: false);
+                    AddWorkspaceItem(item, updateOperationPanel: false, queueSkiaRefresh: false);
                 }
             }
 
@@ -210,7 +210,7 @@ public partial class MainWindow
         RefreshMainLaserJobPanel();
         RefreshSelectionVisuals();
         QueueSkiaWorkspaceRenderRefresh();
-        SetCameraVisionInteractionMode(CameraVisionInteractionMode.None, updatePanel: false);
+        SetCameraVisionInteractionMode(CameraVisionInteractionMode.None, preservePointMove: false);
         UpdateCameraVisionPanel(Loc.F(
             "Dynamic.188",
             $"Vision Batch completato: {visibleObjects.Count} posizioni registrate sulla sagoma campione."));

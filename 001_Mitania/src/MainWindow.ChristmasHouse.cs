@@ -12,12 +12,12 @@ namespace Mitania
 {
     public partial class MainWindow
     {
-        private sealed partial class ChristmasHouseGeneratorSession
+        private sealed partial class ChristmasHouseGeneratorWindow
         {
             internal void ChimneyPositionSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
             {
                 uiState.ChimneyPosition = chimneyPositionSlider.Value;
-                RefreshPreviewSurface();
+                QueuePreviewRefresh();
             }
 
             internal void RemoveSelectedAccessory_Click(object sender, RoutedEventArgs e)
@@ -32,7 +32,7 @@ namespace Mitania
                 // The selection is cleared because the id would otherwise point at a removed
                 // accessory.
                 uiState.SelectedAccessoryId = null;
-                RefreshAccessoryEditor();
+                RefreshSelectionEditor();
                 RefreshPreview();
             }
 
@@ -46,7 +46,7 @@ namespace Mitania
                 }
 
                 var accessory = GetSelectedAccessory();
-                if (accessory == null || !TryGetSettings(out var p, out _))
+                if (accessory == null || !TryReadSettings(out var p, out _))
                 {
                     return;
                 }
@@ -55,7 +55,7 @@ namespace Mitania
                 // re-clamped, because faces can have different widths.
                 accessory.Face = selectedFaceCombo.SelectedItem as string ?? accessory.Face;
                 ClampChristmasHouseAccessory(accessory, p);
-                RefreshAccessoryEditor();
+                RefreshSelectionEditor();
                 RefreshPreview();
             }
 
@@ -67,7 +67,7 @@ namespace Mitania
                 }
 
                 var accessory = GetSelectedAccessory();
-                if (accessory == null || !TryGetSettings(out var p, out _))
+                if (accessory == null || !TryReadSettings(out var p, out _))
                 {
                     return;
                 }
@@ -85,16 +85,16 @@ namespace Mitania
                 }
 
                 ClampChristmasHouseAccessory(accessory, p);
-                RefreshPreviewSurface();
+                QueuePreviewRefresh();
             }
 
             internal void SelectedWidthBox_TextChanged(object sender, TextChangedEventArgs e) => ApplySelectedAccessoryPreview();
 
             internal void SelectedHeightBox_TextChanged(object sender, TextChangedEventArgs e) => ApplySelectedAccessoryPreview();
 
-            internal void PositionBox_TextChanged(object sender, TextChangedEventArgs e) => RefreshPreviewSurface();
+            internal void PositionBox_TextChanged(object sender, TextChangedEventArgs e) => QueuePreviewRefresh();
 
-            internal void Body_SizeChanged(object sender, SizeChangedEventArgs e) => RefreshPreviewSurface();
+            internal void Body_SizeChanged(object sender, SizeChangedEventArgs e) => QueuePreviewRefresh();
 
             internal void PreviewZoomOutButton_Click(object sender, RoutedEventArgs e)
             {
@@ -145,7 +145,7 @@ namespace Mitania
                         draggingAccessoryId = null;
                         resizingAccessoryId = null;
                         // A click on a resize handle arms a resize; a click on the element itself arms a drag.
-                        if (tag.IsResizeHandle && hasProjection && TryGetSettings(out var settings, out _))
+                        if (tag.IsResizeHandle && hasProjection && TryReadSettings(out var settings, out _))
                         {
                             double faceWidth = GetChristmasHouseAccessoryFaceWidth(accessory.Face, settings);
                             // The anchor is the element's lower-left corner in millimetres on its
@@ -164,7 +164,7 @@ namespace Mitania
                             draggingAccessoryId = accessory.Id;
                         }
 
-                        RefreshAccessoryEditor();
+                        RefreshSelectionEditor();
                         previewCanvas.CaptureMouse();
                         e.Handled = true;
                         return;
@@ -187,7 +187,7 @@ namespace Mitania
                 }
 
                 // Resize takes priority over dragging.
-                if (resizingAccessoryId.HasValue && hasProjection && TryGetSettings(out var s, out _))
+                if (resizingAccessoryId.HasValue && hasProjection && TryReadSettings(out var s, out _))
                 {
                     var accessory = uiState.Accessories.FirstOrDefault(item => item.Id == resizingAccessoryId.Value);
                     if (accessory != null &&
@@ -230,14 +230,14 @@ namespace Mitania
                         ClampChristmasHouseAccessory(accessory, s);
                         // During a gesture only the surface is redrawn. The editor and the full
                         // preview are refreshed on mouse-up.
-                        RefreshPreviewSurface();
+                        QueuePreviewRefresh();
                     }
 
                     e.Handled = true;
                     return;
                 }
 
-                if (draggingAccessoryId.HasValue && hasProjection && TryGetSettings(out var p, out _))
+                if (draggingAccessoryId.HasValue && hasProjection && TryReadSettings(out var p, out _))
                 {
                     var accessory = uiState.Accessories.FirstOrDefault(item => item.Id == draggingAccessoryId.Value);
                     if (accessory != null && TryMapChristmasHousePointerToFace(e.GetPosition(previewCanvas), accessory.Face, lastProjection, out var u, out var v))
@@ -245,7 +245,7 @@ namespace Mitania
                         accessory.CenterX = u;
                         accessory.CenterY = v;
                         ClampChristmasHouseAccessory(accessory, p);
-                        RefreshPreviewSurface();
+                        QueuePreviewRefresh();
                     }
 
                     e.Handled = true;
@@ -262,7 +262,7 @@ namespace Mitania
                     uiState.PreviewYawDegrees = (uiState.PreviewYawDegrees + delta.X * 0.48) % CompactRightSidebarWidth;
                     // Pitch is held between -78 and 78 degrees.
                     uiState.PreviewPitchDegrees = Math.Clamp(uiState.PreviewPitchDegrees - delta.Y * TinySelectionScale, -78, 78);
-                    RefreshPreviewSurface();
+                    QueuePreviewRefresh();
                     e.Handled = true;
                 }
             }
@@ -277,7 +277,7 @@ namespace Mitania
                     previewCanvas.ReleaseMouseCapture();
                 }
 
-                RefreshAccessoryEditor();
+                RefreshSelectionEditor();
                 RefreshPreview();
                 e.Handled = true;
             }
@@ -289,7 +289,7 @@ namespace Mitania
                 rotatingPreview = false;
                 draggingAccessoryId = null;
                 resizingAccessoryId = null;
-                RefreshAccessoryEditor();
+                RefreshSelectionEditor();
             }
 
             // Wide windows show controls on the left and the preview on the right;
@@ -344,7 +344,7 @@ namespace Mitania
                     Grid.SetColumnSpan(bottomGrid, 3);
                 }
 
-                RefreshPreviewSurface();
+                QueuePreviewRefresh();
             }
 
             internal void Dialog_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -355,7 +355,7 @@ namespace Mitania
             internal void Dialog_Loaded(object sender, RoutedEventArgs e)
             {
                 RepositionControls();
-                RefreshAccessoryEditor();
+                RefreshSelectionEditor();
                 RefreshPreview();
             }
 
@@ -366,7 +366,7 @@ namespace Mitania
 
             internal void InsertChristmasHouse_Click(object sender, RoutedEventArgs e)
             {
-                if (!TryGetSettings(out var settings, out var error))
+                if (!TryReadSettings(out var settings, out var error))
                 {
                     Mitania.Localization.LocalizedMessageBox.Show(error ?? "Controlla le misure della casetta.", "Generatore casetta natalizia", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
@@ -379,7 +379,7 @@ namespace Mitania
                     ClampChristmasHouseAccessory(accessory, settings);
                 }
 
-                var items = lex.CreateChristmasHouseGeneratorItems(settings);
+                var items = owner.CreateChristmasHouseGeneratorItems(settings);
                 AddChristmasHousePlacedAccessories(items, settings, uiState.Accessories);
                 if (uiState.IncludeChimney)
                 {
@@ -387,25 +387,25 @@ namespace Mitania
                 }
                 // Placement can be declined. It runs before the undo snapshot, so a cancelled
                 // insert leaves no undo entry and no items.
-                if (!lex.TryPlaceGeneratedItems(items, centerCheck.IsChecked == true, "Generatore casetta natalizia"))
+                if (!owner.TryPlaceGeneratedItems(items, centerCheck.IsChecked == true, "Generatore casetta natalizia"))
                 {
                     return;
                 }
 
                 // The snapshot is taken before any item is added, so undo returns to the workspace
                 // as it was before the insert.
-                lex.SaveStateForUndo("ChristmasHouseGenerator_Click");
+                owner.SaveStateForUndo("ChristmasHouseGenerator_Click");
                 foreach (var item in items)
                 {
-                    lex.AddWorkspaceItem(item, true, true);
+                    owner.AddWorkspaceItem(item, true, true);
                 }
 
                 // The panel named as the front is selected. Otherwise the first item is selected,
                 // which requires the generator to return at least one item.
                 var front = items.FirstOrDefault(item => string.Equals(item.Name, "Casetta - fronte", StringComparison.Ordinal)) ?? items[0];
-                lex.SelectItem(front);
+                owner.SelectItem(front);
                 dialog.DialogResult = true;
-                lex.UpdateStatus(Loc.F("Dynamic.082", $"Casetta natalizia generata: 7 pannelli, {uiState.Accessories.Count} elementi parete{(uiState.IncludeChimney ? " e comignolo 3D" : string.Empty)}."));
+                owner.UpdateStatus(Loc.F("Dynamic.082", $"Casetta natalizia generata: 7 pannelli, {uiState.Accessories.Count} elementi parete{(uiState.IncludeChimney ? " e comignolo 3D" : string.Empty)}."));
             }
         }
 

@@ -45,8 +45,8 @@ public partial class MainWindow
         {
             // Pending point and reference tools are cancelled quietly before the flag is cleared.
             // They are not asked to restore a previous tool.
-            CancelConstructionPointTool(showStatusMessage: false, restorePreviousTool: false);
-            CancelConstructionReferenceTool(showStatusMessage: false, restorePreviousTool: false);
+            CancelConstructionPointTool(showStatus: false, refreshToolPresentation: false);
+            CancelConstructionReferenceTool(showStatus: false, refreshToolPresentation: false);
             _constructionModeEnabled = false;
             ClearConstructionLineAttachmentDrafts();
             ClearConstructionCadIndicators();
@@ -621,7 +621,7 @@ public partial class MainWindow
         AddMenuItem(menu, "📋 Incolla", PasteSelection_Click, _clipboardItem is not null, GetShortcutPresentation("edit.paste"));
         AddSeparator(menu);
         // Select all only takes visible items.
-        AddMenuItem(menu, "▣ Seleziona tutto", (_, _) => SetSelection(_workspaceItems.Where(IsItemVisible)), shortcut: "Ctrl+A");
+        AddMenuItem(menu, "▣ Seleziona tutto", (_, _) => SetSelection(_workspaceItems.Where(IsItemVisible)), inputGestureText: "Ctrl+A");
         AddMenuItem(menu, "✕ Deseleziona", (_, _) => SelectItem(null), GetSelectedItems().Count > 0, "Esc");
         AddSeparator(menu);
         AddMenuItem(menu, "⌖ Centra vista", (_, _) => FitWorkspaceToView());

@@ -104,7 +104,7 @@ public partial class MainWindow
             if (!UpdateDisplayedConstructionReferenceGeometry(
                     source,
                     source.Visual is not null,
-                    updateEditControls: false))
+                    queueSkiaRefresh: false))
             {
                 // A failed redraw is reported as Unchanged, even though the direction fields above
                 // have already been written.

@@ -10,7 +10,7 @@ public partial class MainWindow
 {
     private void MainJobRefreshPortsButton_Click(object sender, RoutedEventArgs e)
     {
-        RefreshMainLaserPorts(userInitiated: true);
+        RefreshMainLaserPorts(writeLog: true);
     }
 
     /// <summary>

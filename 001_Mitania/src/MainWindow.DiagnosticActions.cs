@@ -35,7 +35,6 @@ using Path = System.Windows.Shapes.Path;
 using Size = System.Windows.Size;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Image = System.Windows.Controls.Image;
-using LeafMask = Mitania.VegetableLeafMaskEngine.LeafMask;
 using Keyboard = System.Windows.Input.Keyboard;
 using Drawing = System.Drawing;
 using PixelFormat = System.Windows.Media.PixelFormat;

@@ -227,7 +227,7 @@ namespace Mitania
         {
             if (items.Count == 0) return;
             SaveStateForUndo("AddChristmasAccessoryItems");
-            foreach (var item in items) AddWorkspaceItem(item, selectAfter: true, registerForUndo: true);
+            foreach (var item in items) AddWorkspaceItem(item, updateOperationPanel: true, queueSkiaRefresh: true);
             SelectItem(items[0]);
             RefreshSelectionVisuals();
             WorkspaceGridOverlay?.InvalidateVisual();

@@ -288,7 +288,7 @@ namespace Mitania
 
             // The cached CAM data for this image is dropped so engraving follows the new mask.
             InvalidateDeferredRasterCamCache(image.Id);
-            ApplyItemToVisual(image, selectAfterRender: true, updateInspector: true);
+            ApplyItemToVisual(image, queueSkiaRefresh: true, rebuildGeometry: true);
             QueueSkiaWorkspaceRenderRefresh();
             UpdateOperationPanelUI();
             UpdateStatus(maskItems.Count == 1
@@ -327,7 +327,7 @@ namespace Mitania
                 // workspace.
                 image.ImageMaskItemIds.Clear();
                 InvalidateDeferredRasterCamCache(image.Id);
-                ApplyItemToVisual(image, selectAfterRender: false, updateInspector: true);
+                ApplyItemToVisual(image, queueSkiaRefresh: false, rebuildGeometry: true);
             }
 
             QueueSkiaWorkspaceRenderRefresh();
@@ -367,7 +367,7 @@ namespace Mitania
             }
 
             // The mask shapes are kept after baking. On failure the status line is left unchanged.
-            if (!TryBakeImageMask(image, maskItems, keepMaskVectors: true, "Appiattisci maschera"))
+            if (!TryBakeImageMask(image, maskItems, removeMaskVectors: false, "Appiattisci maschera"))
                 return;
 
             UpdateStatus("Maschera appiattita: le parti nascoste sono state eliminate definitivamente dall'immagine.");
@@ -394,7 +394,7 @@ namespace Mitania
                 .ToList();
 
             // Cropping uses the shapes selected now, not the mask already stored on the image.
-            if (!TryBakeImageMask(image, maskItems, keepMaskVectors: true, "Ritaglia immagine"))
+            if (!TryBakeImageMask(image, maskItems, removeMaskVectors: false, "Ritaglia immagine"))
                 return;
 
             UpdateStatus("Immagine ritagliata: la forma della maschera è stata incorporata definitivamente.");

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
             indicatorBrush,
             new SolidColorBrush(Color.FromArgb(0x4E, 0x4A, 0xDE, 0x80)),
             MapConstructionAttachmentToSnapKind(attachment),
-            isLocked: true);
+            showConstraintBadge: true);
 
         marker.ToolTip =
             Loc.F("Direct.015", $"Vincolo coincidente · {endpointLabel} → {targetName} ({anchorName})");
@@ -473,7 +473,7 @@ public partial class MainWindow : Window
         }
 
         // Stops the point tool first so two construction tools never handle the same click.
-        CancelConstructionPointTool(showStatus: false, refreshHint: false);
+        CancelConstructionPointTool(showStatus: false, refreshToolPresentation: false);
         SetCurrentTool(WorkspaceTool.Select);
 
         _constructionReferenceTool = tool;
@@ -625,7 +625,7 @@ public partial class MainWindow : Window
                     DirectionFromCadAngle(_constructionReferenceAngleDegrees),
                     null,
                     true,
-                    angle: _constructionReferenceAngleDegrees);
+                    angleDegrees: _constructionReferenceAngleDegrees);
                 return true;
 
             case ConstructionReferenceToolKind.InfiniteLine:
@@ -762,7 +762,7 @@ public partial class MainWindow : Window
             kind = "Parallel";
         }
 
-        CreateConstructionReferenceLine(kind, through, direction, source, true, offsetMillimeters: offset);
+        CreateConstructionReferenceLine(kind, through, direction, source, true, offsetDistance: offset);
         _constructionReferenceToolStage = 0;
         // Clearing the source returns the tool to stage 0 while keeping it active for another
         // line.

@@ -81,7 +81,7 @@ public partial class MainWindow
         // undo restores the pre-edit points.
         SaveStateForUndo(nameof(AlignSelectedNodes));
         SetPolylineFromAbsolutePoints(item, NormalizePathPoints(points, item.IsClosedPolyline), item.IsClosedPolyline);
-        ApplyItemToVisual(item, preserveView: true, updateStoredPoints: true);
+        ApplyItemToVisual(item, queueSkiaRefresh: true, rebuildGeometry: true);
 
         SelectItem(item);
         List<Point> updatedPoints = GetAbsolutePolylinePoints(item);
@@ -193,7 +193,7 @@ public partial class MainWindow
 
         SaveStateForUndo(nameof(DistributeSelectedNodes));
         SetPolylineFromAbsolutePoints(item, NormalizePathPoints(points, item.IsClosedPolyline), item.IsClosedPolyline);
-        ApplyItemToVisual(item, preserveView: true, updateStoredPoints: true);
+        ApplyItemToVisual(item, queueSkiaRefresh: true, rebuildGeometry: true);
 
         SelectItem(item);
         List<Point> updatedPoints = GetAbsolutePolylinePoints(item);
@@ -288,7 +288,7 @@ public partial class MainWindow
 
         SaveStateForUndo(nameof(StraightenSelectedNodes_Click));
         SetPolylineFromAbsolutePoints(item, NormalizePathPoints(points, item.IsClosedPolyline), item.IsClosedPolyline);
-        ApplyItemToVisual(item, preserveView: true, updateStoredPoints: true);
+        ApplyItemToVisual(item, queueSkiaRefresh: true, rebuildGeometry: true);
 
         SelectItem(item);
         List<Point> updatedPoints = GetAbsolutePolylinePoints(item);
@@ -358,7 +358,7 @@ public partial class MainWindow
         // The old selection indexed the linear nodes, so it is dropped rather than carried onto
         // the curve.
         ClearNodeSelection();
-        ApplyItemToVisual(item, preserveView: true, updateStoredPoints: true);
+        ApplyItemToVisual(item, queueSkiaRefresh: true, rebuildGeometry: true);
         RefreshSelectionVisuals();
         UpdateInspector();
         UpdateOperationPanelUI();
@@ -418,7 +418,7 @@ public partial class MainWindow
             }
 
             ClearSelectedBezierSegment();
-            ApplyItemToVisual(_selectedItem, preserveView: true, updateStoredPoints: true);
+            ApplyItemToVisual(_selectedItem, queueSkiaRefresh: true, rebuildGeometry: true);
             RefreshSelectionVisuals();
             UpdateInspector();
             UpdateOperationPanelUI();
@@ -472,7 +472,7 @@ public partial class MainWindow
         }
 
         ClearSelectedBezierSegment();
-        ApplyItemToVisual(_selectedItem, preserveView: true, updateStoredPoints: true);
+        ApplyItemToVisual(_selectedItem, queueSkiaRefresh: true, rebuildGeometry: true);
         RefreshSelectionVisuals();
         UpdateInspector();
         UpdateOperationPanelUI();

@@ -88,7 +88,7 @@ namespace Mitania
 
                 if (IsFrameMandatoryForLaserJob(options) && !_mainLaserFrameExecuted)
                 {
-                    preview.Message = options.StartMode == LaserJobStartMode.Absolute
+                    preview.Message = options.StartMode == LaserJobStartMode.AbsoluteCoordinates
                         ? "Il profilo richiede il test cornice prima dell'avvio."
                         : "Con Origine utente il test cornice locale è obbligatorio prima dell'avvio remoto.";
                     return preview;
@@ -108,7 +108,7 @@ namespace Mitania
                 if (generatedCheckReport.HasErrors)
                 {
                     preview.Message = "Controllo G-code bloccato: " +
-                        FormatGeneratedGCodeComparisonReport(generatedCheckReport, includeDecimalComparison: false);
+                        FormatGeneratedGCodeComparisonReport(generatedCheckReport, includeDetails: false);
                     return preview;
                 }
 
@@ -169,7 +169,7 @@ namespace Mitania
                 var element = new LiveCanvasProjectElement
                 {
                     Id = item.Id,
-                    Operation = layer.Operation is OperationKind.Engraving or OperationKind.SurfaceEngraving ? "engrave" : "cut",
+                    Operation = layer.Operation is OperationKind.Engrave or OperationKind.EngraveFill ? "engrave" : "cut",
                     X = item.X,
                     Y = item.Y,
                     Width = item.Width,

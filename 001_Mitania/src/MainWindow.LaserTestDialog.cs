@@ -11,6 +11,17 @@ public partial class MainWindow
 {
     private sealed partial class LaserTestDialogHandlers
     {
+        // Captured from the dialog: kwr reads the selected preset, kwt rebuilds the preset list
+        // selecting an id, kww reads the form, kwx refreshes the preview, kwp and kwo update the
+        // panels for the chosen options and kind.
+        internal MainWindow kwm = null!;
+        internal LaserTestSettings settings = null!;
+        internal Window dialog = null!;
+        internal Func<LaserPowerSpeedPresetConfiguration?> kwr = null!;
+        internal Action<string?> kwt = null!;
+        internal Action<bool> kww = null!, kwx = null!;
+        internal Action kwp = null!, kwo = null!;
+
         /// <summary>
         /// Replaces the values of the selected preset from settings but keeps its Name and Id.
         /// </summary>
@@ -348,7 +359,7 @@ public partial class MainWindow
             LaserTestPreferencesConfiguration preferences = kwm.GetLaserTestPreferences();
             // Last values are kept only for the PowerSpeed kind, under the fixed name and id given
             // here. They are saved before the test is generated.
-            if (preferences.RememberLastPowerSpeedValues && settings.Kind == LaserTestMode.PowerSpeed)
+            if (preferences.RememberLastPowerSpeedValues && settings.Kind == LaserTestKind.PowerSpeed)
             {
                 preferences.LastPowerSpeedValues = kwm.CreatePowerSpeedPresetFromSettings(settings, "Ultimi valori", "last-used");
                 kwm.SaveLaserTestPreferencesImmediately();

@@ -188,7 +188,7 @@ public partial class MainWindow
         CenterLaserTestItemsOnMachine(items);
         // Items keep the layers their builders gave them, and a single status update is issued at
         // the end instead of one per item.
-        foreach (WorkspaceItem item in items) AddWorkspaceItem(item, assignToActiveLayer:false, updateStatus:false);
+        foreach (WorkspaceItem item in items) AddWorkspaceItem(item, updateOperationPanel: false, queueSkiaRefresh: false);
         SelectItem(null);
         EnsureWorkspaceSurfaceSize();
         QueueSkiaWorkspaceRenderRefresh();

@@ -72,6 +72,8 @@ public partial class MainWindow
         };
     }
 
+    private static (double, double, double, double) StrokeSegment(double x1, double y1, double x2, double y2) => (x1, y1, x2, y2);
+
     private MainWindow.WorkspaceItem CreateLaserTestClosedPolyline(
         IEnumerable<System.Windows.Point> points,
         string name,

@@ -26,6 +26,10 @@ public partial class MainWindow
     /// downward, so 0.06 is the top line and 0.94 the baseline. Each inner list is one continuous
     /// stroke.
     /// </summary>
+    private static List<Point> CreatePolyline(params (double X, double Y)[] points) => ToQuadraticPoints(points);
+
+    private static List<Point> CreateSmoothPolyline(params (double X, double Y)[] points) => CreateBoardCatmullRomPoints(points);
+
     private static List<List<Point>> GetPowerSpeedSingleLineGlyph(char ch)
     {
         switch (ch)
@@ -34,7 +38,7 @@ public partial class MainWindow
             // card.
             case '0':
             case 'O':
-                return [CreateEllipseContour(0.5, 0.5, 0.36, 0.45, 48)];
+                return [CreateBoardEllipsisPoints(0.5, 0.5, 0.36, 0.45, 48)];
             case '1':
                 return
                 [
@@ -86,13 +90,13 @@ public partial class MainWindow
             case '8':
                 return
                 [
-                    CreateEllipseContour(0.5, 0.28, 0.30, 0.23, 36),
-                    CreateEllipseContour(0.5, 0.72, 0.33, 0.25, 40)
+                    CreateBoardEllipsisPoints(0.5, 0.28, 0.30, 0.23, 36),
+                    CreateBoardEllipsisPoints(0.5, 0.72, 0.33, 0.25, 40)
                 ];
             case '9':
                 return
                 [
-                    CreateEllipseContour(0.5, 0.29, 0.32, 0.24, 40),
+                    CreateBoardEllipsisPoints(0.5, 0.29, 0.32, 0.24, 40),
                     CreateSmoothPolyline(
                         (0.81, 0.30), (0.82, 0.49), (0.76, 0.76), (0.62, 0.92),
                         (0.38, 0.95), (0.23, 0.88))
@@ -117,7 +121,7 @@ public partial class MainWindow
             case 'C':
                 // The arc leaves a gap on the right side, which makes the C shape. G reuses the
                 // same arc and adds its bar.
-                return [CreateArcPolyline(0.52, 0.50, 0.38, 0.45, -45, -315, 18)];
+                return [CreateBoardCircularArcPoints(0.52, 0.50, 0.38, 0.45, -45, -315, 18)];
             case 'D':
                 return [CreatePolyline((0.18, 0.94), (0.18, 0.06), (0.52, 0.06), (0.72, 0.14), (0.84, 0.31), (0.84, 0.69), (0.72, 0.86), (0.52, 0.94), (0.18, 0.94))];
             case 'E':
@@ -135,7 +139,7 @@ public partial class MainWindow
             case 'G':
                 return
                 [
-                    CreateArcPolyline(0.52, 0.50, 0.38, 0.45, -45, -315, 18),
+                    CreateBoardCircularArcPoints(0.52, 0.50, 0.38, 0.45, -45, -315, 18),
                     CreatePolyline((0.52, 0.54), (0.84, 0.54), (0.84, 0.80))
                 ];
             case 'H':
@@ -180,7 +184,7 @@ public partial class MainWindow
             case 'Q':
                 return
                 [
-                    CreateEllipseContour(0.5, 0.5, 0.36, 0.45, 48),
+                    CreateBoardEllipsisPoints(0.5, 0.5, 0.36, 0.45, 48),
                     CreatePolyline((0.56, 0.72), (0.88, 0.98))
                 ];
             case 'R':

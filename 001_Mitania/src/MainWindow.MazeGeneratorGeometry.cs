@@ -22,9 +22,9 @@ public partial class MainWindow
             state.WallHeight,
             state.Thickness,
             state.Gap,
-            includeBottom: true,
+            openTop: true,
             useFingerJoints: state.UseFingerJoints,
-            jointFit: GetEffectiveJointFitFromKerfAndTolerance(state.Kerf, state.Tolerance));
+            fitCompensation: GetEffectiveJointFitFromKerfAndTolerance(state.Kerf, state.Tolerance));
 
         // Without a panel named exactly "Bottom", or without runs, the box is returned with no
         // maze parts.

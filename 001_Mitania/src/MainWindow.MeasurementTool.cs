@@ -225,7 +225,7 @@ namespace Mitania
             // The other measuring modes are reset first, so only one of them is active at a time.
             HideManualMeasurementPointer();
             ResetAutomaticLineMeasurementState();
-            ResetDistanceConstraintToolState(restoreSelection: false);
+            ResetDistanceConstraintToolState(clearStatus: false);
             _directAngleMeasurementActive = true;
             _directAngleMeasurementStep = 0;
             _directAngleVertexCanvasPoint = default;
@@ -245,7 +245,7 @@ namespace Mitania
         {
             HideManualMeasurementPointer();
             ResetDirectAngleMeasurementState();
-            ResetDistanceConstraintToolState(restoreSelection: false);
+            ResetDistanceConstraintToolState(clearStatus: false);
             _automaticLineMeasurementActive = true;
             _hasAutomaticLineMeasurementHover = false;
 
@@ -616,7 +616,7 @@ namespace Mitania
             ClearPinnedMeasurementVisuals();
             // Distance constraints that can no longer be resolved are pruned before anything is
             // drawn.
-            PruneInvalidDistanceConstraints(restoreSelection: false);
+            PruneInvalidDistanceConstraints(redraw: false);
             if (_pinnedMeasurements.Count == 0)
             {
                 return;

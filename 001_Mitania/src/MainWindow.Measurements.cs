@@ -654,7 +654,7 @@ public partial class MainWindow
         };
         // Hit-testing is set again after styling so the badge ends up hit-testable. The text block
         // is excluded so mouse input lands on the Border.
-        ApplyWorkspaceOverlayLabelStyle(labelBadge, label, zoom, isMeasurementLabel: true);
+        ApplyWorkspaceOverlayLabelStyle(labelBadge, label, zoom, compensateForWorkspaceZoom: true);
         labelBadge.IsHitTestVisible = true;
         label.IsHitTestVisible = false;
 

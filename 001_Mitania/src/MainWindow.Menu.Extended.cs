@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Windows;
 using Mitania.Licensing;
 
 namespace Mitania;
@@ -162,5 +163,24 @@ public partial class MainWindow
         Add("Laser", "laser.recovery", "Riprendi lavoro interrotto", "↻", () => ShowJobRecoveryFromMenu(), "Apre il recupero di una lavorazione interrotta.", () => machineIdle, pause: true, special: true, feature: ProductFeature.JobRecovery);
         Add("Laser", "laser.save-log", "Salva consolle", "▤", SaveConsoleLogCore, "Salva gli eventi mostrati nella consolle di lavoro.", CanShowHelpMenu);
         Add("Laser", "laser.open-log-folder", "Apri cartella log", "▣", OpenConsoleLogFolderCore, "Apre la cartella che contiene i log della consolle.", CanShowHelpMenu);
+
+        // pause asks the phone to hold before running, special marks the command as dangerous. A
+        // feature the licence does not grant leaves the command disabled.
+        void Add(string category, string id, string label, string icon, Action execute, string description, Func<bool> isEnabled, Func<bool>? isActive = null, bool pause = false, bool special = false, ProductFeature? feature = null)
+        {
+            commands.Add(new MobileRemoteCommandDefinition
+            {
+                Category = category,
+                Id = id,
+                Label = label,
+                Icon = icon,
+                Execute = execute,
+                Description = description,
+                IsEnabled = () => isEnabled() && (feature is not ProductFeature required || IsProFeatureAvailable(required)),
+                IsActive = isActive ?? (() => false),
+                RequiresHold = pause,
+                Danger = special
+            });
+        }
     }
 }

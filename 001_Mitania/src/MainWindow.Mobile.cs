@@ -417,7 +417,7 @@ public partial class MainWindow : Window
         var snapshots = items.Select(item => new SelectionResizeSnapshot(item, true)).ToList();
         SaveStateForUndo("ResizeVoiceSelection");
         ResizeVoiceSelectionSnapshots(snapshots, originalBounds, targetBounds);
-        RefreshAllConstructionReferenceGeometry(updateVisual: false);
+        RefreshAllConstructionReferenceGeometry(queueSkiaRefresh: false);
         RefreshSelectionVisuals();
         UpdateInspector();
         QueueSkiaWorkspaceRenderRefresh();
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
                     snapshot.IsClosedPolyline,
                     sourceBounds,
                     safeTargetBounds);
-                ApplyItemToVisual(item, redraw: false, refreshContours: true);
+                ApplyItemToVisual(item, queueSkiaRefresh: false, rebuildGeometry: true);
                 continue;
             }
             if (item.Kind == WorkspaceItemKind.Line)
@@ -473,7 +473,7 @@ public partial class MainWindow : Window
                 item.Y = Snap(mappedStart.Y);
                 item.Width = Snap(mappedEnd.X) - item.X;
                 item.Height = Snap(mappedEnd.Y) - item.Y;
-                ApplyItemToVisual(item, redraw: false, refreshContours: true);
+                ApplyItemToVisual(item, queueSkiaRefresh: false, rebuildGeometry: true);
                 continue;
             }
 
@@ -492,7 +492,7 @@ public partial class MainWindow : Window
             item.Y = Snap(minimumY);
             item.Width = Math.Max(GetItemMinimumSize(item), Snap(maximumX) - item.X);
             item.Height = Math.Max(GetItemMinimumSize(item), Snap(maximumY) - item.Y);
-            ApplyItemToVisual(item, redraw: false, refreshContours: true);
+            ApplyItemToVisual(item, queueSkiaRefresh: false, rebuildGeometry: true);
         }
     }
 

@@ -1,3 +1,4 @@
+using System.Windows;
 using Mitania.LiveCanvas;
 
 namespace Mitania;
@@ -452,7 +453,7 @@ public partial class MainWindow
                 MoveBezierNodeTo(segments, item.IsClosedPolyline, index, currentPoints[index] + delta);
             }
 
-            ApplyBezierSegmentsToPolylineItem(item, segments, item.IsClosedPolyline);
+            ApplyBezierSegmentsToPolylineItem(item, segments, item.IsClosedPolyline, 16);
         }
         else
         {
@@ -515,7 +516,7 @@ public partial class MainWindow
     /// </summary>
     private void FinishVoiceShapeMutation()
     {
-        RefreshAllConstructionReferenceGeometry(refreshAutomaticRelations: false);
+        RefreshAllConstructionReferenceGeometry(queueSkiaRefresh: false);
         RefreshSelectionVisuals();
         UpdateInspector();
         UpdateOperationPanelUI();

@@ -232,7 +232,7 @@ public partial class MainWindow : System.Windows.Window
         // Every move must offer at least one orientation, so the unrotated bounds are used when
         // every candidate was degenerate.
         if (results.Count == 0)
-            results.Add(new NestingOrientation(0d, originalBounds));
+            results.Add(new NestingOrientation(0d, originalBounds, null));
 
         return results;
     }

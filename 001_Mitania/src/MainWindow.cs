@@ -28,7 +28,7 @@ public partial class MainWindow
         {
             _assemblyCheckLastEdgeSequences.Clear();
             summary = "Nessun oggetto analizzabile.";
-            return new List<AssemblyCheckRow> { new(AssemblyCheckState.Warning, "⚠ Nessun oggetto analizzabile", "Seleziona dei pezzi o disegna elementi sul canvas.") };
+            return new List<AssemblyCheckRow> { new(AssemblyCheckState.Warning, "⚠ Nessun oggetto analizzabile", "Seleziona dei pezzi o disegna elementi sul canvas.", null, null) };
         }
 
         // Tolerances have a floor of 0.05 mm. A requested 0.01 becomes 0.05, and a negative or
@@ -53,7 +53,7 @@ public partial class MainWindow
             summary = $"Nessuna asola/incastro compatibile con {Fmt(expectedThickness)} mm trovato.";
             var emptyRows = new List<AssemblyCheckRow>
             {
-                new(AssemblyCheckState.Warning, "⚠ Nessuna asola/incastro rilevato", $"Controlla spessore materiale e tolleranza. Valori usati: {Fmt(expectedThickness)} mm ± {Fmt(tol)} mm.")
+                new(AssemblyCheckState.Warning, "⚠ Nessuna asola/incastro rilevato", $"Controlla spessore materiale e tolleranza. Valori usati: {Fmt(expectedThickness)} mm ± {Fmt(tol)} mm.", null, null)
             };
             _assemblyCheckLastHighlightRows.AddRange(emptyRows);
             return emptyRows;
@@ -76,7 +76,7 @@ public partial class MainWindow
                 var state = feature.Kind == AssemblyCheckFeatureKind.Slot ? AssemblyCheckState.Warning : AssemblyCheckState.Error;
                 var needed = feature.Kind == AssemblyCheckFeatureKind.Slot ? "incastro" : "asola/incastro corrispondente";
                 var detectedKind = feature.Kind == AssemblyCheckFeatureKind.Slot ? "asola" : "incastro";
-                rows.Add(new AssemblyCheckRow(state, $"{StateGlyph(state)} {feature.Label}: nessun {needed}", $"{detectedKind} da {Fmt(feature.ThicknessSize)} mm senza controparte rilevata nel progetto analizzato.", feature));
+                rows.Add(new AssemblyCheckRow(state, $"{StateGlyph(state)} {feature.Label}: nessun {needed}", $"{detectedKind} da {Fmt(feature.ThicknessSize)} mm senza controparte rilevata nel progetto analizzato.", feature, null));
                 continue;
             }
 
@@ -213,7 +213,7 @@ public partial class MainWindow
         // Per il pannello contenitore ammettiamo sia rettangoli sia polilinee chiuse.
         // Le polilinee chiuse servono perché alcuni progetti hanno il contorno esterno
         // disegnato come polyline e asole/incastri come rect.
-        if (item.Kind == WorkspaceItemKind.Rect) return true;
+        if (item.Kind == WorkspaceItemKind.Rectangle) return true;
         // A closed polyline needs at least 3 points to enclose an area.
         return item.Kind == WorkspaceItemKind.Polyline && item.IsClosedPolyline && item.PolylinePoints.Count >= 3;
     }
@@ -228,7 +228,7 @@ public partial class MainWindow
         // Without slot metadata, a rect or closed polyline counts as an internal cut only if its
         // operation is Cut.
         if (!IsAssemblyCheckCutOperation(item)) return false;
-        if (item.Kind == WorkspaceItemKind.Rect) return true;
+        if (item.Kind == WorkspaceItemKind.Rectangle) return true;
         return item.Kind == WorkspaceItemKind.Polyline && item.IsClosedPolyline && item.PolylinePoints.Count >= 3;
     }
 
@@ -319,7 +319,7 @@ public partial class MainWindow
     private static bool IsAssemblyCheckPanelCandidateStatic(WorkspaceItem item)
     {
         if (item.IsSlotItem) return false;
-        if (item.Kind == WorkspaceItemKind.Rect) return true;
+        if (item.Kind == WorkspaceItemKind.Rectangle) return true;
         return item.Kind == WorkspaceItemKind.Polyline && item.IsClosedPolyline && item.PolylinePoints.Count >= 3;
     }
 
