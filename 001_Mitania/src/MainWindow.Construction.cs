@@ -471,6 +471,31 @@ public partial class MainWindow
         };
     }
 
+    // Labels and symbols follow the "Relazioni tra entità" menu entries.
+    private static string GetConstructionRelationalConstraintLabel(string kind)
+    {
+        return kind switch
+        {
+            ConstructionConstraintConcentric => "concentrico",
+            ConstructionConstraintTangentLine => "tangente linea / cerchio-ellisse",
+            ConstructionConstraintTangentCirclesExternal => "tangente esterna",
+            ConstructionConstraintTangentCirclesInternal => "tangente interna",
+            ConstructionConstraintRelativeAngle => "angolo relativo",
+            _ => "distanza diretta"
+        };
+    }
+
+    private static string GetConstructionRelationalConstraintSymbol(string kind)
+    {
+        return kind switch
+        {
+            ConstructionConstraintConcentric => "◎",
+            ConstructionConstraintRelativeAngle => "∠",
+            ConstructionConstraintDirectDistance => "↔",
+            _ => "◯"
+        };
+    }
+
     private static string GetConstructionConstraintSymbol(string kind)
     {
         return kind switch

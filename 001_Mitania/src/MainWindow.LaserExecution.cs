@@ -219,6 +219,30 @@ public partial class MainWindow
         return normalized;
     }
 
+    // Spans already claimed on the same scanline key are removed, so fills do not cover one row
+    // span twice.
+    private static List<(double Start, double End)> SubtractClaimedIntervals(double scanY, List<(double Start, double End)> intervals, Dictionary<long, List<(double Start, double End)>>? claimedIntervalsByRow)
+    {
+        return claimedIntervalsByRow != null && claimedIntervalsByRow.TryGetValue(GetLayerFillScanlineKey(scanY), out var claimed) && claimed.Count > 0
+            ? SubtractLayerFillIntervals(intervals, claimed, LayerFillGeometryTolerance)
+            : intervals;
+    }
+
+    // Clips each span to the given limits; spans no longer than the geometry tolerance are dropped.
+    private static List<(double Start, double End)> ApplyMinimumIntervalInsets(List<(double Start, double End)> intervals, double minimumStart, double maximumEnd)
+    {
+        return intervals
+            .Select(interval => (Start: Math.Max(interval.Start, minimumStart), End: Math.Min(interval.End, maximumEnd)))
+            .Where(interval => interval.End - interval.Start > LayerFillGeometryTolerance)
+            .ToList();
+    }
+
+    // Rows are built in a frame turned by outputAngle and are rotated back about the pivot.
+    private static List<Point> CreateAngledScanSegment(Point pivot, double outputAngle, double scanY, double start, double end)
+    {
+        return new List<Point> { RotatePointAround(new Point(start, scanY), pivot, outputAngle), RotatePointAround(new Point(end, scanY), pivot, outputAngle) };
+    }
+
     private static Point RotatePointAround(Point point, Point pivot, double angleDegrees)
     {
         // Near-zero angles return the input unchanged, with no rounding.
@@ -277,7 +301,7 @@ public partial class MainWindow
     {
         foreach (LaserPlannedPath path in paths)
         {
-            if (path.Operation != LaserOperation.Cut || !path.IsClosed || path.KerfOffset <= 0.0001)
+            if (path.Operation != OperationKind.Cut || !path.IsClosed || path.KerfOffset <= 0.0001)
             {
                 continue;
             }
@@ -297,7 +321,7 @@ public partial class MainWindow
             }
 
             path.CanvasPath = offsetPath;
-            path.Bounds = GetPathBounds(offsetPath);
+            path.Bounds = GetBoundsFromPoints(offsetPath);
             path.IsClosed = IsClosedToolPath(offsetPath);
         }
     }
@@ -322,7 +346,7 @@ public partial class MainWindow
             }
 
             path.CanvasPath = reorderedPath;
-            path.Bounds = GetPathBounds(reorderedPath);
+            path.Bounds = GetBoundsFromPoints(reorderedPath);
         }
     }
 

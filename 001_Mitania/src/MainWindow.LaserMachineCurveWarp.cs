@@ -275,6 +275,31 @@ public partial class MainWindow
         return new JointVisualMargins(left, top, right, bottom);
     }
 
+    /// <summary>
+    /// Appends the warped edge after its start point. The edge is halved until the warped middle
+    /// lies within the tolerance of the warped chord, the edge is shorter than 0.001 or the depth
+    /// reaches 18.
+    /// </summary>
+    private static void AddWarpedSegmentToPolyline(Point from, Point to, Rect bounds, double curveAmountMm, double curveCenterOffsetMm, double referenceHeight, double tolerance, int depth, List<Point> output)
+    {
+        Point warpedStart = WarpRectanglePointAlongCircularArcRaw(from, bounds, curveAmountMm, curveCenterOffsetMm, referenceHeight);
+        Point warpedEnd = WarpRectanglePointAlongCircularArcRaw(to, bounds, curveAmountMm, curveCenterOffsetMm, referenceHeight);
+        Point mid = new((from.X + to.X) * 0.5, (from.Y + to.Y) * 0.5);
+        Point warpedMid = WarpRectanglePointAlongCircularArcRaw(mid, bounds, curveAmountMm, curveCenterOffsetMm, referenceHeight);
+        Vector chord = warpedEnd - warpedStart;
+        double error = chord.LengthSquared <= 1e-12
+            ? (warpedMid - warpedStart).Length
+            : (warpedMid - (warpedStart + chord * Math.Clamp(Vector.Multiply(warpedMid - warpedStart, chord) / chord.LengthSquared, 0.0, 1.0))).Length;
+        if (depth >= 18 || error <= tolerance || (to - from).Length <= 0.001)
+        {
+            AddPointIfDifferent(output, warpedEnd);
+            return;
+        }
+
+        AddWarpedSegmentToPolyline(from, mid, bounds, curveAmountMm, curveCenterOffsetMm, referenceHeight, tolerance, depth + 1, output);
+        AddWarpedSegmentToPolyline(mid, to, bounds, curveAmountMm, curveCenterOffsetMm, referenceHeight, tolerance, depth + 1, output);
+    }
+
     private static void AddPointIfDifferent(List<Point> points, Point point)
     {
         if (points.Count == 0)

@@ -431,6 +431,8 @@ public partial class MainWindow
         return screenBounds.Contains(viewportPoint);
     }
 
+    private Rect CanvasRectToScreen(Rect canvasRect) => new(CanvasToScreen(canvasRect.TopLeft), CanvasToScreen(canvasRect.BottomRight));
+
     private double GetStrokeSelectionHitToleranceViewportPixels()
     {
         return Math.Max(5d, 5d * GetSelectionHandlePreferenceScale());

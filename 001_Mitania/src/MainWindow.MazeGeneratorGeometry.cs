@@ -272,6 +272,15 @@ public partial class MainWindow
     /// Decides, for each run, which ends carry tabs and where the run must take other strips' tabs.
     /// Every match uses a 0.05 tolerance.
     /// </summary>
+    // A vertical and a horizontal run cross inside both strips, not where one only ends on the
+    // other.
+    private static bool MazeRunsCrossInternally(MazeRun vertical, MazeRun horizontal)
+    {
+        const double epsilon = 1e-6;
+        return horizontal.Fixed > vertical.Start + epsilon && horizontal.Fixed < vertical.End - epsilon &&
+               vertical.Fixed > horizontal.Start + epsilon && vertical.Fixed < horizontal.End - epsilon;
+    }
+
     private static Dictionary<MazeRun, MazeRunJointPlan> BuildMazeRunJointPlans(
         IReadOnlyList<MazeRun> runs,
         double innerWidth,
