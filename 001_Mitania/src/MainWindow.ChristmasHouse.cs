@@ -409,6 +409,30 @@ namespace Mitania
             }
         }
 
+        // The same turn as the preview scene: centred on the middle of the house, yaw then pitch,
+        // screen Y growing downward.
+        private static Point ProjectChristmasHousePreviewPoint(ChristmasHousePreviewProjection projection, double x, double y, double z)
+        {
+            x -= projection.Width * 0.5;
+            y -= projection.Depth * 0.5;
+            z -= (projection.WallHeight + projection.RoofHeight) * 0.5;
+            double screenX = projection.CosYaw * x - projection.SinYaw * y;
+            double rotatedDepth = projection.SinYaw * x + projection.CosYaw * y;
+            double screenY = projection.SinPitch * rotatedDepth + projection.CosPitch * z;
+            return new Point(projection.OffsetX + screenX * projection.Scale, projection.OffsetY - screenY * projection.Scale);
+        }
+
+        // Larger values lie farther from the viewer, so layers are painted from the highest depth
+        // down.
+        private static double GetChristmasHousePreviewDepth(ChristmasHousePreviewProjection projection, double x, double y, double z)
+        {
+            x -= projection.Width * 0.5;
+            y -= projection.Depth * 0.5;
+            z -= (projection.WallHeight + projection.RoofHeight) * 0.5;
+            double rotatedDepth = projection.SinYaw * x + projection.CosYaw * y;
+            return projection.CosPitch * rotatedDepth - projection.SinPitch * z;
+        }
+
         private sealed class ChristmasHousePreviewScene
         {
             public double width;

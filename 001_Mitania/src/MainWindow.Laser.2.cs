@@ -519,6 +519,17 @@ public partial class MainWindow
         return "Non è presente un checkpoint sicuro utilizzabile.";
     }
 
+    // One confirmation of the resume dialog; the text wraps inside the dialog width.
+    private System.Windows.Controls.CheckBox CreateRecoveryVerificationCheckBox(string text, Thickness margin)
+    {
+        return new System.Windows.Controls.CheckBox
+        {
+            Content = new System.Windows.Controls.TextBlock { Text = Loc.T(text), TextWrapping = TextWrapping.Wrap },
+            Foreground = TryFindResource("PrimaryTextBrush") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.WhiteSmoke,
+            Margin = margin
+        };
+    }
+
     private bool? ShowLaserRecoveryVerificationDialog(LaserJobRecoveryCandidate candidate)
     {
         var journal = candidate.Journal;
@@ -608,13 +619,13 @@ public partial class MainWindow
         {
             string jobName = journal.JobName.Trim();
             bool jobNameOk = jobName.Length >= 3;
-            bool fileOk = File.Exists(journal.GCodeSnapshotPath);
+            bool fileOk = File.Exists(candidate.GCodePath);
             bool gcodeOk = false;
             if (fileOk)
             {
                 // The snapshot hash is recomputed on every checkbox change, ignoring hex case. A
                 // mismatch or any read error keeps resume disabled.
-                try { gcodeOk = string.Equals(LaserJobRecoveryService.ComputeSha256(journal.GCodeSnapshotPath), journal.GCodeSha256, StringComparison.OrdinalIgnoreCase); }
+                try { gcodeOk = string.Equals(LaserJobRecoveryService.ComputeSha256(candidate.GCodePath), journal.GCodeSha256, StringComparison.OrdinalIgnoreCase); }
                 catch { gcodeOk = false; }
             }
 

@@ -9,6 +9,12 @@ namespace Mitania
 {
     public partial class MainWindow
     {
+        // A comma or a dot is accepted as the decimal separator; NaN and infinity are refused.
+        private bool TryParseAssemblyCheckNumber(string text, out double value)
+        {
+            return double.TryParse((text ?? string.Empty).Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value) && double.IsFinite(value);
+        }
+
         private sealed partial class AssemblyCheckDialogState
         {
             /// <summary>

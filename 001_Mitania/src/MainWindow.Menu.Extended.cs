@@ -96,9 +96,9 @@ public partial class MainWindow
         Add("Vista", "view.sheet-add", "Aggiungi foglio", "+", () => VirtualSheetsAddButton_Click(this, new RoutedEventArgs()), "Aggiunge un nuovo foglio virtuale.", () => idle, feature: ProductFeature.VirtualSheets);
         Add("Vista", "view.sheet-close", "Chiudi fogli virtuali", "×", () => VirtualSheetsCloseButton_Click(this, new RoutedEventArgs()), "Chiude il pannello dei fogli virtuali.", () => idle, feature: ProductFeature.VirtualSheets);
         Add("Vista", "view.sidebar", "Pannello laterale", "▤", () => RightSidebarToggleButton_Click(this, new RoutedEventArgs()), "Apre o chiude il pannello laterale destro.", CanShowCanvasControls, () => idle);
-        // MeasureLabelsVisible is read on each evaluation, so the toggle state follows the live
-        // property.
-        Add("Vista", "view.measure-labels", "Etichette quote", "↔", () => QuoteLabelsVisibilityToggleButton_Click(this, new RoutedEventArgs()), "Mostra o nasconde le etichette delle quote fissate.", () => idle, () => MeasureLabelsVisible);
+        // The stored preference is read on each evaluation, so the toggle state follows it. The
+        // button's checked state is set first, because its click handler applies that state.
+        Add("Vista", "view.measure-labels", "Etichette quote", "↔", () => { QuoteLabelsVisibilityToggleButton.IsChecked = !_uiPreferences.ShowPinnedMeasurementLabels; QuoteLabelsVisibilityToggleButton_Click(QuoteLabelsVisibilityToggleButton, new RoutedEventArgs()); }, "Mostra o nasconde le etichette delle quote fissate.", () => idle, () => _uiPreferences.ShowPinnedMeasurementLabels);
 
         Add("Generatori", "generator.box2", "Generatore di scatole", "▣", () => BoxGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di scatole con divisori e anteprima assemblata.", () => idle, feature: ProductFeature.GeneratorBoxes);
         Add("Generatori", "generator.house", "Casetta natalizia", "⌂", () => ChristmasHouseGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore della casetta natalizia.", () => idle, feature: ProductFeature.GeneratorChristmasHouse);
@@ -147,10 +147,10 @@ public partial class MainWindow
 
         // The help and log commands use CanShowHelpMenu, evaluated live, instead of the captured
         // idle flag. History and licence below still use idle.
-        Add("Assistenza", "help.context", "Aiuto contestuale", "?", () => ToggleHelpMode(), "Attiva la modalità di aiuto contestuale.", CanShowHelpMenu);
+        Add("Assistenza", "help.context", "Aiuto contestuale", "?", () => OpenContextualHelpMode_Click(this, new RoutedEventArgs()), "Attiva la modalità di aiuto contestuale.", CanShowHelpMenu);
         Add("Assistenza", "help.guide", "Guida completa", "▤", ShowHelpWindow, "Apre la guida completa di Vectorforge.", CanShowHelpMenu);
         Add("Assistenza", "help.bug-report", "Segnala un problema", "!", () => OpenBugReportWindow_Click(this, new RoutedEventArgs()), "Apre la finestra per inviare una segnalazione con allegati.", CanShowHelpMenu, feature: ProductFeature.BugReporting);
-        Add("Assistenza", "help.history", "Lista modifiche", "↶", () => HistoryToolbarButton_Click(this, new RoutedEventArgs()), "Apre la cronologia Undo/Redo del progetto.", () => idle);
+        Add("Assistenza", "help.history", "Lista modifiche", "↶", () => ShowUndoModificationListDialog(), "Apre la cronologia Undo/Redo del progetto.", () => idle);
         Add("Assistenza", "help.license", "Licenza e account", "◆", () => OpenLicenseWindow_Click(this, new RoutedEventArgs()), "Apre gestione licenza e account.", () => idle);
         Add("Assistenza", "help.donate", "Donazioni", "♥", () => DonationSupportButton_Click(this, new RoutedEventArgs()), "Apre il collegamento per sostenere Vectorforge.", CanShowHelpMenu);
 
