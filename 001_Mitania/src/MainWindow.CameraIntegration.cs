@@ -14,6 +14,10 @@ namespace Mitania;
 
 public partial class MainWindow
 {
+    // Typed sizes while a rectangle or shape is being created; the advanced line has its own
+    // numeric context.
+    private bool IsNativeCreationNumericInputActive() => _rectangleNumericInputActive || _shapeNumericInputActive;
+
     private void RefreshCadDynamicInputOverlay()
     {
         if (CadDynamicInputOverlay is null || CadDynamicInputTextBlock is null || CadDynamicInputHintTextBlock is null)

@@ -580,6 +580,15 @@ public partial class MainWindow
             && item.GetAllJoints().Any(pair => pair.Value.Mode == JointMode.Male);
     }
 
+    // The next click on a side of this rectangle opens the joint manager for that side (see the
+    // canvas mouse-down handler).
+    private void BeginJointSidePick(WorkspaceItem item)
+    {
+        _jointSidePickPending = true;
+        _jointSidePickItem = item;
+        UpdateStatus(Loc.T("Clicca sul lato del rettangolo dove creare il giunto."));
+    }
+
     private void CreateJointsFromContext_Click(object sender, RoutedEventArgs e)
     {
         var item = _selectedItem;

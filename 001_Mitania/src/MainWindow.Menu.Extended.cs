@@ -113,7 +113,7 @@ public partial class MainWindow
         Add("Generatori", "generator.joints", "Gestione incastri", "⌗", () => CreateJointsFromContext_Click(this, new RoutedEventArgs()), "Apre il gestore degli incastri.", () => idle, feature: ProductFeature.GeneratorJoints);
         Add("Generatori", "generator.slots", "Gestione asole", "▥", () => CreateSlotsFromContext_Click(this, new RoutedEventArgs()), "Apre il gestore delle asole.", () => idle, feature: ProductFeature.GeneratorSlots);
 
-        Add("Strumenti", "tool.distance-constraint", "Quota tra oggetti", "↔", () => AddSelectedSelectionDistanceConstraint(), "Crea una quota vincolata tra l'oggetto selezionato e un riferimento.", () => idle && hasSelection, feature: ProductFeature.ConstructionCad);
+        Add("Strumenti", "tool.distance-constraint", "Quota tra oggetti", "↔", () => DistanceConstraintTool_Click(this, new RoutedEventArgs()), "Crea una quota vincolata tra l'oggetto selezionato e un riferimento.", () => idle && hasSelection, feature: ProductFeature.ConstructionCad);
         // The node commands check only idle. Whether a path, node or segment is actually selected
         // is not tested here.
         Add("Nodi", "nodes.select-all", "Seleziona tutti i nodi", "◆", () => SelectAllNodesFromContext_Click(this, new RoutedEventArgs()), "Seleziona tutti i nodi del percorso attivo.", () => idle);
@@ -123,7 +123,7 @@ public partial class MainWindow
         // Unlike the other node commands, this one is flagged pause and special.
         Add("Nodi", "nodes.delete-preserve", "Elimina nodo mantenendo curva", "×", () => DeleteSelectedBezierNodePreserveCurve_Click(this, new RoutedEventArgs()), "Elimina il nodo selezionato cercando di conservare la forma della curva.", () => idle, pause: true, special: true);
 
-        Add("Immagine", "image.trace", "Traccia immagine", "◇", () => TraceRasterImage(), "Converte l'immagine raster selezionata in tracciati vettoriali.", () => idle && hasImageSelection, feature: ProductFeature.ImageTracing);
+        Add("Immagine", "image.trace", "Traccia immagine", "◇", () => TraceSelectedImage_Click(this, new RoutedEventArgs()), "Converte l'immagine raster selezionata in tracciati vettoriali.", () => idle && hasImageSelection, feature: ProductFeature.ImageTracing);
         Add("Immagine", "image.raster", "Incisione raster", "▦", () => RasterEngraveSelectedImage_Click(this, new RoutedEventArgs()), "Apre il flusso raster per l'immagine selezionata.", () => idle && hasImageSelection);
 
         Add("Disponi", "arrange.center-selection", "Centra selezione", "⊙", () => CenterSelection_Click(this, new RoutedEventArgs()), "Centra gli oggetti selezionati nell'area di lavoro.", () => idle && hasSelection);
