@@ -48,7 +48,7 @@ public partial class MainWindow
             // arc fitting it is 1.5 times the fit tolerance clamped to 0.001–0.5, and never below
             // 0.2. Example: 0.3 mm gives 0.45 mm, and 0.05 mm gives 0.2 mm. The ceiling is 0.75
             // mm.
-            var arcTolerance = options.ArcFitMode == ArcFitMode.Off
+            var arcTolerance = options.ArcFitMode == GCodeArcFitMode.Off
                 ? 0.2
                 : Math.Max(0.2, Math.Clamp(options.ArcFitToleranceMm, 0.001, 0.500) * 1.5);
 
@@ -291,7 +291,7 @@ public partial class MainWindow
                             : new Point(current.X + (hasX ? x : 0.0), current.Y + (hasY ? y : 0.0));
 
                         // Area checks apply only when starting from the user origin.
-                        if (options.StartMode == StartMode.UserOrigin && IsMachinePointOutsideConfiguredArea(next, options))
+                        if (options.StartMode == LaserJobStartMode.UserOrigin && IsMachinePointOutsideConfiguredArea(next, options))
                         {
                             result.OutsideCoordinateCount++;
                             AddLimitedValidationMessage(result.Errors, MaxTextWaveNodeCount, $"Riga {lineNumber}: coordinata fuori area macchina X{Fmt(next.X)} Y{Fmt(next.Y)} su area {Fmt(options.MachineWidth)} x {Fmt(options.MachineHeight)} mm.");
@@ -310,7 +310,7 @@ public partial class MainWindow
                             {
                                 result.Errors.Add($"Riga {lineNumber}: arco {(isG2 ? "G2" : "G3")} geometricamente non valido o con raggi iniziale/finale incoerenti.");
                             }
-                            else if (options.StartMode == StartMode.UserOrigin)
+                            else if (options.StartMode == LaserJobStartMode.UserOrigin)
                             {
                                 var arcBounds = Rect.Empty;
                                 AddGCodeArcToBounds(ref arcBounds, current, next, arcCenter, arcRadius, isG2, arcSweep);
