@@ -14,6 +14,10 @@ namespace Mitania;
 
 public partial class MainWindow
 {
+    // Typed sizes while a rectangle or shape is being created; the advanced line has its own
+    // numeric context.
+    private bool IsNativeCreationNumericInputActive() => _rectangleNumericInputActive || _shapeNumericInputActive;
+
     private void RefreshCadDynamicInputOverlay()
     {
         if (CadDynamicInputOverlay is null || CadDynamicInputTextBlock is null || CadDynamicInputHintTextBlock is null)
@@ -198,7 +202,7 @@ public partial class MainWindow
         _cameraIntegrationInitialized = true;
         InitializeCameraVisionIntegration();
         // The initialization flag ensures this handler is attached only once.
-        Closed += (_, _) => StopCameraOverlay(restoreToolbarState: true);
+        Closed += (_, _) => StopCameraOverlay(hideImage: true);
     }
 
     private async void OpenCameraSetup_Click(object sender, RoutedEventArgs e)
@@ -210,7 +214,7 @@ public partial class MainWindow
 
         // The running overlay is stopped before the dialog opens. It is restarted at the end only
         // when a result is saved.
-        StopCameraOverlay(restoreToolbarState: true);
+        StopCameraOverlay(hideImage: true);
         _appConfig.Normalize();
         (double workAreaWidthMm, double workAreaHeightMm) = GetConfiguredMachineArea();
 
@@ -270,7 +274,7 @@ public partial class MainWindow
     {
         if (_cameraOverlayShown)
         {
-            StopCameraOverlay(restoreToolbarState: true);
+            StopCameraOverlay(hideImage: true);
             UpdateStatus("Overlay fotocamera nascosto.");
             return;
         }
@@ -285,7 +289,7 @@ public partial class MainWindow
 
     private void HideCameraOverlay_Click(object sender, RoutedEventArgs e)
     {
-        StopCameraOverlay(restoreToolbarState: true);
+        StopCameraOverlay(hideImage: true);
         UpdateStatus("Overlay fotocamera nascosto.");
     }
 
@@ -397,7 +401,7 @@ public partial class MainWindow
         {
             // Any existing source and timer are released before a new source opens. The toolbar
             // state is restored once in the finally block.
-            StopCameraOverlay(restoreToolbarState: false);
+            StopCameraOverlay(hideImage: false);
             WorkspaceGridOverlay.SetCameraOverlayOpacity(configuration.OverlayOpacity);
 
             _cameraOverlayFrameSource = new CameraFrameSource();
@@ -427,7 +431,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            StopCameraOverlay(restoreToolbarState: true);
+            StopCameraOverlay(hideImage: true);
             LocalizedMessageBox.Show(this, ex.Message, "Fotocamera laser", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
@@ -547,7 +551,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                StopCameraOverlay(restoreToolbarState: true);
+                StopCameraOverlay(hideImage: true);
                 UpdateStatus("Overlay fotocamera interrotto: " + ex.Message);
             }
         }

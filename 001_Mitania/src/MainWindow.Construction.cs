@@ -104,7 +104,7 @@ public partial class MainWindow
             if (!UpdateDisplayedConstructionReferenceGeometry(
                     source,
                     source.Visual is not null,
-                    updateEditControls: false))
+                    queueSkiaRefresh: false))
             {
                 // A failed redraw is reported as Unchanged, even though the direction fields above
                 // have already been written.
@@ -468,6 +468,31 @@ public partial class MainWindow
             "Perpendicular" => "perpendicolare",
             _ when IsConstructionRelationalConstraintKind(kind) => GetConstructionRelationalConstraintLabel(kind),
             _ => "geometrico"
+        };
+    }
+
+    // Labels and symbols follow the "Relazioni tra entità" menu entries.
+    private static string GetConstructionRelationalConstraintLabel(string kind)
+    {
+        return kind switch
+        {
+            ConstructionConstraintConcentric => "concentrico",
+            ConstructionConstraintTangentLine => "tangente linea / cerchio-ellisse",
+            ConstructionConstraintTangentCirclesExternal => "tangente esterna",
+            ConstructionConstraintTangentCirclesInternal => "tangente interna",
+            ConstructionConstraintRelativeAngle => "angolo relativo",
+            _ => "distanza diretta"
+        };
+    }
+
+    private static string GetConstructionRelationalConstraintSymbol(string kind)
+    {
+        return kind switch
+        {
+            ConstructionConstraintConcentric => "◎",
+            ConstructionConstraintRelativeAngle => "∠",
+            ConstructionConstraintDirectDistance => "↔",
+            _ => "◯"
         };
     }
 
