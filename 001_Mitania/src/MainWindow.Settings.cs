@@ -12,6 +12,8 @@ namespace Mitania;
 
 public partial class MainWindow
 {
+private sealed partial class SettingsDialogState
+{
     /// <summary>
     /// Puts every settings control back to its factory value. Only the controls change here;
     /// whatever reads them back takes over from there.
@@ -62,9 +64,9 @@ public partial class MainWindow
         projectRecoveryMaximumIntervalBox.Text = Loc.T("30");
         projectRecoveryCopiesBox.Text = Loc.T("3");
         confirmUnsavedChangesCheck.IsChecked = true;
-        hzq(maximumRecentProjectsCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
+        SelectRecentEntriesCount(maximumRecentProjectsCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
         rememberRecentImportedFilesCheck.IsChecked = false;
-        hzq(maximumRecentImportedFilesCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
+        SelectRecentEntriesCount(maximumRecentImportedFilesCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
         rememberLastFileDialogFoldersCheck.IsChecked = false;
         // Drops any clear of the recent lists requested earlier in this dialog, so a reset never
         // empties them.
@@ -72,7 +74,7 @@ public partial class MainWindow
         clearRecentImportedFilesRequested = false;
         // Tells the user that favourite folders already stored survive the reset.
         recentFilesActionText.Text = Loc.T("Le cartelle preferite esistenti non vengono cancellate dal ripristino dei default.");
-        ice();
+        UpdateRecentImportedFilesState();
         overlayLabelScaleSlider.Value = 100.0;
         showWorkspaceLabelsCheck.IsChecked = true;
         showCreationLabelsCheck.IsChecked = true;
@@ -83,11 +85,11 @@ public partial class MainWindow
         showConstructionConstraintLabelsCheck.IsChecked = true;
         showLaserPreviewLabelsCheck.IsChecked = true;
         showPinnedMeasurementsCheck.IsChecked = false;
-        ibn();
+        UpdateWorkspaceLabelCategoryState();
         showWorkspaceGridCheck.IsChecked = true;
         showWorkspaceMinorGridCheck.IsChecked = true;
         showWorkspaceMajorGridCheck.IsChecked = true;
-        hzt(10);
+        SelectWorkspaceGridStep(10);
         workspaceMajorGridEveryCombo.SelectedIndex = 0;
         workspaceGridStyleCombo.SelectedIndex = 0;
         adaptiveWorkspaceGridCheck.IsChecked = false;
@@ -98,11 +100,11 @@ public partial class MainWindow
         workspaceBorderThicknessSlider.Value = 100.0;
         shadeWorkspaceOutsideAreaCheck.IsChecked = true;
         outsideAreaShadeSlider.Value = 100.0;
-        hzy(workspaceMachineAreaColorBox, string.Empty);
-        hzy(workspaceOutsideAreaColorBox, string.Empty);
-        hzy(workspaceMinorGridColorBox, string.Empty);
-        hzy(workspaceMajorGridColorBox, string.Empty);
-        hzy(workspaceBorderColorBox, string.Empty);
+        SetEditorColor(workspaceMachineAreaColorBox, string.Empty);
+        SetEditorColor(workspaceOutsideAreaColorBox, string.Empty);
+        SetEditorColor(workspaceMinorGridColorBox, string.Empty);
+        SetEditorColor(workspaceMajorGridColorBox, string.Empty);
+        SetEditorColor(workspaceBorderColorBox, string.Empty);
         showWorkspaceRulerNumbersCheck.IsChecked = true;
         showWorkspaceRulerTicksCheck.IsChecked = true;
         workspaceRulerSidesCombo.SelectedIndex = 0;
@@ -113,14 +115,14 @@ public partial class MainWindow
         showWorkspaceSafetyMarginCheck.IsChecked = false;
         workspaceSafetyMarginBox.Text = Loc.T("5");
         workspaceContextMenuDistanceSlider.Value = 0.0;
-        ibu();
+        UpdateWorkspaceGridEditorState();
         maximumUndoStatesCombo.SelectedIndex = 0;
         workspaceFrameRateCombo.SelectedIndex = 0;
         rasterPreviewQualityCombo.SelectedIndex = 0;
         simplifyCanvasDuringInteractionCheck.IsChecked = false;
         graphicsCompatibilityModeCheck.IsChecked = false;
         interfaceResolutionProfileCombo.SelectedIndex = 0;
-        iab();
+        RefreshInterfaceResolutionEditorState();
         automaticLogCleanupCheck.IsChecked = false;
         diagnosticLogRetentionDaysBox.Text = Loc.T("30");
         diagnosticLogMaximumFolderMbBox.Text = Loc.T("250");
@@ -130,13 +132,13 @@ public partial class MainWindow
         grblResponseTimeoutSecondsBox.Text = Loc.T("12");
         grblHandshakeTimeoutSecondsBox.Text = Loc.T("12");
         mirrorFullGCodeStreamCheck.IsChecked = false;
-        ibk();
-        ick();
+        UpdateProjectRecoveryEditorState();
+        UpdateLogCleanupState();
         machineWidthBox.Text = Loc.T("400");
         machineHeightBox.Text = Loc.T("400");
         machineOriginBox.SelectedIndex = 0;
         MainWindow.SelectLaserTypeComboBox(settingsLaserTypeBox, "Diodo");
-        ian("mm/min", false);
+        ApplyPreferredSpeedUnitForEditor("mm/min", false);
         jobBaudBox.SelectedItem = "115200";
         maxSBox.Text = Loc.T("1000");
         laserModeBox.SelectedIndex = 0;
@@ -155,14 +157,14 @@ public partial class MainWindow
         returnHomeAtEndCheck.IsChecked = true;
         svgDpiModeBox.SelectedIndex = 0;
         svgCustomDpiBox.Text = Loc.T("96");
-        iat();
+        UpdateSvgCustomDpiEditorState();
         importPlacementCombo.SelectedIndex = 0;
         dxfUnitlessModeCombo.SelectedIndex = 0;
         askForDxfUnitlessCheck.IsChecked = false;
         groupImportedVectorsCheck.IsChecked = true;
         simplifyImportedPathsCheck.IsChecked = false;
         importSimplificationToleranceBox.Text = Loc.T("0.1");
-        iav();
+        UpdateImportSimplificationEditorState();
         defaultExportFolderBox.Text = string.Empty;
         rememberLastExportFormatCheck.IsChecked = false;
         exportOnlySelectionCheck.IsChecked = false;
@@ -202,17 +204,17 @@ public partial class MainWindow
         // because nothing is left to clear.
         laserTestPreferencesEditor.LastPowerSpeedValues = null;
         clearRememberedLaserTestButton.IsEnabled = false;
-        iag();
+        UpdateLaserTestSideControlState();
         // Update checks on startup stay on by default.
         checkUpdatesOnStartupCheck.IsChecked = true;
-        ics();
+        RefreshUpdateTexts();
     }
 
     private void OnSettingsCancelClick(object a, RoutedEventArgs b)
     {
         // Setting DialogResult closes the dialog, so the font scale is restored first. Any scale
         // previewed while the dialog was open is dropped.
-        _uiPreferences.UiFontScale = originalDialogFontScale;
+        owner._uiPreferences.UiFontScale = originalDialogFontScale;
         dialog.DialogResult = false;
     }
 
@@ -222,7 +224,7 @@ public partial class MainWindow
         // confirmed close keeps the scale changed in the dialog.
         if (!dialog.DialogResult.GetValueOrDefault())
         {
-            _uiPreferences.UiFontScale = originalDialogFontScale;
+            owner._uiPreferences.UiFontScale = originalDialogFontScale;
         }
     }
 
@@ -236,15 +238,15 @@ public partial class MainWindow
             Mouse.OverrideCursor = Cursors.Wait;
             // The resolved manifest source is written back, so the saved config shows the source
             // that was actually queried.
-            string text = GetEffectiveUpdateManifestSource(_appConfig.Update.ManifestSource);
-            _appConfig.Update.ManifestSource = text;
-            UpdateCheckResult? updateCheckResult = await CheckForUpdatesAsync(text);
+            string text = GetEffectiveUpdateManifestSource(owner._appConfig.Update.ManifestSource);
+            owner._appConfig.Update.ManifestSource = text;
+            UpdateCheckResult? updateCheckResult = await owner.CheckForUpdatesAsync(text);
             // The check result and timestamp are saved before the user is asked anything. A "no
             // update" result or a cancelled prompt still leaves a record of the check.
-            ApplyUpdateCheckResultToConfig(updateCheckResult);
-            _appConfig.LastUpdatedUtc = DateTime.UtcNow;
-            SaveAppConfigurationToDisk();
-            ics();
+            owner.ApplyUpdateCheckResultToConfig(updateCheckResult);
+            owner._appConfig.LastUpdatedUtc = DateTime.UtcNow;
+            owner.SaveAppConfigurationToDisk();
+            RefreshUpdateTexts();
             if (!updateCheckResult.IsUpdateAvailable)
             {
                 LocalizedMessageBox.Show(dialog, "Vectorforge è già aggiornato.", "Aggiornamento", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -261,15 +263,15 @@ public partial class MainWindow
             // download, which takes the expected SHA-256.
             string downloadUrl = updateCheckResult.DownloadUrl.Trim();
             string expectedSha256 = updateCheckResult.ExpectedSha256.Trim();
-            string text3 = await DownloadUpdatePackageAsync(downloadUrl, expectedSha256);
+            string text3 = await owner.DownloadUpdatePackageAsync(downloadUrl, expectedSha256);
             // The package path is saved as soon as the download returns. It stays on record even
             // if the updater is then missing and the method returns.
-            _appConfig.Update.LastDownloadedPackagePath = text3;
-            _appConfig.Update.LastStatus = "Pacchetto aggiornamento scaricato e pronto per l'installazione.";
-            _appConfig.LastUpdatedUtc = DateTime.UtcNow;
-            SaveAppConfigurationToDisk();
-            ics();
-            string externalUpdaterExecutablePath = GetExternalUpdaterExecutablePath();
+            owner._appConfig.Update.LastDownloadedPackagePath = text3;
+            owner._appConfig.Update.LastStatus = "Pacchetto aggiornamento scaricato e pronto per l'installazione.";
+            owner._appConfig.LastUpdatedUtc = DateTime.UtcNow;
+            owner.SaveAppConfigurationToDisk();
+            RefreshUpdateTexts();
+            string externalUpdaterExecutablePath = owner.GetExternalUpdaterExecutablePath();
             // The package is kept when the updater is missing, so only the executable has to be
             // put in place before retrying.
             if (!File.Exists(externalUpdaterExecutablePath))
@@ -278,25 +280,25 @@ public partial class MainWindow
                 return;
             }
             // The status is saved before launch because the application closes right after.
-            _appConfig.Update.LastStatus = "Pacchetto scaricato. Avvio updater esterno: se Windows chiede autorizzazione, premi Sì o Esegui comunque.";
-            SaveAppConfigurationToDisk();
-            ics();
-            LaunchExternalUpdater(text3, externalUpdaterExecutablePath);
+            owner._appConfig.Update.LastStatus = "Pacchetto scaricato. Avvio updater esterno: se Windows chiede autorizzazione, premi Sì o Esegui comunque.";
+            owner.SaveAppConfigurationToDisk();
+            RefreshUpdateTexts();
+            owner.LaunchExternalUpdater(text3, externalUpdaterExecutablePath);
             // A true result stops the Closed handler from undoing the font scale. The window's own
             // Close is queued on the dispatcher, so it runs only after this handler and the
             // finally block have finished.
             dialog.DialogResult = true;
-            Dispatcher.BeginInvoke(Close);
+            owner.Dispatcher.BeginInvoke(owner.Close);
         }
         catch (Exception ex)
         {
-            string text2 = BuildUpdateFailureMessage(ex);
+            string text2 = owner.BuildUpdateFailureMessage(ex);
             // A failure updates only the last-checked time. LastUpdatedUtc keeps the time of the
             // last successful step.
-            _appConfig.Update.LastCheckedUtc = DateTime.UtcNow;
-            _appConfig.Update.LastStatus = text2;
-            SaveAppConfigurationToDisk();
-            ics();
+            owner._appConfig.Update.LastCheckedUtc = DateTime.UtcNow;
+            owner._appConfig.Update.LastStatus = text2;
+            owner.SaveAppConfigurationToDisk();
+            RefreshUpdateTexts();
             LocalizedMessageBox.Show(dialog, text2, "Aggiornamento non installato", MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
         finally
@@ -305,4 +307,5 @@ public partial class MainWindow
             updateNowButton.IsEnabled = true;
         }
     }
+}
 }

@@ -21,7 +21,11 @@ public partial class MainWindow
     /// _uiPreferences and _appConfig. Apply writes them back and Cancel closes without writing,
     /// while a few buttons act immediately.
     /// </summary>
-    private void OpenSettings_Click(object sender, RoutedEventArgs e)
+    private void OpenSettings_Click(object sender, RoutedEventArgs e) => new SettingsDialogState { owner = this }.OpenSettings_Click(sender, e);
+
+    private sealed partial class SettingsDialogState
+    {
+    internal void OpenSettings_Click(object sender, RoutedEventArgs e)
     {
         // The slider fills the star-sized column, and the value text sits in the auto-sized column
         // on the right.
@@ -50,28 +54,28 @@ public partial class MainWindow
 
         // The palette is chosen once, from the theme in force at open. Changing the theme combo
         // does not repaint this dialog.
-        var isSettingsLight = _uiPreferences.Theme == ThemeMode.Light;
-        var dialogBackground = isSettingsLight ? Brush(239, 242, 247) : Brush(22, 26, 30);
-        var panelBackground = isSettingsLight ? Brush(248, 250, 253) : Brush(29, 34, 40);
-        var panelBorder = isSettingsLight ? Brush(202, 211, 222) : Brush(50, 57, 68);
-        var primaryForeground = isSettingsLight ? Brush(27, 34, 44) : Brush(232, 237, 244);
-        var subtleForeground = isSettingsLight ? Brush(78, 90, 106) : Brush(196, 205, 216);
-        var inputBackground = isSettingsLight ? Brushes.White : Brush(19, 23, 26);
-        var inputForeground = isSettingsLight ? Brush(25, 31, 39) : Brushes.White;
-        var inputBorder = isSettingsLight ? Brush(176, 188, 203) : Brush(57, 66, 77);
-        var buttonBackground = isSettingsLight ? Brush(230, 235, 242) : Brush(34, 39, 46);
-        var buttonForeground = isSettingsLight ? Brush(30, 37, 48) : Brushes.White;
-        var disabledInputBackground = isSettingsLight ? Brush(225, 231, 238) : Brush(31, 37, 43);
-        var disabledInputForeground = isSettingsLight ? Brush(88, 101, 118) : Brush(218, 224, 232);
-        var accentBackground = isSettingsLight ? Brush(0, 120, 212) : Brush(15, 74, 132);
-        var accentBorder = isSettingsLight ? Brush(0, 99, 177) : Brush(31, 112, 185);
-        Brush chromeBorderBrush = isSettingsLight ? Brush(232, 237, 244) : Brush(18, 22, 27);
-        Brush dialogRootBackgroundBrush = isSettingsLight ? Brush(232, 237, 244) : Brush(18, 22, 27);
+        isSettingsLight = owner._uiPreferences.Theme == ThemeMode.Light;
+        var dialogBackground = isSettingsLight ? bku(239, 242, 247) : bku(22, 26, 30);
+        panelBackground = isSettingsLight ? bku(248, 250, 253) : bku(29, 34, 40);
+        panelBorder = isSettingsLight ? bku(202, 211, 222) : bku(50, 57, 68);
+        primaryForeground = isSettingsLight ? bku(27, 34, 44) : bku(232, 237, 244);
+        subtleForeground = isSettingsLight ? bku(78, 90, 106) : bku(196, 205, 216);
+        inputBackground = isSettingsLight ? Brushes.White : bku(19, 23, 26);
+        inputForeground = isSettingsLight ? bku(25, 31, 39) : Brushes.White;
+        inputBorder = isSettingsLight ? bku(176, 188, 203) : bku(57, 66, 77);
+        buttonBackground = isSettingsLight ? bku(230, 235, 242) : bku(34, 39, 46);
+        buttonForeground = isSettingsLight ? bku(30, 37, 48) : Brushes.White;
+        disabledInputBackground = isSettingsLight ? bku(225, 231, 238) : bku(31, 37, 43);
+        disabledInputForeground = isSettingsLight ? bku(88, 101, 118) : bku(218, 224, 232);
+        accentBackground = isSettingsLight ? bku(0, 120, 212) : bku(15, 74, 132);
+        accentBorder = isSettingsLight ? bku(0, 99, 177) : bku(31, 112, 185);
+        Brush chromeBorderBrush = isSettingsLight ? bku(232, 237, 244) : bku(18, 22, 27);
+        Brush dialogRootBackgroundBrush = isSettingsLight ? bku(232, 237, 244) : bku(18, 22, 27);
 
-        var dialog = new Window
+        dialog = new Window
         {
             Title = Loc.T("Impostazioni"),
-            Owner = this,
+            Owner = owner,
             Width = 860,
             Height = 700,
             MinWidth = 780,
@@ -82,17 +86,17 @@ public partial class MainWindow
             Foreground = primaryForeground
         };
 
-        themeCombo = big();
-        themeCombo.Items.Add(interfaceLanguageItem("Scuro", "dark"));
-        themeCombo.Items.Add(interfaceLanguageItem("Chiaro", "light"));
-        themeCombo.SelectedIndex = _uiPreferences.Theme == ThemeMode.Light ? 1 : 0;
+        themeCombo = CreateComboBox();
+        themeCombo.Items.Add(CreateComboItem("Scuro", "dark"));
+        themeCombo.Items.Add(CreateComboItem("Chiaro", "light"));
+        themeCombo.SelectedIndex = owner._uiPreferences.Theme == ThemeMode.Light ? 1 : 0;
         // Taken at open, before any selection in this dialog can change.
         languageAtDialogOpen = LocalizationService.CurrentLanguageCode;
 
-        languageCombo = big();
+        languageCombo = CreateComboBox();
         foreach (var language in LocalizationService.AvailableLanguages)
         {
-            var item = interfaceLanguageItem(language.DisplayName, language.Code);
+            var item = CreateComboItem(language.DisplayName, language.Code);
             // Overwrites the content set by interfaceLanguageItem, so language names appear
             // exactly as the list gives them.
             item.Content = language.DisplayName;
@@ -111,44 +115,44 @@ public partial class MainWindow
                     LocalizationService.CurrentLanguageCode,
                     StringComparison.OrdinalIgnoreCase))?.Index ?? 0);
 
-        showMachineSidebarCheck = checkInterface(
+        showMachineSidebarCheck = CreateCheckBox(
             "Mostra pannello macchina nella barra sinistra",
-            _uiPreferences.ShowMachinePanelInSidebar);
-        snapEnabledCheck = checkInterface(
+            owner._uiPreferences.ShowMachinePanelInSidebar);
+        snapEnabledCheck = CreateCheckBox(
             "Snap CAD attivo",
-            _uiPreferences.SnapCadEnabled);
-        snapByDefaultCheck = checkInterface(
+            owner._uiPreferences.SnapCadEnabled);
+        snapByDefaultCheck = CreateCheckBox(
             "Snap alla griglia",
-            _uiPreferences.SnapToGridByDefault);
-        snapNodesCheck = checkInterface(
+            owner._uiPreferences.SnapToGridByDefault);
+        snapNodesCheck = CreateCheckBox(
             "Snap ai nodi",
-            _uiPreferences.SnapToNodes);
-        snapEndpointsCheck = checkInterface(
+            owner._uiPreferences.SnapToNodes);
+        snapEndpointsCheck = CreateCheckBox(
             "Snap agli endpoint",
-            _uiPreferences.SnapToEndpoints);
-        snapCentersCheck = checkInterface(
+            owner._uiPreferences.SnapToEndpoints);
+        snapCentersCheck = CreateCheckBox(
             "Snap al centro oggetto",
-            _uiPreferences.SnapToCenters);
-        snapCenterAnchorCheck = checkInterface(
+            owner._uiPreferences.SnapToCenters);
+        snapCenterAnchorCheck = CreateCheckBox(
             "Snap punto centrale selezione",
-            _uiPreferences.SnapCenterAnchor);
-        snapMidpointsCheck = checkInterface(
+            owner._uiPreferences.SnapCenterAnchor);
+        snapMidpointsCheck = CreateCheckBox(
             "Snap ai midpoint",
-            _uiPreferences.SnapToMidpoints);
-        snapEdgesCheck = checkInterface(
+            owner._uiPreferences.SnapToMidpoints);
+        snapEdgesCheck = CreateCheckBox(
             "Snap ai bordi",
-            _uiPreferences.SnapToEdges);
-        snapIntersectionsCheck = checkInterface(
+            owner._uiPreferences.SnapToEdges);
+        snapIntersectionsCheck = CreateCheckBox(
             "Snap alle intersezioni",
-            _uiPreferences.SnapToIntersections);
+            owner._uiPreferences.SnapToIntersections);
 
-        handleSizeCombo = big();
-        handleSizeCombo.Items.Add(interfaceLanguageItem("Piccole", "compact"));
-        handleSizeCombo.Items.Add(interfaceLanguageItem("Normali", "normal"));
-        handleSizeCombo.Items.Add(interfaceLanguageItem("Grandi", "large"));
+        handleSizeCombo = CreateComboBox();
+        handleSizeCombo.Items.Add(CreateComboItem("Piccole", "compact"));
+        handleSizeCombo.Items.Add(CreateComboItem("Normali", "normal"));
+        handleSizeCombo.Items.Add(CreateComboItem("Grandi", "large"));
         // Any mode other than Compact or Large shows as the middle item. The indexes must match
         // the order of the three items above.
-        handleSizeCombo.SelectedIndex = _uiPreferences.SelectionHandleSize switch
+        handleSizeCombo.SelectedIndex = owner._uiPreferences.SelectionHandleSize switch
         {
             SelectionHandleSizeMode.Compact => 0,
             SelectionHandleSizeMode.Large => 2,
@@ -157,7 +161,7 @@ public partial class MainWindow
 
         rotationHandleDistanceValueText = new TextBlock
         {
-            Text = $"{Math.Round(_uiPreferences.RotationHandleDistancePixels)} px",
+            Text = $"{Math.Round(owner._uiPreferences.RotationHandleDistancePixels)} px",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 58.0d,
@@ -171,7 +175,7 @@ public partial class MainWindow
         {
             Minimum = 8.0,
             Maximum = 200.0,
-            Value = Math.Clamp(_uiPreferences.RotationHandleDistancePixels, 8.0, 200.0),
+            Value = Math.Clamp(owner._uiPreferences.RotationHandleDistancePixels, 8.0, 200.0),
             TickFrequency = 2.0,
             IsSnapToTickEnabled = true,
             SmallChange = 2.0,
@@ -182,11 +186,11 @@ public partial class MainWindow
 
         // Every slider in this dialog gets its ValueChanged handler only after Value has been set
         // in the initializer. So building the dialog does not run any of these handlers.
-        rotationHandleDistanceSlider.ValueChanged += RotationHandleDistanceSlider_ValueChanged;
+        rotationHandleDistanceSlider.ValueChanged += OnRotationHandleDistanceChanged;
 
         cornerRadiusHandleDistanceValueText = new TextBlock
         {
-            Text = $"{Math.Round(_uiPreferences.RectangleCornerRadiusHandleDistancePixels)} px",
+            Text = $"{Math.Round(owner._uiPreferences.RectangleCornerRadiusHandleDistancePixels)} px",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 58.0d,
@@ -200,7 +204,7 @@ public partial class MainWindow
             Minimum = 2.0,
             Maximum = MaximumRectangleCornerRadiusHandleDistancePixels,
             Value = Math.Clamp(
-                _uiPreferences.RectangleCornerRadiusHandleDistancePixels,
+                owner._uiPreferences.RectangleCornerRadiusHandleDistancePixels,
                 2.0,
                 MaximumRectangleCornerRadiusHandleDistancePixels),
             TickFrequency = 1.0,
@@ -211,11 +215,11 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center
         };
 
-        cornerRadiusHandleDistanceSlider.ValueChanged += CornerRadiusHandleDistanceSlider_ValueChanged;
+        cornerRadiusHandleDistanceSlider.ValueChanged += OnCornerRadiusHandleDistanceChanged;
 
         curveHandleDistanceValueText = new TextBlock
         {
-            Text = $"{Math.Round(_uiPreferences.CurveHandleDistancePixels)} px",
+            Text = $"{Math.Round(owner._uiPreferences.CurveHandleDistancePixels)} px",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 58.0d,
@@ -227,7 +231,7 @@ public partial class MainWindow
         {
             Minimum = 8.0,
             Maximum = 200.0,
-            Value = Math.Clamp(_uiPreferences.CurveHandleDistancePixels, 8.0, 200.0),
+            Value = Math.Clamp(owner._uiPreferences.CurveHandleDistancePixels, 8.0, 200.0),
             TickFrequency = 2.0,
             IsSnapToTickEnabled = true,
             SmallChange = 2.0,
@@ -236,11 +240,11 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center
         };
 
-        curveHandleDistanceSlider.ValueChanged += CurveHandleDistanceSlider_ValueChanged;
+        curveHandleDistanceSlider.ValueChanged += OnCurveHandleDistanceChanged;
 
         uiFontScaleValueText = new TextBlock
         {
-            Text = $"{Math.Round(GetUiFontScale() * 100.0d)}%",
+            Text = $"{Math.Round(owner.GetUiFontScale() * 100.0d)}%",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 52.0d,
@@ -254,7 +258,7 @@ public partial class MainWindow
         {
             Minimum = 100.0d,
             Maximum = 120.0d,
-            Value = Math.Round(GetUiFontScale() * 100.0d),
+            Value = Math.Round(owner.GetUiFontScale() * 100.0d),
             TickFrequency = 5.0d,
             IsSnapToTickEnabled = true,
             SmallChange = 5.0d,
@@ -264,9 +268,9 @@ public partial class MainWindow
         };
         // This is read before ValueChanged is attached below. It therefore holds the scale in
         // force when the dialog opened, never a value produced by moving the slider.
-        originalDialogFontScale = GetUiFontScale();
+        originalDialogFontScale = owner.GetUiFontScale();
 
-        uiFontScaleSlider.ValueChanged += UiFontScaleSlider_ValueChanged;
+        uiFontScaleSlider.ValueChanged += OnUiFontScaleChanged;
 
         lineThicknessValueText = new TextBlock
         {
@@ -292,12 +296,12 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center
         };
 
-        lineThicknessSlider.ValueChanged += LineThicknessSlider_ValueChanged;
+        lineThicknessSlider.ValueChanged += OnLineThicknessChanged;
 
-        snapStepCombo = big();
+        snapStepCombo = CreateComboBox();
         foreach (var step in new double[] { 20.0, 10.0, 5.0, 2.0, 1.0, 0.5, 0.1 })
         {
-            snapStepCombo.Items.Add(interfaceLanguageItem(FormatSnapStep(step), step));
+            snapStepCombo.Items.Add(CreateComboItem(FormatSnapStep(step), step));
         }
 
         // This must list the same values, in the same order, as the loop above, because the index
@@ -305,13 +309,13 @@ public partial class MainWindow
         // with no match selects index 1, which is 10 mm.
         var snapStepIndex = new[] { 20.0, 10.0, 5.0, 2.0, 1.0, 0.5, 0.10 }
             .ToList()
-            .FindIndex(value => Math.Abs(value - _uiPreferences.SnapStepMm) < 0.001);
+            .FindIndex(value => Math.Abs(value - owner._uiPreferences.SnapStepMm) < 0.001);
         snapStepCombo.SelectedIndex = snapStepIndex < 0 ? 1 : snapStepIndex;
 
-        snapToleranceCombo = big();
+        snapToleranceCombo = CreateComboBox();
         foreach (var pixels in new double[] { 4.0, 8.0, 12.0, 16.0, 24.0 })
         {
-            snapToleranceCombo.Items.Add(interfaceLanguageItem(FormatSnapPixels(pixels), pixels));
+            snapToleranceCombo.Items.Add(CreateComboItem(FormatSnapPixels(pixels), pixels));
         }
 
         // SnapCadToleranceMm is stored in millimetres, but the presets are screen pixels, so the
@@ -319,7 +323,7 @@ public partial class MainWindow
         // WorkspaceScale times ViewportScale of 4 gives 8 px, which selects the second preset. If
         // the product lands more than 0.001 px from every preset, the selection falls back to
         // index 2, which is 12 px.
-        var snapTolerancePixels = _uiPreferences.SnapCadToleranceMm * WorkspaceScale * ViewportScale;
+        var snapTolerancePixels = owner._uiPreferences.SnapCadToleranceMm * WorkspaceScale * ViewportScale;
         var snapToleranceIndex = new[] { 4.0, 8.0, 12.0, 16.0, 24.0 }
             .ToList()
             .FindIndex(value => Math.Abs(value - snapTolerancePixels) < 0.001);
@@ -327,7 +331,7 @@ public partial class MainWindow
 
         zoomInSpeedValueText = new TextBlock
         {
-            Text = $"{Math.Round(Math.Clamp(_uiPreferences.ZoomInStepPercent, 5.0d, 100.0d))}%",
+            Text = $"{Math.Round(Math.Clamp(owner._uiPreferences.ZoomInStepPercent, 5.0d, 100.0d))}%",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 52.0d,
@@ -339,7 +343,7 @@ public partial class MainWindow
         {
             Minimum = 5.0d,
             Maximum = 100.0d,
-            Value = Math.Clamp(_uiPreferences.ZoomInStepPercent, 5.0d, 100.0d),
+            Value = Math.Clamp(owner._uiPreferences.ZoomInStepPercent, 5.0d, 100.0d),
             TickFrequency = 5.0d,
             IsSnapToTickEnabled = true,
             SmallChange = 5.0d,
@@ -347,11 +351,11 @@ public partial class MainWindow
             Margin = new Thickness(0.0d, 8.0d, 0.0d, 0.0d),
             VerticalAlignment = VerticalAlignment.Center
         };
-        zoomInSpeedSlider.ValueChanged += ZoomInSpeedSlider_ValueChanged;
+        zoomInSpeedSlider.ValueChanged += OnZoomInSpeedChanged;
 
         zoomOutSpeedValueText = new TextBlock
         {
-            Text = $"{Math.Round(Math.Clamp(_uiPreferences.ZoomOutStepPercent, 5.0d, 100.0d))}%",
+            Text = $"{Math.Round(Math.Clamp(owner._uiPreferences.ZoomOutStepPercent, 5.0d, 100.0d))}%",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 52.0d,
@@ -363,7 +367,7 @@ public partial class MainWindow
         {
             Minimum = 5.0d,
             Maximum = 100.0d,
-            Value = Math.Clamp(_uiPreferences.ZoomOutStepPercent, 5.0d, 100.0d),
+            Value = Math.Clamp(owner._uiPreferences.ZoomOutStepPercent, 5.0d, 100.0d),
             TickFrequency = 5.0d,
             IsSnapToTickEnabled = true,
             SmallChange = 5.0d,
@@ -371,57 +375,57 @@ public partial class MainWindow
             Margin = new Thickness(0.0d, 8.0d, 0.0d, 0.0d),
             VerticalAlignment = VerticalAlignment.Center
         };
-        zoomOutSpeedSlider.ValueChanged += ZoomOutSpeedSlider_ValueChanged;
+        zoomOutSpeedSlider.ValueChanged += OnZoomOutSpeedChanged;
 
-        outsideAreaPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightOutsideMachineAreaMode);
-        openCutPathsPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightOpenCutPathsMode);
-        tinySegmentsPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightTinySegmentsMode);
-        duplicatePointsPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightDuplicatePointsMode);
-        redundantPointsPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightRemovedRedundantPointsMode);
-        unsupportedItemsPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightUnsupportedItemsMode);
-        invalidLayerParametersPreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightInvalidLayerParametersMode);
-        rotaryActivePreflightCombo = createPreflightModeCombo(_uiPreferences.PreflightRotaryActiveMode);
-        showSafetyChecklistCheck = checkInterface(
+        outsideAreaPreflightCombo = CreatePreflightRuleCombo(owner._uiPreferences.PreflightOutsideMachineAreaMode);
+        openCutPathsPreflightCombo = CreatePreflightRuleCombo(owner._uiPreferences.PreflightOpenCutPathsMode);
+        tinySegmentsPreflightCombo = CreatePreflightRuleCombo(owner._uiPreferences.PreflightTinySegmentsMode);
+        duplicatePointsPreflightCombo = CreatePreflightRuleCombo(owner._uiPreferences.PreflightDuplicatePointsMode);
+        redundantPointsPreflightCombo = CreatePreflightRuleCombo(owner._uiPreferences.PreflightRemovedRedundantPointsMode);
+        unsupportedItemsPreflightCombo = CreatePreflightRuleCombo(owner._uiPreferences.PreflightUnsupportedItemsMode);
+        invalidLayerParametersPreflightCombo = CreatePreflightRuleCombo(owner._uiPreferences.PreflightInvalidLayerParametersMode);
+        rotaryActivePreflightCombo = CreatePreflightRuleCombo(owner._uiPreferences.PreflightRotaryActiveMode);
+        showSafetyChecklistCheck = CreateCheckBox(
             "Mostra checklist di sicurezza nella finestra Avvia lavoro",
-            _uiPreferences.ShowSafetyChecklistInStartJobWindow);
-        projectRecoveryEnabledCheck = checkInterface(
+            owner._uiPreferences.ShowSafetyChecklistInStartJobWindow);
+        projectRecoveryEnabledCheck = CreateCheckBox(
             "Autosalvataggio e recupero sessione attivi",
-            _uiPreferences.ProjectRecoveryEnabled);
-        projectRecoveryIdleBox = boxInterface(_uiPreferences.ProjectRecoveryIdleSeconds.ToString(CultureInfo.InvariantCulture));
-        projectRecoveryMaximumIntervalBox = boxInterface(
-            _uiPreferences.ProjectRecoveryMaximumIntervalSeconds.ToString(
+            owner._uiPreferences.ProjectRecoveryEnabled);
+        projectRecoveryIdleBox = CreateTextBox(owner._uiPreferences.ProjectRecoveryIdleSeconds.ToString(CultureInfo.InvariantCulture));
+        projectRecoveryMaximumIntervalBox = CreateTextBox(
+            owner._uiPreferences.ProjectRecoveryMaximumIntervalSeconds.ToString(
                 CultureInfo.InvariantCulture));
-        projectRecoveryCopiesBox = boxInterface(
-            _uiPreferences.ProjectRecoveryCopiesToKeep.ToString(
+        projectRecoveryCopiesBox = CreateTextBox(
+            owner._uiPreferences.ProjectRecoveryCopiesToKeep.ToString(
                 CultureInfo.InvariantCulture));
-        confirmUnsavedChangesCheck = checkInterface(
+        confirmUnsavedChangesCheck = CreateCheckBox(
             "Chiedi se salvare le modifiche prima di chiudere",
-            _uiPreferences.ConfirmUnsavedChangesOnClose);
+            owner._uiPreferences.ConfirmUnsavedChangesOnClose);
 
-        maximumRecentProjectsCombo = big();
-        maximumRecentImportedFilesCombo = big();
+        maximumRecentProjectsCombo = CreateComboBox();
+        maximumRecentImportedFilesCombo = CreateComboBox();
         // Both combos get the same six counts in the same order. Reset selects index 1, which is
         // 10.
         foreach (var count in new[] { 5, 10, 15, 20, 30, 50 })
         {
-            maximumRecentProjectsCombo.Items.Add(interfaceLanguageItem(
+            maximumRecentProjectsCombo.Items.Add(CreateComboItem(
                 count.ToString(CultureInfo.InvariantCulture), count));
-            maximumRecentImportedFilesCombo.Items.Add(interfaceLanguageItem(
+            maximumRecentImportedFilesCombo.Items.Add(CreateComboItem(
                 count.ToString(CultureInfo.InvariantCulture), count));
         }
 
-        SelectRecentItemLimit(maximumRecentProjectsCombo, _uiPreferences.MaximumRecentProjects, 10);
-        SelectRecentItemLimit(maximumRecentImportedFilesCombo, _uiPreferences.MaximumRecentImportedFiles, 10);
-        rememberRecentImportedFilesCheck = checkInterface(
+        SelectRecentEntriesCount(maximumRecentProjectsCombo, owner._uiPreferences.MaximumRecentProjects, 10);
+        SelectRecentEntriesCount(maximumRecentImportedFilesCombo, owner._uiPreferences.MaximumRecentImportedFiles, 10);
+        rememberRecentImportedFilesCheck = CreateCheckBox(
             "Ricorda i file importati recenti",
-            _uiPreferences.RememberRecentImportedFiles);
-        rememberLastFileDialogFoldersCheck = checkInterface(
+            owner._uiPreferences.RememberRecentImportedFiles);
+        rememberLastFileDialogFoldersCheck = CreateCheckBox(
             "Ricorda l'ultima cartella usata per progetti, import e G-code",
-            _uiPreferences.RememberLastFileDialogFolders);
+            owner._uiPreferences.RememberLastFileDialogFolders);
         // Working copy, written to _appConfig only on Apply. Blank entries are dropped, names that
         // differ only in case count as one, and at most MaximumFavoriteFolders are kept. Apply
         // runs the same filter.
-        favoriteFoldersEditor = _appConfig.FavoriteFolders
+        favoriteFoldersEditor = owner._appConfig.FavoriteFolders
             .Where(folder => !string.IsNullOrWhiteSpace(folder))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Take(MaximumFavoriteFolders)
@@ -432,7 +436,7 @@ public partial class MainWindow
         clearRecentImportedFilesRequested = false;
         overlayLabelScaleValueText = new TextBlock
         {
-            Text = $"{Math.Round(GetWorkspaceOverlayLabelScale() * 100.0d)}%",
+            Text = $"{Math.Round(owner.GetWorkspaceOverlayLabelScale() * 100.0d)}%",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 52.0d,
@@ -443,7 +447,7 @@ public partial class MainWindow
         {
             Minimum = 75.0d,
             Maximum = 175.0d,
-            Value = Math.Round(GetWorkspaceOverlayLabelScale() * 100.0d),
+            Value = Math.Round(owner.GetWorkspaceOverlayLabelScale() * 100.0d),
             TickFrequency = 5.0d,
             IsSnapToTickEnabled = true,
             SmallChange = 5.0d,
@@ -451,49 +455,49 @@ public partial class MainWindow
             Margin = new Thickness(0.0d, 8.0d, 0.0d, 0.0d),
             VerticalAlignment = VerticalAlignment.Center
         };
-        overlayLabelScaleSlider.ValueChanged += OverlayLabelScaleSlider_ValueChanged;
+        overlayLabelScaleSlider.ValueChanged += OnOverlayLabelScaleChanged;
 
-        showWorkspaceLabelsCheck = checkInterface(
+        showWorkspaceLabelsCheck = CreateCheckBox(
             "Mostra etichette operative sul canvas",
-            _uiPreferences.ShowWorkspaceLabels);
-        showCreationLabelsCheck = checkInterface(
+            owner._uiPreferences.ShowWorkspaceLabels);
+        showCreationLabelsCheck = CreateCheckBox(
             "Creazione forme · larghezza, altezza, lunghezza e angolo",
-            _uiPreferences.ShowCreationLabels);
-        showResizeLabelsCheck = checkInterface(
+            owner._uiPreferences.ShowCreationLabels);
+        showResizeLabelsCheck = CreateCheckBox(
             "Ridimensionamento · misure W/H e proporzioni",
-            _uiPreferences.ShowResizeLabels);
-        showRotationAndRadiusLabelsCheck = checkInterface(
+            owner._uiPreferences.ShowResizeLabels);
+        showRotationAndRadiusLabelsCheck = CreateCheckBox(
             "Rotazione e raggi · angolo e raggio degli spigoli",
-            _uiPreferences.ShowRotationAndRadiusLabels);
-        showSnapAndCoordinateLabelsCheck = checkInterface(
+            owner._uiPreferences.ShowRotationAndRadiusLabels);
+        showSnapAndCoordinateLabelsCheck = CreateCheckBox(
             "Snap e coordinate · tipo di aggancio e posizione X/Y",
-            _uiPreferences.ShowSnapAndCoordinateLabels);
-        showCadMeasurementLabelsCheck = checkInterface(
+            owner._uiPreferences.ShowSnapAndCoordinateLabels);
+        showCadMeasurementLabelsCheck = CreateCheckBox(
             "Misurazioni e quote CAD",
-            _uiPreferences.ShowCadMeasurementLabels);
-        showConstructionConstraintLabelsCheck = checkInterface(
+            owner._uiPreferences.ShowCadMeasurementLabels);
+        showConstructionConstraintLabelsCheck = CreateCheckBox(
             "Costruzioni e vincoli CAD",
-            _uiPreferences.ShowConstructionConstraintLabels);
-        showLaserPreviewLabelsCheck = checkInterface(
+            owner._uiPreferences.ShowConstructionConstraintLabels);
+        showLaserPreviewLabelsCheck = CreateCheckBox(
             "Anteprima laser · ordine e sigle INT / EXT / OPEN",
-            _uiPreferences.ShowLaserPreviewLabels);
-        showPinnedMeasurementsCheck = checkInterface(
+            owner._uiPreferences.ShowLaserPreviewLabels);
+        showPinnedMeasurementsCheck = CreateCheckBox(
             "Quote fissate sempre visibili",
-            _uiPreferences.ShowPinnedMeasurementLabels);
-        showWorkspaceGridCheck = checkInterface("Mostra griglia", _uiPreferences.ShowWorkspaceGrid);
-        showWorkspaceMinorGridCheck = checkInterface("Griglia secondaria", _uiPreferences.ShowWorkspaceMinorGrid);
-        showWorkspaceMajorGridCheck = checkInterface("Griglia principale", _uiPreferences.ShowWorkspaceMajorGrid);
-        adaptiveWorkspaceGridCheck = checkInterface(
+            owner._uiPreferences.ShowPinnedMeasurementLabels);
+        showWorkspaceGridCheck = CreateCheckBox("Mostra griglia", owner._uiPreferences.ShowWorkspaceGrid);
+        showWorkspaceMinorGridCheck = CreateCheckBox("Griglia secondaria", owner._uiPreferences.ShowWorkspaceMinorGrid);
+        showWorkspaceMajorGridCheck = CreateCheckBox("Griglia principale", owner._uiPreferences.ShowWorkspaceMajorGrid);
+        adaptiveWorkspaceGridCheck = CreateCheckBox(
             "Densità adattiva allo zoom",
-            _uiPreferences.WorkspaceAdaptiveGridDensity);
-        linkGridSnapCheck = checkInterface(
+            owner._uiPreferences.WorkspaceAdaptiveGridDensity);
+        linkGridSnapCheck = CreateCheckBox(
             "Collega il passo dello snap alla griglia visiva",
-            _uiPreferences.LinkGridSnapToVisualGrid);
+            owner._uiPreferences.LinkGridSnapToVisualGrid);
         // Loads the stored distance before the text block and slider below read the field.
-        EnsureWorkspaceContextMenuPointerDistanceLoaded();
+        owner.EnsureWorkspaceContextMenuPointerDistanceLoaded();
         workspaceContextMenuDistanceValueText = new TextBlock
         {
-            Text = FormatWorkspaceContextMenuPointerDistance(_workspaceContextMenuPointerDistancePixels),
+            Text = FormatWorkspaceContextMenuPointerDistance(owner._workspaceContextMenuPointerDistancePixels),
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 58.0d,
@@ -506,7 +510,7 @@ public partial class MainWindow
         {
             Minimum = 0.0,
             Maximum = 200.0,
-            Value = _workspaceContextMenuPointerDistancePixels,
+            Value = owner._workspaceContextMenuPointerDistancePixels,
             TickFrequency = 5.0,
             IsSnapToTickEnabled = true,
             SmallChange = 5.0,
@@ -514,25 +518,25 @@ public partial class MainWindow
             Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d),
             VerticalAlignment = VerticalAlignment.Center
         };
-        workspaceContextMenuDistanceSlider.ValueChanged += WorkspaceContextMenuDistanceSlider_ValueChanged;
-        workspaceGridStepCombo = big();
+        workspaceContextMenuDistanceSlider.ValueChanged += OnWorkspaceContextMenuDistanceChanged;
+        workspaceGridStepCombo = CreateComboBox();
         foreach (var step in new double[] { 1.0, 2.0, 5.0, 10.0, 20.0 })
         {
-            workspaceGridStepCombo.Items.Add(interfaceLanguageItem(FormatSnapStep(step), step));
+            workspaceGridStepCombo.Items.Add(CreateComboItem(FormatSnapStep(step), step));
         }
-        SelectWorkspaceGridStep(_uiPreferences.WorkspaceGridStepMm);
-        workspaceMajorGridEveryCombo = big();
+        SelectWorkspaceGridStep(owner._uiPreferences.WorkspaceGridStepMm);
+        workspaceMajorGridEveryCombo = CreateComboBox();
         foreach (var divisions in new[] { 5, 10 })
         {
-            workspaceMajorGridEveryCombo.Items.Add(interfaceLanguageItem($"Ogni {divisions} divisioni", divisions));
+            workspaceMajorGridEveryCombo.Items.Add(CreateComboItem($"Ogni {divisions} divisioni", divisions));
         }
         // Only 10 maps to the second item; any other stored count shows 5.
-        workspaceMajorGridEveryCombo.SelectedIndex = _uiPreferences.WorkspaceMajorGridEvery == 10 ? 1 : 0;
-        workspaceGridStyleCombo = big();
-        workspaceGridStyleCombo.Items.Add(interfaceLanguageItem("Linee", WorkspaceGridVisualStyle.Lines));
-        workspaceGridStyleCombo.Items.Add(interfaceLanguageItem("Punti", WorkspaceGridVisualStyle.Dots));
-        workspaceGridStyleCombo.Items.Add(interfaceLanguageItem("Crocini", WorkspaceGridVisualStyle.Crosses));
-        workspaceGridStyleCombo.SelectedIndex = _uiPreferences.WorkspaceGridStyle switch
+        workspaceMajorGridEveryCombo.SelectedIndex = owner._uiPreferences.WorkspaceMajorGridEvery == 10 ? 1 : 0;
+        workspaceGridStyleCombo = CreateComboBox();
+        workspaceGridStyleCombo.Items.Add(CreateComboItem("Linee", WorkspaceGridVisualStyle.Lines));
+        workspaceGridStyleCombo.Items.Add(CreateComboItem("Punti", WorkspaceGridVisualStyle.Dots));
+        workspaceGridStyleCombo.Items.Add(CreateComboItem("Crocini", WorkspaceGridVisualStyle.Crosses));
+        workspaceGridStyleCombo.SelectedIndex = owner._uiPreferences.WorkspaceGridStyle switch
         {
             WorkspaceGridVisualStyle.Dots => 1,
             WorkspaceGridVisualStyle.Crosses => 2,
@@ -542,7 +546,7 @@ public partial class MainWindow
         // by 100.
         minorGridOpacityValueText = new TextBlock
         {
-            Text = $"{Math.Round(Math.Clamp(_uiPreferences.WorkspaceMinorGridOpacity, 0.0, 1.0) * 100.0)}%",
+            Text = $"{Math.Round(Math.Clamp(owner._uiPreferences.WorkspaceMinorGridOpacity, 0.0, 1.0) * 100.0)}%",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 48.0d,
@@ -552,15 +556,15 @@ public partial class MainWindow
         {
             Minimum = 0.0,
             Maximum = 100.0,
-            Value = Math.Round(Math.Clamp(_uiPreferences.WorkspaceMinorGridOpacity, 0.0, 1.0) * 100.0),
+            Value = Math.Round(Math.Clamp(owner._uiPreferences.WorkspaceMinorGridOpacity, 0.0, 1.0) * 100.0),
             TickFrequency = 5.0,
             IsSnapToTickEnabled = true,
             Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d)
         };
-        minorGridOpacitySlider.ValueChanged += MinorGridOpacitySlider_ValueChanged;
+        minorGridOpacitySlider.ValueChanged += OnMinorGridOpacityChanged;
         majorGridOpacityValueText = new TextBlock
         {
-            Text = $"{Math.Round(Math.Clamp(_uiPreferences.WorkspaceMajorGridOpacity, 0.0, 1.0) * 100.0)}%",
+            Text = $"{Math.Round(Math.Clamp(owner._uiPreferences.WorkspaceMajorGridOpacity, 0.0, 1.0) * 100.0)}%",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 48.0d,
@@ -570,19 +574,19 @@ public partial class MainWindow
         {
             Minimum = 0.0,
             Maximum = 100.0,
-            Value = Math.Round(Math.Clamp(_uiPreferences.WorkspaceMajorGridOpacity, 0.0, 1.0) * 100.0),
+            Value = Math.Round(Math.Clamp(owner._uiPreferences.WorkspaceMajorGridOpacity, 0.0, 1.0) * 100.0),
             TickFrequency = 5.0,
             IsSnapToTickEnabled = true,
             Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d)
         };
-        majorGridOpacitySlider.ValueChanged += MajorGridOpacitySlider_ValueChanged;
-        showWorkspaceMachineBorderCheck = checkInterface(
+        majorGridOpacitySlider.ValueChanged += OnMajorGridOpacityChanged;
+        showWorkspaceMachineBorderCheck = CreateCheckBox(
             "Mostra bordo area macchina",
-            _uiPreferences.ShowWorkspaceMachineBorder);
+            owner._uiPreferences.ShowWorkspaceMachineBorder);
         // The thickness factor 0.5..4.0 is shown as 50..400%, so 1.5 shows as 150%.
         workspaceBorderThicknessValueText = new TextBlock
         {
-            Text = $"{Math.Round(Math.Clamp(_uiPreferences.WorkspaceMachineBorderThickness, 0.5, 4.0) * 100.0)}%",
+            Text = $"{Math.Round(Math.Clamp(owner._uiPreferences.WorkspaceMachineBorderThickness, 0.5, 4.0) * 100.0)}%",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 48.0d,
@@ -592,18 +596,18 @@ public partial class MainWindow
         {
             Minimum = 50.0,
             Maximum = 400.0,
-            Value = Math.Round(Math.Clamp(_uiPreferences.WorkspaceMachineBorderThickness, 0.5, 4.0) * 100.0),
+            Value = Math.Round(Math.Clamp(owner._uiPreferences.WorkspaceMachineBorderThickness, 0.5, 4.0) * 100.0),
             TickFrequency = 10.0,
             IsSnapToTickEnabled = true,
             Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d)
         };
-        workspaceBorderThicknessSlider.ValueChanged += WorkspaceBorderThicknessSlider_ValueChanged;
-        shadeWorkspaceOutsideAreaCheck = checkInterface(
+        workspaceBorderThicknessSlider.ValueChanged += OnWorkspaceBorderThicknessChanged;
+        shadeWorkspaceOutsideAreaCheck = CreateCheckBox(
             "Oscura area esterna al tavolo",
-            _uiPreferences.ShadeWorkspaceOutsideArea);
+            owner._uiPreferences.ShadeWorkspaceOutsideArea);
         outsideAreaShadeValueText = new TextBlock
         {
-            Text = $"{Math.Round(Math.Clamp(_uiPreferences.WorkspaceOutsideAreaShadeIntensity, 0.0, 1.0) * 100.0)}%",
+            Text = $"{Math.Round(Math.Clamp(owner._uiPreferences.WorkspaceOutsideAreaShadeIntensity, 0.0, 1.0) * 100.0)}%",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 48.0d,
@@ -613,51 +617,51 @@ public partial class MainWindow
         {
             Minimum = 0.0,
             Maximum = 100.0,
-            Value = Math.Round(Math.Clamp(_uiPreferences.WorkspaceOutsideAreaShadeIntensity, 0.0, 1.0) * 100.0),
+            Value = Math.Round(Math.Clamp(owner._uiPreferences.WorkspaceOutsideAreaShadeIntensity, 0.0, 1.0) * 100.0),
             TickFrequency = 5.0,
             IsSnapToTickEnabled = true,
             Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d)
         };
-        outsideAreaShadeSlider.ValueChanged += OutsideAreaShadeSlider_ValueChanged;
+        outsideAreaShadeSlider.ValueChanged += OnOutsideAreaShadeChanged;
         workspaceColorEditors = new Dictionary<TextBox, (Border Swatch, Brush DefaultBrush)>();
-        workspaceMachineAreaColorBox = boxInterface(_uiPreferences.WorkspaceMachineAreaColorHex);
-        workspaceOutsideAreaColorBox = boxInterface(_uiPreferences.WorkspaceOutsideAreaColorHex);
-        workspaceMinorGridColorBox = boxInterface(_uiPreferences.WorkspaceMinorGridColorHex);
-        workspaceMajorGridColorBox = boxInterface(_uiPreferences.WorkspaceMajorGridColorHex);
-        workspaceBorderColorBox = boxInterface(_uiPreferences.WorkspaceBorderColorHex);
+        workspaceMachineAreaColorBox = CreateTextBox(owner._uiPreferences.WorkspaceMachineAreaColorHex);
+        workspaceOutsideAreaColorBox = CreateTextBox(owner._uiPreferences.WorkspaceOutsideAreaColorHex);
+        workspaceMinorGridColorBox = CreateTextBox(owner._uiPreferences.WorkspaceMinorGridColorHex);
+        workspaceMajorGridColorBox = CreateTextBox(owner._uiPreferences.WorkspaceMajorGridColorHex);
+        workspaceBorderColorBox = CreateTextBox(owner._uiPreferences.WorkspaceBorderColorHex);
         var workspaceColorDefaultBackground = isSettingsLight
-            ? Brush(244, 247, 250)
-            : Brush(31, 37, 44);
-        var workspaceColorDefaultBorder = isSettingsLight ? Brush(226, 231, 237) : Brush(13, 17, 22);
-        var workspaceColorDefaultForeground = isSettingsLight ? Brush(118, 131, 148) : Brush(151, 165, 184);
-        var workspaceColorDefaultForegroundLight = isSettingsLight ? Brush(91, 106, 125) : Brush(173, 187, 206);
-        var workspaceColorDefaultForegroundDark = isSettingsLight ? Brush(78, 94, 113) : Brush(190, 207, 232);
-        var machineAreaColorEditor = createWorkspaceColorEditor(
+            ? bku(244, 247, 250)
+            : bku(31, 37, 44);
+        var workspaceColorDefaultBorder = isSettingsLight ? bku(226, 231, 237) : bku(13, 17, 22);
+        var workspaceColorDefaultForeground = isSettingsLight ? bku(118, 131, 148) : bku(151, 165, 184);
+        var workspaceColorDefaultForegroundLight = isSettingsLight ? bku(91, 106, 125) : bku(173, 187, 206);
+        var workspaceColorDefaultForegroundDark = isSettingsLight ? bku(78, 94, 113) : bku(190, 207, 232);
+        var machineAreaColorEditor = CreateColorEditor(
             workspaceMachineAreaColorBox,
             workspaceColorDefaultBackground);
-        var outsideAreaColorEditor = createWorkspaceColorEditor(
+        var outsideAreaColorEditor = CreateColorEditor(
             workspaceOutsideAreaColorBox,
             workspaceColorDefaultBorder);
-        var minorGridColorEditor = createWorkspaceColorEditor(
+        var minorGridColorEditor = CreateColorEditor(
             workspaceMinorGridColorBox,
             workspaceColorDefaultForeground);
-        var majorGridColorEditor = createWorkspaceColorEditor(
+        var majorGridColorEditor = CreateColorEditor(
             workspaceMajorGridColorBox,
             workspaceColorDefaultForegroundLight);
-        var borderColorEditor = createWorkspaceColorEditor(
+        var borderColorEditor = CreateColorEditor(
             workspaceBorderColorBox,
             workspaceColorDefaultForegroundDark);
-        showWorkspaceRulerNumbersCheck = checkInterface(
+        showWorkspaceRulerNumbersCheck = CreateCheckBox(
             "Mostra numeri dei righelli",
-            _uiPreferences.ShowWorkspaceRulerNumbers);
-        showWorkspaceRulerTicksCheck = checkInterface(
+            owner._uiPreferences.ShowWorkspaceRulerNumbers);
+        showWorkspaceRulerTicksCheck = CreateCheckBox(
             "Mostra tacche dei righelli",
-            _uiPreferences.ShowWorkspaceRulerTicks);
-        workspaceRulerSidesCombo = big();
-        workspaceRulerSidesCombo.Items.Add(interfaceLanguageItem("Tutti e quattro i bordi", WorkspaceRulerSides.All));
-        workspaceRulerSidesCombo.Items.Add(interfaceLanguageItem("Alto e sinistra", WorkspaceRulerSides.TopAndLeft));
-        workspaceRulerSidesCombo.Items.Add(interfaceLanguageItem("Basso e destra", WorkspaceRulerSides.BottomAndRight));
-        workspaceRulerSidesCombo.SelectedIndex = _uiPreferences.WorkspaceRulerSides switch
+            owner._uiPreferences.ShowWorkspaceRulerTicks);
+        workspaceRulerSidesCombo = CreateComboBox();
+        workspaceRulerSidesCombo.Items.Add(CreateComboItem("Tutti e quattro i bordi", WorkspaceRulerSides.All));
+        workspaceRulerSidesCombo.Items.Add(CreateComboItem("Alto e sinistra", WorkspaceRulerSides.TopAndLeft));
+        workspaceRulerSidesCombo.Items.Add(CreateComboItem("Basso e destra", WorkspaceRulerSides.BottomAndRight));
+        workspaceRulerSidesCombo.SelectedIndex = owner._uiPreferences.WorkspaceRulerSides switch
         {
             WorkspaceRulerSides.TopAndLeft => 1,
             WorkspaceRulerSides.BottomAndRight => 2,
@@ -666,7 +670,7 @@ public partial class MainWindow
         // The text scale 0.7..1.8 is shown as 70..180%.
         workspaceRulerTextScaleValueText = new TextBlock
         {
-            Text = $"{Math.Round(Math.Clamp(_uiPreferences.WorkspaceRulerTextScale, 0.7, 1.8) * 100.0)}%",
+            Text = $"{Math.Round(Math.Clamp(owner._uiPreferences.WorkspaceRulerTextScale, 0.7, 1.8) * 100.0)}%",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 48.0d,
@@ -676,41 +680,41 @@ public partial class MainWindow
         {
             Minimum = 70.0,
             Maximum = 180.0,
-            Value = Math.Round(Math.Clamp(_uiPreferences.WorkspaceRulerTextScale, 0.7, 1.8) * 100.0),
+            Value = Math.Round(Math.Clamp(owner._uiPreferences.WorkspaceRulerTextScale, 0.7, 1.8) * 100.0),
             TickFrequency = 5.0,
             IsSnapToTickEnabled = true,
             Margin = new Thickness(0.0d, 6.0d, 0.0d, 0.0d)
         };
-        workspaceRulerTextScaleSlider.ValueChanged += WorkspaceRulerTextScaleSlider_ValueChanged;
-        showWorkspaceMachineOriginCheck = checkInterface(
+        workspaceRulerTextScaleSlider.ValueChanged += WorkspaceTextScaleSlider_ValueChanged;
+        showWorkspaceMachineOriginCheck = CreateCheckBox(
             "Mostra origine macchina",
-            _uiPreferences.ShowWorkspaceMachineOrigin);
-        showWorkspaceMachineAxesCheck = checkInterface(
+            owner._uiPreferences.ShowWorkspaceMachineOrigin);
+        showWorkspaceMachineAxesCheck = CreateCheckBox(
             "Mostra assi X/Y",
-            _uiPreferences.ShowWorkspaceMachineAxes);
-        showMachinePositionOnWorkspaceCheck = checkInterface(
+            owner._uiPreferences.ShowWorkspaceMachineAxes);
+        showMachinePositionOnWorkspaceCheck = CreateCheckBox(
             "Mostra posizione testa laser sulla griglia",
-            _uiPreferences.ShowMachinePositionOnWorkspace);
-        showWorkspaceSafetyMarginCheck = checkInterface(
+            owner._uiPreferences.ShowMachinePositionOnWorkspace);
+        showWorkspaceSafetyMarginCheck = CreateCheckBox(
             "Mostra margine di sicurezza",
-            _uiPreferences.ShowWorkspaceSafetyMargin);
+            owner._uiPreferences.ShowWorkspaceSafetyMargin);
         // Clamped to 0..1000 mm and written with up to three decimals: 7.25 gives "7.25" and 7
         // gives "7".
-        workspaceSafetyMarginBox = boxInterface(
-            Math.Clamp(_uiPreferences.WorkspaceSafetyMarginMm, 0.0d, 1000.0d)
+        workspaceSafetyMarginBox = CreateTextBox(
+            Math.Clamp(owner._uiPreferences.WorkspaceSafetyMarginMm, 0.0d, 1000.0d)
                 .ToString("0.###", CultureInfo.InvariantCulture));
         // Tag 0 means unlimited. Items 1 to 5 are the presets in ascending order. The reset switch
         // selects them by fixed index, so this order must not change.
-        maximumUndoStatesCombo = big();
-        maximumUndoStatesCombo.Items.Add(interfaceLanguageItem("Illimitata - comportamento attuale", 0));
+        maximumUndoStatesCombo = CreateComboBox();
+        maximumUndoStatesCombo.Items.Add(CreateComboItem("Illimitata - comportamento attuale", 0));
         foreach (var states in new[] { 50, 100, 200, 500, 1000 })
         {
-            maximumUndoStatesCombo.Items.Add(interfaceLanguageItem($"Ultime {states} modifiche", states));
+            maximumUndoStatesCombo.Items.Add(CreateComboItem($"Ultime {states} modifiche", states));
         }
 
         // Stored values are first clamped to 0..2000. A value of 0 counts as already found, so no
         // custom item is added for it.
-        var maximumUndoStates = Math.Clamp(_uiPreferences.MaximumUndoStates, 0, 2000);
+        var maximumUndoStates = Math.Clamp(owner._uiPreferences.MaximumUndoStates, 0, 2000);
         maximumUndoStatesCombo.SelectedIndex = 0;
         var foundMaximumUndoState = maximumUndoStates == 0;
         for (var index = 0; index < maximumUndoStatesCombo.Items.Count; index++)
@@ -733,17 +737,17 @@ public partial class MainWindow
         // Apply still clamps it to MaximumUndoHistoryStates.
         if (!foundMaximumUndoState)
         {
-            maximumUndoStatesCombo.Items.Add(interfaceLanguageItem(
+            maximumUndoStatesCombo.Items.Add(CreateComboItem(
                 $"Ultime {maximumUndoStates} modifiche - personalizzato",
                 maximumUndoStates));
             maximumUndoStatesCombo.SelectedIndex = maximumUndoStatesCombo.Items.Count - 1;
         }
 
-        workspaceFrameRateCombo = big();
-        workspaceFrameRateCombo.Items.Add(interfaceLanguageItem("Illimitato - comportamento attuale", 0));
-        workspaceFrameRateCombo.Items.Add(interfaceLanguageItem("60 FPS", 60));
-        workspaceFrameRateCombo.Items.Add(interfaceLanguageItem("30 FPS", 30));
-        workspaceFrameRateCombo.Items.Add(interfaceLanguageItem("20 FPS", 20));
+        workspaceFrameRateCombo = CreateComboBox();
+        workspaceFrameRateCombo.Items.Add(CreateComboItem("Illimitato - comportamento attuale", 0));
+        workspaceFrameRateCombo.Items.Add(CreateComboItem("60 FPS", 60));
+        workspaceFrameRateCombo.Items.Add(CreateComboItem("30 FPS", 30));
+        workspaceFrameRateCombo.Items.Add(CreateComboItem("20 FPS", 20));
         workspaceFrameRateCombo.SelectedIndex = 0;
         // If the stored limit matches no item, for example 45, index 0 stays selected. Apply would
         // then store 0, which means unlimited.
@@ -751,42 +755,42 @@ public partial class MainWindow
         {
             if (workspaceFrameRateCombo.Items[index] is ComboBoxItem item
                 && item.Tag is int value
-                && value == GetWorkspaceFrameRateLimit())
+                && value == owner.GetWorkspaceFrameRateLimit())
             {
                 workspaceFrameRateCombo.SelectedIndex = index;
                 break;
             }
         }
 
-        rasterPreviewQualityCombo = big();
-        rasterPreviewQualityCombo.Items.Add(interfaceLanguageItem("Bilanciata - comportamento attuale", WorkspaceRasterPreviewQuality.Balanced));
-        rasterPreviewQualityCombo.Items.Add(interfaceLanguageItem("Alta", WorkspaceRasterPreviewQuality.High));
-        rasterPreviewQualityCombo.Items.Add(interfaceLanguageItem("Rapida", WorkspaceRasterPreviewQuality.Fast));
-        rasterPreviewQualityCombo.SelectedIndex = _uiPreferences.RasterPreviewQuality switch
+        rasterPreviewQualityCombo = CreateComboBox();
+        rasterPreviewQualityCombo.Items.Add(CreateComboItem("Bilanciata - comportamento attuale", WorkspaceRasterPreviewQuality.Balanced));
+        rasterPreviewQualityCombo.Items.Add(CreateComboItem("Alta", WorkspaceRasterPreviewQuality.High));
+        rasterPreviewQualityCombo.Items.Add(CreateComboItem("Rapida", WorkspaceRasterPreviewQuality.Fast));
+        rasterPreviewQualityCombo.SelectedIndex = owner._uiPreferences.RasterPreviewQuality switch
         {
             WorkspaceRasterPreviewQuality.High => 1,
             WorkspaceRasterPreviewQuality.Fast => 2,
             _ => 0
         };
-        simplifyCanvasDuringInteractionCheck = checkInterface(
+        simplifyCanvasDuringInteractionCheck = CreateCheckBox(
             "Semplifica il canvas durante spostamento, rotazione e ridimensionamento",
-            _uiPreferences.SimplifyCanvasDuringInteraction);
-        graphicsCompatibilityModeCheck = checkInterface(
+            owner._uiPreferences.SimplifyCanvasDuringInteraction);
+        graphicsCompatibilityModeCheck = CreateCheckBox(
             "Modalità compatibilità grafica (rendering software)",
-            _uiPreferences.GraphicsCompatibilityMode);
-        compactInterfaceModeCheck = checkInterface(
+            owner._uiPreferences.GraphicsCompatibilityMode);
+        compactInterfaceModeCheck = CreateCheckBox(
             "Modalità schermo piccolo",
-            _uiPreferences.CompactInterfaceMode);
-        interfaceResolutionProfileCombo = big();
-        interfaceResolutionProfileCombo.Items.Add(interfaceLanguageItem(
+            owner._uiPreferences.CompactInterfaceMode);
+        interfaceResolutionProfileCombo = CreateComboBox();
+        interfaceResolutionProfileCombo.Items.Add(CreateComboItem(
             "Auto - rileva risoluzione Windows",
             InterfaceResolutionProfileAuto));
-        interfaceResolutionProfileCombo.Items.Add(interfaceLanguageItem(
+        interfaceResolutionProfileCombo.Items.Add(CreateComboItem(
             "Manuale - usa solo la spunta sotto",
             InterfaceResolutionProfileManual));
         foreach (var preset in InterfaceResolutionPresets)
         {
-            interfaceResolutionProfileCombo.Items.Add(interfaceLanguageItem(
+            interfaceResolutionProfileCombo.Items.Add(CreateComboItem(
                 preset.Label,
                 preset.Id));
         }
@@ -794,7 +798,7 @@ public partial class MainWindow
         // The stored profile is normalized before the ordinal comparison; if nothing matches, Auto
         // stays selected.
         var selectedInterfaceResolutionProfile = NormalizeInterfaceResolutionProfile(
-            _uiPreferences.InterfaceResolutionProfile);
+            owner._uiPreferences.InterfaceResolutionProfile);
         interfaceResolutionProfileCombo.SelectedIndex = 0;
         for (var index = 0; index < interfaceResolutionProfileCombo.Items.Count; index++)
         {
@@ -812,7 +816,7 @@ public partial class MainWindow
 
         currentWindowsResolutionText = new TextBlock
         {
-            Text = BuildCurrentWindowsResolutionText(),
+            Text = owner.BuildCurrentWindowsResolutionText(),
             Foreground = subtleForeground,
             Margin = new Thickness(0.0d, 8.0d, 0.0d, 0.0d),
             TextWrapping = TextWrapping.Wrap
@@ -840,7 +844,7 @@ public partial class MainWindow
             }
 
             if (!string.Equals(
-                NormalizeInterfaceResolutionProfile(_uiPreferences.InterfaceResolutionProfile),
+                NormalizeInterfaceResolutionProfile(owner._uiPreferences.InterfaceResolutionProfile),
                 InterfaceResolutionProfileAuto,
                 StringComparison.Ordinal)
                 && !updatingInterfaceResolutionControls)
@@ -860,7 +864,7 @@ public partial class MainWindow
             }
 
             if (!string.Equals(
-                NormalizeInterfaceResolutionProfile(_uiPreferences.InterfaceResolutionProfile),
+                NormalizeInterfaceResolutionProfile(owner._uiPreferences.InterfaceResolutionProfile),
                 InterfaceResolutionProfileAuto,
                 StringComparison.Ordinal)
                 && !updatingInterfaceResolutionControls)
@@ -874,25 +878,25 @@ public partial class MainWindow
 
         // Unlike most controls here, this button acts through ApplyInterfaceResolutionProfileNow
         // directly, not through the Apply handler.
-        var applyWindowsResolutionButton = btn("Rileva Windows", false);
+        var applyWindowsResolutionButton = CreateButton("Rileva Windows", false);
         applyWindowsResolutionButton.Click += (_, _) =>
         {
             SelectInterfaceResolutionProfile(InterfaceResolutionProfileAuto);
             ApplyInterfaceResolutionProfileNow();
-            RefreshInterfaceResolutionSettingsEditor();
+            RefreshInterfaceResolutionEditorState();
         };
 
-        RefreshInterfaceResolutionSettingsEditor();
-        automaticLogCleanupCheck = checkInterface(
+        RefreshInterfaceResolutionEditorState();
+        automaticLogCleanupCheck = CreateCheckBox(
             "Pulisci automaticamente i log vecchi",
-            _uiPreferences.AutomaticDiagnosticLogCleanup);
-        diagnosticLogRetentionDaysBox = boxInterface(_uiPreferences.DiagnosticLogRetentionDays.ToString(CultureInfo.InvariantCulture));
-        diagnosticLogMaximumFolderMbBox = boxInterface(_uiPreferences.DiagnosticLogMaximumFolderMb.ToString(CultureInfo.InvariantCulture));
+            owner._uiPreferences.AutomaticDiagnosticLogCleanup);
+        diagnosticLogRetentionDaysBox = CreateTextBox(owner._uiPreferences.DiagnosticLogRetentionDays.ToString(CultureInfo.InvariantCulture));
+        diagnosticLogMaximumFolderMbBox = CreateTextBox(owner._uiPreferences.DiagnosticLogMaximumFolderMb.ToString(CultureInfo.InvariantCulture));
         // Taken from the main window's size boxes, with "400" when a box is null. Apply writes
         // back to those same boxes.
-        machineWidthBox = boxInterface(MachineWidthTextBox?.Text ?? "400");
-        machineHeightBox = boxInterface(MachineHeightTextBox?.Text ?? "400");
-        machineOriginBox = big();
+        machineWidthBox = CreateTextBox(owner.MachineWidthTextBox?.Text ?? "400");
+        machineHeightBox = CreateTextBox(owner.MachineHeightTextBox?.Text ?? "400");
+        machineOriginBox = CreateComboBox();
         machineOriginBox.Items.Add("Basso sinistra");
         machineOriginBox.Items.Add("Alto sinistra");
         machineOriginBox.Items.Add("Basso destra");
@@ -900,19 +904,19 @@ public partial class MainWindow
         // If the main window combo is null, the lifted comparison is false and index 0 is used.
         // The four items must keep the main window combo's order, because the index is copied in
         // both directions.
-        machineOriginBox.SelectedIndex = MachineOriginComboBox?.SelectedIndex >= 0 ? MachineOriginComboBox.SelectedIndex : 0;
-        settingsLaserTypeBox = big();
+        machineOriginBox.SelectedIndex = owner.MachineOriginComboBox?.SelectedIndex >= 0 ? owner.MachineOriginComboBox.SelectedIndex : 0;
+        settingsLaserTypeBox = CreateComboBox();
         settingsLaserTypeBox.Items.Add("Diodo");
         settingsLaserTypeBox.Items.Add("CO2");
-        SelectLaserTypeComboBox(settingsLaserTypeBox, _appConfig.Machine.LaserType);
-        settingsSpeedUnitBox = big();
+        SelectLaserTypeComboBox(settingsLaserTypeBox, owner._appConfig.Machine.LaserType);
+        settingsSpeedUnitBox = CreateComboBox();
         settingsSpeedUnitBox.Items.Add("mm/min");
         settingsSpeedUnitBox.Items.Add("mm/s");
-        SelectSpeedUnitComboBox(settingsSpeedUnitBox, _appConfig.Machine.SpeedUnitMode);
+        SelectSpeedUnitComboBox(settingsSpeedUnitBox, owner._appConfig.Machine.SpeedUnitMode);
         // Tag holds the unit the speed text boxes are currently written in. The SelectionChanged
         // handler below and Apply both read it as the unit to convert from.
-        settingsSpeedUnitBox.Tag = LaserSpeedUnits.NormalizeSpeedUnitMode(_appConfig.Machine.SpeedUnitMode);
-        jobBaudBox = big();
+        settingsSpeedUnitBox.Tag = LaserSpeedUnits.NormalizeSpeedUnitMode(owner._appConfig.Machine.SpeedUnitMode);
+        jobBaudBox = CreateComboBox();
         foreach (var baud in new[] { 115200, 230400, 57600, 38400, 9600 })
         {
             jobBaudBox.Items.Add(baud.ToString(CultureInfo.InvariantCulture));
@@ -920,123 +924,123 @@ public partial class MainWindow
 
         // If the configured rate is not in the list, SelectedIndex is -1, and the first item,
         // 115200, is taken instead.
-        jobBaudBox.SelectedItem = _appConfig.Machine.DefaultBaudRate.ToString(CultureInfo.InvariantCulture);
+        jobBaudBox.SelectedItem = owner._appConfig.Machine.DefaultBaudRate.ToString(CultureInfo.InvariantCulture);
         if (jobBaudBox.SelectedIndex < 0)
         {
             jobBaudBox.SelectedIndex = 0;
         }
 
-        preferredPortBox = big();
-        PopulatePreferredPortComboBox(preferredPortBox, _appConfig.Machine.PreferredPortName);
+        preferredPortBox = CreateComboBox();
+        PopulatePreferredPortComboBox(preferredPortBox, owner._appConfig.Machine.PreferredPortName);
         preferredPortBox.ToolTip = Loc.T("Automatico usa la macchina solo se Vectorforge rileva una sola porta COM. Con più dispositivi scegli la porta del laser.");
-        autoConnectMachineCheck = checkInterface(
+        autoConnectMachineCheck = CreateCheckBox(
             "Connetti automaticamente la macchina all'avvio",
-            _appConfig.Machine.AutoConnectOnStartup);
-        maintainMachineConnectionCheck = checkInterface(
+            owner._appConfig.Machine.AutoConnectOnStartup);
+        maintainMachineConnectionCheck = CreateCheckBox(
             "Mantieni e ripristina automaticamente la connessione quando la macchina è ferma",
-            _appConfig.Machine.MaintainAndReconnectWhenIdle);
-        rememberLastPortCheck = checkInterface(
+            owner._appConfig.Machine.MaintainAndReconnectWhenIdle);
+        rememberLastPortCheck = CreateCheckBox(
             "Ricorda la porta COM scelta nel pannello lavoro",
-            _appConfig.Machine.RememberLastSelectedPort);
+            owner._appConfig.Machine.RememberLastSelectedPort);
         // The timeout is stored in milliseconds and shown in seconds with one decimal. 12000 ms
         // shows "12" and 2500 ms shows "2.5". 1250 ms gives 1.25, which Math.Round rounds to even,
         // so it shows "1.2".
-        grblResponseTimeoutSecondsBox = boxInterface(Math.Round(_appConfig.Machine.GrblResponseTimeoutMs / 1000.0d, 1)
+        grblResponseTimeoutSecondsBox = CreateTextBox(Math.Round(owner._appConfig.Machine.GrblResponseTimeoutMs / 1000.0d, 1)
             .ToString("0.#", CultureInfo.InvariantCulture));
-        grblHandshakeTimeoutSecondsBox = boxInterface(Math.Round(_appConfig.Machine.GrblHandshakeTimeoutMs / 1000.0d, 1)
+        grblHandshakeTimeoutSecondsBox = CreateTextBox(Math.Round(owner._appConfig.Machine.GrblHandshakeTimeoutMs / 1000.0d, 1)
             .ToString("0.#", CultureInfo.InvariantCulture));
-        mirrorFullGCodeStreamCheck = checkInterface(
+        mirrorFullGCodeStreamCheck = CreateCheckBox(
             "Mostra tutte le righe G-code nella console tecnica (può rallentare lavori grandi)",
-            _uiPreferences.MirrorFullGCodeStreamToUi);
-        maxSBox = boxInterface(_appConfig.Machine.MaxSValue.ToString(CultureInfo.InvariantCulture));
+            owner._uiPreferences.MirrorFullGCodeStreamToUi);
+        maxSBox = CreateTextBox(owner._appConfig.Machine.MaxSValue.ToString(CultureInfo.InvariantCulture));
         // Speeds are stored in mm/min and shown in the machine's display unit; in mm/s, 3000
         // mm/min shows as 50.
-        travelSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
-            _appConfig.Machine.DefaultTravelSpeedMmMin,
-            _appConfig.Machine.SpeedUnitMode)));
-        frameSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
-            _appConfig.Machine.DefaultFrameSpeedMmMin,
-            _appConfig.Machine.SpeedUnitMode)));
-        framePowerBox = boxInterface(Fmt(_appConfig.Machine.DefaultFramePowerPercent));
-        co2RasterOverscanBox = boxInterface(Fmt(_appConfig.Machine.Co2RasterOverscanMm));
-        co2FirmwareValidationCheck = checkInterface(
+        travelSpeedBox = CreateTextBox(Fmt(LaserSpeedUnits.ToDisplayUnit(
+            owner._appConfig.Machine.DefaultTravelSpeedMmMin,
+            owner._appConfig.Machine.SpeedUnitMode)));
+        frameSpeedBox = CreateTextBox(Fmt(LaserSpeedUnits.ToDisplayUnit(
+            owner._appConfig.Machine.DefaultFrameSpeedMmMin,
+            owner._appConfig.Machine.SpeedUnitMode)));
+        framePowerBox = CreateTextBox(Fmt(owner._appConfig.Machine.DefaultFramePowerPercent));
+        co2RasterOverscanBox = CreateTextBox(Fmt(owner._appConfig.Machine.Co2RasterOverscanMm));
+        co2FirmwareValidationCheck = CreateCheckBox(
             "Verifica $30 e $32 prima di attivare il tubo CO2",
-            _appConfig.Machine.RequireCo2FirmwareValidation);
-        co2LowPowerFrameCheck = checkInterface("", false);
+            owner._appConfig.Machine.RequireCo2FirmwareValidation);
+        co2LowPowerFrameCheck = CreateCheckBox("", false);
         co2LowPowerFrameCheck.Visibility = Visibility.Collapsed;
         co2LowPowerFrameCheck.IsEnabled = false;
         laserTestPreferencesEditor = GetLaserTestPreferences().Clone();
         var testDefaults = laserTestPreferencesEditor.Defaults;
-        laserTestDefaultModeCombo = big();
-        laserTestDefaultModeCombo.Items.Add(interfaceLanguageItem("Test taglio (linee)", "cut"));
-        laserTestDefaultModeCombo.Items.Add(interfaceLanguageItem("Test incisione (riempimento)", "fill"));
+        laserTestDefaultModeCombo = CreateComboBox();
+        laserTestDefaultModeCombo.Items.Add(CreateComboItem("Test taglio (linee)", "cut"));
+        laserTestDefaultModeCombo.Items.Add(CreateComboItem("Test incisione (riempimento)", "fill"));
         laserTestDefaultModeCombo.SelectedIndex = string.Equals(testDefaults.Mode, "fill", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-        laserTestDefaultSizingCombo = big();
-        laserTestDefaultSizingCombo.Items.Add(interfaceLanguageItem("Dimensione totale test", "overall"));
-        laserTestDefaultSizingCombo.Items.Add(interfaceLanguageItem("Dimensione singola casella", "cell"));
+        laserTestDefaultSizingCombo = CreateComboBox();
+        laserTestDefaultSizingCombo.Items.Add(CreateComboItem("Dimensione totale test", "overall"));
+        laserTestDefaultSizingCombo.Items.Add(CreateComboItem("Dimensione singola casella", "cell"));
         laserTestDefaultSizingCombo.SelectedIndex = string.Equals(testDefaults.SizingMode, "cell", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-        laserTestMinSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
+        laserTestMinSpeedBox = CreateTextBox(Fmt(LaserSpeedUnits.ToDisplayUnit(
             testDefaults.MinSpeed,
-            _appConfig.Machine.SpeedUnitMode)));
-        laserTestMaxSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
+            owner._appConfig.Machine.SpeedUnitMode)));
+        laserTestMaxSpeedBox = CreateTextBox(Fmt(LaserSpeedUnits.ToDisplayUnit(
             testDefaults.MaxSpeed,
-            _appConfig.Machine.SpeedUnitMode)));
-        laserTestMinPowerBox = boxInterface(Fmt(testDefaults.MinPower));
-        laserTestMaxPowerBox = boxInterface(Fmt(testDefaults.MaxPower));
-        laserTestColumnsBox = boxInterface(testDefaults.Columns.ToString(CultureInfo.InvariantCulture));
-        laserTestRowsBox = boxInterface(testDefaults.Rows.ToString(CultureInfo.InvariantCulture));
-        laserTestWidthBox = boxInterface(Fmt(testDefaults.WidthMm));
-        laserTestHeightBox = boxInterface(Fmt(testDefaults.HeightMm));
-        laserTestCellSizeBox = boxInterface(Fmt(testDefaults.CellSizeMm));
-        laserTestCustomGapCheck = checkInterface(
+            owner._appConfig.Machine.SpeedUnitMode)));
+        laserTestMinPowerBox = CreateTextBox(Fmt(testDefaults.MinPower));
+        laserTestMaxPowerBox = CreateTextBox(Fmt(testDefaults.MaxPower));
+        laserTestColumnsBox = CreateTextBox(testDefaults.Columns.ToString(CultureInfo.InvariantCulture));
+        laserTestRowsBox = CreateTextBox(testDefaults.Rows.ToString(CultureInfo.InvariantCulture));
+        laserTestWidthBox = CreateTextBox(Fmt(testDefaults.WidthMm));
+        laserTestHeightBox = CreateTextBox(Fmt(testDefaults.HeightMm));
+        laserTestCellSizeBox = CreateTextBox(Fmt(testDefaults.CellSizeMm));
+        laserTestCustomGapCheck = CreateCheckBox(
             "Usa una distanza fissa tra le caselle",
             testDefaults.UseCustomCellGap);
-        laserTestCellGapBox = boxInterface(Fmt(testDefaults.CellGapMm));
-        laserTestSamplePassesBox = boxInterface(testDefaults.SamplePasses.ToString(CultureInfo.InvariantCulture));
-        laserTestSampleAirAssistCheck = checkInterface(
+        laserTestCellGapBox = CreateTextBox(Fmt(testDefaults.CellGapMm));
+        laserTestSamplePassesBox = CreateTextBox(testDefaults.SamplePasses.ToString(CultureInfo.InvariantCulture));
+        laserTestSampleAirAssistCheck = CreateCheckBox(
             "Air Assist sui campioni di taglio",
             testDefaults.SampleAirAssist);
-        laserTestFillSpacingBox = boxInterface(Fmt(testDefaults.FillSpacingMm));
-        laserTestLabelSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
+        laserTestFillSpacingBox = CreateTextBox(Fmt(testDefaults.FillSpacingMm));
+        laserTestLabelSpeedBox = CreateTextBox(Fmt(LaserSpeedUnits.ToDisplayUnit(
             testDefaults.LabelSpeed,
-            _appConfig.Machine.SpeedUnitMode)));
-        laserTestLabelPowerBox = boxInterface(Fmt(testDefaults.LabelPower));
-        laserTestOuterCutCheck = checkInterface(
+            owner._appConfig.Machine.SpeedUnitMode)));
+        laserTestLabelPowerBox = CreateTextBox(Fmt(testDefaults.LabelPower));
+        laserTestOuterCutCheck = CreateCheckBox(
             "Crea il contorno esterno",
             testDefaults.IncludeOuterCut);
-        laserTestOuterCutSpeedBox = boxInterface(Fmt(LaserSpeedUnits.ToDisplayUnit(
+        laserTestOuterCutSpeedBox = CreateTextBox(Fmt(LaserSpeedUnits.ToDisplayUnit(
             testDefaults.OuterCutSpeed,
-            _appConfig.Machine.SpeedUnitMode)));
-        laserTestOuterCutPowerBox = boxInterface(Fmt(testDefaults.OuterCutPower));
-        laserTestOuterCutPassesBox = boxInterface(testDefaults.OuterCutPasses.ToString(CultureInfo.InvariantCulture));
-        laserTestOuterCutAirAssistCheck = checkInterface(
+            owner._appConfig.Machine.SpeedUnitMode)));
+        laserTestOuterCutPowerBox = CreateTextBox(Fmt(testDefaults.OuterCutPower));
+        laserTestOuterCutPassesBox = CreateTextBox(testDefaults.OuterCutPasses.ToString(CultureInfo.InvariantCulture));
+        laserTestOuterCutAirAssistCheck = CreateCheckBox(
             "Air Assist sul contorno esterno",
             testDefaults.OuterCutAirAssist);
-        laserTestInformationDefaultCheck = checkInterface(
+        laserTestInformationDefaultCheck = CreateCheckBox(
             "Aggiungi dati identificativi per default",
             testDefaults.IncludeTestInformation);
-        laserTestIncludeMachineCheck = checkInterface(
+        laserTestIncludeMachineCheck = CreateCheckBox(
             "Includi il nome macchina",
             testDefaults.IncludeMachineName);
-        laserTestIncludeDateCheck = checkInterface(
+        laserTestIncludeDateCheck = CreateCheckBox(
             "Includi la data",
             testDefaults.IncludeDate);
-        laserTestIncludeAirAssistCheck = checkInterface(
+        laserTestIncludeAirAssistCheck = CreateCheckBox(
             "Includi lo stato Air Assist",
             testDefaults.IncludeAirAssistState);
-        laserTestRememberLastValuesCheck = checkInterface(
+        laserTestRememberLastValuesCheck = CreateCheckBox(
             "Ricorda gli ultimi valori usati",
             laserTestPreferencesEditor.RememberLastPowerSpeedValues);
-        laserTestCustomGapCheck.Checked += (_, _) => UpdateLaserTestSettingsEnabledState();
-        laserTestCustomGapCheck.Unchecked += (_, _) => UpdateLaserTestSettingsEnabledState();
-        laserTestOuterCutCheck.Checked += (_, _) => UpdateLaserTestSettingsEnabledState();
-        laserTestOuterCutCheck.Unchecked += (_, _) => UpdateLaserTestSettingsEnabledState();
-        laserTestInformationDefaultCheck.Checked += (_, _) => UpdateLaserTestSettingsEnabledState();
-        laserTestInformationDefaultCheck.Unchecked += (_, _) => UpdateLaserTestSettingsEnabledState();
-        UpdateLaserTestSettingsEnabledState();
+        laserTestCustomGapCheck.Checked += (_, _) => UpdateLaserTestSideControlState();
+        laserTestCustomGapCheck.Unchecked += (_, _) => UpdateLaserTestSideControlState();
+        laserTestOuterCutCheck.Checked += (_, _) => UpdateLaserTestSideControlState();
+        laserTestOuterCutCheck.Unchecked += (_, _) => UpdateLaserTestSideControlState();
+        laserTestInformationDefaultCheck.Checked += (_, _) => UpdateLaserTestSideControlState();
+        laserTestInformationDefaultCheck.Unchecked += (_, _) => UpdateLaserTestSideControlState();
+        UpdateLaserTestSideControlState();
         settingsSpeedUnitHint = new TextBlock
         {
-            Text = BuildSpeedUnitExplanation(),
+            Text = owner.BuildSpeedUnitExplanation(),
             Foreground = subtleForeground,
             Margin = new Thickness(0, 10, 0, 0),
             TextWrapping = TextWrapping.Wrap
@@ -1065,7 +1069,7 @@ public partial class MainWindow
                 ConvertSettingsSpeedFields(oldMode, newMode);
             }
 
-            settingsSpeedUnitHint.Text = BuildSpeedUnitExplanation();
+            settingsSpeedUnitHint.Text = owner.BuildSpeedUnitExplanation();
         };
         settingsLaserTypeBox.SelectionChanged += (_, _) =>
         {
@@ -1087,61 +1091,61 @@ public partial class MainWindow
         // This runs after the handler above is attached. It passes the same unit as the earlier
         // call, so the selection does not move. WPF raises SelectionChanged only when the
         // selection actually changes, so no conversion prompt appears while the dialog opens.
-        SelectSpeedUnitComboBox(settingsSpeedUnitBox, _appConfig.Machine.SpeedUnitMode);
-        settingsSpeedUnitBox.Tag = LaserSpeedUnits.NormalizeSpeedUnitMode(_appConfig.Machine.SpeedUnitMode);
-        UpdateSpeedInputLimitFromMachineMode(_appConfig.Machine.SpeedUnitMode);
+        SelectSpeedUnitComboBox(settingsSpeedUnitBox, owner._appConfig.Machine.SpeedUnitMode);
+        settingsSpeedUnitBox.Tag = LaserSpeedUnits.NormalizeSpeedUnitMode(owner._appConfig.Machine.SpeedUnitMode);
+        UpdateSpeedInputLimitFromMachineMode(owner._appConfig.Machine.SpeedUnitMode);
 
-        laserModeBox = big();
+        laserModeBox = CreateComboBox();
         laserModeBox.Items.Add("M4 dinamico");
         laserModeBox.Items.Add("M3 costante");
         // Index 1 is used only for M3; any other stored mode shows M4. Apply finds M3 by searching
         // the item text, so these labels must keep "M3" and "M4".
-        laserModeBox.SelectedIndex = string.Equals(_appConfig.Machine.DefaultLaserMode, LayerLaserModeM3, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-        requireFrameBeforeStartCheck = checkInterface(
+        laserModeBox.SelectedIndex = string.Equals(owner._appConfig.Machine.DefaultLaserMode, LayerLaserModeM3, StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+        requireFrameBeforeStartCheck = CreateCheckBox(
             "Richiedi test cornice prima dell'avvio",
-            _appConfig.Machine.RequireFrameBeforeStart);
-        homeOnConnectCheck = checkInterface(
+            owner._appConfig.Machine.RequireFrameBeforeStart);
+        homeOnConnectCheck = CreateCheckBox(
             "Esegui homing automaticamente quando la macchina è disponibile",
-            _appConfig.Machine.HomeOnConnect);
+            owner._appConfig.Machine.HomeOnConnect);
         homeOnConnectCheck.ToolTip = Loc.T("All'avvio Vectorforge attende la porta del laser, verifica $22 e invia $H senza richiedere la console.");
 
-        airAssistCheck = checkInterface(
+        airAssistCheck = CreateCheckBox(
             "Aria assistita disponibile",
-            _appConfig.Machine.HasAirAssist);
-        airAssistCommandBox = big();
+            owner._appConfig.Machine.HasAirAssist);
+        airAssistCommandBox = CreateComboBox();
         airAssistCommandBox.Items.Add("M8 - Air assist / Flood");
         airAssistCommandBox.Items.Add("M7 - Air assist / Mist");
         // Apply maps index 1 back to M7 and anything else to M8.
-        airAssistCommandBox.SelectedIndex = string.Equals(_appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+        airAssistCommandBox.SelectedIndex = string.Equals(owner._appConfig.Machine.AirAssistOnCommand, "M7", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
         airAssistCommandBox.IsEnabled = airAssistCheck.IsChecked == true;
         airAssistCheck.Checked += (_, _) => airAssistCommandBox.IsEnabled = true;
         airAssistCheck.Unchecked += (_, _) => airAssistCommandBox.IsEnabled = false;
-        returnHomeAtEndCheck = checkInterface(
+        returnHomeAtEndCheck = CreateCheckBox(
             "Torna a X0 Y0 a fine lavoro",
-            _appConfig.Machine.ReturnHomeAtEnd);
+            owner._appConfig.Machine.ReturnHomeAtEnd);
         // This overrides the stored ReturnHomeAtEnd: the box is always checked and disabled, and
         // Apply always writes true.
         returnHomeAtEndCheck.IsChecked = true;
         returnHomeAtEndCheck.IsEnabled = false;
         returnHomeAtEndCheck.ToolTip = Loc.T("A fine lavorazione Vectorforge torna sempre all'origine lavoro.");
 
-        svgDpiModeBox = big();
-        svgDpiModeBox.Items.Add(interfaceLanguageItem("96 DPI - Inkscape / SVG moderno", SvgDefaultPixelsPerInch));
-        svgDpiModeBox.Items.Add(interfaceLanguageItem("72 DPI - Adobe Illustrator / legacy", 72.0d));
-        svgDpiModeBox.Items.Add(interfaceLanguageItem("Personalizzato", 0.0d));
+        svgDpiModeBox = CreateComboBox();
+        svgDpiModeBox.Items.Add(CreateComboItem("96 DPI - Inkscape / SVG moderno", SvgDefaultPixelsPerInch));
+        svgDpiModeBox.Items.Add(CreateComboItem("72 DPI - Adobe Illustrator / legacy", 72.0d));
+        svgDpiModeBox.Items.Add(CreateComboItem("Personalizzato", 0.0d));
         // A stored DPI of zero or less means the default. The value is clamped to 10..1200 and
         // rounded for the text. A stored 300 gives "300" and selects the custom item; a stored 0
         // gives the default and selects the first item.
-        var svgCustomDpi = Math.Round(Math.Clamp(_uiPreferences.SvgImportDpi <= 0
+        var svgCustomDpi = Math.Round(Math.Clamp(owner._uiPreferences.SvgImportDpi <= 0
             ? SvgDefaultPixelsPerInch
-            : _uiPreferences.SvgImportDpi, 10.0d, 1200.0d));
-        svgCustomDpiBox = boxInterface(svgCustomDpi.ToString(CultureInfo.InvariantCulture));
+            : owner._uiPreferences.SvgImportDpi, 10.0d, 1200.0d));
+        svgCustomDpiBox = CreateTextBox(svgCustomDpi.ToString(CultureInfo.InvariantCulture));
         svgCustomDpiBox.MinWidth = 130;
         // Same value as above but without rounding. It is compared against the two presets within
         // 0.001.
-        var savedSvgDpi = Math.Clamp(_uiPreferences.SvgImportDpi <= 0
+        var savedSvgDpi = Math.Clamp(owner._uiPreferences.SvgImportDpi <= 0
             ? SvgDefaultPixelsPerInch
-            : _uiPreferences.SvgImportDpi, 10.0d, 1200.0d);
+            : owner._uiPreferences.SvgImportDpi, 10.0d, 1200.0d);
         if (Math.Abs(savedSvgDpi - SvgDefaultPixelsPerInch) < 0.001)
         {
             svgDpiModeBox.SelectedIndex = 0;
@@ -1155,51 +1159,51 @@ public partial class MainWindow
             svgDpiModeBox.SelectedIndex = 2;
         }
 
-        svgDpiModeBox.SelectionChanged += (_, _) => UpdateSvgDpiControlState();
-        UpdateSvgDpiControlState();
-        importPlacementCombo = big();
-        importPlacementCombo.Items.Add(interfaceLanguageItem("Comportamento attuale", ImportPlacementMode.CurrentBehavior));
-        importPlacementCombo.Items.Add(interfaceLanguageItem("Centro area macchina", ImportPlacementMode.MachineCenter));
-        importPlacementCombo.Items.Add(interfaceLanguageItem("Centro della vista", ImportPlacementMode.ViewportCenter));
-        importPlacementCombo.Items.Add(interfaceLanguageItem("Origine X0 Y0", ImportPlacementMode.WorkspaceOrigin));
-        importPlacementCombo.SelectedIndex = _uiPreferences.ImportPlacement switch
+        svgDpiModeBox.SelectionChanged += (_, _) => UpdateSvgCustomDpiEditorState();
+        UpdateSvgCustomDpiEditorState();
+        importPlacementCombo = CreateComboBox();
+        importPlacementCombo.Items.Add(CreateComboItem("Comportamento attuale", ImportPlacementMode.CurrentBehavior));
+        importPlacementCombo.Items.Add(CreateComboItem("Centro area macchina", ImportPlacementMode.MachineCenter));
+        importPlacementCombo.Items.Add(CreateComboItem("Centro della vista", ImportPlacementMode.ViewportCenter));
+        importPlacementCombo.Items.Add(CreateComboItem("Origine X0 Y0", ImportPlacementMode.WorkspaceOrigin));
+        importPlacementCombo.SelectedIndex = owner._uiPreferences.ImportPlacement switch
         {
             ImportPlacementMode.MachineCenter => 1,
             ImportPlacementMode.ViewportCenter => 2,
             ImportPlacementMode.WorkspaceOrigin => 3,
             _ => 0
         };
-        dxfUnitlessModeCombo = big();
-        dxfUnitlessModeCombo.Items.Add(interfaceLanguageItem("Automatico - assume millimetri", DxfUnitlessMode.AutomaticMillimeters));
-        dxfUnitlessModeCombo.Items.Add(interfaceLanguageItem("Millimetri", DxfUnitlessMode.Millimeters));
-        dxfUnitlessModeCombo.Items.Add(interfaceLanguageItem("Centimetri", DxfUnitlessMode.Centimeters));
-        dxfUnitlessModeCombo.Items.Add(interfaceLanguageItem("Pollici", DxfUnitlessMode.Inches));
-        dxfUnitlessModeCombo.SelectedIndex = _uiPreferences.DxfUnitlessHandling switch
+        dxfUnitlessModeCombo = CreateComboBox();
+        dxfUnitlessModeCombo.Items.Add(CreateComboItem("Automatico - assume millimetri", DxfUnitlessMode.AutomaticMillimeters));
+        dxfUnitlessModeCombo.Items.Add(CreateComboItem("Millimetri", DxfUnitlessMode.Millimeters));
+        dxfUnitlessModeCombo.Items.Add(CreateComboItem("Centimetri", DxfUnitlessMode.Centimeters));
+        dxfUnitlessModeCombo.Items.Add(CreateComboItem("Pollici", DxfUnitlessMode.Inches));
+        dxfUnitlessModeCombo.SelectedIndex = owner._uiPreferences.DxfUnitlessHandling switch
         {
             DxfUnitlessMode.Millimeters => 1,
             DxfUnitlessMode.Centimeters => 2,
             DxfUnitlessMode.Inches => 3,
             _ => 0
         };
-        askForDxfUnitlessCheck = checkInterface(
+        askForDxfUnitlessCheck = CreateCheckBox(
             "Chiedi conferma quando il DXF non dichiara le unità",
-            _uiPreferences.AskForDxfUnitlessUnits);
-        groupImportedVectorsCheck = checkInterface(
+            owner._uiPreferences.AskForDxfUnitlessUnits);
+        groupImportedVectorsCheck = CreateCheckBox(
             "Mantieni SVG e DXF come disegni raggruppati",
-            _uiPreferences.GroupImportedVectorFiles);
-        simplifyImportedPathsCheck = checkInterface(
+            owner._uiPreferences.GroupImportedVectorFiles);
+        simplifyImportedPathsCheck = CreateCheckBox(
             "Semplifica automaticamente i percorsi importati",
-            _uiPreferences.SimplifyImportedPaths);
-        importSimplificationToleranceBox = boxInterface(_uiPreferences.ImportSimplificationToleranceMm.ToString(
+            owner._uiPreferences.SimplifyImportedPaths);
+        importSimplificationToleranceBox = CreateTextBox(owner._uiPreferences.ImportSimplificationToleranceMm.ToString(
             "0.###",
             CultureInfo.InvariantCulture));
         importSimplificationToleranceBox.MinWidth = 130;
-        simplifyImportedPathsCheck.Checked += (_, _) => updateImportSimplificationToleranceControl();
-        simplifyImportedPathsCheck.Unchecked += (_, _) => updateImportSimplificationToleranceControl();
-        updateImportSimplificationToleranceControl();
-        defaultExportFolderBox = boxInterface(_uiPreferences.DefaultExportFolder ?? "");
+        simplifyImportedPathsCheck.Checked += (_, _) => UpdateImportSimplificationEditorState();
+        simplifyImportedPathsCheck.Unchecked += (_, _) => UpdateImportSimplificationEditorState();
+        UpdateImportSimplificationEditorState();
+        defaultExportFolderBox = CreateTextBox(owner._uiPreferences.DefaultExportFolder ?? "");
         defaultExportFolderBox.MinWidth = 280;
-        var browseExportFolderButton = btn("Sfoglia...", false);
+        var browseExportFolderButton = CreateButton("Sfoglia...", false);
         // An empty box starts the picker in Documents. An empty answer, such as after cancelling
         // the picker, leaves the box unchanged.
         browseExportFolderButton.Click += (_, _) =>
@@ -1214,31 +1218,31 @@ public partial class MainWindow
             }
         };
 
-        rememberLastExportFormatCheck = checkInterface(
+        rememberLastExportFormatCheck = CreateCheckBox(
             "Ricorda l'ultimo formato usato (SVG o PNG)",
-            _uiPreferences.RememberLastExportFormat);
-        exportOnlySelectionCheck = checkInterface(
+            owner._uiPreferences.RememberLastExportFormat);
+        exportOnlySelectionCheck = CreateCheckBox(
             "Esporta soltanto la selezione",
-            _uiPreferences.ExportOnlySelection);
-        exportIncludeHiddenCheck = checkInterface(
+            owner._uiPreferences.ExportOnlySelection);
+        exportIncludeHiddenCheck = CreateCheckBox(
             "Includi oggetti e layer nascosti",
-            _uiPreferences.ExportIncludeHiddenItems);
-        exportIncludeConstructionCheck = checkInterface(
+            owner._uiPreferences.ExportIncludeHiddenItems);
+        exportIncludeConstructionCheck = CreateCheckBox(
             "Includi geometrie di costruzione",
-            _uiPreferences.ExportIncludeConstructionGeometry);
-        openExportFolderCheck = checkInterface(
+            owner._uiPreferences.ExportIncludeConstructionGeometry);
+        openExportFolderCheck = CreateCheckBox(
             "Apri la cartella al termine",
-            _uiPreferences.OpenExportFolderWhenDone);
-        exportCoordinateDecimalsCombo = big();
+            owner._uiPreferences.OpenExportFolderWhenDone);
+        exportCoordinateDecimalsCombo = CreateComboBox();
         // Each item's index equals its number of decimals, so the clamped preference can be used
         // directly as the index. Reset picks index 3, and Apply falls back to 3.
         for (int decimals = 0; decimals <= 6; decimals++)
         {
-            exportCoordinateDecimalsCombo.Items.Add(interfaceLanguageItem(
+            exportCoordinateDecimalsCombo.Items.Add(CreateComboItem(
                 decimals == 1 ? "1 decimale" : $"{decimals} decimali",
                 decimals));
         }
-        exportCoordinateDecimalsCombo.SelectedIndex = Math.Clamp(_uiPreferences.ExportCoordinateDecimals, 0, 6);
+        exportCoordinateDecimalsCombo.SelectedIndex = Math.Clamp(owner._uiPreferences.ExportCoordinateDecimals, 0, 6);
 
         var languageBlock = new StackPanel();
         languageBlock.Children.Add(new TextBlock
@@ -1329,9 +1333,9 @@ public partial class MainWindow
         languageBlock.Children.Add(lineThicknessGrid);
 
         var navStack = new StackPanel();
-        showBottomZoomBarCheck = checkInterface(
+        showBottomZoomBarCheck = CreateCheckBox(
             "Mostra barra Zoom nella toolbar inferiore",
-            _uiPreferences.ShowBottomZoomBar);
+            owner._uiPreferences.ShowBottomZoomBar);
         navStack.Children.Add(showBottomZoomBarCheck);
         navStack.Children.Add(new TextBlock
         {
@@ -1411,43 +1415,43 @@ public partial class MainWindow
         };
         safetyGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         safetyGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(safetyGrid, 0, "Job fuori area macchina", outsideAreaPreflightCombo);
-        addGridPanelRow(safetyGrid, 1, "Percorsi di taglio aperti", openCutPathsPreflightCombo);
-        addGridPanelRow(safetyGrid, 2, "Micro-segmenti", tinySegmentsPreflightCombo);
-        addGridPanelRow(safetyGrid, 3, "Punti quasi duplicati", duplicatePointsPreflightCombo);
-        addGridPanelRow(safetyGrid, 4, "Punti rimossi dalla pulizia", redundantPointsPreflightCombo);
-        addGridPanelRow(safetyGrid, 5, "Oggetti non convertibili ignorati", unsupportedItemsPreflightCombo);
-        addGridPanelRow(safetyGrid, 6, "Parametri layer non validi", invalidLayerParametersPreflightCombo);
-        addGridPanelRow(safetyGrid, 7, "Rotary attivo (controllo aggiuntivo)", rotaryActivePreflightCombo);
-        var resetFinalCheckSettingsButton = btn("Ripristina comportamento originale", false);
+        AddProjectRecoveryRow(safetyGrid, 0, "Job fuori area macchina", outsideAreaPreflightCombo);
+        AddProjectRecoveryRow(safetyGrid, 1, "Percorsi di taglio aperti", openCutPathsPreflightCombo);
+        AddProjectRecoveryRow(safetyGrid, 2, "Micro-segmenti", tinySegmentsPreflightCombo);
+        AddProjectRecoveryRow(safetyGrid, 3, "Punti quasi duplicati", duplicatePointsPreflightCombo);
+        AddProjectRecoveryRow(safetyGrid, 4, "Punti rimossi dalla pulizia", redundantPointsPreflightCombo);
+        AddProjectRecoveryRow(safetyGrid, 5, "Oggetti non convertibili ignorati", unsupportedItemsPreflightCombo);
+        AddProjectRecoveryRow(safetyGrid, 6, "Parametri layer non validi", invalidLayerParametersPreflightCombo);
+        AddProjectRecoveryRow(safetyGrid, 7, "Rotary attivo (controllo aggiuntivo)", rotaryActivePreflightCombo);
+        var resetFinalCheckSettingsButton = CreateButton("Ripristina comportamento originale", false);
         resetFinalCheckSettingsButton.Margin = new Thickness(0, 12, 0, 0);
         // This writes _uiPreferences and calls SaveUiPreferences immediately, so Cancel does not
         // undo it. The modes set here must stay equal to the preflight values in the main reset
         // handler further down.
         resetFinalCheckSettingsButton.Click += (_, _) =>
         {
-            _uiPreferences.PreflightOutsideMachineAreaMode = PreflightCheckMode.Block;
-            _uiPreferences.PreflightOpenCutPathsMode = PreflightCheckMode.Warn;
-            _uiPreferences.PreflightTinySegmentsMode = PreflightCheckMode.Warn;
-            _uiPreferences.PreflightDuplicatePointsMode = PreflightCheckMode.Warn;
-            _uiPreferences.PreflightRemovedRedundantPointsMode = PreflightCheckMode.Disabled;
-            _uiPreferences.PreflightUnsupportedItemsMode = PreflightCheckMode.Warn;
-            _uiPreferences.PreflightInvalidLayerParametersMode = PreflightCheckMode.Block;
-            _uiPreferences.PreflightRotaryActiveMode = PreflightCheckMode.Disabled;
-            _uiPreferences.RequireFrameBeforeStart = false;
-            _uiPreferences.ShowSafetyChecklistInStartJobWindow = true;
-            _uiPreferences.ConfirmUnsavedChangesOnClose = true;
-            _uiPreferences.MirrorFullGCodeStreamToUi = false;
+            owner._uiPreferences.PreflightOutsideMachineAreaMode = PreflightCheckMode.Block;
+            owner._uiPreferences.PreflightOpenCutPathsMode = PreflightCheckMode.Warn;
+            owner._uiPreferences.PreflightTinySegmentsMode = PreflightCheckMode.Warn;
+            owner._uiPreferences.PreflightDuplicatePointsMode = PreflightCheckMode.Warn;
+            owner._uiPreferences.PreflightRemovedRedundantPointsMode = PreflightCheckMode.Disabled;
+            owner._uiPreferences.PreflightUnsupportedItemsMode = PreflightCheckMode.Warn;
+            owner._uiPreferences.PreflightInvalidLayerParametersMode = PreflightCheckMode.Block;
+            owner._uiPreferences.PreflightRotaryActiveMode = PreflightCheckMode.Disabled;
+            owner._uiPreferences.RequireFrameBeforeStart = false;
+            owner._uiPreferences.ShowSafetyChecklistInStartJobWindow = true;
+            owner._uiPreferences.ConfirmUnsavedChangesOnClose = true;
+            owner._uiPreferences.MirrorFullGCodeStreamToUi = false;
             SaveUiPreferences();
-            SyncPreflightCheckComboBox(outsideAreaPreflightCombo, _uiPreferences.PreflightOutsideMachineAreaMode);
-            SyncPreflightCheckComboBox(openCutPathsPreflightCombo, _uiPreferences.PreflightOpenCutPathsMode);
-            SyncPreflightCheckComboBox(tinySegmentsPreflightCombo, _uiPreferences.PreflightTinySegmentsMode);
-            SyncPreflightCheckComboBox(duplicatePointsPreflightCombo, _uiPreferences.PreflightDuplicatePointsMode);
-            SyncPreflightCheckComboBox(redundantPointsPreflightCombo, _uiPreferences.PreflightRemovedRedundantPointsMode);
-            SyncPreflightCheckComboBox(unsupportedItemsPreflightCombo, _uiPreferences.PreflightUnsupportedItemsMode);
-            SyncPreflightCheckComboBox(invalidLayerParametersPreflightCombo, _uiPreferences.PreflightInvalidLayerParametersMode);
-            SyncPreflightCheckComboBox(rotaryActivePreflightCombo, _uiPreferences.PreflightRotaryActiveMode);
-            requireFrameBeforeStartCheck.IsChecked = _uiPreferences.RequireFrameBeforeStart;
+            SyncPreflightCheckComboBox(outsideAreaPreflightCombo, owner._uiPreferences.PreflightOutsideMachineAreaMode);
+            SyncPreflightCheckComboBox(openCutPathsPreflightCombo, owner._uiPreferences.PreflightOpenCutPathsMode);
+            SyncPreflightCheckComboBox(tinySegmentsPreflightCombo, owner._uiPreferences.PreflightTinySegmentsMode);
+            SyncPreflightCheckComboBox(duplicatePointsPreflightCombo, owner._uiPreferences.PreflightDuplicatePointsMode);
+            SyncPreflightCheckComboBox(redundantPointsPreflightCombo, owner._uiPreferences.PreflightRemovedRedundantPointsMode);
+            SyncPreflightCheckComboBox(unsupportedItemsPreflightCombo, owner._uiPreferences.PreflightUnsupportedItemsMode);
+            SyncPreflightCheckComboBox(invalidLayerParametersPreflightCombo, owner._uiPreferences.PreflightInvalidLayerParametersMode);
+            SyncPreflightCheckComboBox(rotaryActivePreflightCombo, owner._uiPreferences.PreflightRotaryActiveMode);
+            requireFrameBeforeStartCheck.IsChecked = owner._uiPreferences.RequireFrameBeforeStart;
             showSafetyChecklistCheck.IsChecked = true;
             confirmUnsavedChangesCheck.IsChecked = true;
             mirrorFullGCodeStreamCheck.IsChecked = false;
@@ -1491,18 +1495,18 @@ public partial class MainWindow
         machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         machineGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        addMachineGridRow(0, "Larghezza area", machineWidthBox);
-        addMachineGridRow(1, "Altezza area", machineHeightBox);
-        addMachineGridRow(2, "Origine", machineOriginBox);
-        addMachineGridRow(3, "Tipo laser", settingsLaserTypeBox);
-        addMachineGridRow(4, "Unità velocità", settingsSpeedUnitBox);
-        addMachineGridRow(5, "Baud default", jobBaudBox);
-        addMachineGridRow(6, "Porta COM laser", preferredPortBox);
-        addMachineGridRow(7, "Max S", maxSBox);
-        addMachineGridRow(8, "Modalità laser", laserModeBox);
-        addMachineGridRow(9, "Spostamenti rapidi", travelSpeedBox);
-        addMachineGridRow(10, "Velocità cornice", frameSpeedBox);
-        addMachineGridRow(11, "Potenza cornice %", framePowerBox);
+        AddMachinePathRowPreference(0, "Larghezza area", machineWidthBox);
+        AddMachinePathRowPreference(1, "Altezza area", machineHeightBox);
+        AddMachinePathRowPreference(2, "Origine", machineOriginBox);
+        AddMachinePathRowPreference(3, "Tipo laser", settingsLaserTypeBox);
+        AddMachinePathRowPreference(4, "Unità velocità", settingsSpeedUnitBox);
+        AddMachinePathRowPreference(5, "Baud default", jobBaudBox);
+        AddMachinePathRowPreference(6, "Porta COM laser", preferredPortBox);
+        AddMachinePathRowPreference(7, "Max S", maxSBox);
+        AddMachinePathRowPreference(8, "Modalità laser", laserModeBox);
+        AddMachinePathRowPreference(9, "Spostamenti rapidi", travelSpeedBox);
+        AddMachinePathRowPreference(10, "Velocità cornice", frameSpeedBox);
+        AddMachinePathRowPreference(11, "Potenza cornice %", framePowerBox);
         var airAssistGrid = new Grid
         {
             Margin = new Thickness(0, 4, 0, 0)
@@ -1574,12 +1578,12 @@ public partial class MainWindow
         };
         connectionGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         connectionGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(
+        AddProjectRecoveryRow(
             connectionGrid,
             0,
             "Timeout risposta GRBL (sec)",
             grblResponseTimeoutSecondsBox);
-        addGridPanelRow(
+        AddProjectRecoveryRow(
             connectionGrid,
             1,
             "Timeout riconoscimento (sec)",
@@ -1587,7 +1591,7 @@ public partial class MainWindow
 
         machineConnectionSettingsStatusText = new TextBlock
         {
-            Text = BuildMachineConnectionSettingsStatusText(),
+            Text = owner.BuildMachineConnectionSettingsStatusText(),
             Foreground = subtleForeground,
             Margin = new Thickness(0, 12, 0, 0),
             TextWrapping = TextWrapping.Wrap
@@ -1601,8 +1605,8 @@ public partial class MainWindow
             TextWrapping = TextWrapping.Wrap
         };
 
-        testMachineConnectionButton = btn("Test diagnostico connessione", false);
-        testMachineConnectionButton.Click += async (_, _) => await RunMachineConnectionDiagnosticAsync();
+        testMachineConnectionButton = CreateButton("Test diagnostico connessione", false);
+        testMachineConnectionButton.Click += TestMachineConnectionClicked;
 
         var connectionSettingsStack = new StackPanel();
         connectionSettingsStack.Children.Add(autoConnectMachineCheck);
@@ -1632,17 +1636,17 @@ public partial class MainWindow
             Margin = new Thickness(0, 8, 0, 0),
             TextWrapping = TextWrapping.Wrap
         };
-        var refreshUsbDriverStatusButton = btn("Aggiorna porte COM", false);
+        var refreshUsbDriverStatusButton = CreateButton("Aggiorna porte COM", false);
         refreshUsbDriverStatusButton.Click += (_, _) =>
         {
             refreshMachinePortOptions();
-            updateUsbSerialDriverStatus();
+            UpdateUsbSerialDriverStatus();
         };
-        var downloadUsbDriverButton = btn("Scarica driver CH340/CH341", false);
-        downloadUsbDriverButton.Click += (_, _) => OpenCh340Ch341DriverDownload();
-        var openDeviceManagerButton = btn("Apri Gestione dispositivi", false);
-        openDeviceManagerButton.Click += (_, _) => OpenWindowsDeviceManager();
-        updateUsbSerialDriverStatus();
+        var downloadUsbDriverButton = CreateButton("Scarica driver CH340/CH341", false);
+        downloadUsbDriverButton.Click += OpenUsbSerialDriverPage_Click;
+        var openDeviceManagerButton = CreateButton("Apri Gestione dispositivi", false);
+        openDeviceManagerButton.Click += OpenDeviceManager_Click;
+        UpdateUsbSerialDriverStatus();
         connectionSettingsStack.Children.Add(new TextBlock
         {
             Text = Loc.T("Driver USB seriale (CH340/CH341)"),
@@ -1680,11 +1684,11 @@ public partial class MainWindow
         };
         importGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         importGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addImportGridRow(0, "Risoluzione SVG", svgDpiModeBox);
-        addImportGridRow(1, "DPI personalizzato", svgCustomDpiBox);
-        addImportGridRow(2, "Posizione importazione", importPlacementCombo);
-        addImportGridRow(3, "DXF senza unità", dxfUnitlessModeCombo);
-        addImportGridRow(4, "Tolleranza semplificazione (mm)", importSimplificationToleranceBox);
+        AddImportPreferenceRow(0, "Risoluzione SVG", svgDpiModeBox);
+        AddImportPreferenceRow(1, "DPI personalizzato", svgCustomDpiBox);
+        AddImportPreferenceRow(2, "Posizione importazione", importPlacementCombo);
+        AddImportPreferenceRow(3, "DXF senza unità", dxfUnitlessModeCombo);
+        AddImportPreferenceRow(4, "Tolleranza semplificazione (mm)", importSimplificationToleranceBox);
         var importBehaviorPanel = new StackPanel();
         importBehaviorPanel.Children.Add(importGrid);
         importBehaviorPanel.Children.Add(askForDxfUnitlessCheck);
@@ -1707,8 +1711,8 @@ public partial class MainWindow
         var exportFolderRow = new StackPanel { Orientation = Orientation.Horizontal };
         exportFolderRow.Children.Add(defaultExportFolderBox);
         exportFolderRow.Children.Add(browseExportFolderButton);
-        addGridPanelRow(exportGrid, 0, "Cartella predefinita", exportFolderRow);
-        addGridPanelRow(exportGrid, 1, "Precisione coordinate SVG", exportCoordinateDecimalsCombo);
+        AddProjectRecoveryRow(exportGrid, 0, "Cartella predefinita", exportFolderRow);
+        AddProjectRecoveryRow(exportGrid, 1, "Precisione coordinate SVG", exportCoordinateDecimalsCombo);
         var exportOptionsPanel = new StackPanel();
         exportOptionsPanel.Children.Add(exportGrid);
         exportOptionsPanel.Children.Add(rememberLastExportFormatCheck);
@@ -1716,7 +1720,7 @@ public partial class MainWindow
         exportOptionsPanel.Children.Add(exportIncludeHiddenCheck);
         // Hidden without ConstructionCad, but the box still exists with its loaded value, and
         // Apply writes that value back.
-        if (IsProFeatureAvailable(ProductFeature.ConstructionCad))
+        if (owner.IsProFeatureAvailable(ProductFeature.ConstructionCad))
         { exportOptionsPanel.Children.Add(exportIncludeConstructionCheck); }
         exportOptionsPanel.Children.Add(openExportFolderCheck);
         exportOptionsPanel.Children.Add(new TextBlock
@@ -1733,32 +1737,32 @@ public partial class MainWindow
         };
         laserTestGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
         laserTestGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(laserTestGrid, 0, "Modalità campioni", laserTestDefaultModeCombo);
-        addGridPanelRow(laserTestGrid, 1, "Dimensionamento", laserTestDefaultSizingCombo);
-        addGridPanelRow(laserTestGrid, 2, "Velocità minima", laserTestMinSpeedBox);
-        addGridPanelRow(laserTestGrid, 3, "Velocità massima", laserTestMaxSpeedBox);
-        addGridPanelRow(laserTestGrid, 4, "Potenza minima %", laserTestMinPowerBox);
-        addGridPanelRow(laserTestGrid, 5, "Potenza massima %", laserTestMaxPowerBox);
-        addGridPanelRow(laserTestGrid, 6, "Colonne", laserTestColumnsBox);
-        addGridPanelRow(laserTestGrid, 7, "Righe", laserTestRowsBox);
-        addGridPanelRow(laserTestGrid, 8, "Larghezza totale mm", laserTestWidthBox);
-        addGridPanelRow(laserTestGrid, 9, "Altezza totale mm", laserTestHeightBox);
-        addGridPanelRow(laserTestGrid, 10, "Lato casella mm", laserTestCellSizeBox);
-        addGridPanelRow(laserTestGrid, 11, "Distanza caselle mm", laserTestCellGapBox);
-        addGridPanelRow(laserTestGrid, 12, "Passaggi campioni", laserTestSamplePassesBox);
-        addGridPanelRow(laserTestGrid, 13, "Distanza riempimento mm", laserTestFillSpacingBox);
-        addGridPanelRow(laserTestGrid, 14, "Velocità etichette", laserTestLabelSpeedBox);
-        addGridPanelRow(laserTestGrid, 15, "Potenza etichette %", laserTestLabelPowerBox);
-        addGridPanelRow(laserTestGrid, 16, "Velocità contorno", laserTestOuterCutSpeedBox);
-        addGridPanelRow(laserTestGrid, 17, "Potenza contorno %", laserTestOuterCutPowerBox);
-        addGridPanelRow(laserTestGrid, 18, "Passaggi contorno", laserTestOuterCutPassesBox);
+        AddProjectRecoveryRow(laserTestGrid, 0, "Modalità campioni", laserTestDefaultModeCombo);
+        AddProjectRecoveryRow(laserTestGrid, 1, "Dimensionamento", laserTestDefaultSizingCombo);
+        AddProjectRecoveryRow(laserTestGrid, 2, "Velocità minima", laserTestMinSpeedBox);
+        AddProjectRecoveryRow(laserTestGrid, 3, "Velocità massima", laserTestMaxSpeedBox);
+        AddProjectRecoveryRow(laserTestGrid, 4, "Potenza minima %", laserTestMinPowerBox);
+        AddProjectRecoveryRow(laserTestGrid, 5, "Potenza massima %", laserTestMaxPowerBox);
+        AddProjectRecoveryRow(laserTestGrid, 6, "Colonne", laserTestColumnsBox);
+        AddProjectRecoveryRow(laserTestGrid, 7, "Righe", laserTestRowsBox);
+        AddProjectRecoveryRow(laserTestGrid, 8, "Larghezza totale mm", laserTestWidthBox);
+        AddProjectRecoveryRow(laserTestGrid, 9, "Altezza totale mm", laserTestHeightBox);
+        AddProjectRecoveryRow(laserTestGrid, 10, "Lato casella mm", laserTestCellSizeBox);
+        AddProjectRecoveryRow(laserTestGrid, 11, "Distanza caselle mm", laserTestCellGapBox);
+        AddProjectRecoveryRow(laserTestGrid, 12, "Passaggi campioni", laserTestSamplePassesBox);
+        AddProjectRecoveryRow(laserTestGrid, 13, "Distanza riempimento mm", laserTestFillSpacingBox);
+        AddProjectRecoveryRow(laserTestGrid, 14, "Velocità etichette", laserTestLabelSpeedBox);
+        AddProjectRecoveryRow(laserTestGrid, 15, "Potenza etichette %", laserTestLabelPowerBox);
+        AddProjectRecoveryRow(laserTestGrid, 16, "Velocità contorno", laserTestOuterCutSpeedBox);
+        AddProjectRecoveryRow(laserTestGrid, 17, "Potenza contorno %", laserTestOuterCutPowerBox);
+        AddProjectRecoveryRow(laserTestGrid, 18, "Passaggi contorno", laserTestOuterCutPassesBox);
         var laserTestPresetCountText = new TextBlock
         {
             Text = Loc.F("RuntimeUI.006", $"Preset salvati: {laserTestPreferencesEditor.PowerSpeedPresets.Count}"),
             Foreground = subtleForeground,
             Margin = new Thickness(0, 12, 0, 0)
         };
-        clearRememberedLaserTestButton = btn("Dimentica ultimi valori", false);
+        clearRememberedLaserTestButton = CreateButton("Dimentica ultimi valori", false);
         // Enabled only when remembered values exist.
         clearRememberedLaserTestButton.IsEnabled = laserTestPreferencesEditor.LastPowerSpeedValues != null;
         clearRememberedLaserTestButton.Click += (_, _) => ResetLaserTestRememberedSource(
@@ -1799,12 +1803,12 @@ public partial class MainWindow
         };
         recoveryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         recoveryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(recoveryGrid, 0, "Salva dopo inattività (sec)", projectRecoveryIdleBox);
-        addGridPanelRow(recoveryGrid, 1, "Intervallo massimo (sec)", projectRecoveryMaximumIntervalBox);
-        addGridPanelRow(recoveryGrid, 2, "Copie automatiche", projectRecoveryCopiesBox);
-        var openRecoveryFolderButton = btn("Apri cartella copie", false);
-        openRecoveryFolderButton.Click += (_, _) => OpenRecoveryFolder();
-        // The dependent controls follow this box; updateRecoveryControlState below sets their
+        AddProjectRecoveryRow(recoveryGrid, 0, "Salva dopo inattività (sec)", projectRecoveryIdleBox);
+        AddProjectRecoveryRow(recoveryGrid, 1, "Intervallo massimo (sec)", projectRecoveryMaximumIntervalBox);
+        AddProjectRecoveryRow(recoveryGrid, 2, "Copie automatiche", projectRecoveryCopiesBox);
+        var openRecoveryFolderButton = CreateButton("Apri cartella copie", false);
+        openRecoveryFolderButton.Click += OpenRecoveryFolder_Click;
+        // The dependent controls follow this box; UpdateProjectRecoveryEditorState below sets their
         // initial state.
         projectRecoveryEnabledCheck.Checked += (_, _) =>
         {
@@ -1820,7 +1824,7 @@ public partial class MainWindow
             projectRecoveryCopiesBox.IsEnabled = false;
             openRecoveryFolderButton.IsEnabled = false;
         };
-        updateRecoveryControlState();
+        UpdateProjectRecoveryEditorState();
         var filesStack = new StackPanel();
         filesStack.Children.Add(projectRecoveryEnabledCheck);
         filesStack.Children.Add(recoveryGrid);
@@ -1865,15 +1869,15 @@ public partial class MainWindow
         // Indented one step further than its siblings, so it sits under the CAD measurements box.
         showPinnedMeasurementsCheck.Margin = new Thickness(12, 0, 0, 6);
         labelCategoriesPanel.Children.Add(showPinnedMeasurementsCheck);
-        if (IsProFeatureAvailable(ProductFeature.ConstructionCad))
+        if (owner.IsProFeatureAvailable(ProductFeature.ConstructionCad))
         { labelCategoriesPanel.Children.Add(showConstructionConstraintLabelsCheck); }
         labelCategoriesPanel.Children.Add(showLaserPreviewLabelsCheck);
         canvasLabelsStack.Children.Add(labelCategoriesPanel);
-        showWorkspaceLabelsCheck.Checked += (_, _) => updateCanvasLabelControls();
-        showWorkspaceLabelsCheck.Unchecked += (_, _) => updateCanvasLabelControls();
-        showCadMeasurementLabelsCheck.Checked += (_, _) => updateCanvasLabelControls();
-        showCadMeasurementLabelsCheck.Unchecked += (_, _) => updateCanvasLabelControls();
-        updateCanvasLabelControls();
+        showWorkspaceLabelsCheck.Checked += (_, _) => UpdateWorkspaceLabelCategoryState();
+        showWorkspaceLabelsCheck.Unchecked += (_, _) => UpdateWorkspaceLabelCategoryState();
+        showCadMeasurementLabelsCheck.Checked += (_, _) => UpdateWorkspaceLabelCategoryState();
+        showCadMeasurementLabelsCheck.Unchecked += (_, _) => UpdateWorkspaceLabelCategoryState();
+        UpdateWorkspaceLabelCategoryState();
         canvasLabelsStack.Children.Add(new TextBlock
         {
             Text = Loc.T("Dimensione etichette operative"),
@@ -1888,7 +1892,7 @@ public partial class MainWindow
             TextWrapping = TextWrapping.Wrap
         });
         var workspaceAppearanceStack = new StackPanel();
-        workspaceAppearanceStack.Children.Add(makeInterfaceLabel("Griglia"));
+        workspaceAppearanceStack.Children.Add(CreateSectionTitle("Griglia"));
         workspaceAppearanceStack.Children.Add(showWorkspaceGridCheck);
         workspaceGridOptionsPanel = new StackPanel { Margin = new Thickness(12, 0, 0, 10) };
         workspaceGridOptionsPanel.Children.Add(showWorkspaceMinorGridCheck);
@@ -1897,11 +1901,11 @@ public partial class MainWindow
         var workspaceGridAppearanceGrid = new Grid { Margin = new Thickness(0, 6, 0, 0) };
         workspaceGridAppearanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
         workspaceGridAppearanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(workspaceGridAppearanceGrid, 0, "Passo griglia secondaria", workspaceGridStepCombo);
-        addGridPanelRow(workspaceGridAppearanceGrid, 1, "Linea principale", workspaceMajorGridEveryCombo);
-        addGridPanelRow(workspaceGridAppearanceGrid, 2, "Stile", workspaceGridStyleCombo);
-        addGridPanelRow(workspaceGridAppearanceGrid, 3, "Opacità secondaria", MakeWorkspaceSliderGrid(minorGridOpacitySlider, minorGridOpacityValueText));
-        addGridPanelRow(workspaceGridAppearanceGrid, 4, "Opacità principale", MakeWorkspaceSliderGrid(majorGridOpacitySlider, majorGridOpacityValueText));
+        AddProjectRecoveryRow(workspaceGridAppearanceGrid, 0, "Passo griglia secondaria", workspaceGridStepCombo);
+        AddProjectRecoveryRow(workspaceGridAppearanceGrid, 1, "Linea principale", workspaceMajorGridEveryCombo);
+        AddProjectRecoveryRow(workspaceGridAppearanceGrid, 2, "Stile", workspaceGridStyleCombo);
+        AddProjectRecoveryRow(workspaceGridAppearanceGrid, 3, "Opacità secondaria", MakeWorkspaceSliderGrid(minorGridOpacitySlider, minorGridOpacityValueText));
+        AddProjectRecoveryRow(workspaceGridAppearanceGrid, 4, "Opacità principale", MakeWorkspaceSliderGrid(majorGridOpacitySlider, majorGridOpacityValueText));
         workspaceGridOptionsPanel.Children.Add(workspaceGridAppearanceGrid);
         workspaceAppearanceStack.Children.Add(workspaceGridOptionsPanel);
         workspaceAppearanceStack.Children.Add(linkGridSnapCheck);
@@ -1912,11 +1916,11 @@ public partial class MainWindow
             Margin = new Thickness(12, 0, 0, 8),
             TextWrapping = TextWrapping.Wrap
         });
-        workspaceAppearanceStack.Children.Add(makeInterfaceLabel("Menu contestuale della griglia"));
+        workspaceAppearanceStack.Children.Add(CreateSectionTitle("Menu contestuale della griglia"));
         var workspaceContextMenuDistanceGrid = new Grid { Margin = new Thickness(12, 0, 0, 8) };
         workspaceContextMenuDistanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
         workspaceContextMenuDistanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(
+        AddProjectRecoveryRow(
             workspaceContextMenuDistanceGrid,
             0,
             "Distanza dal puntatore",
@@ -1929,33 +1933,33 @@ public partial class MainWindow
             Margin = new Thickness(12, 0, 0, 8),
             TextWrapping = TextWrapping.Wrap
         });
-        workspaceAppearanceStack.Children.Add(makeInterfaceLabel("Tavolo di lavoro"));
+        workspaceAppearanceStack.Children.Add(CreateSectionTitle("Tavolo di lavoro"));
         workspaceAppearanceStack.Children.Add(showWorkspaceMachineBorderCheck);
         var workspaceBorderGrid = new Grid { Margin = new Thickness(12, 4, 0, 10) };
         workspaceBorderGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
         workspaceBorderGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(workspaceBorderGrid, 0, "Spessore bordo", MakeWorkspaceSliderGrid(workspaceBorderThicknessSlider, workspaceBorderThicknessValueText));
-        addGridPanelRow(workspaceBorderGrid, 1, "Colore tavolo", machineAreaColorEditor);
-        addGridPanelRow(workspaceBorderGrid, 2, "Colore area esterna", outsideAreaColorEditor);
-        addGridPanelRow(workspaceBorderGrid, 3, "Colore griglia secondaria", minorGridColorEditor);
-        addGridPanelRow(workspaceBorderGrid, 4, "Colore griglia principale", majorGridColorEditor);
-        addGridPanelRow(workspaceBorderGrid, 5, "Colore bordo", borderColorEditor);
+        AddProjectRecoveryRow(workspaceBorderGrid, 0, "Spessore bordo", MakeWorkspaceSliderGrid(workspaceBorderThicknessSlider, workspaceBorderThicknessValueText));
+        AddProjectRecoveryRow(workspaceBorderGrid, 1, "Colore tavolo", machineAreaColorEditor);
+        AddProjectRecoveryRow(workspaceBorderGrid, 2, "Colore area esterna", outsideAreaColorEditor);
+        AddProjectRecoveryRow(workspaceBorderGrid, 3, "Colore griglia secondaria", minorGridColorEditor);
+        AddProjectRecoveryRow(workspaceBorderGrid, 4, "Colore griglia principale", majorGridColorEditor);
+        AddProjectRecoveryRow(workspaceBorderGrid, 5, "Colore bordo", borderColorEditor);
         workspaceAppearanceStack.Children.Add(workspaceBorderGrid);
         workspaceAppearanceStack.Children.Add(shadeWorkspaceOutsideAreaCheck);
         var outsideAreaShadeGrid = new Grid { Margin = new Thickness(12, 0, 0, 12) };
         outsideAreaShadeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
         outsideAreaShadeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(outsideAreaShadeGrid, 0, "Intensità area esterna",
+        AddProjectRecoveryRow(outsideAreaShadeGrid, 0, "Intensità area esterna",
             MakeWorkspaceSliderGrid(outsideAreaShadeSlider, outsideAreaShadeValueText));
         workspaceAppearanceStack.Children.Add(outsideAreaShadeGrid);
-        workspaceAppearanceStack.Children.Add(makeInterfaceLabel("Righelli, origine e sicurezza"));
+        workspaceAppearanceStack.Children.Add(CreateSectionTitle("Righelli, origine e sicurezza"));
         workspaceAppearanceStack.Children.Add(showWorkspaceRulerNumbersCheck);
         workspaceAppearanceStack.Children.Add(showWorkspaceRulerTicksCheck);
         var workspaceRulerAppearanceGrid = new Grid { Margin = new Thickness(12, 4, 0, 10) };
         workspaceRulerAppearanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
         workspaceRulerAppearanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(workspaceRulerAppearanceGrid, 0, "Bordi dei righelli", workspaceRulerSidesCombo);
-        addGridPanelRow(workspaceRulerAppearanceGrid, 1, "Dimensione numeri", MakeWorkspaceSliderGrid(workspaceRulerTextScaleSlider, workspaceRulerTextScaleValueText));
+        AddProjectRecoveryRow(workspaceRulerAppearanceGrid, 0, "Bordi dei righelli", workspaceRulerSidesCombo);
+        AddProjectRecoveryRow(workspaceRulerAppearanceGrid, 1, "Dimensione numeri", MakeWorkspaceSliderGrid(workspaceRulerTextScaleSlider, workspaceRulerTextScaleValueText));
         workspaceAppearanceStack.Children.Add(workspaceRulerAppearanceGrid);
         workspaceAppearanceStack.Children.Add(showWorkspaceMachineOriginCheck);
         workspaceAppearanceStack.Children.Add(showWorkspaceMachineAxesCheck);
@@ -1971,7 +1975,7 @@ public partial class MainWindow
         var safetyMarginGrid = new Grid { Margin = new Thickness(12, 0, 0, 0) };
         safetyMarginGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) });
         safetyMarginGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(safetyMarginGrid, 0, "Margine di sicurezza (mm)", workspaceSafetyMarginBox);
+        AddProjectRecoveryRow(safetyMarginGrid, 0, "Margine di sicurezza (mm)", workspaceSafetyMarginBox);
         workspaceAppearanceStack.Children.Add(safetyMarginGrid);
         workspaceAppearanceStack.Children.Add(new TextBlock
         {
@@ -1996,10 +2000,10 @@ public partial class MainWindow
         var userDataManagementGrid = new Grid { Margin = new Thickness(0, 4, 0, 0) };
         userDataManagementGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         userDataManagementGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(userDataManagementGrid, 0, "Progetti recenti mostrati", maximumRecentProjectsCombo);
-        if (IsProFeatureAvailable(ProductFeature.ProjectImport))
+        AddProjectRecoveryRow(userDataManagementGrid, 0, "Progetti recenti mostrati", maximumRecentProjectsCombo);
+        if (owner.IsProFeatureAvailable(ProductFeature.ProjectImport))
         {
-            addGridPanelRow(userDataManagementGrid, 1, "File importati recenti mostrati", maximumRecentImportedFilesCombo);
+            AddProjectRecoveryRow(userDataManagementGrid, 1, "File importati recenti mostrati", maximumRecentImportedFilesCombo);
         }
         favoriteFoldersList = new ListBox
         {
@@ -2011,20 +2015,20 @@ public partial class MainWindow
             MaxHeight = 180,
             Margin = new Thickness(0, 8, 0, 0)
         };
-        var addFavoriteFolderButton = btn("Aggiungi...", false);
-        var removeFavoriteFolderButton = btn("Rimuovi", false);
-        var openFavoriteFolderButton = btn("Apri cartella", false);
-        var clearRecentProjectsButton = btn("Svuota progetti recenti", false);
-        var clearRecentImportedFilesButton = btn("Svuota file importati recenti", false);
+        var addFavoriteFolderButton = CreateButton("Aggiungi...", false);
+        var removeFavoriteFolderButton = CreateButton("Rimuovi", false);
+        var openFavoriteFolderButton = CreateButton("Apri cartella", false);
+        var clearRecentProjectsButton = CreateButton("Svuota progetti recenti", false);
+        var clearRecentImportedFilesButton = CreateButton("Svuota file importati recenti", false);
         recentFilesActionText = new TextBlock
         {
             Foreground = subtleForeground,
             Margin = new Thickness(0, 8, 0, 0),
             TextWrapping = TextWrapping.Wrap
         };
-        addFavoriteFolderButton.Click += (_, _) => AddFavoriteFolderInteractive();
-        removeFavoriteFolderButton.Click += (_, _) => RemoveSelectedFavoriteFolderInteractive();
-        openFavoriteFolderButton.Click += (_, _) => OpenSelectedFavoriteFolderInteractive();
+        addFavoriteFolderButton.Click += AddFavoriteFolderButton_Click;
+        removeFavoriteFolderButton.Click += RemoveFavoriteFolderButton_Click;
+        openFavoriteFolderButton.Click += OpenFavoriteFolder_Click;
         // This only records the request; the list is cleared in Apply, so Cancel discards it.
         clearRecentProjectsButton.Click += (_, _) =>
         {
@@ -2036,7 +2040,7 @@ public partial class MainWindow
             if (result == MessageBoxResult.Yes)
             {
                 clearRecentProjectsRequested = true;
-                UpdateRecentFileManagementControls();
+                UpdateRecentImportedFilesState();
             }
         };
         clearRecentImportedFilesButton.Click += (_, _) =>
@@ -2052,16 +2056,16 @@ public partial class MainWindow
             if (result == MessageBoxResult.Yes)
             {
                 clearRecentImportedFilesRequested = true;
-                UpdateRecentFileManagementControls();
+                UpdateRecentImportedFilesState();
             }
         };
-        rememberRecentImportedFilesCheck.Checked += (_, _) => UpdateRecentFileManagementControls();
-        rememberRecentImportedFilesCheck.Unchecked += (_, _) => UpdateRecentFileManagementControls();
-        UpdateRecentFileManagementControls();
-        RefreshFavoriteFoldersList();
+        rememberRecentImportedFilesCheck.Checked += (_, _) => UpdateRecentImportedFilesState();
+        rememberRecentImportedFilesCheck.Unchecked += (_, _) => UpdateRecentImportedFilesState();
+        UpdateRecentImportedFilesState();
+        PopulateFavoriteFoldersEditor();
         var recentFilesStack = new StackPanel();
         recentFilesStack.Children.Add(userDataManagementGrid);
-        if (IsProFeatureAvailable(ProductFeature.ProjectImport))
+        if (owner.IsProFeatureAvailable(ProductFeature.ProjectImport))
         {
             recentFilesStack.Children.Add(rememberRecentImportedFilesCheck);
         }
@@ -2081,13 +2085,13 @@ public partial class MainWindow
         recentFilesStack.Children.Add(favoriteFolderButtons);
         var recentFileActionButtons = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
         recentFileActionButtons.Children.Add(clearRecentProjectsButton);
-        if (IsProFeatureAvailable(ProductFeature.ProjectImport))
+        if (owner.IsProFeatureAvailable(ProductFeature.ProjectImport))
         {
             recentFileActionButtons.Children.Add(clearRecentImportedFilesButton);
         }
         recentFilesStack.Children.Add(recentFileActionButtons);
         recentFilesStack.Children.Add(recentFilesActionText);
-        if (IsProFeatureAvailable(ProductFeature.ProjectImport))
+        if (owner.IsProFeatureAvailable(ProductFeature.ProjectImport))
         {
             recentFilesStack.Children.Add(new TextBlock
             {
@@ -2101,29 +2105,29 @@ public partial class MainWindow
         var historyAndPerformanceGrid = new Grid { Margin = new Thickness(0, 4, 0, 0) };
         historyAndPerformanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         historyAndPerformanceGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(historyAndPerformanceGrid, 0, "Cronologia Annulla/Ripristina", maximumUndoStatesCombo);
-        addGridPanelRow(historyAndPerformanceGrid, 1, "Aggiornamento canvas", workspaceFrameRateCombo);
-        addGridPanelRow(historyAndPerformanceGrid, 2, "Anteprima immagini", rasterPreviewQualityCombo);
+        AddProjectRecoveryRow(historyAndPerformanceGrid, 0, "Cronologia Annulla/Ripristina", maximumUndoStatesCombo);
+        AddProjectRecoveryRow(historyAndPerformanceGrid, 1, "Aggiornamento canvas", workspaceFrameRateCombo);
+        AddProjectRecoveryRow(historyAndPerformanceGrid, 2, "Anteprima immagini", rasterPreviewQualityCombo);
         performanceDiagnosticsText = new TextBlock
         {
-            Text = BuildPerformanceDiagnosticsText(),
+            Text = owner.BuildPerformanceDiagnosticsText(),
             Foreground = primaryForeground,
             FontFamily = new FontFamily("Consolas"),
             FontSize = 12,
             Margin = new Thickness(0, 8, 0, 0),
             TextWrapping = TextWrapping.Wrap
         };
-        var refreshPerformanceDiagnosticsButton = btn("Aggiorna dati", false);
-        refreshPerformanceDiagnosticsButton.Click += (_, _) => RefreshPerformanceDiagnosticsText();
-        var copyPerformanceDiagnosticsButton = btn("Copia dati", false);
+        var refreshPerformanceDiagnosticsButton = CreateButton("Aggiorna dati", false);
+        refreshPerformanceDiagnosticsButton.Click += RefreshPerformanceDiagnostics_Click;
+        var copyPerformanceDiagnosticsButton = CreateButton("Copia dati", false);
         copyPerformanceDiagnosticsButton.Click += (_, _) => CopyPerformanceDiagnosticsToClipboard();
-        var resetInterfaceLayoutButton = btn("Ripristina layout UI", false);
-        resetInterfaceLayoutButton.Click += (_, _) => ResetInterfaceLayout();
+        var resetInterfaceLayoutButton = CreateButton("Ripristina layout UI", false);
+        resetInterfaceLayoutButton.Click += ResetUiLayout_Click;
         var compactDisplayAndLayoutPanel = new StackPanel();
         var compactDisplayGrid = new Grid { Margin = new Thickness(0, 4, 0, 0) };
         compactDisplayGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         compactDisplayGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(compactDisplayGrid, 0, "Risoluzione interfaccia", interfaceResolutionProfileCombo);
+        AddProjectRecoveryRow(compactDisplayGrid, 0, "Risoluzione interfaccia", interfaceResolutionProfileCombo);
         compactDisplayAndLayoutPanel.Children.Add(compactDisplayGrid);
         applyWindowsResolutionButton.Margin = new Thickness(0, 10, 8, 0);
         var compactDisplayButtonPanel = new WrapPanel { Margin = new Thickness(0, 0, 0, 0) };
@@ -2187,15 +2191,15 @@ public partial class MainWindow
         var diagnosticsGrid = new Grid { Margin = new Thickness(0, 4, 0, 0) };
         diagnosticsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         diagnosticsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        addGridPanelRow(diagnosticsGrid, 0, "Conservazione log (giorni)", diagnosticLogRetentionDaysBox);
-        addGridPanelRow(diagnosticsGrid, 1, "Dimensione massima cartella (MB)", diagnosticLogMaximumFolderMbBox);
-        automaticLogCleanupCheck.Checked += (_, _) => UpdateLogCleanupControls();
-        automaticLogCleanupCheck.Unchecked += (_, _) => UpdateLogCleanupControls();
-        UpdateLogCleanupControls();
-        var openLogFolderButton = btn("Apri cartella log", false);
-        openLogFolderButton.Click += (_, _) => OpenLogFolder();
-        var cleanupNowButton = btn("Pulisci ora", false);
-        cleanupNowButton.Click += async (_, _) => await CleanupAutomaticLogsFromSettingsAsync();
+        AddProjectRecoveryRow(diagnosticsGrid, 0, "Conservazione log (giorni)", diagnosticLogRetentionDaysBox);
+        AddProjectRecoveryRow(diagnosticsGrid, 1, "Dimensione massima cartella (MB)", diagnosticLogMaximumFolderMbBox);
+        automaticLogCleanupCheck.Checked += (_, _) => UpdateLogCleanupState();
+        automaticLogCleanupCheck.Unchecked += (_, _) => UpdateLogCleanupState();
+        UpdateLogCleanupState();
+        var openLogFolderButton = CreateButton("Apri cartella log", false);
+        openLogFolderButton.Click += OpenDiagnosticLogsFolder_Click;
+        var cleanupNowButton = CreateButton("Pulisci ora", false);
+        cleanupNowButton.Click += CleanupDiagnosticLogs_Click;
         var diagnosticsButtons = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -2222,11 +2226,11 @@ public partial class MainWindow
             Foreground = subtleForeground,
             TextWrapping = TextWrapping.Wrap
         });
-        if (IsProFeatureAvailable(ProductFeature.AdvancedCam))
+        if (owner.IsProFeatureAvailable(ProductFeature.AdvancedCam))
         {
-            var advancedCamButton = btn("Generazione G-code avanzata", false);
+            var advancedCamButton = CreateButton("Generazione G-code avanzata", false);
             advancedCamButton.Margin = new Thickness(0, 8, 8, 0);
-            advancedCamButton.Click += (_, _) => OpenAdvancedCamSettings();
+            advancedCamButton.Click += OpenAdvancedGCodeSettings_Click;
             advancedStack.Children.Add(advancedCamButton);
             advancedStack.Children.Add(new TextBlock
             {
@@ -2237,9 +2241,9 @@ public partial class MainWindow
             });
         }
 
-        openControllerSettingsButton = btn("Parametri controller laser", false);
+        openControllerSettingsButton = CreateButton("Parametri controller laser", false);
         openControllerSettingsButton.Margin = new Thickness(0, 12, 8, 0);
-        openControllerSettingsButton.Click += (_, _) => ShowControllerSettingsDialog();
+        openControllerSettingsButton.Click += OpenControllerSettingsClicked;
         advancedStack.Children.Add(openControllerSettingsButton);
         advancedStack.Children.Add(new TextBlock
         {
@@ -2250,11 +2254,11 @@ public partial class MainWindow
         });
         // Runs on every open, so the config is normalized and the manifest source resolved even if
         // the dialog is then cancelled.
-        _appConfig.Normalize();
-        _appConfig.Update.ManifestSource = GetEffectiveUpdateManifestSource(_appConfig.Update.ManifestSource);
-        checkUpdatesOnStartupCheck = checkInterface(
+        owner._appConfig.Normalize();
+        owner._appConfig.Update.ManifestSource = GetEffectiveUpdateManifestSource(owner._appConfig.Update.ManifestSource);
+        checkUpdatesOnStartupCheck = CreateCheckBox(
             "Aggiornamento automatico all'avvio",
-            _appConfig.Update.CheckForUpdatesOnStartup);
+            owner._appConfig.Update.CheckForUpdatesOnStartup);
         updateModeText = new TextBlock
         {
             Foreground = subtleForeground,
@@ -2263,19 +2267,19 @@ public partial class MainWindow
         };
         updateStatusText = new TextBlock
         {
-            Text = BuildUpdateSettingsSummary(),
+            Text = owner.BuildUpdateSettingsSummary(),
             Foreground = subtleForeground,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 10, 0, 0)
         };
-        updateNowButton = btn("Aggiorna manualmente", false);
-        var openUpdateFolderButton = btn("Apri cartella update", false);
+        updateNowButton = CreateButton("Aggiorna manualmente", false);
+        var openUpdateFolderButton = CreateButton("Apri cartella update", false);
         openUpdateFolderButton.IsEnabled = true;
-        checkUpdatesOnStartupCheck.Checked += (_, _) => UpdateUpdateControlStates();
-        checkUpdatesOnStartupCheck.Unchecked += (_, _) => UpdateUpdateControlStates();
-        UpdateUpdateControlStates();
-        updateNowButton.Click += ManualUpdateButton_Click;
-        openUpdateFolderButton.Click += (_, _) => OpenUpdateFolder();
+        checkUpdatesOnStartupCheck.Checked += (_, _) => RefreshUpdateTexts();
+        checkUpdatesOnStartupCheck.Unchecked += (_, _) => RefreshUpdateTexts();
+        RefreshUpdateTexts();
+        updateNowButton.Click += OnUpdateNowClick;
+        openUpdateFolderButton.Click += OpenUpdateFolder_Click;
         var updateButtonsPanel = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -2297,8 +2301,8 @@ public partial class MainWindow
         updateStack.Children.Add(updateButtonsPanel);
         updateStack.Children.Add(updateStatusText);
         // The set lists hidden ids, compared ignoring case; a box is checked when its id is
-        // absent. Only items for which IsTopToolbarItemAvailable is true get a box.
-        hiddenTopToolbarItemsEditor = NormalizeHiddenTopToolbarItemIds(_uiPreferences.HiddenTopToolbarItems)
+        // absent. Only items for which IsToolbarItemAvailable is true get a box.
+        hiddenTopToolbarItemsEditor = NormalizeHiddenTopToolbarItemIds(owner._uiPreferences.HiddenTopToolbarItems)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         topToolbarVisibilityChecks = new Dictionary<string, CheckBox>(StringComparer.OrdinalIgnoreCase);
         var topToolbarColumns = 2;
@@ -2307,9 +2311,9 @@ public partial class MainWindow
             Columns = topToolbarColumns,
             Margin = new Thickness(0, 6, 0, 0)
         };
-        foreach (var definition in TopToolbarPreferenceDefinitions.Where(IsTopToolbarItemAvailable))
+        foreach (var definition in TopToolbarPreferenceDefinitions.Where(IsToolbarItemAvailable))
         {
-            var check = checkInterface(
+            var check = CreateCheckBox(
                 definition.Label,
                 !hiddenTopToolbarItemsEditor.Contains(definition.Id));
             check.ToolTip = definition.Description;
@@ -2318,9 +2322,9 @@ public partial class MainWindow
             topToolbarChecksPanel.Children.Add(check);
         }
 
-        var topToolbarShowAllButton = btn("Mostra tutti", false);
+        var topToolbarShowAllButton = CreateButton("Mostra tutti", false);
         topToolbarShowAllButton.Click += (_, _) => SetTopToolbarPresentation(false);
-        var topToolbarCompactButton = btn("Vista essenziale", false);
+        var topToolbarCompactButton = CreateButton("Vista essenziale", false);
         topToolbarCompactButton.Click += (_, _) => SetTopToolbarPresentation(true);
 
         var toolbarStack = new StackPanel();
@@ -2353,8 +2357,8 @@ public partial class MainWindow
             inputForeground,
             accentBackground,
             buttonBackground,
-            _appConfig.Preferences.KeyboardShortcuts,
-            IsShortcutCommandAvailableForCurrentEdition);
+            owner._appConfig.Preferences.KeyboardShortcuts,
+            owner.IsShortcutCommandAvailableForCurrentEdition);
 
         navPanel = new StackPanel { Margin = new Thickness(16) };
         navPanel.Children.Add(new TextBlock
@@ -2409,32 +2413,32 @@ public partial class MainWindow
             "machine", "connection", "performance", "diagnostics", "updates"
         };
         sectionMap = new Dictionary<string, Border>();
-        idb("appearance", "Aspetto", "Tema e leggibilità generale del programma.", languageBlock, true);
-        idb("interface", "Interfaccia", "Modalità schermo piccolo e disposizione dei pannelli.", compactDisplayAndLayoutPanel, true);
-        idb("canvaslabels", "Canvas ed etichette", "Visibilità per categoria e dimensione dei cartellini operativi.", canvasLabelsStack, true);
-        idb("workspaceappearance", "Griglia e tavolo di lavoro", "Griglia, colori, bordo macchina, righelli, origine e margine di sicurezza.", workspaceAppearanceStack, true);
-        idb("navigation", "Navigazione e zoom", "Velocità di avvicinamento e allontanamento del piano.", navStack, true);
-        idb("drawing", "Disegno", "Comportamento del canvas e strumenti di modifica.", drawStack, true);
-        idb("shortcuts", "Scorciatoie", "Combinazioni personalizzabili, ricerca, conflitti e comandi macchina protetti.", shortcutSettingsEditor.Root, true);
-        idb("toolbar", "Barra strumenti", "Comandi visibili nella barra superiore, senza alterarne altezza o ordine.", toolbarStack, true);
-        idb("files", "File e autosalvataggio", "Recupero sessione, copie automatiche e conferma di chiusura.", filesStack, true);
-        idb("recentfiles", "File recenti e cartelle", "Cronologie facoltative, ultime cartelle e percorsi preferiti.", recentFilesStack, true);
-        idb("import", "Importazione", "Unità, posizione, raggruppamento e semplificazione dei file importati.", importBehaviorPanel, IsProFeatureAvailable(ProductFeature.ProjectImport));
-        idb("export", "Esportazione", "Cartella, contenuti e precisione degli SVG/PNG esportati.", exportOptionsPanel, IsProFeatureAvailable(ProductFeature.ExportProject));
-        idb("lasertests", "Test materiali", "Valori predefiniti, informazioni opzionali e preset del test potenza/velocità.", laserTestOptionsPanel, IsProFeatureAvailable(ProductFeature.LaserTests));
-        idb("startjob", "Avvio lavoro", "Sicurezze e regole generali di invio al laser.", startJobStack, IsProFeatureAvailable(ProductFeature.LaserOutput));
-        idb("machine", "Macchina e G-code", "Parametri stabili che non serve tenere nel pannello principale.", generalMachinePanel, true);
-        idb("connection", "Connessione macchina", "Connessione automatica, timeout e test diagnostico senza movimenti.", connectionSettingsStack, true);
-        idb("performance", "Prestazioni", "Rendering, memoria e compatibilità per progetti pesanti.", performanceStack, true);
-        idb("diagnostics", "Diagnostica", "Gestione dei log tecnici senza cancellazioni automatiche indesiderate.", diagnosticsStack, true);
-        idb("updates", "Aggiornamento", "Controllo versione e download pacchetti release.", updateStack, true);
-        idb("advanced", "Avanzate", "Opzioni future e funzioni da maneggiare con cautela.", advancedStack, true);
+        AddSection("appearance", "Aspetto", "Tema e leggibilità generale del programma.", languageBlock, true);
+        AddSection("interface", "Interfaccia", "Modalità schermo piccolo e disposizione dei pannelli.", compactDisplayAndLayoutPanel, true);
+        AddSection("canvaslabels", "Canvas ed etichette", "Visibilità per categoria e dimensione dei cartellini operativi.", canvasLabelsStack, true);
+        AddSection("workspaceappearance", "Griglia e tavolo di lavoro", "Griglia, colori, bordo macchina, righelli, origine e margine di sicurezza.", workspaceAppearanceStack, true);
+        AddSection("navigation", "Navigazione e zoom", "Velocità di avvicinamento e allontanamento del piano.", navStack, true);
+        AddSection("drawing", "Disegno", "Comportamento del canvas e strumenti di modifica.", drawStack, true);
+        AddSection("shortcuts", "Scorciatoie", "Combinazioni personalizzabili, ricerca, conflitti e comandi macchina protetti.", shortcutSettingsEditor.Root, true);
+        AddSection("toolbar", "Barra strumenti", "Comandi visibili nella barra superiore, senza alterarne altezza o ordine.", toolbarStack, true);
+        AddSection("files", "File e autosalvataggio", "Recupero sessione, copie automatiche e conferma di chiusura.", filesStack, true);
+        AddSection("recentfiles", "File recenti e cartelle", "Cronologie facoltative, ultime cartelle e percorsi preferiti.", recentFilesStack, true);
+        AddSection("import", "Importazione", "Unità, posizione, raggruppamento e semplificazione dei file importati.", importBehaviorPanel, owner.IsProFeatureAvailable(ProductFeature.ProjectImport));
+        AddSection("export", "Esportazione", "Cartella, contenuti e precisione degli SVG/PNG esportati.", exportOptionsPanel, owner.IsProFeatureAvailable(ProductFeature.ExportProject));
+        AddSection("lasertests", "Test materiali", "Valori predefiniti, informazioni opzionali e preset del test potenza/velocità.", laserTestOptionsPanel, owner.IsProFeatureAvailable(ProductFeature.LaserTests));
+        AddSection("startjob", "Avvio lavoro", "Sicurezze e regole generali di invio al laser.", startJobStack, owner.IsProFeatureAvailable(ProductFeature.LaserOutput));
+        AddSection("machine", "Macchina e G-code", "Parametri stabili che non serve tenere nel pannello principale.", generalMachinePanel, true);
+        AddSection("connection", "Connessione macchina", "Connessione automatica, timeout e test diagnostico senza movimenti.", connectionSettingsStack, true);
+        AddSection("performance", "Prestazioni", "Rendering, memoria e compatibilità per progetti pesanti.", performanceStack, true);
+        AddSection("diagnostics", "Diagnostica", "Gestione dei log tecnici senza cancellazioni automatiche indesiderate.", diagnosticsStack, true);
+        AddSection("updates", "Aggiornamento", "Controllo versione e download pacchetti release.", updateStack, true);
+        AddSection("advanced", "Avanzate", "Opzioni future e funzioni da maneggiare con cautela.", advancedStack, true);
 
         scroll.Content = contentStack;
 
-        resetButton = btn("Ripristina default", false);
-        cancelButton = btn("Annulla", false);
-        applyButton = btn("Applica", true);
+        resetButton = CreateButton("Ripristina default", false);
+        cancelButton = CreateButton("Annulla", false);
+        applyButton = CreateButton("Applica", true);
         applyButton.Margin = new Thickness(0, 0, 0, 0);
 
         // Reset only sets controls; nothing is stored until Apply, so Cancel after reset keeps the
@@ -2533,9 +2537,9 @@ public partial class MainWindow
             var resetDiagnosticLogMaximumFolderMb = 100;
             // These reread the main window's boxes, with the same "400" and index 0 fallbacks used
             // when the dialog opens.
-            var resetMachineWidth = MachineWidthTextBox?.Text ?? "400";
-            var resetMachineHeight = MachineHeightTextBox?.Text ?? "400";
-            var resetMachineOriginIndex = MachineOriginComboBox?.SelectedIndex >= 0 ? MachineOriginComboBox.SelectedIndex : 0;
+            var resetMachineWidth = owner.MachineWidthTextBox?.Text ?? "400";
+            var resetMachineHeight = owner.MachineHeightTextBox?.Text ?? "400";
+            var resetMachineOriginIndex = owner.MachineOriginComboBox?.SelectedIndex >= 0 ? owner.MachineOriginComboBox.SelectedIndex : 0;
             var resetSettingsLaserTypeIndex = 0;
             var resetSettingsSpeedUnit = LaserSpeedUnits.MillimetersPerMinuteLabel;
             // With the unit reset to mm/min, these are 2500 and 500 mm/min.
@@ -2692,7 +2696,7 @@ public partial class MainWindow
             laserTestIncludeAirAssistCheck.IsChecked = testDefaults.IncludeAirAssistState;
             laserTestRememberLastValuesCheck.IsChecked = false;
             clearRememberedLaserTestButton.IsEnabled = false;
-            UpdateLaserTestSettingsEnabledState();
+            UpdateLaserTestSideControlState();
             // The flag is raised only around the unit change. This stops the prompt from firing,
             // so the reset speeds, already written as mm/min values, are not converted. The flag
             // also silences the laser type handler, but the laser type was reset earlier while the
@@ -2700,7 +2704,7 @@ public partial class MainWindow
             updatingSettingsSpeedUnit = true;
             settingsSpeedUnitBox.SelectedItem = resetSettingsSpeedUnit;
             updatingSettingsSpeedUnit = false;
-            settingsSpeedUnitHint.Text = BuildSpeedUnitExplanation();
+            settingsSpeedUnitHint.Text = owner.BuildSpeedUnitExplanation();
             requireFrameBeforeStartCheck.IsChecked = resetRequireFrameBeforeStart;
             showSafetyChecklistCheck.IsChecked = resetShowSafetyChecklist;
             projectRecoveryEnabledCheck.IsChecked = resetProjectRecoveryEnabled;
@@ -2710,8 +2714,8 @@ public partial class MainWindow
                 .ToString(CultureInfo.InvariantCulture);
             projectRecoveryCopiesBox.Text = resetProjectRecoveryCopiesToKeep
                 .ToString(CultureInfo.InvariantCulture);
-            updateRecoveryControlState();
-            updateCanvasLabelControls();
+            UpdateProjectRecoveryEditorState();
+            UpdateWorkspaceLabelCategoryState();
             UpdateWorkspaceAppearanceControlState();
             SyncReturnHomeControl();
             handleSizeCombo.SelectedIndex = GetSelectionHandleSizeIndex(resetSelectionHandleSize);
@@ -2789,111 +2793,111 @@ public partial class MainWindow
                     ? ThemeMode.Light
                     : ThemeMode.Dark;
 
-            _uiPreferences.Theme = selectedTheme;
-            _uiPreferences.ShowMachinePanelInSidebar = showMachineSidebarCheck.IsChecked == true;
-            _uiPreferences.SnapCadEnabled = snapEnabledCheck.IsChecked == true;
+            owner._uiPreferences.Theme = selectedTheme;
+            owner._uiPreferences.ShowMachinePanelInSidebar = showMachineSidebarCheck.IsChecked == true;
+            owner._uiPreferences.SnapCadEnabled = snapEnabledCheck.IsChecked == true;
             // When CanUseProFeature denies AdvancedSnap, snap is turned off, its box is cleared
             // and the feature prompt is shown. Apply then continues with the rest.
-            if (_uiPreferences.SnapCadEnabled && !CanUseProFeature(ProductFeature.AdvancedSnap))
+            if (owner._uiPreferences.SnapCadEnabled && !CanUseProFeature(ProductFeature.AdvancedSnap))
             {
-                _uiPreferences.SnapCadEnabled = false;
+                owner._uiPreferences.SnapCadEnabled = false;
                 snapEnabledCheck.IsChecked = false;
                 ShowProFeatureRequired(ProductFeature.AdvancedSnap, dialog);
             }
-            _uiPreferences.SnapToGridByDefault = snapByDefaultCheck.IsChecked == true;
-            _uiPreferences.SnapToNodes = snapNodesCheck.IsChecked == true;
-            _uiPreferences.SnapToEndpoints = snapEndpointsCheck.IsChecked == true;
-            _uiPreferences.SnapToCenters = snapCentersCheck.IsChecked == true;
-            _uiPreferences.SnapCenterAnchor = snapCenterAnchorCheck.IsChecked == true;
-            _uiPreferences.SnapToMidpoints = snapMidpointsCheck.IsChecked == true;
-            _uiPreferences.SnapToEdges = snapEdgesCheck.IsChecked == true;
-            _uiPreferences.SnapToIntersections = snapIntersectionsCheck.IsChecked == true;
-            _uiPreferences.SelectionHandleSize = GetSelectionHandleSizeFromIndex(handleSizeCombo.SelectedIndex);
+            owner._uiPreferences.SnapToGridByDefault = snapByDefaultCheck.IsChecked == true;
+            owner._uiPreferences.SnapToNodes = snapNodesCheck.IsChecked == true;
+            owner._uiPreferences.SnapToEndpoints = snapEndpointsCheck.IsChecked == true;
+            owner._uiPreferences.SnapToCenters = snapCentersCheck.IsChecked == true;
+            owner._uiPreferences.SnapCenterAnchor = snapCenterAnchorCheck.IsChecked == true;
+            owner._uiPreferences.SnapToMidpoints = snapMidpointsCheck.IsChecked == true;
+            owner._uiPreferences.SnapToEdges = snapEdgesCheck.IsChecked == true;
+            owner._uiPreferences.SnapToIntersections = snapIntersectionsCheck.IsChecked == true;
+            owner._uiPreferences.SelectionHandleSize = GetSelectionHandleSizeFromIndex(handleSizeCombo.SelectedIndex);
             // Converts the percent back to a factor, then clamps again to
             // MinimumUiFontScale..MaximumUiFontScale.
-            _uiPreferences.UiFontScale = Math.Clamp(uiFontScaleSlider.Value / 100.0, MinimumUiFontScale, MaximumUiFontScale);
+            owner._uiPreferences.UiFontScale = Math.Clamp(uiFontScaleSlider.Value / 100.0, MinimumUiFontScale, MaximumUiFontScale);
             // The clamped value is written back to the slider, so the control and the stored scale
             // agree.
             var workspaceLineThicknessPercent = Math.Clamp(lineThicknessSlider.Value, 50.0, 250.0);
             lineThicknessSlider.Value = workspaceLineThicknessPercent;
-            _uiPreferences.WorkspaceLineThicknessScale = workspaceLineThicknessPercent / 100.0;
-            _uiPreferences.RotationHandleDistancePixels = Math.Clamp(rotationHandleDistanceSlider.Value, 8.0, 200.0);
+            owner._uiPreferences.WorkspaceLineThicknessScale = workspaceLineThicknessPercent / 100.0;
+            owner._uiPreferences.RotationHandleDistancePixels = Math.Clamp(rotationHandleDistanceSlider.Value, 8.0, 200.0);
             var rectangleCornerRadiusHandleDistance = Math.Clamp(
                 cornerRadiusHandleDistanceSlider.Value,
                 2.0,
                 MaximumRectangleCornerRadiusHandleDistancePixels);
             cornerRadiusHandleDistanceSlider.Value = rectangleCornerRadiusHandleDistance;
-            _uiPreferences.RectangleCornerRadiusHandleDistancePixels = rectangleCornerRadiusHandleDistance;
-            _uiPreferences.CurveHandleDistancePixels = Math.Clamp(curveHandleDistanceSlider.Value, 8.0, 200.0);
-            _uiPreferences.ShowBottomZoomBar = showBottomZoomBarCheck.IsChecked == true;
-            _uiPreferences.ZoomInStepPercent = Math.Clamp(zoomInSpeedSlider.Value, 5.0, 100.0);
-            _uiPreferences.ZoomOutStepPercent = Math.Clamp(zoomOutSpeedSlider.Value, 5.0, 100.0);
-            _uiPreferences.PreflightOutsideMachineAreaMode = GetPreflightModeFromComboBox(outsideAreaPreflightCombo);
-            _uiPreferences.PreflightOpenCutPathsMode = GetPreflightModeFromComboBox(openCutPathsPreflightCombo);
-            _uiPreferences.PreflightTinySegmentsMode = GetPreflightModeFromComboBox(tinySegmentsPreflightCombo);
-            _uiPreferences.PreflightDuplicatePointsMode = GetPreflightModeFromComboBox(duplicatePointsPreflightCombo);
-            _uiPreferences.PreflightRemovedRedundantPointsMode = GetPreflightModeFromComboBox(redundantPointsPreflightCombo);
-            _uiPreferences.PreflightUnsupportedItemsMode = GetPreflightModeFromComboBox(unsupportedItemsPreflightCombo);
-            _uiPreferences.PreflightInvalidLayerParametersMode = GetPreflightModeFromComboBox(invalidLayerParametersPreflightCombo);
-            _uiPreferences.PreflightRotaryActiveMode = GetPreflightModeFromComboBox(rotaryActivePreflightCombo);
-            _uiPreferences.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
-            _uiPreferences.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
-            _uiPreferences.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
-            _uiPreferences.ProjectRecoveryIdleSeconds =
+            owner._uiPreferences.RectangleCornerRadiusHandleDistancePixels = rectangleCornerRadiusHandleDistance;
+            owner._uiPreferences.CurveHandleDistancePixels = Math.Clamp(curveHandleDistanceSlider.Value, 8.0, 200.0);
+            owner._uiPreferences.ShowBottomZoomBar = showBottomZoomBarCheck.IsChecked == true;
+            owner._uiPreferences.ZoomInStepPercent = Math.Clamp(zoomInSpeedSlider.Value, 5.0, 100.0);
+            owner._uiPreferences.ZoomOutStepPercent = Math.Clamp(zoomOutSpeedSlider.Value, 5.0, 100.0);
+            owner._uiPreferences.PreflightOutsideMachineAreaMode = GetPreflightModeFromComboBox(outsideAreaPreflightCombo);
+            owner._uiPreferences.PreflightOpenCutPathsMode = GetPreflightModeFromComboBox(openCutPathsPreflightCombo);
+            owner._uiPreferences.PreflightTinySegmentsMode = GetPreflightModeFromComboBox(tinySegmentsPreflightCombo);
+            owner._uiPreferences.PreflightDuplicatePointsMode = GetPreflightModeFromComboBox(duplicatePointsPreflightCombo);
+            owner._uiPreferences.PreflightRemovedRedundantPointsMode = GetPreflightModeFromComboBox(redundantPointsPreflightCombo);
+            owner._uiPreferences.PreflightUnsupportedItemsMode = GetPreflightModeFromComboBox(unsupportedItemsPreflightCombo);
+            owner._uiPreferences.PreflightInvalidLayerParametersMode = GetPreflightModeFromComboBox(invalidLayerParametersPreflightCombo);
+            owner._uiPreferences.PreflightRotaryActiveMode = GetPreflightModeFromComboBox(rotaryActivePreflightCombo);
+            owner._uiPreferences.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
+            owner._uiPreferences.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
+            owner._uiPreferences.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
+            owner._uiPreferences.ProjectRecoveryIdleSeconds =
                 ReadInterval(
                     projectRecoveryIdleBox,
                     3,
                     ProjectRecoveryMinimumIdleSeconds,
                     ProjectRecoveryMaximumIdleSeconds);
-            _uiPreferences.ProjectRecoveryMaximumIntervalSeconds =
+            owner._uiPreferences.ProjectRecoveryMaximumIntervalSeconds =
                 ReadInterval(
                     projectRecoveryMaximumIntervalBox,
                     30,
                     ProjectRecoveryMinimumMaximumIntervalSeconds,
                     ProjectRecoveryMaximumMaximumIntervalSeconds);
-            _uiPreferences.ProjectRecoveryCopiesToKeep =
+            owner._uiPreferences.ProjectRecoveryCopiesToKeep =
                 ReadInterval(
                     projectRecoveryCopiesBox,
                     3,
                     ProjectRecoveryMinimumCopies,
                     ProjectRecoveryMaximumCopies);
-            _uiPreferences.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
-            _uiPreferences.ShowCreationLabels = showCreationLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowResizeLabels = showResizeLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowRotationAndRadiusLabels = showRotationAndRadiusLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowSnapAndCoordinateLabels = showSnapAndCoordinateLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowCadMeasurementLabels = showCadMeasurementLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowConstructionConstraintLabels = showConstructionConstraintLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowLaserPreviewLabels = showLaserPreviewLabelsCheck.IsChecked == true;
-            _uiPreferences.ShowPinnedMeasurementLabels = showPinnedMeasurementsCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceGrid = showWorkspaceGridCheck.IsChecked == true;
+            owner._uiPreferences.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
+            owner._uiPreferences.ShowCreationLabels = showCreationLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowResizeLabels = showResizeLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowRotationAndRadiusLabels = showRotationAndRadiusLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowSnapAndCoordinateLabels = showSnapAndCoordinateLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowCadMeasurementLabels = showCadMeasurementLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowConstructionConstraintLabels = showConstructionConstraintLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowLaserPreviewLabels = showLaserPreviewLabelsCheck.IsChecked == true;
+            owner._uiPreferences.ShowPinnedMeasurementLabels = showPinnedMeasurementsCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceGrid = showWorkspaceGridCheck.IsChecked == true;
             // Falls back to 10 mm when nothing is selected; a selected step is held to 1..100.
-            _uiPreferences.WorkspaceGridStepMm = workspaceGridStepCombo.SelectedItem is ComboBoxItem { Tag: double gridStep }
+            owner._uiPreferences.WorkspaceGridStepMm = workspaceGridStepCombo.SelectedItem is ComboBoxItem { Tag: double gridStep }
                 ? Math.Clamp(gridStep, 1.0, 100.0)
                 : 10.0;
-            _uiPreferences.WorkspaceGridStyle = workspaceGridStyleCombo.SelectedItem is ComboBoxItem { Tag: WorkspaceGridVisualStyle gridStyleChoice }
+            owner._uiPreferences.WorkspaceGridStyle = workspaceGridStyleCombo.SelectedItem is ComboBoxItem { Tag: WorkspaceGridVisualStyle gridStyleChoice }
                 ? gridStyleChoice
                 : WorkspaceGridVisualStyle.Lines;
             // Only 5 or 10 are offered; a missing selection falls back to 5.
-            _uiPreferences.WorkspaceMajorGridEvery = workspaceMajorGridEveryCombo.SelectedItem is ComboBoxItem { Tag: int majorDivisionsChoice }
+            owner._uiPreferences.WorkspaceMajorGridEvery = workspaceMajorGridEveryCombo.SelectedItem is ComboBoxItem { Tag: int majorDivisionsChoice }
                 ? Math.Clamp(majorDivisionsChoice, 5, 10)
                 : 5;
-            _uiPreferences.ShowWorkspaceMinorGrid = showWorkspaceMinorGridCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceMajorGrid = showWorkspaceMajorGridCheck.IsChecked == true;
-            _uiPreferences.WorkspaceAdaptiveGridDensity = adaptiveWorkspaceGridCheck.IsChecked == true;
-            _uiPreferences.LinkGridSnapToVisualGrid = linkGridSnapCheck.IsChecked == true;
-            _workspaceContextMenuPointerDistancePixels = Math.Clamp(
+            owner._uiPreferences.ShowWorkspaceMinorGrid = showWorkspaceMinorGridCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceMajorGrid = showWorkspaceMajorGridCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceAdaptiveGridDensity = adaptiveWorkspaceGridCheck.IsChecked == true;
+            owner._uiPreferences.LinkGridSnapToVisualGrid = linkGridSnapCheck.IsChecked == true;
+            owner._workspaceContextMenuPointerDistancePixels = Math.Clamp(
                 workspaceContextMenuDistanceSlider.Value,
                 0.0,
                 200.0);
-            workspaceContextMenuDistanceSlider.Value = _workspaceContextMenuPointerDistancePixels;
-            _uiPreferences.WorkspaceContextMenuPointerDistancePixels = _workspaceContextMenuPointerDistancePixels;
-            _uiPreferences.WorkspaceMinorGridOpacity = Math.Clamp(minorGridOpacitySlider.Value / 100.0, 0.0, 1.0);
-            _uiPreferences.WorkspaceMajorGridOpacity = Math.Clamp(majorGridOpacitySlider.Value / 100.0, 0.0, 1.0);
-            _uiPreferences.ShowWorkspaceMachineBorder = showWorkspaceMachineBorderCheck.IsChecked == true;
-            _uiPreferences.WorkspaceMachineBorderThickness = Math.Clamp(workspaceBorderThicknessSlider.Value / 100.0, 0.5, 4.0);
-            _uiPreferences.ShadeWorkspaceOutsideArea = shadeWorkspaceOutsideAreaCheck.IsChecked == true;
-            _uiPreferences.WorkspaceOutsideAreaShadeIntensity = Math.Clamp(
+            workspaceContextMenuDistanceSlider.Value = owner._workspaceContextMenuPointerDistancePixels;
+            owner._uiPreferences.WorkspaceContextMenuPointerDistancePixels = owner._workspaceContextMenuPointerDistancePixels;
+            owner._uiPreferences.WorkspaceMinorGridOpacity = Math.Clamp(minorGridOpacitySlider.Value / 100.0, 0.0, 1.0);
+            owner._uiPreferences.WorkspaceMajorGridOpacity = Math.Clamp(majorGridOpacitySlider.Value / 100.0, 0.0, 1.0);
+            owner._uiPreferences.ShowWorkspaceMachineBorder = showWorkspaceMachineBorderCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceMachineBorderThickness = Math.Clamp(workspaceBorderThicknessSlider.Value / 100.0, 0.5, 4.0);
+            owner._uiPreferences.ShadeWorkspaceOutsideArea = shadeWorkspaceOutsideAreaCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceOutsideAreaShadeIntensity = Math.Clamp(
                 outsideAreaShadeSlider.Value / 100.0,
                 0.0,
                 1.0);
@@ -2902,84 +2906,84 @@ public partial class MainWindow
             // stored.
             static string EmptyWhenAutomatic(string hex)
                 => NormalizeWorkspaceColorHex(hex, fallback: "AUTO") == "AUTO" ? string.Empty : NormalizeWorkspaceColorHex(hex);
-            _uiPreferences.WorkspaceMachineAreaColorHex =
+            owner._uiPreferences.WorkspaceMachineAreaColorHex =
                 EmptyWhenAutomatic(workspaceMachineAreaColorBox.Text);
-            _uiPreferences.WorkspaceOutsideAreaColorHex =
+            owner._uiPreferences.WorkspaceOutsideAreaColorHex =
                 EmptyWhenAutomatic(workspaceOutsideAreaColorBox.Text);
-            _uiPreferences.WorkspaceMinorGridColorHex =
+            owner._uiPreferences.WorkspaceMinorGridColorHex =
                 EmptyWhenAutomatic(workspaceMinorGridColorBox.Text);
-            _uiPreferences.WorkspaceMajorGridColorHex =
+            owner._uiPreferences.WorkspaceMajorGridColorHex =
                 EmptyWhenAutomatic(workspaceMajorGridColorBox.Text);
-            _uiPreferences.WorkspaceBorderColorHex =
+            owner._uiPreferences.WorkspaceBorderColorHex =
                 EmptyWhenAutomatic(workspaceBorderColorBox.Text);
-            _uiPreferences.ShowWorkspaceRulerNumbers = showWorkspaceRulerNumbersCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceRulerTicks = showWorkspaceRulerTicksCheck.IsChecked == true;
-            _uiPreferences.WorkspaceRulerSides = workspaceRulerSidesCombo.SelectedItem is ComboBoxItem { Tag: WorkspaceRulerSides rulerSides }
+            owner._uiPreferences.ShowWorkspaceRulerNumbers = showWorkspaceRulerNumbersCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceRulerTicks = showWorkspaceRulerTicksCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceRulerSides = workspaceRulerSidesCombo.SelectedItem is ComboBoxItem { Tag: WorkspaceRulerSides rulerSides }
                 ? rulerSides
                 : WorkspaceRulerSides.All;
-            _uiPreferences.WorkspaceRulerTextScale = Math.Clamp(
+            owner._uiPreferences.WorkspaceRulerTextScale = Math.Clamp(
                 workspaceRulerTextScaleSlider.Value / 100.0,
                 0.7,
                 1.8);
-            _uiPreferences.ShowWorkspaceMachineOrigin = showWorkspaceMachineOriginCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceMachineAxes = showWorkspaceMachineAxesCheck.IsChecked == true;
-            _uiPreferences.ShowMachinePositionOnWorkspace = showMachinePositionOnWorkspaceCheck.IsChecked == true;
-            _uiPreferences.ShowWorkspaceSafetyMargin = showWorkspaceSafetyMarginCheck.IsChecked == true;
-            _uiPreferences.WorkspaceSafetyMarginMm = Math.Clamp(
+            owner._uiPreferences.ShowWorkspaceMachineOrigin = showWorkspaceMachineOriginCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceMachineAxes = showWorkspaceMachineAxesCheck.IsChecked == true;
+            owner._uiPreferences.ShowMachinePositionOnWorkspace = showMachinePositionOnWorkspaceCheck.IsChecked == true;
+            owner._uiPreferences.ShowWorkspaceSafetyMargin = showWorkspaceSafetyMarginCheck.IsChecked == true;
+            owner._uiPreferences.WorkspaceSafetyMarginMm = Math.Clamp(
                 ReadInterval(workspaceSafetyMarginBox, 7, 0, 1000),
                 0,
                 1000);
             // A missing selection stores 0, which means unlimited.
-            _uiPreferences.MaximumUndoStates = maximumUndoStatesCombo.SelectedItem is ComboBoxItem { Tag: int undoLimit }
+            owner._uiPreferences.MaximumUndoStates = maximumUndoStatesCombo.SelectedItem is ComboBoxItem { Tag: int undoLimit }
                 ? Math.Clamp(undoLimit, 0, MaximumUndoHistoryStates)
                 : 0;
             // Clamped to 0..120; 0 means unlimited.
-            _uiPreferences.WorkspaceFrameRateLimit = workspaceFrameRateCombo.SelectedItem is ComboBoxItem { Tag: int frameLimit }
+            owner._uiPreferences.WorkspaceFrameRateLimit = workspaceFrameRateCombo.SelectedItem is ComboBoxItem { Tag: int frameLimit }
                 ? Math.Clamp(frameLimit, 0, 120)
                 : 0;
-            _uiPreferences.RasterPreviewQuality = rasterPreviewQualityCombo.SelectedItem is ComboBoxItem { Tag: WorkspaceRasterPreviewQuality quality }
+            owner._uiPreferences.RasterPreviewQuality = rasterPreviewQualityCombo.SelectedItem is ComboBoxItem { Tag: WorkspaceRasterPreviewQuality quality }
                 ? quality
                 : WorkspaceRasterPreviewQuality.Balanced;
-            _uiPreferences.SimplifyCanvasDuringInteraction = simplifyCanvasDuringInteractionCheck.IsChecked == true;
-            _uiPreferences.GraphicsCompatibilityMode = graphicsCompatibilityModeCheck.IsChecked == true;
-            _uiPreferences.CompactInterfaceMode = compactInterfaceModeCheck.IsChecked == true;
+            owner._uiPreferences.SimplifyCanvasDuringInteraction = simplifyCanvasDuringInteractionCheck.IsChecked == true;
+            owner._uiPreferences.GraphicsCompatibilityMode = graphicsCompatibilityModeCheck.IsChecked == true;
+            owner._uiPreferences.CompactInterfaceMode = compactInterfaceModeCheck.IsChecked == true;
             ApplyInterfaceResolutionFromSettings();
-            _uiPreferences.AutomaticDiagnosticLogCleanup = automaticLogCleanupCheck.IsChecked == true;
-            _uiPreferences.DiagnosticLogRetentionDays =
+            owner._uiPreferences.AutomaticDiagnosticLogCleanup = automaticLogCleanupCheck.IsChecked == true;
+            owner._uiPreferences.DiagnosticLogRetentionDays =
                 ReadInterval(
                     diagnosticLogRetentionDaysBox,
                     60,
                     DiagnosticLogMinimumRetentionDays,
                     DiagnosticLogMaximumRetentionDays);
-            _uiPreferences.DiagnosticLogMaximumFolderMb =
+            owner._uiPreferences.DiagnosticLogMaximumFolderMb =
                 ReadInterval(
                     diagnosticLogMaximumFolderMbBox,
                     100,
                     DiagnosticLogMinimumFolderMb,
                     DiagnosticLogMaximumFolderMb);
-            _uiPreferences.RememberRecentImportedFiles = rememberRecentImportedFilesCheck.IsChecked == true;
-            _uiPreferences.RememberLastFileDialogFolders = rememberLastFileDialogFoldersCheck.IsChecked == true;
+            owner._uiPreferences.RememberRecentImportedFiles = rememberRecentImportedFilesCheck.IsChecked == true;
+            owner._uiPreferences.RememberLastFileDialogFolders = rememberLastFileDialogFoldersCheck.IsChecked == true;
             // With nothing selected, the limit falls back to RecentItemsMinimumLimit, not to 10.
-            _uiPreferences.MaximumRecentProjects = maximumRecentProjectsCombo.SelectedItem is ComboBoxItem { Tag: int recentProjectLimit }
+            owner._uiPreferences.MaximumRecentProjects = maximumRecentProjectsCombo.SelectedItem is ComboBoxItem { Tag: int recentProjectLimit }
                 ? recentProjectLimit
                 : RecentItemsMinimumLimit;
-            _uiPreferences.MaximumRecentImportedFiles = maximumRecentImportedFilesCombo.SelectedItem is ComboBoxItem { Tag: int recentImportLimit }
+            owner._uiPreferences.MaximumRecentImportedFiles = maximumRecentImportedFilesCombo.SelectedItem is ComboBoxItem { Tag: int recentImportLimit }
                 ? recentImportLimit
                 : RecentItemsMinimumLimit;
-            _appConfig.FavoriteFolders = favoriteFoldersEditor
+            owner._appConfig.FavoriteFolders = favoriteFoldersEditor
                 .Where(folder => !string.IsNullOrWhiteSpace(folder))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Take(MaximumFavoriteFolders)
                 .ToList();
             // The imported history is emptied when remembering is off or a clear was requested;
             // otherwise it is normalized in place.
-            if (!_uiPreferences.RememberRecentImportedFiles || clearRecentImportedFilesRequested)
+            if (!owner._uiPreferences.RememberRecentImportedFiles || clearRecentImportedFilesRequested)
             {
-                _appConfig.RecentImportedFiles.Clear();
+                owner._appConfig.RecentImportedFiles.Clear();
             }
             else
             {
-                MainWindow.NormalizeEditableStringList(_appConfig.RecentImportedFiles);
+                MainWindow.NormalizeEditableStringList(owner._appConfig.RecentImportedFiles);
             }
             if (clearRecentProjectsRequested)
             {
@@ -2987,7 +2991,7 @@ public partial class MainWindow
             }
             if (clearRecentImportedFilesRequested)
             {
-                _appConfig.RecentImportedFiles.Clear();
+                owner._appConfig.RecentImportedFiles.Clear();
             }
 
             // This save runs before the machine field checks below. A return after this point
@@ -3057,64 +3061,64 @@ public partial class MainWindow
                 return;
             }
 
-            _appConfig.Machine.HasAirAssist = airAssistCheck.IsChecked == true;
-            _appConfig.Machine.AirAssistOnCommand = airAssistCommandBox.SelectedIndex == 1 ? "M7" : "M8";
-            _appConfig.Machine.ReturnHomeAtEnd = true;
-            _appConfig.Preferences.SvgImportDpi = svgPixelsPerInch;
-            _uiPreferences.SvgImportDpi = svgPixelsPerInch;
+            owner._appConfig.Machine.HasAirAssist = airAssistCheck.IsChecked == true;
+            owner._appConfig.Machine.AirAssistOnCommand = airAssistCommandBox.SelectedIndex == 1 ? "M7" : "M8";
+            owner._appConfig.Machine.ReturnHomeAtEnd = true;
+            owner._appConfig.Preferences.SvgImportDpi = svgPixelsPerInch;
+            owner._uiPreferences.SvgImportDpi = svgPixelsPerInch;
             // This compares the raw item text, so the item label must stay exactly "CO2". Every
             // other selection stores "Diode".
-            _appConfig.Machine.LaserType = (settingsLaserTypeBox.SelectedItem as string) == "CO2"
+            owner._appConfig.Machine.LaserType = (settingsLaserTypeBox.SelectedItem as string) == "CO2"
                 ? "CO2"
                 : "Diode";
-            _appConfig.Machine.DefaultTravelSpeedMmMin = travelSpeed;
-            _appConfig.Machine.DefaultFrameSpeedMmMin = frameSpeed;
-            _appConfig.Machine.DefaultFramePowerPercent = Math.Clamp(ReadInterval(framePowerBox, 10, 0, 100), 0, 100);
-            _appConfig.Machine.Co2RasterOverscanMm = Math.Clamp(co2RasterOverscanResult, 0, 100);
-            _appConfig.Machine.RequireCo2FirmwareValidation = co2FirmwareValidationCheck.IsChecked == true;
+            owner._appConfig.Machine.DefaultTravelSpeedMmMin = travelSpeed;
+            owner._appConfig.Machine.DefaultFrameSpeedMmMin = frameSpeed;
+            owner._appConfig.Machine.DefaultFramePowerPercent = Math.Clamp(ReadInterval(framePowerBox, 10, 0, 100), 0, 100);
+            owner._appConfig.Machine.Co2RasterOverscanMm = Math.Clamp(co2RasterOverscanResult, 0, 100);
+            owner._appConfig.Machine.RequireCo2FirmwareValidation = co2FirmwareValidationCheck.IsChecked == true;
             // Matches the "M3" inside "M3 costante"; any other item text stores M4.
-            _appConfig.Machine.DefaultLaserMode = ((laserModeBox.SelectedItem as string)?.Contains("M3", StringComparison.OrdinalIgnoreCase) == true) ? "M3" : "M4";
-            _appConfig.Machine.ConstantLaserModeEnabled = string.Equals(_appConfig.Machine.DefaultLaserMode, LayerLaserModeM3, StringComparison.OrdinalIgnoreCase);
-            _appConfig.Machine.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
-            _appConfig.Machine.HomeOnConnect = homeOnConnectCheck.IsChecked == true;
-            _appConfig.Machine.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
-            _appConfig.Machine.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
-            _appConfig.Machine.ProjectRecoveryIdleSeconds = _uiPreferences.ProjectRecoveryIdleSeconds;
-            _appConfig.Machine.ProjectRecoveryMaximumIntervalSeconds = _uiPreferences.ProjectRecoveryMaximumIntervalSeconds;
-            _appConfig.Machine.ProjectRecoveryCopiesToKeep = _uiPreferences.ProjectRecoveryCopiesToKeep;
-            _appConfig.Machine.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
+            owner._appConfig.Machine.DefaultLaserMode = ((laserModeBox.SelectedItem as string)?.Contains("M3", StringComparison.OrdinalIgnoreCase) == true) ? "M3" : "M4";
+            owner._appConfig.Machine.ConstantLaserModeEnabled = string.Equals(owner._appConfig.Machine.DefaultLaserMode, LayerLaserModeM3, StringComparison.OrdinalIgnoreCase);
+            owner._appConfig.Machine.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
+            owner._appConfig.Machine.HomeOnConnect = homeOnConnectCheck.IsChecked == true;
+            owner._appConfig.Machine.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
+            owner._appConfig.Machine.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
+            owner._appConfig.Machine.ProjectRecoveryIdleSeconds = owner._uiPreferences.ProjectRecoveryIdleSeconds;
+            owner._appConfig.Machine.ProjectRecoveryMaximumIntervalSeconds = owner._uiPreferences.ProjectRecoveryMaximumIntervalSeconds;
+            owner._appConfig.Machine.ProjectRecoveryCopiesToKeep = owner._uiPreferences.ProjectRecoveryCopiesToKeep;
+            owner._appConfig.Machine.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
             applyOriginFromSettings();
-            _appConfig.Machine.SpeedUnitMode = LaserSpeedUnits.NormalizeSpeedUnitMode((settingsSpeedUnitBox.SelectedItem as string) ?? "mm/min");
+            owner._appConfig.Machine.SpeedUnitMode = LaserSpeedUnits.NormalizeSpeedUnitMode((settingsSpeedUnitBox.SelectedItem as string) ?? "mm/min");
             // The same 115200 fallback applies when no item is selected or the text does not
             // parse.
-            _appConfig.Machine.DefaultBaudRate = jobBaudBox.SelectedItem is string baudText && int.TryParse(baudText, out var savedBaud)
+            owner._appConfig.Machine.DefaultBaudRate = jobBaudBox.SelectedItem is string baudText && int.TryParse(baudText, out var savedBaud)
                 ? savedBaud
                 : 115200;
             GetSelectedPreferredPortFromComboBox();
-            _appConfig.Machine.ImportPlacement = importPlacementCombo.SelectedItem is ComboBoxItem { Tag: ImportPlacementMode importPlacement }
+            owner._appConfig.Machine.ImportPlacement = importPlacementCombo.SelectedItem is ComboBoxItem { Tag: ImportPlacementMode importPlacement }
                 ? importPlacement
                 : ImportPlacementMode.CurrentBehavior;
-            _appConfig.Machine.GroupImportedVectorFiles = groupImportedVectorsCheck.IsChecked == true;
-            _uiPreferences.DxfUnitlessHandling = dxfUnitlessModeCombo.SelectedItem is ComboBoxItem { Tag: DxfUnitlessMode dxfUnitlessMode }
+            owner._appConfig.Machine.GroupImportedVectorFiles = groupImportedVectorsCheck.IsChecked == true;
+            owner._uiPreferences.DxfUnitlessHandling = dxfUnitlessModeCombo.SelectedItem is ComboBoxItem { Tag: DxfUnitlessMode dxfUnitlessMode }
                 ? dxfUnitlessMode
                 : DxfUnitlessMode.AutomaticMillimeters;
-            _uiPreferences.AskForDxfUnitlessUnits = askForDxfUnitlessCheck.IsChecked == true;
-            _appConfig.Machine.AutoConnectOnStartup = autoConnectMachineCheck.IsChecked == true;
-            _appConfig.Machine.MaintainAndReconnectWhenIdle = maintainMachineConnectionCheck.IsChecked == true;
-            _appConfig.Machine.RememberLastSelectedPort = rememberLastPortCheck.IsChecked == true;
-            _uiPreferences.MirrorFullGCodeStreamToUi = mirrorFullGCodeStreamCheck.IsChecked == true;
-            _appConfig.ExportDefaultFolder = (defaultExportFolderBox.Text ?? "").Trim();
-            _appConfig.RememberLastExportFormat = rememberLastExportFormatCheck.IsChecked == true;
-            _uiPreferences.RememberLastExportFormat = _appConfig.RememberLastExportFormat;
-            _appConfig.ExportOnlySelection = exportOnlySelectionCheck.IsChecked == true;
-            _appConfig.ExportIncludeHiddenItems = exportIncludeHiddenCheck.IsChecked == true;
-            _appConfig.ExportIncludeConstructionGeometry = exportIncludeConstructionCheck.IsChecked == true;
-            _appConfig.OpenExportFolderWhenDone = openExportFolderCheck.IsChecked == true;
-            _appConfig.ExportCoordinateDecimals = exportCoordinateDecimalsCombo.SelectedItem is ComboBoxItem { Tag: int exportDecimals }
+            owner._uiPreferences.AskForDxfUnitlessUnits = askForDxfUnitlessCheck.IsChecked == true;
+            owner._appConfig.Machine.AutoConnectOnStartup = autoConnectMachineCheck.IsChecked == true;
+            owner._appConfig.Machine.MaintainAndReconnectWhenIdle = maintainMachineConnectionCheck.IsChecked == true;
+            owner._appConfig.Machine.RememberLastSelectedPort = rememberLastPortCheck.IsChecked == true;
+            owner._uiPreferences.MirrorFullGCodeStreamToUi = mirrorFullGCodeStreamCheck.IsChecked == true;
+            owner._appConfig.ExportDefaultFolder = (defaultExportFolderBox.Text ?? "").Trim();
+            owner._appConfig.RememberLastExportFormat = rememberLastExportFormatCheck.IsChecked == true;
+            owner._uiPreferences.RememberLastExportFormat = owner._appConfig.RememberLastExportFormat;
+            owner._appConfig.ExportOnlySelection = exportOnlySelectionCheck.IsChecked == true;
+            owner._appConfig.ExportIncludeHiddenItems = exportIncludeHiddenCheck.IsChecked == true;
+            owner._appConfig.ExportIncludeConstructionGeometry = exportIncludeConstructionCheck.IsChecked == true;
+            owner._appConfig.OpenExportFolderWhenDone = openExportFolderCheck.IsChecked == true;
+            owner._appConfig.ExportCoordinateDecimals = exportCoordinateDecimalsCombo.SelectedItem is ComboBoxItem { Tag: int exportDecimals }
                 ? exportDecimals
                 : 3;
-            _appConfig.Update.CheckForUpdatesOnStartup = checkUpdatesOnStartupCheck.IsChecked == true;
-            _appConfig.Update.ManifestSource = GetEffectiveUpdateManifestSource(_appConfig.Update.ManifestSource);
+            owner._appConfig.Update.CheckForUpdatesOnStartup = checkUpdatesOnStartupCheck.IsChecked == true;
+            owner._appConfig.Update.ManifestSource = GetEffectiveUpdateManifestSource(owner._appConfig.Update.ManifestSource);
 
             int maxSResult;
             if (!int.TryParse(maxSBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out maxSResult) || maxSResult <= 0)
@@ -3146,21 +3150,21 @@ public partial class MainWindow
                 return;
             }
 
-            _appConfig.Machine.WorkspaceWidthMm = workspaceWidthResult;
-            _appConfig.Machine.WorkspaceHeightMm = workspaceHeightResult;
-            _appConfig.Machine.MaxSValue = maxSResult;
+            owner._appConfig.Machine.WorkspaceWidthMm = workspaceWidthResult;
+            owner._appConfig.Machine.WorkspaceHeightMm = workspaceHeightResult;
+            owner._appConfig.Machine.MaxSValue = maxSResult;
             // A manual frame taller than the new area is shrunk to fit: area height 300 with a 400
             // frame gives 300. Only the height is capped.
-            if (_appConfig.Machine.ManualFrameHeightMm > workspaceHeightResult)
+            if (owner._appConfig.Machine.ManualFrameHeightMm > workspaceHeightResult)
             {
-                _appConfig.Machine.ManualFrameHeightMm = workspaceHeightResult;
+                owner._appConfig.Machine.ManualFrameHeightMm = workspaceHeightResult;
             }
 
             // Copies the accepted values into the main window's controls, which the size and
             // origin boxes read on the next open.
-            if (MachineWidthTextBox != null) MachineWidthTextBox.Text = machineWidthBox.Text;
-            if (MachineHeightTextBox != null) MachineHeightTextBox.Text = machineHeightBox.Text;
-            if (MachineOriginComboBox != null) MachineOriginComboBox.SelectedIndex = machineOriginBox.SelectedIndex;
+            if (owner.MachineWidthTextBox != null) owner.MachineWidthTextBox.Text = machineWidthBox.Text;
+            if (owner.MachineHeightTextBox != null) owner.MachineHeightTextBox.Text = machineHeightBox.Text;
+            if (owner.MachineOriginComboBox != null) owner.MachineOriginComboBox.SelectedIndex = machineOriginBox.SelectedIndex;
 
             // The unit in the combo is compared with Tag. When they differ, the fields are
             // converted first, so the test speeds parsed below are in settingsSpeedUnit before
@@ -3180,14 +3184,14 @@ public partial class MainWindow
             var testSizingIsCell = laserTestDefaultSizingCombo.SelectedIndex == 1;
             // This warning appears only when all of these hold:
             if (laserTestIncludeAirAssistCheck.IsChecked == true
-                && _appConfig.Machine.HasAirAssist
+                && owner._appConfig.Machine.HasAirAssist
                 && (!testModeIsFill || laserTestSampleAirAssistCheck.IsChecked == true)
                 && (!laserTestOuterCutCheck.IsChecked.GetValueOrDefault()
                     || laserTestOuterCutAirAssistCheck.IsChecked == true))
             {
                 // A null command reads as M8, the same default used when the command box is
                 // stored.
-                var commandLabel = (_appConfig.Machine.AirAssistOnCommand ?? "M8").Trim().ToUpperInvariant();
+                var commandLabel = (owner._appConfig.Machine.AirAssistOnCommand ?? "M8").Trim().ToUpperInvariant();
                 MessageBox.Show(
                     $"Il test includerà «Uso aria assistita» nei dati identificativi e lo stato dell'Air Assist nei campioni/contorni che attivano «Usa il comando aria assistita {commandLabel}». Verifica che l'aria e l'aspirazione siano gestite secondo le regole della macchina prima dell'avvio.",
                     "Verifica aria assistita del test laser",
@@ -3299,4 +3303,5 @@ public partial class MainWindow
         dialog.Closed += (_, _) => RestoreWorkspaceColorPreview();
         dialog.ShowDialog();
     }
+}
 }
