@@ -5,6 +5,78 @@ namespace Mitania
     {
         private sealed partial class jw
         {
+            public MainWindow hwq;
+
+            public Window dialog;
+
+            public int currentStep;
+
+            public bool completed;
+
+            public bool firstRunMode;
+
+            public ScrollViewer pageOneScroll;
+
+            public Grid pageTwoGrid;
+
+            public Grid pageThreeGrid;
+
+            public Button backButton;
+
+            public Button nextButton;
+
+            public Button finishButton;
+
+            public TextBlock stepText;
+
+            public TextBlock wizardStatusText;
+
+            public CheckBox acceptCheck;
+
+            public TextBox widthBox;
+
+            public TextBox heightBox;
+
+            public TextBox powerWattsBox;
+
+            public TextBox profileNameBox;
+
+            public TextBox machineNameBox;
+
+            public ComboBox originBox;
+
+            public ComboBox laserTypeBox;
+
+            public ComboBox speedUnitBoxWizard;
+
+            public ComboBox baudBox;
+
+            public ComboBox preferredPortBox;
+
+            public TextBox maxSBoxWizard;
+
+            public ComboBox laserModeBox;
+
+            public TextBox travelSpeedBoxWizard;
+
+            public TextBox frameSpeedBoxWizard;
+
+            public TextBox framePowerBoxWizard;
+
+            public CheckBox airAssistAvailableCheck;
+
+            public ComboBox airAssistCommandBoxWizard;
+
+            public CheckBox requireFrameCheck;
+
+            public CheckBox homeOnConnectCheck;
+
+            public CheckBox blockOutsideCheck;
+
+            public bool blockOutsideCheckChanged;
+
+            public MainWindow.LaserPreflightRuleMode initialWizardOutsideMode;
+
             internal void RefreshWizardStepVisibility()
             {
                 pageOneScroll.Visibility = ((currentStep == 0) ? Visibility.Visible : Visibility.Collapsed);
@@ -153,9 +225,9 @@ namespace Mitania
                 hwq._appConfig.Machine.ReturnHomeAtEnd = true;
                 hwq._uiPreferences.ShowSafetyChecklistInStartJobWindow = false;
                 // The checkbox decides only if the user toggled it. Otherwise
-                // initialWizardOutsideMode is kept as loaded, so a mode other than Block or Ignore
+                // initialWizardOutsideMode is kept as loaded, so a mode other than Block or Off
                 // survives an untouched wizard.
-                hwq._uiPreferences.PreflightOutsideMachineAreaMode = (blockOutsideCheckChanged ? ((blockOutsideCheck.IsChecked == true) ? MainWindow.LaserPreflightRuleMode.Block : MainWindow.LaserPreflightRuleMode.Ignore) : initialWizardOutsideMode);
+                hwq._uiPreferences.PreflightOutsideMachineAreaMode = (blockOutsideCheckChanged ? ((blockOutsideCheck.IsChecked == true) ? MainWindow.LaserPreflightRuleMode.Block : MainWindow.LaserPreflightRuleMode.Off) : initialWizardOutsideMode);
                 // The boolean flag is derived from the mode so the two settings never disagree
                 // after saving.
                 hwq._uiPreferences.BlockStartJobIfOutsideMachineArea = hwq._uiPreferences.PreflightOutsideMachineAreaMode == MainWindow.LaserPreflightRuleMode.Block;
