@@ -309,7 +309,7 @@ public partial class MainWindow
         // with no match selects index 1, which is 10 mm.
         var snapStepIndex = new[] { 20.0, 10.0, 5.0, 2.0, 1.0, 0.5, 0.10 }
             .ToList()
-            .FindIndex(value => Math.Abs(value - owner._uiPreferences.SnapStepMm) < 0.001);
+            .FindIndex(value => Math.Abs(value - owner._uiPreferences.GridSnapStep) < 0.001);
         snapStepCombo.SelectedIndex = snapStepIndex < 0 ? 1 : snapStepIndex;
 
         snapToleranceCombo = CreateComboBox();
@@ -318,12 +318,12 @@ public partial class MainWindow
             snapToleranceCombo.Items.Add(CreateComboItem(FormatSnapPixels(pixels), pixels));
         }
 
-        // SnapCadToleranceMm is stored in millimetres, but the presets are screen pixels, so the
+        // SnapToleranceMm is stored in millimetres, but the presets are screen pixels, so the
         // stored value is converted using the zoom in effect right now. Example: 2 mm with
         // WorkspaceScale times ViewportScale of 4 gives 8 px, which selects the second preset. If
         // the product lands more than 0.001 px from every preset, the selection falls back to
         // index 2, which is 12 px.
-        var snapTolerancePixels = owner._uiPreferences.SnapCadToleranceMm * WorkspaceScale * ViewportScale;
+        var snapTolerancePixels = owner._uiPreferences.SnapToleranceMm * WorkspaceScale * ViewportScale;
         var snapToleranceIndex = new[] { 4.0, 8.0, 12.0, 16.0, 24.0 }
             .ToList()
             .FindIndex(value => Math.Abs(value - snapTolerancePixels) < 0.001);
@@ -830,7 +830,7 @@ public partial class MainWindow
         };
 
         // Changing the profile refreshes the compact mode controls.
-        interfaceResolutionProfileCombo.SelectionChanged += (_, _) => UpdateCompactInterfaceUiFromPreferences();
+        interfaceResolutionProfileCombo.SelectionChanged += (_, _) => RefreshInterfaceResolutionEditorState();
         // updatingCompactInterfaceFromWindows is raised while code sets this check from detection;
         // the handler then does nothing. A user toggle while the saved profile is not Auto
         // switches the profile combo to Manual and stops there. The combo's own SelectionChanged
@@ -853,7 +853,7 @@ public partial class MainWindow
                 return;
             }
 
-            UpdateCompactInterfaceUiFromPreferences();
+            RefreshInterfaceResolutionEditorState();
         };
         // Mirror of the Checked handler above; any change there must be made here too.
         compactInterfaceModeCheck.Unchecked += (_, _) =>
@@ -873,7 +873,7 @@ public partial class MainWindow
                 return;
             }
 
-            UpdateCompactInterfaceUiFromPreferences();
+            RefreshInterfaceResolutionEditorState();
         };
 
         // Unlike most controls here, this button acts through ApplyInterfaceResolutionProfileNow
@@ -1066,7 +1066,7 @@ public partial class MainWindow
                 MessageBoxImage.Question);
             if (confirm == MessageBoxResult.Yes)
             {
-                ConvertSettingsSpeedFields(oldMode, newMode);
+                ApplyPreferredSpeedUnitForEditor(newMode, true);
             }
 
             settingsSpeedUnitHint.Text = owner.BuildSpeedUnitExplanation();
@@ -1078,8 +1078,8 @@ public partial class MainWindow
                 return;
             }
 
-            var laserType = LaserTypeProfiles.Normalize((settingsLaserTypeBox.SelectedItem as string) ?? LaserTypeProfiles.Diode);
-            if (string.Equals(laserType, LaserTypeProfiles.Co2, StringComparison.OrdinalIgnoreCase))
+            var laserType = LaserSpeedUnits.NormalizeLaserType((settingsLaserTypeBox.SelectedItem as string) ?? LaserSpeedUnits.LaserTypeDiode);
+            if (string.Equals(laserType, LaserSpeedUnits.LaserTypeCo2, StringComparison.OrdinalIgnoreCase))
             {
                 MessageBox.Show(
                     "Profilo CO2 selezionato.\n\nL'avvio forza M4/dynamic PWM e comandi aria separati. Alla connessione Vectorforge verifica $30 e $32 prima di abilitare il tubo laser: il valore fisso ($30/S{N}) deve coincidere con Max S, mentre $32 deve risultare 1. Usa sempre la cornice con bassa potenza e l'Allineamento laser prima del raster CO2.",
@@ -1430,28 +1430,28 @@ public partial class MainWindow
         // handler further down.
         resetFinalCheckSettingsButton.Click += (_, _) =>
         {
-            owner._uiPreferences.PreflightOutsideMachineAreaMode = PreflightCheckMode.Block;
-            owner._uiPreferences.PreflightOpenCutPathsMode = PreflightCheckMode.Warn;
-            owner._uiPreferences.PreflightTinySegmentsMode = PreflightCheckMode.Warn;
-            owner._uiPreferences.PreflightDuplicatePointsMode = PreflightCheckMode.Warn;
-            owner._uiPreferences.PreflightRemovedRedundantPointsMode = PreflightCheckMode.Disabled;
-            owner._uiPreferences.PreflightUnsupportedItemsMode = PreflightCheckMode.Warn;
-            owner._uiPreferences.PreflightInvalidLayerParametersMode = PreflightCheckMode.Block;
-            owner._uiPreferences.PreflightRotaryActiveMode = PreflightCheckMode.Disabled;
-            owner._uiPreferences.RequireFrameBeforeStart = false;
+            owner._uiPreferences.PreflightOutsideMachineAreaMode = LaserPreflightRuleMode.Block;
+            owner._uiPreferences.PreflightOpenCutPathsMode = LaserPreflightRuleMode.Warning;
+            owner._uiPreferences.PreflightTinySegmentsMode = LaserPreflightRuleMode.Warning;
+            owner._uiPreferences.PreflightDuplicatePointsMode = LaserPreflightRuleMode.Warning;
+            owner._uiPreferences.PreflightRemovedRedundantPointsMode = LaserPreflightRuleMode.Off;
+            owner._uiPreferences.PreflightUnsupportedItemsMode = LaserPreflightRuleMode.Warning;
+            owner._uiPreferences.PreflightInvalidLayerParametersMode = LaserPreflightRuleMode.Block;
+            owner._uiPreferences.PreflightRotaryActiveMode = LaserPreflightRuleMode.Off;
+            owner._appConfig.Machine.RequireFrameBeforeStart = false;
             owner._uiPreferences.ShowSafetyChecklistInStartJobWindow = true;
             owner._uiPreferences.ConfirmUnsavedChangesOnClose = true;
             owner._uiPreferences.MirrorFullGCodeStreamToUi = false;
             SaveUiPreferences();
-            SyncPreflightCheckComboBox(outsideAreaPreflightCombo, owner._uiPreferences.PreflightOutsideMachineAreaMode);
-            SyncPreflightCheckComboBox(openCutPathsPreflightCombo, owner._uiPreferences.PreflightOpenCutPathsMode);
-            SyncPreflightCheckComboBox(tinySegmentsPreflightCombo, owner._uiPreferences.PreflightTinySegmentsMode);
-            SyncPreflightCheckComboBox(duplicatePointsPreflightCombo, owner._uiPreferences.PreflightDuplicatePointsMode);
-            SyncPreflightCheckComboBox(redundantPointsPreflightCombo, owner._uiPreferences.PreflightRemovedRedundantPointsMode);
-            SyncPreflightCheckComboBox(unsupportedItemsPreflightCombo, owner._uiPreferences.PreflightUnsupportedItemsMode);
-            SyncPreflightCheckComboBox(invalidLayerParametersPreflightCombo, owner._uiPreferences.PreflightInvalidLayerParametersMode);
-            SyncPreflightCheckComboBox(rotaryActivePreflightCombo, owner._uiPreferences.PreflightRotaryActiveMode);
-            requireFrameBeforeStartCheck.IsChecked = owner._uiPreferences.RequireFrameBeforeStart;
+            SelectLaserPreflightRuleMode(outsideAreaPreflightCombo, owner._uiPreferences.PreflightOutsideMachineAreaMode);
+            SelectLaserPreflightRuleMode(openCutPathsPreflightCombo, owner._uiPreferences.PreflightOpenCutPathsMode);
+            SelectLaserPreflightRuleMode(tinySegmentsPreflightCombo, owner._uiPreferences.PreflightTinySegmentsMode);
+            SelectLaserPreflightRuleMode(duplicatePointsPreflightCombo, owner._uiPreferences.PreflightDuplicatePointsMode);
+            SelectLaserPreflightRuleMode(redundantPointsPreflightCombo, owner._uiPreferences.PreflightRemovedRedundantPointsMode);
+            SelectLaserPreflightRuleMode(unsupportedItemsPreflightCombo, owner._uiPreferences.PreflightUnsupportedItemsMode);
+            SelectLaserPreflightRuleMode(invalidLayerParametersPreflightCombo, owner._uiPreferences.PreflightInvalidLayerParametersMode);
+            SelectLaserPreflightRuleMode(rotaryActivePreflightCombo, owner._uiPreferences.PreflightRotaryActiveMode);
+            requireFrameBeforeStartCheck.IsChecked = owner._appConfig.Machine.RequireFrameBeforeStart;
             showSafetyChecklistCheck.IsChecked = true;
             confirmUnsavedChangesCheck.IsChecked = true;
             mirrorFullGCodeStreamCheck.IsChecked = false;
@@ -1639,7 +1639,7 @@ public partial class MainWindow
         var refreshUsbDriverStatusButton = CreateButton("Aggiorna porte COM", false);
         refreshUsbDriverStatusButton.Click += (_, _) =>
         {
-            refreshMachinePortOptions();
+            PopulatePreferredPortComboBox(preferredPortBox, ReadPreferredPortName(preferredPortBox));
             UpdateUsbSerialDriverStatus();
         };
         var downloadUsbDriverButton = CreateButton("Scarica driver CH340/CH341", false);
@@ -1765,11 +1765,7 @@ public partial class MainWindow
         clearRememberedLaserTestButton = CreateButton("Dimentica ultimi valori", false);
         // Enabled only when remembered values exist.
         clearRememberedLaserTestButton.IsEnabled = laserTestPreferencesEditor.LastPowerSpeedValues != null;
-        clearRememberedLaserTestButton.Click += (_, _) => ResetLaserTestRememberedSource(
-            caption: "Valori test laser",
-            message: "Vuoi ripristinare le impostazioni di fabbrica del feature\n«Valori test laser»?",
-            reloadDialogs: false,
-            interactive: false);
+        clearRememberedLaserTestButton.Click += ClearRememberedLaserTest_Click;
         var laserTestOptionsPanel = new StackPanel();
         laserTestOptionsPanel.Children.Add(laserTestGrid);
         laserTestOptionsPanel.Children.Add(laserTestCustomGapCheck);
@@ -1988,15 +1984,15 @@ public partial class MainWindow
         foreach (var toggle in new CheckBox[] { showWorkspaceGridCheck, showWorkspaceMinorGridCheck, showWorkspaceMajorGridCheck, linkGridSnapCheck,
             showWorkspaceMachineBorderCheck, shadeWorkspaceOutsideAreaCheck, showWorkspaceRulerNumbersCheck, showWorkspaceRulerTicksCheck, showWorkspaceSafetyMarginCheck })
         {
-            toggle.Checked += (_, _) => UpdateWorkspaceAppearanceControlState();
-            toggle.Unchecked += (_, _) => UpdateWorkspaceAppearanceControlState();
+            toggle.Checked += (_, _) => UpdateWorkspaceGridEditorState();
+            toggle.Unchecked += (_, _) => UpdateWorkspaceGridEditorState();
         }
         workspaceGridStepCombo.SelectionChanged += (_, _) =>
         {
-            UpdateWorkspaceAppearanceControlState();
+            UpdateWorkspaceGridEditorState();
             RefreshWorkspacePreview();
         };
-        UpdateWorkspaceAppearanceControlState();
+        UpdateWorkspaceGridEditorState();
         var userDataManagementGrid = new Grid { Margin = new Thickness(0, 4, 0, 0) };
         userDataManagementGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
         userDataManagementGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -2045,8 +2041,8 @@ public partial class MainWindow
         };
         clearRecentImportedFilesButton.Click += (_, _) =>
         {
-            var files = LoadRecentFiles();
-            var imports = LoadRecentImportedFiles();
+            var files = owner._appConfig.RecentProjects;
+            var imports = owner._appConfig.RecentImportedFiles;
             var count = files.Count + imports.Count;
             var result = MessageBox.Show(
                 LF("Vuoi svuotare la cronologia di {0} file recenti?", count),
@@ -2120,7 +2116,7 @@ public partial class MainWindow
         var refreshPerformanceDiagnosticsButton = CreateButton("Aggiorna dati", false);
         refreshPerformanceDiagnosticsButton.Click += RefreshPerformanceDiagnostics_Click;
         var copyPerformanceDiagnosticsButton = CreateButton("Copia dati", false);
-        copyPerformanceDiagnosticsButton.Click += (_, _) => CopyPerformanceDiagnosticsToClipboard();
+        copyPerformanceDiagnosticsButton.Click += CopyPerformanceDiagnostics_Click;
         var resetInterfaceLayoutButton = CreateButton("Ripristina layout UI", false);
         resetInterfaceLayoutButton.Click += ResetUiLayout_Click;
         var compactDisplayAndLayoutPanel = new StackPanel();
@@ -2323,9 +2319,9 @@ public partial class MainWindow
         }
 
         var topToolbarShowAllButton = CreateButton("Mostra tutti", false);
-        topToolbarShowAllButton.Click += (_, _) => SetTopToolbarPresentation(false);
+        topToolbarShowAllButton.Click += ShowAllToolbarItems_Click;
         var topToolbarCompactButton = CreateButton("Vista essenziale", false);
-        topToolbarCompactButton.Click += (_, _) => SetTopToolbarPresentation(true);
+        topToolbarCompactButton.Click += ShowEssentialToolbarItems_Click;
 
         var toolbarStack = new StackPanel();
         toolbarStack.Children.Add(new TextBlock
@@ -2468,14 +2464,14 @@ public partial class MainWindow
             var resetShowBottomZoomBar = DefaultShowBottomZoomBar;
             var resetZoomInSpeedPercent = DefaultZoomInSpeedPercent;
             var resetZoomOutSpeedPercent = DefaultZoomOutSpeedPercent;
-            var resetOutsideAreaPreflightMode = PreflightCheckMode.Block;
-            var resetOpenCutPathsPreflightMode = PreflightCheckMode.Warn;
-            var resetTinySegmentsPreflightMode = PreflightCheckMode.Warn;
-            var resetDuplicatePointsPreflightMode = PreflightCheckMode.Warn;
-            var resetRemovedRedundantPointsPreflightMode = PreflightCheckMode.Disabled;
-            var resetUnsupportedItemsPreflightMode = PreflightCheckMode.Warn;
-            var resetInvalidLayerParametersPreflightMode = PreflightCheckMode.Block;
-            var resetRotaryActivePreflightMode = PreflightCheckMode.Disabled;
+            var resetOutsideAreaPreflightMode = LaserPreflightRuleMode.Block;
+            var resetOpenCutPathsPreflightMode = LaserPreflightRuleMode.Warning;
+            var resetTinySegmentsPreflightMode = LaserPreflightRuleMode.Warning;
+            var resetDuplicatePointsPreflightMode = LaserPreflightRuleMode.Warning;
+            var resetRemovedRedundantPointsPreflightMode = LaserPreflightRuleMode.Off;
+            var resetUnsupportedItemsPreflightMode = LaserPreflightRuleMode.Warning;
+            var resetInvalidLayerParametersPreflightMode = LaserPreflightRuleMode.Block;
+            var resetRotaryActivePreflightMode = LaserPreflightRuleMode.Off;
             var resetRequireFrameBeforeStart = false;
             var resetProjectRecoveryEnabled = true;
             var resetProjectRecoveryIdleSeconds = 3;
@@ -2504,7 +2500,7 @@ public partial class MainWindow
             var resetShowWorkspaceMajorGrid = true;
             var resetWorkspaceAdaptiveGridDensity = true;
             var resetLinkGridSnapToVisualGrid = true;
-            var resetWorkspaceContextMenuPointerDistancePixels = WorkspaceContextMenuPointerDistanceDefaultPixels;
+            var resetWorkspaceContextMenuPointerDistancePixels = DefaultWorkspaceContextMenuPointerDistancePixels;
             var resetWorkspaceMinorGridOpacity = WorkspaceMinorGridDefaultOpacity;
             var resetWorkspaceMajorGridOpacity = WorkspaceMajorGridDefaultOpacity;
             var resetShowWorkspaceMachineBorder = true;
@@ -2716,7 +2712,7 @@ public partial class MainWindow
                 .ToString(CultureInfo.InvariantCulture);
             UpdateProjectRecoveryEditorState();
             UpdateWorkspaceLabelCategoryState();
-            UpdateWorkspaceAppearanceControlState();
+            UpdateWorkspaceGridEditorState();
             SyncReturnHomeControl();
             handleSizeCombo.SelectedIndex = GetSelectionHandleSizeIndex(resetSelectionHandleSize);
             uiFontScaleSlider.Value = resetUiFontScale * 100.0;
@@ -2736,14 +2732,14 @@ public partial class MainWindow
                 .ToList()
                 .FindIndex(value => Math.Abs(value - resetSnapStep) < 0.001);
             snapStepCombo.SelectedIndex = resetSnapStepIndex < 0 ? 4 : resetSnapStepIndex;
-            outsideAreaPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetOutsideAreaPreflightMode);
-            openCutPathsPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetOpenCutPathsPreflightMode);
-            tinySegmentsPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetTinySegmentsPreflightMode);
-            duplicatePointsPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetDuplicatePointsPreflightMode);
-            redundantPointsPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetRemovedRedundantPointsPreflightMode);
-            unsupportedItemsPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetUnsupportedItemsPreflightMode);
-            invalidLayerParametersPreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetInvalidLayerParametersPreflightMode);
-            rotaryActivePreflightCombo.SelectedIndex = PreflightModeToComboIndex(resetRotaryActivePreflightMode);
+            SelectLaserPreflightRuleMode(outsideAreaPreflightCombo, resetOutsideAreaPreflightMode);
+            SelectLaserPreflightRuleMode(openCutPathsPreflightCombo, resetOpenCutPathsPreflightMode);
+            SelectLaserPreflightRuleMode(tinySegmentsPreflightCombo, resetTinySegmentsPreflightMode);
+            SelectLaserPreflightRuleMode(duplicatePointsPreflightCombo, resetDuplicatePointsPreflightMode);
+            SelectLaserPreflightRuleMode(redundantPointsPreflightCombo, resetRemovedRedundantPointsPreflightMode);
+            SelectLaserPreflightRuleMode(unsupportedItemsPreflightCombo, resetUnsupportedItemsPreflightMode);
+            SelectLaserPreflightRuleMode(invalidLayerParametersPreflightCombo, resetInvalidLayerParametersPreflightMode);
+            SelectLaserPreflightRuleMode(rotaryActivePreflightCombo, resetRotaryActivePreflightMode);
             var resetSnapTolerancePixelsResolved = new[] { 4.0, 8.0, 12.0, 16.0, 24.0 }
                 .ToList()
                 .FindIndex(value => Math.Abs(value - resetSnapTolerancePixels) < 0.001);
@@ -2832,15 +2828,15 @@ public partial class MainWindow
             owner._uiPreferences.ShowBottomZoomBar = showBottomZoomBarCheck.IsChecked == true;
             owner._uiPreferences.ZoomInStepPercent = Math.Clamp(zoomInSpeedSlider.Value, 5.0, 100.0);
             owner._uiPreferences.ZoomOutStepPercent = Math.Clamp(zoomOutSpeedSlider.Value, 5.0, 100.0);
-            owner._uiPreferences.PreflightOutsideMachineAreaMode = GetPreflightModeFromComboBox(outsideAreaPreflightCombo);
-            owner._uiPreferences.PreflightOpenCutPathsMode = GetPreflightModeFromComboBox(openCutPathsPreflightCombo);
-            owner._uiPreferences.PreflightTinySegmentsMode = GetPreflightModeFromComboBox(tinySegmentsPreflightCombo);
-            owner._uiPreferences.PreflightDuplicatePointsMode = GetPreflightModeFromComboBox(duplicatePointsPreflightCombo);
-            owner._uiPreferences.PreflightRemovedRedundantPointsMode = GetPreflightModeFromComboBox(redundantPointsPreflightCombo);
-            owner._uiPreferences.PreflightUnsupportedItemsMode = GetPreflightModeFromComboBox(unsupportedItemsPreflightCombo);
-            owner._uiPreferences.PreflightInvalidLayerParametersMode = GetPreflightModeFromComboBox(invalidLayerParametersPreflightCombo);
-            owner._uiPreferences.PreflightRotaryActiveMode = GetPreflightModeFromComboBox(rotaryActivePreflightCombo);
-            owner._uiPreferences.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
+            owner._uiPreferences.PreflightOutsideMachineAreaMode = ReadLaserPreflightRuleMode(outsideAreaPreflightCombo, LaserPreflightRuleMode.Block);
+            owner._uiPreferences.PreflightOpenCutPathsMode = ReadLaserPreflightRuleMode(openCutPathsPreflightCombo, LaserPreflightRuleMode.Warning);
+            owner._uiPreferences.PreflightTinySegmentsMode = ReadLaserPreflightRuleMode(tinySegmentsPreflightCombo, LaserPreflightRuleMode.Warning);
+            owner._uiPreferences.PreflightDuplicatePointsMode = ReadLaserPreflightRuleMode(duplicatePointsPreflightCombo, LaserPreflightRuleMode.Warning);
+            owner._uiPreferences.PreflightRemovedRedundantPointsMode = ReadLaserPreflightRuleMode(redundantPointsPreflightCombo, LaserPreflightRuleMode.Warning);
+            owner._uiPreferences.PreflightUnsupportedItemsMode = ReadLaserPreflightRuleMode(unsupportedItemsPreflightCombo, LaserPreflightRuleMode.Off);
+            owner._uiPreferences.PreflightInvalidLayerParametersMode = ReadLaserPreflightRuleMode(invalidLayerParametersPreflightCombo, LaserPreflightRuleMode.Off);
+            owner._uiPreferences.PreflightRotaryActiveMode = ReadLaserPreflightRuleMode(rotaryActivePreflightCombo, LaserPreflightRuleMode.Off);
+            owner._appConfig.Machine.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
             owner._uiPreferences.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
             owner._uiPreferences.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
             owner._uiPreferences.ProjectRecoveryIdleSeconds =
@@ -3302,6 +3298,54 @@ public partial class MainWindow
         // Runs on every close: Apply, Cancel or the window's close box.
         dialog.Closed += (_, _) => RestoreWorkspaceColorPreview();
         dialog.ShowDialog();
+    }
+
+    // Raised while code, not the user, sets the compact mode check or the profile combo.
+    private bool updatingCompactInterfaceFromWindows;
+    private bool updatingInterfaceResolutionControls;
+
+    // Selects the profile combo item tagged with the given profile; the combo's SelectionChanged
+    // refreshes the compact mode controls.
+    internal void SelectInterfaceResolutionProfile(string profile)
+    {
+        updatingInterfaceResolutionControls = true;
+        try
+        {
+            interfaceResolutionProfileCombo.SelectedItem = interfaceResolutionProfileCombo.Items
+                .OfType<ComboBoxItem>()
+                .FirstOrDefault(item => string.Equals(item.Tag as string, profile, StringComparison.Ordinal));
+        }
+        finally
+        {
+            updatingInterfaceResolutionControls = false;
+        }
+    }
+
+    // Stores the profile selected in the combo and lets the main window apply it at once.
+    internal void ApplyInterfaceResolutionProfileNow()
+    {
+        owner._uiPreferences.InterfaceResolutionProfile = NormalizeInterfaceResolutionProfile(
+            (interfaceResolutionProfileCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? InterfaceResolutionProfileAuto);
+        owner.ApplyAutomaticInterfaceResolutionProfileAfterDisplayChange();
+    }
+
+    // Returns the chosen folder, or an empty string when the picker is cancelled.
+    internal string ChooseFolderWithNativeDialog(string initialFolder)
+    {
+        var folderDialog = new Microsoft.Win32.OpenFolderDialog
+        {
+            Title = Loc.T("Cartella predefinita per le esportazioni"),
+            InitialDirectory = initialFolder,
+            Multiselect = false
+        };
+        return folderDialog.ShowDialog(dialog) == true ? folderDialog.FolderName : string.Empty;
+    }
+
+    // _uiPreferences is stored through the app configuration file.
+    internal void SaveUiPreferences()
+    {
+        owner.CaptureCurrentConfigurationIntoAppConfig();
+        owner.SaveAppConfigurationToDisk();
     }
 }
 }
