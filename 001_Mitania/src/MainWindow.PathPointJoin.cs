@@ -206,9 +206,9 @@ public partial class MainWindow
         }
 
         SetPolylineFromAbsolutePoints(_selectedItem, NormalizePathPoints(joinedPoints, false), false);
-        ApplyItemToVisual(_selectedItem, preserveView: true, updateStoredPoints: true);
+        ApplyItemToVisual(_selectedItem);
         // The removal's own status is suppressed so the join message below is the one shown.
-        RemoveWorkspaceItem(convertedTarget, updateStatusAfterRemoval: false);
+        RemoveWorkspaceItem(convertedTarget, pushUndo: false);
         SelectItem(_selectedItem);
 
         // Dopo l'unione il nodo selezionato resta quello del punto di giunzione.

@@ -284,7 +284,7 @@ public partial class MainWindow
                 ? selectedBufferSize
                 : GrblRxBufferSizeMode.Automatic;
 
-            bool arcsEnabled = arcMode != GCodeArcFitMode.Disabled;
+            bool arcsEnabled = arcMode != GCodeArcFitMode.Off;
             arcToleranceBox.IsEnabled = arcsEnabled;
             arcMinimumRadiusBox.IsEnabled = arcsEnabled;
             arcMinimumSweepBox.IsEnabled = arcsEnabled;

@@ -800,7 +800,7 @@ public partial class MainWindow
             IsRasterPowerLine = true,
             RasterSegmentPowerPercentOverrides = powers.Select(power => Math.Clamp(power, 0.0, 100.0)).ToList()
         };
-        SetPolylineFromAbsolutePoints(item, points, closed: false);
+        SetPolylineFromAbsolutePoints(item, points, isClosed: false);
         items.Add(item);
     }
 

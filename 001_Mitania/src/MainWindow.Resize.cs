@@ -222,7 +222,7 @@ public partial class MainWindow
                         End = ScaleResizePointAroundCenter(segment.End, _orientedResizeStartCenter, targetCenter, scaleXFactor, scaleYFactor)
                     })
                     .ToList();
-                ApplyBezierSegmentsToPolylineItem(_selectedItem, scaledSegments, snapshot.IsClosedPolyline);
+                ApplyBezierSegmentsToPolylineItem(_selectedItem, scaledSegments, snapshot.IsClosedPolyline, 16);
                 // Node modes are copied from the snapshot into a new list, so edits to the item do
                 // not touch the snapshot. Smooth is passed as the default mode.
                 _selectedItem.BezierNodeModes = snapshot.BezierNodeModes

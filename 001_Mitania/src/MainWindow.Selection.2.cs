@@ -129,7 +129,7 @@ public partial class MainWindow
         foreach (var item in selectedItems)
         {
             MirrorWorkspaceItem(item, mirrorAxis, horizontal);
-            ApplyItemToVisual(item, refreshCommandText: true, updateStatus: true);
+            ApplyItemToVisual(item);
         }
 
         RefreshSelectionVisuals();
@@ -204,7 +204,7 @@ public partial class MainWindow
         SaveStateForUndo("MirrorCopySelectedItems");
         foreach (var copy in mirroredCopies)
         {
-            AddWorkspaceItem(copy, selectItem: false, refreshCommandText: false);
+            AddWorkspaceItem(copy, false, false);
         }
 
         SetSelection(mirroredCopies, mirroredCopies.LastOrDefault());

@@ -659,8 +659,8 @@ namespace Mitania
                     // removed, so the joined shape is never lost.
                     joined = NormalizePathPoints(joined, false);
                     SetPolylineFromAbsolutePoints(currentResult, joined, false);
-                    ApplyItemToVisual(currentResult, redraw: true, refreshInspector: true);
-                    RemoveWorkspaceItem(bestMate, refreshInspector: false);
+                    ApplyItemToVisual(currentResult);
+                    RemoveWorkspaceItem(bestMate, pushUndo: false);
                     joinCount++;
                     joinedResult = currentResult;
 
@@ -706,7 +706,7 @@ namespace Mitania
             }
 
             SetPolylineFromAbsolutePoints(item, NormalizePathPoints(closed, true), isClosed: true);
-            ApplyItemToVisual(item, redraw: true, refreshInspector: true);
+            ApplyItemToVisual(item);
             return true;
         }
 

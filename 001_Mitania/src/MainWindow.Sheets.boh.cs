@@ -34,7 +34,7 @@ public partial class MainWindow : Window
         _virtualWorkspaceSheetsEnabled = true;
         // Clears the user's hide choice so the new sheet is visible in the strip.
         _virtualWorkspaceSheetsPanelHiddenByUser = false;
-        LoadVirtualWorkspaceSheetIntoMainWorkspace(_virtualWorkspaceSheets.Count - 1, keepItemSelection: true);
+        LoadVirtualWorkspaceSheetIntoMainWorkspace(_virtualWorkspaceSheets.Count - 1, fitView: true);
         UpdateStatus(Loc.F("Status.040", $"Creato {newSheet.Name}: foglio vuoto pronto per altri pezzi. Sempre una griglia reale alla volta, perché il laser non ha il dono dell'ubiquità."));
         e.Handled = true;
     }
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
             if (deletedActiveSheet && _virtualWorkspaceSheets.Count == 1)
             {
                 _activeVirtualWorkspaceSheetIndex = 0;
-                LoadVirtualWorkspaceSheetIntoMainWorkspace(0, keepItemSelection: true);
+                LoadVirtualWorkspaceSheetIntoMainWorkspace(0, fitView: true);
             }
             else
             {
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
         // Names become Foglio 1..n with no gaps. This runs before the reload or refresh so the
         // cards show the new names. deletedName was captured earlier and keeps the old name.
         RenumberVirtualWorkspaceSheets();
-        if (deletedActiveSheet) LoadVirtualWorkspaceSheetIntoMainWorkspace(_activeVirtualWorkspaceSheetIndex, keepItemSelection: true);
+        if (deletedActiveSheet) LoadVirtualWorkspaceSheetIntoMainWorkspace(_activeVirtualWorkspaceSheetIndex, fitView: true);
         else RefreshVirtualWorkspaceSheetPreviewStrip();
 
         UpdateStatus(Loc.F("Status.042", $"Eliminato {deletedName}. Restano {_virtualWorkspaceSheets.Count} fogli virtuali."));
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
                 return new EllipseGeometry(new Rect(0, 0, Math.Max(0.1, item.Width), Math.Max(0.1, item.Height)));
 
             case WorkspaceItemKind.Text:
-                return BuildTextGeometry(item, 0, showSelectionBoundsOnly: true);
+                return BuildTextGeometry(item, 0, materializeCurves: true);
 
             case WorkspaceItemKind.Image:
                 return new RectangleGeometry(new Rect(0, 0, Math.Max(0.1, item.Width), Math.Max(0.1, item.Height)), 1.5, 1.5);

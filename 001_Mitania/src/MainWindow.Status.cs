@@ -79,7 +79,7 @@ public partial class MainWindow
                 case "remote.laser.anchor":
                     // Absolute mode is checked before the anchor is parsed, so any anchor is
                     // refused there.
-                    if (_laserJobStartMode == MainWindow.LaserJobStartMode.Absolute)
+                    if (_laserJobStartMode == MainWindow.LaserJobStartMode.AbsoluteCoordinates)
                         return MobileRemoteFailure("Il punto iniziale non serve con coordinate assolute.");
                     if (!Enum.TryParse(request.Value, true, out LaserJobStartAnchor anchor))
                         return MobileRemoteFailure("Punto iniziale non valido.");

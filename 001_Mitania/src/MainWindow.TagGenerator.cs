@@ -313,10 +313,10 @@ public partial class MainWindow
     private static WorkspaceItem CreateTagHoleItem(TagGeneratorSettings settings, Point center)
     {
         // Round holes are sized by HoleDiameter. Other holes use HoleWidth and HoleHeight.
-        if (settings.HoleKind == TagHoleKind.Round)
+        if (settings.HoleKind == TagHoleKind.Circle)
         {
             var radius = settings.HoleDiameter / 2d;
-            return WorkspaceItem.CreateEllipse(center.X - radius, center.Y - radius, settings.HoleDiameter, settings.HoleDiameter);
+            return WorkspaceItem.CreateEllipse(center.X - radius, center.Y - radius, settings.HoleDiameter, settings.HoleDiameter, circle: true);
         }
 
         var width = settings.HoleWidth;
@@ -349,7 +349,7 @@ public partial class MainWindow
 
         if (settings.ShapeIndex == 3)
         {
-            return WorkspaceItem.CreateEllipse(x + inset, y + inset, width, height, closed: false);
+            return WorkspaceItem.CreateEllipse(x + inset, y + inset, width, height, circle: false);
         }
 
         var item = WorkspaceItem.CreateRectangle(x + inset, y + inset, width, height);
@@ -376,9 +376,9 @@ public partial class MainWindow
         {
             var holeWidth = settings.HoleWidth;
             var holeHeight = settings.HoleHeight;
-            var cornerRadius = settings.HoleKind == TagHoleKind.Round ? holeWidth / 2d : Math.Min(holeWidth, holeHeight) / 2d;
+            var cornerRadius = settings.HoleKind == TagHoleKind.Circle ? holeWidth / 2d : Math.Min(holeWidth, holeHeight) / 2d;
             List<Point> points;
-            if (settings.HoleKind == TagHoleKind.Round)
+            if (settings.HoleKind == TagHoleKind.Circle)
             {
                 points = new List<Point>();
                 // A round hole is approximated by 16 points on its circle.
@@ -547,7 +547,8 @@ public partial class MainWindow
                 holeCenter.X - holeRadius,
                 holeCenter.Y - holeRadius,
                 settings.HoleDiameter,
-                settings.HoleDiameter);
+                settings.HoleDiameter,
+                circle: true);
             hole.Name = $"Targhetta foro {columnNumber}-{rowNumber}";
             hole.Operation = OperationKind.Cut;
             hole.StrokeThickness = 0.32;
@@ -645,9 +646,9 @@ public partial class MainWindow
 
         var envelopeSamples = BuildVerticalEnvelopeFromSamples(textSamples, 0.5, 2);
 
-        var simplified = SimplifyPolyline(envelopeSamples, toleranceMm: 0.05, isClosed: true);
+        var simplified = SimplifyPolyline(envelopeSamples, tolerance: 0.05, closed: true);
 
-        return NormalizePathPoints(simplified, closed: true);
+        return NormalizePathPoints(simplified, isClosed: true);
     }
 
     private Size MeasureTagTextNaturalSize(string text, double fontSize)

@@ -42,7 +42,11 @@ public partial class MainWindow
                 item,
                 size,
                 resizeWidth,
-                item.IsSlotItem ? "asola Vectorforge" : "rettangolo compatibile");
+                item.IsSlotItem ? "asola Vectorforge" : "rettangolo compatibile",
+                ThicknessAdapterCandidateKind.SlotGeometry,
+                null,
+                -1,
+                -1);
             return true;
         }
 
@@ -67,7 +71,11 @@ public partial class MainWindow
                 item,
                 size,
                 resizeWidth,
-                item.IsSlotItem ? "asola Vectorforge" : "polilinea chiusa compatibile");
+                item.IsSlotItem ? "asola Vectorforge" : "polilinea chiusa compatibile",
+                ThicknessAdapterCandidateKind.SlotGeometry,
+                null,
+                -1,
+                -1);
             return true;
         }
 
@@ -99,7 +107,9 @@ public partial class MainWindow
                 resizeWidth,
                 $"incastro {kind} {SideLabel(pair.Key)}",
                 ThicknessAdapterCandidateKind.JointDepth,
-                pair.Key);
+                pair.Key,
+                -1,
+                -1);
         }
     }
 

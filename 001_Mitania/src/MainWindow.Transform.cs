@@ -221,7 +221,7 @@ namespace Mitania
             {
                 _selectedItem = items[0];
                 SnapSelectedIfNeeded();
-                ApplyItemToVisual(items[0], updatePropertyEditors: true, updateMaskPosition: true);
+                ApplyItemToVisual(items[0]);
             }
 
             RefreshSelectionVisuals();
@@ -253,8 +253,8 @@ namespace Mitania
             var originalHeight = Math.Max(originalMinimum, _selectedItem.Height);
             var variables = GetSelectedItemExpressionVariables();
 
-            if (!TryEvaluateNumericTextBox(WidthTextBox, out var width, variables, originalWidth, minimumValue: originalMinimum) ||
-                !TryEvaluateNumericTextBox(HeightTextBox, out var height, variables, originalHeight, minimumValue: originalMinimum))
+            if (!TryEvaluateNumericTextBox(WidthTextBox, out var width, variables, originalWidth, min: originalMinimum) ||
+                !TryEvaluateNumericTextBox(HeightTextBox, out var height, variables, originalHeight, min: originalMinimum))
             {
                 return;
             }
@@ -381,7 +381,7 @@ namespace Mitania
                 SnapResizedItemIfNeeded();
             }
             RestoreSingleItemNumericAnchor(_selectedItem, anchorPoint);
-            ApplyItemToVisual(_selectedItem, updatePropertyEditors: true, updateMaskPosition: true);
+            ApplyItemToVisual(_selectedItem);
             RefreshSelectionVisuals();
 
             UpdateInspectorAfterNumericCommit(WidthTextBox, _selectedItem.Width, HeightTextBox, _selectedItem.Height);
@@ -406,8 +406,8 @@ namespace Mitania
             }
 
             var variables = GetSelectedItemExpressionVariables();
-            if (!TryEvaluateNumericTextBox(ScaleXPercentTextBox, out var scaleXPercent, variables, minimumValue: 0.0001) ||
-                !TryEvaluateNumericTextBox(ScaleYPercentTextBox, out var scaleYPercent, variables, minimumValue: 0.0001))
+            if (!TryEvaluateNumericTextBox(ScaleXPercentTextBox, out var scaleXPercent, variables, min: 0.0001) ||
+                !TryEvaluateNumericTextBox(ScaleYPercentTextBox, out var scaleYPercent, variables, min: 0.0001))
             {
                 return;
             }
@@ -523,7 +523,7 @@ namespace Mitania
                 SnapResizedItemIfNeeded();
             }
             RestoreSingleItemNumericAnchor(_selectedItem, anchorPoint);
-            ApplyItemToVisual(_selectedItem, updatePropertyEditors: true, updateMaskPosition: true);
+            ApplyItemToVisual(_selectedItem);
             RefreshSelectionVisuals();
             UpdateInspectorAfterNumericCommit(ScaleXPercentTextBox, scaleXPercent, ScaleYPercentTextBox, scaleYPercent);
         }
@@ -595,7 +595,7 @@ namespace Mitania
                         snapshot.Item.X = snapshot.X + centerDelta.X;
                         snapshot.Item.Y = snapshot.Y + centerDelta.Y;
                         snapshot.Item.RotationDegrees = NormalizeDegrees(snapshot.RotationDegrees + deltaForLinkedItems);
-                        ApplyItemToVisual(snapshot.Item, updatePropertyEditors: true, updateMaskPosition: true);
+                        ApplyItemToVisual(snapshot.Item);
                     }
                 }
                 finally
@@ -603,14 +603,14 @@ namespace Mitania
                     _applyingDistanceConstraints = previousApplyingDistanceConstraints;
                 }
 
-                UpdateDistanceConstraintMeasurementsForChangedItems(rotationSnapshots.Select(snapshot => snapshot.Item), processLinkedItems: true);
+                UpdateDistanceConstraintMeasurementsForChangedItems(rotationSnapshots.Select(snapshot => snapshot.Item), queueVisualRefresh: true);
             }
             else
             {
                 SaveStateForUndo("ApplyInspectorRotationField");
                 item.RotationDegrees = normalized;
                 RestoreSingleItemNumericAnchor(item, anchorPoint);
-                ApplyItemToVisual(item, updatePropertyEditors: true, updateMaskPosition: true);
+                ApplyItemToVisual(item);
             }
 
             RefreshSelectionVisuals();
@@ -697,7 +697,7 @@ namespace Mitania
                     snapshot.Item.X = snapshot.X + centerDelta.X;
                     snapshot.Item.Y = snapshot.Y + centerDelta.Y;
                     snapshot.Item.RotationDegrees = NormalizeDegrees(snapshot.RotationDegrees + deltaDegrees);
-                    ApplyItemToVisual(snapshot.Item, updatePropertyEditors: true, updateMaskPosition: true);
+                    ApplyItemToVisual(snapshot.Item);
                 }
             }
             finally
@@ -705,7 +705,7 @@ namespace Mitania
                 _applyingDistanceConstraints = previousApplyingDistanceConstraints;
             }
 
-            UpdateDistanceConstraintMeasurementsForChangedItems(snapshots.Select(snapshot => snapshot.Item), processLinkedItems: true);
+            UpdateDistanceConstraintMeasurementsForChangedItems(snapshots.Select(snapshot => snapshot.Item), queueVisualRefresh: true);
 
             RefreshSelectionVisuals();
             QueueSkiaWorkspaceRenderRefresh();

@@ -507,7 +507,7 @@ namespace Mitania
         {
             return packingMode switch
             {
-                MainWindow.NestingPackingMode.Ordered => "righe ordinate",
+                MainWindow.NestingPackingMode.OrderedRows => "righe ordinate",
                 MainWindow.NestingPackingMode.FillGaps => "riempi buchi",
                 _ => "riempi buchi"
             };
@@ -879,7 +879,7 @@ namespace Mitania
             List<MainWindow.WorkspaceItem> duplicated = CloneSelectedItemsWithOffset(selected, uniqueOffset);
             foreach (MainWindow.WorkspaceItem item in duplicated)
             {
-                AddWorkspaceItem(item, pushUndo: false, renderNow: false);
+                AddWorkspaceItem(item, false, false);
             }
 
             SetSelection(duplicated, duplicated.LastOrDefault());
@@ -969,7 +969,7 @@ namespace Mitania
             List<MainWindow.WorkspaceItem> duplicated = CloneSelectedItemsWithOffset(selected, uniqueOffset);
             foreach (MainWindow.WorkspaceItem item in duplicated)
             {
-                AddWorkspaceItem(item, pushUndo: false, renderNow: false);
+                AddWorkspaceItem(item, false, false);
             }
 
             SetSelection(duplicated, duplicated.LastOrDefault());

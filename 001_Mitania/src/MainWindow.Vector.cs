@@ -200,7 +200,7 @@ namespace Mitania
             ApplyBezierSegmentsToPolylineItem(item, absoluteSegments, item.IsClosedPolyline, 16);
             SelectItem(item);
             SelectBezierSegment(segmentIndex, _selectedBezierSegmentT);
-            ApplyItemToVisual(item, redrawVisual: true, keepSelection: true);
+            ApplyItemToVisual(item);
             UpdateInspector();
             UpdateOperationPanelUI();
             UpdateStatus(Loc.F("Status.122",
@@ -236,7 +236,7 @@ namespace Mitania
             ApplyBezierSegmentsToPolylineItem(item, absoluteSegments, item.IsClosedPolyline, 16);
             SelectItem(item);
             SelectBezierSegment(segmentIndex, _selectedBezierSegmentT);
-            ApplyItemToVisual(item, redrawVisual: true, keepSelection: true);
+            ApplyItemToVisual(item);
             UpdateInspector();
             UpdateOperationPanelUI();
             UpdateStatus(Loc.F("Status.123",
@@ -272,7 +272,7 @@ namespace Mitania
                         }
                     }
 
-                    ApplyItemToVisual(item, redrawVisual: true, keepSelection: true);
+                    ApplyItemToVisual(item);
                     RefreshSelectionVisuals();
                     UpdateInspector();
                     UpdateOperationPanelUI();
@@ -307,7 +307,7 @@ namespace Mitania
                 _selectedNodeIndices.Add(activeNodeIndex);
             }
 
-            ApplyItemToVisual(item, redrawVisual: true, keepSelection: true);
+            ApplyItemToVisual(item);
             RefreshSelectionVisuals();
             UpdateInspector();
             UpdateOperationPanelUI();
@@ -435,7 +435,7 @@ namespace Mitania
             ClearSelectedBezierSegment();
             _selectedNodeIndices.Clear();
             _activeNodeIndex = -1;
-            ApplyItemToVisual(item, redrawVisual: true, keepSelection: true);
+            ApplyItemToVisual(item);
             RefreshSelectionVisuals();
             UpdateInspector();
             UpdateOperationPanelUI();
@@ -512,7 +512,7 @@ namespace Mitania
             // The flattened path is plain points, so the per-node curve modes no longer apply.
             _selectedItem.BezierNodeModes.Clear();
             ClearNodeSelection();
-            ApplyItemToVisual(_selectedItem, redrawVisual: true, keepSelection: true);
+            ApplyItemToVisual(_selectedItem);
             RefreshSelectionVisuals();
             UpdateInspector();
             UpdateOperationPanelUI();
@@ -755,7 +755,7 @@ namespace Mitania
 
             SaveStateForUndo(nameof(WeldSelectedNodes_Click));
             SetPolylineFromAbsolutePoints(item, NormalizePathPoints(points, item.IsClosedPolyline), item.IsClosedPolyline);
-            ApplyItemToVisual(item, redrawVisual: true, keepSelection: true);
+            ApplyItemToVisual(item);
             SelectItem(item);
 
             var updatedPoints = GetAbsolutePolylinePoints(item);

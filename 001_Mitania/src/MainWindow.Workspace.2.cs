@@ -101,7 +101,7 @@ namespace Mitania
                 Visibility = Visibility.Collapsed
             };
 
-            ApplyWorkspaceOverlayLabelStyle(_measureInfoBadge, _measureInfoTextBlock, GetWorkspaceZoomScale(), interactive: true, compact: false);
+            ApplyWorkspaceOverlayLabelStyle(_measureInfoBadge, _measureInfoTextBlock, GetWorkspaceZoomScale(), compensateForWorkspaceZoom: true, prominent: false);
 
             // The selection box sits at 3999, just below these overlays. The cursor lines sit at
             // 4010, above the info badge at 4003, so the crosshair draws over the label.
@@ -538,7 +538,7 @@ namespace Mitania
         private Geometry? BuildDirectionalSelectionRectangleGeometry(WorkspaceItem item)
         {
             var visualMargins = GetJointVisualMargins(item);
-            var sourceGeometry = BuildRectangleGeometry(item, strokeOffsetMm: 0);
+            var sourceGeometry = BuildRectangleGeometry(item, inset: 0);
             // Rectangles are placed at the item position less their joint visual margins. Ellipse,
             // line and image geometry is already built at X/Y, so those get no offset.
             return ApplyDirectionalSelectionTransforms(sourceGeometry, item, item.X - visualMargins.Left, item.Y - visualMargins.Top);
@@ -564,7 +564,7 @@ namespace Mitania
 
         private Geometry? BuildDirectionalSelectionTextGeometry(WorkspaceItem item)
         {
-            var sourceGeometry = BuildTextGeometry(item, 0, outlineMode: true);
+            var sourceGeometry = BuildTextGeometry(item, 0, materializeCurves: true);
             return ApplyDirectionalSelectionTransforms(sourceGeometry, item, item.X, item.Y);
         }
 

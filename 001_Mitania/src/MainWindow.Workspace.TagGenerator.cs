@@ -546,7 +546,7 @@ public partial class MainWindow
         // value gives square corners.
         if (settings.ShapeIndex == 3)
         {
-            return WorkspaceItem.CreateEllipse(x, y, settings.Width, settings.Height, filled: false);
+            return WorkspaceItem.CreateEllipse(x, y, settings.Width, settings.Height, circle: false);
         }
 
         var rectangle = WorkspaceItem.CreateRectangle(x, y, settings.Width, settings.Height);

@@ -355,7 +355,7 @@ public partial class MainWindow
         {
             _shapeCornerNumericInputActive = false;
             RestoreShapeCornerNumericFallbackState();
-            ApplyItemToVisual(_selectedItem, prefetchPreview: true, forceModelRebuild: true);
+            ApplyItemToVisual(_selectedItem);
             RefreshSelectionVisuals();
             UpdateInspector();
         }
@@ -517,7 +517,7 @@ public partial class MainWindow
         // Drops any all-corners preview before the per-corner lists are set up.
         RestoreShapeCornerNumericFallbackState();
         EnsureIndividualShapeCornerTreatments(_selectedItem);
-        ApplyItemToVisual(_selectedItem, prefetchPreview: true, forceModelRebuild: true);
+        ApplyItemToVisual(_selectedItem);
         RefreshSelectionVisuals();
         UpdateInspector();
         Mouse.OverrideCursor = Cursors.Arrow;
@@ -797,7 +797,7 @@ public partial class MainWindow
 
         if (string.IsNullOrWhiteSpace(_shapeCornerNumericInputBuffer))
         {
-            ApplyItemToVisual(_selectedItem, prefetchPreview: true, forceModelRebuild: true);
+            ApplyItemToVisual(_selectedItem);
             RefreshSelectionVisuals();
             UpdateInspector();
             return;
@@ -810,7 +810,7 @@ public partial class MainWindow
             return;
         }
 
-        ApplyItemToVisual(_selectedItem, prefetchPreview: true, forceModelRebuild: true);
+        ApplyItemToVisual(_selectedItem);
         RefreshSelectionVisuals();
         UpdateInspector();
     }
@@ -857,7 +857,7 @@ public partial class MainWindow
             _selectedItem.RectangleCornerRadius = value;
         }
 
-        ApplyItemToVisual(_selectedItem, prefetchPreview: true, forceModelRebuild: true);
+        ApplyItemToVisual(_selectedItem);
         RefreshSelectionVisuals();
         UpdateInspector();
     }

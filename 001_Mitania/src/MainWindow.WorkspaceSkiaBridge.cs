@@ -638,7 +638,7 @@ public partial class MainWindow
     {
         try
         {
-            var textGeometry = BuildTextGeometry(item, 0, visualizeNodes: true);
+            var textGeometry = BuildTextGeometry(item, 0, materializeCurves: true);
             var pathOutlines = new List<WorkspaceRenderPath>();
             foreach (var figure in ExtractCurvePathFigures(textGeometry, null, false, 0.015))
             {

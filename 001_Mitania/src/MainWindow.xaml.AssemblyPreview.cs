@@ -574,7 +574,7 @@ public partial class MainWindow
             {
                 // Hole walls are built inverted so they face into the opening rather than into the
                 // panel material.
-                AddAssemblyPreviewContourWalls(edgeGeometry, hole, origin, layerMaxZ, layerMinZ, inverted: true);
+                AddAssemblyPreviewContourWalls(edgeGeometry, hole, origin, layerMaxZ, layerMinZ, reverse: true);
             }
 
             if (edgeGeometry.Positions.Count == 0)

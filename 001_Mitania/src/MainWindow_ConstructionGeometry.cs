@@ -489,7 +489,7 @@ namespace Mitania
 
             bool changed = UpdateConstructionLineEndpoints(line, start, end);
             if (changed)
-                ApplyItemToVisual(line, refreshGeometryMenu: false, updateHandles: true);
+                ApplyItemToVisual(line, queueSkiaRefresh: false);
             return changed;
         }
 
@@ -655,7 +655,7 @@ namespace Mitania
             }
             else
             {
-                SetPolylineFromAbsolutePoints(line, points, closePath: false);
+                SetPolylineFromAbsolutePoints(line, points, isClosed: false);
             }
             return true;
         }
@@ -790,7 +790,7 @@ namespace Mitania
                     changed = true;
                 }
                 if (changed && updateVisuals)
-                    ApplyItemToVisual(item, refreshGeometryMenu: false, updateHandles: true);
+                    ApplyItemToVisual(item, queueSkiaRefresh: false);
             }
         }
     }

@@ -221,7 +221,7 @@ namespace Mitania
             item.FourWaySymmetryEnabled = true;
             item.FourWaySymmetryCenterX = center.X;
             item.FourWaySymmetryCenterY = center.Y;
-            ApplyItemToVisual(item, updateFlowTexture: true, rebuildFlowMesh: true);
+            ApplyItemToVisual(item);
             RefreshSelectionVisuals();
             QueueSkiaWorkspaceRenderRefresh();
             UpdateInspector();
@@ -291,11 +291,11 @@ namespace Mitania
                 item,
                 absoluteSegments,
                 item.IsClosedPolyline,
-                sampleSegments: 16);
+                samplesPerSegment: 16);
             item.FourWaySymmetryEnabled = true;
             item.FourWaySymmetryCenterX = center.X;
             item.FourWaySymmetryCenterY = center.Y;
-            ApplyItemToVisual(item, updateFlowTexture: true, rebuildFlowMesh: true);
+            ApplyItemToVisual(item);
             RefreshSelectionVisuals();
             QueueSkiaWorkspaceRenderRefresh();
             UpdateInspector();
@@ -366,12 +366,12 @@ namespace Mitania
                 item,
                 absoluteSegments,
                 item.IsClosedPolyline,
-                sampleSegments: 16);
+                samplesPerSegment: 16);
 
             item.FourWaySymmetryEnabled = true;
             item.FourWaySymmetryCenterX = sourceCenter.X;
             item.FourWaySymmetryCenterY = sourceCenter.Y;
-            ApplyItemToVisual(item, updateFlowTexture: true, rebuildFlowMesh: true);
+            ApplyItemToVisual(item);
             RefreshSelectionVisuals();
             QueueSkiaWorkspaceRenderRefresh();
             UpdateInspector();
@@ -729,7 +729,7 @@ namespace Mitania
                 item.BezierNodeModes.Insert(insertModeIndex, BezierNodeMode.Smooth);
             }
 
-            ApplyBezierSegmentsToPolylineItem(item, absoluteSegments, item.IsClosedPolyline, sampleSegments: 16);
+            ApplyBezierSegmentsToPolylineItem(item, absoluteSegments, item.IsClosedPolyline, samplesPerSegment: 16);
 
             var updatedNodes = GetAbsoluteBezierNodePoints(item);
             // Segment indices shifted during the splits, so the node is found again by its
@@ -739,7 +739,7 @@ namespace Mitania
             {
                 var updatedSegments = GetAbsoluteBezierSegments(item);
                 ApplyFourWaySymmetryForBezierSegments(item, updatedSegments, selectedNodeIndex);
-                ApplyBezierSegmentsToPolylineItem(item, updatedSegments, item.IsClosedPolyline, sampleSegments: 16);
+                ApplyBezierSegmentsToPolylineItem(item, updatedSegments, item.IsClosedPolyline, samplesPerSegment: 16);
             }
 
             item.FourWaySymmetryEnabled = true;
@@ -800,12 +800,12 @@ namespace Mitania
                 DeleteBezierNodeFromAbsoluteSegments(absoluteSegments, item, index);
             }
 
-            ApplyBezierSegmentsToPolylineItem(item, absoluteSegments, item.IsClosedPolyline, sampleSegments: 16);
+            ApplyBezierSegmentsToPolylineItem(item, absoluteSegments, item.IsClosedPolyline, samplesPerSegment: 16);
             SelectItem(item);
             ClearSelectedBezierSegment();
             _selectedNodeIndices.Clear();
             _activeNodeIndex = -1;
-            ApplyItemToVisual(item, updateFlowTexture: true, rebuildFlowMesh: true);
+            ApplyItemToVisual(item);
             RefreshSelectionVisuals();
             UpdateInspector();
             UpdateOperationPanelUI();

@@ -63,7 +63,7 @@ public partial class MainWindow
             item.X += delta.X;
             item.Y += delta.Y;
             // Every item moves by the same delta, so the group keeps its relative layout.
-            ApplyItemToVisual(item, updatePathOnly: true, includeRelatedText: true);
+            ApplyItemToVisual(item);
         }
     }
 

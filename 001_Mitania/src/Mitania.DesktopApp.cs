@@ -571,7 +571,7 @@ public partial class MainWindow
                     snapshot.IsClosedPolyline,
                     sourceBounds,
                     safeTarget);
-                ApplyItemToVisual(item, updateArtwork: false);
+                ApplyItemToVisual(item, queueSkiaRefresh: false);
                 continue;
             }
 
@@ -585,7 +585,7 @@ public partial class MainWindow
                 item.Y = Snap(start.Y);
                 item.Width = Snap(end.X) - item.X;
                 item.Height = Snap(end.Y) - item.Y;
-                ApplyItemToVisual(item, updateArtwork: false);
+                ApplyItemToVisual(item, queueSkiaRefresh: false);
                 continue;
             }
 
@@ -605,7 +605,7 @@ public partial class MainWindow
             // item's minimum size.
             item.Width = Math.Max(GetItemMinimumSize(item), Snap(right) - item.X);
             item.Height = Math.Max(GetItemMinimumSize(item), Snap(bottom) - item.Y);
-            ApplyItemToVisual(item, updateArtwork: false);
+            ApplyItemToVisual(item, queueSkiaRefresh: false);
         }
     }
 }
