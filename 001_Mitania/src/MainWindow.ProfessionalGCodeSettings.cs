@@ -540,6 +540,36 @@ public partial class MainWindow
                 owner._uiPreferences.LaserInterruptedRecoveryEnabled,
                 owner._uiPreferences.LaserRecoveryJournalUpdateEveryLines);
 
+            // Puts back every value captured in previous, in the same order.
+            void RestorePreviousSettings()
+            {
+                (owner._uiPreferences.GCodeCoordinateDecimals,
+                 owner._uiPreferences.GCodeCutSimplificationToleranceMm,
+                 owner._uiPreferences.GCodeEngraveSimplificationToleranceMm,
+                 owner._uiPreferences.GCodeDuplicatePointToleranceMm,
+                 owner._uiPreferences.GCodeAdaptiveHighSpeedOptimization,
+                 owner._uiPreferences.GCodeOptimizeTravelOrder,
+                 owner._uiPreferences.GCodeCutInternalsFirst,
+                 owner._uiPreferences.GCodeLaserTravelMode,
+                 owner._uiPreferences.GCodeMultiPassMode,
+                 owner._uiPreferences.GCodePathStartDwellMilliseconds,
+                 owner._uiPreferences.GCodeIncludeProfessionalHeader,
+                 owner._uiPreferences.GCodeIncludeDetailedComments,
+                 owner._uiPreferences.GCodeArcFitMode,
+                 owner._uiPreferences.GCodeArcFitToleranceMm,
+                 owner._uiPreferences.GCodeArcMinimumRadiusMm,
+                 owner._uiPreferences.GCodeArcMinimumSweepDegrees,
+                 owner._uiPreferences.GCodeStreamingMode,
+                 owner._uiPreferences.GCodeRxBufferSizeMode,
+                 owner._uiPreferences.GCodeManualRxBufferBytes,
+                 owner._uiPreferences.GCodeRxSafetyMarginBytes,
+                 owner._uiPreferences.GCodeMaximumInFlightLines,
+                 owner._uiPreferences.GCodeDetailedBufferLog,
+                 owner._uiPreferences.LaserJobJournalEnabled,
+                 owner._uiPreferences.LaserInterruptedRecoveryEnabled,
+                 owner._uiPreferences.LaserRecoveryJournalUpdateEveryLines) = previous;
+            }
+
             if (!TryApplyProfessionalGCodeUserInterface(out var error))
             {
                 LocalizedMessageBox.Show(
@@ -565,7 +595,7 @@ public partial class MainWindow
                        MessageBoxButton.YesNo,
                        MessageBoxImage.Warning) != MessageBoxResult.Yes)
             {
-                RestorePreviousSettings(previous);
+                RestorePreviousSettings();
                 return false;
             }
 
@@ -582,7 +612,7 @@ public partial class MainWindow
                        MessageBoxButton.YesNo,
                        MessageBoxImage.Warning) != MessageBoxResult.Yes)
             {
-                RestorePreviousSettings(previous);
+                RestorePreviousSettings();
                 return false;
             }
 

@@ -847,6 +847,12 @@ public partial class MainWindow
         return TryEvaluateNumericInput(text, out value);
     }
 
+    // The inclusive range is checked after the text is read as a number or formula.
+    private static bool TryParseDoubleInRange(string? text, double min, double max, out double value)
+    {
+        return TryParseDoubleInvariant(text, out value) && value >= min && value <= max;
+    }
+
     private int GetMaximumRecentProjects()
     {
         return Math.Clamp(_uiPreferences.MaximumRecentProjects, 1, AbsoluteMaximumRecentEntries);

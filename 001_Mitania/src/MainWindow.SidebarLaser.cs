@@ -12,6 +12,14 @@ namespace Mitania;
 
 public partial class MainWindow
 {
+    // Same ranges as the cut tabs and perforation dialog applies to the selection.
+    private const double MinCutTabsWidthMm = 0.1;
+    private const double MaxCutTabsWidthMm = 50.0;
+    private const double MinPerforationLaserMm = 0.1;
+    private const double MaxPerforationLaserMm = 200.0;
+
+    private static double RoundMm(double value, int decimals) => Math.Round(value, decimals);
+
     private void OpenPerforationSettings_Click(object sender, RoutedEventArgs e)
     {
         // The license check runs before any configuration or runtime state is touched, so a
@@ -207,7 +215,7 @@ public partial class MainWindow
             // Cut and gap share the same MinPerforationLaserMm..MaxPerforationLaserMm range.
             // Nothing is written until both pass, so an invalid gap leaves the previous cut, gap
             // and enabled state untouched.
-            if (!TryEvaluateNumericInput(cutBox.Text, out double cut, MinPerforationLaserMm, MaxPerforationLaserMm, null))
+            if (!TryParseDoubleInRange(cutBox.Text, MinPerforationLaserMm, MaxPerforationLaserMm, out double cut))
             {
                 MessageBox.Show(Loc.F("Dynamic.037", System.Runtime.CompilerServices.FormattableStringFactory.Create("Inserisci un tratto tagliato valido tra {0} e {1} mm.", Fmt(MinPerforationLaserMm), Fmt(MaxPerforationLaserMm))), Loc.T("Perforation mode"),
                     MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -215,7 +223,7 @@ public partial class MainWindow
                 return;
             }
 
-            if (!TryEvaluateNumericInput(gapBox.Text, out double gap, MinPerforationLaserMm, MaxPerforationLaserMm, null))
+            if (!TryParseDoubleInRange(gapBox.Text, MinPerforationLaserMm, MaxPerforationLaserMm, out double gap))
             {
                 MessageBox.Show(Loc.F("Dynamic.038", System.Runtime.CompilerServices.FormattableStringFactory.Create("Inserisci uno spazio non tagliato valido tra {0} e {1} mm.", Fmt(MinPerforationLaserMm), Fmt(MaxPerforationLaserMm))), Loc.T("Perforation mode"),
                     MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -452,7 +460,7 @@ public partial class MainWindow
 
         okButton.Click += (_, _) =>
         {
-            if (!TryEvaluateNumericInput(widthBox.Text, out double width, MinCutTabsWidthMm, MaxCutTabsWidthMm, null))
+            if (!TryParseDoubleInRange(widthBox.Text, MinCutTabsWidthMm, MaxCutTabsWidthMm, out double width))
             {
                 MessageBox.Show(Loc.F("Dynamic.041", System.Runtime.CompilerServices.FormattableStringFactory.Create("Inserisci una larghezza tab valida tra {0} e {1} mm.", Fmt(MinCutTabsWidthMm), Fmt(MaxCutTabsWidthMm))), Loc.T("Tabs / ponticelli"),
                     MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -562,7 +570,7 @@ public partial class MainWindow
         if (machinePoints.Count == 0) return true;
 
         Rect jobRect = BuildPointBounds(machinePoints);
-        if (options.StartMode != MainWindow.LaserStartMode.AbsoluteCoords)
+        if (options.StartMode != MainWindow.LaserJobStartMode.AbsoluteCoordinates)
         {
             // Outside absolute-coordinate mode, only the job's size is compared, not its position.
             // The 0.01 mm allowance absorbs rounding: a 400.005 mm wide job passes on a 400 mm

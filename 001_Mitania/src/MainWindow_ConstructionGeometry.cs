@@ -136,7 +136,7 @@ namespace Mitania
                 if (ReferenceEquals(target, ignoredLine) || !IsValidConstructionAttachmentTarget(target))
                     continue;
 
-                if (IsSnapToCentersEnabled() || IsSnapCenterAnchorEnabled())
+                if (IsInteractionSnapToCentersEnabled() || IsInteractionSnapCenterAnchorEnabled())
                 {
                     Point center = GetItemRotationCenter(target);
                     Consider(target, center, ConstructionAnchorCenter, -1, 0.0, 50);
@@ -156,13 +156,13 @@ namespace Mitania
                     double v = (localPointOnShape.Y - rawBounds.Top - ry) / ry;
                     double angle = Math.Atan2(v, u);
 
-                    if (IsSnapToEdgesEnabled())
+                    if (IsInteractionSnapToEdgesEnabled())
                     {
                         Point localPerimeter = new(rawBounds.Left + rx + (Math.Cos(angle) * rx), rawBounds.Top + ry + (Math.Sin(angle) * ry));
                         Consider(target, ApplyConstructionItemTransform(target, localPerimeter), ConstructionAnchorEllipse, -1, angle, 40);
                     }
 
-                    if (IsSnapToEndpointsEnabled() || IsSnapToNodesEnabled() || IsSnapToMidpointsEnabled())
+                    if (IsInteractionSnapToEndpointsEnabled() || IsInteractionSnapToNodesEnabled() || IsInteractionSnapToMidpointsEnabled())
                     {
                         for (int quadrant = 0; quadrant < 4; quadrant++)
                         {
@@ -180,7 +180,7 @@ namespace Mitania
                 }
 
                 List<Point> targetNodes = GetConstructionTargetNodes(target);
-                if (IsSnapToEndpointsEnabled() && targetNodes.Count > 0)
+                if (IsInteractionSnapToEndpointsEnabled() && targetNodes.Count > 0)
                 {
                     Consider(target, targetNodes[0], ConstructionAnchorNode, 0, 0.0, 90);
                     // A closed polyline has no free last end, so only its first node counts as an
@@ -189,7 +189,7 @@ namespace Mitania
                         Consider(target, targetNodes[^1], ConstructionAnchorNode, targetNodes.Count - 1, 0.0, 90);
                 }
 
-                if (IsSnapToNodesEnabled())
+                if (IsInteractionSnapToNodesEnabled())
                 {
                     // With endpoint snap also on, the first and last nodes are considered again at
                     // priority 85. That ties in distance with the earlier 90 and loses, so they
@@ -202,13 +202,13 @@ namespace Mitania
                 for (int i = 0; i < segments.Count; i++)
                 {
                     ConstructionTargetSegment segment = segments[i];
-                    if (IsSnapToMidpointsEnabled())
+                    if (IsInteractionSnapToMidpointsEnabled())
                     {
                         Point midpoint = new((segment.A.X + segment.B.X) * 0.5, (segment.A.Y + segment.B.Y) * 0.5);
                         Consider(target, midpoint, ConstructionAnchorSegment, segment.Index, 0.5, 65);
                     }
 
-                    if (IsSnapToEdgesEnabled())
+                    if (IsInteractionSnapToEdgesEnabled())
                     {
                         double t = GetClosestPointParameterOnSegment(canvasPoint, segment.A, segment.B);
                         Point edgePoint = LerpConstructionPoint(segment.A, segment.B, t);
