@@ -23,6 +23,28 @@ public partial class MainWindow
     /// </summary>
     private void OpenSettings_Click(object sender, RoutedEventArgs e) => new SettingsDialogState { owner = this }.OpenSettings_Click(sender, e);
 
+    // Factory values of the settings dialog; they match the UiPreferences initializers.
+    private const double DefaultRectangleCornerRadiusHandleOffsetPixels = 7.0;
+    private const double DefaultCurveHandleOffsetPixels = 12.0;
+    private const double DefaultUiFontScale = 1.0;
+    private const double MinimumUiFontScale = 1.0;
+    private const double MaximumUiFontScale = 1.2;
+    private const double DefaultWorkspaceLineThicknessScale = 1.0;
+    private const double DefaultZoomInSpeedPercent = 20.0;
+    private const double DefaultZoomOutSpeedPercent = 20.0;
+    private const bool DefaultShowBottomZoomBar = false;
+    private const double WorkspaceMinorGridDefaultOpacity = 1.0;
+    private const double WorkspaceMajorGridDefaultOpacity = 1.0;
+    private const double WorkspaceMachineBorderDefaultThickness = 1.0;
+    private const double WorkspaceOutsideAreaShadeDefaultIntensity = 1.0;
+    // The same ranges the configuration applies when it stores the recovery settings.
+    private const int ProjectRecoveryMinimumIdleSeconds = 1;
+    private const int ProjectRecoveryMaximumIdleSeconds = 120;
+    private const int ProjectRecoveryMinimumMaximumIntervalSeconds = 5;
+    private const int ProjectRecoveryMaximumMaximumIntervalSeconds = 600;
+    private const int ProjectRecoveryMinimumCopies = 1;
+    private const int ProjectRecoveryMaximumCopies = 20;
+
     private sealed partial class SettingsDialogState
     {
     internal void OpenSettings_Click(object sender, RoutedEventArgs e)
@@ -2444,7 +2466,7 @@ public partial class MainWindow
         {
             var resetThemeMode = ThemeMode.Dark;
             var resetSelectionHandleSize = SelectionHandleSizeMode.Normal;
-            var resetRotationDistance = DefaultRotationHandleOffsetPixels;
+            var resetRotationDistance = RotationHandleOffset;
             var resetCornerDistance = DefaultRectangleCornerRadiusHandleOffsetPixels;
             var resetCurveDistance = DefaultCurveHandleOffsetPixels;
             var resetUiFontScale = DefaultUiFontScale;
@@ -3346,6 +3368,26 @@ public partial class MainWindow
     {
         owner.CaptureCurrentConfigurationIntoAppConfig();
         owner.SaveAppConfigurationToDisk();
+    }
+
+    // A whole number from the box, held to min..max; text that is not a number gives fallback.
+    private static int ReadInterval(TextBox box, int fallback, int min, int max)
+    {
+        return int.TryParse(box.Text?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value)
+            ? Math.Clamp(value, min, max)
+            : fallback;
+    }
+
+    // Reads "2,5" and "2.5" alike; text that is not a number reads as 0.
+    private static double ParseDecimal(string text)
+    {
+        return TryParseDoubleInvariant(text, out var value) ? value : 0.0;
+    }
+
+    // Negative or unreadable values give fallback.
+    private static double ReadNonNegativeDouble(TextBox box, double fallback)
+    {
+        return TryParseDoubleInvariant(box.Text, out var value) && value >= 0.0 ? value : fallback;
     }
 }
 }
