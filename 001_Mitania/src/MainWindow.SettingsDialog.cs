@@ -44,6 +44,9 @@ public partial class MainWindow
     private const int ProjectRecoveryMaximumMaximumIntervalSeconds = 600;
     private const int ProjectRecoveryMinimumCopies = 1;
     private const int ProjectRecoveryMaximumCopies = 20;
+    // The undo cap GetMaximumUndoStates applies, and the least number of recent entries kept.
+    private const int MaximumUndoHistoryStates = 2000;
+    private const int RecentItemsMinimumLimit = 1;
 
     private sealed partial class SettingsDialogState
     {
@@ -2909,7 +2912,7 @@ public partial class MainWindow
                 0.0,
                 200.0);
             workspaceContextMenuDistanceSlider.Value = owner._workspaceContextMenuPointerDistancePixels;
-            owner._uiPreferences.WorkspaceContextMenuPointerDistancePixels = owner._workspaceContextMenuPointerDistancePixels;
+            owner.SaveWorkspaceContextMenuPointerDistance();
             owner._uiPreferences.WorkspaceMinorGridOpacity = Math.Clamp(minorGridOpacitySlider.Value / 100.0, 0.0, 1.0);
             owner._uiPreferences.WorkspaceMajorGridOpacity = Math.Clamp(majorGridOpacitySlider.Value / 100.0, 0.0, 1.0);
             owner._uiPreferences.ShowWorkspaceMachineBorder = showWorkspaceMachineBorderCheck.IsChecked == true;
@@ -3389,5 +3392,20 @@ public partial class MainWindow
     {
         return TryParseDoubleInvariant(box.Text, out var value) && value >= 0.0 ? value : fallback;
     }
+
+    // The handle size combo lists Compact, Normal and Large in this order.
+    private static int GetSelectionHandleSizeIndex(SelectionHandleSizeMode mode) => mode switch
+    {
+        SelectionHandleSizeMode.Compact => 0,
+        SelectionHandleSizeMode.Large => 2,
+        _ => 1
+    };
+
+    private static SelectionHandleSizeMode GetSelectionHandleSizeFromIndex(int index) => index switch
+    {
+        0 => SelectionHandleSizeMode.Compact,
+        2 => SelectionHandleSizeMode.Large,
+        _ => SelectionHandleSizeMode.Normal
+    };
 }
 }
