@@ -1090,5 +1090,26 @@ namespace Mitania
 
             CreateArrayCircular(selected, selectionBounds, request);
         }
+    
+
+        /// <summary>
+        /// One copy of the selection, moved by the requested offset. Like the other arrays it
+        /// undoes as one step and leaves the copy selected.
+        /// </summary>
+        private void CreateDuplicateOffset(IReadOnlyList<WorkspaceItem> selected, Rect selectionBounds, DuplicateOffsetRequest request)
+        {
+            SaveStateForUndo("CreateDuplicateOffset");
+            var clones = CloneSelectedItemsWithOffset(selected, new Vector(request.OffsetX, request.OffsetY));
+            foreach (var clone in clones)
+            {
+                AddWorkspaceItem(clone, false, false);
+            }
+
+            SetSelection(clones, clones.LastOrDefault());
+            UpdateOperationPanelUI();
+            QueueSkiaWorkspaceRenderRefresh();
+            StoreLastDuplicateOffsetCommand(request);
+            UpdateStatus("Duplicato con offset creato.");
+        }
     }
 }

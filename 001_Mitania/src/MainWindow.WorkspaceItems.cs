@@ -656,7 +656,7 @@ public partial class MainWindow
         }
 
         List<PlannedSelectionMove> moves = units
-            .Select(unit => BuildAlignmentMove(unit, selectionBounds, mode))
+            .Select(new AlignmentMovePlanner { mode = mode, selectionBounds = selectionBounds }.PlanMove)
             .ToList();
 
         // Moves are planned first and then held inside the workspace, so the undo snapshot taken
