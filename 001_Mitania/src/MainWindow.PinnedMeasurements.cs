@@ -580,4 +580,24 @@ public partial class MainWindow : Window
         RefreshSelectionVisuals();
         UpdateZoomText();
     }
+
+    // Adds a label and a text box on a new auto-height row of the two-column grid.
+    private void AddPropertyRow(Grid root, ref int row, string label, out TextBox box)
+    {
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var title = new TextBlock
+        {
+            Text = Loc.T(label),
+            Foreground = new SolidColorBrush(Color.FromRgb(156, 166, 182)),
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(0, 4, 10, 4)
+        };
+        Grid.SetRow(title, row);
+        root.Children.Add(title);
+        box = new TextBox { Style = TryFindResource("SmallDarkTextBoxStyle") as Style, Margin = new Thickness(0, 4, 0, 4) };
+        Grid.SetRow(box, row);
+        Grid.SetColumn(box, 1);
+        root.Children.Add(box);
+        row++;
+    }
 }

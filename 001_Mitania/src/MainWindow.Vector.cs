@@ -845,5 +845,37 @@ namespace Mitania
                 activeIndex,
                 $"Percorso semplificato: rimossi {removedCount} nodi.");
         }
+    
+
+        // Starts from the path simplification tolerance of imports, in its 0.001..5 mm range.
+        private bool TryAskSimplifyTolerance(out double tolerance)
+        {
+            return TryPromptConstructionNumericValue(
+                "Semplifica percorso",
+                "Tolleranza",
+                _uiPreferences.ImportSimplificationToleranceMm,
+                0.001,
+                5.0,
+                "mm",
+                out tolerance);
+        }
+
+        // Index of the point closest to target; -1 for an empty list.
+        private static int FindNearestPointIndex(IReadOnlyList<Point> points, Point target)
+        {
+            var bestIndex = -1;
+            var bestDistance = double.MaxValue;
+            for (var i = 0; i < points.Count; i++)
+            {
+                var distance = (points[i] - target).LengthSquared;
+                if (distance < bestDistance)
+                {
+                    bestDistance = distance;
+                    bestIndex = i;
+                }
+            }
+
+            return bestIndex;
+        }
     }
 }
