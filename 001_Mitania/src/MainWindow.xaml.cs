@@ -1117,6 +1117,14 @@ public partial class MainWindow : Window
     /// </summary>
     private static readonly Brush MachineConnectedIndicatorBrush = CreateMachineConnectionIndicatorBrush("#FF00D252");
     private static readonly Brush MachineDisconnectedIndicatorBrush = CreateMachineConnectionIndicatorBrush("#FFE53935");
+
+    // Shared by every window, so the brush is frozen.
+    private static Brush CreateMachineConnectionIndicatorBrush(string hex)
+    {
+        var brush = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
+        brush.Freeze();
+        return brush;
+    }
     private DispatcherTimer? _machineConnectionIndicatorTimer;
     private bool? _lastMachineConnectionIndicatorState;
     private CancellationTokenSource? _machineConnectionPreferenceCancellation;
@@ -1234,20 +1242,20 @@ public partial class MainWindow : Window
 
     private static readonly Mitania.Licensing.ProductFeature[] GeneratorFeatures =
     {
-        Mitania.Licensing.ProductFeature.Generators,
-        Mitania.Licensing.ProductFeature.ComicCloudsGenerator,
-        Mitania.Licensing.ProductFeature.BoxesGenerator,
-        Mitania.Licensing.ProductFeature.MazeGenerator,
-        Mitania.Licensing.ProductFeature.ChristmasHouseGenerator,
-        Mitania.Licensing.ProductFeature.PyramidGenerator,
-        Mitania.Licensing.ProductFeature.PuzzleGenerator,
-        Mitania.Licensing.ProductFeature.TemplatesGenerator,
-        Mitania.Licensing.ProductFeature.TagsGenerator,
-        Mitania.Licensing.ProductFeature.FramesGenerator,
-        Mitania.Licensing.ProductFeature.ClocksGenerator,
-        Mitania.Licensing.ProductFeature.GearsGenerator,
-        Mitania.Licensing.ProductFeature.JointsGenerator,
-        Mitania.Licensing.ProductFeature.SlotsGenerator
+        Mitania.Licensing.ProductFeature.AdvancedGenerators,
+        Mitania.Licensing.ProductFeature.GeneratorComicClouds,
+        Mitania.Licensing.ProductFeature.GeneratorBoxes,
+        Mitania.Licensing.ProductFeature.GeneratorMaze,
+        Mitania.Licensing.ProductFeature.GeneratorChristmasHouse,
+        Mitania.Licensing.ProductFeature.GeneratorPyramid,
+        Mitania.Licensing.ProductFeature.GeneratorPuzzle,
+        Mitania.Licensing.ProductFeature.GeneratorTemplates,
+        Mitania.Licensing.ProductFeature.GeneratorTags,
+        Mitania.Licensing.ProductFeature.GeneratorFrames,
+        Mitania.Licensing.ProductFeature.GeneratorClocks,
+        Mitania.Licensing.ProductFeature.GeneratorGears,
+        Mitania.Licensing.ProductFeature.GeneratorJoints,
+        Mitania.Licensing.ProductFeature.GeneratorSlots
     };
 
     private const int ProductionFillMaxSlots = 400;
