@@ -2562,10 +2562,10 @@ public partial class MainWindow
             var resetMachineHeight = owner.MachineHeightTextBox?.Text ?? "400";
             var resetMachineOriginIndex = owner.MachineOriginComboBox?.SelectedIndex >= 0 ? owner.MachineOriginComboBox.SelectedIndex : 0;
             var resetSettingsLaserTypeIndex = 0;
-            var resetSettingsSpeedUnit = LaserSpeedUnits.MillimetersPerMinuteLabel;
+            var resetSettingsSpeedUnit = LaserSpeedUnits.MmMin;
             // With the unit reset to mm/min, these are 2500 and 500 mm/min.
-            var resetTravelSpeed = LaserSpeedUnits.ToMillimetersPerMinute(2500, resetSettingsSpeedUnit);
-            var resetFrameSpeed = LaserSpeedUnits.ToMillimetersPerMinute(500, resetSettingsSpeedUnit);
+            var resetTravelSpeed = LaserSpeedUnits.FromDisplayUnit(2500, resetSettingsSpeedUnit);
+            var resetFrameSpeed = LaserSpeedUnits.FromDisplayUnit(500, resetSettingsSpeedUnit);
             var resetRequireCo2FirmwareValidation = true;
 
             // Index 0 is the dark theme.
@@ -3189,13 +3189,13 @@ public partial class MainWindow
 
             // The unit in the combo is compared with Tag. When they differ, the fields are
             // converted first, so the test speeds parsed below are in settingsSpeedUnit before
-            // ToMillimetersPerMinute turns them into stored mm/min. Tag is then set to the applied
+            // FromDisplayUnit turns them into stored mm/min. Tag is then set to the applied
             // unit.
-            var settingsSpeedUnit = LaserSpeedUnits.NormalizeSpeedUnitMode((settingsSpeedUnitBox.SelectedItem as string) ?? LaserSpeedUnits.MillimetersPerMinuteLabel);
+            var settingsSpeedUnit = LaserSpeedUnits.NormalizeSpeedUnitMode((settingsSpeedUnitBox.SelectedItem as string) ?? LaserSpeedUnits.MmMin);
             var previousSpeedUnit = LaserSpeedUnits.NormalizeSpeedUnitMode(settingsSpeedUnitBox.Tag as string);
             if (!string.Equals(settingsSpeedUnit, previousSpeedUnit, StringComparison.OrdinalIgnoreCase))
             {
-                ConvertSettingsSpeedFields(previousSpeedUnit, settingsSpeedUnit);
+                ApplyPreferredSpeedUnitForEditor(settingsSpeedUnit, true);
             }
 
             UpdateSpeedInputLimitFromMachineMode(settingsSpeedUnit);
@@ -3225,10 +3225,10 @@ public partial class MainWindow
             {
                 Mode = testModeIsFill ? "fill" : "cut",
                 SizingMode = testSizingIsCell ? "cell" : "overall",
-                MinSpeed = LaserSpeedUnits.ToMillimetersPerMinute(
+                MinSpeed = LaserSpeedUnits.FromDisplayUnit(
                     ParseDecimal(laserTestMinSpeedBox.Text),
                     settingsSpeedUnit),
-                MaxSpeed = LaserSpeedUnits.ToMillimetersPerMinute(
+                MaxSpeed = LaserSpeedUnits.FromDisplayUnit(
                     ParseDecimal(laserTestMaxSpeedBox.Text),
                     settingsSpeedUnit),
                 MinPower = ParseDecimal(laserTestMinPowerBox.Text),
@@ -3243,12 +3243,12 @@ public partial class MainWindow
                 SamplePasses = Math.Clamp(ReadInterval(laserTestSamplePassesBox, 3, 1, 50), 1, 50),
                 SampleAirAssist = laserTestSampleAirAssistCheck.IsChecked == true,
                 FillSpacingMm = ReadNonNegativeDouble(laserTestFillSpacingBox, 0.35),
-                LabelSpeed = LaserSpeedUnits.ToMillimetersPerMinute(
+                LabelSpeed = LaserSpeedUnits.FromDisplayUnit(
                     ParseDecimal(laserTestLabelSpeedBox.Text),
                     settingsSpeedUnit),
                 LabelPower = ParseDecimal(laserTestLabelPowerBox.Text),
                 IncludeOuterCut = laserTestOuterCutCheck.IsChecked == true,
-                OuterCutSpeed = LaserSpeedUnits.ToMillimetersPerMinute(
+                OuterCutSpeed = LaserSpeedUnits.FromDisplayUnit(
                     ParseDecimal(laserTestOuterCutSpeedBox.Text),
                     settingsSpeedUnit),
                 OuterCutPower = ParseDecimal(laserTestOuterCutPowerBox.Text),
