@@ -3102,12 +3102,12 @@ public partial class MainWindow
             owner._appConfig.Machine.ConstantLaserModeEnabled = string.Equals(owner._appConfig.Machine.DefaultLaserMode, LayerLaserModeM3, StringComparison.OrdinalIgnoreCase);
             owner._appConfig.Machine.RequireFrameBeforeStart = requireFrameBeforeStartCheck.IsChecked == true;
             owner._appConfig.Machine.HomeOnConnect = homeOnConnectCheck.IsChecked == true;
-            owner._appConfig.Machine.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
-            owner._appConfig.Machine.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
-            owner._appConfig.Machine.ProjectRecoveryIdleSeconds = owner._uiPreferences.ProjectRecoveryIdleSeconds;
-            owner._appConfig.Machine.ProjectRecoveryMaximumIntervalSeconds = owner._uiPreferences.ProjectRecoveryMaximumIntervalSeconds;
-            owner._appConfig.Machine.ProjectRecoveryCopiesToKeep = owner._uiPreferences.ProjectRecoveryCopiesToKeep;
-            owner._appConfig.Machine.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
+            owner._appConfig.Preferences.ShowSafetyChecklistInStartJobWindow = showSafetyChecklistCheck.IsChecked == true;
+            owner._appConfig.Preferences.ProjectRecoveryEnabled = projectRecoveryEnabledCheck.IsChecked == true;
+            owner._appConfig.Preferences.ProjectRecoveryIdleSeconds = owner._uiPreferences.ProjectRecoveryIdleSeconds;
+            owner._appConfig.Preferences.ProjectRecoveryMaximumIntervalSeconds = owner._uiPreferences.ProjectRecoveryMaximumIntervalSeconds;
+            owner._appConfig.Preferences.ProjectRecoveryCopiesToKeep = owner._uiPreferences.ProjectRecoveryCopiesToKeep;
+            owner._appConfig.Preferences.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
             applyOriginFromSettings();
             owner._appConfig.Machine.SpeedUnitMode = LaserSpeedUnits.NormalizeSpeedUnitMode((settingsSpeedUnitBox.SelectedItem as string) ?? "mm/min");
             // The same 115200 fallback applies when no item is selected or the text does not
@@ -3116,10 +3116,10 @@ public partial class MainWindow
                 ? savedBaud
                 : 115200;
             GetSelectedPreferredPortFromComboBox();
-            owner._appConfig.Machine.ImportPlacement = importPlacementCombo.SelectedItem is ComboBoxItem { Tag: ImportPlacementMode importPlacement }
+            owner._uiPreferences.ImportPlacement = importPlacementCombo.SelectedItem is ComboBoxItem { Tag: ImportPlacementMode importPlacement }
                 ? importPlacement
                 : ImportPlacementMode.CurrentBehavior;
-            owner._appConfig.Machine.GroupImportedVectorFiles = groupImportedVectorsCheck.IsChecked == true;
+            owner._appConfig.Preferences.GroupImportedVectorFiles = groupImportedVectorsCheck.IsChecked == true;
             owner._uiPreferences.DxfUnitlessHandling = dxfUnitlessModeCombo.SelectedItem is ComboBoxItem { Tag: DxfUnitlessMode dxfUnitlessMode }
                 ? dxfUnitlessMode
                 : DxfUnitlessMode.AutomaticMillimeters;
@@ -3128,14 +3128,14 @@ public partial class MainWindow
             owner._appConfig.Machine.MaintainAndReconnectWhenIdle = maintainMachineConnectionCheck.IsChecked == true;
             owner._appConfig.Machine.RememberLastSelectedPort = rememberLastPortCheck.IsChecked == true;
             owner._uiPreferences.MirrorFullGCodeStreamToUi = mirrorFullGCodeStreamCheck.IsChecked == true;
-            owner._appConfig.ExportDefaultFolder = (defaultExportFolderBox.Text ?? "").Trim();
-            owner._appConfig.RememberLastExportFormat = rememberLastExportFormatCheck.IsChecked == true;
-            owner._uiPreferences.RememberLastExportFormat = owner._appConfig.RememberLastExportFormat;
-            owner._appConfig.ExportOnlySelection = exportOnlySelectionCheck.IsChecked == true;
-            owner._appConfig.ExportIncludeHiddenItems = exportIncludeHiddenCheck.IsChecked == true;
-            owner._appConfig.ExportIncludeConstructionGeometry = exportIncludeConstructionCheck.IsChecked == true;
-            owner._appConfig.OpenExportFolderWhenDone = openExportFolderCheck.IsChecked == true;
-            owner._appConfig.ExportCoordinateDecimals = exportCoordinateDecimalsCombo.SelectedItem is ComboBoxItem { Tag: int exportDecimals }
+            owner._appConfig.Preferences.DefaultExportFolder = (defaultExportFolderBox.Text ?? "").Trim();
+            owner._appConfig.Preferences.RememberLastExportFormat = rememberLastExportFormatCheck.IsChecked == true;
+            owner._uiPreferences.RememberLastExportFormat = owner._appConfig.Preferences.RememberLastExportFormat;
+            owner._appConfig.Preferences.ExportOnlySelection = exportOnlySelectionCheck.IsChecked == true;
+            owner._appConfig.Preferences.ExportIncludeHiddenItems = exportIncludeHiddenCheck.IsChecked == true;
+            owner._appConfig.Preferences.ExportIncludeConstructionGeometry = exportIncludeConstructionCheck.IsChecked == true;
+            owner._appConfig.Preferences.OpenExportFolderWhenDone = openExportFolderCheck.IsChecked == true;
+            owner._appConfig.Preferences.ExportCoordinateDecimals = exportCoordinateDecimalsCombo.SelectedItem is ComboBoxItem { Tag: int exportDecimals }
                 ? exportDecimals
                 : 3;
             owner._appConfig.Update.CheckForUpdatesOnStartup = checkUpdatesOnStartupCheck.IsChecked == true;
@@ -3171,8 +3171,8 @@ public partial class MainWindow
                 return;
             }
 
-            owner._appConfig.Machine.WorkspaceWidthMm = workspaceWidthResult;
-            owner._appConfig.Machine.WorkspaceHeightMm = workspaceHeightResult;
+            owner._appConfig.Machine.WorkAreaWidthMm = workspaceWidthResult;
+            owner._appConfig.Machine.WorkAreaHeightMm = workspaceHeightResult;
             owner._appConfig.Machine.MaxSValue = maxSResult;
             // A manual frame taller than the new area is shrunk to fit: area height 300 with a 400
             // frame gives 300. Only the height is capped.
