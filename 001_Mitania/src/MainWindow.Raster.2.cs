@@ -800,7 +800,7 @@ public partial class MainWindow
             IsRasterPowerLine = true,
             RasterSegmentPowerPercentOverrides = powers.Select(power => Math.Clamp(power, 0.0, 100.0)).ToList()
         };
-        SetPolylineFromAbsolutePoints(item, points, closed: false);
+        SetPolylineFromAbsolutePoints(item, points, isClosed: false);
         items.Add(item);
     }
 
@@ -845,6 +845,12 @@ public partial class MainWindow
     private static bool TryParseDoubleInvariant(string? text, out double value)
     {
         return TryEvaluateNumericInput(text, out value);
+    }
+
+    // The inclusive range is checked after the text is read as a number or formula.
+    private static bool TryParseDoubleInRange(string? text, double min, double max, out double value)
+    {
+        return TryParseDoubleInvariant(text, out value) && value >= min && value <= max;
     }
 
     private int GetMaximumRecentProjects()

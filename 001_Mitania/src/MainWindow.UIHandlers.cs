@@ -507,7 +507,7 @@ namespace Mitania
         {
             return packingMode switch
             {
-                MainWindow.NestingPackingMode.Ordered => "righe ordinate",
+                MainWindow.NestingPackingMode.OrderedRows => "righe ordinate",
                 MainWindow.NestingPackingMode.FillGaps => "riempi buchi",
                 _ => "riempi buchi"
             };
@@ -879,7 +879,7 @@ namespace Mitania
             List<MainWindow.WorkspaceItem> duplicated = CloneSelectedItemsWithOffset(selected, uniqueOffset);
             foreach (MainWindow.WorkspaceItem item in duplicated)
             {
-                AddWorkspaceItem(item, pushUndo: false, renderNow: false);
+                AddWorkspaceItem(item, false, false);
             }
 
             SetSelection(duplicated, duplicated.LastOrDefault());
@@ -969,7 +969,7 @@ namespace Mitania
             List<MainWindow.WorkspaceItem> duplicated = CloneSelectedItemsWithOffset(selected, uniqueOffset);
             foreach (MainWindow.WorkspaceItem item in duplicated)
             {
-                AddWorkspaceItem(item, pushUndo: false, renderNow: false);
+                AddWorkspaceItem(item, false, false);
             }
 
             SetSelection(duplicated, duplicated.LastOrDefault());
@@ -1089,6 +1089,27 @@ namespace Mitania
             }
 
             CreateArrayCircular(selected, selectionBounds, request);
+        }
+    
+
+        /// <summary>
+        /// One copy of the selection, moved by the requested offset. Like the other arrays it
+        /// undoes as one step and leaves the copy selected.
+        /// </summary>
+        private void CreateDuplicateOffset(IReadOnlyList<WorkspaceItem> selected, Rect selectionBounds, DuplicateOffsetRequest request)
+        {
+            SaveStateForUndo("CreateDuplicateOffset");
+            var clones = CloneSelectedItemsWithOffset(selected, new Vector(request.OffsetX, request.OffsetY));
+            foreach (var clone in clones)
+            {
+                AddWorkspaceItem(clone, false, false);
+            }
+
+            SetSelection(clones, clones.LastOrDefault());
+            UpdateOperationPanelUI();
+            QueueSkiaWorkspaceRenderRefresh();
+            StoreLastDuplicateOffsetCommand(request);
+            UpdateStatus("Duplicato con offset creato.");
         }
     }
 }
