@@ -179,7 +179,7 @@ item.X = startPoint.X + delta.X;
 item.Y = startPoint.Y + delta.Y;
 }
 // The visual cache and inspector are skipped during the drag to keep each move cheap.
-ApplyItemToVisual(item, updateVisualCache: false, updateInspector: false);
+ApplyItemToVisual(item, queueSkiaRefresh: false);
 }
 QueueDragPositionReadoutRefresh();
 return;
@@ -299,7 +299,7 @@ WorkspaceItem.SetStarGeometry(_creationItem, _creationItem.X, _creationItem.Y, _
 }
 // Numeric geometry runs after the bounds are set so it can override them.
 ApplyShapeNumericGeometryAfterBounds();
-ApplyItemToVisual(_creationItem, updateVisualCache: false, updateInspector: true);
+ApplyItemToVisual(_creationItem, queueSkiaRefresh: false);
 UpdateCreationReadout();
 ShowCreationCadMeasurementGuide(_creationItem, _creationStartCanvasPoint, currentPoint, lineAngleLocked);
 ShowWorkspaceCreationProjectionGuide(_creationStartCanvasPoint, currentPoint, true);
@@ -505,7 +505,7 @@ if (WorkspaceCanvas != null && WorkspaceCanvas.IsMouseCaptured)
 {
 return;
 }
-if (_interactionMode != WorkspaceInteractionMode.Idle)
+if (_interactionMode != WorkspaceInteractionMode.None)
 {
 return;
 }
@@ -602,13 +602,13 @@ return;
 }
 if (IsConstructionPointToolActive())
 {
-CancelConstructionPointTool(showStatus: true, refreshOverlay: true);
+CancelConstructionPointTool(showStatus: true, refreshToolPresentation: true);
 e.Handled = true;
 return;
 }
 if (IsConstructionReferenceToolActive())
 {
-CancelConstructionReferenceTool(showStatus: true, refreshOverlay: true);
+CancelConstructionReferenceTool(showStatus: true, refreshToolPresentation: true);
 e.Handled = true;
 return;
 }
@@ -621,7 +621,7 @@ var wasMeasuringInteraction = _currentTool == WorkspaceTool.Measure && _isMeasur
 var isContextMenuClick = !wasMeasuringInteraction && releaseDelta.Length <= 5 && !_rightButtonPanExceededClickThreshold;
 _isPanning = false;
 // A measurement in progress keeps Measure mode after the pan so it stays visible.
-_interactionMode = wasMeasuringInteraction ? WorkspaceInteractionMode.Measure : WorkspaceInteractionMode.Idle;
+_interactionMode = wasMeasuringInteraction ? WorkspaceInteractionMode.Measure : WorkspaceInteractionMode.None;
 _activeTextWaveNodeIndex = -1;
 WorkspaceCanvas.ReleaseMouseCapture();
 RefreshSelectionVisuals();
@@ -652,7 +652,7 @@ return;
 }
 // Keep the 1:1 workspace anchored through the scroll range. Do not recenter on viewport resize.
 ClampWorkspacePan();
-RefreshAllConstructionReferenceGeometry(persistSnapshot: false);
+RefreshAllConstructionReferenceGeometry();
 RefreshSelectionVisuals();
 }
 private void MachineAreaTextBox_TextChanged(object sender, TextChangedEventArgs e)
@@ -706,8 +706,7 @@ Mouse.OverrideCursor = Cursors.Cross;
 else if (_currentTool == WorkspaceTool.Rectangle ||
 _currentTool == WorkspaceTool.Ellipse ||
 _currentTool == WorkspaceTool.Circle ||
-_currentTool == WorkspaceTool.Star ||
-_currentTool == WorkspaceTool.Triangle ||
+_currentTool == WorkspaceTool.RegularPolygon ||
 _currentTool == WorkspaceTool.Line)
 {
 Mouse.OverrideCursor = Cursors.Cross;
@@ -776,7 +775,7 @@ foreach (var item in selectedItems)
 item.Operation = newOperation;
 // Every selected item moves to the default layer of the new operation.
 item.LayerId = newLayerId;
-ApplyItemToVisual(item, updateInspector: true);
+ApplyItemToVisual(item);
 }
 UpdateOperationPanelUI();
 UpdateInspector();
@@ -812,6 +811,177 @@ out var value))
 _selectedItem.StrokeThickness = Math.Max(0.5, value);
 ApplyItemToVisual(_selectedItem);
 RefreshSelectionVisuals();
+}
+}
+/// <summary>
+/// Viewport points are relative to the workspace host; the canvas sits under a scale and then a
+/// translation, so canvas = (viewport - translation) / scale.
+/// </summary>
+private Point GetViewportPoint(MouseEventArgs e) => e.GetPosition(WorkspaceHostBorder);
+private Point ScreenToCanvas(Point viewportPoint)
+{
+var scaleX = Math.Abs(WorkspaceScaleTransform.ScaleX) > 1e-9 ? WorkspaceScaleTransform.ScaleX : 1.0;
+var scaleY = Math.Abs(WorkspaceScaleTransform.ScaleY) > 1e-9 ? WorkspaceScaleTransform.ScaleY : 1.0;
+return new Point(
+(viewportPoint.X - WorkspaceTranslateTransform.X) / scaleX,
+(viewportPoint.Y - WorkspaceTranslateTransform.Y) / scaleY);
+}
+private Point CanvasToScreen(Point canvasPoint)
+{
+return new Point(
+canvasPoint.X * WorkspaceScaleTransform.ScaleX + WorkspaceTranslateTransform.X,
+canvasPoint.Y * WorkspaceScaleTransform.ScaleY + WorkspaceTranslateTransform.Y);
+}
+/// <summary>
+/// Each step scales by the configured percentage (20 % gives ×1.2 in, ÷1.2 out). The canvas point
+/// under the anchor stays under it.
+/// </summary>
+private void ApplyWorkspaceZoomStep(bool zoomIn, Point viewportAnchor, int steps)
+{
+var percent = Math.Clamp(zoomIn ? _uiPreferences.ZoomInStepPercent : _uiPreferences.ZoomOutStepPercent, 5.0, 100.0);
+var stepFactor = 1.0 + percent / 100.0;
+var factor = Math.Pow(zoomIn ? stepFactor : 1.0 / stepFactor, Math.Max(1, steps));
+var anchorCanvasPoint = ScreenToCanvas(viewportAnchor);
+var scale = ClampWorkspaceZoomScale(WorkspaceScaleTransform.ScaleX * factor);
+WorkspaceScaleTransform.ScaleX = scale;
+WorkspaceScaleTransform.ScaleY = scale;
+WorkspaceTranslateTransform.X = viewportAnchor.X - anchorCanvasPoint.X * scale;
+WorkspaceTranslateTransform.Y = viewportAnchor.Y - anchorCanvasPoint.Y * scale;
+ClampWorkspacePan();
+UpdateWorkspaceGridVisualScale();
+SetZoomSliderValueSilently(scale);
+RefreshSelectionVisuals();
+UpdateZoomText();
+}
+private void UpdateZoomText()
+{
+var scale = WorkspaceScaleTransform?.ScaleX ?? 1.0;
+var text = $"{(scale * 100.0).ToString("0.#", CultureInfo.CurrentCulture)}%";
+if (ZoomInfoTextBlock != null)
+ZoomInfoTextBlock.Text = text;
+if (ZoomOverlayTextBlock != null)
+ZoomOverlayTextBlock.Text = text;
+}
+private void UpdateCadDynamicInputOverlayPointer(Point viewportPoint, Point canvasPoint)
+{
+_cadLastPointerViewportPoint = viewportPoint;
+_cadLastPointerCanvasPoint = canvasPoint;
+RefreshCadDynamicInputOverlay();
+}
+/// <summary>
+/// While a MOVE or COPY command waits for its points, the pointer only feeds the dynamic input
+/// readout, so hover and tool handling below are skipped.
+/// </summary>
+private bool TryHandleCadPointCommandMouseMove(Point canvasPoint, Point viewportPoint)
+{
+if (_cadPointCommand == CadPointCommandKind.None)
+{
+return false;
+}
+Mouse.OverrideCursor = Cursors.Cross;
+return true;
+}
+private void ShowJointSidePickHint(Point viewportPoint)
+{
+if (_jointSidePickHintPopup == null)
+{
+_jointSidePickHintTextBlock = new TextBlock
+{
+Text = Loc.T("Gestore giunti: passa il mouse sopra il bordo del rettangolo e clicca il lato."),
+Padding = new Thickness(8, 4, 8, 4),
+Foreground = System.Windows.Media.Brushes.Black,
+Background = System.Windows.Media.Brushes.Gold
+};
+_jointSidePickHintPopup = new System.Windows.Controls.Primitives.Popup
+{
+Child = _jointSidePickHintTextBlock,
+PlacementTarget = WorkspaceHostBorder,
+Placement = System.Windows.Controls.Primitives.PlacementMode.Relative,
+AllowsTransparency = true,
+IsHitTestVisible = false
+};
+}
+// The hint follows the pointer 16 px to the lower right.
+_jointSidePickHintPopup.HorizontalOffset = viewportPoint.X + 16;
+_jointSidePickHintPopup.VerticalOffset = viewportPoint.Y + 16;
+_jointSidePickHintPopup.IsOpen = true;
+}
+private void HideJointSidePickHint()
+{
+if (_jointSidePickHintPopup != null)
+{
+_jointSidePickHintPopup.IsOpen = false;
+}
+}
+/// <summary>
+/// The point is taken into the rectangle's own unrotated frame; the nearest side counts when it
+/// lies within 10 screen pixels of it.
+/// </summary>
+private bool TryGetRectangleSideAtCanvasPoint(WorkspaceItem? item, Point canvasPoint, out RectangleSide side)
+{
+side = RectangleSide.Top;
+if (item == null || item.Kind != WorkspaceItemKind.Rectangle || item.Width <= 0 || item.Height <= 0)
+{
+return false;
+}
+var center = new Point(item.X + item.Width / 2.0, item.Y + item.Height / 2.0);
+var local = RotatePointAround(canvasPoint, center, -item.RotationDegrees);
+var tolerance = 10.0 / Math.Max(0.05, WorkspaceScaleTransform?.ScaleX ?? 1.0);
+if (local.X < item.X - tolerance || local.X > item.X + item.Width + tolerance ||
+local.Y < item.Y - tolerance || local.Y > item.Y + item.Height + tolerance)
+{
+return false;
+}
+var distances = new[]
+{
+(RectangleSide.Top, Math.Abs(local.Y - item.Y)),
+(RectangleSide.Right, Math.Abs(local.X - (item.X + item.Width))),
+(RectangleSide.Bottom, Math.Abs(local.Y - (item.Y + item.Height))),
+(RectangleSide.Left, Math.Abs(local.X - item.X))
+};
+var nearest = distances.MinBy(entry => entry.Item2);
+if (nearest.Item2 > tolerance)
+{
+return false;
+}
+side = nearest.Item1;
+return true;
+}
+private void ShowJointSideHighlight(WorkspaceItem item, RectangleSide side)
+{
+HideJointSideHighlight();
+if (WorkspaceCanvas == null)
+{
+return;
+}
+var center = new Point(item.X + item.Width / 2.0, item.Y + item.Height / 2.0);
+var (start, end) = side switch
+{
+RectangleSide.Top => (new Point(item.X, item.Y), new Point(item.X + item.Width, item.Y)),
+RectangleSide.Right => (new Point(item.X + item.Width, item.Y), new Point(item.X + item.Width, item.Y + item.Height)),
+RectangleSide.Bottom => (new Point(item.X + item.Width, item.Y + item.Height), new Point(item.X, item.Y + item.Height)),
+_ => (new Point(item.X, item.Y + item.Height), new Point(item.X, item.Y))
+};
+start = RotatePointAround(start, center, item.RotationDegrees);
+end = RotatePointAround(end, center, item.RotationDegrees);
+_jointSideHighlight = new System.Windows.Shapes.Line
+{
+X1 = start.X,
+Y1 = start.Y,
+X2 = end.X,
+Y2 = end.Y,
+Stroke = System.Windows.Media.Brushes.Gold,
+StrokeThickness = 3.0 / Math.Max(0.05, WorkspaceScaleTransform?.ScaleX ?? 1.0),
+IsHitTestVisible = false
+};
+WorkspaceCanvas.Children.Add(_jointSideHighlight);
+}
+private void HideJointSideHighlight()
+{
+if (_jointSideHighlight != null)
+{
+WorkspaceCanvas?.Children.Remove(_jointSideHighlight);
+_jointSideHighlight = null;
 }
 }
 }

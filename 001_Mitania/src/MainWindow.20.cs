@@ -267,7 +267,7 @@ namespace Mitania
             ApplySelectedLayerToNewItem(item);
             ApplyConstructionModeToNewItem(item);
 
-            AddWorkspaceItem(item, pushUndo: false, select: false);
+            AddWorkspaceItem(item);
             SelectItem(item);
 
             _inlineTextEditingItem = item;
@@ -432,7 +432,7 @@ namespace Mitania
                 _inlineTextCenterEstablished = true;
             }
 
-            ApplyItemToVisual(item, redrawOriginal: false);
+            ApplyItemToVisual(item);
             UpdateInlineTextEditorBounds();
             UpdateInlineTextInspectorFields(item);
             RefreshSelectionVisuals();
@@ -685,7 +685,7 @@ namespace Mitania
                 {
                     item.Text = textValue;
                     ResizeTextItemAfterTypographyChange(item);
-                    ApplyItemToVisual(item, redrawOriginal: false);
+                    ApplyItemToVisual(item);
                     SelectItem(item);
                     UpdateStatus("Testo inserito. Puoi modificarlo dal pannello Testo/Font.");
                 }
@@ -783,6 +783,168 @@ namespace Mitania
                 ConstraintDirectionSign = source.ConstraintDirectionSign,
                 IsPermanentDistanceConstraint = source.IsPermanentDistanceConstraint
             };
+        }
+
+        private static bool IsConstructionWorkspaceLayer(string? layerId) =>
+            string.Equals(layerId, ConstructionLayerId, StringComparison.Ordinal);
+
+        /// <summary>
+        /// The construction layer is a guide layer with its output permanently off. A new layer is
+        /// appended last; forceRestyle also resets the name, colour and operation of an existing one.
+        /// </summary>
+        private WorkspaceLayer EnsureConstructionWorkspaceLayer(bool forceRestyle)
+        {
+            var layer = GetLayerById(ConstructionLayerId);
+            if (layer is null)
+            {
+                layer = new WorkspaceLayer { Id = ConstructionLayerId, Order = _workspaceLayers.Count };
+                _workspaceLayers.Add(layer);
+                forceRestyle = true;
+                NormalizeLayerOrders();
+            }
+
+            if (forceRestyle)
+            {
+                layer.Name = ConstructionLayerName;
+                layer.Color = ConstructionLayerColor;
+                layer.Operation = OperationKind.Guide;
+            }
+
+            layer.IsOutputEnabled = false;
+            return layer;
+        }
+
+        /// <summary>
+        /// Moving an item onto the construction layer remembers its layer, so turning it back into
+        /// normal geometry restores it (or returnLayerId, or the cut layer).
+        /// </summary>
+        private void SetItemConstructionGeometryState(WorkspaceItem item, bool inConstruction, string? returnLayerId = null)
+        {
+            if (inConstruction)
+            {
+                if (!IsConstructionWorkspaceLayer(item.LayerId))
+                {
+                    item.ConstructionSourceLayerId = item.LayerId ?? returnLayerId;
+                }
+
+                var constructionLayer = EnsureConstructionWorkspaceLayer(forceRestyle: false);
+                item.IsConstructionGeometry = true;
+                item.IsLayerDetached = false;
+                item.LayerId = constructionLayer.Id;
+                item.Operation = constructionLayer.Operation;
+                return;
+            }
+
+            if (!item.IsConstructionGeometry && !IsConstructionWorkspaceLayer(item.LayerId))
+            {
+                return;
+            }
+
+            var restored = GetLayerById(item.ConstructionSourceLayerId ?? returnLayerId ?? DefaultCutLayerId);
+            if (restored is not null && IsConstructionWorkspaceLayer(restored.Id))
+            {
+                restored = null;
+            }
+
+            item.IsConstructionGeometry = false;
+            item.LayerId = restored?.Id ?? DefaultCutLayerId;
+            item.Operation = restored?.Operation ?? OperationKind.Cut;
+            item.ConstructionSourceLayerId = null;
+        }
+
+        private void ApplyConstructionModeToNewItem(WorkspaceItem item)
+        {
+            if (_constructionModeEnabled)
+            {
+                SetItemConstructionGeometryState(item, true, _constructionPreviousLayerId);
+            }
+        }
+
+        private void ShowOnlyWorkspaceLayer(string layerId)
+        {
+            var target = GetLayerById(layerId);
+            if (target is null)
+            {
+                return;
+            }
+
+            SaveStateForUndo(nameof(ShowOnlyWorkspaceLayer));
+            foreach (var layer in _workspaceLayers)
+            {
+                layer.IsVisible = ReferenceEquals(layer, target);
+            }
+
+            _selectedLayerId = target.Id;
+            UpdateOperationPanelUI();
+            RefreshSelectionVisuals();
+            QueueSkiaWorkspaceRenderRefresh();
+            UpdateStatus(Loc.F("Solo layer visibile: {0}.", target.Name));
+        }
+
+        private void ShowAllLayersButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (_workspaceLayers.All(layer => layer.IsVisible))
+            {
+                return;
+            }
+
+            SaveStateForUndo(nameof(ShowAllLayersButton_Click));
+            foreach (var layer in _workspaceLayers)
+            {
+                layer.IsVisible = true;
+            }
+
+            UpdateOperationPanelUI();
+            RefreshSelectionVisuals();
+            QueueSkiaWorkspaceRenderRefresh();
+            UpdateStatus(Loc.T("Tutti i layer sono visibili."));
+        }
+
+        private void SelectAllConstructionGeometry_Click(object sender, RoutedEventArgs e)
+        {
+            var constructionItems = _workspaceItems.Where(item => item.IsConstructionGeometry && IsItemVisible(item)).ToList();
+            if (constructionItems.Count == 0)
+            {
+                UpdateStatus(Loc.T("Nessuna geometria di costruzione visibile da selezionare."));
+                return;
+            }
+
+            SetSelection(constructionItems);
+            UpdateStatus(Loc.F("Selezionate {0} geometrie di costruzione.", constructionItems.Count));
+        }
+
+        private Rect GetGeneratedItemsBounds(IEnumerable<WorkspaceItem> items)
+        {
+            var bounds = Rect.Empty;
+            foreach (var item in items)
+            {
+                bounds.Union(GetItemBounds(item));
+            }
+
+            return bounds;
+        }
+
+        private double GetSnapToleranceMm() => _uiPreferences.SnapToleranceMm;
+
+        private double GetWorkspaceLineThicknessScale() =>
+            double.IsFinite(_uiPreferences.WorkspaceLineThicknessScale) && _uiPreferences.WorkspaceLineThicknessScale > 0
+                ? _uiPreferences.WorkspaceLineThicknessScale
+                : 1.0;
+
+        /// <summary>
+        /// Arrow-key nudges go to the workspace canvas, so focus moves there right after a click in
+        /// a panel or dialog that selected something.
+        /// </summary>
+        private void FocusWorkspaceForImmediateKeyboardNudge()
+        {
+            if (WorkspaceCanvas is null)
+            {
+                return;
+            }
+
+            WorkspaceCanvas.Focusable = true;
+            WorkspaceCanvas.Focus();
+            Keyboard.Focus(WorkspaceCanvas);
         }
     }
 }

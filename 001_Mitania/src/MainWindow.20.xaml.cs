@@ -261,7 +261,7 @@ namespace Mitania
             // elsewhere.
             Deactivated += (_, _) =>
             {
-                EndTemporarySelectShortcut(restoreTool: true);
+                EndTemporarySelectShortcut(force: true);
             };
         }
 

@@ -500,11 +500,11 @@ public partial class MainWindow
                 message => Dispatcher.BeginInvoke(new Action(() => AppendMainLaserLog(message))),
                 message => Dispatcher.BeginInvoke(new Action(() => AppendMainGCodeLog(message))),
                 allowSingleRetry: allowSingleRetry,
-                shouldCancel: () => _mainLaserStopRequested,
-                detailedGCodeLogging: IsMainJobVerboseGCodeLogEnabled(),
+                shouldStop: () => _mainLaserStopRequested,
+                mirrorFullStreamToUi: IsMainJobVerboseGCodeLogEnabled(),
                 homeOnConnect: useConfiguredHomeOnConnect && _appConfig.Machine.HomeOnConnect,
-                machineProfileName: _appConfig.Machine.ProfileName,
-                preserveLaserStateOnUserStop: preserveLaserStateAtEnd,
+                machineProfile: _appConfig.Machine.ProfileName,
+                preserveLaserStateAtEnd: preserveLaserStateAtEnd,
                 controllerResponseReceived: controllerResponseReceived);
             // A stop requested during the send reports failure even when no exception was thrown.
             return !_mainLaserStopRequested;
@@ -819,5 +819,250 @@ public partial class MainWindow
         RefreshLaserPreviewDiagnostics(summary);
         RefreshCamPreviewOverlay(currentOptions, summary);
         QueueSkiaWorkspaceRenderRefresh();
+    }
+
+    /// <summary>
+    /// Reads the job options from the main laser panel, the active machine profile and the G-code
+    /// preferences. Text that does not parse keeps the option's default.
+    /// </summary>
+    private LaserJobOptions GatherMainLaserJobOptions()
+    {
+        var machine = _appConfig.Machine;
+        var connection = BuildActiveGrblConnectionConfiguration();
+        var options = new LaserJobOptions
+        {
+            LaserType = machine.LaserType,
+            Connection = connection,
+            PortName = connection.Kind == GrblConnectionKind.Serial ? connection.SerialPortName : string.Empty,
+            BaudRate = connection.Kind == GrblConnectionKind.Serial ? connection.BaudRate : 0,
+            TravelSpeed = machine.DefaultTravelSpeedMmMin,
+            MaxSValue = machine.MaxSValue,
+            SpeedUnitMode = CurrentSpeedUnitMode,
+            FrameSpeed = machine.DefaultFrameSpeedMmMin,
+            FramePowerPercent = machine.DefaultFramePowerPercent,
+            TimeEstimateCorrectionFactor = machine.TimeEstimateCorrectionFactor,
+            UseDynamicLaserMode = !string.Equals(machine.DefaultLaserMode, LayerLaserModeM3, StringComparison.OrdinalIgnoreCase),
+            StartMode = _laserJobStartMode,
+            StartAnchor = _laserJobStartAnchor,
+            // Only the current-position start runs relative (G91); the other modes are absolute.
+            UseAbsoluteCoordinates = _laserJobStartMode != LaserJobStartMode.CurrentPosition,
+            ReturnHomeAtEnd = machine.ReturnHomeAtEnd,
+            EnableAirAssist = machine.HasAirAssist,
+            MachineWidth = machine.WorkAreaWidthMm,
+            MachineHeight = machine.WorkAreaHeightMm,
+            PointerOffsetXmm = machine.PointerOffsetXmm,
+            PointerOffsetYmm = machine.PointerOffsetYmm,
+            RequireCo2FirmwareValidation = machine.RequireCo2FirmwareValidation,
+            Co2RasterOverscanMm = machine.Co2RasterOverscanMm,
+            DefaultScanDirectionMode = machine.DefaultScanDirectionMode,
+            ScanningOffsetCalibrationPoints = machine.ScanningOffsetCalibrationPoints.Select(point => point.Clone()).ToList(),
+            ScanningOffsetEnabled = machine.ScanningOffsetEnabled,
+            AllowCo2LowPowerFrame = machine.AllowCo2LowPowerFrame,
+            EnableCutTabs = _uiPreferences.EnableCutTabs,
+            CutTabWidthMm = _uiPreferences.CutTabWidthMm,
+            CutTabCount = _uiPreferences.CutTabCount,
+            EnablePerforationMode = _uiPreferences.EnablePerforationMode,
+            PerforationCutMm = _uiPreferences.PerforationCutMm,
+            PerforationGapMm = _uiPreferences.PerforationGapMm,
+            LaserTravelStrategy = _uiPreferences.GCodeLaserTravelMode,
+            MultiPassStrategy = _uiPreferences.GCodeMultiPassMode,
+            DwellMilliseconds = _uiPreferences.GCodePathStartDwellMilliseconds,
+            CustomStartGCode = _uiPreferences.CustomStartGCode,
+            CustomEndGCode = _uiPreferences.CustomEndGCode,
+            CustomLayerStartGCode = _uiPreferences.CustomLayerStartGCode,
+            CustomLayerEndGCode = _uiPreferences.CustomLayerEndGCode,
+            CoordinateDecimals = _uiPreferences.GCodeCoordinateDecimals,
+            CutSimplificationToleranceMm = _uiPreferences.GCodeCutSimplificationToleranceMm,
+            EngraveSimplificationToleranceMm = _uiPreferences.GCodeEngraveSimplificationToleranceMm,
+            DuplicatePointToleranceMm = _uiPreferences.GCodeDuplicatePointToleranceMm,
+            AdaptiveHighSpeedOptimization = _uiPreferences.GCodeAdaptiveHighSpeedOptimization,
+            OptimizeTravelOrder = _uiPreferences.GCodeOptimizeTravelOrder,
+            CutInternalsFirst = _uiPreferences.GCodeCutInternalsFirst,
+            IncludeProfessionalHeader = _uiPreferences.GCodeIncludeProfessionalHeader,
+            IncludeDetailedComments = _uiPreferences.GCodeIncludeDetailedComments,
+            ArcFitMode = _uiPreferences.GCodeArcFitMode,
+            ArcFitToleranceMm = _uiPreferences.GCodeArcFitToleranceMm,
+            ArcMinimumRadiusMm = _uiPreferences.GCodeArcMinimumRadiusMm,
+            ArcMinimumSweepDegrees = _uiPreferences.GCodeArcMinimumSweepDegrees,
+            RotaryEnabled = machine.RotaryEnabled,
+            RotaryMode = machine.RotaryMode,
+            RotaryHardwareType = machine.RotaryHardwareType,
+            RotaryDiameterMm = machine.RotaryDiameterMm,
+            RotaryRollerDiameterMm = machine.RotaryRollerDiameterMm,
+            RotaryMotorStepsPerRev = machine.RotaryMotorStepsPerRev,
+            RotaryMicrosteps = machine.RotaryMicrosteps,
+            RotaryGearRatio = machine.RotaryGearRatio,
+            RotaryCircumferenceMm = Math.PI * machine.RotaryDiameterMm,
+            RotaryDriveCircumferenceMm = Math.PI * machine.RotaryRollerDiameterMm,
+            RotarySafeMarginMm = machine.RotarySafeMarginMm,
+            RotaryMirrorY = machine.RotaryMirrorY
+        };
+
+        if (!string.IsNullOrWhiteSpace(_currentProjectFilePath))
+            options.JobName = System.IO.Path.GetFileNameWithoutExtension(_currentProjectFilePath);
+        if (MainJobSpeedTextBox is not null && TryParseSpeedInCurrentUnit(MainJobSpeedTextBox.Text, out double speed) && speed > 0)
+            options.WorkSpeed = speed;
+        if (MainJobEngraveSpeedTextBox is not null && TryParseSpeedInCurrentUnit(MainJobEngraveSpeedTextBox.Text, out double engraveSpeed) && engraveSpeed > 0)
+            options.EngraveWorkSpeed = engraveSpeed;
+        if (MainJobPowerTextBox is not null && TryParseNonNegative(MainJobPowerTextBox.Text, out double power))
+            options.PowerPercent = Math.Min(power, 100.0);
+        if (MainJobEngravePowerTextBox is not null && TryParseNonNegative(MainJobEngravePowerTextBox.Text, out double engravePower))
+            options.EngravePowerPercent = Math.Min(engravePower, 100.0);
+        if (MainJobPassesTextBox is not null && int.TryParse(MainJobPassesTextBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int passes) && passes > 0)
+            options.Passes = passes;
+        if (MainJobEngravePassesTextBox is not null && int.TryParse(MainJobEngravePassesTextBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int engravePasses) && engravePasses > 0)
+            options.EngravePasses = engravePasses;
+        return options;
+    }
+
+    private static bool IsEngraveLikeOperation(OperationKind operation) =>
+        operation is OperationKind.Engrave or OperationKind.EngraveFill;
+
+    /// <summary>
+    /// Plans the job from the visible, output-enabled items: one planned path per tool path, with
+    /// the layer's overrides. Raster images are counted as deferred and their scan lines are
+    /// planned only when includeDeferredRasterPaths is set.
+    /// </summary>
+    private LaserJobSummary BuildLaserJobSummary(bool includeDeferredRasterPaths = false)
+    {
+        var summary = new LaserJobSummary();
+        var plannedPaths = new List<LaserPlannedPath>();
+        for (int itemOrder = 0; itemOrder < _workspaceItems.Count; itemOrder++)
+        {
+            WorkspaceItem item = _workspaceItems[itemOrder];
+            if (!IsItemVisible(item) || !IsItemOutputEnabled(item))
+                continue;
+
+            WorkspaceLayer layer = GetEffectiveLayerForItem(item);
+            var paths = new List<(List<Point> Path, double? PowerPercentOverride, List<double> SegmentPowers)>();
+            if (IsWorkspaceRasterImage(item))
+            {
+                summary.DeferredRasterObjectCount++;
+                if (!includeDeferredRasterPaths)
+                {
+                    summary.DeferredRasterPathsIncluded = false;
+                    continue;
+                }
+
+                if (!TryBuildDeferredRasterCamPaths(item, out List<DeferredRasterCamPath> rasterPaths, out _))
+                {
+                    summary.UnsupportedObjectCount++;
+                    continue;
+                }
+
+                paths.AddRange(rasterPaths.Select(raster => (raster.CanvasPath, raster.PowerPercentOverride, raster.SegmentPowerPercentOverrides)));
+            }
+            else
+            {
+                List<List<Point>> toolPaths = BuildToolPaths(item);
+                if (layer.Operation == OperationKind.EngraveFill)
+                {
+                    List<List<Point>> sourcePaths = BuildLayerFillSourcePathsForItem(item);
+                    toolPaths = BuildFilledEngraveToolPaths(sourcePaths, item.FillSpacingOverride ?? layer.FillSpacing, layer.FillAngleDegrees, layer.FillCrossHatch);
+                    if (layer.FillOutlineEnabled)
+                        toolPaths.AddRange(BuildLayerFillFinishingContours(sourcePaths));
+                }
+
+                paths.AddRange(toolPaths.Select(path => (path, item.PowerPercentOverride, new List<double>())));
+            }
+
+            paths.RemoveAll(path => path.Path.Count < 2);
+            if (paths.Count == 0)
+            {
+                summary.UnsupportedObjectCount++;
+                continue;
+            }
+
+            summary.SupportedObjectCount++;
+            for (int pathOrder = 0; pathOrder < paths.Count; pathOrder++)
+            {
+                List<Point> path = paths[pathOrder].Path;
+                bool isClosed = path.Count > 2 && (path[0] - path[^1]).Length <= 0.001;
+                if (layer.Operation == OperationKind.Cut && !isClosed)
+                    summary.OpenCutPolylineCount++;
+
+                summary.Paths.Add(path);
+                summary.TotalSegments += path.Count - 1;
+                Rect bounds = GetPointsBounds(path);
+                summary.Bounds = Rect.Union(summary.Bounds, bounds);
+                plannedPaths.Add(new LaserPlannedPath
+                {
+                    SourceItem = item,
+                    CanvasPath = path,
+                    Operation = layer.Operation,
+                    IsClosed = isClosed,
+                    ItemOrder = itemOrder,
+                    PathOrder = pathOrder,
+                    LayerOrder = layer.Order,
+                    LayerId = layer.Id,
+                    LayerName = layer.Name,
+                    Bounds = bounds,
+                    WorkSpeedOverride = item.WorkSpeedOverride ?? layer.WorkSpeed,
+                    PowerPercentOverride = paths[pathOrder].PowerPercentOverride ?? layer.PowerPercent,
+                    PassesOverride = layer.Passes,
+                    SegmentPowerPercentOverrides = paths[pathOrder].SegmentPowers,
+                    CompletePassesBeforeNextItem = item.CompletePassesBeforeNextItem,
+                    UseSmartFillTraversal = layer.FillSmartTraversal,
+                    FillOverscanEnabled = layer.FillOverscanEnabled,
+                    FillOverscanPercent = layer.FillOverscanPercent,
+                    ScanDirectionMode = layer.ScanDirectionMode,
+                    ScanningOffsetMode = layer.ScanningOffsetMode,
+                    LaserMode = layer.LaserMode,
+                    EnableAirAssistOverride = layer.EnableAirAssist,
+                    KerfOffset = layer.KerfOffset,
+                    ManualCutOrderIndex = item.ManualCutOrderIndex
+                });
+            }
+        }
+
+        ApplyLayerKerfOffsetsToPlannedPaths(plannedPaths);
+        ApplyManualStartPointsToPlannedPaths(plannedPaths);
+        summary.PlannedPaths = BuildOrderedLaserPlan(plannedPaths);
+        return summary;
+    }
+
+    private void RefreshCamPreviewOverlayFromCurrentWorkspace()
+    {
+        RefreshCamPreviewOverlay(GatherMainLaserJobOptions(), BuildLaserJobSummary(false));
+    }
+
+    /// <summary>
+    /// The planned job is drawn by the Skia workspace layer; this drops the old WPF overlay and,
+    /// unless the preview is switched off, queues a redraw from the given plan.
+    /// </summary>
+    private void RefreshCamPreviewOverlay(LaserJobOptions options, LaserJobSummary summary)
+    {
+        ClearCamPreviewOverlay();
+        if (MainJobShowLaserPreviewCheckBox?.IsChecked != true || summary.PlannedPaths.Count == 0 || options.MachineWidth <= 0)
+            return;
+
+        QueueSkiaWorkspaceRenderRefresh();
+    }
+
+    /// <summary>
+    /// A stationary beam is refused on CO2 profiles, so the frame guide laser and its power box are
+    /// disabled there and while a toggle is in flight.
+    /// </summary>
+    private void RefreshMachineSpecificLaserSafetyUi()
+    {
+        bool co2 = IsCurrentMachineCo2;
+        if (MainJobFrameGuideLaserCheckBox is not null)
+        {
+            MainJobFrameGuideLaserCheckBox.IsEnabled = !co2 && !_mainFrameGuideLaserToggleBusy;
+            MainJobFrameGuideLaserCheckBox.ToolTip = co2
+                ? Loc.T("Laser frame fermo disabilitato sui profili CO2: usa Test cornice.")
+                : Loc.T("Accende il laser a bassa potenza con la testa ferma per puntare il lavoro.");
+        }
+
+        if (MainJobFrameGuideLaserPowerTextBox is not null)
+            MainJobFrameGuideLaserPowerTextBox.IsEnabled = !co2;
+    }
+
+    private static class LaserOutputCommandBuilder
+    {
+        /// <summary>
+        /// M5 switches the beam off in both M3 and M4 modes, whatever the machine profile.
+        /// </summary>
+        public static string ResolveShutdownCommand(MachineConfiguration machine) => "M5";
     }
 }
