@@ -457,6 +457,17 @@ public partial class MainWindow : Window
         SetBrushResource("VersionBadgeBackgroundBrush", 18, 26, 34, 34);
     }
 
+    /// <summary>
+    /// Replaces the window brush resource under the key, so DynamicResource users repaint. Alpha
+    /// defaults to opaque.
+    /// </summary>
+    private void SetBrushResource(string key, byte red, byte green, byte blue, byte alpha = 255)
+    {
+        var brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(alpha, red, green, blue));
+        brush.Freeze();
+        Resources[key] = brush;
+    }
+
     private static string GetAppConfigurationPath()
     {
         var configDir = Path.Combine(
