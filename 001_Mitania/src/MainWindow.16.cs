@@ -8,6 +8,35 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// The streamer never keeps fewer than one line in flight, so that is the lowest value the
+        /// dialog accepts.
+        /// </summary>
+        private const int MinimumSafeLinesInFlight = 1;
+
+        /// <summary>
+        /// Reads a whole number in the current culture, then the invariant one. Out-of-range or
+        /// unreadable text shows a warning naming the field and its limits, and returns false.
+        /// </summary>
+        private static bool TryParseDialogInteger(TextBox box, string label, int minimum, int maximum, out int value)
+        {
+            string text = (box.Text ?? string.Empty).Trim();
+            if ((int.TryParse(text, NumberStyles.Integer, CultureInfo.CurrentCulture, out value)
+                 || int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
+                && value >= minimum && value <= maximum)
+            {
+                return true;
+            }
+
+            System.Windows.MessageBox.Show(
+                Loc.F("{0}: inserisci un numero intero tra {1} e {2}.", Loc.T(label), minimum, maximum),
+                "G-code avanzato",
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+            box.Focus();
+            return false;
+        }
+
         private void OpenAdvancedGCodeSettingsDialog(Window owner = null)
         {
             // Without the AdvancedCam feature the method returns before building anything, so no
@@ -64,6 +93,26 @@ namespace Mitania
                 ResizeMode = ResizeMode.CanResize,
                 Background = appBackgroundBrush,
                 Foreground = foregroundBrush
+            };
+
+            var state = new ProfessionalGCodeSettingsDialogState
+            {
+                owner = this,
+                dialog = dialog,
+                inputBackground = inputBackgroundBrush,
+                inputForeground = inputForegroundBrush,
+                inputBorder = inputBorderBrush,
+                hoverBackground = hoverBackgroundBrush,
+                pressedBackground = pressedBackgroundBrush,
+                disabledBackground = disabledBackgroundBrush,
+                disabledForeground = disabledForegroundBrush,
+                foreground = foregroundBrush,
+                buttonBackground = buttonBackgroundBrush,
+                buttonForeground = buttonForegroundBrush,
+                buttonBorder = buttonBorderBrush,
+                subtle = subtleTextBrush,
+                panel = panelBrush,
+                border = borderBrush
             };
 
             var decimalsCombo = CreateGuidedCombo();
@@ -590,7 +639,7 @@ namespace Mitania
 
             // The custom G-code dialog is owned by this dialog, so it stays above it and closes
             // with it.
-            customGCodeButton.Click += (_, _) => OpenCustomGCodeDialog(dialog);
+            customGCodeButton.Click += (_, _) => OpenCustomGCodeSettings_Click(dialog, new RoutedEventArgs());
 
             var buttonPanel = new StackPanel
             {
@@ -623,157 +672,40 @@ namespace Mitania
             // closed. Its result is not used here.
             dialog.ShowDialog();
 
-            // The helpers below share the dialog's theme brushes.
-            ComboBox CreateGuidedCombo() => new ComboBox
-            {
-                MinWidth = 260,
-                Margin = new Thickness(0, 4, 0, 4),
-                Background = inputBackgroundBrush,
-                Foreground = inputForegroundBrush,
-                BorderBrush = inputBorderBrush
-            };
+            // The dialog's controls and helpers live in its state object, which carries the theme
+            // brushes; these local names hand on to it.
+            ComboBox CreateGuidedCombo() => state.CreateComboBox();
+            ComboBoxItem CreateComboItem(string text, object tag) => state.CreateComboItem(text, tag);
+            TextBox CreateDialogTextBox(string text) => state.CreateTextBox(text);
+            CheckBox CreateDialogCheckBox(string text, bool value) => state.CreateCheckBox(text, value);
+            Button CreateDialogButton(string text) => state.CreateButton(text);
+            void AddDialogRow(Grid grid, int row, string label, UIElement editor) => state.AddRow(grid, row, label, editor);
+            Border CreateOptionSection(string title, string description, UIElement content) => state.CreateSection(title, description, content);
+            void OpenJobJournalFolder() => state.OpenRecoveryFolder(dialog, new RoutedEventArgs());
 
-            ComboBoxItem CreateComboItem(string text, object tag) => new ComboBoxItem
-            {
-                Content = Loc.T(text),
-                Tag = tag,
-                Background = inputBackgroundBrush,
-                Foreground = inputForegroundBrush
-            };
-
-            TextBox CreateDialogTextBox(string text) => new TextBox
-            {
-                Text = text,
-                MinWidth = 120,
-                Margin = new Thickness(0, 4, 0, 4),
-                Padding = new Thickness(4, 2, 4, 2),
-                Background = inputBackgroundBrush,
-                Foreground = inputForegroundBrush,
-                BorderBrush = inputBorderBrush,
-                CaretBrush = inputForegroundBrush
-            };
-
-            CheckBox CreateDialogCheckBox(string text, bool isChecked) => new CheckBox
-            {
-                Content = Loc.T(text),
-                IsChecked = isChecked,
-                Foreground = foregroundBrush,
-                Margin = new Thickness(0, 8, 0, 0)
-            };
-
-            Button CreateDialogButton(string text)
-            {
-                var button = new Button
-                {
-                    Content = Loc.T(text),
-                    MinWidth = 110,
-                    Padding = new Thickness(12, 6, 12, 6),
-                    Margin = new Thickness(0, 0, 8, 0),
-                    Background = buttonBackgroundBrush,
-                    Foreground = buttonForegroundBrush,
-                    BorderBrush = buttonBorderBrush
-                };
-                // Hover, press and disabled colours follow the theme menu brushes.
-                button.MouseEnter += (_, _) => button.Background = hoverBackgroundBrush;
-                button.MouseLeave += (_, _) => button.Background = buttonBackgroundBrush;
-                button.PreviewMouseLeftButtonDown += (_, _) => button.Background = pressedBackgroundBrush;
-                button.PreviewMouseLeftButtonUp += (_, _) => button.Background = button.IsMouseOver ? hoverBackgroundBrush : buttonBackgroundBrush;
-                button.IsEnabledChanged += (_, _) =>
-                {
-                    button.Background = button.IsEnabled ? buttonBackgroundBrush : disabledBackgroundBrush;
-                    button.Foreground = button.IsEnabled ? buttonForegroundBrush : disabledForegroundBrush;
-                };
-                return button;
-            }
-
-            // Rows are added on demand, so row indices can be used in any order.
-            void AddDialogRow(Grid grid, int row, string label, FrameworkElement control)
-            {
-                while (grid.RowDefinitions.Count <= row)
-                {
-                    grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                }
-
-                var labelBlock = new TextBlock
-                {
-                    Text = Loc.T(label),
-                    Foreground = foregroundBrush,
-                    VerticalAlignment = VerticalAlignment.Center,
-                    Margin = new Thickness(0, 4, 12, 4),
-                    TextWrapping = TextWrapping.Wrap
-                };
-                Grid.SetRow(labelBlock, row);
-                Grid.SetColumn(labelBlock, 0);
-                grid.Children.Add(labelBlock);
-                Grid.SetRow(control, row);
-                Grid.SetColumn(control, 1);
-                grid.Children.Add(control);
-            }
-
-            Border CreateOptionSection(string title, string description, UIElement content)
-            {
-                var sectionStack = new StackPanel();
-                sectionStack.Children.Add(new TextBlock
-                {
-                    Text = Loc.T(title),
-                    FontSize = 16,
-                    FontWeight = FontWeights.SemiBold,
-                    Foreground = foregroundBrush
-                });
-                sectionStack.Children.Add(new TextBlock
-                {
-                    Text = Loc.T(description),
-                    Foreground = subtleTextBrush,
-                    Margin = new Thickness(0, 4, 0, 10),
-                    TextWrapping = TextWrapping.Wrap
-                });
-                sectionStack.Children.Add(content);
-                return new Border
-                {
-                    Background = panelBrush,
-                    BorderBrush = borderBrush,
-                    BorderThickness = new Thickness(1),
-                    CornerRadius = new CornerRadius(6),
-                    Padding = new Thickness(14),
-                    Margin = new Thickness(0, 0, 0, 12),
-                    Child = sectionStack
-                };
-            }
-
-            // Recomputes what depends on the current choices: which buffer fields apply, the
-            // warnings under each section and the summary.
             void UpdateAdvancedGCodeDialogState()
             {
-                bool buffered = streamingModeCombo.SelectedIndex == 1;
-                bool manualBuffer = bufferSizeModeCombo.SelectedIndex == 1;
-                bufferSizeModeCombo.IsEnabled = buffered;
-                manualBufferBytesBox.IsEnabled = buffered && manualBuffer;
-                safetyMarginBytesBox.IsEnabled = buffered;
-                maximumInFlightLinesBox.IsEnabled = buffered;
-                recoveryUpdateLinesBox.IsEnabled = jobJournalCheck.IsChecked == true;
-
-                arcWarning.Text = arcModeCombo.SelectedIndex switch
-                {
-                    0 => Loc.T("Senza archi G2/G3 ogni curva diventa una serie di righe G1: ad alte velocità il controller può rallentare."),
-                    2 => Loc.T("Il riconoscimento avanzato sostituisce con archi anche curve approssimate entro la tolleranza: controlla l'anteprima."),
-                    _ => Loc.T("Solo cerchi e archi geometrici esatti diventano G2/G3.")
-                };
-                streamingWarning.Text = !buffered
-                    ? Loc.T("La modalità compatibile attende la risposta di ogni riga: sicura, ma lenta sulle curve dense.")
-                    : manualBuffer
-                        ? Loc.T("Un buffer manuale più grande di quello reale del controller causa errori di comunicazione.")
-                        : string.Empty;
-                recoveryWarning.Text = interruptedRecoveryCheck.IsChecked == true && jobJournalCheck.IsChecked != true
-                    ? Loc.T("La ripresa guidata usa i checkpoint del diario tecnico: attiva anche il diario.")
-                    : string.Empty;
-                orderWarning.Text = internalsFirstCheck.IsChecked != true
-                    ? Loc.T("Tagliando prima i contorni esterni, i pezzi possono spostarsi prima dei tagli interni.")
-                    : travelStrategyCombo.SelectedIndex == 2
-                        ? Loc.T("Con M3/M4 mantenuto e S0 alcuni laser emettono una traccia debole durante gli spostamenti.")
-                        : string.Empty;
-                summaryText.Text = Loc.T("Archi") + ": " + ((arcModeCombo.SelectedItem as ComboBoxItem)?.Content ?? string.Empty) +
-                    " · " + Loc.T("Trasmissione") + ": " + ((streamingModeCombo.SelectedItem as ComboBoxItem)?.Content ?? string.Empty) +
-                    " · " + Loc.T("Diario") + ": " + (jobJournalCheck.IsChecked == true ? Loc.T("attivo") : Loc.T("disattivato"));
+                state.internalsFirstCheck = internalsFirstCheck;
+                state.travelStrategyCombo = travelStrategyCombo;
+                state.arcModeCombo = arcModeCombo;
+                state.streamingModeCombo = streamingModeCombo;
+                state.bufferSizeModeCombo = bufferSizeModeCombo;
+                state.arcToleranceBox = arcToleranceBox;
+                state.arcMinimumRadiusBox = arcMinimumRadiusBox;
+                state.arcMinimumSweepBox = arcMinimumSweepBox;
+                state.arcWarning = arcWarning;
+                state.orderWarning = orderWarning;
+                state.manualBufferBytesBox = manualBufferBytesBox;
+                state.safetyMarginBytesBox = safetyMarginBytesBox;
+                state.maximumInFlightLinesBox = maximumInFlightLinesBox;
+                state.detailedBufferLogCheck = detailedBufferLogCheck;
+                state.streamingWarning = streamingWarning;
+                state.jobJournalCheck = jobJournalCheck;
+                state.interruptedRecoveryCheck = interruptedRecoveryCheck;
+                state.recoveryUpdateLinesBox = recoveryUpdateLinesBox;
+                state.recoveryWarning = recoveryWarning;
+                state.summaryText = summaryText;
+                state.UpdateDependentControls();
             }
         }
     }
