@@ -152,6 +152,23 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
         return border2;
     }
 
+    /// <summary>
+    /// A feature found on a part that is not itself a panel (a slot cut into it, for example)
+    /// counts for the panel the owner map points it at.
+    /// </summary>
+    private static WorkspaceItem ResolvePreviewOwnerItem(WorkspaceItem item, IReadOnlySet<WorkspaceItem> panelItems, IReadOnlyDictionary<WorkspaceItem, WorkspaceItem> featureOwnerMap)
+    {
+        if (item == null)
+        {
+            return null;
+        }
+        if (panelItems.Contains(item))
+        {
+            return item;
+        }
+        return featureOwnerMap != null && featureOwnerMap.TryGetValue(item, out WorkspaceItem owner) && panelItems.Contains(owner) ? owner : null;
+    }
+
     private List<AssemblyPreviewPairLabel3D> BuildAssemblyPreviewPairLabels3D(IReadOnlyList<AssemblyCheckRow> rows, IReadOnlyList<AssemblyPreviewPanel3D> panels, IReadOnlyDictionary<WorkspaceItem, WorkspaceItem> featureOwnerMap = null)
     {
         // Missing or empty rows, or no panels, give an empty list.
@@ -174,7 +191,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                     WorkspaceItem panelItem = ResolvePreviewOwnerItem(feature.Item, panelItems, featureOwnerMap);
                     if (panelItem != null)
                     {
-                        labels3D.Add(new AssemblyPreviewPairLabel3D(panelItem, feature.Center, feature.Start, feature.End, feature.Kind, feature.Gender, assemblyRow.PairNumber));
+                        labels3D.Add(new AssemblyPreviewPairLabel3D(panelItem, feature.Center, feature.Start, feature.End, feature.Kind, feature.Gender, assemblyRow.PairNumber, false));
                     }
                 }
             }
@@ -189,7 +206,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                 {
                     // Match-group features are flagged as the second side. Edge building and link
                     // strips split each pair on this flag.
-                    labels3D.Add(new AssemblyPreviewPairLabel3D(panelItem2, feature2.Center, feature2.Start, feature2.End, feature2.Kind, feature2.Gender, assemblyRow.PairNumber, isSecondSide: true));
+                    labels3D.Add(new AssemblyPreviewPairLabel3D(panelItem2, feature2.Center, feature2.Start, feature2.End, feature2.Kind, feature2.Gender, assemblyRow.PairNumber, IsSecondSide: true));
                 }
             }
         }
@@ -260,7 +277,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             Point location = new Point(panel.Bounds.Left + panel.Bounds.Width / 2.0, panel.Bounds.Top + panel.Bounds.Height / 2.0);
             // The number is the 1-based index of the panel in the list, not a pair number. When
             // the panel has no visible label, the kind defaults to Slot and the gender to Unknown.
-            labels.Add(new AssemblyPreviewPairLabel3D(panel.Item, location, location, location, sourceLabel?.Kind ?? AssemblyCheckFeatureKind.Slot, sourceLabel?.Gender ?? AssemblyCheckFeatureGender.Unknown, panelIndex + 1));
+            labels.Add(new AssemblyPreviewPairLabel3D(panel.Item, location, location, location, sourceLabel?.Kind ?? AssemblyCheckFeatureKind.Slot, sourceLabel?.Gender ?? AssemblyCheckFeatureGender.Unknown, panelIndex + 1, false));
         }
         return labels;
     }

@@ -53,12 +53,15 @@ using Matrix = System.Windows.Media.Matrix;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using TextAlignment = System.Windows.TextAlignment;
 using WinForms = System.Windows.Forms;
+using Window = System.Windows.Window;
 
 
 namespace Mitania
 {
     public partial class MainWindow : Window
     {
+        private static Size GetItemSize(WorkspaceItem item) => new Size(item.Width, item.Height);
+
         private List<AssemblyCheckRow> BuildAssemblyCheckReportRows(
             double expectedThickness,
             double detectionTolerance,
@@ -93,7 +96,7 @@ namespace Mitania
                 _ => "✕ Progetto con errori di montaggio"
             };
             string overallDetail = $"Spessore atteso: {Fmt(expectedThickness)} mm. Tolleranza effettiva: ±{Fmt(matchTolerance)} mm.";
-            reportRows.Add(new AssemblyCheckRow(overallState, overallTitle, overallDetail));
+            reportRows.Add(new AssemblyCheckRow(overallState, overallTitle, overallDetail, null, null));
 
             // Each matched pair uses up two sequences, so the leftover count is sequences minus
             // twice the pairs. For example, 7 sequences and 3 pairs give 1. The clamp keeps it at
@@ -116,12 +119,12 @@ namespace Mitania
             reportRows.Add(new AssemblyCheckRow(
                 AssemblyCheckState.Ok,
                 "Elementi analizzati",
-                countsDetail));
+                countsDetail, null, null));
 
             reportRows.Add(new AssemblyCheckRow(
                 AssemblyCheckState.Ok,
                 "Parametri controllo",
-                $"Fascia di rilevamento: {Fmt(expectedThickness)} mm ± {Fmt(detectionTolerance)} mm."));
+                $"Fascia di rilevamento: {Fmt(expectedThickness)} mm ± {Fmt(detectionTolerance)} mm.", null, null));
 
             // Pair rows are the detailed rows that have both a feature group and a match group.
             var pairRows = detailedRows
@@ -144,7 +147,7 @@ namespace Mitania
                 reportRows.Add(new AssemblyCheckRow(
                     pairSummaryState,
                     "Abbinamento bordo-bordo",
-                    pairSummary));
+                    pairSummary, null, null));
 
                 if (pairRows.Count > 0)
                 {
@@ -158,11 +161,11 @@ namespace Mitania
                     reportRows.Add(new AssemblyCheckRow(
                         dubiousCount == 0 ? AssemblyCheckState.Ok : AssemblyCheckState.Warning,
                         "Coppie bordo",
-                        pairDetail));
+                        pairDetail, null, null));
                     reportRows.Add(new AssemblyCheckRow(
                         dubiousCount == 0 ? AssemblyCheckState.Ok : AssemblyCheckState.Warning,
                         "Collegamenti montaggio",
-                        "Seleziona una coppia qui sotto per confermarla, escluderla, impostare l'angolo o capovolgere il secondo pannello."));
+                        "Seleziona una coppia qui sotto per confermarla, escluderla, impostare l'angolo o capovolgere il secondo pannello.", null, null));
 
                     // Warnings sort first, then errors, then Ok rows. Ties keep pair-number order.
                     reportRows.AddRange(pairRows
@@ -187,8 +190,10 @@ namespace Mitania
                     AssemblyCheckState.Warning,
                     "⊘ Coppia esclusa: " + firstName + " ↔ " + secondName,
                     "Questa coppia è ignorata dal montaggio. Selezionala e premi Automatico per rimetterla in gioco.",
-                    pairGroup: excludedPair.PairKey,
-                    isExcluded: true));
+                    null,
+                    null,
+                    PairKey: excludedPair.PairKey,
+                    CanUserDecide: true));
             }
 
 
@@ -199,7 +204,7 @@ namespace Mitania
                 reportRows.Add(new AssemblyCheckRow(
                     AssemblyCheckState.Ok,
                     "✓ Nessun errore trovato",
-                    "Tutti gli incastri/asole rilevati risultano compatibili."));
+                    "Tutti gli incastri/asole rilevati risultano compatibili.", null, null));
                 return reportRows;
             }
 
@@ -220,12 +225,12 @@ namespace Mitania
                 reportRows.Add(new AssemblyCheckRow(
                     AssemblyCheckState.Warning,
                     "⚠ Avvisi da confermare",
-                    pairWarningSummary));
+                    pairWarningSummary, null, null));
 
                 reportRows.Add(new AssemblyCheckRow(
                     AssemblyCheckState.Warning,
                     "Dettaglio avvisi",
-                    BuildAssemblyCheckCompactProblemDetails(problemRows)));
+                    BuildAssemblyCheckCompactProblemDetails(problemRows), null, null));
 
                 return reportRows;
             }
@@ -233,12 +238,12 @@ namespace Mitania
             reportRows.Add(new AssemblyCheckRow(
                 overallState,
                 "Dettagli problemi rilevati",
-                "Qui sotto trovi solo avvisi ed errori. Gli elementi corretti restano evidenziati sul canvas."));
+                "Qui sotto trovi solo avvisi ed errori. Gli elementi corretti restano evidenziati sul canvas.", null, null));
 
             reportRows.Add(new AssemblyCheckRow(
                 overallState,
                 "Problemi",
-                BuildAssemblyCheckCompactProblemDetails(problemRows)));
+                BuildAssemblyCheckCompactProblemDetails(problemRows), null, null));
 
             return reportRows;
         }
@@ -318,11 +323,12 @@ namespace Mitania
                 state,
                 sequence.Label,
                 $"{sequence.Features.Count} incastri/asole rilevati su questo bordo.",
-                primaryFeature: sequence.Features.FirstOrDefault(),
-                featureGroup: sequence.Features,
-                matchGroup: null,
-                pairGroup: "SEQ::" + sequence.Label,
-                pairNumber: pairNumber);
+                Feature: sequence.Features.FirstOrDefault(),
+                Match: null,
+                FeatureGroup: sequence.Features,
+                MatchGroup: null,
+                PairKey: "SEQ::" + sequence.Label,
+                PairNumber: pairNumber);
         }
 
         private static AssemblyCheckEdgeSequence? FindAssemblyCheckSequenceAtPoint(
@@ -384,7 +390,7 @@ namespace Mitania
             {
                 List<Point> pts;
                 // A bitmap has no polyline, so its bounding rectangle serves as its outline.
-                if (item.Kind == WorkspaceItemKind.Bitmap)
+                if (item.Kind == WorkspaceItemKind.Image)
                 {
                     pts = new List<Point>
                     {

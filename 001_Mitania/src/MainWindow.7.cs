@@ -642,5 +642,20 @@ namespace Mitania
             row.Children.Add(editor);
             panel.Children.Add(row);
         }
+
+        // The generator dialogs share the dark box-generator fields and buttons.
+        private static TextBox MakeTextBox(string value) => Box2TextBox(value);
+
+        private static Button MakeButton(string text, bool primary = false) => Box2Button(text, primary);
+
+        /// <summary>
+        /// Narrows the scroll bars of every scroll viewer in the window to 10 px through the system
+        /// size keys its templates read.
+        /// </summary>
+        private static void ApplyCompactGeneratorScrollbars(Window window)
+        {
+            window.Resources[SystemParameters.VerticalScrollBarWidthKey] = 10.0;
+            window.Resources[SystemParameters.HorizontalScrollBarHeightKey] = 10.0;
+        }
     }
 }
