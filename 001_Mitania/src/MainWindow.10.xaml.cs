@@ -156,6 +156,26 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// The first edge gets the male teeth and the second the matching female slots, both sized
+    /// from the material thickness and carrying the same fit compensation.
+    /// </summary>
+    private static void SetJointPair(
+        WorkspaceItem male,
+        RectangleSide maleSide,
+        WorkspaceItem female,
+        RectangleSide femaleSide,
+        double thickness,
+        double fitCompensation)
+    {
+        var maleJoint = JointSettings.FromThickness(thickness);
+        maleJoint.FitCompensation = fitCompensation;
+        var femaleJoint = maleJoint.Clone();
+        femaleJoint.Mode = JointMode.Female;
+        male.SetJoint(maleSide, maleJoint);
+        female.SetJoint(femaleSide, femaleJoint);
+    }
+
     private List<WorkspaceItem> CreateBoxGenerator2DividerItems(
         BoxGenerator2State state,
         IReadOnlyList<WorkspaceItem> baseItems)

@@ -774,6 +774,89 @@ namespace Mitania
             return null;
         }
 
+        void CloseNodesToolFlyout()
+        {
+            if (_nodesToolFlyout != null)
+                _nodesToolFlyout.IsOpen = false;
+        }
+
+        void CloseMeasureToolFlyout()
+        {
+            if (_measureToolFlyout != null)
+                _measureToolFlyout.IsOpen = false;
+        }
+
+        /// <summary>
+        /// The measure counterpart of the nodes flyout: distance and angle measurement above the
+        /// measure button, with the same contextual-help hook on each button.
+        /// </summary>
+        System.Windows.Controls.Primitives.Popup BuildMeasureToolFlyout()
+        {
+            var flyout = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Margin = new Thickness(4)
+            };
+
+            foreach (var (tooltip, glyph, action) in new (string, string, RoutedEventHandler)[]
+                     {
+                         ("Misura distanza", "↔", MeasureTool_Click),
+                         ("Misura angolo", "∠", AngleMeasureTool_Click)
+                     })
+            {
+                var icon = new TextBlock
+                {
+                    Text = glyph,
+                    FontSize = 16,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                var button = new Button
+                {
+                    Width = 34,
+                    Height = 32,
+                    Margin = new Thickness(2, 0, 2, 0),
+                    Padding = new Thickness(0),
+                    ToolTip = Loc.T(tooltip),
+                    Content = icon
+                };
+                if (TryFindResource("DockToolButtonStyle") is Style dockButtonStyle)
+                    button.Style = dockButtonStyle;
+                ApplyToolFlyoutButtonTheme(button, icon);
+                button.Click += (s, e) =>
+                {
+                    if (TryHandleContextualHelpFlyoutSelection(tooltip, CloseMeasureToolFlyout))
+                    {
+                        e.Handled = true;
+                        return;
+                    }
+
+                    CloseMeasureToolFlyout();
+                    action(s, e);
+                };
+                flyout.Children.Add(button);
+            }
+
+            return new System.Windows.Controls.Primitives.Popup
+            {
+                AllowsTransparency = true,
+                Placement = System.Windows.Controls.Primitives.PlacementMode.Top,
+                PlacementTarget = MeasureToolButton,
+                StaysOpen = false,
+                PopupAnimation = System.Windows.Controls.Primitives.PopupAnimation.Fade,
+                Child = new Border
+                {
+                    Background = GetToolFlyoutBackgroundBrush(),
+                    BorderBrush = GetToolFlyoutBorderBrush(),
+                    BorderThickness = new Thickness(1),
+                    CornerRadius = new CornerRadius(12),
+                    Padding = new Thickness(3),
+                    Child = flyout
+                },
+                VerticalOffset = -8
+            };
+        }
+
         #endregion
     }
 }

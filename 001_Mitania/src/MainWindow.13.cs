@@ -20,20 +20,11 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using CanvasClearedEventArgs = Vectorforge.Render.CanvasClearedEventArgs;
 using ColorConverter = System.Windows.Media.ColorConverter;
-using Core = Vectorforge.Domain.Core;
-using Geometry = Vectorforge.Domain.Geometry;
 using Image = System.Windows.Controls.Image;
-using Line = Vectorforge.Domain.Line;
 using MessageBox = System.Windows.MessageBox;
-using OpenFileDialog = Vectorforge.Application.OpenFileDialog;
 using Panel = System.Windows.Controls.Panel;
-using Point = Vectorforge.Domain.Point;
-using Rectangle = Vectorforge.Domain.Rectangle;
 using ResourceDictionary = System.Windows.ResourceDictionary;
-using SaveFileDialog = Vectorforge.Application.SaveFileDialog;
-using SingleCorrectionItem = Vectorforge.Render.SingleCorrectionItem;
 using CornerRadius = System.Windows.CornerRadius;
 using ComboBox = System.Windows.Controls.ComboBox;
 using ScrollViewer = System.Windows.Controls.ScrollViewer;
@@ -446,5 +437,103 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         button.Resources[SystemColors.ControlBrushKey] = background;
         button.Resources[SystemColors.ControlTextBrushKey] = foreground;
         button.Resources[SystemColors.GrayTextBrushKey] = disabledForeground;
+    }
+
+    /// <summary>
+    /// Sizes are read like any numeric field and must be above zero; the origin is pinned to the
+    /// four corners. The main window fields follow, and their change handler refits the bed.
+    /// </summary>
+    private bool TryApplyMachineSettings(string widthText, string heightText, int originIndex, out string message)
+    {
+        if (!TryEvaluateNumericInput(widthText ?? string.Empty, out double width) || width <= 0 ||
+            !TryEvaluateNumericInput(heightText ?? string.Empty, out double height) || height <= 0)
+        {
+            message = Loc.T("Inserisci larghezza e altezza dell'area macchina in mm, maggiori di zero.");
+            return false;
+        }
+
+        originIndex = Math.Clamp(originIndex, 0, 3);
+        _appConfig.Machine.WorkAreaWidthMm = width;
+        _appConfig.Machine.WorkAreaHeightMm = height;
+        _appConfig.Machine.OriginIndex = originIndex;
+        if (MachineWidthTextBox is not null)
+            MachineWidthTextBox.Text = Fmt(width);
+        if (MachineHeightTextBox is not null)
+            MachineHeightTextBox.Text = Fmt(height);
+        if (MachineOriginComboBox is not null && MachineOriginComboBox.Items.Count > originIndex)
+            MachineOriginComboBox.SelectedIndex = originIndex;
+
+        QueueSkiaWorkspaceRenderRefresh();
+        message = Loc.F("Area macchina: {0} × {1} mm.", Fmt(width), Fmt(height));
+        return true;
+    }
+
+    private void InitializeMaterialLibraryPanel()
+    {
+        if (MaterialPresetOperationComboBox is not null && MaterialPresetOperationComboBox.Items.Count == 0)
+        {
+            // Same order as the presets a material carries: cut, engrave, guide.
+            MaterialPresetOperationComboBox.Items.Add(Loc.T("Taglio"));
+            MaterialPresetOperationComboBox.Items.Add(Loc.T("Incisione"));
+            MaterialPresetOperationComboBox.Items.Add(Loc.T("Guida"));
+            MaterialPresetOperationComboBox.SelectedIndex = 0;
+        }
+
+        RefreshMaterialLibraryPanel();
+    }
+
+    /// <summary>
+    /// Lists the materials matching the search text (name or category) and shows the selected
+    /// one, with the preset of the chosen operation. The guard flag keeps the field handlers from
+    /// writing the values back.
+    /// </summary>
+    private void RefreshMaterialLibraryPanel()
+    {
+        if (MaterialLibraryComboBox is null)
+            return;
+
+        var previous = MaterialLibraryComboBox.SelectedItem as MaterialLibraryItem;
+        string filter = MaterialLibrarySearchTextBox?.Text?.Trim() ?? string.Empty;
+        _isUpdatingMaterialPanel = true;
+        try
+        {
+            MaterialLibraryComboBox.DisplayMemberPath = nameof(MaterialLibraryItem.Name);
+            MaterialLibraryComboBox.Items.Clear();
+            foreach (var material in _materialLibrary
+                         .Where(m => filter.Length == 0
+                                     || m.Name.Contains(filter, StringComparison.CurrentCultureIgnoreCase)
+                                     || m.Category.Contains(filter, StringComparison.CurrentCultureIgnoreCase))
+                         .OrderBy(m => m.Category, StringComparer.CurrentCultureIgnoreCase)
+                         .ThenBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase))
+            {
+                MaterialLibraryComboBox.Items.Add(material);
+            }
+
+            MaterialLibraryComboBox.SelectedItem = previous is not null && MaterialLibraryComboBox.Items.Contains(previous)
+                ? previous
+                : MaterialLibraryComboBox.Items.Count > 0 ? MaterialLibraryComboBox.Items[0] : null;
+
+            var selected = GetSelectedMaterial();
+            var preset = selected is null ? null : GetPresetForSelectedOperation(selected);
+            if (MaterialLibraryNameTextBox is not null) MaterialLibraryNameTextBox.Text = selected?.Name ?? string.Empty;
+            if (MaterialLibraryCategoryTextBox is not null) MaterialLibraryCategoryTextBox.Text = selected?.Category ?? string.Empty;
+            if (MaterialLibraryThicknessTextBox is not null) MaterialLibraryThicknessTextBox.Text = selected is null ? string.Empty : Fmt(selected.ThicknessMm);
+            if (MaterialLibraryKerfTextBox is not null) MaterialLibraryKerfTextBox.Text = selected is null ? string.Empty : Fmt(selected.KerfMm);
+            if (MaterialLibraryNotesTextBox is not null) MaterialLibraryNotesTextBox.Text = selected?.Notes ?? string.Empty;
+            if (MaterialPresetPowerTextBox is not null) MaterialPresetPowerTextBox.Text = preset is null ? string.Empty : Fmt(preset.PowerPercent);
+            if (MaterialPresetSpeedTextBox is not null) MaterialPresetSpeedTextBox.Text = preset is null ? string.Empty : FmtSpeedForCurrentUnit(preset.WorkSpeed);
+            if (MaterialPresetPassesTextBox is not null) MaterialPresetPassesTextBox.Text = preset?.Passes.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+            if (MaterialPresetAirAssistCheckBox is not null) MaterialPresetAirAssistCheckBox.IsChecked = preset?.EnableAirAssist == true;
+
+            foreach (var button in new[] { DuplicateMaterialButton, DeleteMaterialButton, ApplyMaterialPresetToLayerButton, ApplyMaterialPresetToCurrentButton })
+            {
+                if (button is not null)
+                    button.IsEnabled = selected is not null;
+            }
+        }
+        finally
+        {
+            _isUpdatingMaterialPanel = false;
+        }
     }
 }

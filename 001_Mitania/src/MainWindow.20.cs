@@ -785,7 +785,7 @@ namespace Mitania
             };
         }
 
-        private static bool IsConstructionWorkspaceLayer(string? layerId) =>
+        private bool IsConstructionWorkspaceLayer(string? layerId) =>
             string.Equals(layerId, ConstructionLayerId, StringComparison.Ordinal);
 
         /// <summary>
