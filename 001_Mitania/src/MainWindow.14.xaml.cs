@@ -479,9 +479,9 @@ namespace Mitania
             };
             marker.Children.Add(symbol);
 
-            // Center, Quadrant, Anchor and Intersection get a crosshair from 20% to 80% of the
+            // Center, Anchor and Intersection get a crosshair from 20% to 80% of the
             // size. At size 11.5 that spans 2.3 to 9.2.
-            if (kind is CadSnapKind.Center or CadSnapKind.Quadrant or CadSnapKind.Anchor or CadSnapKind.Intersection)
+            if (kind is CadSnapKind.Center or CadSnapKind.Anchor or CadSnapKind.Intersection)
             {
                 marker.Children.Add(new Line
                 {

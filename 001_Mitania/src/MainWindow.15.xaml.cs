@@ -134,9 +134,9 @@ public partial class MainWindow
 
         foreach (WorkspaceItem item in _workspaceItems)
         {
-            // Images, text, DXF and SVG items are never offered as a source edge.
+            // Images and text items are never offered as a source edge.
             if (!IsItemVisible(item)
-                || item.Kind is WorkspaceItemKind.Image or WorkspaceItemKind.Text or WorkspaceItemKind.Dxf or WorkspaceItemKind.Svg)
+                || item.Kind is WorkspaceItemKind.Image or WorkspaceItemKind.Text)
                 continue;
 
             foreach (ConstructionTargetSegment segment in GetConstructionTargetSegments(item))
@@ -223,7 +223,7 @@ public partial class MainWindow
         _isApplyingConstructionReferenceGeometry = true;
         try
         {
-            AddWorkspaceItem(item, saveUndo: false, autoArrange: true);
+            AddWorkspaceItem(item);
         }
         finally
         {
@@ -472,7 +472,7 @@ public partial class MainWindow
         if (!TryClipConstructionReferenceToWorkspace(origin, direction, ray, out Point start, out Point end))
             return;
 
-        WorkLayer layer = GetLayerById(ConstructionLayerId);
+        WorkspaceLayer layer = GetLayerById(ConstructionLayerId);
         Color color = ParseLayerColor(layer?.Color, Color.FromRgb(56, 189, 248));
         var line = new Line
         {
@@ -523,7 +523,7 @@ public partial class MainWindow
     {
         double zoom = GetWorkspaceZoomScale();
         double diameter = Math.Clamp(10.0 / zoom, 4.0, 13.0);
-        WorkLayer layer = GetLayerById(ConstructionLayerId);
+        WorkspaceLayer layer = GetLayerById(ConstructionLayerId);
         Color color = ParseLayerColor(layer?.Color, Color.FromRgb(56, 189, 248));
         var ellipse = new Ellipse
         {
@@ -546,7 +546,7 @@ public partial class MainWindow
     private void AddConstructionReferencePreviewLabel(Point point, string text, double offsetX = 8, double offsetY = 8)
     {
         double zoom = GetWorkspaceZoomScale();
-        Border label = CreateWorkspaceOverlayLabel(text, zoom, highlighted: true, showDimensionRecessStyle: false);
+        Border label = CreateWorkspaceOverlayLabel(text, zoom, true, false);
         Canvas.SetLeft(label, point.X + offsetX);
         Canvas.SetTop(label, point.Y + offsetY);
         Panel.SetZIndex(label, 2703);
@@ -691,9 +691,9 @@ public partial class MainWindow
     private void CommitConstructionReferenceEditsAfterInteraction(WorkspaceInteractionMode completedMode)
     {
         // Only these interactions can change a line's pose.
-        if (completedMode is not (WorkspaceInteractionMode.Moving
-            or WorkspaceInteractionMode.Rotating
-            or WorkspaceInteractionMode.Transforming))
+        if (completedMode is not (WorkspaceInteractionMode.Drag
+            or WorkspaceInteractionMode.Rotate
+            or WorkspaceInteractionMode.Resize))
         {
             return;
         }

@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         ray.ConstructionReferenceDirectionX *= -1.0;
         ray.ConstructionReferenceDirectionY *= -1.0;
         ray.ConstructionReferenceAngleDegrees = NormalizeConstructionCadAngle(ray.ConstructionReferenceAngleDegrees + 180.0);
-        UpdateDisplayedConstructionReferenceGeometry(ray, updateVisual: true, recordHistory: true);
+        UpdateDisplayedConstructionReferenceGeometry(ray, updateVisual: true);
         RefreshSelectionVisuals();
         UpdateInspector();
         UpdateStatus("Direzione della semiretta invertita.");
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         ClearConstructionReferenceDefinition(reference);
         reference.Name = "Linea di costruzione";
         // The transform matrix must be rebuilt because rotation and mirroring were just reset.
-        ApplyItemToVisual(reference, updateTransformMatrix: true, updateGeometry: true);
+        ApplyItemToVisual(reference, rebuildGeometry: true);
         RefreshSelectionVisuals();
         UpdateInspector();
         UpdateStatus("Il riferimento è stato convertito in una normale linea di costruzione finita.");
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
     private bool IsConstructionConstraintReferenceEntity(WorkspaceItem item)
     {
         if (item == null || !IsItemVisible(item) ||
-            item.Kind is WorkspaceItemKind.Icon or WorkspaceItemKind.Text or WorkspaceItemKind.Marker or WorkspaceItemKind.Image)
+            item.Kind is WorkspaceItemKind.Text or WorkspaceItemKind.Image)
         {
             return false;
         }
@@ -194,11 +194,11 @@ public partial class MainWindow : Window
 
         AddCheckableMenuItem(geometricMenu, "Orizzontale",
             (_, _) => ToggleSelectedConstructionUnaryConstraint(ConstructionConstraintHorizontal, primaryItem),
-            enabled: sourceCanBeLocked && sourceSegmentIndex >= 0,
+            isEnabled: sourceCanBeLocked && sourceSegmentIndex >= 0,
             isChecked: string.Equals(activeDirectionConstraint?.Kind, ConstructionConstraintHorizontal, StringComparison.Ordinal));
         AddCheckableMenuItem(geometricMenu, "Verticale",
             (_, _) => ToggleSelectedConstructionUnaryConstraint(ConstructionConstraintVertical, primaryItem),
-            enabled: sourceCanBeLocked && sourceSegmentIndex >= 0,
+            isEnabled: sourceCanBeLocked && sourceSegmentIndex >= 0,
             isChecked: string.Equals(activeDirectionConstraint?.Kind, ConstructionConstraintVertical, StringComparison.Ordinal));
 
         AddSeparator(geometricMenu);
@@ -216,11 +216,11 @@ public partial class MainWindow : Window
             string.Equals(activeDirectionConstraint?.TargetItemId, referenceCandidate.Id, StringComparison.Ordinal);
         AddCheckableMenuItem(geometricMenu, "Parallelo al riferimento",
             (_, _) => ApplySelectedConstructionBinaryConstraint("Parallel", primaryItem),
-            enabled: twoLinearSelected,
+            isEnabled: twoLinearSelected,
             isChecked: activeTargetMatches && string.Equals(activeDirectionConstraint?.Kind, "Parallel", StringComparison.Ordinal));
         AddCheckableMenuItem(geometricMenu, "Perpendicolare al riferimento",
             (_, _) => ApplySelectedConstructionBinaryConstraint("Perpendicular", primaryItem),
-            enabled: twoLinearSelected,
+            isEnabled: twoLinearSelected,
             isChecked: activeTargetMatches && string.Equals(activeDirectionConstraint?.Kind, "Perpendicular", StringComparison.Ordinal));
         if (twoLinearSelected && primaryItem != null && referenceCandidate != null)
         {
@@ -238,7 +238,7 @@ public partial class MainWindow : Window
         AddSeparator(geometricMenu);
         AddMenuItem(geometricMenu, "Rimuovi vincolo di direzione",
             (_, _) => RemoveSelectedConstructionDirectionConstraint(primaryItem),
-            enabled: activeDirectionConstraint != null);
+            isEnabled: activeDirectionConstraint != null);
 
         constraintMenu.Items.Add(geometricMenu);
     }
@@ -493,7 +493,7 @@ public partial class MainWindow : Window
     private void FinishConstructionConstraintCommand(WorkspaceItem source, string status)
     {
         // Only geometry changed, so the transform matrix is left alone.
-        ApplyItemToVisual(source, updateTransformMatrix: false, updateGeometry: true);
+        ApplyItemToVisual(source, rebuildGeometry: true);
         UpdateConstructionGeometryUi();
         RefreshSelectionVisuals();
         UpdateInspector();

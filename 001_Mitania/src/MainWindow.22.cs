@@ -124,7 +124,7 @@ namespace Mitania
 
                 allMachinePoints.AddRange(exportedMachinePath);
 
-                if (options.StartMode == LaserJobStartMode.AbsoluteCoordinatesWithMachineZero &&
+                if (options.StartMode == LaserJobStartMode.AbsoluteCoordinates &&
                     exportedMachinePath.Any(point => IsMachinePointOutsideConfiguredArea(point, options)))
                 {
                     report.OutsideMachinePathCount++;
@@ -155,7 +155,7 @@ namespace Mitania
             if (allMachinePoints.Count > 0)
             {
                 report.MachineBounds = BuildPointBounds(allMachinePoints);
-                if (options.StartMode == LaserJobStartMode.AbsoluteCoordinatesWithMachineZero)
+                if (options.StartMode == LaserJobStartMode.AbsoluteCoordinates)
                 {
                     report.MaxOutsideOverflowMm = CalculateMaxOutsideMachineOverflow(allMachinePoints, options);
                 }
@@ -201,7 +201,7 @@ namespace Mitania
                 AddConfiguredPreflightIssue(report, _uiPreferences.PreflightRemovedRedundantPointsMode, $"Pulizia G-code: {report.RemovedRedundantPointCount} punti ridondanti sono stati rimossi prima dell'esportazione/invio.");
             }
 
-            if (_uiPreferences.PreflightUnsupportedItemsMode != LaserPreflightRuleMode.Ignore)
+            if (_uiPreferences.PreflightUnsupportedItemsMode != LaserPreflightRuleMode.Off)
             {
                 report.UnsupportedObjectCount = Math.Max(0, summary.UnsupportedObjectCount);
                 if (report.UnsupportedObjectCount > 0)
@@ -210,7 +210,7 @@ namespace Mitania
                 }
             }
 
-            if (_uiPreferences.PreflightInvalidLayerParametersMode != LaserPreflightRuleMode.Ignore)
+            if (_uiPreferences.PreflightInvalidLayerParametersMode != LaserPreflightRuleMode.Off)
             {
                 report.InvalidParameterPathCount = CountInvalidLaserPathParameters(summary, options);
                 if (report.InvalidParameterPathCount > 0)
@@ -219,7 +219,7 @@ namespace Mitania
                 }
             }
 
-            report.RotaryActive = options.RotaryEnabled && _uiPreferences.PreflightRotaryActiveMode != LaserPreflightRuleMode.Ignore;
+            report.RotaryActive = options.RotaryEnabled && _uiPreferences.PreflightRotaryActiveMode != LaserPreflightRuleMode.Off;
             if (report.RotaryActive)
             {
                 AddConfiguredPreflightIssue(report, _uiPreferences.PreflightRotaryActiveMode, "Rotary attivo: verifica asse, diametro, circonferenza, origine e test cornice prima dell'avvio.");
@@ -239,7 +239,7 @@ namespace Mitania
             var invalid = 0;
             foreach (var path in summary.PlannedPaths)
             {
-                var engraveLikeOperation = path.Operation is OperationKind.Engrave or OperationKind.EngraveFill or OperationKind.EngraveOutline;
+                var engraveLikeOperation = IsEngraveLikeOperation(path.Operation);
                 var baseSpeed = engraveLikeOperation ? options.EngraveWorkSpeed : options.WorkSpeed;
                 var basePower = engraveLikeOperation ? options.EngravePowerPercent : options.PowerPercent;
                 var basePasses = engraveLikeOperation ? options.EngravePasses : options.Passes;
@@ -417,7 +417,7 @@ namespace Mitania
             var shortestHotSegmentMm = double.MaxValue;
 
             // Conservative estimate of usable serial bandwidth: 10 bits per character at 70% efficiency.
-            var assumedSerialBytesPerSecond = options.Connection.Kind == RobotConnectionKind.Serial
+            var assumedSerialBytesPerSecond = options.Connection.Kind == GrblConnectionKind.Serial
                 ? Math.Max(2400.0, Math.Max(9600, options.Connection.BaudRate) / 10.0 * 0.70)
                 : 12000.0;
 

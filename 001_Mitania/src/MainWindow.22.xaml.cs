@@ -74,14 +74,14 @@ public partial class MainWindow : Window
 
     var distanceRow = CreateDistanceConstraintDialogRow(
         "Distanza",
-        out var distanceBox);
+        out System.Windows.Controls.TextBox distanceBox);
     // The distance is shown with the invariant culture and at most three decimals, so 12.34567
     // displays as 12.346. Applying without editing stores the rounded value.
     distanceBox.Text = initialDistance.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
     Grid.SetRow(distanceRow, 2);
     root.Children.Add(distanceRow);
 
-    var referenceRow = CreateDistanceConstraintDialogRow("Riferimento oggetto", out var referenceBox);
+    var referenceRow = CreateDistanceConstraintDialogRow("Riferimento oggetto", out System.Windows.Controls.ComboBox referenceBox);
     referenceBox.Items.Add(new ComboBoxItem { Content = Loc.T("Centro"), Tag = DistanceConstraintSourceReference.Center });
     referenceBox.Items.Add(new ComboBoxItem { Content = Loc.T("Bordo più vicino"), Tag = DistanceConstraintSourceReference.NearestEdge });
     // Any reference other than NearestEdge selects Center.
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
 
     var directionRow = CreateDistanceConstraintDialogRow(
         "Direzione",
-        out var directionBox);
+        out System.Windows.Controls.ComboBox directionBox);
     directionBox.Items.Add(new ComboBoxItem { Content = leftDirectionLabel, Tag = -1 });
     directionBox.Items.Add(new ComboBoxItem { Content = rightDirectionLabel, Tag = 1 });
     // Any non-negative initial direction, including 0, selects the right/down item, matching the
@@ -187,6 +187,8 @@ public partial class MainWindow : Window
 
     return dialog.ShowDialog() == true ? result : null;
 }
+
+private static Color ColorFromHex(string hex) => (Color)ColorConverter.ConvertFromString(hex);
 
 /// <summary>
 /// The label goes through Loc.T, so callers pass the untranslated text. The ComboBox overload below
@@ -569,7 +571,7 @@ private bool ApplyDistanceConstraintPosition(MainWindow.PinnedMeasurementAnnotat
     try
     {
         foreach (var item in movementUnit)
-            ApplyItemToVisual(item, updateRotationThumb: false, invalidateRenderCache: true);
+            ApplyItemToVisual(item);
     }
     finally
     {
