@@ -529,7 +529,8 @@ public partial class MainWindow : Window
 			edge,
 			Math.Max(0d, defaultDistanceMm),
 			defaultDirection,
-			sourceReference);
+			sourceReference,
+			null);
 		// Cancelling the dialog does not reset the tool, so another edge can be picked.
 		if (dialogResult is null)
 		{

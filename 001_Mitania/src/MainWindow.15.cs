@@ -818,5 +818,12 @@ namespace Mitania
             // Both coordinates are required. A half-given handle counts as absent.
             return x is not null && y is not null ? new WpfPoint(x.Value, y.Value) : null;
         }
+
+        /// <summary>
+        /// A child's own transform applies first and its parent's after, so the child matrix is
+        /// multiplied on the left.
+        /// </summary>
+        private static System.Windows.Media.Matrix CombineSvgTransforms(System.Windows.Media.Matrix parent, System.Windows.Media.Matrix local) =>
+            System.Windows.Media.Matrix.Multiply(local, parent);
     }
 }

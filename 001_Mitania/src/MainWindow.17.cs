@@ -233,7 +233,7 @@ public partial class MainWindow : Window
 			return false;
 		}
 
-		if (item.Kind is WorkspaceItemKind.Ellipse or WorkspaceItemKind.Star or WorkspaceItemKind.Text)
+		if (item.Kind is WorkspaceItemKind.Ellipse or WorkspaceItemKind.Circle or WorkspaceItemKind.Text)
 		{
 			return true;
 		}

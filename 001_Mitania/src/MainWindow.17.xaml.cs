@@ -571,7 +571,7 @@ namespace Mitania
                 PrepareClonedWorkspaceItem(duplicate, groupIdMap, integratedGroupIdMap, virtualMatrixIdMap);
                 // Each copy is offset by 16 on both axes so it does not sit exactly on its source.
                 MoveWorkspaceItem(duplicate, new Vector(16, 16));
-                AddWorkspaceItem(duplicate, recordUndo: false);
+                AddWorkspaceItem(duplicate);
                 duplicates.Add(duplicate);
             }
 
@@ -652,7 +652,7 @@ namespace Mitania
                 {
                     keptOnConstructionLayerCount++;
                 }
-                ApplyItemToVisual(item, updateInputFields: true, updateTransform: true);
+                ApplyItemToVisual(item);
             }
 
             // The layer panel switches to the target layer even when every item was construction

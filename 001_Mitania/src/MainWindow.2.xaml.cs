@@ -596,5 +596,24 @@ namespace Mitania
 
             OpenAssemblyCheckDialog();
         }
+
+        /// <summary>
+        /// The working area (screen minus task bar) of the monitor showing the window, converted
+        /// from device pixels to WPF units. Before the window has a handle, the primary work area.
+        /// </summary>
+        private Rect GetCurrentMonitorWorkAreaInDips()
+        {
+            var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            if (handle == IntPtr.Zero)
+            {
+                return SystemParameters.WorkArea;
+            }
+
+            var area = System.Windows.Forms.Screen.FromHandle(handle).WorkingArea;
+            var fromDevice = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity;
+            return new Rect(
+                fromDevice.Transform(new Point(area.Left, area.Top)),
+                fromDevice.Transform(new Point(area.Right, area.Bottom)));
+        }
     }
 }

@@ -343,7 +343,7 @@ public partial class MainWindow : Window
         foreach (var measurement in _pinnedMeasurements
                      .Where(m => m.Kind == PinnedMeasurementKind.DistanceConstraint &&
                                  m.IsPermanentDistanceConstraint &&
-                                 m.ConstraintDistanceAxis == axis &&
+                                 GetDistanceConstraintAxis(m.ConstraintTargetEdge) == axis &&
                                  string.Equals(m.ConstraintSourceItemId, sourceItemId, StringComparison.Ordinal) &&
                                  !ReferenceEquals(m, except))
                      .ToList())

@@ -977,7 +977,7 @@ public partial class MainWindow
             for (int pathOrder = 0; pathOrder < paths.Count; pathOrder++)
             {
                 List<Point> path = paths[pathOrder].Path;
-                bool isClosed = path.Count > 2 && (path[0] - path[^1]).Length <= 0.001;
+                bool isClosed = IsClosedToolPath(path);
                 if (layer.Operation == OperationKind.Cut && !isClosed)
                     summary.OpenCutPolylineCount++;
 

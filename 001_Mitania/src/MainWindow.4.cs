@@ -408,7 +408,7 @@ public partial class MainWindow : System.Windows.Window
     private static System.Windows.Media.Media3D.Point3D AverageRawPreviewPoint(
         IReadOnlyList<AssemblyPreviewPairLabel3D> labels,
         System.Windows.Point origin,
-        double z)
+        double z = 0)
     {
         double x = 0;
         double y = 0;

@@ -132,7 +132,7 @@ public partial class MainWindow : Window
             new Point(
                 basePanel.Bounds.Left + basePanel.Bounds.Width / 2d,
                 basePanel.Bounds.Top + basePanel.Bounds.Height / 2d),
-            origin);
+            origin, 0d);
         // Sorts by semantic order, then left to right by bounds centre. The resulting index feeds
         // the expected-side guess for roofs.
         var semanticRoofOrder = roofPanels
@@ -360,7 +360,7 @@ public partial class MainWindow : Window
             new Point(
                 basePanel.Bounds.Left + basePanel.Bounds.Width / 2d,
                 basePanel.Bounds.Top + basePanel.Bounds.Height / 2d),
-            origin);
+            origin, 0d);
         AssemblyPreviewMountedConstraint? best = null;
         var bestScore = double.PositiveInfinity;
         foreach (var candidate in allBaseConstraints)

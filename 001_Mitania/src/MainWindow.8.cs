@@ -278,7 +278,7 @@ namespace Mitania
                 point.ConstructionPointParameter = parameter;
                 // Adding without notification or selection avoids one refresh per point. The
                 // panel, render and selection are updated once after the loop.
-                AddWorkspaceItem(point, notify: false, selectAfterAdd: false);
+                AddWorkspaceItem(point, updateOperationPanel: false, queueSkiaRefresh: false);
                 created.Add(point);
             }
 
@@ -488,7 +488,7 @@ namespace Mitania
                 return false;
             }
             SetConstructionPointPosition(point, resolved);
-            ApplyItemToVisual(point, queueVisualRefresh, persistState: true);
+            ApplyItemToVisual(point, queueVisualRefresh);
             return true;
         }
 
