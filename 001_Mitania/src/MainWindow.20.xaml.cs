@@ -311,6 +311,22 @@ namespace Mitania
         }
 
         /// <summary>
+        /// The canvas is drawn in millimetres under the zoom and then the pan, the order
+        /// ScreenToCanvas undoes. The host clips the view and the canvas takes keyboard focus for
+        /// nudging.
+        /// </summary>
+        private void ConfigureWorkspaceCanvas()
+        {
+            var transform = new TransformGroup();
+            transform.Children.Add(WorkspaceScaleTransform);
+            transform.Children.Add(WorkspaceTranslateTransform);
+            WorkspaceCanvas.RenderTransform = transform;
+            WorkspaceCanvas.Focusable = true;
+            WorkspaceHostBorder.ClipToBounds = true;
+            EnsureWorkspaceSurfaceSize();
+        }
+
+        /// <summary>
         /// The steps depend on order. The canvas and default layers exist before panels and
         /// preferences touch them, and edition visibility is applied only after
         /// InitializeProductEditionRuntime. An exception stops the remaining steps, shows the

@@ -132,12 +132,12 @@ namespace Mitania
             // but never get a parameter line.
             if (cutPaths.Count > 0)
             {
-                builder.AppendLine($"Parametri taglio effettivi: {FormatEffectiveLaserOperationParameters(cutPaths, options, engraving: false)}");
+                builder.AppendLine($"Parametri taglio effettivi: {FormatEffectiveLaserOperationParameters(cutPaths, options, engraveLikeOperation: false)}");
             }
 
             if (engravePaths.Count > 0)
             {
-                builder.AppendLine($"Parametri incisione effettivi: {FormatEffectiveLaserOperationParameters(engravePaths, options, engraving: true)}");
+                builder.AppendLine($"Parametri incisione effettivi: {FormatEffectiveLaserOperationParameters(engravePaths, options, engraveLikeOperation: true)}");
             }
 
             builder.AppendLine($"Rapidi G0: {FormatRapidG0SpeedForReport(options.TravelSpeed, options.SpeedUnitMode)}");
@@ -146,7 +146,7 @@ namespace Mitania
             // Work and travel are shown separately.
             builder.AppendLine($"Stima: {FormatMainLaserTime(estimate.TotalTime)} (lavoro {FormatMainLaserTime(TimeSpan.FromSeconds(estimate.WorkSeconds))}, rapidi {FormatMainLaserTime(TimeSpan.FromSeconds(estimate.TravelSeconds))}, overhead {FormatMainLaserTime(TimeSpan.FromSeconds(estimate.MotionOverheadSeconds + estimate.SerialOverheadSeconds + estimate.StopStartSeconds + estimate.DwellSeconds + estimate.FixedSafetySeconds))})");
             builder.AppendLine();
-            builder.AppendLine(FormatLaserPreflightReport(preflight, includeRepairPlan: false));
+            builder.AppendLine(FormatLaserPreflightReport(preflight, includeDetails: false));
             AppendFinalValidationMessages(builder, "ERRORI BLOCCANTI", preflight.Errors);
             AppendFinalValidationMessages(builder, "WARNING", preflight.Warnings);
             builder.AppendLine();
@@ -811,7 +811,7 @@ namespace Mitania
             {
                 void AppendLaserLoggedLineLocal(string text)
                 {
-                    Dispatcher.Invoke(() => AppendLaserLoggedLine(text));
+                    Dispatcher.Invoke(() => AppendMainGCodeLog(text));
                 }
 
                 // Comment-only and blank lines are removed first, then the lines are normalized.
@@ -865,9 +865,9 @@ namespace Mitania
                             port.IsRelativeJog = false;
                             port.AckTimeout = TimeSpan.FromMilliseconds(500);
                             port.Log = text => log(text);
-                            port.GCodeLog = text => Dispatcher.Invoke(() => AppendLaserLoggedLine(text));
+                            port.GCodeLog = text => Dispatcher.Invoke(() => AppendMainGCodeLog(text));
 
-                            log($"> porta {port.EndpointDisplayName} al volo per jog manuale {(lease.Reused ? "(sessione riutilizzata)" : "(connessione preaperta)")}");
+                            log($"> porta {port.DisplayName} al volo per jog manuale {(lease.Reused ? "(sessione riutilizzata)" : "(connessione preaperta)")}");
                             port.WriteLine("M5");
                             // A reused network session skips port preparation entirely. Every
                             // other fast manual case goes through
@@ -912,17 +912,17 @@ namespace Mitania
                             port = lease.Connection;
                             connection = lease.Configuration.Clone();
                             port.Log = text => log(text);
-                            port.GCodeLog = text => Dispatcher.Invoke(() => AppendLaserLoggedLine(text));
+                            port.GCodeLog = text => Dispatcher.Invoke(() => AppendMainGCodeLog(text));
 
                             if (port.IsNetwork)
                             {
                                 if (lease.Reused)
                                 {
-                                    log($"Riuso sessione {port.EndpointDisplayName} - stato macchina verificato recentemente, niente G54 ripetuto");
+                                    log($"Riuso sessione {port.DisplayName} - stato macchina verificato recentemente, niente G54 ripetuto");
                                 }
                                 else
                                 {
-                                    log($"Connessione {port.EndpointDisplayName} - G54 prima del job, senza sprecare il profilo GRBL.");
+                                    log($"Connessione {port.DisplayName} - G54 prima del job, senza sprecare il profilo GRBL.");
                                 }
 
                                 // The 80 ms pause lets pending realtime replies from the network
@@ -937,7 +937,7 @@ namespace Mitania
                                 // reused, recently verified session that is not being kept open.
                                 if (lease.Reused && reuseVerifiedConnection && !keepConnectionOpen)
                                 {
-                                    log($"Riuso sessione {port.EndpointDisplayName} - stato macchina verificato recentemente, niente reset/Homing ripetuto");
+                                    log($"Riuso sessione {port.DisplayName} - stato macchina verificato recentemente, niente reset/Homing ripetuto");
                                 }
                                 else
                                 {
@@ -992,7 +992,7 @@ namespace Mitania
                             runtimeContext.EnsureCanStart();
                         }
                         bool useActiveJobStart = WriteJobStartIfNeeded(port, commandLines, log, fastManualCommand, lease != null && lease.Reused);
-                        LaserConsoleDebugLogger.Info("LASER_STREAM", $"START port={port.EndpointDisplayName} totalLines={commandLines.Count} useConfiguredStreaming={useConfiguredStreaming} useActiveJobStart={useActiveJobStart} mirrorFullStreamToUi={mirrorFullStreamToUi} homeOnConnect={homeOnConnect} startMode={recoverySession?.OriginalOptions?.StartMode.ToString() ?? "direct"} pause={enablePause}");
+                        LaserConsoleDebugLogger.Info("LASER_STREAM", $"START port={port.DisplayName} totalLines={commandLines.Count} useConfiguredStreaming={useConfiguredStreaming} useActiveJobStart={useActiveJobStart} mirrorFullStreamToUi={mirrorFullStreamToUi} homeOnConnect={homeOnConnect} startMode={recoverySession?.OriginalOptions?.StartMode.ToString() ?? "direct"} pause={enablePause}");
                         runtimeContext?.UpdateProgress(0, commandLines.Count);
                         runtimeContext?.ForceUiRefresh(true);
 
@@ -1065,7 +1065,7 @@ namespace Mitania
 
                         string out2 = port.ReadExisting();
 
-                        log($"> porta {port.EndpointDisplayName} aperta");
+                        log($"> porta {port.DisplayName} aperta");
 
                         if (!string.IsNullOrWhiteSpace(out1))
                         {
