@@ -609,5 +609,65 @@ namespace Mitania
                 AddConstructionParametricConstraintIndicators(selected);
             }
         }
+
+        /// <summary>
+        /// A relational constraint whose reference is gone, or is no longer a usable entity, is
+        /// marked with an issue; one whose reference is back loses the mark.
+        /// </summary>
+        private void ValidateConstructionRelationalConstraintHealth()
+        {
+            var itemsById = _workspaceItems.ToDictionary(item => item.Id, StringComparer.Ordinal);
+            foreach (var item in _workspaceItems)
+            {
+                foreach (var constraint in item.ConstructionGeometricConstraints ?? [])
+                {
+                    if (!IsConstructionRelationalConstraintKind(constraint.Kind))
+                        continue;
+
+                    if (string.IsNullOrWhiteSpace(constraint.TargetItemId) || !itemsById.ContainsKey(constraint.TargetItemId))
+                        _constructionRelationalConstraintIssueById[constraint.Id] = "Riferimento eliminato";
+                    else if (string.Equals(_constructionRelationalConstraintIssueById.GetValueOrDefault(constraint.Id), "Riferimento eliminato", StringComparison.Ordinal))
+                        _constructionRelationalConstraintIssueById.Remove(constraint.Id);
+                }
+            }
+        }
+
+        /// <summary>
+        /// One entry per constraint of every item, in item order; includeDisabled keeps the
+        /// switched-off ones so they can be turned back on. An entry has an issue when any of the
+        /// broken or issue tables names its constraint.
+        /// </summary>
+        private List<ConstructionConstraintManagerEntry> AnalyzeConstructionConstraintSystem(bool includeDisabled)
+        {
+            var entries = new List<ConstructionConstraintManagerEntry>();
+            foreach (var item in _workspaceItems)
+            {
+                foreach (var constraint in item.ConstructionGeometricConstraints ?? [])
+                {
+                    if (!constraint.IsEnabled && !includeDisabled)
+                        continue;
+
+                    string? issue = _constructionRelationalConstraintIssueById.GetValueOrDefault(constraint.Id)
+                                    ?? _constructionConstraintIssueById.GetValueOrDefault(constraint.Id);
+                    bool hasIssue = issue != null ||
+                                    _brokenConstructionGeometricConstraintIds.Contains(constraint.Id) ||
+                                    _brokenConstructionParametricConstraintIds.Contains(constraint.Id);
+                    string label = IsConstructionParametricConstraintKind(constraint.Kind)
+                        ? (string.Equals(constraint.Kind, ConstructionConstraintAngle, StringComparison.Ordinal) ? $"angolo {constraint.Value:0.###}°" : $"lunghezza {constraint.Value:0.###} mm")
+                        : GetConstructionConstraintLabel(constraint.Kind);
+                    entries.Add(new ConstructionConstraintManagerEntry
+                    {
+                        Item = item,
+                        Constraint = constraint,
+                        HasIssue = hasIssue,
+                        DisplayText = $"{item.Name ?? item.KindLabel} · {label}"
+                                      + (constraint.IsEnabled ? string.Empty : " · disattivato")
+                                      + (hasIssue ? " · ⚠ " + (issue ?? "non soddisfatto") : string.Empty)
+                    });
+                }
+            }
+
+            return entries;
+        }
     }
 }

@@ -1478,5 +1478,37 @@ namespace Mitania
             RefreshMainLaserJobPanel();
         }
 
+        /// <summary>
+        /// Lines that would move the working origin or send the head home: WCS selection
+        /// (G54–G59), origin setting (G10 L2/L20, G92) and G28/G30. The stream sets its own origin,
+        /// so such lines are dropped from a job.
+        /// </summary>
+        private static bool IsSafetyHomeModalGCodeLine(string line)
+        {
+            var words = StripGCodeComment(line).ToUpperInvariant()
+                .Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0)
+            {
+                return false;
+            }
+
+            var first = words[0];
+            if (first is "G10")
+            {
+                return words.Any(word => word is "L2" or "L20");
+            }
+
+            return words.Length == 1 && first is "G54" or "G55" or "G56" or "G57" or "G58" or "G59"
+                || first is "G92" or "G28" or "G30";
+        }
+
+        /// <summary>
+        /// 0x85 is GRBL's realtime jog cancel; it stops a jog in progress and is ignored otherwise.
+        /// </summary>
+        private static void SendNormalGrblJogCancelCommand(IGrblConnection port, Action<string> log)
+        {
+            port.WriteRealtime(0x85);
+            log("> jog cancel (0x85)");
+        }
     }
 }
