@@ -611,6 +611,61 @@ namespace Mitania
         }
 
         /// <summary>
+        /// Relational constraints show their symbol beside the entity's anchor, one label per
+        /// constraint stacked downwards, with " !" while an issue is recorded for it.
+        /// </summary>
+        private void AddConstructionRelationalConstraintIndicators(WorkspaceItem source)
+        {
+            if (!ShouldShowConstructionConstraintLabels())
+                return;
+
+            double scale = Math.Max(0.05d, WorkspaceScaleTransform?.ScaleX ?? 1d);
+            WpfPoint anchor = GetConstructionRelationalAnchorPoint(source);
+            int index = 0;
+            foreach (var constraint in (source.ConstructionGeometricConstraints ?? []).Where(c => c.IsEnabled && IsConstructionRelationalConstraintKind(c.Kind)))
+            {
+                bool broken = _constructionRelationalConstraintIssueById.ContainsKey(constraint.Id);
+                Border border = CreateWorkspaceOverlayLabel(GetConstructionConstraintSymbol(constraint.Kind) + (broken ? " !" : string.Empty), scale, true);
+                border.ToolTip = BuildConstructionConstraintToolTip(source, constraint, broken);
+                Canvas.SetLeft(border, anchor.X + 10d / scale);
+                Canvas.SetTop(border, anchor.Y + (10d + 18d * index++) / scale);
+                Panel.SetZIndex(border, 100003);
+                AddConstructionConstraintIndicatorElement(border);
+            }
+        }
+
+        /// <summary>
+        /// Length and angle dimensions show their value beside the dimensioned segment, on the
+        /// side opposite the direction symbol.
+        /// </summary>
+        private void AddConstructionParametricConstraintIndicators(WorkspaceItem source)
+        {
+            if (!ShouldShowConstructionConstraintLabels())
+                return;
+
+            double scale = Math.Max(0.05d, WorkspaceScaleTransform?.ScaleX ?? 1d);
+            foreach (var constraint in (source.ConstructionGeometricConstraints ?? []).Where(c => c.IsEnabled && IsConstructionParametricConstraintKind(c.Kind)))
+            {
+                if (!TryGetConstructionConstraintSegment(source, constraint.SourceSegmentIndex, out var start, out var end) ||
+                    !TryNormalizeConstructionDirection(end - start, out var direction))
+                    continue;
+
+                bool broken = _brokenConstructionParametricConstraintIds.Contains(constraint.Id);
+                string text = (string.Equals(constraint.Kind, ConstructionConstraintAngle, StringComparison.Ordinal)
+                                  ? $"∠ {constraint.Value:0.###}°"
+                                  : $"L {constraint.Value:0.###} mm") + (constraint.IsDriving ? string.Empty : " (rif.)") + (broken ? " !" : string.Empty);
+                Border border = CreateWorkspaceOverlayLabel(text, scale, true);
+                WpfPoint mid = new((start.X + end.X) * 0.5d, (start.Y + end.Y) * 0.5d);
+                WpfPoint labelPoint = mid - new Vector(-direction.Y, direction.X) * (14d / scale);
+                border.Measure(new WpfSize(double.PositiveInfinity, double.PositiveInfinity));
+                Canvas.SetLeft(border, labelPoint.X - border.DesiredSize.Width * 0.5d);
+                Canvas.SetTop(border, labelPoint.Y - border.DesiredSize.Height * 0.5d);
+                Panel.SetZIndex(border, 100003);
+                AddConstructionConstraintIndicatorElement(border);
+            }
+        }
+
+        /// <summary>
         /// A relational constraint whose reference is gone, or is no longer a usable entity, is
         /// marked with an issue; one whose reference is back loses the mark.
         /// </summary>

@@ -1510,5 +1510,27 @@ namespace Mitania
             port.WriteRealtime(0x85);
             log("> jog cancel (0x85)");
         }
+
+        /// <summary>
+        /// Raised when the user stops the stream; it skips the retry and recovery path.
+        /// </summary>
+        private sealed class LaserJobManualStopException : Exception
+        {
+            public LaserJobManualStopException()
+                : base(Loc.T("Lavoro interrotto dall'utente."))
+            {
+            }
+        }
+
+        /// <summary>
+        /// Raised when there is nothing valid to send, such as an empty G-code.
+        /// </summary>
+        private sealed class LaserJobSelectionException : Exception
+        {
+            public LaserJobSelectionException(string message)
+                : base(message)
+            {
+            }
+        }
     }
 }
