@@ -924,7 +924,12 @@ namespace Mitania
             return bounds;
         }
 
-        private double GetSnapToleranceMm() => _uiPreferences.SnapToleranceMm;
+        /// <summary>
+        /// The preference is in screen pixels, so it stays the same at every zoom; divided by the
+        /// zoom it gives canvas millimetres: 12 px at 2× is 6 mm.
+        /// </summary>
+        private double GetSnapToleranceMm() =>
+            _uiPreferences.SnapToleranceMm / Math.Max(0.05, WorkspaceScaleTransform?.ScaleX ?? 1.0);
 
         private double GetWorkspaceLineThicknessScale() =>
             double.IsFinite(_uiPreferences.WorkspaceLineThicknessScale) && _uiPreferences.WorkspaceLineThicknessScale > 0
