@@ -8,6 +8,35 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// The streamer never keeps fewer than one line in flight, so that is the lowest value the
+        /// dialog accepts.
+        /// </summary>
+        private const int MinimumSafeLinesInFlight = 1;
+
+        /// <summary>
+        /// Reads a whole number in the current culture, then the invariant one. Out-of-range or
+        /// unreadable text shows a warning naming the field and its limits, and returns false.
+        /// </summary>
+        private static bool TryParseDialogInteger(TextBox box, string label, int minimum, int maximum, out int value)
+        {
+            string text = (box.Text ?? string.Empty).Trim();
+            if ((int.TryParse(text, NumberStyles.Integer, CultureInfo.CurrentCulture, out value)
+                 || int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
+                && value >= minimum && value <= maximum)
+            {
+                return true;
+            }
+
+            System.Windows.MessageBox.Show(
+                Loc.F("{0}: inserisci un numero intero tra {1} e {2}.", Loc.T(label), minimum, maximum),
+                "G-code avanzato",
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+            box.Focus();
+            return false;
+        }
+
         private void OpenAdvancedGCodeSettingsDialog(Window owner = null)
         {
             // Without the AdvancedCam feature the method returns before building anything, so no
@@ -64,6 +93,26 @@ namespace Mitania
                 ResizeMode = ResizeMode.CanResize,
                 Background = appBackgroundBrush,
                 Foreground = foregroundBrush
+            };
+
+            var state = new ProfessionalGCodeSettingsDialogState
+            {
+                owner = this,
+                dialog = dialog,
+                inputBackground = inputBackgroundBrush,
+                inputForeground = inputForegroundBrush,
+                inputBorder = inputBorderBrush,
+                hoverBackground = hoverBackgroundBrush,
+                pressedBackground = pressedBackgroundBrush,
+                disabledBackground = disabledBackgroundBrush,
+                disabledForeground = disabledForegroundBrush,
+                foreground = foregroundBrush,
+                buttonBackground = buttonBackgroundBrush,
+                buttonForeground = buttonForegroundBrush,
+                buttonBorder = buttonBorderBrush,
+                subtle = subtleTextBrush,
+                panel = panelBrush,
+                border = borderBrush
             };
 
             var decimalsCombo = CreateGuidedCombo();
@@ -590,7 +639,7 @@ namespace Mitania
 
             // The custom G-code dialog is owned by this dialog, so it stays above it and closes
             // with it.
-            customGCodeButton.Click += (_, _) => OpenCustomGCodeDialog(dialog);
+            customGCodeButton.Click += (_, _) => OpenCustomGCodeSettings_Click(dialog, new RoutedEventArgs());
 
             var buttonPanel = new StackPanel
             {
@@ -622,6 +671,42 @@ namespace Mitania
             // ShowDialog blocks until Save or Cancel sets DialogResult, or until the window is
             // closed. Its result is not used here.
             dialog.ShowDialog();
+
+            // The dialog's controls and helpers live in its state object, which carries the theme
+            // brushes; these local names hand on to it.
+            ComboBox CreateGuidedCombo() => state.CreateComboBox();
+            ComboBoxItem CreateComboItem(string text, object tag) => state.CreateComboItem(text, tag);
+            TextBox CreateDialogTextBox(string text) => state.CreateTextBox(text);
+            CheckBox CreateDialogCheckBox(string text, bool value) => state.CreateCheckBox(text, value);
+            Button CreateDialogButton(string text) => state.CreateButton(text);
+            void AddDialogRow(Grid grid, int row, string label, UIElement editor) => state.AddRow(grid, row, label, editor);
+            Border CreateOptionSection(string title, string description, UIElement content) => state.CreateSection(title, description, content);
+            void OpenJobJournalFolder() => state.OpenRecoveryFolder(dialog, new RoutedEventArgs());
+
+            void UpdateAdvancedGCodeDialogState()
+            {
+                state.internalsFirstCheck = internalsFirstCheck;
+                state.travelStrategyCombo = travelStrategyCombo;
+                state.arcModeCombo = arcModeCombo;
+                state.streamingModeCombo = streamingModeCombo;
+                state.bufferSizeModeCombo = bufferSizeModeCombo;
+                state.arcToleranceBox = arcToleranceBox;
+                state.arcMinimumRadiusBox = arcMinimumRadiusBox;
+                state.arcMinimumSweepBox = arcMinimumSweepBox;
+                state.arcWarning = arcWarning;
+                state.orderWarning = orderWarning;
+                state.manualBufferBytesBox = manualBufferBytesBox;
+                state.safetyMarginBytesBox = safetyMarginBytesBox;
+                state.maximumInFlightLinesBox = maximumInFlightLinesBox;
+                state.detailedBufferLogCheck = detailedBufferLogCheck;
+                state.streamingWarning = streamingWarning;
+                state.jobJournalCheck = jobJournalCheck;
+                state.interruptedRecoveryCheck = interruptedRecoveryCheck;
+                state.recoveryUpdateLinesBox = recoveryUpdateLinesBox;
+                state.recoveryWarning = recoveryWarning;
+                state.summaryText = summaryText;
+                state.UpdateDependentControls();
+            }
         }
     }
 }

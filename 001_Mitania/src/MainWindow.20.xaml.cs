@@ -261,7 +261,7 @@ namespace Mitania
             // elsewhere.
             Deactivated += (_, _) =>
             {
-                EndTemporarySelectShortcut(restoreTool: true);
+                EndTemporarySelectShortcut(force: true);
             };
         }
 
@@ -308,6 +308,22 @@ namespace Mitania
             {
                 // Ignore badge initialization failures.
             }
+        }
+
+        /// <summary>
+        /// The canvas is drawn in millimetres under the zoom and then the pan, the order
+        /// ScreenToCanvas undoes. The host clips the view and the canvas takes keyboard focus for
+        /// nudging.
+        /// </summary>
+        private void ConfigureWorkspaceCanvas()
+        {
+            var transform = new TransformGroup();
+            transform.Children.Add(WorkspaceScaleTransform);
+            transform.Children.Add(WorkspaceTranslateTransform);
+            WorkspaceCanvas.RenderTransform = transform;
+            WorkspaceCanvas.Focusable = true;
+            WorkspaceHostBorder.ClipToBounds = true;
+            EnsureWorkspaceSurfaceSize();
         }
 
         /// <summary>
