@@ -71,28 +71,9 @@ public partial class MainWindow : Window
     private const string InterfaceResolutionProfileManual = "manual";
 
     /// <summary>
-    /// In the two ULTRAWIDE entries the description states an interface scale of 1.1 and 1.0, which
-    /// matches the first numeric argument of each. AUTO uses 1.0 for both numbers.
+    /// Set, like the other static tables here, by the static constructor in MainWindow.60.xaml.cs.
     /// </summary>
-    private static readonly InterfaceResolutionPreset[] InterfaceResolutionPresets =
-    {
-        new("AUTO", "Auto", "Preset automatico consigliato per il monitor corrente.", 1.0, 1.0),
-        new("ULTRAWIDE_C2", "Controllo 2 / Ledger X Laptop", "Profilo BigComputer: scala interfaccia 1.1 e pulsanti grandi.", 1.1, 1.18),
-        new("ULTRAWIDE_C1", "Controllo 1 / Matebook X Light", "Profilo BigComputer: scala interfaccia 1.0 e pulsanti grandi.", 1.0, 1.18),
-        new("MATEBOOK_14", "MateBook 14 / Altri FHD+", "Preset laptop equilibrato per schermi FHD+ compatti.", 0.95, 1.0),
-        new("FHD", "FHD / Laptop 1920x1080", "Riferimento standard, leggibile senza ingrandire il testo UI.", 1.0, 1.0),
-        new("HD_PLUS", "HD+ / Laptop 1600x900", "Meno superficie utile: affianca uno step di ingrandimento interfaccia.", 1.08, 1.05),
-        new("HD_CLASSIC", "HD classico / 1366x768", "Ingrandimento consigliato per schermi piccoli e troppo densi.", 1.16, 1.1),
-        new("NATIVE_2K", "2K / QHD+ 2880x1800", "Profilo 2.8K senza zoom UI, con tocchi piu ampi.", 1.0, 1.12),
-        new("NATIVE_2150", "UG2150 2.15K lucido", "Profilo laptop hi-DPI per schermi 2000-2200px.", 1.0, 1.12),
-        new("NATIVE_2400", "2.4K / 2560x1600", "Ultra nitido con piu spazio visivo.", 1.04, 1.16),
-        new("NATIVE_3K", "3K OLED / 2880x1800", "Profilo OLED denso, con interfaccia piu grande.", 1.08, 1.2),
-        new("NATIVE_4K", "4K / 3840x2160", "Profilo 4K con scala interfaccia ridotta quanto basta.", 1.12, 1.22),
-        new("NATIVE_5K", "5K / 5120x2880", "Profilo 5K ultra large, con touch molto comodo.", 1.12, 1.25),
-        new("NATIVE_Q5K", "Q5K / 5120x1440 ultrawide", "Ultrawide dual-QHD: pannelli piu compatti e pulsanti grandi.", 1.15, 1.26),
-        new("WUHD_6K", "WUHD 6K / 6016x3384", "Ultrawide 16:9, molto largo e adatto a slot verticali.", 1.16, 1.28),
-        new("NATIVE_BIGPERFORMER", "8K / 7680x4320 BigPerformer", "Profilo massimo per workstation 8K con pulsanti grandi.", 1.2, 1.34)
-    };
+    private static readonly InterfaceResolutionPreset[] InterfaceResolutionPresets;
 
     private bool _adaptiveMainWindowSizingInitialized;
     private bool _adaptiveMainWindowSizingPending;
@@ -720,7 +701,7 @@ public partial class MainWindow : Window
     /// CreateBuiltInImagePanelPresets may therefore find statics declared in other files still
     /// unset.
     /// </summary>
-    private static readonly ImagePanelPreset[] BuiltInImagePanelPresets = CreateBuiltInImagePanelPresets();
+    private static readonly ImagePanelPreset[] BuiltInImagePanelPresets;
     private const string CenterlineFillLayerId = "vf-layer-centerline-fill";
     private const double ImageTraceResultStrokeThickness = 1.0;
     /// <summary>
@@ -763,7 +744,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// A single converter instance shared by every binding that uses it.
     /// </summary>
-    private static readonly IValueConverter WorkspaceInverseZoomConverter = new WorkspaceInverseZoomConverter();
+    private static readonly IValueConverter WorkspaceInverseZoomConverter;
     /// <summary>
     /// At most 32 text geometries are cached.
     /// </summary>
@@ -792,185 +773,16 @@ public partial class MainWindow : Window
     private static readonly TimeSpan KeyboardNudgePreviewDelay = TimeSpan.FromMilliseconds(120);
     private DispatcherTimer? _keyboardNudgePreviewTimer;
     /// <summary>
-    /// Entries are grouped by ShortcutCommandGroup and listed in that order. Pro-only status is
-    /// kept separately in ProOnlyShortcutCommandIds, so adding a command here does not add it
-    /// there.
+    /// Pro-only status is kept separately in ProOnlyShortcutCommandIds, so adding a command here
+    /// does not add it there.
     /// </summary>
-    private static readonly IReadOnlyList<ShortcutCommandDefinition> ShortcutCommandDefinitions = new[]
-    {
-        new ShortcutCommandDefinition(ShortcutCommandIds.FileNew, "Nuovo progetto", ShortcutCommandGroup.File, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.FileOpenProjectOrMultiLaser, "Apri progetto o MultiLaser", ShortcutCommandGroup.File, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.FileSaveProject, "Salva progetto .vfs", ShortcutCommandGroup.File, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.FileOpenExternalGCode, "Apri G-code esterno", ShortcutCommandGroup.File, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.FileExportLaserGCode, "Esporta G-code laser", ShortcutCommandGroup.File, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.FilePrintColor, "Stampa a colori", ShortcutCommandGroup.File, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.FilePrintBlackOutline, "Stampa tutto nero / solo contorni", ShortcutCommandGroup.File, "single_value"),
-
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditUndo, "Undo", ShortcutCommandGroup.Edit, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditRedo, "Redo", ShortcutCommandGroup.Edit, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditSelectAll, "Seleziona tutto", ShortcutCommandGroup.Edit, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditDeselectAll, "Deseleziona tutto", ShortcutCommandGroup.Edit, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditCut, "Taglia", ShortcutCommandGroup.Edit, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditCopy, "Copia", ShortcutCommandGroup.Edit, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditPaste, "Incolla", ShortcutCommandGroup.Edit, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditDuplicate, "Duplica", ShortcutCommandGroup.Edit, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditGroup, "Raggruppa", ShortcutCommandGroup.Edit, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditUngroup, "Separa", ShortcutCommandGroup.Edit, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.EditDelete, "Elimina selezione", ShortcutCommandGroup.Edit, "single_value"),
-
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolSelect, "Strumento Seleziona", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolPan, "Strumento Sposta", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolConstructionLine, "Linea costruzione", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolHorizontalConstructionLine, "Costruzione orizzontale nel punto", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolVerticalConstructionLine, "Costruzione verticale nel punto", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolAngleConstructionLine, "Costruzione per angolo", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolInfiniteConstructionLine, "Linea di costruzione infinita", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolRayConstructionLine, "Raggio di costruzione fino al bordo", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolParallelConstructionLine, "Parallela passante per punto", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolParallelOffsetConstructionLine, "Parallela a distanza fissa", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolPerpendicularConstructionLine, "Perpendicolare a un riferimento", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolConstructionPoint, "Centro geometrico / punto costruzione", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolRectangle, "Rettangolo / quadrato (tipo attuale)", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolRegularShapesLibrary, "Libreria Forme regolari", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolCircle, "Cerchio / ellisse", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolCircleExact, "Cerchio esatto (click centro + trascina)", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolEllipse, "Ellisse", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolLine, "Linea / poly line", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolScissors, "Forbici / taglia percorso", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolNodes, "Nodi / modifica percorso", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolText, "Testo", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolMeasure, "Misura", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolDirectDistanceConstraint, "Quota obbligata dimensionale", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolAngleMeasure, "Misura angolare rapida", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolMirror, "Strumento Specchia", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolOffset, "Offsetta percorso", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolAssemblyCheck, "Verifica ora incastro / assemblaggio", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolWeld, "Saldatura geometrie selezionate", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolBoolean, "Operazioni booleane tra contorni", ShortcutCommandGroup.Tools, "single_value"),
-
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolMatrixArray, "Matrice / schiera", ShortcutCommandGroup.Tools, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolCircularArray, "Schiera circolare", ShortcutCommandGroup.Tools, "single_value"),
-
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolPixelImageDetail, "Dettaglio immagine PIXEL", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolImageBackgroundProcessing, "Elaborazione immagine sfondo", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolImageTransparencyPrint, "Trasparenza immagine solo stampa", ShortcutCommandGroup.Tools, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ImagesCategoryPhotoStudio, "Categoria immagini Foto Studio", ShortcutCommandGroup.Images, "category", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ImagesPhotoStudioLoad, "Carica Foto Studio", ShortcutCommandGroup.Images, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ImagesPhotoStudioModeGrayscaleEngrave, "Foto Studio: modalità Scala di grigi incisione", ShortcutCommandGroup.Images, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ImagesPhotoStudioModeOutline, "Foto Studio: modalità Traccia contorni", ShortcutCommandGroup.Images, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ImagesPhotoStudioModeTwoColor, "Foto Studio: modalità Due colori", ShortcutCommandGroup.Images, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ImagesPhotoStudioModeHalftone, "Foto Studio: modalità Mezzatinte", ShortcutCommandGroup.Images, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ImagesPhotoStudioModeHeatmap, "Foto Studio: modalità Heatmap termica", ShortcutCommandGroup.Images, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ImagesPhotoStudioModePyrography, "Foto Studio: modalità Pirografia realistica", ShortcutCommandGroup.Images, "single_value", true),
-
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolGeneratorSettings, "Generatore · Impostazioni generazione", ShortcutCommandGroup.Generators, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ToolNestingSettings, "Nesting · Impostazioni saturazione", ShortcutCommandGroup.Nesting, "single_value"),
-
-        new ShortcutCommandDefinition(ShortcutCommandIds.ViewZoomIn, "Zoom avanti", ShortcutCommandGroup.View, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ViewZoomOut, "Zoom indietro", ShortcutCommandGroup.View, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.ViewZoomResetAll, "Ripristina zoom totale", ShortcutCommandGroup.View, "single_value"),
-
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosCategory, "Categoria macro", ShortcutCommandGroup.Macros, "category"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosStartMainJob, "JOB · Start job laser", ShortcutCommandGroup.Macros, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosPauseResume, "JOB · Pausa / riprendi job", ShortcutCommandGroup.Macros, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosStopJob, "JOB · Ferma job", ShortcutCommandGroup.Macros, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosQuickFrame, "JOB · Cornice rapida", ShortcutCommandGroup.Macros, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosGrblConsole, "Console GRBL", ShortcutCommandGroup.Macros, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosController, "Cntr · Controller GRBL", ShortcutCommandGroup.Macros, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosTrgtGridCenter, "Trgt · Targeting, Grid e Centro macchina", ShortcutCommandGroup.Macros, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosJogCategory, "Categoria jog manuale", ShortcutCommandGroup.Macros, "category"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosJogYPlus, "Jog Y+", ShortcutCommandGroup.Macros, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosJogYMinus, "Jog Y-", ShortcutCommandGroup.Macros, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosJogXMinus, "Jog X-", ShortcutCommandGroup.Macros, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosJogXPlus, "Jog X+", ShortcutCommandGroup.Macros, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.MacrosJogZ, "Jog Z", ShortcutCommandGroup.Macros, "single_value", true),
-        new ShortcutCommandDefinition(ShortcutCommandIds.SnapCategory, "Categoria SNAP", ShortcutCommandGroup.Snap, "category"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.SnapNearestIntersection, "SNAP · Intersezione più vicina", ShortcutCommandGroup.Snap, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.SnapFree, "SNAP · Libero", ShortcutCommandGroup.Snap, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.SnapOnlyEndpointGrid, "SNAP · Solo nodi e griglia", ShortcutCommandGroup.Snap, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.SnapOnlyEndpointMidpointGrid, "SNAP · Solo nodi, punti medi e griglia", ShortcutCommandGroup.Snap, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.SnapToggleEndpoints, "SNAP · Attiva/disattiva nodi", ShortcutCommandGroup.Snap, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.SnapToggleGrid, "SNAP · Attiva/disattiva griglia", ShortcutCommandGroup.Snap, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.SnapToggleMidpoints, "SNAP · Attiva/disattiva punti medi", ShortcutCommandGroup.Snap, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.SnapToggleEdges, "SNAP · Attiva/disattiva bordi", ShortcutCommandGroup.Snap, "single_value"),
-
-        new ShortcutCommandDefinition(ShortcutCommandIds.HistoryLibraryToolbar, "Cronologia · Mostra toolbar taglia/disponibili/testo", ShortcutCommandGroup.History, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.HistoryLibraryCut, "Cronologia · Incolla cronologia taglio", ShortcutCommandGroup.History, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.HistoryLibraryAvailable, "Cronologia · Incolla registro disponibili", ShortcutCommandGroup.History, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.HistoryLibraryText, "Cronologia · Incolla testi e parole dall'immagine", ShortcutCommandGroup.History, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.PreviewCategory, "Categoria preview laser", ShortcutCommandGroup.Preview, "category"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.PreviewDirection, "Mostra/nasconde direzione laser", ShortcutCommandGroup.Preview, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.PreviewOrder, "Mostra/nasconde ordine testuale percorsi", ShortcutCommandGroup.Preview, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.PreviewRoles, "Mostra/nasconde etichette interno/esterno", ShortcutCommandGroup.Preview, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.PreviewWarnings, "Mostra/nasconde percorsi critici", ShortcutCommandGroup.Preview, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.PreviewTravel, "Mostra/nasconde travel rapidi", ShortcutCommandGroup.Preview, "single_value"),
-        new ShortcutCommandDefinition(ShortcutCommandIds.PreviewFade, "Attenua workspace sotto preview", ShortcutCommandGroup.Preview, "single_value")
-    };
+    private static readonly IReadOnlyList<ShortcutCommandDefinition> ShortcutCommandDefinitions;
 
 
     /// <summary>
     /// OrdinalIgnoreCase, so a command ID matches here regardless of case.
     /// </summary>
-    private static readonly HashSet<string> ProOnlyShortcutCommandIds = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ShortcutCommandIds.ToolConstructionLine,
-        ShortcutCommandIds.ToolHorizontalConstructionLine,
-        ShortcutCommandIds.ToolVerticalConstructionLine,
-        ShortcutCommandIds.ToolAngleConstructionLine,
-        ShortcutCommandIds.ToolInfiniteConstructionLine,
-        ShortcutCommandIds.ToolRayConstructionLine,
-        ShortcutCommandIds.ToolParallelConstructionLine,
-        ShortcutCommandIds.ToolParallelOffsetConstructionLine,
-        ShortcutCommandIds.ToolPerpendicularConstructionLine,
-        ShortcutCommandIds.ToolConstructionPoint,
-        ShortcutCommandIds.ToolCircleExact,
-        ShortcutCommandIds.ToolDirectDistanceConstraint,
-        ShortcutCommandIds.ToolOffset,
-        ShortcutCommandIds.ToolAssemblyCheck,
-        ShortcutCommandIds.ToolWeld,
-        ShortcutCommandIds.ToolBoolean,
-        ShortcutCommandIds.ToolPixelImageDetail,
-        ShortcutCommandIds.ToolImageBackgroundProcessing,
-        ShortcutCommandIds.ToolImageTransparencyPrint,
-        ShortcutCommandIds.ImagesCategoryPhotoStudio,
-        ShortcutCommandIds.ImagesPhotoStudioLoad,
-        ShortcutCommandIds.ImagesPhotoStudioModeGrayscaleEngrave,
-        ShortcutCommandIds.ImagesPhotoStudioModeOutline,
-        ShortcutCommandIds.ImagesPhotoStudioModeTwoColor,
-        ShortcutCommandIds.ImagesPhotoStudioModeHalftone,
-        ShortcutCommandIds.ImagesPhotoStudioModeHeatmap,
-        ShortcutCommandIds.ImagesPhotoStudioModePyrography,
-        ShortcutCommandIds.ToolGeneratorSettings,
-        ShortcutCommandIds.ToolNestingSettings,
-        ShortcutCommandIds.MacrosQuickFrame,
-        ShortcutCommandIds.MacrosGrblConsole,
-        ShortcutCommandIds.MacrosController,
-        ShortcutCommandIds.MacrosTrgtGridCenter,
-        ShortcutCommandIds.MacrosJogYPlus,
-        ShortcutCommandIds.MacrosJogYMinus,
-        ShortcutCommandIds.MacrosJogXMinus,
-        ShortcutCommandIds.MacrosJogXPlus,
-        ShortcutCommandIds.MacrosJogZ,
-        ShortcutCommandIds.SnapNearestIntersection,
-        ShortcutCommandIds.SnapFree,
-        ShortcutCommandIds.SnapOnlyEndpointGrid,
-        ShortcutCommandIds.SnapOnlyEndpointMidpointGrid,
-        ShortcutCommandIds.SnapToggleEndpoints,
-        ShortcutCommandIds.SnapToggleGrid,
-        ShortcutCommandIds.SnapToggleMidpoints,
-        ShortcutCommandIds.SnapToggleEdges,
-        ShortcutCommandIds.HistoryLibraryToolbar,
-        ShortcutCommandIds.HistoryLibraryCut,
-        ShortcutCommandIds.HistoryLibraryAvailable,
-        ShortcutCommandIds.HistoryLibraryText,
-        ShortcutCommandIds.PreviewCategory,
-        ShortcutCommandIds.PreviewDirection,
-        ShortcutCommandIds.PreviewOrder,
-        ShortcutCommandIds.PreviewRoles,
-        ShortcutCommandIds.PreviewWarnings,
-        ShortcutCommandIds.PreviewTravel,
-        ShortcutCommandIds.PreviewFade
-    };
+    private static readonly HashSet<string> ProOnlyShortcutCommandIds;
 
 
     /// <summary>
@@ -1232,7 +1044,7 @@ public partial class MainWindow : Window
     /// type initialisation, and an exception there makes every later use of MainWindow throw
     /// TypeInitializationException.
     /// </summary>
-    private static readonly PhotoStudioProfile[] BuiltInPhotoStudioProfiles = CreateBuiltinPhotoStudioProfiles();
+    private static readonly PhotoStudioProfile[] BuiltInPhotoStudioProfiles;
 
     private const string LaserPreflightModeOff = "off";
     private const string LaserPreflightModeWarning = "warning";
@@ -1532,34 +1344,12 @@ public partial class MainWindow : Window
     /// Built once per process during type initialisation. The definitions are shared by every
     /// MainWindow instance and are not rebuilt when preferences change.
     /// </summary>
-    private static readonly TopToolbarPreferenceDefinition[] TopToolbarPreferenceDefinitions = CreateTopToolbarPreferenceDefinitions();
-    /// <summary>
-    /// Three IDs here are also in ProOnlyTopToolbarItemIds: four-way symmetry, material adapter and
-    /// assembly check.
-    /// </summary>
-    private static readonly HashSet<string> CompactTopToolbarItemIds = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ToolbarLayout.UiToolbarHistoryId,
-        ToolbarLayout.UiToolbarHistoryItemId,
-        ToolbarLayout.UiToolbarFourWaySymmetryId,
-        ToolbarLayout.UiToolbarMaterialAdapterId,
-        ToolbarLayout.UiToolbarAssemblyCheckId
-    };
+    private static readonly TopToolbarPreferenceDefinition[] TopToolbarPreferenceDefinitions;
+    private static readonly HashSet<string> CompactTopToolbarItemIds;
     /// <summary>
     /// Case-insensitive like CompactTopToolbarItemIds, so toolbar IDs match regardless of case.
     /// </summary>
-    private static readonly HashSet<string> ProOnlyTopToolbarItemIds = new(StringComparer.OrdinalIgnoreCase)
-    {
-        ToolbarLayout.UiToolbarNestingId,
-        ToolbarLayout.UiToolbarLaserJobSimulationId,
-        ToolbarLayout.UiToolbarCameraId,
-        ToolbarLayout.UiToolbarCameraVisionId,
-        ToolbarLayout.UiToolbarLiveCanvasId,
-        ToolbarLayout.UiToolbarCutPatternId,
-        ToolbarLayout.UiToolbarFourWaySymmetryId,
-        ToolbarLayout.UiToolbarMaterialAdapterId,
-        ToolbarLayout.UiToolbarAssemblyCheckId
-    };
+    private static readonly HashSet<string> ProOnlyTopToolbarItemIds;
 
     /// <summary>
     /// Hit distance for picking up a node. It is smaller than the distance for creating a node on a
