@@ -482,6 +482,19 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         RefreshMaterialLibraryPanel();
     }
 
+    private MaterialLibraryItem? GetSelectedMaterial() => MaterialLibraryComboBox?.SelectedItem as MaterialLibraryItem;
+
+    /// <summary>
+    /// The preset of the operation chosen in the panel, in the combo's order: cut, engrave, guide.
+    /// </summary>
+    private MaterialLibraryPreset GetPresetForSelectedOperation(MaterialLibraryItem material) =>
+        MaterialPresetOperationComboBox?.SelectedIndex switch
+        {
+            1 => material.Engrave,
+            2 => material.Guide,
+            _ => material.Cut
+        };
+
     /// <summary>
     /// Lists the materials matching the search text (name or category) and shows the selected
     /// one, with the preset of the chosen operation. The guard flag keeps the field handlers from

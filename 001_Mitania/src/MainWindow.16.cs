@@ -37,6 +37,57 @@ namespace Mitania
             return false;
         }
 
+        // Cleared when buffered streaming or interrupted-job recovery is chosen in the G-code settings.
+        private bool _rxJobAccessOpenBySettings;
+
+        /// <summary>
+        /// Opens the editor of the four custom G-code blocks (job start, layer start, layer end,
+        /// job end); its cards and handlers live in CustomGCodeDialogContext. A window sender owns
+        /// the dialog, else the main window does.
+        /// </summary>
+        private void OpenCustomGCodeSettings_Click(object sender, RoutedEventArgs e)
+        {
+            var context = new CustomGCodeDialogContext { owner = this };
+            context.border = context.FindBrush("AppBorderBrush", new SolidColorBrush(Color.FromRgb(68, 77, 90)));
+            context.panel = context.FindBrush("SecondaryPanelBackgroundBrush", new SolidColorBrush(Color.FromRgb(34, 40, 48)));
+            context.foreground = context.FindBrush("PrimaryTextBrush", Brushes.WhiteSmoke);
+            context.subtle = context.FindBrush("MutedTextBrush", new SolidColorBrush(Color.FromRgb(190, 199, 211)));
+            context.dialog = new Window
+            {
+                Title = Loc.T("G-code personalizzato"),
+                Owner = sender as Window ?? this,
+                Width = 680,
+                Height = 720,
+                MinWidth = 560,
+                MinHeight = 480,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Background = context.FindBrush("WindowBackgroundBrush", new SolidColorBrush(Color.FromRgb(22, 26, 32))),
+                Foreground = context.foreground
+            };
+            context.root = new StackPanel { Margin = new Thickness(16) };
+            context.startBox = context.AddGCodeSection("Inizio job", "Righe inviate prima del lavoro.", _uiPreferences.CustomStartGCode);
+            context.layerStartBox = context.AddGCodeSection("Inizio livello", "Righe inviate all'inizio di ogni livello.", _uiPreferences.CustomLayerStartGCode);
+            context.layerEndBox = context.AddGCodeSection("Fine livello", "Righe inviate alla fine di ogni livello.", _uiPreferences.CustomLayerEndGCode);
+            context.endBox = context.AddGCodeSection("Fine job", "Righe inviate dopo il lavoro.", _uiPreferences.CustomEndGCode);
+
+            var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            foreach (var (text, handler) in new (string, RoutedEventHandler)[]
+                     {
+                         ("Svuota", context.ClearButton_Click),
+                         ("Chiudi", context.CloseButton_Click),
+                         ("Salva", context.SaveButton_Click)
+                     })
+            {
+                var button = new Button { Content = Loc.T(text), MinWidth = 96, Margin = new Thickness(8, 0, 0, 0), Style = context.FindStyle("ActionButtonStyle") };
+                button.Click += handler;
+                buttons.Children.Add(button);
+            }
+
+            context.root.Children.Add(buttons);
+            context.dialog.Content = new ScrollViewer { Content = context.root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            context.dialog.ShowDialog();
+        }
+
         private void OpenAdvancedGCodeSettingsDialog(Window owner = null)
         {
             // Without the AdvancedCam feature the method returns before building anything, so no

@@ -1021,6 +1021,92 @@ public partial class MainWindow
         return summary;
     }
 
+    /// <summary>
+    /// The outlines an item gives to a layer fill: its closed tool paths only, since an open path
+    /// encloses nothing to hatch.
+    /// </summary>
+    private List<List<Point>> BuildLayerFillSourcePathsForItem(WorkspaceItem item) =>
+        BuildToolPaths(item).Where(path => path.Count >= 4 && IsClosedToolPath(path)).ToList();
+
+    /// <summary>
+    /// The contour pass that finishes a fill: each source outline traced once after the hatch.
+    /// </summary>
+    private static List<List<Point>> BuildLayerFillFinishingContours(List<List<Point>> sourcePaths) =>
+        sourcePaths.Where(path => path.Count >= 2).Select(path => path.ToList()).ToList();
+
+    /// <summary>
+    /// Hatches the outlines by even-odd nesting (holes stay empty, islands in holes are filled)
+    /// at the given spacing and angle, plus a second pass at 90 degrees for cross hatching.
+    /// </summary>
+    private static List<List<Point>> BuildFilledEngraveToolPaths(List<List<Point>> sourcePaths, double spacingMm, double angleDegrees, bool crossHatch)
+    {
+        List<LayerFillPolygon> topology = BuildLayerFillTopology(sourcePaths);
+        LayerFillScanGridLayout? layout = BuildLayerFillScanGridLayout(topology, spacingMm, angleDegrees, crossHatch);
+        var fillPaths = new List<List<Point>>();
+        if (layout == null)
+            return fillPaths;
+
+        double spacing = Math.Clamp(spacingMm, 0.05, 5.0);
+        double angle = NormalizeLayerFillAngle(angleDegrees);
+        void AddAngle(double outputAngle, double firstScanlineY)
+        {
+            List<LayerFillPolygon> local = RotateLayerFillTopology(topology, layout.Pivot, -outputAngle);
+            fillPaths.AddRange(BuildSingleAngleFillSegments(
+                BuildLayerFillScanContext(local),
+                GetLayerFillTopologyBounds(local),
+                layout.Pivot,
+                spacing,
+                outputAngle,
+                firstScanlineY,
+                reverseDirectionByRow: BuildLayerFillScanDirectionMap(topology, spacing, outputAngle, firstScanlineY)));
+        }
+
+        AddAngle(angle, layout.FirstAngleScanlineY);
+        if (layout.SecondAngleScanlineY is double secondScanlineY)
+            AddAngle(NormalizeLayerFillAngle(angle + 90.0), secondScanlineY);
+        return fillPaths;
+    }
+
+    /// <summary>
+    /// Closes each outline and nests it under the smallest larger outline that contains it.
+    /// </summary>
+    private static List<LayerFillPolygon> BuildLayerFillTopology(List<List<Point>> sourcePaths)
+    {
+        var polygons = new List<LayerFillPolygon>();
+        foreach (List<Point> path in sourcePaths.Where(path => path.Count >= 3))
+        {
+            List<Point> points = path.ToList();
+            if ((points[0] - points[^1]).Length > LayerFillGeometryTolerance)
+                points.Add(points[0]);
+            double area = 0;
+            for (int i = 0; i < points.Count - 1; i++)
+                area += points[i].X * points[i + 1].Y - points[i + 1].X * points[i].Y;
+            if (points.Count >= 4 && Math.Abs(area) / 2.0 > LayerFillGeometryTolerance)
+                polygons.Add(new LayerFillPolygon { Points = points, Bounds = GetPointsBounds(points), AbsoluteArea = Math.Abs(area) / 2.0 });
+        }
+
+        // Largest first, so every possible parent comes before its children.
+        polygons = polygons.OrderByDescending(polygon => polygon.AbsoluteArea).ToList();
+        for (int index = 0; index < polygons.Count; index++)
+        {
+            for (int candidate = index - 1; candidate >= 0; candidate--)
+            {
+                if (polygons[candidate].Bounds.Contains(polygons[index].Bounds)
+                    && IsLayerFillPolygonContained(polygons[index].Points, polygons[candidate].Points))
+                {
+                    polygons[index].ParentIndex = candidate;
+                    break;
+                }
+            }
+
+            LayerFillPolygon parent = polygons[index].ParentIndex >= 0 ? polygons[polygons[index].ParentIndex] : null!;
+            polygons[index].RootIndex = parent == null ? index : parent.RootIndex;
+            polygons[index].Depth = parent == null ? 0 : parent.Depth + 1;
+        }
+
+        return polygons;
+    }
+
     private void RefreshCamPreviewOverlayFromCurrentWorkspace()
     {
         RefreshCamPreviewOverlay(GatherMainLaserJobOptions(), BuildLaserJobSummary(false));
