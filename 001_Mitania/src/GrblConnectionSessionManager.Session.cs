@@ -815,6 +815,14 @@ namespace Mitania
         /// Any touch moves the current session to this slot, so the parameterless queries follow
         /// the last slot used.
         /// </summary>
+        internal static void Touch(string sessionKey)
+        {
+            if (TryGetSlot(sessionKey, out var slot) && slot is not null)
+            {
+                TouchCurrent(slot);
+            }
+        }
+
         private static void TouchCurrent(SessionSlot slot)
         {
             slot.LastTouchedUtc = DateTime.UtcNow;
@@ -947,6 +955,12 @@ namespace Mitania
         {
             _invalidate = true;
         }
+
+        /// <summary>
+        /// Marks the session as just used, so it counts as the current one and its idle time
+        /// starts again.
+        /// </summary>
+        public void Touch() => GrblConnectionSessionManager.Touch(SessionKey);
 
         public void Dispose()
         {

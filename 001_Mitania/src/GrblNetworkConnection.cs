@@ -27,6 +27,10 @@ internal abstract class GrblNetworkConnection : IGrblConnection
     public bool IsOpen => _open;
     public bool IsNetwork => true;
     public string DisplayName { get; }
+    public bool IsRelativeJog { get; set; }
+    public TimeSpan AckTimeout { get; set; } = TimeSpan.FromSeconds(5);
+    public Action<string>? Log { get; set; }
+    public Action<string>? GCodeLog { get; set; }
 
     public int BytesToRead
     {

@@ -28,6 +28,10 @@ internal sealed class GrblSerialConnection : IGrblConnection
     public bool IsNetwork => false;
     public int BytesToRead => Run("lettura", () => _port.BytesToRead);
     public string DisplayName { get; }
+    public bool IsRelativeJog { get; set; }
+    public TimeSpan AckTimeout { get; set; } = TimeSpan.FromSeconds(5);
+    public Action<string>? Log { get; set; }
+    public Action<string>? GCodeLog { get; set; }
 
     public async Task OpenAsync(CancellationToken cancellationToken)
     {

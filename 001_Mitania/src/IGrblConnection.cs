@@ -18,9 +18,18 @@ internal interface IGrblConnection : IDisposable
     bool IsNetwork { get; }
     int BytesToRead { get; }
     string DisplayName { get; }
+    /// <summary>
+    /// Per-send settings the laser sender gives the link: whether jogs are relative, how long a
+    /// line waits for its ok, and where protocol and G-code lines are logged.
+    /// </summary>
+    bool IsRelativeJog { get; set; }
+    TimeSpan AckTimeout { get; set; }
+    Action<string>? Log { get; set; }
+    Action<string>? GCodeLog { get; set; }
 
     Task OpenAsync(CancellationToken cancellationToken);
     void Write(string text);
+    void WriteLine(string line) => Write(line + "\n");
     /// <summary>
     /// Realtime commands are single bytes, written apart from line-based text.
     /// </summary>

@@ -861,7 +861,7 @@ namespace Mitania
                             // from waiting long for a missing reply.
                             lease = await GrblConnectionSessionManager.AcquireAsync(connection, CancellationToken.None).ConfigureAwait(false);
                             port = lease.Connection;
-                            connection = lease.Configuration.Clone();
+                            connection = connection.Clone();
                             port.IsRelativeJog = false;
                             port.AckTimeout = TimeSpan.FromMilliseconds(500);
                             port.Log = text => log(text);
@@ -903,14 +903,11 @@ namespace Mitania
                                 log("> profilo GRBL: mantengo la COM aperta");
                             }
 
-                            // Only a verified session that is reused without keepConnectionOpen
-                            // takes the synchronous Acquire. Every other case waits on
-                            // AcquireAsync.
-                            lease = reuseVerifiedConnection && !keepConnectionOpen
-                                ? GrblConnectionSessionManager.Acquire(connection)
-                                : await GrblConnectionSessionManager.AcquireAsync(connection, CancellationToken.None).ConfigureAwait(false);
+                            // keepConnectionOpen asks the session manager to keep a serial link
+                            // open after release.
+                            lease = await GrblConnectionSessionManager.AcquireAsync(connection, CancellationToken.None, keepConnectionOpen).ConfigureAwait(false);
                             port = lease.Connection;
-                            connection = lease.Configuration.Clone();
+                            connection = connection.Clone();
                             port.Log = text => log(text);
                             port.GCodeLog = text => Dispatcher.Invoke(() => AppendMainGCodeLog(text));
 
@@ -926,10 +923,10 @@ namespace Mitania
                                 }
 
                                 // The 80 ms pause lets pending realtime replies from the network
-                                // controller arrive, so ClearRealtimeRx drops them before the job
+                                // controller arrive, so DiscardInBuffer drops them before the job
                                 // starts.
                                 await Task.Delay(80).ConfigureAwait(false);
-                                port.ClearRealtimeRx();
+                                port.DiscardInBuffer();
                             }
                             else
                             {
