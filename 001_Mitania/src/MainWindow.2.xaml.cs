@@ -598,6 +598,94 @@ namespace Mitania
         }
 
         /// <summary>
+        /// Opens the guided assembly check beside the workspace (modeless, since pairs are picked
+        /// on the canvas while it is open). Controls and handlers live in AssemblyCheckDialogState;
+        /// the first check runs on Loaded and the canvas hook is removed on Closed.
+        /// </summary>
+        private void OpenAssemblyCheckDialog()
+        {
+            var state = new AssemblyCheckDialogState
+            {
+                owner = this,
+                confirmedPairs = new HashSet<string>(_assemblyGuideState.Pairs.Where(pair => pair.Confirmed).Select(pair => pair.PairKey), StringComparer.Ordinal),
+                excludedPairs = new HashSet<string>(_assemblyGuideState.Pairs.Where(pair => pair.Excluded).Select(pair => pair.PairKey), StringComparer.Ordinal)
+            };
+            state.primaryTextBrush = state.GetDialogBrush("PrimaryTextBrush", System.Windows.Media.Brushes.WhiteSmoke);
+            state.secondaryPanelBrush = state.GetDialogBrush("SecondaryPanelBackgroundBrush", new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(34, 40, 48)));
+            state.samePair = state.lbi;
+            state.dialog = new Window
+            {
+                Title = Loc.T("Verifica montaggio"),
+                Owner = this,
+                Width = 760,
+                Height = 720,
+                MinWidth = 560,
+                MinHeight = 480,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Background = state.GetDialogBrush("WindowBackgroundBrush", new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(22, 26, 32))),
+                Foreground = state.primaryTextBrush
+            };
+
+            System.Windows.Controls.Button MakeButton(string text, RoutedEventHandler handler)
+            {
+                var button = new System.Windows.Controls.Button { Content = Loc.T(text), Margin = new Thickness(0, 0, 8, 6), Padding = new Thickness(10, 4, 10, 4), Style = state.GetDialogStyle("ActionButtonStyle") };
+                button.Click += handler;
+                return button;
+            }
+
+            System.Windows.Controls.TextBlock MakeText(string text) =>
+                new() { Text = Loc.T(text), Foreground = state.primaryTextBrush, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) };
+
+            System.Windows.Controls.WrapPanel Row(params UIElement[] children)
+            {
+                var row = new System.Windows.Controls.WrapPanel { Margin = new Thickness(0, 0, 0, 4) };
+                foreach (UIElement child in children)
+                    row.Children.Add(child);
+                return row;
+            }
+
+            state.thicknessBox = new System.Windows.Controls.TextBox { Text = Fmt(_assemblyGuideState.MaterialThicknessMm), Width = 70, Margin = new Thickness(6, 0, 16, 6) };
+            state.toleranceBox = new System.Windows.Controls.TextBox { Text = Fmt(_assemblyGuideState.DetectionToleranceMm), Width = 70, Margin = new Thickness(6, 0, 16, 6) };
+            state.onlySelectedCheckBox = new System.Windows.Controls.CheckBox { Content = Loc.T("Solo oggetti selezionati"), Foreground = state.primaryTextBrush, Margin = new Thickness(0, 0, 0, 6) };
+            state.onlySelectedCheckBox.Checked += state.lbn;
+            state.onlySelectedCheckBox.Unchecked += state.lbo;
+            state.basePanelComboBox = new System.Windows.Controls.ComboBox { MinWidth = 280, Margin = new Thickness(6, 0, 0, 6) };
+            state.basePanelComboBox.SelectionChanged += state.lbe;
+            state.summaryText = MakeText(string.Empty);
+            state.summaryText.FontWeight = FontWeights.SemiBold;
+            state.simpleHintText = MakeText(string.Empty);
+            state.canvasPairButton = MakeButton(Loc.K("Assembly.FixConnection"), state.lbk);
+            state.reportListBox = new System.Windows.Controls.ListBox { DisplayMemberPath = nameof(AssemblyCheckRow.Title), MinHeight = 220, Margin = new Thickness(0, 6, 0, 6) };
+            state.reportListBox.SelectionChanged += state.ReportListBox_SelectionChanged;
+            state.pairEditorTitle = MakeText(string.Empty);
+            state.pairAngleBox = new System.Windows.Controls.TextBox { Width = 70, Margin = new Thickness(6, 0, 16, 6) };
+            state.flipSecondPanelCheckBox = new System.Windows.Controls.CheckBox { Content = Loc.T("Capovolgi secondo pannello"), Foreground = state.primaryTextBrush, Margin = new Thickness(0, 0, 0, 6) };
+            state.confirmSelectedPairButton = MakeButton("Conferma coppia", state.lbf);
+            state.excludeSelectedPairButton = MakeButton("Escludi coppia", state.lbg);
+            state.resetSelectedPairButton = MakeButton("Riconoscimento automatico", state.lbh);
+
+            var root = new System.Windows.Controls.StackPanel { Margin = new Thickness(16) };
+            root.Children.Add(Row(MakeText("Spessore materiale (mm)"), state.thicknessBox, MakeText("Tolleranza (mm)"), state.toleranceBox));
+            root.Children.Add(state.onlySelectedCheckBox);
+            root.Children.Add(Row(MakeText("Pannello base"), state.basePanelComboBox));
+            root.Children.Add(Row(MakeButton("Verifica", state.lbd), state.canvasPairButton, MakeButton("Apri risultato 3D", state.lbj), MakeButton("Pulisci evidenziazioni", state.lbl), MakeButton("Azzera montaggio", state.lbm)));
+            root.Children.Add(state.summaryText);
+            root.Children.Add(state.simpleHintText);
+            root.Children.Add(state.reportListBox);
+            root.Children.Add(state.pairEditorTitle);
+            root.Children.Add(Row(MakeText("Angolo di montaggio (°)"), state.pairAngleBox, state.flipSecondPanelCheckBox));
+            root.Children.Add(Row(state.confirmSelectedPairButton, state.excludeSelectedPairButton, state.resetSelectedPairButton));
+            root.Children.Add(Row(MakeButton("Chiudi", state.lbp)));
+            state.dialog.Content = new System.Windows.Controls.ScrollViewer { Content = root, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
+
+            state.canvasPairClickHandler = state.WorkspaceCanvas_PreviewMouseLeftButtonDown;
+            WorkspaceCanvas.PreviewMouseLeftButtonDown += state.canvasPairClickHandler;
+            state.dialog.Loaded += state.lbr;
+            state.dialog.Closed += state.lbq;
+            state.dialog.Show();
+        }
+
+        /// <summary>
         /// The working area (screen minus task bar) of the monitor showing the window, converted
         /// from device pixels to WPF units. Before the window has a handle, the primary work area.
         /// </summary>
