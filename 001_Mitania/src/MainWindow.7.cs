@@ -315,44 +315,55 @@ namespace Mitania
             var lastProjection = default(ChristmasHousePreviewProjection);
             bool hasProjection = false;
 
-            buttonDoorArch.Click += (_, _) => AddChristmasPreviewAccessory("Door");
-            buttonDoorRect.Click += (_, _) => AddChristmasPreviewAccessory("Door", ChristmasAccessoryKind.RectangularDoor);
-            buttonDoubleDoor.Click += (_, _) => AddChristmasPreviewAccessory("Door", ChristmasAccessoryKind.DoubleDoor);
-            buttonCrossWindow.Click += (_, _) => AddChristmasPreviewAccessory("Window", ChristmasAccessoryKind.CrossWindow);
-            buttonRectWindow.Click += (_, _) => AddChristmasPreviewAccessory("Window", ChristmasAccessoryKind.RectangularWindow);
-            buttonArchWindow.Click += (_, _) => AddChristmasPreviewAccessory("Window", ChristmasAccessoryKind.ArchWindow);
-            buttonRoundWindow.Click += (_, _) => AddChristmasPreviewAccessory("Window", ChristmasAccessoryKind.RoundWindow);
-            // Star, heart and snowflake are added with type Window. They therefore share the
-            // window filtering and the window part of the layout log.
-            buttonStar.Click += (_, _) => AddChristmasPreviewAccessory("Window", ChristmasAccessoryKind.Star);
-            buttonHeart.Click += (_, _) => AddChristmasPreviewAccessory("Window", ChristmasAccessoryKind.Heart);
-            buttonSnowflake.Click += (_, _) => AddChristmasPreviewAccessory("Window", ChristmasAccessoryKind.Snowflake);
-            chimneyCheck.Checked += (_, _) => RefreshChristmasHousePreview();
-            chimneyCheck.Unchecked += (_, _) => RefreshChristmasHousePreview();
-            // Slider moves made while synchronizingSelectedFields is set do not refresh the
-            // preview.
-            chimneyPositionSlider.ValueChanged += (_, _) => { if (!synchronizingSelectedFields) RefreshChristmasHousePreview(); };
-            deleteSelectedButton.Click += (_, _) => DeleteSelectedChristmasAccessory();
-            selectedFaceCombo.SelectionChanged += (_, _) => ApplySelectedChristmasAccessoryFields();
-            selectedWidthBox.TextChanged += (_, _) => ApplySelectedChristmasAccessoryFields();
-            selectedHeightBox.TextChanged += (_, _) => ApplySelectedChristmasAccessoryFields();
-            // Every keystroke in these dimension fields goes through
-            // RequestChristmasHousePreviewRefresh rather than a direct refresh.
+            // The preview, selection and accessory handlers live in ChristmasHouseGeneratorWindow,
+            // which shares these controls and the UI state.
+            var house = new ChristmasHouseGeneratorWindow
+            {
+                owner = this, uiState = uiState, dialog = dialog, root = root, controlsScroll = controlsScroll,
+                previewBorder = previewBorder, bottomGrid = bottomGrid, previewCanvas = previewCanvas, statusText = statusText,
+                createButton = createButton, centerCheck = centerCheck, targetFaceCombo = targetFaceCombo,
+                chimneyPositionSlider = chimneyPositionSlider, widthBox = widthBox, depthBox = depthBox,
+                wallHeightBox = wallHeightBox, roofHeightBox = roofHeightBox, thicknessBox = thicknessBox, kerfBox = kerfBox,
+                toleranceBox = toleranceBox, gapBox = gapBox, decorationsCheck = decorationsCheck, doorStyleBox = doorStyleBox,
+                windowStyleBox = windowStyleBox, windowCountBox = windowCountBox, doorWidthBox = doorWidthBox,
+                doorHeightBox = doorHeightBox, windowWidthBox = windowWidthBox, windowHeightBox = windowHeightBox,
+                selectedFaceCombo = selectedFaceCombo, selectedWidthBox = selectedWidthBox, selectedHeightBox = selectedHeightBox,
+                deleteSelectedButton = deleteSelectedButton, selectedLabel = selectedLabel, lastPointer = lastPointer,
+                lastProjection = lastProjection, hasProjection = hasProjection
+            };
+            buttonDoorArch.Click += house.OnAddArchDoor;
+            buttonDoorRect.Click += house.OnAddRectangularDoor;
+            buttonDoubleDoor.Click += house.OnAddDoubleDoor;
+            buttonCrossWindow.Click += house.OnAddCrossWindow;
+            buttonRectWindow.Click += house.OnAddRectangularWindow;
+            buttonArchWindow.Click += house.OnAddArchWindow;
+            buttonRoundWindow.Click += house.OnAddRoundWindow;
+            buttonStar.Click += house.OnAddStar;
+            buttonHeart.Click += house.OnAddHeart;
+            buttonSnowflake.Click += house.OnAddSnowflake;
+            chimneyCheck.Checked += house.OnAddChimney;
+            chimneyCheck.Unchecked += house.OnRemoveChimney;
+            chimneyPositionSlider.ValueChanged += house.ChimneyPositionSlider_ValueChanged;
+            deleteSelectedButton.Click += house.RemoveSelectedAccessory_Click;
+            selectedFaceCombo.SelectionChanged += house.SelectedFaceCombo_SelectionChanged;
+            selectedWidthBox.TextChanged += house.SelectedWidthBox_TextChanged;
+            selectedHeightBox.TextChanged += house.SelectedHeightBox_TextChanged;
+            // Every keystroke in these dimension fields queues one preview refresh rather than a
+            // direct refresh.
             foreach (var box in new[] { widthBox, depthBox, wallHeightBox, roofHeightBox, thicknessBox, kerfBox, toleranceBox, gapBox })
-                box.TextChanged += (_, _) => RequestChristmasHousePreviewRefresh();
-            previewCanvas.SizeChanged += (_, _) => RefreshChristmasHousePreview();
-            fitPreviewButton.Click += (_, _) => FitPreview();
-            resetPreviewButton.Click += (_, _) => ResetPreviewView();
-            previewCanvas.PreviewMouseWheel += PreviewCanvas_MouseWheel;
-            previewCanvas.PreviewMouseLeftButtonDown += PreviewCanvas_MouseLeftButtonDown;
-            previewCanvas.PreviewMouseMove += PreviewCanvas_MouseMove;
-            previewCanvas.PreviewMouseLeftButtonUp += PreviewCanvas_MouseLeftButtonUp;
-            previewCanvas.LostMouseCapture += PreviewCanvas_LostMouseCapture;
-            // The first refresh waits for Loaded, when the canvas has been laid out. Window and
-            // canvas size changes both refresh, so one resize can refresh twice.
-            dialog.Loaded += (_, _) => RefreshChristmasHousePreview();
-            dialog.SizeChanged += (_, _) => RefreshChristmasHousePreview();
-            cancelButton.Click += (_, _) => dialog.DialogResult = false;
+                box.TextChanged += house.PositionBox_TextChanged;
+            previewCanvas.SizeChanged += house.Body_SizeChanged;
+            fitPreviewButton.Click += house.PreviewZoomOutButton_Click;
+            resetPreviewButton.Click += house.PreviewResetButton_Click;
+            previewCanvas.PreviewMouseWheel += house.PreviewCanvas_MouseWheel;
+            previewCanvas.PreviewMouseLeftButtonDown += house.PreviewCanvas_MouseLeftButtonDown;
+            previewCanvas.PreviewMouseMove += house.PreviewCanvas_MouseMove;
+            previewCanvas.PreviewMouseLeftButtonUp += house.PreviewCanvas_MouseUp;
+            previewCanvas.LostMouseCapture += house.PreviewCanvas_LostMouseCapture;
+            // The first refresh waits for Loaded, when the canvas has been laid out.
+            dialog.Loaded += house.Dialog_Loaded;
+            dialog.SizeChanged += house.Dialog_SizeChanged;
+            cancelButton.Click += house.CancelChristmasHouse_Click;
             createButton.Click += (_, _) =>
             {
                 // Restore runs before the first log line of each press, and again on every early
