@@ -656,4 +656,166 @@ public partial class MainWindow
     {
         return _multiLaserWorkspaces.Any(workspace => workspace.Job.Running);
     }
+
+    private void CaptureActiveMultiLaserWorkspace()
+    {
+        var state = ActiveMultiLaserWorkspace;
+        if (state == null)
+            return;
+
+        // The on-screen project, its history and the laser panel fields go into the active state.
+        state.ProjectData = CreateWorkspaceProjectData();
+        state.ProjectFilePath = _currentProjectFilePath;
+        state.ExternalProjectSourcePath = _openedExternalProjectSourcePath;
+        state.UndoSnapshots = _undoStack.ToList();
+        state.RedoSnapshots = _redoStack.ToList();
+        state.HasUnsavedChanges = _projectHasUnsavedChanges;
+        state.Machine = _appConfig.Machine.Clone();
+        state.SelectedPortName = MainJobPortComboBox?.SelectedItem?.ToString() ?? string.Empty;
+        state.SelectedBaudText = MainJobBaudComboBox?.Text ?? string.Empty;
+        state.StartMode = _laserJobStartMode;
+        state.StartAnchor = _laserJobStartAnchor;
+        state.WorkSpeedText = MainJobSpeedTextBox?.Text ?? string.Empty;
+        state.WorkPowerText = MainJobPowerTextBox?.Text ?? string.Empty;
+        state.WorkPassesText = MainJobPassesTextBox?.Text ?? string.Empty;
+        state.EngraveSpeedText = MainJobEngraveSpeedTextBox?.Text ?? string.Empty;
+        state.EngravePowerText = MainJobEngravePowerTextBox?.Text ?? string.Empty;
+        state.EngravePassesText = MainJobEngravePassesTextBox?.Text ?? string.Empty;
+        state.ConfirmedUserOriginSessionKey = _confirmedUserOriginSessionKey;
+        state.FrameExecuted = _mainLaserFrameExecuted;
+        state.CutTabsEnabled = _cutTabsRuntimeEnabled;
+        state.CutTabWidthMm = _cutTabsRuntimeWidthMm;
+        state.CutTabCount = _cutTabsRuntimeCount;
+        state.PerforationEnabled = _perforationRuntimeEnabled;
+        state.PerforationCutMm = _perforationRuntimeCutMm;
+        state.PerforationGapMm = _perforationRuntimeGapMm;
+        state.LaserLogText = MainJobLogTextBox?.Text ?? string.Empty;
+        state.GCodeLogText = MainJobGCodeLogTextBox?.Text ?? string.Empty;
+    }
+
+    private void RestoreMultiLaserWorkspace(MultiLaserWorkspaceState state)
+    {
+        _suppressRecoveryTracking = true;
+        try
+        {
+            LoadWorkspaceProject(state.ProjectData ?? new WorkspaceProjectData());
+        }
+        finally
+        {
+            _suppressRecoveryTracking = false;
+        }
+
+        // The stacks were saved top first, so they are pushed back from last to first.
+        _undoStack.Clear();
+        for (var index = state.UndoSnapshots.Count - 1; index >= 0; index--)
+            _undoStack.Push(state.UndoSnapshots[index]);
+        _redoStack.Clear();
+        for (var index = state.RedoSnapshots.Count - 1; index >= 0; index--)
+            _redoStack.Push(state.RedoSnapshots[index]);
+
+        _currentProjectFilePath = state.ProjectFilePath;
+        _openedExternalProjectSourcePath = state.ExternalProjectSourcePath;
+        _projectHasUnsavedChanges = state.HasUnsavedChanges;
+        _appConfig.Machine = state.Machine.Clone();
+        RefreshMainLaserPorts(false);
+        if (MainJobPortComboBox != null && !string.IsNullOrWhiteSpace(state.SelectedPortName))
+            SelectComboBoxText(MainJobPortComboBox, state.SelectedPortName);
+        if (MainJobBaudComboBox != null && !string.IsNullOrWhiteSpace(state.SelectedBaudText))
+            SelectComboBoxText(MainJobBaudComboBox, state.SelectedBaudText);
+        _laserJobStartMode = state.StartMode;
+        _laserJobStartAnchor = state.StartAnchor;
+        if (MainJobSpeedTextBox != null) MainJobSpeedTextBox.Text = state.WorkSpeedText;
+        if (MainJobPowerTextBox != null) MainJobPowerTextBox.Text = state.WorkPowerText;
+        if (MainJobPassesTextBox != null) MainJobPassesTextBox.Text = state.WorkPassesText;
+        if (MainJobEngraveSpeedTextBox != null) MainJobEngraveSpeedTextBox.Text = state.EngraveSpeedText;
+        if (MainJobEngravePowerTextBox != null) MainJobEngravePowerTextBox.Text = state.EngravePowerText;
+        if (MainJobEngravePassesTextBox != null) MainJobEngravePassesTextBox.Text = state.EngravePassesText;
+        _confirmedUserOriginSessionKey = state.ConfirmedUserOriginSessionKey;
+        _mainLaserFrameExecuted = state.FrameExecuted;
+        SetCutTabsRuntimeState(state.CutTabsEnabled, state.CutTabWidthMm, state.CutTabCount);
+        SetPerforationRuntimeState(state.PerforationEnabled, state.PerforationCutMm, state.PerforationGapMm);
+        if (MainJobLogTextBox != null) MainJobLogTextBox.Text = state.LaserLogText;
+        if (MainJobGCodeLogTextBox != null) MainJobGCodeLogTextBox.Text = state.GCodeLogText;
+
+        UpdateMainJobOriginUi();
+        RefreshMainLaserJobPanel();
+        UpdateWindowTitle();
+    }
+
+    private async Task SwitchMultiLaserWorkspaceAsync(MultiLaserWorkspaceState workspace)
+    {
+        // A switch asked for while another runs is kept and carried out when that one ends.
+        if (_multiLaserWorkspaceSwitchInProgress)
+        {
+            _pendingMultiLaserWorkspaceSwitch = workspace;
+            return;
+        }
+
+        var index = _multiLaserWorkspaces.IndexOf(workspace);
+        if (index < 0 || index == _activeMultiLaserWorkspaceIndex)
+            return;
+
+        _multiLaserWorkspaceSwitchInProgress = true;
+        try
+        {
+            CaptureActiveMultiLaserWorkspace();
+            _activeMultiLaserWorkspaceIndex = index;
+            RestoreMultiLaserWorkspace(workspace);
+            await Task.Yield();
+        }
+        finally
+        {
+            _multiLaserWorkspaceSwitchInProgress = false;
+        }
+
+        RefreshMultiLaserWorkspaceHeaders();
+        RefreshActiveMultiLaserJobUi();
+        RefreshMultiLaserCenterIfOpen();
+
+        var pending = _pendingMultiLaserWorkspaceSwitch;
+        _pendingMultiLaserWorkspaceSwitch = null;
+        if (pending != null)
+            await SwitchMultiLaserWorkspaceAsync(pending);
+    }
+
+    private void RefreshMultiLaserWorkspaceHeaders()
+    {
+        if (!_multiLaserInitialized || _multiLaserTabsPanel == null)
+            return;
+
+        // One tab per workspace: a button that switches to it and a close button beside the label.
+        _multiLaserTabsPanel.Children.Clear();
+        _multiLaserTabVisuals.Clear();
+        foreach (var workspace in _multiLaserWorkspaces)
+        {
+            var label = new TextBlock
+            {
+                VerticalAlignment = VerticalAlignment.Center,
+                Foreground = TryFindResource("PrimaryTextBrush") as Brush ?? Brushes.White
+            };
+            var closeButton = CreateMultiLaserChromeButton("×", Loc.T("Chiudi workspace"), 22);
+            closeButton.Margin = new Thickness(8, 0, 0, 0);
+            closeButton.Click += async (_, e) => { e.Handled = true; await CloseMultiLaserWorkspaceAsync(workspace); };
+            var content = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            content.Children.Add(label);
+            content.Children.Add(closeButton);
+            var tabButton = new System.Windows.Controls.Button
+            {
+                Content = content,
+                Margin = new Thickness(0, 0, 4, 0),
+                Padding = new Thickness(10, 3, 6, 3),
+                BorderThickness = new Thickness(1)
+            };
+            tabButton.Click += async (_, _) => await SwitchMultiLaserWorkspaceAsync(workspace);
+            _multiLaserTabsPanel.Children.Add(tabButton);
+            _multiLaserTabVisuals[workspace.Id] = new MultiLaserTabVisual
+            {
+                TabButton = tabButton,
+                Label = label,
+                CloseButton = closeButton
+            };
+        }
+
+        RefreshMultiLaserWorkspaceLiveUi();
+    }
 }

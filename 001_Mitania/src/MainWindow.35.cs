@@ -1274,6 +1274,20 @@ namespace Mitania
         }
 
         /// <summary>
+        /// The slider runs on the decimal logarithm of the scale, so each step of 1 is a factor
+        /// of ten across the whole zoom range.
+        /// </summary>
+        private static double ZoomSliderValueFromScale(double scale)
+        {
+            return Math.Log10(ClampWorkspaceZoomScale(scale));
+        }
+
+        private static double ZoomScaleFromSliderValue(double value)
+        {
+            return ClampWorkspaceZoomScale(Math.Pow(10, value));
+        }
+
+        /// <summary>
         /// Moves the zoom slider to a scale set in code without running its handler, which would
         /// apply the zoom a second time.
         /// </summary>

@@ -666,10 +666,10 @@ namespace Mitania
             }
 
             var sourceBytes = File.ReadAllBytes(imageItem.ImagePath);
-            var externalOptions = BuildExternalTraceOptions(options, imageItem, externalMode, isOuterSilhouette: false);
+            var externalOptions = BuildExternalTraceOptions(options, imageItem, externalMode, detailPassForSilhouetteWithDetails: false);
             // Only SilhouetteWithDetails gets a second option set, used for its outer silhouette.
             Mitania.ImageTracing.ImageTraceOptions? outerOptions = externalMode == Mitania.ImageTracing.ImageTraceMode.SilhouetteWithDetails
-                ? BuildExternalTraceOptions(options, imageItem, Mitania.ImageTracing.ImageTraceMode.Silhouette, isOuterSilhouette: true)
+                ? BuildExternalTraceOptions(options, imageItem, Mitania.ImageTracing.ImageTraceMode.Silhouette, detailPassForSilhouetteWithDetails: true)
                 : null;
 
             var request = new Mitania.ImageTracing.ImageTraceRequest
@@ -692,6 +692,103 @@ namespace Mitania
         private static Mitania.ImageTracing.ImageTraceService CreateTraceService()
         {
             return new Mitania.ImageTracing.ImageTraceService(null);
+        }
+
+        /// <summary>
+        /// Carries the studio options over to the engine options. The outer silhouette that goes
+        /// with a silhouette-with-details trace keeps only the external contour, holes dropped.
+        /// </summary>
+        private static Mitania.ImageTracing.ImageTraceOptions BuildExternalTraceOptions(
+            ImageTraceOptions options,
+            WorkspaceItem imageItem,
+            Mitania.ImageTracing.ImageTraceMode mode,
+            bool detailPassForSilhouetteWithDetails)
+        {
+            return new Mitania.ImageTracing.ImageTraceOptions
+            {
+                WorkingMaxDimension = EstimateTraceRasterMaxDimension(imageItem, options),
+                Brightness = options.Brightness,
+                Contrast = options.Contrast,
+                Gamma = options.Gamma,
+                MedianBlurKernel = options.BlurPasses > 0 ? 3 : 0,
+                Threshold = options.ThresholdMode == ImageThresholdMode.Manual ? options.ManualThreshold : -1,
+                InvertForDarkLines = !options.Invert,
+                MorphOpenIterations = options.MorphOpenIterations,
+                MorphCloseIterations = options.CloseGaps ? options.MorphCloseIterations : 0,
+                MinContourAreaPx = Math.Max(1, options.MinFeaturePixels * 4),
+                MinHoleAreaPx = options.MinHoleAreaPixels,
+                MinBranchLengthPx = Math.Max(2, options.MinFeaturePixels),
+                SimplifyTolerancePx = options.SimplifyTolerancePx,
+                KeepHoles = options.KeepHoles && !detailPassForSilhouetteWithDetails,
+                AdaptiveBlockSize = options.AdaptiveBlockSize,
+                AdaptiveC = options.AdaptiveC,
+                PreferExternalContourOnly = detailPassForSilhouetteWithDetails || mode == Mitania.ImageTracing.ImageTraceMode.Silhouette && !options.IncludeDetails,
+                UseCenterlineForLineArt = mode == Mitania.ImageTracing.ImageTraceMode.TechnicalCenterline,
+                UseAlphaAsForeground = options.UseAlphaAsForeground,
+                AlphaThreshold = (byte)Math.Clamp(options.AlphaThreshold, 0, 255),
+                DetectUniformBackground = options.RemoveBackground && options.DetectUniformBackground,
+                BackgroundTolerance = options.BackgroundTolerance,
+                PreferLargestContour = options.PreferLargestContour || detailPassForSilhouetteWithDetails,
+                OrderHolesFirst = options.OrderHolesFirst,
+                InternalDetailStrength = (int)Math.Round(Math.Clamp(options.InternalDetailCleanupStrength, 0, 100)),
+                CurveSmoothness = Math.Clamp(options.BezierSmoothStrength, 0, 100),
+                LowQualityContourMode = options.LowQualityContourMode,
+                LowQualityContourStrength = options.LowQualityContourStrength
+            };
+        }
+
+        /// <summary>
+        /// Engine paths are in source pixels; they are mapped onto the image item's rectangle and
+        /// become items the same way the in-process tracer builds them.
+        /// </summary>
+        private List<WorkspaceItem> BuildWorkspaceItemsFromExternalTraceResult(
+            WorkspaceItem imageItem,
+            Mitania.ImageTracing.ImageTraceResult result,
+            ImageTraceOptions options,
+            Mitania.ImageTracing.ImageTraceMode mode)
+        {
+            var sourceWidth = Math.Max(1, result.SourceWidth);
+            var sourceHeight = Math.Max(1, result.SourceHeight);
+            var resultLabel = mode switch
+            {
+                Mitania.ImageTracing.ImageTraceMode.TechnicalCenterline => options.ResultOperation == OperationKind.Engrave ? "linee interne" : "linea centrale",
+                Mitania.ImageTracing.ImageTraceMode.LineArt => options.ResultOperation == OperationKind.Engrave ? "linee interne" : "line art",
+                Mitania.ImageTracing.ImageTraceMode.SilhouetteWithDetails => "contorno + dettagli",
+                _ => "contorno esterno"
+            };
+
+            var items = new List<WorkspaceItem>();
+            var index = 1;
+            foreach (var path in result.Paths)
+            {
+                var minimumPointCount = path.Closed ? 3 : 2;
+                var absolutePoints = path.Points
+                    .Select(p => new Point(
+                        imageItem.X + p.X / sourceWidth * imageItem.Width,
+                        imageItem.Y + p.Y / sourceHeight * imageItem.Height))
+                    .ToList();
+                absolutePoints = NormalizePathPoints(absolutePoints, path.Closed);
+                if (absolutePoints.Count < minimumPointCount)
+                {
+                    continue;
+                }
+
+                var tracedItem = path.Closed
+                    ? WorkspaceItem.CreateClosedPolylineFromAbsolutePoints(absolutePoints)
+                    : CreateOpenPolylineFromAbsolutePoints(absolutePoints);
+                tracedItem.Operation = options.ResultOperation;
+                tracedItem.Name = $"{System.IO.Path.GetFileNameWithoutExtension(imageItem.ImagePath)} - {resultLabel} {index++}";
+                tracedItem.StrokeThickness = 1.0;
+                tracedItem.IsImageTraceResult = true;
+                tracedItem.TraceBezierStrength = Math.Clamp(options.BezierSmoothStrength, 0.0, 100.0);
+                tracedItem.TraceSourcePolylinePoints = tracedItem.PolylinePoints
+                    .Select(point => new Point(point.X, point.Y))
+                    .ToList();
+                ApplyBezierSmoothingToImageTraceItem(tracedItem, tracedItem.TraceBezierStrength);
+                items.Add(tracedItem);
+            }
+
+            return items;
         }
 
         private static Mitania.ImageTracing.ImageTraceMode ResolveExternalTraceMode(TracePreprocessResult prep, ImageTraceOptions options)

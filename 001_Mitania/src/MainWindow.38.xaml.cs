@@ -446,6 +446,171 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// The vector shapes of an SVG file as workspace items, in millimetres at the configured
+    /// import DPI (a viewBox is scaled to the document width and height). The items' bounds start
+    /// at the given point. An unreadable file gives no items, so the caller falls back to an image.
+    /// </summary>
+    private List<WorkspaceItem> CreateItemsFromSvg(string filePath, System.Windows.Point topLeft)
+    {
+        var items = new List<WorkspaceItem>();
+        try
+        {
+            var root = System.Xml.Linq.XDocument.Load(filePath).Root;
+            if (root == null)
+            {
+                return items;
+            }
+
+            var dpi = _uiPreferences.SvgImportDpi > 0 ? _uiPreferences.SvgImportDpi : SvgDefaultPixelsPerInch;
+            var unitScale = SvgMillimetresPerInch / dpi;
+            var scaleX = unitScale;
+            var scaleY = unitScale;
+            var offsetX = 0.0;
+            var offsetY = 0.0;
+            var viewBox = ParseSvgNumberList(root.Attribute("viewBox")?.Value);
+            if (viewBox.Count == 4 && viewBox[2] > 0 && viewBox[3] > 0)
+            {
+                var width = ParseSvgLength(root.Attribute("width")?.Value, viewBox[2]);
+                var height = ParseSvgLength(root.Attribute("height")?.Value, viewBox[3]);
+                scaleX = width * unitScale / viewBox[2];
+                scaleY = height * unitScale / viewBox[3];
+                offsetX = -viewBox[0] * scaleX;
+                offsetY = -viewBox[1] * scaleY;
+            }
+
+            AddSvgElementItems(root, new Matrix(scaleX, 0, 0, scaleY, offsetX, offsetY), items);
+        }
+        catch (Exception)
+        {
+            return new List<WorkspaceItem>();
+        }
+
+        var bounds = GetItemsBounds(items);
+        if (!bounds.IsEmpty)
+        {
+            foreach (var item in items)
+            {
+                item.X += topLeft.X - bounds.Left;
+                item.Y += topLeft.Y - bounds.Top;
+            }
+        }
+
+        return items;
+    }
+
+    private static void AddSvgElementItems(System.Xml.Linq.XElement element, Matrix inherited, List<WorkspaceItem> items)
+    {
+        foreach (var child in element.Elements())
+        {
+            var name = child.Name.LocalName.ToLowerInvariant();
+            var style = (child.Attribute("style")?.Value ?? string.Empty).Replace(" ", string.Empty).ToLowerInvariant();
+            // Definitions and hidden elements draw nothing by themselves.
+            if (name is "defs" or "clippath" or "mask" or "symbol" or "metadata" or "title" or "desc" or "style"
+                || child.Attribute("display")?.Value == "none" || style.Contains("display:none"))
+            {
+                continue;
+            }
+
+            var transform = CombineSvgTransforms(inherited, ParseSvgTransformAttribute(child.Attribute("transform")?.Value));
+            double Length(string attribute) => ParseSvgLength(child.Attribute(attribute)?.Value, 0);
+            string Number(double value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string? data = null;
+            switch (name)
+            {
+                case "g":
+                case "a":
+                case "svg":
+                    AddSvgElementItems(child, transform, items);
+                    continue;
+                case "path":
+                    items.AddRange(CreateExternalPathDataItems(child, transform));
+                    continue;
+                case "rect":
+                    if (Length("width") > 0 && Length("height") > 0)
+                        data = $"M{Number(Length("x"))},{Number(Length("y"))} h{Number(Length("width"))} v{Number(Length("height"))} h{Number(-Length("width"))} Z";
+                    break;
+                case "circle":
+                case "ellipse":
+                    var rx = name == "circle" ? Length("r") : Length("rx");
+                    var ry = name == "circle" ? Length("r") : Length("ry");
+                    if (rx > 0 && ry > 0)
+                    {
+                        var cx = Length("cx");
+                        var cy = Length("cy");
+                        data = $"M{Number(cx - rx)},{Number(cy)} A{Number(rx)},{Number(ry)} 0 1 0 {Number(cx + rx)},{Number(cy)} A{Number(rx)},{Number(ry)} 0 1 0 {Number(cx - rx)},{Number(cy)} Z";
+                    }
+                    break;
+                case "line":
+                    data = $"M{Number(Length("x1"))},{Number(Length("y1"))} L{Number(Length("x2"))},{Number(Length("y2"))}";
+                    break;
+                case "polyline":
+                case "polygon":
+                    var values = ParseSvgNumberList(child.Attribute("points")?.Value);
+                    if (values.Count >= 4)
+                    {
+                        data = "M" + string.Join(" L", Enumerable.Range(0, values.Count / 2).Select(i => Number(values[2 * i]) + "," + Number(values[2 * i + 1])))
+                            + (name == "polygon" ? " Z" : string.Empty);
+                    }
+                    break;
+            }
+
+            if (data != null)
+            {
+                items.AddRange(CreateExternalFlattenedPathDataItems(data, transform));
+            }
+        }
+    }
+
+    private static List<double> ParseSvgNumberList(string? value)
+    {
+        return System.Text.RegularExpressions.Regex.Matches(value ?? string.Empty, @"[-+]?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?")
+            .Select(match => double.Parse(match.Value, System.Globalization.CultureInfo.InvariantCulture))
+            .ToList();
+    }
+
+    /// <summary>
+    /// An SVG transform list (matrix, translate, scale, rotate, skewX, skewY), applied from the
+    /// last entry to the first as SVG defines it.
+    /// </summary>
+    private static Matrix ParseSvgTransformAttribute(string? value)
+    {
+        var result = Matrix.Identity;
+        foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(value ?? string.Empty, @"(\w+)\s*\(([^)]*)\)"))
+        {
+            var v = ParseSvgNumberList(match.Groups[2].Value);
+            var local = Matrix.Identity;
+            switch (match.Groups[1].Value)
+            {
+                case "matrix" when v.Count >= 6:
+                    local = new Matrix(v[0], v[1], v[2], v[3], v[4], v[5]);
+                    break;
+                case "translate" when v.Count >= 1:
+                    local.Translate(v[0], v.Count > 1 ? v[1] : 0);
+                    break;
+                case "scale" when v.Count >= 1:
+                    local.Scale(v[0], v.Count > 1 ? v[1] : v[0]);
+                    break;
+                case "rotate" when v.Count >= 1:
+                    if (v.Count >= 3)
+                        local.RotateAt(v[0], v[1], v[2]);
+                    else
+                        local.Rotate(v[0]);
+                    break;
+                case "skewX" when v.Count >= 1:
+                    local.Skew(v[0], 0);
+                    break;
+                case "skewY" when v.Count >= 1:
+                    local.Skew(0, v[0]);
+                    break;
+            }
+
+            result = CombineSvgTransforms(result, local);
+        }
+
+        return result;
+    }
+
+    /// <summary>
     /// The SVG file as a single image item drawn from the file. The document size is read in user
     /// units at 96 per inch; a file without a usable size gets 100 × 100 mm.
     /// </summary>

@@ -136,7 +136,7 @@ namespace Mitania
 
             if (_currentTool == WorkspaceTool.Text)
             {
-                _creationStartCanvasPoint = SnapToCadPoint(canvasPoint, null, allowConstructionSnap: true);
+                _creationStartCanvasPoint = SnapToCadPoint(canvasPoint, null, includeGridFallback: true);
                 StartInlineTextCreation(_creationStartCanvasPoint);
                 EnsureImageTracingUi();
                 e.Handled = true;
@@ -205,7 +205,7 @@ namespace Mitania
                 _creationPerfectShape = altHeld && (_currentTool == WorkspaceTool.Rectangle || _currentTool == WorkspaceTool.Ellipse);
                 _creationStartCanvasPoint = _currentTool == WorkspaceTool.Line
                     ? GetManualPerforationCreationStartPoint(canvasPoint)
-                    : SnapToCadPoint(canvasPoint, null, allowConstructionSnap: true);
+                    : SnapToCadPoint(canvasPoint, null, includeGridFallback: true);
 
                 // Every shape starts as a 10×10 item at the start point. Release removes it if it
                 // ends under the size limits checked on mouse up.

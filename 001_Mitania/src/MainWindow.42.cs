@@ -219,6 +219,31 @@ namespace Mitania
             double totalWidth = settings.Width;
             double totalHeight = settings.Height;
 
+            // Text sizes follow the cell: a power label must fit the width of one cell, a speed
+            // label sits in the left margin, and the title and information lines sit above the
+            // power labels.
+            (double EdgeLabelInset, double Margin, double Gap, double SectionGap, double TitleHeight,
+                double AxisLabelHeight, double PhysicalLineHeight, double InformationGap,
+                double InformationBlockHeight, double LeftMargin, double TopMargin) CalculatePowerSpeedTextMetrics(double size)
+            {
+                double gap = Math.Clamp(size * 0.15d, 0.5d, 3d);
+                double margin = Math.Clamp(size * 0.1d, 1d, 3d);
+                double sectionGap = Math.Max(1d, gap);
+                double axisLabelHeight = Math.Min(Math.Clamp(size * 0.3d, 1.5d, 6d), size * 0.9d / widestPowerAtUnitHeight);
+                double titleHeight = Math.Clamp(size * 0.45d, 3d, 8d);
+                double lineHeight = Math.Clamp(size * 0.25d, 2d, 4d);
+                double informationGap = lineHeight * 0.35d;
+                double informationBlockHeight = informationLines.Count == 0
+                    ? 0d
+                    : informationLines.Count * lineHeight + (informationLines.Count - 1) * informationGap;
+                double leftMargin = widestSpeedAtUnitHeight * axisLabelHeight + sectionGap;
+                double topMargin = titleHeight + sectionGap
+                    + (informationLines.Count > 0 ? informationBlockHeight + sectionGap : 0d)
+                    + axisLabelHeight + sectionGap;
+                return (1d, margin, gap, sectionGap, titleHeight, axisLabelHeight, lineHeight, informationGap,
+                    informationBlockHeight, leftMargin, topMargin);
+            }
+
             // Text sizes depend on the cell size, and the cell size depends on the margins that
             // text needs, so this repeats until the cell changes by 0.01 or less, stopping after
             // six passes. Starting from 20, a pass giving 18.6 and then 18.595 stops on the second
