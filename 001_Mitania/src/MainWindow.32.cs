@@ -394,7 +394,7 @@ public partial class MainWindow : WpfWindow
                 // Pixels per raster dot, never below 1, so the preview is never shrunk. Example:
                 // 600 DPI target over 300 DPI raster gives 2. The Max guards against a zero raster
                 // DPI.
-                var scale = Math.Max(1, context.TargetDpi / Math.Max(0.0001, context.RasterSettings.DotsPerInch));
+                var scale = Math.Max(1, context.TargetDpi / Math.Max(0.0001, context.RasterSettings.OutputDpi));
                 BitmapSource rendered = WorkspaceImageRasterizer.RenderWhiteRasterPreview(raster, scale, context.RasterSettings, (int)context.RasterSettings.Mode);
                 // Frozen so the bitmap can no longer be modified before it is shown.
                 rendered.Freeze();
@@ -570,4 +570,304 @@ public partial class MainWindow : WpfWindow
     }
 
     private sealed record PhotoStudioAnalysisMessage(PhotoStudioAnalysisSeverity Severity, string Title, string Text);
+
+    /// <summary>
+    /// What the analysis needs to know about the print: the physical size of the image, the
+    /// pixels of its source and the raster settings it will be engraved with.
+    /// </summary>
+    private sealed class PhotoStudioAnalysisContext
+    {
+        public double WidthMm { get; set; }
+        public double HeightMm { get; set; }
+        public int SourcePixelWidth { get; set; }
+        public int SourcePixelHeight { get; set; }
+        public WorkspaceImageAdjustmentSettings RasterSettings { get; set; } = WorkspaceImageAdjustmentSettings.CreateDefault();
+
+        public double TargetDpi => RasterSettings.OutputDpi > 0 ? RasterSettings.OutputDpi : 318;
+        public double OriginalWidthMm => Math.Max(0.1, WidthMm);
+        public double OriginalHeightMm => Math.Max(0.1, HeightMm);
+
+        /// <summary>
+        /// The largest print at which each source pixel still gives at least one raster dot.
+        /// Example: 3000 pixels at 300 DPI give 254 mm.
+        /// </summary>
+        public double ResultMaximumWidthMm => SourcePixelWidth > 0 ? SourcePixelWidth / TargetDpi * 25.4 : OriginalWidthMm;
+        public double ResultMaximumHeightMm => SourcePixelHeight > 0 ? SourcePixelHeight / TargetDpi * 25.4 : OriginalHeightMm;
+    }
+
+    /// <summary>
+    /// Tone figures of one bitmap, on luminance 0 (black) to 255 (white).
+    /// </summary>
+    private sealed class PhotoStudioToneMetrics
+    {
+        public int[] Histogram { get; init; } = new int[256];
+        public double Mean { get; init; }
+        public int P01 { get; init; }
+        public int P99 { get; init; }
+        public double ShadowsPercent { get; init; }
+        public double MidtonesPercent { get; init; }
+        public double HighlightsPercent { get; init; }
+        public double BlackClipPercent { get; init; }
+        public double WhiteClipPercent { get; init; }
+        public double UsefulContrastScore { get; init; }
+        public double DetailScore { get; init; }
+        public double NoiseScore { get; init; }
+        public double BorderMean { get; init; }
+        public double BorderNearWhitePercent { get; init; }
+    }
+
+    private sealed class PhotoStudioAnalysisSnapshot
+    {
+        public required PhotoStudioToneMetrics Original { get; init; }
+        public required PhotoStudioToneMetrics Prepared { get; init; }
+        public int QualityScore { get; init; }
+        public string QualityLabel { get; init; } = string.Empty;
+        public double EstimatedLaserCoveragePercent { get; init; }
+        public double DenseTilePercent { get; init; }
+        public double ClosedTilePercent { get; init; }
+        public double BorderLaserCoveragePercent { get; init; }
+        public int TargetPixelWidth { get; init; }
+        public int TargetPixelHeight { get; init; }
+        public IReadOnlyList<PhotoStudioAnalysisMessage> Messages { get; init; } = Array.Empty<PhotoStudioAnalysisMessage>();
+    }
+
+    /// <summary>
+    /// Compares the source with the prepared bitmap as the laser will see it: dark is burnt, so
+    /// the darkness of the prepared image is the laser coverage. The image is split in 16 × 16
+    /// tiles; a tile darker than 70% is dense and one darker than 88% burns closed.
+    /// </summary>
+    private static PhotoStudioAnalysisSnapshot AnalyzePhotoStudioForLaser(BitmapSource source, BitmapSource prepared, PhotoStudioAnalysisContext context, System.Threading.CancellationToken cancellationToken)
+    {
+        var original = MeasurePhotoStudioTones(source, cancellationToken, out _, out _, out _);
+        var preparedMetrics = MeasurePhotoStudioTones(prepared, cancellationToken, out var luminance, out var width, out var height);
+
+        const int tiles = 16;
+        var dense = 0;
+        var closed = 0;
+        var counted = 0;
+        for (var ty = 0; ty < tiles; ty++)
+        {
+            for (var tx = 0; tx < tiles; tx++)
+            {
+                int x0 = tx * width / tiles, x1 = (tx + 1) * width / tiles, y0 = ty * height / tiles, y1 = (ty + 1) * height / tiles;
+                if (x1 <= x0 || y1 <= y0)
+                    continue;
+                double sum = 0;
+                for (var y = y0; y < y1; y++)
+                    for (var x = x0; x < x1; x++)
+                        sum += luminance[y * width + x];
+                var darkness = 1 - sum / ((x1 - x0) * (y1 - y0)) / 255.0;
+                counted++;
+                if (darkness > 0.70) dense++;
+                if (darkness > 0.88) closed++;
+            }
+        }
+
+        var coverage = (255 - preparedMetrics.Mean) / 255.0 * 100;
+        var borderCoverage = (255 - preparedMetrics.BorderMean) / 255.0 * 100;
+        var densePercent = counted == 0 ? 0 : dense * 100.0 / counted;
+        var closedPercent = counted == 0 ? 0 : closed * 100.0 / counted;
+        var targetWidth = Math.Max(1, (int)Math.Round(context.OriginalWidthMm / 25.4 * context.TargetDpi));
+        var targetHeight = Math.Max(1, (int)Math.Round(context.OriginalHeightMm / 25.4 * context.TargetDpi));
+
+        var messages = new List<PhotoStudioAnalysisMessage>();
+        var score = 100.0;
+        void Add(PhotoStudioAnalysisSeverity severity, double penalty, string title, string text)
+        {
+            score -= penalty;
+            messages.Add(new PhotoStudioAnalysisMessage(severity, title, text));
+        }
+
+        if (coverage > 60)
+            Add(PhotoStudioAnalysisSeverity.Critical, Math.Min(30, (coverage - 60) * 1.2 + 12), "Copertura laser eccessiva", "L'immagine preparata brucerebbe gran parte della superficie: schiarisci ombre e mezzitoni.");
+        else if (coverage > 45)
+            Add(PhotoStudioAnalysisSeverity.Warning, (coverage - 45) * 0.8, "Copertura laser alta", "Molte zone ricevono potenza alta: il legno può scurirsi più del previsto.");
+        if (closedPercent > 4)
+            Add(closedPercent > 15 ? PhotoStudioAnalysisSeverity.Critical : PhotoStudioAnalysisSeverity.Warning, Math.Min(24, closedPercent * 0.9), "Zone chiuse", "Alcune aree diventano un unico nero pieno e perdono il dettaglio.");
+        if (preparedMetrics.BlackClipPercent > 8)
+            Add(PhotoStudioAnalysisSeverity.Warning, Math.Min(14, preparedMetrics.BlackClipPercent * 0.6), "Neri saturi", "Una parte delle ombre è schiacciata sul nero pieno.");
+        if (preparedMetrics.WhiteClipPercent > 20)
+            Add(PhotoStudioAnalysisSeverity.Info, Math.Min(8, (preparedMetrics.WhiteClipPercent - 20) * 0.3), "Bianchi saturi", "Le luci più chiare non riceveranno alcun passaggio del laser.");
+        if (original.UsefulContrastScore < 40)
+            Add(PhotoStudioAnalysisSeverity.Warning, (40 - original.UsefulContrastScore) * 0.4, "Contrasto basso", "La fotografia ha pochi livelli utili: una correzione dei livelli aiuta il raster.");
+        if (preparedMetrics.NoiseScore > 55)
+            Add(PhotoStudioAnalysisSeverity.Warning, Math.Min(12, (preparedMetrics.NoiseScore - 55) * 0.4), "Rumore", "Il micro-rumore diventerà punti sparsi sul materiale: aumenta la riduzione rumore.");
+        if (preparedMetrics.DetailScore < 25)
+            Add(PhotoStudioAnalysisSeverity.Info, (25 - preparedMetrics.DetailScore) * 0.3, "Poco dettaglio", "I bordi sono morbidi: una nitidezza moderata rende l'incisione più leggibile.");
+        if (context.SourcePixelWidth > 0 && context.SourcePixelWidth < targetWidth * 0.6)
+            Add(PhotoStudioAnalysisSeverity.Warning, 8, "Risoluzione insufficiente", "La sorgente ha meno pixel della griglia raster: riduci le misure o i DPI.");
+        if (borderCoverage > 12 && original.BorderNearWhitePercent > 45)
+            Add(PhotoStudioAnalysisSeverity.Info, 4, "Bordo inciso", "Lo sfondo chiaro del bordo riceverebbe potenza: proteggi i bianchi.");
+
+        var qualityScore = (int)Math.Round(Math.Clamp(score, 0, 100));
+        return new PhotoStudioAnalysisSnapshot
+        {
+            Original = original,
+            Prepared = preparedMetrics,
+            QualityScore = qualityScore,
+            QualityLabel = qualityScore >= 86 ? "Ottima" : qualityScore >= 74 ? "Buona" : qualityScore >= 58 ? "Da migliorare" : "Critica",
+            EstimatedLaserCoveragePercent = coverage,
+            DenseTilePercent = densePercent,
+            ClosedTilePercent = closedPercent,
+            BorderLaserCoveragePercent = borderCoverage,
+            TargetPixelWidth = targetWidth,
+            TargetPixelHeight = targetHeight,
+            Messages = messages
+        };
+    }
+
+    /// <summary>
+    /// Reads the bitmap on at most 512 pixels per side. The border is the outer 5% on each side;
+    /// detail is the mean gradient and noise the mean distance of a pixel from its 3 × 3 mean.
+    /// </summary>
+    private static PhotoStudioToneMetrics MeasurePhotoStudioTones(BitmapSource bitmap, System.Threading.CancellationToken cancellationToken, out double[] luminance, out int width, out int height)
+    {
+        BitmapSource converted = bitmap.Format == PixelFormats.Bgra32 ? bitmap : new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0);
+        var step = Math.Max(1, (int)Math.Ceiling(Math.Max(converted.PixelWidth, converted.PixelHeight) / 512.0));
+        width = Math.Max(1, converted.PixelWidth / step);
+        height = Math.Max(1, converted.PixelHeight / step);
+        var stride = converted.PixelWidth * 4;
+        var pixels = new byte[stride * converted.PixelHeight];
+        converted.CopyPixels(pixels, stride, 0);
+        luminance = new double[width * height];
+        var histogram = new int[256];
+        for (var y = 0; y < height; y++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            for (var x = 0; x < width; x++)
+            {
+                var offset = y * step * stride + x * step * 4;
+                // Transparent pixels count as the white of the material.
+                var a = pixels[offset + 3] / 255.0;
+                var value = (0.114 * pixels[offset] + 0.587 * pixels[offset + 1] + 0.299 * pixels[offset + 2]) * a + 255 * (1 - a);
+                luminance[y * width + x] = value;
+                histogram[Math.Clamp((int)Math.Round(value), 0, 255)]++;
+            }
+        }
+
+        var count = (double)(width * height);
+        int Percentile(double fraction)
+        {
+            var target = fraction * count;
+            var running = 0.0;
+            for (var level = 0; level < 256; level++)
+            {
+                running += histogram[level];
+                if (running >= target) return level;
+            }
+            return 255;
+        }
+        double Share(int from, int to) => Enumerable.Range(from, to - from + 1).Sum(level => histogram[level]) * 100.0 / count;
+
+        double gradient = 0, noise = 0, borderSum = 0;
+        int borderCount = 0, borderWhite = 0;
+        int bx = Math.Max(1, width / 20), by = Math.Max(1, height / 20);
+        for (var y = 0; y < height; y++)
+        {
+            for (var x = 0; x < width; x++)
+            {
+                var value = luminance[y * width + x];
+                if (x + 1 < width) gradient += Math.Abs(luminance[y * width + x + 1] - value);
+                if (y + 1 < height) gradient += Math.Abs(luminance[(y + 1) * width + x] - value);
+                if (x > 0 && y > 0 && x + 1 < width && y + 1 < height)
+                {
+                    double local = 0;
+                    for (var dy = -1; dy <= 1; dy++)
+                        for (var dx = -1; dx <= 1; dx++)
+                            local += luminance[(y + dy) * width + x + dx];
+                    noise += Math.Abs(value - local / 9);
+                }
+                if (x < bx || y < by || x >= width - bx || y >= height - by)
+                {
+                    borderSum += value;
+                    borderCount++;
+                    if (value >= 235) borderWhite++;
+                }
+            }
+        }
+
+        var p01 = Percentile(0.01);
+        var p99 = Percentile(0.99);
+        return new PhotoStudioToneMetrics
+        {
+            Histogram = histogram,
+            Mean = luminance.Average(),
+            P01 = p01,
+            P99 = p99,
+            ShadowsPercent = Share(0, 84),
+            MidtonesPercent = Share(85, 170),
+            HighlightsPercent = Share(171, 255),
+            BlackClipPercent = Share(0, 4),
+            WhiteClipPercent = Share(251, 255),
+            UsefulContrastScore = Math.Clamp((Percentile(0.95) - Percentile(0.05)) / 2.2, 0, 100),
+            DetailScore = Math.Clamp(gradient / Math.Max(1, 2 * count) / 18.0 * 100, 0, 100),
+            NoiseScore = Math.Clamp(noise / Math.Max(1, count) / 8.0 * 100, 0, 100),
+            BorderMean = borderCount == 0 ? 255 : borderSum / borderCount,
+            BorderNearWhitePercent = borderCount == 0 ? 0 : borderWhite * 100.0 / borderCount
+        };
+    }
+
+    /// <summary>
+    /// Turns a bitmap into the raster the laser would burn: resampled to the output DPI over the
+    /// given size and processed with the raster settings, kept as PNG.
+    /// </summary>
+    private static class WorkspaceImageRasterizer
+    {
+        public static WorkspaceImageRasterGeometry? BuildGeometry(BitmapSource bitmap, string name, Guid id, double x, double y, double widthMm, double heightMm, WorkspaceImageAdjustmentSettings settings)
+        {
+            if (bitmap.PixelWidth <= 0 || bitmap.PixelHeight <= 0 || widthMm <= 0 || heightMm <= 0)
+                return null;
+
+            var dpi = settings.OutputDpi > 0 ? settings.OutputDpi : 318;
+            var pixelWidth = Math.Max(1, (int)Math.Round(widthMm / 25.4 * dpi));
+            var pixelHeight = Math.Max(1, (int)Math.Round(heightMm / 25.4 * dpi));
+            var resampled = new TransformedBitmap(bitmap, new ScaleTransform((double)pixelWidth / bitmap.PixelWidth, (double)pixelHeight / bitmap.PixelHeight));
+            resampled.Freeze();
+            var raster = ProcessWorkspaceImageBitmap(resampled, settings, false);
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(raster));
+            using var stream = new System.IO.MemoryStream();
+            encoder.Save(stream);
+            return new WorkspaceImageRasterGeometry(id, name, new Rect(x, y, widthMm, heightMm), Convert.ToBase64String(stream.ToArray()));
+        }
+
+        /// <summary>
+        /// Draws the raster on white, each dot as a block of scale × scale pixels. Dithered modes
+        /// show hard black dots; grey modes keep their tones.
+        /// </summary>
+        public static BitmapSource RenderWhiteRasterPreview(SKBitmap raster, double scale, WorkspaceImageAdjustmentSettings settings, int mode)
+        {
+            var factor = Math.Max(1, (int)Math.Round(scale));
+            var width = raster.Width * factor;
+            var height = raster.Height * factor;
+            var binary = (WorkspaceImageAdjustmentMode)mode is not (WorkspaceImageAdjustmentMode.Grayscale or WorkspaceImageAdjustmentMode.Direct);
+            var pixels = new byte[width * height * 4];
+            for (var y = 0; y < raster.Height; y++)
+            {
+                for (var x = 0; x < raster.Width; x++)
+                {
+                    var color = raster.GetPixel(x, y);
+                    var a = color.Alpha / 255.0;
+                    var value = (0.114 * color.Blue + 0.587 * color.Green + 0.299 * color.Red) * a + 255 * (1 - a);
+                    var level = (byte)(binary ? (value < 128 ? 0 : 255) : Math.Clamp((int)Math.Round(value), 0, 255));
+                    for (var dy = 0; dy < factor; dy++)
+                    {
+                        var row = ((y * factor + dy) * width + x * factor) * 4;
+                        for (var dx = 0; dx < factor; dx++)
+                        {
+                            var offset = row + dx * 4;
+                            pixels[offset] = level;
+                            pixels[offset + 1] = level;
+                            pixels[offset + 2] = level;
+                            pixels[offset + 3] = 255;
+                        }
+                    }
+                }
+            }
+
+            return BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, pixels, width * 4);
+        }
+    }
+
+    private sealed record WorkspaceImageRasterGeometry(Guid Id, string Name, Rect BoundsMm, string? RasterPreviewPngBase64);
 }
