@@ -595,6 +595,87 @@ public partial class MainWindow : WpfWindow
         public double ResultMaximumHeightMm => SourcePixelHeight > 0 ? SourcePixelHeight / TargetDpi * 25.4 : OriginalHeightMm;
     }
 
+    private static class PhotoStudioAnalysis
+    {
+        /// <summary>
+        /// The context of a source image of the given pixels at the given density. Keeping the
+        /// source density makes the raster DPI the source's own, so the analysis grid is the
+        /// source grid; otherwise the default raster settings decide.
+        /// </summary>
+        public static PhotoStudioAnalysisContext CreateContext(int sourcePixelWidth, int sourcePixelHeight, double sourcePixelsPerMm, bool keepSourceDensity)
+        {
+            var pixelsPerMm = sourcePixelsPerMm > 0 ? sourcePixelsPerMm : 318 / 25.4;
+            var rasterSettings = WorkspaceImageAdjustmentSettings.CreateDefault();
+            if (keepSourceDensity)
+                rasterSettings.OutputDpi = pixelsPerMm * 25.4;
+            return new PhotoStudioAnalysisContext
+            {
+                WidthMm = sourcePixelWidth / pixelsPerMm,
+                HeightMm = sourcePixelHeight / pixelsPerMm,
+                SourcePixelWidth = sourcePixelWidth,
+                SourcePixelHeight = sourcePixelHeight,
+                RasterSettings = rasterSettings
+            };
+        }
+    }
+
+    private static class PhotoStudioAnalysisUtility
+    {
+        /// <summary>
+        /// Places the analysis card in the next row of the controls grid: score, summary, the
+        /// three metric lines, the histogram, the messages and the two action buttons, which stay
+        /// disabled until the first analysis is shown.
+        /// </summary>
+        public static void BuildCard(WpfGrid controls, ref int row, PhotoStudioAnalysisUi ui)
+        {
+            var panel = new WpfStackPanel();
+            ui.Score.FontSize = 16;
+            ui.Score.FontWeight = FontWeights.Bold;
+            ui.Score.Text = Loc.T("Analisi in corso…");
+            ui.Summary.TextWrapping = TextWrapping.Wrap;
+            ui.Summary.Margin = new WpfThickness(0, 4, 0, 6);
+            panel.Children.Add(new WpfTextBlock { Text = Loc.T("Analisi per il laser"), FontWeight = FontWeights.SemiBold, Margin = new WpfThickness(0, 0, 0, 4) });
+            panel.Children.Add(ui.Score);
+            panel.Children.Add(ui.Summary);
+            foreach (var metrics in new[] { ui.SourceMetrics, ui.PreparedMetrics, ui.RasterMetrics })
+            {
+                metrics.TextWrapping = TextWrapping.Wrap;
+                metrics.FontSize = 12;
+                metrics.Margin = new WpfThickness(0, 0, 0, 2);
+                panel.Children.Add(metrics);
+            }
+            ui.Histogram.Height = 96;
+            ui.Histogram.Margin = new WpfThickness(0, 6, 0, 6);
+            ui.Histogram.ClipToBounds = true;
+            panel.Children.Add(ui.Histogram);
+            panel.Children.Add(ui.Messages);
+            var buttons = new WpfStackPanel { Orientation = Orientation.Horizontal, Margin = new WpfThickness(0, 6, 0, 0) };
+            ui.AutoPrepareButton.Content = Loc.T("Prepara automaticamente");
+            ui.AutoPrepareButton.Padding = new WpfThickness(10, 4, 10, 4);
+            ui.AutoPrepareButton.IsEnabled = false;
+            ui.OneToOneButton.Content = Loc.T("Anteprima raster 1:1");
+            ui.OneToOneButton.Padding = new WpfThickness(10, 4, 10, 4);
+            ui.OneToOneButton.Margin = new WpfThickness(8, 0, 0, 0);
+            ui.OneToOneButton.IsEnabled = false;
+            buttons.Children.Add(ui.AutoPrepareButton);
+            buttons.Children.Add(ui.OneToOneButton);
+            panel.Children.Add(buttons);
+
+            var card = new WpfBorder
+            {
+                Child = panel,
+                Padding = new WpfThickness(10),
+                Margin = new WpfThickness(0, 8, 0, 10),
+                CornerRadius = new CornerRadius(8),
+                BorderThickness = new WpfThickness(1),
+                BorderBrush = new WpfSolidColorBrush(WpfColor.FromRgb(72, 82, 96))
+            };
+            WpfGrid.SetRow(card, row++);
+            WpfGrid.SetColumnSpan(card, Math.Max(1, controls.ColumnDefinitions.Count));
+            controls.Children.Add(card);
+        }
+    }
+
     /// <summary>
     /// Tone figures of one bitmap, on luminance 0 (black) to 255 (white).
     /// </summary>
