@@ -26,6 +26,7 @@ internal sealed class GrblConsoleWindow : Window
     private readonly Button _connectButton;
     private readonly DispatcherTimer _readTimer = new() { Interval = TimeSpan.FromMilliseconds(50) };
     private readonly List<string> _history = new();
+    private readonly Queue<string> _macroQueue = new();
     private int _historyIndex;
     private GrblConnectionLease? _lease;
     private bool _connecting;
@@ -180,11 +181,15 @@ internal sealed class GrblConsoleWindow : Window
         run.Margin = new Thickness(0, 6, 0, 0);
         run.Click += (_, _) =>
         {
+            // GRBL's receive buffer is small: the lines go one at a time, each after the
+            // controller's ok (or error) for the one before.
+            _macroQueue.Clear();
             foreach (var line in _macroBox.Text.Split('\n'))
             {
                 var command = StripComment(line);
-                if (command.Length > 0) SendLine(command);
+                if (command.Length > 0) _macroQueue.Enqueue(command);
             }
+            if (_macroQueue.Count > 0) SendLine(_macroQueue.Dequeue());
         };
         DockPanel.SetDock(run, Dock.Bottom);
         page.Children.Add(run);
@@ -271,6 +276,7 @@ internal sealed class GrblConsoleWindow : Window
     private void Disconnect(string? message, bool closeSession)
     {
         _readTimer.Stop();
+        _macroQueue.Clear();
         var lease = _lease;
         _lease = null;
         if (lease != null)
@@ -297,8 +303,16 @@ internal sealed class GrblConsoleWindow : Window
                 Disconnect(Loc.T("Collegamento chiuso dal controller."), closeSession: false);
                 return;
             }
-            if (port.BytesToRead > 0)
-                AppendLog(port.ReadExisting().Replace("\r", string.Empty).TrimEnd('\n'));
+            if (port.BytesToRead == 0)
+                return;
+            var text = port.ReadExisting().Replace("\r", string.Empty);
+            AppendLog(text.TrimEnd('\n'));
+            foreach (var line in text.Split('\n'))
+            {
+                var reply = line.Trim();
+                if (_macroQueue.Count > 0 && (reply == "ok" || reply.StartsWith("error", StringComparison.OrdinalIgnoreCase)))
+                    SendLine(_macroQueue.Dequeue());
+            }
         }
         catch (Exception ex)
         {
