@@ -63,6 +63,19 @@ namespace Mitania
     /// </summary>
     public partial class MainWindow : System.Windows.Window
     {
+        /// <summary>
+        /// Downloads the package found by the last update check into the update folder and records
+        /// its path, as the update-now flow does before launching the updater.
+        /// </summary>
+        private async Task DownloadLatestInstallerAsync()
+        {
+            _appConfig.Normalize();
+            string packagePath = await DownloadUpdatePackageAsync(_appConfig.Update.LastDownloadUrl, _appConfig.Update.LastExpectedPackageSha256);
+            _appConfig.Update.LastDownloadedPackagePath = packagePath;
+            _appConfig.Update.LastStatus = "Pacchetto aggiornamento scaricato e pronto per l'installazione.";
+            SaveAppConfigurationToDisk();
+        }
+
         private sealed partial class SettingsDialogState
         {
             internal void OpenFavoriteFolder_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -187,7 +200,9 @@ namespace Mitania
             {
                 try
                 {
-                    await owner.CheckForUpdatesAsync(manual: true);
+                    UpdateCheckResult result = await owner.CheckForUpdatesAsync(GetEffectiveUpdateManifestSource(owner._appConfig.Update.ManifestSource));
+                    owner.ApplyUpdateCheckResultToConfig(result);
+                    owner.SaveAppConfigurationToDisk();
                     // The texts are rebuilt after the check so the summary shows the latest
                     // result.
                     RefreshUpdateTexts();

@@ -253,9 +253,9 @@ public partial class MainWindow
             return;
         }
 
-        // Structural parts are included, as for job start, so exported G-code matches what Start
+        // Deferred raster paths are included, as for job start, so exported G-code matches what Start
         // would send.
-        var summary = BuildLaserJobSummary(includeStructuralParts: true);
+        var summary = BuildLaserJobSummary(includeDeferredRasterPaths: true);
         if (summary.Paths.Count == 0)
         {
             AppendMainLaserLog("Nessun percorso lavorabile da esportare.");
@@ -357,7 +357,7 @@ public partial class MainWindow
 
         var options = GatherMainLaserJobOptions();
 
-        var summary = BuildLaserJobSummary(includeStructuralParts: true);
+        var summary = BuildLaserJobSummary(includeDeferredRasterPaths: true);
         if (summary.Paths.Count == 0)
         {
             LocalizedMessageBox.Show(

@@ -20,20 +20,80 @@ namespace Mitania;
 
 public partial class MainWindow
 {
-    private sealed partial class ImageAdjustmentDialogState
+    /// <summary>
+    /// User presets are kept one file each, in the same format the export writes, under the
+    /// per-user Vectorforge folder. Files of presets no longer in the list are removed.
+    /// </summary>
+    private static void SaveUserImagePanelPresets(List<ImagePanelPreset> presets)
     {
-        public MainWindow owner;
-        public Window dialog;
-        public WorkspaceItem imageItem;
-        public string sourcePath;
-        public ComboBox presetCombo;
-        public List<ImagePanelPreset> userPresets;
-        public ComboBox directionCombo;
-        public CheckBox invertDisplayCheckBox;
-        public double currentLayerPowerPercent;
-        public DispatcherTimer previewTimer;
-        public CancellationTokenSource previewCancellation;
+        string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Vectorforge", "ImagePanelPresets");
+        Directory.CreateDirectory(directory);
+        var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (ImagePanelPreset preset in presets)
+        {
+            string path = Path.Combine(directory, SanitizeFileName(preset.Name) + ".vfimgpreset");
+            File.WriteAllText(path, JsonSerializer.Serialize(preset, new JsonSerializerOptions { WriteIndented = true }));
+            written.Add(path);
+        }
 
+        foreach (string stale in Directory.GetFiles(directory, "*.vfimgpreset").Where(path => !written.Contains(path)))
+        {
+            File.Delete(stale);
+        }
+    }
+
+    /// <summary>
+    /// Resamples the bitmap to the pixels the item needs at the output DPI (size in mm / 25.4 ×
+    /// DPI on each side), so the raster modes work on the real dot grid. The result is frozen so
+    /// it can leave the worker thread.
+    /// </summary>
+    private static BitmapSource PrepareImagePanelBitmapForOutput(BitmapSource source, double widthMm, double heightMm, double outputDpi)
+    {
+        double dpi = Math.Clamp(outputDpi, 10d, 1000d);
+        int targetWidth = Math.Max(1, (int)Math.Round(widthMm / 25.4 * dpi));
+        int targetHeight = Math.Max(1, (int)Math.Round(heightMm / 25.4 * dpi));
+        if (widthMm <= 0 || heightMm <= 0 || (targetWidth == source.PixelWidth && targetHeight == source.PixelHeight))
+        {
+            if (!source.IsFrozen && source.CanFreeze)
+            {
+                source.Freeze();
+            }
+
+            return source;
+        }
+
+        var scaled = new TransformedBitmap(source, new ScaleTransform(targetWidth / (double)source.PixelWidth, targetHeight / (double)source.PixelHeight));
+        scaled.Freeze();
+        return scaled;
+    }
+
+    /// <summary>
+    /// The photo studio has already run on the prepared bitmap, so the settings of the remaining
+    /// pass carry the default photo studio instead of applying it a second time.
+    /// </summary>
+    private static WorkspaceImageAdjustmentSettings CreateImagePanelPostPhotoStudioSettings(WorkspaceImageAdjustmentSettings settings)
+    {
+        return new WorkspaceImageAdjustmentSettings
+        {
+            Mode = settings.Mode,
+            Negative = settings.Negative,
+            Brightness = settings.Brightness,
+            Contrast = settings.Contrast,
+            Gamma = settings.Gamma,
+            Threshold = settings.Threshold,
+            MinPowerPercent = settings.MinPowerPercent,
+            MaxPowerPercent = settings.MaxPowerPercent,
+            EnhanceRadius = settings.EnhanceRadius,
+            EnhanceAmount = settings.EnhanceAmount,
+            CellsPerInch = settings.CellsPerInch,
+            DitherAngleDegrees = settings.DitherAngleDegrees,
+            OutputDpi = settings.OutputDpi,
+            PhotoStudio = PhotoStudioSettings.CreateDefault()
+        };
+    }
+
+    private sealed partial class ImagePanelDialogContext
+    {
         internal void DeletePresetButton_Click(object sender, RoutedEventArgs e)
         {
             string name = presetCombo.SelectedItem?.ToString() ?? string.Empty;
@@ -66,7 +126,7 @@ public partial class MainWindow
             SaveUserImagePanelPresets(userPresets);
             // After deleting, the selection falls back to "Base" so the combo never points at a
             // removed preset.
-            SelectPreset("Base");
+            RefreshImagePanelPresetCombo("Base");
         }
 
         internal void ImportPresetButton_Click(object sender, RoutedEventArgs e)
@@ -112,7 +172,7 @@ public partial class MainWindow
                 }
 
                 SaveUserImagePanelPresets(userPresets);
-                SelectPreset(imported.Name);
+                RefreshImagePanelPresetCombo(imported.Name);
             }
             catch (Exception ex)
             {
@@ -126,10 +186,10 @@ public partial class MainWindow
             // Lookup order is live settings, then built-in, then user presets; a name found in
             // neither list is exported from the current settings under that name.
             ImagePanelPreset preset = string.Equals(name, "Impostazioni correnti", StringComparison.OrdinalIgnoreCase)
-                ? CreatePresetFromCurrent("Impostazioni immagine")
+                ? CaptureCurrentImagePanelPreset("Impostazioni immagine")
                 : BuiltInImagePanelPresets.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))
                     ?? userPresets.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))
-                    ?? CreatePresetFromCurrent(name);
+                    ?? CaptureCurrentImagePanelPreset(name);
 
             var saveDialog = new SaveFileDialog
             {
@@ -157,16 +217,16 @@ public partial class MainWindow
         {
             // Reset also puts the direction and display inversion back, which the preset does not
             // cover.
-            ApplyPreset(BuiltInImagePanelPresets[0]);
+            ApplyImagePanelPreset(BuiltInImagePanelPresets[0]);
             directionCombo.SelectedIndex = 0;
             invertDisplayCheckBox.IsChecked = false;
-            RefreshControlStates();
-            SelectPreset("Base");
+            OnImagePanelControlsChanged();
+            RefreshImagePanelPresetCombo("Base");
         }
 
         internal async Task<bool> ApplyChangesAsync(bool closeDialog, string statusMessage)
         {
-            WorkspaceImageAdjustmentSettings settings = ReadSettings();
+            WorkspaceImageAdjustmentSettings settings = CurrentImagePanelControlSettings();
             // Only Grayscale checks the power range, since the other modes do not use minimum
             // power.
             if (settings.Mode == WorkspaceImageAdjustmentMode.Grayscale && settings.MinPowerPercent > settings.MaxPowerPercent)
@@ -201,7 +261,7 @@ public partial class MainWindow
                 // again from it rather than from an earlier output.
                 imageItem.OriginalImagePath = sourcePath;
                 imageItem.IsSvgPlaceholder = false;
-                StoreSettings(settings);
+                WriteImagePanelSettingsToImageItem(settings);
                 owner.InvalidateDeferredRasterCamCache(imageItem.Id);
                 owner.ApplyItemToVisual(imageItem, true, true);
                 owner.RefreshSelectionVisuals();
@@ -264,10 +324,10 @@ public partial class MainWindow
 
         internal async void RasterButton_Click(object sender, RoutedEventArgs e)
         {
-            WorkspaceImageAdjustmentSettings settings = ReadSettings();
+            WorkspaceImageAdjustmentSettings settings = CurrentImagePanelControlSettings();
             // Raster options are checked before anything is applied, so an invalid setup leaves
             // the image unchanged.
-            if (!TryBuildRasterOptions(settings, out RasterEngraveOptions rasterOptions, out string error))
+            if (!TryBuildImagePanelRasterOptions(settings, out RasterEngraveOptions rasterOptions, out string error))
             {
                 LocalizedMessageBox.Show(dialog, error, "Pannello immagine", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -332,7 +392,7 @@ public partial class MainWindow
         /// </summary>
         public bool internalUpdate;
         public (Grid, Slider, TextBox, string) row;
-        public ImageAdjustmentDialogState state;
+        public ImagePanelDialogContext state;
 
         internal void UpdateText()
         {
@@ -344,7 +404,7 @@ public partial class MainWindow
         internal void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             UpdateText();
-            state.SchedulePreview();
+            state.ScheduleImagePanelPreview();
         }
 
         internal void CommitText()

@@ -20,6 +20,20 @@ namespace Mitania
 {
 	public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 	{
+		/// <summary>
+		/// Grid spacing in mm for the simulation sheet, chosen from the larger machine side so a
+		/// sheet shows about ten lines: 10 mm up to 100 mm, then 25, 50, 100 and 200 mm.
+		/// </summary>
+		private static double ChooseSimulationGridStep(double machineWidth, double machineHeight)
+		{
+			double maximumDimension = Math.Max(machineWidth, machineHeight);
+			if (maximumDimension <= 100.0) return 10.0;
+			if (maximumDimension <= 300.0) return 25.0;
+			if (maximumDimension <= 700.0) return 50.0;
+			if (maximumDimension <= 1400.0) return 100.0;
+			return 200.0;
+		}
+
 		private sealed partial class ImageTraceDialogState
 		{
 			internal ImageTraceOptions BuildOptionsFromUi()
@@ -36,8 +50,8 @@ namespace Mitania
 				// and 4 gives 2 because 4 / 3 truncates to 1.
 				int minHolePixels = Math.Max(2, minFeaturePixels / 3);
 				ImageTraceOptions imageTraceOptions = (isCenterline ? CreateCenterlineImageTraceOptions() : CreateExternalImageTraceOptions());
-				imageTraceOptions.Mode = ((!isCenterline) ? ((!withDetails) ? ImageTraceMode.Silhouette : ImageTraceMode.SilhouetteWithDetails) : ImageTraceMode.Centerline);
-				imageTraceOptions.ResultOperation = ((!isCenterline) ? OperationKind.Cut : OperationKind.Score);
+				imageTraceOptions.Mode = ((!isCenterline) ? ((!withDetails) ? ImageTraceMode.Contour : ImageTraceMode.SilhouetteDetails) : ImageTraceMode.Centerline);
+				imageTraceOptions.ResultOperation = ((!isCenterline) ? OperationKind.Cut : OperationKind.Engrave);
 				imageTraceOptions.IncludeDetails = withDetails;
 				imageTraceOptions.KeepHoles = withDetails;
 				imageTraceOptions.PreferLargestContour = false;

@@ -14,6 +14,38 @@ namespace Mitania
 {
     public partial class MainWindow
     {
+        /// <summary>
+        /// Checks the outside box sizes before any panel is built; null when they are usable. The
+        /// walls take two thicknesses from width and depth, and the height loses the bottom plus
+        /// the top of a closed box, as the divider and panel builders assume.
+        /// </summary>
+        private string? ValidateBoxGeneratorV2(double width, double depth, double height, double thickness, double gap, double jointFit, bool openTop, bool useFingerJoints)
+        {
+            if (!(thickness > 0) || !double.IsFinite(thickness))
+            {
+                return "Lo spessore del materiale deve essere maggiore di zero.";
+            }
+            if (!double.IsFinite(width) || !double.IsFinite(depth) || width <= thickness * 2 || depth <= thickness * 2)
+            {
+                return "Larghezza e profondità devono superare il doppio dello spessore del materiale.";
+            }
+            if (!double.IsFinite(height) || height <= thickness * (openTop ? 1 : 2))
+            {
+                return openTop
+                    ? "L'altezza deve superare lo spessore del materiale."
+                    : "L'altezza deve superare il doppio dello spessore del materiale.";
+            }
+            if (!(gap >= 0))
+            {
+                return "La distanza tra i pannelli non può essere negativa.";
+            }
+            // A compensation as large as the material would close the finger slots entirely.
+            if (useFingerJoints && Math.Abs(jointFit) >= thickness)
+            {
+                return "La compensazione degli incastri deve restare sotto lo spessore del materiale.";
+            }
+            return null;
+        }
 
         private sealed partial class xx
         {

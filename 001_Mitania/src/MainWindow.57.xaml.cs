@@ -561,6 +561,19 @@ namespace Mitania
             }
         }
 
+        /// <summary>
+        /// CAD dynamic input has something to measure from: the base point of a pending move or
+        /// copy, the last node of the line being drawn, or a rectangle or shape being created.
+        /// </summary>
+        private bool HasCadDynamicInputContext()
+        {
+            return _cadDynamicInputEnabled
+                && ((_cadPointCommand != CadPointCommandKind.None && _cadPointCommandStage == 1)
+                    || (_activeLinePathItem != null && _activeLinePathNodes.Count > 0)
+                    || IsLiveRectangleCreation()
+                    || IsLiveNumericShapeCreation());
+        }
+
         private bool IsAdvancedLineNumericContext()
         {
             // Numeric entry needs a started line path, since its last node is the anchor. Manual

@@ -370,6 +370,23 @@ private void UpdateAdvancedLinePreview(Point previewPoint)
             UpdateInspector();
         }
 
+        /// <summary>
+        /// CAD drafting aids for the next line node: ortho keeps the dominant axis from the anchor
+        /// (horizontal or vertical), polar tracking takes the 45° steps of the Shift constraint.
+        /// With both off the point is unchanged.
+        /// </summary>
+        private System.Windows.Point ApplyCadDraftingConstraint(System.Windows.Point anchor, System.Windows.Point point)
+        {
+            if (_cadOrthoEnabled)
+            {
+                return Math.Abs(point.X - anchor.X) >= Math.Abs(point.Y - anchor.Y)
+                    ? new System.Windows.Point(point.X, anchor.Y)
+                    : new System.Windows.Point(anchor.X, point.Y);
+            }
+
+            return _cadPolarTrackingEnabled ? GetShiftConstrainedCreationPoint(anchor, point) : point;
+        }
+
         private void FinishAdvancedLinePath(bool closePath, bool selectResult)
         {
             var item = _activeLinePathItem;

@@ -377,6 +377,25 @@ public partial class MainWindow : System.Windows.Window
     }
 
     /// <summary>
+    /// Snap pass over the edges of the resized item, keeping the minimum size. Lines (whose size
+    /// is a signed end offset) and polylines (resized through their points) are left as they are.
+    /// </summary>
+    private void SnapResizedItemIfNeeded()
+    {
+        if (_selectedItem == null || _selectedItem.Kind is WorkspaceItemKind.Line or WorkspaceItemKind.Polyline)
+        {
+            return;
+        }
+
+        double right = Snap(_selectedItem.X + _selectedItem.Width);
+        double bottom = Snap(_selectedItem.Y + _selectedItem.Height);
+        _selectedItem.X = Snap(_selectedItem.X);
+        _selectedItem.Y = Snap(_selectedItem.Y);
+        _selectedItem.Width = Math.Max(MinResizableItemSize, right - _selectedItem.X);
+        _selectedItem.Height = Math.Max(MinResizableItemSize, bottom - _selectedItem.Y);
+    }
+
+    /// <summary>
     /// E.g. point (110,50), source centre (100,50), target centre (200,50), scaleX 2 gives
     /// (220,50).
     /// </summary>

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     {
         System.Windows.Data.Binding TemplatedParentBinding(DependencyProperty property) => new()
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent),
+            RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent),
             Path = new PropertyPath(property)
         };
 

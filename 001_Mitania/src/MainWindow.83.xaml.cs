@@ -281,7 +281,7 @@ public partial class MainWindow : Window
         ResetDistanceConstraintToolState();
         if (tool != WorkspaceTool.Line && _activeLinePathItem != null)
         {
-            FinishAdvancedLinePath(recordStatus: false);
+            FinishAdvancedLinePath(closePath: false, selectResult: false);
         }
 
         // Manual perforation is an auxiliary line mode. If the operator switches
@@ -361,6 +361,23 @@ public partial class MainWindow : Window
         }
 
         UpdateInspector();
+    }
+
+    /// <summary>
+    /// Entering the Nodes tool with one unlocked vector shape selected converts it in place to an
+    /// editable polyline (one undo step), so its node handles show at once. Polylines are already
+    /// editable; images, text and multiple selections are left as they are.
+    /// </summary>
+    private void ActivateNodeToolForCurrentSelection()
+    {
+        if (GetSelectedItems().Count == 1 && _selectedItem != null && !IsItemLocked(_selectedItem)
+            && _selectedItem.Kind is not (WorkspaceItemKind.Image or WorkspaceItemKind.Text or WorkspaceItemKind.Polyline))
+        {
+            SaveStateForUndo();
+            SelectItem(ConvertItemToEditablePolyline(_selectedItem));
+        }
+
+        RefreshSelectionVisuals();
     }
 
     private bool TryGetSelectedEditableNodePath(out WorkspaceItem? item)

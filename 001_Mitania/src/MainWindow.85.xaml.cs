@@ -370,12 +370,12 @@ namespace Mitania
             pen.Freeze();
             return pen;
         }
-        private void bng(MenuItem item, string commandId)
+        private void ApplyMenuShortcutPresentation(MenuItem item, string commandId)
         {
             if (item != null)
                 item.InputGestureText = GetShortcutPresentation(commandId);
         }
-        private void bnh(System.Windows.FrameworkElement element, string label, string commandId)
+        private void ApplyToolButtonTooltip(System.Windows.FrameworkElement element, string label, string commandId)
         {
             if (element == null)
                 return;
