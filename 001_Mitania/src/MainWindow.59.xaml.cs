@@ -28,9 +28,6 @@ using SkiaSharp;
 using SkiaSharp.Views.WPF;
 using Mitania.Licensing;
 using Mitania.Localization;
-using static Mitania.ProjectContentMigration;
-using static Mitania.WorkspaceState;
-using static Mitania.Engraving.CanonicalEngravingFacade;
 
 namespace Mitania;
 
@@ -201,6 +198,42 @@ public partial class MainWindow : Window
             if (MainJobPowerTextBox is not null) MainJobPowerTextBox.Text = Fmt(preset.PowerPercent);
             if (MainJobSpeedTextBox is not null) MainJobSpeedTextBox.Text = FmtSpeedForCurrentUnit(preset.WorkSpeed);
             if (MainJobPassesTextBox is not null) MainJobPassesTextBox.Text = Math.Max(1, preset.Passes).ToString(CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>
+    /// The operation combo lists the presets a material carries, in order: cut, engrave, guide.
+    /// No selection counts as cut.
+    /// </summary>
+    private OperationKind GetSelectedMaterialPresetOperation()
+    {
+        return MaterialPresetOperationComboBox?.SelectedIndex switch
+        {
+            1 => OperationKind.Engrave,
+            2 => OperationKind.Guide,
+            _ => OperationKind.Cut
+        };
+    }
+
+    /// <summary>
+    /// Brings a validated material into the stored form: trimmed texts, the same ranges the
+    /// panel fields accept, and a preset for every operation.
+    /// </summary>
+    private static void NormalizeMaterial(MaterialLibraryItem material)
+    {
+        material.Name = string.IsNullOrWhiteSpace(material.Name) ? "Materiale" : material.Name.Trim();
+        material.Category = material.Category?.Trim() ?? string.Empty;
+        material.Notes ??= string.Empty;
+        material.ThicknessMm = Math.Max(0.01, material.ThicknessMm);
+        material.KerfMm = Math.Max(0.0, material.KerfMm);
+        material.Cut ??= new MaterialLibraryPreset();
+        material.Engrave ??= new MaterialLibraryPreset { PowerPercent = 40, WorkSpeed = 900 };
+        material.Guide ??= new MaterialLibraryPreset { PowerPercent = 10, WorkSpeed = 1800 };
+        foreach (MaterialLibraryPreset preset in new[] { material.Cut, material.Engrave, material.Guide })
+        {
+            preset.PowerPercent = Math.Clamp(preset.PowerPercent, 0, 100);
+            preset.Passes = Math.Clamp(preset.Passes, 1, 99);
+            preset.Notes ??= string.Empty;
         }
     }
 
@@ -445,17 +478,17 @@ public partial class MainWindow : Window
             double delta = effectiveTarget - effectiveOriginal;
             bool threeD = modeCombo.SelectedIndex == 1;
             // The selection is read at the time of analysis, not when the dialog opened.
-            IEnumerable<WorkspaceItem> candidatesSource = selectionOnlyCheck.IsChecked == true ? GetSelectedItems() : Items;
+            IEnumerable<WorkspaceItem> candidatesSource = selectionOnlyCheck.IsChecked == true ? GetSelectedItems() : _workspaceItems;
             ThicknessAdapterCandidate[] candidates = FindThicknessAdapterCandidates(candidatesSource, effectiveOriginal, tolerance).ToArray();
             // Growing keeps a candidate only if the new size fits within its measured size plus
             // growth capacity, with 0.05 mm slack. Shrinking keeps it only if the new size stays
             // at or above its crush limit, less 0.05. A delta under 0.0001 keeps every candidate.
             ThicknessAdapterCandidate[] movable = candidates.Where(candidate =>
                 Math.Abs(delta) < 0.0001 ||
-                (delta > 0 && effectiveTarget <= candidate.MeasuredSize + candidate.GrowthCapacity + 0.05) ||
+                (delta > 0 && effectiveTarget <= candidate.CurrentSize + candidate.GrowthCapacity + 0.05) ||
                 (delta < 0 && effectiveTarget >= candidate.CrushLimitSize - 0.05)).ToArray();
-            int joints = movable.Count(candidate => candidate.Role == ThicknessAdapterRole.Joint);
-            int slots = movable.Count(candidate => candidate.Role == ThicknessAdapterRole.Slot);
+            int joints = movable.Count(candidate => candidate.CandidateKind != ThicknessAdapterCandidateKind.SlotGeometry);
+            int slots = movable.Count(candidate => candidate.CandidateKind == ThicknessAdapterCandidateKind.SlotGeometry);
             resultText.Text = Loc.F("Status.052", $"Candidati rilevati: {candidates.Length}. Adattabili con questo metodo: {movable.Length} ({joints} incastri, {slots} asole). Le vere spine non vengono modificate.");
             // Apply stays disabled until an analysis finds at least one adaptable candidate. A
             // failed read returns early and leaves this state unchanged.
@@ -472,7 +505,7 @@ public partial class MainWindow : Window
             // analysis.
             if (!TryReadThicknessAdapterValues(originalBox, targetBox, toleranceBox, clearanceBox, true, out double original, out double target, out double tolerance, out double clearance)) return;
             bool threeD = modeCombo.SelectedIndex == 1;
-            IEnumerable<WorkspaceItem> source = selectionOnlyCheck.IsChecked == true ? GetSelectedItems() : Items;
+            IEnumerable<WorkspaceItem> source = selectionOnlyCheck.IsChecked == true ? GetSelectedItems() : _workspaceItems;
             ApplyThicknessAdapter(original + clearance, target + clearance, tolerance, threeD, source);
             dialog.DialogResult = true;
         };
@@ -588,6 +621,38 @@ public partial class MainWindow : Window
             CultureInfo.InvariantCulture,
             out value);
         return ok && value >= 0;
+    }
+
+    // Set back to false when the thickness adapter dialog closes.
+    private bool _isUpdatingScenarioPanels;
+
+    /// <summary>
+    /// Resizes every compatible slot and joint found around the original thickness to the target
+    /// (both already include the clearance), in one undo step. Method index 1 of the dialog gives
+    /// every feature the same final size; otherwise each keeps its offset from the old thickness.
+    /// </summary>
+    private void ApplyThicknessAdapter(double originalThickness, double targetThickness, double tolerance, bool uniformFinalSize, IEnumerable<WorkspaceItem> items)
+    {
+        List<ThicknessAdapterCandidate> candidates = FindThicknessAdapterCandidates(items.ToList(), originalThickness, tolerance).ToList();
+        if (candidates.Count == 0)
+        {
+            UpdateStatus("Nessuna asola o incastro compatibile trovato.");
+            return;
+        }
+
+        ThicknessAdapterMode mode = uniformFinalSize ? ThicknessAdapterMode.UniformFinalSize : ThicknessAdapterMode.PreserveOriginalDifference;
+        SaveStateForUndo("OpenMaterialThicknessAdapterDialog");
+        int updated = 0;
+        foreach (ThicknessAdapterCandidate candidate in candidates)
+        {
+            if (ApplyThicknessAdapterSize(candidate, CalculateAdaptedThicknessSize(candidate.CurrentSize, originalThickness, targetThickness, 0, mode)))
+                updated++;
+        }
+
+        RefreshSelectionVisuals();
+        UpdateOperationPanelUI();
+        QueueSkiaWorkspaceRenderRefresh();
+        UpdateStatus(Loc.F("Status.077", FormattableStringFactory.Create("Adatta spessore materiale: {0} elementi aggiornati.", updated.ToString(CultureInfo.InvariantCulture))));
     }
 
     private IEnumerable<ThicknessAdapterCandidate> FindThicknessAdapterCandidates(

@@ -50,6 +50,78 @@ namespace Mitania
             return null;
         }
 
+        /// <summary>
+        /// Scanning offset shows at high engraving speeds, so the rows span the fast range: the
+        /// fill-interval test speed of the machine type is the top row, a quarter of it the first.
+        /// </summary>
+        private void ApplyScanningOffsetTestDefaults(LaserTestSettings settings)
+        {
+            bool isCo2 = LaserSpeedUnits.IsCo2(_appConfig.Machine.LaserType);
+            settings.MaxSpeed = isCo2 ? 12000.0 : 4000.0;
+            settings.MinSpeed = settings.MaxSpeed / 4.0;
+            settings.ScanningOffsetSpeedSteps = 4;
+            settings.ScanningOffsetPowerPercent = 15.0;
+            settings.ScanningOffsetLineLengthMm = 50.0;
+            settings.ScanningOffsetBlockHeightMm = 10.0;
+            settings.ScanningOffsetLineIntervalMm = 0.5;
+            settings.ScanningOffsetOverscanPercent = 5.0;
+            settings.ScanningOffsetIncludeCorrected = true;
+        }
+
+        /// <summary>
+        /// Clamps every value to the ranges of the fill-interval test, then swaps reversed speeds.
+        /// Validation still rejects equal speeds and an interval not below the block height.
+        /// </summary>
+        private static void NormalizeScanningOffsetTestSettings(LaserTestSettings settings)
+        {
+            settings.MinSpeed = Math.Clamp(settings.MinSpeed, 1.0, 20000.0);
+            settings.MaxSpeed = Math.Clamp(settings.MaxSpeed, 1.0, 20000.0);
+            settings.ScanningOffsetSpeedSteps = Math.Clamp(settings.ScanningOffsetSpeedSteps, 2, 21);
+            settings.ScanningOffsetPowerPercent = Math.Clamp(settings.ScanningOffsetPowerPercent, 0.1, 100.0);
+            settings.ScanningOffsetLineLengthMm = Math.Clamp(settings.ScanningOffsetLineLengthMm, 5.0, 200.0);
+            settings.ScanningOffsetBlockHeightMm = Math.Clamp(settings.ScanningOffsetBlockHeightMm, 2.0, 40.0);
+            settings.ScanningOffsetLineIntervalMm = Math.Clamp(settings.ScanningOffsetLineIntervalMm, 0.05, 2.0);
+            settings.ScanningOffsetOverscanPercent = Math.Clamp(settings.ScanningOffsetOverscanPercent, 0.0, 50.0);
+
+            if (settings.MaxSpeed < settings.MinSpeed)
+            {
+                (settings.MinSpeed, settings.MaxSpeed) = (settings.MaxSpeed, settings.MinSpeed);
+            }
+        }
+
+        /// <summary>
+        /// Speed labels sit in a left column, the raw blocks next to them and the corrected blocks
+        /// (when asked for) in a second column; a header row holds the column titles. With margin
+        /// 3 and header 5 the first row starts at 8 mm, rows one block height plus 2 mm apart.
+        /// </summary>
+        private static ScanningOffsetTestLayout CalculateScanningOffsetTestLayout(LaserTestSettings settings)
+        {
+            const double margin = 3.0;
+            const double labelWidth = 12.0;
+            const double headerHeight = 5.0;
+            const double columnGap = 4.0;
+            const double rowGap = 2.0;
+            int rows = Math.Max(1, settings.ScanningOffsetSpeedSteps);
+            double rawX = margin + labelWidth + columnGap;
+            double correctedX = rawX + settings.ScanningOffsetLineLengthMm + columnGap;
+            double lastColumnX = settings.ScanningOffsetIncludeCorrected ? correctedX : rawX;
+            double firstRowY = margin + headerHeight;
+
+            return new ScanningOffsetTestLayout
+            {
+                TotalWidth = lastColumnX + settings.ScanningOffsetLineLengthMm + margin,
+                TotalHeight = firstRowY + rows * settings.ScanningOffsetBlockHeightMm + (rows - 1) * rowGap + margin,
+                Margin = margin,
+                LabelWidth = labelWidth,
+                HeaderHeight = headerHeight,
+                ColumnGap = columnGap,
+                RowGap = rowGap,
+                RawX = rawX,
+                CorrectedX = correctedX,
+                FirstRowY = firstRowY
+            };
+        }
+
         private string BuildScanningOffsetTestSummary(LaserTestSettings settings)
         {
             ScanningOffsetTestLayout layout = CalculateScanningOffsetTestLayout(settings);

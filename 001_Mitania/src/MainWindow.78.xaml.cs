@@ -664,6 +664,61 @@ namespace Mitania
             _lastSkiaSnapshotRefreshUtc = DateTime.UtcNow;
         }
 
+        /// <summary>
+        /// Groups the items of EngraveFill layers into batches filled as one area: same layer and
+        /// same effective speed, power, spacing and pass handling. Raster images are not filled.
+        /// Batches keep the order of their first item.
+        /// </summary>
+        private List<LayerFillBatch> BuildLayerFillBatches(IReadOnlyList<WorkspaceItem> items)
+        {
+            var batches = new List<LayerFillBatch>();
+            var batchesByKey = new Dictionary<string, LayerFillBatch>(StringComparer.Ordinal);
+            for (int index = 0; index < items.Count; index++)
+            {
+                WorkspaceItem item = items[index];
+                WorkspaceLayer layer = GetEffectiveLayerForItem(item);
+                if (layer.Operation != OperationKind.EngraveFill || IsWorkspaceRasterImage(item))
+                {
+                    continue;
+                }
+
+                double workSpeed = item.WorkSpeedOverride ?? layer.WorkSpeed;
+                double powerPercent = item.PowerPercentOverride ?? layer.PowerPercent;
+                double fillSpacing = item.FillSpacingOverride ?? layer.FillSpacing;
+                string key = string.Join("|",
+                    layer.Id,
+                    workSpeed.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+                    powerPercent.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+                    fillSpacing.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+                    item.CompletePassesBeforeNextItem,
+                    item.ManualCutOrderIndex);
+                if (!batchesByKey.TryGetValue(key, out LayerFillBatch? batch))
+                {
+                    batch = new LayerFillBatch
+                    {
+                        Layer = layer,
+                        FirstItemIndex = index,
+                        Key = key,
+                        WorkSpeed = workSpeed,
+                        PowerPercent = powerPercent,
+                        FillSpacing = fillSpacing,
+                        Passes = layer.Passes,
+                        CompletePassesBeforeNextItem = item.CompletePassesBeforeNextItem,
+                        UseSmartFillTraversal = layer.FillSmartTraversal,
+                        EnableAirAssist = layer.EnableAirAssist,
+                        LaserMode = layer.LaserMode,
+                        ManualCutOrderIndex = item.ManualCutOrderIndex
+                    };
+                    batchesByKey.Add(key, batch);
+                    batches.Add(batch);
+                }
+
+                batch.Items.Add(item);
+            }
+
+            return batches;
+        }
+
         private HashSet<string> AppendLayerFillPreviewRenderItems(List<WorkspaceRenderItem> renderItems)
         {
             HashSet<string> sourceItemIds = new(StringComparer.Ordinal);
