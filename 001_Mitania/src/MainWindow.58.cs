@@ -11,6 +11,205 @@ namespace Mitania
 {
     public partial class MainWindow
     {
+        /// <summary>
+        /// Reads the tag generator fields. On failure settings is only a placeholder and
+        /// validationError says what to fix. Secondary text, hole and inner-frame values are read
+        /// only when they are in use; unused ones are stored as zero.
+        /// </summary>
+        private static bool TryReadTagGeneratorSettings(string widthText, string heightText, string radiusText, string text, string secondaryText, string fontSizeText, string secondaryFontSizeText, string lineGapText, string textMarginText, string textOffsetText, string fontFamilyName, bool isFontBold, string holeDiameterText, string holeSlotLengthText, string holeOffsetText, string columnsText, string rowsText, string gapXText, string gapYText, int shapeIndex, int holeSideIndex, TagHoleLayout holeLayout, TagHoleKind holeKind, TagTextAlignment textAlignment, bool innerFrameEnabled, string innerFrameInsetText, out TagGeneratorSettings settings, out string validationError)
+        {
+            settings = default;
+            validationError = string.Empty;
+            if (!TryParsePositive(widthText, out double width) || !TryParsePositive(heightText, out double height) || width > 1000 || height > 1000)
+            {
+                validationError = "Inserisci larghezza e altezza valide (massimo 1000 mm).";
+                return false;
+            }
+
+            shapeIndex = Math.Clamp(shapeIndex, 0, 4);
+            if (!TryParseNonNegative(radiusText, out double radius))
+            {
+                validationError = "Il raggio degli angoli non può essere negativo.";
+                return false;
+            }
+
+            // The radius is clamped silently, as in the frame generator.
+            radius = Math.Min(radius, Math.Min(width, height) / 2d);
+            string mainText = text?.Trim() ?? string.Empty;
+            string secondText = secondaryText?.Trim() ?? string.Empty;
+            // Shape 4 is the offset outline of the text itself, so it needs text.
+            if (shapeIndex == 4 && mainText.Length == 0)
+            {
+                validationError = "La scritta offset portachiavi richiede un testo.";
+                return false;
+            }
+
+            if (!TryParsePositive(fontSizeText, out double fontSize) ||
+                !TryParseNonNegative(textMarginText, out double textMargin) ||
+                !TryParseNonNegative(textOffsetText, out double textOffset))
+            {
+                validationError = "Dimensione testo, margine e offset del testo devono essere validi.";
+                return false;
+            }
+
+            double secondaryFontSize = 0;
+            double lineGap = 0;
+            if (secondText.Length > 0 &&
+                (!TryParsePositive(secondaryFontSizeText, out secondaryFontSize) || !TryParseNonNegative(lineGapText, out lineGap)))
+            {
+                validationError = "Dimensione della seconda riga e interlinea devono essere valide.";
+                return false;
+            }
+
+            if (!TryParsePositiveIntFrame(columnsText, out int columns) || !TryParsePositiveIntFrame(rowsText, out int rows))
+            {
+                validationError = "Colonne e righe devono essere interi maggiori di zero.";
+                return false;
+            }
+
+            if (!TryParseNonNegative(gapXText, out double gapX) || !TryParseNonNegative(gapYText, out double gapY))
+            {
+                validationError = "Le distanze tra le copie non possono essere negative.";
+                return false;
+            }
+
+            if (columns > 40 || rows > 40 || columns * rows > ArrayOperationSoftCreatedItemLimit)
+            {
+                validationError = "Troppe targhette. Riduci colonne o righe.";
+                return false;
+            }
+
+            double holeDiameter = 0;
+            double holeSlotLength = 0;
+            double holeOffset = 0;
+            if (holeLayout != TagHoleLayout.None)
+            {
+                if (!TryParsePositive(holeDiameterText, out holeDiameter) || !TryParsePositive(holeOffsetText, out holeOffset))
+                {
+                    validationError = "Diametro e distanza del foro devono essere maggiori di zero.";
+                    return false;
+                }
+
+                if (holeKind != TagHoleKind.Circle && (!TryParsePositive(holeSlotLengthText, out holeSlotLength) || holeSlotLength < holeDiameter))
+                {
+                    validationError = "La lunghezza dell'asola deve essere almeno uguale alla sua larghezza.";
+                    return false;
+                }
+
+                // The hole has to stay inside the tag: its edge no closer to the border than zero.
+                double holeExtent = Math.Max(holeDiameter, holeSlotLength);
+                if (holeExtent >= Math.Min(width, height) || holeOffset < holeExtent / 2d)
+                {
+                    validationError = "Il foro è troppo grande o troppo vicino al bordo della targhetta.";
+                    return false;
+                }
+            }
+
+            double innerFrameInset = 0;
+            if (innerFrameEnabled && (!TryParsePositive(innerFrameInsetText, out innerFrameInset) || innerFrameInset * 2d >= Math.Min(width, height)))
+            {
+                validationError = "La distanza della cornice interna deve lasciare spazio dentro la targhetta.";
+                return false;
+            }
+
+            settings = new TagGeneratorSettings(width, height, radius, mainText, secondText, fontSize, secondaryFontSize, lineGap, textMargin, textOffset,
+                string.IsNullOrWhiteSpace(fontFamilyName) ? "Segoe UI" : fontFamilyName, isFontBold, holeDiameter, holeSlotLength, holeOffset,
+                Math.Clamp(holeSideIndex, 0, 3), holeLayout, holeKind, textAlignment, innerFrameEnabled, innerFrameInset, columns, rows, gapX, gapY, shapeIndex);
+            return true;
+        }
+
+        /// <summary>
+        /// Reads the template fields. The elements must fit in the span inside the margins: with
+        /// automatic spacing each cell must hold one element, with a manual pitch the pitch must
+        /// not let elements overlap and the last one must end inside the sheet.
+        /// </summary>
+        private static bool TryReadTemplateGeneratorSettings(string widthText, string heightText, string cornerRadiusText, string elementSizeText, string slotLengthText, string columnsText, string rowsText, string marginXText, string marginYText, string pitchXText, string pitchYText, bool useManualPitch, TemplateElementKind elementKind, out TemplateGeneratorSettings settings, out string validationError)
+        {
+            settings = default;
+            validationError = string.Empty;
+            if (!TryParsePositive(widthText, out double width) || !TryParsePositive(heightText, out double height) || width > 2000 || height > 2000)
+            {
+                validationError = "Inserisci larghezza e altezza valide della dima (massimo 2000 mm).";
+                return false;
+            }
+
+            if (!TryParseNonNegative(cornerRadiusText, out double cornerRadius) ||
+                !TryParsePositive(elementSizeText, out double elementSize) ||
+                !TryParseNonNegative(marginXText, out double marginX) ||
+                !TryParseNonNegative(marginYText, out double marginY))
+            {
+                validationError = "Raggio, misura elemento e margini devono essere validi.";
+                return false;
+            }
+
+            cornerRadius = Math.Min(cornerRadius, Math.Min(width, height) / 2d);
+            double slotLength = elementSize;
+            if (elementKind is TemplateElementKind.HorizontalSlot or TemplateElementKind.VerticalSlot &&
+                (!TryParsePositive(slotLengthText, out slotLength) || slotLength < elementSize))
+            {
+                validationError = "La lunghezza dell'asola deve essere almeno uguale alla sua larghezza.";
+                return false;
+            }
+
+            if (!TryParsePositiveIntFrame(columnsText, out int columns) || !TryParsePositiveIntFrame(rowsText, out int rows) || columns * (long)rows > ArrayOperationSoftCreatedItemLimit)
+            {
+                validationError = "Colonne e righe devono essere interi maggiori di zero, senza superare il limite di elementi.";
+                return false;
+            }
+
+            double pitchX = 0;
+            double pitchY = 0;
+            if (useManualPitch && (!TryParsePositive(pitchXText, out pitchX) || !TryParsePositive(pitchYText, out pitchY)))
+            {
+                validationError = "Inserisci passi X e Y maggiori di zero.";
+                return false;
+            }
+
+            double elementWidth = elementKind == TemplateElementKind.HorizontalSlot ? slotLength : elementSize;
+            double elementHeight = elementKind == TemplateElementKind.VerticalSlot ? slotLength : elementSize;
+            double cellX = ResolveTemplatePitch(width, marginX, columns, pitchX, useManualPitch);
+            double cellY = ResolveTemplatePitch(height, marginY, rows, pitchY, useManualPitch);
+            double lastRight = ResolveTemplateFirstCenter(width, marginX, columns, useManualPitch) + (columns - 1) * cellX + elementWidth / 2d;
+            double lastBottom = ResolveTemplateFirstCenter(height, marginY, rows, useManualPitch) + (rows - 1) * cellY + elementHeight / 2d;
+            if ((columns > 1 || !useManualPitch) && elementWidth > cellX || (rows > 1 || !useManualPitch) && elementHeight > cellY || lastRight > width || lastBottom > height)
+            {
+                validationError = "Gli elementi non entrano nella dima: riduci misura, righe o colonne, oppure aumenta la dima.";
+                return false;
+            }
+
+            settings = new TemplateGeneratorSettings(width, height, cornerRadius, elementSize, slotLength, columns, rows, marginX, marginY, pitchX, pitchY, useManualPitch, elementKind);
+            return true;
+        }
+
+        /// <summary>
+        /// Reads the ruler fields. A disabled ruler always reads; an enabled one needs a font size
+        /// and an edge offset that leaves it on the template.
+        /// </summary>
+        private static bool TryReadTemplateRulerSettings(bool enabled, string edgeOffsetText, string fontSizeText, bool showMinorTicks, bool showNumbers, TemplateRulerCorner corner, TemplateRulerOrientation orientation, TemplateRulerUnit unit, TemplateRulerMarkMode markMode, TemplateGeneratorSettings templateSettings, out TemplateRulerSettings rulerSettings, out string validationError)
+        {
+            rulerSettings = new TemplateRulerSettings(false, 0, 0, showMinorTicks, showNumbers, corner, orientation, unit, markMode);
+            validationError = string.Empty;
+            if (!enabled)
+            {
+                return true;
+            }
+
+            if (!TryParseNonNegative(edgeOffsetText, out double edgeOffset) || !TryParsePositive(fontSizeText, out double fontSize))
+            {
+                validationError = "Distanza dal bordo e dimensione dei numeri del righello devono essere valide.";
+                return false;
+            }
+
+            if (edgeOffset * 2d >= Math.Min(templateSettings.Width, templateSettings.Height))
+            {
+                validationError = "Il righello uscirebbe dalla dima: riduci la distanza dal bordo.";
+                return false;
+            }
+
+            rulerSettings = new TemplateRulerSettings(true, edgeOffset, fontSize, showMinorTicks, showNumbers, corner, orientation, unit, markMode);
+            return true;
+        }
+
         private sealed partial class adr
         {
             public ComboBox textAlignmentCombo;
