@@ -89,6 +89,31 @@ namespace Mitania
             }
 
             /// <summary>
+            /// Reads the pattern fields into the state. Unreadable text leaves the state as it was
+            /// and returns false, with a message only when asked; the ranges are checked later by
+            /// ValidateBox2PatternState.
+            /// </summary>
+            internal bool kdm(bool showMessages)
+            {
+                if (!MainWindow.TryParsePositive(patternCellBox.Text, out double cellSize) ||
+                    !MainWindow.TryParsePositive(patternWallBox.Text, out double wallThickness) ||
+                    !MainWindow.TryParsePositive(patternFrameBox.Text, out double frameWidth))
+                {
+                    if (showMessages)
+                    {
+                        Mitania.Localization.LocalizedMessageBox.Show("Controlla cella, spessore parete e cornice del pattern.", "Generatore di scatole", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    }
+
+                    return false;
+                }
+
+                state.PatternCellSize = cellSize;
+                state.PatternWallThickness = wallThickness;
+                state.PatternFrameWidth = frameWidth;
+                return true;
+            }
+
+            /// <summary>
             /// Reads the controls into the state without messages, then redraws the preview and the
             /// pattern sample.
             /// </summary>
