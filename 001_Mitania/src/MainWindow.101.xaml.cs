@@ -531,22 +531,22 @@ public partial class MainWindow : Window
     }
 
     private sealed partial record PhotoTestSampleDefinition(
-        string Id,
-        string Name,
-        PhotoTestTargetKind TargetKind,
-        double Power,
+        string Label,
+        string Description,
+        PhotoTestTargetKind Target,
         double Speed,
+        double Power,
         double Lpi,
-        double LineSpacingMm,
-        double DotWidthMm,
-        double DotHeightMm,
-        int DotLength,
         double MergeGapMm,
+        double MinSegmentMm,
+        double MinTonePowerPercent,
+        int ToneLevels,
+        double WhiteSkipPercent,
+        string Mode,
         string Direction,
-        string PredictedState,
-        bool IsReference,
-        double StartPowerPercent,
-        double EndPowerPercent,
-        double MeasuredRadiusMm);
+        bool CleanupRuns,
+        double Brightness = 0.0,
+        double Contrast = 1.0,
+        double Gamma = 1.0);
 
 }

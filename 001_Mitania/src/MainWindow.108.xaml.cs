@@ -99,7 +99,7 @@ namespace Mitania
 
             internal async void OpenControllerSettingsClicked(object sender, RoutedEventArgs e)
             {
-                await owner.OpenGrblMachineSettingsDialogAsync(dialog, openControllerSettingsButton);
+                await owner.OpenControllerSettingsWindowAsync(openControllerSettingsButton, dialog);
             }
         }
 

@@ -98,7 +98,7 @@ public partial class MainWindow
 		internal void RefreshReport()
 		{
 			LaserJobOptions laserJobOptions = owner.GatherMainLaserJobOptions();
-			LaserJobSummary summary = owner.BuildLaserJobSummary(includePreparedPreflightData: true);
+			LaserJobSummary summary = owner.BuildLaserJobSummary(includeDeferredRasterPaths: true);
 			LaserSafetyPreflightReport preflight = owner.BuildMainLaserSafetyPreflightReport(summary, laserJobOptions);
 			reportBox.Text = owner.BuildCutOrderPreviewText(summary, preflight);
 			reportBox.ScrollToHome();

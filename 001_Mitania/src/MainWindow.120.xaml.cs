@@ -129,10 +129,9 @@ namespace Mitania
                         Dispatcher.BeginInvoke(new Action(() => AppendMainGCodeLog(gCode)));
                     },
                     shouldStop: () => _mainLaserStopRequested,
-                    verboseLines: IsMainJobVerboseGCodeLogEnabled(),
+                    mirrorFullStreamToUi: IsMainJobVerboseGCodeLogEnabled(),
                     homeOnConnect: ShouldHomeOnConnectForLaserJob(options),
-                    profileName: _appConfig.Machine.ProfileName,
-                    applyFeedOverride: false);
+                    machineProfile: _appConfig.Machine.ProfileName);
                 _mainLaserFrameExecuted = true;
                 AppendMainLaserLog("Test cornice completato.");
                 FinishMainLaserRun("Cornice completata");
