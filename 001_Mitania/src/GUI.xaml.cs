@@ -45,6 +45,15 @@ namespace Mitania
 {
     public partial class MainWindow : Window, IComponentConnector, IStyleConnector
     {
+        // The tree is built in code (InitializeComponent): there are no XAML connection ids to hook up.
+        void IComponentConnector.Connect(int connectionId, object target)
+        {
+        }
+
+        void IStyleConnector.Connect(int connectionId, object target)
+        {
+        }
+
         private static string SanitizeLocalProjectShareFileName(string name)
         {
             // Each invalid file-name character becomes '_', then the result is trimmed. A result

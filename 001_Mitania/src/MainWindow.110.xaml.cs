@@ -668,6 +668,16 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Scales the preview image about its centre, then pans it: a pixel p lands on
+    /// centre + (p - centre) * scale + pan, the mapping the wheel zoom solves for.
+    /// </summary>
+    private static void ApplyImagePanelPreviewTransform(System.Windows.Controls.Image image, double scale, Vector pan)
+    {
+        image.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
+        image.RenderTransform = new TransformGroup { Children = { new ScaleTransform(scale, scale), new TranslateTransform(pan.X, pan.Y) } };
+    }
+
     private sealed class GrblConsoleWindowContext
     {
         public MainWindow owner;

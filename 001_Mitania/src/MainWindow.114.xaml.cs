@@ -55,6 +55,35 @@ public partial class MainWindow
 	}
 
 	/// <summary>
+	/// The planned paths in the order the job runs them (BuildOrderedLaserPlan, so a manual cut
+	/// order shows as it will be cut), followed by the preflight errors and warnings.
+	/// </summary>
+	private string BuildCutOrderPreviewText(LaserJobSummary summary, LaserSafetyPreflightReport preflight)
+	{
+		var text = new System.Text.StringBuilder();
+		List<LaserPlannedPath> plan = BuildOrderedLaserPlan(summary.PlannedPaths);
+		text.AppendLine(Loc.F("Ordine di lavorazione: {0} percorsi.", plan.Count));
+		for (int i = 0; i < plan.Count; i++)
+		{
+			LaserPlannedPath path = plan[i];
+			text.AppendLine((i + 1).ToString(CultureInfo.InvariantCulture).PadLeft(4) + ". " + GetOperationLabel(path.Operation) + " · " + path.SourceItem.Name + " · " + path.LayerName + (path.IsClosed ? string.Empty : " · " + Loc.T("aperto")));
+		}
+		if (preflight.Errors.Count > 0)
+		{
+			text.AppendLine().AppendLine(Loc.T("Errori:"));
+			foreach (string error in preflight.Errors)
+				text.AppendLine("  - " + error);
+		}
+		if (preflight.Warnings.Count > 0)
+		{
+			text.AppendLine().AppendLine(Loc.T("Avvisi:"));
+			foreach (string warning in preflight.Warnings)
+				text.AppendLine("  - " + warning);
+		}
+		return text.ToString();
+	}
+
+	/// <summary>
 	/// Holds the controls and handlers for the cut-order dialog. Listed items are visible and
 	/// output-enabled, ordered by ManualCutOrderIndex.
 	/// </summary>

@@ -39,6 +39,22 @@ namespace Mitania
 {
     public partial class MainWindow : System.Windows.Window
     {
+        // One zoom step about the viewport centre, as the wheel does about the pointer.
+        private void ZoomIn_Click(object sender, RoutedEventArgs e) => ApplyWorkspaceZoomStep(true, GetWorkspaceViewportCenter(), 1);
+
+        private void ZoomOut_Click(object sender, RoutedEventArgs e) => ApplyWorkspaceZoomStep(false, GetWorkspaceViewportCenter(), 1);
+
+        /// <summary>
+        /// Back to 100 % through the slider, whose handler keeps the viewport centre in place.
+        /// </summary>
+        private void ResetZoom_Click(object sender, RoutedEventArgs e)
+        {
+            if (ZoomSlider == null)
+                return;
+            ZoomSlider.Value = ZoomSliderValueFromScale(1.0);
+            UpdateZoomText();
+        }
+
         private sealed partial class xg
         {
             /// <summary>

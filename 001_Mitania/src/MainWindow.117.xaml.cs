@@ -1032,7 +1032,7 @@ namespace Mitania
                 {
                     validationText.Text = validationError ?? Loc.T("Controlla i parametri del puzzle.");
                     previewInfo.Text = Loc.T("Anteprima non disponibile.");
-                    DrawPuzzleGeneratorPreviewError(previewCanvas, validationText.Text);
+                    DrawTagGeneratorPreviewError(previewCanvas, validationText.Text);
                     createButton.IsEnabled = false;
                     return;
                 }
