@@ -81,6 +81,124 @@ public partial class MainWindow
         };
     }
 
+    /// <summary>
+    /// Draws the assembled house (walls, gables on front and back, the two roof slopes along the
+    /// depth) turned by the dialog's yaw and pitch and fitted to the canvas, with the wall
+    /// elements on their faces (tagged for dragging; the selected one gets a resize handle) and the
+    /// chimney. Layers are painted from the farthest to the nearest. Returns the projection, so
+    /// pointer positions can be mapped back onto the faces.
+    /// </summary>
+    private static ChristmasHousePreviewProjection DrawChristmasHouseAssemblyPreview(Canvas canvas, ChristmasHouseSettings settings, ChristmasHouseGeneratorUiState uiState)
+    {
+        canvas.Children.Clear();
+        double yaw = uiState.PreviewYawDegrees * Math.PI / 180.0;
+        double pitch = uiState.PreviewPitchDegrees * Math.PI / 180.0;
+        var scene = new ChristmasHousePreviewScene
+        {
+            width = settings.Width,
+            depth = settings.Depth,
+            totalH = settings.WallHeight + settings.RoofHeight,
+            cosYaw = Math.Cos(yaw),
+            sinYaw = Math.Sin(yaw),
+            cosPitch = Math.Cos(pitch),
+            sinPitch = Math.Sin(pitch),
+            layers = new List<ChristmasHousePreviewLayer>(),
+            edge = new SolidColorBrush(SysColor.FromRgb(238, 220, 196)),
+            uiState = uiState
+        };
+
+        double w = settings.Width, d = settings.Depth, wh = settings.WallHeight, top = settings.WallHeight + settings.RoofHeight;
+        // Before layout the canvas has no size, so a fixed 520 x 420 area is assumed.
+        double canvasWidth = canvas.ActualWidth > 20 ? canvas.ActualWidth : 520;
+        double canvasHeight = canvas.ActualHeight > 20 ? canvas.ActualHeight : 420;
+        var corners = new (double X, double Y, double Z)[]
+        {
+            (0, 0, 0), (w, 0, 0), (w, d, 0), (0, d, 0), (0, 0, wh), (w, 0, wh), (w, d, wh), (0, d, wh), (w * 0.5, 0, top), (w * 0.5, d, top)
+        }.Select(pt => scene.Rotate(pt.X, pt.Y, pt.Z)).ToList();
+        double minX = corners.Min(pt => pt.X), maxX = corners.Max(pt => pt.X);
+        double minY = corners.Min(pt => pt.Y), maxY = corners.Max(pt => pt.Y);
+        double scale = Math.Min((canvasWidth - 40) / Math.Max(1, maxX - minX), (canvasHeight - 40) / Math.Max(1, maxY - minY)) * Math.Max(0.1, uiState.PreviewZoom);
+        scene.projection = new ChristmasHousePreviewProjection(w, d, wh, settings.RoofHeight, scale,
+            canvasWidth * 0.5 - (minX + maxX) * 0.5 * scale, canvasHeight * 0.5 - (minY + maxY) * 0.5 * scale,
+            scene.cosYaw, scene.sinYaw, scene.cosPitch, scene.sinPitch);
+
+        var wallFill = new SolidColorBrush(SysColor.FromRgb(176, 128, 86));
+        var sideFill = new SolidColorBrush(SysColor.FromRgb(150, 106, 70));
+        var roofFill = new SolidColorBrush(SysColor.FromRgb(120, 52, 48));
+        scene.AddLayer(wallFill, new (double X, double Y, double Z)[] { (0, 0, 0), (w, 0, 0), (w, 0, wh), (w * 0.5, 0, top), (0, 0, wh) });
+        scene.AddLayer(wallFill, new (double X, double Y, double Z)[] { (0, d, 0), (w, d, 0), (w, d, wh), (w * 0.5, d, top), (0, d, wh) });
+        scene.AddLayer(sideFill, new (double X, double Y, double Z)[] { (0, 0, 0), (0, d, 0), (0, d, wh), (0, 0, wh) });
+        scene.AddLayer(sideFill, new (double X, double Y, double Z)[] { (w, 0, 0), (w, d, 0), (w, d, wh), (w, 0, wh) });
+        scene.AddLayer(roofFill, new (double X, double Y, double Z)[] { (0, 0, wh), (0, d, wh), (w * 0.5, d, top), (w * 0.5, 0, top) });
+        scene.AddLayer(roofFill, new (double X, double Y, double Z)[] { (w, 0, wh), (w, d, wh), (w * 0.5, d, top), (w * 0.5, 0, top) });
+
+        var accessoryFill = new SolidColorBrush(SysColor.FromRgb(255, 214, 120));
+        var selectedStroke = new SolidColorBrush(SysColor.FromRgb(80, 180, 255));
+        foreach (var accessory in uiState.Accessories)
+        {
+            // Face coordinates: u along the face as seen from outside, v up from the ground.
+            double faceWidth = GetChristmasHouseAccessoryFaceWidth(accessory.Face, settings);
+            (double X, double Y, double Z) OnFace(double u, double v) => accessory.Face switch
+            {
+                "Retro" => (w - u, d, v),
+                "Lato sinistro" => (0, d - u, v),
+                "Lato destro" => (w, u, v),
+                _ => (u, 0, v)
+            };
+            double left = accessory.CenterX * faceWidth - accessory.Width * 0.5;
+            double right = left + accessory.Width;
+            double upper = wh * (1 - accessory.CenterY) + accessory.Height * 0.5;
+            double lower = upper - accessory.Height;
+            var body = new[] { OnFace(left, lower), OnFace(right, lower), OnFace(right, upper), OnFace(left, upper) };
+            bool selected = uiState.SelectedAccessoryId.HasValue && scene.IsSelectedAccessory(accessory);
+            // Slightly nearer than its face, so it is painted just after it.
+            double bodyDepth = scene.AverageDepth(body) - 0.01;
+            scene.layers.Add(new ChristmasHousePreviewLayer
+            {
+                Points = body.Select(pt => scene.Project(pt.X, pt.Y, pt.Z)).ToList(),
+                Fill = accessoryFill,
+                Stroke = selected ? selectedStroke : scene.edge,
+                StrokeThickness = selected ? 2.2 : 1.15,
+                Depth = bodyDepth,
+                Tag = new ChristmasHousePreviewAccessoryTag(accessory.Id)
+            });
+            if (selected)
+            {
+                double handle = Math.Max(2, Math.Min(accessory.Width, accessory.Height) * 0.2);
+                var corner = new[] { OnFace(right - handle, lower), OnFace(right, lower), OnFace(right, lower + handle), OnFace(right - handle, lower + handle) };
+                scene.layers.Add(new ChristmasHousePreviewLayer
+                {
+                    Points = corner.Select(pt => scene.Project(pt.X, pt.Y, pt.Z)).ToList(),
+                    Fill = selectedStroke,
+                    Stroke = selectedStroke,
+                    Depth = bodyDepth - 0.01,
+                    Tag = new ChristmasHousePreviewAccessoryTag(accessory.Id, isResizeHandle: true)
+                });
+            }
+        }
+
+        foreach (var layer in scene.layers.OrderByDescending(layer => layer.Depth))
+        {
+            canvas.Children.Add(new Polygon
+            {
+                Points = new PointCollection(layer.Points),
+                Fill = layer.Fill,
+                Stroke = layer.Stroke,
+                StrokeThickness = layer.StrokeThickness,
+                Tag = layer.Tag,
+                // Only the wall elements take the pointer; a press on a face starts a rotation.
+                IsHitTestVisible = layer.Tag != null
+            });
+        }
+
+        if (uiState.IncludeChimney)
+        {
+            DrawChristmasHousePreviewChimney(canvas, scene.projection, settings, uiState.ChimneyPosition);
+        }
+
+        return scene.projection;
+    }
+
     // The element is shrunk to its face if needed and then kept whole inside it.
     private static void ClampChristmasHouseAccessory(ChristmasHouseAccessoryPlacement accessory, ChristmasHouseSettings settings)
     {
