@@ -340,27 +340,6 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
                 };
         }
 
-        /// <summary>Normalizes the optional persisted workspace color override.</summary>
-        private static string NormalizeWorkspaceColorHex(string value) {
-            string normalized = (value ?? string.Empty).Trim().ToUpperInvariant();
-            // An empty result means no color override, and every invalid value collapses to it.
-            if (normalized.Length == 0) {
-                return string.Empty;
-            }
-
-            // A missing leading '#' is added, so "ff8800" becomes "#FF8800". Only exactly 6 or 8
-            // hex digits after the '#' are accepted. "#12345", or a value starting with "##",
-            // becomes empty.
-            if (!normalized.StartsWith('#')) {
-                normalized = "#" + normalized;
-            }
-
-            var hex = normalized[1..];
-            return hex.Length is 6 or 8 && hex.All(Uri.IsHexDigit)
-                ? normalized
-                : string.Empty;
-        }
-
         /// <summary>Normalizes a persisted G-code text block without
         /// trailing whitespace or blank lines.</summary>
         private static string NormalizeCustomGCodeBlock(string value) {
@@ -380,5 +359,27 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
             // \r\n\r\nM5\n" becomes "G0 X0", a line break, then "M5".
             return string.Join(Environment.NewLine, lines).Trim();
         }
+    }
+
+    /// <summary>Normalizes the optional persisted workspace color override; an empty or invalid
+    /// value gives fallback (no override by default).</summary>
+    private static string NormalizeWorkspaceColorHex(string value, string fallback = "") {
+        string normalized = (value ?? string.Empty).Trim().ToUpperInvariant();
+        // An empty value means no color override; it and every invalid value give the fallback.
+        if (normalized.Length == 0) {
+            return fallback;
+        }
+
+        // A missing leading '#' is added, so "ff8800" becomes "#FF8800". Only exactly 6 or 8
+        // hex digits after the '#' are accepted. "#12345", or a value starting with "##",
+        // gives the fallback.
+        if (!normalized.StartsWith('#')) {
+            normalized = "#" + normalized;
+        }
+
+        var hex = normalized[1..];
+        return hex.Length is 6 or 8 && hex.All(Uri.IsHexDigit)
+            ? normalized
+            : fallback;
     }
 }

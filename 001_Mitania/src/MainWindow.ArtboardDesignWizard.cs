@@ -904,13 +904,13 @@ namespace Mitania
                 var selectedSpeedUnit = MainWindow.ReadSpeedUnitComboBox(speedUnitBox);
                 if (!LaserSpeedUnits.TryParseDisplaySpeed(travelSpeedBox.Text, selectedSpeedUnit, out var parsedTravelSpeed) || parsedTravelSpeed <= 0)
                 {
-                    wizardStatusText.Text = Loc.F("Inserisci una velocità G0 valida maggiore di zero in {0}.", LaserSpeedUnits.GetSpeedUnitLabel(selectedSpeedUnit));
+                    wizardStatusText.Text = Loc.F("Inserisci una velocità G0 valida maggiore di zero in {0}.", LaserSpeedUnits.GetDisplayLabel(selectedSpeedUnit));
                     return;
                 }
 
                 if (!LaserSpeedUnits.TryParseDisplaySpeed(frameSpeedBox.Text, selectedSpeedUnit, out var parsedFrameSpeed) || parsedFrameSpeed <= 0)
                 {
-                    wizardStatusText.Text = Loc.F("Inserisci una velocità test cornice valida maggiore di zero in {0}.", LaserSpeedUnits.GetSpeedUnitLabel(selectedSpeedUnit));
+                    wizardStatusText.Text = Loc.F("Inserisci una velocità test cornice valida maggiore di zero in {0}.", LaserSpeedUnits.GetDisplayLabel(selectedSpeedUnit));
                     return;
                 }
 
