@@ -94,6 +94,43 @@ public partial class MainWindow
         RefreshCadDynamicInputOverlay();
     }
 
+    /// <summary>
+    /// MOVE and COPY act on the items selected now; the next two workspace clicks give the base
+    /// point and the destination.
+    /// </summary>
+    private void StartCadPointCommand(CadPointCommandKind kind)
+    {
+        if (_selectedItems.Count == 0)
+        {
+            UpdateStatus("Seleziona prima gli oggetti da spostare o copiare.");
+            return;
+        }
+
+        _cadPointCommand = kind;
+        _cadPointCommandStage = 0;
+        _cadPointCommandItems = _selectedItems.ToList();
+        RefreshCadDynamicInputOverlay();
+        UpdateStatus("Clicca il punto base.");
+    }
+
+    /// <summary>
+    /// While a CAD command is being typed, letters and digits extend it; a text box with focus
+    /// keeps its own input. The seed letter's own text input is already in the buffer.
+    /// </summary>
+    private void Window_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
+    {
+        if (string.IsNullOrEmpty(_cadCommandBuffer) || string.IsNullOrEmpty(e.Text) || !e.Text.All(char.IsLetterOrDigit) ||
+            System.Windows.Input.Keyboard.FocusedElement is System.Windows.Controls.Primitives.TextBoxBase)
+            return;
+        if (!(_cadCommandBufferSeededByShortcut && _cadCommandBuffer.Length == 1 && string.Equals(e.Text, _cadCommandBuffer, StringComparison.OrdinalIgnoreCase)))
+        {
+            _cadCommandBuffer += e.Text.ToUpperInvariant();
+            RefreshCadDynamicInputOverlay();
+        }
+
+        e.Handled = true;
+    }
+
     private void ClearCadCommandBuffer()
     {
         _cadCommandBuffer = string.Empty;

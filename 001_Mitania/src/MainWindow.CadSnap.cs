@@ -73,7 +73,7 @@ public partial class MainWindow
         if (TryGetDraggedSelectionSnapAnchorStart(selectedItems, out var dragReferenceCanvasPoint))
         {
             var dragReferenceWorldPoint = dragReferenceCanvasPoint + rawDelta;
-            var referenceSnap = FindCadSnap(dragReferenceWorldPoint, ignoredItems, snapTolerance, snapToGridFallback: false);
+            var referenceSnap = FindCadSnap(dragReferenceWorldPoint, ignoredItems, snapTolerance, includeGridFallback: false);
             if (referenceSnap.IsSnapped)
             {
                 var referenceSnapDelta = referenceSnap.Point - dragReferenceWorldPoint;
@@ -109,7 +109,7 @@ public partial class MainWindow
 
         foreach (var anchorPoint in anchorPoints)
         {
-            var snapResult = FindCadSnap(anchorPoint, ignoredItems, snapTolerance, snapToGridFallback: false);
+            var snapResult = FindCadSnap(anchorPoint, ignoredItems, snapTolerance, includeGridFallback: false);
             if (!snapResult.IsSnapped)
             {
                 continue;
@@ -209,7 +209,7 @@ public partial class MainWindow
 
         var resizeSnapTolerance = GetSnapToleranceMm();
         // Unlike moving a selection, resize snapping lets the finder fall back to the grid.
-        var snapResult = FindCadSnap(canvasPoint, ignoredItems, resizeSnapTolerance, snapToGridFallback: true);
+        var snapResult = FindCadSnap(canvasPoint, ignoredItems, resizeSnapTolerance, includeGridFallback: true);
         // When nothing snaps, the original point comes back with distance 0 and Kind None.
         return snapResult.IsSnapped
             ? snapResult

@@ -422,6 +422,34 @@ namespace Mitania
             return new Point(projection.OffsetX + screenX * projection.Scale, projection.OffsetY - screenY * projection.Scale);
         }
 
+        // Inverse of the face placement: u runs along the face as seen from outside the house, v
+        // down the wall (1 at the base), so a pointer over the face gives the accessory centre it
+        // should take. The projection is orthographic, so the face maps affinely to the screen;
+        // false when the face is seen edge-on.
+        private static bool TryMapChristmasHousePointerToFace(Point pointer, string face, ChristmasHousePreviewProjection projection, out double u, out double v)
+        {
+            double w = projection.Width, d = projection.Depth, h = projection.WallHeight;
+            (double X, double Y, double Z) At(double fu, double fv) => face switch
+            {
+                "Retro" => ((1 - fu) * w, d, (1 - fv) * h),
+                "Lato sinistro" => (0, (1 - fu) * d, (1 - fv) * h),
+                "Lato destro" => (w, fu * d, (1 - fv) * h),
+                _ => (fu * w, 0, (1 - fv) * h)
+            };
+            Point Screen((double X, double Y, double Z) p) => ProjectChristmasHousePreviewPoint(projection, p.X, p.Y, p.Z);
+            var origin = Screen(At(0, 0));
+            var alongU = Screen(At(1, 0)) - origin;
+            var alongV = Screen(At(0, 1)) - origin;
+            var target = pointer - origin;
+            double determinant = alongU.X * alongV.Y - alongU.Y * alongV.X;
+            u = v = 0;
+            if (Math.Abs(determinant) < 1e-6)
+                return false;
+            u = (target.X * alongV.Y - target.Y * alongV.X) / determinant;
+            v = (alongU.X * target.Y - alongU.Y * target.X) / determinant;
+            return double.IsFinite(u) && double.IsFinite(v);
+        }
+
         // Larger values lie farther from the viewer, so layers are painted from the highest depth
         // down.
         private static double GetChristmasHousePreviewDepth(ChristmasHousePreviewProjection projection, double x, double y, double z)

@@ -276,6 +276,27 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Adds the typed character to the active field and recomputes its lock the same way
+    /// Backspace does: the angle field accepts zero and negative values, the lengths only
+    /// positive ones.
+    /// </summary>
+    private void AppendShapeNumericCharacter(char character)
+    {
+        if (_shapeNumericActiveField == 0)
+        {
+            _shapePrimaryInput += character;
+            _shapePrimaryLocked = TryParsePositiveShapeValue(_shapePrimaryInput, out _);
+        }
+        else
+        {
+            _shapeSecondaryInput += character;
+            _shapeSecondaryLocked = IsShapeSecondaryFieldAngle()
+                ? TryParseShapeAngle(_shapeSecondaryInput, out _)
+                : TryParsePositiveShapeValue(_shapeSecondaryInput, out _);
+        }
+    }
+
+    /// <summary>
     /// Only the first call clears the fields, so later calls keep the typed text. Releasing the
     /// capture and entering click mode lets the preview follow the pointer without a held button.
     /// </summary>

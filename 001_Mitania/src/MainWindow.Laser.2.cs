@@ -499,6 +499,48 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// The resume program is rebuilt from the journal's safe checkpoint and runs on the connection
+    /// configured now, through the same checked path as any other G-code job. Only a completed
+    /// resume retires the recovery; a stop or a failure keeps it for another attempt.
+    /// </summary>
+    private async System.Threading.Tasks.Task ResumeInterruptedLaserJobAsync(LaserJobRecoveryCandidate candidate)
+    {
+        var options = GatherMainLaserJobOptions();
+        if (!IsLaserConnectionConfigured(options))
+        {
+            Mitania.Localization.LocalizedMessageBox.Show(this, GetLaserConnectionValidationError(options), "Ripresa lavoro", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        try
+        {
+            await ExecuteAuxiliaryLaserJobAsync(new LaserJobRequest
+            {
+                Connection = options.Connection,
+                GCode = LaserJobRecoveryService.BuildResumeGCode(candidate),
+                JobKind = "Ripresa lavoro interrotto",
+                MachineProfile = candidate.Journal.MachineProfile
+            });
+            LaserJobRecoveryService.DeleteCandidate(candidate);
+            if (ReferenceEquals(_pendingLaserRecoveryCandidate, candidate))
+                _pendingLaserRecoveryCandidate = null;
+        }
+        catch (OperationCanceledException ex)
+        {
+            AppendMainLaserLog(ex.Message);
+        }
+        catch (Exception ex)
+        {
+            AppendMainLaserLog("Ripresa lavoro non riuscita: " + ex.Message);
+            Mitania.Localization.LocalizedMessageBox.Show(this, "Ripresa lavoro non riuscita: " + ex.Message, "Ripresa lavoro", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            UpdateLaserRecoveryButtonState();
+        }
+    }
+
     private static string BuildLaserRecoveryIncompatibilityMessage(LaserJobRecoveryCandidate candidate)
     {
         LaserJobRecoveryJournal journal = candidate.Journal;

@@ -49,7 +49,7 @@ namespace Mitania
                     return preview;
                 }
 
-                var summary = BuildLaserJobSummary(showProblems: true);
+                var summary = BuildLaserJobSummary(includeDeferredRasterPaths: true);
                 // Counts, port and bounds are filled in before the empty-path check, so even a
                 // refused preview shows them.
                 preview.PathCount = summary.Paths.Count;

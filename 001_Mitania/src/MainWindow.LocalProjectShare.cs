@@ -33,6 +33,19 @@ namespace Mitania
             StopLocalProjectShareReceiver();
         }
 
+        /// <summary>
+        /// Cancels the receive loop and closes the listener; safe when nothing is listening.
+        /// </summary>
+        private void StopLocalProjectShareReceiver()
+        {
+            try { _localProjectShareReceiverCts?.Cancel(); } catch (ObjectDisposedException) { }
+            _localProjectShareListener?.Stop();
+            _localProjectShareReceiverCts?.Dispose();
+            _localProjectShareReceiverCts = null;
+            _localProjectShareListener = null;
+            _localProjectShareListenerTask = null;
+        }
+
         private void InjectLocalProjectShareMenuItem()
         {
             // Safe to call repeatedly. The flag and the Tag check both stop a second copy from

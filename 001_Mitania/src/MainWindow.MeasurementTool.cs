@@ -13,6 +13,12 @@ namespace Mitania
     public partial class MainWindow
     {
         // ===== Snap automatico CAD: endpoint, nodi, centri, bordi e punti di costruzione =====
+        /// <summary>
+        /// Only what is shown offers snap points: an item on a hidden layer, or construction
+        /// geometry while construction geometry is hidden, is passed over.
+        /// </summary>
+        private bool IsConstructionGeometrySnapEligible(WorkspaceItem item) => IsItemVisible(item);
+
         private CadSnapResult GetMeasurementCanvasSnap(Point canvasPoint, bool allowFreePoint = false)
         {
             if (allowFreePoint || Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
