@@ -28,7 +28,7 @@ namespace Mitania
     public partial class MainWindow
     {
         [System.Runtime.CompilerServices.CompilerGenerated]
-        private sealed class afp
+        private sealed partial class GrblNetworkDiscoveryWindow
         {
             public bool suppressVerificationReset;
 
@@ -185,6 +185,168 @@ namespace Mitania
             /// </summary>
             [System.Runtime.CompilerServices.CompilerGenerated]
             internal void ldj(object sender, System.Windows.RoutedEventArgs e) { if (verifiedConnection == null) { status.Text = Loc.T("Per sicurezza il Wi-Fi può essere salvato solo dopo una risposta GRBL valida. Premi Prova collegamento o Trova porta."); status.Foreground = Brushes.IndianRed; return; } preserveVerifiedSession = true; lcp(verifiedConnection); dialog.DialogResult = true; dialog.Close(); }
+        }
+
+        /// <summary>
+        /// The Wi-Fi (TCP/WebSocket) connection dialog: fields start from the saved machine
+        /// connection, and only a connection that answered as GRBL can be saved.
+        /// </summary>
+        private void ConnectWiFiCore()
+        {
+            if (!EnsureFeatureAvailable(Mitania.Licensing.ProductFeature.WifiConnection, "Collegamento Wi-Fi"))
+                return;
+
+            _appConfig.Normalize();
+            var machine = _appConfig.Machine;
+            var state = new GrblNetworkDiscoveryWindow { lcj = this };
+            state.dialog = new Window
+            {
+                Title = Loc.T("Collegamento Wi-Fi"),
+                Width = 560,
+                SizeToContent = SizeToContent.Height,
+                ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Owner = this
+            };
+            StyleDialogWindow(state.dialog);
+            state.kindBox = new ComboBox { Items = { Loc.T("TCP / Telnet"), Loc.T("WebSocket") }, SelectedIndex = machine.ConnectionKind == GrblConnectionKind.WebSocket ? 1 : 0 };
+            state.hostBox = new TextBox { Text = machine.NetworkHost };
+            state.networkPortBox = new TextBox { Text = machine.NetworkPort.ToString(CultureInfo.InvariantCulture) };
+            state.pathBox = new TextBox { Text = string.IsNullOrWhiteSpace(machine.WebSocketPath) ? "/" : machine.WebSocketPath };
+            state.tlsBox = new CheckBox { Content = Loc.T("Connessione protetta (TLS)"), IsChecked = machine.WebSocketUseTls };
+            state.discoveredDevicesBox = new ComboBox();
+            state.status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0), Text = Loc.T("Inserisci l'indirizzo della macchina o cerca il controller nella rete locale.") };
+            state.discoverButton = new Button { Content = Loc.T("Trova automaticamente"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
+            state.detectEndpointButton = new Button { Content = Loc.T("Trova porta"), Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0) };
+            state.testButton = new Button { Content = Loc.T("Prova collegamento"), Padding = new Thickness(10, 4, 10, 4) };
+            state.saveButton = new Button { Content = Loc.T("Salva"), Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(8, 0, 0, 0), IsEnabled = false, IsDefault = true };
+            var usbButton = new Button { Content = Loc.T("Torna a USB"), Padding = new Thickness(10, 4, 10, 4) };
+            var closeButton = new Button { Content = Loc.T("Chiudi"), Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(8, 0, 0, 0), IsCancel = true };
+
+            var fields = new Grid();
+            fields.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            fields.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            var rows = new (string Label, FrameworkElement Editor)[]
+            {
+                ("Protocollo", state.kindBox), ("Indirizzo IP o nome host", state.hostBox), ("Porta", state.networkPortBox),
+                ("Percorso WebSocket", state.pathBox), (string.Empty, state.tlsBox), ("Dispositivi trovati", state.discoveredDevicesBox)
+            };
+            for (var row = 0; row < rows.Length; row++)
+            {
+                fields.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                var caption = new TextBlock { Text = Loc.T(rows[row].Label), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 8) };
+                rows[row].Editor.Margin = new Thickness(0, 0, 0, 8);
+                Grid.SetRow(caption, row);
+                Grid.SetRow(rows[row].Editor, row);
+                Grid.SetColumn(rows[row].Editor, 1);
+                fields.Children.Add(caption);
+                fields.Children.Add(rows[row].Editor);
+            }
+
+            var searchButtons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
+            searchButtons.Children.Add(state.discoverButton);
+            searchButtons.Children.Add(state.detectEndpointButton);
+            searchButtons.Children.Add(state.testButton);
+            var footer = new DockPanel { Margin = new Thickness(0, 14, 0, 0), LastChildFill = false };
+            DockPanel.SetDock(usbButton, Dock.Left);
+            DockPanel.SetDock(closeButton, Dock.Right);
+            DockPanel.SetDock(state.saveButton, Dock.Right);
+            footer.Children.Add(usbButton);
+            footer.Children.Add(closeButton);
+            footer.Children.Add(state.saveButton);
+            var root = new StackPanel { Margin = new Thickness(16) };
+            root.Children.Add(fields);
+            root.Children.Add(searchButtons);
+            root.Children.Add(state.status);
+            root.Children.Add(footer);
+            state.dialog.Content = root;
+
+            // The fields are filled before the handlers are attached, so opening the dialog does
+            // not count as an edit.
+            state.lcn(updateDefaultPort: false);
+            state.kindBox.SelectionChanged += state.lcv;
+            state.hostBox.TextChanged += state.lcw;
+            state.networkPortBox.TextChanged += state.lcx;
+            state.pathBox.TextChanged += state.lcy;
+            state.tlsBox.Checked += state.lcz;
+            state.tlsBox.Unchecked += state.lda;
+            state.discoveredDevicesBox.SelectionChanged += state.ldb;
+            state.dialog.Closed += state.ldc;
+            closeButton.Click += state.ldd;
+            usbButton.Click += state.lde;
+            state.detectEndpointButton.Click += state.ldf;
+            state.discoverButton.Click += state.ldg;
+            state.testButton.Click += state.ldi;
+            state.saveButton.Click += state.ldj;
+            state.dialog.ShowDialog();
+        }
+
+        /// <summary>
+        /// One automatic search of the local networks. The quick pass keeps only the controllers
+        /// that confirmed as GRBL; the full pass returns every open endpoint, confirmed ones first.
+        /// Progress is posted back to the calling (UI) thread.
+        /// </summary>
+        private static async Task<IReadOnlyList<GrblNetworkDiscoveryResult>> DiscoverGrblOnNetworkAsync(GrblNetworkDiscoveryOptions? options = null, CancellationToken cancellationToken = default, Action<GrblNetworkDiscoveryProgress>? progress = null, bool quickOnly = false)
+        {
+            var results = await GrblNetworkDiscoveryService.DiscoverAsync(options ?? new GrblNetworkDiscoveryOptions(), progress == null ? null : new Progress<GrblNetworkDiscoveryProgress>(progress), cancellationToken);
+            return quickOnly ? results.Where(result => result.ControllerConfirmed).ToList() : results;
+        }
+
+        /// <summary>
+        /// The local IPv4 networks the automatic search covers, each limited to the /24 around this
+        /// machine's address as the search limits them, e.g. "192.168.1.0/24".
+        /// </summary>
+        private static string DescribeAutomaticGrblDiscoveryRange()
+        {
+            var networks = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(networkInterface => networkInterface.OperationalStatus == OperationalStatus.Up && networkInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .SelectMany(networkInterface => networkInterface.GetIPProperties().UnicastAddresses)
+                .Where(unicast => unicast.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(unicast.Address))
+                .Select(unicast =>
+                {
+                    var prefix = Math.Clamp(unicast.PrefixLength, 24, 30);
+                    var bytes = unicast.Address.GetAddressBytes();
+                    var network = (uint)(bytes[0] << 24 | bytes[1] << 16 | bytes[2] << 8 | bytes[3]) & (uint.MaxValue << (32 - prefix));
+                    return $"{network >> 24}.{(network >> 16) & 255}.{(network >> 8) & 255}.{network & 255}/{prefix}";
+                })
+                .Distinct()
+                .ToList();
+            return networks.Count == 0 ? Loc.T("nessuna rete locale attiva") : string.Join(", ", networks);
+        }
+
+        private static string BuildNetworkDiscoveryFailureMessage() =>
+            Loc.F("Nessun controller GRBL trovato su {0}. Verifica che PC e controller siano nella stessa rete e che il firmware esponga TCP/Telnet o WebSocket, oppure inserisci l'indirizzo e premi Trova porta.", DescribeAutomaticGrblDiscoveryRange());
+
+        /// <summary>
+        /// A GRBL status report (&lt;...&gt;) or the GRBL banner.
+        /// </summary>
+        private static bool IsRecognizableGrblResponse(string reply) =>
+            !string.IsNullOrWhiteSpace(reply) && ((reply.Contains('<') && reply.Contains('>')) || reply.Contains("Grbl", StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>
+        /// Opens (or reuses) the session for the connection and asks for a status report. The reply
+        /// text comes back, empty when nothing answered within six seconds. A session that answered
+        /// as GRBL stays open and verified; one that did not is closed on release.
+        /// </summary>
+        private static async Task<string> ProbeConfiguredGrblConnectionAsync(GrblConnectionConfiguration connection)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(6));
+            using var lease = await GrblConnectionSessionManager.AcquireAsync(connection, timeout.Token);
+            var port = lease.Connection;
+            var reply = string.Empty;
+            port.Write("\n");
+            port.WriteRealtime((byte)'?');
+            while (!timeout.IsCancellationRequested && !IsRecognizableGrblResponse(reply))
+            {
+                await Task.Delay(50, CancellationToken.None);
+                reply += port.ReadExisting();
+            }
+
+            if (IsRecognizableGrblResponse(reply))
+                GrblConnectionSessionManager.MarkControllerVerified(port);
+            else
+                lease.Invalidate();
+            return reply;
         }
     }
 }

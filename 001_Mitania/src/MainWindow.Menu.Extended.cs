@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using Mitania.Licensing;
 
@@ -24,8 +25,8 @@ public partial class MainWindow
         // an optional second predicate. Named arguments pause, special and feature follow.
         Add("Modifica", "edit.cut", "Taglia selezione", "✂", () => CutSelection_Click(this, new RoutedEventArgs()), "Taglia gli oggetti selezionati negli appunti.", () => idle && hasSelection);
 
-        Add("File e import", "project.open-gcode", "Apri G-code", "G", () => OpenGcodeCore(), "Apre un file G-code già esistente.", () => idle, feature: ProductFeature.ExternalGCode);
-        Add("File e import", "project.import-image", "Importa immagine", "▧", () => ImportImageCore(), "Importa PNG, JPG, BMP o altro raster supportato.", () => idle, feature: ProductFeature.ProjectImport);
+        Add("File e import", "project.open-gcode", "Apri G-code", "G", () => OpenExternalGCode_Click(this, new RoutedEventArgs()), "Apre un file G-code già esistente.", () => idle, feature: ProductFeature.ExternalGCode);
+        Add("File e import", "project.import-image", "Importa immagine", "▧", () => ImportImage_Click(this, new RoutedEventArgs()), "Importa PNG, JPG, BMP o altro raster supportato.", () => idle, feature: ProductFeature.ProjectImport);
         Add("File e import", "project.import-svg", "Importa SVG", "◇", () => ImportSvg_Click(this, new RoutedEventArgs()), "Importa un file vettoriale SVG.", () => idle, feature: ProductFeature.ProjectImport);
         Add("File e import", "project.save-gcode", "Salva G-code", "G↓", () => SaveGCodeFromMenu_Click(this, new RoutedEventArgs()), "Genera e salva il G-code del progetto.", () => idle, feature: ProductFeature.ExportGCode);
         // true prints everything in black, false (next line) keeps the project colours.
@@ -36,11 +37,11 @@ public partial class MainWindow
         Add("File e import", "project.exit", "Chiudi Vectorforge", "×", () => Close(), "Chiude Vectorforge. Può richiedere il salvataggio del progetto.", () => idle, pause: true, special: true);
 
 
-        Add("Configurazione", "project.initial-setup", "Configurazione iniziale", "⚙", () => ShowSetup(), "Apre la procedura iniziale per macchina e area di lavoro.", () => idle);
+        Add("Configurazione", "project.initial-setup", "Configurazione iniziale", "⚙", () => OpenInitialSetupWizard_Click(this, new RoutedEventArgs()), "Apre la procedura iniziale per macchina e area di lavoro.", () => idle);
         Add("Configurazione", "project.wifi", "Collegamento Wi-Fi", "⌁", () => ConnectWiFiCore(), "Configura un collegamento GRBL tramite rete.", () => idle, feature: ProductFeature.WifiConnection);
-        Add("Configurazione", "project.camera-setup", "Configura fotocamera", "◉", () => ToggleCameraSetupCore(), "Apre configurazione e calibrazione della fotocamera.", () => idle, feature: ProductFeature.CameraCalibration);
+        Add("Configurazione", "project.camera-setup", "Configura fotocamera", "◉", () => OpenCameraSetup_Click(this, new RoutedEventArgs()), "Apre configurazione e calibrazione della fotocamera.", () => idle, feature: ProductFeature.CameraCalibration);
         // Availability comes from CanOpenRemoteQrMenu alone, not from the captured idle flag.
-        Add("Configurazione", "project.remote", "Vectorforge Remote", "▣", ShowRemoteSetupCore, "Apre la finestra QR del Remote.", CanOpenRemoteQrMenu, feature: ProductFeature.Remote);
+        Add("Configurazione", "project.remote", "Vectorforge Remote", "▣", () => OpenLiveCanvas_Click(this, new RoutedEventArgs()), "Apre la finestra QR del Remote.", CanOpenRemoteQrMenu, feature: ProductFeature.Remote);
 
         Add("Configurazione", "view.reset-layout", "Ripristina layout interfaccia", "▦", ResetUiLayoutFromSettings, "Ripristina pannelli e disposizione standard dell'interfaccia.", () => idle, pause: true, special: true);
 
@@ -59,7 +60,7 @@ public partial class MainWindow
         Add("Disponi", "arrange.fill-area", "Riempi area", "▦", () => OpenArrayFillAreaDialog_Click(this, new RoutedEventArgs()), "Riempie un'area con copie della selezione.", () => idle && hasSelection);
         Add("Disponi", "arrange.fill-guide", "Riempi area guida", "⌗", () => OpenArrayFillGuideAreaDialog_Click(this, new RoutedEventArgs()), "Riempie una geometria guida con copie della selezione.", () => idle && hasSelection);
         // Gated only by CanStartProductionFill. It does not check idle or hasSelection here.
-        Add("Disponi", "arrange.production-fill", "Produzione in serie", "▦", () => ShowProductionFillDialog(), "Apre il riempimento produzione avanzato.", () => CanStartProductionFill(), feature: ProductFeature.ProductionFill);
+        Add("Disponi", "arrange.production-fill", "Produzione in serie", "▦", () => OpenProductionFillAreaDialog_Click(this, new RoutedEventArgs()), "Apre il riempimento produzione avanzato.", () => CanStartProductionFill(), feature: ProductFeature.ProductionFill);
 
         Add("Disponi", "arrange.nest-top-left", "Nesting alto sinistra", "↖", () => ApplyAutomaticNesting(NestingAnchorMode.TopLeft), "Compatta la selezione partendo dall'angolo alto sinistro.", () => idle && hasSelection, feature: ProductFeature.Nesting);
         Add("Disponi", "arrange.nest-top-right", "Nesting alto destra", "↗", () => ApplyAutomaticNesting(NestingAnchorMode.TopRight), "Compatta la selezione partendo dall'angolo alto destro.", () => idle && hasSelection, feature: ProductFeature.Nesting);
@@ -81,13 +82,13 @@ public partial class MainWindow
         Add("Disponi", "arrange.keep-upright", "Proteggi testi e immagini", "T", () => SetCadNestingKeepTextImagesUpright_Click(this, new RoutedEventArgs()), "Impedisce al nesting di ruotare testi e immagini.", () => idle && hasSelection, feature: ProductFeature.Nesting);
         Add("Disponi", "arrange.allow-rotation", "Ruota testi e immagini", "↻", () => SetCadNestingAllowTextImagesRotation_Click(this, new RoutedEventArgs()), "Permette al nesting di ruotare anche testi e immagini.", () => idle && hasSelection, feature: ProductFeature.Nesting);
 
-        // BeginInvoke queues CenterWorkspace on the dispatcher instead of running it inline.
+        // BeginInvoke queues the view reset on the dispatcher instead of running it inline.
         // Centering therefore happens after the current call returns.
-        Add("Vista", "view.reset", "Centra area di lavoro", "⊙", () => Dispatcher.BeginInvoke(() => CenterWorkspace()), "Riporta la vista al centro dell'area di lavoro.", CanShowCanvasControls);
+        Add("Vista", "view.reset", "Centra area di lavoro", "⊙", () => Dispatcher.BeginInvoke(() => ResetView_Click(this, new RoutedEventArgs())), "Riporta la vista al centro dell'area di lavoro.", CanShowCanvasControls);
         // Availability is CanShowCanvasControls. The captured idle flag sits in the second
         // predicate slot, the same slot the construction toggles use for their on/off state.
         Add("Vista", "view.camera-hide", "Nascondi camera", "×", () => HideCameraOverlay_Click(this, new RoutedEventArgs()), "Nasconde l'overlay della fotocamera.", CanShowCanvasControls, () => idle, feature: ProductFeature.CameraCalibration);
-        Add("Vista", "view.camera-clear", "Nascondi contorni rilevati", "⌾", () => ClearDetectedOutlines(), "Rimuove dalla vista i contorni rilevati dalla fotocamera.", () => idle, feature: ProductFeature.CameraVision);
+        Add("Vista", "view.camera-clear", "Nascondi contorni rilevati", "⌾", () => CameraVisionCloseButton_Click(this, new RoutedEventArgs()), "Rimuove dalla vista i contorni rilevati dalla fotocamera.", () => idle, feature: ProductFeature.CameraVision);
         Add("Vista", "view.virtual-sheets", "Fogli virtuali", "▦", () => VirtualSheetsToolbarButton_Click(this, new RoutedEventArgs()), "Apre o chiude il pannello dei fogli virtuali.", () => idle, feature: ProductFeature.VirtualSheets);
         // The sheet navigation commands check only idle and the licence feature. Any bounds on the
         // sheet index are left to the called methods.
@@ -106,10 +107,10 @@ public partial class MainWindow
         Add("Generatori", "generator.puzzle", "Puzzle", "▦", () => PuzzleGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di puzzle.", () => idle, feature: ProductFeature.GeneratorPuzzle);
         Add("Generatori", "generator.template", "Sagome e dime", "◇", () => OpenTemplateGeneratorDialog(), "Apre il generatore di sagome e dime.", () => idle, feature: ProductFeature.GeneratorTemplates);
         Add("Generatori", "generator.tag", "Targhette", "▱", () => TagMaker_Click(this, new RoutedEventArgs()), "Apre il generatore di targhette.", () => idle, feature: ProductFeature.GeneratorTags);
-        Add("Generatori", "generator.frame", "Cornici", "▭", () => ShowFrameGeneratorDialog(), "Apre il generatore di cornici.", () => idle, feature: ProductFeature.GeneratorFrames);
-        Add("Generatori", "generator.clock", "Orologi", "◷", () => ShowClockGeneratorDialog(), "Apre il generatore di quadranti per orologi.", () => idle, feature: ProductFeature.GeneratorClocks);
-        Add("Generatori", "generator.gear", "Ingranaggi", "⚙", () => ShowGearGeneratorDialog(), "Apre il generatore di ingranaggi.", () => idle, feature: ProductFeature.GeneratorGears);
-        Add("Generatori", "generator.cloud", "Nuvola fumetto", "☁", () => ShowCloudGeneratorDialog(), "Apre il generatore di nuvole da fumetto.", () => idle, feature: ProductFeature.GeneratorComicClouds);
+        Add("Generatori", "generator.frame", "Cornici", "▭", () => FrameGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di cornici.", () => idle, feature: ProductFeature.GeneratorFrames);
+        Add("Generatori", "generator.clock", "Orologi", "◷", () => ClockGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di quadranti per orologi.", () => idle, feature: ProductFeature.GeneratorClocks);
+        Add("Generatori", "generator.gear", "Ingranaggi", "⚙", () => GearGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di ingranaggi.", () => idle, feature: ProductFeature.GeneratorGears);
+        Add("Generatori", "generator.cloud", "Nuvola fumetto", "☁", () => ComicCloudGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di nuvole da fumetto.", () => idle, feature: ProductFeature.GeneratorComicClouds);
         Add("Generatori", "generator.joints", "Gestione incastri", "⌗", () => CreateJointsFromContext_Click(this, new RoutedEventArgs()), "Apre il gestore degli incastri.", () => idle, feature: ProductFeature.GeneratorJoints);
         Add("Generatori", "generator.slots", "Gestione asole", "▥", () => CreateSlotsFromContext_Click(this, new RoutedEventArgs()), "Apre il gestore delle asole.", () => idle, feature: ProductFeature.GeneratorSlots);
 
@@ -139,16 +140,16 @@ public partial class MainWindow
         Add("Disponi", "arrange.nest-ordered", "Nesting ordinato", "▤", () => SetCadNestingOrderedRows_Click(this, new RoutedEventArgs()), "Dispone gli oggetti in righe e colonne ordinate.", () => idle && hasSelection, feature: ProductFeature.Nesting);
         Add("Disponi", "arrange.nest-fill-gaps", "Nesting riempi buchi", "▦", () => SetCadNestingFillGaps_Click(this, new RoutedEventArgs()), "Usa gli spazi vuoti per compattare meglio il materiale.", () => idle && hasSelection, feature: ProductFeature.Nesting);
 
-        Add("Generatori", "generator.maze", "Labirinti", "▦", () => ShowMazeGeneratorDialog(), "Apre il generatore di labirinti.", () => idle, feature: ProductFeature.GeneratorMaze);
+        Add("Generatori", "generator.maze", "Labirinti", "▦", () => MazeGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di labirinti.", () => idle, feature: ProductFeature.GeneratorMaze);
 
         Add("Layer", "layer.components", "Componenti layer", "▤", () => ShowActiveLayerItemsCore(), "Mostra e gestisce gli oggetti contenuti nel layer attivo.", () => idle);
         Add("Progetto", "project.local-share", "Condivisione locale", "⌁", () => OpenLocalProjectShareDialog_Click(this, new RoutedEventArgs()), "Condivide il progetto nella rete locale.", () => idle, feature: ProductFeature.LocalProjectShare);
-        Add("Progetto", "project.macros", "Macro GRBL", "M", () => ShowMacroManagerCore(), "Apre la gestione delle macro GRBL.", () => idle, feature: ProductFeature.GrblConsole);
+        Add("Progetto", "project.macros", "Macro GRBL", "M", () => OpenGrblMacros_Click(this, new RoutedEventArgs()), "Apre la gestione delle macro GRBL.", () => idle, feature: ProductFeature.GrblConsole);
 
         // The help and log commands use CanShowHelpMenu, evaluated live, instead of the captured
         // idle flag. History and licence below still use idle.
         Add("Assistenza", "help.context", "Aiuto contestuale", "?", () => OpenContextualHelpMode_Click(this, new RoutedEventArgs()), "Attiva la modalità di aiuto contestuale.", CanShowHelpMenu);
-        Add("Assistenza", "help.guide", "Guida completa", "▤", ShowHelpWindow, "Apre la guida completa di Vectorforge.", CanShowHelpMenu);
+        Add("Assistenza", "help.guide", "Guida completa", "▤", () => ShowStepInfo_Click(this, new RoutedEventArgs()), "Apre la guida completa di Vectorforge.", CanShowHelpMenu);
         Add("Assistenza", "help.bug-report", "Segnala un problema", "!", () => OpenBugReportWindow_Click(this, new RoutedEventArgs()), "Apre la finestra per inviare una segnalazione con allegati.", CanShowHelpMenu, feature: ProductFeature.BugReporting);
         Add("Assistenza", "help.history", "Lista modifiche", "↶", () => ShowUndoModificationListDialog(), "Apre la cronologia Undo/Redo del progetto.", () => idle);
         Add("Assistenza", "help.license", "Licenza e account", "◆", () => OpenLicenseWindow_Click(this, new RoutedEventArgs()), "Apre gestione licenza e account.", () => idle);
@@ -179,5 +180,31 @@ public partial class MainWindow
                 Danger = special
             });
         }
+    }
+
+    // The view, help and Remote QR commands need only the main window up; they stay available
+    // while a job runs.
+    private bool CanShowCanvasControls() => IsLoaded && IsVisible;
+
+    private bool CanShowHelpMenu() => IsLoaded && IsVisible;
+
+    private bool CanOpenRemoteQrMenu() => IsLoaded && IsVisible;
+
+    /// <summary>
+    /// Series production needs an idle machine and, in the selection, at least one unlocked part
+    /// that is neither construction geometry nor an area guide, as its dialog does.
+    /// </summary>
+    private bool CanStartProductionFill() =>
+        !_mainLaserJobRunning && GetSelectedItems().Any(item => !IsItemLocked(item) && !item.IsConstructionGeometry && !IsProductionFillAreaGuideCandidate(item));
+
+    /// <summary>
+    /// The undo history list of the toolbar's history button, opened over the window; picking an
+    /// entry goes back to it.
+    /// </summary>
+    private void ShowUndoModificationListDialog()
+    {
+        var menu = new System.Windows.Controls.ContextMenu { PlacementTarget = this, Placement = System.Windows.Controls.Primitives.PlacementMode.Center };
+        PopulateHistoryContextMenu(menu);
+        menu.IsOpen = true;
     }
 }
