@@ -195,6 +195,74 @@ namespace Mitania
         }
 
 
+        /// <summary>
+        /// Lists the components of the active layer: selected rows (or all of them) can be selected
+        /// in the workspace, and one row at a time renamed. The list is rebuilt after a rename.
+        /// </summary>
+        private void ShowActiveLayerItemsCore()
+        {
+            var layer = GetLayerById(_selectedLayerId);
+            if (layer == null)
+            {
+                UpdateStatus("Nessun layer attivo.");
+                return;
+            }
+
+            var componentsDialog = new Window
+            {
+                Title = Loc.F("Componenti del layer {0}", layer.Name),
+                Owner = this,
+                Width = 820,
+                Height = 480,
+                MinWidth = 560,
+                MinHeight = 320,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                ShowInTaskbar = false,
+                Background = (Brush)FindResource("WindowBackgroundBrush")
+            };
+            var gridView = new GridView();
+            gridView.Columns.Add(CreateLayerComponentColumn("#", nameof(LayerComponentRow.Index), 44));
+            gridView.Columns.Add(CreateLayerComponentColumn(Loc.T("Nome"), nameof(LayerComponentRow.Name), 190));
+            gridView.Columns.Add(CreateLayerComponentColumn(Loc.T("Tipo"), nameof(LayerComponentRow.Type), 110));
+            gridView.Columns.Add(CreateLayerComponentColumn(Loc.T("Quantità"), nameof(LayerComponentRow.Quantity), 80));
+            gridView.Columns.Add(CreateLayerComponentColumn(Loc.T("Posizione"), nameof(LayerComponentRow.Position), 120));
+            gridView.Columns.Add(CreateLayerComponentColumn(Loc.T("Dimensioni"), nameof(LayerComponentRow.Size), 120));
+            gridView.Columns.Add(CreateLayerComponentColumn(Loc.T("Dettagli"), nameof(LayerComponentRow.Details), 200));
+            var list = new ListView { View = gridView, SelectionMode = SelectionMode.Extended, ItemsSource = BuildLayerComponentRows(layer) };
+
+            var selectButton = CreateLayerDialogButton("Seleziona", true);
+            var selectAllButton = CreateLayerDialogButton("Seleziona tutto", false);
+            var renameButton = CreateLayerDialogButton("Rinomina", false);
+            var closeButton = CreateLayerDialogButton("Chiudi", false);
+            closeButton.IsCancel = true;
+            selectButton.Click += (_, _) => SelectLayerComponentRows(layer, list.SelectedItems.OfType<LayerComponentRow>().ToList());
+            selectAllButton.Click += (_, _) => SelectLayerComponentRows(layer, list.Items.OfType<LayerComponentRow>().ToList());
+            renameButton.Click += (_, _) =>
+            {
+                if (list.SelectedItems.Count != 1 || list.SelectedItem is not LayerComponentRow row)
+                {
+                    UpdateStatus("Seleziona una sola forma da rinominare.");
+                    return;
+                }
+
+                if (TryPromptLayerComponentName(componentsDialog, row.Name, out var newName) && RenameLayerComponentRow(row, newName))
+                    list.ItemsSource = BuildLayerComponentRows(layer);
+            };
+            closeButton.Click += (_, _) => componentsDialog.Close();
+
+            var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+            actions.Children.Add(renameButton);
+            actions.Children.Add(selectAllButton);
+            actions.Children.Add(selectButton);
+            actions.Children.Add(closeButton);
+            var root = new DockPanel { Margin = new Thickness(16) };
+            DockPanel.SetDock(actions, Dock.Bottom);
+            root.Children.Add(actions);
+            root.Children.Add(list);
+            componentsDialog.Content = root;
+            componentsDialog.ShowDialog();
+        }
+
         private GridViewColumn CreateLayerComponentColumn(string header, string propertyName, double width)
         {
             return new GridViewColumn
