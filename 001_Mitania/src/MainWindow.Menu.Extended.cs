@@ -142,7 +142,7 @@ public partial class MainWindow
 
         Add("Generatori", "generator.maze", "Labirinti", "▦", () => MazeGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di labirinti.", () => idle, feature: ProductFeature.GeneratorMaze);
 
-        Add("Layer", "layer.components", "Componenti layer", "▤", () => ShowActiveLayerItemsCore(), "Mostra e gestisce gli oggetti contenuti nel layer attivo.", () => idle);
+        Add("Layer", "layer.components", "Componenti layer", "▤", () => LayerComponentsButton_Click(new FrameworkElement { Tag = _selectedLayerId }, new RoutedEventArgs()), "Mostra e gestisce gli oggetti contenuti nel layer attivo.", () => idle);
         Add("Progetto", "project.local-share", "Condivisione locale", "⌁", () => OpenLocalProjectShareDialog_Click(this, new RoutedEventArgs()), "Condivide il progetto nella rete locale.", () => idle, feature: ProductFeature.LocalProjectShare);
         Add("Progetto", "project.macros", "Macro GRBL", "M", () => OpenGrblMacros_Click(this, new RoutedEventArgs()), "Apre la gestione delle macro GRBL.", () => idle, feature: ProductFeature.GrblConsole);
 
