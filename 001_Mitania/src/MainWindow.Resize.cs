@@ -44,7 +44,7 @@ public partial class MainWindow
         var oppositeAnchoredAxisAlignedBounds = Rect.Empty;
         var aspectAnchoredToOppositeCorner = aspectLock
                                              && cornerResize
-                                             && _activeResizeAnchorMode == ResizeAnchorMode.Standard
+                                             && _activeResizeAnchorMode == ResizeAnchorMode.OppositeHandle
                                              && TryBuildOppositeAnchoredAspectResizeBounds(
                                                  startAxisAlignedBounds,
                                                  effectiveCanvasPoint,
@@ -350,7 +350,7 @@ public partial class MainWindow
         var oppositeAnchoredAspectResize = Rect.Empty;
         var useOppositeAnchoredAspectResize = preserveFontShape
                                               && IsCornerResizeHandle(_activeResizeHandle)
-                                              && _activeResizeAnchorMode == ResizeAnchorMode.Standard
+                                              && _activeResizeAnchorMode == ResizeAnchorMode.OppositeHandle
                                               && TryBuildOppositeAnchoredAspectResizeBounds(
                                                   _resizeStartBounds,
                                                   snappedCanvasPoint,

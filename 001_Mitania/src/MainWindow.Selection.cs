@@ -551,8 +551,7 @@ namespace Mitania
                     WorkspaceItemKind.Ellipse or
                     WorkspaceItemKind.Line or
                     WorkspaceItemKind.Text or
-                    WorkspaceItemKind.Polyline or
-                    WorkspaceItemKind.RectangleArray;
+                    WorkspaceItemKind.Polyline;
         }
 
         private int TryAutoJoinScissorTrimResults(IReadOnlyList<WorkspaceItem> createdResults, out WorkspaceItem? joinedResult)

@@ -47,6 +47,11 @@ public partial class MainWindow
     // The undo cap GetMaximumUndoStates applies, and the least number of recent entries kept.
     private const int MaximumUndoHistoryStates = 2000;
     private const int RecentItemsMinimumLimit = 1;
+    // The same bounds the configuration clamps these preferences to when it is saved.
+    private const int DiagnosticLogMinimumRetentionDays = 1;
+    private const int DiagnosticLogMaximumRetentionDays = 3650;
+    private const int DiagnosticLogMinimumFolderMb = 10;
+    private const int DiagnosticLogMaximumFolderMb = 10000;
 
     private sealed partial class SettingsDialogState
     {
@@ -299,7 +304,7 @@ public partial class MainWindow
 
         lineThicknessValueText = new TextBlock
         {
-            Text = $"{Math.Round(GetWorkspaceLineThicknessScale() * 100.0d)}%",
+            Text = $"{Math.Round(owner.GetWorkspaceLineThicknessScale() * 100.0d)}%",
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
             MinWidth = 52.0d,
@@ -312,7 +317,7 @@ public partial class MainWindow
         {
             Minimum = 50.0d,
             Maximum = 250.0d,
-            Value = Math.Round(GetWorkspaceLineThicknessScale() * 100.0d),
+            Value = Math.Round(owner.GetWorkspaceLineThicknessScale() * 100.0d),
             TickFrequency = 10.0d,
             IsSnapToTickEnabled = true,
             SmallChange = 10.0d,
@@ -343,12 +348,10 @@ public partial class MainWindow
             snapToleranceCombo.Items.Add(CreateComboItem(FormatSnapPixels(pixels), pixels));
         }
 
-        // SnapToleranceMm is stored in millimetres, but the presets are screen pixels, so the
-        // stored value is converted using the zoom in effect right now. Example: 2 mm with
-        // WorkspaceScale times ViewportScale of 4 gives 8 px, which selects the second preset. If
-        // the product lands more than 0.001 px from every preset, the selection falls back to
+        // SnapToleranceMm holds screen pixels, like the presets: 8 selects the second preset. If
+        // the value lands more than 0.001 px from every preset, the selection falls back to
         // index 2, which is 12 px.
-        var snapTolerancePixels = owner._uiPreferences.SnapToleranceMm * WorkspaceScale * ViewportScale;
+        var snapTolerancePixels = owner._uiPreferences.SnapToleranceMm;
         var snapToleranceIndex = new[] { 4.0, 8.0, 12.0, 16.0, 24.0 }
             .ToList()
             .FindIndex(value => Math.Abs(value - snapTolerancePixels) < 0.001);
@@ -994,7 +997,7 @@ public partial class MainWindow
         co2LowPowerFrameCheck = CreateCheckBox("", false);
         co2LowPowerFrameCheck.Visibility = Visibility.Collapsed;
         co2LowPowerFrameCheck.IsEnabled = false;
-        laserTestPreferencesEditor = GetLaserTestPreferences().Clone();
+        laserTestPreferencesEditor = owner.GetLaserTestPreferences().Clone();
         var testDefaults = laserTestPreferencesEditor.Defaults;
         laserTestDefaultModeCombo = CreateComboBox();
         laserTestDefaultModeCombo.Items.Add(CreateComboItem("Test taglio (linee)", "cut"));
@@ -2769,7 +2772,7 @@ public partial class MainWindow
                 .ToList()
                 .FindIndex(value => Math.Abs(value - resetSnapTolerancePixels) < 0.001);
             snapToleranceCombo.SelectedIndex = resetSnapTolerancePixelsResolved < 0 ? 2 : resetSnapTolerancePixelsResolved;
-            SelectLaserModeComboBox(laserModeBox, "M4");
+            laserModeBox.SelectedIndex = 0;
             requireFrameBeforeStartCheck.IsChecked = resetRequireFrameBeforeStart;
             homeOnConnectCheck.IsChecked = false;
             airAssistCheck.IsChecked = false;
@@ -2792,7 +2795,7 @@ public partial class MainWindow
             openExportFolderCheck.IsChecked = false;
             exportCoordinateDecimalsCombo.SelectedIndex = 3;
 
-            AddChatMessage("Sistema", Loc.T("Impostazioni ripristinate."), false);
+            owner.UpdateStatus(Loc.T("Impostazioni ripristinate."));
         };
 
         cancelButton.Click += (_, _) =>
@@ -2817,13 +2820,13 @@ public partial class MainWindow
             owner._uiPreferences.Theme = selectedTheme;
             owner._uiPreferences.ShowMachinePanelInSidebar = showMachineSidebarCheck.IsChecked == true;
             owner._uiPreferences.SnapCadEnabled = snapEnabledCheck.IsChecked == true;
-            // When CanUseProFeature denies AdvancedSnap, snap is turned off, its box is cleared
+            // When the licence denies ConstructionCad, snap is turned off, its box is cleared
             // and the feature prompt is shown. Apply then continues with the rest.
-            if (owner._uiPreferences.SnapCadEnabled && !CanUseProFeature(ProductFeature.AdvancedSnap))
+            if (owner._uiPreferences.SnapCadEnabled && !owner.IsProFeatureAvailable(ProductFeature.ConstructionCad))
             {
                 owner._uiPreferences.SnapCadEnabled = false;
                 snapEnabledCheck.IsChecked = false;
-                ShowProFeatureRequired(ProductFeature.AdvancedSnap, dialog);
+                owner.ShowFeatureUnavailableMessage(owner._licenseManager.CurrentLicense, ProductFeature.ConstructionCad, null);
             }
             owner._uiPreferences.SnapToGridByDefault = snapByDefaultCheck.IsChecked == true;
             owner._uiPreferences.SnapToNodes = snapNodesCheck.IsChecked == true;
@@ -2922,11 +2925,10 @@ public partial class MainWindow
                 outsideAreaShadeSlider.Value / 100.0,
                 0.0,
                 1.0);
-            // If NormalizeWorkspaceColorHex returns the "AUTO" fallback for the text, an empty
-            // string is stored, the same value reset writes. Otherwise the normalized hex is
-            // stored.
+            // Text that is no colour (the automatic label) stores an empty string, the same value
+            // reset writes. Otherwise the normalized hex is stored.
             static string EmptyWhenAutomatic(string hex)
-                => NormalizeWorkspaceColorHex(hex, fallback: "AUTO") == "AUTO" ? string.Empty : NormalizeWorkspaceColorHex(hex);
+                => TryNormalizeWorkspaceColorPreference(hex, out var normalized) ? normalized : string.Empty;
             owner._uiPreferences.WorkspaceMachineAreaColorHex =
                 EmptyWhenAutomatic(workspaceMachineAreaColorBox.Text);
             owner._uiPreferences.WorkspaceOutsideAreaColorHex =
@@ -2968,7 +2970,7 @@ public partial class MainWindow
             owner._uiPreferences.SimplifyCanvasDuringInteraction = simplifyCanvasDuringInteractionCheck.IsChecked == true;
             owner._uiPreferences.GraphicsCompatibilityMode = graphicsCompatibilityModeCheck.IsChecked == true;
             owner._uiPreferences.CompactInterfaceMode = compactInterfaceModeCheck.IsChecked == true;
-            ApplyInterfaceResolutionFromSettings();
+            ApplyInterfaceResolutionProfileNow();
             owner._uiPreferences.AutomaticDiagnosticLogCleanup = automaticLogCleanupCheck.IsChecked == true;
             owner._uiPreferences.DiagnosticLogRetentionDays =
                 ReadInterval(
@@ -3008,7 +3010,7 @@ public partial class MainWindow
             }
             if (clearRecentProjectsRequested)
             {
-                clearRecentProjects();
+                owner._appConfig.RecentProjects.Clear();
             }
             if (clearRecentImportedFilesRequested)
             {
@@ -3018,10 +3020,10 @@ public partial class MainWindow
             // This save runs before the machine field checks below. A return after this point
             // leaves these saved values in place.
             SaveUiPreferences();
-            SaveSessionRecoverySettings();
-            UpdateRecentProjectsMenuItem();
+            owner.ApplyProjectRecoveryPreferences();
+            owner.RefreshRecentProjectsMenu();
 
-            TryApplyMachineConnectionSettingsFromSettings();
+            owner.ApplyMachineConnectionRuntimePreferences();
 
             // From here on, each failed check returns without closing the dialog. The focused
             // field can be corrected and Apply pressed again. Machine values assigned before a
@@ -3108,14 +3110,14 @@ public partial class MainWindow
             owner._appConfig.Preferences.ProjectRecoveryMaximumIntervalSeconds = owner._uiPreferences.ProjectRecoveryMaximumIntervalSeconds;
             owner._appConfig.Preferences.ProjectRecoveryCopiesToKeep = owner._uiPreferences.ProjectRecoveryCopiesToKeep;
             owner._appConfig.Preferences.ConfirmUnsavedChangesOnClose = confirmUnsavedChangesCheck.IsChecked == true;
-            applyOriginFromSettings();
+            owner._appConfig.Machine.OriginIndex = Math.Clamp(machineOriginBox.SelectedIndex, 0, 3);
             owner._appConfig.Machine.SpeedUnitMode = LaserSpeedUnits.NormalizeSpeedUnitMode((settingsSpeedUnitBox.SelectedItem as string) ?? "mm/min");
             // The same 115200 fallback applies when no item is selected or the text does not
             // parse.
             owner._appConfig.Machine.DefaultBaudRate = jobBaudBox.SelectedItem is string baudText && int.TryParse(baudText, out var savedBaud)
                 ? savedBaud
                 : 115200;
-            GetSelectedPreferredPortFromComboBox();
+            owner._appConfig.Machine.PreferredPortName = ReadPreferredPortName(preferredPortBox);
             owner._uiPreferences.ImportPlacement = importPlacementCombo.SelectedItem is ComboBoxItem { Tag: ImportPlacementMode importPlacement }
                 ? importPlacement
                 : ImportPlacementMode.CurrentBehavior;
@@ -3259,9 +3261,9 @@ public partial class MainWindow
                 IncludeDate = laserTestIncludeDateCheck.IsChecked == true,
                 IncludeAirAssistState = laserTestIncludeAirAssistCheck.IsChecked == true
             };
-            SaveLaserTestPreferences(laserTestPreferencesEditor, rememberCleared: false);
+            owner._uiPreferences.LaserTests = laserTestPreferencesEditor.Clone();
 
-            SaveMachineSettings();
+            SaveUiPreferences();
             machineSettingsChangedByControllerHook = false;
             ApplyMachineSettingsForCurrentNewFeatures(forceEnforcement: true);
 
@@ -3408,4 +3410,16 @@ public partial class MainWindow
         _ => SelectionHandleSizeMode.Normal
     };
 }
+
+    // Trims the entries in place and drops blanks and case-insensitive repeats, keeping the order.
+    private static void NormalizeEditableStringList(List<string> values)
+    {
+        var normalized = values
+            .Where(value => !string.IsNullOrWhiteSpace(value))
+            .Select(value => value.Trim())
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        values.Clear();
+        values.AddRange(normalized);
+    }
 }

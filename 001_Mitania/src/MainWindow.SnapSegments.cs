@@ -144,9 +144,9 @@ public partial class MainWindow
             yield break;
         }
 
-        // Text and groups snap to the four edges of their raw bounds, in order and closing back to
-        // the first corner.
-        if (item.Kind is WorkspaceItemKind.Text or WorkspaceItemKind.Group)
+        // Text snaps to the four edges of its raw bounds, in order and closing back to the first
+        // corner.
+        if (item.Kind is WorkspaceItemKind.Text)
         {
             var raw = GetRawItemBounds(item);
             var points = TransformSnapPointsForItem(
@@ -214,7 +214,7 @@ public partial class MainWindow
 
         // Side centres are taken from the raw bounds and transformed afterwards, so rotation moves
         // them with the shape.
-        if (item.Kind is WorkspaceItemKind.Rectangle or WorkspaceItemKind.Text or WorkspaceItemKind.Group)
+        if (item.Kind is WorkspaceItemKind.Rectangle or WorkspaceItemKind.Text)
         {
             var raw = GetRawItemBounds(item);
             var center = GetRectCenter(raw);

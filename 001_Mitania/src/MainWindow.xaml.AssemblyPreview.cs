@@ -508,13 +508,13 @@ public partial class MainWindow
             {
                 if (sourceIsClockwise)
                 {
-                    AddTriangle(geometry, topIndices[triangle.a], topIndices[triangle.b], topIndices[triangle.c]);
-                    AddTriangle(geometry, bottomIndices[triangle.a], bottomIndices[triangle.c], bottomIndices[triangle.b]);
+                    AddTriangle(geometry, topIndices[triangle.A], topIndices[triangle.B], topIndices[triangle.C]);
+                    AddTriangle(geometry, bottomIndices[triangle.A], bottomIndices[triangle.C], bottomIndices[triangle.B]);
                 }
                 else
                 {
-                    AddTriangle(geometry, topIndices[triangle.a], topIndices[triangle.c], topIndices[triangle.b]);
-                    AddTriangle(geometry, bottomIndices[triangle.a], bottomIndices[triangle.b], bottomIndices[triangle.c]);
+                    AddTriangle(geometry, topIndices[triangle.A], topIndices[triangle.C], topIndices[triangle.B]);
+                    AddTriangle(geometry, bottomIndices[triangle.A], bottomIndices[triangle.B], bottomIndices[triangle.C]);
                 }
             }
         }

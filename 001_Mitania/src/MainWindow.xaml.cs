@@ -1277,7 +1277,7 @@ public partial class MainWindow : Window
     /// </summary>
     private const int ShapeAwareNestingGravityPasses = 7;
     private const int ShapeAwareNestingGravityBudgetMs = 1400;
-    private NestingAnchorMode _lastCadNestingAnchorMode = NestingAnchorMode.Center;
+    private NestingAnchorMode _lastCadNestingAnchorMode = NestingAnchorMode.TopLeft;
     private bool _lastCadNestingAllowQuarterTurnRotation;
 
     /// <summary>
@@ -1410,7 +1410,7 @@ public partial class MainWindow : Window
     private int _clipboardPasteCount;
     private bool _isPastingClipboard;
     private WorkspaceItem? _creationItem;
-    private TextHeightSizingMode _defaultTextHeightMode = TextHeightSizingMode.CapHeight;
+    private TextHeightSizingMode _defaultTextHeightMode = TextHeightSizingMode.ExactMillimeters;
     private double _defaultTextHorizontalSpacing;
     private double _defaultTextVerticalSpacing;
     private bool _defaultTextBold;
@@ -1434,7 +1434,7 @@ public partial class MainWindow : Window
     private WorkspaceTool _temporarySelectReturnTool = WorkspaceTool.Select;
     private WorkspaceInteractionMode _interactionMode = WorkspaceInteractionMode.None;
     private ResizeHandleKind _activeResizeHandle = ResizeHandleKind.None;
-    private ResizeAnchorMode _activeResizeAnchorMode = ResizeAnchorMode.Corner;
+    private ResizeAnchorMode _activeResizeAnchorMode = ResizeAnchorMode.OppositeHandle;
     private Point _dragStartCanvasPoint;
     private Point _dragStartViewportPoint;
     private Point _nodeDragStartCanvasPoint;
