@@ -599,5 +599,196 @@ namespace Mitania
             NormalizePolylineToBounds(points, out _, out _, out _, out _);
             return RemoveConsecutiveDuplicatePoints(points);
         }
+
+        private readonly partial struct PyramidGeneratorSettings
+        {
+            public PyramidGeneratorSettings(double baseSide, double pyramidHeight, double topSide, double thickness, double kerf, double tolerance, int sideTabCount, double sideTabWidth, double gap, bool isFlatTop, bool includeBase, bool includeTopCap, bool includeBaseHole, double baseHoleDiameter, bool includeTopHole, double topHoleDiameter)
+            {
+                BaseSide = baseSide;
+                PyramidHeight = pyramidHeight;
+                TopSide = topSide;
+                Thickness = thickness;
+                Kerf = kerf;
+                Tolerance = tolerance;
+                SideTabCount = sideTabCount;
+                SideTabWidth = sideTabWidth;
+                Gap = gap;
+                IsFlatTop = isFlatTop;
+                IncludeBase = includeBase;
+                IncludeTopCap = includeTopCap;
+                IncludeBaseHole = includeBaseHole;
+                BaseHoleDiameter = baseHoleDiameter;
+                IncludeTopHole = includeTopHole;
+                TopHoleDiameter = topHoleDiameter;
+            }
+        }
+
+        /// <summary>
+        /// A slot item belongs to the item its anchor id names.
+        /// </summary>
+        private static bool IsSlotAttachedToItem(WorkspaceItem candidate, WorkspaceItem item) =>
+            candidate.IsSlotItem && string.Equals(candidate.SlotAnchorItemId, item.Id, StringComparison.Ordinal);
+
+        /// <summary>
+        /// Forgets the broken marks of the item's own length and angle dimensions, so a removed
+        /// item leaves none behind.
+        /// </summary>
+        private void ClearConstructionParametricConstraintHealthForItem(WorkspaceItem item)
+        {
+            if (item.ConstructionGeometricConstraints == null)
+                return;
+
+            foreach (var constraint in item.ConstructionGeometricConstraints)
+                _brokenConstructionParametricConstraintIds.Remove(constraint.Id);
+        }
+
+        /// <summary>
+        /// The bordered white preview used beside the generator forms: a title above, the drawing
+        /// canvas, and a summary line below.
+        /// </summary>
+        private Border CreateStandardGeneratorPreviewPanel(string title, out Canvas previewCanvas, out TextBlock previewText)
+        {
+            previewCanvas = new Canvas
+            {
+                Margin = new Thickness(8d),
+                ClipToBounds = true,
+                Background = Brushes.White
+            };
+            previewText = new TextBlock
+            {
+                Foreground = new SolidColorBrush(Color.FromRgb(60, 66, 76)),
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(8d, 0d, 8d, 8d),
+                FontSize = 11d
+            };
+            TextBlock titleText = new TextBlock
+            {
+                Text = Loc.T(title),
+                Foreground = new SolidColorBrush(Color.FromRgb(32, 36, 42)),
+                FontWeight = FontWeights.SemiBold,
+                Margin = new Thickness(8d, 8d, 8d, 0d)
+            };
+            DockPanel panel = new DockPanel();
+            DockPanel.SetDock(titleText, Dock.Top);
+            DockPanel.SetDock(previewText, Dock.Bottom);
+            panel.Children.Add(titleText);
+            panel.Children.Add(previewText);
+            panel.Children.Add(previewCanvas);
+            return new Border
+            {
+                Margin = new Thickness(8d, 0d, 0d, 0d),
+                Background = Brushes.White,
+                BorderBrush = TryFindResource("InnerDividerBrush") as Brush ?? Brushes.Gray,
+                BorderThickness = new Thickness(1d),
+                CornerRadius = new CornerRadius(8d),
+                ClipToBounds = true,
+                Child = panel
+            };
+        }
+
+        /// <summary>
+        /// Puts the form beside the preview, or above it when the dialog is narrower than
+        /// breakpointWidth, and keeps doing so as the dialog is resized.
+        /// </summary>
+        private static void ApplyResponsiveGeneratorSplit(Window dialog, Grid content, FrameworkElement form, FrameworkElement preview, double breakpointWidth)
+        {
+            content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(370d) });
+            content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1d, GridUnitType.Star) });
+            content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1d, GridUnitType.Star) });
+            content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(0d) });
+
+            void Arrange()
+            {
+                // Before the first layout ActualWidth is 0, so the requested Width decides.
+                double dialogWidth = dialog.ActualWidth > 0 ? dialog.ActualWidth : dialog.Width;
+                bool oneColumn = dialogWidth < breakpointWidth;
+                content.ColumnDefinitions[0].Width = oneColumn ? new GridLength(1d, GridUnitType.Star) : new GridLength(370d);
+                content.ColumnDefinitions[1].Width = oneColumn ? new GridLength(0d) : new GridLength(1d, GridUnitType.Star);
+                content.RowDefinitions[0].Height = oneColumn ? GridLength.Auto : new GridLength(1d, GridUnitType.Star);
+                content.RowDefinitions[1].Height = oneColumn ? new GridLength(1d, GridUnitType.Star) : new GridLength(0d);
+
+                Grid.SetColumn(form, 0);
+                Grid.SetRow(form, 0);
+                Grid.SetColumnSpan(form, oneColumn ? 2 : 1);
+                form.Margin = oneColumn ? new Thickness(0d, 0d, 0d, 12d) : new Thickness(0d, 0d, 8d, 0d);
+                // Stacked, the form takes 44 % of the dialog height, kept between 230 and 330.
+                form.MaxHeight = oneColumn ? Math.Max(230d, Math.Min(330d, dialog.ActualHeight * 0.44)) : double.PositiveInfinity;
+
+                Grid.SetColumn(preview, oneColumn ? 0 : 1);
+                Grid.SetRow(preview, oneColumn ? 1 : 0);
+                Grid.SetColumnSpan(preview, oneColumn ? 2 : 1);
+            }
+
+            dialog.SizeChanged += (_, _) => Arrange();
+            Arrange();
+        }
+
+        /// <summary>
+        /// Sets the joint width so the joints and the equal gaps between them fill the usable
+        /// slanted edge, the same length TryReadPyramidSettingsV2 checks, in half-millimetre
+        /// steps. Unreadable sizes leave the width box as it is.
+        /// </summary>
+        private static void ApplyAutomaticPyramidTabWidth(TextBox baseSideBox, TextBox pyramidHeightBox, TextBox topSideBox, TextBox thicknessBox, TextBox sideTabCountBox, TextBox sideTabWidthBox, bool isFlatTop)
+        {
+            if (!TryParsePositive(baseSideBox.Text, out double baseSide) ||
+                !TryParsePositive(pyramidHeightBox.Text, out double pyramidHeight) ||
+                !TryParsePositive(thicknessBox.Text, out double thickness) ||
+                !int.TryParse((sideTabCountBox.Text ?? string.Empty).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int sideTabCount) ||
+                sideTabCount < 1)
+                return;
+
+            double topSide = 0d;
+            if (isFlatTop && !TryParsePositive(topSideBox.Text, out topSide))
+                return;
+
+            double halfInset = (baseSide - topSide) * 0.5;
+            double slantHeight = Math.Sqrt(pyramidHeight * pyramidHeight + Math.Pow(halfInset, 2d));
+            double usableSideLength = Math.Min(Math.Sqrt(slantHeight * slantHeight + Math.Pow(halfInset, 2d)), baseSide) - thickness * 4d;
+            double width = Math.Floor(usableSideLength / (2d * sideTabCount) * 2d) / 2d;
+            if (width <= 0d)
+                return;
+
+            string text = Fmt(width);
+            if (!string.Equals(sideTabWidthBox.Text, text, StringComparison.Ordinal))
+                sideTabWidthBox.Text = text;
+        }
+
+        /// <summary>
+        /// Draws the generated outlines and reports their overall size and whether it fits the
+        /// machine area with 10 mm to spare on each axis.
+        /// </summary>
+        private void RenderGeneratorPreview(Canvas previewCanvas, TextBlock previewText, List<WorkspaceItem> items)
+        {
+            DrawGeneratorItemsPreview(previewCanvas, items, "Nessun percorso da mostrare.");
+            if (items.Count == 0)
+            {
+                previewText.Text = Loc.T("Nessun percorso da mostrare.");
+                return;
+            }
+
+            Rect bounds = GetGeneratedItemsBounds(items);
+            (double machineWidth, double machineHeight) = GetConfiguredMachineArea();
+            bool fitsMachine = bounds.Width <= machineWidth - 10.0 && bounds.Height <= machineHeight - 10.0;
+            previewText.Text = Loc.F("{0} pannelli · ingombro {1} × {2} mm · area macchina: {3}.", items.Count, Fmt(bounds.Width), Fmt(bounds.Height), fitsMachine ? Loc.T("OK") : Loc.T("FUORI"));
+        }
+
+        /// <summary>
+        /// Places the generated items (centred on the machine when asked) and adds them as one undo
+        /// step, selecting the first. A refused placement adds nothing.
+        /// </summary>
+        private void AddGeneratorItemsToProject(List<WorkspaceItem> items, string generatorName, bool centerOnMachine)
+        {
+            if (!TryPlaceGeneratedItems(items, centerOnMachine, Loc.T(generatorName)))
+                return;
+
+            SaveStateForUndo("AddGeneratorItemsToProject");
+            foreach (WorkspaceItem item in items)
+                AddWorkspaceItem(item, true, true);
+
+            if (items.Count > 0)
+                SelectItem(items[0]);
+
+            UpdateStatus(Loc.F("{0} generata: {1} pannelli aggiunti al progetto.", Loc.T(generatorName), items.Count));
+        }
     }
 }

@@ -15,6 +15,29 @@ namespace Mitania
     public partial class MainWindow
     {
         /// <summary>
+        /// With grid snapping on, moves the selected item so the top-left corner of its bounds
+        /// lands on the nearest grid point; otherwise the item is left where it is.
+        /// </summary>
+        private void SnapSelectedIfNeeded()
+        {
+            if (_selectedItem is null || !IsInteractionSnapToGridEnabled())
+            {
+                return;
+            }
+
+            var bounds = GetItemBounds(_selectedItem);
+            if (bounds.IsEmpty)
+            {
+                return;
+            }
+
+            var step = GetGridSnapStep();
+            MoveWorkspaceItem(_selectedItem, new Vector(
+                Math.Round(bounds.X / step) * step - bounds.X,
+                Math.Round(bounds.Y / step) * step - bounds.Y));
+        }
+
+        /// <summary>
         /// Keeps the lock icons, tooltips and read-only state of the size and scale fields in step
         /// with the lock toggles and the selection.
         /// </summary>

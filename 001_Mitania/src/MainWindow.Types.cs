@@ -316,11 +316,23 @@ public partial class MainWindow
 
     private enum TemplateElementKind { Circle, Square, HorizontalSlot, VerticalSlot }
 
+    /// <summary>
+    /// Declared in the order of the connector combo's labels, which pair with these by position.
+    /// </summary>
+    private enum TemplateRulerConnectorMode { Tongue, Ball, InternalSlot, None }
+
     private enum TemplateRulerCorner { TopLeft, TopRight, BottomLeft, BottomRight }
 
     private enum TemplateRulerMarkMode { Engrave, Guide }
 
     private enum TemplateRulerOrientation { Horizontal, Vertical, Both }
+
+    /// <summary>
+    /// Tray, the default, is first; the placement combo's labels pair with these by position.
+    /// </summary>
+    private enum TemplateRulerPlacementMode { Tray, Clamp, OverMaterial }
+
+    private enum TemplateRulerTickEdgeMode { Bottom, Top }
 
     private enum TemplateRulerUnit { Millimeters, Centimeters, Inches }
 

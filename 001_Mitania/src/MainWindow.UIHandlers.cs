@@ -1090,6 +1090,142 @@ namespace Mitania
 
             CreateArrayCircular(selected, selectionBounds, request);
         }
+
+        /// <summary>
+        /// Modal dialog for a grid array: columns and rows count the original, the gaps are the
+        /// distances between copies. Null means the dialog was cancelled.
+        /// </summary>
+        private MainWindow.ArrayGridRequest? ShowArrayGridDialog()
+        {
+            var defaults = new MainWindow.ArrayGridRequest();
+            System.Windows.Window dialog = new System.Windows.Window
+            {
+                Title = Loc.T("Array griglia"),
+                Owner = this,
+                Width = StandardRightSidebarWidth,
+                MinWidth = CompactRightSidebarWidth,
+                SizeToContent = SizeToContent.Height,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                ResizeMode = ResizeMode.NoResize,
+                Background = TryFindResource("PanelBackgroundBrush") as Brush ?? new SolidColorBrush(Color.FromRgb(32, 34, 38)),
+                Foreground = TryFindResource("PrimaryTextBrush") as Brush ?? Brushes.White
+            };
+
+            Grid root = new Grid { Margin = new Thickness(ScissorTrimHitViewportPixels) };
+            // Rows: 0 help, 1–4 fields, 5 spacer, 6 buttons.
+            for (var row = 0; row < 5; row++)
+            {
+                root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            }
+            root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(10.0) });
+            root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.0, GridUnitType.Star) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(118.0) });
+
+            TextBlock helpText = new TextBlock
+            {
+                Text = Loc.T("Crea una griglia di copie della selezione. Colonne e righe contano anche l'originale."),
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0.0, 0.0, 0.0, 12.0),
+                Opacity = 0.88
+            };
+            Grid.SetRow(helpText, 0);
+            Grid.SetColumnSpan(helpText, 2);
+            root.Children.Add(helpText);
+
+            TextBox columnsBox = AddProductionFillNumericRow(root, 1, "Colonne", defaults.Columns.ToString(CultureInfo.InvariantCulture));
+            TextBox rowsBox = AddProductionFillNumericRow(root, 2, "Righe", defaults.Rows.ToString(CultureInfo.InvariantCulture));
+            TextBox gapXBox = AddProductionFillNumericRow(root, 3, "Distanza X mm", Fmt(defaults.GapX));
+            TextBox gapYBox = AddProductionFillNumericRow(root, 4, "Distanza Y mm", Fmt(defaults.GapY));
+
+            StackPanel buttonsPanel = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                Margin = new Thickness(0.0, ScissorTrimHitViewportPixels, 0.0, 0.0)
+            };
+            Button cancelButton = new Button { Content = Loc.T("Annulla"), MinWidth = 82.0, Margin = new Thickness(0.0, 0.0, 8.0, 0.0), Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsCancel = true };
+            Button createButton = new Button { Content = Loc.T("Crea array"), MinWidth = SvgDefaultPixelsPerInch, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
+            buttonsPanel.Children.Add(cancelButton);
+            buttonsPanel.Children.Add(createButton);
+            Grid.SetRow(buttonsPanel, 6);
+            Grid.SetColumnSpan(buttonsPanel, 2);
+            root.Children.Add(buttonsPanel);
+
+            MainWindow.ArrayGridRequest? result = null;
+            createButton.Click += delegate
+            {
+                // Whole numbers from 1 to 1000 for columns and rows, and at least two copies in
+                // all; the gaps may be negative to overlap the copies.
+                if (!TryEvaluateNumericInput(columnsBox.Text, out double columns) || columns < 1 || columns > 1000 || Math.Abs(columns - Math.Round(columns)) > 0.000001 ||
+                    !TryEvaluateNumericInput(rowsBox.Text, out double rows) || rows < 1 || rows > 1000 || Math.Abs(rows - Math.Round(rows)) > 0.000001 ||
+                    Math.Round(columns) * Math.Round(rows) < 2)
+                {
+                    MessageBox.Show(dialog, Loc.T("Inserisci colonne e righe intere da 1 a 1000, per almeno due copie totali."), "Array griglia", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    return;
+                }
+
+                if (!TryEvaluateNumericInput(gapXBox.Text, out double gapX) || !TryEvaluateNumericInput(gapYBox.Text, out double gapY))
+                {
+                    MessageBox.Show(dialog, Loc.T("Inserisci distanze X e Y valide in mm."), "Array griglia", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    return;
+                }
+
+                result = new MainWindow.ArrayGridRequest
+                {
+                    Columns = (int)Math.Round(columns),
+                    Rows = (int)Math.Round(rows),
+                    GapX = gapX,
+                    GapY = gapY
+                };
+                dialog.DialogResult = true;
+            };
+
+            dialog.Content = root;
+            bool? dialogResult = dialog.ShowDialog();
+            return dialogResult == true ? result : null;
+        }
+
+        /// <summary>
+        /// Copies counts the original, which stays at the start angle; the others follow around
+        /// the circle by the step angle. With the guide pivot the largest selected item is the
+        /// centre and only the other items are copied; otherwise the centre lies one radius from
+        /// the selection, opposite the start angle.
+        /// </summary>
+        private void CreateArrayCircular(IReadOnlyList<WorkspaceItem> selected, Rect selectionBounds, ArrayCircularRequest request)
+        {
+            var guideContext = request.UseGuidePivot ? BuildCircularArrayGuideContext(selected) : null;
+            IReadOnlyList<WorkspaceItem> sources = guideContext?.SourceItems ?? selected;
+            var sourceBounds = guideContext?.SourceBounds ?? selectionBounds;
+            var sourceCenter = new Point(GetRectCenterX(sourceBounds), GetRectCenterY(sourceBounds));
+            var pivot = guideContext?.Pivot ?? GetPointOnCircle(sourceCenter, request.Radius, request.StartAngleDegrees + 180.0);
+            if (!ConfirmArrayCreationBudget("Array circolare", "array circolare", sources.Count, Math.Max(0L, request.Copies - 1L)))
+            {
+                return;
+            }
+
+            var stepAngle = GetCircularArrayStepAngle(request.Copies, request.SpanAngleDegrees);
+            SaveStateForUndo("CreateArrayCircular");
+            var createdItems = new List<WorkspaceItem>();
+            for (var copyIndex = 1; copyIndex < request.Copies; copyIndex++)
+            {
+                var offset = GetPointOnCircle(pivot, request.Radius, request.StartAngleDegrees + copyIndex * stepAngle) - sourceCenter;
+                var clones = request.RotateCopies
+                    ? CloneSelectedItemsWithOffsetAndRotation(sources, offset, copyIndex * stepAngle)
+                    : CloneSelectedItemsWithOffset(sources, offset);
+                foreach (var clone in clones)
+                {
+                    AddWorkspaceItem(clone);
+                }
+                createdItems.AddRange(clones);
+            }
+
+            SetSelection(createdItems.Count > 0 ? createdItems : selected, createdItems.LastOrDefault() ?? selected.LastOrDefault());
+            UpdateOperationPanelUI();
+            QueueSkiaWorkspaceRenderRefresh();
+            StoreLastArrayCircularCommand(request);
+            UpdateStatus(Loc.F("Array circolare creato: {0} copie totali, raggio {1} mm.", request.Copies, Fmt(request.Radius)));
+        }
     
 
         /// <summary>

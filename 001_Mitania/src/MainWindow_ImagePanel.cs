@@ -20,6 +20,18 @@ namespace Mitania
 {
     public partial class MainWindow
     {
+        // The list entry that stands for the item's own stored settings rather than a saved preset.
+        private const string CurrentImagePanelPresetName = "Impostazioni correnti";
+
+        /// <summary>
+        /// One entry of the preset combo: the shown label, the preset name it selects, and whether
+        /// it is a user preset stored on disk rather than a built-in one.
+        /// </summary>
+        private sealed record ImagePanelPresetItem(string Label, string Value, bool IsUser)
+        {
+            public override string ToString() => Label;
+        }
+
         /// <summary>
         /// Opens the image panel for one workspace image and blocks until it is closed. The source
         /// file must exist; otherwise a warning is shown and nothing changes. OK writes the
