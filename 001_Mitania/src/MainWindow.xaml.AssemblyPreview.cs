@@ -127,8 +127,8 @@ public partial class MainWindow
         AssemblyPreviewPanel3D feature,
         AssemblyPreviewPanel3D owner)
     {
-        // Only cutout pieces can become holes.
-        if (feature.Item.Operation != global::Mitania.Layout.FurnitureModules.FurniturePieceOperation.Cutout)
+        // Only cut pieces can become holes.
+        if (feature.Item.Operation != OperationKind.Cut)
         {
             return false;
         }
@@ -137,7 +137,7 @@ public partial class MainWindow
         // skip the outer-edge rejection below.
         var ownerCanReceiveSlotFeatures =
             HasAssemblyPreviewPanelName(owner, "casetta - fronte", "casetta - retro", "casetta - lato sinistro", "casetta - lato destro");
-        if (owner.Item.Kind != global::Mitania.Layout.FurnitureModules.FurniturePieceKind.Panel && !ownerCanReceiveSlotFeatures)
+        if (owner.Item.IsSlotItem && !ownerCanReceiveSlotFeatures)
         {
             return false;
         }

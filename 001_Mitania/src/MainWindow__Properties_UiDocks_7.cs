@@ -24,7 +24,6 @@ using Line = System.Windows.Shapes.Line;
 using Path = System.IO.Path;
 using ImageControl = System.Windows.Controls.Image;
 using UiOrientation = System.Windows.Controls.Orientation;
-using static MxFileReader;
 
 namespace Mitania;
 
