@@ -3268,8 +3268,8 @@ public partial class MainWindow
             ApplyMachineSettingsForCurrentNewFeatures(forceEnforcement: true);
 
             SelectPreferredMachineOption();
-            SelectPreferredPortOption();
-            RefreshMachineSetupView();
+            owner.RefreshMainLaserPorts(false, true);
+            owner.RefreshMainLaserJobPanel();
             // Setting DialogResult closes the modal dialog. It is true only when the applied theme
             // differs from the one the dialog opened with. Opening dark and applying light gives
             // true; applying dark again gives false.

@@ -1429,5 +1429,269 @@ namespace Mitania
             SchedulePreview();
             dialog.ShowDialog();
         }
+
+        // The image panel's dark palette: control fill, control border and text.
+        private static readonly SolidColorBrush ImagePanelControlBrush = new(Color.FromRgb(67, 67, 67));
+        private static readonly SolidColorBrush ImagePanelControlBorderBrush = new(Color.FromRgb(82, 82, 82));
+
+        /// <summary>
+        /// A framed preview: a title line over a clipped viewport holding the image. Item1 is the
+        /// frame, Item2 the viewport that takes the mouse, Item3 the image, Item4 the title.
+        /// </summary>
+        private static (Border, Border, System.Windows.Controls.Image, TextBlock) CreateImagePanelPreview(
+            string title,
+            BitmapSource? source,
+            int pixelWidth,
+            int pixelHeight,
+            System.Windows.Media.Brush borderBrush,
+            System.Windows.Media.Brush mutedBrush)
+        {
+            var titleText = new TextBlock
+            {
+                Text = Loc.T(title),
+                Foreground = mutedBrush,
+                FontSize = 11,
+                Margin = new Thickness(6, 3, 6, 3)
+            };
+            var image = new System.Windows.Controls.Image
+            {
+                Source = source,
+                Stretch = Stretch.Uniform
+            };
+            var viewport = new Border
+            {
+                ClipToBounds = true,
+                Background = WpfBrushes.Transparent,
+                Child = image,
+                ToolTip = Loc.F("Immagine di {0} × {1} pixel", pixelWidth, pixelHeight)
+            };
+            var content = new DockPanel();
+            DockPanel.SetDock(titleText, Dock.Top);
+            content.Children.Add(titleText);
+            content.Children.Add(viewport);
+            var frame = new Border
+            {
+                BorderBrush = borderBrush,
+                BorderThickness = new Thickness(1),
+                Child = content
+            };
+            return (frame, viewport, image, titleText);
+        }
+
+        /// <summary>
+        /// Shows both images at one zoom and pan: a point p of the unzoomed viewport lands on
+        /// centre + (p - centre) * scale + pan, the centre being the viewport's.
+        /// </summary>
+        private static void UpdateImagePanelPreviewMatrices(
+            Border firstViewport,
+            Border secondViewport,
+            System.Windows.Controls.Image firstImage,
+            System.Windows.Controls.Image secondImage,
+            double scale,
+            Vector pan)
+        {
+            foreach (var (viewport, image) in new[] { (firstViewport, firstImage), (secondViewport, secondImage) })
+            {
+                // The transform works in the image's own coordinates, which start at its layout
+                // offset inside the viewport.
+                var offset = VisualTreeHelper.GetOffset(image);
+                var centerX = viewport.ActualWidth / 2.0 - offset.X;
+                var centerY = viewport.ActualHeight / 2.0 - offset.Y;
+                image.RenderTransform = new MatrixTransform(
+                    scale, 0, 0, scale,
+                    centerX * (1.0 - scale) + pan.X,
+                    centerY * (1.0 - scale) + pan.Y);
+            }
+        }
+
+        /// <summary>
+        /// The unzoomed viewport point shown under focus, the inverse of the preview matrices.
+        /// </summary>
+        private static GerberPoint GetPreviewImagePoint(System.Windows.Controls.Image image, GerberPoint focus, double scale, Vector pan)
+        {
+            var viewport = image.Parent as FrameworkElement ?? image;
+            var centerX = viewport.ActualWidth / 2.0;
+            var centerY = viewport.ActualHeight / 2.0;
+            return new GerberPoint(
+                centerX + (focus.X - centerX - pan.X) / scale,
+                centerY + (focus.Y - centerY - pan.Y) / scale);
+        }
+
+        private static System.Windows.Controls.Button CreateImagePanelCompactButton(string text, double width)
+        {
+            return new System.Windows.Controls.Button
+            {
+                Content = Loc.T(text),
+                Width = width,
+                Height = 27,
+                Background = ImagePanelControlBrush,
+                Foreground = WpfBrushes.White,
+                BorderBrush = ImagePanelControlBorderBrush
+            };
+        }
+
+        private static System.Windows.Controls.Button CreateImagePanelSquareButton(string glyph, string toolTip)
+        {
+            return new System.Windows.Controls.Button
+            {
+                Content = glyph,
+                ToolTip = Loc.T(toolTip),
+                Width = 27,
+                Height = 27,
+                Margin = new Thickness(0, 0, 4, 0),
+                Background = ImagePanelControlBrush,
+                Foreground = WpfBrushes.White,
+                BorderBrush = ImagePanelControlBorderBrush
+            };
+        }
+
+        /// <summary>
+        /// A footer button; the primary one is filled with the accent blue.
+        /// </summary>
+        private static System.Windows.Controls.Button CreateImagePanelActionButton(string text, double width, bool primary)
+        {
+            return new System.Windows.Controls.Button
+            {
+                Content = Loc.T(text),
+                Width = width,
+                Height = 30,
+                Background = primary ? new SolidColorBrush(Color.FromRgb(0, 120, 215)) : ImagePanelControlBrush,
+                Foreground = WpfBrushes.White,
+                BorderBrush = primary ? new SolidColorBrush(Color.FromRgb(0, 99, 177)) : ImagePanelControlBorderBrush
+            };
+        }
+
+        /// <summary>
+        /// Dark fill for the box, its drop-down and its items, which otherwise take the light
+        /// system colours.
+        /// </summary>
+        private static void ApplyImagePanelComboBoxTheme(ComboBox combo)
+        {
+            combo.Background = ImagePanelControlBrush;
+            combo.Foreground = WpfBrushes.White;
+            combo.BorderBrush = ImagePanelControlBorderBrush;
+            combo.Resources[SystemColors.WindowBrushKey] = ImagePanelControlBrush;
+            combo.Resources[SystemColors.HighlightBrushKey] = ImagePanelControlBorderBrush;
+            var itemStyle = new Style(typeof(ComboBoxItem));
+            itemStyle.Setters.Add(new Setter(System.Windows.Controls.Control.BackgroundProperty, ImagePanelControlBrush));
+            itemStyle.Setters.Add(new Setter(System.Windows.Controls.Control.ForegroundProperty, WpfBrushes.White));
+            combo.ItemContainerStyle = itemStyle;
+        }
+
+        /// <summary>
+        /// The items are kept as given, since the dialog matches the selected text against them.
+        /// </summary>
+        private static ComboBox CreateImagePanelComboBox(IEnumerable<string> items)
+        {
+            var combo = new ComboBox
+            {
+                Height = 25,
+                Margin = new Thickness(0, 2, 0, 2)
+            };
+            foreach (var item in items)
+                combo.Items.Add(item);
+            return combo;
+        }
+
+        private static System.Windows.Controls.TextBox CreateImagePanelTextBox(string text)
+        {
+            return new System.Windows.Controls.TextBox
+            {
+                Text = text,
+                Height = 25,
+                Margin = new Thickness(0, 2, 0, 2),
+                VerticalContentAlignment = VerticalAlignment.Center,
+                Background = ImagePanelControlBrush,
+                Foreground = WpfBrushes.White,
+                BorderBrush = ImagePanelControlBorderBrush,
+                CaretBrush = WpfBrushes.White
+            };
+        }
+
+        private static GroupBox CreateImagePanelGroupBox(string header)
+        {
+            return new GroupBox
+            {
+                Header = Loc.T(header),
+                Foreground = WpfBrushes.White,
+                BorderBrush = ImagePanelControlBorderBrush,
+                Padding = new Thickness(2)
+            };
+        }
+
+        /// <summary>
+        /// Puts a label and its input in one row of the grid, in the given columns. Both sit in a
+        /// grid of their own spanning those columns with the same widths, so the returned element
+        /// shows or hides the whole field.
+        /// </summary>
+        private static FrameworkElement AddImagePanelField(Grid grid, int row, string label, FrameworkElement input, int labelColumn, int inputColumn)
+        {
+            var field = new Grid();
+            for (var column = labelColumn; column <= inputColumn; column++)
+                field.ColumnDefinitions.Add(new ColumnDefinition { Width = grid.ColumnDefinitions[column].Width });
+            var labelText = new TextBlock
+            {
+                Text = Loc.T(label),
+                Foreground = WpfBrushes.White,
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 6, 0)
+            };
+            field.Children.Add(labelText);
+            Grid.SetColumn(input, inputColumn - labelColumn);
+            field.Children.Add(input);
+            Grid.SetRow(field, row);
+            Grid.SetColumn(field, labelColumn);
+            Grid.SetColumnSpan(field, inputColumn - labelColumn + 1);
+            grid.Children.Add(field);
+            return field;
+        }
+
+        /// <summary>
+        /// A labelled slider with a box showing its value in format; a number typed in the box
+        /// moves the slider, held to its range. Item4 is the format.
+        /// </summary>
+        private static (Grid, WpfSlider, System.Windows.Controls.TextBox, string) CreateImagePanelSliderRow(string label, double minimum, double maximum, double value, string format)
+        {
+            var row = new Grid { Margin = new Thickness(0, 2, 0, 2) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(112) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(64) });
+            var labelText = new TextBlock
+            {
+                Text = Loc.T(label),
+                Foreground = WpfBrushes.White,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            var slider = new WpfSlider
+            {
+                Minimum = minimum,
+                Maximum = maximum,
+                Value = Math.Clamp(value, minimum, maximum),
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 6, 0)
+            };
+            var valueBox = CreateImagePanelTextBox(slider.Value.ToString(format, System.Globalization.CultureInfo.CurrentCulture));
+            slider.ValueChanged += (_, e) =>
+                valueBox.Text = e.NewValue.ToString(format, System.Globalization.CultureInfo.CurrentCulture);
+            void CommitValueText()
+            {
+                if (double.TryParse(valueBox.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out var typed))
+                    slider.Value = Math.Clamp(typed, minimum, maximum);
+                // Unreadable or clamped text shows the slider's value again.
+                valueBox.Text = slider.Value.ToString(format, System.Globalization.CultureInfo.CurrentCulture);
+            }
+            valueBox.LostFocus += (_, _) => CommitValueText();
+            valueBox.KeyDown += (_, e) =>
+            {
+                if (e.Key == Key.Enter)
+                    CommitValueText();
+            };
+            Grid.SetColumn(slider, 1);
+            Grid.SetColumn(valueBox, 2);
+            row.Children.Add(labelText);
+            row.Children.Add(slider);
+            row.Children.Add(valueBox);
+            return (row, slider, valueBox, format);
+        }
     }
 }
