@@ -1430,6 +1430,28 @@ namespace Mitania
             dialog.ShowDialog();
         }
 
+        /// <summary>
+        /// Copies a preset into the settings. The preset keeps contrast and enhance amount as
+        /// percentages, the settings as factors: 20 % contrast is a factor of 1.2.
+        /// </summary>
+        private static void ApplyImagePanelPresetToSettings(ImagePanelPreset preset, WorkspaceImageAdjustmentSettings settings)
+        {
+            settings.Mode = blw(preset.Mode);
+            settings.Brightness = preset.Brightness;
+            settings.Contrast = Math.Clamp(1 + preset.ContrastPercent / 100, 0.05, 5);
+            settings.Gamma = preset.Gamma;
+            settings.EnhanceRadius = preset.EnhanceRadius;
+            settings.EnhanceAmount = preset.EnhanceAmountPercent / 100;
+            settings.CellsPerInch = preset.CellsPerInch;
+            settings.DitherAngleDegrees = preset.DitherAngleDegrees;
+            settings.OutputDpi = preset.Dpi;
+            settings.Threshold = preset.Threshold;
+            settings.MinPowerPercent = preset.MinPowerPercent;
+            settings.MaxPowerPercent = preset.MaxPowerPercent;
+            settings.Negative = preset.Negative;
+            settings.PhotoStudio = (preset.PhotoStudio ?? PhotoStudioSettings.CreateDefault()).Clone();
+        }
+
         // The image panel's dark palette: control fill, control border and text.
         private static readonly SolidColorBrush ImagePanelControlBrush = new(Color.FromRgb(67, 67, 67));
         private static readonly SolidColorBrush ImagePanelControlBorderBrush = new(Color.FromRgb(82, 82, 82));
