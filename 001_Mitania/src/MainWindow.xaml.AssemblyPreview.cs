@@ -127,8 +127,8 @@ public partial class MainWindow
         AssemblyPreviewPanel3D feature,
         AssemblyPreviewPanel3D owner)
     {
-        // Only cutout pieces can become holes.
-        if (feature.Item.Operation != global::Mitania.Layout.FurnitureModules.FurniturePieceOperation.Cutout)
+        // Only cut pieces can become holes.
+        if (feature.Item.Operation != OperationKind.Cut)
         {
             return false;
         }
@@ -137,7 +137,7 @@ public partial class MainWindow
         // skip the outer-edge rejection below.
         var ownerCanReceiveSlotFeatures =
             HasAssemblyPreviewPanelName(owner, "casetta - fronte", "casetta - retro", "casetta - lato sinistro", "casetta - lato destro");
-        if (owner.Item.Kind != global::Mitania.Layout.FurnitureModules.FurniturePieceKind.Panel && !ownerCanReceiveSlotFeatures)
+        if (owner.Item.IsSlotItem && !ownerCanReceiveSlotFeatures)
         {
             return false;
         }
@@ -508,13 +508,13 @@ public partial class MainWindow
             {
                 if (sourceIsClockwise)
                 {
-                    AddTriangle(geometry, topIndices[triangle.a], topIndices[triangle.b], topIndices[triangle.c]);
-                    AddTriangle(geometry, bottomIndices[triangle.a], bottomIndices[triangle.c], bottomIndices[triangle.b]);
+                    AddTriangle(geometry, topIndices[triangle.A], topIndices[triangle.B], topIndices[triangle.C]);
+                    AddTriangle(geometry, bottomIndices[triangle.A], bottomIndices[triangle.C], bottomIndices[triangle.B]);
                 }
                 else
                 {
-                    AddTriangle(geometry, topIndices[triangle.a], topIndices[triangle.c], topIndices[triangle.b]);
-                    AddTriangle(geometry, bottomIndices[triangle.a], bottomIndices[triangle.b], bottomIndices[triangle.c]);
+                    AddTriangle(geometry, topIndices[triangle.A], topIndices[triangle.C], topIndices[triangle.B]);
+                    AddTriangle(geometry, bottomIndices[triangle.A], bottomIndices[triangle.B], bottomIndices[triangle.C]);
                 }
             }
         }
