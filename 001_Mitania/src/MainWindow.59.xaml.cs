@@ -684,4 +684,12 @@ public partial class MainWindow : Window
                 yield return slotCandidate;
         }
     }
+
+    private readonly partial record struct ThicknessAdapterCandidate
+    {
+        // The limits that applying enforces: CalculateAdaptedThicknessSize clamps a new size to
+        // 0.1–5000 and ApplyThicknessAdapterSize never goes below 0.1.
+        public double GrowthCapacity => 5000.0 - CurrentSize;
+        public double CrushLimitSize => 0.1;
+    }
 }

@@ -292,7 +292,7 @@ public partial class MainWindow : Window
         public DateTimeOffset CreatedAtUtc { get; set; }
     }
 
-    private readonly record struct ThicknessAdapterCandidate(
+    private readonly partial record struct ThicknessAdapterCandidate(
         WorkspaceItem Item,
         double CurrentSize,
         bool ResizeWidth,
