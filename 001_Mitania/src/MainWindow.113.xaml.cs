@@ -12,7 +12,7 @@ public partial class MainWindow
 
     private sealed partial class GCodeWriterContext
     {
-    private void RunGroupedPasses(IReadOnlyList<LaserPlannedPath> paths, string phaseLabel, int defaultPassCount)
+    internal void RunGroupedPasses(IReadOnlyList<LaserPlannedPath> paths, string phaseLabel, int defaultPassCount)
     {
         // Paths with a blank LayerId all share one group. Groups keep the order in which each
         // layer first appears.

@@ -67,6 +67,26 @@ namespace Mitania
             return grid;
         }
 
+        // The generator dialogs' text box. Column is the grid column it starts in; callers that
+        // place it in a grid may still set their own.
+        private static TextBox CreateDialogTextBox(string text, int column = 0)
+        {
+            var textBox = new TextBox { Text = text, Height = 30, Padding = new Thickness(6, 3, 6, 3), VerticalContentAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(textBox, column);
+            return textBox;
+        }
+
+        // The text comes already localized. The primary button is the dialog's default button.
+        private static Button CreateDialogButton(string text, bool primary = false) => new Button
+        {
+            Content = text,
+            MinWidth = 86,
+            Height = 30,
+            Padding = new Thickness(12, 4, 12, 4),
+            IsDefault = primary,
+            FontWeight = primary ? FontWeights.SemiBold : FontWeights.Normal
+        };
+
         private ComboBox CreateDialogComboBox(IEnumerable<string> items, int selectedIndex = 0)
         {
             var combo = new ComboBox { Height = 30, Margin = new Thickness(0, 0, 0, 8), Style = TryFindResource("InputComboBox") as Style };
@@ -1331,6 +1351,49 @@ namespace Mitania
                 };
             }
         }
+        /// <summary>
+        /// Builds the tags from the tag maker's fields and places them like the tag generator does.
+        /// Without width and height texts the tag is the fixed 90 × 30 mm, widened by the part of
+        /// the corner radius that exceeds the margin (as the dialog's summary shows); without
+        /// column and row texts the parsed counts are used.
+        /// </summary>
+        private void CreateTagWithSettings(Window dialog, string marginText, string radiusText, string text, string fontFamilyName, string fontSizeText, bool isFontBold, int holeLayoutIndex, int holeKindIndex, string holeDiameterText, string holeSlotLengthText, string holeOffsetText, int columns, int rows, string gapXText, string gapYText, int shapeIndex, int textAlignmentIndex, bool centerInMachine, string lineGapText, string textMarginText, string textOffsetText, bool holeOnLeft, string widthText, string heightText, string columnsText, string rowsText, bool innerFrameEnabled, string innerFrameInsetText, string secondaryText, string secondaryFontSizeText)
+        {
+            double radius = shapeIndex == 1 && TryEvaluateDouble(radiusText, out double r, 0, 1000000) ? r : 0;
+            double margin = TryEvaluateDouble(marginText, out double m, 0, 1000000) ? m : 5;
+            widthText ??= Fmt(90 + Math.Max(0, radius - margin));
+            heightText ??= Fmt(30);
+            var holeLayout = holeLayoutIndex is >= 1 and <= 4 ? (TagHoleLayout)holeLayoutIndex : TagHoleLayout.None;
+            var holeKind = holeKindIndex is 1 or 2 ? (TagHoleKind)holeKindIndex : TagHoleKind.Circle;
+            var textAlignment = textAlignmentIndex is 0 or 2 ? (TagTextAlignment)textAlignmentIndex : TagTextAlignment.Center;
+            if (!TryReadTagGeneratorSettings(widthText, heightText, radiusText, text, secondaryText, fontSizeText, secondaryFontSizeText, lineGapText, textMarginText, textOffsetText, fontFamilyName, isFontBold, holeDiameterText, holeSlotLengthText, holeOffsetText, columnsText ?? columns.ToString(CultureInfo.InvariantCulture), rowsText ?? rows.ToString(CultureInfo.InvariantCulture), gapXText, gapYText, shapeIndex, holeOnLeft ? 0 : 1, holeLayout, holeKind, textAlignment, innerFrameEnabled, innerFrameInsetText, out var settings, out var validationError))
+            {
+                MessageBox.Show(validationError ?? Loc.T("Controlla i parametri della targhetta."), Loc.T("Crea tag"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            List<WorkspaceItem> items = CreateTagGeneratorItems(settings);
+            if (items.Count == 0)
+            {
+                MessageBox.Show(Loc.T("Il generatore non ha prodotto elementi validi."), Loc.T("Crea tag"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            // Same placement as the tag generator: centred with at least 5 mm from the origin, else
+            // the top-left corner at (5, 5).
+            Rect bounds = GetGeneratedItemsBounds(items);
+            var (machineWidth, machineHeight) = GetConfiguredMachineArea();
+            double left = centerInMachine ? Math.Max(5.0, (machineWidth - bounds.Width) / 2.0) : 5.0;
+            double top = centerInMachine ? Math.Max(5.0, (machineHeight - bounds.Height) / 2.0) : 5.0;
+            ShiftGeneratedItems(items, left - bounds.Left, top - bounds.Top);
+            SaveStateForUndo("TagMaker_Click");
+            foreach (WorkspaceItem item in items)
+                AddWorkspaceItem(item, true, true);
+            SelectItem(items[0]);
+            dialog.DialogResult = true;
+            UpdateStatus(Loc.F("Tag generati: {0} × {1}, formato {2} × {3} mm.", settings.Columns, settings.Rows, Fmt(settings.Width), Fmt(settings.Height)));
+        }
+
         private void TagMaker_Click(object sender, RoutedEventArgs e)
         {
             Window dialog = new()

@@ -170,6 +170,29 @@ namespace Mitania
         }
 
         /// <summary>
+        /// The update check the GRBL console asks for: the result is recorded like the startup
+        /// check, an available update is offered with the same prompt, otherwise the owner shows
+        /// the result. It runs queued on the dispatcher, so its errors are caught here.
+        /// </summary>
+        private async Task CheckForUpdatesManuallyAsync(Window owner)
+        {
+            try
+            {
+                UpdateCheckResult result = await CheckForUpdatesAsync(GetEffectiveUpdateManifestSource(_appConfig.Update.ManifestSource));
+                ApplyUpdateCheckResultToConfig(result);
+                SaveAppConfigurationToDisk();
+                if (result.IsUpdateAvailable)
+                    await ShowStartupUpdatePromptAsync(result);
+                else
+                    LocalizedMessageBox.Show(owner, result.StatusMessage, Loc.T("Aggiornamenti"), MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                UpdateStatus(Loc.F("Dynamic.111", $"Errore aggiornamento: {ex.Message}"));
+            }
+        }
+
+        /// <summary>
         /// Opens the GRBL console or macro view, or brings an existing one forward; both feature
         /// checks must pass first.
         /// </summary>
@@ -304,7 +327,7 @@ namespace Mitania
                     {
                         try
                         {
-                            _updateService.ApplyPreferences(_uiPreferences.Preferences);
+                            _appConfig.Normalize();
                             // The update check is queued rather than run inside the Closed
                             // handler.
                             Dispatcher.BeginInvoke(new Action(async () =>
