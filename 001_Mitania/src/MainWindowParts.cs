@@ -251,6 +251,30 @@ namespace Mitania
                 dialog.Close();
             }
 
+            // The machine page is checked before the safety page opens, with the same rules
+            // Finish applies again before saving.
+            internal bool hxk()
+            {
+                static bool Positive(string text, bool allowZero) => double.TryParse((text ?? string.Empty).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && (allowZero ? value >= 0.0 : value > 0.0);
+                var unit = MainWindow.ReadSpeedUnitComboBox(speedUnitBoxWizard);
+                string error = !Positive(widthBox.Text, false) ? Loc.T("Inserisci una larghezza area valida maggiore di zero.")
+                    : !Positive(heightBox.Text, false) ? Loc.T("Inserisci un'altezza area valida maggiore di zero.")
+                    : !Positive(powerWattsBox.Text, true) ? Loc.T("Inserisci una potenza nominale valida.")
+                    : !int.TryParse(maxSBoxWizard.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var maxS) || maxS <= 0 ? Loc.T("Inserisci un valore S-max valido maggiore di zero.")
+                    : !LaserSpeedUnits.TryParseDisplaySpeed(travelSpeedBoxWizard.Text, unit, out var travel) || travel <= 0.0 ? Loc.T("Inserisci una velocità G0 valida maggiore di zero.")
+                    : !LaserSpeedUnits.TryParseDisplaySpeed(frameSpeedBoxWizard.Text, unit, out var frame) || frame <= 0.0 ? Loc.T("Inserisci una velocità test cornice valida maggiore di zero.")
+                    : null;
+                if (error != null)
+                    wizardStatusText.Text = error;
+                return error == null;
+            }
+
+            // Clears a message left by an earlier failed check before the next page shows.
+            internal void hxf()
+            {
+                wizardStatusText.Text = string.Empty;
+            }
+
             internal void AcceptCheck_Checked(object sender, RoutedEventArgs e)
             {
                 RefreshWizardStepVisibility();

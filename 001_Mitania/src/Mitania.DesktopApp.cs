@@ -235,46 +235,12 @@ public partial class MainWindow
     /// </summary>
     private async void OpenGrblConsole_Click(object sender, RoutedEventArgs e)
     {
-        await OpenGrblConsoleWindowAsync(GrblConsoleInitialView.Console);
+        await OpenGrblConsoleAsync(GrblConsoleInitialView.Console);
     }
 
     private async void OpenGrblMacros_Click(object sender, RoutedEventArgs e)
     {
-        await OpenGrblConsoleWindowAsync(GrblConsoleInitialView.Macros);
-    }
-
-    private async Task OpenGrblConsoleWindowAsync(GrblConsoleInitialView initialView)
-    {
-        // Only one console window is kept. A loaded window is brought forward and switched to the
-        // requested view instead of opening a second one.
-        if (_grblConsoleWindow is { IsLoaded: true })
-        {
-            BringGrblConsoleWindowToFront(_grblConsoleWindow, initialView);
-            return;
-        }
-
-        var window = new GrblConsoleWindow(LoadGrblConsoleMacros(), _backendUrl, initialView)
-        {
-            Owner = this
-        };
-        // Templates are awaited before the window is shown, so it opens with them already loaded.
-        if (IsInstalledDocumentFeatureActive("grbl_macro_formula_templates"))
-        {
-            await window.EnsureMacroTemplatesLoadedAsync();
-        }
-        window.ConnectionConfirmed += SynchronizeMainLaserConnectionFromConsole;
-        // The field is cleared only if it still points at this window. A late Closed event from an
-        // older window must not drop a newer one.
-        window.Closed += (_, _) =>
-        {
-            if (ReferenceEquals(_grblConsoleWindow, window))
-            {
-                _grblConsoleWindow = null;
-            }
-        };
-        _grblConsoleWindow = window;
-        window.Show();
-        BringGrblConsoleWindowToFront(window, initialView);
+        await OpenGrblConsoleAsync(GrblConsoleInitialView.Macros);
     }
 
     private static void BringGrblConsoleWindowToFront(GrblConsoleWindow window, GrblConsoleInitialView initialView)
