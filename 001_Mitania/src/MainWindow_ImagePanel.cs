@@ -219,113 +219,6 @@ namespace Mitania
             Grid.SetColumn(processedPreview.Item1, 2);
             previewGrid.Children.Add(processedPreview.Item1);
 
-            // One scale and one pan are shared by both previews, which keeps their zoom and pan
-            // linked.
-            var previewScale = 1.0;
-            var previewPan = new Vector(0, 0);
-            GerberPoint? dragStart = null;
-            var dragPanStart = new Vector(0, 0);
-
-            void ApplyPreviewView()
-            {
-                UpdateImagePanelPreviewMatrices(
-                    originalPreview.Item2, processedPreview.Item2,
-                    originalPreview.Item3, processedPreview.Item3, previewScale, previewPan);
-            }
-
-            void SetPreviewView(double scale, Vector pan)
-            {
-                previewScale = scale;
-                previewPan = pan;
-                ApplyPreviewView();
-            }
-
-            void PreviewWheel(object? sender, MouseWheelEventArgs e)
-            {
-                if (e.Delta == 0)
-                    return;
-
-                // A sender that is not a Border falls back to the original preview.
-                var targetBorder = sender as Border ?? originalPreview.Item2;
-                var targetImage = ReferenceEquals(targetBorder, processedPreview.Item2)
-                    ? processedPreview.Item3
-                    : originalPreview.Item3;
-                var focus = e.GetPosition(targetBorder);
-                var imagePoint = GetPreviewImagePoint(
-                    targetImage, focus, previewScale, previewPan);
-
-                // Each event applies one fixed step of 1.18, whatever the delta size, and the
-                // scale stays between 0.2 and 12. At a limit the method returns before setting
-                // Handled, so the wheel event keeps bubbling.
-                var factor = e.Delta > 0 ? 1.18 : 1.0 / 1.18;
-                var targetScale = Math.Clamp(previewScale * factor, 0.2, 12.0);
-                if (Math.Abs(targetScale - previewScale) < 0.001)
-                    return;
-
-                // Before layout the border has no size, so the origin is used as the centre.
-                var imageCenter = targetBorder.ActualWidth <= 0 ||
-                    targetBorder.ActualHeight <= 0
-                    ? new Vector(0, 0)
-                    : new Vector(targetBorder.ActualWidth / 2.0,
-                        targetBorder.ActualHeight / 2.0);
-                // The pan is solved so that centre + (imagePoint - centre) * targetScale + pan
-                // falls on the cursor, which keeps the pixel under the pointer fixed while
-                // zooming. Example: a 400x300 border has centre (200,150). With the cursor at
-                // (300,150), imagePoint (250,150) and targetScale 2, pan.X is 300 - 200 - 50 * 2 =
-                // 0.
-                var pan = new Vector(
-                    focus.X - imageCenter.X - (imagePoint.X - imageCenter.X) * targetScale,
-                    focus.Y - imageCenter.Y - (imagePoint.Y - imageCenter.Y) * targetScale);
-                SetPreviewView(targetScale, pan);
-                e.Handled = true;
-            }
-
-            // Capturing the mouse keeps move and release events coming to this border while the
-            // pointer is dragged outside it.
-            void PreviewDown(object? sender, MouseButtonEventArgs e)
-            {
-                if (sender is not Border targetBorder)
-                    return;
-
-                dragStart = e.GetPosition(targetBorder);
-                dragPanStart = previewPan;
-                targetBorder.CaptureMouse();
-                e.Handled = true;
-            }
-
-            // The new pan is the pan at the time of the press plus the pointer's offset since
-            // then. Moves without the left button held do nothing.
-            void PreviewMove(object? sender, WpfMouseEventArgs e)
-            {
-                if (dragStart == null || e.LeftButton != MouseButtonState.Pressed ||
-                    sender is not Border targetBorder)
-                    return;
-
-                var current = e.GetPosition(targetBorder);
-                var start = dragStart.Value;
-                SetPreviewView(previewScale,
-                    dragPanStart + new Vector(current.X - start.X,
-                        current.Y - start.Y));
-            }
-
-            // dragStart is cleared even when the sender is not a Border, which ends any drag.
-            void PreviewUp(object? sender, MouseButtonEventArgs e)
-            {
-                if (sender is Border targetBorder)
-                    targetBorder.ReleaseMouseCapture();
-                dragStart = null;
-            }
-
-            // Both previews share the same handlers, so either one can start a zoom or a drag.
-            foreach (var previewBorder in new[]
-                     { originalPreview.Item2, processedPreview.Item2 })
-            {
-                previewBorder.MouseWheel += PreviewWheel;
-                previewBorder.MouseLeftButtonDown += PreviewDown;
-                previewBorder.MouseMove += PreviewMove;
-                previewBorder.MouseLeftButtonUp += PreviewUp;
-            }
-
             var actions = new Grid
             {
                 Margin = new Thickness(10, 3, 10, 4)
@@ -633,801 +526,128 @@ namespace Mitania
             footerRight.Children.Add(okButton);
             footerRight.Children.Add(cancelButton);
 
-            // suppressEvents marks programmatic changes, so the handlers and SchedulePreview
-            // ignore them.
-            var suppressEvents = false;
-            var userPresets = LoadUserImagePanelPresets();
-            var refreshingPresetCombo = false;
-
-            void RefreshPresetCombo(string? selectedName = null)
+            // The dialog's state and its handlers live in ImagePanelDialogContext.
+            var state = new ImagePanelDialogContext
             {
-                // refreshingPresetCombo stops the SelectionChanged handler from applying a preset
-                // while items are cleared and re-added.
-                refreshingPresetCombo = true;
-                presetCombo.Items.Clear();
-                foreach (var builtIn in BuiltInImagePanelPresets)
-                {
-                    presetCombo.Items.Add(new ImagePanelPresetItem(builtIn.Name, builtIn.Name, false));
-                }
+                owner = this,
+                dialog = dialog,
+                imageItem = imageItem,
+                sourcePath = sourcePath,
+                sourcePixelWidth = sourcePixelWidth,
+                sourcePixelHeight = sourcePixelHeight,
+                previewSource = previewSource,
+                processingSource = processingSource,
+                initialSettings = initialSettings,
+                imageRasterLayer = imageRasterLayer,
+                directImageEnabled = directImageEnabled,
+                currentLayerPowerPercent = currentLayerPowerPercent,
+                photoStudioSettings = photoStudioSettings,
+                hasStoredSettings = hasStoredSettings,
+                mutedBrush = mutedBrush,
+                originalPreview = originalPreview,
+                processedPreview = processedPreview,
+                previewScale = 1.0,
+                presetCombo = presetCombo,
+                userPresets = LoadUserImagePanelPresets(),
+                modeCombo = modeCombo,
+                dpiBox = dpiBox,
+                intervalBox = intervalBox,
+                directionCombo = directionCombo,
+                cellsBox = cellsBox,
+                angleBox = angleBox,
+                negativeCheckBox = negativeCheckBox,
+                invertDisplayCheckBox = invertDisplayCheckBox,
+                photoStudioButton = photoStudioButton,
+                photoStudioState = photoStudioState,
+                contrastRow = contrastRow,
+                brightnessRow = brightnessRow,
+                gammaRow = gammaRow,
+                enhanceRadiusRow = enhanceRadiusRow,
+                enhanceAmountRow = enhanceAmountRow,
+                imageHint = imageHint,
+                layerFields = layerFields,
+                thresholdRow = thresholdRow,
+                minPowerRow = minPowerRow,
+                maxPowerRow = maxPowerRow,
+                thresholdBox = thresholdBox,
+                minPowerBox = minPowerBox,
+                maxPowerBox = maxPowerBox,
+                // Restarted on every change, so a burst of edits renders the preview once.
+                previewTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) }
+            };
+            state.previewTimer.Tick += state.OnPreviewRenderTimerTick;
 
-                // A user preset named CurrentImagePanelPresetName is not listed. User presets
-                // follow the built-ins, sorted by name without regard to case.
-                foreach (var preset in userPresets
-                             .Where(p => !string.Equals(p.Name, CurrentImagePanelPresetName,
-                                 StringComparison.OrdinalIgnoreCase))
-                             .OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase))
-                {
-                    presetCombo.Items.Add(new ImagePanelPresetItem(preset.Name, preset.Name, true));
-                }
-
-                // With no explicit name, an item with stored settings targets
-                // CurrentImagePanelPresetName, and a new item targets the first built-in. If
-                // nothing matches, the combo is left with no selection.
-                var target = selectedName ?? (hasStoredSettings
-                    ? CurrentImagePanelPresetName
-                    : BuiltInImagePanelPresets[0].Name);
-                foreach (ImagePanelPresetItem item in presetCombo.Items)
-                {
-                    if (string.Equals(item.Value, target, StringComparison.OrdinalIgnoreCase))
-                    {
-                        presetCombo.SelectedItem = item;
-                        break;
-                    }
-                }
-                refreshingPresetCombo = false;
-            }
-            // These literal names must match a listed item; otherwise the combo starts with no
-            // selection.
-            RefreshPresetCombo(hasStoredSettings ? "Impostazioni correnti" : "Base");
-
-            // Commas are turned into dots and the text is parsed with the invariant culture, so
-            // "1,5" and "1.5" both read as 1.5. Values below minimum fail. Values above maximum
-            // are clamped silently, without rewriting the box. On failure the ref target is left
-            // untouched. With integer set, halves round away from zero.
-            bool Parse(System.Windows.Controls.TextBox box,
-                ref double value, double minimum,
-                double? maximum = null, bool integer = false)
+            // Both previews share the same handlers, so either one can start a zoom or a drag.
+            foreach (var previewBorder in new[] { originalPreview.Item2, processedPreview.Item2 })
             {
-                var normalized = (box.Text ?? string.Empty)
-                    .Trim().Replace(',', '.');
-                double number;
-                if (!double.TryParse(normalized,
-                        System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture,
-                        out number) || number < minimum)
-                    return false;
-                if (maximum != null)
-                    number = Math.Min(number, maximum.Value);
-                if (integer)
-                    number = Math.Round(number, MidpointRounding.AwayFromZero);
-                value = number;
-                return true;
+                previewBorder.MouseWheel += state.Preview_MouseWheel;
+                previewBorder.MouseLeftButtonDown += state.Preview_MouseDown;
+                previewBorder.MouseMove += state.OnImagePanelPreviewMouseMove;
+                previewBorder.MouseLeftButtonUp += state.OnImagePanelPreviewMouseUp;
             }
 
-            void UpdateModeUi(WorkspaceImageAdjustmentMode mode)
+            // Each slider keeps its value box in step and schedules the preview.
+            foreach (var row in new[] { contrastRow, brightnessRow, gammaRow, enhanceRadiusRow, enhanceAmountRow })
             {
-                thresholdRow.Visibility = mode ==
-                    WorkspaceImageAdjustmentMode.Threshold
-                    ? Visibility.Visible
-                    : Visibility.Collapsed;
-                var grayscale = mode ==
-                    WorkspaceImageAdjustmentMode.Grayscale;
-                minPowerRow.Visibility = grayscale
-                    ? Visibility.Visible
-                    : Visibility.Collapsed;
-                maxPowerRow.Visibility = grayscale
-                    ? Visibility.Visible
-                    : Visibility.Collapsed;
+                var sliderRow = new AdjustmentSliderRow { row = row, state = state };
+                row.Item2.ValueChanged += sliderRow.Slider_ValueChanged;
+                row.Item3.LostFocus += sliderRow.TextBox_LostFocus;
+                row.Item3.KeyDown += sliderRow.TextBox_KeyDown;
             }
 
-            void RefreshPhotoStudioState()
-            {
-                photoStudioState.Text = photoStudioSettings.Enabled
-                    ? Loc.F("PhotoStudio.Active", $"Studio foto: {photoStudioSettings.ProfileName}")
-                    : Loc.K("PhotoStudio.Inactive");
-                photoStudioState.Foreground = photoStudioSettings.Enabled
-                    ? new SolidColorBrush(Color.FromRgb(126, 211, 255))
-                    : mutedBrush;
-            }
+            modeCombo.SelectionChanged += state.OnImagePanelQuickOptionChanged;
+            directionCombo.SelectionChanged += state.OnImagePanelPreviewParameterChanged;
+            negativeCheckBox.Checked += state.OnImagePanelPreviewOptionChanged1;
+            negativeCheckBox.Unchecked += state.OnImagePanelPreviewOptionChanged2;
+            invertDisplayCheckBox.Checked += state.OnImagePanelPreviewOptionChanged3;
+            invertDisplayCheckBox.Unchecked += state.OnImagePanelPreviewParameterChanged;
+            cellsBox.TextChanged += state.OnImagePanelPreviewParameterChanged;
+            angleBox.TextChanged += state.OnImagePanelPreviewParameterChanged1;
+            thresholdBox.TextChanged += state.OnImagePanelPreviewParameterChanged2;
+            // A DPI change rewrites the dot spacing, and a spacing change rewrites the DPI.
+            dpiBox.TextChanged += state.OnImagePanelResolutionChanged;
+            intervalBox.TextChanged += state.OnImagePanelDpiChanged;
+            photoStudioButton.Click += state.OnImagePanelPhotoStudioClick;
+            presetCombo.SelectionChanged += state.OnImagePanelPresetSelected;
+            savePresetButton.Click += state.OnImagePanelPresetSave;
+            deletePresetButton.Click += state.DeletePresetButton_Click;
+            importPresetButton.Click += state.ImportPresetButton_Click;
+            exportPresetButton.Click += state.ExportPresetButton_Click;
+            resetButton.Click += state.ResetButton_Click;
+            tracingButton.Click += state.TraceButton_Click;
+            okButton.Click += state.RasterButton_Click;
+            cancelButton.Click += state.CancelButton_Click;
+            dialog.Closed += state.Dialog_Closed;
 
-            UpdateModeUi(ResolveImagePanelMode(initialSettings.Mode));
-            var syncingResolution = false;
-
-            WorkspaceImageAdjustmentSettings? pendingPreview = null;
-            // A debounce timer: edits only restart it, and rendering begins 180 ms after the last
-            // edit.
-            var previewTimer = new System.Windows.Threading.DispatcherTimer
-            {
-                Interval = TimeSpan.FromMilliseconds(180)
-            };
-            CancellationTokenSource? previewCancellation = null;
-            var previewRequestId = 0;
-            // Runs on the UI thread once the debounce expires. Each run cancels the previous token
-            // and takes a new request id. After the await, a result is shown only if its token was
-            // not cancelled and no newer request, from here or from SchedulePreview, has bumped
-            // the id. This stops a slow, older render from overwriting a newer one.
-            async void PreviewTimerTick(object? sender, EventArgs e)
-            {
-                previewTimer.Stop();
-                if (pendingPreview == null)
-                    return;
-
-                var settings = pendingPreview;
-                pendingPreview = null;
-                previewCancellation?.Cancel();
-                previewCancellation?.Dispose();
-                var cancellation = new CancellationTokenSource();
-                previewCancellation = cancellation;
-                var requestId = ++previewRequestId;
-                try
-                {
-                    var processedPreviewSource = await Task.Run(() =>
-                    {
-                        cancellation.Token.ThrowIfCancellationRequested();
-                        return ApplyImagePanelPreviewAdjustmentsCancellable(
-                            processingSource, settings, cancellation.Token);
-                    }, cancellation.Token);
-                    if (cancellation.IsCancellationRequested ||
-                        requestId != previewRequestId)
-                        return;
-                    processedPreview.Item3.Source = processedPreviewSource;
-                }
-                catch (OperationCanceledException)
-                {
-                    // A newer preview request replaced this one before it
-                    // could finish. Nothing to display.
-                }
-                finally
-                {
-                    // A newer tick or SchedulePreview may already have replaced or cleared
-                    // previewCancellation. Only the source still owned by this run is disposed and
-                    // cleared.
-                    if (ReferenceEquals(previewCancellation, cancellation))
-                    {
-                        previewCancellation.Dispose();
-                        previewCancellation = null;
-                    }
-                }
-            }
-            previewTimer.Tick += PreviewTimerTick;
-
-            // Hooks every Slider found anywhere in the row tuple, whatever its position.
-            void WatchSliderRow(System.Runtime.CompilerServices.ITuple row)
-            {
-                for (var index = 0; index < row.Length; index++)
-                {
-                    if (row[index] is WpfSlider slider)
-                        slider.ValueChanged += (_, __) => SchedulePreview();
-                }
-            }
-            WatchSliderRow(contrastRow);
-            WatchSliderRow(brightnessRow);
-            WatchSliderRow(gammaRow);
-            WatchSliderRow(enhanceRadiusRow);
-            WatchSliderRow(enhanceAmountRow);
-            var grayscalePowerInitialized = imageItem.RasterSettingsVersion >= 6 ||
-                initialSettings.Mode == WorkspaceImageAdjustmentMode.Grayscale;
-
-            // Every edit passes through here. If either power box fails to parse, nothing is
-            // scheduled and the signature is left as it is. The preview then shows the last valid
-            // settings until both boxes are valid again.
-            void SchedulePreview(
-                bool reprocessPreview = true,
-                bool invalidateCachedRaster = true)
-            {
-                if (suppressEvents)
-                    return;
-                if (!Parse(minPowerBox, ref initialSettings.MinPowerPercent,
-                        0.0, 100.0) ||
-                    !Parse(maxPowerBox, ref initialSettings.MaxPowerPercent,
-                        0.0, 100.0))
-                    return;
-                // Keeps min <= max: a min typed above max is pulled down to max, and the box text
-                // is not rewritten.
-                initialSettings.MinPowerPercent = Math.Min(
-                    initialSettings.MinPowerPercent,
-                    initialSettings.MaxPowerPercent);
-                initialSettings.MaxPowerPercent = Math.Max(
-                    initialSettings.MaxPowerPercent,
-                    initialSettings.MinPowerPercent);
-                // Power values reach the image layer as soon as both boxes parse, not only on OK.
-                if (imageRasterLayer.IsImageLayer)
-                {
-                    imageRasterLayer.ImageMaxPowerPercent =
-                        initialSettings.MaxPowerPercent;
-                    imageRasterLayer.ImageMinPowerPercent =
-                        initialSettings.MinPowerPercent;
-                    grayscalePowerInitialized = true;
-                }
-                UpdateModeUi(initialSettings.Mode);
-                // The snapshot is taken now, so edits made before the timer fires don't change
-                // this request. Only the newest snapshot is ever rendered.
-                pendingPreview = initialSettings.Clone();
-                // With reprocessPreview false, the current processed image stays visible and any
-                // running render continues. The timer still restarts, so a new render follows 180
-                // ms later.
-                if (reprocessPreview)
-                {
-                    previewRequestId++;
-                    previewCancellation?.Cancel();
-                    previewCancellation?.Dispose();
-                    previewCancellation = null;
-                    processedPreview.Item3.Source = null;
-                }
-                // The invert-display toggle passes false for both flags because it only changes
-                // preview backgrounds and labels, not any setting.
-                if (invalidateCachedRaster)
-                    lastVectorizationSettingsSignature = string.Empty;
-                // Stop followed by Start restarts the 180 ms interval, so a burst of edits leads
-                // to one render after the last edit.
-                previewTimer.Stop();
-                previewTimer.Start();
-            }
-
-            // Picking Direct turns on the layer's direct mode, when the feature is licensed, and
-            // then sets the combo back to Grayscale with events suppressed so this handler is not
-            // re-entered. Any other mode turns direct mode off on the layer at once.
-            modeCombo.SelectionChanged += (_, __) =>
-            {
-                if (suppressEvents || modeCombo.SelectedItem == null)
-                    return;
-                var mode = ResolveImagePanelMode(
-                    ((ImagePanelModeItem)modeCombo.SelectedItem).Mode);
-                bool limitActivation = false;
-                if (mode == WorkspaceImageAdjustmentMode.Direct)
-                {
-                    if (IsProFeatureAvailable(Mitania.Licensing.ProductFeature.DirectImage))
-                    {
-                        imageRasterLayer.ImageDirectMode = true;
-                        imageItem.RasterMode = "Scala grigi (potenza variabile)";
-                        directImageEnabled = true;
-                        limitActivation = true;
-                    }
-                    mode = WorkspaceImageAdjustmentMode.Grayscale;
-                    suppressEvents = true;
-                    // First throws if no item has the Mode "Grayscale".
-                    modeCombo.SelectedItem = modeCombo.Items.OfType<ImagePanelModeItem>()
-                        .First(item => item.Mode == "Grayscale");
-                    suppressEvents = false;
-                }
-                else
-                {
-                    imageRasterLayer.ImageDirectMode = false;
-                }
-                initialSettings.Mode = mode;
-                UpdateModeUi(initialSettings.Mode);
-                SchedulePreview();
-                if (limitActivation)
-                    UpdateVectorResolutionWarningAndControls();
-            };
-
-            // The stored direction also records the Negative state at the moment of this change.
-            // Toggling Negative on its own does not rewrite it.
-            directionCombo.SelectionChanged += (_, __) =>
-            {
-                if (suppressEvents || directionCombo.SelectedItem == null)
-                    return;
-                var horizontal = directionCombo.SelectedItem is ImagePanelModeItem item &&
-                    string.Equals(item.Mode, "Horizontal", StringComparison.OrdinalIgnoreCase);
-                imageItem.RasterDirection = horizontal
-                    ? (negativeCheckBox.IsChecked == true
-                        ? Loc.T("Orizzontale negativo")
-                        : Loc.T("Orizzontale"))
-                    : (negativeCheckBox.IsChecked == true
-                        ? Loc.T("Verticale negativo")
-                        : Loc.T("Verticale"));
-            };
-
-            negativeCheckBox.Checked += (_, __) =>
-            {
-                initialSettings.Negative = true;
-                SchedulePreview();
-            };
-            negativeCheckBox.Unchecked += (_, __) =>
-            {
-                initialSettings.Negative = false;
-                SchedulePreview();
-            };
-
-            void SetPreviewDisplayInverted(bool inverted)
-            {
-                foreach (var previewBorder in new[]
-                         { originalPreview.Item2, processedPreview.Item2 })
-                    previewBorder.Background = inverted ? WpfBrushes.White : splitBrush;
-                originalPreview.Item4.Text = inverted
-                    ? Loc.T("Originale (invertita)")
-                    : Loc.T("Originale");
-                processedPreview.Item4.Text = inverted
-                    ? Loc.T("Elaborata (invertita)")
-                    : Loc.T("Elaborata");
-            }
-
-            invertDisplayCheckBox.Checked += (_, __) =>
-            {
-                SetPreviewDisplayInverted(true);
-                SchedulePreview(false, false);
-            };
-            invertDisplayCheckBox.Unchecked += (_, __) =>
-            {
-                SetPreviewDisplayInverted(false);
-                SchedulePreview(false, false);
-            };
-
-            cellsBox.TextChanged += (_, __) =>
-            {
-                // syncingResolution blocks re-entry among the three linked resolution boxes while
-                // one of them is being handled.
-                if (suppressEvents || syncingResolution)
-                    return;
-                syncingResolution = true;
-                if (Parse(cellsBox, ref initialSettings.CellsPerInch, 10.0, 1000.0))
-                {
-                    const double preparationDpi = 96.0;
-                    // Cells per inch and output DPI are kept equal. Taking SvgMillimetresPerInch
-                    // as 25.4: 254 cells per inch is 10 cells per mm. That gives a GridCellWidth
-                    // of 96 / 10 = 9.6 and an interval of 0.100 mm.
-                    var cellsPerMillimetre =
-                        initialSettings.CellsPerInch / SvgMillimetresPerInch;
-                    initialSettings.GridCellWidth = Math.Max(
-                        0.01, preparationDpi / cellsPerMillimetre);
-                    initialSettings.GridOutputCellWidth = initialSettings.GridCellWidth;
-                    initialSettings.OutputDpi = initialSettings.CellsPerInch;
-                    // suppressEvents stops the DPI and interval handlers from reacting to these
-                    // programmatic writes. It must be cleared before SchedulePreview, which
-                    // returns at once while it is set.
-                    suppressEvents = true;
-                    dpiBox.Text = initialSettings.OutputDpi.ToString(
-                        "0.0", System.Globalization.CultureInfo.CurrentCulture);
-                    intervalBox.Text = (SvgMillimetresPerInch /
-                        initialSettings.OutputDpi).ToString(
-                        "0.000",
-                        System.Globalization.CultureInfo.CurrentCulture);
-                    suppressEvents = false;
-                    SchedulePreview();
-                    UpdateVectorResolutionWarningAndControls();
-                }
-                else
-                {
-                    // An unparsable or too-small entry keeps the previous value but still
-                    // reschedules the preview.
-                    SchedulePreview();
-                }
-                syncingResolution = false;
-            };
-
-            // An angle below -90 is rejected; one above 90 is clamped to 90.
-            angleBox.TextChanged += (_, __) =>
-            {
-                if (Parse(angleBox, ref initialSettings.DitherAngleDegrees, -90.0, 90.0))
-                    SchedulePreview();
-            };
-
-            // The threshold is a whole number from 0 to 255. Larger values are treated as 255, and
-            // halves round away from zero.
-            thresholdBox.TextChanged += (_, __) =>
-            {
-                double threshold = initialSettings.Threshold;
-                if (Parse(thresholdBox, ref threshold, 0, 255, true))
-                {
-                    initialSettings.Threshold = (int)threshold;
-                    SchedulePreview();
-                }
-            };
-
-            dpiBox.TextChanged += (_, __) =>
-            {
-                if (suppressEvents || syncingResolution)
-                    return;
-                syncingResolution = true;
-                double dpi = initialSettings.OutputDpi > 0
-                    ? initialSettings.OutputDpi
-                    : 318.0;
-                if (Parse(dpiBox, ref dpi, 10.0, 1000.0))
-                {
-                    initialSettings.OutputDpi = dpi;
-                    const double preparationDpi = 96.0;
-                    var cellsPerMillimetre = dpi / SvgMillimetresPerInch;
-                    initialSettings.GridCellWidth = Math.Max(
-                        0.01, preparationDpi / cellsPerMillimetre);
-                    initialSettings.GridOutputCellWidth = initialSettings.GridCellWidth;
-                    initialSettings.CellsPerInch = dpi;
-                    suppressEvents = true;
-                    cellsBox.Text = dpi.ToString(
-                        "0.0", System.Globalization.CultureInfo.CurrentCulture);
-                    intervalBox.Text = (SvgMillimetresPerInch / dpi).ToString(
-                        "0.000",
-                        System.Globalization.CultureInfo.CurrentCulture);
-                    suppressEvents = false;
-                    SchedulePreview();
-                    UpdateVectorResolutionWarningAndControls();
-                }
-                else
-                {
-                    SchedulePreview();
-                }
-                syncingResolution = false;
-            };
-
-            intervalBox.TextChanged += (_, __) =>
-            {
-                if (suppressEvents || syncingResolution)
-                    return;
-                syncingResolution = true;
-                var intervalText = (intervalBox.Text ?? string.Empty).Trim().Replace(',', '.');
-                double mm;
-                if (double.TryParse(intervalText,
-                        System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture,
-                        out mm) && mm >= 0.01 && mm <= 25.4)
-                {
-                    // The accepted range here is in millimetres. Taking SvgMillimetresPerInch as
-                    // 25.4, 0.1 mm gives 254 DPI, 0.01 mm gives 2540 and 25.4 mm gives 1.
-                    var dpi = SvgMillimetresPerInch / mm;
-                    var normalizedIntervalText = mm.ToString(
-                        "0.000", System.Globalization.CultureInfo.InvariantCulture);
-                    initialSettings.GridCellWidth = mm;
-                    initialSettings.GridOutputCellWidth = mm;
-                    initialSettings.OutputDpi = dpi;
-                    initialSettings.CellsPerInch = dpi;
-                    suppressEvents = true;
-                    cellsBox.Text = dpi.ToString(
-                        "0.0", System.Globalization.CultureInfo.CurrentCulture);
-                    dpiBox.Text = dpi.ToString(
-                        "0.0", System.Globalization.CultureInfo.CurrentCulture);
-                    // The box is rewritten only when its text differs from the 0.000 form. The
-                    // caret is then moved to the end so typing can continue.
-                    if (!string.Equals(
-                            NormalizeImagePanelNumberText(intervalBox.Text),
-                            normalizedIntervalText,
-                            StringComparison.Ordinal))
-                    {
-                        intervalBox.Text = normalizedIntervalText;
-                        intervalBox.CaretIndex = intervalBox.Text.Length;
-                    }
-                    suppressEvents = false;
-                    SchedulePreview();
-                    UpdateVectorResolutionWarningAndControls();
-                }
-                else
-                {
-                    SchedulePreview();
-                }
-                syncingResolution = false;
-            };
-
-            // OpenPhotoStudioDialog can replace both the photo-studio settings and the main
-            // settings through ref. The label is refreshed only when it returns true.
-            photoStudioButton.Click += (_, __) =>
-            {
-                if (!OpenPhotoStudioDialog(dialog, sourcePath,
-                        ref photoStudioSettings, ref initialSettings))
-                    return;
-
-                photoStudioState.Text = photoStudioSettings.Enabled
-                    ? Loc.F("PhotoStudio.Active", $"Studio foto: {photoStudioSettings.ProfileName}")
-                    : Loc.K("PhotoStudio.Inactive");
-                photoStudioState.Foreground = photoStudioSettings.Enabled
-                    ? new SolidColorBrush(Color.FromRgb(126, 211, 255))
-                    : mutedBrush;
-                SchedulePreview();
-            };
-
-            // Built-in presets are looked up first, so a user preset that shares a built-in's name
-            // is never applied from here.
-            presetCombo.SelectionChanged += (_, __) =>
-            {
-                if (refreshingPresetCombo ||
-                    presetCombo.SelectedItem is not ImagePanelPresetItem item)
-                    return;
-
-                WorkspaceImageAdjustmentSettings? preset =
-                    BuiltInImagePanelPresets.FirstOrDefault(
-                        p => string.Equals(p.Name, item.Value,
-                            StringComparison.OrdinalIgnoreCase)) ??
-                    userPresets.FirstOrDefault(
-                        p => string.Equals(p.Name, item.Value, StringComparison.OrdinalIgnoreCase));
-                if (preset == null)
-                    return;
-                ApplyImagePanelPresetToSettings(preset, initialSettings);
-                photoStudioSettings = (initialSettings.PhotoStudio ??
-                    PhotoStudioSettings.CreateDefault()).Clone();
-                photoStudioState.Text = photoStudioSettings.Enabled
-                    ? Loc.F("PhotoStudio.Active", $"Studio foto: {photoStudioSettings.ProfileName}")
-                    : Loc.K("PhotoStudio.Inactive");
-                SchedulePreview();
-            };
-
-            // Saves the current settings, including the dialog's current photo-studio settings, to
-            // a file named after the preset. It then reloads all user presets from disk and
-            // selects the new one.
-            savePresetButton.Click += (_, __) =>
-            {
-                var preset = initialSettings.Clone();
-                preset.IsBuiltIn = false;
-                var dialogResult = ShowTextInputDialog(dialog,
-                    Loc.T("Salva preset immagine"), Loc.T("Nome del preset:"),
-                    preset.Name, BuildUniqueImagePresetName(preset.Name));
-                if (!dialogResult.Confirmed)
-                    return;
-
-                var name = (dialogResult.Value ?? string.Empty).Trim();
-                if (string.IsNullOrEmpty(name))
-                {
-                    Mitania.Localization.LocalizedMessageBox.Show(dialog,
-                        Loc.T("Specificare un nome preset valido."), Loc.T("Preset immagine"), MessageBoxButton.OK,
-                        MessageBoxImage.Warning);
-                    return;
-                }
-
-                preset.Name = name;
-                preset.IsBuiltIn = false;
-                preset.SelectedPresetName = name;
-                preset.PhotoStudio = photoStudioSettings.Clone();
-                SaveImagePanelPresetFile(BuildImagePanelPresetPath(name), preset);
-                userPresets = LoadUserImagePanelPresets();
-                RefreshPresetCombo(name);
-            };
-
-            deletePresetButton.Click += (_, __) =>
-            {
-                // Only user presets can be deleted; for a built-in, a message is shown instead.
-                if (presetCombo.SelectedItem is not ImagePanelPresetItem item || !item.IsUser)
-                {
-                    Mitania.Localization.LocalizedMessageBox.Show(dialog,
-                        Loc.T("Selezionare un preset salvato da eliminare."), Loc.T("Preset immagine"), MessageBoxButton.OK,
-                        MessageBoxImage.Information);
-                    return;
-                }
-                if (Mitania.Localization.LocalizedMessageBox.Show(dialog,
-                        Loc.F("Dynamic.010", $"Eliminare il preset '{item.Value}'?"),
-                        Loc.T("Preset immagine"), MessageBoxButton.YesNo,
-                        MessageBoxImage.Question) != MessageBoxResult.Yes)
-                    return;
-
-                var path = MakeFileNameFromPresetName(item.Value);
-                if (File.Exists(path))
-                    File.Delete(path);
-                userPresets = LoadUserImagePanelPresets();
-                // RefreshPresetCombo suppresses SelectionChanged, so reselecting "Base" after a
-                // delete only changes the combo and leaves the current settings as they were. The
-                // same holds after save and import.
-                RefreshPresetCombo("Base");
-            };
-
-            importPresetButton.Click += (_, __) =>
-            {
-                try
-                {
-                    var raw = ShowTextInputDialogCore(dialog,
-                        "Importa schema", "File schema (.json o .xcpreset):", "",
-                        "Schemi immagine|*.json;*.xcpreset|JSON|*.json|" +
-                        "XCPRESET|*.xcpreset|Tutti i file|*.*");
-                    if (!raw.Confirmed)
-                        return;
-                    var path = (raw.Value ?? string.Empty).Trim().Trim('"');
-                    // A bare file name is resolved against the preset directory. A missing file,
-                    // or a preset that fails to load, ends the import without a message.
-                    if (!string.IsNullOrWhiteSpace(path) &&
-                        !Path.IsPathRooted(path))
-                        path = Path.Combine(
-                            ImagePanelPresetDirectory, path);
-                    if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
-                        return;
-                    var preset = LoadImagePanelPresetFile(path);
-                    if (preset == null)
-                        return;
-                    var fileName = Path.GetFileNameWithoutExtension(path);
-                    if (!string.IsNullOrWhiteSpace(fileName))
-                        preset.Name = fileName;
-                    preset.IsBuiltIn = false;
-                    // The file name becomes the preset name, and BuildUniqueImagePresetName is
-                    // then applied to it.
-                    preset.Name = BuildUniqueImagePresetName(preset.Name);
-                    preset.SelectedPresetName = preset.Name;
-                    var destination = BuildImagePanelPresetPath(preset.Name);
-                    Directory.CreateDirectory(ImagePanelPresetDirectory);
-                    // Copying a file onto itself is skipped. Otherwise the source file is copied
-                    // unchanged, overwriting any file at the destination.
-                    if (!string.Equals(Path.GetFullPath(path),
-                            Path.GetFullPath(destination),
-                            StringComparison.OrdinalIgnoreCase))
-                        File.Copy(path, destination, true);
-                    userPresets = LoadUserImagePanelPresets();
-                    RefreshPresetCombo(preset.Name);
-                    // The preset is applied explicitly because the selection made by
-                    // RefreshPresetCombo does not trigger the preset handler.
-                    ApplyImagePanelPresetToSettings(
-                        preset, initialSettings);
-                    photoStudioSettings = (initialSettings.PhotoStudio ??
-                        PhotoStudioSettings.CreateDefault()).Clone();
-                    photoStudioState.Text = photoStudioSettings.Enabled
-                        ? Loc.F("PhotoStudio.Active", $"Studio foto: {photoStudioSettings.ProfileName}")
-                        : Loc.K("PhotoStudio.Inactive");
-                    SchedulePreview();
-                    Mitania.Localization.LocalizedMessageBox.Show(dialog,
-                        Loc.F("Dynamic.011", $"Preset '{preset.Name}' importato in:\n{destination}"),
-                        Loc.T("Preset immagine"), MessageBoxButton.OK,
-                        MessageBoxImage.Information);
-                }
-                catch (Exception ex)
-                {
-                    Mitania.Localization.LocalizedMessageBox.Show(dialog, ex.Message,
-                        Loc.T("Importa preset"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                }
-            };
-
-            exportPresetButton.Click += (_, __) =>
-            {
-                if (presetCombo.SelectedItem is not ImagePanelPresetItem item)
-                    return;
-                try
-                {
-                    WorkspaceImageAdjustmentSettings preset;
-                    // A user preset is reread from disk. If its file is gone or fails to load, the
-                    // first built-in preset is exported in its place under the chosen file name.
-                    // Built-in presets are saved straight from the built-in list.
-                    if (item.IsUser)
-                    {
-                        var path = MakeFileNameFromPresetName(item.Value);
-                        var loaded = File.Exists(path) ? LoadImagePanelPresetFile(path) : null;
-                        preset = loaded ?? BuiltInImagePanelPresets[0].Clone();
-                    }
-                    else
-                    {
-                        preset = BuiltInImagePanelPresets.FirstOrDefault(p =>
-                            string.Equals(p.Name, item.Value, StringComparison.OrdinalIgnoreCase)) ??
-                            BuiltInImagePanelPresets[0].Clone();
-                    }
-
-                    var defaultFileName = SanitizeFileName(preset.Name) + ".json";
-                    var raw = ShowTextInputDialogCore(dialog,
-                        Loc.T("Esporta preset"), Loc.T("Nome file:"), defaultFileName,
-                        "JSON|*.json|Tutti i file|*.*", false);
-                    if (!raw.Confirmed)
-                        return;
-                    var fileName = InferFileNameFromDatabasePath(raw.Value ?? string.Empty, ".json");
-                    if (string.IsNullOrWhiteSpace(fileName))
-                        return;
-                    Directory.CreateDirectory(ImagePanelPresetDirectory);
-                    var destination = Path.Combine(ImagePanelPresetDirectory, fileName);
-                    SaveImagePanelPresetFile(destination, preset);
-                    Mitania.Localization.LocalizedMessageBox.Show(dialog,
-                        Loc.F("Dynamic.012", $"Preset esportato in:\n{destination}"), Loc.T("Preset immagine"), MessageBoxButton.OK,
-                        MessageBoxImage.Information);
-                }
-                catch (Exception ex)
-                {
-                    Mitania.Localization.LocalizedMessageBox.Show(dialog, ex.Message,
-                        Loc.T("Esporta preset"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                }
-            };
-
-            resetButton.Click += (_, __) =>
-            {
-                ApplyImagePanelPresetToSettings(
-                    BuiltInImagePanelPresets[0], initialSettings);
-                photoStudioSettings = (initialSettings.PhotoStudio ??
-                    PhotoStudioSettings.CreateDefault()).Clone();
-                photoStudioState.Text = photoStudioSettings.Enabled
-                    ? Loc.F("PhotoStudio.Active", $"Studio foto: {photoStudioSettings.ProfileName}")
-                    : Loc.K("PhotoStudio.Inactive");
-                SchedulePreview();
-            };
-            cancelButton.Click += (_, __) => dialog.DialogResult = false;
-
-            tracingButton.Click += async (_, __) =>
-            {
-                double threshold = initialSettings.Threshold;
-                // The boxes are parsed in order and parsing stops at the first failure. Boxes
-                // already parsed by then have written their values into initialSettings. Threshold
-                // goes through a local double because the setting is an int.
-                if (!Parse(cellsBox, ref initialSettings.CellsPerInch, 10.0, 1000.0) ||
-                    !Parse(angleBox, ref initialSettings.DitherAngleDegrees, -90.0, 90.0) ||
-                    !Parse(thresholdBox, ref threshold, 0, 255, true) ||
-                    !Parse(dpiBox, ref initialSettings.OutputDpi, 10.0, 1000.0) ||
-                    !Parse(minPowerBox, ref initialSettings.MinPowerPercent, 0.0, 100.0) ||
-                    !Parse(maxPowerBox, ref initialSettings.MaxPowerPercent, 0.0, 100.0))
-                {
-                    Mitania.Localization.LocalizedMessageBox.Show(dialog,
-                        Loc.T("Verificare i parametri numerici. Il DPI deve essere compreso tra 10 e 1000."),
-                        Loc.T("Pannello immagine"), MessageBoxButton.OK,
-                        MessageBoxImage.Warning);
-                    return;
-                }
-                initialSettings.Threshold = (int)threshold;
-                try
-                {
-                    // Pending and running previews are cancelled first, so none can replace the
-                    // processed image once the item goes to tracing.
-                    previewCancellation?.Cancel();
-                    previewCancellation?.Dispose();
-                    previewCancellation = null;
-                    previewRequestId++;
-                    previewTimer.Stop();
-                    pendingPreview = null;
-
-                    // Settings are written to the item before the resolution check. They stay
-                    // applied even if the user declines the warning or tracing returns null.
-                    ApplySettingsToImageItem(
-                        imageItem,
-                        imageRasterLayer,
-                        sourcePath,
-                        sourcePixelWidth,
-                        sourcePixelHeight,
-                        initialSettings);
-                    lastVectorizationSettingsSignature = string.Empty;
-                    var postLimit = UpdateVectorResolutionWarningAndControls();
-                    if (postLimit.HasWarning)
-                    {
-                        var continueGeneration = ShowVectorResolutionWarning(
-                            postLimit.PathCount, GetRasterResolutionMode());
-                        if (!continueGeneration)
-                            return;
-                    }
-
-                    var traced = await GenerateTracedImageItemAsync(imageItem);
-                    if (traced == null)
-                        return;
-
-                    var tracingLayer = GetSafeRasterOutputLayer(
-                        _jobPlanController.ResolveEffectiveLayer(imageItem.Layer));
-                    // The traced item replaces the source item in the workspace. The dialog closes
-                    // only after the removal and the addition are both done.
-                    Workspace.Remove(imageItem);
-                    traced.Layer = ImportImageToLaserLayer;
-                    traced.RasterOutputLayer = tracingLayer!.Name;
-                    Workspace.Add(traced);
-                    dialog.DialogResult = true;
-                }
-                catch (Exception ex)
-                {
-                    Mitania.Localization.LocalizedMessageBox.Show(dialog,
-                        Loc.F("Dynamic.013", $"Impossibile completare il tracciamento.\n{ex.Message}"),
-                        Loc.T("Tracciamento immagini"), MessageBoxButton.OK,
-                        MessageBoxImage.Warning);
-                }
-            };
-
-            okButton.Click += (_, __) =>
-            {
-                // The same validation as for tracing, but without tracing.
-                double threshold = initialSettings.Threshold;
-                if (!Parse(cellsBox, ref initialSettings.CellsPerInch, 10.0, 1000.0) ||
-                    !Parse(angleBox, ref initialSettings.DitherAngleDegrees, -90.0, 90.0) ||
-                    !Parse(thresholdBox, ref threshold, 0, 255, true) ||
-                    !Parse(dpiBox, ref initialSettings.OutputDpi, 10.0, 1000.0) ||
-                    !Parse(minPowerBox, ref initialSettings.MinPowerPercent, 0.0, 100.0) ||
-                    !Parse(maxPowerBox, ref initialSettings.MaxPowerPercent, 0.0, 100.0))
-                {
-                    Mitania.Localization.LocalizedMessageBox.Show(dialog,
-                        Loc.T("Verificare i parametri numerici. Il DPI deve essere compreso tra 10 e 1000."),
-                        Loc.T("Pannello immagine"), MessageBoxButton.OK,
-                        MessageBoxImage.Warning);
-                    return;
-                }
-                initialSettings.Threshold = (int)threshold;
-
-                ApplySettingsToImageItem(
-                    imageItem, imageRasterLayer, sourcePath,
-                    sourcePixelWidth, sourcePixelHeight, initialSettings);
-                lastVectorizationSettingsSignature = string.Empty;
-                dialog.DialogResult = true;
-            };
-            // Stops the timer and cancels any render still running, so neither touches the closed
-            // window.
-            dialog.Closed += (_, __) =>
-            {
-                previewTimer.Stop();
-                previewCancellation?.Cancel();
-                previewCancellation?.Dispose();
-            };
-
-            // Opening the dialog runs SchedulePreview. That already writes the parsed power values
-            // to an image layer and resets lastVectorizationSettingsSignature.
-            RefreshPhotoStudioState();
-            ApplyPreviewView();
-            SchedulePreview();
+            state.RefreshImagePanelPresetCombo(hasStoredSettings ? "Impostazioni correnti" : "Base");
+            state.OnImagePanelControlsChanged();
+            state.ApplyPreviewTransform();
+            state.ScheduleImagePanelPreview();
             dialog.ShowDialog();
+        }
+
+        /// <summary>
+        /// Reads the user presets that SaveUserImagePanelPresets writes, one file each.
+        /// </summary>
+        private static List<ImagePanelPreset> LoadUserImagePanelPresets()
+        {
+            var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Vectorforge", "ImagePanelPresets");
+            var presets = new List<ImagePanelPreset>();
+            if (!Directory.Exists(directory))
+                return presets;
+            foreach (var path in Directory.GetFiles(directory, "*.vfimgpreset"))
+            {
+                // A file that cannot be read as a preset is left out of the list.
+                try
+                {
+                    if (System.Text.Json.JsonSerializer.Deserialize<ImagePanelPreset>(File.ReadAllText(path)) is { } preset && !string.IsNullOrWhiteSpace(preset.Name))
+                        presets.Add(preset);
+                }
+                catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or UnauthorizedAccessException)
+                {
+                }
+            }
+            return presets;
         }
 
         /// <summary>
