@@ -951,5 +951,18 @@ namespace Mitania
             WorkspaceCanvas.Focus();
             Keyboard.Focus(WorkspaceCanvas);
         }
+
+        /// <summary>
+        /// Rounds a coordinate to the nearest grid line while grid snapping is on; otherwise the
+        /// value is returned as it is.
+        /// </summary>
+        private double Snap(double value)
+        {
+            if (!IsInteractionSnapToGridEnabled())
+                return value;
+
+            var step = GetGridSnapStep();
+            return Math.Round(value / step) * step;
+        }
     }
 }
