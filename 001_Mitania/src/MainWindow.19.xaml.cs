@@ -192,64 +192,6 @@ public partial class MainWindow : Window
     private System.Windows.Media.Brush ContextualHelpResourceBrush(string resourceKey, string fallbackHex) =>
         TryFindResource(resourceKey) as System.Windows.Media.Brush ?? ContextualHelpBrush(fallbackHex);
 
-    private async Task OpenGrblMachineSettingsDialogAsync(Window owner, Button sourceButton)
-    {
-        // Without a connected controller no dialog opens; only a message is shown.
-        if (_activeController == null || !_activeController.IsConnected)
-        {
-            RequestShowMessage(
-                "Impostazioni controller",
-                "Connetti prima il controller laser attivo: le impostazioni vengono lette direttamente dal firmware GRBL e modificate solo dopo verifica.",
-                MessageBoxButton.OK,
-                MessageBoxImage.Information,
-                owner);
-            return;
-        }
-
-        // Stays disabled while the dialog is open; finally re-enables it even when opening or
-        // reading fails.
-        sourceButton.IsEnabled = false;
-        try
-        {
-            // The dialog edits a deep copy, so the active laser profile changes only through the
-            // SettingsApplied handler.
-            var profile = _appConfig.ActiveLaser.DeepClone();
-            // When work and bed share one port, the work protocol is used; otherwise the bed
-            // protocol.
-            var controllerProtocol = WorkControllerPort == BedControllerPort ? SelectedControllerProtocol : SelectedBedControllerProtocol;
-            var settingsWindow = new ControllerSettingsWindow(profile, _activeController, _appConfig.BackgroundEffectsEnabled, _appConfig.BackgroundEffectColorHex, controllerProtocol)
-            {
-                Owner = owner
-            };
-            settingsWindow.SettingsApplied += ControllerSettingsWindow_SettingsApplied;
-            var accepted = settingsWindow.ShowDialog() == true;
-            // Unsubscribes once the dialog closes so the closed dialog no longer references this
-            // window's handler.
-            settingsWindow.SettingsApplied -= ControllerSettingsWindow_SettingsApplied;
-
-            if (accepted)
-            {
-                AppendMainLaserLog("Finestra impostazioni controller chiusa dopo aver applicato e rileggere i parametri GRBL.");
-                UpdateStatus("Impostazioni controller confermate.");
-            }
-            else
-            {
-                UpdateStatus("Impostazioni controller chiuse senza modifica verificata.");
-            }
-        }
-        catch (Exception exception)
-        {
-            AppendMainLaserLog("ERRORE apertura impostazioni controller GRBL: " + exception.Message);
-            ExceptionLogger.Log("GrblSettings.OpenFromMainWindow", exception);
-            UpdateStatus("Apertura impostazioni controller non completata.");
-            ShowReferenceDarkMessage("Impostazioni controller", "Impossibile leggere le impostazioni GRBL: " + exception.Message, MessageBoxButton.OK, MessageBoxImage.Error, owner);
-        }
-        finally
-        {
-            sourceButton.IsEnabled = true;
-        }
-    }
-
     private void ControllerSettingsWindow_SettingsApplied(object? sender, GrblSettingsAppliedEventArgs e)
     {
         var maxSChanged = false;
