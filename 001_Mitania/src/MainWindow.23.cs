@@ -806,465 +806,50 @@ namespace Mitania
             bool waitForPhysicalCompletion = false,
             LaserStreamRuntimeContext? runtimeContext = null)
         {
-            // Scrittura fisica fuori dal thread UI.
-            await Task.Run(async () =>
+            // The stream itself is the LaserJobRunner's job; this maps the call's options onto
+            // its request. A user stop surfaces as LaserJobManualStopException, any other failure
+            // as IOException.
+            var request = new LaserJobRequest
             {
-                void AppendLaserLoggedLineLocal(string text)
+                Connection = connection,
+                GCode = gcode,
+                MachineProfile = string.IsNullOrWhiteSpace(machineProfile) ? _appConfig.Machine.ProfileName : machineProfile,
+                LaserType = _appConfig.Machine.LaserType,
+                ExpectedMaxSValue = _appConfig.Machine.MaxSValue,
+                AllowSingleRetry = allowSingleRetry,
+                ShouldStop = shouldStop,
+                MirrorFullStreamToTechnicalLog = mirrorFullStreamToUi,
+                HomeOnConnect = homeOnConnect,
+                AbortAfterPerformedHoming = abortAfterPerformedHoming,
+                HomingPerformed = runtimeContext?.HomingPerformed,
+                FastManualCommand = fastManualCommand,
+                KeepConnectionOpen = keepConnectionOpen,
+                ReuseVerifiedConnection = reuseVerifiedConnection,
+                PreserveLaserStateAtEnd = preserveLaserStateAtEnd,
+                StreamingMode = useConfiguredStreaming ? _uiPreferences.GCodeStreamingMode : GrblStreamingMode.Compatible,
+                RxBufferSizeMode = _uiPreferences.GCodeRxBufferSizeMode,
+                ManualRxBufferBytes = _uiPreferences.GCodeManualRxBufferBytes,
+                RxBufferSafetyMarginBytes = _uiPreferences.GCodeRxSafetyMarginBytes,
+                MaximumInFlightLines = _uiPreferences.GCodeMaximumInFlightLines,
+                ShouldPause = enablePause ? runtimeContext?.ShouldPause : null,
+                PauseStateChanged = runtimeContext?.PauseStateChanged,
+                ProgressChanged = runtimeContext?.ProgressChanged,
+                ControllerResponseReceived = controllerResponseReceived,
+                WaitForMachineIdleBeforeSuccess = waitForPhysicalCompletion,
+                UserLog = log,
+                TechnicalLog = text =>
                 {
-                    Dispatcher.Invoke(() => AppendMainGCodeLog(text));
+                    if (mirrorFullStreamToUi || IsImportantTechnicalLaserMessage(text))
+                        _ = Dispatcher.BeginInvoke(new Action(() => AppendMainGCodeLog(text)));
+                    gcodeLog?.Invoke(text);
                 }
+            };
 
-                // Comment-only and blank lines are removed first, then the lines are normalized.
-                // Safety-home modal lines are filtered out of the job, because this method sets
-                // the working origin itself.
-                List<string> commandLines = NormalizeGeneratedGCodeLines(ParseGcodeLines(gcode))
-                    .Where(line => !IsSafetyHomeModalGCodeLine(line))
-                    .ToList();
-
-                // Safety policy:
-                // programmed GRBL coordinates for jobs and manual moves are relative to WCS G54.
-                // Before streaming any job or manual move, force the working position to the current laser head position.
-                // G10 L20 P1 X0 Y0 changes WCS G54 only and does not physically move the machine.
-                commandLines.Insert(0, ";");
-                // Each Insert(0) pushes the earlier inserts down, so the stream opens with G54 and
-                // then G10 L20 P1, followed by the three comment lines and the lone ";". These
-                // lines are added after normalization, so the normalizer never drops or merges
-                // them.
-                commandLines.Insert(0, "; using current position as temporary working origin G54");
-                commandLines.Insert(0, "; left laser head exactly where it is and set it as G54 zero");
-                commandLines.Insert(0, "; programmed XY 0/0 refers to this position");
-                commandLines.Insert(0, "G10 L20 P1 X0 Y0 ; set G54 X0 Y0 at current head position");
-                commandLines.Insert(0, "G54 ; use temporary working coordinate system");
-
-                string homeSummary = "Ritorno origine lavoro (G55) disabilitato per lavoro vettoriale.";
-
-                // The loop runs once. Another attempt only happens through the recovery branch in
-                // the catch block, which calls this method again.
-                const int maxAttempts = 1;
-                Exception? lastError = null;
-
-                for (int attempt = 1; attempt <= maxAttempts; attempt++)
-                {
-                    if (shouldStop != null && shouldStop())
-                    {
-                        throw new LaserJobManualStopException();
-                    }
-
-                    GrblConnectionLease? lease = null;
-                    IGrblConnection port = null!;
-                    try
-                    {
-                        if (fastManualCommand)
-                        {
-                            // For a fast manual command, M5 is written as soon as the lease
-                            // exists, before any preparation. The 500 ms ack timeout keeps a jog
-                            // from waiting long for a missing reply.
-                            lease = await GrblConnectionSessionManager.AcquireAsync(connection, CancellationToken.None).ConfigureAwait(false);
-                            port = lease.Connection;
-                            connection = connection.Clone();
-                            port.IsRelativeJog = false;
-                            port.AckTimeout = TimeSpan.FromMilliseconds(500);
-                            port.Log = text => log(text);
-                            port.GCodeLog = text => Dispatcher.Invoke(() => AppendMainGCodeLog(text));
-
-                            log($"> porta {port.DisplayName} al volo per jog manuale {(lease.Reused ? "(sessione riutilizzata)" : "(connessione preaperta)")}");
-                            port.WriteLine("M5");
-                            // A reused network session skips port preparation entirely. Every
-                            // other fast manual case goes through
-                            // PrepareLaserPortAfterConnectionAsync, and the reset flag is true
-                            // only for serial links.
-                            if (lease.Reused && port.IsNetwork)
-                            {
-                                log("> riuso rapido sessione rete: nessun G54 ripetuto");
-                                log($"> riuso rapido: salto {homeSummary}");
-                            }
-                            else
-                            {
-                                await PrepareLaserPortAfterConnectionAsync(
-                                    port,
-                                    connection,
-                                    log,
-                                    connection.Kind == GrblConnectionKind.Serial,
-                                    true,
-                                    AppendLaserLoggedLineLocal,
-                                    machineProfile
-                                ).ConfigureAwait(false);
-
-                                log($"> riuso rapido: salto {homeSummary}");
-                            }
-                        }
-                        else
-                        {
-                            log($"Apro {connection.DisplayName} per invio controllato...");
-                            log("Invio lento linea-per-linea con conferma GRBL.");
-
-                            if (keepConnectionOpen)
-                            {
-                                log("> profilo GRBL: mantengo la COM aperta");
-                            }
-
-                            // keepConnectionOpen asks the session manager to keep a serial link
-                            // open after release.
-                            lease = await GrblConnectionSessionManager.AcquireAsync(connection, CancellationToken.None, keepConnectionOpen).ConfigureAwait(false);
-                            port = lease.Connection;
-                            connection = connection.Clone();
-                            port.Log = text => log(text);
-                            port.GCodeLog = text => Dispatcher.Invoke(() => AppendMainGCodeLog(text));
-
-                            if (port.IsNetwork)
-                            {
-                                if (lease.Reused)
-                                {
-                                    log($"Riuso sessione {port.DisplayName} - stato macchina verificato recentemente, niente G54 ripetuto");
-                                }
-                                else
-                                {
-                                    log($"Connessione {port.DisplayName} - G54 prima del job, senza sprecare il profilo GRBL.");
-                                }
-
-                                // The 80 ms pause lets pending realtime replies from the network
-                                // controller arrive, so DiscardInBuffer drops them before the job
-                                // starts.
-                                await Task.Delay(80).ConfigureAwait(false);
-                                port.DiscardInBuffer();
-                            }
-                            else
-                            {
-                                // A serial link is reset and prepared again unless this is a
-                                // reused, recently verified session that is not being kept open.
-                                if (lease.Reused && reuseVerifiedConnection && !keepConnectionOpen)
-                                {
-                                    log($"Riuso sessione {port.DisplayName} - stato macchina verificato recentemente, niente reset/Homing ripetuto");
-                                }
-                                else
-                                {
-                                    await PrepareLaserPortAfterConnectionAsync(
-                                        port,
-                                        connection,
-                                        log,
-                                        true,
-                                        true,
-                                        AppendLaserLoggedLineLocal,
-                                        machineProfile
-                                    ).ConfigureAwait(false);
-                                }
-                            }
-                        }
-
-                        if (commandLines.Count == 0)
-                        {
-                            throw new LaserJobSelectionException("Il G-code del laser è vuoto.");
-                        }
-
-                        bool wroteHomeBeforeJob = WriteManualHomeBeforeJobIfLicensed(
-                            port,
-                            log,
-                            offerLicenseIfMissing: false);
-
-                        if (wroteHomeBeforeJob)
-                        {
-                            log($"> HOME eseguito prima del job: {homeSummary}");
-                        }
-                        else
-                        {
-                            log("> $H informativo: HOME fisico completo disponibile dal modulo ufficiale, senza semplice G53 jog nel job.");
-                            // These settle delays are skipped only for a fast manual command on a
-                            // reused network session, which keeps repeated jogs quick.
-                            if (!(fastManualCommand && lease != null && lease.Reused && port.IsNetwork))
-                            {
-                                await Task.Delay(100).ConfigureAwait(false);
-                            }
-                        }
-
-                        SendNormalGrblJogCancelCommand(port, log);
-                        if (!(fastManualCommand && lease != null && lease.Reused && port.IsNetwork))
-                        {
-                            await Task.Delay(50).ConfigureAwait(false);
-                        }
-
-                        // This check runs after homing and jog cancel and before the first job
-                        // line, so the runtime context can still refuse the start at this point.
-                        if (runtimeContext != null)
-                        {
-                            runtimeContext.EnsureCanStart();
-                        }
-                        bool useActiveJobStart = WriteJobStartIfNeeded(port, commandLines, log, fastManualCommand, lease != null && lease.Reused);
-                        LaserConsoleDebugLogger.Info("LASER_STREAM", $"START port={port.DisplayName} totalLines={commandLines.Count} useConfiguredStreaming={useConfiguredStreaming} useActiveJobStart={useActiveJobStart} mirrorFullStreamToUi={mirrorFullStreamToUi} homeOnConnect={homeOnConnect} startMode={recoverySession?.OriginalOptions?.StartMode.ToString() ?? "direct"} pause={enablePause}");
-                        runtimeContext?.UpdateProgress(0, commandLines.Count);
-                        runtimeContext?.ForceUiRefresh(true);
-
-                        // Three streaming paths exist. Configured streaming applies a streaming
-                        // profile and realtime feed overrides, then uses character counting. An
-                        // active job start streams only the tail. Otherwise every line waits for
-                        // its own confirmation.
-                        if (useConfiguredStreaming)
-                        {
-                            runtimeContext?.RequireCapability(GrblStreamingMode.ApplyRecommendedStreamingProfile(port, log));
-                            runtimeContext?.RequireCapability(GrblStreamingMode.ApplyRealtimeFeedRate(port, commandLines, GrblStreamingMode.BuildRealtimeOverridePolicy(port), log, shouldStop));
-                            GrblStreamingMode.StreamCharacterCounting(port, commandLines, log, shouldStop);
-                        }
-                        else if (useActiveJobStart)
-                        {
-                            StreamLaserGcodeTailAfterActiveStart(
-                                port,
-                                commandLines,
-                                log,
-                                AppendLaserLoggedLineLocal,
-                                fastManualCommand,
-                                shouldStop,
-                                mirrorFullStreamToUi,
-                                enablePause,
-                                value => runtimeContext?.UpdateSentLineProgress(value),
-                                (value, force) => runtimeContext?.UpdateProgress(value, commandLines.Count, force));
-                        }
-                        else
-                        {
-                            StreamLineByLine(
-                                port,
-                                commandLines,
-                                log,
-                                AppendLaserLoggedLineLocal,
-                                fastManualCommand,
-                                shouldStop,
-                                mirrorFullStreamToUi,
-                                enablePause,
-                                value => runtimeContext?.UpdateSentLineProgress(value),
-                                (value, force) => runtimeContext?.UpdateProgress(value, commandLines.Count, force));
-                        }
-
-                        if (connection.Kind == GrblConnectionKind.Serial)
-                        {
-                            CloseInputPortIfOpen();
-                        }
-
-                        if (recoverySession != null &&
-                            recoverySession.ResetAttemptedForCurrentBlock &&
-                            port is SerialPort serialPort &&
-                            connection.Kind == GrblConnectionKind.Serial)
-                        {
-                            await Task.Delay(150).ConfigureAwait(false);
-                            CloseInputPortIfOpen();
-                        }
-
-                        await Task.Delay(100).ConfigureAwait(false);
-
-                        string out1 = port.ReadExisting();
-
-                        // With preserveLaserStateAtEnd the closing M5 is not sent. The reply read
-                        // before it (out1) is logged either way, but out2 is only logged when M5
-                        // was sent.
-                        if (!preserveLaserStateAtEnd)
-                        {
-                            port.WriteLine("M5");
-                        }
-
-                        await Task.Delay(100).ConfigureAwait(false);
-
-                        string out2 = port.ReadExisting();
-
-                        log($"> porta {port.DisplayName} aperta");
-
-                        if (!string.IsNullOrWhiteSpace(out1))
-                        {
-                            log("GRBL RX:");
-                            foreach (string line in out1.Replace("\r", "").Split('\n'))
-                            {
-                                log("  " + line.Trim());
-                            }
-                        }
-
-                        if (!preserveLaserStateAtEnd)
-                        {
-                            log("> M5");
-                            if (!string.IsNullOrWhiteSpace(out2))
-                            {
-                                log("GRBL RX:");
-                                foreach (string line in out2.Replace("\r", "").Split('\n'))
-                                {
-                                    log("  " + line.Trim());
-                                }
-                            }
-                        }
-                        else
-                        {
-                            log("> M5 non reinviato: chiusura di sessione preservata.");
-                        }
-
-                        log($"> {homeSummary}");
-
-                        await Task.Delay(100).ConfigureAwait(false);
-                        connection.LastSuccessfulConnection = DateTime.Now;
-                        connection.LastUsedProfile = !string.IsNullOrWhiteSpace(machineProfile) ? machineProfile : connection.SelectedProfile;
-                        if (lease != null)
-                        {
-                            lease.Touch();
-                        }
-
-                        // Waiting for physical completion happens only on a GrblSerialConnection.
-                        // Other connection types return as soon as the stream is written.
-                        if (waitForPhysicalCompletion && port is GrblSerialConnection physicalCompletionConnection)
-                        {
-                            WaitForLaserPhysicalCompletionWithPosition(
-                                physicalCompletionConnection,
-                                connection.DisplayName,
-                                log,
-                                AppendLaserLoggedLineLocal,
-                                shouldStop,
-                                value => runtimeContext?.UpdatePhysicalProgress(value),
-                                (value, force) => runtimeContext?.UpdateProgress(value, commandLines.Count, force),
-                                controllerResponseReceived,
-                                runtimeContext);
-                            // After the machine finishes, the runtime context is checked again, so
-                            // a condition raised during motion surfaces here as an exception.
-                            if (runtimeContext != null)
-                            {
-                                runtimeContext.EnsureCanStart();
-                            }
-                            // After a diagnostic home, the session is invalidated and the port
-                            // aborted, so the next send opens a new connection.
-                            if (abortAfterPerformedHoming)
-                            {
-                                log("> diagnostico HOME eseguito: chiusura immediata seriale senza il lungo arresto dello stream per sicurezza");
-                                lease?.Invalidate();
-                                try { port.Abort(); } catch { }
-                            }
-                        }
-
-                        return;
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        log("> connessione grblHAL annullata");
-                        throw;
-                    }
-                    catch (LaserJobManualStopException lsex)
-                    {
-                        log($"> {lsex.Message}");
-                        lease?.Invalidate();
-                        throw;
-                    }
-                    catch (Exception ex)
-                    {
-                        // Any other failure invalidates the lease before the recovery decision, so
-                        // a restart never runs on the session that just failed.
-                        lastError = ex;
-                        log($"> fallito: {ex.Message}");
-                        lease?.Invalidate();
-
-                        if (keepConnectionOpen)
-                        {
-                            log("> connessione persistente non chiusa nel finally: la COM resta viva su richiesta");
-                        }
-
-                        const int maxResumeRetriesPerBlock = 3;
-                        bool manualAbsoluteMode = recoverySession?.ManualAbsoluteStart == true;
-                        // A full restart needs a reset to have been attempted for the current
-                        // block and a run that was not started in manual absolute mode. The block
-                        // must have had fewer than maxResumeRetriesPerBlock resumes, and no stop
-                        // may be requested. Otherwise the original exception is rethrown.
-                        bool shouldAttemptFullRestart =
-                            recoverySession != null &&
-                            recoverySession.ResetAttemptedForCurrentBlock &&
-                            !manualAbsoluteMode &&
-                            recoverySession.ConsecutiveResumeAttemptsForBlock < maxResumeRetriesPerBlock &&
-                            !(shouldStop != null && shouldStop());
-
-                        if (shouldAttemptFullRestart)
-                        {
-                            // The counter is raised before the recursive send. The nested call
-                            // gets the same recoverySession, so the recursion ends after three
-                            // resumes of one block.
-                            recoverySession!.ConsecutiveResumeAttemptsForBlock++;
-                            int attemptNumber = recoverySession.ConsecutiveResumeAttemptsForBlock;
-
-                            log($"Errore recuperabile - riprendo dal blocco bloccante (tentativo resume {attemptNumber}/{maxResumeRetriesPerBlock}).");
-
-                            List<string> fullGcodeLinesForRestart = recoverySession.FullGcode
-                                .Split(new[] { '\n', '\r' }, StringSplitOptions.TrimEntries)
-                                .Where(line =>
-                                {
-                                    if (string.IsNullOrWhiteSpace(line)) return false;
-                                    string t = line.Trim();
-                                    if (t.StartsWith(";")) return false;
-                                    if (t.StartsWith("(") && t.EndsWith(")")) return false;
-                                    return true;
-                                })
-                                .ToList();
-
-                            // Resume restarts two effective lines before the start of the failing
-                            // block, so the modal state just before it is sent again. For example,
-                            // a block starting at index 5 resumes at index 3, and a block starting
-                            // at 0 or 1 resumes at 0. The upper bound keeps the index inside the
-                            // filtered list, and an empty list still gives 0.
-                            int lineIndexToRestart = Math.Clamp(
-                                recoverySession.CurrentBlockStartLineIndex - 2,
-                                0,
-                                Math.Max(0, fullGcodeLinesForRestart.Count - 1));
-
-                            CapturedLaserSettings capturedSettingsForRestart = recoverySession.CapturedSettingsForRestart
-                                                                               ?? CaptureLaserSettingsBeforeReset(port, log);
-
-                            WaitForGrblIdleAndApplySettings(port, capturedSettingsForRestart, log);
-
-                            string resumePayloadForRestart = BuildBoundedResumeGCode(
-                                lines: fullGcodeLinesForRestart,
-                                startIndex: lineIndexToRestart,
-                                estimatedResumeX: null,
-                                estimatedResumeY: null,
-                                capturedSettings: recoverySession.CapturedSettingsForRestart,
-                                includeSpindleStart: false,
-                                resumeOptions: recoverySession.OriginalOptions);
-
-                            // The resume runs as a fresh send. It acquires a new lease, does no
-                            // homing on connect, reuses no verified session and keeps no
-                            // connection open.
-                            await SendGCodeToLaserAsync(
-                                connection: connection,
-                                gcode: resumePayloadForRestart,
-                                log: log,
-                                gcodeLog: gcodeLog,
-                                allowSingleRetry: false,
-                                shouldStop: shouldStop,
-                                mirrorFullStreamToUi: mirrorFullStreamToUi,
-                                homeOnConnect: false,
-                                machineProfile: machineProfile,
-                                fastManualCommand: false,
-                                keepConnectionOpen: false,
-                                reuseVerifiedConnection: false,
-                                preserveLaserStateAtEnd: false,
-                                recoverySession: recoverySession,
-                                controllerResponseReceived: controllerResponseReceived,
-                                abortAfterPerformedHoming: abortAfterPerformedHoming
-                            ).ConfigureAwait(false);
-
-                            return;
-                        }
-
-                        throw;
-                    }
-                    finally
-                    {
-                        // Quando keepConnectionOpen è richiesto non chiudiamo, restituiamo la porta aperta
-                        if (!keepConnectionOpen)
-                        {
-                            lease?.Invalidate();
-                            lease?.Dispose();
-                            lease = null;
-                        }
-                        else
-                        {
-                            lease?.Touch();
-                            lease?.Dispose();
-                            lease = null;
-                        }
-                    }
-                }
-
-                if (lastError != null)
-                {
-                    throw lastError;
-                }
-            }).ConfigureAwait(false);
+            var result = await new LaserJobRunner().RunAsync(request, CancellationToken.None).ConfigureAwait(false);
+            if (result.StoppedByUser)
+                throw new LaserJobManualStopException();
+            if (!result.Success)
+                throw new IOException(string.IsNullOrWhiteSpace(result.Message) ? "Invio G-code non riuscito." : result.Message);
         }
 
         private static bool IsImportantTechnicalLaserMessage(string message)
