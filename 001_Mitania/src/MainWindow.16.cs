@@ -627,12 +627,7 @@ namespace Mitania
                     ? taggedArcMode
                     : GCodeArcFitMode.ExactGeometryOnly;
                 _uiPreferences.GCodeArcFitMode = selectedArcMode;
-                // With the ExtremeSpeed profile the saved arc tolerance is capped at 0.0025 mm. An
-                // entered 0.005 is stored as 0.0025, while 0.001 is kept. Under any other profile
-                // the clamped entry is stored unchanged.
-                _uiPreferences.GCodeArcFitToleranceMm = fabMaterialPreview.MarlinSpeedProfile == FabMaterialPreviewProfile.ExtremeSpeed
-                    ? Math.Min(arcTolerance, 0.0025)
-                    : arcTolerance;
+                _uiPreferences.GCodeArcFitToleranceMm = arcTolerance;
                 _uiPreferences.GCodeArcMinimumRadiusMm = arcMinimumRadius;
                 _uiPreferences.GCodeArcMinimumSweepDegrees = arcMinimumSweep;
                 // With no selection the saved streaming mode falls back to Compatible, the same
