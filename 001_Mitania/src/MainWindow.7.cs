@@ -428,14 +428,6 @@ namespace Mitania
 
         private static Button MakeButton(string text, bool primary = false) => Box2Button(text, primary);
 
-        // A given decimal count rewrites a numeric start value with that many decimals.
-        private static TextBox CreateDialogTextBox(string value, int decimals = -1) =>
-            Box2TextBox(decimals >= 0 && double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number)
-                ? number.ToString("F" + decimals, System.Globalization.CultureInfo.InvariantCulture)
-                : value);
-
-        private static Button CreateDialogButton(string text, bool primary = false) => Box2Button(text, primary);
-
         /// <summary>
         /// Narrows the scroll bars of every scroll viewer in the window to 10 px through the system
         /// size keys its templates read.
