@@ -174,7 +174,6 @@ public partial class CameraSetupWindow : Window
     private Button BackButton = null!;
     private Button CancelButton = null!;
     private Button NextButton = null!;
-    private DockPanel Content = null!;
 
     private void UpdateWorkspaceOffsetControls(bool rewriteTextBoxes = true)
     {
@@ -404,7 +403,9 @@ public partial class CameraSetupWindow : Window
         // Obiettivo
         ChessboardSizePresetComboBox = new ComboBox { MinWidth = 150 };
         ChessboardAreaWidthTextBox = CreateLayoutTextBox();
+        ChessboardAreaWidthTextBox.Text = "210";
         ChessboardAreaHeightTextBox = CreateLayoutTextBox();
+        ChessboardAreaHeightTextBox.Text = "297";
         ChessboardLayoutText = CreateLayoutText();
         PrintChessboardButton = CreateLayoutButton("Stampa", PrintChessboardButton_Click);
         SaveChessboardButton = CreateLayoutButton("Salva", SaveChessboardButton_Click);

@@ -387,11 +387,11 @@ public partial class CameraSetupWindow : System.Windows.Window, System.Windows.M
     }
     private void InitializeChessboardPrintControls()
     {
-        _chessboardSizePresetComboBox = FindName("ChessboardSizePresetComboBox") as System.Windows.Controls.ComboBox;
-        _chessboardAreaWidthTextBox = FindName("ChessboardAreaWidthTextBox") as System.Windows.Controls.TextBox;
-        _chessboardAreaHeightTextBox = FindName("ChessboardAreaHeightTextBox") as System.Windows.Controls.TextBox;
-        _chessboardLayoutText = FindName("ChessboardLayoutText") as System.Windows.Controls.TextBlock;
-        _printChessboardButton = FindName("PrintChessboardButton") as System.Windows.Controls.Button;
+        _chessboardSizePresetComboBox = ChessboardSizePresetComboBox;
+        _chessboardAreaWidthTextBox = ChessboardAreaWidthTextBox;
+        _chessboardAreaHeightTextBox = ChessboardAreaHeightTextBox;
+        _chessboardLayoutText = ChessboardLayoutText;
+        _printChessboardButton = PrintChessboardButton;
 
         if (_chessboardSizePresetComboBox is null || _chessboardAreaWidthTextBox is null || _chessboardAreaHeightTextBox is null || _chessboardLayoutText is null)
         {
