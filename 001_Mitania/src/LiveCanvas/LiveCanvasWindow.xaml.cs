@@ -190,6 +190,9 @@ public partial class LiveCanvasWindow : Window
             _ => $"{state.ConnectedClients} dispositivi collegati"
         };
         SessionStatusText.Text = state.StatusMessage;
+        ArmRemoteStartButton.Content = state.RemoteStartArmed
+            ? Loc.F("Avvio remoto armato · {0} s", state.ArmedSecondsRemaining)
+            : Loc.T("Arma avvio remoto");
 
         // Auto-hide happens once per pairing. The flag is cleared here and set again only by
         // ShowForPairing, so later connections leave the window visible.
@@ -483,6 +486,12 @@ public partial class LiveCanvasWindow : Window
         {
             SessionStatusText.Text = Loc.T("Browser non aperto: ") + ex.Message;
         }
+    }
+
+    private void ArmRemoteStart_Click(object sender, RoutedEventArgs e)
+    {
+        // A zero duration arms for the session's default of five minutes.
+        _session.ArmRemoteStart(TimeSpan.Zero);
     }
 
     private void RotateQr_Click(object sender, RoutedEventArgs e)
