@@ -21,10 +21,12 @@ public sealed class LiveCanvasServerFixture : IAsyncLifetime
     internal LiveCanvasServer Server { get; private set; } = null!;
     internal HttpClient Client { get; } = new() { Timeout = TimeSpan.FromSeconds(20) };
 
+    // Two entries of the catalogue the host publishes (MainWindow.BuildMobileRemoteCommandDefinitions),
+    // as BuildState hands them to the session; MainWindow itself does not load off Windows.
     internal static readonly LiveCanvasRemoteCommandState[] Commands =
     [
-        new() { Id = "remote.workspace.zoom-all", Category = "Vista", Label = "Mostra tutto", Icon = "⤢", Enabled = true },
-        new() { Id = "remote.home.all", Category = "Macchina", Label = "Home completa", Icon = "⌂", Enabled = true, RequiresHold = true },
+        new() { Id = "view.fit", Category = "Vista", Label = "Adatta alla vista", Icon = "⛶", Enabled = true },
+        new() { Id = "laser.homing", Category = "Laser", Label = "Homing macchina", Icon = "⌂", Enabled = true, RequiresHold = true },
     ];
 
     internal static LiveCanvasWorkspaceControlState Workspace => new()
@@ -101,7 +103,7 @@ public class LiveCanvasServerTests : IClassFixture<LiveCanvasServerFixture>
         var state = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         Assert.Equal(_remote.Session.SessionName, state.GetProperty("sessionName").GetString());
         Assert.Equal("banco-prova", state.GetProperty("runtime").GetProperty("machineName").GetString());
-        Assert.Equal(new[] { "remote.workspace.zoom-all", "remote.home.all" },
+        Assert.Equal(new[] { "view.fit", "laser.homing" },
             state.GetProperty("commands").EnumerateArray().Select(command => command.GetProperty("id").GetString()));
         Assert.Equal("Taglio", state.GetProperty("controlPanel").GetProperty("layers")[0].GetProperty("name").GetString());
         Assert.True(state.GetProperty("connectedClients").GetInt32() >= 1);
@@ -185,13 +187,13 @@ public class LiveCanvasServerTests : IClassFixture<LiveCanvasServerFixture>
         var (status, home) = await SayAsync("home completa");
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("confirm-command", home.GetProperty("action").GetString());
-        Assert.Equal("remote.home.all", home.GetProperty("commandId").GetString());
-        Assert.DoesNotContain(_remote.ExecutedCommands, request => request.Id == "remote.home.all");
+        Assert.Equal("laser.homing", home.GetProperty("commandId").GetString());
+        Assert.DoesNotContain(_remote.ExecutedCommands, request => request.Id == "laser.homing");
 
-        var (commandStatus, command) = await PostAsync("/api/command", new { id = "remote.home.all", value = "hold-confirmed", confirmed = true });
+        var (commandStatus, command) = await PostAsync("/api/command", new { id = "laser.homing", value = "hold-confirmed", confirmed = true });
         Assert.Equal(HttpStatusCode.OK, commandStatus);
-        Assert.Equal("Eseguito: remote.home.all", command.GetProperty("message").GetString());
-        Assert.Contains(_remote.ExecutedCommands, request => request.Id == "remote.home.all" && request.Confirmed);
+        Assert.Equal("Eseguito: laser.homing", command.GetProperty("message").GetString());
+        Assert.Contains(_remote.ExecutedCommands, request => request.Id == "laser.homing" && request.Confirmed);
 
         using var bad = await _remote.Client.PostAsync(_remote.Url("/api/command"), new StringContent("{non json", Encoding.UTF8, "application/json"));
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);

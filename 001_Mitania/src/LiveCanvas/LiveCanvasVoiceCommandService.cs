@@ -740,7 +740,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "voce di comando",
             "comando vocale"
         ],
-        ["remote.controls.refresh"] = [
+        ["laser.refresh-ports"] = [
             "aggiorna dispositivi",
             "ricarica elenco seriali",
             "aggiorna porte seriali",
@@ -761,7 +761,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "stacca il laser",
             "chiudi connessione laser"
         ],
-        ["remote.home.all"] = [
+        ["laser.homing"] = [
             "home completa",
             "zero completo",
             "riporta origine",
@@ -769,10 +769,10 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "riferimento completo",
             "vai in origine"
         ],
-        ["remote.jog.start.x.neg"] = ["muovi sinistra", "vai a sinistra", "muovi verso sinistra", "jog sinistra"],
-        ["remote.jog.start.x.pos"] = ["muovi destra", "vai a destra", "muovi verso destra", "jog destra"],
-        ["remote.jog.start.y.pos"] = ["muovi avanti", "vai avanti", "muovi verso avanti", "jog avanti"],
-        ["remote.jog.start.y.neg"] = ["muovi indietro", "vai indietro", "muovi verso indietro", "jog indietro"],
+        ["laser.jog.left"] = ["muovi sinistra", "vai a sinistra", "muovi verso sinistra", "jog sinistra"],
+        ["laser.jog.right"] = ["muovi destra", "vai a destra", "muovi verso destra", "jog destra"],
+        ["laser.jog.up"] = ["muovi avanti", "vai avanti", "muovi verso avanti", "jog avanti"],
+        ["laser.jog.down"] = ["muovi indietro", "vai indietro", "muovi verso indietro", "jog indietro"],
         ["remote.jog.stop"] = [
             "ferma asse",
             "ferma gli assi",
@@ -780,14 +780,14 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "interrompi muovi",
             "ferma il movimento"
         ],
-        ["remote.coordinate.origin.set-current"] = [
+        ["laser.set-user-origin"] = [
             "imposta punto zero",
             "memorizza origine",
             "imposta origine",
             "fai diventare origine",
             "imposta allineamento diviso"
         ],
-        ["remote.coordinate.origin.go-current"] = [
+        ["laser.jog.zero"] = [
             "vai a origine",
             "torna a origine",
             "vai al punto zero",
@@ -816,7 +816,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "attiva fotocamera",
             "accendi camera"
         ],
-        ["remote.camera.off"] = [
+        ["view.camera-hide"] = [
             "ferma live cam",
             "chiudi webcam remote",
             "spegni fotocamera",
@@ -828,7 +828,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "aggiorna camere remote",
             "ricerca camere"
         ],
-        ["remote.camera.refresh-preview"] = [
+        ["view.camera-refresh"] = [
             "aggiorna immagine webcam",
             "aggiorna preview remote",
             "nuova foto camera",
@@ -840,13 +840,13 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "allinea fotocamera",
             "curva telecamera"
         ],
-        ["remote.workspace.new"] = [
+        ["project.new"] = [
             "nuovo documento",
             "crea documento",
             "nuovo progetto",
             "svuota area lavoro"
         ],
-        ["remote.workspace.open-vectorforge"] = [
+        ["project.open"] = [
             "apri vectorforge",
             "carica vectorforge",
             "apri progetto",
@@ -858,7 +858,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "apri progetto laser",
             "apri lavoro laser"
         ],
-        ["remote.workspace.save-vectorforge-as"] = [
+        ["project.save-as"] = [
             "salva vettoriale con nome",
             "salva con nome vectorforge",
             "salva come vettoriale",
@@ -870,7 +870,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "salva come laserprojects",
             "salva progetto laser come"
         ],
-        ["remote.workspace.import-svg"] = [
+        ["project.import-svg"] = [
             "importa svg",
             "carica svg",
             "importa file svg",
@@ -888,7 +888,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "esporta come dxf",
             "esporta file dxf"
         ],
-        ["remote.workspace.export-gcode"] = [
+        ["laser.export"] = [
             "esporta g code",
             "esporta gcode",
             "salva g code",
@@ -907,13 +907,13 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "apri preview layer",
             "importa preview layer"
         ],
-        ["remote.selection.all"] = [
+        ["edit.select-all"] = [
             "seleziona tutto",
             "seleziona ogni oggetto",
             "seleziona tutti gli oggetti",
             "seleziona l'area intera"
         ],
-        ["remote.selection.clear"] = [
+        ["edit.deselect-all"] = [
             "deseleziona tutto",
             "togli selezione",
             "elimina selezione",
@@ -937,14 +937,14 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "scambia z in su giu",
             "usa ordine alternato"
         ],
-        ["remote.history.undo"] = [
+        ["edit.undo"] = [
             "annulla",
             "torna indietro",
             "annulla modifica",
             "ripristina precedente",
             "undo"
         ],
-        ["remote.history.redo"] = [
+        ["edit.redo"] = [
             "ripeti",
             "rifai",
             "ripristina successivo",
@@ -1004,32 +1004,32 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "togli rotazione",
             "ruota opposta"
         ],
-        ["remote.orientation.flip-horizontal"] = [
+        ["arrange.mirror-h"] = [
             "specchia orizzontale",
             "ribalta sinistra destra",
             "capovolgi sinistra destra"
         ],
-        ["remote.orientation.flip-vertical"] = [
+        ["arrange.mirror-v"] = [
             "specchia verticale",
             "ribalta sopra sotto",
             "capovolgi su giu"
         ],
-        ["remote.workspace.zoom-all"] = [
+        ["view.fit"] = [
             "mostra tutto",
             "zoom su tutto",
             "metti tutto nel visore",
             "adatta area lavoro"
         ],
-        ["remote.workspace.zoom-in"] = ["zoom avanti", "ingrandisci vista", "vedi meglio", "avvicina"],
-        ["remote.workspace.zoom-out"] = ["zoom indietro", "rimpicciolisci vista", "allontana", "vedi tutto"],
-        ["remote.tool.line"] = [
+        ["view.zoom-in"] = ["zoom avanti", "ingrandisci vista", "vedi meglio", "avvicina"],
+        ["view.zoom-out"] = ["zoom indietro", "rimpicciolisci vista", "allontana", "vedi tutto"],
+        ["tool.line"] = [
             "strumento linea",
             "attiva strumento linea",
             "usa strumento linea",
             "disegna linee",
             "modalita linea"
         ],
-        ["remote.tool.rectangle"] = [
+        ["shape.rectangle"] = [
             "strumento rettangolo",
             "attiva rettangolo",
             "usa strumento rettangolo",
@@ -1043,7 +1043,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "disegna quadrati",
             "modalita quadrato"
         ],
-        ["remote.tool.circle"] = [
+        ["shape.circle"] = [
             "strumento cerchio",
             "attiva cerchio",
             "usa strumento cerchio",
@@ -1057,7 +1057,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "disegna cella capelli",
             "pettine capelli"
         ],
-        ["remote.tool.select"] = [
+        ["tool.select"] = [
             "strumento selezione",
             "attiva selezione",
             "usa selezione",
@@ -1180,7 +1180,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "distanza jog",
             "imposta distanza jog"
         ],
-        ["remote.tool.select"] = [
+        ["tool.select"] = [
             "usa seleziona",
             "selezionatore",
             "strumento select",
