@@ -341,7 +341,7 @@ public partial class MainWindow
     /// <summary>
     /// Dark is first, so an unset theme reads as Dark.
     /// </summary>
-    private enum ThemeMode { Dark, Light }
+    private new enum ThemeMode { Dark, Light }
 
     private enum ThicknessAdapterCandidateKind { SlotGeometry, JointDepth, PolylineJointDepth }
 
