@@ -479,6 +479,18 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
             MaterialPresetOperationComboBox.SelectedIndex = 0;
         }
 
+        // The library SaveMaterialLibraryToDisk keeps beside the application configuration; with
+        // no readable file it starts empty.
+        string libraryPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(GetAppConfigurationPath())!, "materials.json");
+        try
+        {
+            if (System.IO.File.Exists(libraryPath))
+                _materialLibrary.AddRange(JsonSerializer.Deserialize<MaterialLibraryFile>(System.IO.File.ReadAllText(libraryPath))?.Materials ?? []);
+        }
+        catch
+        {
+        }
+
         RefreshMaterialLibraryPanel();
     }
 
@@ -505,7 +517,8 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
         if (MaterialLibraryComboBox is null)
             return;
 
-        var previous = MaterialLibraryComboBox.SelectedItem as MaterialLibraryItem;
+        // The material last chosen, added or duplicated stays selected.
+        var previous = _materialLibrary.FirstOrDefault(m => m.Id == _selectedMaterialId) ?? MaterialLibraryComboBox.SelectedItem as MaterialLibraryItem;
         string filter = MaterialLibrarySearchTextBox?.Text?.Trim() ?? string.Empty;
         _isUpdatingMaterialPanel = true;
         try

@@ -442,44 +442,10 @@ namespace Mitania
             root.Children.Add(buttons);
 
             cancelButton.Click += (_, _) => window.DialogResult = false;
-            // The distance is parsed again here rather than taken from the preview. Unlike the
-            // preview, an unparseable or non-positive value shows a warning and keeps the dialog
-            // open.
-            applyButton.Click += (_, _) =>
-            {
-                if (directionCombo == null || distanceBox == null || joinCombo == null)
-                {
-                    window.DialogResult = false;
-                    return;
-                }
-
-                if (!double.TryParse(distanceBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var distance))
-                {
-                    LocalizedMessageBox.Show("Distanza non valida.", "Offset contorno", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-
-                if (distance <= 0.0001)
-                {
-                    LocalizedMessageBox.Show("Inserisci una distanza maggiore di zero.", "Offset contorno", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-
-                var directionIndex = directionCombo.SelectedIndex;
-                var joinMode = joinCombo.SelectedIndex switch
-                {
-                    1 => OffsetJoinMode.Round,
-                    2 => OffsetJoinMode.Bevel,
-                    _ => OffsetJoinMode.Miter
-                };
-                var deleteOriginals = deleteOriginalCheckBox.IsChecked == true;
-                var signedDistance = directionIndex == 1 ? -distance : distance;
-
-                var createdItems = ApplyOffsetToSelection(selectedItems, signedDistance, joinMode, deleteOriginals);
-                // Setting DialogResult closes the modal window and returns control from
-                // ShowDialog.
-                window.DialogResult = true;
-            };
+            // Apply is the dialog context's: it creates the offsets, then selects them and
+            // refreshes the panel, the view and the status.
+            var context = new OffsetDialogContext { owner = this, dialog = window, selectedItems = selectedItems, distanceBox = distanceBox, directionCombo = directionCombo, joinCombo = joinCombo, deleteOriginalCheckBox = deleteOriginalCheckBox };
+            applyButton.Click += context.OnApply;
 
             // Handlers are attached only after every control exists, so the initial text "2"
             // triggers no preview. The first preview comes from Loaded.

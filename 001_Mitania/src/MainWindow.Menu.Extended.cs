@@ -56,7 +56,7 @@ public partial class MainWindow
         // Needs exactly one selected item of kind Image; a plain selection is not enough.
         Add("Immagine", "image.edit", "Pannello immagine", "▧", () => EditSelectedImage_Click(this, new RoutedEventArgs()), "Apre modifica raster, tracciamento e regolazioni dell'immagine selezionata.", () => idle && hasImageSelection);
 
-        Add("Disponi", "arrange.duplicate-offset", "Duplica con offset", "⧉", () => ShowDuplicateOffsetDialog(), "Duplica la selezione con distanza e direzione precise.", () => idle && hasSelection);
+        Add("Disponi", "arrange.duplicate-offset", "Duplica con offset", "⧉", () => OpenDuplicateOffsetDialog_Click(this, new RoutedEventArgs()), "Duplica la selezione con distanza e direzione precise.", () => idle && hasSelection);
         Add("Disponi", "arrange.fill-area", "Riempi area", "▦", () => OpenArrayFillAreaDialog_Click(this, new RoutedEventArgs()), "Riempie un'area con copie della selezione.", () => idle && hasSelection);
         Add("Disponi", "arrange.fill-guide", "Riempi area guida", "⌗", () => OpenArrayFillGuideAreaDialog_Click(this, new RoutedEventArgs()), "Riempie una geometria guida con copie della selezione.", () => idle && hasSelection);
         // Gated only by CanStartProductionFill. It does not check idle or hasSelection here.
@@ -101,12 +101,12 @@ public partial class MainWindow
         // button's checked state is set first, because its click handler applies that state.
         Add("Vista", "view.measure-labels", "Etichette quote", "↔", () => { QuoteLabelsVisibilityToggleButton.IsChecked = !_uiPreferences.ShowPinnedMeasurementLabels; QuoteLabelsVisibilityToggleButton_Click(QuoteLabelsVisibilityToggleButton, new RoutedEventArgs()); }, "Mostra o nasconde le etichette delle quote fissate.", () => idle, () => _uiPreferences.ShowPinnedMeasurementLabels);
 
-        Add("Generatori", "generator.box2", "Generatore di scatole", "▣", () => BoxGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di scatole con divisori e anteprima assemblata.", () => idle, feature: ProductFeature.GeneratorBoxes);
+        Add("Generatori", "generator.box2", "Generatore di scatole", "▣", () => BoxGenerator2_Click(this, new RoutedEventArgs()), "Apre il generatore di scatole con divisori e anteprima assemblata.", () => idle, feature: ProductFeature.GeneratorBoxes);
         Add("Generatori", "generator.house", "Casetta natalizia", "⌂", () => ChristmasHouseGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore della casetta natalizia.", () => idle, feature: ProductFeature.GeneratorChristmasHouse);
         Add("Generatori", "generator.pyramid", "Piramide", "△", () => PyramidGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore della piramide.", () => idle, feature: ProductFeature.GeneratorPyramid);
         Add("Generatori", "generator.puzzle", "Puzzle", "▦", () => PuzzleGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di puzzle.", () => idle, feature: ProductFeature.GeneratorPuzzle);
         Add("Generatori", "generator.template", "Sagome e dime", "◇", () => OpenTemplateGeneratorDialog(), "Apre il generatore di sagome e dime.", () => idle, feature: ProductFeature.GeneratorTemplates);
-        Add("Generatori", "generator.tag", "Targhette", "▱", () => TagMaker_Click(this, new RoutedEventArgs()), "Apre il generatore di targhette.", () => idle, feature: ProductFeature.GeneratorTags);
+        Add("Generatori", "generator.tag", "Targhette", "▱", () => TagGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di targhette.", () => idle, feature: ProductFeature.GeneratorTags);
         Add("Generatori", "generator.frame", "Cornici", "▭", () => FrameGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di cornici.", () => idle, feature: ProductFeature.GeneratorFrames);
         Add("Generatori", "generator.clock", "Orologi", "◷", () => ClockGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di quadranti per orologi.", () => idle, feature: ProductFeature.GeneratorClocks);
         Add("Generatori", "generator.gear", "Ingranaggi", "⚙", () => GearGenerator_Click(this, new RoutedEventArgs()), "Apre il generatore di ingranaggi.", () => idle, feature: ProductFeature.GeneratorGears);
