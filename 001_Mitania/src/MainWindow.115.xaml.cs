@@ -1142,13 +1142,13 @@ namespace Mitania
             }
 
             /// <summary>
-            /// Reset zoom shows active when the slider is within 0.01 of 1.0. A value of 1.005
-            /// counts and 1.02 does not. A missing slider is treated as 1.0, so the command then
-            /// shows active.
+            /// Reset zoom shows active when the slider's scale is within 0.01 of 1.0 (100 %). A
+            /// scale of 1.005 counts and 1.02 does not. A missing slider is treated as 100 %, so the
+            /// command then shows active.
             /// </summary>
             internal bool jsr()
             {
-                return Math.Abs((jls.ZoomSlider?.Value ?? 1.0) - 1.0) < 0.01;
+                return Math.Abs(ZoomScaleFromSliderValue(jls.ZoomSlider?.Value ?? 0.0) - 1.0) < 0.01;
             }
 
             /// <summary>

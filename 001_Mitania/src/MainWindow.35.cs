@@ -1329,6 +1329,7 @@ namespace Mitania
             WorkspaceTranslateTransform.Y = center.Y - canvasCenter.Y * scale;
             UpdateWorkspaceGridVisualScale();
             ClampWorkspacePan();
+            UpdateZoomText();
         }
 
         /// <summary>

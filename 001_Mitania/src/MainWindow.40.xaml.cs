@@ -736,6 +736,8 @@ namespace Mitania
             bool copy = _cadPointCommand == CadPointCommandKind.Copy;
             SaveStateForUndo();
             var targets = copy ? _cadPointCommandItems.Select(item => item.Clone()).ToList() : _cadPointCommandItems.ToList();
+            // Copies get new ids and groups of their own, shared across this one copy.
+            Dictionary<string, string> compoundGroupMap = new(), slotGroupMap = new(), objectGroupMap = new();
             foreach (WorkspaceItem item in targets)
             {
                 item.X += delta.X;
@@ -743,6 +745,10 @@ namespace Mitania
                 if (!copy)
                 {
                     ApplyItemToVisual(item);
+                }
+                else
+                {
+                    PrepareClonedWorkspaceItem(item, compoundGroupMap, slotGroupMap, objectGroupMap);
                 }
             }
 

@@ -309,7 +309,9 @@ public partial class MainWindow : Window
         };
         double deltaX = key == Key.Left ? -step : key == Key.Right ? step : 0;
         double deltaY = key == Key.Up ? -step : key == Key.Down ? step : 0;
+        SaveStateForUndo("TryHandleObjectNudgeKey");
         NudgeSelectedObjectsFromKeyboard(selected, deltaX, deltaY);
+        MarkProjectChangedForRecovery();
         e.Handled = true;
         return true;
     }

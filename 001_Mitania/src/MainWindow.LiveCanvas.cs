@@ -275,7 +275,7 @@ public partial class MainWindow
             ActiveToolLabel = GetMobileRemoteActiveToolLabel(),
             SelectionCount = _selectedItems.Count,
             ObjectCount = _workspaceItems.Count,
-            ZoomPercent = (int)Math.Round((ZoomSlider?.Value ?? 1.0) * 100.0),
+            ZoomPercent = (int)Math.Round(ZoomScaleFromSliderValue(ZoomSlider?.Value ?? 0.0) * 100.0),
             SnapEnabled = SnapEnabledToggleButton?.IsChecked == true,
             CameraOverlayShown = _cameraOverlayShown,
             SelectedLayer = SelectedLayerNameTextBlock?.Text ?? string.Empty
