@@ -447,8 +447,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The vector shapes of an SVG file as workspace items, in millimetres at the configured
-    /// import DPI (a viewBox is scaled to the document width and height). The items' bounds start
-    /// at the given point. An unreadable file gives no items, so the caller falls back to an image.
+    /// import DPI (a viewBox is scaled to the document width and height, read in their mm, cm, in
+    /// or pt unit, or in px at the import DPI). The items' bounds start at the given point. An
+    /// unreadable file gives no items, so the caller falls back to an image.
     /// </summary>
     private List<WorkspaceItem> CreateItemsFromSvg(string filePath, System.Windows.Point topLeft)
     {
@@ -470,10 +471,10 @@ public partial class MainWindow : Window
             var viewBox = ParseSvgNumberList(root.Attribute("viewBox")?.Value);
             if (viewBox.Count == 4 && viewBox[2] > 0 && viewBox[3] > 0)
             {
-                var width = ParseSvgLength(root.Attribute("width")?.Value, viewBox[2]);
-                var height = ParseSvgLength(root.Attribute("height")?.Value, viewBox[3]);
-                scaleX = width * unitScale / viewBox[2];
-                scaleY = height * unitScale / viewBox[3];
+                var width = ParseSvgLength(root.Attribute("width")?.Value, viewBox[2]) * SvgLengthUnitMillimetres(root.Attribute("width")?.Value, unitScale);
+                var height = ParseSvgLength(root.Attribute("height")?.Value, viewBox[3]) * SvgLengthUnitMillimetres(root.Attribute("height")?.Value, unitScale);
+                scaleX = width / viewBox[2];
+                scaleY = height / viewBox[3];
                 offsetX = -viewBox[0] * scaleX;
                 offsetY = -viewBox[1] * scaleY;
             }
@@ -496,6 +497,23 @@ public partial class MainWindow : Window
         }
 
         return items;
+    }
+
+    /// <summary>
+    /// Millimetres per unit of an SVG length: mm, cm, in and pt by their size; px and a bare number
+    /// are user units of userUnitMillimetres (the import DPI).
+    /// </summary>
+    private static double SvgLengthUnitMillimetres(string? value, double userUnitMillimetres)
+    {
+        var text = (value ?? string.Empty).Trim().ToLowerInvariant();
+        return text.Length < 2 ? userUnitMillimetres : text[^2..] switch
+        {
+            "mm" => 1,
+            "cm" => 10,
+            "in" => SvgMillimetresPerInch,
+            "pt" => SvgMillimetresPerInch / 72,
+            _ => userUnitMillimetres
+        };
     }
 
     private static void AddSvgElementItems(System.Xml.Linq.XElement element, Matrix inherited, List<WorkspaceItem> items)

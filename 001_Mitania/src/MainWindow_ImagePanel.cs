@@ -543,6 +543,10 @@ namespace Mitania
                 currentLayerPowerPercent = currentLayerPowerPercent,
                 photoStudioSettings = photoStudioSettings,
                 hasStoredSettings = hasStoredSettings,
+                // Saved version 6 settings and a saved Grayscale keep their power boxes on the
+                // first pick of Grayscale.
+                grayscalePowerInitialized = imageItem.RasterSettingsVersion >= 6 ||
+                    initialSettings.Mode == WorkspaceImageAdjustmentMode.Grayscale,
                 mutedBrush = mutedBrush,
                 originalPreview = originalPreview,
                 processedPreview = processedPreview,
@@ -595,6 +599,8 @@ namespace Mitania
                 row.Item3.KeyDown += sliderRow.TextBox_KeyDown;
             }
 
+            // The image's own mode is shown before its handler is attached.
+            state.SelectImagePanelMode(blv(initialSettings.Mode));
             modeCombo.SelectionChanged += state.OnImagePanelQuickOptionChanged;
             directionCombo.SelectionChanged += state.OnImagePanelPreviewParameterChanged;
             negativeCheckBox.Checked += state.OnImagePanelPreviewOptionChanged1;
