@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -255,7 +254,7 @@ private sealed partial class SettingsDialogState
             // Blank or whitespace-only notes are replaced by a fixed message, so the prompt never
             // shows an empty notes section.
             string text2 = (string.IsNullOrWhiteSpace(updateCheckResult.Notes) ? "Nessuna nota di aggiornamento disponibile." : updateCheckResult.Notes.Trim());
-            if (LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.111", FormattableStringFactory.Create("È disponibile la versione {0}.\n\nNote aggiornamento:\n{1}\n\nPremi OK per scaricare e installare automaticamente l'aggiornamento.", updateCheckResult.AvailableVersion, text2)), "Aggiornamento disponibile", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) != MessageBoxResult.OK)
+            if (LocalizedMessageBox.Show(dialog, Loc.F("È disponibile la versione {0}.\n\nNote aggiornamento:\n{1}\n\nPremi OK per scaricare e installare automaticamente l'aggiornamento.", updateCheckResult.AvailableVersion, text2), "Aggiornamento disponibile", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) != MessageBoxResult.OK)
             {
                 return;
             }
@@ -276,7 +275,7 @@ private sealed partial class SettingsDialogState
             // put in place before retrying.
             if (!File.Exists(externalUpdaterExecutablePath))
             {
-                LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.112", FormattableStringFactory.Create("Updater esterno non trovato in:\n{0}\n\nCopia Vectorforge.Updater.exe accanto a Vectorforge.exe e riprova.", externalUpdaterExecutablePath)), "Aggiornamento", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                LocalizedMessageBox.Show(dialog, Loc.F("Updater esterno non trovato in:\n{0}\n\nCopia i file Mitania.Updater.* (exe, dll, runtimeconfig.json, deps.json) accanto a Mitania.exe e riprova.", externalUpdaterExecutablePath), "Aggiornamento", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }
             // The status is saved before launch because the application closes right after.

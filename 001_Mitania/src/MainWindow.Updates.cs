@@ -204,13 +204,13 @@ namespace Mitania
 
         private string GetExternalUpdaterExecutablePath()
         {
-            return Path.Combine(AppContext.BaseDirectory, "Vectorforge.Updater.exe");
+            return Path.Combine(AppContext.BaseDirectory, "Mitania.Updater.exe");
         }
 
         private void LaunchExternalUpdater(string packagePath, string updaterExecutablePath)
         {
             string targetDirectory = Path.GetFullPath(AppContext.BaseDirectory);
-            string restartExecutablePath = Path.Combine(targetDirectory, "Vectorforge.exe");
+            string restartExecutablePath = Path.Combine(targetDirectory, "Mitania.exe");
             // The updater is started from a per-launch copy under LocalApplicationData, so it does
             // not run from the folder it is asked to update.
             string runtimeUpdaterPath = PrepareExternalUpdaterRuntimeCopy(updaterExecutablePath);
@@ -300,7 +300,7 @@ namespace Mitania
         /// </summary>
         private static bool CanWriteToDirectory(string directory)
         {
-            string testFile = Path.Combine(directory, $".vectorforge_update_write_test_{Guid.NewGuid():N}.tmp");
+            string testFile = Path.Combine(directory, $".mitania_update_write_test_{Guid.NewGuid():N}.tmp");
             try
             {
                 File.WriteAllText(testFile, "test");
@@ -332,18 +332,23 @@ namespace Mitania
         {
             if (string.IsNullOrWhiteSpace(updaterExecutablePath) || !File.Exists(updaterExecutablePath))
             {
-                throw new FileNotFoundException("Vectorforge.Updater.exe non è stato trovato accanto al programma.", updaterExecutablePath);
+                throw new FileNotFoundException("Mitania.Updater.exe non è stato trovato accanto al programma.", updaterExecutablePath);
             }
 
-            string runtimeRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Vectorforge", "UpdaterRuntime");
+            string runtimeRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mitania", "UpdaterRuntime");
             Directory.CreateDirectory(runtimeRoot);
             CleanOldUpdaterRuntimeCopies(runtimeRoot);
 
             string runtimeDirectory = Path.Combine(runtimeRoot, DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));
             Directory.CreateDirectory(runtimeDirectory);
 
-            string runtimeUpdaterPath = Path.Combine(runtimeDirectory, "Vectorforge.Updater.exe");
-            File.Copy(updaterExecutablePath, runtimeUpdaterPath, true);
+            string runtimeUpdaterPath = Path.Combine(runtimeDirectory, "Mitania.Updater.exe");
+            // The updater's build is the apphost and, beside it, its dll, runtimeconfig and deps
+            // files: the copy needs all four to start.
+            foreach (string extension in new[] { ".exe", ".dll", ".runtimeconfig.json", ".deps.json" })
+            {
+                File.Copy(Path.ChangeExtension(updaterExecutablePath, extension), Path.ChangeExtension(runtimeUpdaterPath, extension), true);
+            }
             return runtimeUpdaterPath;
         }
 
@@ -410,7 +415,7 @@ namespace Mitania
                 // still in place.
                 if (!File.Exists(updaterExecutable))
                 {
-                    throw new FileNotFoundException("Vectorforge.Updater.exe non è stato trovato accanto al programma.", updaterExecutable);
+                    throw new FileNotFoundException("Mitania.Updater.exe non è stato trovato accanto al programma.", updaterExecutable);
                 }
 
                 progressWindow = new UpdateProgressWindow();
@@ -756,12 +761,12 @@ namespace Mitania
             if (cancelledByUser)
             {
                 cause = "Windows ha annullato l'avvio dell'updater. Di solito succede quando viene chiusa o negata la richiesta UAC, oppure quando SmartScreen/Defender blocca l'eseguibile.";
-                advice = "Chiudi Vectorforge, apri la cartella del programma, clicca con il destro su Vectorforge.Updater.exe e usa 'Esegui come amministratore'. Se appare SmartScreen: 'Ulteriori informazioni' -> 'Esegui comunque'.";
+                advice = "Chiudi Mitania, apri la cartella del programma, clicca con il destro su Mitania.Updater.exe e usa 'Esegui come amministratore'. Se appare SmartScreen: 'Ulteriori informazioni' -> 'Esegui comunque'.";
             }
             else if (updaterMissing)
             {
-                cause = "Il pacchetto risulta scaricato, ma l'eseguibile Vectorforge.Updater.exe non è stato trovato accanto a Vectorforge.exe.";
-                advice = "Copia Vectorforge.Updater.exe nella stessa cartella di Vectorforge.exe oppure reinstalla il pacchetto completo di Vectorforge.";
+                cause = "Il pacchetto risulta scaricato, ma l'eseguibile Mitania.Updater.exe non è stato trovato accanto a Mitania.exe.";
+                advice = "Copia i file Mitania.Updater.* (exe, dll, runtimeconfig.json, deps.json) nella stessa cartella di Mitania.exe oppure reinstalla il pacchetto completo di Mitania.";
             }
             else if (serverRejected)
             {
@@ -771,16 +776,16 @@ namespace Mitania
             else if (accessDenied)
             {
                 cause = "Windows non ha dato i permessi necessari per avviare o applicare l'aggiornamento.";
-                advice = "Avvia Vectorforge o Vectorforge.Updater.exe come amministratore. Se il programma è in una cartella protetta, prova a installarlo in una cartella utente non sincronizzata da OneDrive.";
+                advice = "Avvia Mitania o Mitania.Updater.exe come amministratore. Se il programma è in una cartella protetta, prova a installarlo in una cartella utente non sincronizzata da OneDrive.";
             }
             else if (packageFound)
             {
                 cause = "Il download è arrivato a destinazione, ma l'installazione non è partita. Il blocco può dipendere da SmartScreen, antivirus, permessi della cartella o file scaricato bloccato da Windows.";
-                advice = "Apri la cartella update, controlla che il pacchetto sia presente, poi avvia Vectorforge.Updater.exe manualmente come amministratore dalla cartella del programma.";
+                advice = "Apri la cartella update, controlla che il pacchetto sia presente, poi avvia Mitania.Updater.exe manualmente come amministratore dalla cartella del programma.";
             }
             else
             {
-                cause = "Vectorforge non è riuscito a completare il download o a preparare il pacchetto per l'installazione.";
+                cause = "Mitania non è riuscito a completare il download o a preparare il pacchetto per l'installazione.";
                 advice = "Riprova l'aggiornamento e controlla connessione, antivirus e permessi della cartella update.";
             }
 
