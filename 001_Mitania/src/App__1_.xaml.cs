@@ -12,8 +12,8 @@ public partial class App : Application
     /// <summary>
     /// The start: the crash handlers, the language (asked on the first start), the splash while
     /// the licence loads, the licence gate when the licence does not allow use (refused, the
-    /// application closes), crash reports left by an earlier run sent in the background, then the
-    /// main window.
+    /// application closes), crash reports left by an earlier run sent in the background, the cached
+    /// feature policy applied, then the main window.
     /// </summary>
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -24,6 +24,7 @@ public partial class App : Application
         try
         {
             LocalizationService.Initialize(e.Args);
+            LegacyUiLocalizationBridge.Register();
             if (!LocalizationService.HasExplicitLanguageSelection)
                 new LanguageSelectionWindow().ShowDialog();
 
@@ -43,7 +44,8 @@ public partial class App : Application
             }
 
             _ = CrashReportService.ProcessPendingReportsAsync(licenseManager);
-            ShowMainWindow(licenseManager);
+            await FeatureConfigurationService.Shared.InitializeAsync();
+            ShowMainWindow(licenseManager, splash.Hide);
             splash.Close();
         }
         catch (Exception exception)
@@ -56,5 +58,5 @@ public partial class App : Application
     /// <summary>
     /// Written in App.Startup.cs, which builds once MainWindow does.
     /// </summary>
-    partial void ShowMainWindow(LicenseManager licenseManager);
+    partial void ShowMainWindow(LicenseManager licenseManager, Action beforeFirstRunWizard);
 }

@@ -135,6 +135,8 @@ namespace Mitania
             }
             StartAutomaticHomingMonitor();
             StartMachineConnectionPreferencesRuntime();
+            // The splash is closed once the window has rendered; the check runs in the background.
+            _ = CheckForUpdatesAfterSplashAsync();
 
             // Queued at Background priority so it runs after the layout changes from the steps
             // above. The host may only have its final size by then.
