@@ -361,7 +361,7 @@ namespace Mitania
                 UpdateZoomText();
                 InitializeProductEditionRuntime();
                 ApplyProductEditionVisibility(_licenseManager.CurrentLicense);
-                UpdateStatus(Loc.F("Status.ReadyForDesign"));
+                UpdateStatus(Loc.K("Status.ReadyForDesign"));
             }
             catch (Exception ex)
             {
