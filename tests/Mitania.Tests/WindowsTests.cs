@@ -1,12 +1,14 @@
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using LicenseServer;
 using Mitania.Licensing;
+using Mitania.Localization;
 using SkiaSharp;
 
 namespace Mitania.Tests;
 
-// The catalogues of the Windows and services part: Google Fonts metadata, legal documents, patch
-// notes. None of them touches WPF.
+// The catalogues of the Windows and services part: Google Fonts metadata, patch notes. None of them
+// touches WPF.
 public class WindowsCatalogTests
 {
     [Fact]
@@ -60,14 +62,6 @@ public class WindowsCatalogTests
     [InlineData("")]
     public void BrokenGoogleFontsMetadataGivesAnEmptyCatalog(string metadata)
         => Assert.Empty(GoogleFontsCatalogService.ParseCatalog(metadata));
-
-    [Fact]
-    public void LegalDocumentsAreNeverEmptyAndFallBackToTheNoticeWhenNotShipped()
-    {
-        // The build ships no Mitania.Legal.* text, so both documents give the fixed notice.
-        Assert.Equal("Documento legale non disponibile.", LegalDocumentCatalog.GetEula());
-        Assert.Equal("Documento legale non disponibile.", LegalDocumentCatalog.GetOperationalDisclaimer());
-    }
 
     [Fact]
     public void PatchNotesAreDeduplicatedSortedByVersionAndMarkTheInstalledOne()
@@ -142,6 +136,32 @@ public class WindowsCatalogTests
         Assert.Null(rebuilt.Runs[0].Foreground);
         Assert.Equal("superscript", rebuilt.Runs[1].Baseline);
         Assert.Equal("#12345678", rebuilt.Runs[1].Background);
+    }
+}
+
+// The legal documents follow the language, which is process-wide, so these tests run with the
+// localisation tests.
+[Collection("Localization")]
+public class WindowsLegalDocumentTests : IDisposable
+{
+    public void Dispose() => LocalizationService.ApplyCulture(LocalizationService.Italian);
+
+    private static string Shipped(string fileName, [CallerFilePath] string testFile = "")
+        => File.ReadAllText(Path.Combine(Path.GetDirectoryName(testFile)!, "..", "..", "001_Mitania", "src", "Legal", fileName)).Trim();
+
+    [Fact]
+    public void LegalDocumentsShowTheShippedItalianTextAlsoInALanguageWithoutItsOwn()
+    {
+        // What the EULA window, the disclaimer window and the set-up wizard's first page show.
+        LocalizationService.ApplyCulture(LocalizationService.Italian);
+        Assert.Equal(Shipped("EULA.it.txt"), LegalDocumentCatalog.GetEula());
+        Assert.Equal(Shipped("OperationalDisclaimer.it.txt"), LegalDocumentCatalog.GetOperationalDisclaimer());
+        Assert.StartsWith("CONTRATTO DI LICENZA", LegalDocumentCatalog.GetEula());
+
+        // English ships no text of its own, so it falls back to the Italian one.
+        LocalizationService.ApplyCulture(LocalizationService.English);
+        Assert.Equal(Shipped("EULA.it.txt"), LegalDocumentCatalog.GetEula());
+        Assert.Equal(Shipped("OperationalDisclaimer.it.txt"), LegalDocumentCatalog.GetOperationalDisclaimer());
     }
 }
 
