@@ -155,7 +155,7 @@ public static class FeatureGate
             ProductFeature.GeneratorSlots => "gestore asole e slot",
             ProductFeature.PhotoStudio => "Studio Foto",
             ProductFeature.ImageMasking => "maschere immagine",
-            ProductFeature.Remote => "Vectorforge Remote",
+            ProductFeature.Remote => "Mitania Remote",
             ProductFeature.ConstructionCad => "geometria di costruzione e quote avanzate",
             ProductFeature.AdvancedCam => "strumenti CAM avanzati",
             ProductFeature.FourWaySymmetry => "simmetria a 4",
