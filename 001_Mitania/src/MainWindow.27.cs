@@ -311,26 +311,26 @@ public partial class MainWindow
         {
             // ConfigureAwait(false) means the code after this call runs off the UI thread. Every
             // UI or log update from here goes through Dispatcher.
-            await SendGCodeToLaserAsync(
+            await StreamGCodeToLaserAsync(
                 options.Connection,
                 gcode,
-                message => Dispatcher.BeginInvoke(new Action(() => AppendMultiLaserLog(workspace, message))),
-                traceLine => Dispatcher.BeginInvoke(new Action(() => AppendMultiLaserGCodeLog(workspace, traceLine))),
-                true,
-                () => job.StopRequested,
-                job.VerboseGCodeLog,
-                job.HomeOnConnect,
                 job.MachineProfile,
+                job.HomeOnConnect,
+                false,
+                true,
                 false,
                 false,
                 false,
                 false,
+                () => job.StopRequested,
+                message => Dispatcher.BeginInvoke(new Action(() => AppendMultiLaserLog(workspace, message))),
+                null,
+                traceLine => Dispatcher.BeginInvoke(new Action(() => AppendMultiLaserGCodeLog(workspace, traceLine))),
+                job.VerboseGCodeLog,
+                true,
+                true,
                 true,
                 job.RecoverySession,
-                false,
-                null,
-                false,
-                true,
                 runtimeContext).ConfigureAwait(false);
 
             job.RecoverySession?.Complete();
