@@ -1094,9 +1094,10 @@ namespace Mitania
         }
 
         /// <summary>
-        /// Raised when the user stops the stream; it skips the retry and recovery path.
+        /// Raised when the user stops the stream; it skips the retry and recovery path. Callers
+        /// catch it as the cancellation it is.
         /// </summary>
-        private sealed class LaserJobManualStopException : Exception
+        private sealed class LaserJobManualStopException : OperationCanceledException
         {
             public LaserJobManualStopException()
                 : base(Loc.T("Lavoro interrotto dall'utente."))

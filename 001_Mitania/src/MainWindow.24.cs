@@ -424,8 +424,8 @@ public partial class MainWindow
             return false;
 
         // While a job runs, only the manual command queue itself may add more commands. Any other
-        // running operation blocks manual movement.
-        if (_mainLaserJobRunning && !_manualLaserCommandModeActive)
+        // running operation, the active workspace's detached job included, blocks manual movement.
+        if ((_mainLaserJobRunning || IsActiveMultiLaserJobRunning()) && !_manualLaserCommandModeActive)
         {
             UpdateStatus("Movimento manuale non disponibile: attendi il completamento dell'operazione in corso oppure premi STOP.");
             return false;
