@@ -561,17 +561,6 @@ public partial class MainWindow
         return "Non è presente un checkpoint sicuro utilizzabile.";
     }
 
-    // One confirmation of the resume dialog; the text wraps inside the dialog width.
-    private System.Windows.Controls.CheckBox CreateRecoveryVerificationCheckBox(string text, Thickness margin)
-    {
-        return new System.Windows.Controls.CheckBox
-        {
-            Content = new System.Windows.Controls.TextBlock { Text = Loc.T(text), TextWrapping = TextWrapping.Wrap },
-            Foreground = TryFindResource("PrimaryTextBrush") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.WhiteSmoke,
-            Margin = margin
-        };
-    }
-
     private bool? ShowLaserRecoveryVerificationDialog(LaserJobRecoveryCandidate candidate)
     {
         var journal = candidate.Journal;
@@ -588,6 +577,8 @@ public partial class MainWindow
             Background = TryFindResource("WindowBackgroundBrush") as System.Windows.Media.Brush ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(22, 26, 32)),
             Foreground = TryFindResource("PrimaryTextBrush") as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.WhiteSmoke
         };
+        // The dialog's checks and handlers live in RecoveryResumeDialogState.
+        var state = new RecoveryResumeDialogState { owner = this, dialog = dialog, journal = journal, gcodePath = candidate.GCodePath };
 
         var root = new System.Windows.Controls.StackPanel { Margin = new Thickness(18) };
         root.Children.Add(new System.Windows.Controls.TextBlock
@@ -611,14 +602,14 @@ public partial class MainWindow
             Margin = new Thickness(0, 0, 0, 14)
         });
 
-        var machineCheck = CreateRecoveryVerificationCheckBox("La macchina usa lo stesso profilo e ha completato homing/origine richiesti", new Thickness(0, 6, 0, 6));
-        var materialCheck = CreateRecoveryVerificationCheckBox("Il materiale non è stato spostato, ruotato o rimosso", new Thickness(0, 6, 0, 6));
-        var frameCheck = CreateRecoveryVerificationCheckBox("Ho verificato la cornice e il punto di ripartenza della parte rimanente", new Thickness(0, 6, 0, 6));
-        var supervisionCheck = CreateRecoveryVerificationCheckBox("Resterò davanti alla macchina con STOP raggiungibile durante la ripresa", new Thickness(0, 6, 0, 14));
-        root.Children.Add(machineCheck);
-        root.Children.Add(materialCheck);
-        root.Children.Add(frameCheck);
-        root.Children.Add(supervisionCheck);
+        state.machineCheck = state.CreateCheck("La macchina usa lo stesso profilo e ha completato homing/origine richiesti", new Thickness(0, 6, 0, 6));
+        state.materialCheck = state.CreateCheck("Il materiale non è stato spostato, ruotato o rimosso", new Thickness(0, 6, 0, 6));
+        state.frameCheck = state.CreateCheck("Ho verificato la cornice e il punto di ripartenza della parte rimanente", new Thickness(0, 6, 0, 6));
+        state.supervisionCheck = state.CreateCheck("Resterò davanti alla macchina con STOP raggiungibile durante la ripresa", new Thickness(0, 6, 0, 14));
+        root.Children.Add(state.machineCheck);
+        root.Children.Add(state.materialCheck);
+        root.Children.Add(state.frameCheck);
+        root.Children.Add(state.supervisionCheck);
 
         var validationText = new System.Windows.Controls.TextBlock
         {
@@ -657,42 +648,21 @@ public partial class MainWindow
         buttons.Children.Add(resumeButton);
         root.Children.Add(buttons);
 
-        void RefreshDialogState()
-        {
-            string jobName = journal.JobName.Trim();
-            bool jobNameOk = jobName.Length >= 3;
-            bool fileOk = File.Exists(candidate.GCodePath);
-            bool gcodeOk = false;
-            if (fileOk)
-            {
-                // The snapshot hash is recomputed on every checkbox change, ignoring hex case. A
-                // mismatch or any read error keeps resume disabled.
-                try { gcodeOk = string.Equals(LaserJobRecoveryService.ComputeSha256(candidate.GCodePath), journal.GCodeSha256, StringComparison.OrdinalIgnoreCase); }
-                catch { gcodeOk = false; }
-            }
-
-            // Resume needs a job name of at least 3 characters, an existing unchanged snapshot and
-            // all four confirmations.
-            bool canResume = jobNameOk && fileOk && gcodeOk && machineCheck.IsChecked == true && materialCheck.IsChecked == true && frameCheck.IsChecked == true && supervisionCheck.IsChecked == true;
-            resumeButton.IsEnabled = canResume;
-            validationText.Text = canResume
-                ? $"Lavoro: {jobName}\nG-code snapshot verificato. Vectorforge userà il G-code originale, non ricreerà il progetto."
-                : "Attiva tutte le conferme, mantieni il nome del lavoro e non modificare il file G-code snapshot prima di riprendere.";
-        }
-
-        machineCheck.Checked += (_, _) => RefreshDialogState();
-        machineCheck.Unchecked += (_, _) => RefreshDialogState();
-        materialCheck.Checked += (_, _) => RefreshDialogState();
-        materialCheck.Unchecked += (_, _) => RefreshDialogState();
-        frameCheck.Checked += (_, _) => RefreshDialogState();
-        frameCheck.Unchecked += (_, _) => RefreshDialogState();
-        supervisionCheck.Checked += (_, _) => RefreshDialogState();
-        supervisionCheck.Unchecked += (_, _) => RefreshDialogState();
-        cancelButton.Click += (_, _) => dialog.DialogResult = false;
-        resumeButton.Click += (_, _) => dialog.DialogResult = true;
+        state.validationText = validationText;
+        state.resumeButton = resumeButton;
+        state.machineCheck.Checked += state.OnMachineCheckChecked;
+        state.machineCheck.Unchecked += state.OnMachineCheckUnchecked;
+        state.materialCheck.Checked += state.OnMaterialCheckChecked;
+        state.materialCheck.Unchecked += state.OnMaterialCheckUnchecked;
+        state.frameCheck.Checked += state.OnFrameCheckChecked;
+        state.frameCheck.Unchecked += state.OnFrameCheckUnchecked;
+        state.supervisionCheck.Checked += state.OnSupervisionCheckChecked;
+        state.supervisionCheck.Unchecked += state.OnSupervisionCheckUnchecked;
+        cancelButton.Click += state.OnCancelClick;
+        resumeButton.Click += state.OnResumeClick;
         // Evaluated once up front so the button starts in the right state before any checkbox
         // changes.
-        RefreshDialogState();
+        state.UpdateValidation();
 
         var scroll = new System.Windows.Controls.ScrollViewer
         {
