@@ -204,7 +204,7 @@ public partial class MainWindow
         {
             // Disable clears only the enabled flag and keeps the stored cut and gap, so reopening
             // the dialog shows them again. DialogResult is false even though the state changed.
-            _perforationRuntimeEnabled = false;
+            SetPerforationRuntimeState(false, _perforationRuntimeCutMm, _perforationRuntimeGapMm);
 
             dialog.DialogResult = false;
             dialog.Close();
@@ -231,11 +231,9 @@ public partial class MainWindow
                 return;
             }
 
-            // Values are stored through RoundMm with 3, and the flag is set only after both values
-            // are assigned.
-            _perforationRuntimeCutMm = RoundMm(cut, 3);
-            _perforationRuntimeGapMm = RoundMm(gap, 3);
-            _perforationRuntimeEnabled = true;
+            // Values are stored through RoundMm with 3, in the runtime state and the preferences
+            // the job options read.
+            SetPerforationRuntimeState(true, RoundMm(cut, 3), RoundMm(gap, 3));
 
             dialog.DialogResult = true;
             dialog.Close();
@@ -452,7 +450,7 @@ public partial class MainWindow
         {
             // Disable clears only the enabled flag and keeps the stored width and count for the
             // next time the dialog opens. DialogResult is false even though the state changed.
-            _cutTabsRuntimeEnabled = false;
+            SetCutTabsRuntimeState(false, _cutTabsRuntimeWidthMm, _cutTabsRuntimeCount);
 
             dialog.DialogResult = false;
             dialog.Close();
@@ -479,12 +477,11 @@ public partial class MainWindow
                 return;
             }
 
-            _cutTabsRuntimeWidthMm = RoundMm(width, 3);
-            _cutTabsRuntimeCount = count;
-            // A count of 0 is accepted but leaves tabs disabled, even though the width and count
-            // are still saved. Tabs are on only when there is at least one tab and the rounded
-            // width is not below MinCutTabsWidthMm.
-            _cutTabsRuntimeEnabled = _cutTabsRuntimeCount > 0 && _cutTabsRuntimeWidthMm >= MinCutTabsWidthMm;
+            // A count of 0 is accepted but leaves tabs disabled; the width is still saved. Tabs are
+            // on only when there is at least one tab and the rounded width is not below
+            // MinCutTabsWidthMm.
+            double roundedWidth = RoundMm(width, 3);
+            SetCutTabsRuntimeState(count > 0 && roundedWidth >= MinCutTabsWidthMm, roundedWidth, count);
 
             dialog.DialogResult = true;
             dialog.Close();
