@@ -109,7 +109,9 @@ internal sealed class GrblConsoleWindow : Window
 
     public bool IsSerialConnected => _connection.Kind == GrblConnectionKind.Serial && _lease?.Connection.IsOpen == true;
 
-    public string ConnectedPortName => _connection.SerialPortName;
+    public bool IsConnected => _lease != null;
+
+    public string ConnectedPortName => _connection.IsNetwork ? _connection.DisplayName : _connection.SerialPortName;
 
     public void ShowView(GrblConsoleInitialView view)
     {

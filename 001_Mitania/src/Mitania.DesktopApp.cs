@@ -290,13 +290,13 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The controller accepts one connection at a time, so the console's serial link is closed
-    /// before another operation uses the laser. Nothing happens if the console is not serially
-    /// connected. A blank operation name falls back to a generic localized label.
+    /// The controller accepts one connection at a time, so the console's link (serial, TCP or
+    /// WebSocket) is released before another operation uses the laser. Nothing happens if the
+    /// console is not connected. A blank operation name falls back to a generic localized label.
     /// </summary>
     private void ReleaseGrblConsoleSerialForLaserUse(string operationName)
     {
-        if (_grblConsoleWindow?.IsSerialConnected != true)
+        if (_grblConsoleWindow?.IsConnected != true)
         {
             return;
         }
