@@ -79,6 +79,52 @@ public class MachineStreamingTests
         Assert.InRange(held[0], 0.1, 99.9);
     }
 
+    [Theory]
+    [InlineData(GrblStreamingMode.Compatible)]
+    [InlineData(GrblStreamingMode.Buffered)]
+    public async Task PauseRequestHoldsTheMachineInDoorUntilResumedAndTheJobThenCompletes(GrblStreamingMode mode)
+    {
+        // A zigzag of 40 short cuts, more than the board's planner and RX buffer take at once.
+        string[] job = ["G21", "G90", "M3 S300", "G1 X5 Y1 F600", .. Enumerable.Range(2, 39).Select(i => $"G1 X{(i % 2 == 0 ? 0 : 5)} Y{i}"), "M5"];
+        using var grbl = new SimulatedGrbl();
+        var request = Request(grbl, job, new ConcurrentQueue<string>());
+        request.StreamingMode = mode;
+        int confirmed = 0;
+        bool resumed = false;
+        var pauseStates = new ConcurrentQueue<bool>();
+        var pausedByController = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        request.ProgressChanged = progress => Volatile.Write(ref confirmed, progress.ConfirmedLines);
+        request.ShouldPause = () => Volatile.Read(ref confirmed) >= 20 && !Volatile.Read(ref resumed);
+        request.PauseStateChanged = (paused, _) =>
+        {
+            pauseStates.Enqueue(paused);
+            if (paused)
+                pausedByController.TrySetResult();
+        };
+
+        var run = new LaserJobRunner().RunAsync(request);
+        await pausedByController.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var takenAtPause = JobLinesReceived(grbl, job);
+        var held = grbl.Device.MachinePosition;
+        await Task.Delay(400);
+        // The board stands in the safety door, mid-job, and takes no further line.
+        Assert.Equal("Door:0", grbl.Device.State);
+        Assert.Equal(held, grbl.Device.MachinePosition);
+        Assert.Equal(takenAtPause, JobLinesReceived(grbl, job));
+        Assert.InRange(takenAtPause.Count, 20, job.Length - 2);
+        Assert.InRange(held[1], 0.1, 39.9);
+        Volatile.Write(ref resumed, true);
+
+        var result = await run;
+        File.Delete(result.LogFilePath);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(new[] { true, false }, pauseStates);
+        Assert.Equal(job, JobLinesReceived(grbl, job));
+        Assert.Equal(new[] { 0.0, 40.0, 0 }, grbl.Device.MachinePosition);
+        Assert.Equal("Idle", grbl.Device.State);
+    }
+
     [Fact]
     public async Task Co2JobIsRefusedBeforeFiringWhenTheControllerIsNotInLaserMode()
     {
