@@ -1,0 +1,501 @@
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Input;
+
+namespace Mitania
+{
+    public partial class MainWindow : System.Windows.Window
+    {
+        /// <summary>
+        /// The view that placed the controls, once MainWindow.xaml: menu bar, toolbar and
+        /// properties bar at the top, status bar at the bottom, then the left dock, the workspace
+        /// and the right sidebar. Captions are the Italian source text, which
+        /// LegacyUiLocalizationBridge translates as the controls load. The unnamed commands are
+        /// created where they are placed. The dock modules start in the zones
+        /// UiDockLayoutState.CreateDefault gives; InitializeUiDockLayout moves them on Loaded.
+        /// </summary>
+        private void BuildMainWindowView()
+        {
+            Title = "Mitania";
+            Width = 1440;
+            Height = 900;
+            MinWidth = StandardMainWindowMinimumWidth;
+            MinHeight = StandardMainWindowMinimumHeight;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            SetResourceReference(BackgroundProperty, "WindowBackgroundBrush");
+            SetResourceReference(ForegroundProperty, "WindowForegroundBrush");
+            Content = RootDockPanel;
+
+            // Each command set appears in the menu bar, in the toolbar and in the compact menu,
+            // so each use gets fresh items.
+            object[] AlignItems() =>
+            [
+                Cmd("Allinea sinistra", AlignSelectionLeft_Click), Cmd("Centra orizz.", AlignSelectionCenterHorizontal_Click),
+                Cmd("Allinea destra", AlignSelectionRight_Click), Cmd("Allinea alto", AlignSelectionTop_Click),
+                Cmd("Centra vert.", AlignSelectionCenterVertical_Click), Cmd("Allinea basso", AlignSelectionBottom_Click)
+            ];
+            object[] DistributeItems() => [Cmd("Distribuisci orizz.", DistributeSelectionHorizontal_Click), Cmd("Distribuisci vert.", DistributeSelectionVertical_Click)];
+            object[] NestItems() =>
+            [
+                Cmd("Nesting automatico", CompactNestAuto_Click), Cmd("Nesting alto sinistra", CompactNestTopLeft_Click),
+                Cmd("Nesting alto destra", CompactNestTopRight_Click), Cmd("Nesting basso sinistra", CompactNestBottomLeft_Click),
+                Cmd("Nesting basso destra", CompactNestBottomRight_Click)
+            ];
+            object[] SpacingItems() =>
+                [Cmd("Spaziatura stretta", SetCadToolSpacingTight_Click), Cmd("Spaziatura normale", SetCadToolSpacingNormal_Click), Cmd("Spaziatura larga", SetCadToolSpacingWide_Click)];
+            object[] MirrorItems() =>
+            [
+                Cmd("Specchia orizz.", MirrorHorizontal_Click), Cmd("Specchia vert.", MirrorVertical_Click),
+                Cmd("Copia specchio H", MirrorCopyHorizontal_Click), Cmd("Copia specchio V", MirrorCopyVertical_Click)
+            ];
+            object[] ArrayItems() =>
+            [
+                Cmd("Array lineare", OpenArrayLinearDialog_Click), Cmd("Array circolare", OpenArrayCircularDialog_Click),
+                Cmd("Array griglia", OpenArrayGridDialog_Click), Cmd("Riempi area", OpenArrayFillAreaDialog_Click),
+                Cmd("Riempi area guida", OpenArrayFillGuideAreaDialog_Click), Cmd("Ripeti array", RepeatLastDuplicateArray_Click)
+            ];
+
+            // The submenus filled on SubmenuOpened hold a placeholder, since a MenuItem without
+            // children opens no submenu and so never raises the event.
+            var mainMenu = Fill(new Menu { VerticalAlignment = VerticalAlignment.Center },
+                Sub("File",
+                    Header(MenuNewProjectItem, "Nuovo progetto"),
+                    Header(MenuOpenMultiLaserItem, "Multi-Laser"),
+                    Header(RecentProjectsMenuItem, "Progetti recenti", new Separator()),
+                    Header(FavoriteFoldersMenuItem, "Cartelle preferite", new Separator()),
+                    Header(MenuOpenProjectItem, "Apri progetto"),
+                    Header(MenuOpenExternalGCodeItem, "Apri G-code"),
+                    Header(MenuImportRootItem, "Importa",
+                        Header(MenuImportSupportedItem, "Importa file"),
+                        Cmd("Importa immagine", ImportImage_Click),
+                        Cmd("Importa SVG", ImportSvg_Click),
+                        Header(RecentImportedFilesMenuItem, "File importati recenti", new Separator())),
+                    Header(MenuSaveProjectItem, "Salva progetto"),
+                    Header(MenuSaveProjectAsItem, "Salva con nome..."),
+                    Header(MenuSaveGCodeItem, "Salva G-code"),
+                    Header(MenuExportWorkspaceItem, "Esporta area di lavoro"),
+                    Header(MenuPrintBlackItem, "Stampa in nero"),
+                    Header(MenuPrintColorItem, "Stampa a colori"),
+                    Header(MenuExitItem, "Chiudi Mitania")),
+                Sub("Modifica",
+                    Header(MenuUndoItem, "Annulla"),
+                    Header(MenuRedoItem, "Ripristina"),
+                    Header(MenuSelectAllItem, "Seleziona tutto"),
+                    Header(MenuDeselectAllItem, "Deseleziona tutto"),
+                    Header(MenuCutItem, "Taglia"),
+                    Header(MenuCopyItem, "Copia"),
+                    Header(MenuPasteItem, "Incolla"),
+                    Header(MenuDuplicateItem, "Duplica"),
+                    Header(MenuDeleteSelectionItem, "Elimina"),
+                    Cmd("Configurazione iniziale", OpenInitialSetupWizard_Click),
+                    Header(MenuSettingsItem, "Impostazioni")),
+                Sub("Strumenti",
+                    Header(MenuSelectToolItem, "Selezione"),
+                    Header(MenuPanToolItem, "Sposta vista"),
+                    Header(ConstructionModeMenuItem, "Modalità costruzione"),
+                    ConstructionModeProSeparator,
+                    Header(MenuLineToolItem, "Linea"),
+                    Header(MenuRectangleToolItem, "Rettangolo"),
+                    Header(MenuCircleToolItem, "Cerchio"),
+                    Header(MenuEllipseToolItem, "Ellisse"),
+                    Header(MenuScissorToolItem, "Forbice"),
+                    Header(MenuNodesToolItem, "Nodi"),
+                    Header(MenuTextToolItem, "Testo"),
+                    Header(MenuMeasureToolItem, "Misure"),
+                    Header(DistanceConstraintMenuItem, "Quota tra oggetti"),
+                    Header(MenuAngleMeasureToolItem, "Quota angolare"),
+                    Header(MenuOffsetToolItem, "Offset"),
+                    Header(AssemblyCheckMenuItem, "Montaggio 3D"),
+                    Header(MenuWeldToolItem, "Converti in forma composta"),
+                    Cmd("Separa tracciati", ExplodeSelectedShapes_Click),
+                    Header(MenuBooleanToolItem, "Operazioni booleane"),
+                    Header(MenuTraceImageItem, "Traccia immagine")),
+                Sub("Vista",
+                    Cmd("Centra area di lavoro", ResetView_Click),
+                    Header(ConstructionGeometryViewMenuItem, "Vista e gestione costruzioni",
+                        Header(ShowConstructionGeometryMenuItem, "Mostra costruzioni"),
+                        Header(LockConstructionGeometryMenuItem, "Blocca costruzioni"),
+                        Cmd("Seleziona costruzioni", SelectAllConstructionGeometry_Click)),
+                    ConstructionViewProSeparator,
+                    Header(MenuMaterialLibraryItem, "Materiali"),
+                    Cmd("Ripristina layout interfaccia", ResetUiDockLayout_Click)),
+                Sub("Macchina",
+                    Header(MenuWifiConnectionItem, "Collegamento Wi-Fi"),
+                    Header(MenuGrblConsoleItem, "Console GRBL"),
+                    Header(MenuMachineProfilesItem, "Profili macchina"),
+                    Header(MachineCameraMenuItem, "Fotocamera",
+                        Cmd("Configura fotocamera", OpenCameraSetup_Click),
+                        Cmd("Offset webcam", OpenCameraOverlayTuning_Click),
+                        Cmd("Overlay camera", ToggleCameraOverlay_Click),
+                        Cmd("Aggiorna camera", RefreshCameraOverlay_Click),
+                        Cmd("Nascondi camera", HideCameraOverlay_Click),
+                        Cmd("Rileva oggetti", CameraVisionDetectButton_Click),
+                        Cmd("Centra su oggetto", CameraVisionCenterButton_Click),
+                        Cmd("Ripeti su oggetti", CameraVisionBatchButton_Click),
+                        Cmd("Nascondi contorni rilevati", CameraVisionCloseButton_Click)),
+                    LiveCanvasMenuItem,
+                    Header(AdvancedCamMenuItem, "Strumenti CAM avanzati",
+                        Cmd("Ponticelli / tratteggio", OpenAssistedCutSettings_Click),
+                        Cmd("G-code personalizzato", OpenCustomGCodeSettings_Click),
+                        Cmd("Ordine di taglio", OpenCutOrderPreview_Click),
+                        Cmd("Ponticelli", OpenCutTabsSettings_Click),
+                        Cmd("Perforazione", OpenPerforationSettings_Click)),
+                    Header(MenuLaserTestsItem, "Test laser"),
+                    Header(MenuTimeCalibrationItem, "Calibra tempo")),
+                Sub("Disponi",
+                    Cmd("Rettangolo", AddRectangle_Click),
+                    Cmd("Cerchio", AddCircle_Click),
+                    Cmd("Ellisse", AddEllipse_Click),
+                    Cmd("Linea", AddLine_Click),
+                    Cmd("Testo", AddText_Click),
+                    Cmd("Offset contorno", OffsetTool_Click),
+                    Header(MenuGroupObjectsItem, "Raggruppa"),
+                    Header(MenuUngroupObjectsItem, "Separa gruppo"),
+                    Sub("Allinea", AlignItems()),
+                    Sub("Distribuisci", DistributeItems()),
+                    Cmd("Duplica", DuplicateSelectionGroup_Click),
+                    Cmd("Forma composta", WeldSelectedShapes_Click),
+                    Cmd("Separa tracciati", ExplodeSelectedShapes_Click),
+                    Cmd("Ripeti array", RepeatLastDuplicateArray_Click),
+                    Cmd("Duplica con offset", OpenDuplicateOffsetDialog_Click),
+                    Cmd("Array lineare", OpenArrayLinearDialog_Click),
+                    Cmd("Array circolare", OpenArrayCircularDialog_Click),
+                    Cmd("Riempi area", OpenArrayFillAreaDialog_Click),
+                    Cmd("Riempi area guida", OpenArrayFillGuideAreaDialog_Click),
+                    Header(ProductionFillMenuItem, "Produzione in serie"),
+                    Cmd("Array griglia", OpenArrayGridDialog_Click),
+                    Header(NestingMenuItem, "Nesting automatico",
+                    [
+                        .. NestItems(), .. SpacingItems(),
+                        Cmd("Margine piccolo", SetCadToolMarginSmall_Click),
+                        Cmd("Margine normale", SetCadToolMarginNormal_Click),
+                        Cmd("Margine ampio", SetCadToolMarginLarge_Click),
+                        Cmd("Proteggi testi e immagini", SetCadNestingKeepTextImagesUpright_Click),
+                        Cmd("Ruota testi e immagini", SetCadNestingAllowTextImagesRotation_Click)
+                    ]),
+                    Sub("Specchia", MirrorItems()),
+                    QuoteCadProSeparator,
+                    Header(QuoteCadMenuItem, "Quote CAD",
+                        Cmd("Quota tra oggetti", DistanceConstraintTool_Click),
+                        Cmd("Quota angolare", AngleMeasureTool_Click))),
+                Sub("Nodi e curve",
+                    Cmd("Elimina nodo", DeleteActiveNode_Click),
+                    Cmd("Chiudi percorso", CloseSelectedPath_Click),
+                    Cmd("Apri percorso", OpenSelectedPath_Click),
+                    Cmd("Spezza al nodo", SplitSelectedPathAtNode_Click),
+                    Cmd("Salda nodi", WeldSelectedNodes_Click),
+                    Cmd("Unisci percorsi", JoinSelectedOpenPaths_Click),
+                    Cmd("Allinea orizz.", AlignSelectedNodesHorizontal_Click),
+                    Cmd("Allinea vert.", AlignSelectedNodesVertical_Click),
+                    Cmd("Distribuisci orizz.", DistributeSelectedNodesHorizontal_Click),
+                    Cmd("Distribuisci vert.", DistributeSelectedNodesVertical_Click),
+                    Cmd("Raddrizza", StraightenSelectedNodes_Click),
+                    Cmd("Converti Bézier", ConvertSelectedPathToBezier_Click),
+                    Cmd("Appiattisci curve", FlattenSelectedBezierPath_Click),
+                    Cmd("Nodo angolo", SetSelectedBezierNodesCorner_Click),
+                    Cmd("Nodo morbido", SetSelectedBezierNodesSmooth_Click),
+                    Cmd("Nodo simmetrico", SetSelectedBezierNodesSymmetric_Click),
+                    Cmd("Inverti percorso", ReverseSelectedPath_Click),
+                    Cmd("Semplifica", SimplifySelectedPath_Click)),
+                Cmd("Licenza e account", OpenLicenseWindow_Click),
+                Header(GenerateMenuItem, "Genera",
+                    Header(MenuGeneratorsHubItem, "Hub generatori"),
+                    MenuGeneratorsHubSeparator,
+                    Header(MenuGeneratorBoxesItem, "Generatore di scatole"),
+                    Header(MenuGeneratorMazeItem, "Labirinti"),
+                    Header(MenuGeneratorChristmasHouseItem, "Casetta natalizia"),
+                    Header(MenuGeneratorPyramidItem, "Piramide"),
+                    Header(MenuGeneratorPuzzleItem, "Puzzle"),
+                    Header(MenuGeneratorTemplatesItem, "Sagome e dime"),
+                    Header(MenuGeneratorTagsItem, "Targhette"),
+                    Header(MenuGeneratorFramesItem, "Cornici"),
+                    Header(MenuGeneratorClocksItem, "Orologi"),
+                    Header(MenuGeneratorGearsItem, "Ingranaggi"),
+                    Header(MenuGeneratorComicCloudsItem, "Nuvola fumetto"),
+                    MenuGeneratorJoinerySeparator,
+                    Header(MenuGeneratorJointsItem, "Gestione incastri"),
+                    Header(MenuGeneratorSlotsItem, "Gestione asole")),
+                Sub("Guida",
+                    Cmd("Aiuto contestuale", OpenContextualHelpMode_Click),
+                    Cmd("Guida completa", ShowStepInfo_Click),
+                    Cmd("Contratto di licenza (EULA)", OpenEulaDocument_Click),
+                    Cmd("Disclaimer operativo", OpenOperationalDisclaimer_Click)));
+
+            var versionBadgeBorder = Badge(new Border(), VersionBadgeTextBlock, "VersionBadgeBackgroundBrush");
+            versionBadgeBorder.MouseLeftButtonUp += VersionBadge_Click;
+            BugFixedBadgeBorder.Visibility = Visibility.Collapsed;
+            var badges = Row(
+                Caption(ContextualHelpModeButton, "? GUIDA"),
+                Caption(BugReportTopButton, "Segnala bug"),
+                Badge(BugFixedBadgeBorder, BugFixedBadgeTextBlock, "BadgeBackgroundBrush"),
+                Badge(LicenseModeBadgeBorder, LicenseModeBadgeTextBlock, "LicenseBadgeBackgroundBrush"),
+                Caption(DonationSupportButton, "Donazioni"),
+                versionBadgeBorder);
+            var chromeBar = Themed(new Border { Child = Add(new DockPanel(), Docked(badges, Dock.Right), mainMenu) }, "ChromeBackgroundBrush");
+
+            // Toolbar: the Borders one unit wide with no child are the separators
+            // RefreshTopToolbarSeparators shows and hides (SetToolDockButtonMargins sizes the same
+            // kind of separator in the tool dockbar).
+            Fill(AlignToolbarMenu, Sub("Allineamento", AlignItems()));
+            Fill(DistributeToolbarMenu, Sub("Distribuzione", DistributeItems()));
+            Fill(NestingToolbarMenu, Sub("Nesting", [.. NestItems(), .. SpacingItems()]));
+            Fill(MirrorToolbarMenu, Sub("Specchia", MirrorItems()));
+            Fill(ArrayToolbarMenu, Sub("Array e riempimento", ArrayItems()));
+            Add(TopToolbarItemsHost,
+                Caption(UndoToolbarButton, "Annulla"), Caption(HistoryToolbarButton, "Cronologia"), Caption(RedoToolbarButton, "Ripristina"),
+                ToolbarSeparator(),
+                Caption(LaserJobSimulationToolbarButton, "Simulazione lavoro"), Caption(CameraOverlayToolbarButton, "Overlay fotocamera"),
+                Caption(CameraVisionToolbarButton, "Visione camera"), Caption(LiveCanvasToolbarButton, "Mitania Remote"),
+                Caption(VirtualSheetsToolbarButton, "Fogli virtuali"),
+                ToolbarSeparator(),
+                AlignToolbarMenu, DistributeToolbarMenu, Caption(DuplicateToolbarButton, "Duplica"), NestingToolbarMenu, MirrorToolbarMenu,
+                Caption(FourWaySymmetryToolbarButton, "Simmetria 4"), ArrayToolbarMenu,
+                ToolbarSeparator(),
+                Caption(CutPatternToolbarButton, "Ponticelli e tratteggio"), Caption(MaterialThicknessAdapterToolbarButton, "Adatta spessore materiale"),
+                Caption(AssemblyCheckToolbarButton, "Montaggio 3D"));
+            TopToolbarItemsHost.Orientation = Orientation.Horizontal;
+            Fill(CompactToolbarMoreMenu,
+                Header(CompactToolbarMoreRootMenuItem, "Altro",
+                    Header(CompactCameraMenuItem, "Fotocamera",
+                        Cmd("Overlay camera", ToggleCameraOverlay_Click),
+                        Cmd("Offset webcam", OpenCameraOverlayTuning_Click),
+                        Cmd("Rileva oggetti", CameraVisionDetectButton_Click)),
+                    Sub("Allineamento", AlignItems()),
+                    Sub("Distribuzione", DistributeItems()),
+                    Header(CompactNestingMenuItem, "Nesting", NestItems()),
+                    Sub("Specchia", MirrorItems()),
+                    Sub("Array e riempimento", ArrayItems()),
+                    CompactProToolsSeparator,
+                    Header(CompactFourWaySymmetryMenuItem, "Simmetria 4"),
+                    Header(CompactAdvancedCamMenuItem, "Ponticelli e tratteggio"),
+                    Header(CompactMaterialThicknessMenuItem, "Adatta spessore materiale"),
+                    Header(CompactAssemblyCheckMenuItem, "Montaggio 3D")));
+            var topToolbarScrollViewer = HorizontalScroll(new ScrollViewer(), TopToolbarItemsHost);
+            topToolbarScrollViewer.PreviewMouseWheel += UiDockHorizontalWheelScroll_PreviewMouseWheel;
+            var toolbar = Themed(new Border { Child = Add(new DockPanel(), Docked(CompactToolbarMoreMenu, Dock.Right), topToolbarScrollViewer) }, "ToolbarBackgroundBrush");
+
+            Add(RootDockPanel, Docked(chromeBar, Dock.Top), Docked(toolbar, Dock.Top));
+
+            // As x:Name did: each control InitializeComponent assigned to a field carries the
+            // field's name, by which contextual help looks up its topic.
+            foreach (FieldInfo field in typeof(MainWindow).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                switch (field.GetValue(this))
+                {
+                    case FrameworkElement element:
+                        element.Name = field.Name;
+                        break;
+                    case FrameworkContentElement element:
+                        element.Name = field.Name;
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The font list's template: the selected name on a toggle, and a drop-down with the
+        /// search box and the list, under the part names EnsureFontFamilyPopupParts looks up.
+        /// </summary>
+        private static ControlTemplate CreateFontFamilyComboBoxTemplate()
+        {
+            var dropDownBinding = new Binding(nameof(ComboBox.IsDropDownOpen)) { RelativeSource = RelativeSource.TemplatedParent, Mode = BindingMode.TwoWay };
+            var toggle = new FrameworkElementFactory(typeof(ToggleButton));
+            toggle.SetBinding(ToggleButton.IsCheckedProperty, dropDownBinding);
+            toggle.SetBinding(ContentControl.ContentProperty, new Binding(nameof(ComboBox.SelectionBoxItem)) { RelativeSource = RelativeSource.TemplatedParent });
+            toggle.SetValue(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Left);
+            var search = new FrameworkElementFactory(typeof(TextBox), "FontSearchTextBox");
+            search.SetValue(DockPanel.DockProperty, Dock.Top);
+            var list = new FrameworkElementFactory(typeof(ScrollViewer), "FontListScrollViewer");
+            list.SetValue(FrameworkElement.MaxHeightProperty, 320d);
+            list.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
+            var popupContent = new FrameworkElementFactory(typeof(DockPanel));
+            popupContent.AppendChild(search);
+            popupContent.AppendChild(list);
+            var popupRoot = new FrameworkElementFactory(typeof(Border), "FontPopupRoot");
+            popupRoot.SetResourceReference(Border.BackgroundProperty, "InputBackgroundBrush");
+            popupRoot.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+            popupRoot.SetResourceReference(Border.BorderBrushProperty, "InputBorderBrush");
+            popupRoot.SetBinding(FrameworkElement.MinWidthProperty, new Binding(nameof(FrameworkElement.ActualWidth)) { RelativeSource = RelativeSource.TemplatedParent });
+            popupRoot.AppendChild(popupContent);
+            var popup = new FrameworkElementFactory(typeof(Popup), "PART_Popup");
+            popup.SetBinding(Popup.IsOpenProperty, dropDownBinding);
+            popup.SetValue(Popup.PlacementProperty, PlacementMode.Bottom);
+            popup.AppendChild(popupRoot);
+            var root = new FrameworkElementFactory(typeof(Grid));
+            root.AppendChild(toggle);
+            root.AppendChild(popup);
+            return new ControlTemplate(typeof(ComboBox)) { VisualTree = root };
+        }
+
+        private static T Fill<T>(T control, params object[] items) where T : ItemsControl
+        {
+            foreach (object item in items)
+            {
+                control.Items.Add(item);
+            }
+
+            return control;
+        }
+
+        private static MenuItem Header(MenuItem item, string header, params object[] items)
+        {
+            item.Header = header;
+            return Fill(item, items);
+        }
+
+        private static MenuItem Sub(string header, params object[] items) => Header(new MenuItem(), header, items);
+
+        private static MenuItem Cmd(string header, RoutedEventHandler click) => Header(CreateMenuItem(click), header);
+
+        private static T Caption<T>(T control, object content) where T : ContentControl
+        {
+            control.Content = content;
+            return control;
+        }
+
+        private static Button Btn(string caption, RoutedEventHandler click) => Caption(CreateButton(click), caption);
+
+        private static ComboBoxItem Choice(string caption, string tag) => new() { Content = caption, Tag = tag };
+
+        private static T Add<T>(T panel, params UIElement[] children) where T : Panel
+        {
+            foreach (UIElement child in children)
+            {
+                panel.Children.Add(child);
+            }
+
+            return panel;
+        }
+
+        /// <summary>
+        /// A row that wraps where its panel is narrower than it, as in the right sidebar.
+        /// </summary>
+        private static WrapPanel Row(params UIElement[] children) => Add(new WrapPanel { Margin = new Thickness(0, 2, 0, 2) }, children);
+
+        private static StackPanel Column(params UIElement[] children) => Add(new StackPanel(), children);
+
+        private static T Sized<T>(T input, double minWidth = 52) where T : FrameworkElement
+        {
+            input.MinWidth = minWidth;
+            input.VerticalAlignment = VerticalAlignment.Center;
+            return input;
+        }
+
+        private static WrapPanel Field(string label, FrameworkElement input) =>
+            Row(new TextBlock { Text = label, Margin = new Thickness(4, 0, 3, 0), VerticalAlignment = VerticalAlignment.Center }, Sized(input));
+
+        private static TextBox Log(TextBox log)
+        {
+            log.IsReadOnly = true;
+            log.Height = 120;
+            log.TextWrapping = TextWrapping.Wrap;
+            log.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+            return log;
+        }
+
+        private static T Docked<T>(T element, Dock dock) where T : UIElement
+        {
+            DockPanel.SetDock(element, dock);
+            return element;
+        }
+
+        private static T Cell<T>(T element, int row, int column) where T : UIElement
+        {
+            Grid.SetRow(element, row);
+            Grid.SetColumn(element, column);
+            return element;
+        }
+
+        private static T Place<T>(T element, HorizontalAlignment horizontal, VerticalAlignment vertical) where T : FrameworkElement
+        {
+            element.HorizontalAlignment = horizontal;
+            element.VerticalAlignment = vertical;
+            element.Margin = new Thickness(8);
+            return element;
+        }
+
+        private static T Themed<T>(T element, string backgroundKey) where T : FrameworkElement
+        {
+            // Border, Panel and Control share one Background property.
+            element.SetResourceReference(Panel.BackgroundProperty, backgroundKey);
+            return element;
+        }
+
+        private static Border Badge(Border badge, TextBlock text, string backgroundKey)
+        {
+            badge.Child = text;
+            badge.Padding = new Thickness(6, 2, 6, 2);
+            badge.Margin = new Thickness(4, 0, 4, 0);
+            badge.VerticalAlignment = VerticalAlignment.Center;
+            return Themed(badge, backgroundKey);
+        }
+
+        private static Border ToolbarSeparator() => new() { Width = 1, Margin = new Thickness(6, 4, 6, 4), Background = System.Windows.Media.Brushes.Gray };
+
+        private static Border Handle(Border handle)
+        {
+            handle.Width = 12;
+            handle.Height = 26;
+            handle.Margin = new Thickness(0, 0, 6, 0);
+            handle.Cursor = Cursors.SizeAll;
+            return Themed(handle, "DockToolButtonBorderBrush");
+        }
+
+        private static ScrollViewer HorizontalScroll(ScrollViewer viewer, UIElement content)
+        {
+            viewer.Content = content;
+            viewer.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
+            viewer.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+            return viewer;
+        }
+
+        /// <summary>
+        /// Rows and columns fill left to right, top to bottom; a null leaves its cell empty.
+        /// </summary>
+        private static Grid Grid3x3(Grid grid, params UIElement?[] cells)
+        {
+            for (int index = 0; index < 3; index++)
+            {
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            }
+
+            for (int index = 0; index < cells.Length; index++)
+            {
+                if (cells[index] is UIElement cell)
+                {
+                    grid.Children.Add(Cell(cell, index / 3, index % 3));
+                }
+            }
+
+            return grid;
+        }
+
+        /// <summary>
+        /// The nine anchor toggles, top-left to bottom-right, each showing the corner it stands for.
+        /// </summary>
+        private static Grid Anchors(Grid grid, params ToggleButton[] anchors)
+        {
+            string[] glyphs = { "↖", "↑", "↗", "←", "●", "→", "↙", "↓", "↘" };
+            for (int index = 0; index < anchors.Length; index++)
+            {
+                anchors[index].Content = glyphs[index];
+            }
+
+            return Grid3x3(grid, anchors);
+        }
+
+        private static void Flyout(Popup popup, UIElement target, PlacementMode placement, UIElement content)
+        {
+            popup.PlacementTarget = target;
+            popup.Placement = placement;
+            popup.StaysOpen = false;
+            var frame = Themed(new Border { Padding = new Thickness(8), BorderThickness = new Thickness(1), Child = content }, "PanelBackgroundBrush");
+            frame.SetResourceReference(Border.BorderBrushProperty, "StrongBorderBrush");
+            popup.Child = frame;
+        }
+    }
+}
