@@ -277,7 +277,183 @@ namespace Mitania
             topToolbarScrollViewer.PreviewMouseWheel += UiDockHorizontalWheelScroll_PreviewMouseWheel;
             var toolbar = Themed(new Border { Child = Add(new DockPanel(), Docked(CompactToolbarMoreMenu, Dock.Right), topToolbarScrollViewer) }, "ToolbarBackgroundBrush");
 
-            Add(RootDockPanel, Docked(chromeBar, Dock.Top), Docked(toolbar, Dock.Top));
+            // Properties bar: dock zone Top, holding the metrics, text and quote modules.
+            Add(MetricsDockStackPanel,
+                Handle(MetricsDockDragHandle),
+                Column(
+                    Row(Field("X", PosXTextBox), Field("L", WidthTextBox), Field("Scala X %", ScaleXPercentTextBox), Field("Rot. °", RotationTextBox)),
+                    Row(Field("Y", PosYTextBox), Field("A", HeightTextBox), Field("Scala Y %", ScaleYPercentTextBox))),
+                LockWidthButton, LockHeightButton, LockAspectRatioButton,
+                Anchors(new Grid(),
+                    TransformAnchorTopLeftButton, TransformAnchorTopCenterButton, TransformAnchorTopRightButton,
+                    TransformAnchorMiddleLeftButton, TransformAnchorCenterButton, TransformAnchorMiddleRightButton,
+                    TransformAnchorBottomLeftButton, TransformAnchorBottomCenterButton, TransformAnchorBottomRightButton));
+            LockAspectRatioButton.MinWidth = 24;
+            MetricsDockModule.Child = MetricsDockStackPanel;
+            TextContentPanel.Children.Add(TextContentTextBox);
+            TextContentTextBox.MinWidth = 140;
+            Add(FontFamilyPanel, FontFamilyComboBox, Caption(DownloadFontsButton, "Google Fonts"));
+            FontFamilyPanel.Orientation = Orientation.Horizontal;
+            FontFamilyComboBox.Width = 160;
+            FontFamilyComboBox.Template = CreateFontFamilyComboBoxTemplate();
+            Add(FontSizePanel, Field("Altezza", FontSizeTextBox),
+                Fill(TextHeightModeComboBox, "Altezza reale", "Corpo del font"));
+            FontSizePanel.Orientation = Orientation.Horizontal;
+            Add(TextDockStackPanel,
+                Handle(TextDockDragHandle), TextContentPanel, FontFamilyPanel, FontSizePanel,
+                Caption(FontBoldCheckBox, "Grassetto"), Caption(FontItalicCheckBox, "Corsivo"), Caption(TextUppercaseCheckBox, "Maiuscolo"),
+                Caption(TextWaveCheckBox, "Onda"), Field("Nodi onda", TextWaveNodeCountTextBox),
+                Field("Spaziatura", TextHorizontalSpacingTextBox), Field("Interlinea", TextVerticalSpacingTextBox));
+            TextDockModule.Child = TextDockStackPanel;
+            Add(QuoteSecondArmPanel, Field("Braccio B X", QuoteSecondXTextBox), Field("Braccio B Y", QuoteSecondYTextBox));
+            QuoteSecondArmPanel.Orientation = Orientation.Horizontal;
+            QuotePropertiesPanel.Child = Column(
+                QuotePropertiesHeaderTextBlock,
+                Row(QuotePropertiesTitleTextBlock, QuotePropertiesKindTextBlock, QuotePropertiesMetricTextBlock),
+                Row(Field("Colore", Fill(QuoteColorComboBox, Choice("Giallo", "#FFFFD668"), Choice("Bianco", "#FFFFFFFF"), Choice("Rosso", "#FFFF6B6B"), Choice("Azzurro", "#FF66C7FF"))),
+                    Field("Spessore", QuoteStrokeScaleTextBox), Caption(QuoteArrowHeadsCheckBox, "Frecce"), Caption(QuoteLabelsVisibilityToggleButton, "Etichette"),
+                    Caption(QuotePropertiesApplyButton, "Applica"), Caption(QuotePropertiesCenterLabelButton, "Centra etichetta"), Caption(QuotePropertiesDeleteButton, "Elimina")),
+                Row(Field("Inizio X", QuoteStartXTextBox), Field("Inizio Y", QuoteStartYTextBox),
+                    QuoteEndXCaptionTextBlock, Sized(QuoteEndXTextBox), QuoteEndYCaptionTextBlock, Sized(QuoteEndYTextBox)),
+                QuoteSecondArmPanel,
+                Row(Field("Etichetta X", QuoteLabelOffsetXTextBox), Field("Etichetta Y", QuoteLabelOffsetYTextBox),
+                    Field("Stile", Fill(QuoteStylePresetComboBox, Choice("Giallo tecnico", "technical-yellow"), Choice("Bianco pulito", "clean-white"), Choice("Rosso controllo", "control-red"), Choice("Azzurro rilievo", "draft-blue"))),
+                    Caption(QuotePropertiesApplyPresetButton, "Applica stile"), Caption(QuotePropertiesApplyStyleToAllButton, "Applica a tutte"),
+                    Caption(QuotePropertiesSetDefaultStyleButton, "Imposta predefinito"), Caption(QuotePropertiesResetGlobalStyleButton, "Ripristina stile")));
+            QuoteColorComboBox.SelectedIndex = 0;
+            QuoteStylePresetComboBox.SelectedIndex = 0;
+            QuotePropertiesPanel.Visibility = Visibility.Collapsed;
+            Add(QuoteDockStackPanel, Handle(QuoteDockDragHandle), QuotePropertiesPanel);
+            QuotePropertiesDockModule.Child = QuoteDockStackPanel;
+            Add(TopPropertiesDockModulesHost,
+                Themed(MetricsDockModule, "DockBarBackgroundBrush"), Themed(TextDockModule, "DockBarBackgroundBrush"), Themed(QuotePropertiesDockModule, "DockBarBackgroundBrush"));
+            TopPropertiesDockModulesHost.Orientation = Orientation.Horizontal;
+            TransformPropertiesTopBar.Child = HorizontalScroll(TopDockModulesScrollViewer, TopPropertiesDockModulesHost);
+            Themed(TransformPropertiesTopBar, "PanelBackgroundBrush");
+
+            var statusBar = Themed(new Border { Padding = new Thickness(8, 3, 8, 3), Child = Add(new DockPanel(), Docked(SelectionInfoTextBlock, Dock.Right), StatusTextBlock) }, "StatusBackgroundBrush");
+
+            // The material library, opened by the menu and by the sidebar button.
+            Flyout(MaterialsPopup, WorkspaceHostBorder, PlacementMode.Center, Column(
+                Field("Cerca", MaterialLibrarySearchTextBox),
+                MaterialLibraryComboBox,
+                Row(Caption(AddMaterialButton, "Nuovo"), Caption(DuplicateMaterialButton, "Duplica"), Caption(DeleteMaterialButton, "Elimina"),
+                    Caption(ImportMaterialLibraryButton, "Importa"), Caption(ExportMaterialLibraryButton, "Esporta")),
+                Field("Nome", MaterialLibraryNameTextBox), Field("Categoria", MaterialLibraryCategoryTextBox),
+                Field("Spessore mm", MaterialLibraryThicknessTextBox), Field("Kerf mm", MaterialLibraryKerfTextBox),
+                Field("Lavorazione", MaterialPresetOperationComboBox), Caption(MaterialPresetAirAssistCheckBox, "Air assist"),
+                Field("Potenza %", MaterialPresetPowerTextBox), Field("Velocità", MaterialPresetSpeedTextBox), Field("Passate", MaterialPresetPassesTextBox),
+                Field("Note", MaterialLibraryNotesTextBox),
+                Row(Caption(ApplyMaterialPresetToLayerButton, "Applica al layer"), Caption(ApplyMaterialPresetToCurrentButton, "Applica ai parametri globali"),
+                    Caption(SaveMaterialLibraryButton, "Salva libreria"))));
+            MaterialLibraryNotesTextBox.MinWidth = 220;
+
+            // Left column: dock zone Left, with the tool dockbar and the machine section.
+            Add(ImagePathPanel, ImagePathTextBox);
+            Add(TraceBezierPanel, TraceBezierValueTextBlock, TraceBezierSlider);
+            TraceBezierSlider.Maximum = 100;
+            Add(ShapeInspectorHiddenControls, InspectorTypeTextBlock, StrokeThicknessTextBox, ObjectNameTextBox,
+                Fill(OperationTypeComboBox, "Taglio", "Incisione", "Incisione riempita", "Segno / guida"), ImagePathPanel, TraceBezierPanel);
+            ShapeInspectorHiddenControls.Visibility = Visibility.Collapsed;
+            var shapes = new WrapPanel { MaxWidth = 240 };
+            foreach (string shape in new[] { "Rettangolo", "Ellisse", "Triangolo", "Pentagono", "Esagono", "Ottagono", "Decagono", "Stella", "Doppia stella" })
+            {
+                // ShapeFlyoutTool_Click picks the tool by these Tags.
+                var shapeButton = Caption(CreateButton(ShapeFlyoutTool_Click), shape);
+                shapeButton.Tag = shape;
+                shapes.Children.Add(shapeButton);
+            }
+            Flyout(ShapeToolPopup, RectToolButton, PlacementMode.Right, shapes);
+            Add(ToolsDockStackPanel,
+                Handle(ToolsDockDragHandle), Caption(SelectToolButton, "Seleziona"), Caption(PanToolButton, "Muovi"), ToolbarSeparator(),
+                Caption(RectToolButton, "Forme"), ShapeToolPopup, Caption(LineToolButton, "Linea"), Caption(TextToolButton, "Testo"), ToolbarSeparator(),
+                Caption(ScissorToolButton, "Forbici"), Caption(NodesToolButton, "Nodi"), Caption(MeasureToolButton, "Misure"), ToolbarSeparator(),
+                Caption(BooleanToolButton, "Booleane"), Caption(OffsetToolButton, "Offset"));
+            LeftVerticalDockBar.Child = ToolsDockStackPanel;
+            Add(SidebarMachineSection, new TextBlock { Text = "Macchina" }, Field("L", MachineWidthTextBox), Field("A", MachineHeightTextBox),
+                Fill(MachineOriginComboBox, "Basso sinistra", "Alto sinistra", "Basso destra", "Alto destra"));
+            Add(LeftDockModulesHost, ShapeInspectorHiddenControls, Themed(LeftVerticalDockBar, "DockBarBackgroundBrush"), SidebarMachineSection, SidebarMachineSectionBottomSeparator);
+            LeftDockModulesScrollViewer.Content = LeftDockModulesHost;
+            LeftDockModulesScrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+
+            // Centre: header row, workspace, dock zone Bottom.
+            TopDockModulesHost.Orientation = Orientation.Horizontal;
+            var workspaceHeader = Themed(Add(new DockPanel(),
+                Docked(CurrentToolTextBlock, Dock.Left), Docked(TopDockModulesHost, Dock.Right),
+                Docked(SnapCadLiveInfoTextBlock, Dock.Right), HintTextBlock), "WorkspaceHeaderBackgroundBrush");
+            ContextualHelpModeBanner.Child = new TextBlock { Text = "Guida contestuale attiva: clicca un comando per leggerne la funzione. Esc annulla.", Margin = new Thickness(8, 4, 8, 4) };
+            ContextualHelpModeBanner.Visibility = Visibility.Collapsed;
+            Themed(ContextualHelpModeBanner, "ContextHelpCalloutBackgroundBrush");
+            CadDynamicInputOverlay.Child = Column(CadDynamicInputTextBlock, CadDynamicInputHintTextBlock);
+            CadDynamicInputOverlay.Visibility = Visibility.Collapsed;
+            CameraVisionPanel.Child = Column(
+                Row(CameraVisionCountTextBlock, Btn("Chiudi", CameraVisionCloseButton_Click)),
+                Field("Dimensione minima mm", CameraVisionMinSizeTextBox),
+                Field("Sensibilità", Fill(CameraVisionSensitivityComboBox, "Bassa", "Media", "Alta")),
+                Caption(CameraVisionAlignRotationCheckBox, "Allinea rotazione"),
+                Row(Btn("Rileva oggetti", CameraVisionDetectButton_Click), Caption(CameraVisionCenterButton, "Centra su oggetto"), Caption(CameraVisionBatchButton, "Ripeti su oggetti")),
+                CameraVisionHintTextBlock);
+            CameraVisionSensitivityComboBox.SelectedIndex = 1;
+            CameraVisionPanel.Visibility = Visibility.Collapsed;
+            VirtualSheetsHostBorder.Child = Column(
+                Row(VirtualSheetsTitleTextBlock, Caption(VirtualSheetsPreviousButton, "Foglio precedente"), Caption(VirtualSheetsNextButton, "Foglio successivo"),
+                    Caption(VirtualSheetsAddButton, "Aggiungi foglio"), Caption(VirtualSheetsCloseButton, "Chiudi fogli virtuali")),
+                HorizontalScroll(VirtualSheetsPreviewScrollViewer, VirtualSheetsPreviewPanel));
+            VirtualSheetsPreviewPanel.Orientation = Orientation.Horizontal;
+            VirtualSheetsHostBorder.Visibility = Visibility.Collapsed;
+            FloatingDockDropPreview.Visibility = Visibility.Collapsed;
+            FloatingDockDropPreview.IsHitTestVisible = false;
+            WorkspaceCanvas.HorizontalAlignment = HorizontalAlignment.Left;
+            WorkspaceCanvas.VerticalAlignment = VerticalAlignment.Top;
+            WorkspaceHostBorder.Child = Add(new Grid(),
+                WorkspaceGridOverlay, WorkspaceCanvas,
+                Place(CadDynamicInputOverlay, HorizontalAlignment.Left, VerticalAlignment.Top),
+                Place(Themed(CameraVisionPanel, "OverlayBackgroundBrush"), HorizontalAlignment.Right, VerticalAlignment.Top),
+                Place(ZoomOverlayTextBlock, HorizontalAlignment.Right, VerticalAlignment.Bottom),
+                Place(Themed(VirtualSheetsHostBorder, "OverlayBackgroundBrush"), HorizontalAlignment.Stretch, VerticalAlignment.Bottom),
+                Themed(FloatingDockDropPreview, "SelectedToolBackgroundBrush"), FloatingDockModulesHost);
+            WorkspaceHostBorder.BorderThickness = new Thickness(1);
+            Themed(WorkspaceHostBorder, "CanvasBackgroundBrush");
+            // Files dropped on the workspace are imported at the drop point.
+            WorkspaceHostBorder.AllowDrop = true;
+            WorkspaceHostBorder.DragEnter += WorkspaceCanvas_DragEnter;
+            WorkspaceHostBorder.DragOver += WorkspaceCanvas_DragOver;
+            WorkspaceHostBorder.DragLeave += WorkspaceCanvas_DragLeave;
+            WorkspaceHostBorder.Drop += WorkspaceCanvas_Drop;
+            ConstructionDockModule.Child = Row(Caption(ConstructionModeToggleButton, "Costruzione OFF"), ConstructionGeometryInfoTextBlock);
+            var snapOptions = Column(Caption(SnapGridCheckBox, "Snap alla griglia"), Caption(SnapNodesCheckBox, "Snap ai nodi"),
+                Caption(SnapEndpointsCheckBox, "Snap agli endpoint"), Caption(SnapCentersCheckBox, "Snap al centro oggetto"),
+                Caption(SnapCenterAnchorCheckBox, "Snap punto centrale selezione"), Caption(SnapMidpointsCheckBox, "Snap ai midpoint"),
+                Caption(SnapEdgesCheckBox, "Snap ai bordi"), Caption(SnapIntersectionsCheckBox, "Snap alle intersezioni"));
+            Flyout(SnapHelpPopup, SnapHelpButton, PlacementMode.Top,
+                new TextBlock { Text = "Attiva/disattiva Snap CAD [F9] · Ctrl: inverti temporaneamente · Alt: aggancio più sensibile e guide", MaxWidth = 320, TextWrapping = TextWrapping.Wrap });
+            Flyout(SnapOptionsPopup, SnapOptionsButton, PlacementMode.Top, snapOptions);
+            Add(SnapDockStackPanel, Handle(SnapDockDragHandle), Caption(SnapEnabledToggleButton, "Snap OFF"), Caption(SnapHelpButton, "?"), SnapHelpPopup,
+                Caption(SnapOptionsButton, "⚙"), SnapOptionsPopup, SnapCadInfoTextBlock);
+            SnapDockModule.Child = SnapDockStackPanel;
+            ZoomDockModule.Child = Add(ZoomDockStackPanel, Handle(ZoomDockDragHandle), ZoomInfoTextBlock, ZoomSlider);
+            Add(BottomDockModulesHost,
+                Themed(ConstructionDockModule, "DockBarBackgroundBrush"), Themed(SnapDockModule, "DockBarBackgroundBrush"), Themed(ZoomDockModule, "DockBarBackgroundBrush"));
+            BottomDockModulesHost.Orientation = Orientation.Horizontal;
+            CenterTopDockRowDefinition.Height = GridLength.Auto;
+            CenterBottomDockRowDefinition.Height = GridLength.Auto;
+            var centerGrid = Add(new Grid(),
+                workspaceHeader, ContextualHelpModeBanner, Cell(WorkspaceHostBorder, 1, 0),
+                Cell(HorizontalScroll(BottomDockModulesScrollViewer, BottomDockModulesHost), 2, 0));
+            centerGrid.RowDefinitions.Add(CenterTopDockRowDefinition);
+            centerGrid.RowDefinitions.Add(new RowDefinition());
+            centerGrid.RowDefinitions.Add(CenterBottomDockRowDefinition);
+
+            LeftDockColumnDefinition.Width = GridLength.Auto;
+            var mainGrid = Add(new Grid(), LeftDockModulesScrollViewer, Cell(centerGrid, 0, 1));
+            mainGrid.ColumnDefinitions.Add(LeftDockColumnDefinition);
+            mainGrid.ColumnDefinitions.Add(new ColumnDefinition());
+
+            // The last child fills what the bars leave.
+            Add(RootDockPanel,
+                Docked(chromeBar, Dock.Top), Docked(toolbar, Dock.Top),
+                Docked(TransformPropertiesTopBar, Dock.Top), Docked(statusBar, Dock.Bottom),
+                MaterialsPopup, mainGrid);
 
             // As x:Name did: each control InitializeComponent assigned to a field carries the
             // field's name, by which contextual help looks up its topic.
