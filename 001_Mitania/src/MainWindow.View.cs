@@ -444,10 +444,97 @@ namespace Mitania
             centerGrid.RowDefinitions.Add(new RowDefinition());
             centerGrid.RowDefinitions.Add(CenterBottomDockRowDefinition);
 
+            // Right sidebar: the 28-unit toggle strip, then dock zone Right, the job settings,
+            // the layers, the connection state, the job progress and the job tabs. The help panel
+            // lies over it.
+            var jog = Grid3x3(new Grid(),
+                null, Btn("Jog Y+", MainJobJogUpButton_Click), null,
+                Btn("Jog X−", MainJobJogLeftButton_Click), Btn("Homing macchina", MainJobHomingButton_Click), Btn("Jog X+", MainJobJogRightButton_Click),
+                null, Btn("Jog Y−", MainJobJogDownButton_Click), Btn("Vai a X0 Y0", MainJobJogZeroButton_Click));
+            MainJobStartAnchorPanel.Children.Add(Anchors(MainJobStartAnchorGrid,
+                MainJobStartAnchorTopLeftButton, MainJobStartAnchorTopCenterButton, MainJobStartAnchorTopRightButton,
+                MainJobStartAnchorMiddleLeftButton, MainJobStartAnchorCenterButton, MainJobStartAnchorMiddleRightButton,
+                MainJobStartAnchorBottomLeftButton, MainJobStartAnchorBottomCenterButton, MainJobStartAnchorBottomRightButton));
+            MainJobStartAnchorGrid.HorizontalAlignment = HorizontalAlignment.Left;
+            MainJobMoveTab.Header = "Spostamento";
+            MainJobMoveTab.Content = Column(
+                Row(Caption(MainJobFrameGuideLaserCheckBox, "Laser guida"), Field("Potenza %", MainJobFrameGuideLaserPowerTextBox)),
+                Row(Field("Passo mm", MainJobJogStepTextBox), MainJobJogSpeedLabelTextBlock, Sized(MainJobJogSpeedTextBox)),
+                jog,
+                Row(Caption(MainJobFrameButton, "Test cornice"), Caption(MainJobPointMoveToggleButton, "Sposta su punto")),
+                Field("Avvio", Fill(MainJobStartModeComboBox, Choice("Coordinate assolute (G54)", "AbsoluteCoordinates"), Choice("Posizione attuale", "CurrentPosition"), Choice("Origine utente", "UserOrigin"))),
+                MainJobStartAnchorPanel,
+                Caption(MainJobSetUserOriginButton, "Imposta origine utente"),
+                MainJobOriginModeInfoTextBlock,
+                Row(Caption(MainJobMachinesButton, "Profili macchina"), Caption(MainJobRefreshPortsButton, "Aggiorna porte")),
+                Row(Caption(MainJobImportGCodeButton, "Apri G-code"), Caption(MainJobExportButton, "Esporta G-code")),
+                Caption(MainJobRecoveryButton, "Riprendi lavoro interrotto"),
+                Row(Caption(MainJobStartButton, "Avvia lavoro"), Caption(MainJobPauseButton, "Ⅱ Pausa"), Caption(MainJobStopButton, "STOP")));
+            MainJobPreviewTab.Header = "Anteprima";
+            MainJobPreviewTab.Content = Column(
+                Caption(MainJobShowLaserPreviewCheckBox, "Anteprima laser"), Caption(MainJobShowLaserRapidMovesCheckBox, "Movimenti rapidi"),
+                Caption(MainJobFadeWorkspaceUnderPreviewCheckBox, "Attenua area di lavoro"), Caption(MainJobShowLaserDirectionCheckBox, "Direzione di taglio"),
+                Caption(MainJobShowLaserOrderNumbersCheckBox, "Numeri d'ordine"), Caption(MainJobShowLaserCutRoleLabelsCheckBox, "Ruoli di taglio"),
+                Caption(MainJobShowLaserWarningMarkersCheckBox, "Segnalini di avviso"), Caption(MainJobShowOnlyLaserWarningPathsCheckBox, "Solo percorsi con avvisi"),
+                MainJobPreviewDiagnosticsTextBlock);
+            // The quick commands put a GRBL command from the console's own list in the input box.
+            var quickCommands = new StackPanel { Orientation = Orientation.Horizontal };
+            foreach (string command in new[] { "?", "$X", "$H", "$$", "$G" })
+            {
+                var quickCommandButton = Caption(CreateButton(MainJobConsoleQuickCommandButton_Click), command);
+                quickCommandButton.Tag = command;
+                quickCommands.Children.Add(quickCommandButton);
+            }
+            MainJobConsoleCommandBar.Child = Column(
+                Row(Sized(MainJobConsoleCommandTextBox, 180), Caption(MainJobConsoleSendButton, "Invia")),
+                MainJobConsolePresetComboBox, quickCommands);
+            MainJobConsoleTab.Header = "Consolle";
+            MainJobConsoleTab.Content = Column(
+                Log(MainJobLogTextBox), MainJobConsoleCommandBar,
+                Row(Caption(MainJobSaveGCodeLogButton, "Salva consolle"), Caption(MainJobOpenGCodeLogFolderButton, "Apri cartella log")),
+                Caption(MainJobShowVerboseGCodeCheckBox, "Mostra tutto il G-code inviato"),
+                Log(MainJobGCodeLogTextBox));
+            Fill(MainJobTabs, MainJobMoveTab, MainJobPreviewTab, MainJobConsoleTab);
+            MachineConnectionStatusDot.Width = 10;
+            MachineConnectionStatusDot.Height = 10;
+            MachineConnectionStatusDot.Margin = new Thickness(0, 0, 6, 0);
+            Add(MachineConnectionStatusHost, MachineConnectionStatusDot, MachineConnectionStatusText);
+            MachineConnectionStatusHost.Orientation = Orientation.Horizontal;
+            MainJobProgressBar.Height = 8;
+            Add(RightSidebarRootStackPanel,
+                RightDockModulesHost,
+                MainJobSummaryTextBlock,
+                Row(Field("Porta", MainJobPortComboBox), Field("Baud", Fill(MainJobBaudComboBox, "115200", "230400", "250000", "57600", "38400", "9600"))),
+                Row(Field("Spessore mm", MaterialThicknessTextBox), Field("Kerf mm", MaterialKerfTextBox)),
+                Row(MainJobEngraveCountTextBlock, Field("Potenza %", MainJobEngravePowerTextBox), Field("Velocità", MainJobEngraveSpeedTextBox), Field("Passate", MainJobEngravePassesTextBox)),
+                Row(MainJobCutCountTextBlock, Field("Potenza %", MainJobPowerTextBox), Field("Velocità", MainJobSpeedTextBox), Field("Passate", MainJobPassesTextBox)),
+                Row(Caption(AddLayerButton, "Nuovo layer"), Caption(DuplicateLayerButton, "Duplica layer"), Caption(DeleteLayerButton, "Elimina layer"), Caption(ShowAllLayersButton, "Mostra tutti")),
+                Row(SelectedLayerNameTextBlock, Caption(MaterialLibraryQuickButton, "Materiali")),
+                LayerRowsPanel,
+                MachineConnectionStatusHost,
+                MainJobPhaseTextBlock, MainJobProgressBar, MainJobTimeTextBlock,
+                MainJobTabs);
+            RightDockModulesScrollViewer.Content = RightSidebarRootStackPanel;
+            RightDockModulesScrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+            RightSidebarContentBorder.Child = RightDockModulesScrollViewer;
+            ContextualHelpPanel.Child = Add(new DockPanel { Margin = new Thickness(8) },
+                Docked(Add(new DockPanel(), Docked(Btn("Chiudi", CloseContextualHelpPanel_Click), Dock.Right), ContextualHelpBreadcrumbTextBlock), Dock.Top),
+                Docked(ContextualHelpTitleTextBlock, Dock.Top),
+                Docked(Add(new DockPanel(), Docked(Btn("Cerca", SearchContextualHelp_Click), Dock.Right), ContextualHelpSearchTextBox), Dock.Top),
+                Docked(Row(Btn("Apri guida", OpenFullGuideFromContext_Click), Btn("Seleziona altro", SelectAnotherContextualHelpTarget_Click)), Dock.Bottom),
+                new ScrollViewer { Content = ContextualHelpContentPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+            ContextualHelpPanel.Visibility = Visibility.Collapsed;
+            RightSidebarShell.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(CollapsedRightSidebarWidth) });
+            RightSidebarShell.ColumnDefinitions.Add(new ColumnDefinition());
+            Add(RightSidebarShell, RightSidebarToggleButton,
+                Cell(Themed(RightSidebarContentBorder, "PanelBackgroundBrush"), 0, 1), Cell(Themed(ContextualHelpPanel, "ContextHelpPanelBackgroundBrush"), 0, 1));
+
             LeftDockColumnDefinition.Width = GridLength.Auto;
-            var mainGrid = Add(new Grid(), LeftDockModulesScrollViewer, Cell(centerGrid, 0, 1));
+            RightSidebarColumnDefinition.Width = GridLength.Auto;
+            var mainGrid = Add(new Grid(), LeftDockModulesScrollViewer, Cell(centerGrid, 0, 1), Cell(RightSidebarShell, 0, 2));
             mainGrid.ColumnDefinitions.Add(LeftDockColumnDefinition);
             mainGrid.ColumnDefinitions.Add(new ColumnDefinition());
+            mainGrid.ColumnDefinitions.Add(RightSidebarColumnDefinition);
 
             // The last child fills what the bars leave.
             Add(RootDockPanel,
