@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         UpdateWorkspaceDropVisual(isActive: true);
         if (TryGetImportableFiles(e, out _))
         {
-            var dropPoint = e.GetPosition(WorkspaceCanvas);
+            var dropPoint = e.GetPosition(WorkspaceHostBorder);
             var canvasPoint = ScreenToCanvas(dropPoint);
             UpdateStatus(Loc.F("Status.008", $"Rilascia per importare sulla griglia: X {canvasPoint.X:0}, Y {canvasPoint.Y:0}"));
         }
@@ -86,7 +86,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var dropPoint = e.GetPosition(WorkspaceCanvas);
+        var dropPoint = e.GetPosition(WorkspaceHostBorder);
         var canvasPoint = ScreenToCanvas(dropPoint);
         ImportFilesIntoWorkspace(files, canvasPoint);
     }
