@@ -481,11 +481,10 @@ public partial class MainWindow : Window, System.Windows.Markup.IComponentConnec
 
         // The library SaveMaterialLibraryToDisk keeps beside the application configuration; with
         // no readable file it starts empty.
-        string libraryPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(GetAppConfigurationPath())!, "materials.json");
         try
         {
-            if (System.IO.File.Exists(libraryPath))
-                _materialLibrary.AddRange(JsonSerializer.Deserialize<MaterialLibraryFile>(System.IO.File.ReadAllText(libraryPath))?.Materials ?? []);
+            if (System.IO.File.Exists(MaterialLibraryPath))
+                _materialLibrary.AddRange(JsonSerializer.Deserialize<MaterialLibraryFile>(System.IO.File.ReadAllText(MaterialLibraryPath))?.Materials ?? []);
         }
         catch
         {

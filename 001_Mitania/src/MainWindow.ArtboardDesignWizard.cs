@@ -14,17 +14,12 @@ namespace Mitania
 {
     public partial class MainWindow
     {
-        // Read by OpenInitialSetupWizard_Click when it builds the wizard; the menu leaves it false.
-        private bool _initialSetupWizardFirstRunMode;
-
         // True only when the wizard closed with its settings saved. It is the set-up wizard the
         // menu opens, here in the given mode; finishing it marks onboarding completed and saves
         // the configuration.
         private bool ShowFirstRunWizard(bool firstRunMode)
         {
-            _initialSetupWizardFirstRunMode = firstRunMode;
-            OpenInitialSetupWizard_Click(this, new RoutedEventArgs());
-            _initialSetupWizardFirstRunMode = false;
+            OpenInitialSetupWizard(firstRunMode);
             return _appConfig.IsOnboardingCompleted;
         }
     }
