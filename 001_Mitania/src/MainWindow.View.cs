@@ -105,6 +105,7 @@ namespace Mitania
                     Header(MenuNodesToolItem, "Nodi"),
                     Header(MenuTextToolItem, "Testo"),
                     Header(MenuMeasureToolItem, "Misure"),
+                    Cmd("Quota linea", AutomaticLineMeasureTool_Click),
                     Header(DistanceConstraintMenuItem, "Quota tra oggetti"),
                     Header(MenuAngleMeasureToolItem, "Quota angolare"),
                     Header(MenuOffsetToolItem, "Offset"),
@@ -296,6 +297,8 @@ namespace Mitania
             FontFamilyPanel.Orientation = Orientation.Horizontal;
             FontFamilyComboBox.Width = 160;
             FontFamilyComboBox.Template = CreateFontFamilyComboBoxTemplate();
+            // Hovering a font in the list previews it on the selected text.
+            FontFamilyComboBox.ItemContainerStyle = new Style(typeof(ComboBoxItem)) { Setters = { new EventSetter(PreviewMouseMoveEvent, new MouseEventHandler(FontFamilyComboBoxItem_PreviewMouseMove)) } };
             Add(FontSizePanel, Field("Altezza", FontSizeTextBox),
                 Fill(TextHeightModeComboBox, "Altezza reale", "Corpo del font"));
             FontSizePanel.Orientation = Orientation.Horizontal;
@@ -325,8 +328,15 @@ namespace Mitania
             QuotePropertiesPanel.Visibility = Visibility.Collapsed;
             Add(QuoteDockStackPanel, Handle(QuoteDockDragHandle), QuotePropertiesPanel);
             QuotePropertiesDockModule.Child = QuoteDockStackPanel;
+            // The image path with its trace command and the Bezier smoothing of a traced path,
+            // which UpdateInspector shows for an image and for a traced path.
+            Add(ImagePathPanel, ImagePathTextBox);
+            ImagePathTextBox.Width = 180;
+            Add(TraceBezierPanel, Field("Bézier", TraceBezierValueTextBlock), Sized(TraceBezierSlider, 120));
+            TraceBezierSlider.Maximum = 100;
             Add(TopPropertiesDockModulesHost,
-                Themed(MetricsDockModule, "DockBarBackgroundBrush"), Themed(TextDockModule, "DockBarBackgroundBrush"), Themed(QuotePropertiesDockModule, "DockBarBackgroundBrush"));
+                Themed(MetricsDockModule, "DockBarBackgroundBrush"), Themed(TextDockModule, "DockBarBackgroundBrush"), Themed(QuotePropertiesDockModule, "DockBarBackgroundBrush"),
+                ImagePathPanel, TraceBezierPanel);
             TopPropertiesDockModulesHost.Orientation = Orientation.Horizontal;
             TransformPropertiesTopBar.Child = HorizontalScroll(TopDockModulesScrollViewer, TopPropertiesDockModulesHost);
             Themed(TransformPropertiesTopBar, "PanelBackgroundBrush");
@@ -349,11 +359,8 @@ namespace Mitania
             MaterialLibraryNotesTextBox.MinWidth = 220;
 
             // Left column: dock zone Left, with the tool dockbar and the machine section.
-            Add(ImagePathPanel, ImagePathTextBox);
-            Add(TraceBezierPanel, TraceBezierValueTextBlock, TraceBezierSlider);
-            TraceBezierSlider.Maximum = 100;
             Add(ShapeInspectorHiddenControls, InspectorTypeTextBlock, StrokeThicknessTextBox, ObjectNameTextBox,
-                Fill(OperationTypeComboBox, "Taglio", "Incisione", "Incisione riempita", "Segno / guida"), ImagePathPanel, TraceBezierPanel);
+                Fill(OperationTypeComboBox, "Taglio", "Incisione", "Incisione riempita", "Segno / guida"));
             ShapeInspectorHiddenControls.Visibility = Visibility.Collapsed;
             var shapes = new WrapPanel { MaxWidth = 240 };
             foreach (string shape in new[] { "Rettangolo", "Ellisse", "Triangolo", "Pentagono", "Esagono", "Ottagono", "Decagono", "Stella", "Doppia stella" })
@@ -738,7 +745,9 @@ namespace Mitania
         }
 
         /// <summary>
-        /// The nine anchor toggles, top-left to bottom-right, each showing the corner it stands for.
+        /// The nine anchor toggles, top-left to bottom-right, each showing the corner it stands for
+        /// and tagged with its name, which the click handlers parse as a LaserJobStartAnchor or a
+        /// NumericTransformAnchor (both list the same names in this order).
         /// </summary>
         private static Grid Anchors(Grid grid, params ToggleButton[] anchors)
         {
@@ -746,6 +755,7 @@ namespace Mitania
             for (int index = 0; index < anchors.Length; index++)
             {
                 anchors[index].Content = glyphs[index];
+                anchors[index].Tag = ((LaserJobStartAnchor)index).ToString();
             }
 
             return Grid3x3(grid, anchors);
