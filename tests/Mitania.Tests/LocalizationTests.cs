@@ -1,3 +1,6 @@
+using System.Collections;
+using System.Globalization;
+using System.Resources;
 using Mitania.Localization;
 
 namespace Mitania.Tests;
@@ -37,8 +40,25 @@ public class LocalizationTests : IDisposable
         // A source text with a value in it goes through the template rules.
         Assert.Equal("12 days remaining", Loc.T("12 giorni rimasti"));
         Assert.Equal("5 days remaining", Loc.F("License.DaysRemaining", $"{5} giorni rimasti"));
-        // A key the English set lacks shows the Italian text, not the key.
-        Assert.Equal("Macchina pronta", Loc.K("Machine.Ready"));
+        Assert.Equal("Machine ready", Loc.K("Machine.Ready"));
+    }
+
+    [Theory]
+    [InlineData("en")]
+    [InlineData("de")]
+    [InlineData("fr")]
+    [InlineData("es")]
+    public void EachTranslationHoldsEveryItalianKey(string code)
+    {
+        // Read as the program reads them: the Italian set is the neutral one in the main assembly, each
+        // translation its culture's satellite, without falling back to the parents.
+        var resources = new ResourceManager("Vectorforge.Localization.Strings", typeof(LocalizationService).Assembly);
+        static HashSet<string> Keys(ResourceSet? set) => set!.Cast<DictionaryEntry>().Select(entry => (string)entry.Key).ToHashSet();
+
+        var italian = Keys(resources.GetResourceSet(CultureInfo.InvariantCulture, true, false));
+        var translated = Keys(resources.GetResourceSet(CultureInfo.GetCultureInfo(code), true, false));
+
+        Assert.Empty(italian.Except(translated));
     }
 
     [Fact]
