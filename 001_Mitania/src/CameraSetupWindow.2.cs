@@ -401,7 +401,7 @@ public partial class CameraSetupWindow : Window
         MountPage = CreateLayoutPage(MountConfirmedCheckBox);
 
         // Obiettivo
-        ChessboardSizePresetComboBox = new ComboBox { MinWidth = 150 };
+        ChessboardSizePresetComboBox = new ComboBox { MinWidth = 150, DisplayMemberPath = nameof(ChessboardPagePreset.Label) };
         ChessboardAreaWidthTextBox = CreateLayoutTextBox();
         ChessboardAreaWidthTextBox.Text = "210";
         ChessboardAreaHeightTextBox = CreateLayoutTextBox();

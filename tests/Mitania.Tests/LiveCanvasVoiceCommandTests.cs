@@ -67,6 +67,16 @@ public class LiveCanvasVoiceCommandTests
     }
 
     [Fact]
+    public void CameraAliasReachesTheOverlayCommandTheHostPublishes()
+    {
+        // The host publishes the overlay as MainWindow.BuildMobileRemoteCommandDefinitions adds it.
+        LiveCanvasRemoteCommandState overlay = new() { Id = "view.camera-overlay", Category = "Vista", Label = "Overlay camera", Icon = "◉", Enabled = true };
+        var interpretation = Service.Interpret("accendi camera", [.. LiveCanvasServerFixture.Commands, overlay], LiveCanvasServerFixture.Workspace);
+        Assert.Equal("view.camera-overlay", interpretation.CommandId);
+        Assert.Equal(LiveCanvasVoiceActionKind.ExecuteCommand, interpretation.Action);
+    }
+
+    [Fact]
     public void TextRequestsAreNotTakenForShapes()
     {
         var text = Interpret("crea un testo \"Ciao mondo\" dimensione 24");

@@ -810,7 +810,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             "alterna aria compressa",
             "commuta air assist"
         ],
-        ["remote.camera.on"] = [
+        ["view.camera-overlay"] = [
             "avvia live cam",
             "apri webcam remote",
             "attiva fotocamera",
