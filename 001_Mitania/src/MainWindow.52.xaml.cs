@@ -257,8 +257,8 @@ namespace Mitania
                 // At least one mode must be enabled to apply anything.
                 if ((cut.tabsSwitch.IsChecked != true) && (cut.perforationSwitch.IsChecked != true))
                 {
-                    UpdateStatus(Loc.K("Status.039"));
-                    AppendMainLaserLog(Loc.K("Status.040"));
+                    UpdateStatus(Loc.T("Attiva i ponticelli o il taglio tratteggiato."));
+                    AppendMainLaserLog(Loc.T("Attiva i ponticelli o il taglio tratteggiato."));
                     return;
                 }
 
@@ -268,7 +268,7 @@ namespace Mitania
                     (!double.TryParse(cut.perfCutBox.Text.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double perfCut) ||
                      !double.TryParse(cut.perfGapBox.Text.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double perfGap)))
                 {
-                    UpdateStatus(Loc.K("Status.041"));
+                    UpdateStatus(Loc.K("Validation.InvalidValues"));
                     return;
                 }
 
@@ -276,7 +276,7 @@ namespace Mitania
                     (!double.TryParse(cut.tabWidthBox.Text.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double tabWidth) ||
                      !int.TryParse(cut.tabCountBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int tabCount)))
                 {
-                    UpdateStatus(Loc.K("Status.041"));
+                    UpdateStatus(Loc.K("Validation.InvalidValues"));
                     return;
                 }
 
