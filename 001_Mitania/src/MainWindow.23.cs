@@ -784,7 +784,7 @@ namespace Mitania
             );
         }
 
-        private async Task SendGCodeToLaserAsync(
+        private Task SendGCodeToLaserAsync(
             GrblConnectionConfiguration connection,
             string gcode,
             Action<string> log,
@@ -806,50 +806,30 @@ namespace Mitania
             bool waitForPhysicalCompletion = false,
             LaserStreamRuntimeContext? runtimeContext = null)
         {
-            // The stream itself is the LaserJobRunner's job; this maps the call's options onto
-            // its request. A user stop surfaces as LaserJobManualStopException, any other failure
-            // as IOException.
-            var request = new LaserJobRequest
-            {
-                Connection = connection,
-                GCode = gcode,
-                MachineProfile = string.IsNullOrWhiteSpace(machineProfile) ? _appConfig.Machine.ProfileName : machineProfile,
-                LaserType = _appConfig.Machine.LaserType,
-                ExpectedMaxSValue = _appConfig.Machine.MaxSValue,
-                AllowSingleRetry = allowSingleRetry,
-                ShouldStop = shouldStop,
-                MirrorFullStreamToTechnicalLog = mirrorFullStreamToUi,
-                HomeOnConnect = homeOnConnect,
-                AbortAfterPerformedHoming = abortAfterPerformedHoming,
-                HomingPerformed = runtimeContext?.HomingPerformed,
-                FastManualCommand = fastManualCommand,
-                KeepConnectionOpen = keepConnectionOpen,
-                ReuseVerifiedConnection = reuseVerifiedConnection,
-                PreserveLaserStateAtEnd = preserveLaserStateAtEnd,
-                StreamingMode = useConfiguredStreaming ? _uiPreferences.GCodeStreamingMode : GrblStreamingMode.Compatible,
-                RxBufferSizeMode = _uiPreferences.GCodeRxBufferSizeMode,
-                ManualRxBufferBytes = _uiPreferences.GCodeManualRxBufferBytes,
-                RxBufferSafetyMarginBytes = _uiPreferences.GCodeRxSafetyMarginBytes,
-                MaximumInFlightLines = _uiPreferences.GCodeMaximumInFlightLines,
-                ShouldPause = enablePause ? runtimeContext?.ShouldPause : null,
-                PauseStateChanged = runtimeContext?.PauseStateChanged,
-                ProgressChanged = runtimeContext?.ProgressChanged,
-                ControllerResponseReceived = controllerResponseReceived,
-                WaitForMachineIdleBeforeSuccess = waitForPhysicalCompletion,
-                UserLog = log,
-                TechnicalLog = text =>
-                {
-                    if (mirrorFullStreamToUi || IsImportantTechnicalLaserMessage(text))
-                        _ = Dispatcher.BeginInvoke(new Action(() => AppendMainGCodeLog(text)));
-                    gcodeLog?.Invoke(text);
-                }
-            };
-
-            var result = await new LaserJobRunner().RunAsync(request, CancellationToken.None).ConfigureAwait(false);
-            if (result.StoppedByUser)
-                throw new LaserJobManualStopException();
-            if (!result.Success)
-                throw new IOException(string.IsNullOrWhiteSpace(result.Message) ? "Invio G-code non riuscito." : result.Message);
+            // The frame and the manual commands stream as the job does, so they get the Settings
+            // timeouts, the homing callback and the job's log filter.
+            return StreamGCodeToLaserAsync(
+                connection,
+                gcode,
+                string.IsNullOrWhiteSpace(machineProfile) ? _appConfig.Machine.ProfileName : machineProfile,
+                homeOnConnect,
+                abortAfterPerformedHoming,
+                allowSingleRetry,
+                fastManualCommand,
+                keepConnectionOpen,
+                reuseVerifiedConnection,
+                preserveLaserStateAtEnd,
+                shouldStop,
+                log,
+                controllerResponseReceived,
+                gcodeLog,
+                mirrorFullStreamToUi,
+                useConfiguredStreaming,
+                enablePause,
+                waitForPhysicalCompletion,
+                recoverySession,
+                runtimeContext
+            );
         }
 
         private static bool IsImportantTechnicalLaserMessage(string message)
@@ -1091,18 +1071,6 @@ namespace Mitania
         {
             port.WriteRealtime(0x85);
             log("> jog cancel (0x85)");
-        }
-
-        /// <summary>
-        /// Raised when the user stops the stream; it skips the retry and recovery path. Callers
-        /// catch it as the cancellation it is.
-        /// </summary>
-        private sealed class LaserJobManualStopException : OperationCanceledException
-        {
-            public LaserJobManualStopException()
-                : base(Loc.T("Lavoro interrotto dall'utente."))
-            {
-            }
         }
 
         /// <summary>

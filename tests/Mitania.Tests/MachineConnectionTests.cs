@@ -171,4 +171,22 @@ public class MachineConnectionTests
         Assert.False(first.IsOpen);
         await Assert.ThrowsAsync<GrblConnectionIOException>(() => GrblConnectionSessionManager.AcquireAsync(grbl.Connection, CancellationToken.None));
     }
+
+    [Fact]
+    public async Task FindPortConfirmsTheControllerOnTheTypedHost()
+    {
+        // "Trova porta" tries the usual TCP ports of the typed host only: the board listens on the
+        // first of them that is free here, and nothing beyond 127.0.0.1 is probed.
+        using var device = new GrblDevice { TimeScale = 10 };
+        using var server = new[] { 2323, 8888, 8080 }
+            .Select(port => { try { return new GrblTcpServer(device, IPAddress.Loopback, port); } catch (SocketException) { return null; } })
+            .First(candidate => candidate != null)!;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+
+        var result = await GrblNetworkDiscoveryService.DetectHostAsync("127.0.0.1", GrblConnectionKind.Tcp, null, timeout.Token);
+
+        Assert.NotNull(result);
+        Assert.True(result.ControllerConfirmed, result.Evidence);
+        Assert.Equal(server.Port, result.Port);
+    }
 }
