@@ -166,19 +166,33 @@ internal sealed class CameraFrameSource : IDisposable
         // Otherwise the 1.2-second wait would often time out.
         try { capture?.Release(); } catch { }
 
+        bool loopFinished = true;
         try
         {
             if (captureTask is not null && !captureTask.IsCompleted)
             {
                 // The wait is bounded so that Stop cannot hang the UI on a stuck driver. If it
-                // times out, the loop may still be running when the capture is disposed below.
-                captureTask.Wait(1200);
+                // times out, the capture is disposed only after the loop has ended.
+                loopFinished = captureTask.Wait(1200);
             }
         }
         catch { }
 
-        try { capture?.Dispose(); } catch { }
-        cancellation?.Dispose();
+        if (loopFinished || captureTask is null)
+        {
+            try { capture?.Dispose(); } catch { }
+            cancellation?.Dispose();
+        }
+        else
+        {
+            captureTask.ContinueWith(
+                _ =>
+                {
+                    try { capture?.Dispose(); } catch { }
+                    cancellation?.Dispose();
+                },
+                TaskScheduler.Default);
+        }
 
         lock (_frameSync)
         {
