@@ -235,7 +235,7 @@ public partial class CameraSetupWindow : Window
     {
         if (OverlayOpacityText != null)
         {
-            OverlayOpacityText.Text = $"{e.NewValue * WorkspaceFineOffsetLimitMm:0}%";
+            OverlayOpacityText.Text = $"{e.NewValue * 100:0}%";
         }
     }
 
@@ -320,6 +320,7 @@ public partial class CameraSetupWindow : Window
         CalibrationClassicCharucoRadio = new RadioButton { Content = "ChArUco classico", GroupName = "CalibrationMode" };
         CalibrationClassicCharucoRadio.Checked += CalibrationMode_Changed;
         CalibrationGuidedSheetRadio = new RadioButton { Content = "Foglio guidato", GroupName = "CalibrationMode" };
+        CalibrationGuidedSheetRadio.Checked += CalibrationMode_Changed;
         CalibrationModeDescriptionText = CreateLayoutText();
 
         UsbCameraRadio = new RadioButton { Content = "Webcam USB", GroupName = "SourceType" };
