@@ -18,7 +18,7 @@ public partial class CameraSetupWindow : System.Windows.Window
         var builder = new StringBuilder();
         // The power level is clamped to 1..MaxSValue, so a marking line never gets S0 and never
         // exceeds the controller's maximum.
-        int power = Math.Clamp((int)Math.Round(_context.MaxSValue * powerPercent / WorkspaceFineOffsetLimitMm), 1, _context.MaxSValue);
+        int power = Math.Clamp((int)Math.Round(_context.MaxSValue * powerPercent / 100.0), 1, _context.MaxSValue);
         double markerSide = CameraCalibrationEngine.GetAutomaticAlignmentMarkerSideMm(_context.WorkAreaWidthMm, _context.WorkAreaHeightMm);
         double halfSide = markerSide * 0.5;
         double crossArm = markerSide * 0.24;
@@ -62,7 +62,7 @@ public partial class CameraSetupWindow : System.Windows.Window
     private string BuildAutomaticAlignmentTargetGCode(double powerPercent, double speed)
     {
         var builder = new StringBuilder();
-        int power = Math.Clamp((int)Math.Round(_context.MaxSValue * powerPercent / WorkspaceFineOffsetLimitMm), 1, _context.MaxSValue);
+        int power = Math.Clamp((int)Math.Round(_context.MaxSValue * powerPercent / 100.0), 1, _context.MaxSValue);
         double markerSide = CameraCalibrationEngine.GetAutomaticAlignmentMarkerSideMm(_context.WorkAreaWidthMm, _context.WorkAreaHeightMm);
         double halfSide = markerSide * 0.5;
         // The arm here is 0.22 of the side, slightly shorter than in the guided pattern. The cross
@@ -104,7 +104,7 @@ public partial class CameraSetupWindow : System.Windows.Window
     private string BuildAlignmentTargetGCode(double powerPercent, double speed)
     {
         var builder = new StringBuilder();
-        int power = Math.Clamp((int)Math.Round(_context.MaxSValue * powerPercent / WorkspaceFineOffsetLimitMm), 1, _context.MaxSValue);
+        int power = Math.Clamp((int)Math.Round(_context.MaxSValue * powerPercent / 100.0), 1, _context.MaxSValue);
         // The cross arm is 1.2% of the shorter work-area side, limited to 3.5..7 mm. For example,
         // 400 x 300 mm gives 3.6 mm and 1000 x 800 mm gives 7 mm after the cap.
         double crossArm = Math.Clamp(Math.Min(_context.WorkAreaWidthMm, _context.WorkAreaHeightMm) * 0.012, 3.5, 7.0);
