@@ -56,9 +56,17 @@ public static class LaserJobReportService
                 if (processed >= MaxPendingReportsPerRun)
                     break;
 
-                var saved = await LoadSavedReportAsync(file, cancellationToken).ConfigureAwait(false);
-                // Files that deserialize to null or carry no payload can never be sent, so they
-                // are moved aside instead of being read again on every run.
+                SavedLaserJobReport? saved;
+                try
+                {
+                    saved = await LoadSavedReportAsync(file, cancellationToken).ConfigureAwait(false);
+                }
+                catch (JsonException)
+                {
+                    saved = null;
+                }
+                // Files that are malformed, deserialize to null or carry no payload can never be
+                // sent, so they are moved aside instead of being read again on every run.
                 if (saved == null || saved.Payload == null)
                 {
                     TryMoveBadFile(file);
