@@ -579,7 +579,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
         // The name is everything to the end of the original phrase, with the original case kept.
         // The length must be 1 to 80 characters after trimming.
         var match = Regex.Match(original,
-            @"(?:rinomina|chiama|nome)\s+(?:la\s+)?(?:selezione|oggetto(?:\s+selezionato)?)\s+(?:in|come|a)?\s*(?<name>.+)$",
+            @"(?:rinomina|chiama|nome)\s+(?:la\s+)?(?:selezione|oggetto(?:\s+selezionato)?)\s+(?:(?:in|come|a)\s+)?(?<name>.+)$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         if (!match.Success)
             return Unknown(original, normalized, "Pronuncia il nuovo nome dell'oggetto.");
