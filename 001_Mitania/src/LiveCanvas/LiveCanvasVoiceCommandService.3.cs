@@ -228,6 +228,13 @@ internal sealed partial class LiveCanvasVoiceCommandService
             return null;
         }
 
+        // Node moves go to the node workflow, so "sposta nodo 3 a destra di 5" is not read as a
+        // move of the selection.
+        if (ContainsAny(normalized, new[] { "sposta nodo", "sposta i nodi", "muovi nodo", "muovi i nodi" }))
+        {
+            return null;
+        }
+
         // Targets the current selection rather than a named shape or type.
         var target = new VoiceShapeTargetSpec(true, string.Empty, false, string.Empty, 0, string.Empty, "la selezione");
 
@@ -243,16 +250,16 @@ internal sealed partial class LiveCanvasVoiceCommandService
             return layer;
         }
 
-        var move = TryInterpretContextualMove(original, normalized, target);
-        if (move is not null)
-        {
-            return move;
-        }
-
         var rotation = TryInterpretContextualRotation(original, normalized, target);
         if (rotation is not null)
         {
             return rotation;
+        }
+
+        var move = TryInterpretContextualMove(original, normalized, target);
+        if (move is not null)
+        {
+            return move;
         }
 
         return null;
@@ -289,7 +296,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
         // Labeled width and height are read only when the pair form did not produce a resize. A
         // single labeled side changes just that side via set-width or set-height.
         var hasWidth = TryReadLabeledNumber(original, @"(?:larghezza|largo|larga)\s*(?:di|a)?\s*", out width);
-        var hasHeight = TryReadLabeledNumber(original, @"(?:altezza|alto|alta)\s*(?:di|a)?\s*", out height);
+        var hasHeight = TryReadLabeledNumber(original, @"(?:altezza|(?<!\b(?:in|l)['’\s]+)alto|alta)\s*(?:di|a)?\s*", out height);
         if (hasWidth && hasHeight)
         {
             if (!IsValidVoiceDimension(width) || !IsValidVoiceDimension(height))
@@ -342,8 +349,13 @@ internal sealed partial class LiveCanvasVoiceCommandService
         }
 
         // The trigger words only open this path. An unrecognized layer name returns Unknown
-        // instead of null, so later interpreters do not reinterpret "sposta in ..." as a move.
+        // instead of null, unless the phrase names a direction, which is left to the move path.
         var layer = FindVoiceDestinationLayer(normalized, workspace);
+        if (layer is null && TryReadDirection(normalized, out _, out _))
+        {
+            return null;
+        }
+
         if (layer is null)
         {
             return Unknown(original, normalized, "Non trovo il layer di destinazione pronunciato.");
