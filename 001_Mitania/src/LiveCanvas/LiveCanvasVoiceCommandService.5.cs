@@ -195,12 +195,13 @@ namespace Mitania.LiveCanvas
             // one. Otherwise it applies to objects of type "text".
             var target = ReadVoiceShapeTarget(normalized, workspace) ?? new VoiceShapeTargetSpec(workspace.HasSelection, "text", false, string.Empty, 0, string.Empty, workspace.HasSelection ? "la selezione" : "il testo");
 
-            if (ContainsAny(normalized, "contenuto", "cambia testo", "modifica testo", "testo in"))
+            if (ContainsAny(normalized, "contenuto", "cambia testo", "modifica testo", "testo in")
+                && (!ContainsAny(normalized, "grassetto", "corsivo") || Regex.IsMatch(original, @"[""“]", RegexOptions.CultureInvariant)))
             {
                 // Quoted text takes precedence over the words after the trigger phrase. The
                 // unquoted fallback runs to the end of the utterance.
                 var quoted = Regex.Match(original, @"[""“](?<text>[^""”]+)[""”]", RegexOptions.CultureInvariant);
-                var after = Regex.Match(original, @"(?:contenuto|cambia\s+testo|modifica\s+testo|testo\s+in)\s*(?:in|a|con)?\s*(?<text>.+)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                var after = Regex.Match(original, @"(?:contenuto|cambia\s+testo|modifica\s+testo|testo\s+in)\s*(?:(?:in|a|con)\s+)?(?<text>.+)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                 string text = quoted.Success ? quoted.Groups["text"].Value.Trim() : after.Success ? after.Groups["text"].Value.Trim() : string.Empty;
                 if (text.Length == 0)
                     return Unknown(original, normalized, "Pronuncia il nuovo contenuto tra virgolette.");
@@ -213,7 +214,7 @@ namespace Mitania.LiveCanvas
 
             if (ContainsAny(normalized, "dimensione testo", "corpo testo", "font size", "grandezza testo"))
             {
-                var match = Regex.Match(original, @"(?:dimensione|corpo|grandezza)(?:\s+testo)?\D*?(?<value>\d+(?:[\.,]\d+)?)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                var match = Regex.Match(original, @"(?:dimensione|corpo|grandezza|font\s+size)(?:\s+testo)?\D*?(?<value>\d+(?:[\.,]\d+)?)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                 // An unparsable size returns null rather than an error, so later interpreters
                 // still get a chance at the phrase.
                 if (!match.Success || !TryParseVoiceNumber(match.Groups["value"].Value, out var value))
@@ -284,7 +285,7 @@ namespace Mitania.LiveCanvas
             // Ordinal words map through ParseVoiceOrdinal, where "ultimo" becomes -1, meaning the
             // last node.
             var select = Regex.Match(normalized, @"(?:seleziona\s+)?(?:il\s+)?nodo\s+(?:numero\s+)?(?<index>\d+|primo|secondo|terzo|quarto|quinto|sesto|settimo|ottavo|nono|decimo|ultimo)", RegexOptions.CultureInvariant);
-            if (select.Success)
+            if (select.Success && !ContainsAny(normalized, "sposta nodo", "sposta i nodi", "muovi nodo", "muovi i nodi"))
             {
                 var payload = CreateShapePayload("node-select", target);
                 payload.Ordinal = ParseVoiceOrdinal(select.Groups["index"].Value);
@@ -345,7 +346,7 @@ namespace Mitania.LiveCanvas
             var labelled = Regex.Match(normalized, @"(?:il|la|l)?\s*(?<ordinal>primo|prima|secondo|seconda|terzo|terza|quarto|quarta|quinto|quinta|sesto|sesta|settimo|settima|ottavo|ottava|nono|nona|decimo|decima|ultimo|ultima)\s+(?:rettangolo|cerchio|ellisse|triangolo|pentagono|esagono|ottagono|decagono|stella|linea|testo|immagine|forma|oggetto)", RegexOptions.CultureInvariant);
             if (labelled.Success) ordinal = ParseVoiceOrdinal(labelled.Groups["ordinal"].Value);
             // A spoken number such as "numero 3" overrides an ordinal word found above.
-            var numbered = Regex.Match(normalized, @"(?:numero|n)\s*(?<index>\d+)", RegexOptions.CultureInvariant);
+            var numbered = Regex.Match(normalized, @"(?<!nod[oi]\s+)\b(?:numero|n)\s*(?<index>\d+)", RegexOptions.CultureInvariant);
             if (numbered.Success && int.TryParse(numbered.Groups["index"].Value, out int parsed)) ordinal = parsed;
 
             string layerId = string.Empty;
