@@ -46,12 +46,13 @@ internal static class LiveCanvasWebApp
         // OrderByDescending is a stable sort.
         foreach (var source in HtmlUiSources.OrderByDescending(text => text.Length))
         {
-            // Called once per source string on every render. The returned text is inserted as is,
-            // so any markup or quote characters in a translation become part of the page.
+            // Called once per source string on every render. Straight apostrophes in a translation
+            // become typographic ones; any markup or other quote characters become part of the page.
             var translated = Mitania.Localization.LocalizationService.TranslateRuntimeText(source);
             // An untranslated entry comes back as the same string. Skipping it avoids two
             // full-document passes that would change nothing.
             if (string.Equals(source, translated, StringComparison.Ordinal)) continue;
+            translated = translated.Replace("'", "’", StringComparison.Ordinal);
             // This is a plain ordinal substring replace over the whole document, including CSS,
             // attributes, element text and script literals. Every occurrence of a source string
             // changes wherever it appears. For example, "Strumenti" changes in the footer button
@@ -517,8 +518,8 @@ internal static class LiveCanvasWebApp
   function bindCommandButtons(){
     $('commandContent').querySelectorAll('[data-command]').forEach(button=>{
       const command=commands.find(item=>item.id===button.dataset.command);if(!command)return;
-      if(command.requiresHold){button.addEventListener('pointerdown',event=>beginCommandHold(event,command));['pointerup','pointercancel','pointerleave'].forEach(name=>button.addEventListener(name,cancelCommandHold));}
-      else button.addEventListener('click',()=>sendCommand(command));
+      if(command.requiresHold){button.addEventListener('pointerdown',event=>beginCommandHold(event,commands.find(item=>item.id===command.id)||command));['pointerup','pointercancel','pointerleave'].forEach(name=>button.addEventListener(name,cancelCommandHold));}
+      else button.addEventListener('click',()=>sendCommand(commands.find(item=>item.id===command.id)||command));
     });
   }
 
