@@ -133,7 +133,7 @@ internal static class LegacyUiLocalizationBridge
         // editable box would overwrite user input.
         if (control is TextBox textBox && textBox.IsReadOnly && !string.IsNullOrWhiteSpace(textBox.Text))
         {
-            textBox.Text = LocalizationService.TranslateRuntimeText(textBox.Text);
+            textBox.SetCurrentValue(TextBox.TextProperty, LocalizationService.TranslateRuntimeText(textBox.Text));
         }
     }
 
