@@ -339,6 +339,7 @@ internal sealed class PreciseParameterEditor : UserControl
             // out-of-range value still is.
             if (_originalValue.HasValue && Definition.IsEquivalent(value, _originalValue.Value))
             {
+                SetCurrentValue(_originalValue.Value, raiseEvent: true, preserveExact: true);
                 return true;
             }
 
