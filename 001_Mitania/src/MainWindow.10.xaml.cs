@@ -424,7 +424,7 @@ private void AddBox2ExternalDividerSockets(
                     AddBox2PanelSocket(
                         items,
                         back,
-                        GetBox2PanelInnerStart(back.Width, internalWidth) + internalWidth * fraction - slotWidth / 2d,
+                        GetBox2PanelInnerStart(back.Width, internalWidth) + internalWidth * (1d - fraction) - slotWidth / 2d,
                         GetBox2CenteredPanelY(back.Height, socketHeight, baseSocketRatio),
                         slotWidth,
                         socketHeight,
@@ -465,7 +465,7 @@ private void AddBox2ExternalDividerSockets(
                     AddBox2PanelSocket(
                         items,
                         left,
-                        GetBox2PanelInnerStart(left.Width, internalDepth) + internalDepth * fraction - slotWidth / 2d,
+                        GetBox2PanelInnerStart(left.Width, internalDepth) + internalDepth * (1d - fraction) - slotWidth / 2d,
                         GetBox2CenteredPanelY(left.Height, socketHeight, baseSocketRatio),
                         slotWidth,
                         socketHeight,
