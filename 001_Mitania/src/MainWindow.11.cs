@@ -747,11 +747,11 @@ namespace Mitania
             if (search.Contains(query, StringComparison.Ordinal))
                 return 4000 + levelBonus;
 
-            // Words of two characters or fewer are never counted, yet every word must be counted.
-            // A query containing such a word therefore scores 0 in this tier. Each matched word
-            // adds 100.
+            // Words of two characters or fewer are ignored, and every longer word must be found.
+            // Each matched word adds 100.
+            int significant = words.Count(word => word.Length > 2);
             int matched = words.Count(word => word.Length > 2 && search.Contains(word, StringComparison.Ordinal));
-            if (matched == words.Length && matched > 0)
+            if (matched == significant && matched > 0)
                 return 2000 + matched * 100 + levelBonus;
             return 0;
         }
