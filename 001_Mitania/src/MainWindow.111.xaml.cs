@@ -607,8 +607,12 @@ public partial class MainWindow : Window
             activeLaserModeCommand = modeCommand;
             activeLaserPowerValue = 0;
             ResetModalState();
-            // Set after ResetModalState, which would otherwise clear it.
-            activeInlinePowerValue = 0;
+            // Set after ResetModalState, which would otherwise clear it. On CO2 it stays clear, so
+            // the next motion line carries S0 together with the pending mode command.
+            if (!IsCo2Laser(options))
+            {
+                activeInlinePowerValue = 0;
+            }
         }
 
         internal void SetAirAssist(bool enabled)
