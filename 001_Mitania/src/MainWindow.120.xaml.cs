@@ -284,6 +284,16 @@ namespace Mitania
                     return;
                 }
 
+                // The waits above may have let the controller-settings dialog start opening.
+                if (_controllerSettingsDialogOpen || _controllerSettingsDialogOpening)
+                {
+                    AppendMainLaserLog(Loc.F(
+                        "FinalDynamic.035",
+                        $"Attendi: configurazione del controller aperta prima di {consoleDescription}."));
+                    UpdateStatus("Parametri controller aperti: chiudi il pannello prima di usare la console GRBL.");
+                    return;
+                }
+
                 // The console can move the machine, so the last frame and the confirmed user
                 // origin no longer hold once it opens.
                 InvalidateLaserFrameAfterMachineMove();
