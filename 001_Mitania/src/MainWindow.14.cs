@@ -333,11 +333,12 @@ public partial class MainWindow : Window
 			HomeOnConnect = _appConfig.Machine.HomeOnConnect,
 			AllowSingleRetry = sourceRequest.AllowSingleRetry,
 			MirrorFullStreamToTechnicalLog = sourceRequest.MirrorFullStreamToTechnicalLog,
-			ResponseTimeoutMs = sourceRequest.ResponseTimeoutMs == RasterEngraveMaxProcessingSide
+			// 12000 ms is LaserJobRequest's default: a caller that kept it gets the configured timeout.
+			ResponseTimeoutMs = sourceRequest.ResponseTimeoutMs == 12000
 				? GetConfiguredGrblResponseTimeoutMs()
 				: sourceRequest.ResponseTimeoutMs,
 			RequireMachineHandshake = sourceRequest.RequireMachineHandshake,
-			HandshakeTimeoutMs = sourceRequest.HandshakeTimeoutMs == RasterEngraveMaxProcessingSide
+			HandshakeTimeoutMs = sourceRequest.HandshakeTimeoutMs == 12000
 				? GetConfiguredGrblHandshakeTimeoutMs()
 				: sourceRequest.HandshakeTimeoutMs,
 			StreamingMode = sourceRequest.StreamingMode,
