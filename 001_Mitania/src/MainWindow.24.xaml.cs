@@ -216,10 +216,11 @@ public partial class MainWindow
             return false;
         }
 
-        // The word must end the command or be followed by whitespace or '.'. This way "G1" does
-        // not match "G10", while "G38" matches "G38.2".
+        // The word must end the command or be followed by whitespace, a letter or '.'. This way
+        // "G1" does not match "G10", while "G38" matches "G38.2" and "G0" matches "G0X10".
         return command.Length == word.Length ||
                char.IsWhiteSpace(command[word.Length]) ||
+               char.IsLetter(command[word.Length]) ||
                command[word.Length] == '.';
     }
 
