@@ -102,7 +102,8 @@ public partial class MainWindow : Window
             grid.Children.Add(CreateLayerParameterField(layer, "Passaggi", "passes", Math.Max(1, layer.Passes).ToString(CultureInfo.InvariantCulture), 1, 1));
             // On image layers the overscan percentage field is enabled only while overscan is on,
             // matching the Fill layout in row 3.
-            grid.Children.Add(CreateLayerParameterField(layer, "Overscan %", "fillOverscanPercent", Fmt(layer.FillOverscanPercent), 2, 0, layer.FillOverscanEnabled));
+            if (layer.Operation != OperationKind.EngraveFill)
+                grid.Children.Add(CreateLayerParameterField(layer, "Overscan %", "fillOverscanPercent", Fmt(layer.FillOverscanPercent), 2, 0, layer.FillOverscanEnabled));
         }
         else
         {
