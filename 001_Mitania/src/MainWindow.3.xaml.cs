@@ -498,11 +498,10 @@ namespace Mitania
                 if (!itemById.TryGetValue(itemId, out var item))
                     return;
 
-                var size = GetItemSize(item);
-                // Manual edge endpoints are stored as fractions of the item's size and scaled back
-                // here. For example, (0.5, 1.0) on a 200×100 item becomes (100, 100).
-                var start = new Point(startLocal.X * size.Width, startLocal.Y * size.Height);
-                var end = new Point(endLocal.X * size.Width, endLocal.Y * size.Height);
+                // Manual edge endpoints are stored relative to the item's origin and offset by its
+                // position here. For example, (20, 10) on an item at (100, 40) becomes (120, 50).
+                var start = new Point(item.X + startLocal.X, item.Y + startLocal.Y);
+                var end = new Point(item.X + endLocal.X, item.Y + endLocal.Y);
                 var manual = CreateAssemblyGuideManualEdgeSequence(item, start, end, expectedThickness);
                 var key = GetAssemblyCheckSequenceStableKey(manual);
                 // The stable key removes duplicates against detected sequences and against manual
