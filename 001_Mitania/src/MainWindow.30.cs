@@ -308,11 +308,13 @@ public partial class MainWindow
 
             Vector previousEdge = source[i] - source[previousIndex];
             Vector nextEdge = source[(i + 1) % count] - source[i];
-            // Corners that are collinear or degenerate count as not convex, so they take the
-            // ordinary join below. Only a real convex corner under a negative offset has its two
-            // shifted edges crossing, and that needs the clipped handling.
+            // Corners that are collinear or degenerate count as neither convex nor reflex, so they
+            // take the ordinary join below. A convex corner under a negative offset, or a reflex
+            // corner under a positive one, has its two shifted edges crossing, and that needs the
+            // clipped handling.
             bool convexCorner = IsConvexPolygonCorner(source[previousIndex], corner, source[(i + 1) % count], area);
-            bool isInternalForNegativeOffset = signedDistanceMm < 0 && convexCorner;
+            bool reflexCorner = IsConvexPolygonCorner(source[previousIndex], corner, source[(i + 1) % count], -area);
+            bool isInternalForNegativeOffset = (signedDistanceMm < 0 && convexCorner) || (signedDistanceMm > 0 && reflexCorner);
             if (isInternalForNegativeOffset)
             {
                 AddInternalConvexCorner(
