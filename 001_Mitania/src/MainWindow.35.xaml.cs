@@ -297,7 +297,7 @@ namespace Mitania
                 sumBackground += index * histogram[index];
                 var meanBackground = sumBackground / backgroundWeight;
                 var meanForeground = (sum - sumBackground) / foregroundWeight;
-                var between = backgroundWeight * foregroundWeight * Math.Pow(meanBackground - meanForeground, 2);
+                var between = (double)backgroundWeight * foregroundWeight * Math.Pow(meanBackground - meanForeground, 2);
                 if (between > maxBetween)
                 {
                     maxBetween = between;
