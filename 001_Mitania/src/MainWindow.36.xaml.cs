@@ -589,6 +589,8 @@ public partial class MainWindow : Window
                     if (degree != 2)
                     {
                         branchEndsAtJunction = degree > 1;
+                        if (branchEndsAtJunction)
+                            branch.RemoveAt(branch.Count - 1);
                         break;
                     }
                 }
