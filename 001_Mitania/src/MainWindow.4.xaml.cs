@@ -60,8 +60,8 @@ public partial class MainWindow : System.Windows.Window
 
             direction.Normalize();
             double angle = Math.Atan2(direction.Y, direction.X) * 180.0 / Math.PI;
-            // Folding into [0, 180) makes a feature drawn start-to-end and one drawn end-to-start
-            // share a bucket.
+            // Folding into (-4, 176] makes a feature drawn start-to-end and one drawn end-to-start
+            // share a bucket, and keeps angles just under 180° with those just over 0°.
             while (angle < 0)
             {
                 angle += 180.0;
@@ -72,10 +72,16 @@ public partial class MainWindow : System.Windows.Window
                 angle -= 180.0;
             }
 
+            if (angle > 176.0)
+            {
+                angle -= 180.0;
+            }
+
             // Buckets are 8° wide and use Math.Round's default to-even rounding. For example, 4°
-            // gives 0.5 and rounds to 0, 5° gives 0.625 and lands on 8, and 179° lands on 176.
+            // gives 0.5 and rounds to 0, 5° gives 0.625 and lands on 8, and 179° lands on 0.
             double angleBucket = Math.Round(angle / 8.0) * 8.0;
-            Vector normal = new Vector(-direction.Y, direction.X);
+            double foldedRadians = angle * Math.PI / 180.0;
+            Vector normal = new Vector(-Math.Sin(foldedRadians), Math.Cos(foldedRadians));
             // This is the signed distance of the center from the origin along the normal, rounded
             // to whole units. For a horizontal edge it is round(Center.Y), so centers at Y 2.4 and
             // 2.6 fall into different groups.
