@@ -198,12 +198,25 @@ namespace Mitania
         }
 
         /// <summary>
-        /// Filtering can leave SelectedItem null. In that case the last previewed font is shown
+        /// Filtering can leave SelectedItem null. In that case the last applied font is shown
         /// again, with the guard set so no further change or undo is triggered.
         /// </summary>
         private void FontFamilyComboBox_DropDownClosed(object? sender, EventArgs e)
         {
             ResetFontFamilySearch();
+            // A hover preview that was not applied is taken back from the item.
+            if (_fontFamilyPreviewOriginal != null &&
+                _selectedItem?.Kind == WorkspaceItemKind.Text &&
+                !string.IsNullOrWhiteSpace(_selectedItem.FontFamilyName) &&
+                !string.IsNullOrWhiteSpace(_fontFamilyPreviewCurrent) &&
+                !string.Equals(_selectedItem.FontFamilyName, _fontFamilyPreviewCurrent, StringComparison.CurrentCultureIgnoreCase))
+            {
+                _selectedItem.FontFamilyName = _fontFamilyPreviewCurrent;
+                ResizeTextItemAfterTypographyChange(_selectedItem, false);
+                ApplyItemToVisual(_selectedItem, true, true);
+                RefreshSelectionVisuals();
+            }
+
             if (FontFamilyComboBox != null &&
                 FontFamilyComboBox.SelectedItem == null &&
                 !string.IsNullOrWhiteSpace(_fontFamilyPreviewCurrent))
@@ -557,12 +570,11 @@ namespace Mitania
             if (string.IsNullOrWhiteSpace(fontFamilyName))
                 return;
 
-            if (string.Equals(_fontFamilyPreviewCurrent, fontFamilyName, StringComparison.CurrentCultureIgnoreCase))
+            if (string.Equals(_selectedItem.FontFamilyName, fontFamilyName, StringComparison.CurrentCultureIgnoreCase))
                 return;
 
             bool wasSearchTextBoxFocused = _fontFamilySearchTextBox?.IsKeyboardFocusWithin == true;
 
-            _fontFamilyPreviewCurrent = fontFamilyName;
             _selectedItem.FontFamilyName = fontFamilyName;
             ResizeTextItemAfterTypographyChange(_selectedItem, false);
             ApplyItemToVisual(_selectedItem, true, true);
