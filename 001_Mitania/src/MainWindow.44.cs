@@ -586,7 +586,7 @@ namespace Mitania
                         continue;
                     }
 
-                    if (firstStart == 0 && secondEnd == points.Count - 1)
+                    if (firstStart == 0 && secondEnd == 0)
                     {
                         continue;
                     }
