@@ -439,11 +439,13 @@ namespace Mitania
                 }
                 while (usedRuntimeIds != null && usedRuntimeIds.Contains(item.Id));
 
-                // Siblings anchored to the replaced id are moved to the new one. An item that had
-                // no id changes no anchors.
+                // Siblings anchored to the replaced id are moved to the new one only when no other
+                // item still holds that id. An item that had no id changes no anchors.
+                var oldIdStillHeld = !string.IsNullOrWhiteSpace(oldId) &&
+                    _workspaceItems.Any(existing => !ReferenceEquals(existing, item) && string.Equals(existing.Id, oldId, StringComparison.Ordinal));
                 foreach (var sibling in _workspaceItems)
                 {
-                    if (!string.IsNullOrWhiteSpace(oldId) && string.Equals(sibling.SlotAnchorItemId, oldId, StringComparison.Ordinal))
+                    if (!oldIdStillHeld && !string.IsNullOrWhiteSpace(oldId) && string.Equals(sibling.SlotAnchorItemId, oldId, StringComparison.Ordinal))
                     {
                         sibling.SlotAnchorItemId = item.Id;
                     }
