@@ -676,6 +676,7 @@ public partial class MainWindow
                     isSmoothJoin: false);
             }
 
+            context.Close();
             geometry.Freeze();
             return geometry;
         }
@@ -716,6 +717,7 @@ public partial class MainWindow
                 item.IsClosedPolyline);
             context.PolyLineTo(points, isStroked: true, isSmoothJoin: false);
 
+            context.Close();
             geometry.Freeze();
             return geometry;
         }
