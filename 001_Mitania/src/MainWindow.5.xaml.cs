@@ -355,7 +355,7 @@ public partial class MainWindow : Window
             // base outline.
             MountWall(frontPanel, new Point3D(baseCenterX, baseMinY - halfThickness, storeyCenterZ), new Vector3D(1, 0, 0));
             MountWall(backPanel, new Point3D(baseCenterX, baseMaxY + halfThickness, storeyCenterZ), new Vector3D(-1, 0, 0));
-            MountWall(leftPanel, new Point3D(baseMinX + halfThickness, baseCenterY, storeyCenterZ), new Vector3D(0, -1, 0));
+            MountWall(leftPanel, new Point3D(baseMinX + halfThickness, baseCenterY, storeyCenterZ), new Vector3D(0, 1, 0));
             MountWall(rightPanel, new Point3D(baseMaxX - halfThickness, baseCenterY, storeyCenterZ), new Vector3D(0, -1, 0));
             MountRoof(roofLeftPanel, true);
             MountRoof(roofRightPanel, false);
