@@ -330,14 +330,26 @@ public partial class MainWindow
 
         if (dialog.ShowDialog(this) == true)
         {
-            // The G-code is written before the report. If that write throws, no report is written.
-            File.WriteAllText(dialog.FileName, gcode);
-            // The report sits next to the G-code, e.g. "job.gcode" becomes "job.report.txt".
-            var reportPath = System.IO.Path.ChangeExtension(dialog.FileName, ".report.txt");
-            var report = BuildLaserJobDiagnosticReport(options, summary, gcode, preflight, comparison);
-            File.WriteAllText(reportPath, report);
-            AppendMainLaserLog("G-code esportato: " + dialog.FileName);
-            AppendMainLaserLog("Report diagnostico esportato: " + reportPath);
+            try
+            {
+                // The G-code is written before the report. If that write throws, no report is written.
+                File.WriteAllText(dialog.FileName, gcode);
+                // The report sits next to the G-code, e.g. "job.gcode" becomes "job.report.txt".
+                var reportPath = System.IO.Path.ChangeExtension(dialog.FileName, ".report.txt");
+                var report = BuildLaserJobDiagnosticReport(options, summary, gcode, preflight, comparison);
+                File.WriteAllText(reportPath, report);
+                AppendMainLaserLog("G-code esportato: " + dialog.FileName);
+                AppendMainLaserLog("Report diagnostico esportato: " + reportPath);
+            }
+            catch (Exception ex)
+            {
+                AppendMainLaserLog("Esportazione G-code non riuscita: " + ex.Message);
+                LocalizedMessageBox.Show(
+                    "Esportazione G-code non riuscita: " + ex.Message,
+                    "Esporta G-code",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
         }
     }
 
