@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         {
             // The speed is converted from the display unit before both the check and storage, so
             // the stored value is always in the internal unit.
-            ApplyMaterialDoubleTextBox(MaterialPresetSpeedTextBox, value => preset.WorkSpeed = LaserSpeedUnits.FromDisplayUnit(value, CurrentSpeedUnitMode), value => LaserSpeedUnits.FromDisplayUnit(value, CurrentSpeedUnitMode) > 0 && LaserSpeedUnits.FromDisplayUnit(value, CurrentSpeedUnitMode) <= WorkspaceZoomMaxScale);
+            ApplyMaterialDoubleTextBox(MaterialPresetSpeedTextBox, value => preset.WorkSpeed = LaserSpeedUnits.FromDisplayUnit(value, CurrentSpeedUnitMode), value => LaserSpeedUnits.FromDisplayUnit(value, CurrentSpeedUnitMode) > 0 && LaserSpeedUnits.FromDisplayUnit(value, CurrentSpeedUnitMode) <= 100000.0);
             return;
         }
 
@@ -248,7 +248,7 @@ public partial class MainWindow : Window
         ok &= ValidateMaterialDoubleTextBox(MaterialLibraryThicknessTextBox, value => value > 0);
         ok &= ValidateMaterialDoubleTextBox(MaterialLibraryKerfTextBox, value => value >= 0);
         ok &= ValidateMaterialDoubleTextBox(MaterialPresetPowerTextBox, value => value >= 0 && value <= 100);
-        ok &= ValidateMaterialDoubleTextBox(MaterialPresetSpeedTextBox, value => LaserSpeedUnits.FromDisplayUnit(value, CurrentSpeedUnitMode) > 0 && LaserSpeedUnits.FromDisplayUnit(value, CurrentSpeedUnitMode) <= WorkspaceZoomMaxScale);
+        ok &= ValidateMaterialDoubleTextBox(MaterialPresetSpeedTextBox, value => LaserSpeedUnits.FromDisplayUnit(value, CurrentSpeedUnitMode) > 0 && LaserSpeedUnits.FromDisplayUnit(value, CurrentSpeedUnitMode) <= 100000.0);
         ok &= ValidateMaterialIntTextBox(MaterialPresetPassesTextBox, value => value >= 1 && value <= 99);
         // The material is normalised only when every field passed.
         if (ok) NormalizeMaterial(material);
