@@ -463,10 +463,11 @@ namespace Mitania
             // the change test and storage all use internal units.
             double normalizedSpeed = LaserSpeedUnits.FromDisplayUnit(data.WorkSpeed, CurrentSpeedUnitMode);
             // Power must be 0–100, passes 1–99 and kerf 0–20. NaN and infinities are rejected for
-            // every double. Speed is checked after conversion to internal units.
+            // every double. Speed is checked after conversion to internal units, at most 100000
+            // mm/min.
             bool outsideParameterRange =
                 !double.IsFinite(data.PowerPercent) || data.PowerPercent < 0 || data.PowerPercent > 100 ||
-                !double.IsFinite(normalizedSpeed) || normalizedSpeed <= 0 || normalizedSpeed > WorkspaceZoomMaxScale ||
+                !double.IsFinite(normalizedSpeed) || normalizedSpeed <= 0 || normalizedSpeed > 100000.0 ||
                 data.Passes is < 1 or > 99 ||
                 !double.IsFinite(data.KerfOffset) || data.KerfOffset < 0 || data.KerfOffset > 20;
             if (outsideParameterRange)
