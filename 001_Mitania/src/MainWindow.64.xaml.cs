@@ -314,9 +314,10 @@ namespace Mitania
             // coordinates.
             double x = payload?.X ?? (viewportCenter.X - width * 0.5);
             double y = payload?.Y ?? (viewportCenter.Y - height * 0.5);
-            // Each coordinate is bounded in absolute value by WorkspaceZoomMaxScale.
+            // Each coordinate must be finite and within ±100000 mm, the range the voice
+            // interpreter accepts for dictated coordinates.
             if (!double.IsFinite(x) || !double.IsFinite(y) ||
-                Math.Abs(x) > WorkspaceZoomMaxScale || Math.Abs(y) > WorkspaceZoomMaxScale)
+                Math.Abs(x) > 100000.0 || Math.Abs(y) > 100000.0)
             {
                 return MobileRemoteFailure("Coordinate del testo non valide.");
             }
