@@ -86,6 +86,7 @@ namespace Mitania
             var items = GetSelectedItems()
                 .Where(item => item.Kind != WorkspaceItemKind.Image).ToList();
             if (items.Count == 0) return MobileRemoteFailure("Nessuna forma vettoriale selezionata.");
+            if (items.Any(IsItemLocked)) return MobileRemoteFailure("La selezione contiene oggetti su layer bloccati.");
             SaveStateForUndo("SetVoiceSelectionStroke");
             foreach (var item in items)
             {
