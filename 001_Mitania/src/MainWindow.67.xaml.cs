@@ -410,9 +410,9 @@ public partial class MainWindow : Window
             return new SolidColorBrush(Color.FromRgb(122, 75, 0));
         if (c.R >= 185 && c.G <= 145 && c.B <= 165)
             return new SolidColorBrush(Color.FromRgb(151, 42, 53));
-        if (c.B >= 175 && c.R <= 175)
+        if (c.B >= 175 && c.R <= 175 && c.B > c.R)
             return new SolidColorBrush(Color.FromRgb(11, 91, 145));
-        if (c.G >= 155 && c.R <= 175 && c.B <= 180)
+        if (c.G >= 155 && c.R <= 175 && c.B <= 180 && c.G > c.R)
             return new SolidColorBrush(Color.FromRgb(22, 106, 57));
 
         int max = Math.Max(c.R, Math.Max(c.G, c.B));
