@@ -631,7 +631,7 @@ namespace Mitania
                     double tyFloat = ((y + 0.5) * tilesY / height) - 0.5;
                     int ty0 = Math.Clamp((int)Math.Floor(tyFloat), 0, tilesY - 1);
                     int ty1 = Math.Min(tilesY - 1, ty0 + 1);
-                    double wy = Math.Clamp(tyFloat - Math.Floor(tyFloat), 0, 1);
+                    double wy = Math.Clamp(tyFloat - ty0, 0, 1);
                     if (ty0 == ty1)
                     {
                         wy = 0;
@@ -648,7 +648,7 @@ namespace Mitania
                         double txFloat = ((x + 0.5) * tilesX / width) - 0.5;
                         int tx0 = Math.Clamp((int)Math.Floor(txFloat), 0, tilesX - 1);
                         int tx1 = Math.Min(tilesX - 1, tx0 + 1);
-                        double wx = Math.Clamp(txFloat - Math.Floor(txFloat), 0, 1);
+                        double wx = Math.Clamp(txFloat - tx0, 0, 1);
                         if (tx0 == tx1)
                         {
                             wx = 0;
