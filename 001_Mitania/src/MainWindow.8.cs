@@ -137,7 +137,8 @@ namespace Mitania
 
         private void CreateConstructionPointAtSelectedObjectCenter()
         {
-            WorkspaceItem? target = GetSelectedItems().SingleOrDefault();
+            IReadOnlyList<WorkspaceItem> selectedItems = GetSelectedItems();
+            WorkspaceItem? target = selectedItems.Count == 1 ? selectedItems[0] : null;
             if (target is null || IsConstructionPoint(target) || !IsItemVisible(target))
             {
                 UpdateStatus("Centro CAD: seleziona un solo oggetto valido.");
@@ -157,7 +158,8 @@ namespace Mitania
 
         private void CreateConstructionPointAtSelectedSegmentMidpoint()
         {
-            WorkspaceItem? target = GetSelectedItems().SingleOrDefault();
+            IReadOnlyList<WorkspaceItem> selectedItems = GetSelectedItems();
+            WorkspaceItem? target = selectedItems.Count == 1 ? selectedItems[0] : null;
             if (target is null || !IsConstructionPointLinearEntity(target))
             {
                 UpdateStatus("Punto medio: seleziona una linea o una geometria con segmenti rettilinei.");
@@ -246,7 +248,8 @@ namespace Mitania
 
         private void CreateConstructionDivisionPointsFromSelection()
         {
-            WorkspaceItem? target = GetSelectedItems().SingleOrDefault();
+            IReadOnlyList<WorkspaceItem> selectedItems = GetSelectedItems();
+            WorkspaceItem? target = selectedItems.Count == 1 ? selectedItems[0] : null;
             if (target is null || !IsConstructionPointLinearEntity(target))
             {
                 UpdateStatus("Divisione CAD: seleziona una geometria lineare.");
@@ -649,7 +652,8 @@ namespace Mitania
 
         private void RefreshSelectedConstructionPoint()
         {
-            WorkspaceItem? selected = GetSelectedItems().SingleOrDefault(IsConstructionPoint);
+            List<WorkspaceItem> selectedPoints = GetSelectedItems().Where(IsConstructionPoint).ToList();
+            WorkspaceItem? selected = selectedPoints.Count == 1 ? selectedPoints[0] : null;
             if (selected is null || !IsDerivedConstructionPoint(selected))
                 return;
             bool moved = UpdateDerivedConstructionPoint(selected, queueVisualRefresh: true);
