@@ -293,10 +293,10 @@ public partial class MainWindow : Window
             get
             {
                 // A factor that is zero, negative, NaN or infinite falls back to 1. The factor is
-                // then clamped with an upper limit of 4. For example, 100 base seconds with a
-                // factor of 10 gives 400 seconds.
+                // then clamped to 0.25..4. For example, 100 base seconds with a factor of 10 gives
+                // 400 seconds.
                 var factor = TimeCorrectionFactor <= 0d || !double.IsFinite(TimeCorrectionFactor) ? 1d : TimeCorrectionFactor;
-                return TimeSpan.FromSeconds(BaseTotalSeconds * Math.Clamp(factor, AdvancedLineMinimumSegmentMm, 4d));
+                return TimeSpan.FromSeconds(BaseTotalSeconds * Math.Clamp(factor, 0.25, 4d));
             }
         }
 
