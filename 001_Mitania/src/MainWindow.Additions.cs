@@ -25,9 +25,9 @@ public partial class MainWindow
         // These three sizes must stay identical to the formulas in
         // AddChristmasHouseGeneratedChimney, or the preview will not match the cut parts. Example:
         // width 100, thickness 3 gives 18, inside [15, 34].
-        var chimneyWidth = Math.Clamp(settings.Width * 0.18, Math.Max(14, settings.Thickness * 5), Math.Min(34, settings.Width * 0.36));
-        var chimneyDepth = Math.Clamp(settings.Depth * 0.24, Math.Max(12, settings.Thickness * 4), Math.Min(30, settings.Depth * 0.44));
-        var chimneyHeight = Math.Clamp(settings.WallHeight * 0.34, Math.Max(26, settings.Thickness * 9), Math.Max(34, settings.WallHeight * 0.62));
+        var chimneyWidth = Math.Clamp(settings.Width * 0.18, Math.Max(14, settings.Thickness * 5), Math.Max(Math.Max(14, settings.Thickness * 5), Math.Min(34, settings.Width * 0.36)));
+        var chimneyDepth = Math.Clamp(settings.Depth * 0.24, Math.Max(12, settings.Thickness * 4), Math.Max(Math.Max(12, settings.Thickness * 4), Math.Min(30, settings.Depth * 0.44)));
+        var chimneyHeight = Math.Clamp(settings.WallHeight * 0.34, Math.Max(26, settings.Thickness * 9), Math.Max(Math.Max(26, settings.Thickness * 9), Math.Max(34, settings.WallHeight * 0.62)));
         // Position is kept between 18% and 82% of the width so the chimney sits on a slope, away
         // from the eaves.
         var centerX = Math.Clamp(position, 0.18, 0.82) * settings.Width;
@@ -320,9 +320,9 @@ public partial class MainWindow
         }
 
         var groupId = Guid.NewGuid().ToString("N");
-        var chimneyWidth = Math.Clamp(settings.Width * 0.18, Math.Max(14, settings.Thickness * 5), Math.Min(34, settings.Width * 0.36));
-        var chimneyDepth = Math.Clamp(settings.Depth * 0.24, Math.Max(12, settings.Thickness * 4), Math.Min(30, settings.Depth * 0.44));
-        var chimneyHeight = Math.Clamp(settings.WallHeight * 0.34, Math.Max(26, settings.Thickness * 9), Math.Max(34, settings.WallHeight * 0.62));
+        var chimneyWidth = Math.Clamp(settings.Width * 0.18, Math.Max(14, settings.Thickness * 5), Math.Max(Math.Max(14, settings.Thickness * 5), Math.Min(34, settings.Width * 0.36)));
+        var chimneyDepth = Math.Clamp(settings.Depth * 0.24, Math.Max(12, settings.Thickness * 4), Math.Max(Math.Max(12, settings.Thickness * 4), Math.Min(30, settings.Depth * 0.44)));
+        var chimneyHeight = Math.Clamp(settings.WallHeight * 0.34, Math.Max(26, settings.Thickness * 9), Math.Max(Math.Max(26, settings.Thickness * 9), Math.Max(34, settings.WallHeight * 0.62)));
         // Rise of the roof across the chimney width, slope RoofHeight / (Width/2). Example: roof
         // 40, width 100, chimney 18 gives 18 * 40 / 50 = 14.4, then clamped to between 0.8
         // thickness and 0.42 of the chimney height.
