@@ -101,23 +101,24 @@ namespace Mitania
 
                         // Se un vertice del foro cade nella cella, la cella è scartata.
                         if (hole.Any(point =>
-                                point.X >= x0 - 0.0001 && point.X <= x1 + 0.0001 &&
-                                point.Y >= y0 - 0.0001 && point.Y <= y1 + 0.0001))
+                                point.X > x0 + 0.0001 && point.X < x1 - 0.0001 &&
+                                point.Y > y0 + 0.0001 && point.Y < y1 - 0.0001))
                         {
                             return true;
                         }
 
                         // Edge crossings catch a hole that passes through a cell without a vertex
-                        // or cell corner inside it, such as a thin slot.
+                        // or cell corner inside it, such as a thin slot. Only strict crossings
+                        // count, so a hole edge that touches the cell outline does not drop it.
                         for (int hi = 0; hi < hole.Count; hi++)
                         {
                             Point h0 = hole[hi];
                             Point h1 = hole[(hi + 1) % hole.Count];
 
-                            if (SegmentsIntersect2D(h0, h1, a, b) ||
-                                SegmentsIntersect2D(h0, h1, b, c) ||
-                                SegmentsIntersect2D(h0, h1, c, d) ||
-                                SegmentsIntersect2D(h0, h1, d, a))
+                            if (LayerFillSegmentsProperlyIntersect(h0, h1, a, b) ||
+                                LayerFillSegmentsProperlyIntersect(h0, h1, b, c) ||
+                                LayerFillSegmentsProperlyIntersect(h0, h1, c, d) ||
+                                LayerFillSegmentsProperlyIntersect(h0, h1, d, a))
                             {
                                 return true;
                             }
