@@ -88,7 +88,7 @@ public partial class MainWindow
         // gives degrees in the range (-180, 180].
         Vector delta = cursorMachine - referenceMachine;
         double angle = Math.Atan2(delta.Y, delta.X) * 180.0 / Math.PI;
-        if (angle < 0) angle += CompactRightSidebarWidth;
+        if (angle < 0) angle += 360.0;
         // While the user types, the buffer replaces the live measurements.
         string dynamicText = string.IsNullOrWhiteSpace(_cadDynamicInputBuffer)
             ? $"{modeText}  ΔX {delta.X:0.###}  ΔY {delta.Y:0.###}  L {delta.Length:0.###}  ∠ {angle:0.###}°"
