@@ -326,7 +326,7 @@ public partial class MainWindow
             // constraints, and any broken or issue records for those ids are dropped too.
             if (!constraintDrivenEntity && !relationalSourceEntity)
             {
-                foreach (var unsupported in source.ConstructionGeometricConstraints)
+                foreach (var unsupported in source.ConstructionGeometricConstraints.Where(constraint => constraint is not null))
                 {
                     _brokenConstructionGeometricConstraintIds.Remove(unsupported.Id);
                     _constructionRelationalConstraintIssueById.Remove(unsupported.Id);
