@@ -310,12 +310,13 @@ namespace Mitania
 
             string groupId = Guid.NewGuid().ToString("N");
             var items = new List<WorkspaceItem>();
-            // Math.Clamp throws when its lower bound exceeds its upper one. These three sizes
-            // therefore need, for example, Width·0.36 ≥ max(14, 5·Thickness). With Width 100,
-            // Depth 80, WallHeight 80 and Thickness 3, the result is 18 × 19.2 × 27.2.
-            double chimneyWidth = Math.Clamp(settings.Width * 0.18, Math.Max(14, settings.Thickness * 5), Math.Min(34, settings.Width * 0.36));
-            double chimneyDepth = Math.Clamp(settings.Depth * 0.24, Math.Max(12, settings.Thickness * 4), Math.Min(30, settings.Depth * 0.44));
-            double chimneyHeight = Math.Clamp(settings.WallHeight * 0.34, Math.Max(26, settings.Thickness * 9), Math.Max(34, settings.WallHeight * 0.62));
+            // Math.Clamp throws when its lower bound exceeds its upper one, so each upper bound is
+            // raised to at least the lower one: a narrow house or thick stock gets the minimum
+            // size. With Width 100, Depth 80, WallHeight 80 and Thickness 3, the result is
+            // 18 × 19.2 × 27.2.
+            double chimneyWidth = Math.Clamp(settings.Width * 0.18, Math.Max(14, settings.Thickness * 5), Math.Max(Math.Max(14, settings.Thickness * 5), Math.Min(34, settings.Width * 0.36)));
+            double chimneyDepth = Math.Clamp(settings.Depth * 0.24, Math.Max(12, settings.Thickness * 4), Math.Max(Math.Max(12, settings.Thickness * 4), Math.Min(30, settings.Depth * 0.44)));
+            double chimneyHeight = Math.Clamp(settings.WallHeight * 0.34, Math.Max(26, settings.Thickness * 9), Math.Max(Math.Max(26, settings.Thickness * 9), Math.Max(34, settings.WallHeight * 0.62)));
             // Roof rise over the chimney width, at pitch RoofHeight/(Width/2). Width 100,
             // RoofHeight 40, chimneyWidth 18, chimneyHeight 27.2 gives 14.4, clamped down to
             // 11.424. Because chimneyHeight is at least 9·Thickness, the upper bound always stays
@@ -355,7 +356,7 @@ namespace Mitania
             // wallSlotWidth goes in as the length along the slope and wallSlotLength as the width
             // across it. The slots sit below the tallest panel row, with 2.2 gaps of clearance.
             items.Add(CreateChristmasDecorationPolyline("Comignolo 3D - asola tetto bassa", baseX, chimneyRoofTop, BuildChristmasRoofChimneySlotPoints(wallSlotWidth, wallSlotLength, settings.RoofHeight, settings.Width), groupId, OperationKind.Cut, true));
-            items.Add(CreateChristmasDecorationPolyline("Comignolo 3D - asola tetto alta", baseX + roofSlotWidth, chimneyRoofTop, BuildChristmasRoofChimneySlotPoints(wallSlotWidth, wallSlotLength, settings.RoofHeight, settings.Width), groupId, OperationKind.Cut, true));
+            items.Add(CreateChristmasDecorationPolyline("Comignolo 3D - asola tetto alta", baseX + Math.Max(roofSlotWidth, wallSlotWidth + gap), chimneyRoofTop, BuildChristmasRoofChimneySlotPoints(wallSlotWidth, wallSlotLength, settings.RoofHeight, settings.Width), groupId, OperationKind.Cut, true));
             AddChristmasAccessoryItems(items, "Comignolo 3D inserito: 4 lati con incastri da casetta, lato alto/lato basso e base inclinata per tetto spiovente.");
         }
 
