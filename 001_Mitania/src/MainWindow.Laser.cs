@@ -418,8 +418,9 @@ namespace Mitania
             Brush brush = new SolidColorBrush(color);
             Point rotationCenter = GetItemRotationCenter(item);
 
-            // Pushed even at 0°, so the single Pop at the end always has a matching push.
+            // Pushed even at 0° and without mirror, so the two Pops at the end always have matching pushes.
             dc.PushTransform(new RotateTransform(item.RotationDegrees, rotationCenter.X, rotationCenter.Y));
+            dc.PushTransform(new ScaleTransform(item.IsMirroredHorizontal ? -1 : 1, item.IsMirroredVertical ? -1 : 1, rotationCenter.X, rotationCenter.Y));
 
             switch (item.Kind)
             {
@@ -469,11 +470,11 @@ namespace Mitania
                                 {
                                     context.BeginFigure(points[0], isFilled: false, isClosed: item.IsClosedPolyline);
                                     context.PolyLineTo(points.Skip(1).ToList(), isStroked: true, isSmoothJoin: true);
-                                    // Frozen after filling, so WPF can reuse the geometry without
-                                    // change tracking.
-                                    geometry.Freeze();
-                                    dc.DrawGeometry(null, pen, geometry);
                                 }
+                                // Frozen after filling, so WPF can reuse the geometry without
+                                // change tracking.
+                                geometry.Freeze();
+                                dc.DrawGeometry(null, pen, geometry);
                             }
                         }
                     }
@@ -504,6 +505,7 @@ namespace Mitania
                     break;
             }
 
+            dc.Pop();
             dc.Pop();
         }
 
