@@ -152,7 +152,7 @@ public partial class MainWindow
                 if (segment.Count >= 2)
                 {
                     fillSegments.Add(segment);
-                    emittedScanSegments.Add((scanY, intervals[intervalIndex].Start, intervals[intervalIndex].End));
+                    emittedScanSegments.Add((scanY, Math.Min(intervals[intervalIndex].Start, intervals[intervalIndex].End), Math.Max(intervals[intervalIndex].Start, intervals[intervalIndex].End)));
                 }
             }
         }
