@@ -295,7 +295,7 @@ public partial class MainWindow
         // Arrow size is in screen units, scaled by stroke weight clamped to 0.75–2.2. At zoom 0.5
         // and scale 1 the length is 10 workspace units.
         var arrowLength = 5.0 / safeZoom * Math.Clamp(strokeScale, 0.75, 2.2);
-        var arrowWidth = NodeDragExternalSnapDistance / safeZoom * Math.Clamp(strokeScale, 0.75, 2.2);
+        var arrowWidth = 2.5 / safeZoom * Math.Clamp(strokeScale, 0.75, 2.2);
 
         // Each tip sits on an endpoint with its base toward the line's middle. arrowWidth is a
         // half-width, applied on both sides of the normal.
