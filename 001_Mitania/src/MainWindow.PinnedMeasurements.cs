@@ -152,11 +152,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            // The snapshot must come before the first assignment so the edit can be undone as one
-            // step.
-            SaveStateForUndo();
-            measurement.Start = new Point(startX, startY);
-            measurement.End = new Point(endX, endY);
+            var secondEnd = measurement.AngleSecondEnd;
             if (measurement.Kind == MainWindow.PinnedMeasurementKind.Angle)
             {
                 if (secondEndXBox is null || secondEndYBox is null ||
@@ -166,7 +162,17 @@ public partial class MainWindow : Window
                     UpdateStatus(Loc.T("Controlla i valori numerici della quota angolare."));
                     return;
                 }
-                measurement.AngleSecondEnd = new Point(secondEndX, secondEndY);
+                secondEnd = new Point(secondEndX, secondEndY);
+            }
+
+            // The snapshot must come before the first assignment so the edit can be undone as one
+            // step.
+            SaveStateForUndo();
+            measurement.Start = new Point(startX, startY);
+            measurement.End = new Point(endX, endY);
+            if (measurement.Kind == MainWindow.PinnedMeasurementKind.Angle)
+            {
+                measurement.AngleSecondEnd = secondEnd;
             }
             measurement.LabelOffsetX = offsetX;
             measurement.LabelOffsetY = offsetY;
