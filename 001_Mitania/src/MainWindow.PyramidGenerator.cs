@@ -498,12 +498,13 @@ namespace Mitania
 
             for (int face = 0; face < 4; face++)
             {
-                // The second row steps down by faceHeight plus two thicknesses plus the gap. Each
-                // face advances x by baseSide + gap, since the bottom edge is the widest part.
+                // The second row steps down by the tallest first-row panel plus two thicknesses
+                // plus the gap. Each face advances x by baseSide + gap, since the bottom edge is
+                // the widest part.
                 if (face == 2)
                 {
                     x = 0d;
-                    y += faceHeight + settings.Thickness * 2d + gap;
+                    y += Math.Max(faceHeight, Math.Max(settings.IncludeBase ? baseSide : 0d, settings.IsFlatTop && settings.IncludeTopCap ? topSide : 0d)) + settings.Thickness * 2d + gap;
                 }
                 items.Add(CreatePyramidPolylineItem($"Piramide - faccia {face + 1} incastri laterali", x, y, BuildPyramidFaceWithSideJoints(settings), true, OperationKind.Cut));
                 x += baseSide + gap;
