@@ -578,7 +578,13 @@ public partial class MainWindow
     {
         var levels = Math.Clamp(options.ToneLevels, 2, 256);
         var d = Math.Clamp(darkness, 0.0, 1.0);
-        // Maps darkness 0..1 onto levels 1..levels, never 0. Example: 256 levels and darkness 0.5
+        if (d <= 0.0)
+        {
+            return 0;
+        }
+
+        // White (darkness 0) gives level 0, which is skipped; other darkness maps onto levels
+        // 1..levels. Example: 256 levels and darkness 0.5
         // give 1 + round(127.5) = 129, with midpoints rounded away from zero.
         return Math.Clamp(1 + (int)Math.Round(d * (levels - 1), MidpointRounding.AwayFromZero), 1, levels);
     }
