@@ -305,6 +305,7 @@ public partial class MainWindow
             ? GetActiveResizeGroupDimensionLockState()
             : new GroupDimensionLockState();
         var allowLineEndpointModifierResize = IsCornerResizeHandle(_activeResizeHandle)
+            && ((Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
             && (isGroupResize || _selectedItem.Kind != WorkspaceItemKind.Line);
         var shouldPreserveTextFontShape = _selectedItem.Kind == WorkspaceItemKind.Circle || ShouldPreserveTextFontShape(_selectedItem);
         // Aspect preservation for a single item: circles, text whose font shape is kept, items
