@@ -269,6 +269,9 @@ namespace Mitania
                 return;
             }
 
+            if (IsItemLocked(_selectedItem))
+                return;
+
             // Both original sizes are raised to the item's minimum before they are used as ratios
             // and divisors.
             var originalMinimum = GetItemMinimumSize(_selectedItem);
@@ -427,6 +430,9 @@ namespace Mitania
                 ApplyInspectorGroupScalePercentFields(selectedItems, committedSender);
                 return;
             }
+
+            if (IsItemLocked(_selectedItem))
+                return;
 
             var variables = GetSelectedItemExpressionVariables();
             if (!TryEvaluateNumericTextBox(ScaleXPercentTextBox, out var scaleXPercent, variables, min: 0.0001) ||
