@@ -259,14 +259,15 @@ namespace Mitania
                 return false;
             }
 
-            // Inflating both rectangles by half the spacing turns the clearance check into a plain
-            // intersection test between the inflated rects.
+            // Inflating both rectangles by half the spacing turns the clearance check into an
+            // overlap test between the inflated rects, where touching edges still count as clear.
             Rect inflatedCandidate = InflateRectForNestingSpacing(candidateBounds, spacing * 0.5);
 
             foreach (Rect placed in placedBounds)
             {
                 Rect inflatedPlaced = InflateRectForNestingSpacing(placed, spacing * 0.5);
-                if (inflatedCandidate.IntersectsWith(inflatedPlaced))
+                Rect overlap = Rect.Intersect(inflatedCandidate, inflatedPlaced);
+                if (!overlap.IsEmpty && overlap.Width > 0.0001 && overlap.Height > 0.0001)
                 {
                     return false;
                 }
