@@ -530,8 +530,8 @@ public partial class MainWindow
 
     private static double NormalizeDegrees(double angle)
     {
-        angle %= CompactRightSidebarWidth;
-        if (angle < 0) angle += CompactRightSidebarWidth;
+        angle %= 360.0;
+        if (angle < 0) angle += 360.0;
         return angle;
     }
 
