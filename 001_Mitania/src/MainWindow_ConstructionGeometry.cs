@@ -142,7 +142,7 @@ namespace Mitania
                     Consider(target, center, ConstructionAnchorCenter, -1, 0.0, 50);
                 }
 
-                if (target.Kind is WorkspaceItemKind.Ellipse or WorkspaceItemKind.Rectangle)
+                if (target.Kind is WorkspaceItemKind.Ellipse)
                 {
                     Rect rawBounds = GetRawItemBounds(target);
                     Point localPointOnShape = InverseConstructionItemTransform(target, canvasPoint);
@@ -174,8 +174,8 @@ namespace Mitania
                         }
                     }
 
-                    // Ellipse and rectangle targets stop here, so they only offer centre and
-                    // ellipse anchors, never node or segment anchors.
+                    // Ellipse targets stop here, so they only offer centre and ellipse anchors,
+                    // never node or segment anchors.
                     continue;
                 }
 
