@@ -89,7 +89,12 @@ namespace Mitania
             // Apply insertions from the highest index down so each insert leaves the lower, not
             // yet used indices valid. Every index was computed against the list as it was before
             // any insert.
-            foreach (var entry in insertions.OrderByDescending(entry => entry.InsertIndex))
+            // Entries sharing one index are inserted farthest from the segment start first, so they
+            // end up in order along the segment.
+            foreach (var entry in insertions
+                         .OrderByDescending(entry => entry.InsertIndex)
+                         .ThenByDescending(entry => (entry.Point - points[entry.InsertIndex - 1]).Length)
+                         .ToList())
             {
                 // Keep the index within 0..Count, the valid range for List.Insert.
                 var insertionIndex = Math.Max(0, Math.Min(entry.InsertIndex, points.Count));
@@ -217,7 +222,7 @@ namespace Mitania
             }
 
             Mouse.OverrideCursor = NodeEditCursor;
-            SetPolylineFromAbsolutePoints(item, NormalizePathPoints(points, isClosed: true), isClosed: true);
+            SetPolylineFromAbsolutePoints(item, NormalizePathPoints(points, item.IsClosedPolyline), item.IsClosedPolyline);
             item.FourWaySymmetryEnabled = true;
             item.FourWaySymmetryCenterX = center.X;
             item.FourWaySymmetryCenterY = center.Y;
@@ -684,7 +689,7 @@ namespace Mitania
                 item,
                 GetBezierNodePointsFromSegments(absoluteSegments, item.IsClosedPolyline));
             var targets = new List<(int SegmentIndex, double SegmentT)>();
-            var processedSegmentIndices = new HashSet<int>();
+            var processedSegmentIndices = new HashSet<(int, double)>();
 
             foreach (var transform in GetEnabledFourWayMirrorTransforms())
             {
@@ -695,7 +700,7 @@ namespace Mitania
                         mirroredSegment.End,
                         out var mirroredSegmentIndex,
                         out var reversed) ||
-                    !processedSegmentIndices.Add(mirroredSegmentIndex))
+                    !processedSegmentIndices.Add((mirroredSegmentIndex, reversed ? 1d - t : t)))
                 {
                     continue;
                 }
@@ -714,13 +719,22 @@ namespace Mitania
 
             // Split from the highest segment index down so that inserting lastPart does not shift
             // segments not yet split.
-            foreach (var target in targets.OrderByDescending(entry => entry.SegmentIndex))
+            // Splits on the same segment run from the highest t down, each rescaled to the part
+            // that is left before the previous split.
+            var previousSplitIndex = -1;
+            var previousSplitT = 1d;
+            foreach (var target in targets
+                         .OrderByDescending(entry => entry.SegmentIndex)
+                         .ThenByDescending(entry => entry.SegmentT))
             {
                 var sourceIndex = target.SegmentIndex;
                 // Clamp again because 1 - t is derived from the first clamp and must stay in the
                 // same range.
                 var splitT = Math.Clamp(target.SegmentT, 0.05, 0.95);
-                SplitCubicBezier(absoluteSegments[sourceIndex], splitT, out var firstPart, out var lastPart);
+                var localT = sourceIndex == previousSplitIndex ? splitT / previousSplitT : splitT;
+                previousSplitIndex = sourceIndex;
+                previousSplitT = splitT;
+                SplitCubicBezier(absoluteSegments[sourceIndex], localT, out var firstPart, out var lastPart);
                 absoluteSegments[sourceIndex] = firstPart;
                 absoluteSegments.Insert(sourceIndex + 1, lastPart);
                 // The new node sits at index SegmentIndex + 1, which is where its mode goes. The
