@@ -2858,6 +2858,7 @@ public sealed class SerialGCodeStreamer
             if (fs < 0) continue;
             int start = fs + 3;
             int stop = line.IndexOf('|', start);
+            if (stop < 0) stop = line.IndexOf('>', start);
             string[] values = (stop >= 0 ? line.Substring(start, stop - start) : line.Substring(start))
                 .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             // The second FS field is the spindle or laser speed. Example: "<Run|FS:1200,0>" gives
