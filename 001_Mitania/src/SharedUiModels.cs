@@ -55,8 +55,8 @@ internal sealed class DownloadedFontRecord
 
 
 /// <summary>
-/// Process-wide store of downloaded fonts. _records is loaded lazily once, and every access to it
-/// or to ResolvedFamilies happens under SyncRoot.
+/// Process-wide store of downloaded fonts. _records is loaded lazily until a read succeeds, and
+/// every access to it or to ResolvedFamilies happens under SyncRoot.
 /// </summary>
 internal static class VectorforgeDownloadedFontStore
 {
@@ -68,6 +68,7 @@ internal static class VectorforgeDownloadedFontStore
     /// </summary>
     private static readonly Dictionary<string, FontFamily> ResolvedFamilies = new(StringComparer.CurrentCultureIgnoreCase);
     private static Dictionary<string, DownloadedFontRecord>? _records;
+    private static bool _indexLoaded;
 
     internal static string RootDirectory { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -377,15 +378,17 @@ internal static class VectorforgeDownloadedFontStore
     {
         lock (SyncRoot)
         {
-            // Runs once. If reading the index fails, the dictionary stays empty or partly filled
-            // and is not retried, and the next save writes only what is in memory.
-            if (_records != null)
+            // Runs until the index has been read. If reading fails, the dictionary stays empty and
+            // the read is retried on the next call, so a save after a passing failure keeps the
+            // earlier records.
+            if (_records != null && _indexLoaded)
             {
                 return;
             }
 
             Directory.CreateDirectory(RootDirectory);
             _records = new Dictionary<string, DownloadedFontRecord>(StringComparer.CurrentCultureIgnoreCase);
+            _indexLoaded = true;
             try
             {
                 if (!File.Exists(IndexPath))
@@ -411,6 +414,8 @@ internal static class VectorforgeDownloadedFontStore
             }
             catch
             {
+                _records.Clear();
+                _indexLoaded = false;
             }
         }
     }
