@@ -42,7 +42,17 @@ internal static class Program
             var backupDirectory = CreateBackup(targetDirectory);
             WriteLog(targetDirectory, "Backup creato: " + backupDirectory);
 
-            CopyDirectory(payloadRoot, targetDirectory);
+            try
+            {
+                CopyDirectory(payloadRoot, targetDirectory);
+            }
+            catch
+            {
+                WriteLog(targetDirectory, "Aggiornamento non riuscito, ripristino backup: " + backupDirectory);
+                CopyDirectory(backupDirectory, targetDirectory);
+                throw;
+            }
+
             WriteLog(targetDirectory, "File aggiornati correttamente.");
 
             RepairWindowsBranding(targetDirectory);
@@ -113,7 +123,10 @@ internal static class Program
             if (!process.HasExited)
             {
                 WriteLog(targetDirectory, $"Attendo chiusura processo {processId.Value}...");
-                process.WaitForExit(60_000);
+                if (!process.WaitForExit(60_000))
+                {
+                    throw new InvalidOperationException($"Il processo {processId.Value} non si è chiuso entro il tempo previsto.");
+                }
             }
         }
         catch (ArgumentException)
