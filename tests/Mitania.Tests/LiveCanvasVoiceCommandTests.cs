@@ -98,4 +98,55 @@ public class LiveCanvasVoiceCommandTests
         var tooFar = Interpret("muovi in alto di 5000");
         Assert.False(tooFar.Recognized);
     }
+
+    [Theory]
+    [InlineData("sposta in alto di 10", "move", "up", 10)]
+    [InlineData("ruota a destra di 30", "rotate", "", 30)]
+    public void SelectionEditsKeepTheirVerb(string phrase, string action, string direction, double value)
+    {
+        var interpretation = Interpret(phrase, hasSelection: true);
+        Assert.Equal("remote.voice.shape-workflow", interpretation.CommandId);
+        var payload = JsonDocument.Parse(interpretation.CommandValue).RootElement;
+        Assert.Equal(action, payload.GetProperty("Action").GetString());
+        Assert.Equal(direction, payload.GetProperty("Direction").GetString());
+        Assert.Equal(value, payload.GetProperty("Value1").GetDouble());
+    }
+
+    [Fact]
+    public void SpokenNamesKeepTheirFirstLetters()
+    {
+        var rename = Interpret("rinomina selezione Antonio", hasSelection: true);
+        Assert.Equal("remote.voice.rename-selection", rename.CommandId);
+        Assert.Equal("Antonio", rename.CommandValue);
+
+        var content = Interpret("cambia testo Antonio", hasSelection: true);
+        var payload = JsonDocument.Parse(content.CommandValue).RootElement;
+        Assert.Equal("text-content", payload.GetProperty("Action").GetString());
+        Assert.Equal("Antonio", payload.GetProperty("Text").GetString());
+    }
+
+    [Theory]
+    [InlineData("rendi il testo in grassetto", "text-bold", 0)]
+    [InlineData("imposta font size del testo a 24", "text-font-size", 24)]
+    public void TextStyleAndSizeReachTheirActions(string phrase, string action, double value)
+    {
+        var interpretation = Interpret(phrase, hasSelection: true);
+        Assert.Equal("remote.voice.shape-workflow", interpretation.CommandId);
+        var payload = JsonDocument.Parse(interpretation.CommandValue).RootElement;
+        Assert.Equal(action, payload.GetProperty("Action").GetString());
+        Assert.Equal(value, payload.GetProperty("Value1").GetDouble());
+    }
+
+    [Fact]
+    public void NodeMovesKeepTheNodeAndTheSelection()
+    {
+        var move = Interpret("sposta nodo numero 3 a destra di 5", hasSelection: true);
+        Assert.Equal("remote.voice.shape-workflow", move.CommandId);
+        var payload = JsonDocument.Parse(move.CommandValue).RootElement;
+        Assert.Equal("node-move", payload.GetProperty("Action").GetString());
+        Assert.Equal(3, payload.GetProperty("Ordinal").GetInt32());
+        Assert.True(payload.GetProperty("UseSelection").GetBoolean());
+        Assert.Equal("right", payload.GetProperty("Direction").GetString());
+        Assert.Equal(5, payload.GetProperty("Value1").GetDouble());
+    }
 }
