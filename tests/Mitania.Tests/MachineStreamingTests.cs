@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Text.Json;
 using GrblSimulator;
 
@@ -53,6 +54,21 @@ public class MachineStreamingTests
         Assert.Equal(new[] { last.CurrentX, last.CurrentY, 0 }, grbl.Device.MachinePosition);
         Assert.Equal(new[] { 12.0, 8.0, 0 }, grbl.Device.MachinePosition);
         Assert.Equal("Idle", grbl.Device.State);
+    }
+
+    [Fact]
+    public void StatusReportEndingWithTheFsFieldShowsTheLaserOff()
+    {
+        // The board ends its report with FS, "<Idle|...|FS:0,0>": an unanswered M5 is recovered
+        // only when this report is read as laser off.
+        using var device = new GrblDevice();
+        string? report = null;
+        device.Output += text => report ??= text;
+        device.Receive("?"u8);
+
+        Assert.EndsWith("|FS:0,0>\r\n", report);
+        var looksLikeLaserOff = typeof(SerialGCodeStreamer).GetMethod("LooksLikeLaserOffStatus", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.True((bool)looksLikeLaserOff.Invoke(null, new object[] { report! })!);
     }
 
     [Fact]
