@@ -71,6 +71,30 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public void FailedCopyRestoresBackup()
+    {
+        var target = Directory.CreateDirectory(Path.Combine(_root, "install")).FullName;
+        File.WriteAllText(Path.Combine(target, "Mitania.exe"), "old exe");
+        File.WriteAllText(Path.Combine(target, "data.json"), "old data");
+        // A folder where the package has a file: the copy fails after the top-level files.
+        Directory.CreateDirectory(Path.Combine(target, "sub", "blocker"));
+
+        var package = Path.Combine(_root, "update.zip");
+        using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
+        {
+            foreach (var (name, text) in new[] { ("Mitania.exe", "new exe"), ("data.json", "new data"), ("sub/blocker", "new") })
+            {
+                using var writer = new StreamWriter(zip.CreateEntry("Mitania/" + name).Open());
+                writer.Write(text);
+            }
+        }
+
+        Assert.Equal(1, RunUpdater("--package", package, "--target", target).ExitCode);
+        Assert.Equal("old exe", File.ReadAllText(Path.Combine(target, "Mitania.exe")));
+        Assert.Equal("old data", File.ReadAllText(Path.Combine(target, "data.json")));
+    }
+
+    [Fact]
     public void RefusedInputsExitWithOne()
     {
         var target = Directory.CreateDirectory(Path.Combine(_root, "no-exe")).FullName;
