@@ -207,6 +207,7 @@ public partial class MainWindow
                 context.LineTo(points[i], true, false);
             }
 
+            context.Close();
             geometry.Freeze();
             return geometry;
         }
@@ -231,6 +232,7 @@ public partial class MainWindow
             context.LineTo(new Point(x, y + radius), true, false);
             context.ArcTo(new Point(x + radius, y), new Size(radius, radius), 0, false, SweepDirection.Clockwise, true, false);
 
+            context.Close();
             geometry.Freeze();
             return geometry;
         }
@@ -260,6 +262,7 @@ public partial class MainWindow
             context.LineTo(new Point(x, y + radius), true, false);
             context.ArcTo(new Point(x + radius, y), new Size(radius, radius), 0, false, SweepDirection.Counterclockwise, true, false);
 
+            context.Close();
             geometry.Freeze();
             return geometry;
         }
