@@ -626,7 +626,7 @@ public partial class MainWindow
                     AddMazePanelSocket(
                         items,
                         back,
-                        GetBox2PanelInnerStart(back.Width, innerWidth) + localSocketX,
+                        GetBox2PanelInnerStart(back.Width, innerWidth) + innerWidth - run.Fixed - slotWidth / 2d,
                         Math.Max(
                             0.1d,
                             back.Height - dividerBodyHeight + (dividerBodyHeight - slotHeight) / 2d),
@@ -652,7 +652,7 @@ public partial class MainWindow
                 AddMazePanelSocket(
                     items,
                     left,
-                    GetBox2PanelInnerStart(left.Width, innerDepth) + localSideSocketX,
+                    GetBox2PanelInnerStart(left.Width, innerDepth) + innerDepth - run.Fixed - slotWidth / 2d,
                     Math.Max(
                         0.1d,
                         left.Height - dividerBodyHeight + (dividerBodyHeight - slotHeight) / 2d),
