@@ -171,7 +171,7 @@ public partial class MainWindow : Window
                 ConstructionReferenceSourceSegmentIndex = ConstructionReferenceSourceSegmentIndex,
                 ConstructionReferenceAngleDegrees = ConstructionReferenceAngleDegrees,
                 ConstructionReferenceOffsetMm = ConstructionReferenceOffsetMm,
-                ConstructionGeometricConstraints = ConstructionGeometricConstraints?.Select(data => data.ToConstraint()).ToList() ?? new(),
+                ConstructionGeometricConstraints = ConstructionGeometricConstraints?.Where(data => data is not null).Select(data => data.ToConstraint()).ToList() ?? new(),
                 ConstructionPointKind = ConstructionPointKind,
                 ConstructionPointSourceItemId = ConstructionPointSourceItemId,
                 ConstructionPointSourceSegmentIndex = ConstructionPointSourceSegmentIndex,
