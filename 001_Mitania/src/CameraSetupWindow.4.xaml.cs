@@ -571,7 +571,17 @@ public partial class CameraSetupWindow : System.Windows.Window
 
         string gCode = BuildAlignmentTargetGCode(powerPercent, feedRateMmMin);
         // The file is written as UTF-8 without a BOM, so the first bytes of the file are G-code.
-        System.IO.File.WriteAllText(dialog.FileName, gCode, new System.Text.UTF8Encoding(false));
+        try
+        {
+            System.IO.File.WriteAllText(dialog.FileName, gCode, new System.Text.UTF8Encoding(false));
+        }
+        catch (Exception ex)
+        {
+            AlignmentResultText.Foreground = FindBrush("Warning", Color.FromRgb(255, 198, 92));
+            AlignmentResultText.Text = Loc.T("Salvataggio non riuscito: ") + ex.Message;
+            return;
+        }
+
         AlignmentResultText.Foreground = FindBrush("Good", Color.FromRgb(67, 209, 123));
         AlignmentResultText.Text = Loc.T(
             "Copia G-code salvata. Dopo l'incisione torna qui, libera alternativamente la parte alta e quella bassa e usa le due acquisizioni.");
