@@ -688,7 +688,7 @@ internal sealed partial class LiveCanvasVoiceCommandService
             return quoted.Groups["name"].Value.Trim();
         }
 
-        Match match = Regex.Match(original, "(?:crea|aggiungi|inserisci|nuovo)\\s+(?:(?:un|uno)\\s+)?(?:nuovo\\s+)?(?:layer|livello)(?:\\s+(?:chiamato|chiamata|che\\s+si\\s+chiama|nome|con\\s+nome))?\\s*(?<name>.*)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        Match match = Regex.Match(original, "(?:crea|aggiungi|inserisci|nuovo)\\s+(?:(?:un|uno)\\s+)?(?:nuovo\\s+)?(?:layer|livello)(?:\\s+(?:chiamato|chiamata|che\\s+si\\s+chiama|nome|con\\s+nome)\\b)?\\s*(?<name>.*)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         if (!match.Success)
         {
             return string.Empty;
