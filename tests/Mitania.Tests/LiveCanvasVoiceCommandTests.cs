@@ -123,6 +123,10 @@ public class LiveCanvasVoiceCommandTests
         var payload = JsonDocument.Parse(content.CommandValue).RootElement;
         Assert.Equal("text-content", payload.GetProperty("Action").GetString());
         Assert.Equal("Antonio", payload.GetProperty("Text").GetString());
+
+        var layer = Interpret("crea layer nomenclatura");
+        Assert.Equal("remote.voice.add-layer", layer.CommandId);
+        Assert.Equal("nomenclatura", layer.CommandValue);
     }
 
     [Theory]
