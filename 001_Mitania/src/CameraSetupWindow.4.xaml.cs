@@ -32,7 +32,7 @@ public partial class CameraSetupWindow : System.Windows.Window
             return;
         }
 
-        int sValue = Math.Clamp((int)Math.Round(_context.MaxSValue * powerPercent / WorkspaceFineOffsetLimitMm),
+        int sValue = Math.Clamp((int)Math.Round(_context.MaxSValue * powerPercent / 100.0),
             1, _context.MaxSValue);
         string speedMode = LaserSpeedUnits.NormalizeSpeedUnitMode(_context.SpeedUnitMode);
         double speedToShow = LaserSpeedUnits.ToDisplayUnit(feedRateMmMin, speedMode);

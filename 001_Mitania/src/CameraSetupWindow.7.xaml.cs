@@ -75,7 +75,7 @@ public partial class CameraSetupWindow : System.Windows.Window
             return;
         }
 
-        int sValue = Math.Clamp((int)Math.Round(_context.MaxSValue * power / WorkspaceFineOffsetLimitMm), 1, _context.MaxSValue);
+        int sValue = Math.Clamp((int)Math.Round(_context.MaxSValue * power / 100.0), 1, _context.MaxSValue);
         string speedUnitMode = LaserSpeedUnits.NormalizeSpeedUnitMode(_context.SpeedUnitMode);
         double displayedSpeed = LaserSpeedUnits.ToDisplayUnit(feedRate, speedUnitMode);
         bool reuseExistingTargets = ReuseAutomaticAlignmentTargetsCheckBox?.IsChecked == true;

@@ -256,7 +256,7 @@ namespace Mitania
         {
             int configured = _appConfig.Machine.GrblResponseTimeoutMs > 0
                 ? _appConfig.Machine.GrblResponseTimeoutMs
-                : RasterEngraveMaxProcessingSide;
+                : 12000;
             // The result always lies between 2 and 120 s. A configured 500 becomes 2000 and 300000
             // becomes 120000.
             return Math.Clamp(configured, 2000, 120000);
@@ -266,9 +266,9 @@ namespace Mitania
         {
             int configured = _appConfig.Machine.GrblHandshakeTimeoutMs > 0
                 ? _appConfig.Machine.GrblHandshakeTimeoutMs
-                : RasterEngraveMaxProcessingSide;
+                : 12000;
             // The upper bound is 120 s, as for the response timeout.
-            return Math.Clamp(configured, ArrayOperationHardWorkspaceItemLimit, 120000);
+            return Math.Clamp(configured, 3000, 120000);
         }
 
         private void InitializeMachineConnectionPreferencesRuntime()
@@ -426,7 +426,7 @@ namespace Mitania
             GrblConnectionConfiguration? connection = BuildBackgroundMachineConnectionConfiguration();
             if (connection == null || !connection.IsConfigured)
             {
-                _machineConnectionNextAutoAttemptUtc = DateTime.UtcNow.AddSeconds(ShapeAwareNestingAngularStepDegrees);
+                _machineConnectionNextAutoAttemptUtc = DateTime.UtcNow.AddSeconds(15.0);
                 return;
             }
 
@@ -464,7 +464,7 @@ namespace Mitania
                     return;
                 }
 
-                _machineConnectionNextAutoAttemptUtc = DateTime.UtcNow.AddSeconds(ShapeAwareNestingAngularStepDegrees);
+                _machineConnectionNextAutoAttemptUtc = DateTime.UtcNow.AddSeconds(15.0);
                 string waitingNotice = $"{reason} in attesa su {connection.DisplayName}: {result.Message}";
                 if (!string.Equals(_machineConnectionLastAutoNotice, waitingNotice, StringComparison.Ordinal))
                 {

@@ -706,9 +706,8 @@ internal sealed partial class LiveCanvasVoiceCommandService
             ? 100
             : candidates[0].Score - candidates[1].Score;
         // The top candidate wins outright at a score of 83 or more; from 72 to 82 it also needs a
-        // lead over the runner-up of at least DefaultVoiceShapeSizeMm. That constant is reused
-        // here as the required score margin, so changing it alters catalogue matching too.
-        return candidates[0].Score >= 83 || (candidates[0].Score >= 72 && margin >= DefaultVoiceShapeSizeMm)
+        // lead over the runner-up of at least 10 points.
+        return candidates[0].Score >= 83 || (candidates[0].Score >= 72 && margin >= 10.0)
             ? candidates[0].Command
             : null;
     }
