@@ -42,7 +42,7 @@ public partial class CameraSetupWindow : System.Windows.Window
             : string.Empty;
         MessageBoxResult confirmation = LocalizedMessageBox.Show(
             this,
-            Loc.F("Dynamic.253", System.Runtime.CompilerServices.FormattableStringFactory.Create("Il laser inciderà 9 croci sull'intera area {0:0.##} × {1:0.##} mm.\n\n", new object[] { _context.WorkAreaWidthMm, _context.WorkAreaHeightMm })) +
+            Loc.F("Dynamic.253", $"Il laser inciderà 9 croci sull'intera area {_context.WorkAreaWidthMm:0.##} × {_context.WorkAreaHeightMm:0.##} mm.\n\n") +
             $"Collegamento: {connection.DisplayName}\n" +
             $"Potenza: {powerPercent:0.##}% (S{sValue})\n" +
             $"Velocità: {speedToShow:0.###} {LaserSpeedUnits.GetDisplayLabel(speedMode)}{speedDetails}\n\n" +
@@ -61,7 +61,7 @@ public partial class CameraSetupWindow : System.Windows.Window
         _alignmentLaserStopRequested = false;
         SetAlignmentLaserRunningState(true);
         AlignmentLaserStatusText.Foreground = FindBrush("Accent", Color.FromRgb(61, 155, 233));
-        AlignmentLaserStatusText.Text = Loc.F("Dynamic.254", System.Runtime.CompilerServices.FormattableStringFactory.Create("Invio dei bersagli a {0}...", new object[] { connection.DisplayName }));
+        AlignmentLaserStatusText.Text = Loc.F("Dynamic.254", $"Invio dei bersagli a {connection.DisplayName}...");
 
         try
         {
@@ -207,7 +207,7 @@ public partial class CameraSetupWindow : System.Windows.Window
         _alignmentLaserStopRequested = false;
         SetAlignmentLaserRunningState(true);
         AlignmentLaserStatusText.Foreground = FindBrush("Accent", Color.FromRgb(61, 155, 233));
-        AlignmentLaserStatusText.Text = Loc.F("Dynamic.255", System.Runtime.CompilerServices.FormattableStringFactory.Create("Spostamento del ponte in {0}...", new object[] { destination }));
+        AlignmentLaserStatusText.Text = Loc.F("Dynamic.255", $"Spostamento del ponte in {destination}...");
         try
         {
             var request = new LaserJobRequest
@@ -230,7 +230,7 @@ public partial class CameraSetupWindow : System.Windows.Window
             if (_alignmentLaserStopRequested)
                 throw new OperationCanceledException("Spostamento del ponte arrestato dall'utente.");
             AlignmentLaserStatusText.Foreground = FindBrush("Good", Color.FromRgb(67, 209, 123));
-            AlignmentLaserStatusText.Text = Loc.F("Dynamic.256", System.Runtime.CompilerServices.FormattableStringFactory.Create("Ponte fermo in {0}. Controlla il video live e acquisisci la parte rimasta libera.", new object[] { destination }));
+            AlignmentLaserStatusText.Text = Loc.F("Dynamic.256", $"Ponte fermo in {destination}. Controlla il video live e acquisisci la parte rimasta libera.");
             // Raising the capture threshold to the current preview sequence forces the next
             // capture to use a frame that arrives after the bridge has stopped. For example, if
             // the sequence is 120 now, a capture is accepted only at 121 or later.
@@ -386,8 +386,8 @@ public partial class CameraSetupWindow : System.Windows.Window
             {
                 string captured = view == AlignmentCapturedView.TopArea ? "ALTA" : "BASSA";
                 string missing = view == AlignmentCapturedView.TopArea ? "BASSA" : "ALTA";
-                AlignmentCaptureStatusText.Text = Loc.F("Dynamic.257", System.Runtime.CompilerServices.FormattableStringFactory.Create("Parte {0} salvata. Sposta il ponte all'altro estremo e acquisisci la parte {1}.", new object[] { captured, missing }));
-                PreviewStatusText.Text = Loc.F("Dynamic.258", System.Runtime.CompilerServices.FormattableStringFactory.Create("Parte {0} acquisita; il video resta live per il secondo passaggio.", new object[] { captured }));
+                AlignmentCaptureStatusText.Text = Loc.F("Dynamic.257", $"Parte {captured} salvata. Sposta il ponte all'altro estremo e acquisisci la parte {missing}.");
+                PreviewStatusText.Text = Loc.F("Dynamic.258", $"Parte {captured} acquisita; il video resta live per il secondo passaggio.");
                 UpdateAlignmentProgress();
                 RedrawPreviewMarkers();
             }
@@ -441,7 +441,7 @@ public partial class CameraSetupWindow : System.Windows.Window
         FreezeAlignmentButton.Content = Loc.T("Torna all'anteprima live");
         PreviewImage.Source = CameraCalibrationEngine.ToBitmapSource(_alignmentFrame);
         PreviewResolutionText.Text =
-            Loc.F("Direct.018", System.Runtime.CompilerServices.FormattableStringFactory.Create("{0} × {1} · DOPPIA VISTA", new object[] { _alignmentFrame.Width, _alignmentFrame.Height }));
+            Loc.F("Direct.018", $"{_alignmentFrame.Width} × {_alignmentFrame.Height} · DOPPIA VISTA");
         PreviewStatusText.Text = previewStatus;
         ResetPreviewZoom();
         UpdateAlignmentCaptureControls();
@@ -638,7 +638,7 @@ public partial class CameraSetupWindow : System.Windows.Window
         AlignmentCaptureStatusText.Text = Loc.T("Modalità singolo fotogramma attiva.");
         PreviewImage.Source = CameraCalibrationEngine.ToBitmapSource(_alignmentFrame);
         PreviewResolutionText.Text =
-            Loc.F("Direct.019", System.Runtime.CompilerServices.FormattableStringFactory.Create("{0} × {1} · BLOCCATO", new object[] { _alignmentFrame.Width, _alignmentFrame.Height }));
+            Loc.F("Direct.019", $"{_alignmentFrame.Width} × {_alignmentFrame.Height} · BLOCCATO");
         PreviewStatusText.Text = previewStatus;
         ResetPreviewZoom();
         UpdateAlignmentCaptureControls();

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
 using Mitania.Localization;
@@ -38,7 +37,7 @@ public partial class GCodeFileWindow : Window
         _context = context;
 
         HeaderFileText.Text = analysis.SourcePath;
-        PreviewAreaText.Text = Loc.F("Dynamic.015", FormattableStringFactory.Create("Area macchina {0:0.###} × {1:0.###} mm", context.WorkAreaWidthMm, context.WorkAreaHeightMm));
+        PreviewAreaText.Text = Loc.F("Dynamic.015", $"Area macchina {context.WorkAreaWidthMm:0.###} × {context.WorkAreaHeightMm:0.###} mm");
         SummaryText.Text = BuildSummary();
 
         ErrorsItemsControl.ItemsSource = analysis.Errors;
@@ -333,10 +332,10 @@ public partial class GCodeFileWindow : Window
 
         var warningSummary = _analysis.Warnings.Count == 0
             ? string.Empty
-            : Loc.F("Dynamic.016", FormattableStringFactory.Create("\n\nSono presenti {0} avvisi: leggili nella finestra prima di continuare.", _analysis.Warnings.Count));
+            : Loc.F("Dynamic.016", $"\n\nSono presenti {_analysis.Warnings.Count} avvisi: leggili nella finestra prima di continuare.");
         var confirmationResult = Localization.LocalizedMessageBox.Show(
             this,
-            Loc.F("Dynamic.017", FormattableStringFactory.Create("Stai per inviare il file:\n{0}\n\n", Path.GetFileName(_analysis.SourcePath))) +
+            Loc.F("Dynamic.017", $"Stai per inviare il file:\n{Path.GetFileName(_analysis.SourcePath)}\n\n") +
             $"Collegamento: {connection.DisplayName}\n" +
             $"Ingombro: {FormatBounds(_analysis.MotionBoundsMm)}\n" +
             $"Potenza massima: S{_analysis.MaxPowerValue:0.###}\n" +
@@ -354,7 +353,7 @@ public partial class GCodeFileWindow : Window
         _stopRequested = false;
         SetRunningState(true);
         ExecutionStatusText.Foreground = ThemeBrush(61, 155, 233, 0, 91, 158);
-        ExecutionStatusText.Text = Loc.F("Dynamic.018", FormattableStringFactory.Create("Invio a {0}...", connection.DisplayName));
+        ExecutionStatusText.Text = Loc.F("Dynamic.018", $"Invio a {connection.DisplayName}...");
 
         try
         {
