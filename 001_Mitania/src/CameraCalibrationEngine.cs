@@ -622,12 +622,11 @@ internal static class CameraCalibrationEngine
 
         using var scaledHomography = homography.Clone();
         // Scales only rows 0 and 1 of the mm homography, so the output is in pixels at `ratio`
-        // px/mm. The loop variable named `row` actually indexes columns. Example: ratio 4 turns a
-        // 400 mm wide workspace into 1600 px.
-        for (int row = 0; row < 3; row++)
+        // px/mm. Example: ratio 4 turns a 400 mm wide workspace into 1600 px.
+        for (int column = 0; column < 3; column++)
         {
-            scaledHomography.Set(0, row, scaledHomography.Get<double>(0, row) * ratio);
-            scaledHomography.Set(1, row, scaledHomography.Get<double>(1, row) * ratio);
+            scaledHomography.Set(0, column, scaledHomography.Get<double>(0, column) * ratio);
+            scaledHomography.Set(1, column, scaledHomography.Get<double>(1, column) * ratio);
         }
         var warped = new Mat();
         Cv2.WarpPerspective(

@@ -257,10 +257,10 @@ internal static class CameraVisionDetector
 
                 // This is the outer area minus the accepted direct holes. It is floored at 0.001
                 // mm² so confidence and duplicate ordering never see zero or a negative value.
-                var holeAreaTotalMm2 = Math.Max(0.001, areaMm2 - directHoles.Sum(hole => hole.AreaMm2));
+                var netAreaMm2 = Math.Max(0.001, areaMm2 - directHoles.Sum(hole => hole.AreaMm2));
                 // This is the share of the minimum-area rectangle covered by the net area,
                 // converted back to pixels. Near 1 means a filled, rectangle-like part.
-                var holeFraction = Math.Clamp(holeAreaTotalMm2 * pixelsPerMmX * pixelsPerMmY / minimumRectangleArea, 0, 1);
+                var netFillRatio = Math.Clamp(netAreaMm2 * pixelsPerMmX * pixelsPerMmY / minimumRectangleArea, 0, 1);
                 // The rectangle angle counts as meaningful only when the sides differ by more than
                 // 10% and the outline simplifies to at most 20 vertices. Near-squares and curvy
                 // outlines have no stable long axis.
@@ -270,7 +270,7 @@ internal static class CameraVisionDetector
                 // For example, a fill of 0.8 and a net area of 600 mm² give 0.38 + 0.336 + 0.5 ×
                 // 0.20 = 0.816. The area term saturates at 1200 mm², so confidence never drops
                 // below 0.38 and tops out at 1.
-                var confidence = Math.Clamp(0.38 + holeFraction * .42 + Math.Min(1, holeAreaTotalMm2 / 1200) * .20, 0, 1);
+                var confidence = Math.Clamp(0.38 + netFillRatio * .42 + Math.Min(1, netAreaMm2 / 1200) * .20, 0, 1);
                 candidates.Add(new CameraVisionObject
                 {
                     CenterMm = centerMm,
@@ -284,7 +284,7 @@ internal static class CameraVisionDetector
                     HasReliableOrientation = hasReliableOrientation,
                     HasDirectedOrientation = hasDirectedOrientation,
                     OrientationAnchorMm = orientationHole?.CenterMm,
-                    AreaMm2 = holeAreaTotalMm2,
+                    AreaMm2 = netAreaMm2,
                     Confidence = confidence,
                     BoundsMm = boundsMm,
                     ContourMm = contourMm,
