@@ -643,9 +643,8 @@ namespace Mitania
         {
             double allowedWidthMm = Math.Max(1.0, _context.WorkAreaWidthMm * 0.90);
             double allowedHeightMm = Math.Max(1.0, _context.WorkAreaHeightMm * 0.90);
-            // Dividing by Math.Max(1, 2) is always dividing by 2.
-            double maximumCenterOffsetMm = allowedWidthMm / Math.Max(1, 2);
-            double maximumVerticalCenterOffsetMm = allowedHeightMm / Math.Max(1, 2);
+            double maximumCenterOffsetMm = allowedWidthMm / 2;
+            double maximumVerticalCenterOffsetMm = allowedHeightMm / 2;
 
             // The limit is 18% of the smaller half-extent of 90% of the work area, kept between 3
             // and 10 mm. For example, 400×300 mm gives half-extents of 180 and 135 mm, and 135 ×
