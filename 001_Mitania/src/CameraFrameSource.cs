@@ -526,7 +526,7 @@ internal sealed class CameraFrameSource : IDisposable
     {
         List<CaptureProfile> profiles = [];
         // The keys remove duplicates. For example, with settings of 1280×720 at 30 fps, the fourth
-        // and fifth profiles collapse into one, so the same mode is not probed twice.
+        // and fifth profiles repeat the first and are skipped, so the same mode is not probed twice.
         HashSet<string> keys = new(StringComparer.Ordinal);
 
         void AddProfile(int width, int height, int fps, bool useMjpg, string label)

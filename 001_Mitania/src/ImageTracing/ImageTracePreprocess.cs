@@ -72,7 +72,7 @@ internal static class ImageTracePreprocess
         Cv2.Resize(source, resized, new Size(targetWidth, targetHeight), 0d, 0d, InterpolationFlags.Area);
         // The scales are recomputed from the rounded target size rather than reused from scale, so
         // mapping back to source coordinates stays exact per axis. For example, 1000×333 fitted to
-        // 500 becomes 500×167, giving scaleX = 2 and scaleY ≈ 1.994.
+        // 500 becomes 500×166 (166.5 rounds to even), giving scaleX = 2 and scaleY ≈ 2.006.
         scaleX = sourceWidth / (double)targetWidth;
         scaleY = sourceHeight / (double)targetHeight;
         return resized;

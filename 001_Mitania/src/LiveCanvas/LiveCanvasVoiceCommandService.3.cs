@@ -66,9 +66,9 @@ internal sealed partial class LiveCanvasVoiceCommandService
         var union = phraseTokens.Union(labelTokens, StringComparer.Ordinal).Count();
         var jaccard = union == 0 ? 0 : shared / (double)union;
         // Coverage weighs more than Jaccard, so a phrase with extra words still ranks well if it
-        // covers the whole label. For example, label "avvia cornice" and phrase "avvia la cornice
-        // ora" give coverage 1.0 and Jaccard 2/4 = 0.5, so the score is 61 + 12.5 = 73.5, before
-        // bonuses.
+        // covers the whole label. For example, label "avvia cornice" and phrase "avvia subito la
+        // cornice" (canonical "avvia subito cornice") give coverage 1.0 and Jaccard 2/3, so the
+        // score is 61 + 16.7 = 77.7, before bonuses.
         var score = coverage * 61 + jaccard * 25;
 
         if (category.Length > 0 && phraseTokens.Intersect(category.Split(' ', StringSplitOptions.RemoveEmptyEntries), StringComparer.Ordinal).Any())
