@@ -115,8 +115,7 @@ public partial class CameraSetupWindow : System.Windows.Window
         {
             // 1) Incide oppure riusa i 9 riferimenti. Quando vengono riusati,
             // non viene emesso alcun G-code.
-            bool reusingExistingTargets = reuseExistingTargets;
-            if (!reusingExistingTargets)
+            if (!reuseExistingTargets)
             {
                 // The G-code is built only when burning. The reuse path sends nothing to the laser
                 // for the targets.
