@@ -402,7 +402,7 @@ internal sealed class GrblConsoleWindow : Window
         if (string.IsNullOrEmpty(text))
             return;
         _log.AppendText(text + Environment.NewLine);
-        // The log keeps its last 200,000 characters.
+        // Past 200,000 characters the log is cut back to its last 150,000.
         if (_log.Text.Length > 200_000)
             _log.Text = _log.Text[^150_000..];
         _log.ScrollToEnd();
