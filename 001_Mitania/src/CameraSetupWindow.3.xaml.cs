@@ -62,7 +62,7 @@ namespace Mitania
 
             // The lens is recalibrated after every accepted sample once there are at least 6, so
             // the result improves as views are added. Fewer samples only update the progress text.
-            if (_lensSamples.Count >= 6)
+            if (_lensSamples.Count >= CameraCalibrationEngine.MinimumLensSamples)
             {
                 try
                 {
@@ -80,7 +80,7 @@ namespace Mitania
 
                     SetLensMessage(
                         $"Correzione calcolata: errore RMS {result.RmsErrorPixels:0.000} px ({quality}). " +
-                        (_lensSamples.Count >= 10
+                        (_lensSamples.Count >= CameraCalibrationEngine.RecommendedLensSamples
                             ? "Numero consigliato di viste raggiunto."
                             : "Puoi proseguire, ma arrivare a 10 viste ben distribuite migliora la stabilità."),
                         result.RmsErrorPixels > 1.50);

@@ -298,10 +298,10 @@ public partial class CameraSetupWindow : System.Windows.Window
     {
         // The bar is capped at 10 samples. The text reports 10 as recommended and 6 as the
         // minimum.
-        LensSampleProgressBar.Value = Math.Min(10, _lensSamples.Count);
+        LensSampleProgressBar.Value = Math.Min(CameraCalibrationEngine.RecommendedLensSamples, _lensSamples.Count);
         LensSampleText.Text = _workingConfiguration.HasLensCalibration && !_workingConfiguration.LensCorrectionSkipped && _lensSamples.Count == 0
             ? $"Calibrazione ottica ArUco già presente · RMS {_workingConfiguration.LensRmsErrorPixels:0.000} px"
-            : $"{_lensSamples.Count} di {10} campioni ArUco consigliati · minimo {6}";
+            : $"{_lensSamples.Count} di {CameraCalibrationEngine.RecommendedLensSamples} campioni ArUco consigliati · minimo {CameraCalibrationEngine.MinimumLensSamples}";
     }
 
     private void UpdateAlignmentProgress()
