@@ -294,10 +294,10 @@ internal static class PaperContourTracer
 
         // Each vertex may move at most 0.5 px in x and y from its contour point, so the polygon
         // stays within half a pixel of the traced outline.
-        double minX = original.X - 0.5;
-        double maxX = original.X + 0.5;
-        double minY = original.Y - 0.5;
-        double maxY = original.Y + 0.5;
+        double minX = original.X - VertexHalfSquare;
+        double maxX = original.X + VertexHalfSquare;
+        double minY = original.Y - VertexHalfSquare;
+        double maxY = original.Y + VertexHalfSquare;
         var candidates = new List<TracePoint>(8);
 
         // These are the normal equations for the point closest in squared distance to both fitted
