@@ -506,7 +506,7 @@ public partial class CameraSetupWindow : Window
 
         // Zoom is limited to 1–8×. Changes below 0.0001 are ignored so the pan is not recomputed
         // for nothing.
-        var newZoom = Math.Clamp(requestedZoom, 1, 8);
+        var newZoom = Math.Clamp(requestedZoom, PreviewZoomMinimum, PreviewZoomMaximum);
         if (Math.Abs(newZoom - _previewZoom) <= 0.0001)
         {
             return;
