@@ -43,22 +43,22 @@ public sealed class OpenCvImageTraceEngine : IImageTraceEngine
             // Outer and interior sources are sized separately: the outer edge gets an enlarged
             // source, while interior details use a smaller one capped at 720 px in preview or 2400
             // px otherwise.
-            var detailTargetMaximum = request.PreviewOnly
+            var outerTargetMaximum = request.PreviewOnly
                 ? 1800 + (int)Math.Round(400 * hqStrength)
                 : 2800 + (int)Math.Round(800 * hqStrength);
-            var tripleOutputMaximum = request.PreviewOnly ? 720 : 2400;
-            using var tripleSource = BuildHighQualityTracingSource(
+            var detailWorkingMaximum = request.PreviewOnly ? 720 : 2400;
+            using var outerSource = BuildHighQualityTracingSource(
                 source,
-                detailTargetMaximum,
+                outerTargetMaximum,
                 hqOuter ? 4.0 + 2.0 * hqStrength : 4.0,
-                out var tripleScaleX,
-                out var tripleScaleY);
+                out var outerSourceScaleX,
+                out var outerSourceScaleY);
             var outerOptions = CloneOptions(
                 effectiveAutoDetailOptions,
                 preferExternalContourOnly: true,
                 keepHoles: false,
                 preferLargestContour: false,
-                workingMaxDimension: Math.Max(detailTargetMaximum, Math.Max(tripleSource.Width, tripleSource.Height)),
+                workingMaxDimension: Math.Max(outerTargetMaximum, Math.Max(outerSource.Width, outerSource.Height)),
                 alphaThreshold: effectiveAutoDetailOptions.UseAlphaAsForeground ? (byte)96 : null);
             if (hqOuter)
             {
@@ -69,32 +69,32 @@ public sealed class OpenCvImageTraceEngine : IImageTraceEngine
                 workingOptions,
                 preferExternalContourOnly: false,
                 keepHoles: true,
-                workingMaxDimension: tripleOutputMaximum,
+                workingMaxDimension: detailWorkingMaximum,
                 alphaThreshold: workingOptions.UseAlphaAsForeground ? (byte)96 : null,
                 medianBlurKernel: 0,
                 gaussianBlurKernel: 0);
             using var outerMask = ImageTracePreprocess.BuildBinaryMask(
-                tripleSource,
+                outerSource,
                 ImageTraceMode.Silhouette,
                 outerOptions);
 
             // Preview uses area downsampling; final output upscales at most 1.35x so tonal tracing
             // stays affordable.
             using var autoDetailWorkingSource = request.PreviewOnly
-                ? BuildInteractivePreviewSource(source, tripleOutputMaximum, out var preview2Nx, out var preview2Ny)
-                : BuildHighQualityTracingSource(source, tripleOutputMaximum, 1.35, out preview2Nx, out preview2Ny);
-            using var preview2OuterReplacementMask = hqOuter
+                ? BuildInteractivePreviewSource(source, detailWorkingMaximum, out var detailScaleX, out var detailScaleY)
+                : BuildHighQualityTracingSource(source, detailWorkingMaximum, 1.35, out detailScaleX, out detailScaleY);
+            using var lowQualityOuterMask = hqOuter
                 ? BuildLowQualityContourMask(outerMask.BinaryMask, effectiveAutoDetailOptions.LowQualityContourStrength)
                 : null;
-            var preview2OuterMask = preview2OuterReplacementMask ?? outerMask.BinaryMask;
+            var outerTraceMask = lowQualityOuterMask ?? outerMask.BinaryMask;
             preprocessWatch.Stop();
             cancellationToken.ThrowIfCancellationRequested();
 
-            var traceWatchTriple = System.Diagnostics.Stopwatch.StartNew();
+            var detailModeTraceWatch = System.Diagnostics.Stopwatch.StartNew();
             // Only the largest outer component and those of at least 0.25% of its area survive,
             // keeping separate parts of a logo but dropping specks.
             var outerPaths = KeepSignificantDisconnectedContours(ImageTraceVectorBuilder.BuildContourPaths(
-                preview2OuterMask,
+                outerTraceMask,
                 ImageTraceMode.Silhouette,
                 outerOptions,
                 out var outerBefore,
@@ -109,7 +109,7 @@ public sealed class OpenCvImageTraceEngine : IImageTraceEngine
             // The same mask is traced again with hierarchy so holes and islands, depth above 0,
             // become exact interior paths.
             var interiorMaskPaths = ImageTraceVectorBuilder.BuildContourPaths(
-                    preview2OuterMask,
+                    outerTraceMask,
                     ImageTraceMode.Silhouette,
                     outerHierarchyOptions,
                     out var outerHierarchyBefore,
@@ -119,12 +119,12 @@ public sealed class OpenCvImageTraceEngine : IImageTraceEngine
                 .ToList();
 
             // Interior details are traced only inside the closed subject of the outer mask.
-            using var trustedInternalMask = BuildClosedSubjectMask(preview2OuterMask);
+            using var trustedInternalMask = BuildClosedSubjectMask(outerTraceMask);
             using var trustedInternalMaskWorkingSize = ResizeMaskTo(trustedInternalMask, autoDetailWorkingSource.Size());
             // Nearest resizing keeps values at 0 or 255, and thresholding makes the mask strictly
             // binary before it is used as a region.
             Cv2.Threshold(trustedInternalMaskWorkingSize, trustedInternalMaskWorkingSize, 127, 255, ThresholdTypes.Binary);
-            using var detailCoverageMask = ResizeMaskTo(preview2OuterMask, autoDetailWorkingSource.Size());
+            using var detailCoverageMask = ResizeMaskTo(outerTraceMask, autoDetailWorkingSource.Size());
             Cv2.Threshold(detailCoverageMask, detailCoverageMask, 127, 255, ThresholdTypes.Binary);
 
             // When the mask already has holes and the ink is mostly one flat tone, tonal tracing
@@ -144,24 +144,24 @@ public sealed class OpenCvImageTraceEngine : IImageTraceEngine
                     out detailAfter,
                     cancellationToken);
 
-            // Outer and hole paths live in the frame of the outer mask built on the triple source;
+            // Outer and hole paths live in the frame of the outer mask built on the outer source;
             // tonal paths live in the frame of the interior working source.
             var outerSourcePaths = ImageTraceVectorBuilder.ScaleToSource(
                 outerPaths,
-                outerMask.ScaleToSourceX * tripleScaleX,
-                outerMask.ScaleToSourceY * tripleScaleY)
+                outerMask.ScaleToSourceX * outerSourceScaleX,
+                outerMask.ScaleToSourceY * outerSourceScaleY)
                 .ToList();
 
             var trustedInteriorPaths = ImageTraceVectorBuilder.ScaleToSource(
                 interiorMaskPaths,
-                outerMask.ScaleToSourceX * tripleScaleX,
-                outerMask.ScaleToSourceY * tripleScaleY)
+                outerMask.ScaleToSourceX * outerSourceScaleX,
+                outerMask.ScaleToSourceY * outerSourceScaleY)
                 .ToList();
 
-            var detailPathsPreview2 = ImageTraceVectorBuilder.ScaleToSource(tonalPaths, preview2Nx, preview2Ny).ToList();
+            var tonalSourcePaths = ImageTraceVectorBuilder.ScaleToSource(tonalPaths, detailScaleX, detailScaleY).ToList();
             // Mask holes take precedence; a tonal path that traces the same outline as one of them
             // is dropped.
-            var interiorDetailPaths = MergeTrustedInternalMaskPaths(trustedInteriorPaths, detailPathsPreview2);
+            var interiorDetailPaths = MergeTrustedInternalMaskPaths(trustedInteriorPaths, tonalSourcePaths);
             if (outerSourcePaths.Count > 0)
             {
                 // Drop detail contours that merely duplicate the outer boundary.
@@ -195,7 +195,7 @@ public sealed class OpenCvImageTraceEngine : IImageTraceEngine
             {
                 notes = $"Bordo + dettagli: {outerSourcePaths.Count} bordo esterno completo + {detailSummary}.";
             }
-            traceWatchTriple.Stop();
+            detailModeTraceWatch.Stop();
             total.Stop();
 
             return new ImageTraceResult
@@ -213,7 +213,7 @@ public sealed class OpenCvImageTraceEngine : IImageTraceEngine
                     Mode = request.Mode,
                     TotalDuration = total.Elapsed,
                     PreprocessDuration = preprocessWatch.Elapsed,
-                    TraceDuration = traceWatchTriple.Elapsed,
+                    TraceDuration = detailModeTraceWatch.Elapsed,
                     ContoursBeforeFilter = contoursBefore,
                     ContoursAfterFilter = contoursAfter,
                     SkeletonBranchCount = 0,
