@@ -334,9 +334,9 @@ namespace Mitania.LiveCanvas
         {
             bool selected = ContainsAny(normalized, "selezione", "selezionato", "selezionata", "selezionati", "selezionate", "oggetto attivo", "forma attiva");
             var explicitType = FindVoiceObjectTypeMention(normalized);
-            string type = explicitType?.Item1 ?? string.Empty;
+            string type = explicitType?.TypeId ?? string.Empty;
             // "ogni " keeps its trailing space so that it only matches the separate word.
-            bool all = explicitType?.Item3 == true || ContainsAny(normalized, "tutti", "tutte", "ogni ");
+            bool all = explicitType?.Plural == true || ContainsAny(normalized, "tutti", "tutte", "ogni ");
             string name = string.Empty;
             // A name may be quoted or unquoted. It ends at the first following preposition or
             // command verb, or at the end of the text.
@@ -364,10 +364,10 @@ namespace Mitania.LiveCanvas
             // all, then ordinal, then plain type. Ordinal -1 reads as "l'ultimo".
             string label = selected ? "la selezione"
                            : name.Length > 0 ? "l'oggetto " + name
-                           : all ? "tutti i " + (explicitType?.Item2 ?? "oggetti")
-                           : ordinal > 0 ? "il " + ordinal + "° " + (explicitType?.Item2 ?? "oggetto")
-                           : ordinal < 0 ? "l'ultimo " + (explicitType?.Item2 ?? "oggetto")
-                           : "il " + (explicitType?.Item2 ?? "oggetto");
+                           : all ? "tutti i " + (explicitType?.TypeLabel ?? "oggetti")
+                           : ordinal > 0 ? "il " + ordinal + "° " + (explicitType?.TypeLabel ?? "oggetto")
+                           : ordinal < 0 ? "l'ultimo " + (explicitType?.TypeLabel ?? "oggetto")
+                           : "il " + (explicitType?.TypeLabel ?? "oggetto");
 
             return new VoiceShapeTargetSpec(selected, type, all, name, ordinal, layerId, label);
         }
