@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         var machineBounds = new Rect(0d, 0d, machineWidth, machineHeight);
         // The work area is enlarged by 0.25 on every side, so parts touching the edge still count
         // as inside.
-        machineBounds.Inflate(Math.Max(0.001d, AdvancedLineMinimumSegmentMm), Math.Max(0.001d, AdvancedLineMinimumSegmentMm));
+        machineBounds.Inflate(Math.Max(0.001d, 0.25d), Math.Max(0.001d, 0.25d));
         foreach (var item in items)
         {
             var bounds = GetItemBounds(item);
@@ -197,10 +197,10 @@ public partial class MainWindow : Window
         // Parts are spaced at least 4 apart, whatever the configured gap.
         var runGap = Math.Max(4d, state.Gap);
         // Slot width is material plus tolerance, with a floor of 0.4.
-        var slotWidth = Math.Max(TinySelectionScale, state.Thickness + state.Tolerance);
+        var slotWidth = Math.Max(0.4d, state.Thickness + state.Tolerance);
         // Each crossing slot goes half the height deep. X dividers are slotted from the top and Y
         // dividers from the bottom, so the two halves meet.
-        var slotDepth = Math.Max(TinySelectionScale, internalHeight / 2d);
+        var slotDepth = Math.Max(0.4d, internalHeight / 2d);
         var generatedBounds = GetGeneratedItemsBounds(baseItems);
         // Dividers are laid out in one row below all the base panels.
         var nextY = generatedBounds.Bottom + runGap;
@@ -438,7 +438,7 @@ private void AddBox2ExternalDividerSockets(
                     var innerY = GetBox2PanelInnerStart(bottom.Height, internalDepth);
                     // This pulls each end of a guide line in by a quarter of slotWidth, at least
                     // 0.3. Example: 3.2 gives 0.8.
-                    var guideOffset = Math.Max(0.3d, slotWidth * AdvancedLineMinimumSegmentMm);
+                    var guideOffset = Math.Max(0.3d, slotWidth * 0.25d);
                     AddBox2PanelGuideLine(
                         items,
                         bottom,
@@ -490,7 +490,7 @@ private void AddBox2ExternalDividerSockets(
                 {
                     var innerX = GetBox2PanelInnerStart(bottom.Width, internalWidth);
                     var innerY = GetBox2PanelInnerStart(bottom.Height, internalDepth);
-                    var guideOffset = Math.Max(0.3d, slotWidth * AdvancedLineMinimumSegmentMm);
+                    var guideOffset = Math.Max(0.3d, slotWidth * 0.25d);
                     AddBox2PanelGuideLine(
                         items,
                         bottom,
@@ -592,7 +592,7 @@ private static double GetBox2CenteredPanelY(double panelHeight, double socketHei
         // Each end tab is capped at 35% of the run length, so short runs get short tabs. The
         // outline is length + 2 * endTab wide, and that full width is what the caller uses to step
         // nextX.
-        var endTab = Math.Max(0d, Math.Min(endTabLength, Math.Max(0d, length * AdvancedLineHandleMinimumMm)));
+        var endTab = Math.Max(0d, Math.Min(endTabLength, Math.Max(0d, length * 0.35d)));
         var nominalStart = endTab;
         var nominalEnd = endTab + length;
         var totalWidth = length + endTab * 2d;

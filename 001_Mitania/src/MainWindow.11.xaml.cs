@@ -121,8 +121,8 @@ namespace Mitania
                 bool isBoundary = mm < 0.001 || Math.Abs(mm - internalWidth) < 0.001;
                 double x = layout.InnerX + mm * scaleX;
                 // Ticks are 13 px on centimetres, 9 px on half-centimetres and 5 px otherwise.
-                // Boundaries use their own length.
-                double len = isBoundary ? ShapeAwareNestingAngularStepDegrees : isCm ?
+                // Boundaries get 15 px.
+                double len = isBoundary ? 15.0 : isCm ?
                     13 :
                     isHalfCm ?
                         9 :
@@ -149,7 +149,7 @@ namespace Mitania
                     // The cm labels carry the " cm" suffix, so they are shifted further left than
                     // the shorter boundary labels.
                     Canvas.SetLeft(tb, x - (isBoundary ? 8 : 15));
-                    Canvas.SetTop(tb, topY - RotationHandleOffset);
+                    Canvas.SetTop(tb, topY - 18);
                     canvas.Children.Add(tb);
                 }
             }
@@ -168,8 +168,8 @@ namespace Mitania
                     FontSize = 10,
                     Background = new SolidColorBrush(MColor.FromArgb(130, 15, 18, 24))
                 };
-                Canvas.SetLeft(tb, x - RotationHandleOffset);
-                Canvas.SetTop(tb, topY - RotationHandleOffset);
+                Canvas.SetLeft(tb, x - 18);
+                Canvas.SetTop(tb, topY - 18);
                 canvas.Children.Add(tb);
             }
         }
@@ -192,7 +192,7 @@ namespace Mitania
                 bool isHalfCm = Math.Abs(mm % 5) < 0.001;
                 bool isBoundary = mm < 0.001 || Math.Abs(mm - internalDepth) < 0.001;
                 double y = layout.InnerY + mm * scaleY;
-                double len = isBoundary ? ShapeAwareNestingAngularStepDegrees : isCm ?
+                double len = isBoundary ? 15.0 : isCm ?
                     13 :
                     isHalfCm ?
                         9 :

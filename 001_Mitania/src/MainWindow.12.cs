@@ -203,9 +203,8 @@ namespace Mitania
             _uiPreferences.GCodeIncludeDetailedComments = _appConfig.Preferences.GCodeIncludeDetailedComments;
             _uiPreferences.GCodeArcFitMode = ParseGCodeArcFitMode(_appConfig.Preferences.GCodeArcFitMode);
             _uiPreferences.GCodeArcFitToleranceMm = Math.Clamp(_appConfig.Preferences.GCodeArcFitToleranceMm, 0.001, 0.5);
-            // The minimum arc radius is bounded to 0.05..100000 mm, using the
-            // WorkspaceZoomMaxScale constant as the upper bound.
-            _uiPreferences.GCodeArcMinimumRadiusMm = Math.Clamp(_appConfig.Preferences.GCodeArcMinimumRadiusMm, 0.05, WorkspaceZoomMaxScale);
+            // The minimum arc radius is bounded to 0.05..100000 mm.
+            _uiPreferences.GCodeArcMinimumRadiusMm = Math.Clamp(_appConfig.Preferences.GCodeArcMinimumRadiusMm, 0.05, 100000.0);
             // The minimum sweep stays within 1..170 degrees.
             _uiPreferences.GCodeArcMinimumSweepDegrees = Math.Clamp(_appConfig.Preferences.GCodeArcMinimumSweepDegrees, 1.0, 170.0);
             _uiPreferences.GCodeStreamingMode = ParseGrblStreamingMode(_appConfig.Preferences.GCodeStreamingMode);

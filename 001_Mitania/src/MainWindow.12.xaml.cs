@@ -70,7 +70,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
                 }
                 // The test box reaches 1.2 left of and above the tile. Any overlap with a
                 // protected zone drops the whole tile.
-                var tileBounds = new System.Windows.Rect(x - interlock - 1.2, y - 1.2, (interlock * 2) + ConstructionPointMarkerDiameterMm, tileHeight + ConstructionPointMarkerDiameterMm);
+                var tileBounds = new System.Windows.Rect(x - interlock - 1.2, y - 1.2, (interlock * 2) + 2.4, tileHeight + 2.4);
                 if (protectedZones is not null && protectedZones.Any(zone => zone.IntersectsWith(tileBounds)))
                 {
                     col++;

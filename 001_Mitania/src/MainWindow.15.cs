@@ -168,9 +168,9 @@ namespace Mitania
                 return CreateExternalFallbackPathItems(shape, transform, context);
             }
 
-            // Without a height attribute, the size defaults to RotationHandleOffset, 18, and is
+            // Without a height attribute, the size defaults to 18 and is
             // never below 1.
-            double fontSize = Math.Max(1.0, ReadExternalDoubleAttribute(shape, "H", "Height", "FontSize") ?? RotationHandleOffset);
+            double fontSize = Math.Max(1.0, ReadExternalDoubleAttribute(shape, "H", "Height", "FontSize") ?? 18.0);
             var origin = transform.Transform(new WpfPoint(0, 0));
             // The transformed local origin is treated as the text's lower edge, so the box top
             // sits one font size above it.
@@ -500,7 +500,7 @@ namespace Mitania
                 StrokeThickness = DefaultWorkspaceStrokeThickness
             };
             // Math.Max(12, 16) passes 16.
-            ApplyBezierSegmentsToPolylineItem(item, segments, isClosed, Math.Max(MaxTextWaveNodeCount, 16));
+            ApplyBezierSegmentsToPolylineItem(item, segments, isClosed, Math.Max(12, 16));
             return item;
         }
 

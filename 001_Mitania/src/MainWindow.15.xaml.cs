@@ -394,7 +394,7 @@ public partial class MainWindow
 
         // t is measured along a unit direction, so it equals the distance from the origin. Hits
         // beyond an edge's extension outside the rectangle are dropped. Accepted points are
-        // clamped to remove rounding drift. A t within WorkspaceZoomMinScale of an existing one is
+        // clamped to remove rounding drift. A t within 0.00001 of an existing one is
         // skipped; this happens when the line passes exactly through a corner and meets two edges
         // at the same t.
         void AddIntersection(double t)
@@ -407,7 +407,7 @@ public partial class MainWindow
             point = new Point(
                 Math.Clamp(point.X, bounds.Left, bounds.Right),
                 Math.Clamp(point.Y, bounds.Top, bounds.Bottom));
-            if (!intersections.Any(existing => Math.Abs(existing.T - t) <= WorkspaceZoomMinScale))
+            if (!intersections.Any(existing => Math.Abs(existing.T - t) <= 0.00001))
                 intersections.Add((t, point));
         }
 
@@ -607,7 +607,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Rewrites the item as its stored origin and direction clipped to the workspace. Returns true
-    /// only when something differed by more than WorkspaceZoomMinScale.
+    /// only when something differed by more than 0.00001.
     /// </summary>
     private bool UpdateDisplayedConstructionReferenceGeometry(WorkspaceItem item, bool updateVisual, bool queueSkiaRefresh = false)
     {
@@ -625,11 +625,11 @@ public partial class MainWindow
 
         // Rotation and mirroring count as a change because they are reset below. The line's pose
         // is carried only by its start point and its width/height delta.
-        bool changed = Math.Abs(item.X - start.X) > WorkspaceZoomMinScale
-            || Math.Abs(item.Y - start.Y) > WorkspaceZoomMinScale
-            || Math.Abs(item.Width - (end.X - start.X)) > WorkspaceZoomMinScale
-            || Math.Abs(item.Height - (end.Y - start.Y)) > WorkspaceZoomMinScale
-            || Math.Abs(item.RotationDegrees) > WorkspaceZoomMinScale
+        bool changed = Math.Abs(item.X - start.X) > 0.00001
+            || Math.Abs(item.Y - start.Y) > 0.00001
+            || Math.Abs(item.Width - (end.X - start.X)) > 0.00001
+            || Math.Abs(item.Height - (end.Y - start.Y)) > 0.00001
+            || Math.Abs(item.RotationDegrees) > 0.00001
             || item.IsMirroredHorizontal
             || item.IsMirroredVertical;
 

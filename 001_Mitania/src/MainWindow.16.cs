@@ -99,7 +99,7 @@ namespace Mitania
             // resource of another type. The built-in colors keep the dialog readable when the
             // theme does not define these keys.
             var appBackgroundBrush = TryFindResource("WindowBackgroundBrush") as Brush
-                ?? new SolidColorBrush(Color.FromRgb(22, 26, (byte)TextGeometryCacheCapacity));
+                ?? new SolidColorBrush(Color.FromRgb(22, 26, 32));
             Brush panelBrush = TryFindResource("SecondaryPanelBackgroundBrush") as Brush
                 ?? new SolidColorBrush(Color.FromRgb(34, 40, 48));
             Brush foregroundBrush = TryFindResource("PrimaryTextBrush") as Brush ?? Brushes.WhiteSmoke;
@@ -123,8 +123,8 @@ namespace Mitania
             Brush hoverBackgroundBrush = TryFindResource("MenuHoverBackgroundBrush") as Brush
                 ?? new SolidColorBrush(Color.FromRgb(39, 49, 66));
             Brush pressedBackgroundBrush = TryFindResource("MenuPressedBackgroundBrush") as Brush
-                ?? new SolidColorBrush(Color.FromRgb((byte)AbsoluteMaximumRecentEntries, 66, 91));
-            var disabledBackgroundBrush = new SolidColorBrush(Color.FromRgb(31, (byte)ShapeAwareNestingHoleFillMaxItemsPerPass, 43));
+                ?? new SolidColorBrush(Color.FromRgb(50, 66, 91));
+            var disabledBackgroundBrush = new SolidColorBrush(Color.FromRgb(31, 36, 43));
             Brush disabledForegroundBrush = TryFindResource("DisabledTextBrush") as Brush
                 ?? new SolidColorBrush(Color.FromRgb(150, 160, 174));
             Brush warningBrush = TryFindResource("WarningPanelTextBrush") as Brush
@@ -136,10 +136,10 @@ namespace Mitania
             {
                 Title = Loc.T("Generazione G-code avanzata"),
                 Owner = owner ?? this,
-                Width = StandardMainWindowMinimumHeight,
+                Width = 760,
                 Height = 720,
                 MinWidth = 680,
-                MinHeight = CompactMainWindowMinimumHeight,
+                MinHeight = 600,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 ResizeMode = ResizeMode.CanResize,
                 Background = appBackgroundBrush,
@@ -424,7 +424,7 @@ namespace Mitania
             {
                 Text = Loc.T("Queste impostazioni cambiano il file inviato alla macchina. I valori consigliati mantengono il planner GRBL alimentato e riducono i micro-segmenti senza alterare in modo visibile la geometria."),
                 Foreground = subtleTextBrush,
-                Margin = new Thickness(0, 6, 0, ScissorTrimHitViewportPixels),
+                Margin = new Thickness(0, 6, 0, 14),
                 TextWrapping = TextWrapping.Wrap
             });
             stack.Children.Add(CreateOptionSection("Precisione e pulizia percorsi", "Controlla quantità di punti, dimensione del file e fedeltà geometrica.", section1));

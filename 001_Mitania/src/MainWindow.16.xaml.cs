@@ -682,8 +682,8 @@ public partial class MainWindow : Window
             queue.Enqueue(changedItem);
             queued.Add(changedItem.Id);
             // The guard stops a dependency cycle from looping forever. With 10 items the limit is
-            // max(MaxTextWaveNodeCount, 36) dequeues.
-            int guard = Math.Max(MaxTextWaveNodeCount, _workspaceItems.Count * 3 + 6);
+            // max(12, 36) dequeues.
+            int guard = Math.Max(12, _workspaceItems.Count * 3 + 6);
             while (queue.Count > 0 && guard-- > 0)
             {
                 WorkspaceItem current = queue.Dequeue();

@@ -125,7 +125,7 @@ public partial class MainWindow : Window
 		return new GCodeArcFitSettings(
 			mode,
 			toleranceMm,
-			Math.Clamp(options.ArcMinimumRadiusMm, 0.05, WorkspaceZoomMaxScale),
+			Math.Clamp(options.ArcMinimumRadiusMm, 0.05, 100000.0),
 			minimumSweepRadians,
 			maximumTangentErrorRadians,
 			automaticHighSpeedRecognition,
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
 		{
 			// Only an ellipse that is really a circle counts.
 			double maxDimension = Math.Max(Math.Abs(item.Width), Math.Abs(item.Height));
-			double tolerance = Math.Max(0.01, maxDimension * LayerFillGeometryTolerance);
+			double tolerance = Math.Max(0.01, maxDimension * 0.0005);
 			return Math.Abs(Math.Abs(item.Width) - Math.Abs(item.Height)) <= tolerance;
 		}
 
@@ -437,7 +437,7 @@ public partial class MainWindow : Window
 		double tolerance = fitSettings.ToleranceMm;
 		// Every accepted arc spans at most half a turn, and coincident endpoints would be read as
 		// a full circle by TryDescribeGCodeArc, so near-closed spans are refused.
-		if (ArePointsNear(start, end, Math.Max(0.001, tolerance * AdvancedLineMinimumSegmentMm)))
+		if (ArePointsNear(start, end, Math.Max(0.001, tolerance * 0.25)))
 		{
 			return false;
 		}

@@ -542,7 +542,7 @@ namespace Mitania
                 return;
             }
 
-            correctedFontSize = Math.Clamp(correctedFontSize, 1d, WorkspaceZoomMaxScale);
+            correctedFontSize = Math.Clamp(correctedFontSize, 1d, 100000d);
             // Second pass, for when the outline height does not scale exactly with font size. If
             // 40 measures 27.5, the size becomes 40 × 28 / 27.5 ≈ 40.73.
             if (TryGetFontMetricReferenceBounds(item, correctedFontSize, out var verificationBounds) &&
@@ -554,7 +554,7 @@ namespace Mitania
                     correctedFontSize = Math.Clamp(
                         correctedFontSize * residualScale,
                         1d,
-                        WorkspaceZoomMaxScale);
+                        100000d);
                 }
             }
 
@@ -701,7 +701,7 @@ namespace Mitania
 
         private static double GetTextCurveMaximumAmount(double availableHeight)
         {
-            return Math.Max(1d, Math.Max(1d, availableHeight) * NodeDragExternalSnapDistance);
+            return Math.Max(1d, Math.Max(1d, availableHeight) * 2.5d);
         }
 
         private static double GetTextCurveSweepRadians(double curveAmountMm, double availableHeight)

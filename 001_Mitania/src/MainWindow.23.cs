@@ -163,9 +163,9 @@ namespace Mitania
 
             builder.AppendLine();
             builder.AppendLine(title + ":");
-            // At most MaxTextWaveNodeCount messages are listed. The rest are summarized with their
+            // At most 12 messages are listed. The rest are summarized with their
             // count.
-            int shown = Math.Min(messages.Count, MaxTextWaveNodeCount);
+            int shown = Math.Min(messages.Count, 12);
             for (int i = 0; i < shown; i++)
             {
                 builder.AppendLine($"- {messages[i]}");
@@ -483,7 +483,7 @@ namespace Mitania
             // deduplicatore conservativo normale.
             if (preserveTwoPointPath && points.Count == 2)
             {
-                duplicateTolerance = Math.Min(duplicateTolerance, LayerFillGeometryTolerance);
+                duplicateTolerance = Math.Min(duplicateTolerance, 0.0005);
             }
 
             if (points.Count <= 2)

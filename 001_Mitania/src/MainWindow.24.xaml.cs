@@ -540,7 +540,7 @@ public partial class MainWindow
                         item,
                         mirroredSegments,
                         item.IsClosedPolyline,
-                        Math.Max(MaxTextWaveNodeCount, 16));
+                        Math.Max(12, 16));
                     return;
                 }
 

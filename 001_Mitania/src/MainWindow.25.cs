@@ -147,7 +147,7 @@ public partial class MainWindow : Window
                     : Loc.K("Layers.Overscan.Disabled"),
                 Foreground = (Brush)FindResource("PrimaryTextBrush"),
                 FontSize = 11,
-                MinHeight = CollapsedRightSidebarWidth,
+                MinHeight = 28,
                 Padding = new Thickness(7, 5, 7, 4),
                 ToolTip = Loc.T("Distanza reale aggiunta prima e dopo ogni riga: velocità in mm/s × percentuale overscan.")
             });
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
             {
                 Tag = layer.Id,
                 FontSize = 10,
-                MinHeight = CollapsedRightSidebarWidth,
+                MinHeight = 28,
                 Style = (Style)FindResource("SmallDarkComboStyle"),
                 Background = (Brush)FindResource("InputBackgroundBrush"),
                 Foreground = (Brush)FindResource("InputForegroundBrush"),
@@ -383,7 +383,7 @@ public partial class MainWindow : Window
             Text = value,
             Tag = layer.Id + "|" + key,
             FontSize = 11,
-            MinHeight = CollapsedRightSidebarWidth,
+            MinHeight = 28,
             IsEnabled = isEnabled,
             Padding = new Thickness(7, 4, 7, 4),
             Background = (Brush)FindResource("InputBackgroundBrush"),

@@ -112,7 +112,7 @@ public partial class MainWindow
                 // A real cut-frame may touch part of its path with alignment geometry, so
                 // allow a small amount of noise while still requiring a clear outer/detail
                 // direction. Sparse, overlapping text/raster content must not qualify.
-                if (outerInsideInner - innerInsideOuter >= AdvancedLineHandleMinimumMm)
+                if (outerInsideInner - innerInsideOuter >= 0.35)
                 {
                     inferredCutIndexes.Add(possibleOuter.Setting.Index);
                 }
@@ -705,7 +705,7 @@ public partial class MainWindow
         if (!double.IsFinite(dpi) || dpi <= 0)
         {
             double intervalMm = setting?.ImageIntervalMm ?? 0;
-            dpi = double.IsFinite(intervalMm) && intervalMm > 0 ? SvgMillimetresPerInch / intervalMm : 318;
+            dpi = double.IsFinite(intervalMm) && intervalMm > 0 ? MillimetersPerInch / intervalMm : 318;
         }
 
         item.RasterLpi = Math.Clamp(dpi, 10, 1000);
@@ -716,8 +716,8 @@ public partial class MainWindow
         item.RasterMinPowerPercent = Math.Clamp(setting?.MinPowerPercent ?? 0.0, 0.0, 100.0);
         // The maximum power defaults to 100 and never falls below the minimum.
         item.RasterMaxPowerPercent = Math.Clamp(setting?.PowerPercent ?? 100.0, item.RasterMinPowerPercent, 100.0);
-        // The constant used here sets 256 tone levels.
-        item.RasterToneLevels = ShapeCornerMaximumPointCount;
+        // 256 tone levels.
+        item.RasterToneLevels = 256;
         item.RasterWhiteSkipPercent = 0.0;
     }
 

@@ -122,7 +122,7 @@ namespace Mitania
             var area = new Rect(0, 0, areaWidth, areaHeight);
             // Widen the area on every side so items touching the edge within this tolerance still
             // count as inside.
-            area.Inflate(AdvancedLineMinimumSegmentMm, AdvancedLineMinimumSegmentMm);
+            area.Inflate(0.25, 0.25);
             foreach (var item in items)
             {
                 var bounds = GetItemBounds(item);

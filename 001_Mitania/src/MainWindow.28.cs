@@ -528,7 +528,7 @@ public partial class MainWindow : Window
         var b = next - current;
         // A node with an almost zero-length edge on either side counts as redundant whatever its
         // angle.
-        if (a.Length < ScissorTrimAutoJoinToleranceMm || b.Length < ScissorTrimAutoJoinToleranceMm) return true;
+        if (a.Length < 0.08 || b.Length < 0.08) return true;
         if (DistanceFromPointToSegment(current, previous, next) > tolerance) return false;
         double dot = Vector.Multiply(a, b);
         // For Vector operands, Vector.Multiply is the dot product. A value of zero or less means a

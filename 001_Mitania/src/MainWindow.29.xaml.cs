@@ -152,7 +152,7 @@ public partial class MainWindow : System.Windows.Window
         // Each side is capped at 40 before the product is taken, so columns * rows stays at most
         // 1600 and cannot overflow. The product must also stay within 300: 20 × 15 passes, 20 × 16
         // does not.
-        if (columns > 40 || rows > 40 || columns * rows > ArrayOperationSoftCreatedItemLimit)
+        if (columns > 40 || rows > 40 || columns * rows > 300)
         {
             validationError = "Troppe cornici. Riduci colonne o righe.";
             return false;
@@ -538,7 +538,7 @@ public partial class MainWindow : System.Windows.Window
 
         // Flattening often repeats the start point at the end. Removing it within 0.08 mm keeps
         // the polygon from holding a zero-length closing edge.
-        if (points.Count > 1 && FrameDistance(points[0], points[^1]) <= ScissorTrimAutoJoinToleranceMm)
+        if (points.Count > 1 && FrameDistance(points[0], points[^1]) <= 0.08)
         {
             points.RemoveAt(points.Count - 1);
         }

@@ -416,7 +416,7 @@ namespace Mitania
                     var b = pts[(i + 1) % pts.Count];
                     // Segments of length 0.25 or less are skipped, so tiny outline pieces cannot
                     // capture the click.
-                    if (AssemblyCheckDistance(a, b) <= AdvancedLineMinimumSegmentMm)
+                    if (AssemblyCheckDistance(a, b) <= 0.25)
                         continue;
 
                     double distance = AssemblyCheckDistancePointToSegment(point, a, b);

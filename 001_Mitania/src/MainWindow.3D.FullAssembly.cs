@@ -122,7 +122,7 @@ namespace Mitania
                     bool clearlyBetter = bestScore + 0.0001 < currentScore;
                     // The strict number error may worsen only by a tolerance growing with
                     // thickness squared. With thickness 3 the second term is 9 * 0.18 = 1.62.
-                    bool numberStillStrict = bestNumberError <= currentNumberError + Math.Max(AdvancedLineHandleMinimumMm, thickness * thickness * 0.18);
+                    bool numberStillStrict = bestNumberError <= currentNumberError + Math.Max(0.35, thickness * thickness * 0.18);
                     if (!clearlyBetter || !numberStillStrict || centerMove > maximumCenterMove)
                     {
                         continue;
@@ -211,7 +211,7 @@ namespace Mitania
                     // The margin is relative. At a current score of 10 it must drop by max(0.05,
                     // 0.15) = 0.15.
                     bool clearlyBetter = bestScore + Math.Max(0.05, currentScore * 0.015) < currentScore;
-                    bool numberStillStrict = bestNumberError <= currentNumberError + Math.Max(AdvancedLineMinimumSegmentMm, thickness * thickness * 0.12);
+                    bool numberStillStrict = bestNumberError <= currentNumberError + Math.Max(0.25, thickness * thickness * 0.12);
                     if (!clearlyBetter || !numberStillStrict || centerMove > maximumCenterMove)
                     {
                         continue;
@@ -287,13 +287,13 @@ namespace Mitania
                     // Roof panels get a wider move and tilt allowance than the other panels. With
                     // thickness 3, the other panels allow max(9, 9.6) = 9.6.
                     double maximumCenterMove = LooksLikeAssemblyPreviewRoofPanel(panel)
-                        ? Math.Max(ScissorTrimHitViewportPixels, thickness * 5.0)
+                        ? Math.Max(14.0, thickness * 5.0)
                         : Math.Max(9.0, thickness * 3.2);
                     double normalAngleDelta = GetAssemblyPreviewNormalAngleDelta(current, candidate);
                     double maximumNormalAngle = LooksLikeAssemblyPreviewRoofPanel(panel) ? 9.5 : 6.0;
                     bool overallImproved = candidateOverallError + Math.Max(0.03, currentOverallError * 0.025) < currentOverallError;
                     bool physicalImproved = candidatePhysicalScore + Math.Max(0.05, currentPhysicalScore * 0.01) < currentPhysicalScore;
-                    bool strictNumberStillClean = candidateStrictNumberError <= currentStrictNumberError + Math.Max(0.2, thickness * thickness * ScissorTrimAutoJoinToleranceMm);
+                    bool strictNumberStillClean = candidateStrictNumberError <= currentStrictNumberError + Math.Max(0.2, thickness * thickness * 0.08);
                     if ((!overallImproved && !physicalImproved) || !strictNumberStillClean || centerMove > maximumCenterMove || normalAngleDelta > maximumNormalAngle)
                     {
                         continue;

@@ -143,9 +143,9 @@ public partial class MainWindow : System.Windows.Window
         // A width of 28 with a corner radius of 14 makes the badge a circle.
         FrameworkElement visual = new Border
         {
-            Width = CollapsedRightSidebarWidth,
-            Height = CollapsedRightSidebarWidth,
-            CornerRadius = new WpfCornerRadius(ScissorTrimHitViewportPixels),
+            Width = 28,
+            Height = 28,
+            CornerRadius = new WpfCornerRadius(14),
             Background = new SolidColorBrush(WpfColor.FromArgb(0xF5, 0x0D, 0x11, 0x18)),
             BorderBrush = new SolidColorBrush(accent),
             BorderThickness = new Thickness(2),

@@ -209,7 +209,7 @@ public partial class MainWindow : System.Windows.Window
     /// Lower is better, and infinity means no pairing. With equal feature and gap counts, the score
     /// is the worse of the gap score and the span difference. Otherwise only a single slot against
     /// a non-slot sequence is scored: span difference plus 0.15 times the thickness difference
-    /// beyond an allowance tied to AdvancedLineHandleMinimumMm.
+    /// beyond an allowance of 0.35 times the joint thickness, at least 0.35.
     /// </summary>
     private static double GetAssemblyCheckSequencePairScore(AssemblyCheckEdgeSequence a, AssemblyCheckEdgeSequence b, out bool structurallyCompatible)
     {
@@ -241,7 +241,7 @@ public partial class MainWindow : System.Windows.Window
         double spanDifference = Math.Abs(slotSpan - jointSpan);
         double thicknessDifference = Math.Abs(slotThickness - jointThickness);
         structurallyCompatible = true;
-        return spanDifference + Math.Max(0, thicknessDifference - Math.Max(AdvancedLineHandleMinimumMm, jointThickness * AdvancedLineHandleMinimumMm)) * 0.15;
+        return spanDifference + Math.Max(0, thicknessDifference - Math.Max(0.35, jointThickness * 0.35)) * 0.15;
     }
 
     /// <summary>
@@ -342,7 +342,7 @@ public partial class MainWindow : System.Windows.Window
             bool confirmed = confirmedPairs?.Contains(pairKey) ?? false;
             // Candidates above matchTolerance but within this wider limit still produce a Warning
             // row instead of being dropped.
-            double maximumScore = Math.Max(matchTolerance * NodeDragExternalSnapDistance, AdvancedLineHandleMinimumMm);
+            double maximumScore = Math.Max(matchTolerance * 2.5, 0.35);
             if (!confirmed && score > maximumScore)
             {
                 continue;

@@ -291,7 +291,7 @@ public partial class MainWindow
         var diagonal = Math.Sqrt((maxX - minX) * (maxX - minX) + (maxY - minY) * (maxY - minY));
         // The tolerance scales with the bounding-box diagonal and is clamped to at least 4.0.
         // Math.Clamp throws if FourWayNodeLooseMatchTolerance is below 4.0.
-        return Math.Clamp(diagonal * ScissorTrimAutoJoinToleranceMm, 4.0, FourWayNodeLooseMatchTolerance);
+        return Math.Clamp(diagonal * 0.08, 4.0, FourWayNodeLooseMatchTolerance);
     }
 
     private static int FindNearestFourWayPointIndex(IReadOnlyList<Point> points, Point targetPoint)

@@ -26,9 +26,8 @@ public partial class MainWindow
         var score = targetDepth * 180.0;
         if (targetIsBase)
         {
-            // This weight and two later ones are read from shared constants, so changing those
-            // constants also shifts this ranking.
-            score -= UiDockMaxVerticalFreeOffset;
+            // A base target costs 260 less.
+            score -= 260.0;
         }
 
         var constraintCount = 0;
@@ -64,7 +63,7 @@ public partial class MainWindow
         var movingVerticalMagnitude = Math.Abs(movingNormal.Z);
         // A panel still lying flat (normal along Z) pays the full weight. One stood upright pays
         // nothing.
-        score += movingVerticalMagnitude * StandardMainWindowMinimumHeight;
+        score += movingVerticalMagnitude * 760.0;
         // The threshold is max(0.5, thickness × 0.2), e.g. 3.6 for thickness 18. A center below it
         // pays 950.
         if (movingTransformedCenter.Z < Math.Max(0.5, thickness * 0.2))
@@ -87,7 +86,7 @@ public partial class MainWindow
             thickness);
 
         // Squared, so the worst-placed pair dominates.
-        score += maxConstraintDistance * maxConstraintDistance * ScissorTrimAutoJoinToleranceMm;
+        score += maxConstraintDistance * maxConstraintDistance * 0.08;
 
         return score;
     }

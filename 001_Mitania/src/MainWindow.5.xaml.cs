@@ -49,7 +49,7 @@ public partial class MainWindow : Window
             var baseRect = baseSpecimen.Bounds;
             var side = Math.Min(baseRect.Width, baseRect.Height);
             // The base must be square within tolerance and wider than four thicknesses.
-            if (side <= thickness * 4 || Math.Abs(baseRect.Width - baseRect.Height) > Math.Max(0.75, thickness * TinySelectionScale))
+            if (side <= thickness * 4 || Math.Abs(baseRect.Width - baseRect.Height) > Math.Max(0.75, thickness * 0.4))
             {
                 return false;
             }
@@ -86,7 +86,7 @@ public partial class MainWindow : Window
                         var y = (start.Y + end.Y) * 0.5;
                         // Only edges in the upper band of the face qualify, which keeps the bottom
                         // edge out of the match.
-                        if (y <= firstFace.Bounds.Top + firstFace.Bounds.Height * AdvancedLineHandleMinimumMm)
+                        if (y <= firstFace.Bounds.Top + firstFace.Bounds.Height * 0.35)
                         {
                             horizontalEdges.Add((start, end, length));
                         }
@@ -275,8 +275,8 @@ public partial class MainWindow : Window
             if (outerWidth <= thickness * 3 || outerDepth <= thickness * 3 || storeyInnerWidth <= thickness ||
                 storeyInnerDepth <= thickness || roofSlope <= halfBodyWidth || roofRadicand <= 0.01 ||
                 wallHeight <= thickness ||
-                Math.Abs(roofLeftPanel.Bounds.Width - roofRightPanel.Bounds.Width) > Math.Max(0.5, thickness * AdvancedLineHandleMinimumMm) ||
-                Math.Abs(roofLeftPanel.Bounds.Height - roofRightPanel.Bounds.Height) > Math.Max(0.5, thickness * AdvancedLineHandleMinimumMm) ||
+                Math.Abs(roofLeftPanel.Bounds.Width - roofRightPanel.Bounds.Width) > Math.Max(0.5, thickness * 0.35) ||
+                Math.Abs(roofLeftPanel.Bounds.Height - roofRightPanel.Bounds.Height) > Math.Max(0.5, thickness * 0.35) ||
                 Math.Abs(roofLeftPanel.Bounds.Height - (storeyInnerDepth + roofEaveY * 2)) > Math.Max(1, thickness * 0.75))
             {
                 transforms.Clear();

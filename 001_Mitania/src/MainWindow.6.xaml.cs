@@ -325,7 +325,7 @@ public partial class MainWindow : Window
                                        <= currentNumberError
                                           + Math.Max(
                                               0.15,
-                                              thickness * thickness * ImageMaskFlattenToleranceMm);
+                                              thickness * thickness * 0.06);
                 if (improvedNormalError
                     && numberStillSafe
                     && move <= Math.Max(10d, thickness * 3.5)

@@ -26,10 +26,10 @@ namespace Mitania
             {
                 Title = Loc.T("Generatore casetta natalizia"),
                 Width = 1180,
-                Height = Math.Min(790.0, Math.Max(UiDockMaxHorizontalFreeOffset, SystemParameters.WorkArea.Height - 90.0)),
+                Height = Math.Min(790.0, Math.Max(620.0, SystemParameters.WorkArea.Height - 90.0)),
                 MinWidth = 820,
-                MinHeight = CompactMainWindowMinimumHeight,
-                MaxHeight = Math.Max(CompactMainWindowMinimumHeight, SystemParameters.WorkArea.Height - 40.0),
+                MinHeight = 600,
+                MaxHeight = Math.Max(600.0, SystemParameters.WorkArea.Height - 40.0),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner = this,
                 ResizeMode = ResizeMode.CanResize,
@@ -41,7 +41,7 @@ namespace Mitania
             var root = new Grid { Margin = new Thickness(12) };
             // The settings column is a fixed 390 wide with an 8-wide gutter, and the preview takes
             // the rest. The Auto second row holds the status and buttons across all three columns.
-            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(StandardRightSidebarWidth) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(390) });
             root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(8) });
             root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });

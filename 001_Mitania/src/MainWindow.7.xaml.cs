@@ -191,7 +191,7 @@ namespace Mitania
                 Point3D transformed = transform.Transform(ToPreviewPoint3D(point, origin, 0));
                 minZ = Math.Min(minZ, transformed.Z);
                 maxZ = Math.Max(maxZ, transformed.Z);
-                if (transformed.Z < -Math.Max(TinySelectionScale, thickness * 0.3))
+                if (transformed.Z < -Math.Max(0.4, thickness * 0.3))
                 {
                     belowBaseCount++;
                 }
@@ -362,7 +362,7 @@ namespace Mitania
             NormalizeOrDefault(ref roofNormal, new Vector3D(0, 0, 1));
 
             double verticalness = Math.Abs(roofNormal.Z);
-            if (verticalness < ScissorTrimAutoJoinToleranceMm || verticalness > 0.97)
+            if (verticalness < 0.08 || verticalness > 0.97)
             {
                 score += 180000.0;
             }
@@ -508,7 +508,7 @@ namespace Mitania
                 basePanel.Item,
             };
             bool layoutHasGables = panels.Any(HasAssemblyPreviewGablePeak);
-            int iterationLimit = Math.Max(TextGeometryCacheCapacity, panels.Count * Math.Max(8, edges.Count + 2));
+            int iterationLimit = Math.Max(32, panels.Count * Math.Max(8, edges.Count + 2));
             while (mounted.Count < panels.Count && iterationLimit-- > 0)
             {
                 AssemblyPreviewMountCandidate? bestCandidate = null;
@@ -738,9 +738,9 @@ namespace Mitania
             };
             if (treatAsRoof)
             {
-                normals.Add(RotateVectorAroundAxis(hingeNormal, targetTangent, CollapsedRightSidebarWidth));
+                normals.Add(RotateVectorAroundAxis(hingeNormal, targetTangent, 28));
                 normals.Add(RotateVectorAroundAxis(hingeNormal, targetTangent, -28));
-                normals.Add(RotateVectorAroundAxis(-hingeNormal, targetTangent, CollapsedRightSidebarWidth));
+                normals.Add(RotateVectorAroundAxis(-hingeNormal, targetTangent, 28));
                 normals.Add(RotateVectorAroundAxis(-hingeNormal, targetTangent, -28));
             }
 

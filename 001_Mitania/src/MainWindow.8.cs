@@ -127,8 +127,8 @@ namespace Mitania
         private static void SetConstructionPointPosition(WorkspaceItem item, Point point)
         {
             // Keeps the marker square on its larger side, never below
-            // AdvancedLineMinimumSegmentMm, and centred on the given point.
-            double size = Math.Max(AdvancedLineMinimumSegmentMm, Math.Max(item.Width, item.Height));
+            // 0.25, and centred on the given point.
+            double size = Math.Max(0.25, Math.Max(item.Width, item.Height));
             item.Width = size;
             item.Height = size;
             item.X = point.X - size * 0.5;

@@ -503,7 +503,7 @@ public partial class MainWindow
         // The tolerance is thickness times 0.35, but never below 1: thickness 6 gives 2.1 and
         // thickness 2 gives 1. A roof centre lower than the average supporting label by more than
         // that adds 35000.
-        if (transformedRoofCenter.Z < supportingCenter.Z - Math.Max(1.0, thickness * AdvancedLineHandleMinimumMm))
+        if (transformedRoofCenter.Z < supportingCenter.Z - Math.Max(1.0, thickness * 0.35))
         {
             score += 35000.0;
         }
