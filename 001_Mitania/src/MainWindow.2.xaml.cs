@@ -256,7 +256,7 @@ namespace Mitania
 
                 var result = Mitania.Localization.LocalizedMessageBox.Show(
                     this,
-                    Loc.F("Dynamic.121", System.Runtime.CompilerServices.FormattableStringFactory.Create("Vectorforge ha rilevato uno spazio utile ridotto ({0}).\n\n", new object[]{string.Format(CultureInfo.CurrentCulture, "{0:0} × {1:0}", workArea.Width, workArea.Height)})) +
+                    Loc.F("Dynamic.121", $"Vectorforge ha rilevato uno spazio utile ridotto ({string.Format(CultureInfo.CurrentCulture, "{0:0} × {1:0}", workArea.Width, workArea.Height)}).\n\n") +
                     "Vuoi attivare la modalità schermo piccolo?\n\nPannelli e barre verranno organizzati per lasciare più spazio al progetto. La scelta viene ricordata e potrai cambiarla in qualsiasi momento dalle Impostazioni.",
                     "Modalità schermo piccolo",
                     MessageBoxButton.YesNo,
