@@ -324,9 +324,9 @@ namespace Mitania
                 var sourcePoints = vertices.Select(vertex => transform.Transform(vertex.Point)).ToList();
                 var items = new List<WorkspaceItem>();
                 var figures = new List<List<WpfPoint>> { sourcePoints };
-                foreach (var sourcePoints2 in figures)
+                foreach (var figurePoints in figures)
                 {
-                    WorkspaceItem? sourcePolylineItem = CreateExternalPolylineItem(sourcePoints2, isClosed);
+                    WorkspaceItem? sourcePolylineItem = CreateExternalPolylineItem(figurePoints, isClosed);
                     if (sourcePolylineItem is null)
                     {
                         continue;

@@ -195,20 +195,20 @@ namespace Mitania
             AddDialogRow(cutToleranceControl, 1, "Semplificazione taglio (mm)", cutToleranceBox);
             AddDialogRow(cutToleranceControl, 2, "Semplificazione incisione/fill (mm)", engraveToleranceBox);
             AddDialogRow(cutToleranceControl, 3, "Punti quasi duplicati (mm)", duplicateToleranceBox);
-            var cutPreset4 = CreateDialogButton("Alta precisione");
-            var cutPreset2 = CreateDialogButton("Bilanciata / attuale");
-            var cutPreset1 = CreateDialogButton("File più leggero");
-            cutPreset4.MinWidth = 145;
-            cutPreset2.MinWidth = 160;
-            cutPreset1.MinWidth = 145;
+            var highPrecisionPreset = CreateDialogButton("Alta precisione");
+            var balancedPreset = CreateDialogButton("Bilanciata / attuale");
+            var lightFilePreset = CreateDialogButton("File più leggero");
+            highPrecisionPreset.MinWidth = 145;
+            balancedPreset.MinWidth = 160;
+            lightFilePreset.MinWidth = 145;
             var cutPresetPanel = new StackPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 Margin = new Thickness(0, 10, 0, 0)
             };
-            cutPresetPanel.Children.Add(cutPreset4);
-            cutPresetPanel.Children.Add(cutPreset2);
-            cutPresetPanel.Children.Add(cutPreset1);
+            cutPresetPanel.Children.Add(highPrecisionPreset);
+            cutPresetPanel.Children.Add(balancedPreset);
+            cutPresetPanel.Children.Add(lightFilePreset);
 
             var section1 = new StackPanel();
             section1.Children.Add(cutToleranceControl);
@@ -444,14 +444,14 @@ namespace Mitania
             // Index 2 of the decimals combo is 4 decimals, index 1 is 3 and index 0 is 2. The
             // presets change only precision and the two simplification tolerances. Every other
             // field keeps its current value.
-            cutPreset4.Click += (_, _) =>
+            highPrecisionPreset.Click += (_, _) =>
             {
                 decimalsCombo.SelectedIndex = 2;
                 cutToleranceBox.Text = "0.005";
                 engraveToleranceBox.Text = "0.005";
                 UpdateAdvancedGCodeDialogState();
             };
-            cutPreset2.Click += (_, _) =>
+            balancedPreset.Click += (_, _) =>
             {
                 decimalsCombo.SelectedIndex = 1;
                 cutToleranceBox.Text = "0.015";
@@ -460,7 +460,7 @@ namespace Mitania
             };
             // The engraving tolerance stays at 0.015 even in this preset, because the save handler
             // rejects any engraving value above 0.015.
-            cutPreset1.Click += (_, _) =>
+            lightFilePreset.Click += (_, _) =>
             {
                 decimalsCombo.SelectedIndex = 0;
                 cutToleranceBox.Text = "0.030";

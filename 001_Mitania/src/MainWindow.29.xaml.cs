@@ -709,8 +709,8 @@ public partial class MainWindow : System.Windows.Window
         }
 
         // Figures with fewer than 3 points are dropped before conversion.
-        var textingFigures = textFigures.Where(figure => figure.Count >= 3).ToList();
-        var textGeometries = textingFigures.Select(figure => BuildFrameGeometryFromFigures(new[] { figure })).ToList();
+        var polygonTextFigures = textFigures.Where(figure => figure.Count >= 3).ToList();
+        var textGeometries = polygonTextFigures.Select(figure => BuildFrameGeometryFromFigures(new[] { figure })).ToList();
         if (textGeometries.Count == 0)
         {
             return null;

@@ -87,7 +87,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
         // returned border only wraps it.
         canvas = gizmoCanvas;
         // 142 is the 128 canvas plus 7 padding on each side.
-        Border border2 = new Border
+        Border gizmoFrame = new Border
         {
             Width = 142.0,
             Height = 142.0,
@@ -149,7 +149,7 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
         gizmoCanvas.Children.Add(textBlock);
         Canvas.SetLeft(textBlock, 6.0);
         Canvas.SetTop(textBlock, 4.0);
-        return border2;
+        return gizmoFrame;
     }
 
     /// <summary>
@@ -199,14 +199,14 @@ public partial class MainWindow : System.Windows.Window, System.Windows.Markup.I
             {
                 continue;
             }
-            foreach (AssemblyCheckFeature feature2 in assemblyRow.MatchGroup)
+            foreach (AssemblyCheckFeature matchFeature in assemblyRow.MatchGroup)
             {
-                WorkspaceItem panelItem2 = ResolvePreviewOwnerItem(feature2.Item, panelItems, featureOwnerMap);
-                if (panelItem2 != null)
+                WorkspaceItem matchPanelItem = ResolvePreviewOwnerItem(matchFeature.Item, panelItems, featureOwnerMap);
+                if (matchPanelItem != null)
                 {
                     // Match-group features are flagged as the second side. Edge building and link
                     // strips split each pair on this flag.
-                    labels3D.Add(new AssemblyPreviewPairLabel3D(panelItem2, feature2.Center, feature2.Start, feature2.End, feature2.Kind, feature2.Gender, assemblyRow.PairNumber, IsSecondSide: true));
+                    labels3D.Add(new AssemblyPreviewPairLabel3D(matchPanelItem, matchFeature.Center, matchFeature.Start, matchFeature.End, matchFeature.Kind, matchFeature.Gender, assemblyRow.PairNumber, IsSecondSide: true));
                 }
             }
         }
