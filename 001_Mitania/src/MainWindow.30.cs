@@ -87,13 +87,13 @@ public partial class MainWindow
             };
             // Widening and union use the same absolute tolerance, so the bridge and the text
             // flatten alike before they are combined.
-            Geometry bridge = textGeometry.GetWidenedPathGeometry(bridgePen, ImageMaskFlattenToleranceMm, ToleranceType.Absolute);
+            Geometry bridge = textGeometry.GetWidenedPathGeometry(bridgePen, 0.06, ToleranceType.Absolute);
             PathGeometry combined = Geometry.Combine(
                 textGeometry,
                 bridge,
                 GeometryCombineMode.Union,
                 null,
-                ImageMaskFlattenToleranceMm,
+                0.06,
                 ToleranceType.Absolute);
             PathGeometry flattened = combined.GetFlattenedPathGeometry(0.02, ToleranceType.Absolute);
             // The union's closed figures include the outer rings and any inner rings that survive.

@@ -230,7 +230,7 @@ public partial class MainWindow
         }
 
         var holeHalfWidth = settings.HoleWidth / 2.0;
-        var innerGap = Math.Max(2.0, settings.TextMargin * AdvancedLineHandleMinimumMm);
+        var innerGap = Math.Max(2.0, settings.TextMargin * 0.35);
         var minHoleX = centers.Min(point => point.X);
         var maxHoleX = centers.Max(point => point.X);
         var holePitch = maxHoleX - minHoleX;
@@ -409,13 +409,13 @@ public partial class MainWindow
             var offset = (width - height) / 2.0;
             var leftX = center.X - offset;
             var rightX = center.X + offset;
-            for (var i = 0; i <= MaxTextWaveNodeCount; i++)
+            for (var i = 0; i <= 12; i++)
             {
                 var angle = Math.PI / 2.0 + Math.PI * i / 12.0;
                 samples.Add(new Point(leftX + Math.Cos(angle) * rectangleRadius, center.Y + Math.Sin(angle) * rectangleRadius));
             }
 
-            for (var i = 0; i <= MaxTextWaveNodeCount; i++)
+            for (var i = 0; i <= 12; i++)
             {
                 var angle = -Math.PI / 2.0 + Math.PI * i / 12.0;
                 samples.Add(new Point(rightX + Math.Cos(angle) * rectangleRadius, center.Y + Math.Sin(angle) * rectangleRadius));
@@ -426,13 +426,13 @@ public partial class MainWindow
             var offset = (height - width) / 2.0;
             var topY = center.Y - offset;
             var bottomY = center.Y + offset;
-            for (var i = 0; i <= MaxTextWaveNodeCount; i++)
+            for (var i = 0; i <= 12; i++)
             {
                 var angle = Math.PI + Math.PI * i / 12.0;
                 samples.Add(new Point(center.X + Math.Cos(angle) * rectangleRadius, topY + Math.Sin(angle) * rectangleRadius));
             }
 
-            for (var i = 0; i <= MaxTextWaveNodeCount; i++)
+            for (var i = 0; i <= 12; i++)
             {
                 var angle = Math.PI * i / 12.0;
                 samples.Add(new Point(center.X + Math.Cos(angle) * rectangleRadius, bottomY + Math.Sin(angle) * rectangleRadius));
@@ -539,7 +539,7 @@ public partial class MainWindow
     {
         // The diamond half-size is 4.5% of the shorter side, capped at 7. A 100×60 frame gives 2.7
         // before clamping.
-        var diamondRadius = Math.Clamp(Math.Min(settings.Width, settings.Height) * 0.045, NodeDragExternalSnapDistance, 7.0);
+        var diamondRadius = Math.Clamp(Math.Min(settings.Width, settings.Height) * 0.045, 2.5, 7.0);
         var cornerRadius = settings.ShapeIndex switch
         {
             1 => settings.Radius,

@@ -74,7 +74,7 @@ namespace Mitania
             CloseGaps = true,
             KeepHoles = false,
             PreferLargestContour = false,
-            TargetResolution = ShapeAwareNestingHoleFillBudgetMs,
+            TargetResolution = 1800,
             KeepOriginalImage = true,
             BezierSmoothStrength = 46,
             ResultOperation = OperationKind.Engrave,

@@ -141,12 +141,12 @@ namespace Mitania
                 _ => 960
             };
 
-            if (options.TargetResolution >= ArrayOperationHardCreatedItemLimit)
+            if (options.TargetResolution >= 1200)
             {
                 return Math.Clamp(options.TargetResolution, 512, 2400);
             }
 
-            if (maxDimension <= MaximumRectangleCornerRadiusHandleDistancePixels)
+            if (maxDimension <= 80)
             {
                 resolution = Math.Min(resolution, 512);
             }
@@ -558,7 +558,7 @@ namespace Mitania
 
                 var points = SimplifyOpenPolyline(
                     trace.Points,
-                    Math.Max(AdvancedLineMinimumSegmentMm, options.SimplifyTolerancePx * (0.28 + cleanup * 0.45)));
+                    Math.Max(0.25, options.SimplifyTolerancePx * (0.28 + cleanup * 0.45)));
                 if (points.Count < 2)
                 {
                     continue;
@@ -613,7 +613,7 @@ namespace Mitania
                 Math.Max(2, options.MinFeaturePixels / 2),
                 Math.Max(0.2, options.SimplifyTolerancePx * 0.55));
             traces = traces
-                .Where(t => !t.IsClosed && ComputePolylineLength(t.Points) >= Math.Max(3, options.MinFeaturePixels * DefaultWorkspaceStrokeThickness))
+                .Where(t => !t.IsClosed && ComputePolylineLength(t.Points) >= Math.Max(3, options.MinFeaturePixels * 0.6))
                 .OrderByDescending(t => ComputePolylineLength(t.Points))
                 .Take(80)
                 .ToList();
@@ -805,7 +805,7 @@ namespace Mitania
                     unique.Add(key);
                     // Counting stops once the cap is passed, because only the comparison against
                     // small counts matters.
-                    if (unique.Count > ShapeCornerMaximumPointCount)
+                    if (unique.Count > 256)
                     {
                         return unique.Count;
                     }

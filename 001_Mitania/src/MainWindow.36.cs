@@ -27,7 +27,7 @@ namespace Mitania
         /// Returns 0 when options are null or rotary is off, and callers treat 0.001 or less as
         /// invalid. Fit-to-object is used only if a summary has non-empty bounds taller than 0.001
         /// mm. Otherwise a positive RotaryCircumferenceMm wins over the diameter, and the result is
-        /// clamped to 1..WorkspaceZoomMaxScale.
+        /// clamped to 1..100000.
         /// </summary>
         private static double ResolveRotaryLogicalWorkpieceCircumferenceMm(LaserJobOptions options, LaserJobSummary summary = null)
         {
@@ -40,13 +40,13 @@ namespace Mitania
             // degrees whatever the diameter is.
             if (options.RotaryUseObjectHeightAsCircumference && summary != null && !summary.Bounds.IsEmpty && summary.Bounds.Height > 0.001)
             {
-                return Math.Clamp(summary.Bounds.Height, 1.0, WorkspaceZoomMaxScale);
+                return Math.Clamp(summary.Bounds.Height, 1.0, 100000.0);
             }
 
             double physicalCircumference = options.RotaryCircumferenceMm > 0.0
                 ? options.RotaryCircumferenceMm
                 : ResolveRotaryPhysicalWorkpieceCircumferenceMm(options);
-            return Math.Clamp(physicalCircumference, 1.0, WorkspaceZoomMaxScale);
+            return Math.Clamp(physicalCircumference, 1.0, 100000.0);
         }
 
         /// <summary>
@@ -373,13 +373,13 @@ namespace Mitania
 
             // The Y value is first turned into surface millimetres on the workpiece: Y divided by
             // the logical circumference, times the physical circumference. That is then divided by
-            // the drive circumference and multiplied by CompactRightSidebarWidth. For example, on
+            // the drive circumference and multiplied by 360. For example, on
             // rollers with physical 200 mm and drive 50 mm, Y at a quarter of the logical
             // circumference gives 50 mm of surface, which is one full roller turn.
             double physicalSurfaceMm = logicalCircumferenceMm > 0.001
                 ? convertedY / logicalCircumferenceMm * physicalWorkpieceCircumferenceMm
                 : convertedY;
-            double commandValue = physicalSurfaceMm / driveCircumferenceMm * CompactRightSidebarWidth;
+            double commandValue = physicalSurfaceMm / driveCircumferenceMm * 360.0;
             string aToken = "A" + Fmt(commandValue);
 
             // The A word goes right after X if there is one, otherwise right after the command
@@ -432,7 +432,7 @@ namespace Mitania
         }
 
         /// <summary>
-        /// Drops null points, non-finite values and speeds outside 0..WorkspaceZoomMaxScale, and
+        /// Drops null points, non-finite values and speeds outside 0..100000, and
         /// copies offsets clamped to ±5 mm. Speeds that are equal after rounding to 6 decimals keep
         /// the last one in source order. The result is sorted ascending and keeps at most the 64
         /// slowest points.
@@ -443,12 +443,12 @@ namespace Mitania
                 .Where(point => point != null
                     && double.IsFinite(point.SpeedMmMin)
                     && point.SpeedMmMin >= 0.0
-                    && point.SpeedMmMin <= WorkspaceZoomMaxScale
+                    && point.SpeedMmMin <= 100000.0
                     && double.IsFinite(point.OffsetMm)
                     && double.IsFinite(point.InitialOffsetMm))
                 .Select(point => new ScanningOffsetCalibrationPoint
                 {
-                    SpeedMmMin = Math.Clamp(point.SpeedMmMin, 0.0, WorkspaceZoomMaxScale),
+                    SpeedMmMin = Math.Clamp(point.SpeedMmMin, 0.0, 100000.0),
                     OffsetMm = Math.Clamp(point.OffsetMm, -5.0, 5.0),
                     InitialOffsetMm = Math.Clamp(point.InitialOffsetMm, -5.0, 5.0)
                 })

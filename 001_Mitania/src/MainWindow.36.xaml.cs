@@ -11,15 +11,13 @@ namespace Mitania;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Both constants also act as tracing parameters. MultiLaserMaximumWorkspaces caps skeleton
-    /// pruning length at 10 px, and ScissorTrimAutoJoinToleranceMm floors the outline simplify
-    /// tolerance, in pixels.
+    /// The most workspaces multi-laser mode holds, and the distance within which scissor-trim
+    /// ends join.
     /// </summary>
     private const int MultiLaserMaximumWorkspaces = 10;     private const double ScissorTrimAutoJoinToleranceMm = 0.08;
 
     /// <summary>
-    /// Also used as the multiplier for the centerline fragment merge gap, so changing it changes
-    /// tracing.
+    /// Snap distance used while a node is dragged.
     /// </summary>
     private const double NodeDragExternalSnapDistance = 2.5;
 
@@ -105,7 +103,7 @@ public partial class MainWindow : Window
             width,
             height,
             minAreaPixels: Math.Max(2, minAreaPixels),
-            simplifyTolerancePx: Math.Max(ScissorTrimAutoJoinToleranceMm, simplifyTolerancePx));
+            simplifyTolerancePx: Math.Max(0.08, simplifyTolerancePx));
 
         if (traces.Count == 0)
             return traces;
@@ -438,9 +436,7 @@ public partial class MainWindow : Window
                 // Clean once more after simplification so loops stay smooth in CAM.
                 simplified = SmoothClosedPolyline(simplified, 1);
                 simplified = ChaikinSmoothClosedPolyline(simplified, 1);
-                // DefaultWorkspaceStrokeThickness serves here only as a 0.6 multiplier, so
-                // changing the stroke default also changes contour simplification.
-                simplified = SimplifyClosedPolyline(simplified, Math.Max(0.22, conservativeTolerance * DefaultWorkspaceStrokeThickness));
+                simplified = SimplifyClosedPolyline(simplified, Math.Max(0.22, conservativeTolerance * 0.6));
                 if (simplified.Count >= 3)
                     result.Add(new TracedPolyline(true, simplified));
             }
@@ -464,12 +460,12 @@ public partial class MainWindow : Window
         // Do not let skeleton pruning remove fine internal text. Short internal
         // lines are exactly what laser users need for eyes, mouth, tiny letters.
         if (minFeaturePixels > 1)
-            PruneShortSkeletonBranches(mask, width, height, Math.Min(minFeaturePixels, MultiLaserMaximumWorkspaces));
+            PruneShortSkeletonBranches(mask, width, height, Math.Min(minFeaturePixels, 10));
 
         var traces = BuildSkeletonPolylines(mask, width, height, simplifyTolerancePx);
 
         // Fragment repair belongs in vector space, not raster space.
-        return MergeNearbyOpenTraces(traces, Math.Max(2.0, simplifyTolerancePx * NodeDragExternalSnapDistance), 45);
+        return MergeNearbyOpenTraces(traces, Math.Max(2.0, simplifyTolerancePx * 2.5), 45);
     }
 
     private static void ZhangSuenThin(bool[] mask, int width, int height)

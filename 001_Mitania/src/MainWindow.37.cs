@@ -116,16 +116,16 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
             Title = Loc.T("Array circolare"),
             Owner = this,
             Width = 430.0,
-            MinWidth = StandardRightSidebarWidth,
+            MinWidth = 390.0,
             SizeToContent = SizeToContent.Height,
-            MaxHeight = Math.Max(410.0, SystemParameters.WorkArea.Height - MaximumRectangleCornerRadiusHandleDistancePixels),
+            MaxHeight = Math.Max(410.0, SystemParameters.WorkArea.Height - 80.0),
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ResizeMode = ResizeMode.NoResize,
             Background = TryFindResource("PanelBackgroundBrush") as Brush ?? new SolidColorBrush(Color.FromRgb(32, 34, 38)),
             Foreground = TryFindResource("PrimaryTextBrush") as Brush ?? Brushes.White
         };
 
-        Grid root = new Grid { Margin = new Thickness(ScissorTrimHitViewportPixels) };
+        Grid root = new Grid { Margin = new Thickness(14.0) };
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -194,12 +194,12 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0.0, ScissorTrimHitViewportPixels, 0.0, 0.0)
+            Margin = new Thickness(0.0, 14.0, 0.0, 0.0)
         };
         // With IsCancel, Escape closes the dialog without a result. With IsDefault on the create
         // button, Enter runs validation.
         Button cancelButton = new Button { Content = Loc.T("Annulla"), MinWidth = 82.0, Margin = new Thickness(0.0, 0.0, 8.0, 0.0), Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsCancel = true };
-        Button createButton = new Button { Content = Loc.T("Crea array"), MinWidth = SvgDefaultPixelsPerInch, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
+        Button createButton = new Button { Content = Loc.T("Crea array"), MinWidth = 96.0, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
         buttonsPanel.Children.Add(cancelButton);
         buttonsPanel.Children.Add(createButton);
         Grid.SetRow(buttonsPanel, 8);
@@ -240,17 +240,17 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         {
             Title = Loc.T("Duplica con offset"),
             Owner = this,
-            Width = StandardRightSidebarWidth,
-            MinWidth = CompactRightSidebarWidth,
+            Width = 390.0,
+            MinWidth = 360.0,
             SizeToContent = SizeToContent.Height,
-            MaxHeight = Math.Max(320.0, SystemParameters.WorkArea.Height - MaximumRectangleCornerRadiusHandleDistancePixels),
+            MaxHeight = Math.Max(320.0, SystemParameters.WorkArea.Height - 80.0),
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ResizeMode = ResizeMode.NoResize,
             Background = TryFindResource("PanelBackgroundBrush") as Brush ?? new SolidColorBrush(Color.FromRgb(32, 34, 38)),
             Foreground = TryFindResource("PrimaryTextBrush") as Brush ?? Brushes.White
         };
 
-        Grid root = new Grid { Margin = new Thickness(ScissorTrimHitViewportPixels) };
+        Grid root = new Grid { Margin = new Thickness(14.0) };
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -278,10 +278,10 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0.0, ScissorTrimHitViewportPixels, 0.0, 0.0)
+            Margin = new Thickness(0.0, 14.0, 0.0, 0.0)
         };
         Button cancelButton = new Button { Content = Loc.T("Annulla"), MinWidth = 82.0, Margin = new Thickness(0.0, 0.0, 8.0, 0.0), Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsCancel = true };
-        Button createButton = new Button { Content = Loc.T("Duplica"), MinWidth = SvgDefaultPixelsPerInch, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
+        Button createButton = new Button { Content = Loc.T("Duplica"), MinWidth = 96.0, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
         buttonsPanel.Children.Add(cancelButton);
         buttonsPanel.Children.Add(createButton);
         Grid.SetRow(buttonsPanel, 4);
@@ -316,17 +316,17 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         {
             Title = Loc.T("Array lineare"),
             Owner = this,
-            Width = StandardRightSidebarWidth,
-            MinWidth = CompactRightSidebarWidth,
+            Width = 390.0,
+            MinWidth = 360.0,
             SizeToContent = SizeToContent.Height,
-            MaxHeight = Math.Max(340.0, SystemParameters.WorkArea.Height - MaximumRectangleCornerRadiusHandleDistancePixels),
+            MaxHeight = Math.Max(340.0, SystemParameters.WorkArea.Height - 80.0),
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ResizeMode = ResizeMode.NoResize,
             Background = TryFindResource("PanelBackgroundBrush") as Brush ?? new SolidColorBrush(Color.FromRgb(32, 34, 38)),
             Foreground = TryFindResource("PrimaryTextBrush") as Brush ?? Brushes.White
         };
 
-        Grid root = new Grid { Margin = new Thickness(ScissorTrimHitViewportPixels) };
+        Grid root = new Grid { Margin = new Thickness(14.0) };
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -357,10 +357,10 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0.0, ScissorTrimHitViewportPixels, 0.0, 0.0)
+            Margin = new Thickness(0.0, 14.0, 0.0, 0.0)
         };
         Button cancelButton = new Button { Content = Loc.T("Annulla"), MinWidth = 82.0, Margin = new Thickness(0.0, 0.0, 8.0, 0.0), Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsCancel = true };
-        Button createButton = new Button { Content = Loc.T("Crea array"), MinWidth = SvgDefaultPixelsPerInch, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
+        Button createButton = new Button { Content = Loc.T("Crea array"), MinWidth = 96.0, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
         buttonsPanel.Children.Add(cancelButton);
         buttonsPanel.Children.Add(createButton);
         Grid.SetRow(buttonsPanel, 5);
@@ -395,8 +395,8 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         {
             Title = Loc.T(title),
             Owner = this,
-            Width = StandardRightSidebarWidth,
-            MinWidth = CompactRightSidebarWidth,
+            Width = 390.0,
+            MinWidth = 360.0,
             SizeToContent = SizeToContent.Height,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ResizeMode = ResizeMode.NoResize,
@@ -404,7 +404,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
             Foreground = TryFindResource("PrimaryTextBrush") as Brush ?? Brushes.White
         };
 
-        Grid root = new Grid { Margin = new Thickness(ScissorTrimHitViewportPixels) };
+        Grid root = new Grid { Margin = new Thickness(14.0) };
         // Rows: 0 help, 1–2 gaps, 3 spacer, 4 buttons.
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -432,10 +432,10 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         {
             Orientation = Orientation.Horizontal,
             HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0.0, ScissorTrimHitViewportPixels, 0.0, 0.0)
+            Margin = new Thickness(0.0, 14.0, 0.0, 0.0)
         };
         Button cancelButton = new Button { Content = Loc.T("Annulla"), MinWidth = 82.0, Margin = new Thickness(0.0, 0.0, 8.0, 0.0), Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsCancel = true };
-        Button createButton = new Button { Content = Loc.T("Riempi"), MinWidth = SvgDefaultPixelsPerInch, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
+        Button createButton = new Button { Content = Loc.T("Riempi"), MinWidth = 96.0, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
         buttonsPanel.Children.Add(cancelButton);
         buttonsPanel.Children.Add(createButton);
         Grid.SetRow(buttonsPanel, 4);

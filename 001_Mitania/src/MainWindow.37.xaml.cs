@@ -150,7 +150,7 @@ namespace Mitania
             }
 
             // The tolerance never goes below 0.75, however small maxGap is.
-            mergedPoints = SimplifyOpenPolyline(mergedPoints, Math.Max(0.75, maxGap * AdvancedLineHandleMinimumMm));
+            mergedPoints = SimplifyOpenPolyline(mergedPoints, Math.Max(0.75, maxGap * 0.35));
 
             if (mergedPoints.Count < 2)
             {
@@ -469,8 +469,8 @@ namespace Mitania
                 return closed;
             }
 
-            // The spacing never goes below AdvancedLineHandleMinimumMm.
-            double safeSegmentLength = Math.Max(AdvancedLineHandleMinimumMm, segmentLength);
+            // The spacing never goes below 0.35.
+            double safeSegmentLength = Math.Max(0.35, segmentLength);
             var resampled = new List<Point>();
 
             for (int index = 0; index < closed.Count; index++)
@@ -822,22 +822,22 @@ namespace Mitania
             bool hasTransparency = prep.TransparentPixelRatio >= 0.02;
             bool isColorStrokeDrawing = !hasTransparency &&
                                         prep.AverageSaturation <= 0.10 &&
-                                        prep.BrightPixelRatio >= TinySelectionScale &&
+                                        prep.BrightPixelRatio >= 0.4 &&
                                         prep.DarkPixelRatio >= 0.010 &&
                                         prep.DarkPixelRatio <= 0.38 &&
                                         prep.EdgePixelRatio >= 0.11;
             bool isThinLineDrawing = prep.EdgePixelRatio >= 0.045 &&
                                      prep.EdgePixelRatio <= 0.18 &&
-                                     prep.ColorBucketCount <= MaximumFavoriteFolders;
+                                     prep.ColorBucketCount <= 20;
             // isPhotoLike also requires isThinLineDrawing.
-            bool isPhotoLike = prep.SubjectPixelRatio >= ImageMaskFlattenToleranceMm &&
+            bool isPhotoLike = prep.SubjectPixelRatio >= 0.06 &&
                                prep.SubjectPixelRatio <= 0.88 &&
                                prep.DarkPixelRatio >= 0.015 &&
                                prep.DarkPixelRatio <= 0.24 &&
                                prep.AverageSaturation >= 0.12 &&
-                               prep.ColorBucketCount <= MaximumFavoriteFolders &&
+                               prep.ColorBucketCount <= 20 &&
                                isThinLineDrawing;
-            bool isNoisyImage = prep.ColorBucketCount >= ShapeAwareNestingRepairMaxItemsPerPass ||
+            bool isNoisyImage = prep.ColorBucketCount >= 28 ||
                                 prep.EdgePixelRatio >= 0.18 ||
                                 prep.AverageSaturation <= 0.08;
 

@@ -581,7 +581,7 @@ public partial class MainWindow
         {
             // A group snaps the delta, while a single item snaps its resulting absolute angle.
             // With a step of 15, 22 becomes 15 and 23 becomes 30.
-            double groupAngle = shiftDown ? SnapAngleToStep(delta, ShapeAwareNestingAngularStepDegrees) : delta;
+            double groupAngle = shiftDown ? SnapAngleToStep(delta, 15.0) : delta;
             bool previousApplyingDistanceConstraints = _applyingDistanceConstraints;
             _applyingDistanceConstraints = true;
             try
@@ -611,7 +611,7 @@ public partial class MainWindow
         double newAngle = NormalizeDegrees(_rotationStartAngleDegrees + delta);
         if (shiftDown)
         {
-            newAngle = SnapAngleToStep(newAngle, ShapeAwareNestingAngularStepDegrees);
+            newAngle = SnapAngleToStep(newAngle, 15.0);
         }
 
         _selectedItem.RotationDegrees = newAngle;

@@ -1036,9 +1036,8 @@ public partial class MainWindow : Window
         }
 
         var sweep = end - start;
-        // Dividing by 12° rounds up, so a 20° sweep gives 2, but the count is never below
-        // MaxTextWaveNodeCount.
-        var segments = Math.Max(MaxTextWaveNodeCount, (int)Math.Ceiling(sweep / arcSegmentAngle));
+        // Dividing by 12° rounds up, so a 20° sweep gives 2, but the count is never below 12.
+        var segments = Math.Max(12, (int)Math.Ceiling(sweep / arcSegmentAngle));
         System.Windows.Point? previous = null;
 
         // Using <= yields segments + 1 sample points, and so exactly `segments` line items.

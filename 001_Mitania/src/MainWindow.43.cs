@@ -59,7 +59,7 @@ namespace Mitania
             double areaWidth = Math.Max(settings.Width, 150.0);
             // Gap between cells. At width 200 with 11 columns, 200/11*0.06 is about 1.09, which is
             // raised to the 1.6 floor.
-            double betweenSpacing = Math.Clamp(areaWidth / Math.Max(1, columns) * ImageMaskFlattenToleranceMm, 1.6, 3.0);
+            double betweenSpacing = Math.Clamp(areaWidth / Math.Max(1, columns) * 0.06, 1.6, 3.0);
             // If cells would come out narrower than 26 mm, they are fixed at 26 and the sheet is
             // widened to fit. For example, 21 columns at width 150 gives about 5.05, so the width
             // becomes 12 + 21*26 + 20*1.6 = 590.
@@ -326,7 +326,7 @@ namespace Mitania
             double originX = 0.0;
             double originY = 0.0;
             // The row count ends up in 5..10.
-            int rows = Math.Clamp(settings.Rows, 5, MultiLaserMaximumWorkspaces);
+            int rows = Math.Clamp(settings.Rows, 5, 10);
             double speed = settings.MinSpeed;
             double power = settings.MinPower;
 

@@ -816,7 +816,7 @@ namespace Mitania
         {
             // Flat caps keep line ends at their exact geometric endpoints.
             shape.StrokeLineJoin = PenLineJoin.Miter;
-            shape.StrokeMiterLimit = WorkspaceViewPadding;
+            shape.StrokeMiterLimit = 24.0;
             shape.StrokeStartLineCap = PenLineCap.Flat;
             shape.StrokeEndLineCap = PenLineCap.Flat;
             shape.SnapsToDevicePixels = true;

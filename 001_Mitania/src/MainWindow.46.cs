@@ -509,7 +509,7 @@ namespace Mitania
             end = new Point(endX, endY);
             colorHex = GetSelectedQuoteColorHex();
             // Thickness is clamped rather than rejected. Example: 5 becomes 3.0.
-            strokeScale = Math.Clamp(strokeScale, TinySelectionScale, 3.0);
+            strokeScale = Math.Clamp(strokeScale, 0.4, 3.0);
             showArrowheads = QuoteArrowHeadsCheckBox.IsChecked == true;
 
             // The second-arm boxes are parsed only for angles, so stale text in them cannot block
@@ -641,7 +641,7 @@ namespace Mitania
             showArrowheads = QuoteArrowHeadsCheckBox.IsChecked == true;
             if (!TryParseDoubleInvariant(QuoteStrokeScaleTextBox.Text, out strokeScale))
                 return false;
-            strokeScale = Math.Clamp(strokeScale, TinySelectionScale, 3.0);
+            strokeScale = Math.Clamp(strokeScale, 0.4, 3.0);
             return true;
         }
 

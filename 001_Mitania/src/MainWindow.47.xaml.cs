@@ -227,19 +227,19 @@ IsHitTestVisible = false
 // Math.Max keeps each cross line from running back past the offset on very small items.
 placeholder.Children.Add(new Line
 {
-X1 = RotationHandleOffset,
-Y1 = RotationHandleOffset,
-X2 = Math.Max(RotationHandleOffset, item.Width - RotationHandleOffset),
-Y2 = Math.Max(RotationHandleOffset, item.Height - RotationHandleOffset),
+X1 = 18.0,
+Y1 = 18.0,
+X2 = Math.Max(18.0, item.Width - 18.0),
+Y2 = Math.Max(18.0, item.Height - 18.0),
 Stroke = new SolidColorBrush(Color.FromRgb(108, 126, 149)),
 StrokeThickness = 1
 });
 placeholder.Children.Add(new Line
 {
-X1 = Math.Max(RotationHandleOffset, item.Width - RotationHandleOffset),
-Y1 = RotationHandleOffset,
-X2 = RotationHandleOffset,
-Y2 = Math.Max(RotationHandleOffset, item.Height - RotationHandleOffset),
+X1 = Math.Max(18.0, item.Width - 18.0),
+Y1 = 18.0,
+X2 = 18.0,
+Y2 = Math.Max(18.0, item.Height - 18.0),
 Stroke = new SolidColorBrush(Color.FromRgb(108, 126, 149)),
 StrokeThickness = 1
 });

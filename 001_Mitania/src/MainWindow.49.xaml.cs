@@ -165,7 +165,7 @@ public partial class MainWindow : Window
         LaserPlannedPath container)
     {
         // The tolerance scales with the larger shape. For example, a 200 mm container gives 200 *
-        // 0.0015 = 0.3, which is then clamped to the range between the two constants. A NaN,
+        // 0.0015 = 0.3, which is then clamped to 0.08..0.35. A NaN,
         // infinite or non-positive size falls back to the lower bound.
         var scale = Math.Max(
             Math.Max(path.Bounds.Width, path.Bounds.Height),
@@ -173,13 +173,13 @@ public partial class MainWindow : Window
 
         if (double.IsNaN(scale) || double.IsInfinity(scale) || scale <= 0.0)
         {
-            return ScissorTrimAutoJoinToleranceMm;
+            return 0.08;
         }
 
         return Math.Clamp(
             scale * 0.0015,
-            ScissorTrimAutoJoinToleranceMm,
-            AdvancedLineHandleMinimumMm);
+            0.08,
+            0.35);
     }
 
     private static double GetClosedPathArea(IReadOnlyList<Point> path)

@@ -512,7 +512,7 @@ namespace Mitania
                 MinHeight = 280;
                 // MaxHeight takes precedence over Height in WPF. If this limit is below 610, the
                 // expanded height set by the notes toggle is capped to it.
-                MaxHeight = MainWindow.StandardMainWindowMinimumHeight;
+                MaxHeight = 760;
                 WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 ResizeMode = ResizeMode.NoResize;
                 // Manual sizing means the Height values set in code decide the window size, both
@@ -529,7 +529,7 @@ namespace Mitania
 
                 Border root = new Border
                 {
-                    Padding = new Thickness(RotationHandleOffset),
+                    Padding = new Thickness(18),
                     Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(14, 18, 24)),
                     BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(46, 122, 180)),
                     BorderThickness = new Thickness(1)
@@ -548,7 +548,7 @@ namespace Mitania
                 panel.Children.Add(new TextBlock
                 {
                     Text = Loc.F("Dynamic.189", $"Versione installata: {result.CurrentVersion}\nNuova versione: {result.AvailableVersion}"),
-                    FontSize = ScissorTrimHitViewportPixels,
+                    FontSize = 14,
                     Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(220, 230, 238)),
                     Margin = new Thickness(0, 0, 0, 10)
                 });
@@ -570,7 +570,7 @@ namespace Mitania
                     Content = _notesPanel,
                     VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                     HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-                    Padding = new Thickness(ScissorTrimHitViewportPixels)
+                    Padding = new Thickness(14)
                 };
 
                 // Collapsed takes no layout space, so the first height of 310 has no room reserved
@@ -653,7 +653,7 @@ namespace Mitania
                     MinWidth = 120,
                     Height = 34,
                     Margin = new Thickness(8, 0, 0, 0),
-                    Padding = new Thickness(ScissorTrimHitViewportPixels, 4, ScissorTrimHitViewportPixels, 4),
+                    Padding = new Thickness(14, 4, 14, 4),
                     FontWeight = FontWeights.SemiBold,
                     Foreground = Brushes.White,
                     Background = new SolidColorBrush(primary ? System.Windows.Media.Color.FromRgb(0, 104, 180) : System.Windows.Media.Color.FromRgb(31, 38, 48)),

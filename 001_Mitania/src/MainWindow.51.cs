@@ -413,9 +413,9 @@ namespace Mitania
                         break;
 
                     case "recentfiles":
-                        SelectRecentEntriesCount(maximumRecentProjectsCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
+                        SelectRecentEntriesCount(maximumRecentProjectsCombo, 10, 10);
                         rememberRecentImportedFilesCheck.IsChecked = false;
-                        SelectRecentEntriesCount(maximumRecentImportedFilesCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
+                        SelectRecentEntriesCount(maximumRecentImportedFilesCombo, 10, 10);
                         rememberLastFileDialogFoldersCheck.IsChecked = false;
                         // Clearing both flags cancels any clear that was requested earlier in this
                         // session. Favorite folders are not touched by this reset.

@@ -62,7 +62,7 @@ namespace Mitania
                 Title = Loc.T("Ponticelli e taglio tratteggiato"),
                 Owner = this,
                 Width = 520,
-                MinHeight = StandardRightSidebarWidth,
+                MinHeight = 390,
                 SizeToContent = SizeToContent.Height,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 ResizeMode = ResizeMode.NoResize,

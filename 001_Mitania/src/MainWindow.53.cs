@@ -480,7 +480,7 @@ public partial class MainWindow
 
             // Each notch changes the zoom by a fixed 0.12 whatever the wheel delta, e.g. 1.00 to
             // 1.12, capped at 5.
-            double scale = Math.Clamp(previewScale.ScaleX + (e.Delta > 0 ? 0.12 : -0.12), AdvancedLineMinimumSegmentMm, 5d);
+            double scale = Math.Clamp(previewScale.ScaleX + (e.Delta > 0 ? 0.12 : -0.12), 0.25, 5d);
             previewScale.ScaleX = scale;
             previewScale.ScaleY = scale;
             e.Handled = true;

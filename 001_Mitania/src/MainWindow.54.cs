@@ -80,7 +80,7 @@ namespace Mitania
 				imageTraceOptions.BackgroundTolerance = ui.BackgroundToleranceSlider.Value;
 				imageTraceOptions.KeepOriginalImage = ui.KeepOriginalCheck.IsChecked == true;
 				imageTraceOptions.RasterOutputMode = ImageTraceRasterOutputMode.None;
-				imageTraceOptions.TargetResolution = ShapeAwareNestingHoleFillBudgetMs;
+				imageTraceOptions.TargetResolution = 1800;
 				imageTraceOptions.BezierSmoothStrength = ui.SmoothnessSlider.Value;
 				return imageTraceOptions;
 			}
@@ -275,7 +275,7 @@ namespace Mitania
 					ui.ModeCombo.SelectedIndex = 2;
 					ui.ManualThresholdSlider.Value = 160.0;
 					ui.MinFeatureSlider.Value = 72.0;
-					ui.SmoothnessSlider.Value = UiDockRevealDistance;
+					ui.SmoothnessSlider.Value = 46.0;
 					ui.InvertCheck.IsChecked = false;
 				}
 				finally
@@ -592,7 +592,7 @@ namespace Mitania
 			{
 				// Each slider step doubles the speed: a value of 3 gives 8×, and the result is
 				// capped at 256×.
-				return Math.Clamp(Math.Pow(2.0, speedSlider.Value), AdvancedLineMinimumSegmentMm, 256.0);
+				return Math.Clamp(Math.Pow(2.0, speedSlider.Value), 0.25, 256.0);
 			}
 
 			internal Point ToCanvas(Point p)
@@ -694,7 +694,7 @@ namespace Mitania
 				{
 					return cachedPen;
 				}
-				SolidColorBrush solidColorBrush = new SolidColorBrush(Color.FromArgb(alpha, (byte)ShapeAwareNestingHoleFillMaxItemsPerPass, 113, 200));
+				SolidColorBrush solidColorBrush = new SolidColorBrush(Color.FromArgb(alpha, 36, 113, 200));
 				// Brush and pen are frozen because the same instances are reused across many
 				// segments.
 				solidColorBrush.Freeze();

@@ -523,19 +523,19 @@ namespace Mitania
             {
                 OperationKind.Engrave => (
                     Math.Clamp(preferences.DefaultEngravePowerPercent, 0, 100),
-                    Math.Clamp(preferences.DefaultEngraveWorkSpeed, 0.001, WorkspaceZoomMaxScale),
+                    Math.Clamp(preferences.DefaultEngraveWorkSpeed, 0.001, 100000.0),
                     0.2),
                 OperationKind.EngraveFill => (
                     Math.Clamp(preferences.DefaultFillPowerPercent, 0, 100),
-                    Math.Clamp(preferences.DefaultFillWorkSpeed, 0.001, WorkspaceZoomMaxScale),
+                    Math.Clamp(preferences.DefaultFillWorkSpeed, 0.001, 100000.0),
                     Math.Clamp(preferences.DefaultFillSpacing, 0.05, 5.0)),
                 OperationKind.Guide => (
                     Math.Clamp(preferences.DefaultGuidePowerPercent, 0, 100),
-                    Math.Clamp(preferences.DefaultGuideWorkSpeed, 0.001, WorkspaceZoomMaxScale),
+                    Math.Clamp(preferences.DefaultGuideWorkSpeed, 0.001, 100000.0),
                     0.2),
                 _ => (
                     Math.Clamp(preferences.DefaultCutPowerPercent, 0, 100),
-                    Math.Clamp(preferences.DefaultCutWorkSpeed, 0.001, WorkspaceZoomMaxScale),
+                    Math.Clamp(preferences.DefaultCutWorkSpeed, 0.001, 100000.0),
                     0.2)
             };
         }
@@ -548,7 +548,7 @@ namespace Mitania
             return (
                 Math.Min(minimum, maximum),
                 maximum,
-                Math.Clamp(preferences.DefaultImageWorkSpeed, 0.001, WorkspaceZoomMaxScale),
+                Math.Clamp(preferences.DefaultImageWorkSpeed, 0.001, 100000.0),
                 0.2);
         }
 
@@ -647,7 +647,7 @@ namespace Mitania
             {
                 if (double.IsFinite(value) && value > 0)
                 {
-                    _appConfig.Preferences.DefaultImageWorkSpeed = Math.Clamp(value, 0.001, WorkspaceZoomMaxScale);
+                    _appConfig.Preferences.DefaultImageWorkSpeed = Math.Clamp(value, 0.001, 100000.0);
                 }
 
                 return;
@@ -665,7 +665,7 @@ namespace Mitania
                 return;
             }
 
-            var clamped = Math.Clamp(value, 0.001, WorkspaceZoomMaxScale);
+            var clamped = Math.Clamp(value, 0.001, 100000.0);
             switch (operation)
             {
                 case OperationKind.Engrave:
@@ -720,16 +720,16 @@ namespace Mitania
 
         private double GetDefaultFillOverscanPercent()
         {
-            var percent = _appConfig?.Preferences?.DefaultFillOverscanPercent ?? NodeDragExternalSnapDistance;
+            var percent = _appConfig?.Preferences?.DefaultFillOverscanPercent ?? 2.5;
             // A non-finite stored value falls back in the same way as a missing one. Otherwise the
             // value is kept within 0 to 50.
-            return double.IsFinite(percent) ? Math.Clamp(percent, 0, 50) : NodeDragExternalSnapDistance;
+            return double.IsFinite(percent) ? Math.Clamp(percent, 0, 50) : 2.5;
         }
 
         private double GetDefaultImageOverscanPercent()
         {
-            var percent = _appConfig?.Preferences?.DefaultImageOverscanPercent ?? NodeDragExternalSnapDistance;
-            return double.IsFinite(percent) ? Math.Clamp(percent, 0, 50) : NodeDragExternalSnapDistance;
+            var percent = _appConfig?.Preferences?.DefaultImageOverscanPercent ?? 2.5;
+            return double.IsFinite(percent) ? Math.Clamp(percent, 0, 50) : 2.5;
         }
 
         private void RememberDefaultLayerOverscanPercent(WorkspaceLayer layer, double value)

@@ -323,13 +323,13 @@ namespace Mitania
             }
             internal void OnZoomOut(object sender, RoutedEventArgs e)
             {
-                state.PreviewZoom = bhd(state.PreviewZoom - AdvancedLineMinimumSegmentMm);
+                state.PreviewZoom = bhd(state.PreviewZoom - 0.25);
                 kdq();
                 kdl();
             }
             internal void OnZoomIn(object sender, RoutedEventArgs e)
             {
-                state.PreviewZoom = bhd(state.PreviewZoom + AdvancedLineMinimumSegmentMm);
+                state.PreviewZoom = bhd(state.PreviewZoom + 0.25);
                 kdq();
                 kdl();
             }
@@ -412,8 +412,8 @@ namespace Mitania
                     lastAssemblyPointer = p;
                     // Rotation is 0.48 degrees of yaw per horizontal pixel. Pitch is clamped to
                     // [-82, 82] degrees.
-                    state.PreviewYawDegrees = (state.PreviewYawDegrees + d.X * 0.48) % CompactRightSidebarWidth;
-                    state.PreviewPitchDegrees = Math.Max(-82.0, Math.Min(82.0, state.PreviewPitchDegrees - d.Y * TinySelectionScale));
+                    state.PreviewYawDegrees = (state.PreviewYawDegrees + d.X * 0.48) % 360.0;
+                    state.PreviewPitchDegrees = Math.Max(-82.0, Math.Min(82.0, state.PreviewPitchDegrees - d.Y * 0.4));
                     kdo();
                     e.Handled = true;
                     return;
@@ -712,7 +712,7 @@ namespace Mitania
             public double minY;
             internal Point MapToPreview(Point point)
             {
-                return new Point(ScissorTrimHitViewportPixels + (point.X - minX) * scale, ScissorTrimHitViewportPixels + (point.Y - minY) * scale);
+                return new Point(14.0 + (point.X - minX) * scale, 14.0 + (point.Y - minY) * scale);
             }
         }
 

@@ -458,7 +458,7 @@ public partial class MainWindow
                 // internal figure.
                 double internalSpeedMmPerMin = LaserSpeedUnits.FromDisplayUnit(numericValue, CurrentSpeedUnitMode);
                 // NaN, infinity, zero and negative speeds are rejected.
-                if (!double.IsFinite(internalSpeedMmPerMin) || internalSpeedMmPerMin <= 0 || internalSpeedMmPerMin > WorkspaceZoomMaxScale)
+                if (!double.IsFinite(internalSpeedMmPerMin) || internalSpeedMmPerMin <= 0 || internalSpeedMmPerMin > 100000.0)
                 {
                     return false;
                 }

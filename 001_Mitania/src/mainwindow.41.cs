@@ -71,9 +71,8 @@ namespace Mitania
             double pitchY = ResolveTemplatePitch(settings.Height, settings.MarginY, settings.Rows, settings.PitchY, settings.UseManualPitch);
             double firstX = ResolveTemplateFirstCenter(settings.Width, settings.MarginX, settings.Columns, settings.UseManualPitch);
             double firstY = ResolveTemplateFirstCenter(settings.Height, settings.MarginY, settings.Rows, settings.UseManualPitch);
-            // The mark's half-length is 45% of the element's drawn size, capped at 7 px and never
-            // below NodeDragExternalSnapDistance.
-            double mark = Math.Max(NodeDragExternalSnapDistance, Math.Min(settings.ElementSize * scale * 0.45, 7));
+            // The mark's half-length is 45% of the element's drawn size, capped at 7 px and never below 2.5.
+            double mark = Math.Max(2.5, Math.Min(settings.ElementSize * scale * 0.45, 7));
 
             for (int row = 0; row < settings.Rows; row++)
             {
