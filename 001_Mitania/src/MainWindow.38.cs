@@ -10,7 +10,6 @@ using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Net.WebSockets;
 using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
@@ -489,7 +488,7 @@ public partial class MainWindow
         string angleText = groupRotation
             ? enteredAngleDegrees.ToString("0.###", CultureInfo.CurrentCulture)
             : NormalizeDegrees(enteredAngleDegrees).ToString("0.###", CultureInfo.CurrentCulture);
-        UpdateStatus(groupRotation ? Loc.F("FinalDynamic.047", FormattableStringFactory.Create("Rotazione gruppo di {0}° applicata.", new object[] { angleText })) : $"Rotazione impostata a {angleText}°.");
+        UpdateStatus(groupRotation ? Loc.F("FinalDynamic.047", $"Rotazione gruppo di {angleText}° applicata.") : $"Rotazione impostata a {angleText}°.");
     }
 
     private void BeginRotate(Point canvasPoint)

@@ -16,7 +16,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -104,7 +103,7 @@ namespace Mitania
                     {
                         // Shell failures, such as a folder removed between the check and the
                         // launch, end up here as a warning that includes the exception message.
-                        LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.110", FormattableStringFactory.Create("Impossibile aprire la cartella.\n{0}", ex.Message)), "Cartelle preferite", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+                        LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.110", $"Impossibile aprire la cartella.\n{ex.Message}"), "Cartelle preferite", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
                     }
                 }
             }
@@ -209,7 +208,7 @@ namespace Mitania
                 }
                 catch (Exception ex)
                 {
-                    updateStatusText.Text = Loc.F("Dynamic.111", FormattableStringFactory.Create("Errore aggiornamento: {0}", ex.Message));
+                    updateStatusText.Text = Loc.F("Dynamic.111", $"Errore aggiornamento: {ex.Message}");
                 }
             }
             internal string BuildUpdateModeText()
@@ -249,7 +248,7 @@ namespace Mitania
                 }
                 catch (Exception ex)
                 {
-                    updateStatusText.Text = Loc.F("Dynamic.112", FormattableStringFactory.Create("Errore download aggiornamento: {0}", ex.Message));
+                    updateStatusText.Text = Loc.F("Dynamic.112", $"Errore download aggiornamento: {ex.Message}");
                     LocalizedMessageBox.Show(dialog, updateStatusText.Text, Loc.T("Aggiornamento"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
                 }
             }
@@ -270,7 +269,7 @@ namespace Mitania
                 catch (Exception ex)
                 {
                     // Failures either in creating the folder or in opening it both arrive here.
-                    LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.113", FormattableStringFactory.Create("Non sono riuscito ad aprire la cartella update.\n\n{0}", ex.Message)), "Aggiornamento", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
+                    LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.113", $"Non sono riuscito ad aprire la cartella update.\n\n{ex.Message}"), "Aggiornamento", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Exclamation);
                 }
             }
             internal bool IsToolbarItemAvailable(TopToolbarPreferenceDefinition definition)

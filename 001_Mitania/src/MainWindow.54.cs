@@ -141,7 +141,7 @@ namespace Mitania
 					// Clearing the result stops the fade, node and smoothness handlers from
 					// redrawing a preview that no longer matches the settings.
 					latestResult = null;
-					ui.PreviewStatus.Text = Loc.F("Dynamic.116", System.Runtime.CompilerServices.FormattableStringFactory.Create("Rimozione sfondo non disponibile: {0}", new object[] { ex.Message }));
+					ui.PreviewStatus.Text = Loc.F("Dynamic.116", $"Rimozione sfondo non disponibile: {ex.Message}");
 					ui.DiagnosticsText.Text = string.Empty;
 					return;
 				}
@@ -187,7 +187,7 @@ namespace Mitania
 						// When fill groups are present, the fill-group summary is shown. Otherwise
 						// Bézier segments choose the Bézier summary, and failing that the node
 						// count is shown.
-						ui.DiagnosticsText.Text = ((fillGroupCount > 0) ? Loc.F("Dynamic.117", System.Runtime.CompilerServices.FormattableStringFactory.Create("{0}  •  Esterni {1}  •  Centerline {2}  •  Aree piene {3}\nNodi {4:N0}  •  {5:0} ms", new object[] { "Vectorforge", outerCount, centerlineCount, fillGroupCount, nodeCount, result.Diagnostics.TotalDuration.TotalMilliseconds })) : ((bezierCount > 0) ? $"{"Vectorforge"}  •  Esterni {outerCount}  •  Dettagli {detailCount}  •  Fori {holeCount}\nBezier native {bezierCount:N0}  •  {result.Diagnostics.TotalDuration.TotalMilliseconds:0} ms" : $"{"Vectorforge"}  •  Esterni {outerCount}  •  Dettagli {detailCount}  •  Centerline {centerlineCount}\nNodi {nodeCount:N0}  •  {result.Diagnostics.TotalDuration.TotalMilliseconds:0} ms"));
+						ui.DiagnosticsText.Text = ((fillGroupCount > 0) ? Loc.F("Dynamic.117", $"{"Vectorforge"}  •  Esterni {outerCount}  •  Centerline {centerlineCount}  •  Aree piene {fillGroupCount}\nNodi {nodeCount:N0}  •  {result.Diagnostics.TotalDuration.TotalMilliseconds:0} ms") : ((bezierCount > 0) ? $"{"Vectorforge"}  •  Esterni {outerCount}  •  Dettagli {detailCount}  •  Fori {holeCount}\nBezier native {bezierCount:N0}  •  {result.Diagnostics.TotalDuration.TotalMilliseconds:0} ms" : $"{"Vectorforge"}  •  Esterni {outerCount}  •  Dettagli {detailCount}  •  Centerline {centerlineCount}\nNodi {nodeCount:N0}  •  {result.Diagnostics.TotalDuration.TotalMilliseconds:0} ms"));
 						ui.GenerateButton.IsEnabled = true;
 					}
 				}
@@ -201,7 +201,7 @@ namespace Mitania
 						return;
 					}
 					latestResult = null;
-					ui.PreviewStatus.Text = Loc.F("Dynamic.118", System.Runtime.CompilerServices.FormattableStringFactory.Create("Anteprima non disponibile: {0}", new object[] { ex.Message }));
+					ui.PreviewStatus.Text = Loc.F("Dynamic.118", $"Anteprima non disponibile: {ex.Message}");
 					ui.DiagnosticsText.Text = string.Empty;
 					ui.GenerateButton.IsEnabled = true;
 				}
