@@ -711,8 +711,8 @@ public partial class MainWindow : Window
         var result = new List<TracedPolyline>();
         foreach (var node in nodes)
         {
-            int nx = (int)node.X;
-            int ny = (int)node.Y;
+            int nx = node.X;
+            int ny = node.Y;
             foreach (int startIdx in GetSkeletonNeighbors(mask, width, height, nx, ny))
             {
                 int sx = startIdx % width;
@@ -731,11 +731,11 @@ public partial class MainWindow : Window
                 {
                     pts.Add(new Point(current.X + 0.5, current.Y + 0.5));
                     int previdx = prev.Y * width + prev.X;
-                    var neighbors = GetSkeletonNeighbors(mask, width, height, (int)current.X, (int)current.Y);
+                    var neighbors = GetSkeletonNeighbors(mask, width, height, current.X, current.Y);
                     neighbors.RemoveAll(i => i == previdx);
 
                     // Stop at both nodes and endpoints. This prevents false ring traces.
-                    if (GetSkeletonNeighbors(mask, width, height, (int)current.X, (int)current.Y).Count != 2 || neighbors.Count == 0)
+                    if (GetSkeletonNeighbors(mask, width, height, current.X, current.Y).Count != 2 || neighbors.Count == 0)
                         break;
 
                     int next = neighbors[0];
@@ -775,7 +775,7 @@ public partial class MainWindow : Window
                     {
                         pts.Add(new Point(current.X + 0.5, current.Y + 0.5));
                         int previdx = prev.Y * width + prev.X;
-                        var neighbors = GetSkeletonNeighbors(mask, width, height, (int)current.X, (int)current.Y);
+                        var neighbors = GetSkeletonNeighbors(mask, width, height, current.X, current.Y);
                         neighbors.RemoveAll(i2 => i2 == previdx);
                         if (neighbors.Count == 0)
                             break;

@@ -444,7 +444,7 @@ namespace Mitania
 			{
 				// This is the Euclidean distance in RGB space, ranging from 0 to about 441.7 (the
 				// full diagonal of the 255 cube).
-				return Math.Sqrt(Math.Pow((double)(int)s.R - localAvgR, 2.0) + Math.Pow((double)(int)s.G - localAvgG, 2.0) + Math.Pow((double)(int)s.B - localAvgB, 2.0));
+				return Math.Sqrt(Math.Pow(s.R - localAvgR, 2.0) + Math.Pow(s.G - localAvgG, 2.0) + Math.Pow(s.B - localAvgB, 2.0));
 			}
 		}
 		private sealed class DxfInsertTransform
