@@ -657,8 +657,7 @@ public partial class MainWindow : Window
 
     private WorkspaceItem CreateDxfPreviewItem(string filePath, double x, double y)
     {
-        var item = WorkspaceItem.CreateImage(x, y, 180, 120, filePath, true);
-        return item;
+        return WorkspaceItem.CreateImage(x, y, 180, 120, filePath, true);
     }
 
     private List<WorkspaceItem> CreateItemsFromDxf(string filePath, System.Windows.Point insertPoint)
