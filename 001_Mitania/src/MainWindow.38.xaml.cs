@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                             }
 
                             // The cursor moves with the group so that rows keep their relative
-                            // position. Line 250 recomputes X from the shifted bounds, so this
+                            // position. X is recomputed below from the shifted bounds, so this
                             // mainly carries the Y offset.
                             cursorX += dx;
                             cursorY += dy;
