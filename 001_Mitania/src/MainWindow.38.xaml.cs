@@ -273,14 +273,14 @@ public partial class MainWindow : Window
                         importedCount++;
                     }
 
-                    var svgBounds2 = GetItemsBounds(svgItems);
+                    var placedSvgBounds = GetItemsBounds(svgItems);
                     // When the bounds are empty, a fixed step advances the cursor instead of the
                     // bounds edge.
-                    cursorX = svgBounds2.IsEmpty ? cursorX + 238 : svgBounds2.Right + spacing;
+                    cursorX = placedSvgBounds.IsEmpty ? cursorX + 238 : placedSvgBounds.Right + spacing;
                     if (cursorX > wrapWidth)
                     {
                         cursorX = startCanvasPoint.X;
-                        cursorY = svgBounds2.IsEmpty ? cursorY + 238 : svgBounds2.Bottom + spacing;
+                        cursorY = placedSvgBounds.IsEmpty ? cursorY + 238 : placedSvgBounds.Bottom + spacing;
                     }
                 }
             }
