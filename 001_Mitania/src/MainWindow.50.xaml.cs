@@ -15,11 +15,9 @@ private static List<string> BuildProfessionalGCodeHeader(
     LaserSafetyPreflightReport preflight)
 {
     var header = new List<string>();
-    // Counts Cut operations; the value is printed under "cut" on line 39.
-    int guideCount = summary.PlannedPaths.Count(path => path.Operation == OperationKind.Cut);
+    int cutCount = summary.PlannedPaths.Count(path => path.Operation == OperationKind.Cut);
     int engraveCount = summary.PlannedPaths.Count(path => IsEngraveLikeOperation(path.Operation));
-    // Counts Guide operations; the value is printed under "guide".
-    int marksCount = summary.PlannedPaths.Count(path => path.Operation == OperationKind.Guide);
+    int guideCount = summary.PlannedPaths.Count(path => path.Operation == OperationKind.Guide);
     string modeDescription = GetLaserJobCoordinateModeDescription(options);
     string laserModeSummary = GetLaserModeSummary(options, summary);
 
@@ -34,7 +32,7 @@ private static List<string> BuildProfessionalGCodeHeader(
         header.Add("; Bounds: not available");
     header.Add($"; Machine: {Fmt(options.MachineWidth)} x {Fmt(options.MachineHeight)} mm");
     header.Add($"; Laser: {SanitizeGCodeHeaderText(options.LaserType)}, {laserModeSummary}, max S{options.MaxSValue}");
-    header.Add($"; Paths: cut {guideCount}, engrave {engraveCount}, guide {marksCount}, segments {summary.TotalSegments}");
+    header.Add($"; Paths: cut {cutCount}, engrave {engraveCount}, guide {guideCount}, segments {summary.TotalSegments}");
     // The header shows at least one pass even when Passes is zero or negative.
     header.Add($"; Cut @ {FormatSpeedForUnitWithFeed(options.WorkSpeed, options.SpeedUnitMode)}, {Fmt(options.PowerPercent)}% power, passes {Math.Max(1, options.Passes)}");
     header.Add($"; Engrave @ {FormatSpeedForUnitWithFeed(options.EngraveWorkSpeed, options.SpeedUnitMode)}, {Fmt(options.EngravePowerPercent)}% power, passes {Math.Max(1, options.EngravePasses)}");
