@@ -900,8 +900,8 @@ public partial class MainWindow : Window
             ? _defaultTextFontFamily
             : text.FontFamilyName;
         item.RotationDegrees = text.RotationDegrees;
-        // This is a rough size estimate that line 561 replaces. Example: 5 characters at size 10
-        // give width 32.5 and height 13.5.
+        // This is a rough size estimate that the caller's resize replaces. Example: 5
+        // characters at size 10 give width 32.5 and height 13.5.
         item.Width = Math.Max(0.1, text.Value.Length * fontSize * 0.65);
         item.Height = Math.Max(0.1, fontSize * 1.35);
         item.Name = "DXF TEXT";

@@ -324,7 +324,7 @@ private string BuildLaserGCode(LaserJobOptions options, LaserJobSummary summary)
                 writer.currentPosition = new Point(0, 0);
             }
             // Restores absolute mode and G54 before the custom end block, so it starts from a
-            // known state. The block itself may change modes, which lines 297–299 reset before M2.
+            // known state. The block itself may change modes, which the lines below reset before M2.
             lines.Add("G90");
             lines.Add("G54");
             writer.EmitCustomGCode("fine job", options.CustomEndGCode);

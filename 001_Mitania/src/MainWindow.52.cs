@@ -305,8 +305,8 @@ namespace Mitania
             {
                 bool isRounded = shapeCombo.SelectedIndex == 1;
                 bool hasDecoration = decorationCombo.SelectedIndex != 0;
-                // The comparison with 0 treats the enum's zero value as "no holes". Line 336 does
-                // the same. Hole layout None must stay at zero for this to hold.
+                // The comparison with 0 treats the enum's zero value as "no holes". Hole layout None
+                // must stay at zero for this to hold.
                 bool hasHoles = GetSelectedHoleLayout() != 0;
                 // Likewise, the zero value of FrameHoleKind means not a slot.
                 bool isSlot = GetSelectedHoleKind() != 0;
