@@ -326,18 +326,8 @@ namespace Mitania
                 textMarginRow.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
                 textPositionRow.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
                 integrateTextOffsetCheck.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
-                Grid outlineOffsetRow = textOutlineOffsetRow;
-                Visibility outlineOffsetVisibility;
                 // The outline offset is shown only with text and integration both on.
-                if (!(hasText & integrateTextOffsetCheck.IsChecked.GetValueOrDefault()))
-                {
-                    outlineOffsetVisibility = Visibility.Collapsed;
-                }
-                else
-                {
-                    outlineOffsetVisibility = Visibility.Visible;
-                }
-                outlineOffsetRow.Visibility = outlineOffsetVisibility;
+                textOutlineOffsetRow.Visibility = (hasText & integrateTextOffsetCheck.IsChecked.GetValueOrDefault() ? Visibility.Visible : Visibility.Collapsed);
                 textOffsetXRow.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
                 textOffsetYRow.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
                 textRotationRow.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
