@@ -577,7 +577,7 @@ public partial class MainWindow
             return;
         }
 
-        // Normalizing with allowUseProfile keeps the use-profile choice as a valid mode. The
+        // Normalizing with allowProfile keeps the use-profile choice as a valid mode. The
         // comparison ignores case, so stored values differing only in case count as unchanged.
         string scanMode = NormalizeScanDirectionMode(rawScanMode, allowProfile: true);
         if (string.Equals(layer.ScanDirectionMode, scanMode, StringComparison.OrdinalIgnoreCase))
