@@ -777,7 +777,7 @@ namespace Mitania
             EnsureWorkspaceSurfaceSize();
 
             // 2 units and the padding on both sides are taken off, with a floor of 1. A 1000-wide
-            // host with padding 20 gives 958.
+            // host with padding 24 gives 950.
             var viewportWidth = Math.Max(1.0, WorkspaceHostBorder.ActualWidth - 2.0 - WorkspaceViewPadding * 2.0);
             var viewportHeight = Math.Max(1.0, WorkspaceHostBorder.ActualHeight - 2.0 - WorkspaceViewPadding * 2.0);
             // Width is NaN unless set explicitly; the fallback uses ActualWidth with a floor of
@@ -808,9 +808,9 @@ namespace Mitania
             double maxOffsetX;
             // When the scaled content is no wider than the viewport, the offset may range only as
             // far as keeps every edge inside, so the content can slide within the spare room. When
-            // it is wider, the bounds swap so the viewport always stays covered. With padding 20,
-            // a viewport of 958 and scale 1, content 0..500 gives a range of 20..478. Content
-            // 0..2000 gives -1022..20.
+            // it is wider, the bounds swap so the viewport always stays covered. With padding 24,
+            // a viewport of 950 and scale 1, content 0..500 gives a range of 24..474. Content
+            // 0..2000 gives -1026..24.
             if (scaledWidth <= viewportWidth)
             {
                 minOffsetX = WorkspaceViewPadding - contentBounds.Left * scaleX;
