@@ -10,7 +10,6 @@ using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Net.WebSockets;
 using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
@@ -489,7 +488,7 @@ public partial class MainWindow
         string angleText = groupRotation
             ? enteredAngleDegrees.ToString("0.###", CultureInfo.CurrentCulture)
             : NormalizeDegrees(enteredAngleDegrees).ToString("0.###", CultureInfo.CurrentCulture);
-        UpdateStatus(groupRotation ? Loc.F("FinalDynamic.047", FormattableStringFactory.Create("Rotazione gruppo di {0}° applicata.", new object[] { angleText })) : $"Rotazione impostata a {angleText}°.");
+        UpdateStatus(groupRotation ? Loc.F("FinalDynamic.047", $"Rotazione gruppo di {angleText}° applicata.") : $"Rotazione impostata a {angleText}°.");
     }
 
     private void BeginRotate(Point canvasPoint)
@@ -581,7 +580,7 @@ public partial class MainWindow
         {
             // A group snaps the delta, while a single item snaps its resulting absolute angle.
             // With a step of 15, 22 becomes 15 and 23 becomes 30.
-            double groupAngle = shiftDown ? SnapAngleToStep(delta, ShapeAwareNestingAngularStepDegrees) : delta;
+            double groupAngle = shiftDown ? SnapAngleToStep(delta, 15.0) : delta;
             bool previousApplyingDistanceConstraints = _applyingDistanceConstraints;
             _applyingDistanceConstraints = true;
             try
@@ -611,7 +610,7 @@ public partial class MainWindow
         double newAngle = NormalizeDegrees(_rotationStartAngleDegrees + delta);
         if (shiftDown)
         {
-            newAngle = SnapAngleToStep(newAngle, ShapeAwareNestingAngularStepDegrees);
+            newAngle = SnapAngleToStep(newAngle, 15.0);
         }
 
         _selectedItem.RotationDegrees = newAngle;

@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                             }
 
                             // The cursor moves with the group so that rows keep their relative
-                            // position. Line 250 recomputes X from the shifted bounds, so this
+                            // position. X is recomputed below from the shifted bounds, so this
                             // mainly carries the Y offset.
                             cursorX += dx;
                             cursorY += dy;
@@ -273,14 +273,14 @@ public partial class MainWindow : Window
                         importedCount++;
                     }
 
-                    var svgBounds2 = GetItemsBounds(svgItems);
+                    var placedSvgBounds = GetItemsBounds(svgItems);
                     // When the bounds are empty, a fixed step advances the cursor instead of the
                     // bounds edge.
-                    cursorX = svgBounds2.IsEmpty ? cursorX + 238 : svgBounds2.Right + spacing;
+                    cursorX = placedSvgBounds.IsEmpty ? cursorX + 238 : placedSvgBounds.Right + spacing;
                     if (cursorX > wrapWidth)
                     {
                         cursorX = startCanvasPoint.X;
-                        cursorY = svgBounds2.IsEmpty ? cursorY + 238 : svgBounds2.Bottom + spacing;
+                        cursorY = placedSvgBounds.IsEmpty ? cursorY + 238 : placedSvgBounds.Bottom + spacing;
                     }
                 }
             }
@@ -657,8 +657,7 @@ public partial class MainWindow : Window
 
     private WorkspaceItem CreateDxfPreviewItem(string filePath, double x, double y)
     {
-        var item = WorkspaceItem.CreateImage(x, y, 180, 120, filePath, true);
-        return item;
+        return WorkspaceItem.CreateImage(x, y, 180, 120, filePath, true);
     }
 
     private List<WorkspaceItem> CreateItemsFromDxf(string filePath, System.Windows.Point insertPoint)
@@ -901,8 +900,8 @@ public partial class MainWindow : Window
             ? _defaultTextFontFamily
             : text.FontFamilyName;
         item.RotationDegrees = text.RotationDegrees;
-        // This is a rough size estimate that line 561 replaces. Example: 5 characters at size 10
-        // give width 32.5 and height 13.5.
+        // This is a rough size estimate that the caller's resize replaces. Example: 5
+        // characters at size 10 give width 32.5 and height 13.5.
         item.Width = Math.Max(0.1, text.Value.Length * fontSize * 0.65);
         item.Height = Math.Max(0.1, fontSize * 1.35);
         item.Name = "DXF TEXT";
@@ -1036,9 +1035,8 @@ public partial class MainWindow : Window
         }
 
         var sweep = end - start;
-        // Dividing by 12° rounds up, so a 20° sweep gives 2, but the count is never below
-        // MaxTextWaveNodeCount.
-        var segments = Math.Max(MaxTextWaveNodeCount, (int)Math.Ceiling(sweep / arcSegmentAngle));
+        // Dividing by 12° rounds up, so a 20° sweep gives 2, but the count is never below 12.
+        var segments = Math.Max(12, (int)Math.Ceiling(sweep / arcSegmentAngle));
         System.Windows.Point? previous = null;
 
         // Using <= yields segments + 1 sample points, and so exactly `segments` line items.

@@ -305,8 +305,8 @@ namespace Mitania
             {
                 bool isRounded = shapeCombo.SelectedIndex == 1;
                 bool hasDecoration = decorationCombo.SelectedIndex != 0;
-                // The comparison with 0 treats the enum's zero value as "no holes". Line 336 does
-                // the same. Hole layout None must stay at zero for this to hold.
+                // The comparison with 0 treats the enum's zero value as "no holes". Hole layout None
+                // must stay at zero for this to hold.
                 bool hasHoles = GetSelectedHoleLayout() != 0;
                 // Likewise, the zero value of FrameHoleKind means not a slot.
                 bool isSlot = GetSelectedHoleKind() != 0;
@@ -326,18 +326,8 @@ namespace Mitania
                 textMarginRow.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
                 textPositionRow.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
                 integrateTextOffsetCheck.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
-                Grid outlineOffsetRow = textOutlineOffsetRow;
-                Visibility outlineOffsetVisibility;
                 // The outline offset is shown only with text and integration both on.
-                if (!(hasText & integrateTextOffsetCheck.IsChecked.GetValueOrDefault()))
-                {
-                    outlineOffsetVisibility = Visibility.Collapsed;
-                }
-                else
-                {
-                    outlineOffsetVisibility = Visibility.Visible;
-                }
-                outlineOffsetRow.Visibility = outlineOffsetVisibility;
+                textOutlineOffsetRow.Visibility = (hasText & integrateTextOffsetCheck.IsChecked.GetValueOrDefault() ? Visibility.Visible : Visibility.Collapsed);
                 textOffsetXRow.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
                 textOffsetYRow.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);
                 textRotationRow.Visibility = (hasText ? Visibility.Visible : Visibility.Collapsed);

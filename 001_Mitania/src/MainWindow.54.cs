@@ -80,7 +80,7 @@ namespace Mitania
 				imageTraceOptions.BackgroundTolerance = ui.BackgroundToleranceSlider.Value;
 				imageTraceOptions.KeepOriginalImage = ui.KeepOriginalCheck.IsChecked == true;
 				imageTraceOptions.RasterOutputMode = ImageTraceRasterOutputMode.None;
-				imageTraceOptions.TargetResolution = ShapeAwareNestingHoleFillBudgetMs;
+				imageTraceOptions.TargetResolution = 1800;
 				imageTraceOptions.BezierSmoothStrength = ui.SmoothnessSlider.Value;
 				return imageTraceOptions;
 			}
@@ -141,7 +141,7 @@ namespace Mitania
 					// Clearing the result stops the fade, node and smoothness handlers from
 					// redrawing a preview that no longer matches the settings.
 					latestResult = null;
-					ui.PreviewStatus.Text = Loc.F("Dynamic.116", System.Runtime.CompilerServices.FormattableStringFactory.Create("Rimozione sfondo non disponibile: {0}", new object[] { ex.Message }));
+					ui.PreviewStatus.Text = Loc.F("Dynamic.116", $"Rimozione sfondo non disponibile: {ex.Message}");
 					ui.DiagnosticsText.Text = string.Empty;
 					return;
 				}
@@ -187,7 +187,7 @@ namespace Mitania
 						// When fill groups are present, the fill-group summary is shown. Otherwise
 						// Bézier segments choose the Bézier summary, and failing that the node
 						// count is shown.
-						ui.DiagnosticsText.Text = ((fillGroupCount > 0) ? Loc.F("Dynamic.117", System.Runtime.CompilerServices.FormattableStringFactory.Create("{0}  •  Esterni {1}  •  Centerline {2}  •  Aree piene {3}\nNodi {4:N0}  •  {5:0} ms", new object[] { "Vectorforge", outerCount, centerlineCount, fillGroupCount, nodeCount, result.Diagnostics.TotalDuration.TotalMilliseconds })) : ((bezierCount > 0) ? $"{"Vectorforge"}  •  Esterni {outerCount}  •  Dettagli {detailCount}  •  Fori {holeCount}\nBezier native {bezierCount:N0}  •  {result.Diagnostics.TotalDuration.TotalMilliseconds:0} ms" : $"{"Vectorforge"}  •  Esterni {outerCount}  •  Dettagli {detailCount}  •  Centerline {centerlineCount}\nNodi {nodeCount:N0}  •  {result.Diagnostics.TotalDuration.TotalMilliseconds:0} ms"));
+						ui.DiagnosticsText.Text = ((fillGroupCount > 0) ? Loc.F("Dynamic.117", $"{"Vectorforge"}  •  Esterni {outerCount}  •  Centerline {centerlineCount}  •  Aree piene {fillGroupCount}\nNodi {nodeCount:N0}  •  {result.Diagnostics.TotalDuration.TotalMilliseconds:0} ms") : ((bezierCount > 0) ? $"{"Vectorforge"}  •  Esterni {outerCount}  •  Dettagli {detailCount}  •  Fori {holeCount}\nBezier native {bezierCount:N0}  •  {result.Diagnostics.TotalDuration.TotalMilliseconds:0} ms" : $"{"Vectorforge"}  •  Esterni {outerCount}  •  Dettagli {detailCount}  •  Centerline {centerlineCount}\nNodi {nodeCount:N0}  •  {result.Diagnostics.TotalDuration.TotalMilliseconds:0} ms"));
 						ui.GenerateButton.IsEnabled = true;
 					}
 				}
@@ -201,7 +201,7 @@ namespace Mitania
 						return;
 					}
 					latestResult = null;
-					ui.PreviewStatus.Text = Loc.F("Dynamic.118", System.Runtime.CompilerServices.FormattableStringFactory.Create("Anteprima non disponibile: {0}", new object[] { ex.Message }));
+					ui.PreviewStatus.Text = Loc.F("Dynamic.118", $"Anteprima non disponibile: {ex.Message}");
 					ui.DiagnosticsText.Text = string.Empty;
 					ui.GenerateButton.IsEnabled = true;
 				}
@@ -275,7 +275,7 @@ namespace Mitania
 					ui.ModeCombo.SelectedIndex = 2;
 					ui.ManualThresholdSlider.Value = 160.0;
 					ui.MinFeatureSlider.Value = 72.0;
-					ui.SmoothnessSlider.Value = UiDockRevealDistance;
+					ui.SmoothnessSlider.Value = 46.0;
 					ui.InvertCheck.IsChecked = false;
 				}
 				finally
@@ -444,7 +444,7 @@ namespace Mitania
 			{
 				// This is the Euclidean distance in RGB space, ranging from 0 to about 441.7 (the
 				// full diagonal of the 255 cube).
-				return Math.Sqrt(Math.Pow((double)(int)s.R - localAvgR, 2.0) + Math.Pow((double)(int)s.G - localAvgG, 2.0) + Math.Pow((double)(int)s.B - localAvgB, 2.0));
+				return Math.Sqrt(Math.Pow(s.R - localAvgR, 2.0) + Math.Pow(s.G - localAvgG, 2.0) + Math.Pow(s.B - localAvgB, 2.0));
 			}
 		}
 		private sealed class DxfInsertTransform
@@ -592,7 +592,7 @@ namespace Mitania
 			{
 				// Each slider step doubles the speed: a value of 3 gives 8×, and the result is
 				// capped at 256×.
-				return Math.Clamp(Math.Pow(2.0, speedSlider.Value), AdvancedLineMinimumSegmentMm, 256.0);
+				return Math.Clamp(Math.Pow(2.0, speedSlider.Value), 0.25, 256.0);
 			}
 
 			internal Point ToCanvas(Point p)
@@ -694,7 +694,7 @@ namespace Mitania
 				{
 					return cachedPen;
 				}
-				SolidColorBrush solidColorBrush = new SolidColorBrush(Color.FromArgb(alpha, (byte)ShapeAwareNestingHoleFillMaxItemsPerPass, 113, 200));
+				SolidColorBrush solidColorBrush = new SolidColorBrush(Color.FromArgb(alpha, 36, 113, 200));
 				// Brush and pen are frozen because the same instances are reused across many
 				// segments.
 				solidColorBrush.Freeze();

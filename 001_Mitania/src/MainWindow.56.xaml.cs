@@ -458,7 +458,7 @@ public partial class MainWindow
                 // internal figure.
                 double internalSpeedMmPerMin = LaserSpeedUnits.FromDisplayUnit(numericValue, CurrentSpeedUnitMode);
                 // NaN, infinity, zero and negative speeds are rejected.
-                if (!double.IsFinite(internalSpeedMmPerMin) || internalSpeedMmPerMin <= 0 || internalSpeedMmPerMin > WorkspaceZoomMaxScale)
+                if (!double.IsFinite(internalSpeedMmPerMin) || internalSpeedMmPerMin <= 0 || internalSpeedMmPerMin > 100000.0)
                 {
                     return false;
                 }
@@ -577,7 +577,7 @@ public partial class MainWindow
             return;
         }
 
-        // Normalizing with allowUseProfile keeps the use-profile choice as a valid mode. The
+        // Normalizing with allowProfile keeps the use-profile choice as a valid mode. The
         // comparison ignores case, so stored values differing only in case count as unchanged.
         string scanMode = NormalizeScanDirectionMode(rawScanMode, allowProfile: true);
         if (string.Equals(layer.ScanDirectionMode, scanMode, StringComparison.OrdinalIgnoreCase))
