@@ -88,7 +88,7 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
                 : snapToleranceDefaultMillimeters;
             ZoomInStepPercent = double.IsFinite(ZoomInStepPercent) ? Math.Clamp(ZoomInStepPercent, 5.0, 100.0) : 20.0;
             ZoomOutStepPercent = double.IsFinite(ZoomOutStepPercent) ? Math.Clamp(ZoomOutStepPercent, 5.0, 100.0) : 20.0;
-            WorkspaceLineThicknessScale = double.IsFinite(WorkspaceLineThicknessScale) ? Math.Clamp(WorkspaceLineThicknessScale, 0.5, NodeDragExternalSnapDistance) : 1.0;
+            WorkspaceLineThicknessScale = double.IsFinite(WorkspaceLineThicknessScale) ? Math.Clamp(WorkspaceLineThicknessScale, 0.5, 2.5) : 1.0;
             RotationHandleDistancePixels = double.IsFinite(RotationHandleDistancePixels) ? Math.Clamp(RotationHandleDistancePixels, 8.0, 200.0) : RotationHandleOffset;
             RectangleCornerRadiusHandleDistancePixels = double.IsFinite(RectangleCornerRadiusHandleDistancePixels) ? Math.Clamp(RectangleCornerRadiusHandleDistancePixels, 2.0, MaximumRectangleCornerRadiusHandleDistancePixels) : 7.0;
             CurveHandleDistancePixels = double.IsFinite(CurveHandleDistancePixels) ? Math.Clamp(CurveHandleDistancePixels, 8.0, 200.0) : 12.0;
@@ -130,9 +130,9 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
             DefaultCutPowerPercent = double.IsFinite(DefaultCutPowerPercent) ? Math.Clamp(DefaultCutPowerPercent, 0.0, 100.0) : 70.0;
             // Zero or negative speeds take the default rather than the 0.001 lower bound. Only
             // positive finite values are clamped.
-            DefaultCutWorkSpeed = double.IsFinite(DefaultCutWorkSpeed) && DefaultCutWorkSpeed > 0.0 ? Math.Clamp(DefaultCutWorkSpeed, 0.001, WorkspaceZoomMaxScale) : FillIntervalRasterMaxLpi;
+            DefaultCutWorkSpeed = double.IsFinite(DefaultCutWorkSpeed) && DefaultCutWorkSpeed > 0.0 ? Math.Clamp(DefaultCutWorkSpeed, 0.001, 100000.0) : 300.0;
             DefaultEngravePowerPercent = double.IsFinite(DefaultEngravePowerPercent) ? Math.Clamp(DefaultEngravePowerPercent, 0.0, 100.0) : 40.0;
-            DefaultEngraveWorkSpeed = double.IsFinite(DefaultEngraveWorkSpeed) && DefaultEngraveWorkSpeed > 0.0 ? Math.Clamp(DefaultEngraveWorkSpeed, 0.001, WorkspaceZoomMaxScale) : CompactMainWindowMinimumWidth;
+            DefaultEngraveWorkSpeed = double.IsFinite(DefaultEngraveWorkSpeed) && DefaultEngraveWorkSpeed > 0.0 ? Math.Clamp(DefaultEngraveWorkSpeed, 0.001, 100000.0) : 900.0;
             DefaultImagePowerPercent = double.IsFinite(DefaultImagePowerPercent) ? Math.Clamp(DefaultImagePowerPercent, 0.0, 100.0) : 40.0;
             // Settings with a version of zero or less were saved before the separate minimum
             // existed. Their single image power becomes the maximum, the minimum starts at zero,
@@ -160,14 +160,14 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
             // The single image power always ends up equal to the normalized maximum, so the two
             // cannot disagree.
             DefaultImagePowerPercent = DefaultImageMaxPowerPercent;
-            DefaultImageWorkSpeed = double.IsFinite(DefaultImageWorkSpeed) && DefaultImageWorkSpeed > 0.0 ? Math.Clamp(DefaultImageWorkSpeed, 0.001, WorkspaceZoomMaxScale) : CompactMainWindowMinimumWidth;
-            DefaultImageOverscanPercent = double.IsFinite(DefaultImageOverscanPercent) ? Math.Clamp(DefaultImageOverscanPercent, 0.0, 50.0) : NodeDragExternalSnapDistance;
+            DefaultImageWorkSpeed = double.IsFinite(DefaultImageWorkSpeed) && DefaultImageWorkSpeed > 0.0 ? Math.Clamp(DefaultImageWorkSpeed, 0.001, 100000.0) : 900.0;
+            DefaultImageOverscanPercent = double.IsFinite(DefaultImageOverscanPercent) ? Math.Clamp(DefaultImageOverscanPercent, 0.0, 50.0) : 2.5;
             DefaultFillPowerPercent = double.IsFinite(DefaultFillPowerPercent) ? Math.Clamp(DefaultFillPowerPercent, 0.0, 100.0) : 40.0;
-            DefaultFillWorkSpeed = double.IsFinite(DefaultFillWorkSpeed) && DefaultFillWorkSpeed > 0.0 ? Math.Clamp(DefaultFillWorkSpeed, 0.001, WorkspaceZoomMaxScale) : CompactMainWindowMinimumWidth;
+            DefaultFillWorkSpeed = double.IsFinite(DefaultFillWorkSpeed) && DefaultFillWorkSpeed > 0.0 ? Math.Clamp(DefaultFillWorkSpeed, 0.001, 100000.0) : 900.0;
             DefaultFillSpacing = double.IsFinite(DefaultFillSpacing) ? Math.Clamp(DefaultFillSpacing, 0.05, 5.0) : 0.2;
             DefaultGuidePowerPercent = double.IsFinite(DefaultGuidePowerPercent) ? Math.Clamp(DefaultGuidePowerPercent, 0.0, 100.0) : 10.0;
-            DefaultGuideWorkSpeed = double.IsFinite(DefaultGuideWorkSpeed) && DefaultGuideWorkSpeed > 0.0 ? Math.Clamp(DefaultGuideWorkSpeed, 0.001, WorkspaceZoomMaxScale) : 1800.0;
-            DefaultFillOverscanPercent = double.IsFinite(DefaultFillOverscanPercent) ? Math.Clamp(DefaultFillOverscanPercent, 0.0, 50.0) : NodeDragExternalSnapDistance;
+            DefaultGuideWorkSpeed = double.IsFinite(DefaultGuideWorkSpeed) && DefaultGuideWorkSpeed > 0.0 ? Math.Clamp(DefaultGuideWorkSpeed, 0.001, 100000.0) : 1800.0;
+            DefaultFillOverscanPercent = double.IsFinite(DefaultFillOverscanPercent) ? Math.Clamp(DefaultFillOverscanPercent, 0.0, 50.0) : 2.5;
             ImportPlacement = (ImportPlacement ?? string.Empty).Trim().ToLowerInvariant() switch {
                 "machine-center" => "machine-center",
                 "viewport-center" => "viewport-center",
@@ -187,8 +187,8 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
             LastExportExtension = string.Equals(LastExportExtension, ".png", StringComparison.OrdinalIgnoreCase) ? ".png" : ".svg";
             // Zero decimals is a valid value here, unlike G-code coordinate decimals.
             ExportCoordinateDecimals = Math.Clamp(ExportCoordinateDecimals, 0, 6);
-            MaximumRecentProjects = Math.Clamp(MaximumRecentProjects <= 0 ? MultiLaserMaximumWorkspaces : MaximumRecentProjects, 1, AbsoluteMaximumRecentEntries);
-            MaximumRecentImportedFiles = Math.Clamp(MaximumRecentImportedFiles <= 0 ? MultiLaserMaximumWorkspaces : MaximumRecentImportedFiles, 1, AbsoluteMaximumRecentEntries);
+            MaximumRecentProjects = Math.Clamp(MaximumRecentProjects <= 0 ? 10 : MaximumRecentProjects, 1, AbsoluteMaximumRecentEntries);
+            MaximumRecentImportedFiles = Math.Clamp(MaximumRecentImportedFiles <= 0 ? 10 : MaximumRecentImportedFiles, 1, AbsoluteMaximumRecentEntries);
             LastProjectFolder = (LastProjectFolder ?? string.Empty).Trim();
             LastImportFolder = (LastImportFolder ?? string.Empty).Trim();
             LastGCodeFolder = (LastGCodeFolder ?? string.Empty).Trim();
@@ -246,7 +246,7 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
                 _ => "exact"
             };
             GCodeArcFitToleranceMm = double.IsFinite(GCodeArcFitToleranceMm) ? Math.Clamp(GCodeArcFitToleranceMm, 0.001, 0.5) : 0.02;
-            GCodeArcMinimumRadiusMm = double.IsFinite(GCodeArcMinimumRadiusMm) ? Math.Clamp(GCodeArcMinimumRadiusMm, 0.05, WorkspaceZoomMaxScale) : 0.5;
+            GCodeArcMinimumRadiusMm = double.IsFinite(GCodeArcMinimumRadiusMm) ? Math.Clamp(GCodeArcMinimumRadiusMm, 0.05, 100000.0) : 0.5;
             GCodeArcMinimumSweepDegrees = double.IsFinite(GCodeArcMinimumSweepDegrees) ? Math.Clamp(GCodeArcMinimumSweepDegrees, 1.0, 170.0) : 10.0;
             GCodeStreamingMode = string.Equals(GCodeStreamingMode, "compatible", StringComparison.OrdinalIgnoreCase)
                 ? "compatible"
@@ -255,10 +255,10 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
                 ? InterfaceResolutionProfileManual
                 : "automatic";
             // Zero or negative picks 128 before clamping. Any other value is clamped into range.
-            GCodeManualRxBufferBytes = Math.Clamp(GCodeManualRxBufferBytes <= 0 ? 128 : GCodeManualRxBufferBytes, TextGeometryCacheCapacity, 4096);
+            GCodeManualRxBufferBytes = Math.Clamp(GCodeManualRxBufferBytes <= 0 ? 128 : GCodeManualRxBufferBytes, 32, 4096);
             // Zero is kept here because only negative values take the default of 8.
-            GCodeRxSafetyMarginBytes = Math.Clamp(GCodeRxSafetyMarginBytes < 0 ? 8 : GCodeRxSafetyMarginBytes, 0, ShapeCornerMaximumPointCount);
-            GCodeMaximumInFlightLines = Math.Clamp(GCodeMaximumInFlightLines <= 0 ? 24 : GCodeMaximumInFlightLines, 1, ShapeCornerMaximumPointCount);
+            GCodeRxSafetyMarginBytes = Math.Clamp(GCodeRxSafetyMarginBytes < 0 ? 8 : GCodeRxSafetyMarginBytes, 0, 256);
+            GCodeMaximumInFlightLines = Math.Clamp(GCodeMaximumInFlightLines <= 0 ? 24 : GCodeMaximumInFlightLines, 1, 256);
             LaserRecoveryJournalUpdateEveryLines = Math.Clamp(
                 LaserRecoveryJournalUpdateEveryLines <= 0 ? 25 : LaserRecoveryJournalUpdateEveryLines,
                 1,
@@ -274,7 +274,7 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
             ProjectRecoveryCopiesToKeep = Math.Clamp(
                 ProjectRecoveryCopiesToKeep <= 0 ? 3 : ProjectRecoveryCopiesToKeep,
                 1,
-                MaximumFavoriteFolders);
+                ProjectRecoveryMaximumCopies);
             WorkspaceOverlayLabelScale = double.IsFinite(WorkspaceOverlayLabelScale) ? Math.Clamp(WorkspaceOverlayLabelScale, 0.75, 1.75) : 1.0;
             // Zero is kept, not replaced with a default.
             MaximumUndoStates = Math.Clamp(MaximumUndoStates, 0, 2000);
@@ -284,7 +284,7 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
                 3650);
             DiagnosticLogMaximumFolderMb = Math.Clamp(
                 DiagnosticLogMaximumFolderMb <= 0 ? 250 : DiagnosticLogMaximumFolderMb,
-                MultiLaserMaximumWorkspaces,
+                DiagnosticLogMinimumFolderMb,
                 10000);
             // Only 20, 30 or 60 survive. Any other rate, including values in between, becomes 0.
             WorkspaceFrameRateLimit = WorkspaceFrameRateLimit is 20 or 30 or 60 ? WorkspaceFrameRateLimit : 0;
@@ -310,7 +310,7 @@ public partial class MainWindow : System.Windows.Window, IComponentConnector, IS
             // 50 mm default.
             LastRotaryDiameterMm = LastRotaryDiameterMm > 0.0 ? Math.Clamp(LastRotaryDiameterMm, 1.0, 10000.0) : 50.0;
             LastRotaryRollerDiameterMm = LastRotaryRollerDiameterMm > 0.0 ? Math.Clamp(LastRotaryRollerDiameterMm, 1.0, 10000.0) : 20.0;
-            LastRotaryMotorStepsPerRev = LastRotaryMotorStepsPerRev > 0.0 ? Math.Clamp(LastRotaryMotorStepsPerRev, 1.0, WorkspaceZoomMaxScale) : 200.0;
+            LastRotaryMotorStepsPerRev = LastRotaryMotorStepsPerRev > 0.0 ? Math.Clamp(LastRotaryMotorStepsPerRev, 1.0, 100000.0) : 200.0;
             LastRotaryMicrosteps = LastRotaryMicrosteps > 0.0 ? Math.Clamp(LastRotaryMicrosteps, 1.0, 512.0) : 16.0;
             LastRotaryGearRatio = LastRotaryGearRatio > 0.0 ? Math.Clamp(LastRotaryGearRatio, 0.001, 1000.0) : 1.0;
             // A negative margin is clamped to 0 rather than replaced by the 2 mm default. Only

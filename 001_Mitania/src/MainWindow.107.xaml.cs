@@ -190,8 +190,8 @@ namespace Mitania
 
             // Short-circuiting means rows are parsed only when the columns pass. Both are assigned
             // whenever this check lets execution continue.
-            if (!int.TryParse(laserTestColumnsBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int testColumns) || testColumns < 2 || testColumns > MultiLaserMaximumWorkspaces ||
-                !int.TryParse(laserTestRowsBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int testRows) || testRows < 2 || testRows > MultiLaserMaximumWorkspaces)
+            if (!int.TryParse(laserTestColumnsBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int testColumns) || testColumns < 2 || testColumns > 10 ||
+                !int.TryParse(laserTestRowsBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int testRows) || testRows < 2 || testRows > 10)
             {
                 LocalizedMessageBox.Show(dialog, "Righe e colonne del test devono essere comprese tra 2 e 10.", "Impostazioni", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -385,7 +385,7 @@ namespace Mitania
             owner._uiPreferences.WorkspaceLineThicknessScale = Math.Clamp(
                 lineThicknessSlider.Value / 100.0,
                 0.5,
-                NodeDragExternalSnapDistance);
+                2.5);
             // The binding cache is invalidated right after the new shortcuts are assigned, so
             // lookups do not use the previous bindings.
             owner._appConfig.Preferences.KeyboardShortcuts = keyboardShortcuts;

@@ -105,7 +105,7 @@ public partial class MainWindow : Window
             // The IsFinite check is needed because Math.Clamp returns NaN unchanged: NaN fails
             // both bound comparisons, so it would survive clamping.
             MinSpeed = double.IsFinite(MinSpeed) ? Math.Clamp(MinSpeed, 1, 20000) : 100;
-            MaxSpeed = double.IsFinite(MaxSpeed) ? Math.Clamp(MaxSpeed, 1, 20000) : CompactMainWindowMinimumWidth;
+            MaxSpeed = double.IsFinite(MaxSpeed) ? Math.Clamp(MaxSpeed, 1, 20000) : 900;
             // The swap runs after clamping, so it compares bounded values. For example, MinSpeed
             // 30000 and MaxSpeed 50 clamp to 20000 and 50, then swap to 50 and 20000.
             if (MaxSpeed < MinSpeed)
@@ -117,21 +117,21 @@ public partial class MainWindow : Window
                 (MinPower, MaxPower) = (MaxPower, MinPower);
 
             // Integers cannot be NaN or infinite, so clamping alone is enough here.
-            Columns = Math.Clamp(Columns, 2, MultiLaserMaximumWorkspaces);
-            Rows = Math.Clamp(Rows, 2, MultiLaserMaximumWorkspaces);
-            WidthMm = double.IsFinite(WidthMm) ? Math.Clamp(WidthMm, 40, CompactRightSidebarWidth) : 100;
-            HeightMm = double.IsFinite(HeightMm) ? Math.Clamp(HeightMm, 35, CompactRightSidebarWidth) : 100;
+            Columns = Math.Clamp(Columns, 2, 10);
+            Rows = Math.Clamp(Rows, 2, 10);
+            WidthMm = double.IsFinite(WidthMm) ? Math.Clamp(WidthMm, 40, 360) : 100;
+            HeightMm = double.IsFinite(HeightMm) ? Math.Clamp(HeightMm, 35, 360) : 100;
             CellSizeMm = double.IsFinite(CellSizeMm) ? Math.Clamp(CellSizeMm, 4, 60) : 10;
             CellGapMm = double.IsFinite(CellGapMm) ? Math.Clamp(CellGapMm, 0.2, 10) : 1.2;
-            SamplePasses = Math.Clamp(SamplePasses, 1, MaximumFavoriteFolders);
+            SamplePasses = Math.Clamp(SamplePasses, 1, 20);
             FillSpacingMm = double.IsFinite(FillSpacingMm) ? Math.Clamp(FillSpacingMm, 0.05, 2) : 0.2;
             LabelSpeed = double.IsFinite(LabelSpeed) ? Math.Clamp(LabelSpeed, 1, 20000) : 1800;
             LabelPower = double.IsFinite(LabelPower) ? Math.Clamp(LabelPower, 1, 100) : 10;
-            OuterCutSpeed = double.IsFinite(OuterCutSpeed) ? Math.Clamp(OuterCutSpeed, 1, 20000) : FillIntervalRasterMaxLpi;
-            OuterCutPower = double.IsFinite(OuterCutPower) ? Math.Clamp(OuterCutPower, 1, 100) : MaximumRectangleCornerRadiusHandleDistancePixels;
-            OuterCutPasses = Math.Clamp(OuterCutPasses, 1, MaximumFavoriteFolders);
+            OuterCutSpeed = double.IsFinite(OuterCutSpeed) ? Math.Clamp(OuterCutSpeed, 1, 20000) : 300;
+            OuterCutPower = double.IsFinite(OuterCutPower) ? Math.Clamp(OuterCutPower, 1, 100) : 80;
+            OuterCutPasses = Math.Clamp(OuterCutPasses, 1, 20);
             MaterialDescription = LimitLaserTestInformation(MaterialDescription, 48);
-            MaterialThickness = LimitLaserTestInformation(MaterialThickness, MaximumFavoriteFolders);
+            MaterialThickness = LimitLaserTestInformation(MaterialThickness, 20);
         }
     }
 

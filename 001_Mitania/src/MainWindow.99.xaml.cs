@@ -375,12 +375,12 @@ namespace Mitania
                 // Stored values are held within 2000..120000 ms. For example, 500 becomes 2000 and
                 // 300000 becomes 120000.
                 GrblResponseTimeoutMs = Math.Clamp(
-                    GrblResponseTimeoutMs <= 0 ? RasterEngraveMaxProcessingSide : GrblResponseTimeoutMs,
+                    GrblResponseTimeoutMs <= 0 ? 12000 : GrblResponseTimeoutMs,
                     2000,
                     120000);
                 GrblHandshakeTimeoutMs = Math.Clamp(
-                    GrblHandshakeTimeoutMs <= 0 ? RasterEngraveMaxProcessingSide : GrblHandshakeTimeoutMs,
-                    ArrayOperationHardWorkspaceItemLimit,
+                    GrblHandshakeTimeoutMs <= 0 ? 12000 : GrblHandshakeTimeoutMs,
+                    3000,
                     120000);
                 MaxSValue = MaxSValue > 0 ? MaxSValue : 1000;
                 // Anything other than M3, compared case-insensitively, becomes M4, including blank
@@ -396,7 +396,7 @@ namespace Mitania
                 // Non-finite or non-positive factors reset to 1.0, and large factors are capped at
                 // 4.0.
                 TimeEstimateCorrectionFactor = double.IsFinite(TimeEstimateCorrectionFactor) && TimeEstimateCorrectionFactor > 0
-                    ? Math.Clamp(TimeEstimateCorrectionFactor, AdvancedLineMinimumSegmentMm, 4.0d)
+                    ? Math.Clamp(TimeEstimateCorrectionFactor, 0.25d, 4.0d)
                     : 1.0d;
                 // Versions outside 0..2 are pinned to the nearest end.
                 TimeEstimateModelVersion = Math.Clamp(TimeEstimateModelVersion, 0, 2);
@@ -453,7 +453,7 @@ namespace Mitania
                 // 1..10000 mm, so 0.5 becomes 1.
                 RotaryDiameterMm = RotaryDiameterMm > 0 ? Math.Clamp(RotaryDiameterMm, 1, 10_000) : 50;
                 RotaryRollerDiameterMm = RotaryRollerDiameterMm > 0 ? Math.Clamp(RotaryRollerDiameterMm, 1, 10_000) : 20;
-                RotaryMotorStepsPerRev = RotaryMotorStepsPerRev > 0 ? Math.Clamp(RotaryMotorStepsPerRev, 1, WorkspaceZoomMaxScale) : 200;
+                RotaryMotorStepsPerRev = RotaryMotorStepsPerRev > 0 ? Math.Clamp(RotaryMotorStepsPerRev, 1, 100000.0) : 200;
                 RotaryMicrosteps = RotaryMicrosteps > 0 ? Math.Clamp(RotaryMicrosteps, 1, 512) : 16;
                 RotaryGearRatio = RotaryGearRatio > 0 ? Math.Clamp(RotaryGearRatio, 0.001, 1_000) : 1;
                 // Only non-finite margins take the default of 2. A negative margin is clamped to 0
