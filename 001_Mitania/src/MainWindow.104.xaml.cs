@@ -288,8 +288,8 @@ public partial class MainWindow : Window
         public UpdateProgressWindow()
         {
             Title = Loc.T("Aggiornamento Vectorforge");
-            Width = StandardMainWindowMinimumHeight;
-            Height = CompactMainWindowMinimumHeight;
+            Width = 760;
+            Height = 600;
             // Centering is relative to the Owner window.
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             ResizeMode = ResizeMode.NoResize;
@@ -313,7 +313,7 @@ public partial class MainWindow : Window
             var splash = new System.Windows.Controls.Image
             {
                 Stretch = System.Windows.Media.Stretch.Uniform,
-                Margin = new Thickness(WorkspaceViewPadding, WorkspaceViewPadding, WorkspaceViewPadding, 8),
+                Margin = new Thickness(24, 24, 24, 8),
                 Source = TryLoadSplashBitmapForUpdateWindow()
             };
 
@@ -324,11 +324,11 @@ public partial class MainWindow : Window
             {
                 Text = Loc.T("Preparazione aggiornamento..."),
                 Foreground = new SolidColorBrush(Color.FromRgb(190, 230, 255)),
-                FontSize = ShapeAwareNestingAngularStepDegrees,
+                FontSize = 15,
                 FontWeight = FontWeights.SemiBold,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 TextAlignment = TextAlignment.Center,
-                Margin = new Thickness(WorkspaceViewPadding, 0, WorkspaceViewPadding, 8)
+                Margin = new Thickness(24, 0, 24, 8)
             };
 
             Grid.SetRow(_statusText, 1);
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
                 Maximum = 100,
                 Value = 0,
                 Foreground = new SolidColorBrush(Color.FromRgb(0, 210, 120)),
-                Background = new SolidColorBrush(Color.FromRgb(18, 24, TextGeometryCacheCapacity)),
+                Background = new SolidColorBrush(Color.FromRgb(18, 24, 32)),
                 BorderBrush = new SolidColorBrush(Color.FromRgb(42, 164, 255)),
                 BorderThickness = new Thickness(1),
                 Margin = new Thickness(0, 0, 0, 34)

@@ -540,10 +540,10 @@ namespace Mitania
                 comboBox.Foreground = inputForeground;
                 comboBox.BorderBrush = inputBorder;
                 comboBox.BorderThickness = new Thickness(1d);
-                comboBox.Padding = new Thickness(8d, 5d, CollapsedRightSidebarWidth, 5d);
+                comboBox.Padding = new Thickness(8d, 5d, 28d, 5d);
                 comboBox.Margin = new Thickness(0.0, 6.0, 0.0, 0.0);
                 comboBox.MinHeight = 30d;
-                comboBox.MaxDropDownHeight = UiDockMaxVerticalFreeOffset;
+                comboBox.MaxDropDownHeight = 260d;
                 ApplyVectorforgeReadableComboBoxStyle(comboBox, inputBackground, inputForeground, inputBorder, accentBackground, accentBorder, disabledInputBackground, disabledInputForeground);
                 return comboBox;
             }
@@ -575,14 +575,14 @@ namespace Mitania
                 Brush foreColor = (primary ? Brushes.White : buttonForeground);
                 Brush brush = (primary ? accentBorder : panelBorder);
                 Brush brush2 = (primary ? (isSettingsLight ? CreateBrush(0, 103, 184) : CreateBrush(25, 91, 154)) : (isSettingsLight ? CreateBrush(218, 225, 234) : CreateBrush(45, 52, 61)));
-                Brush brush3 = (primary ? (isSettingsLight ? CreateBrush(0, 88, 158) : CreateBrush(MaximumFavoriteFolders, 67, 115)) : (isSettingsLight ? CreateBrush(204, 214, 226) : CreateBrush(27, TextGeometryCacheCapacity, 39)));
+                Brush brush3 = (primary ? (isSettingsLight ? CreateBrush(0, 88, 158) : CreateBrush(20, 67, 115)) : (isSettingsLight ? CreateBrush(204, 214, 226) : CreateBrush(27, 32, 39)));
                 Button button = new Button
                 {
                     Content = Loc.T(content),
                     Height = 36.0,
                     MinWidth = 120.0,
                     Margin = new Thickness(0.0, 0.0, 8.0, 0.0),
-                    Padding = new Thickness(ScissorTrimHitViewportPixels, 0.0, ScissorTrimHitViewportPixels, 0.0),
+                    Padding = new Thickness(14.0, 0.0, 14.0, 0.0),
                     Background = accentColor,
                     BorderBrush = brush,
                     BorderThickness = new Thickness(1d),
@@ -626,7 +626,7 @@ namespace Mitania
                     BorderThickness = new Thickness(1d),
                     CornerRadius = new CornerRadius(8d),
                     Padding = new Thickness(16.0),
-                    Margin = new Thickness(0.0, 0.0, 0.0, ScissorTrimHitViewportPixels),
+                    Margin = new Thickness(0.0, 0.0, 0.0, 14.0),
                     Child = stackPanel
                 };
             }

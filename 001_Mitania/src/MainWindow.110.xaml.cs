@@ -630,7 +630,7 @@ public partial class MainWindow : Window
             if (!stacked)
             {
                 // Impostazioni a sinistra, anteprima a destra.
-                body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(StandardRightSidebarWidth) });
+                body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(390) });
                 // Column 1 is a 12 px gap and holds no element. That is why the preview goes in
                 // column 2.
                 body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12.0) });
@@ -774,7 +774,7 @@ public partial class MainWindow : Window
             // zero counts as a zoom out. Starting from 1.0, the nineteenth step up (about 8.6) is
             // clamped to 8.
             double factor = e.Delta > 0 ? 1.12 : 1.0 / 1.12;
-            previewScale = Math.Clamp(previewScale * factor, AdvancedLineMinimumSegmentMm, 8.0);
+            previewScale = Math.Clamp(previewScale * factor, 0.25, 8.0);
             ApplyPreviewTransform();
             // Marking the event handled stops it from reaching parent elements.
             e.Handled = true;

@@ -420,7 +420,7 @@ namespace Mitania
                 }
                 else
                 {
-                    body.ColumnDefinitions[0].Width = new GridLength(StandardRightSidebarWidth);
+                    body.ColumnDefinitions[0].Width = new GridLength(390);
                     body.ColumnDefinitions[1].Width = new GridLength(1.0, GridUnitType.Star);
                     body.RowDefinitions[0].Height = new GridLength(1.0, GridUnitType.Star);
                     body.RowDefinitions[1].Height = new GridLength(0.0);

@@ -28,19 +28,16 @@ namespace Mitania
     {
         static MainWindow()
         {
-            // Several sizes come from named window-limit constants, not literals. Changing
-            // CompactMainWindowMinimumHeight, StandardMainWindowMinimumWidth,
-            // SmallScreenSuggestionMaximumWidth or CompactMainWindowMinimumWidth also changes
-            // these presets. The first argument is the key and the second is the Italian label
+            // The first argument is the key and the second is the Italian label
             // shown to the user.
             InterfaceResolutionPresets = new[]
             {
-                new InterfaceResolutionPreset("1024x600", "1024 x 600 - netbook / portatile molto piccolo", 1024.0, CompactMainWindowMinimumHeight),
+                new InterfaceResolutionPreset("1024x600", "1024 x 600 - netbook / portatile molto piccolo", 1024.0, 600.0),
                 new InterfaceResolutionPreset("1024x768", "1024 x 768 - portatile vecchio", 1024.0, 768.0),
-                new InterfaceResolutionPreset("1280x720", "1280 x 720 - HD compatto", StandardMainWindowMinimumWidth, 720.0),
-                new InterfaceResolutionPreset("1366x768", "1366 x 768 - portatile piccolo comune", SmallScreenSuggestionMaximumWidth, 768.0),
-                new InterfaceResolutionPreset("1440x900", "1440 x 900 - portatile medio", 1440.0, CompactMainWindowMinimumWidth),
-                new InterfaceResolutionPreset("1600x900", "1600 x 900 - HD+ / portatile grande", 1600.0, CompactMainWindowMinimumWidth),
+                new InterfaceResolutionPreset("1280x720", "1280 x 720 - HD compatto", 1280.0, 720.0),
+                new InterfaceResolutionPreset("1366x768", "1366 x 768 - portatile piccolo comune", 1366.0, 768.0),
+                new InterfaceResolutionPreset("1440x900", "1440 x 900 - portatile medio", 1440.0, 900.0),
+                new InterfaceResolutionPreset("1600x900", "1600 x 900 - HD+ / portatile grande", 1600.0, 900.0),
                 new InterfaceResolutionPreset("1920x1080", "1920 x 1080 - Full HD", 1920.0, 1080.0),
                 new InterfaceResolutionPreset("2560x1440", "2560 x 1440 - QHD", 2560.0, 1440.0),
                 new InterfaceResolutionPreset("3840x2160", "3840 x 2160 - 4K", 3840.0, 2160.0)
@@ -263,7 +260,7 @@ namespace Mitania
                         ProfileName = "Legno · dettagli",
                         AutoRefineStrength = 100.0,
                         AutoRefineClipLimit = 5.0,
-                        AutoRefineTiles = ShapeAwareNestingAngularStepDegrees,
+                        AutoRefineTiles = 15.0,
                         Shadows = -30.0,
                         Highlights = -16.0,
                         OutputBlack = 22.0,
@@ -272,8 +269,8 @@ namespace Mitania
                         FilmContrast = 35.0,
                         ToneMapMidpoint = 41.0,
                         ToneMapStrength = 85.0,
-                        Clarity = ShapeAwareNestingAngularStepDegrees,
-                        ClarityRadius = NodeDragExternalSnapDistance,
+                        Clarity = 15.0,
+                        ClarityRadius = 2.5,
                         HighlightProtection = 3.0,
                         WhiteProtection = 5.0
                     }
@@ -405,11 +402,7 @@ namespace Mitania
                 typeof(bool),
                 typeof(MainWindow),
                 new PropertyMetadata(false));
-            // Several settings here borrow unrelated layout and tool constants
-            // (ScissorTrimAutoJoinToleranceMm, RotationHandleOffset, WorkspaceViewPadding,
-            // CollapsedRightSidebarWidth, NodeDragExternalSnapDistance,
-            // ShapeAwareNestingAngularStepDegrees). Changing any of those constants also shifts
-            // these profiles. Fields left out keep the PhotoStudioSettings defaults.
+            // Fields left out keep the PhotoStudioSettings defaults.
             BuiltInPhotoStudioProfiles = new[]
             {
                 new PhotoStudioProfile
@@ -450,7 +443,7 @@ namespace Mitania
                         ProfileName = "Legno · dettagli",
                         AutoRefineStrength = 100.0,
                         AutoRefineClipLimit = 5.0,
-                        AutoRefineTiles = ShapeAwareNestingAngularStepDegrees,
+                        AutoRefineTiles = 15.0,
                         Shadows = -30.0,
                         Highlights = -16.0,
                         OutputBlack = 22.0,
@@ -459,8 +452,8 @@ namespace Mitania
                         FilmContrast = 35.0,
                         ToneMapMidpoint = 41.0,
                         ToneMapStrength = 85.0,
-                        Clarity = ShapeAwareNestingAngularStepDegrees,
-                        ClarityRadius = NodeDragExternalSnapDistance,
+                        Clarity = 15.0,
+                        ClarityRadius = 2.5,
                         HighlightProtection = 3.0,
                         WhiteProtection = 5.0
                     }
@@ -477,15 +470,15 @@ namespace Mitania
                         AutoRefineStrength = 45.0,
                         AutoRefineClipLimit = 2.2,
                         AutoRefineTiles = 10.0,
-                        ExposureStops = ScissorTrimAutoJoinToleranceMm,
+                        ExposureStops = 0.08,
                         Shadows = 22.0,
                         Highlights = -24.0,
                         MidtoneGamma = 1.08,
                         MidtoneLift = 10.0,
                         FilmContrast = 12.0,
-                        Denoise = RotationHandleOffset,
-                        LocalContrast = WorkspaceViewPadding,
-                        LocalContrastRadius = RotationHandleOffset,
+                        Denoise = 18.0,
+                        LocalContrast = 24.0,
+                        LocalContrastRadius = 18.0,
                         Clarity = 8.0,
                         ClarityRadius = 3.0,
                         SharpenAmount = 55.0,
@@ -510,7 +503,7 @@ namespace Mitania
                         AutoRefineStrength = 35.0,
                         AutoRefineClipLimit = 1.0,
                         AutoRefineTiles = 10.0,
-                        MidtoneLift = RotationHandleOffset,
+                        MidtoneLift = 18.0,
                         FilmContrast = 12.0,
                         LocalContrast = 10.0,
                         LocalContrastRadius = 12.0,
@@ -536,11 +529,11 @@ namespace Mitania
                         Shadows = -12.0,
                         Highlights = -20.0,
                         MidtoneGamma = 1.05,
-                        FilmContrast = CollapsedRightSidebarWidth,
+                        FilmContrast = 28.0,
                         LocalContrast = 42.0,
                         LocalContrastRadius = 12.0,
                         Clarity = 25.0,
-                        ClarityRadius = NodeDragExternalSnapDistance,
+                        ClarityRadius = 2.5,
                         SharpenAmount = 85.0,
                         SharpenRadius = 2.0,
                         SharpenThreshold = 3.0,
@@ -594,7 +587,7 @@ namespace Mitania
                         Clarity = 10.0,
                         ClarityRadius = 3.0,
                         SharpenAmount = 45.0,
-                        SharpenRadius = NodeDragExternalSnapDistance,
+                        SharpenRadius = 2.5,
                         SharpenThreshold = 8.0,
                         HighlightProtection = 40.0,
                         WhiteProtection = 5.0

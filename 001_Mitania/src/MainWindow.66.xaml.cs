@@ -617,7 +617,7 @@ namespace Mitania
                 Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(148, 163, 184)),
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap,
-                Width = Math.Max(120, canvas.Width - WorkspaceViewPadding)
+                Width = Math.Max(120, canvas.Width - 24)
             };
             System.Windows.Controls.Canvas.SetLeft(text, 12);
             System.Windows.Controls.Canvas.SetTop(text, 12);

@@ -28,7 +28,7 @@ namespace Mitania
                 sheetItem.RectangleCornerRadius = settings.CornerRadius;
                 sheetItem.Name = borderMode == TemplateBorderMode.Cut ? "Dima bordo taglio" : "Dima bordo guida";
                 sheetItem.Operation = borderMode == TemplateBorderMode.Cut ? OperationKind.Cut : OperationKind.Guide;
-                sheetItem.StrokeThickness = borderMode == TemplateBorderMode.Cut ? 0.45 : AdvancedLineHandleMinimumMm;
+                sheetItem.StrokeThickness = borderMode == TemplateBorderMode.Cut ? 0.45 : 0.35;
                 items.Add(sheetItem);
             }
 
@@ -56,7 +56,7 @@ namespace Mitania
                         _ => $"Foro {column + 1}-{row + 1}"
                     };
                     element.Operation = OperationKind.Cut;
-                    element.StrokeThickness = AdvancedLineHandleMinimumMm;
+                    element.StrokeThickness = 0.35;
                     items.Add(element);
 
                     if (centerMarkMode != TemplateCenterMarkMode.None)
@@ -67,13 +67,13 @@ namespace Mitania
                         var horizontal = WorkspaceItem.CreateLine(centerX - markSize, centerY, markSize * 2, 0);
                         horizontal.Name = $"Centro {column + 1}-{row + 1} H";
                         horizontal.Operation = markOperation;
-                        horizontal.StrokeThickness = AdvancedLineMinimumSegmentMm;
+                        horizontal.StrokeThickness = 0.25;
                         items.Add(horizontal);
 
                         var vertical = WorkspaceItem.CreateLine(centerX, centerY - markSize, 0, markSize * 2);
                         vertical.Name = $"Centro {column + 1}-{row + 1} V";
                         vertical.Operation = markOperation;
-                        vertical.StrokeThickness = AdvancedLineMinimumSegmentMm;
+                        vertical.StrokeThickness = 0.25;
                         items.Add(vertical);
                     }
                 }
@@ -84,13 +84,13 @@ namespace Mitania
                 var horizontal = WorkspaceItem.CreateLine(0, settings.Height / 2, settings.Width, 0);
                 horizontal.Name = "Asse centrale orizzontale";
                 horizontal.Operation = OperationKind.Guide;
-                horizontal.StrokeThickness = AdvancedLineMinimumSegmentMm;
+                horizontal.StrokeThickness = 0.25;
                 items.Add(horizontal);
 
                 var vertical = WorkspaceItem.CreateLine(settings.Width / 2, 0, 0, settings.Height);
                 vertical.Name = "Asse centrale verticale";
                 vertical.Operation = OperationKind.Guide;
-                vertical.StrokeThickness = AdvancedLineMinimumSegmentMm;
+                vertical.StrokeThickness = 0.25;
                 items.Add(vertical);
             }
 
@@ -464,9 +464,9 @@ namespace Mitania
                         StrokeThickness = 1,
                         Opacity = 0.95
                     });
-                    // Numbers are drawn only when 10 mm spans at least WorkspaceViewPadding
+                    // Numbers are drawn only when 10 mm spans at least 24
                     // pixels. Zoomed-out previews show ticks without numbers.
-                    if (tick.Label != null && scale * 10 >= WorkspaceViewPadding)
+                    if (tick.Label != null && scale * 10 >= 24)
                     {
                         var text = new TextBlock
                         {
@@ -523,7 +523,7 @@ namespace Mitania
                         Opacity = 0.95
                     });
                     if (tick.Label != null
-                        && scale * 10 >= WorkspaceViewPadding
+                        && scale * 10 >= 24
                         && !(rulerSettings.Orientation == TemplateRulerOrientation.Both && Math.Abs(tick.Distance) <= 0.001))
                     {
                         var text = new TextBlock

@@ -131,8 +131,8 @@ namespace Mitania
                             Text = definition.Category,
                             Foreground = primaryForeground,
                             FontWeight = FontWeights.SemiBold,
-                            FontSize = ScissorTrimHitViewportPixels,
-                            Margin = new Thickness(0, ScissorTrimHitViewportPixels, 0, 6),
+                            FontSize = 14,
+                            Margin = new Thickness(0, 14, 0, 6),
                             Tag = "category:" + definition.Category
                         });
                     }
@@ -184,7 +184,7 @@ namespace Mitania
 
             private Button MakeSmallButton(string text)
             {
-                var button = new Button { Content = Loc.T(text), Height = 30, MinWidth = SvgDefaultPixelsPerInch, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(10, 0, 10, 0), Background = _buttonBackground, Foreground = _primaryForeground, BorderBrush = _panelBorder, BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
+                var button = new Button { Content = Loc.T(text), Height = 30, MinWidth = 96, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(10, 0, 10, 0), Background = _buttonBackground, Foreground = _primaryForeground, BorderBrush = _panelBorder, BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
                 return button;
             }
 
@@ -426,7 +426,7 @@ namespace Mitania
                 var valueText = new TextBlock
                 {
                     Text = Loc.T("Premi la combinazione desiderata"),
-                    FontSize = RotationHandleOffset,
+                    FontSize = 18,
                     FontWeight = FontWeights.SemiBold,
                     Foreground = _primaryForeground,
                     HorizontalAlignment = HorizontalAlignment.Center,
@@ -500,7 +500,7 @@ namespace Mitania
                     capture.DialogResult = true;
                     e.Handled = true;
                 };
-                var content = new StackPanel { Margin = new Thickness(RotationHandleOffset) };
+                var content = new StackPanel { Margin = new Thickness(18) };
                 content.Children.Add(valueText);
                 content.Children.Add(helpText);
                 capture.Content = content;
@@ -539,7 +539,7 @@ namespace Mitania
                     grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                     grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(170) });
                     grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(170) });
-                    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(FourWayNodeLooseMatchTolerance) });
+                    grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(64) });
 
                     var title = new TextBlock
                     {

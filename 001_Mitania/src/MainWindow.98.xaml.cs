@@ -90,7 +90,7 @@ partial class MainWindow {
                 Width = Width,
                 Height = Height,
                 StrokeThickness = StrokeThickness <= 0 ? DefaultWorkspaceStrokeThickness : StrokeThickness,
-                FontSize = FontSize <= 0 ? RotationHandleOffset : FontSize,
+                FontSize = FontSize <= 0 ? 18 : FontSize,
                 TextHeightMode = TextHeightMode,
                 FontFamilyName = string.IsNullOrWhiteSpace(FontFamilyName) ? "Segoe UI" : FontFamilyName,
                 IsFontBold = IsFontBold,
@@ -403,7 +403,7 @@ partial class MainWindow {
         {
             width = Math.Max(0.1, width);
             height = Math.Max(0.1, height);
-            var points = doubleStar ? MultiLaserMaximumWorkspaces : 5;
+            var points = doubleStar ? 10 : 5;
             var innerRatio = doubleStar ? 0.58 : 0.45;
             var centerX = width / 2d;
             var centerY = height / 2d;
@@ -451,7 +451,7 @@ partial class MainWindow {
             Width = 170,
             Height = 36,
             Text = text,
-            FontSize = RotationHandleOffset,
+            FontSize = 18,
             TextHeightMode = TextHeightSizingMode.ExactMillimeters,
             FontFamilyName = "Segoe UI",
             TextHorizontalSpacing = 0,
