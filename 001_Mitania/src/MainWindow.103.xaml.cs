@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         public bool Equals(double x, double y)
         {
             var delta = Math.Abs(NormalizeDegrees(x) - NormalizeDegrees(y));
-            delta = Math.Min(delta, CompactRightSidebarWidth - delta);
+            delta = Math.Min(delta, 360.0 - delta);
             // The tolerance check is inclusive, so a difference of exactly 0.01 still counts as
             // equal.
             return delta <= 0.01;

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
             double intervalMs;
             // Higher speeds tick less often to cut redraw work. Simulated time still follows
             // measured elapsed time, so the interval does not change the speed. Speeds above
-            // FourWayNodeLooseMatchTolerance use 50 ms.
+            // 64 use 50 ms.
             if (playbackSpeed <= 4d)
             {
                 intervalMs = 25d;
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
             {
                 intervalMs = 33d;
             }
-            else if (playbackSpeed <= FourWayNodeLooseMatchTolerance)
+            else if (playbackSpeed <= 64d)
             {
                 intervalMs = 40d;
             }
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
             {
                 // Completed paths are redrawn at most every 55 ms, or 100 ms at high speed. A
                 // forced refresh ignores the limit.
-                double pathRefreshIntervalMs = GetSpeedMultiplier() >= FourWayNodeLooseMatchTolerance ? 100d : 55d;
+                double pathRefreshIntervalMs = GetSpeedMultiplier() >= 64d ? 100d : 55d;
                 if (forceUiRefresh || pathRefreshClock.Elapsed.TotalMilliseconds >= pathRefreshIntervalMs)
                 {
                     completedPathLayer.Refresh();
@@ -855,7 +855,7 @@ public partial class MainWindow : Window
 
             // The arc is checked using the rounded endpoints and offsets, as the machine will read
             // them. Sweeps over a half circle plus 0.001 rad are refused. So are radii below
-            // ArcMinimumRadiusMm, taken within 0.05 and WorkspaceZoomMaxScale.
+            // ArcMinimumRadiusMm, taken within 0.05 and 100000.
             if (!TryDescribeGCodeArc(
                     startPosition,
                     endPosition,
@@ -866,7 +866,7 @@ public partial class MainWindow : Window
                     out double radius,
                     out double sweepRadians)
                 || sweepRadians > Math.PI + .001
-                || radius < Math.Clamp(options.ArcMinimumRadiusMm, .05, WorkspaceZoomMaxScale))
+                || radius < Math.Clamp(options.ArcMinimumRadiusMm, .05, 100000.0))
             {
                 return false;
             }

@@ -401,7 +401,7 @@ namespace Mitania
                 fillGroup.allFillSegments = segments.Count > 0 && segments.All(segment => segment.Operation == OperationKind.EngraveFill);
                 // A group made only of fill segments needs at least 2 of them. Any mixed group
                 // needs MaxTextWaveNodeCount.
-                int minimumSegments = fillGroup.allFillSegments ? 2 : MaxTextWaveNodeCount;
+                int minimumSegments = fillGroup.allFillSegments ? 2 : 12;
                 if (segments.Count < minimumSegments)
                 {
                     return false;

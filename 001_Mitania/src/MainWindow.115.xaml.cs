@@ -441,12 +441,12 @@ namespace Mitania
             }
 
             /// <summary>
-            /// The side count here and the one checked in jnr use the same constant. If only one of
+            /// The side count here and the one checked in jnr use the same value, 10. If only one of
             /// them changes, the button no longer lights after it is pressed.
             /// </summary>
             internal void jnp()
             {
-                jls.SetRegularPolygonTool(MainWindow.MultiLaserMaximumWorkspaces);
+                jls.SetRegularPolygonTool(10);
             }
 
             internal bool jnq()
@@ -456,7 +456,7 @@ namespace Mitania
 
             internal bool jnr()
             {
-                return jlu(MainWindow.MultiLaserMaximumWorkspaces);
+                return jlu(10);
             }
 
             /// <summary>
@@ -480,7 +480,7 @@ namespace Mitania
 
             /// <summary>
             /// true selects the double star. Its active check in jnx expects
-            /// MultiLaserMaximumWorkspaces sides and the DoubleStar kind.
+            /// 10 sides and the DoubleStar kind.
             /// </summary>
             internal void jnv()
             {
@@ -494,7 +494,7 @@ namespace Mitania
 
             internal bool jnx()
             {
-                return jlu(MainWindow.MultiLaserMaximumWorkspaces, MainWindow.RegularShapeKind.DoubleStar);
+                return jlu(10, MainWindow.RegularShapeKind.DoubleStar);
             }
 
             /// <summary>

@@ -741,12 +741,12 @@ namespace Mitania
             title.Children.Add(titleText);
             root.Children.Add(title);
 
-            // All four spacing defaults start from AdvancedLineHandleMinimumMm and are shown with
+            // All four spacing defaults start at 0.35 mm and are shown with
             // at most two decimals.
-            double PuzzleFrameWidthMm = AdvancedLineHandleMinimumMm;
-            double PuzzleFrameClearanceMm = AdvancedLineHandleMinimumMm;
-            double PuzzleComponentGapMm = AdvancedLineHandleMinimumMm;
-            double PuzzleOriginOffsetMm = AdvancedLineHandleMinimumMm;
+            double PuzzleFrameWidthMm = 0.35;
+            double PuzzleFrameClearanceMm = 0.35;
+            double PuzzleComponentGapMm = 0.35;
+            double PuzzleOriginOffsetMm = 0.35;
 
             TextBox columnsBox = CreateDialogTextBox("4");
             TextBox rowsBox = CreateDialogTextBox("3");
@@ -1179,7 +1179,7 @@ namespace Mitania
                 // These values are used when no frame is requested, because the settings always
                 // carry a frame width and clearance.
                 double frameWidth = 8;
-                double frameClearance = AdvancedLineHandleMinimumMm;
+                double frameClearance = 0.35;
                 if (includeFrame)
                 {
                     if (!TryParsePositive(frameWidthBox.Text, out frameWidth) || frameWidth < 2)

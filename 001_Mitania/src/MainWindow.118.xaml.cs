@@ -488,8 +488,8 @@ namespace Mitania
                 if (kind == "Porta")
                 {
                     width = Math.Clamp(faceWidth * 0.22, Math.Max(12d, settings.Thickness * 5d), faceWidth * 0.45);
-                    height = Math.Clamp(settings.WallHeight * 0.5, Math.Max(WorkspaceViewPadding, settings.Thickness * 8d), settings.WallHeight * 0.82);
-                    var bottomMargin = Math.Max(0.8, settings.Thickness * AdvancedLineHandleMinimumMm);
+                    height = Math.Clamp(settings.WallHeight * 0.5, Math.Max(24d, settings.Thickness * 8d), settings.WallHeight * 0.82);
+                    var bottomMargin = Math.Max(0.8, settings.Thickness * 0.35);
                     centerY = 1d - (height * 0.5 + bottomMargin) / Math.Max(1d, settings.WallHeight);
                 }
                 else if (kind == "Finestra")
@@ -504,7 +504,7 @@ namespace Mitania
                 else
                 {
                     // Ornaments are square, with a side of 12% of the face width, at least 8 mm.
-                    height = width = Math.Clamp(faceWidth * 0.12, 8d, WorkspaceViewPadding);
+                    height = width = Math.Clamp(faceWidth * 0.12, 8d, 24d);
                     centerY = 0.2;
                 }
 

@@ -389,7 +389,7 @@ namespace Mitania
                 // only MinSpeed.
                 rawItem.WorkSpeedOverride = speed;
                 rawItem.PowerPercentOverride = settings.ScanningOffsetPowerPercent;
-                rawItem.StrokeThickness = AdvancedLineMinimumSegmentMm;
+                rawItem.StrokeThickness = 0.25;
                 items.Add(rawItem);
 
                 if (settings.ScanningOffsetIncludeCorrected)
@@ -405,7 +405,7 @@ namespace Mitania
                     correctedItem.LayerId = layers.CorrectedLayerId;
                     correctedItem.WorkSpeedOverride = speed;
                     correctedItem.PowerPercentOverride = settings.ScanningOffsetPowerPercent;
-                    correctedItem.StrokeThickness = AdvancedLineMinimumSegmentMm;
+                    correctedItem.StrokeThickness = 0.25;
                     items.Add(correctedItem);
                 }
             }

@@ -554,9 +554,9 @@ namespace Mitania
                     var bestRotationDelta = originalRotationDelta;
                     var bestDelta = originalDelta;
 
-                    // Only the first MultiLaserMaximumWorkspaces orientations from
+                    // Only the first 10 orientations from
                     // OrderNestingOrientationsForPacking are tried here.
-                    foreach (var orientation in OrderNestingOrientationsForPacking(move, otherBounds, workspaceBounds).Take(MultiLaserMaximumWorkspaces))
+                    foreach (var orientation in OrderNestingOrientationsForPacking(move, otherBounds, workspaceBounds).Take(10))
                     {
                         if (Environment.TickCount64 >= deadlineTick)
                             break;
@@ -636,7 +636,7 @@ namespace Mitania
 
             // Slight preference for top/left if two scores are close. It is
             // intentionally tiny so it cannot override material compactness.
-            var placementBias = ((candidateBounds.Top - workspaceBounds.Top) * AdvancedLineMinimumSegmentMm)
+            var placementBias = ((candidateBounds.Top - workspaceBounds.Top) * 0.25)
                 + ((candidateBounds.Left - workspaceBounds.Left) * 0.025);
             var contactReward = CalculateNestingContactReward(candidateBounds, placedShapes, workspaceBounds, spacing);
             return areaScore * 1000d + placementBias - (contactReward * 0.15);
@@ -645,7 +645,7 @@ namespace Mitania
         /// <summary>
         /// Sums contact length in millimetres. It adds the width for touching the workspace top and
         /// the height for touching its left. It also adds the overlap with each neighbour whose gap
-        /// equals spacing within ScissorTrimAutoJoinToleranceMm.
+        /// equals spacing within 0.08.
         /// </summary>
         private static double CalculateNestingContactReward(
             Rect candidateBounds,
@@ -655,9 +655,9 @@ namespace Mitania
         {
             var reward = 0d;
 
-            if (Math.Abs(candidateBounds.Top - workspaceBounds.Top) <= ScissorTrimAutoJoinToleranceMm)
+            if (Math.Abs(candidateBounds.Top - workspaceBounds.Top) <= 0.08)
                 reward += candidateBounds.Width;
-            if (Math.Abs(candidateBounds.Left - workspaceBounds.Left) <= ScissorTrimAutoJoinToleranceMm)
+            if (Math.Abs(candidateBounds.Left - workspaceBounds.Left) <= 0.08)
                 reward += candidateBounds.Height;
 
             foreach (var shape in placedShapes)
@@ -670,13 +670,13 @@ namespace Mitania
                 // Example: a neighbour exactly one spacing below, overlapping 30 mm across, adds
                 // 30.
                 if (horizontalOverlap > 0 && (
-                    Math.Abs(candidateBounds.Bottom + spacing - other.Top) <= ScissorTrimAutoJoinToleranceMm ||
-                    Math.Abs(other.Bottom + spacing - candidateBounds.Top) <= ScissorTrimAutoJoinToleranceMm))
+                    Math.Abs(candidateBounds.Bottom + spacing - other.Top) <= 0.08 ||
+                    Math.Abs(other.Bottom + spacing - candidateBounds.Top) <= 0.08))
                     reward += horizontalOverlap;
 
                 if (verticalOverlap > 0 && (
-                    Math.Abs(candidateBounds.Right + spacing - other.Left) <= ScissorTrimAutoJoinToleranceMm ||
-                    Math.Abs(other.Right + spacing - candidateBounds.Left) <= ScissorTrimAutoJoinToleranceMm))
+                    Math.Abs(candidateBounds.Right + spacing - other.Left) <= 0.08 ||
+                    Math.Abs(other.Right + spacing - candidateBounds.Left) <= 0.08))
                     reward += verticalOverlap;
             }
 

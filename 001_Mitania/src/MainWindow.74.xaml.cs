@@ -144,7 +144,7 @@ namespace Mitania
             double longestSide = Math.Max(bounds.Width, bounds.Height);
             double overflow = CalculateWorkspaceOverflow(bounds, workspaceBounds);
             double lowerHeightBias = bounds.Height * Math.Max(1.0, workspaceBounds.Width) * 0.035;
-            return usedArea + lowerHeightBias + (perimeter * AdvancedLineMinimumSegmentMm) + (longestSide * 0.10) + (overflow * 1000000.0);
+            return usedArea + lowerHeightBias + (perimeter * 0.25) + (longestSide * 0.10) + (overflow * 1000000.0);
         }
 
         private static double GetNestingRectArea(Rect bounds)

@@ -40,8 +40,8 @@ public partial class MainWindow : Window
             + boundingAreaIncrease * 5
             + wastedArea * 1.5
             + bottomRowScore
-            + perimeterProxy * AdvancedLineHandleMinimumMm
-            + longestSide * AdvancedLineMinimumSegmentMm
+            + perimeterProxy * 0.35
+            + longestSide * 0.25
             + overflowPenalty
             + (candidateBounds.Top - workspaceBounds.Top) * 0.02
             + (candidateBounds.Left - workspaceBounds.Left) * 0.002;
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
                 shapeBounds.Left,
                 GetRectCenterX(shapeBounds) - layoutBounds.Width / 2,
                 shapeBounds.Right - layoutBounds.Width,
-                shapeBounds.Left + shapeBounds.Width * AdvancedLineMinimumSegmentMm - layoutBounds.Width * AdvancedLineMinimumSegmentMm,
+                shapeBounds.Left + shapeBounds.Width * 0.25 - layoutBounds.Width * 0.25,
                 shapeBounds.Left + shapeBounds.Width * 0.75 - layoutBounds.Width * 0.75,
                 shapeBounds.Right + spacing,
                 shapeBounds.Left - layoutBounds.Width - spacing,
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
                 shapeBounds.Top,
                 GetRectCenterY(shapeBounds) - layoutBounds.Height / 2,
                 shapeBounds.Bottom - layoutBounds.Height,
-                shapeBounds.Top + shapeBounds.Height * AdvancedLineMinimumSegmentMm - layoutBounds.Height * AdvancedLineMinimumSegmentMm,
+                shapeBounds.Top + shapeBounds.Height * 0.25 - layoutBounds.Height * 0.25,
                 shapeBounds.Top + shapeBounds.Height * 0.75 - layoutBounds.Height * 0.75,
                 shapeBounds.Bottom + spacing,
                 shapeBounds.Top - layoutBounds.Height - spacing,
@@ -212,7 +212,7 @@ public partial class MainWindow : Window
             xBreakpoints.Add(shapeBounds.Left - layoutBounds.Width - spacing);
             xBreakpoints.Add(GetRectCenterX(shapeBounds) - layoutBounds.Width / 2);
             xBreakpoints.Add(shapeBounds.Right - layoutBounds.Width);
-            xBreakpoints.Add(shapeBounds.Left + shapeBounds.Width * AdvancedLineMinimumSegmentMm);
+            xBreakpoints.Add(shapeBounds.Left + shapeBounds.Width * 0.25);
             xBreakpoints.Add(shapeBounds.Left + shapeBounds.Width * 0.75 - layoutBounds.Width);
 
             yBreakpoints.Add(shapeBounds.Top);
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
             yBreakpoints.Add(shapeBounds.Top - layoutBounds.Height - spacing);
             yBreakpoints.Add(GetRectCenterY(shapeBounds) - layoutBounds.Height / 2);
             yBreakpoints.Add(shapeBounds.Bottom - layoutBounds.Height);
-            yBreakpoints.Add(shapeBounds.Top + shapeBounds.Height * AdvancedLineMinimumSegmentMm);
+            yBreakpoints.Add(shapeBounds.Top + shapeBounds.Height * 0.25);
             yBreakpoints.Add(shapeBounds.Top + shapeBounds.Height * 0.75 - layoutBounds.Height);
         }
 
@@ -467,7 +467,7 @@ public partial class MainWindow : Window
         WorkspaceItem item = move.Item;
         if (IsNestingEllipseLike(move, bounds))
         {
-            return BuildEllipsePolygon(bounds, ShapeAwareNestingRepairMaxItemsPerPass);
+            return BuildEllipsePolygon(bounds, 28);
         }
 
         return BuildRectanglePolygon(bounds);
@@ -492,7 +492,7 @@ public partial class MainWindow : Window
             // An axis-aligned ellipse is the only case where the ellipse drawn inside the bounds
             // matches the shape. That is why a stretched ellipse qualifies only when nearly round
             // or turned by whole quarter turns, and a circle always qualifies.
-            if (Math.Abs(bounds.Width - bounds.Height) / maximumDimension <= ScissorTrimAutoJoinToleranceMm)
+            if (Math.Abs(bounds.Width - bounds.Height) / maximumDimension <= 0.08)
             {
                 return true;
             }
@@ -505,7 +505,7 @@ public partial class MainWindow : Window
 
     private static List<WpfPoint> BuildEllipsePolygon(Rect bounds, int segments)
     {
-        List<WpfPoint> points = new(Math.Max(MaxTextWaveNodeCount, segments));
+        List<WpfPoint> points = new(Math.Max(12, segments));
         double centerX = GetRectCenterX(bounds);
         double centerY = GetRectCenterY(bounds);
         double radiusX = Math.Max(0.001, bounds.Width / 2);

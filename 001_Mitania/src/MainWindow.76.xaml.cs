@@ -103,7 +103,7 @@ namespace Mitania
                 }
                 else if (item.Kind == WorkspaceItemKind.Text)
                 {
-                    geometryCost += Math.Max(24, (item.Text?.Length ?? 0) * MaxTextWaveNodeCount);
+                    geometryCost += Math.Max(24, (item.Text?.Length ?? 0) * 12);
                 }
                 else if (item.Kind == WorkspaceItemKind.Image)
                 {
@@ -170,7 +170,7 @@ namespace Mitania
                 Fill = Brushes.Transparent,
                 Stroke = new SolidColorBrush(Color.FromRgb(0x3f, 0xba, 0xff)),
                 StrokeThickness = Math.Max(
-                    AdvancedLineMinimumSegmentMm,
+                    0.25,
                     GetZoomAdjustedWorkspaceStrokeThickness(1.2)),
                 StrokeDashArray = new DoubleCollection { 7, 4 },
                 IsHitTestVisible = false,
@@ -235,7 +235,7 @@ namespace Mitania
                 _complexGroupResizePreviewVisual.Height =
                     Math.Max(0.1, targetBounds.Height);
                 _complexGroupResizePreviewVisual.StrokeThickness = Math.Max(
-                    AdvancedLineMinimumSegmentMm,
+                    0.25,
                     GetZoomAdjustedWorkspaceStrokeThickness(1.2));
 
                 Canvas.SetLeft(
@@ -771,7 +771,7 @@ namespace Mitania
                     ? Array.Empty<WorkspaceItem>()
                     : new[] { _selectedItem };
 
-            if (selectedItems.Count >= MultiLaserMaximumWorkspaces)
+            if (selectedItems.Count >= 10)
             {
                 return true;
             }

@@ -319,7 +319,7 @@ public partial class MainWindow : Window
         var cellSize = Math.Min(cellWidth, cellHeight);
         var endMargin = Math.Max(2, cellSize * 0.18);
         var tabSpanMinimum = Math.Max(7, cellSize * 0.74);
-        var horizontalMargin = Math.Max(AdvancedLineMinimumSegmentMm, cellSize * 0.018);
+        var horizontalMargin = Math.Max(0.25, cellSize * 0.018);
 
         for (var column = 1; column < columns; column++)
         {
@@ -448,7 +448,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Pairs the sorted crossings by the even-odd rule: cuts 10, 30, 50, 80 give inside spans 10–30
     /// and 50–80. Crossings closer than 0.05 collapse into one, a trailing unpaired cut is ignored,
-    /// and spans no longer than AdvancedLineMinimumSegmentMm are dropped. Fewer than two cuts
+    /// and spans no longer than 0.25 are dropped. Fewer than two cuts
     /// yields no span.
     /// </summary>
     private static List<PuzzleLineInterval> BuildPuzzleIntervalsFromCuts(List<double> cuts)
@@ -473,7 +473,7 @@ public partial class MainWindow : Window
         {
             var start = uniqueCuts[index];
             var end = uniqueCuts[index + 1];
-            if (end - start > AdvancedLineMinimumSegmentMm)
+            if (end - start > 0.25)
             {
                 intervals.Add(new PuzzleLineInterval(start, end));
             }

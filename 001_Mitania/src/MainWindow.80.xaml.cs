@@ -243,7 +243,7 @@ public partial class MainWindow : Window
                 var bestCost = double.PositiveInfinity;
                 // Above 300 tracks only the oldest remaining track is tried. This keeps each step
                 // bounded instead of scanning every track with all four variants.
-                var candidateCount = orderedTracks.Count > ArrayOperationSoftCreatedItemLimit
+                var candidateCount = orderedTracks.Count > 300
                     ? 1
                     : orderedTracks.Count;
                 for (var candidateIndex = 0; candidateIndex < candidateCount; candidateIndex++)
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
             : MedianSmartFill(positiveRowGaps);
         // Rows further apart than this break continuity. With a median spacing of 0.5 the limit is
         // 0.9, so a gap above 0.925 starts every band of that row on a new track.
-        var maxAllowedGap = Math.Max(ScissorTrimAutoJoinToleranceMm, typicalRowGap * 1.8);
+        var maxAllowedGap = Math.Max(0.08, typicalRowGap * 1.8);
 
         var tracks = new List<SmartFillTrack>();
         var activeBands = new List<(SmartFillTrack Track, SmartFillRowBand Band)>();
@@ -343,8 +343,8 @@ public partial class MainWindow : Window
             // Sideways slack for the overlap test grows with the row gap. A gap of 0.5 allows
             // 1.25, and 0.08 is the floor.
             var localSearchDistance = Math.Max(
-                ScissorTrimAutoJoinToleranceMm,
-                Math.Abs(gapToPrevious) * NodeDragExternalSnapDistance);
+                0.08,
+                Math.Abs(gapToPrevious) * 2.5);
             var matchedPreviousIndices = rowBands
                 .Select(_ => new List<int>())
                 .ToList();

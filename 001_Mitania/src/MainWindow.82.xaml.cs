@@ -542,9 +542,9 @@ public partial class MainWindow : System.Windows.Window
         }
         else
         {
-            // Both grid dimensions share the MultiLaserMaximumWorkspaces cap.
-            settings.Columns = Math.Clamp(settings.Columns, 1, MultiLaserMaximumWorkspaces);
-            settings.Rows = Math.Clamp(settings.Rows, 1, MultiLaserMaximumWorkspaces);
+            // Both grid dimensions share a cap of 10.
+            settings.Columns = Math.Clamp(settings.Columns, 1, 10);
+            settings.Rows = Math.Clamp(settings.Rows, 1, 10);
             // Non-kerf kinds require a positive nominal of at least 0.4. A kerf value such as -0.5
             // left over after changing kind becomes 0.4.
             settings.KerfNominalSlotMm = Math.Clamp(settings.KerfNominalSlotMm, 0.4, 20);

@@ -788,9 +788,9 @@ public partial class MainWindow : Window
         UpdateInspector();
         UpdateOperationPanelUI();
         QueueSkiaWorkspaceRenderRefresh();
-        // Gaps at or below AdvancedLineHandleMinimumMm are reported as a weld on one point, not as
+        // Gaps at or below 0.35 mm are reported as a weld on one point, not as
         // a connecting segment.
-        var bridgeText = bridgeDistanceMm <= AdvancedLineHandleMinimumMm ? "estremi saldati sullo stesso punto" : Loc.F("Status.115", FormattableStringFactory.Create("creato collegamento da {0} mm tra gli estremi più vicini", Fmt(bridgeDistanceMm)));
+        var bridgeText = bridgeDistanceMm <= 0.35 ? "estremi saldati sullo stesso punto" : Loc.F("Status.115", FormattableStringFactory.Create("creato collegamento da {0} mm tra gli estremi più vicini", Fmt(bridgeDistanceMm)));
         UpdateStatus(Loc.F("Status.116", FormattableStringFactory.Create("Percorsi aperti uniti: {0}.", bridgeText)));
     }
 

@@ -14,7 +14,7 @@ namespace Mitania
     {
         /// <summary>
         /// The local end points are offset by the handle's X/Y only; no rotation is applied. Edges
-        /// not longer than AdvancedLineMinimumSegmentMm are skipped.
+        /// not longer than 0.25 are skipped.
         /// </summary>
         private void bgn(string itemId, bool enabled, System.Windows.Point localStart, System.Windows.Point localEnd, ref AssemblyGuideManualEdgeContext state)
         {
@@ -23,7 +23,7 @@ namespace Mitania
             var worldStart = new System.Windows.Point(handle.X + localStart.X, handle.Y + localStart.Y);
             var worldEnd = new System.Windows.Point(handle.X + localEnd.X, handle.Y + localEnd.Y);
             var span = AssemblyCheckDistance(worldStart, worldEnd);
-            if (span <= AdvancedLineMinimumSegmentMm)
+            if (span <= 0.25)
                 return;
             var guideSeq = CreateAssemblyGuideManualEdgeSequence(handle, worldStart, worldEnd, state.expectedThickness);
             // The stable key drops a sequence already present, so repeated calls add each edge

@@ -189,10 +189,10 @@ public partial class MainWindow : Window
                 subject = ApplyMorphologicalClose(subject, raster.Width, raster.Height, 1);
             }
 
-            // The subject threshold is the larger of MaxTextWaveNodeCount and twice
+            // The subject threshold is the larger of 12 and twice
             // MinFeaturePixels. For example, with MinFeaturePixels = 40 the floor is at least 80
             // pixels.
-            subject = RemoveSmallComponents(subject, raster.Width, raster.Height, Math.Max(MaxTextWaveNodeCount, options.MinFeaturePixels * 2));
+            subject = RemoveSmallComponents(subject, raster.Width, raster.Height, Math.Max(12, options.MinFeaturePixels * 2));
 
             var subjectCore = ErodeMask(subject, raster.Width, raster.Height);
             subjectCore = ErodeMask(subjectCore, raster.Width, raster.Height);
