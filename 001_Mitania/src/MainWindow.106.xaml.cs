@@ -9,7 +9,6 @@ using SkiaSharp.Views.Desktop;
 using System.IO;
 using System.Linq;
 using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Collections.Concurrent;
@@ -66,9 +65,7 @@ namespace Mitania
                 visual.Preview.Background = new SolidColorBrush(color);
                 visual.Preview.ToolTip = Loc.F(
                     "Direct.022",
-                    FormattableStringFactory.Create(
-                        "Anteprima {0}.",
-                        value));
+                    $"Anteprima {value}.");
             }
             catch
             {
@@ -654,9 +651,7 @@ namespace Mitania
                     dialog,
                     Loc.F(
                         "Dynamic.109",
-                        FormattableStringFactory.Create(
-                            "Cartella non valida.\n{0}",
-                            exception.Message)),
+                        $"Cartella non valida.\n{exception.Message}"),
                     "Cartelle preferite",
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);

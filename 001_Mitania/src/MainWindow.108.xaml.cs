@@ -616,9 +616,8 @@ namespace Mitania
 
             internal void UpdateRotationGizmoToolTip()
             {
-                rotationGizmo.ToolTip = Loc.F("Dynamic.220", System.Runtime.CompilerServices.FormattableStringFactory.Create(
-                    "Rotazione 3D\nX: {0:0.#}°   Y: {1:0.#}°   Z: {2:0.#}°\nTrascina la palla. Vicino alle linee: rosso=X, verde=Y, blu=Z.",
-                    rotateX.Angle, rotateY.Angle, rotateZ.Angle));
+                rotationGizmo.ToolTip = Loc.F("Dynamic.220",
+                    $"Rotazione 3D\nX: {rotateX.Angle:0.#}°   Y: {rotateY.Angle:0.#}°   Z: {rotateZ.Angle:0.#}°\nTrascina la palla. Vicino alle linee: rosso=X, verde=Y, blu=Z.");
             }
 
             internal void RotationGizmoMouseDown(object sender, MouseButtonEventArgs args)

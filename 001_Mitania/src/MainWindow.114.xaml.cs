@@ -7,7 +7,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows.Controls;
 using System.Windows;
@@ -435,7 +434,7 @@ public partial class MainWindow
 				owner.SetCutTabsRuntimeState(enabled: false, Math.Clamp(tabWidth, 0.1, 50.0), Math.Clamp(tabCount, 1, 64));
 				// Global perforation is also turned off, keeping its current cut and gap values.
 				owner.SetPerforationRuntimeState(enabled: false, owner._perforationRuntimeCutMm, owner._perforationRuntimeGapMm);
-				owner.AppendMainLaserLog(Loc.F("CAM.Assisted.TabsAppliedLog", FormattableStringFactory.Create("Ponticelli applicati alla selezione: {0} forme, {1} x {2} mm.", selectedItems.Count.ToString(CultureInfo.InvariantCulture), Math.Clamp(tabCount, 1, 64).ToString(CultureInfo.InvariantCulture), MainWindow.Fmt(Math.Clamp(tabWidth, 0.1, 50.0)))));
+				owner.AppendMainLaserLog(Loc.F("CAM.Assisted.TabsAppliedLog", $"Ponticelli applicati alla selezione: {selectedItems.Count.ToString(CultureInfo.InvariantCulture)} forme, {Math.Clamp(tabCount, 1, 64).ToString(CultureInfo.InvariantCulture)} x {MainWindow.Fmt(Math.Clamp(tabWidth, 0.1, 50.0))} mm."));
 			}
 			else
 			{
@@ -461,7 +460,7 @@ public partial class MainWindow
 				// are left unchanged.
 				owner.SetCutTabsRuntimeState(enabled: false, owner._cutTabsRuntimeWidthMm, owner._cutTabsRuntimeCount);
 				owner.SetPerforationRuntimeState(enabled: false, Math.Clamp(perfCut, 0.1, 200.0), Math.Clamp(perfGap, 0.1, 200.0));
-				owner.AppendMainLaserLog(Loc.F("CAM.Assisted.PerfAppliedLog", FormattableStringFactory.Create("Taglio tratteggiato applicato alla selezione: {0} forme, tratto {1} mm / spazio {2} mm.", selectedItems.Count.ToString(CultureInfo.InvariantCulture), MainWindow.Fmt(Math.Clamp(perfCut, 0.1, 200.0)), MainWindow.Fmt(Math.Clamp(perfGap, 0.1, 200.0)))));
+				owner.AppendMainLaserLog(Loc.F("CAM.Assisted.PerfAppliedLog", $"Taglio tratteggiato applicato alla selezione: {selectedItems.Count.ToString(CultureInfo.InvariantCulture)} forme, tratto {MainWindow.Fmt(Math.Clamp(perfCut, 0.1, 200.0))} mm / spazio {MainWindow.Fmt(Math.Clamp(perfGap, 0.1, 200.0))} mm."));
 			}
 			owner.CaptureCurrentConfigurationIntoAppConfig();
 			owner.SaveAppConfigurationToDisk();
@@ -558,7 +557,7 @@ public partial class MainWindow
 				owner.SetPerforationRuntimeState(enabled: true, perforationCutMm, perforationGapMm);
 				owner.SaveAppConfigurationToDisk();
 				owner.RefreshMainLaserJobPanel();
-				LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.037", FormattableStringFactory.Create("Perforation attivo: tratto {0} mm, spazio {1} mm. Il pulsante rapido deve mostrare Perf ON.", MainWindow.Fmt(perforationCutMm), MainWindow.Fmt(perforationGapMm))), Loc.K("CAM.Perforation.SavedTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.037", $"Perforation attivo: tratto {MainWindow.Fmt(perforationCutMm)} mm, spazio {MainWindow.Fmt(perforationGapMm)} mm. Il pulsante rapido deve mostrare Perf ON."), Loc.K("CAM.Perforation.SavedTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 				dialog.DialogResult = true;
 			}
 		}
@@ -640,7 +639,7 @@ public partial class MainWindow
 				owner.SetCutTabsRuntimeState(enabled: true, tabWidthMm, tabCount);
 				owner.SaveAppConfigurationToDisk();
 				owner.RefreshMainLaserJobPanel();
-				LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.039", FormattableStringFactory.Create("Tabs attivi: {0} ponticelli da {1} mm. Il pulsante rapido deve mostrare Tabs ON ({2}).", tabCount.ToString(CultureInfo.InvariantCulture), MainWindow.Fmt(tabWidthMm), tabCount.ToString(CultureInfo.InvariantCulture))), Loc.K("CAM.Tabs.SavedTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.039", $"Tabs attivi: {tabCount.ToString(CultureInfo.InvariantCulture)} ponticelli da {MainWindow.Fmt(tabWidthMm)} mm. Il pulsante rapido deve mostrare Tabs ON ({tabCount.ToString(CultureInfo.InvariantCulture)})."), Loc.K("CAM.Tabs.SavedTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 				dialog.DialogResult = true;
 			}
 		}

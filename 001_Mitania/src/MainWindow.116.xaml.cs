@@ -157,7 +157,7 @@ private sealed class ProductionFillDialogState
         string optimizationNote = string.IsNullOrWhiteSpace(plan.OptimizationNote) ? string.Empty : "\n" + plan.OptimizationNote;
         string alternativesNote = string.IsNullOrWhiteSpace(plan.AlternativesSummary) ? string.Empty : "\nAlternative: " + plan.AlternativesSummary;
         estimateBlock.Text =
-            Loc.F("Dynamic.047", System.Runtime.CompilerServices.FormattableStringFactory.Create("Pezzi che entrano nell'area: {0}\n", new object[]{plan.EstimatedSlots}))
+            Loc.F("Dynamic.047", $"Pezzi che entrano nell'area: {plan.EstimatedSlots}\n")
             + "Layout migliore: " + plan.LayoutName + "\n"
             + $"Area occupata: {Fmt(plan.OccupiedBounds.Width)} × {Fmt(plan.OccupiedBounds.Height)} mm\n"
             + $"Uso area utile: {plan.FillPercent:0.#}%"

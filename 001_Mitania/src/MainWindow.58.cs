@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using Mitania.Localization;
@@ -391,9 +390,9 @@ namespace Mitania
                 // The layout must fit inside the machine area minus 10 mm on each axis. On a 300 ×
                 // 200 mm area that means at most 290 × 190 mm. The same margin is used in kuu, so
                 // the preview warning matches the hard refusal there.
-                string text = ((num <= item - 10.0 && num2 <= item2 - 10.0) ? Loc.F("Direct.035", FormattableStringFactory.Create("Area macchina: OK ({0} × {1} mm)", Fmt(item), Fmt(item2))) : Loc.F("Direct.036", FormattableStringFactory.Create("Attenzione: disposizione {0} × {1} mm, area macchina {2} × {3} mm", Fmt(num), Fmt(num2), Fmt(item), Fmt(item2))));
-                string text2 = ((settings.HoleLayout != TagHoleLayout.None) ? Loc.F("Dynamic.062", FormattableStringFactory.Create("{0} {1} mm per pezzo", num3, (settings.HoleKind == TagHoleKind.Circle) ? string.Concat("fori Ø ", Fmt(settings.HoleDiameter)) : string.Concat("asole ", Fmt(settings.HoleWidth), " × ", Fmt(settings.HoleHeight)))) : Loc.K("Direct.037"));
-                previewInfo.Text = Loc.F("Direct.038", FormattableStringFactory.Create("{0} × {1} · {2} {3} × {4} mm · {5} · {6} oggetti. {7}.", settings.Columns, settings.Rows, settings.ShapeLabel.ToLowerInvariant(), Fmt(settings.Width), Fmt(settings.Height), text2, num7, text));
+                string text = ((num <= item - 10.0 && num2 <= item2 - 10.0) ? Loc.F("Direct.035", $"Area macchina: OK ({Fmt(item)} × {Fmt(item2)} mm)") : Loc.F("Direct.036", $"Attenzione: disposizione {Fmt(num)} × {Fmt(num2)} mm, area macchina {Fmt(item)} × {Fmt(item2)} mm"));
+                string text2 = ((settings.HoleLayout != TagHoleLayout.None) ? Loc.F("Dynamic.062", $"{num3} {((settings.HoleKind == TagHoleKind.Circle) ? string.Concat("fori Ø ", Fmt(settings.HoleDiameter)) : string.Concat("asole ", Fmt(settings.HoleWidth), " × ", Fmt(settings.HoleHeight)))} mm per pezzo") : Loc.K("Direct.037"));
+                previewInfo.Text = Loc.F("Direct.038", $"{settings.Columns} × {settings.Rows} · {settings.ShapeLabel.ToLowerInvariant()} {Fmt(settings.Width)} × {Fmt(settings.Height)} mm · {text2} · {num7} oggetti. {text}.");
             }
 
             internal void kuf()
@@ -536,7 +535,7 @@ namespace Mitania
                 // from kue. The 10 mm margin is the same one the preview uses.
                 if (generatedItemsBounds.Width > item - 10.0 || generatedItemsBounds.Height > item2 - 10.0)
                 {
-                    Mitania.Localization.LocalizedMessageBox.Show(Loc.F("Dynamic.063", FormattableStringFactory.Create("Le targhette non entrano nell'area macchina configurata.\n\nIngombro generato: {0} × {1} mm\nArea macchina: {2} × {3} mm\n\nRiduci misure, copie o distanze.", Fmt(generatedItemsBounds.Width), Fmt(generatedItemsBounds.Height), Fmt(item), Fmt(item2))), "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    Mitania.Localization.LocalizedMessageBox.Show(Loc.F("Dynamic.063", $"Le targhette non entrano nell'area macchina configurata.\n\nIngombro generato: {Fmt(generatedItemsBounds.Width)} × {Fmt(generatedItemsBounds.Height)} mm\nArea macchina: {Fmt(item)} × {Fmt(item2)} mm\n\nRiduci misure, copie o distanze."), "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
                 // Centring keeps at least 5 mm from the origin. With 300 mm of area and 200 mm of
@@ -565,7 +564,7 @@ namespace Mitania
                 ktw.SelectItem(list[0]);
                 // Setting DialogResult closes the dialog. The status line is updated after that.
                 dialog.DialogResult = true;
-                ktw.UpdateStatus(Loc.F("FinalDynamic.066", FormattableStringFactory.Create("Targhette / portachiavi generati: {0} × {1}, formato {2} × {3} mm.", settings.Columns, settings.Rows, Fmt(settings.Width), Fmt(settings.Height))));
+                ktw.UpdateStatus(Loc.F("FinalDynamic.066", $"Targhette / portachiavi generati: {settings.Columns} × {settings.Rows}, formato {Fmt(settings.Width)} × {Fmt(settings.Height)} mm."));
             }
 
             internal void kuv(object a, RoutedEventArgs b)
@@ -830,9 +829,9 @@ namespace Mitania
                 double item3 = configuredMachineArea.Item2;
                 // Here the template's own width and height are checked against the machine area,
                 // with the same 10 mm margin as the tag dialog.
-                string text3 = ((settings.Width <= item2 - 10.0 && settings.Height <= item3 - 10.0) ? Loc.F("Direct.035", FormattableStringFactory.Create("Area macchina: OK ({0} × {1} mm)", Fmt(item2), Fmt(item3))) : Loc.F("Direct.039", FormattableStringFactory.Create("Attenzione: supera l'area utile della macchina ({0} × {1} mm)", Fmt(item2), Fmt(item3))));
-                string text4 = (rulerSettings.Enabled ? Loc.F("Direct.040", FormattableStringFactory.Create(" · righello {0} ({1} tacche{2})", GetTemplateRulerUnitShortLabel(rulerSettings.Unit), majorCount, rulerSettings.ShowNumbers ? Loc.F("Direct.041", FormattableStringFactory.Create(", {0} numeri", labelCount)) : string.Empty)) : string.Empty);
-                previewInfo.Text = Loc.F("Direct.042", FormattableStringFactory.Create("{0} × {1} {2} · passo {3} × {4} mm · dima {5} × {6} mm · {7} oggetti{8}. {9}.", settings.Columns, settings.Rows, item, text, text2, Fmt(settings.Width), Fmt(settings.Height), num4, text4, text3));
+                string text3 = ((settings.Width <= item2 - 10.0 && settings.Height <= item3 - 10.0) ? Loc.F("Direct.035", $"Area macchina: OK ({Fmt(item2)} × {Fmt(item3)} mm)") : Loc.F("Direct.039", $"Attenzione: supera l'area utile della macchina ({Fmt(item2)} × {Fmt(item3)} mm)"));
+                string text4 = (rulerSettings.Enabled ? Loc.F("Direct.040", $" · righello {GetTemplateRulerUnitShortLabel(rulerSettings.Unit)} ({majorCount} tacche{(rulerSettings.ShowNumbers ? Loc.F("Direct.041", $", {labelCount} numeri") : string.Empty)})") : string.Empty);
+                previewInfo.Text = Loc.F("Direct.042", $"{settings.Columns} × {settings.Rows} {item} · passo {text} × {text2} mm · dima {Fmt(settings.Width)} × {Fmt(settings.Height)} mm · {num4} oggetti{text4}. {text3}.");
             }
         }
     }

@@ -11,7 +11,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Numerics;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -652,7 +651,7 @@ public partial class MainWindow : Window
         RefreshSelectionVisuals();
         UpdateOperationPanelUI();
         QueueSkiaWorkspaceRenderRefresh();
-        UpdateStatus(Loc.F("Status.077", FormattableStringFactory.Create("Adatta spessore materiale: {0} elementi aggiornati.", updated.ToString(CultureInfo.InvariantCulture))));
+        UpdateStatus(Loc.F("Status.077", $"Adatta spessore materiale: {updated.ToString(CultureInfo.InvariantCulture)} elementi aggiornati."));
     }
 
     private IEnumerable<ThicknessAdapterCandidate> FindThicknessAdapterCandidates(

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -251,13 +250,7 @@ namespace Mitania
             SelectionInfoTextBlock.Text =
                 Loc.F(
                     "Dynamic.157",
-                    FormattableStringFactory.Create(
-                        "{0} elementi selezionati  |  X:{1:0}  Y:{2:0}  W:{3:0.##}  H:{4:0.##}",
-                        _resizeStartSelectionSnapshots.Count,
-                        anchor.X,
-                        anchor.Y,
-                        targetBounds.Width,
-                        targetBounds.Height));
+                    $"{_resizeStartSelectionSnapshots.Count} elementi selezionati  |  X:{anchor.X:0}  Y:{anchor.Y:0}  W:{targetBounds.Width:0.##}  H:{targetBounds.Height:0.##}");
 
             ShowResizeCadMeasurementGuide(
                 targetBounds,

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using Mitania.Localization;
 using Point = System.Windows.Point;
@@ -338,7 +337,7 @@ public partial class MainWindow : Window
             WorkspaceTool.RegularPolygon => GetCurrentNumericShapeToolHint(),
             WorkspaceTool.Circle => GetCurrentNumericShapeToolHint(),
             WorkspaceTool.Ellipse => GetCurrentNumericShapeToolHint(),
-            WorkspaceTool.Line => _pendingManualPerforationLine ? Loc.F("ToolHint.DashedLine", FormattableStringFactory.Create("Linea tratteggiata: trascina dove vuoi applicare il tratteggio | tratto {0} mm / spazio {1} mm", Fmt(_pendingManualPerforationCutMm), Fmt(_pendingManualPerforationGapMm))) : Loc.K("ToolHint.Line"),
+            WorkspaceTool.Line => _pendingManualPerforationLine ? Loc.F("ToolHint.DashedLine", $"Linea tratteggiata: trascina dove vuoi applicare il tratteggio | tratto {Fmt(_pendingManualPerforationCutMm)} mm / spazio {Fmt(_pendingManualPerforationGapMm)} mm") : Loc.K("ToolHint.Line"),
             WorkspaceTool.Text => Loc.K("ToolHint.Text"),
             WorkspaceTool.Scissor => Loc.K("ToolHint.Scissors"),
             WorkspaceTool.Nodes => Loc.K("ToolHint.Nodes"),
@@ -391,7 +390,7 @@ public partial class MainWindow : Window
 
         if (IsItemLocked(_selectedItem))
         {
-            UpdateStatus(Loc.F("Status.113", FormattableStringFactory.Create("'{0}' è bloccato.", _selectedItem.Name ?? _selectedItem.KindLabel)));
+            UpdateStatus(Loc.F("Status.113", $"'{_selectedItem.Name ?? _selectedItem.KindLabel}' è bloccato."));
             return false;
         }
 
@@ -790,8 +789,8 @@ public partial class MainWindow : Window
         QueueSkiaWorkspaceRenderRefresh();
         // Gaps at or below 0.35 mm are reported as a weld on one point, not as
         // a connecting segment.
-        var bridgeText = bridgeDistanceMm <= 0.35 ? "estremi saldati sullo stesso punto" : Loc.F("Status.115", FormattableStringFactory.Create("creato collegamento da {0} mm tra gli estremi più vicini", Fmt(bridgeDistanceMm)));
-        UpdateStatus(Loc.F("Status.116", FormattableStringFactory.Create("Percorsi aperti uniti: {0}.", bridgeText)));
+        var bridgeText = bridgeDistanceMm <= 0.35 ? "estremi saldati sullo stesso punto" : Loc.F("Status.115", $"creato collegamento da {Fmt(bridgeDistanceMm)} mm tra gli estremi più vicini");
+        UpdateStatus(Loc.F("Status.116", $"Percorsi aperti uniti: {bridgeText}."));
     }
 
     /// <summary>
