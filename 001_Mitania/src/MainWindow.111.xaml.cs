@@ -287,7 +287,7 @@ public partial class MainWindow : Window
 
     private sealed partial class LayerFillScanContext
     {
-        public Dictionary<long, List<ValueTuple<double, double>>> claimedIntervalsByRow;
+        public Dictionary<long, List<(double, double)>> claimedIntervalsByRow;
 
         public bool reverseRow;
 
@@ -297,16 +297,16 @@ public partial class MainWindow : Window
 
         public List<List<Point>> fillSegments;
 
-        public List<ValueTuple<double, double, double>> emittedScanSegments;
+        public List<(double, double, double)> emittedScanSegments;
 
         public HashSet<int> activeRoots;
 
         public double safeSpacing;
 
-        internal void EmitScanRow(double y, IEnumerable<ValueTuple<double, double>> intervals, double? clipLeft = default, double? clipRight = default, bool? forcedReverse = default)
+        internal void EmitScanRow(double y, IEnumerable<(double, double)> intervals, double? clipLeft = default, double? clipRight = default, bool? forcedReverse = default)
         {
-            List<ValueTuple<double, double>> cleanIntervals = new List<ValueTuple<double, double>>();
-            foreach (ValueTuple<double, double> interval in intervals)
+            List<(double, double)> cleanIntervals = new List<(double, double)>();
+            foreach ((double, double) interval in intervals)
             {
                 double start = interval.Item1;
                 double end = interval.Item2;
@@ -315,14 +315,14 @@ public partial class MainWindow : Window
                 // Spans no longer than the geometry tolerance after clipping are dropped.
                 if (intervalEnd - intervalStart <= MainWindow.LayerFillGeometryTolerance)
                     continue;
-                cleanIntervals.Add(new ValueTuple<double, double>(intervalStart, intervalEnd));
+                cleanIntervals.Add((intervalStart, intervalEnd));
             }
             if (cleanIntervals.Count == 0)
             {
                 return;
             }
             long rowKey = MainWindow.GetLayerFillScanlineKey(y);
-            if (claimedIntervalsByRow != null && claimedIntervalsByRow.TryGetValue(rowKey, out List<ValueTuple<double, double>> claimedIntervals) && claimedIntervals.Count > 0)
+            if (claimedIntervalsByRow != null && claimedIntervalsByRow.TryGetValue(rowKey, out List<(double, double)> claimedIntervals) && claimedIntervals.Count > 0)
             {
                 // Spans already claimed on the same scanline key are removed, so overlapping fills
                 // do not cover one row span twice.
@@ -335,8 +335,8 @@ public partial class MainWindow : Window
             bool useReverse = forcedReverse.GetValueOrDefault(reverseRow);
             // Reversing the list gives right-to-left travel only if the intervals arrive ordered
             // left to right.
-            IEnumerable<ValueTuple<double, double>> orderedIntervals = useReverse ? cleanIntervals.AsEnumerable().Reverse() : cleanIntervals;
-            foreach (ValueTuple<double, double> interval in orderedIntervals)
+            IEnumerable<(double, double)> orderedIntervals = useReverse ? cleanIntervals.AsEnumerable().Reverse() : cleanIntervals;
+            foreach ((double, double) interval in orderedIntervals)
             {
                 double intervalStart = interval.Item1;
                 double intervalEnd = interval.Item2;
@@ -345,11 +345,11 @@ public partial class MainWindow : Window
                 Point rotatedStart = MainWindow.RotatePointAround(new Point(intervalStart, y), pivot, outputAngle);
                 Point rotatedEnd = MainWindow.RotatePointAround(new Point(intervalEnd, y), pivot, outputAngle);
                 fillSegments.Add(useReverse ? new List<Point> { rotatedEnd, rotatedStart } : new List<Point> { rotatedStart, rotatedEnd });
-                emittedScanSegments.Add(new ValueTuple<double, double, double>(y, intervalStart, intervalEnd));
+                emittedScanSegments.Add((y, intervalStart, intervalEnd));
             }
             if (claimedIntervalsByRow != null)
             {
-                if (claimedIntervalsByRow.TryGetValue(rowKey, out List<ValueTuple<double, double>> existingClaims))
+                if (claimedIntervalsByRow.TryGetValue(rowKey, out List<(double, double)> existingClaims))
                 {
                     // Claims are merged into a union, so later rows on this key subtract against
                     // one sorted set of spans.

@@ -466,20 +466,20 @@ namespace Mitania
         /// Groups segments into rows whose Row values are within 0.030 of the row's running
         /// average. Sorting by Row then MinU keeps each row ordered along U.
         /// </summary>
-        private static List<ValueTuple<double, List<MachineEngraveProjectedSegment>>> bnm(List<MachineEngraveProjectedSegment> source)
+        private static List<(double, List<MachineEngraveProjectedSegment>)> bnm(List<MachineEngraveProjectedSegment> source)
         {
-            var rows = new List<ValueTuple<double, List<MachineEngraveProjectedSegment>>>();
+            var rows = new List<(double, List<MachineEngraveProjectedSegment>)>();
             foreach (var segment in source.OrderBy(segment => segment.Row).ThenBy(segment => segment.MinU))
             {
                 if (rows.Count == 0 || Math.Abs(segment.Row - rows.Last().Item1) > 0.030)
-                    rows.Add(new ValueTuple<double, List<MachineEngraveProjectedSegment>>(segment.Row, new List<MachineEngraveProjectedSegment> { segment }));
+                    rows.Add((segment.Row, new List<MachineEngraveProjectedSegment> { segment }));
                 else
                 {
                     var current = rows[rows.Count - 1].Item2;
                     current.Add(segment);
                     // The row value is re-averaged on each addition, so later segments are
                     // compared with the mean, not the first Row.
-                    rows[rows.Count - 1] = new ValueTuple<double, List<MachineEngraveProjectedSegment>>(current.Average(item => item.Row), current);
+                    rows[rows.Count - 1] = (current.Average(item => item.Row), current);
                 }
             }
             return rows;
