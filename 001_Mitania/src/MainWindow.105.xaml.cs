@@ -522,7 +522,7 @@ namespace Mitania
                 return new CheckBox
                 {
                     Content = Loc.T(content),
-                    IsChecked = (bool?)isChecked,
+                    IsChecked = isChecked,
                     Foreground = primaryForeground,
                     Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
                 };

@@ -366,8 +366,8 @@ namespace Mitania
                 // Footprint is the sum of the pieces plus a gap only between neighbours. For
                 // example, 3 columns of 50 mm with 5 mm gaps give 150 + 10 = 160 mm. Max(0, …)
                 // stops zero columns from subtracting a gap.
-                double num = (double)settings.Columns * settings.Width + (double)Math.Max(0, settings.Columns - 1) * settings.GapX;
-                double num2 = (double)settings.Rows * settings.Height + (double)Math.Max(0, settings.Rows - 1) * settings.GapY;
+                double num = settings.Columns * settings.Width + Math.Max(0, settings.Columns - 1) * settings.GapX;
+                double num2 = settings.Rows * settings.Height + Math.Max(0, settings.Rows - 1) * settings.GapY;
                 int num3 = GetTagHoleCount(settings.HoleLayout);
                 int num4 = ((!string.IsNullOrWhiteSpace(settings.Text)) ? 1 : 0);
                 // The second text line never counts on shape 4, matching kud, which hides that row
@@ -411,8 +411,8 @@ namespace Mitania
                     Grid.SetColumn(controlsScroll, 0);
                     Grid.SetColumnSpan(controlsScroll, 2);
                     Grid.SetRow(controlsScroll, 0);
-                    ((FrameworkElement)controlsScroll).Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
-                    ((FrameworkElement)controlsScroll).MaxHeight = Math.Max(220.0, Math.Min(330.0, dialog.ActualHeight * 0.45));
+                    controlsScroll.Margin = new Thickness(0.0, 0.0, 0.0, 12.0);
+                    controlsScroll.MaxHeight = Math.Max(220.0, Math.Min(330.0, dialog.ActualHeight * 0.45));
                     Grid.SetColumn(previewBorder, 0);
                     Grid.SetColumnSpan(previewBorder, 2);
                     Grid.SetRow(previewBorder, 1);
@@ -426,8 +426,8 @@ namespace Mitania
                     Grid.SetColumn(controlsScroll, 0);
                     Grid.SetColumnSpan(controlsScroll, 1);
                     Grid.SetRow(controlsScroll, 0);
-                    ((FrameworkElement)controlsScroll).Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
-                    ((FrameworkElement)controlsScroll).MaxHeight = double.PositiveInfinity;
+                    controlsScroll.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
+                    controlsScroll.MaxHeight = double.PositiveInfinity;
                     Grid.SetColumn(previewBorder, 1);
                     Grid.SetColumnSpan(previewBorder, 1);
                     Grid.SetRow(previewBorder, 0);

@@ -686,7 +686,7 @@ namespace Mitania
             System.Windows.Point dragAnchorInModule;
             try
             {
-                dragAnchorInModule = ((UIElement)handle).TranslatePoint(handleMousePoint, (UIElement)module);
+                dragAnchorInModule = handle.TranslatePoint(handleMousePoint, module);
             }
             catch
             {
