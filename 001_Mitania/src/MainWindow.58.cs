@@ -305,26 +305,26 @@ namespace Mitania
 
             internal void kud()
             {
-                bool flag = shapeCombo.SelectedIndex == 4;
-                bool flag2 = shapeCombo.SelectedIndex == 1;
+                bool isTextOutline = shapeCombo.SelectedIndex == 4;
+                bool hasRoundedCorners = shapeCombo.SelectedIndex == 1;
                 // The second-line font and gap rows appear only when there is second-line text and
                 // the shape is not index 4.
-                bool flag3 = !string.IsNullOrWhiteSpace(secondaryTextBox.Text) && !flag;
-                bool flag4 = ktz() != TagHoleLayout.None;
-                bool flag5 = ktz() == TagHoleLayout.Single;
-                bool flag6 = kua() != TagHoleKind.Circle;
-                radiusRow.Visibility = (flag2 ? Visibility.Visible : Visibility.Collapsed);
-                textOffsetRow.Visibility = (flag ? Visibility.Visible : Visibility.Collapsed);
-                secondaryTextRow.Visibility = (flag ? Visibility.Collapsed : Visibility.Visible);
-                secondaryFontRow.Visibility = (flag3 ? Visibility.Visible : Visibility.Collapsed);
-                lineGapRow.Visibility = (flag3 ? Visibility.Visible : Visibility.Collapsed);
-                innerFrameCheck.IsEnabled = !flag;
+                bool showsSecondLine = !string.IsNullOrWhiteSpace(secondaryTextBox.Text) && !isTextOutline;
+                bool hasHoles = ktz() != TagHoleLayout.None;
+                bool isSingleHole = ktz() == TagHoleLayout.Single;
+                bool isSlotHole = kua() != TagHoleKind.Circle;
+                radiusRow.Visibility = (hasRoundedCorners ? Visibility.Visible : Visibility.Collapsed);
+                textOffsetRow.Visibility = (isTextOutline ? Visibility.Visible : Visibility.Collapsed);
+                secondaryTextRow.Visibility = (isTextOutline ? Visibility.Collapsed : Visibility.Visible);
+                secondaryFontRow.Visibility = (showsSecondLine ? Visibility.Visible : Visibility.Collapsed);
+                lineGapRow.Visibility = (showsSecondLine ? Visibility.Visible : Visibility.Collapsed);
+                innerFrameCheck.IsEnabled = !isTextOutline;
                 // The inset row is shown only when the frame is checked and the shape is not index
                 // 4. This is needed because the checkbox keeps its checked state while disabled.
-                innerFrameInsetRow.Visibility = ((innerFrameCheck.IsChecked == true && !flag) ? Visibility.Visible : Visibility.Collapsed);
+                innerFrameInsetRow.Visibility = ((innerFrameCheck.IsChecked == true && !isTextOutline) ? Visibility.Visible : Visibility.Collapsed);
                 // Shape index 4 allows only hole layouts up to index 1 and only hole kind index 0.
                 // Any other selection is forced back before the hole rows are laid out.
-                if (flag)
+                if (isTextOutline)
                 {
                     if (holeLayoutCombo.SelectedIndex > 1)
                     {
@@ -337,16 +337,16 @@ namespace Mitania
                 }
                 // These are read again because the block above may have reset the hole combos for
                 // shape 4. The values taken at the top of the method would then be out of date.
-                flag4 = ktz() != TagHoleLayout.None;
-                flag5 = ktz() == TagHoleLayout.Single;
-                flag6 = kua() != TagHoleKind.Circle;
-                holeKindRow.Visibility = (flag4 ? Visibility.Visible : Visibility.Collapsed);
-                holeDiameterRow.Visibility = (flag4 ? Visibility.Visible : Visibility.Collapsed);
-                holeSlotLengthRow.Visibility = ((flag4 && flag6) ? Visibility.Visible : Visibility.Collapsed);
-                holeOffsetRow.Visibility = (flag4 ? Visibility.Visible : Visibility.Collapsed);
-                holeSideRow.Visibility = ((flag4 && flag5) ? Visibility.Visible : Visibility.Collapsed);
-                holeLayoutCombo.IsEnabled = (!flag || holeLayoutCombo.SelectedIndex <= 1);
-                holeKindCombo.IsEnabled = !flag;
+                hasHoles = ktz() != TagHoleLayout.None;
+                isSingleHole = ktz() == TagHoleLayout.Single;
+                isSlotHole = kua() != TagHoleKind.Circle;
+                holeKindRow.Visibility = (hasHoles ? Visibility.Visible : Visibility.Collapsed);
+                holeDiameterRow.Visibility = (hasHoles ? Visibility.Visible : Visibility.Collapsed);
+                holeSlotLengthRow.Visibility = ((hasHoles && isSlotHole) ? Visibility.Visible : Visibility.Collapsed);
+                holeOffsetRow.Visibility = (hasHoles ? Visibility.Visible : Visibility.Collapsed);
+                holeSideRow.Visibility = ((hasHoles && isSingleHole) ? Visibility.Visible : Visibility.Collapsed);
+                holeLayoutCombo.IsEnabled = (!isTextOutline || holeLayoutCombo.SelectedIndex <= 1);
+                holeKindCombo.IsEnabled = !isTextOutline;
             }
 
             internal void kue()
@@ -366,43 +366,41 @@ namespace Mitania
                 // Footprint is the sum of the pieces plus a gap only between neighbours. For
                 // example, 3 columns of 50 mm with 5 mm gaps give 150 + 10 = 160 mm. Max(0, …)
                 // stops zero columns from subtracting a gap.
-                double num = settings.Columns * settings.Width + Math.Max(0, settings.Columns - 1) * settings.GapX;
-                double num2 = settings.Rows * settings.Height + Math.Max(0, settings.Rows - 1) * settings.GapY;
-                int num3 = GetTagHoleCount(settings.HoleLayout);
-                int num4 = ((!string.IsNullOrWhiteSpace(settings.Text)) ? 1 : 0);
+                double layoutWidth = settings.Columns * settings.Width + Math.Max(0, settings.Columns - 1) * settings.GapX;
+                double layoutHeight = settings.Rows * settings.Height + Math.Max(0, settings.Rows - 1) * settings.GapY;
+                int holeCount = GetTagHoleCount(settings.HoleLayout);
+                int textLineCount = ((!string.IsNullOrWhiteSpace(settings.Text)) ? 1 : 0);
                 // The second text line never counts on shape 4, matching kud, which hides that row
                 // for this shape.
                 if (!string.IsNullOrWhiteSpace(settings.SecondaryText) && settings.ShapeIndex != 4)
                 {
-                    num4++;
+                    textLineCount++;
                 }
                 // Each piece counts as one outline, plus its holes, plus one object per non-blank
                 // text line.
-                int num5 = 1 + num3 + num4;
-                int num6 = ((settings.InnerFrameEnabled && settings.ShapeIndex != 4) ? 1 : 0);
+                int objectsPerPiece = 1 + holeCount + textLineCount;
+                int innerFrameCount = ((settings.InnerFrameEnabled && settings.ShapeIndex != 4) ? 1 : 0);
                 // The inner frame adds one object per piece, except on shape 4. For example, 2
                 // holes, 2 text lines and a frame give 6 per piece, so a 4 × 5 grid gives 120
                 // objects.
-                int num7 = (num5 + num6) * settings.Columns * settings.Rows;
-                (double Item1, double Item2) configuredMachineArea = ktw.GetConfiguredMachineArea();
-                double item = configuredMachineArea.Item1;
-                double item2 = configuredMachineArea.Item2;
+                int objectCount = (objectsPerPiece + innerFrameCount) * settings.Columns * settings.Rows;
+                var (machineWidth, machineHeight) = ktw.GetConfiguredMachineArea();
                 // The layout must fit inside the machine area minus 10 mm on each axis. On a 300 ×
                 // 200 mm area that means at most 290 × 190 mm. The same margin is used in kuu, so
                 // the preview warning matches the hard refusal there.
-                string text = ((num <= item - 10.0 && num2 <= item2 - 10.0) ? Loc.F("Direct.035", $"Area macchina: OK ({Fmt(item)} × {Fmt(item2)} mm)") : Loc.F("Direct.036", $"Attenzione: disposizione {Fmt(num)} × {Fmt(num2)} mm, area macchina {Fmt(item)} × {Fmt(item2)} mm"));
-                string text2 = ((settings.HoleLayout != TagHoleLayout.None) ? Loc.F("Dynamic.062", $"{num3} {((settings.HoleKind == TagHoleKind.Circle) ? string.Concat("fori Ø ", Fmt(settings.HoleDiameter)) : string.Concat("asole ", Fmt(settings.HoleWidth), " × ", Fmt(settings.HoleHeight)))} mm per pezzo") : Loc.K("Direct.037"));
-                previewInfo.Text = Loc.F("Direct.038", $"{settings.Columns} × {settings.Rows} · {settings.ShapeLabel.ToLowerInvariant()} {Fmt(settings.Width)} × {Fmt(settings.Height)} mm · {text2} · {num7} oggetti. {text}.");
+                string machineAreaText = ((layoutWidth <= machineWidth - 10.0 && layoutHeight <= machineHeight - 10.0) ? Loc.F("Direct.035", $"Area macchina: OK ({Fmt(machineWidth)} × {Fmt(machineHeight)} mm)") : Loc.F("Direct.036", $"Attenzione: disposizione {Fmt(layoutWidth)} × {Fmt(layoutHeight)} mm, area macchina {Fmt(machineWidth)} × {Fmt(machineHeight)} mm"));
+                string holeText = ((settings.HoleLayout != TagHoleLayout.None) ? Loc.F("Dynamic.062", $"{holeCount} {((settings.HoleKind == TagHoleKind.Circle) ? string.Concat("fori Ø ", Fmt(settings.HoleDiameter)) : string.Concat("asole ", Fmt(settings.HoleWidth), " × ", Fmt(settings.HoleHeight)))} mm per pezzo") : Loc.K("Direct.037"));
+                previewInfo.Text = Loc.F("Direct.038", $"{settings.Columns} × {settings.Rows} · {settings.ShapeLabel.ToLowerInvariant()} {Fmt(settings.Width)} × {Fmt(settings.Height)} mm · {holeText} · {objectCount} oggetti. {machineAreaText}.");
             }
 
             internal void kuf()
             {
                 // ActualWidth is 0 before the first layout pass, so the requested Width is used
                 // until then.
-                double num = ((dialog.ActualWidth > 0.0) ? dialog.ActualWidth : dialog.Width);
+                double dialogWidth = ((dialog.ActualWidth > 0.0) ? dialog.ActualWidth : dialog.Width);
                 // Below 820 the controls stack above the preview. At 820 or wider they sit in a
                 // side column.
-                if (num < 820.0)
+                if (dialogWidth < 820.0)
                 {
                     body.ColumnDefinitions[0].Width = new GridLength(1.0, GridUnitType.Star);
                     body.ColumnDefinitions[1].Width = new GridLength(0.0);
@@ -521,21 +519,19 @@ namespace Mitania
                     Mitania.Localization.LocalizedMessageBox.Show(validationError ?? "Controlla i parametri della targhetta.", "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
-                List<WorkspaceItem> list = ktw.CreateTagGeneratorItems(settings);
-                if (list.Count == 0)
+                List<WorkspaceItem> items = ktw.CreateTagGeneratorItems(settings);
+                if (items.Count == 0)
                 {
                     Mitania.Localization.LocalizedMessageBox.Show("Il generatore non ha prodotto elementi validi.", "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
-                Rect generatedItemsBounds = ktw.GetGeneratedItemsBounds(list);
-                (double Item1, double Item2) configuredMachineArea = ktw.GetConfiguredMachineArea();
-                double item = configuredMachineArea.Item1;
-                double item2 = configuredMachineArea.Item2;
+                Rect generatedItemsBounds = ktw.GetGeneratedItemsBounds(items);
+                var (machineWidth, machineHeight) = ktw.GetConfiguredMachineArea();
                 // This check uses the bounds of the items actually generated, not the estimate
                 // from kue. The 10 mm margin is the same one the preview uses.
-                if (generatedItemsBounds.Width > item - 10.0 || generatedItemsBounds.Height > item2 - 10.0)
+                if (generatedItemsBounds.Width > machineWidth - 10.0 || generatedItemsBounds.Height > machineHeight - 10.0)
                 {
-                    Mitania.Localization.LocalizedMessageBox.Show(Loc.F("Dynamic.063", $"Le targhette non entrano nell'area macchina configurata.\n\nIngombro generato: {Fmt(generatedItemsBounds.Width)} × {Fmt(generatedItemsBounds.Height)} mm\nArea macchina: {Fmt(item)} × {Fmt(item2)} mm\n\nRiduci misure, copie o distanze."), "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    Mitania.Localization.LocalizedMessageBox.Show(Loc.F("Dynamic.063", $"Le targhette non entrano nell'area macchina configurata.\n\nIngombro generato: {Fmt(generatedItemsBounds.Width)} × {Fmt(generatedItemsBounds.Height)} mm\nArea macchina: {Fmt(machineWidth)} × {Fmt(machineHeight)} mm\n\nRiduci misure, copie o distanze."), "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
                 // Centring keeps at least 5 mm from the origin. With 300 mm of area and 200 mm of
@@ -543,25 +539,25 @@ namespace Mitania
                 // at least 5 mm.
                 if (centerCheck.IsChecked == true)
                 {
-                    double num = Math.Max(5.0, (item - generatedItemsBounds.Width) / 2.0);
-                    double num2 = Math.Max(5.0, (item2 - generatedItemsBounds.Height) / 2.0);
-                    ShiftGeneratedItems(list, num - generatedItemsBounds.Left, num2 - generatedItemsBounds.Top);
+                    double offsetX = Math.Max(5.0, (machineWidth - generatedItemsBounds.Width) / 2.0);
+                    double offsetY = Math.Max(5.0, (machineHeight - generatedItemsBounds.Height) / 2.0);
+                    ShiftGeneratedItems(items, offsetX - generatedItemsBounds.Left, offsetY - generatedItemsBounds.Top);
                 }
                 else
                 {
                     // Without centring, the batch is moved so its top-left corner sits 5 mm from
                     // the origin on both axes.
-                    ShiftGeneratedItems(list, 5.0 - generatedItemsBounds.Left, 5.0 - generatedItemsBounds.Top);
+                    ShiftGeneratedItems(items, 5.0 - generatedItemsBounds.Left, 5.0 - generatedItemsBounds.Top);
                 }
                 // The undo state is saved before any item is added, so the undo point holds the
                 // workspace without the generated batch.
                 ktw.SaveStateForUndo("TagGenerator_Click");
-                foreach (WorkspaceItem item3 in list)
+                foreach (WorkspaceItem generatedItem in items)
                 {
-                    ktw.AddWorkspaceItem(item3, true, true);
+                    ktw.AddWorkspaceItem(generatedItem, true, true);
                 }
-                // list is never empty here, because the empty case returned earlier.
-                ktw.SelectItem(list[0]);
+                // items is never empty here, because the empty case returned earlier.
+                ktw.SelectItem(items[0]);
                 // Setting DialogResult closes the dialog. The status line is updated after that.
                 dialog.DialogResult = true;
                 ktw.UpdateStatus(Loc.F("FinalDynamic.066", $"Targhette / portachiavi generati: {settings.Columns} × {settings.Rows}, formato {Fmt(settings.Width)} × {Fmt(settings.Height)} mm."));
@@ -748,8 +744,8 @@ namespace Mitania
             internal void kvm()
             {
                 TemplateElementKind templateElementKind = kvd();
-                bool flag = templateElementKind == TemplateElementKind.HorizontalSlot || templateElementKind == TemplateElementKind.VerticalSlot;
-                slotLengthRow.Visibility = (flag ? Visibility.Visible : Visibility.Collapsed);
+                bool isSlotElement = templateElementKind == TemplateElementKind.HorizontalSlot || templateElementKind == TemplateElementKind.VerticalSlot;
+                slotLengthRow.Visibility = (isSlotElement ? Visibility.Visible : Visibility.Collapsed);
                 rulerOptionsPanel.Visibility = ((rulerEnabledCheck.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed);
                 rulerFontSizeRow.Visibility = ((rulerNumbersCheck.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed);
                 // The caption is the first TextBlock in the row. It is renamed to match what the
@@ -766,9 +762,9 @@ namespace Mitania
                 }
                 // The pitch fields apply only when spacing index 1 is selected, which is also the
                 // value passed to TryReadTemplateGeneratorSettings as the manual-pitch flag.
-                bool flag2 = spacingCombo.SelectedIndex == 1;
-                pitchXRow.Visibility = (flag2 ? Visibility.Visible : Visibility.Collapsed);
-                pitchYRow.Visibility = (flag2 ? Visibility.Visible : Visibility.Collapsed);
+                bool usesManualPitch = spacingCombo.SelectedIndex == 1;
+                pitchXRow.Visibility = (usesManualPitch ? Visibility.Visible : Visibility.Collapsed);
+                pitchYRow.Visibility = (usesManualPitch ? Visibility.Visible : Visibility.Collapsed);
             }
 
             internal void kvn()
@@ -783,55 +779,53 @@ namespace Mitania
                 }
                 // Ruler settings are validated against the template settings, so they are only
                 // checked once those are valid.
-                if (!kvl(settings, out var rulerSettings, out var validationError2))
+                if (!kvl(settings, out var rulerSettings, out var rulerValidationError))
                 {
-                    validationText.Text = validationError2 ?? string.Empty;
+                    validationText.Text = rulerValidationError ?? string.Empty;
                     previewInfo.Text = Loc.T("Correggi i parametri del righello per aggiornare l'anteprima.");
-                    DrawTemplatePreviewError(previewCanvas, validationError2 ?? "Parametri righello non validi");
+                    DrawTemplatePreviewError(previewCanvas, rulerValidationError ?? "Parametri righello non validi");
                     return;
                 }
                 validationText.Text = string.Empty;
                 TemplateBorderMode borderMode = kve();
                 TemplateCenterMarkMode centerMarksMode = kvf();
                 DrawTemplateGeneratorPreview(previewCanvas, settings, borderMode, centerMarksMode, centerAxesCheck.IsChecked == true, rulerSettings);
-                double num = ResolveTemplatePitch(settings.Width, settings.MarginX, settings.Columns, settings.PitchX, settings.UseManualPitch);
-                double num2 = ResolveTemplatePitch(settings.Height, settings.MarginY, settings.Rows, settings.PitchY, settings.UseManualPitch);
-                int num3 = settings.Columns * settings.Rows;
+                double pitchX = ResolveTemplatePitch(settings.Width, settings.MarginX, settings.Columns, settings.PitchX, settings.UseManualPitch);
+                double pitchY = ResolveTemplatePitch(settings.Height, settings.MarginY, settings.Rows, settings.PitchY, settings.UseManualPitch);
+                int elementCount = settings.Columns * settings.Rows;
                 // One border object is counted unless the mode is None, plus one object per
                 // element.
-                int num4 = ((borderMode != TemplateBorderMode.None) ? 1 : 0) + num3;
+                int objectCount = ((borderMode != TemplateBorderMode.None) ? 1 : 0) + elementCount;
                 if (centerMarksMode != TemplateCenterMarkMode.None)
                 {
                     // Centre marks add two objects to every element.
-                    num4 += num3 * 2;
+                    objectCount += elementCount * 2;
                 }
                 if (centerAxesCheck.IsChecked == true)
                 {
                     // Centre axes add two objects for the whole template. For example, a 4 × 3
                     // grid with a border, centre marks and axes gives 1 + 12 + 24 + 2 = 39 objects
                     // before ruler items.
-                    num4 += 2;
+                    objectCount += 2;
                 }
                 GetTemplateRulerItemCounts(settings, rulerSettings, out var majorCount, out var labelCount, out var minorCount);
-                num4 += majorCount + labelCount + minorCount;
+                objectCount += majorCount + labelCount + minorCount;
                 // A pitch exists only between elements, so a single column or row shows "-".
-                string text = ((settings.Columns > 1) ? Fmt(num) : "-");
-                string text2 = ((settings.Rows > 1) ? Fmt(num2) : "-");
-                string item = settings.ElementKind switch
+                string pitchXText = ((settings.Columns > 1) ? Fmt(pitchX) : "-");
+                string pitchYText = ((settings.Rows > 1) ? Fmt(pitchY) : "-");
+                string elementText = settings.ElementKind switch
                 {
                     TemplateElementKind.Square => "quadrati " + Fmt(settings.ElementSize) + " mm",
                     TemplateElementKind.HorizontalSlot => $"asole H {Fmt(settings.SlotLength)} × {Fmt(settings.ElementSize)} mm",
                     TemplateElementKind.VerticalSlot => $"asole V {Fmt(settings.ElementSize)} × {Fmt(settings.SlotLength)} mm",
                     _ => "fori Ø " + Fmt(settings.ElementSize) + " mm",
                 };
-                (double Item1, double Item2) configuredMachineArea = kvb.GetConfiguredMachineArea();
-                double item2 = configuredMachineArea.Item1;
-                double item3 = configuredMachineArea.Item2;
+                var (machineWidth, machineHeight) = kvb.GetConfiguredMachineArea();
                 // Here the template's own width and height are checked against the machine area,
                 // with the same 10 mm margin as the tag dialog.
-                string text3 = ((settings.Width <= item2 - 10.0 && settings.Height <= item3 - 10.0) ? Loc.F("Direct.035", $"Area macchina: OK ({Fmt(item2)} × {Fmt(item3)} mm)") : Loc.F("Direct.039", $"Attenzione: supera l'area utile della macchina ({Fmt(item2)} × {Fmt(item3)} mm)"));
-                string text4 = (rulerSettings.Enabled ? Loc.F("Direct.040", $" · righello {GetTemplateRulerUnitShortLabel(rulerSettings.Unit)} ({majorCount} tacche{(rulerSettings.ShowNumbers ? Loc.F("Direct.041", $", {labelCount} numeri") : string.Empty)})") : string.Empty);
-                previewInfo.Text = Loc.F("Direct.042", $"{settings.Columns} × {settings.Rows} {item} · passo {text} × {text2} mm · dima {Fmt(settings.Width)} × {Fmt(settings.Height)} mm · {num4} oggetti{text4}. {text3}.");
+                string machineAreaText = ((settings.Width <= machineWidth - 10.0 && settings.Height <= machineHeight - 10.0) ? Loc.F("Direct.035", $"Area macchina: OK ({Fmt(machineWidth)} × {Fmt(machineHeight)} mm)") : Loc.F("Direct.039", $"Attenzione: supera l'area utile della macchina ({Fmt(machineWidth)} × {Fmt(machineHeight)} mm)"));
+                string rulerText = (rulerSettings.Enabled ? Loc.F("Direct.040", $" · righello {GetTemplateRulerUnitShortLabel(rulerSettings.Unit)} ({majorCount} tacche{(rulerSettings.ShowNumbers ? Loc.F("Direct.041", $", {labelCount} numeri") : string.Empty)})") : string.Empty);
+                previewInfo.Text = Loc.F("Direct.042", $"{settings.Columns} × {settings.Rows} {elementText} · passo {pitchXText} × {pitchYText} mm · dima {Fmt(settings.Width)} × {Fmt(settings.Height)} mm · {objectCount} oggetti{rulerText}. {machineAreaText}.");
             }
         }
     }
