@@ -573,9 +573,9 @@ namespace Mitania
             {
                 Brush accentColor = (primary ? accentBackground : buttonBackground);
                 Brush foreColor = (primary ? Brushes.White : buttonForeground);
-                Brush brush = (primary ? accentBorder : panelBorder);
-                Brush brush2 = (primary ? (isSettingsLight ? CreateBrush(0, 103, 184) : CreateBrush(25, 91, 154)) : (isSettingsLight ? CreateBrush(218, 225, 234) : CreateBrush(45, 52, 61)));
-                Brush brush3 = (primary ? (isSettingsLight ? CreateBrush(0, 88, 158) : CreateBrush(20, 67, 115)) : (isSettingsLight ? CreateBrush(204, 214, 226) : CreateBrush(27, 32, 39)));
+                Brush borderBrush = (primary ? accentBorder : panelBorder);
+                Brush hoverBackground = (primary ? (isSettingsLight ? CreateBrush(0, 103, 184) : CreateBrush(25, 91, 154)) : (isSettingsLight ? CreateBrush(218, 225, 234) : CreateBrush(45, 52, 61)));
+                Brush pressedBackground = (primary ? (isSettingsLight ? CreateBrush(0, 88, 158) : CreateBrush(20, 67, 115)) : (isSettingsLight ? CreateBrush(204, 214, 226) : CreateBrush(27, 32, 39)));
                 Button button = new Button
                 {
                     Content = Loc.T(content),
@@ -584,7 +584,7 @@ namespace Mitania
                     Margin = new Thickness(0.0, 0.0, 8.0, 0.0),
                     Padding = new Thickness(14.0, 0.0, 14.0, 0.0),
                     Background = accentColor,
-                    BorderBrush = brush,
+                    BorderBrush = borderBrush,
                     BorderThickness = new Thickness(1d),
                     Foreground = foreColor,
                     FontWeight = (primary ? FontWeights.SemiBold : FontWeights.Medium),
@@ -592,7 +592,7 @@ namespace Mitania
                     HorizontalContentAlignment = HorizontalAlignment.Center,
                     VerticalContentAlignment = VerticalAlignment.Center
                 };
-                ApplyVectorforgeReadableButtonStyle(button, accentColor, foreColor, brush, brush2, brush3, disabledInputBackground, disabledInputForeground);
+                ApplyVectorforgeReadableButtonStyle(button, accentColor, foreColor, borderBrush, hoverBackground, pressedBackground, disabledInputBackground, disabledInputForeground);
                 return button;
             }
 
@@ -727,7 +727,7 @@ namespace Mitania
             /// </summary>
             internal void SelectRecentEntriesCount(ComboBox combo, int requested, int fallback)
             {
-                int num = Math.Clamp((requested <= 0) ? fallback : requested, 1, AbsoluteMaximumRecentEntries);
+                int count = Math.Clamp((requested <= 0) ? fallback : requested, 1, AbsoluteMaximumRecentEntries);
                 // Either the loop or the append below always overwrites this index before the
                 // method returns.
                 combo.SelectedIndex = 0;
@@ -735,7 +735,7 @@ namespace Mitania
                 {
                     // Only items whose Tag is a boxed int equal to the count are matched. An item
                     // tagged with a string or a long is skipped.
-                    if (combo.Items[i] is ComboBoxItem { Tag: int tag } && tag == num)
+                    if (combo.Items[i] is ComboBoxItem { Tag: int tag } && tag == count)
                     {
                         combo.SelectedIndex = i;
                         return;
@@ -745,7 +745,7 @@ namespace Mitania
                 // A count not in the list is appended as its own invariant-culture item and
                 // selected. A later call with the same count finds that item, so no duplicate is
                 // added.
-                combo.Items.Add(CreateComboItem(num.ToString(CultureInfo.InvariantCulture), num));
+                combo.Items.Add(CreateComboItem(count.ToString(CultureInfo.InvariantCulture), count));
                 combo.SelectedIndex = combo.Items.Count - 1;
             }
 
@@ -767,12 +767,12 @@ namespace Mitania
             /// </summary>
             internal void SelectWorkspaceGridStep(double requested)
             {
-                double requested2 = (double.IsFinite(requested) ? Math.Clamp(requested, 0.1, 1000.0) : 10.0);
+                double step = (double.IsFinite(requested) ? Math.Clamp(requested, 0.1, 1000.0) : 10.0);
                 for (int i = 0; i < workspaceGridStepCombo!.Items.Count; i++)
                 {
                     // Matching uses the same 0.0001 tolerance and needs a double Tag. An item
                     // tagged with an int never matches, even when its numbers are equal.
-                    if (workspaceGridStepCombo.Items[i] is ComboBoxItem { Tag: double tag } && Math.Abs(tag - requested2) < 0.0001)
+                    if (workspaceGridStepCombo.Items[i] is ComboBoxItem { Tag: double tag } && Math.Abs(tag - step) < 0.0001)
                     {
                         workspaceGridStepCombo.SelectedIndex = i;
                         return;
@@ -781,7 +781,7 @@ namespace Mitania
 
                 // An unlisted step is appended with a "personalizzato" suffix and selected. The
                 // new item stays in the combo, so repeating the same step reuses it.
-                workspaceGridStepCombo.Items.Add(CreateComboItem(Fmt(requested2) + " mm · personalizzato", requested2));
+                workspaceGridStepCombo.Items.Add(CreateComboItem(Fmt(step) + " mm · personalizzato", step));
                 workspaceGridStepCombo.SelectedIndex = workspaceGridStepCombo.Items.Count - 1;
             }
 

@@ -339,17 +339,17 @@ public partial class MainWindow
 
 		internal void UpdatePatternVisibility()
 		{
-			bool value = tabsSwitch.IsChecked == true;
-			Visibility visibility = (value ? Visibility.Visible : Visibility.Collapsed);
-			Visibility visibility2 = (value ? Visibility.Collapsed : Visibility.Visible);
-			tabWidthLabel.Visibility = visibility;
-			tabWidthBox.Visibility = visibility;
-			tabCountLabel.Visibility = visibility;
-			tabCountBox.Visibility = visibility;
-			perfCutLabel.Visibility = visibility2;
-			perfCutBox.Visibility = visibility2;
-			perfGapLabel.Visibility = visibility2;
-			perfGapBox.Visibility = visibility2;
+			bool tabsEnabled = tabsSwitch.IsChecked == true;
+			Visibility tabsVisibility = (tabsEnabled ? Visibility.Visible : Visibility.Collapsed);
+			Visibility perforationVisibility = (tabsEnabled ? Visibility.Collapsed : Visibility.Visible);
+			tabWidthLabel.Visibility = tabsVisibility;
+			tabWidthBox.Visibility = tabsVisibility;
+			tabCountLabel.Visibility = tabsVisibility;
+			tabCountBox.Visibility = tabsVisibility;
+			perfCutLabel.Visibility = perforationVisibility;
+			perfCutBox.Visibility = perforationVisibility;
+			perfGapLabel.Visibility = perforationVisibility;
+			perfGapBox.Visibility = perforationVisibility;
 		}
 
 		internal void UpdateApplyButtonText()
@@ -688,20 +688,20 @@ public partial class MainWindow
 			double defaultSpeed = (useEngraveSpeed ? options.EngraveWorkSpeed : options.WorkSpeed);
 			// A per-path speed override takes precedence over the operation's default.
 			double workSpeed = plannedPath.WorkSpeedOverride ?? defaultSpeed;
-			List<System.Windows.Point> list = jex.ConvertCanvasPathToJobMachinePath(plannedPath.CanvasPath, options, summary.Bounds);
+			List<System.Windows.Point> machinePath = jex.ConvertCanvasPathToJobMachinePath(plannedPath.CanvasPath, options, summary.Bounds);
 			// Checked before simplification, because simplifying can change the point count. There
 			// must be exactly one override per segment, so 5 points need 4 overrides, and an empty
 			// override list never counts.
-			bool hasSegmentPowerOverrides = plannedPath.SegmentPowerPercentOverrides.Count == Math.Max(0, list.Count - 1) && plannedPath.SegmentPowerPercentOverrides.Count > 0;
-			list = MainWindow.SimplifyMachinePath(list, MainWindow.GetGCodeSimplificationToleranceForPath(options, plannedPath, workSpeed), options.DuplicatePointToleranceMm, plannedPath.Operation == OperationKind.EngraveFill);
+			bool hasSegmentPowerOverrides = plannedPath.SegmentPowerPercentOverrides.Count == Math.Max(0, machinePath.Count - 1) && plannedPath.SegmentPowerPercentOverrides.Count > 0;
+			machinePath = MainWindow.SimplifyMachinePath(machinePath, MainWindow.GetGCodeSimplificationToleranceForPath(options, plannedPath, workSpeed), options.DuplicatePointToleranceMm, plannedPath.Operation == OperationKind.EngraveFill);
 			// A path that simplifies to fewer than 2 points adds nothing and leaves
 			// currentPosition unchanged.
-			if (list.Count < 2)
+			if (machinePath.Count < 2)
 			{
 				return;
 			}
-			jex.PrepareScanningPathForEmission(plannedPath, options, workSpeed, list, null, hasSegmentPowerOverrides);
-			double travelDistance = (list[0] - currentPosition).Length;
+			jex.PrepareScanningPathForEmission(plannedPath, options, workSpeed, machinePath, null, hasSegmentPowerOverrides);
+			double travelDistance = (machinePath[0] - currentPosition).Length;
 			// Moves of 0.001 mm or less are ignored and are not counted as rapids.
 			if (travelDistance > 0.001)
 			{
@@ -717,9 +717,9 @@ public partial class MainWindow
 			}
 			double workDistance = 0.0;
 			int segmentCount = 0;
-			for (int i = 1; i < list.Count; i++)
+			for (int i = 1; i < machinePath.Count; i++)
 			{
-				double length = (list[i] - list[i - 1]).Length;
+				double length = (machinePath[i] - machinePath[i - 1]).Length;
 				// Segments of 0.001 mm or less add neither distance nor a segment count.
 				if (!(length <= 0.001))
 				{
@@ -755,7 +755,7 @@ public partial class MainWindow
 				estimate.DwellSeconds += options.DwellMilliseconds / 1000.0;
 			}
 			// The end of this path becomes the start of the next travel measurement.
-			currentPosition = list[list.Count - 1];
+			currentPosition = machinePath[machinePath.Count - 1];
 		}
 
 		/// <summary>
