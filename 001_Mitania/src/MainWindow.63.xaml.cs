@@ -56,14 +56,14 @@ namespace Mitania
         {
             // A missing text block gives an empty label.
             string text = CurrentToolTextBlock?.Text ?? string.Empty;
-            string text2 = Loc.T("Strumento: ");
+            string prefix = Loc.T("Strumento: ");
             // The prefix is matched ignoring case, and text without it is returned unchanged.
-            if (!text.StartsWith(text2, StringComparison.OrdinalIgnoreCase))
+            if (!text.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
                 return text;
             }
 
-            return text.Substring(text2.Length);
+            return text.Substring(prefix.Length);
         }
     }
 }

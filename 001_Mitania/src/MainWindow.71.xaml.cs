@@ -654,13 +654,13 @@ namespace Mitania
                 // Until a side is typed, a square uses the larger pointer offset. The height field
                 // is never read for squares.
                 double side = Math.Max(width, height);
-                if (_rectangleWidthLocked && TryParseRectangleDimension(_rectangleWidthInput, out double sideN)) side = sideN;
+                if (_rectangleWidthLocked && TryParseRectangleDimension(_rectangleWidthInput, out double lockedSide)) side = lockedSide;
                 return new Point(_creationStartCanvasPoint.X + _rectangleCreationDirectionX * side,
                                  _creationStartCanvasPoint.Y + _rectangleCreationDirectionY * side);
             }
 
-            if (_rectangleWidthLocked && TryParseRectangleDimension(_rectangleWidthInput, out double width2)) width = width2;
-            if (_rectangleHeightLocked && TryParseRectangleDimension(_rectangleHeightInput, out double height2)) height = height2;
+            if (_rectangleWidthLocked && TryParseRectangleDimension(_rectangleWidthInput, out double lockedWidth)) width = lockedWidth;
+            if (_rectangleHeightLocked && TryParseRectangleDimension(_rectangleHeightInput, out double lockedHeight)) height = lockedHeight;
 
             return new Point(_creationStartCanvasPoint.X + _rectangleCreationDirectionX * width,
                              _creationStartCanvasPoint.Y + _rectangleCreationDirectionY * height);
