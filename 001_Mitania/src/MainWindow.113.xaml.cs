@@ -343,8 +343,8 @@ public partial class MainWindow
         SetAirAssist(pathUsesAirAssist);
 
         var groupPassCount = Math.Max(1, passCount);
-        // started and the laser-on sequence sit outside the pass loop. All passes run with the
-        // laser mode held on, and EmitMachineOff runs once after the last pass.
+        // started lives outside the pass loop, so the laser-on sequence runs once. All passes run
+        // with the laser mode held on, and TurnLaserOff runs once after the last pass.
         var started = false;
         var overscanAnnounced = false;
         for (var pass = 0; pass < groupPassCount; pass++)

@@ -42,8 +42,8 @@ namespace Mitania
             var point = GetAdvancedLineSnapPoint(canvasPoint);
             if (_activeLinePathItem == null)
             {
-                // The undo snapshot is taken once per path, before the item exists. That is why
-                // StartAdvancedLinePath adds it with registerUndo set to false.
+                // The undo snapshot is taken once per path, before the item exists.
+                // StartAdvancedLinePath then adds it without a snapshot of its own.
                 SaveStateForUndo(nameof(HandleAdvancedLineMouseDown));
                 StartAdvancedLinePath(point, viewportPoint);
                 return;

@@ -247,8 +247,8 @@ namespace Mitania
                 return;
             }
 
-            // preserveCurrentWorkspace keeps the existing items and adds the import around the
-            // current import centre.
+            // The existing items stay. true centres the first imported item on the current import
+            // centre, unless the configured import placement picks another point.
             Point currentCenter = GetImportCenterCanvasPoint();
             ImportFilesIntoWorkspace(new[] { path }, currentCenter, true);
         }
