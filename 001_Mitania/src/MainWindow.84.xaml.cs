@@ -106,7 +106,7 @@ namespace Mitania
 
             // A tall bottom row (96 instead of 62) is used when any of these modules is docked at
             // the bottom.
-            bool bottomHostIsWideBecauseOf52HardwareDock = toolsZone == UiDockZone.Bottom
+            bool anyModuleDockedAtBottom = toolsZone == UiDockZone.Bottom
                 || metricsZone == UiDockZone.Bottom
                 || textZone == UiDockZone.Bottom
                 || quoteZone == UiDockZone.Bottom
@@ -115,7 +115,7 @@ namespace Mitania
             if (CenterBottomDockRowDefinition != null)
             {
                 CenterBottomDockRowDefinition.Height = showBottomHostReveal
-                    ? new GridLength(bottomHostIsWideBecauseOf52HardwareDock ? 96d : 62d)
+                    ? new GridLength(anyModuleDockedAtBottom ? 96d : 62d)
                     : new GridLength(0);
             }
 

@@ -81,12 +81,12 @@ namespace Mitania
             return null;
         }
 
-        private static bool bgz(Point p, ref AssemblyPreviewView160HolePointContext ctx)
+        private static bool bgz(Point p, ref AssemblyPreviewViewHolePointContext ctx)
         {
             return IsPointInsidePreviewPolygon(p, ctx.hole) || IsPointNearPreviewPolygonEdge(p, ctx.hole, 0.02);
         }
 
-        private static void bha(double value, ref AssemblyPreviewView160TileFlagsContext ctx)
+        private static void bha(double value, ref AssemblyPreviewViewTileFlagsContext ctx)
         {
             // Accepts values up to 0.001 outside [min, max] and rounds them to 4 decimals.
             if (value >= ctx.min - 0.001 && value <= ctx.max + 0.001)
@@ -575,12 +575,12 @@ namespace Mitania
             public Dictionary<WorkspaceItem, WorkspaceItem> featureOwnerMap;
         }
 
-        private struct AssemblyPreviewView160HolePointContext
+        private struct AssemblyPreviewViewHolePointContext
         {
             public IReadOnlyList<System.Windows.Point> hole;
         }
 
-        private struct AssemblyPreviewView160TileFlagsContext
+        private struct AssemblyPreviewViewTileFlagsContext
         {
             public double min;
             public double max;
