@@ -197,7 +197,7 @@ namespace Mitania
                 // and sixteenth inch marks get 4.0, 3.2, 2.6 and 2.0. In metric, every 5 mm gets
                 // 3.5 and the rest 2. When majorStep has been widened, 10 mm ticks that are no
                 // longer numbered drop to 3.5.
-                double length10 = isNumbered
+                double tickLength = isNumbered
                     ? 5
                     : (inches
                         ? (IsTemplateRulerMultiple(distance, 12.7) ? 4.0
@@ -214,7 +214,7 @@ namespace Mitania
                             ? Fmt(distance / 25.4)
                             : Fmt(distance))
                     : null;
-                ticks.Add(new TemplateRulerTick(distance, length10, label));
+                ticks.Add(new TemplateRulerTick(distance, tickLength, label));
             }
 
             return ticks;
