@@ -442,7 +442,7 @@ public partial class MainWindow
                     lines.Add($"; Compensazione scansione applicata: spostamento linee {Fmt(offset.LineShiftMm)} mm, scostamento iniziale {Fmt(offset.InitialOffsetMm)} mm");
                 }
 
-                EmitPath(workPath, path, settings.WorkSpeed, new int?(settings.PowerValue));
+                EmitPath(workPath, path, settings.WorkSpeed, settings.PowerValue);
 
                 // Run-out at power 0 to the overscan end, skipped when the path already ends
                 // there.
