@@ -571,8 +571,8 @@ namespace Mitania
             /// </summary>
             internal Button CreateButton(string content, bool primary = false)
             {
-                Brush accentColor = (primary ? accentBackground : buttonBackground);
-                Brush foreColor = (primary ? Brushes.White : buttonForeground);
+                Brush background = (primary ? accentBackground : buttonBackground);
+                Brush foreground = (primary ? Brushes.White : buttonForeground);
                 Brush borderBrush = (primary ? accentBorder : panelBorder);
                 Brush hoverBackground = (primary ? (isSettingsLight ? CreateBrush(0, 103, 184) : CreateBrush(25, 91, 154)) : (isSettingsLight ? CreateBrush(218, 225, 234) : CreateBrush(45, 52, 61)));
                 Brush pressedBackground = (primary ? (isSettingsLight ? CreateBrush(0, 88, 158) : CreateBrush(20, 67, 115)) : (isSettingsLight ? CreateBrush(204, 214, 226) : CreateBrush(27, 32, 39)));
@@ -583,16 +583,16 @@ namespace Mitania
                     MinWidth = 120.0,
                     Margin = new Thickness(0.0, 0.0, 8.0, 0.0),
                     Padding = new Thickness(14.0, 0.0, 14.0, 0.0),
-                    Background = accentColor,
+                    Background = background,
                     BorderBrush = borderBrush,
                     BorderThickness = new Thickness(1d),
-                    Foreground = foreColor,
+                    Foreground = foreground,
                     FontWeight = (primary ? FontWeights.SemiBold : FontWeights.Medium),
                     Cursor = Cursors.Hand,
                     HorizontalContentAlignment = HorizontalAlignment.Center,
                     VerticalContentAlignment = VerticalAlignment.Center
                 };
-                ApplyVectorforgeReadableButtonStyle(button, accentColor, foreColor, borderBrush, hoverBackground, pressedBackground, disabledInputBackground, disabledInputForeground);
+                ApplyVectorforgeReadableButtonStyle(button, background, foreground, borderBrush, hoverBackground, pressedBackground, disabledInputBackground, disabledInputForeground);
                 return button;
             }
 
