@@ -72,7 +72,7 @@ namespace Mitania
                 return false;
             }
 
-            if (columns > 40 || rows > 40 || columns * rows > ArrayOperationSoftCreatedItemLimit)
+            if (columns > 40 || rows > 40 || columns * rows > 300)
             {
                 validationError = "Troppe targhette. Riduci colonne o righe.";
                 return false;
@@ -150,7 +150,7 @@ namespace Mitania
                 return false;
             }
 
-            if (!TryParsePositiveIntFrame(columnsText, out int columns) || !TryParsePositiveIntFrame(rowsText, out int rows) || columns * (long)rows > ArrayOperationSoftCreatedItemLimit)
+            if (!TryParsePositiveIntFrame(columnsText, out int columns) || !TryParsePositiveIntFrame(rowsText, out int rows) || columns * (long)rows > 300)
             {
                 validationError = "Colonne e righe devono essere interi maggiori di zero, senza superare il limite di elementi.";
                 return false;

@@ -848,7 +848,7 @@ namespace Mitania
             // La soglia dipende dallo zoom: restituisce sempre circa
             // ScissorTrimHitViewportPixels pixel schermo. Il minimo
             // evita hit impossibili anche quando l'operatore zooma al massimo.
-            double maxHitDistance = Math.Max(ScissorTrimAutoJoinToleranceMm, ScissorTrimHitViewportPixels / zoom);
+            double maxHitDistance = Math.Max(0.08, ScissorTrimHitViewportPixels / zoom);
             double bestDistance = double.MaxValue;
             bool foundGroupedCandidate = false;
             bool foundLockedCandidate = false;
