@@ -47,7 +47,7 @@ public partial class MainWindow : Window
             double intervalMs;
             // Higher speeds tick less often to cut redraw work. Simulated time still follows
             // measured elapsed time, so the interval does not change the speed. Speeds above
-            // FourWayNodeLooseMatchTolerance use 50 ms.
+            // 64 use 50 ms.
             if (playbackSpeed <= 4d)
             {
                 intervalMs = 25d;
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
             {
                 intervalMs = 33d;
             }
-            else if (playbackSpeed <= FourWayNodeLooseMatchTolerance)
+            else if (playbackSpeed <= 64d)
             {
                 intervalMs = 40d;
             }
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
             {
                 // Completed paths are redrawn at most every 55 ms, or 100 ms at high speed. A
                 // forced refresh ignores the limit.
-                double pathRefreshIntervalMs = GetSpeedMultiplier() >= FourWayNodeLooseMatchTolerance ? 100d : 55d;
+                double pathRefreshIntervalMs = GetSpeedMultiplier() >= 64d ? 100d : 55d;
                 if (forceUiRefresh || pathRefreshClock.Elapsed.TotalMilliseconds >= pathRefreshIntervalMs)
                 {
                     completedPathLayer.Refresh();
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
 
     private sealed partial class LayerFillScanContext
     {
-        public Dictionary<long, List<ValueTuple<double, double>>> claimedIntervalsByRow;
+        public Dictionary<long, List<(double, double)>> claimedIntervalsByRow;
 
         public bool reverseRow;
 
@@ -297,16 +297,16 @@ public partial class MainWindow : Window
 
         public List<List<Point>> fillSegments;
 
-        public List<ValueTuple<double, double, double>> emittedScanSegments;
+        public List<(double, double, double)> emittedScanSegments;
 
         public HashSet<int> activeRoots;
 
         public double safeSpacing;
 
-        internal void EmitScanRow(double y, IEnumerable<ValueTuple<double, double>> intervals, double? clipLeft = default, double? clipRight = default, bool? forcedReverse = default)
+        internal void EmitScanRow(double y, IEnumerable<(double, double)> intervals, double? clipLeft = default, double? clipRight = default, bool? forcedReverse = default)
         {
-            List<ValueTuple<double, double>> cleanIntervals = new List<ValueTuple<double, double>>();
-            foreach (ValueTuple<double, double> interval in intervals)
+            List<(double, double)> cleanIntervals = new List<(double, double)>();
+            foreach ((double, double) interval in intervals)
             {
                 double start = interval.Item1;
                 double end = interval.Item2;
@@ -315,14 +315,14 @@ public partial class MainWindow : Window
                 // Spans no longer than the geometry tolerance after clipping are dropped.
                 if (intervalEnd - intervalStart <= MainWindow.LayerFillGeometryTolerance)
                     continue;
-                cleanIntervals.Add(new ValueTuple<double, double>(intervalStart, intervalEnd));
+                cleanIntervals.Add((intervalStart, intervalEnd));
             }
             if (cleanIntervals.Count == 0)
             {
                 return;
             }
             long rowKey = MainWindow.GetLayerFillScanlineKey(y);
-            if (claimedIntervalsByRow != null && claimedIntervalsByRow.TryGetValue(rowKey, out List<ValueTuple<double, double>> claimedIntervals) && claimedIntervals.Count > 0)
+            if (claimedIntervalsByRow != null && claimedIntervalsByRow.TryGetValue(rowKey, out List<(double, double)> claimedIntervals) && claimedIntervals.Count > 0)
             {
                 // Spans already claimed on the same scanline key are removed, so overlapping fills
                 // do not cover one row span twice.
@@ -335,8 +335,8 @@ public partial class MainWindow : Window
             bool useReverse = forcedReverse.GetValueOrDefault(reverseRow);
             // Reversing the list gives right-to-left travel only if the intervals arrive ordered
             // left to right.
-            IEnumerable<ValueTuple<double, double>> orderedIntervals = useReverse ? cleanIntervals.AsEnumerable().Reverse() : cleanIntervals;
-            foreach (ValueTuple<double, double> interval in orderedIntervals)
+            IEnumerable<(double, double)> orderedIntervals = useReverse ? cleanIntervals.AsEnumerable().Reverse() : cleanIntervals;
+            foreach ((double, double) interval in orderedIntervals)
             {
                 double intervalStart = interval.Item1;
                 double intervalEnd = interval.Item2;
@@ -345,11 +345,11 @@ public partial class MainWindow : Window
                 Point rotatedStart = MainWindow.RotatePointAround(new Point(intervalStart, y), pivot, outputAngle);
                 Point rotatedEnd = MainWindow.RotatePointAround(new Point(intervalEnd, y), pivot, outputAngle);
                 fillSegments.Add(useReverse ? new List<Point> { rotatedEnd, rotatedStart } : new List<Point> { rotatedStart, rotatedEnd });
-                emittedScanSegments.Add(new ValueTuple<double, double, double>(y, intervalStart, intervalEnd));
+                emittedScanSegments.Add((y, intervalStart, intervalEnd));
             }
             if (claimedIntervalsByRow != null)
             {
-                if (claimedIntervalsByRow.TryGetValue(rowKey, out List<ValueTuple<double, double>> existingClaims))
+                if (claimedIntervalsByRow.TryGetValue(rowKey, out List<(double, double)> existingClaims))
                 {
                     // Claims are merged into a union, so later rows on this key subtract against
                     // one sorted set of spans.
@@ -855,7 +855,7 @@ public partial class MainWindow : Window
 
             // The arc is checked using the rounded endpoints and offsets, as the machine will read
             // them. Sweeps over a half circle plus 0.001 rad are refused. So are radii below
-            // ArcMinimumRadiusMm, taken within 0.05 and WorkspaceZoomMaxScale.
+            // ArcMinimumRadiusMm, taken within 0.05 and 100000.
             if (!TryDescribeGCodeArc(
                     startPosition,
                     endPosition,
@@ -866,7 +866,7 @@ public partial class MainWindow : Window
                     out double radius,
                     out double sweepRadians)
                 || sweepRadians > Math.PI + .001
-                || radius < Math.Clamp(options.ArcMinimumRadiusMm, .05, WorkspaceZoomMaxScale))
+                || radius < Math.Clamp(options.ArcMinimumRadiusMm, .05, 100000.0))
             {
                 return false;
             }

@@ -7,7 +7,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows.Controls;
 using System.Windows;
@@ -340,17 +339,17 @@ public partial class MainWindow
 
 		internal void UpdatePatternVisibility()
 		{
-			bool value = tabsSwitch.IsChecked == true;
-			Visibility visibility = (value ? Visibility.Visible : Visibility.Collapsed);
-			Visibility visibility2 = (value ? Visibility.Collapsed : Visibility.Visible);
-			tabWidthLabel.Visibility = visibility;
-			tabWidthBox.Visibility = visibility;
-			tabCountLabel.Visibility = visibility;
-			tabCountBox.Visibility = visibility;
-			perfCutLabel.Visibility = visibility2;
-			perfCutBox.Visibility = visibility2;
-			perfGapLabel.Visibility = visibility2;
-			perfGapBox.Visibility = visibility2;
+			bool tabsEnabled = tabsSwitch.IsChecked == true;
+			Visibility tabsVisibility = (tabsEnabled ? Visibility.Visible : Visibility.Collapsed);
+			Visibility perforationVisibility = (tabsEnabled ? Visibility.Collapsed : Visibility.Visible);
+			tabWidthLabel.Visibility = tabsVisibility;
+			tabWidthBox.Visibility = tabsVisibility;
+			tabCountLabel.Visibility = tabsVisibility;
+			tabCountBox.Visibility = tabsVisibility;
+			perfCutLabel.Visibility = perforationVisibility;
+			perfCutBox.Visibility = perforationVisibility;
+			perfGapLabel.Visibility = perforationVisibility;
+			perfGapBox.Visibility = perforationVisibility;
 		}
 
 		internal void UpdateApplyButtonText()
@@ -435,7 +434,7 @@ public partial class MainWindow
 				owner.SetCutTabsRuntimeState(enabled: false, Math.Clamp(tabWidth, 0.1, 50.0), Math.Clamp(tabCount, 1, 64));
 				// Global perforation is also turned off, keeping its current cut and gap values.
 				owner.SetPerforationRuntimeState(enabled: false, owner._perforationRuntimeCutMm, owner._perforationRuntimeGapMm);
-				owner.AppendMainLaserLog(Loc.F("CAM.Assisted.TabsAppliedLog", FormattableStringFactory.Create("Ponticelli applicati alla selezione: {0} forme, {1} x {2} mm.", selectedItems.Count.ToString(CultureInfo.InvariantCulture), Math.Clamp(tabCount, 1, 64).ToString(CultureInfo.InvariantCulture), MainWindow.Fmt(Math.Clamp(tabWidth, 0.1, 50.0)))));
+				owner.AppendMainLaserLog(Loc.F("CAM.Assisted.TabsAppliedLog", $"Ponticelli applicati alla selezione: {selectedItems.Count.ToString(CultureInfo.InvariantCulture)} forme, {Math.Clamp(tabCount, 1, 64).ToString(CultureInfo.InvariantCulture)} x {MainWindow.Fmt(Math.Clamp(tabWidth, 0.1, 50.0))} mm."));
 			}
 			else
 			{
@@ -461,7 +460,7 @@ public partial class MainWindow
 				// are left unchanged.
 				owner.SetCutTabsRuntimeState(enabled: false, owner._cutTabsRuntimeWidthMm, owner._cutTabsRuntimeCount);
 				owner.SetPerforationRuntimeState(enabled: false, Math.Clamp(perfCut, 0.1, 200.0), Math.Clamp(perfGap, 0.1, 200.0));
-				owner.AppendMainLaserLog(Loc.F("CAM.Assisted.PerfAppliedLog", FormattableStringFactory.Create("Taglio tratteggiato applicato alla selezione: {0} forme, tratto {1} mm / spazio {2} mm.", selectedItems.Count.ToString(CultureInfo.InvariantCulture), MainWindow.Fmt(Math.Clamp(perfCut, 0.1, 200.0)), MainWindow.Fmt(Math.Clamp(perfGap, 0.1, 200.0)))));
+				owner.AppendMainLaserLog(Loc.F("CAM.Assisted.PerfAppliedLog", $"Taglio tratteggiato applicato alla selezione: {selectedItems.Count.ToString(CultureInfo.InvariantCulture)} forme, tratto {MainWindow.Fmt(Math.Clamp(perfCut, 0.1, 200.0))} mm / spazio {MainWindow.Fmt(Math.Clamp(perfGap, 0.1, 200.0))} mm."));
 			}
 			owner.CaptureCurrentConfigurationIntoAppConfig();
 			owner.SaveAppConfigurationToDisk();
@@ -558,7 +557,7 @@ public partial class MainWindow
 				owner.SetPerforationRuntimeState(enabled: true, perforationCutMm, perforationGapMm);
 				owner.SaveAppConfigurationToDisk();
 				owner.RefreshMainLaserJobPanel();
-				LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.037", FormattableStringFactory.Create("Perforation attivo: tratto {0} mm, spazio {1} mm. Il pulsante rapido deve mostrare Perf ON.", MainWindow.Fmt(perforationCutMm), MainWindow.Fmt(perforationGapMm))), Loc.K("CAM.Perforation.SavedTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.037", $"Perforation attivo: tratto {MainWindow.Fmt(perforationCutMm)} mm, spazio {MainWindow.Fmt(perforationGapMm)} mm. Il pulsante rapido deve mostrare Perf ON."), Loc.K("CAM.Perforation.SavedTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 				dialog.DialogResult = true;
 			}
 		}
@@ -640,7 +639,7 @@ public partial class MainWindow
 				owner.SetCutTabsRuntimeState(enabled: true, tabWidthMm, tabCount);
 				owner.SaveAppConfigurationToDisk();
 				owner.RefreshMainLaserJobPanel();
-				LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.039", FormattableStringFactory.Create("Tabs attivi: {0} ponticelli da {1} mm. Il pulsante rapido deve mostrare Tabs ON ({2}).", tabCount.ToString(CultureInfo.InvariantCulture), MainWindow.Fmt(tabWidthMm), tabCount.ToString(CultureInfo.InvariantCulture))), Loc.K("CAM.Tabs.SavedTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.039", $"Tabs attivi: {tabCount.ToString(CultureInfo.InvariantCulture)} ponticelli da {MainWindow.Fmt(tabWidthMm)} mm. Il pulsante rapido deve mostrare Tabs ON ({tabCount.ToString(CultureInfo.InvariantCulture)})."), Loc.K("CAM.Tabs.SavedTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 				dialog.DialogResult = true;
 			}
 		}
@@ -689,20 +688,20 @@ public partial class MainWindow
 			double defaultSpeed = (useEngraveSpeed ? options.EngraveWorkSpeed : options.WorkSpeed);
 			// A per-path speed override takes precedence over the operation's default.
 			double workSpeed = plannedPath.WorkSpeedOverride ?? defaultSpeed;
-			List<System.Windows.Point> list = jex.ConvertCanvasPathToJobMachinePath(plannedPath.CanvasPath, options, summary.Bounds);
+			List<System.Windows.Point> machinePath = jex.ConvertCanvasPathToJobMachinePath(plannedPath.CanvasPath, options, summary.Bounds);
 			// Checked before simplification, because simplifying can change the point count. There
 			// must be exactly one override per segment, so 5 points need 4 overrides, and an empty
 			// override list never counts.
-			bool hasSegmentPowerOverrides = plannedPath.SegmentPowerPercentOverrides.Count == Math.Max(0, list.Count - 1) && plannedPath.SegmentPowerPercentOverrides.Count > 0;
-			list = MainWindow.SimplifyMachinePath(list, MainWindow.GetGCodeSimplificationToleranceForPath(options, plannedPath, workSpeed), options.DuplicatePointToleranceMm, plannedPath.Operation == OperationKind.EngraveFill);
+			bool hasSegmentPowerOverrides = plannedPath.SegmentPowerPercentOverrides.Count == Math.Max(0, machinePath.Count - 1) && plannedPath.SegmentPowerPercentOverrides.Count > 0;
+			machinePath = MainWindow.SimplifyMachinePath(machinePath, MainWindow.GetGCodeSimplificationToleranceForPath(options, plannedPath, workSpeed), options.DuplicatePointToleranceMm, plannedPath.Operation == OperationKind.EngraveFill);
 			// A path that simplifies to fewer than 2 points adds nothing and leaves
 			// currentPosition unchanged.
-			if (list.Count < 2)
+			if (machinePath.Count < 2)
 			{
 				return;
 			}
-			jex.PrepareScanningPathForEmission(plannedPath, options, workSpeed, list, null, hasSegmentPowerOverrides);
-			double travelDistance = (list[0] - currentPosition).Length;
+			jex.PrepareScanningPathForEmission(plannedPath, options, workSpeed, machinePath, null, hasSegmentPowerOverrides);
+			double travelDistance = (machinePath[0] - currentPosition).Length;
 			// Moves of 0.001 mm or less are ignored and are not counted as rapids.
 			if (travelDistance > 0.001)
 			{
@@ -718,9 +717,9 @@ public partial class MainWindow
 			}
 			double workDistance = 0.0;
 			int segmentCount = 0;
-			for (int i = 1; i < list.Count; i++)
+			for (int i = 1; i < machinePath.Count; i++)
 			{
-				double length = (list[i] - list[i - 1]).Length;
+				double length = (machinePath[i] - machinePath[i - 1]).Length;
 				// Segments of 0.001 mm or less add neither distance nor a segment count.
 				if (!(length <= 0.001))
 				{
@@ -756,7 +755,7 @@ public partial class MainWindow
 				estimate.DwellSeconds += options.DwellMilliseconds / 1000.0;
 			}
 			// The end of this path becomes the start of the next travel measurement.
-			currentPosition = list[list.Count - 1];
+			currentPosition = machinePath[machinePath.Count - 1];
 		}
 
 		/// <summary>

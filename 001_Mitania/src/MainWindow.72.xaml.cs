@@ -389,7 +389,7 @@ namespace Mitania
                 // only MinSpeed.
                 rawItem.WorkSpeedOverride = speed;
                 rawItem.PowerPercentOverride = settings.ScanningOffsetPowerPercent;
-                rawItem.StrokeThickness = AdvancedLineMinimumSegmentMm;
+                rawItem.StrokeThickness = 0.25;
                 items.Add(rawItem);
 
                 if (settings.ScanningOffsetIncludeCorrected)
@@ -405,7 +405,7 @@ namespace Mitania
                     correctedItem.LayerId = layers.CorrectedLayerId;
                     correctedItem.WorkSpeedOverride = speed;
                     correctedItem.PowerPercentOverride = settings.ScanningOffsetPowerPercent;
-                    correctedItem.StrokeThickness = AdvancedLineMinimumSegmentMm;
+                    correctedItem.StrokeThickness = 0.25;
                     items.Add(correctedItem);
                 }
             }
@@ -848,7 +848,7 @@ namespace Mitania
             // La soglia dipende dallo zoom: restituisce sempre circa
             // ScissorTrimHitViewportPixels pixel schermo. Il minimo
             // evita hit impossibili anche quando l'operatore zooma al massimo.
-            double maxHitDistance = Math.Max(ScissorTrimAutoJoinToleranceMm, ScissorTrimHitViewportPixels / zoom);
+            double maxHitDistance = Math.Max(0.08, ScissorTrimHitViewportPixels / zoom);
             double bestDistance = double.MaxValue;
             bool foundGroupedCandidate = false;
             bool foundLockedCandidate = false;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -103,7 +102,7 @@ namespace Mitania
                 }
                 else if (item.Kind == WorkspaceItemKind.Text)
                 {
-                    geometryCost += Math.Max(24, (item.Text?.Length ?? 0) * MaxTextWaveNodeCount);
+                    geometryCost += Math.Max(24, (item.Text?.Length ?? 0) * 12);
                 }
                 else if (item.Kind == WorkspaceItemKind.Image)
                 {
@@ -170,7 +169,7 @@ namespace Mitania
                 Fill = Brushes.Transparent,
                 Stroke = new SolidColorBrush(Color.FromRgb(0x3f, 0xba, 0xff)),
                 StrokeThickness = Math.Max(
-                    AdvancedLineMinimumSegmentMm,
+                    0.25,
                     GetZoomAdjustedWorkspaceStrokeThickness(1.2)),
                 StrokeDashArray = new DoubleCollection { 7, 4 },
                 IsHitTestVisible = false,
@@ -235,7 +234,7 @@ namespace Mitania
                 _complexGroupResizePreviewVisual.Height =
                     Math.Max(0.1, targetBounds.Height);
                 _complexGroupResizePreviewVisual.StrokeThickness = Math.Max(
-                    AdvancedLineMinimumSegmentMm,
+                    0.25,
                     GetZoomAdjustedWorkspaceStrokeThickness(1.2));
 
                 Canvas.SetLeft(
@@ -251,13 +250,7 @@ namespace Mitania
             SelectionInfoTextBlock.Text =
                 Loc.F(
                     "Dynamic.157",
-                    FormattableStringFactory.Create(
-                        "{0} elementi selezionati  |  X:{1:0}  Y:{2:0}  W:{3:0.##}  H:{4:0.##}",
-                        _resizeStartSelectionSnapshots.Count,
-                        anchor.X,
-                        anchor.Y,
-                        targetBounds.Width,
-                        targetBounds.Height));
+                    $"{_resizeStartSelectionSnapshots.Count} elementi selezionati  |  X:{anchor.X:0}  Y:{anchor.Y:0}  W:{targetBounds.Width:0.##}  H:{targetBounds.Height:0.##}");
 
             ShowResizeCadMeasurementGuide(
                 targetBounds,
@@ -771,7 +764,7 @@ namespace Mitania
                     ? Array.Empty<WorkspaceItem>()
                     : new[] { _selectedItem };
 
-            if (selectedItems.Count >= MultiLaserMaximumWorkspaces)
+            if (selectedItems.Count >= 10)
             {
                 return true;
             }

@@ -14,7 +14,7 @@ namespace Mitania
     {
         /// <summary>
         /// The local end points are offset by the handle's X/Y only; no rotation is applied. Edges
-        /// not longer than AdvancedLineMinimumSegmentMm are skipped.
+        /// not longer than 0.25 are skipped.
         /// </summary>
         private void bgn(string itemId, bool enabled, System.Windows.Point localStart, System.Windows.Point localEnd, ref AssemblyGuideManualEdgeContext state)
         {
@@ -23,7 +23,7 @@ namespace Mitania
             var worldStart = new System.Windows.Point(handle.X + localStart.X, handle.Y + localStart.Y);
             var worldEnd = new System.Windows.Point(handle.X + localEnd.X, handle.Y + localEnd.Y);
             var span = AssemblyCheckDistance(worldStart, worldEnd);
-            if (span <= AdvancedLineMinimumSegmentMm)
+            if (span <= 0.25)
                 return;
             var guideSeq = CreateAssemblyGuideManualEdgeSequence(handle, worldStart, worldEnd, state.expectedThickness);
             // The stable key drops a sequence already present, so repeated calls add each edge
@@ -81,12 +81,12 @@ namespace Mitania
             return null;
         }
 
-        private static bool bgz(Point p, ref AssemblyPreviewView160HolePointContext ctx)
+        private static bool bgz(Point p, ref AssemblyPreviewViewHolePointContext ctx)
         {
             return IsPointInsidePreviewPolygon(p, ctx.hole) || IsPointNearPreviewPolygonEdge(p, ctx.hole, 0.02);
         }
 
-        private static void bha(double value, ref AssemblyPreviewView160TileFlagsContext ctx)
+        private static void bha(double value, ref AssemblyPreviewViewTileFlagsContext ctx)
         {
             // Accepts values up to 0.001 outside [min, max] and rounds them to 4 decimals.
             if (value >= ctx.min - 0.001 && value <= ctx.max + 0.001)
@@ -466,20 +466,20 @@ namespace Mitania
         /// Groups segments into rows whose Row values are within 0.030 of the row's running
         /// average. Sorting by Row then MinU keeps each row ordered along U.
         /// </summary>
-        private static List<ValueTuple<double, List<MachineEngraveProjectedSegment>>> bnm(List<MachineEngraveProjectedSegment> source)
+        private static List<(double, List<MachineEngraveProjectedSegment>)> bnm(List<MachineEngraveProjectedSegment> source)
         {
-            var rows = new List<ValueTuple<double, List<MachineEngraveProjectedSegment>>>();
+            var rows = new List<(double, List<MachineEngraveProjectedSegment>)>();
             foreach (var segment in source.OrderBy(segment => segment.Row).ThenBy(segment => segment.MinU))
             {
                 if (rows.Count == 0 || Math.Abs(segment.Row - rows.Last().Item1) > 0.030)
-                    rows.Add(new ValueTuple<double, List<MachineEngraveProjectedSegment>>(segment.Row, new List<MachineEngraveProjectedSegment> { segment }));
+                    rows.Add((segment.Row, new List<MachineEngraveProjectedSegment> { segment }));
                 else
                 {
                     var current = rows[rows.Count - 1].Item2;
                     current.Add(segment);
                     // The row value is re-averaged on each addition, so later segments are
                     // compared with the mean, not the first Row.
-                    rows[rows.Count - 1] = new ValueTuple<double, List<MachineEngraveProjectedSegment>>(current.Average(item => item.Row), current);
+                    rows[rows.Count - 1] = (current.Average(item => item.Row), current);
                 }
             }
             return rows;
@@ -575,12 +575,12 @@ namespace Mitania
             public Dictionary<WorkspaceItem, WorkspaceItem> featureOwnerMap;
         }
 
-        private struct AssemblyPreviewView160HolePointContext
+        private struct AssemblyPreviewViewHolePointContext
         {
             public IReadOnlyList<System.Windows.Point> hole;
         }
 
-        private struct AssemblyPreviewView160TileFlagsContext
+        private struct AssemblyPreviewViewTileFlagsContext
         {
             public double min;
             public double max;
