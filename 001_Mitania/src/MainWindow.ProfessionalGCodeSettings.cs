@@ -114,8 +114,8 @@ public partial class MainWindow
             {
                 MinWidth = 250,
                 MinHeight = 30,
-                MaxDropDownHeight = UiDockMaxVerticalFreeOffset,
-                Padding = new Thickness(8, 4, CollapsedRightSidebarWidth, 4),
+                MaxDropDownHeight = 260.0,
+                Padding = new Thickness(8, 4, 28, 4),
                 Margin = new Thickness(0, 4, 0, 4)
             };
             // The readable style is applied after the initial properties, using the same theme
@@ -200,7 +200,7 @@ public partial class MainWindow
                 BorderBrush = border,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(8),
-                Padding = new Thickness(ScissorTrimHitViewportPixels),
+                Padding = new Thickness(14),
                 Margin = new Thickness(0, 0, 0, 12),
                 Child = stack
             };
@@ -405,7 +405,7 @@ public partial class MainWindow
             if (!TryParseDoubleInRange(duplicateToleranceBox.Text, 0.0001, 0.5, out double duplicateTolerance)) { error = "La tolleranza dei punti duplicati deve essere tra 0,0001 e 0,5 mm."; return false; }
             if (!TryParseDoubleInRange(dwellBox.Text, 0.0, 5000.0, out double dwell)) { error = "La pausa deve essere compresa tra 0 e 5000 ms."; return false; }
             if (!TryParseDoubleInRange(arcToleranceBox.Text, 0.001, 0.5, out double arcTolerance)) { error = "La tolleranza archi deve essere compresa tra 0,001 e 0,50 mm."; return false; }
-            if (!TryParseDoubleInRange(arcMinimumRadiusBox.Text, 0.05, WorkspaceZoomMaxScale, out double arcMinimumRadius)) { error = "Il raggio minimo deve essere compreso tra 0,05 e 100000 mm."; return false; }
+            if (!TryParseDoubleInRange(arcMinimumRadiusBox.Text, 0.05, 100000.0, out double arcMinimumRadius)) { error = "Il raggio minimo deve essere compreso tra 0,05 e 100000 mm."; return false; }
             if (!TryParseDoubleInRange(arcMinimumSweepBox.Text, 1.0, 170.0, out double arcMinimumSweep)) { error = "L'angolo minimo deve essere compreso tra 1° e 170°."; return false; }
 
             // The buffer, margin and in-flight fields are parsed and range-checked whatever the
@@ -413,19 +413,19 @@ public partial class MainWindow
             // hold a valid integer, or the save is refused. Null text is treated as empty, and
             // parsing uses the invariant culture.
             if (!int.TryParse((manualBufferBytesBox.Text ?? string.Empty).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int manualBufferBytes)
-                || manualBufferBytes < TextGeometryCacheCapacity || manualBufferBytes > 4096)
+                || manualBufferBytes < 32 || manualBufferBytes > 4096)
             {
                 error = "Il buffer manuale deve essere compreso tra 32 e 4096 byte.";
                 return false;
             }
             if (!int.TryParse((safetyMarginBytesBox.Text ?? string.Empty).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int safetyMarginBytes)
-                || safetyMarginBytes < 0 || safetyMarginBytes > ShapeCornerMaximumPointCount)
+                || safetyMarginBytes < 0 || safetyMarginBytes > 256)
             {
                 error = "Il margine di sicurezza deve essere compreso tra 0 e 256 byte.";
                 return false;
             }
             if (!int.TryParse((maximumInFlightLinesBox.Text ?? string.Empty).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int maximumInFlightLines)
-                || maximumInFlightLines < 1 || maximumInFlightLines > ShapeCornerMaximumPointCount)
+                || maximumInFlightLines < 1 || maximumInFlightLines > 256)
             {
                 error = "Il numero massimo di righe in volo deve essere compreso tra 1 e 256.";
                 return false;
@@ -436,7 +436,7 @@ public partial class MainWindow
             // The usable-space check applies only in Manual size mode. For example, a 128-byte
             // buffer with a 100-byte margin leaves 28 bytes, which is below the 32 the message
             // names, so it is rejected.
-            if (manualBuffer && manualBufferBytes - safetyMarginBytes < TextGeometryCacheCapacity)
+            if (manualBuffer && manualBufferBytes - safetyMarginBytes < 32)
             {
                 error = "Il margine di sicurezza deve lasciare almeno 32 byte utilizzabili nel buffer manuale.";
                 return false;
