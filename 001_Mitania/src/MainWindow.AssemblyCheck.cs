@@ -26,7 +26,7 @@ public partial class MainWindow
             {
                 // Groups take precedence. The single Feature is drawn only when the group is null
                 // or empty, and Error rows get the thicker stroke.
-                AddAssemblyCheckHighlight(feature, accentBrush, row.State == AssemblyCheckState.Error ? ConstructionPointMarkerDiameterMm : 1.8);
+                AddAssemblyCheckHighlight(feature, accentBrush, row.State == AssemblyCheckState.Error ? 2.4 : 1.8);
             }
         }
         else if (row.Feature != null)

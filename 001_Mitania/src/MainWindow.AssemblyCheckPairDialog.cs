@@ -267,7 +267,7 @@ public partial class MainWindow
                 owner._assemblyCheckLastEdgeSequences,
                 sourceItems,
                 worldPoint,
-                RotationHandleOffset,
+                18.0,
                 owner.ParseAssemblyCheckTextBoxOrDefault(thicknessBox, 4.0),
                 out bool clickedSequenceIsManual);
 

@@ -54,8 +54,8 @@ public partial class MainWindow
         double minY = projected.Min(point => point.y), maxY = projected.Max(point => point.y);
         double projectedWidth = Math.Max(1, maxX - minX), projectedHeight = Math.Max(1, maxY - minY);
         double availableSide = Math.Min(width, height);
-        double topInset = Math.Max(RotationHandleOffset, Math.Min(54, availableSide * .11));
-        double bottomInset = Math.Max(WorkspaceViewPadding, Math.Min(48, availableSide * .12));
+        double topInset = Math.Max(18.0, Math.Min(54, availableSide * .11));
+        double bottomInset = Math.Max(24.0, Math.Min(48, availableSide * .12));
         // The horizontal margin reuses topInset on both sides; neither safe size drops below 60
         // px.
         double safeWidth = Math.Max(60, width - topInset * 2), safeHeight = Math.Max(60, height - bottomInset * 2);
@@ -202,7 +202,7 @@ public partial class MainWindow
             Foreground = new SolidColorBrush(Color.FromRgb(188, 216, 236)),
             FontSize = width < 430 ? 9 : 10.5,
             TextWrapping = TextWrapping.Wrap,
-            MaxWidth = Math.Max(150, width - WorkspaceViewPadding),
+            MaxWidth = Math.Max(150, width - 24.0),
             Background = new SolidColorBrush(Color.FromArgb(175, 10, 13, 18)),
             Padding = new Thickness(7, 3, 7, 3),
             IsHitTestVisible = false

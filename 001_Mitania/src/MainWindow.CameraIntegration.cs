@@ -179,7 +179,7 @@ public partial class MainWindow
         // The overlay sits 16 px to the right of the pointer, and coordinates are rounded to whole
         // pixels.
         double x = Math.Round(Math.Clamp(viewportPoint.X + 16, padding, maxLeft));
-        double y = Math.Round(Math.Clamp(viewportPoint.Y + RotationHandleOffset, padding, maxTop));
+        double y = Math.Round(Math.Clamp(viewportPoint.Y + 18, padding, maxTop));
 
         CadDynamicInputOverlay.Margin = new Thickness(x, y, 0, 0);
     }
@@ -646,8 +646,8 @@ public partial class MainWindow
         updated.OverlayQualityMode = qualityMode;
         updated.Normalize();
 
-        bool changed = Math.Abs(previous.WorkspaceOffsetXmm - updated.WorkspaceOffsetXmm) > LayerFillGeometryTolerance ||
-                       Math.Abs(previous.WorkspaceOffsetYmm - updated.WorkspaceOffsetYmm) > LayerFillGeometryTolerance ||
+        bool changed = Math.Abs(previous.WorkspaceOffsetXmm - updated.WorkspaceOffsetXmm) > 0.0005 ||
+                       Math.Abs(previous.WorkspaceOffsetYmm - updated.WorkspaceOffsetYmm) > 0.0005 ||
                        !string.Equals(previous.OverlayQualityMode, updated.OverlayQualityMode, StringComparison.OrdinalIgnoreCase);
         // Changes within tolerance are ignored, so nothing is saved and no refresh is scheduled.
         if (!changed)
@@ -692,7 +692,7 @@ public partial class MainWindow
         {
             _cameraOverlayTuningRefreshTimer = new DispatcherTimer(DispatcherPriority.Background)
             {
-                Interval = TimeSpan.FromMilliseconds(MaximumRectangleCornerRadiusHandleDistancePixels)
+                Interval = TimeSpan.FromMilliseconds(80)
             };
         }
 

@@ -115,7 +115,7 @@ namespace Mitania
             {
                 // Each wheel notch changes zoom by 0.1, and the result is clamped to at least
                 // 0.55.
-                uiState.PreviewZoom = Math.Clamp(uiState.PreviewZoom + (e.Delta > 0 ? 0.1 : -0.1), 0.55, NodeDragExternalSnapDistance);
+                uiState.PreviewZoom = Math.Clamp(uiState.PreviewZoom + (e.Delta > 0 ? 0.1 : -0.1), 0.55, 2.5);
                 RefreshPreview();
                 e.Handled = true;
             }
@@ -259,9 +259,9 @@ namespace Mitania
                     lastPointer = point;
                     // Yaw turns 0.48 degrees per pixel of horizontal movement. The remainder keeps
                     // the sign of the running angle.
-                    uiState.PreviewYawDegrees = (uiState.PreviewYawDegrees + delta.X * 0.48) % CompactRightSidebarWidth;
+                    uiState.PreviewYawDegrees = (uiState.PreviewYawDegrees + delta.X * 0.48) % 360.0;
                     // Pitch is held between -78 and 78 degrees.
-                    uiState.PreviewPitchDegrees = Math.Clamp(uiState.PreviewPitchDegrees - delta.Y * TinySelectionScale, -78, 78);
+                    uiState.PreviewPitchDegrees = Math.Clamp(uiState.PreviewPitchDegrees - delta.Y * 0.4, -78, 78);
                     QueuePreviewRefresh();
                     e.Handled = true;
                 }
@@ -324,7 +324,7 @@ namespace Mitania
                 }
                 else
                 {
-                    root.ColumnDefinitions[0].Width = new GridLength(StandardRightSidebarWidth);
+                    root.ColumnDefinitions[0].Width = new GridLength(390);
                     // Column 1 is an 8 px gap between the controls and the preview.
                     root.ColumnDefinitions[1].Width = new GridLength(8);
                     root.ColumnDefinitions[2].Width = new GridLength(1, GridUnitType.Star);

@@ -568,7 +568,7 @@ public partial class MainWindow
         {
             Title = Loc.T("Verifica ripresa lavoro"),
             Owner = this,
-            Width = UiDockMaxHorizontalFreeOffset,
+            Width = 620,
             Height = 560,
             MinWidth = 540,
             MinHeight = 480,

@@ -106,7 +106,7 @@ namespace Mitania
             {
                 Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Right,
-                Margin = new Thickness(0, ScissorTrimHitViewportPixels, 0, 0)
+                Margin = new Thickness(0, 14, 0, 0)
             };
             var cancelButton = CreateLayerDialogButton("Annulla", false);
             cancelButton.IsCancel = true;

@@ -83,12 +83,12 @@ public partial class MainWindow : Window
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             SizeToContent = SizeToContent.Height,
             Width = 460,
-            MinWidth = StandardRightSidebarWidth,
+            MinWidth = 390,
             ResizeMode = ResizeMode.CanResizeWithGrip,
             Background = new SolidColorBrush(Color.FromRgb(24, 28, 34)),
         };
-        // Keeps the dialog within the given minimum and maximum size and the workspace padding.
-        ResponsiveWindowSizing.AttachDialogBounds(dialog, StandardRightSidebarWidth, 320, 640, 700, WorkspaceViewPadding);
+        // Keeps the dialog within the given sizes and 24 px inside the screen's work area.
+        ResponsiveWindowSizing.AttachDialogBounds(dialog, 390, 320, 640, 700, 24);
 
         var root = new Grid { Margin = new Thickness(16) };
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
