@@ -330,7 +330,7 @@ namespace Mitania
         /// <summary>
         /// Fits the box's Width by Depth into the canvas with a margin, then applies zoom and
         /// centres the result. Example: a 400 by 300 canvas gives 300 × 0.14 = 42 as the margin,
-        /// when CollapsedRightSidebarWidth is below that. Usable space is 316 by 216. A 200 by 100
+        /// kept between 28 and 70. Usable space is 316 by 216. A 200 by 100
         /// box then gets scale min(1.58, 2.16) = 1.58. At zoom 1 the preview is 316 by 158, at
         /// offset (42, 71).
         /// </summary>
@@ -342,7 +342,7 @@ namespace Mitania
             var height = !double.IsNaN(canvas.Height) && canvas.Height > 1.0 ? canvas.Height : 0.0;
             var canvasWidth = Math.Max(180, width > 1.0 ? width : canvas.ActualWidth > 1.0 ? canvas.ActualWidth : canvas.MinWidth);
             var canvasHeight = Math.Max(180, height > 1.0 ? height : canvas.ActualHeight > 1.0 ? canvas.ActualHeight : canvas.MinHeight);
-            var margin = Math.Max(CollapsedRightSidebarWidth, Math.Min(70.0, Math.Min(canvasWidth, canvasHeight) * 0.14));
+            var margin = Math.Max(28.0, Math.Min(70.0, Math.Min(canvasWidth, canvasHeight) * 0.14));
             var usableWidth = Math.Max(100.0, canvasWidth - margin * 2.0);
             var usableHeight = Math.Max(100.0, canvasHeight - margin * 2.0);
             // A Width or Depth of zero or less is treated as 1 to avoid dividing by zero.
@@ -376,7 +376,7 @@ namespace Mitania
             // The count is clamped to the same cap that makes AddBox2DividerFraction return
             // without adding. A higher target could never be reached and the growth loop below
             // would not end.
-            targetCount = Math.Max(0, Math.Min(MaxTextWaveNodeCount, targetCount));
+            targetCount = Math.Max(0, Math.Min(12, targetCount));
             while (fractions.Count < targetCount)
             {
                 AddBox2DividerFraction(fractions);
@@ -402,7 +402,7 @@ namespace Mitania
         /// </summary>
         private static void AddBox2DividerFraction(List<double> fractions)
         {
-            if (fractions.Count >= MaxTextWaveNodeCount)
+            if (fractions.Count >= 12)
             {
                 return;
             }

@@ -315,9 +315,9 @@ namespace Mitania
 
             double cell = Math.Max(3, cellSize);
             // The spacing between holes is the wall plus the kerf, with a negative kerf ignored.
-            // The constant sets the floor. Example: cell 10, wall 2 and kerf 0.2 give gap 2.2 and
-            // shape 7.8, unless the constant is larger.
-            double gap = Math.Max(AdvancedLineHandleMinimumMm, wallThickness + Math.Max(0, kerf));
+            // It is at least 0.35 mm. Example: cell 10, wall 2 and kerf 0.2 give gap 2.2 and
+            // shape 7.8.
+            double gap = Math.Max(0.35, wallThickness + Math.Max(0, kerf));
             double shapeSize = Math.Max(0.8, cell - gap);
 
             // Every shape goes through this helper or AddPolygon. They enforce maxItems and drop
@@ -491,7 +491,7 @@ namespace Mitania
                     double tilePitchX = cell * 1.55;
                     double tilePitchY = cell * 0.92;
                     double strandLength = Math.Max(1, cell * 0.82 - gap * 0.5);
-                    double strandWidth = Math.Max(0.7, cell * 0.24 - gap * ScissorTrimAutoJoinToleranceMm);
+                    double strandWidth = Math.Max(0.7, cell * 0.24 - gap * 0.08);
                     double angle = 35 * Math.PI / 180;
                     // span is the horizontal extent of a strand rotated 35°. halfThickness,
                     // despite its name, is its full vertical extent and is used as the row shape

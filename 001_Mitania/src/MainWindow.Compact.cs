@@ -300,14 +300,14 @@ namespace Mitania
             bool hasCurves = false;
 
             // Every line is stored twice: as a straight cubic, and in linePoints. linePoints is
-            // used only when the figure has no curves. Points within LayerFillGeometryTolerance of
+            // used only when the figure has no curves. Points within 0.0005 of
             // the previous one are not repeated.
             void AddLine(Point end)
             {
                 Point transformedStart = transform(current);
                 Point transformedEnd = transform(end);
                 cubicSegments.Add(CreateStraightBezierSegment(transformedStart, transformedEnd));
-                if (linePoints.Count == 0 || !ArePointsNear(linePoints[^1], transformedEnd, LayerFillGeometryTolerance))
+                if (linePoints.Count == 0 || !ArePointsNear(linePoints[^1], transformedEnd, 0.0005))
                     linePoints.Add(transformedEnd);
                 current = end;
             }
@@ -407,7 +407,7 @@ namespace Mitania
             // A closed figure whose end is away from its start gets an explicit closing line, so
             // the cubic list forms a loop.
             bool isClosed = forceClosed || figure.IsClosed;
-            if (isClosed && !ArePointsNear(transform(current), transform(figureStart), LayerFillGeometryTolerance))
+            if (isClosed && !ArePointsNear(transform(current), transform(figureStart), 0.0005))
                 AddLine(figureStart);
 
             if (cubicSegments.Count == 0)
@@ -794,7 +794,7 @@ namespace Mitania
                 controlPolygonLength - chordLength <= tolerance * 2.0;
             if (depth >= maximumDepth || controlPointsAreFlat || controlPolygonLength <= 1e-3)
             {
-                if (target.Count == 0 || !ArePointsNear(target[^1], end, LayerFillGeometryTolerance))
+                if (target.Count == 0 || !ArePointsNear(target[^1], end, 0.0005))
                     target.Add(end);
                 return;
             }

@@ -207,10 +207,10 @@ public partial class MainWindow
             return false;
         }
 
-        // If both endpoints would move by no more than WorkspaceZoomMinScale, nothing is written
+        // If both endpoints would move by no more than 0.00001, nothing is written
         // and false is returned.
-        if ((absolutePoints[pointIndex] - newStart).Length <= WorkspaceZoomMinScale &&
-            (absolutePoints[nextPointIndex] - newEnd).Length <= WorkspaceZoomMinScale)
+        if ((absolutePoints[pointIndex] - newStart).Length <= 0.00001 &&
+            (absolutePoints[nextPointIndex] - newEnd).Length <= 0.00001)
         {
             return false;
         }

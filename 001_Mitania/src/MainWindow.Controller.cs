@@ -183,7 +183,7 @@ public partial class MainWindow
                 if (upperLine.StartsWith("G", StringComparison.Ordinal) || upperLine.StartsWith("M", StringComparison.Ordinal))
                 {
                     result.UnknownCommandCount++;
-                    AddLimitedValidationMessage(result.Warnings, MaxTextWaveNodeCount, $"Riga {lineNumber}: comando non atteso nella pipeline Vectorforge: {line}");
+                    AddLimitedValidationMessage(result.Warnings, 12, $"Riga {lineNumber}: comando non atteso nella pipeline Vectorforge: {line}");
                     continue;
                 }
             }
@@ -210,7 +210,7 @@ public partial class MainWindow
                     commandAbsolute = false;
                     if (options.UseAbsoluteCoordinates)
                     {
-                        AddLimitedValidationMessage(result.Warnings, MaxTextWaveNodeCount, $"Riga {lineNumber}: trovato G91 relativo anche se il job è configurato come G90 assoluto.");
+                        AddLimitedValidationMessage(result.Warnings, 12, $"Riga {lineNumber}: trovato G91 relativo anche se il job è configurato come G90 assoluto.");
                     }
                 }
                 else
@@ -226,7 +226,7 @@ public partial class MainWindow
                         else if (feed > 30000.0)
                         {
                             result.SuspiciousFeedCount++;
-                            AddLimitedValidationMessage(result.Warnings, MaxTextWaveNodeCount, $"Riga {lineNumber}: feedrate molto alto: F{Fmt(feed)}.");
+                            AddLimitedValidationMessage(result.Warnings, 12, $"Riga {lineNumber}: feedrate molto alto: F{Fmt(feed)}.");
                         }
                     }
 
@@ -244,7 +244,7 @@ public partial class MainWindow
                             else if (onPower > options.MaxSValue)
                             {
                                 result.SuspiciousPowerCount++;
-                                AddLimitedValidationMessage(result.Warnings, MaxTextWaveNodeCount, $"Riga {lineNumber}: potenza S{Fmt(onPower)} oltre il massimo profilo S{options.MaxSValue.ToString(CultureInfo.InvariantCulture)}.");
+                                AddLimitedValidationMessage(result.Warnings, 12, $"Riga {lineNumber}: potenza S{Fmt(onPower)} oltre il massimo profilo S{options.MaxSValue.ToString(CultureInfo.InvariantCulture)}.");
                             }
                         }
 
@@ -278,7 +278,7 @@ public partial class MainWindow
                             else if (!isRapid)
                             {
                                 var moveCode = isRapid ? "G0" : (isG2 ? "G2" : (isG3 ? "G3" : "G1"));
-                                AddLimitedValidationMessage(result.Warnings, MaxTextWaveNodeCount, $"Riga {lineNumber}: movimento {moveCode} senza coordinate X/Y.");
+                                AddLimitedValidationMessage(result.Warnings, 12, $"Riga {lineNumber}: movimento {moveCode} senza coordinate X/Y.");
                             }
 
                             continue;
@@ -294,7 +294,7 @@ public partial class MainWindow
                         if (options.StartMode == LaserJobStartMode.UserOrigin && IsMachinePointOutsideConfiguredArea(next, options))
                         {
                             result.OutsideCoordinateCount++;
-                            AddLimitedValidationMessage(result.Errors, MaxTextWaveNodeCount, $"Riga {lineNumber}: coordinata fuori area macchina X{Fmt(next.X)} Y{Fmt(next.Y)} su area {Fmt(options.MachineWidth)} x {Fmt(options.MachineHeight)} mm.");
+                            AddLimitedValidationMessage(result.Errors, 12, $"Riga {lineNumber}: coordinata fuori area macchina X{Fmt(next.X)} Y{Fmt(next.Y)} su area {Fmt(options.MachineWidth)} x {Fmt(options.MachineHeight)} mm.");
                         }
 
                         if (isArc)
@@ -322,7 +322,7 @@ public partial class MainWindow
                                     || arcBounds.Bottom > options.MachineHeight + 0.001)
                                 {
                                     result.OutsideCoordinateCount++;
-                                    AddLimitedValidationMessage(result.Errors, MaxTextWaveNodeCount, $"Riga {lineNumber}: arco fuori area macchina. Ingombro X{Fmt(arcBounds.Left)}-{Fmt(arcBounds.Right)} Y{Fmt(arcBounds.Top)}-{Fmt(arcBounds.Bottom)}.");
+                                    AddLimitedValidationMessage(result.Errors, 12, $"Riga {lineNumber}: arco fuori area macchina. Ingombro X{Fmt(arcBounds.Left)}-{Fmt(arcBounds.Right)} Y{Fmt(arcBounds.Top)}-{Fmt(arcBounds.Bottom)}.");
                                 }
                             }
                         }
@@ -341,7 +341,7 @@ public partial class MainWindow
                             else if (currentS > options.MaxSValue)
                             {
                                 result.SuspiciousPowerCount++;
-                                AddLimitedValidationMessage(result.Warnings, MaxTextWaveNodeCount, $"Riga {lineNumber}: potenza S{Fmt(currentS)} oltre il massimo profilo S{options.MaxSValue.ToString(CultureInfo.InvariantCulture)}.");
+                                AddLimitedValidationMessage(result.Warnings, 12, $"Riga {lineNumber}: potenza S{Fmt(currentS)} oltre il massimo profilo S{options.MaxSValue.ToString(CultureInfo.InvariantCulture)}.");
                             }
                         }
 
@@ -352,7 +352,7 @@ public partial class MainWindow
                             if (powerS > 0 || !laserIsOff)
                             {
                                 result.RapidSequenceIssueCount++;
-                                AddLimitedValidationMessage(result.Errors, MaxTextWaveNodeCount, $"Riga {lineNumber}: G0 non preceduto da spegnimento laser sicuro M5.");
+                                AddLimitedValidationMessage(result.Errors, 12, $"Riga {lineNumber}: G0 non preceduto da spegnimento laser sicuro M5.");
                             }
                         }
                         else if (isMove)
@@ -361,7 +361,7 @@ public partial class MainWindow
                             {
                                 result.WorkMoveWithoutLaserCount++;
                                 var moveCode = isG2 ? "G2" : (isG3 ? "G3" : "G1");
-                                AddLimitedValidationMessage(result.Warnings, MaxTextWaveNodeCount, $"Riga {lineNumber}: {moveCode} con potenza laser nulla/spenta.");
+                                AddLimitedValidationMessage(result.Warnings, 12, $"Riga {lineNumber}: {moveCode} con potenza laser nulla/spenta.");
                             }
 
                             // S on a work move stays in force for later moves.

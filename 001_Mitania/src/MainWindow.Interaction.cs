@@ -352,7 +352,7 @@ public partial class MainWindow
             .Repeat(BezierNodeMode.Smooth, GetBezierNodeCount(segments, item.IsClosedPolyline))
             .ToList();
 
-        ApplyBezierSegmentsToPolylineItem(item, segments, item.IsClosedPolyline, MaxTextWaveNodeCount);
+        ApplyBezierSegmentsToPolylineItem(item, segments, item.IsClosedPolyline, 12);
 
         SelectItem(item);
         // The old selection indexed the linear nodes, so it is dropped rather than carried onto

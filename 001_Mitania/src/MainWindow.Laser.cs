@@ -545,7 +545,7 @@ namespace Mitania
 
         /// <summary>
         /// Uses at most five columns, and rows are rounded up. For 9 steps of 15 mm this gives 5 ×
-        /// 2. The width is 12 + 75 + 20 = 107 mm. The height is WorkspaceViewPadding plus 2 × 22 +
+        /// 2. The width is 12 + 75 + 20 = 107 mm. The height is 24 plus 2 × 22 +
         /// 5.
         /// </summary>
         private static FillIntervalTestLayout CalculateFillIntervalTestLayout(LaserTestSettings settings)
@@ -559,7 +559,7 @@ namespace Mitania
             double gridY = 18.0;
             double sampleLabelHeight = 7.0;
             double totalWidth = margin * 2.0 + columns * settings.FillIntervalSampleSizeMm + Math.Max(0, columns - 1) * gap;
-            double totalHeight = WorkspaceViewPadding + rows * (settings.FillIntervalSampleSizeMm + sampleLabelHeight) + Math.Max(0, rows - 1) * gap;
+            double totalHeight = 24.0 + rows * (settings.FillIntervalSampleSizeMm + sampleLabelHeight) + Math.Max(0, rows - 1) * gap;
 
             return new FillIntervalTestLayout
             {

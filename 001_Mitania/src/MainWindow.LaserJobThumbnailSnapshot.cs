@@ -163,7 +163,7 @@ namespace Mitania
             }
 
             var elements = new List<LiveCanvasProjectElement>();
-            foreach (var item in _workspaceItems.Where(item => !item.Id.StartsWith(LiveCanvasWorkspaceIdPrefix, StringComparison.Ordinal) && IsItemVisible(item)).Take(ArrayOperationHardWorkspaceItemLimit / 6))
+            foreach (var item in _workspaceItems.Where(item => !item.Id.StartsWith(LiveCanvasWorkspaceIdPrefix, StringComparison.Ordinal) && IsItemVisible(item)).Take(500))
             {
                 var layer = GetEffectiveLayerForItem(item);
                 var element = new LiveCanvasProjectElement
@@ -202,9 +202,8 @@ namespace Mitania
                         element.Type = "polyline";
                         element.Closed = item.IsClosedPolyline;
                         // Polyline points are stored relative to the item, so the item origin is
-                        // added to each one. The number of points is capped at the hard item
-                        // limit.
-                        element.Points = item.PolylinePoints.Take(ArrayOperationHardWorkspaceItemLimit).Select(point => new LiveCanvasPoint
+                        // added to each one. The number of points is capped at 3000.
+                        element.Points = item.PolylinePoints.Take(3000).Select(point => new LiveCanvasPoint
                         {
                             X = item.X + point.X,
                             Y = item.Y + point.Y

@@ -155,7 +155,7 @@ public partial class MainWindow
         double left = item.X - visualMargins.Left;
         double top = item.Y - visualMargins.Top;
         Geometry source = BuildFlatRectangleGeometry(item, 0);
-        Rect sourceBounds = source.GetFlattenedPathGeometry(ScissorTrimAutoJoinToleranceMm, ToleranceType.Absolute).Bounds;
+        Rect sourceBounds = source.GetFlattenedPathGeometry(0.08, ToleranceType.Absolute).Bounds;
         if (sourceBounds.IsEmpty || sourceBounds.Width <= 0.001)
         {
             return canvasPoint;

@@ -451,7 +451,7 @@ public partial class MainWindow
                 ? Math.Clamp(labelHeight * 0.82, 1.35, 2.55)
                 : 0d;
             double informationLineSpacing = informationLines.Count > 1
-                ? Math.Clamp(cellSize * 0.055, AdvancedLineHandleMinimumMm, 0.75)
+                ? Math.Clamp(cellSize * 0.055, 0.35, 0.75)
                 : 0d;
             double informationBlockHeight = informationLines.Count > 0
                 ? informationLineHeight * informationLines.Count + informationLineSpacing * Math.Max(0, informationLines.Count - 1)

@@ -234,8 +234,8 @@ public partial class MainWindow
             double rightColumnX = leftColumnX + squareSize + symbolGap;
             // Markers change by 1.3 px per mm of kerf. The upper bound keeps them inside the outer
             // square.
-            double markerCircleDiameter = Math.Clamp(femaleCircleSize + visualValue * 1.3, ConstructionPointMarkerDiameterMm, squareSize - 1.4);
-            double markerSquareSize = Math.Clamp(femaleSquareSize + visualValue * 1.3, ConstructionPointMarkerDiameterMm, squareSize - 1.4);
+            double markerCircleDiameter = Math.Clamp(femaleCircleSize + visualValue * 1.3, 2.4, squareSize - 1.4);
+            double markerSquareSize = Math.Clamp(femaleSquareSize + visualValue * 1.3, 2.4, squareSize - 1.4);
 
             Rectangle circEmpty = new Rectangle { Width = squareSize, Height = squareSize, Stroke = _laserTestPreviewCutBrush, StrokeThickness = 1.0, Fill = Brushes.Transparent };
             Canvas.SetLeft(circEmpty, leftColumnX); Canvas.SetTop(circEmpty, circleRowY); canvas.Children.Add(circEmpty);

@@ -388,8 +388,8 @@ public partial class MainWindow
             if (item.IsClosedPolyline && HasAnyShapeCornerTreatment(item))
             {
                 // Flattening tolerance is 0.75 viewport px expressed in canvas units, clamped
-                // between 0.02 and AdvancedLineMinimumSegmentMm.
-                var flattenTolerance = Math.Clamp(GetCanvasToleranceFromViewportPixels(viewportPoint, 0.75d), 0.02d, AdvancedLineMinimumSegmentMm);
+                // between 0.02 and 0.25.
+                var flattenTolerance = Math.Clamp(GetCanvasToleranceFromViewportPixels(viewportPoint, 0.75d), 0.02d, 0.25d);
                 absolutePoints = BuildCornerTreatedPolylineAbsolutePoints(item, flattenTolerance);
             }
             else
@@ -480,7 +480,7 @@ public partial class MainWindow
         var localPoint = ViewportPointToItemLocalPoint(item, viewportPoint);
         var width = Math.Max(0.001d, item.Width);
         var height = Math.Max(0.001d, item.Height);
-        var tolerance = Math.Max(AdvancedLineHandleMinimumMm, GetCanvasToleranceFromViewportPixels(viewportPoint, 4d));
+        var tolerance = Math.Max(0.35d, GetCanvasToleranceFromViewportPixels(viewportPoint, 4d));
         if (localPoint.X < -tolerance || localPoint.Y < -tolerance || localPoint.X > width + tolerance || localPoint.Y > height + tolerance)
         {
             return false;
@@ -521,7 +521,7 @@ public partial class MainWindow
             // The rectangle geometry's origin sits at the item position minus the joint margins,
             // so the point is shifted by the same margins.
             var localPoint = new Point(canvasPoint.X - (item.X - margins.Left), canvasPoint.Y - (item.Y - margins.Top));
-            var tolerance = Math.Max(AdvancedLineHandleMinimumMm, GetCanvasToleranceFromViewportPixels(viewportPoint, 5d));
+            var tolerance = Math.Max(0.35d, GetCanvasToleranceFromViewportPixels(viewportPoint, 5d));
             // A pen 2× the tolerance wide makes the stroke test accept points within the tolerance
             // on either side of the path.
             var pen = new Pen(Brushes.Black, tolerance * 2d);
@@ -558,7 +558,7 @@ public partial class MainWindow
             }
 
             var localPoint = ViewportPointToItemLocalPoint(item, viewportPoint);
-            var tolerance = Math.Max(AdvancedLineHandleMinimumMm, GetCanvasToleranceFromViewportPixels(viewportPoint, 4d));
+            var tolerance = Math.Max(0.35d, GetCanvasToleranceFromViewportPixels(viewportPoint, 4d));
             // The fill is tested first, so a click inside a glyph counts, not only one on its
             // edge.
             if (geometry.FillContains(localPoint, tolerance, ToleranceType.Absolute))
@@ -593,7 +593,7 @@ public partial class MainWindow
         // radius turns it into canvas units. Example: for a 20×10 ellipse, a point 5 beyond the
         // end of the long axis gives |1.5 − 1| × 5 = 2.5.
         var distance = Math.Abs(Math.Sqrt(dx * dx / (radiusX * radiusX) + dy * dy / (radiusY * radiusY)) - 1d) * Math.Min(radiusX, radiusY);
-        var tolerance = Math.Max(AdvancedLineHandleMinimumMm, GetCanvasToleranceFromViewportPixels(viewportPoint, 4d));
+        var tolerance = Math.Max(0.35d, GetCanvasToleranceFromViewportPixels(viewportPoint, 4d));
         return distance <= tolerance;
     }
 

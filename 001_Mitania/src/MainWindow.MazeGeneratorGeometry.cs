@@ -44,19 +44,19 @@ public partial class MainWindow
 
         // Each crossing slot cuts half the strip height. Vertical strips are notched from the top
         // and horizontal ones from the bottom, so two crossing strips nest at full height.
-        var dividerHeight = Math.Max(TinySelectionScale, state.DividerHeight / 2d);
+        var dividerHeight = Math.Max(0.4, state.DividerHeight / 2d);
         var tabDepthInBottom = Math.Max(0.8, state.Thickness);
         var tabLength = Math.Max(6d, state.Thickness * 3d);
         var sideTabDepth = Math.Max(0.8, state.Thickness);
         // Height of the tab on a strip end. When the slot-based term is smaller, DividerHeight 30
         // gives min(11.4, 29) = 11.4. The next line keeps it between 1 and just under
         // DividerHeight.
-        var dividerSocketHeight = Math.Max(slotWidth * NodeDragExternalSnapDistance, Math.Min(state.DividerHeight * 0.38d, state.DividerHeight - 1d));
-        dividerSocketHeight = Math.Max(1d, Math.Min(dividerSocketHeight, state.DividerHeight - TinySelectionScale));
+        var dividerSocketHeight = Math.Max(slotWidth * 2.5, Math.Min(state.DividerHeight * 0.38d, state.DividerHeight - 1d));
+        dividerSocketHeight = Math.Max(1d, Math.Min(dividerSocketHeight, state.DividerHeight - 0.4));
 
         // Sockets are the tab height plus Tolerance. Both are centred on the strip height, so the
         // clearance is split above and below.
-        var dividerTopTabHeight = Math.Max(TinySelectionScale, Math.Min(state.DividerHeight - TinySelectionScale, dividerSocketHeight + state.Tolerance));
+        var dividerTopTabHeight = Math.Max(0.4, Math.Min(state.DividerHeight - 0.4, dividerSocketHeight + state.Tolerance));
 
         // One id is shared by every strip and hole made in this call.
         var slotGroupId = $"maze-{Guid.NewGuid():N}";
@@ -816,14 +816,14 @@ public partial class MainWindow
         length = Math.Max(1, length);
         height = Math.Max(1, height);
 
-        slotWidth = Math.Max(0.2, Math.Min(slotWidth, length * TinySelectionScale));
+        slotWidth = Math.Max(0.2, Math.Min(slotWidth, length * 0.4));
         // Slot depth always leaves at least 0.2 of material.
         slotDepth = Math.Max(0.2, Math.Min(slotDepth, height - 0.2));
         tabDepth = Math.Max(0, tabDepth);
         sideTabDepth = Math.Max(0, sideTabDepth);
-        sideTabHeight = Math.Max(TinySelectionScale, Math.Min(sideTabHeight, height - 0.2));
+        sideTabHeight = Math.Max(0.4, Math.Min(sideTabHeight, height - 0.2));
         receiverNotchDepth = Math.Max(0.2, receiverNotchDepth);
-        receiverNotchHeight = Math.Max(TinySelectionScale, Math.Min(receiverNotchHeight, height - 0.2));
+        receiverNotchHeight = Math.Max(0.4, Math.Min(receiverNotchHeight, height - 0.2));
 
         // Se su un'estremità c'è già una linguetta laterale, non si crea
         // anche la tacca ricevente.

@@ -479,7 +479,7 @@ namespace Mitania
             // The snap kind survives only if the Shift axis lock left the point in place. Once the
             // lock moves it off the snapped feature, the marker and label must not claim that
             // snap.
-            _measureEndSnapKind = (axisLockedEndCanvasPoint - endpointSnap.Point).Length <= LayerFillGeometryTolerance
+            _measureEndSnapKind = (axisLockedEndCanvasPoint - endpointSnap.Point).Length <= 0.0005
                 ? endpointSnap.Kind
                 : CadSnapKind.None;
             UpdateManualMeasurementPointerResolved(_measureEndCanvasPoint, _measureEndSnapKind);
@@ -765,10 +765,10 @@ namespace Mitania
                 ? "#FFFFD668"
                 : _defaultPinnedMeasurementColorHex;
             // A non-positive scale falls back to 1.0. Any other value is clamped between
-            // TinySelectionScale and 3.0, so 5 becomes 3.
+            // 0.4 and 3.0, so 5 becomes 3.
             measurement.StrokeScale = _defaultPinnedMeasurementStrokeScale <= 0.0
                 ? 1.0
-                : Math.Clamp(_defaultPinnedMeasurementStrokeScale, TinySelectionScale, 3.0);
+                : Math.Clamp(_defaultPinnedMeasurementStrokeScale, 0.4, 3.0);
             measurement.ShowArrowheads = _defaultPinnedMeasurementShowArrowheads;
         }
 
@@ -781,7 +781,7 @@ namespace Mitania
                 : projectData.DefaultMeasurementColorHex;
             _defaultPinnedMeasurementStrokeScale = projectData.DefaultMeasurementStrokeScale <= 0.0
                 ? 1.0
-                : Math.Clamp(projectData.DefaultMeasurementStrokeScale, TinySelectionScale, 3.0);
+                : Math.Clamp(projectData.DefaultMeasurementStrokeScale, 0.4, 3.0);
             _defaultPinnedMeasurementShowArrowheads = projectData.DefaultMeasurementShowArrowheads;
         }
 

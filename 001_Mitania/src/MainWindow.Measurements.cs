@@ -136,7 +136,7 @@ public partial class MainWindow
         var zoom = GetWorkspaceZoomScale();
         // The arc radius follows the shorter arm but stays between 10 and 34 screen units; at zoom
         // 2 that is 5 to 17 workspace units.
-        var arcRadius = Math.Clamp(Math.Min(firstLength, secondLength) * AdvancedLineHandleMinimumMm, 10.0 / zoom, 34.0 / zoom);
+        var arcRadius = Math.Clamp(Math.Min(firstLength, secondLength) * 0.35, 10.0 / zoom, 34.0 / zoom);
         var isSelected = ReferenceEquals(_selectedPinnedMeasurement, measurement);
         var strokeScale = GetPinnedMeasurementStrokeScale(measurement);
         var mainBrush = CreatePinnedMeasurementBrush(measurement, isSelected, isSelected ? (byte)245 : (byte)205);
@@ -204,7 +204,7 @@ public partial class MainWindow
 
     /// <summary>
     /// NaN, infinite, zero or negative scales fall back to 1.0. Valid ones are clamped between
-    /// TinySelectionScale and 3.0.
+    /// 0.4 and 3.0.
     /// </summary>
     private static double GetPinnedMeasurementStrokeScale(PinnedMeasurementAnnotation measurement)
     {
@@ -215,7 +215,7 @@ public partial class MainWindow
             return 1.0;
         }
 
-        return Math.Clamp(measurement.StrokeScale, TinySelectionScale, 3.0);
+        return Math.Clamp(measurement.StrokeScale, 0.4, 3.0);
     }
 
     private static Color GetPinnedMeasurementBaseColor(PinnedMeasurementAnnotation measurement)
@@ -471,7 +471,7 @@ public partial class MainWindow
         {
             Data = geometry,
             Stroke = stroke,
-            StrokeThickness = (isSelected ? 1.0 : 0.7) / Math.Max(0.05, zoomScale) * Math.Clamp(strokeScale, TinySelectionScale, 3.0),
+            StrokeThickness = (isSelected ? 1.0 : 0.7) / Math.Max(0.05, zoomScale) * Math.Clamp(strokeScale, 0.4, 3.0),
             Fill = Brushes.Transparent,
             IsHitTestVisible = false
         };

@@ -54,9 +54,9 @@ public partial class MainWindow
             return joined;
         }
 
-        // Ends within AdvancedLineHandleMinimumMm become one node at their midpoint, so ends at
+        // Ends within 0.35 mm become one node at their midpoint, so ends at
         // (0,0) and (0.2,0) meet at (0.1,0). Farther ends both stay and are linked by a segment.
-        if (gapMm <= AdvancedLineHandleMinimumMm)
+        if (gapMm <= 0.35)
         {
             // Unione vera: non resta un pezzetto di linea minuscolo.
             Point midpoint = new(
@@ -231,7 +231,7 @@ public partial class MainWindow
         UpdateInspector();
         UpdateOperationPanelUI();
         QueueSkiaWorkspaceRenderRefresh();
-        string gapLabel = gapMm <= AdvancedLineHandleMinimumMm ? "estremi saldati automaticamente" : Loc.F("Status.117", FormattableStringFactory.Create("estremi collegati automaticamente da {0} mm", Fmt(gapMm)));
+        string gapLabel = gapMm <= 0.35 ? "estremi saldati automaticamente" : Loc.F("Status.117", FormattableStringFactory.Create("estremi collegati automaticamente da {0} mm", Fmt(gapMm)));
         UpdateStatus(Loc.F("Status.116", FormattableStringFactory.Create("Percorsi aperti uniti: {0}.", gapLabel)));
         return true;
     }

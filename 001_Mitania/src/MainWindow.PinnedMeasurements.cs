@@ -47,11 +47,11 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Overwrites colour, stroke and arrowheads on every existing pinned measurement and also
-    /// stores them as defaults. Stroke scale is kept between TinySelectionScale and 3.0.
+    /// stores them as defaults. Stroke scale is kept between 0.4 and 3.0.
     /// </summary>
     private void ApplyQuoteStyleToAllAndDefault(string colorHex, double strokeScale, bool showArrowheads, bool pushUndo)
     {
-        strokeScale = Math.Clamp(strokeScale, TinySelectionScale, 3.0);
+        strokeScale = Math.Clamp(strokeScale, 0.4, 3.0);
         if (pushUndo) SaveStateForUndo();
         _defaultPinnedMeasurementColorHex = colorHex;
         _defaultPinnedMeasurementStrokeScale = strokeScale;
@@ -221,10 +221,10 @@ public partial class MainWindow : Window
                     bisector = new Vector(-vectorA.Y, vectorA.X);
                 }
                 bisector.Normalize();
-                // Distance is 45% of the shorter arm, kept between RotationHandleOffset and 46
+                // Distance is 45% of the shorter arm, kept between 18 and 46
                 // screen pixels. Example: arms 100 and 60 at zoom 2 give 27, which is capped to
                 // 46/2 = 23.
-                var labelDistance = Math.Clamp(Math.Min((measurement.End - vertex).Length, (measurement.AngleSecondEnd - vertex).Length) * 0.45, RotationHandleOffset / zoomScale, 46 / zoomScale);
+                var labelDistance = Math.Clamp(Math.Min((measurement.End - vertex).Length, (measurement.AngleSecondEnd - vertex).Length) * 0.45, 18 / zoomScale, 46 / zoomScale);
                 return new Point(
                     vertex.X + bisector.X * labelDistance + measurement.LabelOffsetX,
                     vertex.Y + bisector.Y * labelDistance + measurement.LabelOffsetY);

@@ -678,7 +678,7 @@ namespace Mitania
         {
             // The start point is added only when the list does not already end near it, so chained
             // curves share their joints instead of repeating them.
-            if (points.Count == 0 || !ArePointsNear(points[^1], p0, LayerFillGeometryTolerance))
+            if (points.Count == 0 || !ArePointsNear(points[^1], p0, 0.0005))
                 AddPointIfDifferent(points, p0);
 
             AppendAdaptiveCubicCurvePoints(points, p0, c1, c2, p1, 0.015, 0);

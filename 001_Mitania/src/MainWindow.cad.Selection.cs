@@ -292,7 +292,7 @@ public partial class MainWindow : System.Windows.Window
                 new(rawBounds.Right, rawBounds.Bottom),
                 new(rawBounds.Left, rawBounds.Bottom)
             },
-            WorkspaceItemKind.Ellipse or WorkspaceItemKind.Polyline => BuildEllipsePolygon(rawBounds, ShapeAwareNestingRepairMaxItemsPerPass),
+            WorkspaceItemKind.Ellipse or WorkspaceItemKind.Polyline => BuildEllipsePolygon(rawBounds, 28),
             _ => null
         };
 
@@ -308,13 +308,13 @@ public partial class MainWindow : System.Windows.Window
     private bool CanBuildPolylineNestingContour(WorkspaceItem item)
     {
         // An exact contour is built only for closed, straight-segment polylines with 3 to
-        // ShapeCornerMaximumPointCount points. Other polylines fall back to the polygon built from
+        // 256 points. Other polylines fall back to the polygon built from
         // their raw bounds.
         if (item.Kind != WorkspaceItemKind.Polyline ||
             !item.IsClosedPolyline ||
             item.BezierSegments.Count > 0 ||
             item.PolylinePoints.Count < 3 ||
-            item.PolylinePoints.Count > ShapeCornerMaximumPointCount)
+            item.PolylinePoints.Count > 256)
         {
             return false;
         }

@@ -88,7 +88,7 @@ public partial class MainWindow
             {
                 rows.Add(new AssemblyCheckRow(AssemblyCheckState.Ok, "✓ " + feature.Label + ": compatibile", $"{relation}: {Fmt(feature.ThicknessSize)} mm ↔ {Fmt(best.ThicknessSize)} mm, differenza {Fmt(diff)} mm.", feature, best));
             }
-            else if (diff <= Math.Max(sizeTolerance * NodeDragExternalSnapDistance, AdvancedLineHandleMinimumMm))
+            else if (diff <= Math.Max(sizeTolerance * 2.5, 0.35))
             {
                 rows.Add(new AssemblyCheckRow(AssemblyCheckState.Warning, "⚠ " + feature.Label + ": quasi compatibile", relation + ": differenza " + Fmt(diff) + " mm rispetto alla controparte più vicina. Il montaggio potrebbe risultare stretto o largo. Verifica tolleranza, kerf e spessore materiale prima del taglio.", feature, best));
             }
@@ -281,13 +281,13 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Inner may stick out past outer by up to AdvancedLineHandleMinimumMm on each side, so a cut
+    /// Inner may stick out past outer by up to 0.35 on each side, so a cut
     /// drawn on the panel outline still counts.
     /// </summary>
     private static bool IsAssemblyCheckRectInsideOrTouching(System.Windows.Rect inner, System.Windows.Rect outer)
     {
-        return inner.Left >= outer.Left - AdvancedLineHandleMinimumMm && inner.Right <= outer.Right + AdvancedLineHandleMinimumMm &&
-               inner.Top >= outer.Top - AdvancedLineHandleMinimumMm && inner.Bottom <= outer.Bottom + AdvancedLineHandleMinimumMm;
+        return inner.Left >= outer.Left - 0.35 && inner.Right <= outer.Right + 0.35 &&
+               inner.Top >= outer.Top - 0.35 && inner.Bottom <= outer.Bottom + 0.35;
     }
 
     /// <summary>
