@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -109,7 +108,7 @@ public partial class MainWindow
         QueueSkiaWorkspaceRenderRefresh();
 
         UpdateStatus(axis == NodeAlignmentAxis.Horizontal
-            ? Loc.F("FinalDynamic.051", FormattableStringFactory.Create("Allineati {0} nodi in orizzontale.", _selectedNodeIndices.Count))
+            ? Loc.F("FinalDynamic.051", $"Allineati {_selectedNodeIndices.Count} nodi in orizzontale.")
             : $"Allineati {_selectedNodeIndices.Count} nodi in verticale.");
     }
 
@@ -218,7 +217,7 @@ public partial class MainWindow
         QueueSkiaWorkspaceRenderRefresh();
 
         UpdateStatus(axis == NodeDistributionAxis.Horizontal
-            ? Loc.F("FinalDynamic.052", FormattableStringFactory.Create("Distribuiti {0} nodi in orizzontale.", _selectedNodeIndices.Count))
+            ? Loc.F("FinalDynamic.052", $"Distribuiti {_selectedNodeIndices.Count} nodi in orizzontale.")
             : $"Distribuiti {_selectedNodeIndices.Count} nodi in verticale.");
     }
 
@@ -312,7 +311,7 @@ public partial class MainWindow
         UpdateOperationPanelUI();
         QueueSkiaWorkspaceRenderRefresh();
 
-        UpdateStatus(Loc.F("Status.118", FormattableStringFactory.Create("Raddrizzati {0} nodi sulla linea tra primo e ultimo nodo selezionato.", _selectedNodeIndices.Count)));
+        UpdateStatus(Loc.F("Status.118", $"Raddrizzati {_selectedNodeIndices.Count} nodi sulla linea tra primo e ultimo nodo selezionato."));
     }
 
     /// <summary>
@@ -364,7 +363,7 @@ public partial class MainWindow
         UpdateOperationPanelUI();
         QueueSkiaWorkspaceRenderRefresh();
 
-        UpdateStatus(Loc.F("Status.119", FormattableStringFactory.Create("Nodi e curve: convertito percorso in {0} segmento/i curvi. Usa 'Appiattisci curve' per tornare a nodi lineari.", segments.Count)));
+        UpdateStatus(Loc.F("Status.119", $"Nodi e curve: convertito percorso in {segments.Count} segmento/i curvi. Usa 'Appiattisci curve' per tornare a nodi lineari."));
     }
 
     private void SetSelectedBezierNodesCorner_Click(object sender, RoutedEventArgs e) => SetSelectedBezierNodesMode(BezierNodeMode.Corner);
@@ -424,7 +423,7 @@ public partial class MainWindow
             UpdateOperationPanelUI();
             QueueSkiaWorkspaceRenderRefresh();
 
-            UpdateStatus(Loc.F("Status.120", FormattableStringFactory.Create("Nodi e curve: percorso convertito in curve e {0} nodo/i impostati come {1}.", linearAffectedNodes.Count, GetBezierNodeModeLabel(mode))));
+            UpdateStatus(Loc.F("Status.120", $"Nodi e curve: percorso convertito in curve e {linearAffectedNodes.Count} nodo/i impostati come {GetBezierNodeModeLabel(mode)}."));
             return;
         }
 
@@ -478,6 +477,6 @@ public partial class MainWindow
         UpdateOperationPanelUI();
         QueueSkiaWorkspaceRenderRefresh();
 
-        UpdateStatus(Loc.F("Status.121", FormattableStringFactory.Create("Nodi e curve: impostati {0} nodo/i selezionati come {1}.", bezierAffectedNodes.Count, GetBezierNodeModeLabel(mode))));
+        UpdateStatus(Loc.F("Status.121", $"Nodi e curve: impostati {bezierAffectedNodes.Count} nodo/i selezionati come {GetBezierNodeModeLabel(mode)}."));
     }
 }

@@ -187,7 +187,7 @@ private void ShowPhotoStudio()
     RegisterLocalizedUi(header, Loc.T("Studio foto · preparazione raster"), "Dynamic.001");
     TextBlock note = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10), Text = Loc.T("Queste regole fotografiche correggono esposizione, contrasto e rumore senza cambiare la densità raster prevista. Esportazione, controllo, incisione o stampa mantengono dimensione fisica e DPI del raster salvato.") };
     RegisterLocalizedUi(note, Loc.T("Queste regole fotografiche correggono esposizione, contrasto e rumore senza cambiare la densità raster prevista. Esportazione, controllo, incisione o stampa mantengono dimensione fisica e DPI del raster salvato."), "Dynamic.002");
-    TextBlock context = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 10), Text = Loc.F("Dynamic.003", System.Runtime.CompilerServices.FormattableStringFactory.Create("Operazione: {0}. Immagine: {1} × {2} mm. Densità pensata: {3:0.#} DPI.", new object[]{modeLabels, physicalWidth, physicalHeight, sourceDpi})) };
+    TextBlock context = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 10), Text = Loc.F("Dynamic.003", $"Operazione: {modeLabels}. Immagine: {physicalWidth} × {physicalHeight} mm. Densità pensata: {sourceDpi:0.#} DPI.") };
 
     ComboBox profileCombo = new ComboBox { Width = 320, Height = 34, Style = (Style)FindResource("InputComboBox"), VerticalContentAlignment = System.Windows.VerticalAlignment.Center, FontSize = 15, Margin = new Thickness(0, 0, 12, 0) };
     foreach (PhotoStudioProfile profile in BuiltInPhotoStudioProfiles)
@@ -526,7 +526,7 @@ private void ShowPhotoStudio()
         }
         catch (Exception ex)
         {
-            LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.012", System.Runtime.CompilerServices.FormattableStringFactory.Create("Correzione automatica non disponibile:\n{0}", new object[]{ex.Message})), "Studio foto", MessageBoxButton.OK, MessageBoxImage.Warning);
+            LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.012", $"Correzione automatica non disponibile:\n{ex.Message}"), "Studio foto", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {
@@ -612,7 +612,7 @@ private void ShowPhotoStudio()
         }
         catch (Exception ex)
         {
-            LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.013", System.Runtime.CompilerServices.FormattableStringFactory.Create("Impossibile caricare la ricetta:\n{0}", new object[]{ex.Message})), "Studio foto", MessageBoxButton.OK, MessageBoxImage.Warning);
+            LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.013", $"Impossibile caricare la ricetta:\n{ex.Message}"), "Studio foto", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
@@ -634,7 +634,7 @@ private void ShowPhotoStudio()
         }
         catch (Exception ex)
         {
-            LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.014", System.Runtime.CompilerServices.FormattableStringFactory.Create("Impossibile salvare la ricetta:\n{0}", new object[]{ex.Message})), "Studio foto", MessageBoxButton.OK, MessageBoxImage.Warning);
+            LocalizedMessageBox.Show(dialog, Loc.F("Dynamic.014", $"Impossibile salvare la ricetta:\n{ex.Message}"), "Studio foto", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
@@ -727,7 +727,7 @@ private void ShowPhotoStudio()
     }
     catch (Exception ex)
     {
-        LocalizedMessageBox.Show(this, Loc.F("Dynamic.015", System.Runtime.CompilerServices.FormattableStringFactory.Create("Impossibile creare il crop studio foto corretto dalle dimensioni sorgente:\n{0}", new object[]{ex.Message})), Loc.T("Studio foto"), MessageBoxButton.OK, MessageBoxImage.Error);
+        LocalizedMessageBox.Show(this, Loc.F("Dynamic.015", $"Impossibile creare il crop studio foto corretto dalle dimensioni sorgente:\n{ex.Message}"), Loc.T("Studio foto"), MessageBoxButton.OK, MessageBoxImage.Error);
         return;
     }
 
@@ -783,7 +783,7 @@ private sealed class PhotoStudioOneToOnePreviewRender
                 return ProcessWorkspaceImageBitmap(output, rasterSettings, false, CancellationToken.None);
             });
             image.Source = rendered;
-            status.Text = Loc.F("Dynamic.101", System.Runtime.CompilerServices.FormattableStringFactory.Create("100% · {0} × {1} px · {2:0.#} DPI · {3}. Usa le barre per ispezionare i punti reali.", new object[]{rendered.PixelWidth, rendered.PixelHeight, context.RasterSettings.OutputDpi, PhotoStudioRasterModeLabel(context.RasterSettings.Mode)}));
+            status.Text = Loc.F("Dynamic.101", $"100% · {rendered.PixelWidth} × {rendered.PixelHeight} px · {context.RasterSettings.OutputDpi:0.#} DPI · {PhotoStudioRasterModeLabel(context.RasterSettings.Mode)}. Usa le barre per ispezionare i punti reali.");
         }
         catch (Exception ex)
         {

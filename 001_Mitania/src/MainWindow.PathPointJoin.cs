@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 
 namespace Mitania;
@@ -231,8 +230,8 @@ public partial class MainWindow
         UpdateInspector();
         UpdateOperationPanelUI();
         QueueSkiaWorkspaceRenderRefresh();
-        string gapLabel = gapMm <= 0.35 ? "estremi saldati automaticamente" : Loc.F("Status.117", FormattableStringFactory.Create("estremi collegati automaticamente da {0} mm", Fmt(gapMm)));
-        UpdateStatus(Loc.F("Status.116", FormattableStringFactory.Create("Percorsi aperti uniti: {0}.", gapLabel)));
+        string gapLabel = gapMm <= 0.35 ? "estremi saldati automaticamente" : Loc.F("Status.117", $"estremi collegati automaticamente da {Fmt(gapMm)} mm");
+        UpdateStatus(Loc.F("Status.116", $"Percorsi aperti uniti: {gapLabel}."));
         return true;
     }
 }
