@@ -127,11 +127,11 @@ namespace Mitania
                         DeleteStaleRecoverySessions();
                         _deleteStaleRecoverySessionsAfterNextSnapshot = false;
                     }
-                    bool flag = IsProjectInteractionActiveForRecovery();
+                    bool interactionActive = IsProjectInteractionActiveForRecovery();
                     // Pending is cleared only if nothing changed since the version was read and no
                     // interaction is active. Otherwise both timers are re-armed so the newer state
                     // is also saved.
-                    if (snapshotChangeVersion == Volatile.Read(ref _recoveryChangeVersion) && !flag)
+                    if (snapshotChangeVersion == Volatile.Read(ref _recoveryChangeVersion) && !interactionActive)
                     {
                         _recoveryWritePending = false;
                         _recoveryLastChangeUtc = DateTime.MinValue;
@@ -165,22 +165,22 @@ namespace Mitania
         {
             // Captured once so every outcome goes to the session that made the request, even if
             // _liveCanvasSession changes during the awaits.
-            LiveCanvasSession locals = _liveCanvasSession;
+            LiveCanvasSession requestingSession = _liveCanvasSession;
             try
             {
                 if (_automaticHomingAttemptInProgress || BlockLaserActionWhileAutomaticHoming("l'avvio remoto LiveCanvas"))
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: homing automatico in corso.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: homing automatico in corso.");
                     return;
                 }
                 if (_mainLaserJobRunning || ActiveMultiLaserWorkspace?.Job.Running == true)
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: il workspace attivo ha già una lavorazione in corso.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: il workspace attivo ha già una lavorazione in corso.");
                     return;
                 }
                 if (!await EnsureLicensedForLaserOutputAsync("Avvio remoto LiveCanvas"))
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato dalla licenza laser.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato dalla licenza laser.");
                     return;
                 }
                 LaserJobOptions options = GatherMainLaserJobOptions();
@@ -188,61 +188,61 @@ namespace Mitania
                 // starts are only allowed locally.
                 if (options.StartMode == LaserJobStartMode.CurrentPosition)
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato con Posizione attuale. Avvia localmente per confermare la posizione fisica della testa.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato con Posizione attuale. Avvia localmente per confermare la posizione fisica della testa.");
                     return;
                 }
                 if (!TryValidateLaserJobOriginForExecution(options, out var message))
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, Loc.F("Avvio remoto bloccato: {0}", Loc.T(message)));
+                    requestingSession?.NotifyLaserStartOutcome(success: false, Loc.F("Avvio remoto bloccato: {0}", Loc.T(message)));
                     return;
                 }
                 LaserJobSummary summary = BuildLaserJobSummary(true);
                 if (summary.Paths.Count == 0 || string.IsNullOrWhiteSpace(options.PortName))
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto annullato: lavoro vuoto o porta COM non selezionata.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto annullato: lavoro vuoto o porta COM non selezionata.");
                     return;
                 }
                 // A job outside the machine area is refused only when
                 // ShouldBlockOutsideMachineArea is set; otherwise it continues.
-                if (!ValidateMainLaserJobInsideMachineArea(summary, options, out var message2) && ShouldBlockOutsideMachineArea())
+                if (!ValidateMainLaserJobInsideMachineArea(summary, options, out var machineAreaMessage) && ShouldBlockOutsideMachineArea())
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, Loc.F("Avvio remoto bloccato: {0}", Loc.T(message2)));
+                    requestingSession?.NotifyLaserStartOutcome(success: false, Loc.F("Avvio remoto bloccato: {0}", Loc.T(machineAreaMessage)));
                     return;
                 }
-                if (!ValidateLaserPreviewAgainstCurrentJob(summary, out var message3))
+                if (!ValidateLaserPreviewAgainstCurrentJob(summary, out var previewMessage))
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, Loc.F("Avvio remoto bloccato: {0}", Loc.T(message3)));
+                    requestingSession?.NotifyLaserStartOutcome(success: false, Loc.F("Avvio remoto bloccato: {0}", Loc.T(previewMessage)));
                     RefreshMainLaserJobPanel();
                     return;
                 }
                 if (IsFrameMandatoryForLaserJob(options) && !_mainLaserFrameExecuted)
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: esegui prima il test cornice locale.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: esegui prima il test cornice locale.");
                     return;
                 }
                 if (!await EnsureMainFrameGuideLaserOffBeforeOperationAsync("avviare la lavorazione LiveCanvas"))
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: spegnimento del laser guida non confermato.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: spegnimento del laser guida non confermato.");
                     return;
                 }
                 if (!await VerifyAbsoluteCoordinateSystemReadbackAsync(options, "avviare la lavorazione LiveCanvas"))
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: piano coordinate assolute G54 non verificato.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: piano coordinate assolute G54 non verificato.");
                     return;
                 }
                 // The G-code is rebuilt from the current project and options. Any change since the
                 // remote confirmation gives a different fingerprint.
-                var text = BuildLaserGCode(options, summary);
-                var text2 = ComputeLiveCanvasJobFingerprint(text, options);
+                var gcode = BuildLaserGCode(options, summary);
+                var currentFingerprint = ComputeLiveCanvasJobFingerprint(gcode, options);
                 // A blank expected fingerprint is always refused. FixedTimeEquals returns false
                 // when the byte lengths differ.
-                if (string.IsNullOrWhiteSpace(expectedFingerprint) || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(expectedFingerprint), Encoding.UTF8.GetBytes(text2)))
+                if (string.IsNullOrWhiteSpace(expectedFingerprint) || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(expectedFingerprint), Encoding.UTF8.GetBytes(currentFingerprint)))
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: il progetto o le impostazioni laser sono cambiati dopo la conferma.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: il progetto o le impostazioni laser sono cambiati dopo la conferma.");
                     return;
                 }
-                var laserSafetyPreflightReport = BuildMainLaserSafetyPreflightReport(summary, options, text);
-                var generatedGCodeComparisonReport = BuildGeneratedGCodeComparisonReport(summary, options, text);
+                var laserSafetyPreflightReport = BuildMainLaserSafetyPreflightReport(summary, options, gcode);
+                var generatedGCodeComparisonReport = BuildGeneratedGCodeComparisonReport(summary, options, gcode);
                 AppendMainLaserLog("Avvio richiesto da Vectorforge Remote.");
                 // Both reports are logged before the error check, so a blocked start still leaves
                 // its reasons in the log.
@@ -250,7 +250,7 @@ namespace Mitania
                 AppendMainLaserLog(FormatGeneratedGCodeComparisonReport(generatedGCodeComparisonReport, true));
                 if (laserSafetyPreflightReport.HasErrors || generatedGCodeComparisonReport.HasErrors)
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato dai controlli finali G-code.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato dai controlli finali G-code.");
                     return;
                 }
                 ReleaseGrblConsoleSerialForLaserUse("lavorazione LiveCanvas");
@@ -258,37 +258,37 @@ namespace Mitania
                 // check.
                 if (BlockLaserActionWhileAutomaticHoming("l'avvio remoto LiveCanvas"))
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: homing automatico in corso.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: homing automatico in corso.");
                     return;
                 }
                 var laserJobTimeEstimate = EstimateMainLaserDurationDetailed(options, summary);
-                var mainLaserRuntimeEstimateProfile = BuildMainLaserRuntimeEstimateProfile(options, text, laserJobTimeEstimate);
+                var mainLaserRuntimeEstimateProfile = BuildMainLaserRuntimeEstimateProfile(options, gcode, laserJobTimeEstimate);
                 var totalTime = mainLaserRuntimeEstimateProfile.DetailedEstimate.TotalTime;
-                var recoverySession = CreateLaserJobRecoverySession(text, options, totalTime, "Vectorforge Remote", false, false);
+                var recoverySession = CreateLaserJobRecoverySession(gcode, options, totalTime, "Vectorforge Remote", false, false);
                 // With interrupted-job recovery enabled, the job does not start without its
                 // recovery journal.
                 if (_uiPreferences.LaserInterruptedRecoveryEnabled && recoverySession is null)
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: diario di sicurezza non disponibile.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto bloccato: diario di sicurezza non disponibile.");
                     return;
                 }
                 // Kept in a local so the runner awaited below belongs to the workspace that
                 // started the job, even if the user switches workspace.
                 var activeMultiLaserWorkspace = ActiveMultiLaserWorkspace;
-                if (activeMultiLaserWorkspace == null || !TryStartDetachedMultiLaserJob(options, text, totalTime, mainLaserRuntimeEstimateProfile, recoverySession))
+                if (activeMultiLaserWorkspace == null || !TryStartDetachedMultiLaserJob(options, gcode, totalTime, mainLaserRuntimeEstimateProfile, recoverySession))
                 {
-                    locals?.NotifyLaserStartOutcome(success: false, "Avvio remoto non riuscito: macchina o workspace occupato.");
+                    requestingSession?.NotifyLaserStartOutcome(success: false, "Avvio remoto non riuscito: macchina o workspace occupato.");
                     return;
                 }
                 // Success is reported as soon as the detached job starts. The finish notice is
                 // sent only after the runner task completes.
-                locals?.NotifyLaserStartOutcome(success: true, "Lavorazione avviata da Vectorforge Remote. Puoi cambiare workspace senza interromperla.");
+                requestingSession?.NotifyLaserStartOutcome(success: true, "Lavorazione avviata da Vectorforge Remote. Puoi cambiare workspace senza interromperla.");
                 var runnerTask = activeMultiLaserWorkspace.Job.RunnerTask;
                 if (runnerTask != null)
                 {
                     await runnerTask;
                 }
-                locals?.NotifyLaserFinished("Lavorazione Vectorforge Remote terminata.");
+                requestingSession?.NotifyLaserFinished("Lavorazione Vectorforge Remote terminata.");
             }
             catch (Exception ex)
             {
@@ -299,7 +299,7 @@ namespace Mitania
                     // the running state after the exception.
                     FinishMainLaserRun("Errore LiveCanvas");
                 }
-                locals?.NotifyLaserFinished(Loc.F("Errore lavorazione LiveCanvas: {0}", ex.Message));
+                requestingSession?.NotifyLaserFinished(Loc.F("Errore lavorazione LiveCanvas: {0}", ex.Message));
             }
         }
 

@@ -424,9 +424,9 @@ public partial class MainWindow
         generated.Add(CreateChristmasDecorationPolyline("Comignolo 3D - lato basso",
             chimneyPlacementLeft, wideY, CreateChristmasHouseRectPanelPoints(chimneyDepth, chimneyRiserHeight, null, chimneyRiserRapid, null, chimneyRiserRapid), groupId));
 
-        var wideX2 = chimneyPlacementLeft + chimneyDepth + gap;
+        var highSideX = chimneyPlacementLeft + chimneyDepth + gap;
         generated.Add(CreateChristmasDecorationPolyline("Comignolo 3D - lato alto",
-            wideX2, wideY, CreateChristmasHouseRectPanelPoints(chimneyDepth, chimneyHeight, null, chimneyRapid, null, chimneyRapid), groupId));
+            highSideX, wideY, CreateChristmasHouseRectPanelPoints(chimneyDepth, chimneyHeight, null, chimneyRapid, null, chimneyRapid), groupId));
 
         var slotTopY = wideY + Math.Max(chimneyRiserHeight, chimneyHeight) + gap;
         // The second roof slot is offset by at least the join width.

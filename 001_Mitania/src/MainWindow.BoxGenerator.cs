@@ -121,8 +121,8 @@ public partial class MainWindow
         // Dividers always sit inside a wall thickness of at least 0.1, whether or not finger
         // joints are on.
         var thickness = Math.Max(.1, state.Thickness);
-        var interiorWidth2 = Math.Max(1, boxWidth - thickness * 2);
-        var interiorDepth2 = Math.Max(1, boxDepth - thickness * 2);
+        var dividerAreaWidth = Math.Max(1, boxWidth - thickness * 2);
+        var dividerAreaDepth = Math.Max(1, boxDepth - thickness * 2);
         var dividerBottom = thickness;
         // Keeps each divider at least 0.5 tall even when the box is shorter than two thicknesses.
         var dividerTop = Math.Max(dividerBottom + .5, boxHeight - (state.OpenTop ? 0 : thickness));
@@ -132,28 +132,28 @@ public partial class MainWindow
         for (int xIndex = 0; xIndex < state.DividerXFractions.Count; xIndex++)
         {
             // For width 200, thickness 3 and fraction 0.5: 3 + 194 * 0.5 = 100.
-            double worldX = thickness + interiorWidth2 * state.DividerXFractions[xIndex];
+            double worldX = thickness + dividerAreaWidth * state.DividerXFractions[xIndex];
             // Boundaries are fractions along the other axis; n boundaries make n-1 segments, so
             // fewer than two draw nothing.
             for (int segmentIndex = 0; segmentIndex < xSegmentBoundaries.Count - 1; segmentIndex++)
             {
                 if (IsBox2DividerSegmentRemoved(state, "X", xIndex, segmentIndex))
                     continue;
-                double startY = thickness + interiorDepth2 * xSegmentBoundaries[segmentIndex];
-                double endY = thickness + interiorDepth2 * xSegmentBoundaries[segmentIndex + 1];
+                double startY = thickness + dividerAreaDepth * xSegmentBoundaries[segmentIndex];
+                double endY = thickness + dividerAreaDepth * xSegmentBoundaries[segmentIndex + 1];
                 projection.AddFace(new[] { (worldX, startY, dividerBottom), (worldX, endY, dividerBottom), (worldX, endY, dividerTop), (worldX, startY, dividerTop) }, 1, 0, 0, false, false, 0, 0, null, isDivider: true, customFill: xDividerSegmentOuterFill, customStroke: innerEdge, customStrokeThickness: .90);
             }
         }
         var ySegmentBoundaries = GetBox2SegmentBoundaries(state, "Y");
         for (int yIndex = 0; yIndex < state.DividerYFractions.Count; yIndex++)
         {
-            double worldY = thickness + interiorDepth2 * state.DividerYFractions[yIndex];
+            double worldY = thickness + dividerAreaDepth * state.DividerYFractions[yIndex];
             for (int segmentIndex = 0; segmentIndex < ySegmentBoundaries.Count - 1; segmentIndex++)
             {
                 if (IsBox2DividerSegmentRemoved(state, "Y", yIndex, segmentIndex))
                     continue;
-                double startX = thickness + interiorWidth2 * ySegmentBoundaries[segmentIndex];
-                double endX = thickness + interiorWidth2 * ySegmentBoundaries[segmentIndex + 1];
+                double startX = thickness + dividerAreaWidth * ySegmentBoundaries[segmentIndex];
+                double endX = thickness + dividerAreaWidth * ySegmentBoundaries[segmentIndex + 1];
                 projection.AddFace(new[] { (startX, worldY, dividerBottom), (endX, worldY, dividerBottom), (endX, worldY, dividerTop), (startX, worldY, dividerTop) }, 0, 1, 0, false, false, 0, 0, null, isDivider: true, customFill: yDividerSegmentOuterFill, customStroke: innerEdge, customStrokeThickness: .90);
             }
         }

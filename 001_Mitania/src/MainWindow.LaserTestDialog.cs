@@ -12,15 +12,15 @@ public partial class MainWindow
     private sealed partial class LaserTestDialogHandlers
     {
         // Captured from the dialog: kwr reads the selected preset, kwt rebuilds the preset list
-        // selecting an id, kww reads the form, kwx refreshes the preview, kwp and kwo update the
-        // panels for the chosen options and kind.
+        // selecting an id, kww reads the form, refreshPreview refreshes the preview, kwp updates
+        // the panels for the chosen options and updateKerfFieldVisibility the kerf fields.
         internal MainWindow kwm = null!;
         internal LaserTestSettings settings = null!;
         internal Window dialog = null!;
         internal Func<LaserPowerSpeedPresetConfiguration?> kwr = null!;
         internal Action<string?> kwt = null!;
-        internal Action<bool> kww = null!, kwx = null!;
-        internal Action kwp = null!, kwo = null!;
+        internal Action<bool> kww = null!, refreshPreview = null!;
+        internal Action kwp = null!, updateKerfFieldVisibility = null!;
 
         /// <summary>
         /// Replaces the values of the selected preset from settings but keeps its Name and Id.
@@ -139,194 +139,194 @@ public partial class MainWindow
 
         internal void ReloadControls_Click(object sender, RoutedEventArgs e)
         {
-            kwx(true);
+            refreshPreview(true);
             kwp();
         }
 
         internal void TestKindSelection_Changed(object sender, SelectionChangedEventArgs e)
         {
-            kwo();
+            updateKerfFieldVisibility();
             kwp();
-            kwx(true);
+            refreshPreview(true);
             kwp();
         }
 
         /// <summary>
-        /// Refreshing handlers call kwp before kwx(false). The plain Option and Selection handlers
-        /// call only kwx(false).
+        /// Refreshing handlers call kwp before refreshPreview(false). The plain Option and
+        /// Selection handlers call only refreshPreview(false).
         /// </summary>
         internal void RefreshingSelection1_Changed(object sender, SelectionChangedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingSelection2_Changed(object sender, SelectionChangedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingOption1_Changed(object sender, RoutedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingOption2_Changed(object sender, RoutedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingOption3_Changed(object sender, RoutedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingOption4_Changed(object sender, RoutedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingSelection3_Changed(object sender, SelectionChangedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Selection_Changed(object sender, SelectionChangedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingSelection4_Changed(object sender, SelectionChangedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingOption5_Changed(object sender, RoutedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingOption6_Changed(object sender, RoutedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option1_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option2_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option3_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option4_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option5_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option6_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option7_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option8_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingOption7_Changed(object sender, RoutedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingOption8_Changed(object sender, RoutedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingOption9_Changed(object sender, RoutedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void RefreshingOption10_Changed(object sender, RoutedEventArgs e)
         {
             kwp();
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option9_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option10_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option11_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option12_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option13_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option14_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option15_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Option16_Changed(object sender, RoutedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         internal void Value_TextChanged(object sender, TextChangedEventArgs e)
         {
-            kwx(false);
+            refreshPreview(false);
         }
 
         /// <summary>

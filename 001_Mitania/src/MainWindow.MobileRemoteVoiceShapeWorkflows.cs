@@ -318,11 +318,11 @@ public partial class MainWindow
 
             if (payload.Action is "text-content" or "text-font-size")
             {
-                var text0 = text.Text ?? string.Empty;
+                var content = text.Text ?? string.Empty;
                 // This is only an approximate text box. For example, "ABCD" at size 10 gives 4 ×
                 // 10 × 0.66 = 26.4 wide and 10 × 1.4 = 14 high. The 0.1 floor keeps an empty
                 // string from producing a zero width.
-                text.Width = Math.Max(0.1, text0.Length * text.FontSize * 0.66);
+                text.Width = Math.Max(0.1, content.Length * text.FontSize * 0.66);
                 text.Height = Math.Max(0.1, text.FontSize * 1.4);
             }
 

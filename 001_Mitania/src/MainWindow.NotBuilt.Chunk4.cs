@@ -2035,7 +2035,7 @@ private sealed class PhotoStudioOneToOnePreviewRender
         /// <summary>
         /// Four equal columns in a single row, whatever the window width.
         /// </summary>
-        private Grid CreateDimensionGridInline(UIElement arg1, UIElement arg2, UIElement arg3, UIElement arg4)
+        private Grid CreateDimensionGridInline(UIElement first, UIElement second, UIElement third, UIElement fourth)
         {
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -2043,15 +2043,15 @@ private sealed class PhotoStudioOneToOnePreviewRender
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            Grid.SetColumn(arg1, 0);
-            Grid.SetColumn(arg2, 1);
-            Grid.SetColumn(arg3, 2);
-            Grid.SetColumn(arg4, 3);
+            Grid.SetColumn(first, 0);
+            Grid.SetColumn(second, 1);
+            Grid.SetColumn(third, 2);
+            Grid.SetColumn(fourth, 3);
 
-            grid.Children.Add(arg1);
-            grid.Children.Add(arg2);
-            grid.Children.Add(arg3);
-            grid.Children.Add(arg4);
+            grid.Children.Add(first);
+            grid.Children.Add(second);
+            grid.Children.Add(third);
+            grid.Children.Add(fourth);
 
             return grid;
         }

@@ -19,11 +19,11 @@ namespace Mitania
             var direction = polarity >= 0 ? 1.0 : -1.0;
             var center = (y0 + y1) * 0.5;
             var depth = PuzzleHeartTabDepth(u, cellWidth, span, tabRatio, curveStrength);
-            var span2 = PuzzleHeartTabSpan(u, span);
+            var tabSpan = PuzzleHeartTabSpan(u, span);
             // Fixed proportions. With a tab span of 20 the neck is 8.8 tall and the cheeks sit
             // 0.32 * 15.2 = 4.864 either side of center.
-            var neckHeight = span2 * 0.44;
-            var cheekHeight = span2 * 0.76;
+            var neckHeight = tabSpan * 0.44;
+            var cheekHeight = tabSpan * 0.76;
             var neckDepth = depth * 0.32;
             var neckTop = center - neckHeight * 0.5;
             var neckBottom = center + neckHeight * 0.5;
@@ -58,9 +58,9 @@ namespace Mitania
             var center = (x0 + x1) * 0.5;
             // Depth uses cellHeight, the cell size across a horizontal seam.
             var depth = PuzzleHeartTabDepth(u, cellHeight, span, tabRatio, curveStrength);
-            var span2 = PuzzleHeartTabSpan(u, span);
-            var neckWidth = span2 * 0.44;
-            var cheekWidth = span2 * 0.76;
+            var tabSpan = PuzzleHeartTabSpan(u, span);
+            var neckWidth = tabSpan * 0.44;
+            var cheekWidth = tabSpan * 0.76;
             var neckDepth = depth * 0.32;
             var neckLeft = center - neckWidth * 0.5;
             var neckRight = center + neckWidth * 0.5;
