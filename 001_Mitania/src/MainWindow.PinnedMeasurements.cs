@@ -529,9 +529,9 @@ public partial class MainWindow : Window
 
         EnsureWorkspaceSurfaceSize();
 
-        // Leaves room for 2 units plus the padding on both sides. Example: host 1000×700 with
-        // padding 20 gives 958×658. For a 400×300 bed the scale is min(2.395, 2.193) = 2.193
-        // before clamping.
+        // Leaves room for 2 units plus the padding of 24 on both sides. Example: host 1000×700
+        // gives 950×650. For a 400×300 bed the scale is min(2.375, 2.167) = 2.167 before
+        // clamping.
         var availableWidth = WorkspaceHostBorder.ActualWidth - 2 - (WorkspaceViewPadding * 2);
         var availableHeight = WorkspaceHostBorder.ActualHeight - 2 - (WorkspaceViewPadding * 2);
         availableWidth = IsFinitePositive(availableWidth) ? availableWidth : 1;
@@ -575,8 +575,8 @@ public partial class MainWindow : Window
             fittedHeight = workspaceHeight;
         }
 
-        // Centres the bed and rounds to whole units. In the example above, (958 − 877.3)/2 + 20
-        // rounds to an X offset of 60, and Y gets 20.
+        // Centres the bed and rounds to whole units. In the example above, (950 − 866.7)/2 + 24
+        // rounds to an X offset of 66, and Y gets 24.
         var offsetX = Math.Round(WorkspaceViewPadding + ((availableWidth - fittedWidth) / 2));
         var offsetY = Math.Round(WorkspaceViewPadding + ((availableHeight - fittedHeight) / 2));
         WorkspaceTranslateTransform.X = double.IsNaN(offsetX) || double.IsInfinity(offsetX) ? WorkspaceViewPadding : offsetX;
