@@ -245,7 +245,7 @@ namespace Mitania
 
             bool TryReadSettings(out PyramidGeneratorSettings settings, out string error)
             {
-                return TryReadPyramidSettingsV2(baseSideBox, pyramidHeightBox, topSideBox, thicknessBox, kerfBox, toleranceBox, sideTabCountBox, sideTabWidthBox, gapBox, baseHoleDiameterBox, topHoleDiameterBox,
+                return TryReadPyramidSettings(baseSideBox, pyramidHeightBox, topSideBox, thicknessBox, kerfBox, toleranceBox, sideTabCountBox, sideTabWidthBox, gapBox, baseHoleDiameterBox, topHoleDiameterBox,
                     flatTopCheck.IsChecked == true, baseCheck.IsChecked == true, topCapCheck.IsChecked == true, baseHoleCheck.IsChecked == true, topHoleCheck.IsChecked == true,
                     out settings, out error);
             }
@@ -335,7 +335,7 @@ namespace Mitania
             dialog.ShowDialog();
         }
 
-        private static bool TryReadPyramidSettingsV2(TextBox baseSideBox, TextBox pyramidHeightBox, TextBox topSideBox, TextBox thicknessBox, TextBox kerfBox, TextBox toleranceBox, TextBox sideTabCountBox, TextBox sideTabWidthBox, TextBox gapBox, TextBox baseHoleDiameterBox, TextBox topHoleDiameterBox, bool isFlatTop, bool includeBase, bool includeTopCap, bool includeBaseHole, bool includeTopHole, out PyramidGeneratorSettings settings, out string error)
+        private static bool TryReadPyramidSettings(TextBox baseSideBox, TextBox pyramidHeightBox, TextBox topSideBox, TextBox thicknessBox, TextBox kerfBox, TextBox toleranceBox, TextBox sideTabCountBox, TextBox sideTabWidthBox, TextBox gapBox, TextBox baseHoleDiameterBox, TextBox topHoleDiameterBox, bool isFlatTop, bool includeBase, bool includeTopCap, bool includeBaseHole, bool includeTopHole, out PyramidGeneratorSettings settings, out string error)
         {
             settings = default(PyramidGeneratorSettings);
             error = null;
@@ -726,7 +726,7 @@ namespace Mitania
 
         /// <summary>
         /// Sets the joint width so the joints and the equal gaps between them fill the usable
-        /// slanted edge, the same length TryReadPyramidSettingsV2 checks, in half-millimetre
+        /// slanted edge, the same length TryReadPyramidSettings checks, in half-millimetre
         /// steps. Unreadable sizes leave the width box as it is.
         /// </summary>
         private static void ApplyAutomaticPyramidTabWidth(TextBox baseSideBox, TextBox pyramidHeightBox, TextBox topSideBox, TextBox thicknessBox, TextBox sideTabCountBox, TextBox sideTabWidthBox, bool isFlatTop)
