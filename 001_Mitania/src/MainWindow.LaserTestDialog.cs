@@ -152,174 +152,174 @@ public partial class MainWindow
         }
 
         /// <summary>
-        /// Refreshing handlers call kwp before refreshPreview(false). The plain Option and
-        /// Selection handlers call only refreshPreview(false).
+        /// Handlers of options that show or hide fields call kwp before refreshPreview(false).
+        /// The others call only refreshPreview(false).
         /// </summary>
-        internal void RefreshingSelection1_Changed(object sender, SelectionChangedEventArgs e)
+        internal void PowerSpeedModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void RefreshingSelection2_Changed(object sender, SelectionChangedEventArgs e)
+        internal void PowerSpeedSizingCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void RefreshingOption1_Changed(object sender, RoutedEventArgs e)
+        internal void IncludeOuterCutCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void RefreshingOption2_Changed(object sender, RoutedEventArgs e)
+        internal void IncludeOuterCutCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void RefreshingOption3_Changed(object sender, RoutedEventArgs e)
+        internal void UseCustomCellGapCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void RefreshingOption4_Changed(object sender, RoutedEventArgs e)
+        internal void UseCustomCellGapCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void RefreshingSelection3_Changed(object sender, SelectionChangedEventArgs e)
+        internal void FillIntervalModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void Selection_Changed(object sender, SelectionChangedEventArgs e)
+        internal void PhotoDirectionCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             refreshPreview(false);
         }
 
-        internal void RefreshingSelection4_Changed(object sender, SelectionChangedEventArgs e)
-        {
-            kwp();
-            refreshPreview(false);
-        }
-
-        internal void RefreshingOption5_Changed(object sender, RoutedEventArgs e)
+        internal void PhotoScopeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void RefreshingOption6_Changed(object sender, RoutedEventArgs e)
+        internal void PhotoIncludeOuterCutCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void Option1_Changed(object sender, RoutedEventArgs e)
-        {
-            refreshPreview(false);
-        }
-
-        internal void Option2_Changed(object sender, RoutedEventArgs e)
-        {
-            refreshPreview(false);
-        }
-
-        internal void Option3_Changed(object sender, RoutedEventArgs e)
-        {
-            refreshPreview(false);
-        }
-
-        internal void Option4_Changed(object sender, RoutedEventArgs e)
-        {
-            refreshPreview(false);
-        }
-
-        internal void Option5_Changed(object sender, RoutedEventArgs e)
-        {
-            refreshPreview(false);
-        }
-
-        internal void Option6_Changed(object sender, RoutedEventArgs e)
-        {
-            refreshPreview(false);
-        }
-
-        internal void Option7_Changed(object sender, RoutedEventArgs e)
-        {
-            refreshPreview(false);
-        }
-
-        internal void Option8_Changed(object sender, RoutedEventArgs e)
-        {
-            refreshPreview(false);
-        }
-
-        internal void RefreshingOption7_Changed(object sender, RoutedEventArgs e)
+        internal void PhotoIncludeOuterCutCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void RefreshingOption8_Changed(object sender, RoutedEventArgs e)
+        internal void SampleAirAssistCheckBox_Checked(object sender, RoutedEventArgs e)
+        {
+            refreshPreview(false);
+        }
+
+        internal void SampleAirAssistCheckBox_Unchecked(object sender, RoutedEventArgs e)
+        {
+            refreshPreview(false);
+        }
+
+        internal void OuterCutAirAssistCheckBox_Checked(object sender, RoutedEventArgs e)
+        {
+            refreshPreview(false);
+        }
+
+        internal void OuterCutAirAssistCheckBox_Unchecked(object sender, RoutedEventArgs e)
+        {
+            refreshPreview(false);
+        }
+
+        internal void PhotoAirAssistCheckBox_Checked(object sender, RoutedEventArgs e)
+        {
+            refreshPreview(false);
+        }
+
+        internal void PhotoAirAssistCheckBox_Unchecked(object sender, RoutedEventArgs e)
+        {
+            refreshPreview(false);
+        }
+
+        internal void PhotoOuterCutAirAssistCheckBox_Checked(object sender, RoutedEventArgs e)
+        {
+            refreshPreview(false);
+        }
+
+        internal void PhotoOuterCutAirAssistCheckBox_Unchecked(object sender, RoutedEventArgs e)
+        {
+            refreshPreview(false);
+        }
+
+        internal void IncludeTestInformationCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void RefreshingOption9_Changed(object sender, RoutedEventArgs e)
+        internal void IncludeTestInformationCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void RefreshingOption10_Changed(object sender, RoutedEventArgs e)
+        internal void IncludeMachineNameCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             kwp();
             refreshPreview(false);
         }
 
-        internal void Option9_Changed(object sender, RoutedEventArgs e)
+        internal void IncludeMachineNameCheckBox_Unchecked(object sender, RoutedEventArgs e)
+        {
+            kwp();
+            refreshPreview(false);
+        }
+
+        internal void ScanOffsetCorrectedCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             refreshPreview(false);
         }
 
-        internal void Option10_Changed(object sender, RoutedEventArgs e)
+        internal void ScanOffsetCorrectedCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             refreshPreview(false);
         }
 
-        internal void Option11_Changed(object sender, RoutedEventArgs e)
+        internal void IncludeDateCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             refreshPreview(false);
         }
 
-        internal void Option12_Changed(object sender, RoutedEventArgs e)
+        internal void IncludeDateCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             refreshPreview(false);
         }
 
-        internal void Option13_Changed(object sender, RoutedEventArgs e)
+        internal void IncludeAirAssistStateCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             refreshPreview(false);
         }
 
-        internal void Option14_Changed(object sender, RoutedEventArgs e)
+        internal void IncludeAirAssistStateCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             refreshPreview(false);
         }
 
-        internal void Option15_Changed(object sender, RoutedEventArgs e)
+        internal void ClearCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             refreshPreview(false);
         }
 
-        internal void Option16_Changed(object sender, RoutedEventArgs e)
+        internal void ClearCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             refreshPreview(false);
         }
