@@ -54,8 +54,8 @@ public partial class MainWindow
         double minY = projected.Min(point => point.y), maxY = projected.Max(point => point.y);
         double projectedWidth = Math.Max(1, maxX - minX), projectedHeight = Math.Max(1, maxY - minY);
         double availableSide = Math.Min(width, height);
-        double topInset = Math.Max(RotationHandleOffset, Math.Min(54, availableSide * .11));
-        double bottomInset = Math.Max(WorkspaceViewPadding, Math.Min(48, availableSide * .12));
+        double topInset = Math.Max(18.0, Math.Min(54, availableSide * .11));
+        double bottomInset = Math.Max(24.0, Math.Min(48, availableSide * .12));
         // The horizontal margin reuses topInset on both sides; neither safe size drops below 60
         // px.
         double safeWidth = Math.Max(60, width - topInset * 2), safeHeight = Math.Max(60, height - bottomInset * 2);
@@ -121,8 +121,8 @@ public partial class MainWindow
         // Dividers always sit inside a wall thickness of at least 0.1, whether or not finger
         // joints are on.
         var thickness = Math.Max(.1, state.Thickness);
-        var interiorWidth2 = Math.Max(1, boxWidth - thickness * 2);
-        var interiorDepth2 = Math.Max(1, boxDepth - thickness * 2);
+        var dividerAreaWidth = Math.Max(1, boxWidth - thickness * 2);
+        var dividerAreaDepth = Math.Max(1, boxDepth - thickness * 2);
         var dividerBottom = thickness;
         // Keeps each divider at least 0.5 tall even when the box is shorter than two thicknesses.
         var dividerTop = Math.Max(dividerBottom + .5, boxHeight - (state.OpenTop ? 0 : thickness));
@@ -132,28 +132,28 @@ public partial class MainWindow
         for (int xIndex = 0; xIndex < state.DividerXFractions.Count; xIndex++)
         {
             // For width 200, thickness 3 and fraction 0.5: 3 + 194 * 0.5 = 100.
-            double worldX = thickness + interiorWidth2 * state.DividerXFractions[xIndex];
+            double worldX = thickness + dividerAreaWidth * state.DividerXFractions[xIndex];
             // Boundaries are fractions along the other axis; n boundaries make n-1 segments, so
             // fewer than two draw nothing.
             for (int segmentIndex = 0; segmentIndex < xSegmentBoundaries.Count - 1; segmentIndex++)
             {
                 if (IsBox2DividerSegmentRemoved(state, "X", xIndex, segmentIndex))
                     continue;
-                double startY = thickness + interiorDepth2 * xSegmentBoundaries[segmentIndex];
-                double endY = thickness + interiorDepth2 * xSegmentBoundaries[segmentIndex + 1];
+                double startY = thickness + dividerAreaDepth * xSegmentBoundaries[segmentIndex];
+                double endY = thickness + dividerAreaDepth * xSegmentBoundaries[segmentIndex + 1];
                 projection.AddFace(new[] { (worldX, startY, dividerBottom), (worldX, endY, dividerBottom), (worldX, endY, dividerTop), (worldX, startY, dividerTop) }, 1, 0, 0, false, false, 0, 0, null, isDivider: true, customFill: xDividerSegmentOuterFill, customStroke: innerEdge, customStrokeThickness: .90);
             }
         }
         var ySegmentBoundaries = GetBox2SegmentBoundaries(state, "Y");
         for (int yIndex = 0; yIndex < state.DividerYFractions.Count; yIndex++)
         {
-            double worldY = thickness + interiorDepth2 * state.DividerYFractions[yIndex];
+            double worldY = thickness + dividerAreaDepth * state.DividerYFractions[yIndex];
             for (int segmentIndex = 0; segmentIndex < ySegmentBoundaries.Count - 1; segmentIndex++)
             {
                 if (IsBox2DividerSegmentRemoved(state, "Y", yIndex, segmentIndex))
                     continue;
-                double startX = thickness + interiorWidth2 * ySegmentBoundaries[segmentIndex];
-                double endX = thickness + interiorWidth2 * ySegmentBoundaries[segmentIndex + 1];
+                double startX = thickness + dividerAreaWidth * ySegmentBoundaries[segmentIndex];
+                double endX = thickness + dividerAreaWidth * ySegmentBoundaries[segmentIndex + 1];
                 projection.AddFace(new[] { (startX, worldY, dividerBottom), (endX, worldY, dividerBottom), (endX, worldY, dividerTop), (startX, worldY, dividerTop) }, 0, 1, 0, false, false, 0, 0, null, isDivider: true, customFill: yDividerSegmentOuterFill, customStroke: innerEdge, customStrokeThickness: .90);
             }
         }
@@ -202,7 +202,7 @@ public partial class MainWindow
             Foreground = new SolidColorBrush(Color.FromRgb(188, 216, 236)),
             FontSize = width < 430 ? 9 : 10.5,
             TextWrapping = TextWrapping.Wrap,
-            MaxWidth = Math.Max(150, width - WorkspaceViewPadding),
+            MaxWidth = Math.Max(150, width - 24.0),
             Background = new SolidColorBrush(Color.FromArgb(175, 10, 13, 18)),
             Padding = new Thickness(7, 3, 7, 3),
             IsHitTestVisible = false

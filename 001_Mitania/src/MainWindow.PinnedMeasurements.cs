@@ -47,11 +47,11 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Overwrites colour, stroke and arrowheads on every existing pinned measurement and also
-    /// stores them as defaults. Stroke scale is kept between TinySelectionScale and 3.0.
+    /// stores them as defaults. Stroke scale is kept between 0.4 and 3.0.
     /// </summary>
     private void ApplyQuoteStyleToAllAndDefault(string colorHex, double strokeScale, bool showArrowheads, bool pushUndo)
     {
-        strokeScale = Math.Clamp(strokeScale, TinySelectionScale, 3.0);
+        strokeScale = Math.Clamp(strokeScale, 0.4, 3.0);
         if (pushUndo) SaveStateForUndo();
         _defaultPinnedMeasurementColorHex = colorHex;
         _defaultPinnedMeasurementStrokeScale = strokeScale;
@@ -83,12 +83,12 @@ public partial class MainWindow : Window
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             SizeToContent = SizeToContent.Height,
             Width = 460,
-            MinWidth = StandardRightSidebarWidth,
+            MinWidth = 390,
             ResizeMode = ResizeMode.CanResizeWithGrip,
             Background = new SolidColorBrush(Color.FromRgb(24, 28, 34)),
         };
-        // Keeps the dialog within the given minimum and maximum size and the workspace padding.
-        ResponsiveWindowSizing.AttachDialogBounds(dialog, StandardRightSidebarWidth, 320, 640, 700, WorkspaceViewPadding);
+        // Keeps the dialog within the given sizes and 24 px inside the screen's work area.
+        ResponsiveWindowSizing.AttachDialogBounds(dialog, 390, 320, 640, 700, 24);
 
         var root = new Grid { Margin = new Thickness(16) };
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
@@ -221,10 +221,10 @@ public partial class MainWindow : Window
                     bisector = new Vector(-vectorA.Y, vectorA.X);
                 }
                 bisector.Normalize();
-                // Distance is 45% of the shorter arm, kept between RotationHandleOffset and 46
+                // Distance is 45% of the shorter arm, kept between 18 and 46
                 // screen pixels. Example: arms 100 and 60 at zoom 2 give 27, which is capped to
                 // 46/2 = 23.
-                var labelDistance = Math.Clamp(Math.Min((measurement.End - vertex).Length, (measurement.AngleSecondEnd - vertex).Length) * 0.45, RotationHandleOffset / zoomScale, 46 / zoomScale);
+                var labelDistance = Math.Clamp(Math.Min((measurement.End - vertex).Length, (measurement.AngleSecondEnd - vertex).Length) * 0.45, 18 / zoomScale, 46 / zoomScale);
                 return new Point(
                     vertex.X + bisector.X * labelDistance + measurement.LabelOffsetX,
                     vertex.Y + bisector.Y * labelDistance + measurement.LabelOffsetY);
@@ -529,9 +529,9 @@ public partial class MainWindow : Window
 
         EnsureWorkspaceSurfaceSize();
 
-        // Leaves room for 2 units plus the padding on both sides. Example: host 1000×700 with
-        // padding 20 gives 958×658. For a 400×300 bed the scale is min(2.395, 2.193) = 2.193
-        // before clamping.
+        // Leaves room for 2 units plus the padding of 24 on both sides. Example: host 1000×700
+        // gives 950×650. For a 400×300 bed the scale is min(2.375, 2.167) = 2.167 before
+        // clamping.
         var availableWidth = WorkspaceHostBorder.ActualWidth - 2 - (WorkspaceViewPadding * 2);
         var availableHeight = WorkspaceHostBorder.ActualHeight - 2 - (WorkspaceViewPadding * 2);
         availableWidth = IsFinitePositive(availableWidth) ? availableWidth : 1;
@@ -575,8 +575,8 @@ public partial class MainWindow : Window
             fittedHeight = workspaceHeight;
         }
 
-        // Centres the bed and rounds to whole units. In the example above, (958 − 877.3)/2 + 20
-        // rounds to an X offset of 60, and Y gets 20.
+        // Centres the bed and rounds to whole units. In the example above, (950 − 866.7)/2 + 24
+        // rounds to an X offset of 66, and Y gets 24.
         var offsetX = Math.Round(WorkspaceViewPadding + ((availableWidth - fittedWidth) / 2));
         var offsetY = Math.Round(WorkspaceViewPadding + ((availableHeight - fittedHeight) / 2));
         WorkspaceTranslateTransform.X = double.IsNaN(offsetX) || double.IsInfinity(offsetX) ? WorkspaceViewPadding : offsetX;
