@@ -501,7 +501,7 @@ public partial class MainWindow
     private double GetSelectionAdornmentScale(Rect bounds)
     {
         var smallestSelectionSide = Math.Min(bounds.Width, bounds.Height);
-        double adapted = smallestSelectionSide <= ScissorTrimHitViewportPixels
+        double adapted = smallestSelectionSide <= 14d
             ? TinySelectionScale
             : smallestSelectionSide <= 22d
                 ? 0.50d
@@ -574,11 +574,11 @@ public partial class MainWindow
             return !RectangleHasJointGeometry(item) &&
                    item.Width > 1.0 &&
                    item.Height > 1.0 &&
-                   GetMaxRectangleCornerRadius(item) > AdvancedLineMinimumSegmentMm;
+                   GetMaxRectangleCornerRadius(item) > 0.25;
         }
 
         return IsCornerEditableClosedPolyline(item) &&
-               GetMaxRectangleCornerRadius(item) > AdvancedLineMinimumSegmentMm;
+               GetMaxRectangleCornerRadius(item) > 0.25;
     }
 
     private Rect GetRectangleCornerRadiusReferenceBounds(WorkspaceItem item)
@@ -630,7 +630,7 @@ public partial class MainWindow
             return 0d;
         }
 
-        var neutralOffset = GetRectangleCornerRadiusNeutralOffsetCanvas(maxRadius, AdvancedLineHandleMinimumMm);
+        var neutralOffset = GetRectangleCornerRadiusNeutralOffsetCanvas(maxRadius, 0.35);
         var clampedRadius = Math.Clamp(signedRadius, -maxRadius, maxRadius);
         if (clampedRadius >= 0d)
         {
@@ -653,7 +653,7 @@ public partial class MainWindow
             return 0d;
         }
 
-        var neutralOffset = GetRectangleCornerRadiusNeutralOffsetCanvas(maxRadius, AdvancedLineHandleMinimumMm);
+        var neutralOffset = GetRectangleCornerRadiusNeutralOffsetCanvas(maxRadius, 0.35);
         if (handleDistance >= neutralOffset)
         {
             var availableOutward = Math.Max(0.001, maxRadius - neutralOffset);
@@ -683,9 +683,9 @@ public partial class MainWindow
         var maxRadius = Math.Min(GetMaxRectangleCornerRadius(item), Math.Min(bounds.Width, bounds.Height) * 0.5d);
         var currentRadius = Math.Clamp(GetPrimaryShapeCornerValue(item), -maxRadius, maxRadius);
         var currentDistance = GetRectangleCornerRadiusHandleDistance(currentRadius, maxRadius);
-        // The tangent is a finite difference over a small step, between the minimum segment length
+        // The tangent is a finite difference over a small step, between 0.25
         // and 4 units.
-        var tangentStepCanvas = Math.Max(AdvancedLineMinimumSegmentMm, Math.Min(4d, Math.Min(bounds.Width, bounds.Height) * ScissorTrimAutoJoinToleranceMm));
+        var tangentStepCanvas = Math.Max(0.25, Math.Min(4d, Math.Min(bounds.Width, bounds.Height) * 0.08));
 
         var currentPoint = MapRectangleCornerRadiusDiagonalPointThroughCurve(bounds, item, currentDistance);
         var tangentPoint = MapRectangleCornerRadiusDiagonalPointThroughCurve(bounds, item, currentDistance + tangentStepCanvas);

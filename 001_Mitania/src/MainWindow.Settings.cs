@@ -63,9 +63,9 @@ private sealed partial class SettingsDialogState
         projectRecoveryMaximumIntervalBox.Text = Loc.T("30");
         projectRecoveryCopiesBox.Text = Loc.T("3");
         confirmUnsavedChangesCheck.IsChecked = true;
-        SelectRecentEntriesCount(maximumRecentProjectsCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
+        SelectRecentEntriesCount(maximumRecentProjectsCombo, 10, 10);
         rememberRecentImportedFilesCheck.IsChecked = false;
-        SelectRecentEntriesCount(maximumRecentImportedFilesCombo, MultiLaserMaximumWorkspaces, MultiLaserMaximumWorkspaces);
+        SelectRecentEntriesCount(maximumRecentImportedFilesCombo, 10, 10);
         rememberLastFileDialogFoldersCheck.IsChecked = false;
         // Drops any clear of the recent lists requested earlier in this dialog, so a reset never
         // empties them.

@@ -2168,7 +2168,7 @@ public partial class MainWindow
             Text = Loc.T("Disposizione pannelli"),
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
-            Margin = new Thickness(0, RotationHandleOffset, 0, 0)
+            Margin = new Thickness(0, 18, 0, 0)
         });
         resetInterfaceLayoutButton.Margin = new Thickness(0, 8, 8, 0);
         compactDisplayAndLayoutPanel.Children.Add(resetInterfaceLayoutButton);
@@ -2196,7 +2196,7 @@ public partial class MainWindow
             Text = Loc.T("Dati prestazioni"),
             Foreground = primaryForeground,
             FontWeight = FontWeights.SemiBold,
-            Margin = new Thickness(0, RotationHandleOffset, 0, 0)
+            Margin = new Thickness(0, 18, 0, 0)
         });
         performanceStack.Children.Add(performanceDiagnosticsText);
         var performanceButtonsPanel = new StackPanel

@@ -122,11 +122,11 @@ public partial class MainWindow
             var ry = Math.Max(0, raw.Height * 0.5);
             var previous = new Point();
 
-            // The constant is used as the chord count. The loop is inclusive so the last chord
+            // The ellipse is drawn as 64 chords. The loop is inclusive so the last chord
             // returns to angle 2π, and step 0 only seeds the previous point.
-            for (var step = 0; step <= FourWayNodeLooseMatchTolerance; step++)
+            for (var step = 0; step <= 64; step++)
             {
-                var angle = Math.PI * 2 * step / FourWayNodeLooseMatchTolerance;
+                var angle = Math.PI * 2 * step / 64.0;
                 var point = new Point(
                     center.X + Math.Cos(angle) * rx,
                     center.Y + Math.Sin(angle) * ry);

@@ -58,7 +58,7 @@ public partial class MainWindow
                         LaserSpeedUnits.FromDisplayUnit(speedDisplay, CurrentSpeedUnitMode);
                     // The range check uses mm/s after conversion, but the text box keeps the value
                     // in display units.
-                    if (!double.IsFinite(speedMms) || speedMms <= 0 || speedMms > WorkspaceZoomMaxScale)
+                    if (!double.IsFinite(speedMms) || speedMms <= 0 || speedMms > 100000.0)
                         return MobileRemoteFailure("Velocità jog fuori intervallo.");
                     MainJobJogSpeedTextBox.Text =
                         speedDisplay.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture);

@@ -623,7 +623,7 @@ public partial class MainWindow
             tolerance: 0.02,
             ToleranceType.Absolute);
 
-        var textSamples = SampleGeometryBoundary(inflatedTextPath, AdvancedLineHandleMinimumMm);
+        var textSamples = SampleGeometryBoundary(inflatedTextPath, 0.35);
         // With fewer than 6 boundary samples no usable outline can be formed, and the empty result
         // makes the caller skip the outline.
         if (textSamples.Count < 6)
@@ -641,7 +641,7 @@ public partial class MainWindow
                 textItem,
                 tagX,
                 tagY,
-                AdvancedLineHandleMinimumMm));
+                0.35));
         }
 
         var envelopeSamples = BuildVerticalEnvelopeFromSamples(textSamples, 0.5, 2);
@@ -722,7 +722,7 @@ public partial class MainWindow
         canvas.Children.Clear();
         // A canvas that has not been laid out yet, 20 or less, uses fallback dimensions.
         var width = canvas.ActualWidth > 20 ? canvas.ActualWidth : 460;
-        var height = canvas.ActualHeight > 20 ? canvas.ActualHeight : CompactRightSidebarWidth;
+        var height = canvas.ActualHeight > 20 ? canvas.ActualHeight : 360.0;
         // The grid spans all tags plus the gaps between them, with no gap after the last one.
         // Example: 3 columns 50 wide with a gap of 5 give 160.
         var gridWidth = settings.Columns * settings.Width + Math.Max(0, settings.Columns - 1) * settings.GapX;

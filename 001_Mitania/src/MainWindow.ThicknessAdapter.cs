@@ -155,7 +155,7 @@ public partial class MainWindow
 
             if (topLength < minSize || topLength > maxSize ||
                 bottomLength < minSize || bottomLength > maxSize ||
-                shoulderLength < AdvancedLineHandleMinimumMm ||
+                shoulderLength < 0.35 ||
                 !IsThicknessAdapterPolylineJointOnContinuousEdge(points, a, b, c, d))
             {
                 continue;
@@ -163,7 +163,7 @@ public partial class MainWindow
 
             // The two sides must be nearly equal in length, within at least 0.15, or the window is
             // not treated as one joint.
-            if (Math.Abs(topLength - bottomLength) > Math.Max(0.15, Math.Abs(maxSize - minSize) * AdvancedLineHandleMinimumMm))
+            if (Math.Abs(topLength - bottomLength) > Math.Max(0.15, Math.Abs(maxSize - minSize) * 0.35))
                 continue;
 
             var topUnit = top;
@@ -335,7 +335,7 @@ public partial class MainWindow
         var tolerance = Math.Max(0.12, Math.Abs(depth) * 0.1);
         // For depth 3 the tolerance is 0.3 and chords shorter than 9.6 are ignored.
         var minimumChordLength = Math.Max(3.0, Math.Abs(depth) * 3.2);
-        var maximumLookAhead = Math.Min(MaxTextWaveNodeCount, Math.Max(4, total / 2));
+        var maximumLookAhead = Math.Min(12, Math.Max(4, total / 2));
 
         for (var beforeOffset = 1; beforeOffset <= maximumLookAhead; beforeOffset++)
         {
@@ -403,7 +403,7 @@ public partial class MainWindow
                                IsProjectionBetweenSegmentEnds(shoulderB, chordStart, unitChord, chordLength, tolerance);
 
         // Neither corner on the chord: no match. Both on it: match. Only one on it: the other may
-        // stray at most max(3 × tolerance, AdvancedLineHandleMinimumMm).
+        // stray at most max(3 × tolerance, 0.35).
         if (!shoulderAOnChord && !shoulderBOnChord)
             return false;
         if (shoulderAOnChord && shoulderBOnChord)
@@ -412,7 +412,7 @@ public partial class MainWindow
         var deviation = shoulderAOnChord
             ? DistancePointToLine(shoulderB, chordStart, unitChord)
             : DistancePointToLine(shoulderA, chordStart, unitChord);
-        return deviation <= Math.Max(tolerance * 3.0, AdvancedLineHandleMinimumMm);
+        return deviation <= Math.Max(tolerance * 3.0, 0.35);
     }
 
     /// <summary>

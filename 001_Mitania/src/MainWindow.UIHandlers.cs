@@ -130,7 +130,7 @@ namespace Mitania
                         double score =
                             expandedOccupiedArea * 10d +
                             usefulAreaLeft * 1.5 +
-                            (expandedOccupiedBounds.Height * AdvancedLineMinimumSegmentMm) +
+                            (expandedOccupiedBounds.Height * 0.25) +
                             (expandedOccupiedBounds.Width * 0.1) +
                             (candidate.Top - workspaceBounds.Top) * 0.01 +
                             (candidate.Left - workspaceBounds.Left) * 0.001;
@@ -1103,8 +1103,8 @@ namespace Mitania
             {
                 Title = Loc.T("Array griglia"),
                 Owner = this,
-                Width = StandardRightSidebarWidth,
-                MinWidth = CompactRightSidebarWidth,
+                Width = 390.0,
+                MinWidth = 360.0,
                 SizeToContent = SizeToContent.Height,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 ResizeMode = ResizeMode.NoResize,
@@ -1112,7 +1112,7 @@ namespace Mitania
                 Foreground = TryFindResource("PrimaryTextBrush") as Brush ?? Brushes.White
             };
 
-            Grid root = new Grid { Margin = new Thickness(ScissorTrimHitViewportPixels) };
+            Grid root = new Grid { Margin = new Thickness(14.0) };
             // Rows: 0 help, 1–4 fields, 5 spacer, 6 buttons.
             for (var row = 0; row < 5; row++)
             {
@@ -1143,10 +1143,10 @@ namespace Mitania
             {
                 Orientation = Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Right,
-                Margin = new Thickness(0.0, ScissorTrimHitViewportPixels, 0.0, 0.0)
+                Margin = new Thickness(0.0, 14.0, 0.0, 0.0)
             };
             Button cancelButton = new Button { Content = Loc.T("Annulla"), MinWidth = 82.0, Margin = new Thickness(0.0, 0.0, 8.0, 0.0), Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsCancel = true };
-            Button createButton = new Button { Content = Loc.T("Crea array"), MinWidth = SvgDefaultPixelsPerInch, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
+            Button createButton = new Button { Content = Loc.T("Crea array"), MinWidth = 96.0, Padding = new Thickness(8.0, 4.0, 8.0, 4.0), IsDefault = true };
             buttonsPanel.Children.Add(cancelButton);
             buttonsPanel.Children.Add(createButton);
             Grid.SetRow(buttonsPanel, 6);

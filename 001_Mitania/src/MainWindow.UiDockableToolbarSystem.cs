@@ -255,10 +255,10 @@ namespace Mitania
             if (proximityZone != null) return proximityZone.Value;
             if (IsPointInsideElement(FloatingDockModulesHost, releasePoint) || IsPointInsideElement(WorkspaceHostBorder, releasePoint)) return Mitania.MainWindow.UiDockZone.Floating;
             double width = Math.Max(1, ActualWidth), height = Math.Max(1, ActualHeight);
-            // A band is 4.5% of width (5.5% of height), capped by FourWayNodeLooseMatchTolerance
+            // A band is 4.5% of width (5.5% of height), capped at 64
             // and never below 34. A 1600x900 window gives 72 and 49.5 before the cap.
-            double edgeDistanceX = Math.Max(34, Math.Min(FourWayNodeLooseMatchTolerance, width * 0.045));
-            double edgeDistanceY = Math.Max(34, Math.Min(FourWayNodeLooseMatchTolerance, height * 0.055));
+            double edgeDistanceX = Math.Max(34, Math.Min(64.0, width * 0.045));
+            double edgeDistanceY = Math.Max(34, Math.Min(64.0, height * 0.055));
             // Top is tested before Left, so a top-left corner resolves to Top.
             if (releasePoint.Y <= edgeDistanceY) return Mitania.MainWindow.UiDockZone.Top;
             if (releasePoint.X <= edgeDistanceX) return Mitania.MainWindow.UiDockZone.Left;
@@ -284,9 +284,9 @@ namespace Mitania
             // Collapsed or unmeasured elements never match. TransformToAncestor throws for
             // elements outside this window, which counts as no match.
             if (element.ActualWidth <= 0 || element.ActualHeight <= 0) return false;
-            // Bounds are enlarged by RotationHandleOffset on every side, giving narrow hosts a
+            // Bounds are enlarged by 18 on every side, giving narrow hosts a
             // larger target.
-            try { Rect bounds = element.TransformToAncestor(this).TransformBounds(new Rect(0, 0, element.ActualWidth, element.ActualHeight)); bounds.Inflate(RotationHandleOffset, RotationHandleOffset); return bounds.Contains(windowPoint); } catch { return false; }
+            try { Rect bounds = element.TransformToAncestor(this).TransformBounds(new Rect(0, 0, element.ActualWidth, element.ActualHeight)); bounds.Inflate(18.0, 18.0); return bounds.Contains(windowPoint); } catch { return false; }
         }
     }
 }

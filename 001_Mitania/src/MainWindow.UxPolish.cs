@@ -896,7 +896,7 @@ namespace Mitania
                 return 200.0;
             }
 
-            return Math.Clamp(value, 1.0, WorkspaceZoomMaxScale);
+            return Math.Clamp(value, 1.0, 100000.0);
         }
 
         private static double SafeRotaryMicrosteps(double value)

@@ -224,11 +224,11 @@ namespace Mitania
             }
 
             // Both controls are pushed to the same side of the chord, giving a single bulge. The
-            // offset is 12% of the length, at least 3 and at most RotationHandleOffset. Example:
+            // offset is 12% of the length, at least 3 and at most 18. Example:
             // length 100 gives 12, and length 10 gives 3.
             var normal = new Vector(-direction.Y, direction.X);
             normal.Normalize();
-            double offset = Math.Min(RotationHandleOffset, Math.Max(3.0, length * 0.12));
+            double offset = Math.Min(18.0, Math.Max(3.0, length * 0.12));
 
             selectedSegment.Control1 = InterpolatePoint(selectedSegment.Start, selectedSegment.End, 0.3333333333333333) + normal * offset;
             selectedSegment.Control2 = InterpolatePoint(selectedSegment.Start, selectedSegment.End, 0.6666666666666666) + normal * offset;
@@ -498,8 +498,8 @@ namespace Mitania
                 return;
             }
 
-            // MaxTextWaveNodeCount serves as the sample count per segment.
-            var flatPoints = FlattenBezierSegmentsToAbsolutePoints(_selectedItem, MaxTextWaveNodeCount);
+            // Each segment is flattened with 12 samples.
+            var flatPoints = FlattenBezierSegmentsToAbsolutePoints(_selectedItem, 12);
             if (flatPoints.Count < 2)
             {
                 UpdateStatus("Nodi e curve: curva troppo piccola per essere convertita in linee.");

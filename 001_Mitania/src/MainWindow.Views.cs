@@ -360,7 +360,7 @@ namespace Mitania
 
                     if (!ReferenceEquals(best, currentMounted))
                     {
-                        bool meaningfullyBetter = bestBaseError + Math.Max(0.05, currentError * ScissorTrimAutoJoinToleranceMm) < currentError;
+                        bool meaningfullyBetter = bestBaseError + Math.Max(0.05, currentError * 0.08) < currentError;
                         // The other joints may get worse by at most max(1.5, 12%) of their current
                         // error.
                         bool allConstraintsBetter = bestAllError <= currentAllError + Math.Max(1.5, currentAllError * 0.12);
@@ -492,8 +492,8 @@ namespace Mitania
                     }
 
                     // The acceptance threshold grows with the square of
-                    // max(NodeDragExternalSnapDistance, 1.15·thickness).
-                    double acceptScore = Math.Pow(Math.Max(NodeDragExternalSnapDistance, thickness * 1.15), 2.0) * CollapsedRightSidebarWidth;
+                    // max(2.5, 1.15·thickness).
+                    double acceptScore = Math.Pow(Math.Max(2.5, thickness * 1.15), 2.0) * 28.0;
                     if (bestCandidate != null && bestScore <= acceptScore)
                     {
                         transforms[panel.Item] = bestCandidate;

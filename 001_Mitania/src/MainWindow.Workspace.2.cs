@@ -151,9 +151,9 @@ namespace Mitania
             var axisLockedPoint = ApplyMeasurementAxisLock(measurementPoint.Point);
 
             // The snap kind is kept only if axis locking moved the point by at most
-            // LayerFillGeometryTolerance. Otherwise the crosshair no longer sits on the snapped
+            // 0.0005. Otherwise the crosshair no longer sits on the snapped
             // point, so it shows the unsnapped colour.
-            var pointerSnap = (axisLockedPoint - measurementPoint.Point).Length <= LayerFillGeometryTolerance
+            var pointerSnap = (axisLockedPoint - measurementPoint.Point).Length <= 0.0005
                 ? measurementPoint.Kind
                 : CadSnapKind.None;
 
@@ -522,8 +522,8 @@ namespace Mitania
 
             // The widening thickness is clamped to at most 2.0. The minimum is applied last, so it
             // wins if it is larger. A stroke of 5 widens by 2.0; a stroke of 0 widens by
-            // AdvancedLineHandleMinimumMm.
-            var thickness = Math.Max(AdvancedLineHandleMinimumMm, Math.Min(2.0, item.StrokeThickness));
+            // 0.35.
+            var thickness = Math.Max(0.35, Math.Min(2.0, item.StrokeThickness));
             var pen = new Pen(Brushes.Black, thickness)
             {
                 StartLineCap = PenLineCap.Round,

@@ -315,7 +315,7 @@ public partial class MainWindow
 
         // The corner radius is capped at half the short side. A capped value gives semicircular
         // ends.
-        var connectorRadius = Math.Min(Math.Min(connectorRect.Width, connectorRect.Height) / 2.0, Math.Max(gap + radius * AdvancedLineMinimumSegmentMm, 1.0));
+        var connectorRadius = Math.Min(Math.Min(connectorRect.Width, connectorRect.Height) / 2.0, Math.Max(gap + radius * 0.25, 1.0));
         var points = CreateRoundedRectanglePoints(connectorRect.Left, connectorRect.Top, connectorRect.Width, connectorRect.Height, connectorRadius, 8);
         // The modulo closes the loop back to the first corner point.
         for (var i = 0; i < points.Count; i++)
@@ -338,7 +338,7 @@ public partial class MainWindow
     {
         var holeRadius = settings.HoleDiameter / 2.0;
         var gap = Math.Max(0.5, settings.TextOffsetDistance);
-        var connectorMargin = Math.Max(settings.TextMargin * AdvancedLineHandleMinimumMm, gap + 1.0);
+        var connectorMargin = Math.Max(settings.TextMargin * 0.35, gap + 1.0);
         switch (settings.HoleSideIndex)
         {
             case 1:
@@ -366,11 +366,11 @@ public partial class MainWindow
     private static void AddSegmentSamples(List<Point> points, Point a, Point b, double step)
     {
         var distance = TagDistance(a, b);
-        // The step is floored at ScissorTrimAutoJoinToleranceMm (0.08) so a zero or tiny step
+        // The step is floored at 0.08 so a zero or tiny step
         // cannot produce a huge sample count. Samples start at i = 1, so point a is never added
         // here and the caller must add it. Example: distance 1.0 with step 0.3 gives ceil(3.33) =
         // 4 points at t = 0.25, 0.5, 0.75 and 1.0. A zero-length segment still adds b once.
-        var steps = Math.Max(1, (int)Math.Ceiling(distance / Math.Max(ScissorTrimAutoJoinToleranceMm, step)));
+        var steps = Math.Max(1, (int)Math.Ceiling(distance / Math.Max(0.08, step)));
         for (var i = 1; i <= steps; i++)
         {
             var t = i / (double)steps;

@@ -209,10 +209,10 @@ public partial class MainWindow
         }
 
         // Flooring the zoom at 0.05 keeps the division finite. The minimum extent is
-        // RotationHandleOffset in screen terms, so with an offset of 20 at zoom 0.5 the box is at
-        // least 40 units wide and high.
+        // 18 in screen terms, so at zoom 0.5 the box is at
+        // least 36 units wide and high.
         var zoomScale = Math.Max(0.05, GetWorkspaceZoomScale());
-        var minimumSelectionExtent = Math.Max(0.1, RotationHandleOffset / zoomScale);
+        var minimumSelectionExtent = Math.Max(0.1, 18.0 / zoomScale);
         var left = bounds.Left;
         var top = bounds.Top;
         var width = bounds.Width;

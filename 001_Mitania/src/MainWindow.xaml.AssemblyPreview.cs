@@ -291,7 +291,7 @@ public partial class MainWindow
 
         var pointsOnPanel = inner.Count(point =>
             IsPointInsidePreviewPolygon(point, outer) ||
-            IsPointNearPreviewPolygonEdge(point, outer, ScissorTrimAutoJoinToleranceMm));
+            IsPointNearPreviewPolygonEdge(point, outer, 0.08));
         // All but one vertex must be on the panel, with at least 3. For example, 4 vertices need
         // 3, and a triangle needs all 3.
         return pointsOnPanel >= Math.Max(3, inner.Count - 1);
@@ -695,9 +695,9 @@ public partial class MainWindow
 
     private static int GetAssemblyPreviewPlywoodLayerCount(double thickness)
     {
-        // ConstructionPointMarkerDiameterMm is used here as a layers-per-thickness factor. The
+        // The layer count is 2.4 layers per unit of thickness. The
         // result is at least 5 before clamping.
-        var layers = (int)Math.Round(Math.Max(5d, thickness * ConstructionPointMarkerDiameterMm));
+        var layers = (int)Math.Round(Math.Max(5d, thickness * 2.4));
         layers = Math.Clamp(layers, 5, 13);
         // The count is always odd and in [5, 13]. For example, a rounded 8 becomes 9 and a rounded
         // 12 becomes 13, so there is always a centre ply.

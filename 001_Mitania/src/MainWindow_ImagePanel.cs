@@ -161,8 +161,8 @@ namespace Mitania
                 Title = Loc.T("Pannello immagine"),
                 Owner = this,
                 Width = 1040,
-                Height = StandardMainWindowMinimumHeight,
-                MinWidth = CompactMainWindowMinimumWidth,
+                Height = 760.0,
+                MinWidth = 900.0,
                 MinHeight = 650,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 ResizeMode = ResizeMode.CanResizeWithGrip,
@@ -170,7 +170,7 @@ namespace Mitania
                     Color.FromRgb(31, 31, 31)),
                 Foreground = WpfBrushes.White
             };
-            ResponsiveWindowSizing.Attach(dialog, StandardMainWindowMinimumHeight, 560, 10);
+            ResponsiveWindowSizing.Attach(dialog, 760.0, 560, 10);
             var backgroundBrush = new SolidColorBrush(
                 Color.FromRgb(31, 31, 31));
             var panelBrush = new SolidColorBrush(
@@ -250,7 +250,7 @@ namespace Mitania
             });
             var presetCombo = new ComboBox
             {
-                Width = UiDockMaxVerticalFreeOffset,
+                Width = 260.0,
                 Height = 27,
                 Background = panelBrush,
                 Foreground = WpfBrushes.White,
@@ -286,7 +286,7 @@ namespace Mitania
                 Margin = new Thickness(10, 4, 10, 0)
             };
             optionsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.05, GridUnitType.Star) });
-            optionsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(RotationHandleOffset) });
+            optionsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18.0) });
             optionsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.2, GridUnitType.Star) });
             Grid.SetRow(optionsGrid, 2);
             root.Children.Add(optionsGrid);
@@ -340,11 +340,11 @@ namespace Mitania
                 initialSettings.CellsPerInch.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture));
             AddImagePanelField(layerFields, 1, "Celle per pollice", cellsBox, 0, 1);
             // A missing or zero DPI falls back to 318 and is clamped to 10–1000. Taking
-            // SvgMillimetresPerInch as 25.4, 318 DPI shows as an interval of 0.080 mm.
+            // MillimetersPerInch as 25.4, 318 DPI shows as an interval of 0.080 mm.
             var outputDpi = Math.Clamp(
                 initialSettings.OutputDpi <= 0 ? 318.0 : initialSettings.OutputDpi, 10.0, 1000.0);
             var intervalBox = CreateImagePanelTextBox(
-                (SvgMillimetresPerInch / outputDpi).ToString(
+                (MillimetersPerInch / outputDpi).ToString(
                     "0.000", System.Globalization.CultureInfo.CurrentCulture));
             AddImagePanelField(layerFields, 1, "Intervallo linea (mm)", intervalBox, 2, 3);
             var angleBox = CreateImagePanelTextBox(

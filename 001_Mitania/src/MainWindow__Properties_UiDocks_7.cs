@@ -479,7 +479,7 @@ public partial class MainWindow
             if (vertical)
             {
                 ZoomSlider.Orientation = System.Windows.Controls.Orientation.Vertical;
-                ZoomSlider.Width = WorkspaceViewPadding;
+                ZoomSlider.Width = 24.0;
                 ZoomSlider.Height = 118;
                 ZoomSlider.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
                 ZoomSlider.VerticalAlignment = System.Windows.VerticalAlignment.Center;
@@ -487,7 +487,7 @@ public partial class MainWindow
             else
             {
                 ZoomSlider.Orientation = System.Windows.Controls.Orientation.Horizontal;
-                ZoomSlider.Width = UiDockMaxVerticalFreeOffset;
+                ZoomSlider.Width = 260.0;
                 ZoomSlider.Height = double.NaN;
                 ZoomSlider.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 ZoomSlider.VerticalAlignment = System.Windows.VerticalAlignment.Center;

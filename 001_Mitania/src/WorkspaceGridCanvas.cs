@@ -1376,8 +1376,8 @@ public sealed class WorkspaceGridCanvas : SKElement
         }
 
         // The crosshair arms reach 11 px from the target on each side.
-        canvas.DrawLine(x - RulerLabelTextSizePx, y, x + RulerLabelTextSizePx, y, _pointMoveTargetPaint);
-        canvas.DrawLine(x, y - RulerLabelTextSizePx, x, y + RulerLabelTextSizePx, _pointMoveTargetPaint);
+        canvas.DrawLine(x - 11f, y, x + 11f, y, _pointMoveTargetPaint);
+        canvas.DrawLine(x, y - 11f, x, y + 11f, _pointMoveTargetPaint);
         canvas.DrawCircle(x, y, 6, _pointMoveTargetPaint);
 
         if (ShowPointMoveLabels)
@@ -1602,10 +1602,10 @@ public sealed class WorkspaceGridCanvas : SKElement
                 var worldY = row * gridStepMm;
                 var pixelY = PixelCenter(DipToPixel(offsetY + worldY * scale, pixelsPerDipY));
                 var paint = isMajor ? _majorGridPaint : _minorGridPaint;
-                var markerHalf = isMajor ? 2.2f : CameraOverlaySelectionStrokeBoost;
+                var markerHalf = isMajor ? 2.2f : 1.35f;
                 if (GridVisualStyle == WorkspaceGridVisualStyle.Dots)
                 {
-                    canvas.DrawCircle(pixelX, pixelY, isMajor ? CameraOverlaySelectionStrokeBoost : 0.8f, paint);
+                    canvas.DrawCircle(pixelX, pixelY, isMajor ? 1.35f : 0.8f, paint);
                 }
                 else
                 {
@@ -2196,7 +2196,7 @@ public sealed class WorkspaceGridCanvas : SKElement
             1,
             2,
             5,
-            DefaultGridStepMm,
+            10,
             20,
             25,
             40,
@@ -2221,7 +2221,7 @@ public sealed class WorkspaceGridCanvas : SKElement
         // Above the 2000 mm table entry, the step is rounded up to 2, 5 or 10 times a power of
         // ten. Example: a minimum of 3300 mm gives magnitude 1000, normalized 3.3, and therefore a
         // 5000 mm step.
-        var magnitude = Math.Pow(DefaultGridStepMm, Math.Floor(Math.Log10(minimumStepMm)));
+        var magnitude = Math.Pow(10.0, Math.Floor(Math.Log10(minimumStepMm)));
         var normalized = minimumStepMm / magnitude;
         return (normalized <= 2 ? 2 : normalized <= 5 ? 5 : 10) * magnitude;
     }
