@@ -601,7 +601,7 @@ public partial class MainWindow
         // The zoom floor of 1 means that when zoomed out, the offset never grows past the
         // configured distance in canvas units.
         var zoomScale = Math.Max(1d, GetWorkspaceZoomScale());
-        var configuredDistance = Math.Clamp(_uiPreferences.RectangleCornerRadiusHandleDistancePixels, 2d, MaximumRectangleCornerRadiusHandleDistancePixels);
+        var configuredDistance = Math.Clamp(_uiPreferences.RectangleCornerRadiusHandleDistancePixels, MinimumRectangleCornerRadiusHandleDistancePixels, MaximumRectangleCornerRadiusHandleDistancePixels);
         return configuredDistance / zoomScale;
     }
 
