@@ -86,7 +86,7 @@ public partial class MainWindow
         stateBox.Child = new TextBlock
         {
             Text = _perforationRuntimeEnabled
-                ? Loc.F("Dynamic.036", System.Runtime.CompilerServices.FormattableStringFactory.Create("Stato attuale: ATTIVO | tratto {0} mm | spazio {1} mm", Fmt(_perforationRuntimeCutMm), Fmt(_perforationRuntimeGapMm)))
+                ? Loc.F("Dynamic.036", $"Stato attuale: ATTIVO | tratto {Fmt(_perforationRuntimeCutMm)} mm | spazio {Fmt(_perforationRuntimeGapMm)} mm")
                 : Loc.K("CAM.Perforation.StateDisabled"),
             Foreground = primaryText,
             TextWrapping = TextWrapping.Wrap
@@ -217,7 +217,7 @@ public partial class MainWindow
             // and enabled state untouched.
             if (!TryParseDoubleInRange(cutBox.Text, MinPerforationLaserMm, MaxPerforationLaserMm, out double cut))
             {
-                MessageBox.Show(Loc.F("Dynamic.037", System.Runtime.CompilerServices.FormattableStringFactory.Create("Inserisci un tratto tagliato valido tra {0} e {1} mm.", Fmt(MinPerforationLaserMm), Fmt(MaxPerforationLaserMm))), Loc.T("Perforation mode"),
+                MessageBox.Show(Loc.F("Dynamic.037", $"Inserisci un tratto tagliato valido tra {Fmt(MinPerforationLaserMm)} e {Fmt(MaxPerforationLaserMm)} mm."), Loc.T("Perforation mode"),
                     MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 return;
@@ -225,7 +225,7 @@ public partial class MainWindow
 
             if (!TryParseDoubleInRange(gapBox.Text, MinPerforationLaserMm, MaxPerforationLaserMm, out double gap))
             {
-                MessageBox.Show(Loc.F("Dynamic.038", System.Runtime.CompilerServices.FormattableStringFactory.Create("Inserisci uno spazio non tagliato valido tra {0} e {1} mm.", Fmt(MinPerforationLaserMm), Fmt(MaxPerforationLaserMm))), Loc.T("Perforation mode"),
+                MessageBox.Show(Loc.F("Dynamic.038", $"Inserisci uno spazio non tagliato valido tra {Fmt(MinPerforationLaserMm)} e {Fmt(MaxPerforationLaserMm)} mm."), Loc.T("Perforation mode"),
                     MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 return;
@@ -319,7 +319,7 @@ public partial class MainWindow
         stateBox.Child = new TextBlock
         {
             Text = _cutTabsRuntimeEnabled
-                ? Loc.F("Dynamic.038", System.Runtime.CompilerServices.FormattableStringFactory.Create("Stato attuale: ATTIVI | larghezza {0} mm | numero {1}", Fmt(_cutTabsRuntimeWidthMm), _cutTabsRuntimeCount.ToString(System.Globalization.CultureInfo.InvariantCulture)))
+                ? Loc.F("Dynamic.038", $"Stato attuale: ATTIVI | larghezza {Fmt(_cutTabsRuntimeWidthMm)} mm | numero {_cutTabsRuntimeCount.ToString(System.Globalization.CultureInfo.InvariantCulture)}")
                 : Loc.K("CAM.Tabs.StateDisabled"),
             Foreground = primaryText,
             TextWrapping = TextWrapping.Wrap
@@ -460,7 +460,7 @@ public partial class MainWindow
         {
             if (!TryParseDoubleInRange(widthBox.Text, MinCutTabsWidthMm, MaxCutTabsWidthMm, out double width))
             {
-                MessageBox.Show(Loc.F("Dynamic.041", System.Runtime.CompilerServices.FormattableStringFactory.Create("Inserisci una larghezza tab valida tra {0} e {1} mm.", Fmt(MinCutTabsWidthMm), Fmt(MaxCutTabsWidthMm))), Loc.T("Tabs / ponticelli"),
+                MessageBox.Show(Loc.F("Dynamic.041", $"Inserisci una larghezza tab valida tra {Fmt(MinCutTabsWidthMm)} e {Fmt(MaxCutTabsWidthMm)} mm."), Loc.T("Tabs / ponticelli"),
                     MessageBoxButton.OK, MessageBoxImage.Warning);
 
                 return;

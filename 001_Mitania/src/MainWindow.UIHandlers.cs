@@ -889,7 +889,7 @@ namespace Mitania
             // Recorded only after a successful duplicate, so Repeat replays the last command that
             // actually ran.
             StoreLastDuplicateAutoCommand();
-            UpdateStatus(Loc.F("Status.097", System.Runtime.CompilerServices.FormattableStringFactory.Create("Duplicati {0} oggetti con offset X{1} Y{2} mm.", new object[] { duplicated.Count, Fmt(uniqueOffset.X), Fmt(uniqueOffset.Y) })));
+            UpdateStatus(Loc.F("Status.097", $"Duplicati {duplicated.Count} oggetti con offset X{Fmt(uniqueOffset.X)} Y{Fmt(uniqueOffset.Y)} mm."));
         }
 
         private void RepeatLastDuplicateArray_Click(object sender, RoutedEventArgs e)
@@ -978,7 +978,7 @@ namespace Mitania
             QueueSkiaWorkspaceRenderRefresh();
             // Stores the same auto command again so further repeats keep working.
             StoreLastDuplicateAutoCommand();
-            UpdateStatus(Loc.F("Status.098", System.Runtime.CompilerServices.FormattableStringFactory.Create("Ripetuta duplicazione automatica: creati {0} oggetti con offset X{1} Y{2} mm.", new object[] { duplicated.Count, Fmt(uniqueOffset.X), Fmt(uniqueOffset.Y) })));
+            UpdateStatus(Loc.F("Status.098", $"Ripetuta duplicazione automatica: creati {duplicated.Count} oggetti con offset X{Fmt(uniqueOffset.X)} Y{Fmt(uniqueOffset.Y)} mm."));
         }
 
         /// <summary>

@@ -390,7 +390,7 @@ namespace Mitania
                 string text = (machineConfiguration.ScanningOffsetEnabled ? "attiva" : "disattivata");
                 // Two real speeds are needed before a range can be shown. With fewer, the summary
                 // reports the table as uncalibrated.
-                scanOffsetSummary.Text = ((list.Count >= 2) ? Loc.F("Dynamic.105", System.Runtime.CompilerServices.FormattableStringFactory.Create("Compensazione {0} · {1} velocità misurate · interpolazione/estrapolazione da {2} a {3}.", text, list.Count, MainWindow.FormatSpeedForUnitWithFeed(list[0].SpeedMmMin, MainWindow.ReadSpeedUnitComboBox(speedUnitBox)), MainWindow.FormatSpeedForUnitWithFeed(list[list.Count - 1].SpeedMmMin, MainWindow.ReadSpeedUnitComboBox(speedUnitBox)))) : ("Compensazione " + text + " · tabella non calibrata. Servono almeno due velocità reali oltre al punto zero."));
+                scanOffsetSummary.Text = ((list.Count >= 2) ? Loc.F("Dynamic.105", $"Compensazione {text} · {list.Count} velocità misurate · interpolazione/estrapolazione da {MainWindow.FormatSpeedForUnitWithFeed(list[0].SpeedMmMin, MainWindow.ReadSpeedUnitComboBox(speedUnitBox))} a {MainWindow.FormatSpeedForUnitWithFeed(list[list.Count - 1].SpeedMmMin, MainWindow.ReadSpeedUnitComboBox(speedUnitBox))}.") : ("Compensazione " + text + " · tabella non calibrata. Servono almeno due velocità reali oltre al punto zero."));
             }
 
             internal void RefreshCo2TechnicalControls()
