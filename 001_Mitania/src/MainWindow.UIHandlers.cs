@@ -40,7 +40,7 @@ namespace Mitania
     public partial class MainWindow
     {
         // ==========================================================
-        // NESTING AVANZATO V3
+        // NESTING AVANZATO
         // Ogni nuovo oggetto viene
         // provato in più punti e cerca il miglior buco disponibile.
         // Tenta anche l'inserimento iniziale a 90°.
