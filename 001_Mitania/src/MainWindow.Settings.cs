@@ -17,7 +17,7 @@ private sealed partial class SettingsDialogState
     /// Puts every settings control back to its factory value. Only the controls change here;
     /// whatever reads them back takes over from there.
     /// </summary>
-    private void OnResetSettingsDefaultsClick(object a, RoutedEventArgs b)
+    private void OnResetSettingsDefaultsClick(object sender, RoutedEventArgs e)
     {
         themeCombo.SelectedIndex = 0;
         showMachineSidebarCheck.IsChecked = false;
@@ -209,7 +209,7 @@ private sealed partial class SettingsDialogState
         RefreshUpdateTexts();
     }
 
-    private void OnSettingsCancelClick(object a, RoutedEventArgs b)
+    private void OnSettingsCancelClick(object sender, RoutedEventArgs e)
     {
         // Setting DialogResult closes the dialog, so the font scale is restored first. Any scale
         // previewed while the dialog was open is dropped.
@@ -217,7 +217,7 @@ private sealed partial class SettingsDialogState
         dialog.DialogResult = false;
     }
 
-    private void OnSettingsDialogClosed(object a, EventArgs b)
+    private void OnSettingsDialogClosed(object sender, EventArgs e)
     {
         // A null DialogResult (closed from the title bar or with Esc) counts as false. Only a
         // confirmed close keeps the scale changed in the dialog.
@@ -227,7 +227,7 @@ private sealed partial class SettingsDialogState
         }
     }
 
-    private async void OnUpdateNowClick(object a, RoutedEventArgs b)
+    private async void OnUpdateNowClick(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -237,9 +237,9 @@ private sealed partial class SettingsDialogState
             Mouse.OverrideCursor = Cursors.Wait;
             // The resolved manifest source is written back, so the saved config shows the source
             // that was actually queried.
-            string text = GetEffectiveUpdateManifestSource(owner._appConfig.Update.ManifestSource);
-            owner._appConfig.Update.ManifestSource = text;
-            UpdateCheckResult? updateCheckResult = await owner.CheckForUpdatesAsync(text);
+            string manifestSource = GetEffectiveUpdateManifestSource(owner._appConfig.Update.ManifestSource);
+            owner._appConfig.Update.ManifestSource = manifestSource;
+            UpdateCheckResult? updateCheckResult = await owner.CheckForUpdatesAsync(manifestSource);
             // The check result and timestamp are saved before the user is asked anything. A "no
             // update" result or a cancelled prompt still leaves a record of the check.
             owner.ApplyUpdateCheckResultToConfig(updateCheckResult);
@@ -253,8 +253,8 @@ private sealed partial class SettingsDialogState
             }
             // Blank or whitespace-only notes are replaced by a fixed message, so the prompt never
             // shows an empty notes section.
-            string text2 = (string.IsNullOrWhiteSpace(updateCheckResult.Notes) ? "Nessuna nota di aggiornamento disponibile." : updateCheckResult.Notes.Trim());
-            if (LocalizedMessageBox.Show(dialog, Loc.F("È disponibile la versione {0}.\n\nNote aggiornamento:\n{1}\n\nPremi OK per scaricare e installare automaticamente l'aggiornamento.", updateCheckResult.AvailableVersion, text2), "Aggiornamento disponibile", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) != MessageBoxResult.OK)
+            string notes = (string.IsNullOrWhiteSpace(updateCheckResult.Notes) ? "Nessuna nota di aggiornamento disponibile." : updateCheckResult.Notes.Trim());
+            if (LocalizedMessageBox.Show(dialog, Loc.F("È disponibile la versione {0}.\n\nNote aggiornamento:\n{1}\n\nPremi OK per scaricare e installare automaticamente l'aggiornamento.", updateCheckResult.AvailableVersion, notes), "Aggiornamento disponibile", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) != MessageBoxResult.OK)
             {
                 return;
             }
@@ -262,10 +262,10 @@ private sealed partial class SettingsDialogState
             // download, which takes the expected SHA-256.
             string downloadUrl = updateCheckResult.DownloadUrl.Trim();
             string expectedSha256 = updateCheckResult.ExpectedSha256.Trim();
-            string text3 = await owner.DownloadUpdatePackageAsync(downloadUrl, expectedSha256);
+            string packagePath = await owner.DownloadUpdatePackageAsync(downloadUrl, expectedSha256);
             // The package path is saved as soon as the download returns. It stays on record even
             // if the updater is then missing and the method returns.
-            owner._appConfig.Update.LastDownloadedPackagePath = text3;
+            owner._appConfig.Update.LastDownloadedPackagePath = packagePath;
             owner._appConfig.Update.LastStatus = "Pacchetto aggiornamento scaricato e pronto per l'installazione.";
             owner._appConfig.LastUpdatedUtc = DateTime.UtcNow;
             owner.SaveAppConfigurationToDisk();
@@ -282,7 +282,7 @@ private sealed partial class SettingsDialogState
             owner._appConfig.Update.LastStatus = "Pacchetto scaricato. Avvio updater esterno: se Windows chiede autorizzazione, premi Sì o Esegui comunque.";
             owner.SaveAppConfigurationToDisk();
             RefreshUpdateTexts();
-            owner.LaunchExternalUpdater(text3, externalUpdaterExecutablePath);
+            owner.LaunchExternalUpdater(packagePath, externalUpdaterExecutablePath);
             // A true result stops the Closed handler from undoing the font scale. The window's own
             // Close is queued on the dispatcher, so it runs only after this handler and the
             // finally block have finished.
@@ -291,14 +291,14 @@ private sealed partial class SettingsDialogState
         }
         catch (Exception ex)
         {
-            string text2 = owner.BuildUpdateFailureMessage(ex);
+            string failureMessage = owner.BuildUpdateFailureMessage(ex);
             // A failure updates only the last-checked time. LastUpdatedUtc keeps the time of the
             // last successful step.
             owner._appConfig.Update.LastCheckedUtc = DateTime.UtcNow;
-            owner._appConfig.Update.LastStatus = text2;
+            owner._appConfig.Update.LastStatus = failureMessage;
             owner.SaveAppConfigurationToDisk();
             RefreshUpdateTexts();
-            LocalizedMessageBox.Show(dialog, text2, "Aggiornamento non installato", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            LocalizedMessageBox.Show(dialog, failureMessage, "Aggiornamento non installato", MessageBoxButton.OK, MessageBoxImage.Exclamation);
         }
         finally
         {

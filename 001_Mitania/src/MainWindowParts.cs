@@ -140,40 +140,40 @@ namespace Mitania
                 wizardStatusText.Text = string.Empty;
                 // Commas become dots and the text is parsed invariantly, so "12,5" reads as 12.5.
                 // Text with grouping like "1.234,5" fails and is rejected.
-                if (!double.TryParse((widthBox.Text ?? string.Empty).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var num) || num <= 0.0)
+                if (!double.TryParse((widthBox.Text ?? string.Empty).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var workAreaWidthMm) || workAreaWidthMm <= 0.0)
                 {
                     // Every failed check returns the wizard to step index 1 and stops before any
                     // configuration value is written.
                     wizardStatusText.Text = Loc.T("Inserisci una larghezza area valida maggiore di zero."); currentStep = 1; RefreshWizardStepVisibility(); return;
                 }
-                if (!double.TryParse((heightBox.Text ?? string.Empty).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var num2) || num2 <= 0.0)
+                if (!double.TryParse((heightBox.Text ?? string.Empty).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var workAreaHeightMm) || workAreaHeightMm <= 0.0)
                 {
                     wizardStatusText.Text = Loc.T("Inserisci un'altezza area valida maggiore di zero."); currentStep = 1; RefreshWizardStepVisibility(); return;
                 }
                 // Zero watts is accepted; only negative power is rejected.
-                if (!double.TryParse((powerWattsBox.Text ?? string.Empty).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var num3) || num3 < 0.0)
+                if (!double.TryParse((powerWattsBox.Text ?? string.Empty).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var nominalPowerWatts) || nominalPowerWatts < 0.0)
                 {
                     wizardStatusText.Text = Loc.T("Inserisci una potenza nominale valida."); currentStep = 1; RefreshWizardStepVisibility(); return;
                 }
                 // Parsed as an invariant integer with no comma replacement, so a decimal S-max
                 // fails.
-                if (!int.TryParse(maxSBoxWizard.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var num4) || num4 <= 0)
+                if (!int.TryParse(maxSBoxWizard.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var maxSValue) || maxSValue <= 0)
                 {
                     wizardStatusText.Text = Loc.T("Inserisci un valore S-max valido maggiore di zero."); currentStep = 1; RefreshWizardStepVisibility(); return;
                 }
-                string text = MainWindow.ReadSpeedUnitComboBox(speedUnitBoxWizard);
+                string speedUnitMode = MainWindow.ReadSpeedUnitComboBox(speedUnitBoxWizard);
                 // Speeds are read in the selected unit, and the results are stored below in the
                 // mm/min fields.
-                if (!LaserSpeedUnits.TryParseDisplaySpeed(travelSpeedBoxWizard.Text, text, out var num5) || num5 <= 0.0)
+                if (!LaserSpeedUnits.TryParseDisplaySpeed(travelSpeedBoxWizard.Text, speedUnitMode, out var travelSpeedMmMin) || travelSpeedMmMin <= 0.0)
                 {
                     wizardStatusText.Text = Loc.T("Inserisci una velocità G0 valida maggiore di zero."); currentStep = 1; RefreshWizardStepVisibility(); return;
                 }
-                if (!LaserSpeedUnits.TryParseDisplaySpeed(frameSpeedBoxWizard.Text, text, out var num6) || num6 <= 0.0)
+                if (!LaserSpeedUnits.TryParseDisplaySpeed(frameSpeedBoxWizard.Text, speedUnitMode, out var frameSpeedMmMin) || frameSpeedMmMin <= 0.0)
                 {
                     wizardStatusText.Text = Loc.T("Inserisci una velocità test cornice valida maggiore di zero."); currentStep = 1; RefreshWizardStepVisibility(); return;
                 }
                 // Both limits are inclusive: 0.1 and 10 pass.
-                if (!double.TryParse((framePowerBoxWizard.Text ?? string.Empty).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var num7) || num7 < 0.1 || num7 > 10)
+                if (!double.TryParse((framePowerBoxWizard.Text ?? string.Empty).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var framePowerPercent) || framePowerPercent < 0.1 || framePowerPercent > 10)
                 {
                     wizardStatusText.Text = Loc.T("Inserisci una potenza test cornice tra 0,1% e 10%."); currentStep = 1; RefreshWizardStepVisibility(); return;
                 }
@@ -194,18 +194,18 @@ namespace Mitania
                 // Blank or whitespace-only names fall back to defaults; other names are trimmed.
                 hwq._appConfig.Machine.ProfileName = string.IsNullOrWhiteSpace(profileNameBox.Text) ? "Profilo principale" : profileNameBox.Text.Trim();
                 hwq._appConfig.Machine.MachineName = string.IsNullOrWhiteSpace(machineNameBox.Text) ? "Mitania Machine" : machineNameBox.Text.Trim();
-                hwq._appConfig.Machine.WorkAreaWidthMm = num;
-                hwq._appConfig.Machine.WorkAreaHeightMm = num2;
+                hwq._appConfig.Machine.WorkAreaWidthMm = workAreaWidthMm;
+                hwq._appConfig.Machine.WorkAreaHeightMm = workAreaHeightMm;
                 // An empty selection (-1) becomes origin 0.
                 hwq._appConfig.Machine.OriginIndex = Math.Clamp(originBox.SelectedIndex, 0, 3);
                 hwq._appConfig.Machine.LaserType = MainWindow.ReadLaserTypeComboBox(laserTypeBox);
-                hwq._appConfig.Machine.NominalPowerWatts = num3;
+                hwq._appConfig.Machine.NominalPowerWatts = nominalPowerWatts;
                 hwq._appConfig.Machine.ControllerType = "GRBL / ESP32";
-                hwq._appConfig.Machine.SpeedUnitMode = text;
+                hwq._appConfig.Machine.SpeedUnitMode = speedUnitMode;
                 // Falls back to 115200 when nothing is selected or the item is not an integer.
                 hwq._appConfig.Machine.DefaultBaudRate = (int.TryParse(baudBox.SelectedItem?.ToString(), out var result) ? result : 115200);
                 hwq._appConfig.Machine.PreferredPortName = MainWindow.ReadPreferredPortName(preferredPortBox);
-                hwq._appConfig.Machine.MaxSValue = num4;
+                hwq._appConfig.Machine.MaxSValue = maxSValue;
                 // The old mode must be read before the next line overwrites it, because the layer
                 // sync needs both the previous and the new value.
                 var old = MainWindow.NormalizeLayerLaserMode(hwq._appConfig.Machine.DefaultLaserMode);
@@ -213,9 +213,9 @@ namespace Mitania
                 // stores M4.
                 hwq._appConfig.Machine.DefaultLaserMode = ((laserModeBox.SelectedIndex == 1) ? LayerLaserModeM3 : LayerLaserModeM4);
                 hwq.SynchronizeDefaultWorkspaceLayersWithMachineLaserMode(old, hwq._appConfig.Machine.DefaultLaserMode);
-                hwq._appConfig.Machine.DefaultTravelSpeedMmMin = num5;
-                hwq._appConfig.Machine.DefaultFrameSpeedMmMin = num6;
-                hwq._appConfig.Machine.DefaultFramePowerPercent = num7;
+                hwq._appConfig.Machine.DefaultTravelSpeedMmMin = travelSpeedMmMin;
+                hwq._appConfig.Machine.DefaultFrameSpeedMmMin = frameSpeedMmMin;
+                hwq._appConfig.Machine.DefaultFramePowerPercent = framePowerPercent;
                 hwq._appConfig.Machine.HasAirAssist = airAssistAvailableCheck.IsChecked == true;
                 // Index 1 stores M7; every other index stores M8.
                 hwq._appConfig.Machine.AirAssistOnCommand = ((airAssistCommandBoxWizard.SelectedIndex == 1) ? "M7" : "M8");
@@ -386,19 +386,19 @@ namespace Mitania
                 // Points at or below 1e-6 mm/min, such as the zero point, are dropped, so the
                 // count only covers real measured speeds. The first and last remaining entries are
                 // shown as the range ends.
-                List<MainWindow.ScanningOffsetCalibrationPoint> list = MainWindow.NormalizeScanningOffsetCalibrationPoints(machineConfiguration.ScanningOffsetCalibrationPoints).Where((MainWindow.ScanningOffsetCalibrationPoint point) => point.SpeedMmMin > 1E-06).ToList();
-                string text = (machineConfiguration.ScanningOffsetEnabled ? "attiva" : "disattivata");
+                List<MainWindow.ScanningOffsetCalibrationPoint> measuredPoints = MainWindow.NormalizeScanningOffsetCalibrationPoints(machineConfiguration.ScanningOffsetCalibrationPoints).Where((MainWindow.ScanningOffsetCalibrationPoint point) => point.SpeedMmMin > 1E-06).ToList();
+                string stateText = (machineConfiguration.ScanningOffsetEnabled ? "attiva" : "disattivata");
                 // Two real speeds are needed before a range can be shown. With fewer, the summary
                 // reports the table as uncalibrated.
-                scanOffsetSummary.Text = ((list.Count >= 2) ? Loc.F("Dynamic.105", $"Compensazione {text} · {list.Count} velocità misurate · interpolazione/estrapolazione da {MainWindow.FormatSpeedForUnitWithFeed(list[0].SpeedMmMin, MainWindow.ReadSpeedUnitComboBox(speedUnitBox))} a {MainWindow.FormatSpeedForUnitWithFeed(list[list.Count - 1].SpeedMmMin, MainWindow.ReadSpeedUnitComboBox(speedUnitBox))}.") : ("Compensazione " + text + " · tabella non calibrata. Servono almeno due velocità reali oltre al punto zero."));
+                scanOffsetSummary.Text = ((measuredPoints.Count >= 2) ? Loc.F("Dynamic.105", $"Compensazione {stateText} · {measuredPoints.Count} velocità misurate · interpolazione/estrapolazione da {MainWindow.FormatSpeedForUnitWithFeed(measuredPoints[0].SpeedMmMin, MainWindow.ReadSpeedUnitComboBox(speedUnitBox))} a {MainWindow.FormatSpeedForUnitWithFeed(measuredPoints[measuredPoints.Count - 1].SpeedMmMin, MainWindow.ReadSpeedUnitComboBox(speedUnitBox))}.") : ("Compensazione " + stateText + " · tabella non calibrata. Servono almeno due velocità reali oltre al punto zero."));
             }
 
             internal void RefreshCo2TechnicalControls()
             {
-                bool flag = LaserSpeedUnits.IsCo2(MainWindow.ReadLaserTypeComboBox(laserTypeBox));
-                co2RasterOverscanBox.IsEnabled = flag;
-                co2FirmwareValidationCheck.IsEnabled = flag;
-                framePowerBox.IsEnabled = !flag;
+                bool isCo2 = LaserSpeedUnits.IsCo2(MainWindow.ReadLaserTypeComboBox(laserTypeBox));
+                co2RasterOverscanBox.IsEnabled = isCo2;
+                co2FirmwareValidationCheck.IsEnabled = isCo2;
+                framePowerBox.IsEnabled = !isCo2;
                 // Each refresh unchecks the low-power frame option, whatever the laser type. For
                 // CO2, the frame power box is disabled.
                 co2LowPowerFrameCheck.IsChecked = false;
@@ -408,11 +408,11 @@ namespace Mitania
             {
                 // The Tag holds the unit the speed boxes currently show, with mm/min when it is
                 // unset. Conversion always starts from this unit, not from the combo selection.
-                string text = (speedUnitBox.Tag as string) ?? "mm/min";
-                string text2 = LaserSpeedUnits.NormalizeSpeedUnitMode(requestedMode);
+                string shownMode = (speedUnitBox.Tag as string) ?? "mm/min";
+                string newMode = LaserSpeedUnits.NormalizeSpeedUnitMode(requestedMode);
                 // Returns when both the Tag and the combo already match. A second conversion of
                 // the same text would otherwise scale it twice.
-                if (text == text2 && MainWindow.IsSpeedUnitComboBoxSelectionMode(speedUnitBox, text2))
+                if (shownMode == newMode && MainWindow.IsSpeedUnitComboBoxSelectionMode(speedUnitBox, newMode))
                 {
                     return;
                 }
@@ -424,14 +424,14 @@ namespace Mitania
                 {
                     if (convertExistingValues)
                     {
-                        MainWindow.ConvertSpeedTextBoxUnit(travelSpeedBox, text, text2);
-                        MainWindow.ConvertSpeedTextBoxUnit(frameSpeedBox, text, text2);
+                        MainWindow.ConvertSpeedTextBoxUnit(travelSpeedBox, shownMode, newMode);
+                        MainWindow.ConvertSpeedTextBoxUnit(frameSpeedBox, shownMode, newMode);
                     }
-                    MainWindow.SelectSpeedUnitComboBox(speedUnitBox, text2);
+                    MainWindow.SelectSpeedUnitComboBox(speedUnitBox, newMode);
                     // The Tag is updated only after conversion, so it names the unit of the text
                     // now in the boxes.
-                    speedUnitBox.Tag = text2;
-                    travelSpeedBox.ToolTip = ((!LaserSpeedUnits.IsMmSec(text2)) ? "Valore mostrato e salvato per GRBL come mm/min." : "Valore mostrato in mm/s. Il G-code userà F in mm/min.");
+                    speedUnitBox.Tag = newMode;
+                    travelSpeedBox.ToolTip = ((!LaserSpeedUnits.IsMmSec(newMode)) ? "Valore mostrato e salvato per GRBL come mm/min." : "Valore mostrato in mm/s. Il G-code userà F in mm/min.");
                     frameSpeedBox.ToolTip = travelSpeedBox.ToolTip;
                 }
                 finally

@@ -557,7 +557,7 @@ internal static class Program
 
         public static UpdaterArguments Parse(string[] args)
         {
-            var dictionary = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+            var options = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
             for (var i = 0; i < args.Length; i++)
             {
                 var key = args[i];
@@ -570,20 +570,20 @@ internal static class Program
                     ? args[++i]
                     : null;
 
-                dictionary[key] = value;
+                options[key] = value;
             }
 
             int? processId = null;
-            if (dictionary.TryGetValue("--process-id", out var rawProcessId) && int.TryParse(rawProcessId, out var parsedProcessId))
+            if (options.TryGetValue("--process-id", out var rawProcessId) && int.TryParse(rawProcessId, out var parsedProcessId))
             {
                 processId = parsedProcessId;
             }
 
             return new UpdaterArguments
             {
-                PackagePath = dictionary.TryGetValue("--package", out var package) ? package : null,
-                TargetDirectory = dictionary.TryGetValue("--target", out var target) ? target : null,
-                RestartExecutable = dictionary.TryGetValue("--restart", out var restart) ? restart : null,
+                PackagePath = options.TryGetValue("--package", out var package) ? package : null,
+                TargetDirectory = options.TryGetValue("--target", out var target) ? target : null,
+                RestartExecutable = options.TryGetValue("--restart", out var restart) ? restart : null,
                 ProcessId = processId
             };
         }
