@@ -1696,12 +1696,12 @@ public sealed class WorkspaceGridCanvas : SKElement
         // clamped to the nearest of these.
         var corner = Math.Clamp(MachineOriginIndex, 0, 3);
         var isRight = corner is 2 or 3;
-        var isBottom = corner is 1 or 3;
+        var isTop = corner is 1 or 3;
         var worldX = isRight ? workspaceWidth : 0;
         // In world coordinates Y grows downward, so a bottom-origin corner maps to worldY 0 and a
         // top-origin corner maps to workspaceHeight. This inversion is kept as written because the
         // axis arrows below rely on it.
-        var worldY = isBottom ? 0 : workspaceHeight;
+        var worldY = isTop ? 0 : workspaceHeight;
         var pixelX = (float)DipToPixel(offsetX + worldX * scale, pixelsPerDipX);
         var pixelY = (float)DipToPixel(offsetY + worldY * scale, pixelsPerDipY);
 
@@ -1721,7 +1721,7 @@ public sealed class WorkspaceGridCanvas : SKElement
         // origin is on the right. Y is drawn with the sign derived from isBottom, using the same
         // mapping as worldY above.
         var xDirection = isRight ? -1f : 1f;
-        var yDirection = isBottom ? 1f : -1f;
+        var yDirection = isTop ? 1f : -1f;
         const float axisLength = 42f;
         DrawAxisArrow(canvas, pixelX, pixelY, pixelX + axisLength * xDirection, pixelY, "X", xDirection, 0);
         DrawAxisArrow(canvas, pixelX, pixelY, pixelX, pixelY + axisLength * yDirection, "Y", 0, yDirection);
