@@ -1691,16 +1691,16 @@ public sealed class WorkspaceGridCanvas : SKElement
             return;
         }
 
-        // MachineOriginIndex selects the corner: 0 is top-left, 1 is bottom-left, 2 is top-right
-        // and 3 is bottom-right, as derived from isRight and isBottom. Values outside 0..3 are
+        // MachineOriginIndex selects the corner as the origin combo does: 0 is bottom-left, 1 is
+        // top-left, 2 is bottom-right and 3 is top-right. Values outside 0..3 are
         // clamped to the nearest of these.
         var corner = Math.Clamp(MachineOriginIndex, 0, 3);
         var isRight = corner is 2 or 3;
         var isTop = corner is 1 or 3;
         var worldX = isRight ? workspaceWidth : 0;
-        // In world coordinates Y grows downward, so a bottom-origin corner maps to worldY 0 and a
-        // top-origin corner maps to workspaceHeight. This inversion is kept as written because the
-        // axis arrows below rely on it.
+        // In world coordinates Y grows downward, so a top corner maps to worldY 0 and a bottom
+        // corner maps to workspaceHeight, the same corners GetMachineHomePointInCanvasCoordinates
+        // gives.
         var worldY = isTop ? 0 : workspaceHeight;
         var pixelX = (float)DipToPixel(offsetX + worldX * scale, pixelsPerDipX);
         var pixelY = (float)DipToPixel(offsetY + worldY * scale, pixelsPerDipY);
@@ -1718,8 +1718,8 @@ public sealed class WorkspaceGridCanvas : SKElement
         }
 
         // The arrows point from the origin corner into the workspace. X points right unless the
-        // origin is on the right. Y is drawn with the sign derived from isBottom, using the same
-        // mapping as worldY above.
+        // origin is on the right. Y points down from a top corner and up from a bottom
+        // corner.
         var xDirection = isRight ? -1f : 1f;
         var yDirection = isTop ? 1f : -1f;
         const float axisLength = 42f;
