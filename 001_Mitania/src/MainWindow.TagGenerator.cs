@@ -486,13 +486,13 @@ public partial class MainWindow
         var textHeight = Math.Max(1, naturalSize.Height);
         var naturalAspect = Math.Max(0.05, textWidth / textHeight);
 
-        var holeTopLeave = settings.HasHole && settings.HoleSideIndex == 0 ? settings.HoleOffset + holeRadius + holeSeparation + offset : 0;
+        var holeLeftLeave = settings.HasHole && settings.HoleSideIndex == 0 ? settings.HoleOffset + holeRadius + holeSeparation + offset : 0;
         var holeRightLeave = settings.HasHole && settings.HoleSideIndex == 1 ? settings.HoleOffset + holeRadius + holeSeparation + offset : 0;
-        var holeBottomLeave = settings.HasHole && settings.HoleSideIndex == 2 ? settings.HoleOffset + holeRadius + holeSeparation + offset : 0;
-        var holeLeftLeave = settings.HasHole && settings.HoleSideIndex == 3 ? settings.HoleOffset + holeRadius + holeSeparation + offset : 0;
+        var holeTopLeave = settings.HasHole && settings.HoleSideIndex == 2 ? settings.HoleOffset + holeRadius + holeSeparation + offset : 0;
+        var holeBottomLeave = settings.HasHole && settings.HoleSideIndex == 3 ? settings.HoleOffset + holeRadius + holeSeparation + offset : 0;
 
-        var availableWidth = Math.Max(1, settings.Width - (settings.TextMargin * 2) - holeTopLeave - holeRightLeave);
-        var availableHeight = Math.Max(1, settings.Height - (settings.TextMargin * 2) - holeBottomLeave - holeLeftLeave);
+        var availableWidth = Math.Max(1, settings.Width - (settings.TextMargin * 2) - holeLeftLeave - holeRightLeave);
+        var availableHeight = Math.Max(1, settings.Height - (settings.TextMargin * 2) - holeTopLeave - holeBottomLeave);
         var requestedHeight = Math.Max(1, settings.FontSize);
         var requestedWidth = Math.Max(1, naturalAspect * requestedHeight);
         var scale = Math.Min(1, Math.Min(availableWidth / requestedWidth, availableHeight / requestedHeight));
@@ -503,15 +503,15 @@ public partial class MainWindow
 
         // This value is the scaled text width and becomes the Width of the returned rect.
         // effectiveFontSize becomes its Height.
-        var effectiveTextHeight = Math.Max(1, requestedWidth * scale);
+        var effectiveTextWidth = Math.Max(1, requestedWidth * scale);
         var effectiveFontSize = Math.Max(1, requestedHeight * scale);
-        var textLeft = x + settings.TextMargin + holeTopLeave;
-        var textTop = y + settings.TextMargin + holeBottomLeave;
-        var textAvailableWidth = Math.Max(effectiveTextHeight, settings.Width - (settings.TextMargin * 2) - holeTopLeave - holeRightLeave);
-        var textAvailableHeight = Math.Max(effectiveFontSize, settings.Height - (settings.TextMargin * 2) - holeBottomLeave - holeLeftLeave);
-        var textLeftAligned = textLeft + ((textAvailableWidth - effectiveTextHeight) / 2d);
+        var textLeft = x + settings.TextMargin + holeLeftLeave;
+        var textTop = y + settings.TextMargin + holeTopLeave;
+        var textAvailableWidth = Math.Max(effectiveTextWidth, settings.Width - (settings.TextMargin * 2) - holeLeftLeave - holeRightLeave);
+        var textAvailableHeight = Math.Max(effectiveFontSize, settings.Height - (settings.TextMargin * 2) - holeTopLeave - holeBottomLeave);
+        var textLeftAligned = textLeft + ((textAvailableWidth - effectiveTextWidth) / 2d);
         var textTopAligned = textTop + ((textAvailableHeight - effectiveFontSize) / 2d);
-        return new Rect(textLeftAligned, textTopAligned, effectiveTextHeight, effectiveFontSize);
+        return new Rect(textLeftAligned, textTopAligned, effectiveTextWidth, effectiveFontSize);
     }
 
     private void AddSingleTextOffsetKeychainItems(
