@@ -540,7 +540,7 @@ public partial class MainWindow
         // The preference is clamped to 8..200 px, scaled, kept at 8 px or more, and converted to
         // canvas units. For example, 40 px at scale 0.5 and zoom 2 gives 10 units above the top
         // center.
-        var configuredDistance = Math.Clamp(_uiPreferences.RotationHandleDistancePixels, 8d, 200d);
+        var configuredDistance = Math.Clamp(_uiPreferences.RotationHandleDistancePixels, MinimumRotationHandleDistancePixels, MaximumRotationHandleDistancePixels);
         var desiredScreenOffset = Math.Max(8d, configuredDistance * adaptiveScale);
         double workspaceOffset = desiredScreenOffset / GetWorkspaceZoomScale();
         return new Point(bounds.Left + (bounds.Width / 2d), bounds.Top - workspaceOffset);
@@ -548,7 +548,7 @@ public partial class MainWindow
 
     private double GetTextCurveHandleBaseOffsetCanvas()
     {
-        var configured = Math.Clamp(_uiPreferences.CurveHandleDistancePixels, 8d, 200d);
+        var configured = Math.Clamp(_uiPreferences.CurveHandleDistancePixels, MinimumCurveHandleDistancePixels, MaximumCurveHandleDistancePixels);
         return configured / GetWorkspaceZoomScale();
     }
 

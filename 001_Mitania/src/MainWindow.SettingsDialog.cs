@@ -203,9 +203,9 @@ public partial class MainWindow
         // in steps of 2: 8, 10, 12 and so on.
         rotationHandleDistanceSlider = new Slider
         {
-            Minimum = 8.0,
-            Maximum = 200.0,
-            Value = Math.Clamp(owner._uiPreferences.RotationHandleDistancePixels, 8.0, 200.0),
+            Minimum = MinimumRotationHandleDistancePixels,
+            Maximum = MaximumRotationHandleDistancePixels,
+            Value = Math.Clamp(owner._uiPreferences.RotationHandleDistancePixels, MinimumRotationHandleDistancePixels, MaximumRotationHandleDistancePixels),
             TickFrequency = 2.0,
             IsSnapToTickEnabled = true,
             SmallChange = 2.0,
@@ -231,11 +231,11 @@ public partial class MainWindow
         // Runs from 2 up to MaximumRectangleCornerRadiusHandleDistancePixels in 1 px steps.
         cornerRadiusHandleDistanceSlider = new Slider
         {
-            Minimum = 2.0,
+            Minimum = MinimumRectangleCornerRadiusHandleDistancePixels,
             Maximum = MaximumRectangleCornerRadiusHandleDistancePixels,
             Value = Math.Clamp(
                 owner._uiPreferences.RectangleCornerRadiusHandleDistancePixels,
-                2.0,
+                MinimumRectangleCornerRadiusHandleDistancePixels,
                 MaximumRectangleCornerRadiusHandleDistancePixels),
             TickFrequency = 1.0,
             IsSnapToTickEnabled = true,
@@ -259,9 +259,9 @@ public partial class MainWindow
 
         curveHandleDistanceSlider = new Slider
         {
-            Minimum = 8.0,
-            Maximum = 200.0,
-            Value = Math.Clamp(owner._uiPreferences.CurveHandleDistancePixels, 8.0, 200.0),
+            Minimum = MinimumCurveHandleDistancePixels,
+            Maximum = MaximumCurveHandleDistancePixels,
+            Value = Math.Clamp(owner._uiPreferences.CurveHandleDistancePixels, MinimumCurveHandleDistancePixels, MaximumCurveHandleDistancePixels),
             TickFrequency = 2.0,
             IsSnapToTickEnabled = true,
             SmallChange = 2.0,

@@ -63,7 +63,7 @@ public partial class MainWindow
     {
         Rect bounds = quad.Bounds;
         double scale = GetSelectionAdornmentScale(bounds);
-        double gap = Math.Clamp(_uiPreferences.RotationHandleDistancePixels, 8, 200);
+        double gap = Math.Clamp(_uiPreferences.RotationHandleDistancePixels, MinimumRotationHandleDistancePixels, MaximumRotationHandleDistancePixels);
         double screenDistance = Math.Max(8, gap * scale);
         double documentDistance = screenDistance / GetWorkspaceZoomScale();
         Point start = quad.TopCenter;
