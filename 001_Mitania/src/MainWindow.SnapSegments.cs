@@ -346,7 +346,7 @@ public partial class MainWindow
         var snapDistance = maxDistance ?? GetSnapToleranceMm();
         if (IsStickyObjectSnapActive())
         {
-            snapDistance *= NodeDragExternalSnapDistance;
+            snapDistance *= 2.5;
         }
 
         var bestPoint = canvasPoint;
@@ -560,7 +560,7 @@ public partial class MainWindow
             return false;
         }
 
-        var tolerance = GetSnapToleranceMm() * (IsStickyObjectSnapActive() ? NodeDragExternalSnapDistance : 1.0);
+        var tolerance = GetSnapToleranceMm() * (IsStickyObjectSnapActive() ? 2.5 : 1.0);
         var bestDistance = tolerance;
         var bestKind = CadSnapKind.None;
         var bestAnchor = _dragStartCanvasPoint;
@@ -687,7 +687,7 @@ public partial class MainWindow
             return false;
         }
 
-        var tolerance = GetSnapToleranceMm() * NodeDragExternalSnapDistance;
+        var tolerance = GetSnapToleranceMm() * 2.5;
         var movedX = new[] { movedBounds.Left, movedBounds.Left + movedBounds.Width * 0.5, movedBounds.Right };
         var movedY = new[] { movedBounds.Top, movedBounds.Top + movedBounds.Height * 0.5, movedBounds.Bottom };
 
