@@ -122,11 +122,11 @@ public partial class MainWindow
             var ry = Math.Max(0, raw.Height * 0.5);
             var previous = new Point();
 
-            // The constant is used as the chord count. The loop is inclusive so the last chord
+            // The ellipse is drawn as 64 chords. The loop is inclusive so the last chord
             // returns to angle 2π, and step 0 only seeds the previous point.
-            for (var step = 0; step <= FourWayNodeLooseMatchTolerance; step++)
+            for (var step = 0; step <= 64; step++)
             {
-                var angle = Math.PI * 2 * step / FourWayNodeLooseMatchTolerance;
+                var angle = Math.PI * 2 * step / 64.0;
                 var point = new Point(
                     center.X + Math.Cos(angle) * rx,
                     center.Y + Math.Sin(angle) * ry);
@@ -346,7 +346,7 @@ public partial class MainWindow
         var snapDistance = maxDistance ?? GetSnapToleranceMm();
         if (IsStickyObjectSnapActive())
         {
-            snapDistance *= NodeDragExternalSnapDistance;
+            snapDistance *= 2.5;
         }
 
         var bestPoint = canvasPoint;
@@ -560,7 +560,7 @@ public partial class MainWindow
             return false;
         }
 
-        var tolerance = GetSnapToleranceMm() * (IsStickyObjectSnapActive() ? NodeDragExternalSnapDistance : 1.0);
+        var tolerance = GetSnapToleranceMm() * (IsStickyObjectSnapActive() ? 2.5 : 1.0);
         var bestDistance = tolerance;
         var bestKind = CadSnapKind.None;
         var bestAnchor = _dragStartCanvasPoint;
@@ -687,7 +687,7 @@ public partial class MainWindow
             return false;
         }
 
-        var tolerance = GetSnapToleranceMm() * NodeDragExternalSnapDistance;
+        var tolerance = GetSnapToleranceMm() * 2.5;
         var movedX = new[] { movedBounds.Left, movedBounds.Left + movedBounds.Width * 0.5, movedBounds.Right };
         var movedY = new[] { movedBounds.Top, movedBounds.Top + movedBounds.Height * 0.5, movedBounds.Bottom };
 

@@ -1376,8 +1376,8 @@ public sealed class WorkspaceGridCanvas : SKElement
         }
 
         // The crosshair arms reach 11 px from the target on each side.
-        canvas.DrawLine(x - RulerLabelTextSizePx, y, x + RulerLabelTextSizePx, y, _pointMoveTargetPaint);
-        canvas.DrawLine(x, y - RulerLabelTextSizePx, x, y + RulerLabelTextSizePx, _pointMoveTargetPaint);
+        canvas.DrawLine(x - 11f, y, x + 11f, y, _pointMoveTargetPaint);
+        canvas.DrawLine(x, y - 11f, x, y + 11f, _pointMoveTargetPaint);
         canvas.DrawCircle(x, y, 6, _pointMoveTargetPaint);
 
         if (ShowPointMoveLabels)
@@ -1602,10 +1602,10 @@ public sealed class WorkspaceGridCanvas : SKElement
                 var worldY = row * gridStepMm;
                 var pixelY = PixelCenter(DipToPixel(offsetY + worldY * scale, pixelsPerDipY));
                 var paint = isMajor ? _majorGridPaint : _minorGridPaint;
-                var markerHalf = isMajor ? 2.2f : CameraOverlaySelectionStrokeBoost;
+                var markerHalf = isMajor ? 2.2f : 1.35f;
                 if (GridVisualStyle == WorkspaceGridVisualStyle.Dots)
                 {
-                    canvas.DrawCircle(pixelX, pixelY, isMajor ? CameraOverlaySelectionStrokeBoost : 0.8f, paint);
+                    canvas.DrawCircle(pixelX, pixelY, isMajor ? 1.35f : 0.8f, paint);
                 }
                 else
                 {
@@ -1691,17 +1691,17 @@ public sealed class WorkspaceGridCanvas : SKElement
             return;
         }
 
-        // MachineOriginIndex selects the corner: 0 is top-left, 1 is bottom-left, 2 is top-right
-        // and 3 is bottom-right, as derived from isRight and isBottom. Values outside 0..3 are
+        // MachineOriginIndex selects the corner as the origin combo does: 0 is bottom-left, 1 is
+        // top-left, 2 is bottom-right and 3 is top-right. Values outside 0..3 are
         // clamped to the nearest of these.
         var corner = Math.Clamp(MachineOriginIndex, 0, 3);
         var isRight = corner is 2 or 3;
-        var isBottom = corner is 1 or 3;
+        var isTop = corner is 1 or 3;
         var worldX = isRight ? workspaceWidth : 0;
-        // In world coordinates Y grows downward, so a bottom-origin corner maps to worldY 0 and a
-        // top-origin corner maps to workspaceHeight. This inversion is kept as written because the
-        // axis arrows below rely on it.
-        var worldY = isBottom ? 0 : workspaceHeight;
+        // In world coordinates Y grows downward, so a top corner maps to worldY 0 and a bottom
+        // corner maps to workspaceHeight, the same corners GetMachineHomePointInCanvasCoordinates
+        // gives.
+        var worldY = isTop ? 0 : workspaceHeight;
         var pixelX = (float)DipToPixel(offsetX + worldX * scale, pixelsPerDipX);
         var pixelY = (float)DipToPixel(offsetY + worldY * scale, pixelsPerDipY);
 
@@ -1718,10 +1718,10 @@ public sealed class WorkspaceGridCanvas : SKElement
         }
 
         // The arrows point from the origin corner into the workspace. X points right unless the
-        // origin is on the right. Y is drawn with the sign derived from isBottom, using the same
-        // mapping as worldY above.
+        // origin is on the right. Y points down from a top corner and up from a bottom
+        // corner.
         var xDirection = isRight ? -1f : 1f;
-        var yDirection = isBottom ? 1f : -1f;
+        var yDirection = isTop ? 1f : -1f;
         const float axisLength = 42f;
         DrawAxisArrow(canvas, pixelX, pixelY, pixelX + axisLength * xDirection, pixelY, "X", xDirection, 0);
         DrawAxisArrow(canvas, pixelX, pixelY, pixelX, pixelY + axisLength * yDirection, "Y", 0, yDirection);
@@ -2196,7 +2196,7 @@ public sealed class WorkspaceGridCanvas : SKElement
             1,
             2,
             5,
-            DefaultGridStepMm,
+            10,
             20,
             25,
             40,
@@ -2221,7 +2221,7 @@ public sealed class WorkspaceGridCanvas : SKElement
         // Above the 2000 mm table entry, the step is rounded up to 2, 5 or 10 times a power of
         // ten. Example: a minimum of 3300 mm gives magnitude 1000, normalized 3.3, and therefore a
         // 5000 mm step.
-        var magnitude = Math.Pow(DefaultGridStepMm, Math.Floor(Math.Log10(minimumStepMm)));
+        var magnitude = Math.Pow(10.0, Math.Floor(Math.Log10(minimumStepMm)));
         var normalized = minimumStepMm / magnitude;
         return (normalized <= 2 ? 2 : normalized <= 5 ? 5 : 10) * magnitude;
     }
