@@ -121,7 +121,7 @@ namespace Mitania
                 {
                     // The dialog is seeded from the field's current text. An empty field falls
                     // back to the automatic brush's colour.
-                    string current = bkw(colorBox);
+                    string current = GetColorBoxTagText(colorBox);
                     try
                     {
                         if (!string.IsNullOrWhiteSpace(current))
@@ -222,7 +222,7 @@ namespace Mitania
             }
         }
 
-        private sealed partial class kq
+        private sealed partial class AssemblyPreview3DState
         {
             public MainWindow owner;
             public CheckBox isolatePairCheckBox;
@@ -623,7 +623,7 @@ namespace Mitania
             internal void RotationGizmoMouseDown(object sender, MouseButtonEventArgs args)
             {
                 gizmoLastMouse = args.GetPosition(rotationGizmoCanvas);
-                gizmoAxisMode = bgq(gizmoLastMouse.Value);
+                gizmoAxisMode = HitTestRotationGizmoAxis(gizmoLastMouse.Value);
                 // Capturing the mouse keeps the drag going when the pointer leaves the gizmo.
                 rotationGizmo.CaptureMouse();
                 args.Handled = true;

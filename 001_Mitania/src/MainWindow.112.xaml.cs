@@ -328,8 +328,8 @@ namespace Mitania
                     {
                         lines.Add("; Tabs taglio: non applicati (" + GetCutTabsSkipReason(options, plannedPath, path) + ")");
                     }
-                    // The merged path replaces the original only when bnj returns true.
-                    if (bnj(path, out List<Point> mergedPath, out int mergedCount))
+                    // The merged path replaces the original only when TryRemoveRedundantPathPoints returns true.
+                    if (TryRemoveRedundantPathPoints(path, out List<Point> mergedPath, out int mergedCount))
                     {
                         path = mergedPath;
                         if (mergedCount > 0)
@@ -415,7 +415,7 @@ namespace Mitania
                 }
 
                 var angleGroups = segments
-                    .GroupBy(segment => bnk(segment.AngleRadians))
+                    .GroupBy(segment => GetUndirectedAngleKey(segment.AngleRadians))
                     .Select(group =>
                     {
                         // The angle is doubled before averaging so that directions near 0 and near
@@ -433,9 +433,9 @@ namespace Mitania
                         var normal = new Vector(-axis.Y, axis.X);
                         List<MachineEngraveProjectedSegment> projected = group.Select(segment =>
                         {
-                            double firstU = bnl(segment.First, axis);
-                            double secondU = bnl(segment.Second, axis);
-                            // The values from bnl along the axis decide which end is stored as
+                            double firstU = ProjectOntoAxis(segment.First, axis);
+                            double secondU = ProjectOntoAxis(segment.Second, axis);
+                            // The values from ProjectOntoAxis along the axis decide which end is stored as
                             // low. The row key is the mean of both ends projected on the normal.
                             bool firstIsLow = firstU <= secondU;
                             return new MachineEngraveProjectedSegment(
@@ -443,7 +443,7 @@ namespace Mitania
                                 firstIsLow ? segment.Second : segment.First,
                                 Math.Min(firstU, secondU),
                                 Math.Max(firstU, secondU),
-                                (bnl(segment.First, normal) + bnl(segment.Second, normal)) / 2d,
+                                (ProjectOntoAxis(segment.First, normal) + ProjectOntoAxis(segment.Second, normal)) / 2d,
                                 segment.Settings,
                                 segment.SourceIndex);
                         }).ToList();
@@ -471,7 +471,7 @@ namespace Mitania
                     foreach (var angleGroup in angleGroups)
                     {
                         Vector axis = angleGroup.Axis;
-                        var rows = bnm(angleGroup.Segments);
+                        var rows = GroupSegmentsIntoRows(angleGroup.Segments);
                         if (rows.Count == 0)
                         {
                             continue;

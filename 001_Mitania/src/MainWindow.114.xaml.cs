@@ -663,11 +663,11 @@ public partial class MainWindow
 		}
 	}
 
-	private sealed partial class ug
+	private sealed partial class JobTimeEstimateAccumulator
 	{
 		public LaserJobOptions options;
 
-		public MainWindow jex;
+		public MainWindow owner;
 
 		public LaserJobSummary summary;
 
@@ -688,7 +688,7 @@ public partial class MainWindow
 			double defaultSpeed = (useEngraveSpeed ? options.EngraveWorkSpeed : options.WorkSpeed);
 			// A per-path speed override takes precedence over the operation's default.
 			double workSpeed = plannedPath.WorkSpeedOverride ?? defaultSpeed;
-			List<System.Windows.Point> machinePath = jex.ConvertCanvasPathToJobMachinePath(plannedPath.CanvasPath, options, summary.Bounds);
+			List<System.Windows.Point> machinePath = owner.ConvertCanvasPathToJobMachinePath(plannedPath.CanvasPath, options, summary.Bounds);
 			// Checked before simplification, because simplifying can change the point count. There
 			// must be exactly one override per segment, so 5 points need 4 overrides, and an empty
 			// override list never counts.
@@ -700,7 +700,7 @@ public partial class MainWindow
 			{
 				return;
 			}
-			jex.PrepareScanningPathForEmission(plannedPath, options, workSpeed, machinePath, null, hasSegmentPowerOverrides);
+			owner.PrepareScanningPathForEmission(plannedPath, options, workSpeed, machinePath, null, hasSegmentPowerOverrides);
 			double travelDistance = (machinePath[0] - currentPosition).Length;
 			// Moves of 0.001 mm or less are ignored and are not counted as rapids.
 			if (travelDistance > 0.001)

@@ -55,7 +55,7 @@ namespace Mitania
             UpdateZoomText();
         }
 
-        private sealed partial class xg
+        private sealed partial class RemoteLayerStateBuilder
         {
             /// <summary>
             /// Builds the state of one layer that the remote canvas view shows. WorkSpeed goes
@@ -63,7 +63,7 @@ namespace Mitania
             /// value in display units, not in the stored unit. The move flags use the layer's
             /// position in movableLayers, not in orderedLayers.
             /// </summary>
-            internal LiveCanvas.LiveCanvasLayerControlState jlj(MainWindow.WorkspaceLayer layer)
+            internal LiveCanvas.LiveCanvasLayerControlState BuildRemoteLayerState(MainWindow.WorkspaceLayer layer)
             {
                 // Passes is reported as at least 1, so a stored 0 or negative count shows as 1.
                 // Solo is true when this layer is visible and every other layer in orderedLayers
@@ -100,24 +100,24 @@ namespace Mitania
         }
 
         /// <summary>
-        /// Holds one layer for id tests. jlk matches that layer, jll matches every other layer, and
-        /// jlm matches items placed on it. All three compare ids ordinally.
+        /// Holds one layer for id tests. IsSameLayer matches that layer, IsOtherLayer matches every other layer, and
+        /// IsItemOnLayer matches items placed on it. All three compare ids ordinally.
         /// </summary>
-        private sealed class xh
+        private sealed class LayerIdMatcher
         {
             public MainWindow.WorkspaceLayer layer;
 
-            internal bool jlk(MainWindow.WorkspaceLayer candidate)
+            internal bool IsSameLayer(MainWindow.WorkspaceLayer candidate)
             {
                 return string.Equals(candidate.Id, layer.Id, StringComparison.Ordinal);
             }
 
-            internal bool jll(MainWindow.WorkspaceLayer candidate)
+            internal bool IsOtherLayer(MainWindow.WorkspaceLayer candidate)
             {
                 return !string.Equals(candidate.Id, layer.Id, StringComparison.Ordinal);
             }
 
-            internal bool jlm(MainWindow.WorkspaceItem item)
+            internal bool IsItemOnLayer(MainWindow.WorkspaceItem item)
             {
                 return string.Equals(item.LayerId, layer.Id, StringComparison.Ordinal);
             }
@@ -125,13 +125,13 @@ namespace Mitania
 
         /// <summary>
         /// Holds one layer and tests whether an item is placed on it, using the same ordinal
-        /// comparison as xh.jlm.
+        /// comparison as LayerIdMatcher.IsItemOnLayer.
         /// </summary>
-        private sealed class xi
+        private sealed class LayerItemMatcher
         {
             public MainWindow.WorkspaceLayer layer;
 
-            internal bool jln(MainWindow.WorkspaceItem item)
+            internal bool IsItemOnHeldLayer(MainWindow.WorkspaceItem item)
             {
                 return string.Equals(item.LayerId, layer.Id, StringComparison.Ordinal);
             }
@@ -140,13 +140,13 @@ namespace Mitania
         /// <summary>
         /// State used while the remote command list is built. idle, hasSelection and the other
         /// flags are fields read each time an enabled callback runs, so the callbacks see whatever
-        /// was last stored in them. Callbacks that read jls members, such as the tool, the undo
+        /// was last stored in them. Callbacks that read owner members, such as the tool, the undo
         /// stack or the clipboard item, see the window's live state. A command that checks both
         /// kinds mixes stored and live values.
         /// </summary>
-        private sealed class xl
+        private sealed class RemoteCommandListBuilder
         {
-            public MainWindow jls;
+            public MainWindow owner;
             public List<MainWindow.MobileRemoteCommandDefinition> commands;
             public bool idle;
             public bool hasSelection;
@@ -163,9 +163,9 @@ namespace Mitania
             /// active. Ids are not checked here, so registering the same id twice gives two
             /// entries.
             /// </summary>
-            internal void jlt(string category, string id, string label, string icon, Action execute, string description = "", Func<bool> enabled = null, Func<bool> active = null, bool danger = false, bool hold = false, ProductFeature? feature = null)
+            internal void AddCommand(string category, string id, string label, string icon, Action execute, string description = "", Func<bool> enabled = null, Func<bool> active = null, bool danger = false, bool hold = false, ProductFeature? feature = null)
             {
-                if (feature.HasValue && !jls.IsProFeatureAvailable(feature.Value))
+                if (feature.HasValue && !owner.IsProFeatureAvailable(feature.Value))
                 {
                     return;
                 }
@@ -190,117 +190,117 @@ namespace Mitania
             /// all match. kind defaults to Polygon, so a five-pointed star does not light the
             /// pentagon button, and the pentagon does not light the star.
             /// </summary>
-            internal bool jlu(int sides, MainWindow.RegularShapeKind kind = MainWindow.RegularShapeKind.Polygon)
+            internal bool IsRegularShapeToolActive(int sides, MainWindow.RegularShapeKind kind = MainWindow.RegularShapeKind.Polygon)
             {
                 // The tool, side count and kind are read live from the window at each check.
-                return jls._currentTool == MainWindow.WorkspaceTool.RegularPolygon &&
-                    jls._regularPolygonSides == sides &&
-                    jls._regularShapeKind == kind;
+                return owner._currentTool == MainWindow.WorkspaceTool.RegularPolygon &&
+                    owner._regularPolygonSides == sides &&
+                    owner._regularShapeKind == kind;
             }
 
-            internal void jlv()
+            internal void RunSelectTool()
             {
-                jls.SetCurrentTool(MainWindow.WorkspaceTool.Select);
+                owner.SetCurrentTool(MainWindow.WorkspaceTool.Select);
             }
 
-            internal bool jlw()
-            {
-                return idle;
-            }
-
-            internal bool jlx()
-            {
-                return jls._currentTool == MainWindow.WorkspaceTool.Select;
-            }
-
-            internal void jly()
-            {
-                jls.SetCurrentTool(MainWindow.WorkspaceTool.Pan);
-            }
-
-            internal bool jlz()
+            internal bool CanSelectTool()
             {
                 return idle;
             }
 
-            internal bool jma()
+            internal bool IsSelectToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Pan;
+                return owner._currentTool == MainWindow.WorkspaceTool.Select;
             }
 
-            internal void jmb()
+            internal void RunPanTool()
             {
-                jls.SetCurrentTool(MainWindow.WorkspaceTool.Line);
+                owner.SetCurrentTool(MainWindow.WorkspaceTool.Pan);
             }
 
-            internal bool jmc()
+            internal bool CanPanTool()
             {
                 return idle;
             }
 
-            internal bool jmd()
+            internal bool IsPanToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Line;
+                return owner._currentTool == MainWindow.WorkspaceTool.Pan;
             }
 
-            internal void jme()
+            internal void RunLineTool()
             {
-                jls.SetCurrentTool(MainWindow.WorkspaceTool.Text);
+                owner.SetCurrentTool(MainWindow.WorkspaceTool.Line);
             }
 
-            internal bool jmf()
+            internal bool CanLineTool()
             {
                 return idle;
             }
 
-            internal bool jmg()
+            internal bool IsLineToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Text;
+                return owner._currentTool == MainWindow.WorkspaceTool.Line;
             }
 
-            internal void jmh()
+            internal void RunTextTool()
             {
-                jls.SetCurrentTool(MainWindow.WorkspaceTool.Scissor);
+                owner.SetCurrentTool(MainWindow.WorkspaceTool.Text);
             }
 
-            internal bool jmi()
+            internal bool CanTextTool()
             {
                 return idle;
             }
 
-            internal bool jmj()
+            internal bool IsTextToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Scissor;
+                return owner._currentTool == MainWindow.WorkspaceTool.Text;
             }
 
-            internal void jmk()
+            internal void RunScissorTool()
             {
-                jls.SetCurrentTool(MainWindow.WorkspaceTool.Nodes);
+                owner.SetCurrentTool(MainWindow.WorkspaceTool.Scissor);
             }
 
-            internal bool jml()
+            internal bool CanScissorTool()
             {
                 return idle;
             }
 
-            internal bool jmm()
+            internal bool IsScissorToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Nodes;
+                return owner._currentTool == MainWindow.WorkspaceTool.Scissor;
+            }
+
+            internal void RunNodesTool()
+            {
+                owner.SetCurrentTool(MainWindow.WorkspaceTool.Nodes);
+            }
+
+            internal bool CanNodesTool()
+            {
+                return idle;
+            }
+
+            internal bool IsNodesToolActive()
+            {
+                return owner._currentTool == MainWindow.WorkspaceTool.Nodes;
             }
 
             /// <summary>
             /// Both measurement sub-modes are cleared before switching to Measure, so this command
-            /// enters plain measuring. jmp reports plain measuring as active only while neither
+            /// enters plain measuring. IsMeasureToolActive reports plain measuring as active only while neither
             /// sub-mode flag is set.
             /// </summary>
-            internal void jmn()
+            internal void RunMeasureTool()
             {
-                jls.ResetDirectAngleMeasurementState();
-                jls.ResetAutomaticLineMeasurementState();
-                jls.SetCurrentTool(MainWindow.WorkspaceTool.Measure);
+                owner.ResetDirectAngleMeasurementState();
+                owner.ResetAutomaticLineMeasurementState();
+                owner.SetCurrentTool(MainWindow.WorkspaceTool.Measure);
             }
 
-            internal bool jmo()
+            internal bool CanMeasureTool()
             {
                 return idle;
             }
@@ -310,835 +310,835 @@ namespace Mitania
             /// which one shows active. If both flags are set, both sub-mode commands show active
             /// and the plain one does not.
             /// </summary>
-            internal bool jmp()
+            internal bool IsMeasureToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Measure && !jls._directAngleMeasurementActive && !jls._automaticLineMeasurementActive;
+                return owner._currentTool == MainWindow.WorkspaceTool.Measure && !owner._directAngleMeasurementActive && !owner._automaticLineMeasurementActive;
             }
 
-            internal bool jmq()
+            internal bool CanLineMeasureTool()
             {
                 return idle;
             }
 
-            internal bool jmr()
+            internal bool IsLineMeasureToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Measure && jls._automaticLineMeasurementActive;
+                return owner._currentTool == MainWindow.WorkspaceTool.Measure && owner._automaticLineMeasurementActive;
             }
 
-            internal bool jms()
+            internal bool CanAngleMeasureTool()
             {
                 return idle;
             }
 
-            internal bool jmt()
+            internal bool IsAngleMeasureToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Measure && jls._directAngleMeasurementActive;
+                return owner._currentTool == MainWindow.WorkspaceTool.Measure && owner._directAngleMeasurementActive;
             }
 
-            internal void jmu()
+            internal void RunRectangleTool()
             {
-                jls.SetCurrentTool(MainWindow.WorkspaceTool.Rectangle);
+                owner.SetCurrentTool(MainWindow.WorkspaceTool.Rectangle);
             }
 
-            internal bool jmv()
+            internal bool CanRectangleTool()
             {
                 return idle;
             }
 
-            internal bool jmw()
+            internal bool IsRectangleToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Rectangle;
+                return owner._currentTool == MainWindow.WorkspaceTool.Rectangle;
             }
 
-            internal void jmx()
+            internal void RunCircleTool()
             {
-                jls.SetCurrentTool(MainWindow.WorkspaceTool.Circle);
+                owner.SetCurrentTool(MainWindow.WorkspaceTool.Circle);
             }
 
-            internal bool jmy()
+            internal bool CanCircleTool()
             {
                 return idle;
             }
 
-            internal bool jmz()
+            internal bool IsCircleToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Circle;
+                return owner._currentTool == MainWindow.WorkspaceTool.Circle;
             }
 
-            internal void jna()
+            internal void RunEllipseTool()
             {
-                jls.SetCurrentTool(MainWindow.WorkspaceTool.Ellipse);
+                owner.SetCurrentTool(MainWindow.WorkspaceTool.Ellipse);
             }
 
-            internal bool jnb()
+            internal bool CanEllipseTool()
             {
                 return idle;
             }
 
-            internal bool jnc()
+            internal bool IsEllipseToolActive()
             {
-                return jls._currentTool == MainWindow.WorkspaceTool.Ellipse;
+                return owner._currentTool == MainWindow.WorkspaceTool.Ellipse;
             }
 
-            internal void jnd()
+            internal void RunTriangleTool()
             {
-                jls.SetRegularPolygonTool(3);
+                owner.SetRegularPolygonTool(3);
             }
 
-            internal bool jne()
+            internal bool CanTriangleTool()
             {
                 return idle;
             }
 
-            internal bool jnf()
+            internal bool IsTriangleToolActive()
             {
-                return jlu(3);
+                return IsRegularShapeToolActive(3);
             }
 
-            internal void jng()
+            internal void RunPentagonTool()
             {
-                jls.SetRegularPolygonTool(5);
+                owner.SetRegularPolygonTool(5);
             }
 
-            internal bool jnh()
+            internal bool CanPentagonTool()
             {
                 return idle;
             }
 
-            internal bool jni()
+            internal bool IsPentagonToolActive()
             {
-                return jlu(5);
+                return IsRegularShapeToolActive(5);
             }
 
-            internal void jnj()
+            internal void RunHexagonTool()
             {
-                jls.SetRegularPolygonTool(6);
+                owner.SetRegularPolygonTool(6);
             }
 
-            internal bool jnk()
+            internal bool CanHexagonTool()
             {
                 return idle;
             }
 
-            internal bool jnl()
+            internal bool IsHexagonToolActive()
             {
-                return jlu(6);
+                return IsRegularShapeToolActive(6);
             }
 
-            internal void jnm()
+            internal void RunOctagonTool()
             {
-                jls.SetRegularPolygonTool(8);
+                owner.SetRegularPolygonTool(8);
             }
 
-            internal bool jnn()
+            internal bool CanOctagonTool()
             {
                 return idle;
             }
 
-            internal bool jno()
+            internal bool IsOctagonToolActive()
             {
-                return jlu(8);
+                return IsRegularShapeToolActive(8);
             }
 
             /// <summary>
-            /// The side count here and the one checked in jnr use the same value, 10. If only one of
+            /// The side count here and the one checked in IsDecagonToolActive use the same value, 10. If only one of
             /// them changes, the button no longer lights after it is pressed.
             /// </summary>
-            internal void jnp()
+            internal void RunDecagonTool()
             {
-                jls.SetRegularPolygonTool(10);
+                owner.SetRegularPolygonTool(10);
             }
 
-            internal bool jnq()
+            internal bool CanDecagonTool()
             {
                 return idle;
             }
 
-            internal bool jnr()
+            internal bool IsDecagonToolActive()
             {
-                return jlu(10);
+                return IsRegularShapeToolActive(10);
             }
 
             /// <summary>
-            /// false selects the single star. Its active check in jnu expects five sides and the
+            /// false selects the single star. Its active check in IsStarToolActive expects five sides and the
             /// Star kind.
             /// </summary>
-            internal void jns()
+            internal void RunStarTool()
             {
-                jls.SetRegularStarTool(false);
+                owner.SetRegularStarTool(false);
             }
 
-            internal bool jnt()
+            internal bool CanStarTool()
             {
                 return idle;
             }
 
-            internal bool jnu()
+            internal bool IsStarToolActive()
             {
-                return jlu(5, MainWindow.RegularShapeKind.Star);
+                return IsRegularShapeToolActive(5, MainWindow.RegularShapeKind.Star);
             }
 
             /// <summary>
-            /// true selects the double star. Its active check in jnx expects
+            /// true selects the double star. Its active check in IsDoubleStarToolActive expects
             /// 10 sides and the DoubleStar kind.
             /// </summary>
-            internal void jnv()
+            internal void RunDoubleStarTool()
             {
-                jls.SetRegularStarTool(true);
+                owner.SetRegularStarTool(true);
             }
 
-            internal bool jnw()
+            internal bool CanDoubleStarTool()
             {
                 return idle;
             }
 
-            internal bool jnx()
+            internal bool IsDoubleStarToolActive()
             {
-                return jlu(10, MainWindow.RegularShapeKind.DoubleStar);
+                return IsRegularShapeToolActive(10, MainWindow.RegularShapeKind.DoubleStar);
             }
 
             /// <summary>
             /// Calls the desktop click handler with the window as sender and a new RoutedEventArgs,
             /// so the remote and the desktop run the same handler.
             /// </summary>
-            internal void jny()
+            internal void RunUndo()
             {
-                jls.Undo_Click(jls, new RoutedEventArgs());
+                owner.Undo_Click(owner, new RoutedEventArgs());
             }
 
             /// <summary>
             /// Undo is offered only when the undo stack holds an entry. The stack is read live,
             /// while idle is the stored flag.
             /// </summary>
-            internal bool jnz()
+            internal bool CanUndo()
             {
-                return idle && jls._undoStack.Count > 0;
+                return idle && owner._undoStack.Count > 0;
             }
 
-            internal void joa()
+            internal void RunRedo()
             {
-                jls.Redo_Click(jls, new RoutedEventArgs());
+                owner.Redo_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool joc()
+            internal bool CanRedo()
             {
-                return idle && jls._redoStack.Count > 0;
+                return idle && owner._redoStack.Count > 0;
             }
 
-            internal void jod()
+            internal void RunSelectAll()
             {
-                jls.SelectAllWorkspaceItems_Click(jls, new RoutedEventArgs());
+                owner.SelectAllWorkspaceItems_Click(owner, new RoutedEventArgs());
             }
 
             /// <summary>
             /// Select all needs at least one visible item, so a workspace that holds only hidden
             /// items leaves it disabled.
             /// </summary>
-            internal bool joe()
+            internal bool CanSelectAll()
             {
-                return idle && jls._workspaceItems.Any(jls.IsItemVisible);
+                return idle && owner._workspaceItems.Any(owner.IsItemVisible);
             }
 
-            internal void jof()
+            internal void RunDeselectAll()
             {
-                jls.DeselectAllWorkspaceItems_Click(jls, new RoutedEventArgs());
+                owner.DeselectAllWorkspaceItems_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jog()
+            internal bool CanDeselectAll()
             {
                 return idle && hasSelection;
             }
 
-            internal void joh()
+            internal void RunCopy()
             {
-                jls.CopySelection_Click(jls, new RoutedEventArgs());
+                owner.CopySelection_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool joi()
+            internal bool CanCopy()
             {
                 return idle && hasSelection;
             }
 
-            internal void joj()
+            internal void RunPaste()
             {
-                jls.PasteSelection_Click(jls, new RoutedEventArgs());
+                owner.PasteSelection_Click(owner, new RoutedEventArgs());
             }
 
             /// <summary>
             /// Paste depends on _clipboardItem being set, not on a selection.
             /// </summary>
-            internal bool jok()
+            internal bool CanPaste()
             {
-                return idle && jls._clipboardItem != null;
+                return idle && owner._clipboardItem != null;
             }
 
-            internal void jol()
+            internal void RunDuplicate()
             {
-                jls.DuplicateSelectionGroup_Click(jls, new RoutedEventArgs());
+                owner.DuplicateSelectionGroup_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jom()
-            {
-                return idle && hasSelection;
-            }
-
-            internal void jon()
-            {
-                jls.GroupSelectedObjects_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool joo()
-            {
-                return idle && jls.CanGroupSelectedObjects(jls.GetSelectedItems());
-            }
-
-            internal void jop()
-            {
-                jls.UngroupSelectedObjects_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool joq()
-            {
-                return idle && jls.CanUngroupSelectedObjects(jls.GetSelectedItems());
-            }
-
-            internal void jor()
-            {
-                jls.DeleteSelection_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jos()
+            internal bool CanDuplicate()
             {
                 return idle && hasSelection;
             }
 
-            internal void jot()
+            internal void RunGroup()
             {
-                jls.BringForward_Click(jls, new RoutedEventArgs());
+                owner.GroupSelectedObjects_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jou()
+            internal bool CanGroup()
+            {
+                return idle && owner.CanGroupSelectedObjects(owner.GetSelectedItems());
+            }
+
+            internal void RunUngroup()
+            {
+                owner.UngroupSelectedObjects_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanUngroup()
+            {
+                return idle && owner.CanUngroupSelectedObjects(owner.GetSelectedItems());
+            }
+
+            internal void RunDelete()
+            {
+                owner.DeleteSelection_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanDelete()
             {
                 return idle && hasSelection;
             }
 
-            internal void jov()
+            internal void RunBringForward()
             {
-                jls.SendBackward_Click(jls, new RoutedEventArgs());
+                owner.BringForward_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jow()
+            internal bool CanBringForward()
             {
                 return idle && hasSelection;
             }
 
-            internal void jox()
+            internal void RunSendBackward()
             {
-                jls.CloseSelectedPath_Click(jls, new RoutedEventArgs());
+                owner.SendBackward_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool joy()
+            internal bool CanSendBackward()
+            {
+                return idle && hasSelection;
+            }
+
+            internal void RunClosePath()
+            {
+                owner.CloseSelectedPath_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanClosePath()
             {
                 return idle && nodeTool;
             }
 
-            internal void joz()
+            internal void RunOpenPath()
             {
-                jls.OpenSelectedPath_Click(jls, new RoutedEventArgs());
+                owner.OpenSelectedPath_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jpa()
+            internal bool CanOpenPath()
             {
                 return idle && nodeTool;
             }
 
-            internal void jpb()
+            internal void RunSplitAtNode()
             {
-                jls.SplitSelectedPathAtNode_Click(jls, new RoutedEventArgs());
+                owner.SplitSelectedPathAtNode_Click(owner, new RoutedEventArgs());
             }
 
             /// <summary>
             /// Splitting needs at least one selected node.
             /// </summary>
-            internal bool jpc()
+            internal bool CanSplitAtNode()
             {
                 return idle && nodeTool && selectedNodeCount > 0;
             }
 
-            internal void jpd()
+            internal void RunJoinPaths()
             {
-                jls.JoinSelectedOpenPaths_Click(jls, new RoutedEventArgs());
+                owner.JoinSelectedOpenPaths_Click(owner, new RoutedEventArgs());
             }
 
             /// <summary>
             /// Joining reads the current tool live instead of the stored nodeTool flag, and it
             /// needs hasTwoSelections.
             /// </summary>
-            internal bool jpe()
+            internal bool CanJoinPaths()
             {
-                return idle && jls._currentTool == MainWindow.WorkspaceTool.Nodes && hasTwoSelections;
+                return idle && owner._currentTool == MainWindow.WorkspaceTool.Nodes && hasTwoSelections;
             }
 
-            internal void jpf()
+            internal void RunReversePath()
             {
-                jls.ReverseSelectedPath_Click(jls, new RoutedEventArgs());
+                owner.ReverseSelectedPath_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jpg()
-            {
-                return idle && nodeTool;
-            }
-
-            internal void jph()
-            {
-                jls.SimplifySelectedPath_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jpi()
+            internal bool CanReversePath()
             {
                 return idle && nodeTool;
             }
 
-            internal void jpj()
+            internal void RunSimplifyPath()
             {
-                jls.ConvertSelectedPathToBezier_Click(jls, new RoutedEventArgs());
+                owner.SimplifySelectedPath_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jpk()
-            {
-                return idle && nodeTool;
-            }
-
-            internal void jpl()
-            {
-                jls.FlattenSelectedBezierPath_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jpm()
+            internal bool CanSimplifyPath()
             {
                 return idle && nodeTool;
             }
 
-            internal void jpn()
+            internal void RunConvertToBezier()
             {
-                jls.SetSelectedBezierNodesCorner_Click(jls, new RoutedEventArgs());
+                owner.ConvertSelectedPathToBezier_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jpo()
+            internal bool CanConvertToBezier()
+            {
+                return idle && nodeTool;
+            }
+
+            internal void RunFlattenCurves()
+            {
+                owner.FlattenSelectedBezierPath_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanFlattenCurves()
+            {
+                return idle && nodeTool;
+            }
+
+            internal void RunSetNodesCorner()
+            {
+                owner.SetSelectedBezierNodesCorner_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanSetNodesCorner()
             {
                 return idle && nodeTool && selectedNodeCount > 0;
             }
 
-            internal void jpp()
+            internal void RunSetNodesSmooth()
             {
-                jls.SetSelectedBezierNodesSmooth_Click(jls, new RoutedEventArgs());
+                owner.SetSelectedBezierNodesSmooth_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jpq()
+            internal bool CanSetNodesSmooth()
             {
                 return idle && nodeTool && selectedNodeCount > 0;
             }
 
-            internal void jpr()
+            internal void RunSetNodesSymmetric()
             {
-                jls.SetSelectedBezierNodesSymmetric_Click(jls, new RoutedEventArgs());
+                owner.SetSelectedBezierNodesSymmetric_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jps()
+            internal bool CanSetNodesSymmetric()
             {
                 return idle && nodeTool && selectedNodeCount > 0;
             }
 
-            internal void jpt()
+            internal void RunAlignNodesHorizontal()
             {
-                jls.AlignSelectedNodesHorizontal_Click(jls, new RoutedEventArgs());
+                owner.AlignSelectedNodesHorizontal_Click(owner, new RoutedEventArgs());
             }
 
             /// <summary>
             /// Aligning nodes needs at least two selected nodes.
             /// </summary>
-            internal bool jpu()
+            internal bool CanAlignNodesHorizontal()
             {
                 return idle && nodeTool && selectedNodeCount >= 2;
             }
 
-            internal void jpv()
+            internal void RunAlignNodesVertical()
             {
-                jls.AlignSelectedNodesVertical_Click(jls, new RoutedEventArgs());
+                owner.AlignSelectedNodesVertical_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jpw()
+            internal bool CanAlignNodesVertical()
             {
                 return idle && nodeTool && selectedNodeCount >= 2;
             }
 
-            internal void jpx()
+            internal void RunDistributeNodesHorizontal()
             {
-                jls.DistributeSelectedNodesHorizontal_Click(jls, new RoutedEventArgs());
+                owner.DistributeSelectedNodesHorizontal_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jpy()
+            internal bool CanDistributeNodesHorizontal()
             {
                 // Distributing nodes needs at least three selected nodes, one more than aligning.
                 return idle && nodeTool && selectedNodeCount >= 3;
             }
 
-            internal void jpz()
+            internal void RunDistributeNodesVertical()
             {
-                jls.DistributeSelectedNodesVertical_Click(jls, new RoutedEventArgs());
+                owner.DistributeSelectedNodesVertical_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jqa()
+            internal bool CanDistributeNodesVertical()
             {
                 return idle && nodeTool && selectedNodeCount >= 3;
             }
 
-            internal void jqb()
+            internal void RunStraightenNodes()
             {
-                jls.StraightenSelectedNodes_Click(jls, new RoutedEventArgs());
+                owner.StraightenSelectedNodes_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jqc()
+            internal bool CanStraightenNodes()
             {
                 // Straightening needs at least two selected nodes.
                 return idle && nodeTool && selectedNodeCount >= 2;
             }
 
-            internal void jqd()
+            internal void RunWeldNodes()
             {
-                jls.WeldSelectedNodes_Click(jls, new RoutedEventArgs());
+                owner.WeldSelectedNodes_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jqe()
+            internal bool CanWeldNodes()
             {
                 // Welding needs at least two selected nodes.
                 return idle && nodeTool && selectedNodeCount >= 2;
             }
 
-            internal void jqf()
+            internal void RunFourWaySymmetry()
             {
-                jls.ApplyFourWaySymmetry_Click(jls, new RoutedEventArgs());
+                owner.ApplyFourWaySymmetry_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jqg()
+            internal bool CanFourWaySymmetry()
             {
                 return idle && nodeTool && selectedNodeCount > 0;
             }
 
-            internal void jqh()
+            internal void RunDeleteNode()
             {
-                jls.DeleteActiveNode_Click(jls, new RoutedEventArgs());
+                owner.DeleteActiveNode_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jqi()
+            internal bool CanDeleteNode()
             {
                 return idle && nodeTool && selectedNodeCount > 0;
             }
 
-            internal void jqj()
+            internal void RunAlignLeft()
             {
-                jls.AlignSelectionLeft_Click(jls, new RoutedEventArgs());
+                owner.AlignSelectionLeft_Click(owner, new RoutedEventArgs());
             }
 
             /// <summary>
             /// Object alignment and distribution use hasTwoSelections, so a single selected object
             /// leaves them disabled.
             /// </summary>
-            internal bool jqk()
+            internal bool CanAlignLeft()
             {
                 return idle && hasTwoSelections;
             }
 
-            internal void jql()
+            internal void RunAlignCenterHorizontal()
             {
-                jls.AlignSelectionCenterHorizontal_Click(jls, new RoutedEventArgs());
+                owner.AlignSelectionCenterHorizontal_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jqm()
-            {
-                return idle && hasTwoSelections;
-            }
-
-            internal void jqn()
-            {
-                jls.AlignSelectionRight_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jqo()
+            internal bool CanAlignCenterHorizontal()
             {
                 return idle && hasTwoSelections;
             }
 
-            internal void jqp()
+            internal void RunAlignRight()
             {
-                jls.AlignSelectionTop_Click(jls, new RoutedEventArgs());
+                owner.AlignSelectionRight_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jqq()
-            {
-                return idle && hasTwoSelections;
-            }
-
-            internal void jqr()
-            {
-                jls.AlignSelectionCenterVertical_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jqs()
+            internal bool CanAlignRight()
             {
                 return idle && hasTwoSelections;
             }
 
-            internal void jqt()
+            internal void RunAlignTop()
             {
-                jls.AlignSelectionBottom_Click(jls, new RoutedEventArgs());
+                owner.AlignSelectionTop_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jqu()
-            {
-                return idle && hasTwoSelections;
-            }
-
-            internal void jqv()
-            {
-                jls.DistributeSelectionHorizontal_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jqw()
+            internal bool CanAlignTop()
             {
                 return idle && hasTwoSelections;
             }
 
-            internal void jqx()
+            internal void RunAlignCenterVertical()
             {
-                jls.DistributeSelectionVertical_Click(jls, new RoutedEventArgs());
+                owner.AlignSelectionCenterVertical_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jqy()
+            internal bool CanAlignCenterVertical()
             {
                 return idle && hasTwoSelections;
             }
 
-            internal void jqz()
+            internal void RunAlignBottom()
             {
-                jls.MirrorHorizontal_Click(jls, new RoutedEventArgs());
+                owner.AlignSelectionBottom_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jra()
+            internal bool CanAlignBottom()
             {
-                return idle && hasSelection;
+                return idle && hasTwoSelections;
             }
 
-            internal void jrb()
+            internal void RunDistributeHorizontal()
             {
-                jls.MirrorVertical_Click(jls, new RoutedEventArgs());
+                owner.DistributeSelectionHorizontal_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jrc()
+            internal bool CanDistributeHorizontal()
             {
-                return idle && hasSelection;
+                return idle && hasTwoSelections;
             }
 
-            internal void jrd()
+            internal void RunDistributeVertical()
             {
-                jls.MirrorCopyHorizontal_Click(jls, new RoutedEventArgs());
+                owner.DistributeSelectionVertical_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jre()
+            internal bool CanDistributeVertical()
             {
-                return idle && hasSelection;
+                return idle && hasTwoSelections;
             }
 
-            internal void jrf()
+            internal void RunMirrorHorizontal()
             {
-                jls.MirrorCopyVertical_Click(jls, new RoutedEventArgs());
+                owner.MirrorHorizontal_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jrg()
-            {
-                return idle && hasSelection;
-            }
-
-            internal void jrh()
-            {
-                jls.CompactNestAuto_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jri()
+            internal bool CanMirrorHorizontal()
             {
                 return idle && hasSelection;
             }
 
-            internal void jrj()
+            internal void RunMirrorVertical()
             {
-                jls.OpenArrayLinearDialog_Click(jls, new RoutedEventArgs());
+                owner.MirrorVertical_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jrk()
-            {
-                return idle && hasSelection;
-            }
-
-            internal void jrl()
-            {
-                jls.OpenArrayCircularDialog_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jrm()
+            internal bool CanMirrorVertical()
             {
                 return idle && hasSelection;
             }
 
-            internal void jrn()
+            internal void RunMirrorCopyHorizontal()
             {
-                jls.OpenArrayGridDialog_Click(jls, new RoutedEventArgs());
+                owner.MirrorCopyHorizontal_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jro()
+            internal bool CanMirrorCopyHorizontal()
             {
                 return idle && hasSelection;
             }
 
-            internal void jrp()
+            internal void RunMirrorCopyVertical()
             {
-                jls.RepeatLastDuplicateArray_Click(jls, new RoutedEventArgs());
+                owner.MirrorCopyVertical_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jrq()
+            internal bool CanMirrorCopyVertical()
+            {
+                return idle && hasSelection;
+            }
+
+            internal void RunAutoNest()
+            {
+                owner.CompactNestAuto_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanAutoNest()
+            {
+                return idle && hasSelection;
+            }
+
+            internal void RunLinearArray()
+            {
+                owner.OpenArrayLinearDialog_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanLinearArray()
+            {
+                return idle && hasSelection;
+            }
+
+            internal void RunCircularArray()
+            {
+                owner.OpenArrayCircularDialog_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanCircularArray()
+            {
+                return idle && hasSelection;
+            }
+
+            internal void RunGridArray()
+            {
+                owner.OpenArrayGridDialog_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanGridArray()
+            {
+                return idle && hasSelection;
+            }
+
+            internal void RunRepeatArray()
+            {
+                owner.RepeatLastDuplicateArray_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanRepeatArray()
             {
                 return idle;
             }
 
-            internal void jrr()
+            internal void RunOffsetContour()
             {
-                jls.OffsetTool_Click(jls, new RoutedEventArgs());
+                owner.OffsetTool_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jrs()
+            internal bool CanOffsetContour()
             {
                 return idle && hasSelection;
             }
 
-            internal void jrt()
+            internal void RunBooleanOperations()
             {
-                jls.BooleanOperations_Click(jls, new RoutedEventArgs());
+                owner.BooleanOperations_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jru()
+            internal bool CanBooleanOperations()
             {
                 // Boolean operations need hasTwoSelections, like weld below.
                 return idle && hasTwoSelections;
             }
 
-            internal void jrv()
+            internal void RunWeldShapes()
             {
-                jls.WeldSelectedShapes_Click(jls, new RoutedEventArgs());
+                owner.WeldSelectedShapes_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jrw()
+            internal bool CanWeldShapes()
             {
                 return idle && hasTwoSelections;
             }
 
-            internal void jrx()
+            internal void RunExplodeShapes()
             {
-                jls.ExplodeSelectedShapes_Click(jls, new RoutedEventArgs());
+                owner.ExplodeSelectedShapes_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jry()
-            {
-                return idle && hasSelection;
-            }
-
-            internal void jrz()
-            {
-                jls.OpenAssistedCutSettings_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jsa()
+            internal bool CanExplodeShapes()
             {
                 return idle && hasSelection;
             }
 
-            internal void jsb()
+            internal void RunCutPattern()
             {
-                jls.OpenCutOrderPreview_Click(jls, new RoutedEventArgs());
+                owner.OpenAssistedCutSettings_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jsc()
-            {
-                return idle;
-            }
-
-            internal void jsd()
-            {
-                jls.OpenCutTabsSettings_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jse()
-            {
-                return idle;
-            }
-
-            internal void jsf()
-            {
-                jls.OpenPerforationSettings_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jsg()
-            {
-                return idle;
-            }
-
-            internal void jsh()
-            {
-                jls.OpenMaterialThicknessAdapter_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jsi()
+            internal bool CanCutPattern()
             {
                 return idle && hasSelection;
             }
 
-            internal void jsj()
+            internal void RunCutOrder()
             {
-                jls.OpenAssemblyCheck_Click(jls, new RoutedEventArgs());
+                owner.OpenCutOrderPreview_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jsk()
-            {
-                return idle;
-            }
-
-            internal void jsl()
-            {
-                jls.OpenGeneratorsHub_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jsm()
+            internal bool CanCutOrder()
             {
                 return idle;
             }
 
-            internal void jsn()
+            internal void RunCutTabs()
+            {
+                owner.OpenCutTabsSettings_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanCutTabs()
+            {
+                return idle;
+            }
+
+            internal void RunPerforation()
+            {
+                owner.OpenPerforationSettings_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanPerforation()
+            {
+                return idle;
+            }
+
+            internal void RunThicknessAdapter()
+            {
+                owner.OpenMaterialThicknessAdapter_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanThicknessAdapter()
+            {
+                return idle && hasSelection;
+            }
+
+            internal void RunAssembly3D()
+            {
+                owner.OpenAssemblyCheck_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanAssembly3D()
+            {
+                return idle;
+            }
+
+            internal void RunGenerators()
+            {
+                owner.OpenGeneratorsHub_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanGenerators()
+            {
+                return idle;
+            }
+
+            internal void RunFitToView()
             {
                 // Fits the whole workspace into the current view.
-                jls.FitWorkspaceToView();
+                owner.FitWorkspaceToView();
             }
 
-            internal void jso()
+            internal void RunZoomIn()
             {
-                jls.ZoomIn_Click(jls, new RoutedEventArgs());
+                owner.ZoomIn_Click(owner, new RoutedEventArgs());
             }
 
-            internal void jsp()
+            internal void RunZoomOut()
             {
-                jls.ZoomOut_Click(jls, new RoutedEventArgs());
+                owner.ZoomOut_Click(owner, new RoutedEventArgs());
             }
 
-            internal void jsq()
+            internal void RunResetZoom()
             {
-                jls.ResetZoom_Click(jls, new RoutedEventArgs());
+                owner.ResetZoom_Click(owner, new RoutedEventArgs());
             }
 
             /// <summary>
@@ -1146,471 +1146,471 @@ namespace Mitania
             /// scale of 1.005 counts and 1.02 does not. A missing slider is treated as 100 %, so the
             /// command then shows active.
             /// </summary>
-            internal bool jsr()
+            internal bool IsResetZoomActive()
             {
-                return Math.Abs(ZoomScaleFromSliderValue(jls.ZoomSlider?.Value ?? 0.0) - 1.0) < 0.01;
+                return Math.Abs(ZoomScaleFromSliderValue(owner.ZoomSlider?.Value ?? 0.0) - 1.0) < 0.01;
             }
 
             /// <summary>
             /// A null IsChecked counts as unchecked, so a press from the indeterminate state turns
             /// snapping on.
             /// </summary>
-            internal void jss()
+            internal void RunSnapToggle()
             {
-                jls.SnapEnabledToggleButton.IsChecked = !(jls.SnapEnabledToggleButton.IsChecked ?? false);
+                owner.SnapEnabledToggleButton.IsChecked = !(owner.SnapEnabledToggleButton.IsChecked ?? false);
             }
 
-            internal bool jst()
+            internal bool CanSnapToggle()
             {
                 return idle;
             }
 
-            internal bool jsu()
+            internal bool IsSnapToggleActive()
             {
                 // A missing toggle button reports snapping as off.
-                var toggle = jls.SnapEnabledToggleButton;
+                var toggle = owner.SnapEnabledToggleButton;
                 return toggle != null && (toggle.IsChecked ?? false);
             }
 
-            internal void jsv()
+            internal void RunCameraOverlay()
             {
-                jls.ToggleCameraOverlay_Click(jls, new RoutedEventArgs());
+                owner.ToggleCameraOverlay_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jsw()
+            internal bool CanCameraOverlay()
             {
                 // Enabled follows the desktop toolbar button, and stays enabled when that button
                 // is absent. Unlike most commands, it does not depend on idle.
-                return jls.CameraOverlayToolbarButton?.IsEnabled ?? true;
+                return owner.CameraOverlayToolbarButton?.IsEnabled ?? true;
             }
 
-            internal bool jsx()
+            internal bool IsCameraOverlayActive()
             {
                 // The active state reads the overlay flag live.
-                return jls._cameraOverlayShown;
+                return owner._cameraOverlayShown;
             }
 
-            internal void jsy()
+            internal void RunCameraRefresh()
             {
-                jls.RefreshCameraOverlay_Click(jls, new RoutedEventArgs());
+                owner.RefreshCameraOverlay_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jsz()
-            {
-                return idle;
-            }
-
-            internal void jta()
-            {
-                jls.CameraVisionDetectButton_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jtb()
+            internal bool CanCameraRefresh()
             {
                 return idle;
             }
 
-            internal void jtc()
+            internal void RunCameraDetect()
             {
-                jls.CameraVisionCenterButton_Click(jls, new RoutedEventArgs());
+                owner.CameraVisionDetectButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jtd()
+            internal bool CanCameraDetect()
+            {
+                return idle;
+            }
+
+            internal void RunCameraCenter()
+            {
+                owner.CameraVisionCenterButton_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanCameraCenter()
             {
                 // Centering needs hasSingleSelection, which is stricter than hasSelection.
                 return idle && hasSingleSelection;
             }
 
-            internal void jte()
+            internal void RunCameraRepeat()
             {
-                jls.CameraVisionBatchButton_Click(jls, new RoutedEventArgs());
+                owner.CameraVisionBatchButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jtf()
+            internal bool CanCameraRepeat()
             {
                 // Batch uses the same single-selection rule as centering.
                 return idle && hasSingleSelection;
             }
 
-            internal void jtg()
+            internal void RunAddLayer()
             {
-                jls.AddLayerButton_Click(jls, new RoutedEventArgs());
+                owner.AddLayerButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jth()
-            {
-                return idle;
-            }
-
-            internal void jti()
-            {
-                jls.DuplicateLayerButton_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jtj()
+            internal bool CanAddLayer()
             {
                 return idle;
             }
 
-            internal void jtk()
+            internal void RunDuplicateLayer()
             {
-                jls.DeleteLayerButton_Click(jls, new RoutedEventArgs());
+                owner.DuplicateLayerButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jtl()
-            {
-                return idle;
-            }
-
-            internal void jtm()
-            {
-                jls.ShowAllLayersButton_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jtn()
+            internal bool CanDuplicateLayer()
             {
                 return idle;
             }
 
-            internal void jto()
+            internal void RunDeleteLayer()
             {
-                jls.NewProject_Click(jls, new RoutedEventArgs());
+                owner.DeleteLayerButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jtp()
-            {
-                return idle;
-            }
-
-            internal void jtq()
-            {
-                jls.OpenProject_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jtr()
+            internal bool CanDeleteLayer()
             {
                 return idle;
             }
 
-            internal void jts()
+            internal void RunShowAllLayers()
             {
-                jls.SaveProject_Click(jls, new RoutedEventArgs());
+                owner.ShowAllLayersButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jtt()
-            {
-                return idle;
-            }
-
-            internal void jtu()
-            {
-                jls.SaveProjectAs_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jtv()
+            internal bool CanShowAllLayers()
             {
                 return idle;
             }
 
-            internal void jtw()
+            internal void RunNewProject()
             {
-                jls.ImportAnySupportedFile_Click(jls, new RoutedEventArgs());
+                owner.NewProject_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jtx()
-            {
-                return idle;
-            }
-
-            internal void jty()
-            {
-                jls.ExportWorkspace_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jtz()
+            internal bool CanNewProject()
             {
                 return idle;
             }
 
-            internal void jua()
+            internal void RunOpenProject()
             {
-                jls.OpenMaterialsPopup_Click(jls, new RoutedEventArgs());
+                owner.OpenProject_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jub()
-            {
-                return idle;
-            }
-
-            internal void juc()
-            {
-                jls.OpenSettings_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jud()
+            internal bool CanOpenProject()
             {
                 return idle;
             }
 
-            internal void jue()
+            internal void RunSaveProject()
             {
-                jls.OpenMachineProfiles_Click(jls, new RoutedEventArgs());
+                owner.SaveProject_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool juf()
-            {
-                return idle;
-            }
-
-            internal void jug()
-            {
-                jls.OpenGrblConsole_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool juh()
+            internal bool CanSaveProject()
             {
                 return idle;
             }
 
-            internal void jui()
+            internal void RunSaveProjectAs()
             {
-                jls.RefreshMainLaserJobPanel_Click(jls, new RoutedEventArgs());
+                owner.SaveProjectAs_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool juj()
+            internal bool CanSaveProjectAs()
+            {
+                return idle;
+            }
+
+            internal void RunImportFile()
+            {
+                owner.ImportAnySupportedFile_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanImportFile()
+            {
+                return idle;
+            }
+
+            internal void RunExportProject()
+            {
+                owner.ExportWorkspace_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanExportProject()
+            {
+                return idle;
+            }
+
+            internal void RunMaterials()
+            {
+                owner.OpenMaterialsPopup_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanMaterials()
+            {
+                return idle;
+            }
+
+            internal void RunSettings()
+            {
+                owner.OpenSettings_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanSettings()
+            {
+                return idle;
+            }
+
+            internal void RunMachineProfiles()
+            {
+                owner.OpenMachineProfiles_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanMachineProfiles()
+            {
+                return idle;
+            }
+
+            internal void RunGrblConsole()
+            {
+                owner.OpenGrblConsole_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanGrblConsole()
+            {
+                return idle;
+            }
+
+            internal void RunLaserPreview()
+            {
+                owner.RefreshMainLaserJobPanel_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanLaserPreview()
             {
                 // Job and machine commands are gated on machineIdle rather than idle, so they
                 // follow the stored machine flag, not the editor flag.
                 return machineIdle;
             }
 
-            internal void juk()
+            internal void RunJobSimulation()
             {
-                jls.OpenLaserJobSimulation_Click(jls, new RoutedEventArgs());
+                owner.OpenLaserJobSimulation_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jul()
-            {
-                return machineIdle;
-            }
-
-            internal void jum()
-            {
-                jls.MainJobFrameButton_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jun()
+            internal bool CanJobSimulation()
             {
                 return machineIdle;
             }
 
-            internal void juo()
+            internal void RunFrameTest()
             {
-                jls.MainJobRefreshPortsButton_Click(jls, new RoutedEventArgs());
+                owner.MainJobFrameButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jup()
-            {
-                return machineIdle;
-            }
-
-            internal void juq()
-            {
-                jls.MainJobExportButton_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jur()
+            internal bool CanFrameTest()
             {
                 return machineIdle;
             }
 
-            internal void jus()
+            internal void RunRefreshPorts()
             {
-                jls.MainJobCalibrateTimeButton_Click(jls, new RoutedEventArgs());
+                owner.MainJobRefreshPortsButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jut()
+            internal bool CanRefreshPorts()
             {
                 return machineIdle;
             }
 
-            internal void juu()
+            internal void RunExportGCode()
+            {
+                owner.MainJobExportButton_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanExportGCode()
+            {
+                return machineIdle;
+            }
+
+            internal void RunCalibrateTime()
+            {
+                owner.MainJobCalibrateTimeButton_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanCalibrateTime()
+            {
+                return machineIdle;
+            }
+
+            internal void RunPointMove()
             {
                 // Flips point move mode from its current value, so pressing twice returns to the
                 // starting mode.
-                jls.SetPointMoveMode(!jls._pointMoveModeEnabled);
+                owner.SetPointMoveMode(!owner._pointMoveModeEnabled);
             }
 
-            internal bool juv()
+            internal bool CanPointMove()
             {
                 return machineIdle;
             }
 
-            internal bool juw()
+            internal bool IsPointMoveActive()
             {
                 // Active reads the point move flag live.
-                return jls._pointMoveModeEnabled;
+                return owner._pointMoveModeEnabled;
             }
 
-            internal void jux()
+            internal void RunJogUp()
             {
-                jls.MainJobJogUpButton_Click(jls, new RoutedEventArgs());
+                owner.MainJobJogUpButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool juy()
-            {
-                return machineIdle;
-            }
-
-            internal void juz()
-            {
-                jls.MainJobJogLeftButton_Click(jls, new RoutedEventArgs());
-            }
-
-            internal bool jva()
+            internal bool CanJogUp()
             {
                 return machineIdle;
             }
 
-            internal void jvb()
+            internal void RunJogLeft()
             {
-                jls.MainJobHomingButton_Click(jls, new RoutedEventArgs());
+                owner.MainJobJogLeftButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jvc()
+            internal bool CanJogLeft()
             {
                 return machineIdle;
             }
 
-            internal void jvd()
+            internal void RunHoming()
             {
-                jls.MainJobJogZeroButton_Click(jls, new RoutedEventArgs());
+                owner.MainJobHomingButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jve()
+            internal bool CanHoming()
             {
                 return machineIdle;
             }
 
-            internal void jvf()
+            internal void RunGoToZero()
             {
-                jls.MainJobJogRightButton_Click(jls, new RoutedEventArgs());
+                owner.MainJobJogZeroButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jvg()
+            internal bool CanGoToZero()
             {
                 return machineIdle;
             }
 
-            internal void jvh()
+            internal void RunJogRight()
             {
-                jls.MainJobJogDownButton_Click(jls, new RoutedEventArgs());
+                owner.MainJobJogRightButton_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jvi()
+            internal bool CanJogRight()
             {
                 return machineIdle;
             }
 
-            internal void jvj()
+            internal void RunJogDown()
             {
-                // The preset text goes through Loc.T. jvl reads the step back through
+                owner.MainJobJogDownButton_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanJogDown()
+            {
+                return machineIdle;
+            }
+
+            internal void RunJogStepPoint1()
+            {
+                // The preset text goes through Loc.T. IsJogStepPoint1Active reads the step back through
                 // GetMainLaserJogStep and compares it with 0.1, so this preset shows active only
                 // if the text reads back as 0.1.
-                jls.MainJobJogStepTextBox.Text = Loc.T("0,1");
+                owner.MainJobJogStepTextBox.Text = Loc.T("0,1");
             }
 
-            internal bool jvk()
+            internal bool CanJogStepPoint1()
             {
                 return machineIdle;
             }
 
-            internal bool jvl()
+            internal bool IsJogStepPoint1Active()
             {
                 // The 0.001 tolerance absorbs rounding. A step of 0.1004 counts as 0.1, and 0.102
                 // does not.
-                return Math.Abs(jls.GetMainLaserJogStep() - 0.1) < 0.001;
+                return Math.Abs(owner.GetMainLaserJogStep() - 0.1) < 0.001;
             }
 
-            internal void jvm()
+            internal void RunJogStep1()
             {
                 // Sets the step text. The active check compares the value read back with 1.
-                jls.MainJobJogStepTextBox.Text = Loc.T("1");
+                owner.MainJobJogStepTextBox.Text = Loc.T("1");
             }
 
-            internal bool jvn()
+            internal bool CanJogStep1()
             {
                 return machineIdle;
             }
 
-            internal bool jvo()
+            internal bool IsJogStep1Active()
             {
                 // Same tolerance check against a step of 1.
-                return Math.Abs(jls.GetMainLaserJogStep() - 1) < 0.001;
+                return Math.Abs(owner.GetMainLaserJogStep() - 1) < 0.001;
             }
 
-            internal void jvp()
+            internal void RunJogStep10()
             {
                 // Sets the step text. The active check compares the value read back with 10.
-                jls.MainJobJogStepTextBox.Text = Loc.T("10");
+                owner.MainJobJogStepTextBox.Text = Loc.T("10");
             }
 
-            internal bool jvq()
+            internal bool CanJogStep10()
             {
                 return machineIdle;
             }
 
-            internal bool jvr()
+            internal bool IsJogStep10Active()
             {
                 // Same tolerance check against a step of 10.
-                return Math.Abs(jls.GetMainLaserJogStep() - 10) < 0.001;
+                return Math.Abs(owner.GetMainLaserJogStep() - 10) < 0.001;
             }
 
-            internal void jvs()
+            internal void RunJogStep50()
             {
                 // Sets the step text. The active check compares the value read back with 50.
-                jls.MainJobJogStepTextBox.Text = Loc.T("50");
+                owner.MainJobJogStepTextBox.Text = Loc.T("50");
             }
 
-            internal bool jvt()
+            internal bool CanJogStep50()
             {
                 return machineIdle;
             }
 
-            internal bool jvu()
+            internal bool IsJogStep50Active()
             {
                 // Same tolerance check against a step of 50.
-                return Math.Abs(jls.GetMainLaserJogStep() - 50) < 0.001;
+                return Math.Abs(owner.GetMainLaserJogStep() - 50) < 0.001;
             }
 
-            internal void jvv()
+            internal void RunCustomGCode()
             {
-                jls.OpenCustomGCodeSettings_Click(jls, new RoutedEventArgs());
+                owner.OpenCustomGCodeSettings_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jvw()
+            internal bool CanCustomGCode()
             {
                 return machineIdle;
             }
 
-            internal void jvx()
+            internal void RunLaserTests()
             {
-                jls.OpenLaserTestsDialog_Click(jls, new RoutedEventArgs());
+                owner.OpenLaserTestsDialog_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jvy()
+            internal bool CanLaserTests()
             {
                 return machineIdle;
             }
         }
 
-        private sealed partial class xm
+        private sealed partial class ExtendedRemoteCommandListBuilder
         {
             /// <summary>
-            /// Builds a further set of remote commands. Its fields mirror xl's, and it adds
+            /// Builds a further set of remote commands. Its fields mirror RemoteCommandListBuilder's, and it adds
             /// hasImageSelection.
             /// </summary>
-            public MainWindow jvz;
+            public MainWindow owner;
             public List<MainWindow.MobileRemoteCommandDefinition> commands;
             public bool idle;
             public bool hasSelection;
@@ -1619,15 +1619,15 @@ namespace Mitania
             public bool hasSingleSelection;
 
             /// <summary>
-            /// Same as the registration helper in xl, except the first command registered with an
+            /// Same as the registration helper in RemoteCommandListBuilder, except the first command registered with an
             /// id wins. A later add with that id is dropped silently, along with its callbacks.
             /// </summary>
-            internal void jwa(string category, string id, string label, string icon, Action execute, string description = "", Func<bool> enabled = null, Func<bool> active = null, bool danger = false, bool hold = false, ProductFeature? feature = null)
+            internal void AddCommandOnce(string category, string id, string label, string icon, Action execute, string description = "", Func<bool> enabled = null, Func<bool> active = null, bool danger = false, bool hold = false, ProductFeature? feature = null)
             {
                 // The feature check runs before the duplicate check, so a command skipped for an
                 // unavailable feature does not reserve its id. A later registration with the same
                 // id and no feature can still be added.
-                if (feature.HasValue && !jvz.IsProFeatureAvailable(feature.Value))
+                if (feature.HasValue && !owner.IsProFeatureAvailable(feature.Value))
                 {
                     return;
                 }
@@ -1654,45 +1654,45 @@ namespace Mitania
                 });
             }
 
-            internal void jwb()
+            internal void RunCut()
             {
-                jvz.CutSelection_Click(jvz, new RoutedEventArgs());
+                owner.CutSelection_Click(owner, new RoutedEventArgs());
             }
 
             /// <summary>
             /// Cut needs a selection, like copy.
             /// </summary>
-            internal bool jwc()
+            internal bool CanCut()
             {
                 return idle && hasSelection;
             }
 
-            internal void jwd()
+            internal void RunOpenGCode()
             {
-                jvz.OpenExternalGCode_Click(jvz, new RoutedEventArgs());
+                owner.OpenExternalGCode_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jwe()
-            {
-                return idle;
-            }
-
-            internal void jwf()
-            {
-                jvz.ImportImage_Click(jvz, new RoutedEventArgs());
-            }
-
-            internal bool jwg()
+            internal bool CanOpenGCode()
             {
                 return idle;
             }
 
-            internal void jwh()
+            internal void RunImportImage()
             {
-                jvz.ImportSvg_Click(jvz, new RoutedEventArgs());
+                owner.ImportImage_Click(owner, new RoutedEventArgs());
             }
 
-            internal bool jwi()
+            internal bool CanImportImage()
+            {
+                return idle;
+            }
+
+            internal void RunImportSvg()
+            {
+                owner.ImportSvg_Click(owner, new RoutedEventArgs());
+            }
+
+            internal bool CanImportSvg()
             {
                 return idle;
             }

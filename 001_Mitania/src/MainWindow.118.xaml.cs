@@ -35,7 +35,7 @@ namespace Mitania
 
                 // Guide-laser state is reset and any open controller session is closed before
                 // scanning, so the scan does not run alongside a live connection.
-                lcj.ResetMainFrameGuideLaserState();
+                owner.ResetMainFrameGuideLaserState();
                 GrblConnectionSessionManager.CloseCurrent();
 
                 // Disposed when this method returns. The field holds it only for the second-press
@@ -50,22 +50,22 @@ namespace Mitania
                 // A one-item placeholder list stays disabled until results replace it.
                 discoveredDevicesBox.ItemsSource = new[] { "Ricerca in corso…" };
                 discoveredDevicesBox.SelectedIndex = 0;
-                status.Foreground = lcj.FindResource("SecondaryTextBrush") as Brush ?? Brushes.DimGray;
+                status.Foreground = owner.FindResource("SecondaryTextBrush") as Brush ?? Brushes.DimGray;
                 status.Text = Loc.T("Ricerca annunci grblHAL e dispositivi presenti nelle reti locali…");
 
                 // If the port box is not an integer, the default is 81 for WebSocket and 23
                 // otherwise. Example: text "abc" with WebSocket selected gives 81.
                 options = new GrblNetworkDiscoveryOptions
                 {
-                    PreferredKind = lcm(),
+                    PreferredKind = GetSelectedConnectionKind(),
                     PreferredPort = int.TryParse(networkPortBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var port)
                         ? port
-                        : lcm() == GrblConnectionKind.WebSocket ? 81 : 23,
+                        : GetSelectedConnectionKind() == GrblConnectionKind.WebSocket ? 81 : 23,
                     PreferredWebSocketPath = pathBox.Text
                 };
                 // Progress is created on the UI thread, so the progress callbacks are
                 // posted back to it and can touch controls.
-                progress = new Progress<GrblNetworkDiscoveryProgress>(lcu);
+                progress = new Progress<GrblNetworkDiscoveryProgress>(ShowDiscoveryProgress);
 
                 try
                 {
@@ -85,7 +85,7 @@ namespace Mitania
                     discoveredDevicesBox.ItemsSource = results;
                     discoveredDevicesBox.IsEnabled = true;
                     discoveredDevicesBox.SelectedItem = selected;
-                    lcq(selected);
+                    ApplyDiscoveryResult(selected);
                     // Green only when at least one result was confirmed as a controller. Otherwise
                     // the fields are filled but the user is asked to test.
                     var confirmedCount = results.Count(result => result.ControllerConfirmed);
@@ -100,7 +100,7 @@ namespace Mitania
                     // its controls are updated only while it is visible.
                     if (dialog.IsVisible)
                     {
-                        status.Foreground = lcj.FindResource("SecondaryTextBrush") as Brush ?? Brushes.DimGray;
+                        status.Foreground = owner.FindResource("SecondaryTextBrush") as Brush ?? Brushes.DimGray;
                         status.Text = Loc.T("Ricerca annullata.");
                     }
                 }
@@ -144,9 +144,9 @@ namespace Mitania
                     return false;
                 }
 
-                var progress = new Progress<GrblNetworkDiscoveryProgress>(lcu);
+                var progress = new Progress<GrblNetworkDiscoveryProgress>(ShowDiscoveryProgress);
 
-                var result = await GrblNetworkDiscoveryService.DetectHostAsync(host, lcm(), progress, cancellationToken);
+                var result = await GrblNetworkDiscoveryService.DetectHostAsync(host, GetSelectedConnectionKind(), progress, cancellationToken);
                 // Null means no service answered on the given host.
                 if (result == null)
                 {
@@ -157,7 +157,7 @@ namespace Mitania
 
                 // The found host and port go into the fields even when the result is not
                 // confirmed, so the user sees what was reached.
-                lcq(result);
+                ApplyDiscoveryResult(result);
                 // An open port that did not answer as GRBL clears the verified connection, so
                 // nothing unverified can be saved.
                 if (!result.ControllerConfirmed)
@@ -169,7 +169,7 @@ namespace Mitania
                     return false;
                 }
 
-                if (!lco(out var connection, out var connectionError))
+                if (!TryBuildNetworkConnection(out var connection, out var connectionError))
                 {
                     verifiedConnection = null;
                     saveButton.IsEnabled = false;
@@ -182,10 +182,10 @@ namespace Mitania
                 // connection savable.
                 verifiedConnection = null;
                 saveButton.IsEnabled = false;
-                status.Foreground = lcj.FindResource("SecondaryTextBrush") as Brush ?? Brushes.DimGray;
+                status.Foreground = owner.FindResource("SecondaryTextBrush") as Brush ?? Brushes.DimGray;
                 status.Text = Loc.F("Dynamic.128", $"Porta individuata: {result.Host}:{result.Port} ({result.ProtocolLabel}). Verifica finale GRBL…");
 
-                if (await lcs(connection))
+                if (await TryVerifyGrblConnectionAsync(connection))
                     return true;
 
                 status.Foreground = Brushes.DarkOrange;

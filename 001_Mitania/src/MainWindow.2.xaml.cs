@@ -612,7 +612,7 @@ namespace Mitania
             };
             state.primaryTextBrush = state.GetDialogBrush("PrimaryTextBrush", System.Windows.Media.Brushes.WhiteSmoke);
             state.secondaryPanelBrush = state.GetDialogBrush("SecondaryPanelBackgroundBrush", new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(34, 40, 48)));
-            state.samePair = state.lbi;
+            state.samePair = state.IsSelectedPair;
             state.dialog = new Window
             {
                 Title = Loc.T("Verifica montaggio"),
@@ -647,41 +647,41 @@ namespace Mitania
             state.thicknessBox = new System.Windows.Controls.TextBox { Text = Fmt(_assemblyGuideState.MaterialThicknessMm), Width = 70, Margin = new Thickness(6, 0, 16, 6) };
             state.toleranceBox = new System.Windows.Controls.TextBox { Text = Fmt(_assemblyGuideState.DetectionToleranceMm), Width = 70, Margin = new Thickness(6, 0, 16, 6) };
             state.onlySelectedCheckBox = new System.Windows.Controls.CheckBox { Content = Loc.T("Solo oggetti selezionati"), Foreground = state.primaryTextBrush, Margin = new Thickness(0, 0, 0, 6) };
-            state.onlySelectedCheckBox.Checked += state.lbn;
-            state.onlySelectedCheckBox.Unchecked += state.lbo;
+            state.onlySelectedCheckBox.Checked += state.OnlySelectedCheckBox_Checked;
+            state.onlySelectedCheckBox.Unchecked += state.OnlySelectedCheckBox_Unchecked;
             state.basePanelComboBox = new System.Windows.Controls.ComboBox { MinWidth = 280, Margin = new Thickness(6, 0, 0, 6) };
-            state.basePanelComboBox.SelectionChanged += state.lbe;
+            state.basePanelComboBox.SelectionChanged += state.BasePanelComboBox_SelectionChanged;
             state.summaryText = MakeText(string.Empty);
             state.summaryText.FontWeight = FontWeights.SemiBold;
             state.simpleHintText = MakeText(string.Empty);
-            state.canvasPairButton = MakeButton(Loc.K("Assembly.FixConnection"), state.lbk);
+            state.canvasPairButton = MakeButton(Loc.K("Assembly.FixConnection"), state.CanvasPairButton_Click);
             state.reportListBox = new System.Windows.Controls.ListBox { DisplayMemberPath = nameof(AssemblyCheckRow.Title), MinHeight = 220, Margin = new Thickness(0, 6, 0, 6) };
             state.reportListBox.SelectionChanged += state.ReportListBox_SelectionChanged;
             state.pairEditorTitle = MakeText(string.Empty);
             state.pairAngleBox = new System.Windows.Controls.TextBox { Width = 70, Margin = new Thickness(6, 0, 16, 6) };
             state.flipSecondPanelCheckBox = new System.Windows.Controls.CheckBox { Content = Loc.T("Capovolgi secondo pannello"), Foreground = state.primaryTextBrush, Margin = new Thickness(0, 0, 0, 6) };
-            state.confirmSelectedPairButton = MakeButton("Conferma coppia", state.lbf);
-            state.excludeSelectedPairButton = MakeButton("Escludi coppia", state.lbg);
-            state.resetSelectedPairButton = MakeButton("Riconoscimento automatico", state.lbh);
+            state.confirmSelectedPairButton = MakeButton("Conferma coppia", state.ConfirmSelectedPairButton_Click);
+            state.excludeSelectedPairButton = MakeButton("Escludi coppia", state.ExcludeSelectedPairButton_Click);
+            state.resetSelectedPairButton = MakeButton("Riconoscimento automatico", state.ResetSelectedPairButton_Click);
 
             var root = new System.Windows.Controls.StackPanel { Margin = new Thickness(16) };
             root.Children.Add(Row(MakeText("Spessore materiale (mm)"), state.thicknessBox, MakeText("Tolleranza (mm)"), state.toleranceBox));
             root.Children.Add(state.onlySelectedCheckBox);
             root.Children.Add(Row(MakeText("Pannello base"), state.basePanelComboBox));
-            root.Children.Add(Row(MakeButton("Verifica", state.lbd), state.canvasPairButton, MakeButton("Apri risultato 3D", state.lbj), MakeButton("Pulisci evidenziazioni", state.lbl), MakeButton("Azzera montaggio", state.lbm)));
+            root.Children.Add(Row(MakeButton("Verifica", state.VerifyAssemblyButton_Click), state.canvasPairButton, MakeButton("Apri risultato 3D", state.OpenPreview3DButton_Click), MakeButton("Pulisci evidenziazioni", state.ClearHighlightsButton_Click), MakeButton("Azzera montaggio", state.ResetAssemblyButton_Click)));
             root.Children.Add(state.summaryText);
             root.Children.Add(state.simpleHintText);
             root.Children.Add(state.reportListBox);
             root.Children.Add(state.pairEditorTitle);
             root.Children.Add(Row(MakeText("Angolo di montaggio (°)"), state.pairAngleBox, state.flipSecondPanelCheckBox));
             root.Children.Add(Row(state.confirmSelectedPairButton, state.excludeSelectedPairButton, state.resetSelectedPairButton));
-            root.Children.Add(Row(MakeButton("Chiudi", state.lbp)));
+            root.Children.Add(Row(MakeButton("Chiudi", state.CloseAssemblyDialogButton_Click)));
             state.dialog.Content = new System.Windows.Controls.ScrollViewer { Content = root, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
 
             state.canvasPairClickHandler = state.WorkspaceCanvas_PreviewMouseLeftButtonDown;
             WorkspaceCanvas.PreviewMouseLeftButtonDown += state.canvasPairClickHandler;
-            state.dialog.Loaded += state.lbr;
-            state.dialog.Closed += state.lbq;
+            state.dialog.Loaded += state.AssemblyDialog_Loaded;
+            state.dialog.Closed += state.AssemblyDialog_Closed;
             state.dialog.Show();
         }
 

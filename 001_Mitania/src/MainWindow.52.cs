@@ -13,7 +13,7 @@ namespace Mitania
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class kq
+        private sealed partial class AssemblyPreview3DState
         {
             internal void OnViewportMouseMove(object? sender, MouseEventArgs args)
             {

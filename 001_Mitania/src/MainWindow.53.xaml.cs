@@ -16,7 +16,7 @@ namespace Mitania
                 return LaserJobTimeEstimate.Empty;
 
             var estimate = new LaserJobTimeEstimate();
-            var accumulator = new ug { jex = this, options = options, summary = summary, estimate = estimate, currentPosition = new Point(0, 0) };
+            var accumulator = new JobTimeEstimateAccumulator { owner = this, options = options, summary = summary, estimate = estimate, currentPosition = new Point(0, 0) };
 
             accumulator.EmitLayerPasses(
                 summary.PlannedPaths.Where(path => IsEngraveLikeOperation(path.Operation)).ToList(),

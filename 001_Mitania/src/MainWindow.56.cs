@@ -47,9 +47,9 @@ namespace Mitania
             return null;
         }
 
-        private sealed partial class xx
+        private sealed partial class BoxGenerator2DialogContext
         {
-            public MainWindow kdd;
+            public MainWindow owner;
             public BoxGenerator2State state;
             public Window dialog;
             public Canvas previewCanvas;
@@ -72,7 +72,7 @@ namespace Mitania
             /// <summary>
             /// Redraws the box preview in its current mode, without reading the controls again.
             /// </summary>
-            internal void kdo()
+            internal void RedrawBox2Preview()
             {
                 DrawBox2Preview(previewCanvas, state);
             }
@@ -81,7 +81,7 @@ namespace Mitania
             /// Moves the zoom slider to the state's zoom (in percent). The flag keeps the slider's
             /// own handler from writing the value back.
             /// </summary>
-            internal void kdl()
+            internal void SyncBox2ZoomSlider()
             {
                 synchronizingPreviewZoom = true;
                 zoomSlider.Value = state.PreviewZoom * 100.0;
@@ -93,7 +93,7 @@ namespace Mitania
             /// and returns false, with a message only when asked; the ranges are checked later by
             /// ValidateBox2PatternState.
             /// </summary>
-            internal bool kdm(bool showMessages)
+            internal bool TryReadBox2PatternFields(bool showMessages)
             {
                 if (!MainWindow.TryParsePositive(patternCellBox.Text, out double cellSize) ||
                     !MainWindow.TryParsePositive(patternWallBox.Text, out double wallThickness) ||
@@ -117,10 +117,10 @@ namespace Mitania
             /// Reads the controls into the state without messages, then redraws the preview and the
             /// pattern sample.
             /// </summary>
-            internal void kdq()
+            internal void RefreshBox2Previews()
             {
-                kdm(false);
-                kdo();
+                TryReadBox2PatternFields(false);
+                RedrawBox2Preview();
                 DrawBox2PatternSample(patternPreviewCanvas, state);
             }
 
@@ -132,36 +132,36 @@ namespace Mitania
             {
                 if (control is TextBox textBox)
                 {
-                    textBox.TextChanged += (_, _) => kdq();
+                    textBox.TextChanged += (_, _) => RefreshBox2Previews();
                 }
                 else if (control is ComboBox comboBox)
                 {
-                    comboBox.SelectionChanged += (_, _) => kdq();
+                    comboBox.SelectionChanged += (_, _) => RefreshBox2Previews();
                 }
             }
             internal void OnBoxOptionChanged1(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnBoxOptionChanged2(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnBoxOptionChanged3(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnBoxOptionChanged4(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnBoxOptionChanged5(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnBoxOptionChanged6(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             /// <summary>
             /// The flag stops a feedback loop. Setting the text fires the text handler, which would
@@ -177,7 +177,7 @@ namespace Mitania
                 synchronizingPatternControls = true;
                 textBox.Text = MainWindow.Fmt(slider.Value);
                 synchronizingPatternControls = false;
-                kdq();
+                RefreshBox2Previews();
             }
             /// <summary>
             /// An unparsable or non-positive value leaves the slider where it is but still
@@ -189,14 +189,14 @@ namespace Mitania
             {
                 if (synchronizingPatternControls || !MainWindow.TryParsePositive(textBox.Text, out double value))
                 {
-                    kdq();
+                    RefreshBox2Previews();
                     return;
                 }
 
                 synchronizingPatternControls = true;
                 slider.Value = Math.Max(slider.Minimum, Math.Min(slider.Maximum, value));
                 synchronizingPatternControls = false;
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnPatternCellSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
             {
@@ -224,35 +224,35 @@ namespace Mitania
             }
             internal void OnPatternOptionChanged1(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnPatternOptionChanged2(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnPatternOptionChanged3(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnPatternOptionChanged4(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnPatternOptionChanged5(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnPatternOptionChanged6(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnPatternOptionChanged7(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnPatternOptionChanged8(object sender, RoutedEventArgs e)
             {
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnPatternPreviewSizeChanged(object sender, SizeChangedEventArgs e)
             {
@@ -267,43 +267,43 @@ namespace Mitania
                 AddBox2DividerFraction(state.DividerXFractions);
                 state.DividersX = state.DividerXFractions.Count;
                 PruneBox2RemovedDividerSegments(state);
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnRemoveDividerX(object sender, RoutedEventArgs e)
             {
                 RemoveBox2DividerFraction(state.DividerXFractions);
                 state.DividersX = state.DividerXFractions.Count;
                 PruneBox2RemovedDividerSegments(state);
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnAddDividerY(object sender, RoutedEventArgs e)
             {
                 AddBox2DividerFraction(state.DividerYFractions);
                 state.DividersY = state.DividerYFractions.Count;
                 PruneBox2RemovedDividerSegments(state);
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnRemoveDividerY(object sender, RoutedEventArgs e)
             {
                 RemoveBox2DividerFraction(state.DividerYFractions);
                 state.DividersY = state.DividerYFractions.Count;
                 PruneBox2RemovedDividerSegments(state);
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnRestoreDividerSegments(object sender, RoutedEventArgs e)
             {
                 state.RemovedDividerSegments.Clear();
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnShowAssemblyPreview(object sender, RoutedEventArgs e)
             {
                 state.PreviewMode = Box2PreviewMode.Assembly;
-                kdq();
+                RefreshBox2Previews();
             }
             internal void OnShowDividersPreview(object sender, RoutedEventArgs e)
             {
                 state.PreviewMode = Box2PreviewMode.Dividers;
-                kdq();
+                RefreshBox2Previews();
             }
 
             /// <summary>
@@ -317,27 +317,27 @@ namespace Mitania
                     return;
                 }
 
-                state.PreviewZoom = bhd(zoomSlider.Value / 100.0);
-                kdq();
-                kdl();
+                state.PreviewZoom = ClampBox2PreviewZoom(zoomSlider.Value / 100.0);
+                RefreshBox2Previews();
+                SyncBox2ZoomSlider();
             }
             internal void OnZoomOut(object sender, RoutedEventArgs e)
             {
-                state.PreviewZoom = bhd(state.PreviewZoom - 0.25);
-                kdq();
-                kdl();
+                state.PreviewZoom = ClampBox2PreviewZoom(state.PreviewZoom - 0.25);
+                RefreshBox2Previews();
+                SyncBox2ZoomSlider();
             }
             internal void OnZoomIn(object sender, RoutedEventArgs e)
             {
-                state.PreviewZoom = bhd(state.PreviewZoom + 0.25);
-                kdq();
-                kdl();
+                state.PreviewZoom = ClampBox2PreviewZoom(state.PreviewZoom + 0.25);
+                RefreshBox2Previews();
+                SyncBox2ZoomSlider();
             }
             internal void OnZoomReset(object sender, RoutedEventArgs e)
             {
                 state.PreviewZoom = 1.0;
-                kdq();
-                kdl();
+                RefreshBox2Previews();
+                SyncBox2ZoomSlider();
             }
             /// <summary>
             /// Each wheel notch changes zoom by a fixed 0.1, whatever the size of the delta.
@@ -345,14 +345,14 @@ namespace Mitania
             /// </summary>
             internal void OnPreviewMouseWheel(object sender, MouseWheelEventArgs e)
             {
-                state.PreviewZoom = bhd(state.PreviewZoom + (e.Delta > 0 ? 0.1 : -0.1));
-                kdq();
-                kdl();
+                state.PreviewZoom = ClampBox2PreviewZoom(state.PreviewZoom + (e.Delta > 0 ? 0.1 : -0.1));
+                RefreshBox2Previews();
+                SyncBox2ZoomSlider();
                 e.Handled = true;
             }
             internal void OnPreviewSizeChanged(object sender, SizeChangedEventArgs e)
             {
-                kdo();
+                RedrawBox2Preview();
             }
             /// <summary>
             /// A double click in assembly view resets the camera to yaw -35, pitch 25 and zoom 1. A
@@ -369,7 +369,7 @@ namespace Mitania
                         state.PreviewPitchDegrees = 25.0;
                         state.PreviewZoom = 1.0;
                         state.PreviewIsInteracting = false;
-                        kdq();
+                        RefreshBox2Previews();
                         e.Handled = true;
                         return;
                     }
@@ -399,7 +399,7 @@ namespace Mitania
                 if (e.OriginalSource is FrameworkElement { Tag: Box2DividerPreviewTag tag } && tag.SegmentIndex >= 0)
                 {
                     ToggleBox2DividerSegment(state, tag.Axis, tag.Index, tag.SegmentIndex);
-                    kdq();
+                    RefreshBox2Previews();
                     e.Handled = true;
                 }
             }
@@ -414,7 +414,7 @@ namespace Mitania
                     // [-82, 82] degrees.
                     state.PreviewYawDegrees = (state.PreviewYawDegrees + d.X * 0.48) % 360.0;
                     state.PreviewPitchDegrees = Math.Max(-82.0, Math.Min(82.0, state.PreviewPitchDegrees - d.Y * 0.4));
-                    kdo();
+                    RedrawBox2Preview();
                     e.Handled = true;
                     return;
                 }
@@ -439,7 +439,7 @@ namespace Mitania
                         state.DividersY = state.DividerYFractions.Count;
                     }
 
-                    kdo();
+                    RedrawBox2Preview();
                     e.Handled = true;
                 }
             }
@@ -461,7 +461,7 @@ namespace Mitania
                 draggingDividerIndex = -1;
                 if (changed)
                 {
-                    kdq();
+                    RefreshBox2Previews();
                 }
 
                 e.Handled = true;
@@ -481,7 +481,7 @@ namespace Mitania
                 state.PreviewIsInteracting = false;
                 draggingDividerAxis = null;
                 draggingDividerIndex = -1;
-                kdo();
+                RedrawBox2Preview();
             }
             internal void OnCancel(object sender, RoutedEventArgs e)
             {
@@ -493,13 +493,13 @@ namespace Mitania
             /// </summary>
             internal void OnGenerate(object sender, RoutedEventArgs e)
             {
-                if (!kdm(true))
+                if (!TryReadBox2PatternFields(true))
                 {
                     return;
                 }
 
                 double effectiveJointFit = GetEffectiveJointFitFromKerfAndTolerance(state.Kerf, state.Tolerance);
-                string? validationMessage = kdd.ValidateBoxGeneratorV2(state.Width, state.Depth, state.Height, state.Thickness, state.Gap, effectiveJointFit, state.OpenTop, state.UseFingerJoints);
+                string? validationMessage = owner.ValidateBoxGeneratorV2(state.Width, state.Depth, state.Height, state.Thickness, state.Gap, effectiveJointFit, state.OpenTop, state.UseFingerJoints);
                 if (validationMessage == null)
                 {
                     validationMessage = ValidateBox2PatternState(state);
@@ -511,20 +511,20 @@ namespace Mitania
                     return;
                 }
 
-                List<WorkspaceItem> generated = kdd.CreateBoxGenerator2BaseItems(state.Width, state.Depth, state.Height, state.Thickness, state.Gap, state.OpenTop, state.UseFingerJoints, effectiveJointFit);
+                List<WorkspaceItem> generated = owner.CreateBoxGenerator2BaseItems(state.Width, state.Depth, state.Height, state.Thickness, state.Gap, state.OpenTop, state.UseFingerJoints, effectiveJointFit);
                 // This is a copy of the base panels taken before anything is appended to
                 // generated. Dividers are built from the base panels only, and patterns from the
                 // base panels plus dividers.
                 List<WorkspaceItem> baseObjects = generated.ToList();
-                List<WorkspaceItem> dividerItems = kdd.CreateBoxGenerator2DividerItems(state, baseObjects);
-                List<WorkspaceItem> patternItems = kdd.CreateBoxGenerator2PatternItems(state, baseObjects, dividerItems);
+                List<WorkspaceItem> dividerItems = owner.CreateBoxGenerator2DividerItems(state, baseObjects);
+                List<WorkspaceItem> patternItems = owner.CreateBoxGenerator2PatternItems(state, baseObjects, dividerItems);
                 generated.AddRange(patternItems);
                 generated.AddRange(dividerItems);
 
                 // Bounds cover panels, holes and dividers together, so every piece moves by the
                 // same offset and keeps its relative position.
-                Rect bounds = kdd.GetGeneratedItemsBounds(generated);
-                var machineArea = kdd.GetConfiguredMachineArea();
+                Rect bounds = owner.GetGeneratedItemsBounds(generated);
+                var machineArea = owner.GetConfiguredMachineArea();
                 double machineMaxX = machineArea.Item1;
                 double machineMaxY = machineArea.Item2;
                 // The usable size is the machine area minus 20 mm, a 10 mm margin on each side,
@@ -546,32 +546,32 @@ namespace Mitania
 
                 // The undo snapshot is saved before any item is added, so one undo removes the
                 // whole generated box.
-                kdd.SaveStateForUndo("BoxGenerator2_Click");
+                owner.SaveStateForUndo("BoxGenerator2_Click");
                 // The size warning stays only if the pieces, after shifting, really fall outside
                 // the machine grid.
-                exceedsMachineMargin = exceedsMachineMargin && kdd.BoxGenerator2HasItemsOutsideMachineGrid(generated);
+                exceedsMachineMargin = exceedsMachineMargin && owner.BoxGenerator2HasItemsOutsideMachineGrid(generated);
                 foreach (WorkspaceItem item in generated)
                 {
-                    kdd.AddWorkspaceItem(item, true, true);
+                    owner.AddWorkspaceItem(item, true, true);
                 }
 
                 // Selects the panel named "Front" if there is one, otherwise the first item. If
                 // nothing was generated, this is null.
                 WorkspaceItem? selected = generated.FirstOrDefault(item => string.Equals(item.Name, "Front", StringComparison.Ordinal)) ?? generated.FirstOrDefault();
-                kdd.SelectItem(selected);
+                owner.SelectItem(selected);
                 dialog.DialogResult = true;
                 string warning = exceedsMachineMargin ? " Attenzione: alcuni pezzi possono uscire dalla griglia." : string.Empty;
                 string patternText = state.PatternEnabled ? $" Pattern {GetBox2PatternDisplayName(state.PatternKind)}: {patternItems.Count} fori." : string.Empty;
                 // Compartments are (DividersX + 1) * (DividersY + 1). Example: 2 X dividers and 1
                 // Y divider give 3 dividers and 6 compartments.
-                kdd.UpdateStatus(Loc.F("Dynamic.054", $"Scatola generata con {state.DividersX + state.DividersY} divisori e {(state.DividersX + 1) * (state.DividersY + 1)} scomparti.{patternText}{warning}"));
+                owner.UpdateStatus(Loc.F("Dynamic.054", $"Scatola generata con {state.DividersX + state.DividersY} divisori e {(state.DividersX + 1) * (state.DividersY + 1)} scomparti.{patternText}{warning}"));
             }
         }
 
         private sealed class PatternButtonContext
         {
             public Button patternButton;
-            public MainWindow.xx boxContext;
+            public MainWindow.BoxGenerator2DialogContext boxContext;
             /// <summary>
             /// Buttons whose Tag is not a Box2PatternKind are ignored.
             /// </summary>
@@ -581,7 +581,7 @@ namespace Mitania
                 {
                     boxContext.state.PatternKind = kind;
                     MainWindow.UpdateBox2PatternChoiceButtons(boxContext.patternButtons, kind, boxContext.state.PatternEnabled);
-                    boxContext.kdq();
+                    boxContext.RefreshBox2Previews();
                 }
             }
             public PatternButtonContext()
@@ -749,7 +749,7 @@ namespace Mitania
             }
         }
 
-        private sealed partial class zf
+        private sealed partial class PhotoStudioDialogState
         {
             public PhotoStudioSettings working;
             public CheckBox enabledCheck;
@@ -807,7 +807,7 @@ namespace Mitania
             {
                 return string.Equals(p.Name, working.ProfileName, StringComparison.OrdinalIgnoreCase);
             }
-            public zf()
+            public PhotoStudioDialogState()
             {
             }
         }

@@ -209,7 +209,7 @@ namespace Mitania
             return true;
         }
 
-        private sealed partial class adr
+        private sealed partial class TagGeneratorDialogContext
         {
             public ComboBox textAlignmentCombo;
             public TextBox widthBox;
@@ -251,7 +251,7 @@ namespace Mitania
             public TextBlock validationText;
             public TextBlock previewInfo;
             public Canvas previewCanvas;
-            public MainWindow ktw;
+            public MainWindow owner;
             public Window dialog;
             public Grid body;
             public ScrollViewer controlsScroll;
@@ -265,7 +265,7 @@ namespace Mitania
             /// <summary>
             /// Index 0 and any unexpected index give None.
             /// </summary>
-            internal TagHoleLayout ktz()
+            internal TagHoleLayout GetSelectedTagHoleLayout()
             {
                 return holeLayoutCombo.SelectedIndex switch
                 {
@@ -277,7 +277,7 @@ namespace Mitania
                 };
             }
 
-            internal TagHoleKind kua()
+            internal TagHoleKind GetSelectedTagHoleKind()
             {
                 return holeKindCombo.SelectedIndex switch
                 {
@@ -287,7 +287,7 @@ namespace Mitania
                 };
             }
 
-            internal TagTextAlignment kub()
+            internal TagTextAlignment GetSelectedTagTextAlignment()
             {
                 return textAlignmentCombo.SelectedIndex switch
                 {
@@ -297,22 +297,22 @@ namespace Mitania
                 };
             }
 
-            internal bool kuc(out TagGeneratorSettings settings, out string validationError)
+            internal bool TryReadTagSettings(out TagGeneratorSettings settings, out string validationError)
             {
                 // When the font combo has no string item selected, "Segoe UI" is used.
-                return TryReadTagGeneratorSettings(widthBox.Text, heightBox.Text, radiusBox.Text, textBox.Text, secondaryTextBox.Text, fontSizeBox.Text, secondaryFontSizeBox.Text, lineGapBox.Text, textMarginBox.Text, textOffsetBox.Text, fontCombo.SelectedItem as string ?? "Segoe UI", boldCheck.IsChecked == true, holeDiameterBox.Text, holeSlotLengthBox.Text, holeOffsetBox.Text, columnsBox.Text, rowsBox.Text, gapXBox.Text, gapYBox.Text, shapeCombo.SelectedIndex, holeSideCombo.SelectedIndex, ktz(), kua(), kub(), innerFrameCheck.IsChecked == true, innerFrameInsetBox.Text, out settings, out validationError);
+                return TryReadTagGeneratorSettings(widthBox.Text, heightBox.Text, radiusBox.Text, textBox.Text, secondaryTextBox.Text, fontSizeBox.Text, secondaryFontSizeBox.Text, lineGapBox.Text, textMarginBox.Text, textOffsetBox.Text, fontCombo.SelectedItem as string ?? "Segoe UI", boldCheck.IsChecked == true, holeDiameterBox.Text, holeSlotLengthBox.Text, holeOffsetBox.Text, columnsBox.Text, rowsBox.Text, gapXBox.Text, gapYBox.Text, shapeCombo.SelectedIndex, holeSideCombo.SelectedIndex, GetSelectedTagHoleLayout(), GetSelectedTagHoleKind(), GetSelectedTagTextAlignment(), innerFrameCheck.IsChecked == true, innerFrameInsetBox.Text, out settings, out validationError);
             }
 
-            internal void kud()
+            internal void UpdateTagRowVisibility()
             {
                 bool isTextOutline = shapeCombo.SelectedIndex == 4;
                 bool hasRoundedCorners = shapeCombo.SelectedIndex == 1;
                 // The second-line font and gap rows appear only when there is second-line text and
                 // the shape is not index 4.
                 bool showsSecondLine = !string.IsNullOrWhiteSpace(secondaryTextBox.Text) && !isTextOutline;
-                bool hasHoles = ktz() != TagHoleLayout.None;
-                bool isSingleHole = ktz() == TagHoleLayout.Single;
-                bool isSlotHole = kua() != TagHoleKind.Circle;
+                bool hasHoles = GetSelectedTagHoleLayout() != TagHoleLayout.None;
+                bool isSingleHole = GetSelectedTagHoleLayout() == TagHoleLayout.Single;
+                bool isSlotHole = GetSelectedTagHoleKind() != TagHoleKind.Circle;
                 radiusRow.Visibility = (hasRoundedCorners ? Visibility.Visible : Visibility.Collapsed);
                 textOffsetRow.Visibility = (isTextOutline ? Visibility.Visible : Visibility.Collapsed);
                 secondaryTextRow.Visibility = (isTextOutline ? Visibility.Collapsed : Visibility.Visible);
@@ -337,9 +337,9 @@ namespace Mitania
                 }
                 // These are read again because the block above may have reset the hole combos for
                 // shape 4. The values taken at the top of the method would then be out of date.
-                hasHoles = ktz() != TagHoleLayout.None;
-                isSingleHole = ktz() == TagHoleLayout.Single;
-                isSlotHole = kua() != TagHoleKind.Circle;
+                hasHoles = GetSelectedTagHoleLayout() != TagHoleLayout.None;
+                isSingleHole = GetSelectedTagHoleLayout() == TagHoleLayout.Single;
+                isSlotHole = GetSelectedTagHoleKind() != TagHoleKind.Circle;
                 holeKindRow.Visibility = (hasHoles ? Visibility.Visible : Visibility.Collapsed);
                 holeDiameterRow.Visibility = (hasHoles ? Visibility.Visible : Visibility.Collapsed);
                 holeSlotLengthRow.Visibility = ((hasHoles && isSlotHole) ? Visibility.Visible : Visibility.Collapsed);
@@ -349,12 +349,12 @@ namespace Mitania
                 holeKindCombo.IsEnabled = !isTextOutline;
             }
 
-            internal void kue()
+            internal void UpdateTagPreview()
             {
-                // kud runs first so any forced hole selections for shape 4 are in place before the
+                // UpdateTagRowVisibility runs first so any forced hole selections for shape 4 are in place before the
                 // settings are read.
-                kud();
-                if (!kuc(out var settings, out var validationError))
+                UpdateTagRowVisibility();
+                if (!TryReadTagSettings(out var settings, out var validationError))
                 {
                     validationText.Text = validationError ?? string.Empty;
                     previewInfo.Text = Loc.T("Correggi i parametri per aggiornare l'anteprima.");
@@ -362,7 +362,7 @@ namespace Mitania
                     return;
                 }
                 validationText.Text = string.Empty;
-                ktw.DrawTagGeneratorPreview(previewCanvas, settings);
+                owner.DrawTagGeneratorPreview(previewCanvas, settings);
                 // Footprint is the sum of the pieces plus a gap only between neighbours. For
                 // example, 3 columns of 50 mm with 5 mm gaps give 150 + 10 = 160 mm. Max(0, …)
                 // stops zero columns from subtracting a gap.
@@ -370,7 +370,7 @@ namespace Mitania
                 double layoutHeight = settings.Rows * settings.Height + Math.Max(0, settings.Rows - 1) * settings.GapY;
                 int holeCount = GetTagHoleCount(settings.HoleLayout);
                 int textLineCount = ((!string.IsNullOrWhiteSpace(settings.Text)) ? 1 : 0);
-                // The second text line never counts on shape 4, matching kud, which hides that row
+                // The second text line never counts on shape 4, matching UpdateTagRowVisibility, which hides that row
                 // for this shape.
                 if (!string.IsNullOrWhiteSpace(settings.SecondaryText) && settings.ShapeIndex != 4)
                 {
@@ -384,16 +384,16 @@ namespace Mitania
                 // holes, 2 text lines and a frame give 6 per piece, so a 4 × 5 grid gives 120
                 // objects.
                 int objectCount = (objectsPerPiece + innerFrameCount) * settings.Columns * settings.Rows;
-                var (machineWidth, machineHeight) = ktw.GetConfiguredMachineArea();
+                var (machineWidth, machineHeight) = owner.GetConfiguredMachineArea();
                 // The layout must fit inside the machine area minus 10 mm on each axis. On a 300 ×
-                // 200 mm area that means at most 290 × 190 mm. The same margin is used in kuu, so
+                // 200 mm area that means at most 290 × 190 mm. The same margin is used in OnTagGenerateClick, so
                 // the preview warning matches the hard refusal there.
                 string machineAreaText = ((layoutWidth <= machineWidth - 10.0 && layoutHeight <= machineHeight - 10.0) ? Loc.F("Direct.035", $"Area macchina: OK ({Fmt(machineWidth)} × {Fmt(machineHeight)} mm)") : Loc.F("Direct.036", $"Attenzione: disposizione {Fmt(layoutWidth)} × {Fmt(layoutHeight)} mm, area macchina {Fmt(machineWidth)} × {Fmt(machineHeight)} mm"));
                 string holeText = ((settings.HoleLayout != TagHoleLayout.None) ? Loc.F("Dynamic.062", $"{holeCount} {((settings.HoleKind == TagHoleKind.Circle) ? string.Concat("fori Ø ", Fmt(settings.HoleDiameter)) : string.Concat("asole ", Fmt(settings.HoleWidth), " × ", Fmt(settings.HoleHeight)))} mm per pezzo") : Loc.K("Direct.037"));
                 previewInfo.Text = Loc.F("Direct.038", $"{settings.Columns} × {settings.Rows} · {settings.ShapeLabel.ToLowerInvariant()} {Fmt(settings.Width)} × {Fmt(settings.Height)} mm · {holeText} · {objectCount} oggetti. {machineAreaText}.");
             }
 
-            internal void kuf()
+            internal void ApplyTagDialogLayout()
             {
                 // ActualWidth is 0 before the first layout pass, so the requested Width is used
                 // until then.
@@ -432,103 +432,103 @@ namespace Mitania
                 }
             }
 
-            internal void kug(object a, TextChangedEventArgs b)
+            internal void OnTagParameterTextChanged(object a, TextChangedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
-            internal void kuh(object a, SelectionChangedEventArgs b)
+            internal void OnTagShapeSelectionChanged(object a, SelectionChangedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
-            internal void kui(object a, SelectionChangedEventArgs b)
+            internal void OnTagFontSelectionChanged(object a, SelectionChangedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
-            internal void kuj(object a, RoutedEventArgs b)
+            internal void OnTagBoldChecked(object a, RoutedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
-            internal void kuk(object a, RoutedEventArgs b)
+            internal void OnTagBoldUnchecked(object a, RoutedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
-            internal void kul(object a, SelectionChangedEventArgs b)
+            internal void OnTagTextAlignmentSelectionChanged(object a, SelectionChangedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
-            internal void kum(object a, SelectionChangedEventArgs b)
+            internal void OnTagHoleLayoutSelectionChanged(object a, SelectionChangedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
-            internal void kun(object a, SelectionChangedEventArgs b)
+            internal void OnTagHoleKindSelectionChanged(object a, SelectionChangedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
-            internal void kuo(object a, SelectionChangedEventArgs b)
+            internal void OnTagHoleSideSelectionChanged(object a, SelectionChangedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
-            internal void kup(object a, RoutedEventArgs b)
+            internal void OnTagInnerFrameChecked(object a, RoutedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
-            internal void kuq(object a, RoutedEventArgs b)
+            internal void OnTagInnerFrameUnchecked(object a, RoutedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
             /// <summary>
             /// Only the preview is redrawn here; the grid layout is left as it is.
             /// </summary>
-            internal void kur(object a, SizeChangedEventArgs b)
+            internal void OnTagPreviewSizeChanged(object a, SizeChangedEventArgs b)
             {
-                kue();
+                UpdateTagPreview();
             }
 
             /// <summary>
             /// A resize of the dialog may cross the 820 breakpoint, so the layout is rebuilt before
             /// the preview is redrawn.
             /// </summary>
-            internal void kus(object a, SizeChangedEventArgs b)
+            internal void OnTagDialogSizeChanged(object a, SizeChangedEventArgs b)
             {
-                kuf();
-                kue();
+                ApplyTagDialogLayout();
+                UpdateTagPreview();
             }
 
-            internal void kut(object a, RoutedEventArgs b)
+            internal void OnTagCancelClick(object a, RoutedEventArgs b)
             {
                 dialog.DialogResult = false;
             }
 
-            internal void kuu(object a, RoutedEventArgs b)
+            internal void OnTagGenerateClick(object a, RoutedEventArgs b)
             {
                 // Settings are read again on confirm instead of reusing the preview's result, so
                 // the items are built from the current field text.
-                if (!kuc(out var settings, out var validationError))
+                if (!TryReadTagSettings(out var settings, out var validationError))
                 {
                     Mitania.Localization.LocalizedMessageBox.Show(validationError ?? "Controlla i parametri della targhetta.", "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
-                List<WorkspaceItem> items = ktw.CreateTagGeneratorItems(settings);
+                List<WorkspaceItem> items = owner.CreateTagGeneratorItems(settings);
                 if (items.Count == 0)
                 {
                     Mitania.Localization.LocalizedMessageBox.Show("Il generatore non ha prodotto elementi validi.", "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     return;
                 }
-                Rect generatedItemsBounds = ktw.GetGeneratedItemsBounds(items);
-                var (machineWidth, machineHeight) = ktw.GetConfiguredMachineArea();
+                Rect generatedItemsBounds = owner.GetGeneratedItemsBounds(items);
+                var (machineWidth, machineHeight) = owner.GetConfiguredMachineArea();
                 // This check uses the bounds of the items actually generated, not the estimate
-                // from kue. The 10 mm margin is the same one the preview uses.
+                // from UpdateTagPreview. The 10 mm margin is the same one the preview uses.
                 if (generatedItemsBounds.Width > machineWidth - 10.0 || generatedItemsBounds.Height > machineHeight - 10.0)
                 {
                     Mitania.Localization.LocalizedMessageBox.Show(Loc.F("Dynamic.063", $"Le targhette non entrano nell'area macchina configurata.\n\nIngombro generato: {Fmt(generatedItemsBounds.Width)} × {Fmt(generatedItemsBounds.Height)} mm\nArea macchina: {Fmt(machineWidth)} × {Fmt(machineHeight)} mm\n\nRiduci misure, copie o distanze."), "Generatore targhette e portachiavi", MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -551,26 +551,26 @@ namespace Mitania
                 }
                 // The undo state is saved before any item is added, so the undo point holds the
                 // workspace without the generated batch.
-                ktw.SaveStateForUndo("TagGenerator_Click");
+                owner.SaveStateForUndo("TagGenerator_Click");
                 foreach (WorkspaceItem generatedItem in items)
                 {
-                    ktw.AddWorkspaceItem(generatedItem, true, true);
+                    owner.AddWorkspaceItem(generatedItem, true, true);
                 }
                 // items is never empty here, because the empty case returned earlier.
-                ktw.SelectItem(items[0]);
+                owner.SelectItem(items[0]);
                 // Setting DialogResult closes the dialog. The status line is updated after that.
                 dialog.DialogResult = true;
-                ktw.UpdateStatus(Loc.F("FinalDynamic.066", $"Targhette / portachiavi generati: {settings.Columns} × {settings.Rows}, formato {Fmt(settings.Width)} × {Fmt(settings.Height)} mm."));
+                owner.UpdateStatus(Loc.F("FinalDynamic.066", $"Targhette / portachiavi generati: {settings.Columns} × {settings.Rows}, formato {Fmt(settings.Width)} × {Fmt(settings.Height)} mm."));
             }
 
-            internal void kuv(object a, RoutedEventArgs b)
+            internal void OnTagDialogLoaded(object a, RoutedEventArgs b)
             {
-                kuf();
-                kue();
+                ApplyTagDialogLayout();
+                UpdateTagPreview();
             }
         }
 
-        private sealed partial class adv
+        private sealed partial class TemplateGeneratorDialogContext
         {
             public ComboBox elementKindCombo;
 
@@ -640,7 +640,7 @@ namespace Mitania
 
             public CheckBox centerAxesCheck;
 
-            public MainWindow kvb;
+            public MainWindow owner;
 
             public Window dialog;
 
@@ -652,9 +652,9 @@ namespace Mitania
 
             public CheckBox centerCheck;
 
-            public TextChangedEventHandler kvc;
+            public TextChangedEventHandler parameterTextChangedHandler;
 
-            internal TemplateElementKind kvd()
+            internal TemplateElementKind GetSelectedTemplateElementKind()
             {
                 // An unknown or missing selection falls back to Circle.
                 return elementKindCombo.SelectedIndex switch
@@ -666,7 +666,7 @@ namespace Mitania
                 };
             }
 
-            internal TemplateBorderMode kve()
+            internal TemplateBorderMode GetSelectedTemplateBorderMode()
             {
                 // An unknown or missing selection falls back to Cut.
                 return borderCombo.SelectedIndex switch
@@ -677,7 +677,7 @@ namespace Mitania
                 };
             }
 
-            internal TemplateCenterMarkMode kvf()
+            internal TemplateCenterMarkMode GetSelectedTemplateCenterMarkMode()
             {
                 // An unknown or missing selection falls back to None, so no centre marks are
                 // added.
@@ -689,7 +689,7 @@ namespace Mitania
                 };
             }
 
-            internal TemplateRulerCorner kvg()
+            internal TemplateRulerCorner GetSelectedTemplateRulerCorner()
             {
                 return rulerCornerCombo.SelectedIndex switch
                 {
@@ -700,7 +700,7 @@ namespace Mitania
                 };
             }
 
-            internal TemplateRulerOrientation kvh()
+            internal TemplateRulerOrientation GetSelectedTemplateRulerOrientation()
             {
                 return rulerOrientationCombo.SelectedIndex switch
                 {
@@ -710,7 +710,7 @@ namespace Mitania
                 };
             }
 
-            internal TemplateRulerUnit kvi()
+            internal TemplateRulerUnit GetSelectedTemplateRulerUnit()
             {
                 return rulerUnitCombo.SelectedIndex switch
                 {
@@ -720,7 +720,7 @@ namespace Mitania
                 };
             }
 
-            internal TemplateRulerMarkMode kvj()
+            internal TemplateRulerMarkMode GetSelectedTemplateRulerMarkMode()
             {
                 // Only index 1 selects Guide. Every other index, including no selection, gives
                 // Engrave.
@@ -731,19 +731,19 @@ namespace Mitania
                 return TemplateRulerMarkMode.Guide;
             }
 
-            internal bool kvk(out TemplateGeneratorSettings settings, out string validationError)
+            internal bool TryReadTemplateSettings(out TemplateGeneratorSettings settings, out string validationError)
             {
-                return TryReadTemplateGeneratorSettings(widthBox.Text, heightBox.Text, cornerRadiusBox.Text, elementSizeBox.Text, slotLengthBox.Text, columnsBox.Text, rowsBox.Text, marginXBox.Text, marginYBox.Text, pitchXBox.Text, pitchYBox.Text, spacingCombo.SelectedIndex == 1, kvd(), out settings, out validationError);
+                return TryReadTemplateGeneratorSettings(widthBox.Text, heightBox.Text, cornerRadiusBox.Text, elementSizeBox.Text, slotLengthBox.Text, columnsBox.Text, rowsBox.Text, marginXBox.Text, marginYBox.Text, pitchXBox.Text, pitchYBox.Text, spacingCombo.SelectedIndex == 1, GetSelectedTemplateElementKind(), out settings, out validationError);
             }
 
-            internal bool kvl(TemplateGeneratorSettings templateSettings, out TemplateRulerSettings rulerSettings, out string validationError)
+            internal bool TryReadRulerSettings(TemplateGeneratorSettings templateSettings, out TemplateRulerSettings rulerSettings, out string validationError)
             {
-                return TryReadTemplateRulerSettings(rulerEnabledCheck.IsChecked == true, rulerOffsetBox.Text, rulerFontSizeBox.Text, rulerMinorTicksCheck.IsChecked == true, rulerNumbersCheck.IsChecked == true, kvg(), kvh(), kvi(), kvj(), templateSettings, out rulerSettings, out validationError);
+                return TryReadTemplateRulerSettings(rulerEnabledCheck.IsChecked == true, rulerOffsetBox.Text, rulerFontSizeBox.Text, rulerMinorTicksCheck.IsChecked == true, rulerNumbersCheck.IsChecked == true, GetSelectedTemplateRulerCorner(), GetSelectedTemplateRulerOrientation(), GetSelectedTemplateRulerUnit(), GetSelectedTemplateRulerMarkMode(), templateSettings, out rulerSettings, out validationError);
             }
 
-            internal void kvm()
+            internal void UpdateTemplateRowVisibility()
             {
-                TemplateElementKind templateElementKind = kvd();
+                TemplateElementKind templateElementKind = GetSelectedTemplateElementKind();
                 bool isSlotElement = templateElementKind == TemplateElementKind.HorizontalSlot || templateElementKind == TemplateElementKind.VerticalSlot;
                 slotLengthRow.Visibility = (isSlotElement ? Visibility.Visible : Visibility.Collapsed);
                 rulerOptionsPanel.Visibility = ((rulerEnabledCheck.IsChecked == true) ? Visibility.Visible : Visibility.Collapsed);
@@ -767,10 +767,10 @@ namespace Mitania
                 pitchYRow.Visibility = (usesManualPitch ? Visibility.Visible : Visibility.Collapsed);
             }
 
-            internal void kvn()
+            internal void UpdateTemplatePreview()
             {
-                kvm();
-                if (!kvk(out var settings, out var validationError))
+                UpdateTemplateRowVisibility();
+                if (!TryReadTemplateSettings(out var settings, out var validationError))
                 {
                     validationText.Text = validationError ?? string.Empty;
                     previewInfo.Text = Loc.T("Correggi i parametri per aggiornare l'anteprima.");
@@ -779,7 +779,7 @@ namespace Mitania
                 }
                 // Ruler settings are validated against the template settings, so they are only
                 // checked once those are valid.
-                if (!kvl(settings, out var rulerSettings, out var rulerValidationError))
+                if (!TryReadRulerSettings(settings, out var rulerSettings, out var rulerValidationError))
                 {
                     validationText.Text = rulerValidationError ?? string.Empty;
                     previewInfo.Text = Loc.T("Correggi i parametri del righello per aggiornare l'anteprima.");
@@ -787,8 +787,8 @@ namespace Mitania
                     return;
                 }
                 validationText.Text = string.Empty;
-                TemplateBorderMode borderMode = kve();
-                TemplateCenterMarkMode centerMarksMode = kvf();
+                TemplateBorderMode borderMode = GetSelectedTemplateBorderMode();
+                TemplateCenterMarkMode centerMarksMode = GetSelectedTemplateCenterMarkMode();
                 DrawTemplateGeneratorPreview(previewCanvas, settings, borderMode, centerMarksMode, centerAxesCheck.IsChecked == true, rulerSettings);
                 double pitchX = ResolveTemplatePitch(settings.Width, settings.MarginX, settings.Columns, settings.PitchX, settings.UseManualPitch);
                 double pitchY = ResolveTemplatePitch(settings.Height, settings.MarginY, settings.Rows, settings.PitchY, settings.UseManualPitch);
@@ -820,7 +820,7 @@ namespace Mitania
                     TemplateElementKind.VerticalSlot => $"asole V {Fmt(settings.ElementSize)} × {Fmt(settings.SlotLength)} mm",
                     _ => "fori Ø " + Fmt(settings.ElementSize) + " mm",
                 };
-                var (machineWidth, machineHeight) = kvb.GetConfiguredMachineArea();
+                var (machineWidth, machineHeight) = owner.GetConfiguredMachineArea();
                 // Here the template's own width and height are checked against the machine area,
                 // with the same 10 mm margin as the tag dialog.
                 string machineAreaText = ((settings.Width <= machineWidth - 10.0 && settings.Height <= machineHeight - 10.0) ? Loc.F("Direct.035", $"Area macchina: OK ({Fmt(machineWidth)} × {Fmt(machineHeight)} mm)") : Loc.F("Direct.039", $"Attenzione: supera l'area utile della macchina ({Fmt(machineWidth)} × {Fmt(machineHeight)} mm)"));

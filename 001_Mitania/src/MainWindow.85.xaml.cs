@@ -16,7 +16,7 @@ namespace Mitania
         /// The local end points are offset by the handle's X/Y only; no rotation is applied. Edges
         /// not longer than 0.25 are skipped.
         /// </summary>
-        private void bgn(string itemId, bool enabled, System.Windows.Point localStart, System.Windows.Point localEnd, ref AssemblyGuideManualEdgeContext state)
+        private void AddAssemblyGuideManualEdge(string itemId, bool enabled, System.Windows.Point localStart, System.Windows.Point localEnd, ref AssemblyGuideManualEdgeContext state)
         {
             if (enabled == false || string.IsNullOrWhiteSpace(itemId) || state.itemById.TryGetValue(itemId, out var handle) == false)
                 return;
@@ -31,7 +31,7 @@ namespace Mitania
             if (state.existingKeys.Add(GetAssemblyCheckSequenceStableKey(guideSeq)))
                 state.sequences.Add(guideSeq);
         }
-        internal static double bgp(System.Windows.Point point, System.Windows.Point a, System.Windows.Point b)
+        internal static double DistanceToGizmoSegment(System.Windows.Point point, System.Windows.Point a, System.Windows.Point b)
         {
             var segment = b - a;
             var lengthSq = segment.X * segment.X + segment.Y * segment.Y;
@@ -49,11 +49,11 @@ namespace Mitania
         /// Returns 0 when the point is more than 13 units from all three segments, otherwise 1, 2
         /// or 3 for the nearest one. On ties the earlier segment wins.
         /// </summary>
-        internal static int bgq(System.Windows.Point point)
+        internal static int HitTestRotationGizmoAxis(System.Windows.Point point)
         {
-            var titleDistance = bgp(point, new System.Windows.Point(19.0, 62.0), new System.Windows.Point(109.0, 62.0));
-            var collapseDistance = bgp(point, new System.Windows.Point(32.0, (96.0)), new System.Windows.Point((96.0), 28.0));
-            var rotateDistance = bgp(point, new System.Windows.Point((64.0), (18.0)), new System.Windows.Point((64.0), 110.0));
+            var titleDistance = DistanceToGizmoSegment(point, new System.Windows.Point(19.0, 62.0), new System.Windows.Point(109.0, 62.0));
+            var collapseDistance = DistanceToGizmoSegment(point, new System.Windows.Point(32.0, (96.0)), new System.Windows.Point((96.0), 28.0));
+            var rotateDistance = DistanceToGizmoSegment(point, new System.Windows.Point((64.0), (18.0)), new System.Windows.Point((64.0), 110.0));
             var bestDistance = Math.Min(titleDistance, Math.Min(collapseDistance, rotateDistance));
             if (bestDistance > (13.0))
                 return 0;
@@ -67,7 +67,7 @@ namespace Mitania
         /// Panels map to themselves and features map to their owning panel. Non-structural internal
         /// features and items with no owner in the set give null.
         /// </summary>
-        private static WorkspaceItem bgt(WorkspaceItem featureItem, ref CompactAssemblyDimensionRefreshCacheEntry cache)
+        private static WorkspaceItem ResolveAssemblyPanelOwner(WorkspaceItem featureItem, ref CompactAssemblyDimensionRefreshCacheEntry cache)
         {
             if (cache.panelItems.Contains(featureItem))
                 return featureItem;
@@ -81,12 +81,12 @@ namespace Mitania
             return null;
         }
 
-        private static bool bgz(Point p, ref AssemblyPreviewViewHolePointContext ctx)
+        private static bool IsPointOnPreviewHole(Point p, ref AssemblyPreviewViewHolePointContext ctx)
         {
             return IsPointInsidePreviewPolygon(p, ctx.hole) || IsPointNearPreviewPolygonEdge(p, ctx.hole, 0.02);
         }
 
-        private static void bha(double value, ref AssemblyPreviewViewTileFlagsContext ctx)
+        private static void AddTileFlagValueInRange(double value, ref AssemblyPreviewViewTileFlagsContext ctx)
         {
             // Accepts values up to 0.001 outside [min, max] and rounds them to 4 decimals.
             if (value >= ctx.min - 0.001 && value <= ctx.max + 0.001)
@@ -95,19 +95,19 @@ namespace Mitania
         /// <summary>
         /// Keeps the zoom between 0.5 and 3.0.
         /// </summary>
-        internal static double bhd(double zoom)
+        internal static double ClampBox2PreviewZoom(double zoom)
         {
             return Math.Max(0.5, Math.Min(3.0, zoom));
         }
-        private void bks(string key, byte r, byte g, byte b, byte a = 255)
+        private void SetSolidBrushResource(string key, byte r, byte g, byte b, byte a = 255)
         {
             Resources[key] = new SolidColorBrush(Color.FromArgb(a, r, g, b));
         }
-        internal static SolidColorBrush bku(byte r, byte g, byte b)
+        internal static SolidColorBrush CreateRgbBrush(byte r, byte g, byte b)
         {
             return new SolidColorBrush(Color.FromRgb(r, g, b));
         }
-        internal static string bkw(TextBox colorBox)
+        internal static string GetColorBoxTagText(TextBox colorBox)
         {
             // Tags that are missing or not strings give an empty string.
             return colorBox.Tag as string ?? string.Empty;
@@ -116,11 +116,11 @@ namespace Mitania
         /// Accepts a comma or a dot as the decimal separator and parses culture-independently.
         /// Null, NaN, infinity or values outside the inclusive range give false.
         /// </summary>
-        internal static bool blq(string text, double min, double max, out double value)
+        internal static bool TryParseInvariantInRange(string text, double min, double max, out double value)
         {
             return double.TryParse((text ?? string.Empty).Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out value) && double.IsFinite(value) && value >= min && value <= max;
         }
-        private static string blv(WorkspaceImageAdjustmentMode mode)
+        private static string GetImageAdjustmentModeName(WorkspaceImageAdjustmentMode mode)
         {
             return mode switch
             {
@@ -141,7 +141,7 @@ namespace Mitania
         /// Names must match exactly and case-sensitively. Any other name, including null, gives
         /// Grayscale.
         /// </summary>
-        private static WorkspaceImageAdjustmentMode blw(string name)
+        private static WorkspaceImageAdjustmentMode ParseImageAdjustmentModeName(string name)
         {
             return (name ?? string.Empty) switch
             {
@@ -161,7 +161,7 @@ namespace Mitania
         /// These longer labels differ from the short names above and are not read back by the name
         /// parser.
         /// </summary>
-        private static string blx(WorkspaceImageAdjustmentMode mode)
+        private static string GetImageAdjustmentModeLongLabel(WorkspaceImageAdjustmentMode mode)
         {
             return mode switch
             {
@@ -184,7 +184,7 @@ namespace Mitania
         /// wins. Within 1e-6 the higher kind priority wins. The first in-range candidate is taken
         /// while bestKind is None.
         /// </summary>
-        private static void bmu(System.Windows.Point candidate, CadSnapKind kind, ref CompactLineSnapCacheEntry cache)
+        private static void ConsiderLineSnapCandidate(System.Windows.Point candidate, CadSnapKind kind, ref CompactLineSnapCacheEntry cache)
         {
             var distance = (candidate - cache.canvasPoint).Length;
             if (distance > cache.snapDistance + 1e-06) return;
@@ -197,11 +197,11 @@ namespace Mitania
             cache.bestPoint = candidate;
             cache.bestKind = kind;
         }
-        private static bool bmv(WorkspaceItem item, ref CompactLineSnapCacheEntry cache)
+        private static bool IsLineSnapItemIgnored(WorkspaceItem item, ref CompactLineSnapCacheEntry cache)
         {
             return cache.ignoredSet != null && cache.ignoredSet.Contains(item);
         }
-        private static Point bmy(Point point, ref AdvancedCopyVisualWarpEntry entry)
+        private static Point WarpAdvancedCopyPoint(Point point, ref AdvancedCopyVisualWarpEntry entry)
         {
             return WarpRectanglePointAlongCircularArcRaw(point, entry.bounds, entry.curveAmountMm, entry.curveCenterOffsetMm, entry.referenceHeight);
         }
@@ -211,13 +211,13 @@ namespace Mitania
         /// caller supplies the warped start of the first segment. Recursing on from-mid before
         /// mid-to keeps points in path order; depth 18 caps one segment at 2^18 pieces.
         /// </summary>
-        private static void bmz(Point from, Point to, [Optional, DefaultParameterValue(0)] int depth, ref AdvancedCopyVisualWarpEntry entry, ref AdvancedCopyVisualWarpState state)
+        private static void AppendWarpedSegmentPoints(Point from, Point to, [Optional, DefaultParameterValue(0)] int depth, ref AdvancedCopyVisualWarpEntry entry, ref AdvancedCopyVisualWarpState state)
         {
             const int maximumDepth = 18;
-            var warpedStart = bmy(from, ref entry);
-            var warpedEnd = bmy(to, ref entry);
+            var warpedStart = WarpAdvancedCopyPoint(from, ref entry);
+            var warpedEnd = WarpAdvancedCopyPoint(to, ref entry);
             var mid = new Point((from.X + to.X) * 0.5, (from.Y + to.Y) * 0.5);
-            var warpedMid = bmy(mid, ref entry);
+            var warpedMid = WarpAdvancedCopyPoint(mid, ref entry);
             var chordVector = warpedEnd - warpedStart;
             var lengthSq = chordVector.LengthSquared;
             double error;
@@ -243,10 +243,10 @@ namespace Mitania
                 return;
             }
 
-            bmz(from, mid, depth + 1, ref entry, ref state);
-            bmz(mid, to, depth + 1, ref entry, ref state);
+            AppendWarpedSegmentPoints(from, mid, depth + 1, ref entry, ref state);
+            AppendWarpedSegmentPoints(mid, to, depth + 1, ref entry, ref state);
         }
-        private void bnb(LaserPlannedPath plannedPath, int passNumber, ref LaserJobSimulationAdvancedBuildContext context)
+        private void AddSimulationPathSegments(LaserPlannedPath plannedPath, int passNumber, ref LaserJobSimulationAdvancedBuildContext context)
         {
             var baseWorkSpeed = plannedPath.Operation == OperationKind.EngraveFill || plannedPath.Operation == OperationKind.Engrave ? context.options.EngraveWorkSpeed : context.options.WorkSpeed;
             // The floor of 1 keeps the length/speed division finite when an override or option is
@@ -320,7 +320,7 @@ namespace Mitania
             context.currentMachinePosition = simplified[^1];
         }
 
-        private void bnc(IReadOnlyList<LaserPlannedPath> paths, int passCount, ref LaserJobSimulationAdvancedBuildContext context)
+        private void AddSimulationPassGroup(IReadOnlyList<LaserPlannedPath> paths, int passCount, ref LaserJobSimulationAdvancedBuildContext context)
         {
             if (paths.Count == 0)
                 return;
@@ -332,10 +332,10 @@ namespace Mitania
                 // the next pass starts.
                 var globalPass = context.globalPassNumber++;
                 foreach (var plannedPath in paths)
-                    bnb(plannedPath, globalPass, ref context);
+                    AddSimulationPathSegments(plannedPath, globalPass, ref context);
             }
         }
-        private void bnd(IReadOnlyList<LaserPlannedPath> paths, int defaultPassCount, ref LaserJobSimulationAdvancedBuildContext context)
+        private void AddSimulationLayerPaths(IReadOnlyList<LaserPlannedPath> paths, int defaultPassCount, ref LaserJobSimulationAdvancedBuildContext context)
         {
             // Empty or whitespace layer ids share one bucket.
             var byLayer = paths.GroupBy(path => string.IsNullOrWhiteSpace(path.LayerId) ? "__no_layer__" : path.LayerId);
@@ -347,7 +347,7 @@ namespace Mitania
                 var candidates = layerGroup.ToList();
                 var groups = BuildPassExecutionGroups(candidates, passes, context.options.MultiPassStrategy);
                 foreach (var group in groups)
-                    bnc(group, passes, ref context);
+                    AddSimulationPassGroup(group, passes, ref context);
             }
         }
 
@@ -355,7 +355,7 @@ namespace Mitania
         /// The brush and pen are frozen, so they can be shared and used off the UI thread without
         /// change tracking.
         /// </summary>
-        internal static System.Windows.Media.Pen bne(System.Windows.Media.Color color, double thickness, DoubleCollection dashArray = null)
+        internal static System.Windows.Media.Pen CreateFrozenRoundPen(System.Windows.Media.Color color, double thickness, DoubleCollection dashArray = null)
         {
             var brush = new SolidColorBrush(color);
             brush.Freeze();
@@ -390,7 +390,7 @@ namespace Mitania
         /// Removes duplicate and collinear points. It returns true only if points were removed.
         /// compressedPath is always set, and is an unchanged copy when fewer than 4 points come in.
         /// </summary>
-        internal static bool bnj(IReadOnlyList<Point> sourcePath, out List<Point> compressedPath, out int removedPoints)
+        internal static bool TryRemoveRedundantPathPoints(IReadOnlyList<Point> sourcePath, out List<Point> compressedPath, out int removedPoints)
         {
             compressedPath = sourcePath.ToList();
             removedPoints = 0;
@@ -451,14 +451,14 @@ namespace Mitania
         /// Key in tenths of a degree modulo 180, so opposite directions share a key. For example,
         /// pi/4 gives 450 and -pi/4 gives 1350. Values rounding up to 1800 wrap to 0.
         /// </summary>
-        internal static int bnk(double angleRadians)
+        internal static int GetUndirectedAngleKey(double angleRadians)
         {
             var normalized = angleRadians % Math.PI;
             if (normalized < (0.0)) normalized += Math.PI;
             var key = (int)Math.Round(normalized * (1800.0) / Math.PI);
             return key >= 1800 ? 0 : key;
         }
-        internal static double bnl(Point point, Vector axis)
+        internal static double ProjectOntoAxis(Point point, Vector axis)
         {
             return point.X * axis.X + point.Y * axis.Y;
         }
@@ -466,7 +466,7 @@ namespace Mitania
         /// Groups segments into rows whose Row values are within 0.030 of the row's running
         /// average. Sorting by Row then MinU keeps each row ordered along U.
         /// </summary>
-        private static List<(double, List<MachineEngraveProjectedSegment>)> bnm(List<MachineEngraveProjectedSegment> source)
+        private static List<(double, List<MachineEngraveProjectedSegment>)> GroupSegmentsIntoRows(List<MachineEngraveProjectedSegment> source)
         {
             var rows = new List<(double, List<MachineEngraveProjectedSegment>)>();
             foreach (var segment in source.OrderBy(segment => segment.Row).ThenBy(segment => segment.MinU))
@@ -484,7 +484,7 @@ namespace Mitania
             }
             return rows;
         }
-        private void bnp(string message)
+        private void PostMainLaserLog(string message)
         {
             // BeginInvoke returns at once and appends on the UI thread, so this can be called from
             // worker threads. The text appears later.
@@ -493,35 +493,35 @@ namespace Mitania
                 AppendMainLaserLog(message);
             }));
         }
-        private void bnq(string message)
+        private void PostMainGCodeLog(string message)
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 AppendMainGCodeLog(message);
             }));
         }
-        private bool bnr()
+        private bool IsMainLaserStopRequested()
         {
             return _mainLaserStopRequested;  // legge lo stato corrente dell'operazione
         }
-        private MessageBoxResult bos()
+        private MessageBoxResult ShowProjectRejectedLicenseWarning()
         {
             return Mitania.Localization.LocalizedMessageBox.Show(this, "Progetto rifiutato: il dispositivo mittente non risulta associato alla stessa licenza locale.", "Condivisione locale", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-        internal static RoutedEventArgs bpb()
+        internal static RoutedEventArgs CreateEmptyRoutedEventArgs()
         {
             return new RoutedEventArgs();
         }
-        internal static RoutedEventArgs bpc()
+        internal static RoutedEventArgs CreateBlankRoutedEventArgs()
         {
             return new RoutedEventArgs();
         }
-        private bool bpd(Window window)
+        private bool IsOtherVisibleWindow(Window window)
         {
             // Counts visible windows other than this one, leaving out the live canvas window.
             return window != this && window.IsVisible && !(window is Mitania.LiveCanvas.LiveCanvasWindow);
         }
-        private bool bpe(Window window)
+        private bool IsOwnedByThisWindow(Window window)
         {
             return window.Owner == this;
         }
@@ -529,7 +529,7 @@ namespace Mitania
         /// Candidates must keep the whole layout inside the workspace, within 0.0001. At most 420
         /// are collected.
         /// </summary>
-        private static void bqd(double x, double y, ref RectangleSafeArcPlacementEntry entry)
+        private static void AddRectangleArcPlacementCandidate(double x, double y, ref RectangleSafeArcPlacementEntry entry)
         {
             if (entry.candidates.Count >= 420 || x < entry.workspaceBounds.Left - 0.0001 || y < entry.workspaceBounds.Top - 0.0001 || x + entry.layoutBounds.Width > entry.workspaceBounds.Right + 0.0001 || y + entry.layoutBounds.Height > entry.workspaceBounds.Bottom + 0.0001)
                 return;
@@ -539,7 +539,7 @@ namespace Mitania
             if (entry.seen.Add(key))
                 entry.candidates.Add(new System.Windows.Point(x, y));
         }
-        private static void bqe(double x, double y, ref NestingFrontierRepairContext entry)
+        private static void AddFrontierRepairCandidate(double x, double y, ref NestingFrontierRepairContext entry)
         {
             // Same as the rectangle placement filter, with a cap of 520 candidates.
             if (entry.candidates.Count >= 520 || x < entry.workspaceBounds.Left - 0.0001 || y < entry.workspaceBounds.Top - 0.0001 || x + entry.layoutBounds.Width > entry.workspaceBounds.Right + 0.0001 || y + entry.layoutBounds.Height > entry.workspaceBounds.Bottom + 0.0001)
@@ -549,7 +549,7 @@ namespace Mitania
                 entry.candidates.Add(new System.Windows.Point(x, y));
         }
         /// <summary>
-        /// Same filter as bqe, for the contact candidates gathered around placed shapes.
+        /// Same filter as AddFrontierRepairCandidate, for the contact candidates gathered around placed shapes.
         /// </summary>
         private static void AddNestingCandidate(double x, double y, ref NestingCandidateSearchContext context)
         {

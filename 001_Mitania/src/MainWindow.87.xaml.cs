@@ -9,14 +9,14 @@ namespace Mitania
     {
         private sealed partial record AssemblyPreviewPairLabel3D
         {
-            private readonly WorkspaceItem dov = Item;
-            private readonly System.Windows.Point dow = Position;
-            private readonly System.Windows.Point dox = Start;
-            private readonly System.Windows.Point doy = End;
-            private readonly AssemblyCheckFeatureKind doz = Kind;
-            private readonly AssemblyCheckFeatureGender dpa = Gender;
-            private readonly int dpb = PairNumber;
-            private readonly bool dpc = IsSecondSide;
+            private readonly WorkspaceItem item = Item;
+            private readonly System.Windows.Point position = Position;
+            private readonly System.Windows.Point start = Start;
+            private readonly System.Windows.Point end = End;
+            private readonly AssemblyCheckFeatureKind kind = Kind;
+            private readonly AssemblyCheckFeatureGender gender = Gender;
+            private readonly int pairNumber = PairNumber;
+            private readonly bool isSecondSide = IsSecondSide;
 
             /// <summary>
             /// Each property is backed by a private field that is set only through its init
@@ -24,50 +24,50 @@ namespace Mitania
             /// </summary>
             public WorkspaceItem Item
             {
-                get => dov;
-                init => dov = value;
+                get => item;
+                init => item = value;
             }
 
             public System.Windows.Point Position
             {
-                get => dow;
-                init => dow = value;
+                get => position;
+                init => position = value;
             }
 
             public System.Windows.Point Start
             {
-                get => dox;
-                init => dox = value;
+                get => start;
+                init => start = value;
             }
 
             public System.Windows.Point End
             {
-                get => doy;
-                init => doy = value;
+                get => end;
+                init => end = value;
             }
 
             public AssemblyCheckFeatureKind Kind
             {
-                get => doz;
-                init => doz = value;
+                get => kind;
+                init => kind = value;
             }
 
             public AssemblyCheckFeatureGender Gender
             {
-                get => dpa;
-                init => dpa = value;
+                get => gender;
+                init => gender = value;
             }
 
             public int PairNumber
             {
-                get => dpb;
-                init => dpb = value;
+                get => pairNumber;
+                init => pairNumber = value;
             }
 
             public bool IsSecondSide
             {
-                get => dpc;
-                init => dpc = value;
+                get => isSecondSide;
+                init => isSecondSide = value;
             }
 
             /// <summary>

@@ -11,29 +11,29 @@ public partial class MainWindow
 {
     private sealed partial class LaserTestDialogHandlers
     {
-        // Captured from the dialog: kwr reads the selected preset, kwt rebuilds the preset list
-        // selecting an id, kww reads the form, refreshPreview refreshes the preview, kwp updates
+        // Captured from the dialog: getSelectedPreset reads the selected preset, refreshPresetList rebuilds the preset list
+        // selecting an id, updateSettingsFromUi reads the form, refreshPreview refreshes the preview, updateFieldVisibility updates
         // the panels for the chosen options and updateKerfFieldVisibility the kerf fields.
-        internal MainWindow kwm = null!;
+        internal MainWindow owner = null!;
         internal LaserTestSettings settings = null!;
         internal Window dialog = null!;
-        internal Func<LaserPowerSpeedPresetConfiguration?> kwr = null!;
-        internal Action<string?> kwt = null!;
-        internal Action<bool> kww = null!, refreshPreview = null!;
-        internal Action kwp = null!, updateKerfFieldVisibility = null!;
+        internal Func<LaserPowerSpeedPresetConfiguration?> getSelectedPreset = null!;
+        internal Action<string?> refreshPresetList = null!;
+        internal Action<bool> updateSettingsFromUi = null!, refreshPreview = null!;
+        internal Action updateFieldVisibility = null!, updateKerfFieldVisibility = null!;
 
         /// <summary>
         /// Replaces the values of the selected preset from settings but keeps its Name and Id.
         /// </summary>
         internal void UpdatePreset_Click(object sender, RoutedEventArgs e)
         {
-            LaserPowerSpeedPresetConfiguration? selected = kwr();
+            LaserPowerSpeedPresetConfiguration? selected = getSelectedPreset();
             if (selected == null)
             {
                 return;
             }
 
-            kww(false);
+            updateSettingsFromUi(false);
             if (LocalizedMessageBox.Show(
                     dialog,
                     Loc.F("Dynamic.065", $"Aggiornare il preset \"{selected.Name}\" con i valori attuali?"),
@@ -44,24 +44,24 @@ public partial class MainWindow
                 return;
             }
 
-            LaserTestPreferencesConfiguration preferences = kwm.GetLaserTestPreferences();
-            // If the Id is no longer present, nothing is saved and kwt(null) runs.
+            LaserTestPreferencesConfiguration preferences = owner.GetLaserTestPreferences();
+            // If the Id is no longer present, nothing is saved and refreshPresetList(null) runs.
             int index = preferences.PowerSpeedPresets.FindIndex(
                 preset => string.Equals(preset.Id, selected.Id, StringComparison.OrdinalIgnoreCase));
             if (index < 0)
             {
-                kwt(null);
+                refreshPresetList(null);
                 return;
             }
 
-            LaserPowerSpeedPresetConfiguration updatedPreset = kwm.CreatePowerSpeedPresetFromSettings(settings, selected.Name, selected.Id);
+            LaserPowerSpeedPresetConfiguration updatedPreset = owner.CreatePowerSpeedPresetFromSettings(settings, selected.Name, selected.Id);
             preferences.PowerSpeedPresets[index] = updatedPreset;
             // Normalize runs after every change and before saving, so the saved list is always the
             // normalized one.
             preferences.Normalize();
-            kwm.SaveLaserTestPreferencesImmediately();
-            kwt(updatedPreset.Id);
-            kwm.UpdateStatus(Loc.F("FinalDynamic.068", $"Preset test aggiornato: {updatedPreset.Name}."));
+            owner.SaveLaserTestPreferencesImmediately();
+            refreshPresetList(updatedPreset.Id);
+            owner.UpdateStatus(Loc.F("FinalDynamic.068", $"Preset test aggiornato: {updatedPreset.Name}."));
         }
 
         /// <summary>
@@ -71,14 +71,14 @@ public partial class MainWindow
         /// </summary>
         internal void RenamePreset_Click(object sender, RoutedEventArgs e)
         {
-            LaserPowerSpeedPresetConfiguration? selected = kwr();
+            LaserPowerSpeedPresetConfiguration? selected = getSelectedPreset();
             if (selected == null ||
-                !kwm.TryPromptLaserTestPresetName(dialog, "Rinomina preset test", selected.Name, out string newName))
+                !owner.TryPromptLaserTestPresetName(dialog, "Rinomina preset test", selected.Name, out string newName))
             {
                 return;
             }
 
-            LaserTestPreferencesConfiguration preferences = kwm.GetLaserTestPreferences();
+            LaserTestPreferencesConfiguration preferences = owner.GetLaserTestPreferences();
             if (preferences.PowerSpeedPresets.Any(preset =>
                     !string.Equals(preset.Id, selected.Id, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(preset.Name, newName, StringComparison.CurrentCultureIgnoreCase)))
@@ -93,25 +93,25 @@ public partial class MainWindow
             }
 
             // The preset is looked up again by Id, ignoring case. If it has gone since selection,
-            // kwt(null) runs and nothing is saved.
+            // refreshPresetList(null) runs and nothing is saved.
             LaserPowerSpeedPresetConfiguration? renamedPreset = preferences.PowerSpeedPresets.FirstOrDefault(
                 preset => string.Equals(preset.Id, selected.Id, StringComparison.OrdinalIgnoreCase));
             if (renamedPreset == null)
             {
-                kwt(null);
+                refreshPresetList(null);
                 return;
             }
 
             renamedPreset.Name = newName;
             preferences.Normalize();
-            kwm.SaveLaserTestPreferencesImmediately();
-            kwt(renamedPreset.Id);
-            kwm.UpdateStatus(Loc.F("FinalDynamic.069", $"Preset test rinominato: {renamedPreset.Name}."));
+            owner.SaveLaserTestPreferencesImmediately();
+            refreshPresetList(renamedPreset.Id);
+            owner.UpdateStatus(Loc.F("FinalDynamic.069", $"Preset test rinominato: {renamedPreset.Name}."));
         }
 
         internal void DeletePreset_Click(object sender, RoutedEventArgs e)
         {
-            LaserPowerSpeedPresetConfiguration? selected = kwr();
+            LaserPowerSpeedPresetConfiguration? selected = getSelectedPreset();
             if (selected == null)
             {
                 return;
@@ -127,73 +127,73 @@ public partial class MainWindow
                 return;
             }
 
-            LaserTestPreferencesConfiguration preferences = kwm.GetLaserTestPreferences();
+            LaserTestPreferencesConfiguration preferences = owner.GetLaserTestPreferences();
             // RemoveAll deletes every preset with this Id, ignoring case, not just the first one.
             preferences.PowerSpeedPresets.RemoveAll(
                 preset => string.Equals(preset.Id, selected.Id, StringComparison.OrdinalIgnoreCase));
             preferences.Normalize();
-            kwm.SaveLaserTestPreferencesImmediately();
-            kwt(null);
-            kwm.UpdateStatus(Loc.F("FinalDynamic.070", $"Preset test eliminato: {selected.Name}."));
+            owner.SaveLaserTestPreferencesImmediately();
+            refreshPresetList(null);
+            owner.UpdateStatus(Loc.F("FinalDynamic.070", $"Preset test eliminato: {selected.Name}."));
         }
 
         internal void ReloadControls_Click(object sender, RoutedEventArgs e)
         {
             refreshPreview(true);
-            kwp();
+            updateFieldVisibility();
         }
 
         internal void TestKindSelection_Changed(object sender, SelectionChangedEventArgs e)
         {
             updateKerfFieldVisibility();
-            kwp();
+            updateFieldVisibility();
             refreshPreview(true);
-            kwp();
+            updateFieldVisibility();
         }
 
         /// <summary>
-        /// Handlers of options that show or hide fields call kwp before refreshPreview(false).
+        /// Handlers of options that show or hide fields call updateFieldVisibility before refreshPreview(false).
         /// The others call only refreshPreview(false).
         /// </summary>
         internal void PowerSpeedModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void PowerSpeedSizingCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void IncludeOuterCutCheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void IncludeOuterCutCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void UseCustomCellGapCheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void UseCustomCellGapCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void FillIntervalModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
@@ -204,19 +204,19 @@ public partial class MainWindow
 
         internal void PhotoScopeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void PhotoIncludeOuterCutCheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void PhotoIncludeOuterCutCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
@@ -262,25 +262,25 @@ public partial class MainWindow
 
         internal void IncludeTestInformationCheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void IncludeTestInformationCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void IncludeMachineNameCheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
         internal void IncludeMachineNameCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            kwp();
+            updateFieldVisibility();
             refreshPreview(false);
         }
 
@@ -335,8 +335,8 @@ public partial class MainWindow
         /// </summary>
         internal void Generate_Click(object sender, RoutedEventArgs e)
         {
-            kww(false);
-            string? validationError = kwm.ValidateLaserTestSettings(settings);
+            updateSettingsFromUi(false);
+            string? validationError = owner.ValidateLaserTestSettings(settings);
             if (validationError != null)
             {
                 LocalizedMessageBox.Show(validationError, "Test laser V2", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -346,7 +346,7 @@ public partial class MainWindow
             // The clear-canvas warning only appears when the canvas holds items. Cancelling stops
             // before the last values are saved.
             if (settings.ClearCanvasBeforeGenerate &&
-                kwm._workspaceItems.Count > 0 &&
+                owner._workspaceItems.Count > 0 &&
                 LocalizedMessageBox.Show(
                     "Hai scelto di svuotare il canvas prima di generare il test. Gli oggetti attuali verranno rimossi, ma l'operazione resta in undo.",
                     "Test laser V2",
@@ -356,16 +356,16 @@ public partial class MainWindow
                 return;
             }
 
-            LaserTestPreferencesConfiguration preferences = kwm.GetLaserTestPreferences();
+            LaserTestPreferencesConfiguration preferences = owner.GetLaserTestPreferences();
             // Last values are kept only for the PowerSpeed kind, under the fixed name and id given
             // here. They are saved before the test is generated.
             if (preferences.RememberLastPowerSpeedValues && settings.Kind == LaserTestKind.PowerSpeed)
             {
-                preferences.LastPowerSpeedValues = kwm.CreatePowerSpeedPresetFromSettings(settings, "Ultimi valori", "last-used");
-                kwm.SaveLaserTestPreferencesImmediately();
+                preferences.LastPowerSpeedValues = owner.CreatePowerSpeedPresetFromSettings(settings, "Ultimi valori", "last-used");
+                owner.SaveLaserTestPreferencesImmediately();
             }
 
-            kwm.GenerateLaserTestV2(settings);
+            owner.GenerateLaserTestV2(settings);
             // Setting DialogResult closes the window when it was opened with ShowDialog.
             dialog.DialogResult = true;
         }

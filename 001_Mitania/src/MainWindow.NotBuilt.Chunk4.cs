@@ -793,7 +793,7 @@ private sealed class PhotoStudioOneToOnePreviewRender
 }
 
         // From MainWindow.ArtboardDesignWizard.cs: a drifted second copy of the set-up wizard
-        // (the working one is OpenInitialSetupWizard_Click with jw), written against a machine and
+        // (the working one is OpenInitialSetupWizard_Click with InitialSetupWizardState), written against a machine and
         // material profile model that exists nowhere.
         /// <summary>
         /// Runs the three-page setup dialog modally. It returns true only when the dialog closes

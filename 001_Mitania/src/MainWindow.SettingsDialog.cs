@@ -85,22 +85,22 @@ public partial class MainWindow
         // The palette is chosen once, from the theme in force at open. Changing the theme combo
         // does not repaint this dialog.
         isSettingsLight = owner._uiPreferences.Theme == ThemeMode.Light;
-        var dialogBackground = isSettingsLight ? bku(239, 242, 247) : bku(22, 26, 30);
-        panelBackground = isSettingsLight ? bku(248, 250, 253) : bku(29, 34, 40);
-        panelBorder = isSettingsLight ? bku(202, 211, 222) : bku(50, 57, 68);
-        primaryForeground = isSettingsLight ? bku(27, 34, 44) : bku(232, 237, 244);
-        subtleForeground = isSettingsLight ? bku(78, 90, 106) : bku(196, 205, 216);
-        inputBackground = isSettingsLight ? Brushes.White : bku(19, 23, 26);
-        inputForeground = isSettingsLight ? bku(25, 31, 39) : Brushes.White;
-        inputBorder = isSettingsLight ? bku(176, 188, 203) : bku(57, 66, 77);
-        buttonBackground = isSettingsLight ? bku(230, 235, 242) : bku(34, 39, 46);
-        buttonForeground = isSettingsLight ? bku(30, 37, 48) : Brushes.White;
-        disabledInputBackground = isSettingsLight ? bku(225, 231, 238) : bku(31, 37, 43);
-        disabledInputForeground = isSettingsLight ? bku(88, 101, 118) : bku(218, 224, 232);
-        accentBackground = isSettingsLight ? bku(0, 120, 212) : bku(15, 74, 132);
-        accentBorder = isSettingsLight ? bku(0, 99, 177) : bku(31, 112, 185);
-        Brush chromeBorderBrush = isSettingsLight ? bku(232, 237, 244) : bku(18, 22, 27);
-        Brush dialogRootBackgroundBrush = isSettingsLight ? bku(232, 237, 244) : bku(18, 22, 27);
+        var dialogBackground = isSettingsLight ? CreateRgbBrush(239, 242, 247) : CreateRgbBrush(22, 26, 30);
+        panelBackground = isSettingsLight ? CreateRgbBrush(248, 250, 253) : CreateRgbBrush(29, 34, 40);
+        panelBorder = isSettingsLight ? CreateRgbBrush(202, 211, 222) : CreateRgbBrush(50, 57, 68);
+        primaryForeground = isSettingsLight ? CreateRgbBrush(27, 34, 44) : CreateRgbBrush(232, 237, 244);
+        subtleForeground = isSettingsLight ? CreateRgbBrush(78, 90, 106) : CreateRgbBrush(196, 205, 216);
+        inputBackground = isSettingsLight ? Brushes.White : CreateRgbBrush(19, 23, 26);
+        inputForeground = isSettingsLight ? CreateRgbBrush(25, 31, 39) : Brushes.White;
+        inputBorder = isSettingsLight ? CreateRgbBrush(176, 188, 203) : CreateRgbBrush(57, 66, 77);
+        buttonBackground = isSettingsLight ? CreateRgbBrush(230, 235, 242) : CreateRgbBrush(34, 39, 46);
+        buttonForeground = isSettingsLight ? CreateRgbBrush(30, 37, 48) : Brushes.White;
+        disabledInputBackground = isSettingsLight ? CreateRgbBrush(225, 231, 238) : CreateRgbBrush(31, 37, 43);
+        disabledInputForeground = isSettingsLight ? CreateRgbBrush(88, 101, 118) : CreateRgbBrush(218, 224, 232);
+        accentBackground = isSettingsLight ? CreateRgbBrush(0, 120, 212) : CreateRgbBrush(15, 74, 132);
+        accentBorder = isSettingsLight ? CreateRgbBrush(0, 99, 177) : CreateRgbBrush(31, 112, 185);
+        Brush chromeBorderBrush = isSettingsLight ? CreateRgbBrush(232, 237, 244) : CreateRgbBrush(18, 22, 27);
+        Brush dialogRootBackgroundBrush = isSettingsLight ? CreateRgbBrush(232, 237, 244) : CreateRgbBrush(18, 22, 27);
 
         dialog = new Window
         {
@@ -658,12 +658,12 @@ public partial class MainWindow
         workspaceMajorGridColorBox = CreateTextBox(owner._uiPreferences.WorkspaceMajorGridColorHex);
         workspaceBorderColorBox = CreateTextBox(owner._uiPreferences.WorkspaceBorderColorHex);
         var workspaceColorDefaultBackground = isSettingsLight
-            ? bku(244, 247, 250)
-            : bku(31, 37, 44);
-        var workspaceColorDefaultBorder = isSettingsLight ? bku(226, 231, 237) : bku(13, 17, 22);
-        var workspaceColorDefaultForeground = isSettingsLight ? bku(118, 131, 148) : bku(151, 165, 184);
-        var workspaceColorDefaultForegroundLight = isSettingsLight ? bku(91, 106, 125) : bku(173, 187, 206);
-        var workspaceColorDefaultForegroundDark = isSettingsLight ? bku(78, 94, 113) : bku(190, 207, 232);
+            ? CreateRgbBrush(244, 247, 250)
+            : CreateRgbBrush(31, 37, 44);
+        var workspaceColorDefaultBorder = isSettingsLight ? CreateRgbBrush(226, 231, 237) : CreateRgbBrush(13, 17, 22);
+        var workspaceColorDefaultForeground = isSettingsLight ? CreateRgbBrush(118, 131, 148) : CreateRgbBrush(151, 165, 184);
+        var workspaceColorDefaultForegroundLight = isSettingsLight ? CreateRgbBrush(91, 106, 125) : CreateRgbBrush(173, 187, 206);
+        var workspaceColorDefaultForegroundDark = isSettingsLight ? CreateRgbBrush(78, 94, 113) : CreateRgbBrush(190, 207, 232);
         var machineAreaColorEditor = CreateColorEditor(
             workspaceMachineAreaColorBox,
             workspaceColorDefaultBackground);

@@ -3,9 +3,9 @@ namespace Mitania
 {
     public partial class MainWindow
     {
-        private sealed partial class jw
+        private sealed partial class InitialSetupWizardState
         {
-            public MainWindow hwq;
+            public MainWindow owner;
 
             public Window dialog;
 
@@ -110,12 +110,12 @@ namespace Mitania
                     currentStep = 1;
                     RefreshWizardStepVisibility();
                 }
-                else if (currentStep == 1 && hxk())
+                else if (currentStep == 1 && ValidateMachinePage())
                 {
-                    // Reached only when hxk() returns true; otherwise the wizard stays on step 1.
-                    // hxf() runs before the page is shown.
+                    // Reached only when ValidateMachinePage() returns true; otherwise the wizard stays on step 1.
+                    // ClearWizardStatusText() runs before the page is shown.
                     currentStep = 2;
-                    hxf();
+                    ClearWizardStatusText();
                     RefreshWizardStepVisibility();
                 }
             }
@@ -177,73 +177,73 @@ namespace Mitania
                 {
                     wizardStatusText.Text = Loc.T("Inserisci una potenza test cornice tra 0,1% e 10%."); currentStep = 1; RefreshWizardStepVisibility(); return;
                 }
-                if (!hwq.TryApplyMachineSettings(widthBox.Text ?? string.Empty, heightBox.Text ?? string.Empty, originBox.SelectedIndex, out var error))
+                if (!owner.TryApplyMachineSettings(widthBox.Text ?? string.Empty, heightBox.Text ?? string.Empty, originBox.SelectedIndex, out var error))
                 {
                     wizardStatusText.Text = error; currentStep = 1; RefreshWizardStepVisibility(); return;
                 }
                 // Normalize runs before the wizard values are written, so it does not adjust them
                 // in this method.
-                hwq._appConfig.Normalize();
-                hwq._appConfig.DisclaimerAccepted = acceptCheck.IsChecked == true;
+                owner._appConfig.Normalize();
+                owner._appConfig.DisclaimerAccepted = acceptCheck.IsChecked == true;
                 // The acceptance time is renewed on every finish. The install time below is set
                 // only when it is still null.
-                hwq._appConfig.DisclaimerAcceptedUtc = DateTime.UtcNow;
-                hwq._appConfig.IsOnboardingCompleted = true;
-                hwq._appConfig.InstalledUtc ??= DateTime.UtcNow;
-                hwq._appConfig.LastUpdatedUtc = DateTime.UtcNow;
+                owner._appConfig.DisclaimerAcceptedUtc = DateTime.UtcNow;
+                owner._appConfig.IsOnboardingCompleted = true;
+                owner._appConfig.InstalledUtc ??= DateTime.UtcNow;
+                owner._appConfig.LastUpdatedUtc = DateTime.UtcNow;
                 // Blank or whitespace-only names fall back to defaults; other names are trimmed.
-                hwq._appConfig.Machine.ProfileName = string.IsNullOrWhiteSpace(profileNameBox.Text) ? "Profilo principale" : profileNameBox.Text.Trim();
-                hwq._appConfig.Machine.MachineName = string.IsNullOrWhiteSpace(machineNameBox.Text) ? "Mitania Machine" : machineNameBox.Text.Trim();
-                hwq._appConfig.Machine.WorkAreaWidthMm = workAreaWidthMm;
-                hwq._appConfig.Machine.WorkAreaHeightMm = workAreaHeightMm;
+                owner._appConfig.Machine.ProfileName = string.IsNullOrWhiteSpace(profileNameBox.Text) ? "Profilo principale" : profileNameBox.Text.Trim();
+                owner._appConfig.Machine.MachineName = string.IsNullOrWhiteSpace(machineNameBox.Text) ? "Mitania Machine" : machineNameBox.Text.Trim();
+                owner._appConfig.Machine.WorkAreaWidthMm = workAreaWidthMm;
+                owner._appConfig.Machine.WorkAreaHeightMm = workAreaHeightMm;
                 // An empty selection (-1) becomes origin 0.
-                hwq._appConfig.Machine.OriginIndex = Math.Clamp(originBox.SelectedIndex, 0, 3);
-                hwq._appConfig.Machine.LaserType = MainWindow.ReadLaserTypeComboBox(laserTypeBox);
-                hwq._appConfig.Machine.NominalPowerWatts = nominalPowerWatts;
-                hwq._appConfig.Machine.ControllerType = "GRBL / ESP32";
-                hwq._appConfig.Machine.SpeedUnitMode = speedUnitMode;
+                owner._appConfig.Machine.OriginIndex = Math.Clamp(originBox.SelectedIndex, 0, 3);
+                owner._appConfig.Machine.LaserType = MainWindow.ReadLaserTypeComboBox(laserTypeBox);
+                owner._appConfig.Machine.NominalPowerWatts = nominalPowerWatts;
+                owner._appConfig.Machine.ControllerType = "GRBL / ESP32";
+                owner._appConfig.Machine.SpeedUnitMode = speedUnitMode;
                 // Falls back to 115200 when nothing is selected or the item is not an integer.
-                hwq._appConfig.Machine.DefaultBaudRate = (int.TryParse(baudBox.SelectedItem?.ToString(), out var result) ? result : 115200);
-                hwq._appConfig.Machine.PreferredPortName = MainWindow.ReadPreferredPortName(preferredPortBox);
-                hwq._appConfig.Machine.MaxSValue = maxSValue;
+                owner._appConfig.Machine.DefaultBaudRate = (int.TryParse(baudBox.SelectedItem?.ToString(), out var result) ? result : 115200);
+                owner._appConfig.Machine.PreferredPortName = MainWindow.ReadPreferredPortName(preferredPortBox);
+                owner._appConfig.Machine.MaxSValue = maxSValue;
                 // The old mode must be read before the next line overwrites it, because the layer
                 // sync needs both the previous and the new value.
-                var old = MainWindow.NormalizeLayerLaserMode(hwq._appConfig.Machine.DefaultLaserMode);
+                var old = MainWindow.NormalizeLayerLaserMode(owner._appConfig.Machine.DefaultLaserMode);
                 // Only index 1 selects M3; every other index, including -1 with no selection,
                 // stores M4.
-                hwq._appConfig.Machine.DefaultLaserMode = ((laserModeBox.SelectedIndex == 1) ? LayerLaserModeM3 : LayerLaserModeM4);
-                hwq.SynchronizeDefaultWorkspaceLayersWithMachineLaserMode(old, hwq._appConfig.Machine.DefaultLaserMode);
-                hwq._appConfig.Machine.DefaultTravelSpeedMmMin = travelSpeedMmMin;
-                hwq._appConfig.Machine.DefaultFrameSpeedMmMin = frameSpeedMmMin;
-                hwq._appConfig.Machine.DefaultFramePowerPercent = framePowerPercent;
-                hwq._appConfig.Machine.HasAirAssist = airAssistAvailableCheck.IsChecked == true;
+                owner._appConfig.Machine.DefaultLaserMode = ((laserModeBox.SelectedIndex == 1) ? LayerLaserModeM3 : LayerLaserModeM4);
+                owner.SynchronizeDefaultWorkspaceLayersWithMachineLaserMode(old, owner._appConfig.Machine.DefaultLaserMode);
+                owner._appConfig.Machine.DefaultTravelSpeedMmMin = travelSpeedMmMin;
+                owner._appConfig.Machine.DefaultFrameSpeedMmMin = frameSpeedMmMin;
+                owner._appConfig.Machine.DefaultFramePowerPercent = framePowerPercent;
+                owner._appConfig.Machine.HasAirAssist = airAssistAvailableCheck.IsChecked == true;
                 // Index 1 stores M7; every other index stores M8.
-                hwq._appConfig.Machine.AirAssistOnCommand = ((airAssistCommandBoxWizard.SelectedIndex == 1) ? "M7" : "M8");
-                hwq._appConfig.Machine.RequireFrameBeforeStart = requireFrameCheck.IsChecked == true;
-                hwq._appConfig.Machine.HomeOnConnect = homeOnConnectCheck.IsChecked == true;
+                owner._appConfig.Machine.AirAssistOnCommand = ((airAssistCommandBoxWizard.SelectedIndex == 1) ? "M7" : "M8");
+                owner._appConfig.Machine.RequireFrameBeforeStart = requireFrameCheck.IsChecked == true;
+                owner._appConfig.Machine.HomeOnConnect = homeOnConnectCheck.IsChecked == true;
                 // These two are always forced here, regardless of any control.
-                hwq._appConfig.Machine.ReturnHomeAtEnd = true;
-                hwq._uiPreferences.ShowSafetyChecklistInStartJobWindow = false;
+                owner._appConfig.Machine.ReturnHomeAtEnd = true;
+                owner._uiPreferences.ShowSafetyChecklistInStartJobWindow = false;
                 // The checkbox decides only if the user toggled it. Otherwise
                 // initialWizardOutsideMode is kept as loaded, so a mode other than Block or Off
                 // survives an untouched wizard.
-                hwq._uiPreferences.PreflightOutsideMachineAreaMode = (blockOutsideCheckChanged ? ((blockOutsideCheck.IsChecked == true) ? MainWindow.LaserPreflightRuleMode.Block : MainWindow.LaserPreflightRuleMode.Off) : initialWizardOutsideMode);
+                owner._uiPreferences.PreflightOutsideMachineAreaMode = (blockOutsideCheckChanged ? ((blockOutsideCheck.IsChecked == true) ? MainWindow.LaserPreflightRuleMode.Block : MainWindow.LaserPreflightRuleMode.Off) : initialWizardOutsideMode);
                 // The boolean flag is derived from the mode so the two settings never disagree
                 // after saving.
-                hwq._uiPreferences.BlockStartJobIfOutsideMachineArea = hwq._uiPreferences.PreflightOutsideMachineAreaMode == MainWindow.LaserPreflightRuleMode.Block;
+                owner._uiPreferences.BlockStartJobIfOutsideMachineArea = owner._uiPreferences.PreflightOutsideMachineAreaMode == MainWindow.LaserPreflightRuleMode.Block;
                 // The current state is captured before the save so the file includes it. The UI
                 // refreshes below run only after the save.
-                hwq.CaptureCurrentConfigurationIntoAppConfig();
-                hwq.SaveAppConfigurationToDisk();
-                hwq.ApplyConfiguredMainFrameGuideLaserPowerToUi();
-                hwq.ApplyMainSpeedDefaultsForCurrentUnit();
-                hwq.UpdateOperationPanelUI();
-                hwq.RefreshMaterialLibraryPanel();
-                hwq.ApplyUiPreferencesToScene();
-                hwq.AutomaticHomingConfigurationChanged();
-                hwq.EnsureWorkspaceSurfaceSize();
-                hwq.FitWorkspaceToView();
-                hwq.UpdateStatus(firstRunMode ? "Configurazione iniziale completata." : "Configurazione macchina aggiornata.");
+                owner.CaptureCurrentConfigurationIntoAppConfig();
+                owner.SaveAppConfigurationToDisk();
+                owner.ApplyConfiguredMainFrameGuideLaserPowerToUi();
+                owner.ApplyMainSpeedDefaultsForCurrentUnit();
+                owner.UpdateOperationPanelUI();
+                owner.RefreshMaterialLibraryPanel();
+                owner.ApplyUiPreferencesToScene();
+                owner.AutomaticHomingConfigurationChanged();
+                owner.EnsureWorkspaceSurfaceSize();
+                owner.FitWorkspaceToView();
+                owner.UpdateStatus(firstRunMode ? "Configurazione iniziale completata." : "Configurazione macchina aggiornata.");
                 // Set before DialogResult, so the close path reports that the wizard was
                 // completed.
                 completed = true;
@@ -253,7 +253,7 @@ namespace Mitania
 
             // The machine page is checked before the safety page opens, with the same rules
             // Finish applies again before saving.
-            internal bool hxk()
+            internal bool ValidateMachinePage()
             {
                 static bool Positive(string text, bool allowZero) => double.TryParse((text ?? string.Empty).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && (allowZero ? value >= 0.0 : value > 0.0);
                 var unit = MainWindow.ReadSpeedUnitComboBox(speedUnitBoxWizard);
@@ -270,7 +270,7 @@ namespace Mitania
             }
 
             // Clears a message left by an earlier failed check before the next page shows.
-            internal void hxf()
+            internal void ClearWizardStatusText()
             {
                 wizardStatusText.Text = string.Empty;
             }
@@ -286,7 +286,7 @@ namespace Mitania
             }
         }
 
-        private sealed partial class jx
+        private sealed partial class MachineProfilesDialogState
         {
             public MainWindow.MachineConfiguration editingProfileTemplate;
 

@@ -600,7 +600,7 @@ namespace Mitania
             }
 
             // The image's own mode is shown before its handler is attached.
-            state.SelectImagePanelMode(blv(initialSettings.Mode));
+            state.SelectImagePanelMode(GetImageAdjustmentModeName(initialSettings.Mode));
             modeCombo.SelectionChanged += state.OnImagePanelQuickOptionChanged;
             directionCombo.SelectionChanged += state.OnImagePanelPreviewParameterChanged;
             negativeCheckBox.Checked += state.OnImagePanelPreviewOptionChanged1;
@@ -662,7 +662,7 @@ namespace Mitania
         /// </summary>
         private static void ApplyImagePanelPresetToSettings(ImagePanelPreset preset, WorkspaceImageAdjustmentSettings settings)
         {
-            settings.Mode = blw(preset.Mode);
+            settings.Mode = ParseImageAdjustmentModeName(preset.Mode);
             settings.Brightness = preset.Brightness;
             settings.Contrast = Math.Clamp(1 + preset.ContrastPercent / 100, 0.05, 5);
             settings.Gamma = preset.Gamma;
