@@ -71,7 +71,7 @@ public partial class MainWindow : Window
     private const string InterfaceResolutionProfileManual = "manual";
 
     /// <summary>
-    /// Set, like the other static tables here, by the static constructor in MainWindow.60.xaml.cs.
+    /// Set, like the other static tables here, by the static constructor in MainWindow.StaticInitialization.cs.
     /// </summary>
     private static readonly InterfaceResolutionPreset[] InterfaceResolutionPresets;
 

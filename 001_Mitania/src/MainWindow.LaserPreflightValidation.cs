@@ -1,5 +1,5 @@
 // ============================================================
-// MainWindow.cs
+// MainWindow.LaserPreflightValidation.cs
 // Vectorforge
 // WPF window logic and main application workflow.
 // ============================================================

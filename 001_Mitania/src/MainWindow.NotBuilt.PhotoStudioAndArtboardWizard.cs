@@ -19,7 +19,7 @@ namespace Mitania
 {
     public partial class MainWindow
     {
-        // From MainWindow.106.xaml.cs: the settings dialog's "close serial sessions" button, written
+        // From MainWindow.SettingsDialogEditors.cs: the settings dialog's "close serial sessions" button, written
         // against a serial service layer (GetLaser, CurrentPenPlotter, SerialService, ...) that
         // exists nowhere; no button is built for it.
         private sealed partial class SettingsDialogState
@@ -132,7 +132,7 @@ namespace Mitania
         }
         }
 
-        // From MainWindow.116.xaml.cs: the photo studio dialog, written against raster-context and
+        // From MainWindow.ProductionFillDialog.cs: the photo studio dialog, written against raster-context and
         // image-panel crop/history types that exist nowhere; nothing calls it. The one-to-one
         // preview render is used only by it.
 /// <summary>
