@@ -147,7 +147,7 @@ public class WindowsLegalDocumentTests : IDisposable
     public void Dispose() => LocalizationService.ApplyCulture(LocalizationService.Italian);
 
     private static string Shipped(string fileName, [CallerFilePath] string testFile = "")
-        => File.ReadAllText(Path.Combine(Path.GetDirectoryName(testFile)!, "..", "..", "001_Mitania", "src", "Legal", fileName)).Trim();
+        => File.ReadAllText(Path.Combine(Path.GetDirectoryName(testFile)!, "..", "..", "Mitania", "src", "Legal", fileName)).Trim();
 
     [Fact]
     public void LegalDocumentsShowTheShippedItalianTextAlsoInALanguageWithoutItsOwn()
