@@ -178,20 +178,19 @@ internal sealed class CameraFrameSource : IDisposable
         }
         catch { }
 
-        if (loopFinished || captureTask is null)
+        void DisposeCapture()
         {
             try { capture?.Dispose(); } catch { }
             cancellation?.Dispose();
         }
+
+        if (loopFinished)
+        {
+            DisposeCapture();
+        }
         else
         {
-            captureTask.ContinueWith(
-                _ =>
-                {
-                    try { capture?.Dispose(); } catch { }
-                    cancellation?.Dispose();
-                },
-                TaskScheduler.Default);
+            captureTask!.ContinueWith(_ => DisposeCapture(), TaskScheduler.Default);
         }
 
         lock (_frameSync)
