@@ -323,9 +323,8 @@ internal static class ExternalGCodeAnalyzer {
             }
             if (code == 5) {
                 _laserModeActive = false;
-                // M5 also clears the modal power, so a later M3 needs a new S before moves count
-                // as powered.
-                _modalPower = 0;
+                // M5 keeps the modal S, as the controller does, so a later M3 without a new S
+                // burns again at the last power.
                 _sawExplicitLaserOff = true;
                 return;
             }
