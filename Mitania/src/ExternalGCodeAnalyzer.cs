@@ -229,8 +229,13 @@ internal static class ExternalGCodeAnalyzer {
 
             bool hasX = words.TryGetValue('X', out double rawX);
             bool hasY = words.TryGetValue('Y', out double rawY);
-            if (!hasX && !hasY)
+            if (!hasX && !hasY) {
+                // The controller refuses a G2/G3 with no X/Y end point (error 26), so such an arc
+                // is reported rather than passed over as a line without motion.
+                if (_modalMotion is 2 or 3 && (words.ContainsKey('I') || words.ContainsKey('J') || words.ContainsKey('R')))
+                    AddError($"Riga {lineNumber}: arco G{_modalMotion} senza coordinate X/Y di arrivo; il controller rifiuta la riga. Per un cerchio completo ripeti X/Y del punto di partenza.");
                 return;
+            }
             // Coordinates that come before any motion mode are rejected, and the position stays
             // where it was.
             if (_modalMotion < 0) {
