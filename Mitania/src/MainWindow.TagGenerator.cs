@@ -529,7 +529,7 @@ public partial class MainWindow
         text.Operation = OperationKind.Engrave;
         text.Width = textBounds.Width;
         text.Height = textBounds.Height;
-        text.FontSize = settings.FontSize;
+        text.FontSize = textBounds.Height;
         text.FontFamilyName = settings.FontFamilyName;
         text.IsFontBold = settings.IsFontBold;
         text.StrokeThickness = 0.26;
