@@ -87,13 +87,10 @@ namespace Mitania
                     continue;
                 }
 
+                // Both directions already point the way the merged line runs through the joint
+                // (in modes 1 and 3 both point backwards), so a straight continuation measures 0°.
                 incoming.Normalize();
                 outgoing.Normalize();
-
-                if (option.Mode == 2 || option.Mode == 3)
-                {
-                    outgoing *= -1;
-                }
 
                 // Rounding can push the dot product of two unit vectors slightly past ±1, where
                 // Math.Acos returns NaN.
