@@ -561,7 +561,7 @@ private void ShowPhotoStudio()
     }
     void ProfileCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (profileCombo.SelectedItem is not string selectedProfileName)
+        if (profileCombo.SelectedItem is not ComboBoxItem { Tag: string selectedProfileName })
             return;
 
         PhotoStudioProfile? profile =
@@ -582,7 +582,7 @@ private void ShowPhotoStudio()
         // Neutral means the default settings, applied to the controls and previewed like any other
         // recipe.
         working = PhotoStudioSettings.CreateDefault();
-        profileCombo.SelectedItem = "Neutro";
+        profileCombo.SelectedItem = profileCombo.Items.OfType<ComboBoxItem>().FirstOrDefault(item => item.Tag as string == "Neutro");
         ApplySettingsToControls(working);
         ScheduleImmediatePreview();
     }
@@ -643,7 +643,7 @@ private void ShowPhotoStudio()
         // Controls are read before closing, so changes the preview timer has not yet handled are
         // still kept.
         ReadSettingsFromControls();
-        working.ProfileName = profileCombo.SelectedItem?.ToString() ?? "Personalizzato";
+        working.ProfileName = (profileCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Personalizzato";
         dialog.DialogResult = true;
         dialog.Close();
     }
@@ -664,7 +664,11 @@ private void ShowPhotoStudio()
     };
 
     zoomOneButton.Click += ZoomOne_Click;
+    profileCombo.SelectionChanged += ProfileCombo_SelectionChanged;
+    enabledCheck.Click += Box_Changed;
     autoLevelsCheck.Click += Box_Changed;
+    analysisUi.AutoPrepareButton.Click += AutoPrepare_Click;
+    analysisUi.OneToOneButton.Click += ZoomOne_Click;
 
     Grid middle = new Grid { Margin = new Thickness(0, 10, 0, 0) };
     // The controls column has a fixed width, and the preview takes whatever space is left.
