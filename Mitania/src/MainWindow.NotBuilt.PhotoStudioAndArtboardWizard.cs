@@ -842,7 +842,7 @@ private sealed class PhotoStudioOneToOnePreviewRender
 
             // The unit is selected and recorded before the SelectionChanged handler is attached,
             // so building the box converts nothing.
-            var speedUnitBox = CreateWizardComboBox("mm/min", LaserSpeedUnits.MmSec);
+            var speedUnitBox = CreateWizardComboBox("mm/min", LaserSpeedUnits.GetDisplayLabel(LaserSpeedUnits.MmSec));
             SelectSpeedUnitComboBox(speedUnitBox, LaserSpeedUnits.NormalizeSpeedUnitMode(activeProfile.SpeedUnitMode));
             speedUnitBox.Tag = LaserSpeedUnits.NormalizeSpeedUnitMode(activeProfile.SpeedUnitMode);
             var speedUnitHint = new TextBlock
@@ -866,16 +866,16 @@ private sealed class PhotoStudioOneToOnePreviewRender
                 Margin = new Thickness(0, 8, 0, 0)
             };
 
-            // Travel speed cannot be typed. Only the material button writes it. The default text
-            // is parsed in whatever unit is selected at finish.
-            var travelSpeedBox = CreateWizardTextBox("3000");
+            // Travel speed cannot be typed. Only the material button writes it. The defaults of
+            // 3000 and 10000 mm/min are written in the unit selected above.
+            var travelSpeedBox = CreateWizardTextBox(Fmt(LaserSpeedUnits.ToDisplayUnit(3000, activeProfile.SpeedUnitMode)));
             travelSpeedBox.AllowDrop = false;
             travelSpeedBox.Focusable = false;
             travelSpeedBox.IsReadOnly = true;
             travelSpeedBox.Background = CreateBrushFromHex("#F1F5F9");
             travelSpeedBox.Foreground = CreateBrushFromHex("#334155");
             travelSpeedBox.BorderBrush = CreateBrushFromHex("#CBD5E1");
-            var frameSpeedBox = CreateWizardTextBox("10000");
+            var frameSpeedBox = CreateWizardTextBox(Fmt(LaserSpeedUnits.ToDisplayUnit(10000, activeProfile.SpeedUnitMode)));
             var maxSBox = CreateWizardTextBox(Math.Max(1, activeProfile.MaxSpindleSpeed).ToString(CultureInfo.InvariantCulture));
             // The default 3 lies inside the 0.1–10 percent range checked at finish.
             var framePowerBox = CreateWizardTextBox("3");
@@ -1557,6 +1557,8 @@ private sealed class PhotoStudioOneToOnePreviewRender
 
                     travelSpeedBox.Text = Math.Max(1, LimitSpeedToMachineMaximum(idealTravel, activeProfile.SpeedMmMin)).ToString(CultureInfo.InvariantCulture);
                     frameSpeedBox.Text = Math.Max(1, LimitSpeedToMachineMaximum(idealFrame, activeProfile.SpeedMmMin)).ToString(CultureInfo.InvariantCulture);
+                    // The two speeds just written are in mm/min, whatever unit the combo shows.
+                    speedUnitBox.Tag = LaserSpeedUnits.MmMin;
 
                     // Frame power takes the material's frame value, else its default percent. If
                     // both are zero, the box keeps its previous text.
@@ -1574,9 +1576,9 @@ private sealed class PhotoStudioOneToOnePreviewRender
                         frameRepeatBox.Text = material.IdealFrameRepeat.ToString(CultureInfo.InvariantCulture);
                     }
 
-                    // The unit is switched without conversion, so the numbers just written stay as
-                    // they are and are read in the material's preferred unit.
-                    SetWizardSpeedUnitMode(LaserSpeedUnits.GetPreferredSpeedUnitForLaserType(material.LaserType), convertExistingValues: false);
+                    // The unit is switched to the material's preferred one, converting the mm/min
+                    // numbers just written: 3000 mm/min becomes 50 mm/s.
+                    SetWizardSpeedUnitMode(LaserSpeedUnits.GetPreferredSpeedUnitForLaserType(material.LaserType), convertExistingValues: true);
 
                     var maxSValue = material.MaxSValue > 0
                         ? material.MaxSValue
@@ -1708,9 +1710,8 @@ private sealed class PhotoStudioOneToOnePreviewRender
                 }
 
                 var languageAwareDefaultMaterial = currentMaterial ?? MaterialPresetStore.GetDefaultMaterial();
-                // Falls back to the profile's origin when the selected item is not a ComboBoxItem
-                // with string content.
-                var originProfile = (originBox.SelectedItem as ComboBoxItem)?.Content as string;
+                // Falls back to the profile's origin when no origin is selected.
+                var originProfile = originBox.SelectedItem as string;
                 var desiredActiveProfile = activeProfile.Clone();
                 // A blank name keeps the old profile name; otherwise the name is trimmed.
                 desiredActiveProfile.Name = string.IsNullOrWhiteSpace(profileNameBox.Text)
@@ -1734,7 +1735,7 @@ private sealed class PhotoStudioOneToOnePreviewRender
                 // from zero.
                 desiredActiveProfile.IsRingConfigured = Math.Abs(activeProfile.RingWidthMm) > 0.0001
                                                         && Math.Abs(activeProfile.RingHeightMm) > 0.0001;
-                desiredActiveProfile.HomeOnConnect = true;
+                desiredActiveProfile.HomeOnConnect = homeOnConnectCheck.IsChecked.GetValueOrDefault();
                 desiredActiveProfile.RequireFrameBeforeLaser = true;
                 desiredActiveProfile.AssignedMaterialId = languageAwareDefaultMaterial.Id;
                 desiredActiveProfile.AssignedMaterialName = languageAwareDefaultMaterial.DisplayName;
